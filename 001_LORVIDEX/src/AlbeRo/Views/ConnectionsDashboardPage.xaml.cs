@@ -1,0 +1,8 @@
+using Windows.UI.Xaml.Controls;
+
+namespace AlbeRo
+{
+    public sealed partial class ConnectionsDashboardPage : Page
+    {
+    }
+}

@@ -1,0 +1,223 @@
+using System;
+using System.Threading.Tasks;
+using Windows.Storage;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Input;
+
+using AlbeRo.Classes;
+using LORVIDEX.Core;
+using LORVIDEX.Core.OptosAdvance;
+
+namespace AlbeRo
+{
+    public sealed partial class ConfigPage : Page
+    {
+        private bool mHeyexPickerActive;
+
+        private bool mHeyexUseInFlight;
+
+        private bool mKeratographExportPickerActive;
+        private bool mKeratographPickerActive;
+        private bool mKeratographPrintPickerActive;
+
+        private bool mOptosAdvanceFolderPickerActive;
+
+        private async Task ChooseOptosAdvanceFolderAsync(bool useNamedFolder, string from)
+        {
+            if (mOptosAdvanceFolderPickerActive)
+                return;
+
+            mOptosAdvanceFolderPickerActive = true;
+            btnChooseOptosAdvanceFolder.IsEnabled = false;
+
+            bool lPickFailed = false;
+            bool lStartConnector = false;
+
+            try
+            {
+                OptosAdvanceCardView lCardView = await NameOptosAdvanceFolderBeforePickAsync();
+
+                StorageFolder lFolder;
+                if (useNamedFolder)
+                    lFolder = await UseOptosAdvanceNamedFolderAsync(lCardView, from);
+                else
+                    lFolder = null;
+
+                if (lFolder == null)
+                {
+                    PutOptosAdvanceFolderOnClipboard(lCardView);
+                    lFolder = await InUiSection(
+                        "ConfigPage.OptosAdvance.PickFolder",
+                        () => ConfigService.SetOptosAdvanceStoreFolder());
+                }
+
+                if (lFolder != null)
+                {
+                    txtOptosAdvancePreview.Visibility = Visibility.Collapsed;
+                    ShowOptosBusy(panelOptosAdvanceBusy, progressOptosAdvanceBusy, txtOptosAdvanceBusy, true,
+                        "Linking the OptosAdvance folder…");
+                }
+
+                if (lFolder != null && OptosAdvanceCard.PickTurnsSwitchOn(lCardView, lFolder.Path, App.aOptosAdvanceConnectorEnabled))
+                    toggleOptosAdvanceConnector.IsOn = true;
+                else if (lFolder != null && App.aOptosAdvanceConnectorEnabled)
+                    lStartConnector = true;
+
+                lCardView = null;
+            }
+            catch (Exception exs)
+            {
+                lPickFailed = true;
+                ShowOptosBusy(panelOptosAdvanceBusy, progressOptosAdvanceBusy, txtOptosAdvanceBusy, false, null);
+                txtOptosAdvanceHealth.Text = IsAccessDenied(exs)
+                    ? "No permission to read the OptosAdvance folder. Choose OptosAdvance folder again."
+                    : "OptosAdvance folder not found. Choose OptosAdvance folder again.";
+            }
+            finally
+            {
+                btnChooseOptosAdvanceFolder.IsEnabled = true;
+                mOptosAdvanceFolderPickerActive = false;
+            }
+
+            if (!lPickFailed)
+            {
+                await RefreshOptosAdvanceUiAsync();
+                RefreshOptosPreviewsAsync();
+            }
+
+            if (lStartConnector)
+            {
+                try
+                {
+                    await EnsureOptosAdvanceConnectorStartedAsync("ConfigPage.OptosAdvanceFolderPicker");
+                    await RefreshOptosAdvanceUiAsync();
+                }
+                catch (Exception exStart)
+                {
+                    App.LogTelemetry("OptosAdvance start after a folder pick failed", exStart);
+                }
+            }
+        }
+
+        private async void btnChooseOptosAdvanceFolder_Tapped(object sender, TappedRoutedEventArgs e)
+        {
+            bool firstPickFlow = mOptosAdvanceCardView != null && mOptosAdvanceCardView.IsFirstPick;
+            await ChooseOptosAdvanceFolderAsync(firstPickFlow, "folder-button");
+        }
+
+        private async void btnChooseHeyexExport_Tapped(object sender, TappedRoutedEventArgs e)
+        {
+            if (mHeyexPickerActive)
+                return;
+
+            mHeyexPickerActive = true;
+            btnChooseHeyexExport.IsEnabled = false;
+            try
+            {
+                await InUiSection("ConfigPage.Heyex.PickExport",
+                    () => ConfigService.SetHeyexExportFolder());
+            }
+            catch (Exception exe)
+            {
+                ShowHeyexTestProblem(IsAccessDenied(exe)
+                    ? "No permission to write to that export folder. Choose another."
+                    : "That export folder could not be used. Choose another.");
+            }
+            finally
+            {
+                btnChooseHeyexExport.IsEnabled = true;
+                mHeyexPickerActive = false;
+            }
+
+            await RefreshHeyexUiAsync();
+        }
+
+        private async Task ChooseHeyexRootAsync(bool waitForTest)
+        {
+            if (mHeyexPickerActive || mHeyexUseInFlight)
+                return;
+
+            mHeyexPickerActive = true;
+            btnChooseHeyexRoot.IsEnabled = false;
+            var lFolderWasPicked = false;
+            try
+            {
+                var folder = await InUiSection("ConfigPage.Heyex.PickRoot",
+                    () => ConfigService.SetHeyexRootFolder());
+                lFolderWasPicked = folder != null;
+                if (lFolderWasPicked)
+                    HeyexFolderChosen();
+
+                if (lFolderWasPicked && App.aHeyexConnectorEnabled)
+                    await EnsureHeyexConnectorStartedAsync("ConfigPage.HeyexRootPicker");
+            }
+            catch (Exception exr)
+            {
+                txtHeyexHealth.Text = IsAccessDenied(exr)
+                    ? "No permission to read the HEYEX folder. Choose HEYEX folder again."
+                    : "HEYEX folder not found. Choose HEYEX folder again.";
+            }
+            finally
+            {
+                btnChooseHeyexRoot.IsEnabled = true;
+                mHeyexPickerActive = false;
+            }
+
+            await RefreshHeyexUiAsync();
+
+            // A newly picked folder is tested right away.
+            if (lFolderWasPicked)
+            {
+                if (waitForTest)
+                    await RunHeyexProbeAsync();
+                else
+                    _ = RunHeyexProbeAsync();
+            }
+        }
+
+        private async void btnChooseHeyexRoot_Tapped(object sender, TappedRoutedEventArgs e)
+        {
+            await ChooseHeyexRootAsync(true);
+        }
+
+        private async void StorePath_Click(object sender, RoutedEventArgs e)
+        {
+            if (mKeratographPickerActive || mKeratographPrintPickerActive || mKeratographExportPickerActive || !this.btnKeratographChangeFolder.IsEnabled)
+                return;
+
+            this.btnKeratographChangeFolder.IsEnabled = false;
+            bool lPickSucceeded = false;
+            try
+            {
+                StorageFolder folder = await this.PickKeratographRootAsync();
+                lPickSucceeded = (folder != null) && App.aKeratographConnectorEnabled && !KeratographConnectorService.IsRunningIfCreated;
+            }
+            catch (Exception exs)
+            {
+                App.LogTelemetry("Keratograph folder choice failed", exs);
+                this.txtKeratographDatabaseNote.Text = IsAccessDenied(exs)
+                    ? "No permission to read that folder. Change the Database folder."
+                    : "The folder could not be used. Change the Database folder.";
+            }
+            finally
+            {
+                this.btnKeratographChangeFolder.IsEnabled = true;
+            }
+
+            this.RefreshKeratographUi();
+            if (lPickSucceeded)
+            {
+                try
+                {
+                    await EnsureKeratographConnectorStartedAsync("ConfigPage.KeratographFolderPicker");
+                }
+                catch (Exception exStart)
+                {
+                    App.LogTelemetry("Keratograph start after a folder pick failed", exStart);
+                }
+                this.RefreshKeratographUi();
+            }
+        }
+    }
+}

@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Windows.Networking.BackgroundTransfer;
+using Windows.Storage;
+using LORVIDEX.Core.Queueing;
+using LORVIDEX.Core.Trial;
+using AlbeRo.Entities;
+
+namespace AlbeRo.Classes {
+    public partial class StorageMgr {
+        public async Task<UploadingResumeAttempt> AttemptUploadingResumeAsync(Img img,
+                                                                              List<UploadOperation>
+                                                                                  backgroundUploads,
+                                                                              DateTimeOffset createdUtc,
+                                                                              DateTimeOffset decidedUtc,
+                                                                              bool apiAllowed,
+                                                                              StorageFile record,
+                                                                              DateTimeOffset quietSince,
+                                                                              DateTimeOffset lastWrite) {
+            var timer = Stopwatch.StartNew();
+            var result = new UploadingResumeAttempt {Attempted = false, SkipReason = "busy"};
+
+            bool? hadCbaStart = await TryIsHdFilePresentAsync(img);
+            if(hadCbaStart == null) {
+                return result;
+            }
+
+            // A record the upload pipeline is actively sending is not resumable.
+            if(IsUploadInFlight(img.Id)) {
+                return result;
+            }
+
+            var transferView = ObserveRecordTransfers(img, backgroundUploads, DateTimeOffset.UtcNow);
+            if(UploadingResumePolicy.IsBusy(transferView.Verdict)) {
+                return result;
+            }
+            var unsavedStalled = 0;
+            if(transferView.Verdict == UploadingResumePolicy.BusyVerdict.Snoozed) {
+                var stalledIds = new HashSet<Guid>(
+                    transferView.StalledOperations.Select(UploadOperationGuid));
+                backgroundUploads = backgroundUploads
+                    .Where(op => !stalledIds.Contains(UploadOperationGuid(op))).ToList();
+            }
+
+            var blobState = ClassifyUploadingRecordBlobs(img, backgroundUploads);
+
+            if(blobState == UploadingResumePolicy.BlobState.Mixed) {
+                return result;
+            }
+
+            // Too-late-to-send is checked BEFORE the missing-file route, so a record past the
+            // automatic-send backlog keeps its own distinct note.
+            UploadingResumePolicy.Route route;
+            if(img.PatientReferenceRecoveryAttempted && img.PatientMatchNeedsReview) {
+                route = UploadingResumePolicy.Route.MoveToReview;
+            } else if(UploadingResumePolicy.IsCloudUnassignedWithPatient(
+                          img.UnassignedAutoSaveCloudRecordCreated, !img.IsUnassigned())) {
+                route = UploadingResumePolicy.Route.MoveToCloudUnassigned;
+            } else if(UploadingResumePolicy.IsTooOldForAutomaticSend(createdUtc, decidedUtc)) {
+                route = UploadingResumePolicy.Route.TooOldToSend;
+            } else if(UploadingResumePolicy.IsFilesMissing(blobState, !img.IsUnassigned(), hadCbaStart.Value)) {
+                route = UploadingResumePolicy.Route.FilesMissing;
+            } else if(blobState == UploadingResumePolicy.BlobState.Complete && !img.IsUnassigned()) {
+                route = UploadingResumePolicy.Route.InsertOnly;
+            } else {
+                route = UploadingResumePolicy.Route.UploadThenInsert;
+            }
+
+            if(UploadingResumePolicy.ShouldDeferOnCostedNetwork(route, IsCostedNetworkNow())) {
+                LogUploadingResumeCostedOnce(img.Id, transferView.Verdict == UploadingResumePolicy.BusyVerdict.Snoozed);
+                return new UploadingResumeAttempt {Attempted = false, SkipReason = "costedNetwork"};
+            }
+
+            if(UploadingResumePolicy.RouteCallsApi(route) && ScheduledUpdateService.HistoryYieldsForUpdate) {
+                return new UploadingResumeAttempt {Attempted = false, SkipReason = "updateWaiting"};
+            }
+
+            if(UploadingResumePolicy.RouteCallsApi(route)) {
+                if(Volatile.Read(ref sUploadingResumeStopReason) != null) {
+                    return new UploadingResumeAttempt {Attempted = false, SkipReason = "authStopped"};
+                }
+                if(!apiAllowed) {
+                    return new UploadingResumeAttempt {Attempted = false, SkipReason = "sessionCap"};
+                }
+                var apiHold = UploadingResumePolicy.ApiRouteHold(
+                    CaptureMgr.TodayWorkInFlight, CaptureMgr.IsWorkerWorking, IsLiveUploadBlockingResume());
+                if(apiHold != UploadingResumePolicy.ApiHold.None) {
+                    return new UploadingResumeAttempt {
+                        Attempted = false, SkipReason = UploadingResumePolicy.ApiHoldName(apiHold)
+                    };
+                }
+            }
+
+            LogUploadingResumeDecision(img.Id, record,
+                                       "attempt-" + UploadingResumePolicy.RouteName(route), transferView, quietSince,
+                                       decidedUtc);
+
+            if(transferView.Verdict == UploadingResumePolicy.BusyVerdict.Snoozed) {
+                unsavedStalled = CancelPersistedTransfers(transferView.StalledOperations);
+            }
+
+            // Every API attempt is pinned to the token it started with.
+            var attemptToken = App.aApiToken;
+
+            var scope = new UploadingResumeAttemptScope();
+            var promptedBefore = img.PatientReferenceRecoveryAttempted;
+            Exception driveError = null;
+            var ranUploadThenInsert = false;
+            var driveTrace = new UploadingDriveTrace();
+            if(route == UploadingResumePolicy.Route.MoveToReview ||
+               route == UploadingResumePolicy.Route.InsertOnly ||
+               route == UploadingResumePolicy.Route.UploadThenInsert) {
+                try {
+                    sUploadingResumeAttemptScope.Value = scope;
+                    var step = await DriveUploadingRecordAsync(
+                        record, img, backgroundUploads,
+                        UploadingResumeConsumer, driveTrace);
+                    switch(step) {
+                    default:
+                        route = UploadingResumePolicy.Route.UploadThenInsert;
+                        ranUploadThenInsert = true;
+                        break;
+                    case UploadingRecordStep.SkippedInFlight:
+                    case UploadingRecordStep.SkippedUploadRunning:
+                        return result;
+                    case UploadingRecordStep.MovedToReview:
+                        route = UploadingResumePolicy.Route.MoveToReview;
+                        break;
+                    case UploadingRecordStep.MovedCloudUnassigned:
+                        route = UploadingResumePolicy.Route.MoveToCloudUnassigned;
+                        break;
+                    case UploadingRecordStep.InsertOnly:
+                        route = UploadingResumePolicy.Route.InsertOnly;
+                        break;
+                    case UploadingRecordStep.UnassignedBlobsCompleted:
+                        route = UploadingResumePolicy.Route.UploadThenInsert;
+                        ranUploadThenInsert = true;
+                        await UploadThenInsertNewImgAsync(img, record, true);
+                        break;
+                    }
+                } catch(Exception ex) {
+                    driveError = ex;
+                    ranUploadThenInsert = route == UploadingResumePolicy.Route.UploadThenInsert;
+                } finally {
+                    scope.Active = false;
+                    sUploadingResumeAttemptScope.Value = null;
+                }
+            }
+
+            String authStopSignal = null;
+            var tokenChangedDuringAttempt = false;
+            if(UploadingResumePolicy.RouteCallsApi(route)) {
+                var attemptError = driveError ?? driveTrace.InsertError;
+                var driveAuthError = attemptError as ApiRequestException;
+                var driveStatus = driveAuthError != null ? (int?)driveAuthError.StatusCode : null;
+                var sessionRetry = ApiService.IsSessionRefreshedRetrySignal(attemptError);
+                var requestAuthFailure = attemptError != null &&
+                                         string.Equals(attemptError.Message, "Session expired",
+                                                       StringComparison.Ordinal);
+                var promptRetry = !promptedBefore && img.PatientReferenceRecoveryAttempted;
+                authStopSignal = UploadingResumePolicy.AuthStopSignal(
+                    driveStatus, sessionRetry, requestAuthFailure, promptRetry,
+                    scope.SessionTimeout);
+                tokenChangedDuringAttempt = !string.Equals(attemptToken, App.aApiToken, StringComparison.Ordinal);
+            }
+
+            var location = UploadingResumePolicy.RecordLocation.InNeither;
+            var unsavedStamp = "none";
+            var unsavedReason = UploadingResumePolicy.UnsavedTileReason(route, hadCbaStart.Value);
+            try {
+                location = await LocateQueueRecordAsync(img.Id);
+                if(location == UploadingResumePolicy.RecordLocation.InUploadingQueue) {
+                    unsavedStamp = "save-path";
+                    await TryStampUnsavedReasonAsync(img.Id, unsavedReason);
+                } else {
+                    var priorLocation = location;
+                    if(UploadingResumePolicy.ShouldMoveToUnsavedAfterAttempt(
+                           priorLocation, await IsUploadingRecordBusyNowAsync(img))) {
+                        if(await TryMoveUploadingRecordToUnsavedAsync(img.Id, unsavedReason)) {
+                            unsavedStamp = "resume";
+                        }
+                        location = await LocateQueueRecordAsync(img.Id);
+                    }
+                }
+            } catch(Exception ex) {
+                if(driveError == null) {
+                    driveError = ex;
+                }
+            }
+
+            if(ranUploadThenInsert) {
+                App.PostLiveTower(notify: false, note: String.Empty, live: false, adjacent: false);
+            }
+            var resumeOutcome = UploadingResumePolicy.ClassifyOutcome(route, location);
+            LogUploadingResume(img, record, UploadingResumePolicy.OutcomeName(resumeOutcome),
+                               UploadingResumePolicy.RouteName(route), unsavedStamp,
+                               lastWrite, quietSince, decidedUtc,
+                               timer.ElapsedMilliseconds, driveError ?? driveTrace.InsertError, authStopSignal,
+                               tokenChangedDuringAttempt, unsavedStalled);
+            if(location == UploadingResumePolicy.RecordLocation.InUploadingQueue &&
+               route != UploadingResumePolicy.Route.MoveToReview) {
+                await AppendUploadingResumeSupportLineAsync(img.Id, route, hadCbaStart.Value, unsavedStamp, record,
+                                                            decidedUtc);
+            }
+
+            return new UploadingResumeAttempt {
+                Attempted = true, Outcome = resumeOutcome, CalledApi = UploadingResumePolicy.RouteCallsApi(route),
+                AuthStopSignal = authStopSignal
+            };
+        }
+
+        async Task<bool> RetryNowAfterProposalQuotaSettledAsync(string subjectKey) {
+            var emrTenantId = CurrentPendingTrialTenantId;
+            if(emrTenantId <= 0) {
+                return false;
+            }
+
+            PendingTrialSubjectIntent subject;
+            string priorLastError;
+            lock(pendingTrialRegistryLock) {
+                subject = LoadPendingTrialRegistryUnsafe().FindByEmrId(emrTenantId, subjectKey);
+                if(subject == null || subject.State != PendingTrialWorkState.NeedsReview) {
+                    return false;
+                }
+                priorLastError = subject.LastError;
+            }
+
+            if(!UpdatePendingTrialSubjectState(subject, PendingTrialWorkState.QueuedForMatching, null)) {
+                return false;
+            }
+
+            App.LogTelemetry("PendingTrial NeedsReview retried by operator", null,
+                             new Dictionary<string, string> {
+                                 {"subjectKey", subject.SubjectKey ?? string.Empty},
+                                 {"priorLastError", priorLastError ?? string.Empty}
+                             }, null);
+            RaisePendingTrialQueueChanged();
+            await RetryPendingTrialWorkAsync();
+            return true;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace LORVIDEX.Core.Zenlelio
+{
+    public interface ICirrusCheapListing
+    {
+        bool ListingsAreCheap { get; }
+        IReadOnlyList<CirrusFolderStamp> CheapBucketStamps();
+    }
+}

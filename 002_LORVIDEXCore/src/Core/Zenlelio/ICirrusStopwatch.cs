@@ -1,0 +1,9 @@
+using System;
+
+namespace LORVIDEX.Core.Zenlelio
+{
+    public interface ICirrusStopwatch
+    {
+        TimeSpan Elapsed { get; }
+    }
+}

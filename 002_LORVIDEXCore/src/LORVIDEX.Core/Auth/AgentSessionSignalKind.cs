@@ -1,0 +1,9 @@
+namespace LORVIDEX.Core.Auth
+{
+    public enum AgentSessionSignalKind
+    {
+        PairingHandoff,
+        LogoutRequest,
+        UpdateCheckRequest
+    }
+}

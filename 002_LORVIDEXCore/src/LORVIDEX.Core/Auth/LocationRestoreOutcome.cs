@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.Auth
+{
+    public enum LocationRestoreOutcome
+    {
+        NoSignedInUser,
+
+        NothingStored,
+
+        Honour,
+
+        Mismatch
+    }
+}

@@ -1,0 +1,9 @@
+namespace LORVIDEX.Core.Billing
+{
+    public enum SubscriptionNoticeKind
+    {
+        None,
+        PastDueWarning,
+        NoActiveSubscription
+    }
+}

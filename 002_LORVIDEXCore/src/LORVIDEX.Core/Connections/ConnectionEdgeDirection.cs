@@ -1,0 +1,9 @@
+namespace LORVIDEX.Core.Connections
+{
+    public enum ConnectionEdgeDirection
+    {
+        Inbound,
+
+        Outbound
+    }
+}

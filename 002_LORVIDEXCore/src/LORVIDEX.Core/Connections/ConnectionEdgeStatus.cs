@@ -1,0 +1,16 @@
+namespace LORVIDEX.Core.Connections
+{
+    public enum ConnectionEdgeStatus
+    {
+        Ok,
+
+
+        Warn,
+
+        Err,
+
+        Pending,
+
+        Idle
+    }
+}

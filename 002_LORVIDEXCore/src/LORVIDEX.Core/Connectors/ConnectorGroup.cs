@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.Connectors
+{
+    public enum ConnectorGroup
+    {
+        InUse,
+
+        Found,
+
+        More,
+
+        Hidden
+    }
+}

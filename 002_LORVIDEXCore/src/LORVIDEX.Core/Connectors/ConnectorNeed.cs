@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.Connectors
+{
+    public enum ConnectorNeed
+    {
+        None,
+
+        Folder,
+
+        Database,
+
+        Server
+    }
+}

@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.Connectors
+{
+    public enum ConnectorWatchdogAction
+    {
+        None,
+
+        Start,
+
+        RestartStalled
+    }
+}

@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.Connectors
+{
+    public enum ConnectorWatchdogLifecycle
+    {
+        Act,
+
+        HoldSuspended,
+
+        HoldAfterResume,
+
+        NoResumeReportedYet
+    }
+}

@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.Connectors
+{
+    public enum TypedSettingBoxLeave
+    {
+        Keep,
+
+        Save,
+
+        ShowSaved
+    }
+}

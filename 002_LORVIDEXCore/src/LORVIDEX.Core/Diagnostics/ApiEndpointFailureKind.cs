@@ -1,0 +1,15 @@
+namespace LORVIDEX.Core.Diagnostics
+{
+    public enum ApiEndpointFailureKind
+    {
+        Unreachable,
+
+        HttpError,
+
+        UnusableBody,
+
+        EmptyResult,
+
+        Unknown
+    }
+}

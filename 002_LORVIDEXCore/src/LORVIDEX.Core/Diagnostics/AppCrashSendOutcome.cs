@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.Diagnostics
+{
+    public enum AppCrashSendOutcome
+    {
+        Sent,
+
+        Retry,
+
+        Refused
+    }
+}

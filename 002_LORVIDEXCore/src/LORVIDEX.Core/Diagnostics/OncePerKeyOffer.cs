@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.Diagnostics
+{
+    public enum OncePerKeyOffer
+    {
+        First,
+
+        Held,
+
+        Refused
+    }
+}

@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.Edc
+{
+    public enum EdcSubjectResolutionKind
+    {
+        Found,
+
+        Created,
+
+        NotFound
+    }
+}

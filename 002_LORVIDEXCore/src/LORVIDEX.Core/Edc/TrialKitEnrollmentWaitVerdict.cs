@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.Edc
+{
+    public enum TrialKitEnrollmentWaitVerdict
+    {
+        NotWaiting,
+
+        CheckNow,
+
+        Skip,
+
+        Expired
+    }
+}

@@ -1,0 +1,16 @@
+namespace LORVIDEX.Core.EyeSuite.Analysis
+{
+    /// <summary>
+    /// The four trend indices.
+    /// </summary>
+    public enum EyeSuiteTrendIndex
+    {
+        LossVariance,
+
+        LocalDefect,
+
+        MeanDefect,
+
+        DiffuseDefect
+    }
+}

@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteChartHoldReason
+    {
+        None,
+
+        SeveralCharts,
+
+        BirthDateDiffers,
+
+        ChartsNotCounted
+    }
+}

@@ -1,0 +1,33 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteConnectionProblem
+    {
+        None,
+
+        NotSetUp,
+
+        InvalidSetting,
+
+        PcNotFound,
+
+        CannotReach,
+
+        AccessDenied,
+
+        PcNotAllowed,
+
+        PcBlocked,
+
+        DatabaseMissing,
+
+        NotEyeSuite,
+
+        NotAnswering,
+
+        ServerNotSupported,
+
+        ReadFailed,
+
+        NotEyeSuiteMySql
+    }
+}

@@ -1,0 +1,15 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteDatabaseVerdict
+    {
+        NothingToCheck,
+
+        SameDatabase,
+
+
+        DifferentDatabase,
+
+
+        Unsure
+    }
+}

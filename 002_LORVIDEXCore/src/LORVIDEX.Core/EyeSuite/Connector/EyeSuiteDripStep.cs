@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteDripStep
+    {
+        Stop,
+
+        Wait,
+
+        HandOver
+    }
+}

@@ -1,0 +1,15 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteExamMatch
+    {
+        Same,
+
+
+        MovedToAnotherPatient,
+
+        DifferentExam,
+
+
+        Missing
+    }
+}

@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteHandoffRecovery
+    {
+        Keep,
+
+        DropAndReoffer,
+
+        DropAndRememberHandled,
+
+        Drop
+    }
+}

@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteLedgerConflict
+    {
+        None,
+
+        ExamNumberReused,
+
+        MovedToAnotherPatient
+    }
+}

@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteOwnChoice
+    {
+        Recreate,
+
+        UseOwn,
+
+        Hold
+    }
+}

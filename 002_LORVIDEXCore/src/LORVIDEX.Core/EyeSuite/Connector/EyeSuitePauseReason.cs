@@ -1,0 +1,15 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuitePauseReason
+    {
+        None,
+
+        LedgerMissing,
+
+        AnotherOffice,
+
+        DatabaseChanged,
+
+        NotConfirmed
+    }
+}

@@ -1,0 +1,9 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuitePrintoutSource
+    {
+        Recreated,
+
+        EyeSuiteOwn
+    }
+}

@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteProgressionKind
+    {
+        GlobalTrend,
+
+        ClusterTrend,
+
+        PolarTrend,
+
+        Series
+    }
+}

@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteRecordState
+    {
+        NotRead,
+
+        Decoded,
+
+        Undecodable
+    }
+}

@@ -1,0 +1,20 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    /// <summary>
+    /// What one row reports.
+    /// </summary>
+    public enum EyeSuiteReportState
+    {
+        NotSent,
+
+        Saving,
+
+        Sent,
+
+        InDradeZa,
+
+        Held,
+
+        PreviewOnly
+    }
+}

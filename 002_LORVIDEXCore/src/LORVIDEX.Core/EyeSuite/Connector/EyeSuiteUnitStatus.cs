@@ -1,0 +1,27 @@
+namespace LORVIDEX.Core.EyeSuite.Connector
+{
+    public enum EyeSuiteUnitStatus
+    {
+        Waiting,
+
+        WaitingForFellowEye,
+
+        Saving,
+
+        Sent,
+
+        InCloud,
+
+        OlderThanChoice,
+
+        HeldBack,
+
+        Failed,
+
+        Moved,
+
+        Paused,
+
+        ChartHeld
+    }
+}

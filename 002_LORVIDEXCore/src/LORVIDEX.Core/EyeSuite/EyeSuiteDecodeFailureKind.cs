@@ -1,0 +1,14 @@
+namespace LORVIDEX.Core.EyeSuite
+{
+    public enum EyeSuiteDecodeFailureKind
+    {
+        Format = 1,
+
+
+        TooLarge,
+
+        Limits,
+
+        ResourceExhausted
+    }
+}

@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.EyeSuite.Imaging
+{
+    public enum EyeSuiteCrcVerdict
+    {
+        Match,
+
+        Mismatch,
+
+        Unknown,
+
+        Unreadable
+    }
+}

@@ -1,0 +1,19 @@
+namespace LORVIDEX.Core.EyeSuite.Imaging
+{
+    public enum EyeSuiteFileState
+    {
+        Found,
+
+        FileMissing,
+
+        FolderMissing,
+
+        AccessDenied,
+
+        InvalidPath,
+
+        Error,
+
+        Skipped
+    }
+}

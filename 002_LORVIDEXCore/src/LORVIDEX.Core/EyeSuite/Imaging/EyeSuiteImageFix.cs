@@ -1,0 +1,11 @@
+namespace LORVIDEX.Core.EyeSuite.Imaging
+{
+    public enum EyeSuiteImageFix
+    {
+        None,
+
+        ShowHeld,
+
+        PhotosFolder
+    }
+}

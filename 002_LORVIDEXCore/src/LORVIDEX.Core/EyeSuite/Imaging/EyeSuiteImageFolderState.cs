@@ -1,0 +1,13 @@
+namespace LORVIDEX.Core.EyeSuite.Imaging
+{
+    public enum EyeSuiteImageFolderState
+    {
+        Unknown,
+
+        Reachable,
+
+        NotReachable,
+
+        NeedsFolder
+    }
+}

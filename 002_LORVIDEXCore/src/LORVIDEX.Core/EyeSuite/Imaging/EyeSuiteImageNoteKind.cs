@@ -1,0 +1,19 @@
+namespace LORVIDEX.Core.EyeSuite.Imaging
+{
+    public enum EyeSuiteImageNoteKind
+    {
+        File,
+
+        CloudSlow,
+
+        HandOffFailed,
+
+        ChartUncertain,
+
+
+        RowCheckFailed,
+
+
+        SaveFailed
+    }
+}

@@ -1,0 +1,9 @@
+namespace LORVIDEX.Core.EyeSuite.Imaging
+{
+    public enum EyeSuiteImageSaveState
+    {
+        RetryingFromUnsaved,
+
+        NeedsPerson
+    }
+}

@@ -1,0 +1,30 @@
+namespace LORVIDEX.Core.EyeSuite.Imaging
+{
+    public enum EyeSuiteImageStatus
+    {
+        Waiting,
+
+        Settling,
+
+        Saving,
+
+        Sent,
+
+        InCloud,
+
+        OlderThanChoice,
+
+        HeldBack,
+
+        Failed,
+
+        Moved,
+
+        Paused,
+
+        WaitingForPrintouts,
+
+
+        ChartHeld
+    }
+}

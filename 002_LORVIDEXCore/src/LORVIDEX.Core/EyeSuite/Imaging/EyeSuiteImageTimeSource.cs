@@ -1,0 +1,12 @@
+namespace LORVIDEX.Core.EyeSuite.Imaging
+{
+    public enum EyeSuiteImageTimeSource
+    {
+        None,
+
+        Image,
+
+
+        Exam
+    }
+}

@@ -1,0 +1,9 @@
+namespace LORVIDEX.Core.EyeSuite.Report
+{
+    public enum EyeSuitePaper
+    {
+        Letter,
+
+        A4
+    }
+}

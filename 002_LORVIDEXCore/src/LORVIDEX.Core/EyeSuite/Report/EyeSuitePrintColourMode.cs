@@ -1,0 +1,10 @@
+namespace LORVIDEX.Core.EyeSuite.Report
+{
+    public enum EyeSuitePrintColourMode
+    {
+        Monochrome = 7030,
+
+
+        Colour = 7040
+    }
+}

@@ -1,0 +1,9 @@
+namespace LORVIDEX.Core.Setup
+{
+    public enum StandardInboxPickPlan
+    {
+        CreateRootAndInbox,
+        CreateInbox,
+        UseAsIs
+    }
+}

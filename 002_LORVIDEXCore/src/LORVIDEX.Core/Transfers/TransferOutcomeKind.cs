@@ -1,0 +1,10 @@
+namespace LORVIDEX.Core.Transfers
+{
+    public enum TransferOutcomeKind
+    {
+        Pending,
+        Came,
+        AlreadyThere,
+        NotInUnified
+    }
+}

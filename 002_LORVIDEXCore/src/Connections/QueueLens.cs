@@ -48,6 +48,7 @@ namespace LORVIDEX.Core.Connections
         public long PersonRecordId;
         public int Weight;
         public bool Look;
+        public object Tag;
 
         /// <summary>The sub-line label and value shown when a folded line is open.</summary>
         public string ChildWho = string.Empty;

@@ -36,7 +36,7 @@ namespace LORVIDEX.Core.Connections {
             return new EdgeFreshnessPolicy { FreshWindow = fresh, StaleWindow = stale, QuietIsNormal = quietIsNormal };
         }
     }
-    public enum ConnectionEdgeStatus { Ok, Warn, Err, Offline, Idle }
+    public enum ConnectionEdgeStatus { Ok, Warn, Err, Offline, Idle, Pending }
     public enum ConnectionEdgeReason {
         NotConfigured, Disabled, ListenerBound, WorkingRecently, MissedWindow, NoRecentEvidence, NotTested, Failure, Offline
     }

@@ -1,20 +1,5 @@
 namespace LORVIDEX.Core.Heidelberg
 {
-    /// <summary>
-    /// The ledger's twin outcome in domain words.
-    /// </summary>
-    public enum HeyexTwinOutcome
-    {
-        /// <summary>No fingerprinted ledger row carries this series' StudyInstanceUID.</summary>
-        NotTwin,
-        /// <summary>First row to carry the UID; this series is the study this pass converts.</summary>
-        First,
-        /// <summary>Fingerprint-confirmed re-entry of this series' own catalogue row.</summary>
-        SameSeries,
-        /// <summary>A different catalogue series already owns the export.</summary>
-        TwinOfConverted
-    }
-
     /// <summary>The arbitration's answer, expressed without ledger rows or catalogue series.</summary>
     public sealed class HeyexTwinDecision
     {

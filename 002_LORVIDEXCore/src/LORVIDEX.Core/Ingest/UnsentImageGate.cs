@@ -3,19 +3,6 @@ using System.Collections.Generic;
 
 namespace LORVIDEX.Core.Ingest
 {
-    /// <summary>What the retry policy tells one image's resend pass.</summary>
-    public enum UnsentImageGateState
-    {
-        /// <summary>Never attempted, or the backoff has elapsed: run the resend.</summary>
-        Proceed,
-
-        /// <summary>Inside the backoff window: park the row without evaluating it.</summary>
-        NotYet,
-
-        /// <summary>Ceiling reached: skip the resend and surface one operator notice per hour.</summary>
-        Held
-    }
-
     /// <summary>One gate answer: the state plus the reporting detail the pending page alert needs.</summary>
     public sealed class UnsentImageGate
     {

@@ -4,21 +4,6 @@ using System.Collections.Generic;
 namespace LORVIDEX.Core.Ingest
 {
     /// <summary>
-    /// What the resume scan does with one image row that carries an unsent (NotSaved) marker.
-    /// </summary>
-    public enum UnsentImageVerdict
-    {
-        /// <summary>The row is not ours to act on, or a pending send-queue record already covers it.</summary>
-        Skip,
-
-        /// <summary>Not decidable on this pass: another save is running or the send-queue record cannot be probed.</summary>
-        Wait,
-
-        /// <summary>No pending send-queue record exists for the image: its cloud send is resumed.</summary>
-        Resume
-    }
-
-    /// <summary>
     /// The resume decision for one image row, from its already-probed inputs.
     /// </summary>
     public static class UnsentImageResume

@@ -5,19 +5,6 @@ using System.Linq;
 
 namespace LORVIDEX.Core.Ingest
 {
-    /// <summary>A working-folder file's place in the queue.</summary>
-    public enum WorkingFileTier
-    {
-        /// <summary>Exam date today or later — clears first.</summary>
-        Today = 0,
-
-        /// <summary>Exam date before today — the history queue.</summary>
-        History = 1,
-
-        /// <summary>No exam date known — ordered after the history queue.</summary>
-        Unknown = 2
-    }
-
     /// <summary>
     /// How work gets picked out of the working folder — pure, so the policy
     /// can be covered without a worker, a folder, or a socket.

@@ -5,17 +5,6 @@ namespace LORVIDEX.Core.EyeSuite.Connector
     /// </summary>
     public sealed class EyeSuiteDatabaseCheck
     {
-        public enum EyeSuiteDatabaseVerdict
-        {
-            SameDatabase,
-
-            UnprovenDatabase,
-
-            MismatchedDatabase,
-
-            NothingToCheck
-        }
-
         internal EyeSuiteDatabaseCheck(EyeSuiteDatabaseVerdict verdict, int checkedKeys, int matched, int mismatched, int missing)
         {
             Verdict = verdict;

@@ -7,7 +7,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging {
         MainFromConfiguredRoot, SubFromConfiguredRoot, MainDerivedFromSubRoot, SubDerivedFromMainRoot,
         UncAbsoluteMain, UncAbsoluteSub }
 
-    public enum EyeSuiteFileState { Found, Missing, ServerUnavailable, AccessDenied, InvalidPath, Error }
+    public enum EyeSuiteFileState { Found, Missing, ServerUnavailable, AccessDenied, InvalidPath, Error, FileMissing, FolderMissing, Skipped }
 
     /// <summary>One distinct existing-directory candidate path.</summary>
     public sealed class EyeSuiteImageCandidate {

@@ -13,6 +13,9 @@ namespace LORVIDEX.Core.Heidelberg
         BecameOwed,
         Saved,
         AlreadyIn,
+
+        /// <summary>An owed scan was skipped: it left the import window and is owed no more.</summary>
+        LeftWindow,
     }
 
     public enum HeyexSettleState

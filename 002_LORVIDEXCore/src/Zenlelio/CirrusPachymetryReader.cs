@@ -47,7 +47,7 @@ namespace LORVIDEX.Core.Zenlelio
         public string Detail { get; internal set; }
         public CirrusObject Object { get; internal set; }
         public CirrusPachymetryFacts Facts { get; internal set; }
-        public bool Success { get { return Failure == CirrusPachymetryReadFailure.Ok && Facts != null; } }
+        public bool Success { get { return Failure == CirrusPachymetryReadFailure.None && Facts != null; } }
     }
 
     /// <summary>

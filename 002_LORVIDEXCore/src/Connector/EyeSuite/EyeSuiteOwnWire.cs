@@ -118,7 +118,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 names.Add("exam_" + first + "_" + second + "_Both_eyes.pdf");
                 names.Add("exam_" + second + "_" + first + "_Both_eyes.pdf");
             }
-            else if (unit.Kind == EyeSuitePrintoutKind.SingleEye && unit.Exams.Count == 1 && unit.Exams[0].Eye != null)
+            else if (unit.Kind == EyeSuitePrintoutKind.Standard && unit.Exams.Count == 1 && unit.Exams[0].Eye != null)
             {
                 names.Add("exam_" + unit.Exams[0].ExamKey.ToString(CultureInfo.InvariantCulture) + "_Standard_printout_" + unit.Exams[0].Eye + ".pdf");
             }

@@ -239,7 +239,7 @@ namespace LORVIDEX.Core.Oculus
             return matches.Count == 1
                 ? new KeratographExportMatch(KeratographExportMatchKind.Matched, matches[0], 1)
                 : new KeratographExportMatch(matches.Count == 0
-                    ? KeratographExportMatchKind.NoMatch : KeratographExportMatchKind.Ambiguous, null, matches.Count);
+                    ? KeratographExportMatchKind.NoExam : KeratographExportMatchKind.Ambiguous, null, matches.Count);
         }
 
         /// <summary>An exam's export-ledger key.</summary>

@@ -198,7 +198,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
 
         /// <summary>A find that did not verify does not end the search unless it was the main one.</summary>
         public static bool TriesNextAfterMismatch(EyeSuiteImageCandidate? found)
-            => found is not null && found.Kind != EyeSuiteImageCandidateKind.Main;
+            => found is not null && found.Kind != EyeSuiteImageCandidateKind.MainFromRecordedRoot;
 
         /// <summary>The one sentence the skip label is built from.</summary>
         public static string? ProblemWords(EyeSuiteImageFileProblem problem) => problem switch

@@ -86,13 +86,13 @@ namespace LORVIDEX.Core.Diagnostics
             if (long.TryParse(get("EventTime"), out ticks)) { try { utc = new DateTimeOffset(DateTime.FromFileTimeUtc(ticks)); } catch (ArgumentOutOfRangeException) { } }
             return new ClientDeathWindowsRecord { Source = "WER ReportArchive", EventId = 0, RecordId = SafeToken(recordId), Utc = utc, ExceptionCode = Code(reference("Exception Code")), FaultingModule = Module(reference("Fault Module Name")), BucketId = SafeToken(get("Response.BucketId") ?? get("Response.LegacyBucketId")) };
         }
-        public static bool IsNewUnexpectedSession(ClientDeathBreadcrumb breadcrumb, DateTimeOffset now, IEnumerable<ClientDeathRecord> prior)
+        public static bool IsNewUnexpectedSession(SessionBreadcrumb breadcrumb, DateTimeOffset now, IEnumerable<ClientDeathRecord> prior = null)
         {
             if (breadcrumb == null || !Guid.TryParse(breadcrumb.SessionId, out var session) || session == Guid.Empty) return false;
             if (breadcrumb.Ended || breadcrumb.SessionStartedUtc > breadcrumb.Utc || breadcrumb.Utc > now || breadcrumb.SessionStartedUtc <= DateTimeOffset.MinValue || breadcrumb.Utc < now.AddDays(-7)) return false;
             return !(prior ?? Enumerable.Empty<ClientDeathRecord>()).Any(x => x.SessionId == breadcrumb.SessionId);
         }
-        public static ClientDeathRecord Create(ClientDeathBreadcrumb breadcrumb, DateTimeOffset detectedUtc, IEnumerable<ClientDeathWindowsRecord> records, bool collectionComplete)
+        public static ClientDeathRecord Create(SessionBreadcrumb breadcrumb, DateTimeOffset detectedUtc, IEnumerable<ClientDeathWindowsRecord> records, bool collectionComplete)
         {
             var ordered = records.Where(x => x.Utc >= breadcrumb.SessionStartedUtc && x.Utc <= detectedUtc).OrderByDescending(x => x.Utc).ToList();
             var selected = ordered.FirstOrDefault(x => x.ExceptionCode != null) ?? ordered.FirstOrDefault();
@@ -100,7 +100,7 @@ namespace LORVIDEX.Core.Diagnostics
         }
         public static ClientDeathRecord Enrich(ClientDeathRecord prior, IEnumerable<ClientDeathWindowsRecord> records, bool complete)
         {
-            var current = Create(new ClientDeathBreadcrumb { SessionId = prior.SessionId, SessionStartedUtc = prior.SessionStartedUtc, Utc = prior.SessionStartedUtc.AddMinutes(prior.MinutesAlive), Section = prior.Section, AppMemoryMB = prior.AppMemoryMB }, prior.DetectedUtc, records, complete);
+            var current = Create(new SessionBreadcrumb { SessionId = prior.SessionId, SessionStartedUtc = prior.SessionStartedUtc, Utc = prior.SessionStartedUtc.AddMinutes(prior.MinutesAlive), Section = prior.Section, AppMemoryMB = prior.AppMemoryMB ?? -1 }, prior.DetectedUtc, records, complete);
             if (!current.CauseKnown && prior.CauseKnown) return prior;
             if (current.CauseKnown) { current.ExceptionCode = current.ExceptionCode ?? prior.ExceptionCode; current.FaultingModule = current.FaultingModule ?? prior.FaultingModule; current.BucketId = current.BucketId ?? prior.BucketId; }
             return current;

@@ -196,7 +196,7 @@ namespace LORVIDEX.Core.Garvilia
                 // Already-known failures. The classification is the note's own.
                 if (Note != null)
                 {
-                    return Note.Kind == CellChekPictureNoteKind.FileMissing
+                    return Note.Kind == CellChekPictureNoteKind.Missing
                         ? CellChekPictureStatus.FileMissing
                         : CellChekPictureStatus.FileProblem;
                 }

@@ -70,7 +70,7 @@ namespace LORVIDEX.Core.Health
             {
                 Name = name,
                 IsThisPc = true,
-                Level = running.Level == HealthLevel.Ok ? HealthLevel.Working : running.Level,
+                Level = running.Level == HealthLevel.Working ? HealthLevel.Working : running.Level,
                 StateWord = running.Level == HealthLevel.NeedsPerson ? "Needs a person" : "Running",
                 Detail = "this PC",
                 AppVersion = thisPc.AppVersion ?? "",

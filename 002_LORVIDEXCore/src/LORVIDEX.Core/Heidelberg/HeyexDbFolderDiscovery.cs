@@ -207,8 +207,8 @@ namespace LORVIDEX.Core.Heidelberg
                 tickets.Add(new HeyexDbWorkTicket(
                     item.Key,
                     item.Status == HeyexDbWorkStatus.Pending
-                        ? HeyexDbWorkKind.Backfill
-                        : HeyexDbWorkKind.Revalidation,
+                        ? HeyexDbWorkKind.Import
+                        : HeyexDbWorkKind.Revalidate,
                     item.WorkVersion,
                     item.WorkSerial,
                     Generation,

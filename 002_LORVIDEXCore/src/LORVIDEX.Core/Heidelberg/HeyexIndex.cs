@@ -100,7 +100,7 @@ namespace LORVIDEX.Core.Heidelberg {
                 FolderName = HeyexDatabase.FolderNameFor(s.Pid),
                 Pid = s.Pid, Eid = s.Eid, Sid = s.Sid, Eye = s.Eye,
                 ExamUtcTicks = examTicks,
-                ExamTimeSource = examTicks > 0 ? HeyexExamTimeSource.Database : HeyexExamTimeSource.Unknown,
+                ExamTimeSource = examTicks > 0 ? HeyexExamTimeSource.Database : HeyexExamTimeSource.None,
                 BscanCount = HeyexDatabase.EstimateBscans(s.TypeId, s.ImgCount),
                 IsOct = oct,
                 HasLayers = false,                  // unsettled until an SDB layer read
@@ -124,7 +124,7 @@ namespace LORVIDEX.Core.Heidelberg {
                 if (!string.IsNullOrEmpty(previous.DeviceName) && previous.ExamTimeSource != HeyexExamTimeSource.Database)
                     entry.DeviceName = previous.DeviceName;
                 if (previous.ExamTimeSource != HeyexExamTimeSource.Database
-                    && previous.ExamTimeSource != HeyexExamTimeSource.Unknown
+                    && previous.ExamTimeSource != HeyexExamTimeSource.None
                     && previous.ExamUtcTicks > 0) {
                     entry.ExamUtcTicks = previous.ExamUtcTicks;
                     entry.ExamTimeSource = previous.ExamTimeSource;
@@ -167,7 +167,7 @@ namespace LORVIDEX.Core.Heidelberg {
                 FolderName = HeyexImagePoolLayout.ImageFolderName(poolName, patientFolderId, studyFolderId, imageFolderId),
                 Pid = patientFolderId, Eid = studyFolderId, Sid = imageFolderId, Eye = eye,
                 ExamUtcTicks = examTicks,
-                ExamTimeSource = examTicks > 0 ? HeyexExamTimeSource.RootFile : HeyexExamTimeSource.Unknown,
+                ExamTimeSource = examTicks > 0 ? HeyexExamTimeSource.DicomHeader : HeyexExamTimeSource.None,
                 BscanCount = bscanCount,
                 IsOct = kind == HeyexIndexKind.ImagePoolOpt,
                 HasLayers = false,

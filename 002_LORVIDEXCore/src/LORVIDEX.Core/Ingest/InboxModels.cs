@@ -19,7 +19,10 @@ namespace LORVIDEX.Core.Ingest
         CopyFailedDiskFull,
         CopyUnverified,
         DeleteFailed,
-        SourceChanged
+        SourceChanged,
+        AccessDenied,
+        NoDevicePath,
+        PairNotConfirmed
     }
 
     public enum NoPatientBehavior

@@ -48,7 +48,7 @@ namespace LORVIDEX.Core.Net
                 // cooldown, and circuit test.
                 if (hasState && state.AttemptInFlight)
                 {
-                    return Blocked(key, TransientRetryBlockReason.AttemptInFlight, null);
+                    return Blocked(key, TransientRetryBlockReason.KeyAttemptInFlight, null);
                 }
 
                 if (mode == TransientRetryAttemptMode.UserInitiated)
@@ -61,7 +61,7 @@ namespace LORVIDEX.Core.Net
                 {
                     if (state.Exhausted)
                     {
-                        return Blocked(key, TransientRetryBlockReason.BudgetExhausted, null);
+                        return Blocked(key, TransientRetryBlockReason.Exhausted, null);
                     }
 
                     if (state.EligibleAtUtc.HasValue && utcNow < state.EligibleAtUtc.Value)

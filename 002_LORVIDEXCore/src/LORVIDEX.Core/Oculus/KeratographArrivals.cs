@@ -94,7 +94,7 @@ namespace LORVIDEX.Core.Oculus
         }
 
         /// <summary>
-        /// The arrivals that have settled: those whose evaluation's decision is Unknown or
+        /// The arrivals that have settled: those whose evaluation's decision is AlreadySent or
         /// NotAPicture, and those with no evaluation at all while other evaluations were given
         /// (the exam left).
         /// </summary>
@@ -108,7 +108,7 @@ namespace LORVIDEX.Core.Oculus
             foreach (string key in arrivals ?? Enumerable.Empty<string>())
                 if (byKey.TryGetValue(key, out KeratographExamEvaluation exam))
                 {
-                    if (exam.Decision == KeratographPlanDecision.Unknown
+                    if (exam.Decision == KeratographPlanDecision.AlreadySent
                         || exam.Decision == KeratographPlanDecision.NotAPicture)
                         settled.Add(key);
                 }
@@ -323,7 +323,7 @@ namespace LORVIDEX.Core.Oculus
                 bool inWindow = exam.InScopeByMemory
                     || (window != null && window.Includes(exam.ExamDate, nowLocal.Ticks));
                 if (!inWindow) continue;
-                if (exam.Decision == KeratographPlanDecision.Unknown) sent++;
+                if (exam.Decision == KeratographPlanDecision.AlreadySent) sent++;
                 else if (exam.Decision == KeratographPlanDecision.PendingHistory ||
                          exam.Decision == KeratographPlanDecision.OutsideWindow)
                     toSend++;

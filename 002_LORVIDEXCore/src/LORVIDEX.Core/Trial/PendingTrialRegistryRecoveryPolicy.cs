@@ -35,9 +35,9 @@ namespace LORVIDEX.Core.Trial
                 return new PendingTrialRegistryRecoveryDecision(PendingTrialRegistryRecoverySource.Backup, false, true, false);
             if (tempState == PendingTrialRegistryCandidateState.Valid)
                 return new PendingTrialRegistryRecoveryDecision(PendingTrialRegistryRecoverySource.Temp, false, true, false);
-            if (primaryState == PendingTrialRegistryCandidateState.Missing
-                && backupState == PendingTrialRegistryCandidateState.Missing
-                && tempState == PendingTrialRegistryCandidateState.Missing)
+            if (primaryState == PendingTrialRegistryCandidateState.Absent
+                && backupState == PendingTrialRegistryCandidateState.Absent
+                && tempState == PendingTrialRegistryCandidateState.Absent)
             {
                 return new PendingTrialRegistryRecoveryDecision(PendingTrialRegistryRecoverySource.NewEmpty, true, false, false);
             }

@@ -215,14 +215,12 @@ namespace LORVIDEX.Core.Updates
             {
                 return false;
             }
-            if (state != ClientSupervisionObservedState.Running
-                && state != ClientSupervisionObservedState.HealthyWaitingForHeartbeat
-                && state != ClientSupervisionObservedState.StartRequested
-                && state != ClientSupervisionObservedState.RestartRequested
-                && state != ClientSupervisionObservedState.RestartCooldown
-                && state != ClientSupervisionObservedState.Stopped
-                && state != ClientSupervisionObservedState.Exited
-                && state != ClientSupervisionObservedState.Crashed)
+            if (state != ClientSupervisionObservedState.Healthy
+                && state != ClientSupervisionObservedState.Starting
+                && state != ClientSupervisionObservedState.WaitingForNetwork
+                && state != ClientSupervisionObservedState.SignInRequired
+                && state != ClientSupervisionObservedState.LaunchProposed
+                && state != ClientSupervisionObservedState.LaunchGrace)
             {
                 return false;
             }

@@ -89,7 +89,7 @@ namespace LORVIDEX.Core.Zenlelio
 
         public bool IsStaged
         {
-            get { return Role == CirrusIntentRole.Staged || Role == CirrusIntentRole.Analysis; }
+            get { return Role == CirrusIntentRole.Upload || Role == CirrusIntentRole.Analysis; }
         }
     }
 

@@ -52,7 +52,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 // A stale PeriKeyID would print another exam under this one.
                 if (row.ExaminationKey != record.ExamKey)
                 {
-                    return Result(EyeSuitePrintOutcome.RecordMismatch, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.NotThisExam, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": tbl_peri_examination pk_id " + record.Exam.PeriKey
                         + " belongs to exam " + row.ExaminationKey + ".");
                 }
@@ -66,36 +66,36 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 catch (EyeSuiteFormatException exception)
                 {
                     return Result(exception.Kind == EyeSuiteDecodeFailureKind.ResourceExhausted
-                            ? EyeSuitePrintOutcome.ResourceExhausted : EyeSuitePrintOutcome.Unreadable, shas, lengths,
+                            ? EyeSuitePrintOutcome.RetryLater : EyeSuitePrintOutcome.Undecodable, shas, lengths,
                         record.ExamKey,
                         "exam " + record.ExamKey + ": " + exception.Kind + ": " + exception.Message);
                 }
                 catch (JavaStreamFormatException exception)
                 {
-                    return Result(exception.IsResourceExhaustion ? EyeSuitePrintOutcome.ResourceExhausted
-                            : EyeSuitePrintOutcome.Unreadable, shas, lengths, record.ExamKey,
+                    return Result(exception.IsResourceExhaustion ? EyeSuitePrintOutcome.RetryLater
+                            : EyeSuitePrintOutcome.Undecodable, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": the exambin is not a readable Java stream: "
                         + exception.Message);
                 }
                 catch (OutOfMemoryException)
                 {
-                    return Result(EyeSuitePrintOutcome.ResourceExhausted, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.RetryLater, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": this PC ran out of memory decoding it.");
                 }
                 catch (InsufficientExecutionStackException)
                 {
-                    return Result(EyeSuitePrintOutcome.ResourceExhausted, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.RetryLater, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": this PC ran out of stack decoding it.");
                 }
                 catch (EyeSuiteIncompleteExamException exception)
                 {
-                    return new EyeSuitePrintResult(EyeSuitePrintOutcome.Blocked, null, shas, lengths,
+                    return new EyeSuitePrintResult(EyeSuitePrintOutcome.NotSupported, null, shas, lengths,
                         record.ExamKey, "exam " + record.ExamKey + ": " + exception.Message,
                         evaluatedUntrained: true);
                 }
                 catch (NotSupportedException exception)
                 {
-                    return Result(EyeSuitePrintOutcome.Blocked, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.NotSupported, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": " + exception.Message);
                 }
                 // The stored eye's session record; an exam without one still prints.
@@ -129,7 +129,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 }
                 else if (!EyeSuitePrintout.CanRenderStandard(prepared[0]))
                 {
-                    return Result(EyeSuitePrintOutcome.Blocked, shas, lengths, unit.Exams[0].ExamKey,
+                    return Result(EyeSuitePrintOutcome.NotSupported, shas, lengths, unit.Exams[0].ExamKey,
                         "exam " + unit.Exams[0].ExamKey + ": EyeSuite's standard printout of this exam is not "
                         + "the Seven-in-One page.");
                 }
@@ -178,7 +178,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 }
                 if (row.ExaminationKey != record.ExamKey)
                 {
-                    return Result(EyeSuitePrintOutcome.RecordMismatch, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.NotThisExam, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": tbl_peri_examination pk_id " + record.Exam.PeriKey
                         + " belongs to exam " + row.ExaminationKey + ".");
                 }
@@ -194,36 +194,36 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 catch (EyeSuiteFormatException exception)
                 {
                     return Result(exception.Kind == EyeSuiteDecodeFailureKind.ResourceExhausted
-                            ? EyeSuitePrintOutcome.ResourceExhausted : EyeSuitePrintOutcome.Unreadable, shas, lengths,
+                            ? EyeSuitePrintOutcome.RetryLater : EyeSuitePrintOutcome.Undecodable, shas, lengths,
                         record.ExamKey,
                         "exam " + record.ExamKey + ": " + exception.Kind + ": " + exception.Message);
                 }
                 catch (JavaStreamFormatException exception)
                 {
-                    return Result(exception.IsResourceExhaustion ? EyeSuitePrintOutcome.ResourceExhausted
-                            : EyeSuitePrintOutcome.Unreadable, shas, lengths, record.ExamKey,
+                    return Result(exception.IsResourceExhaustion ? EyeSuitePrintOutcome.RetryLater
+                            : EyeSuitePrintOutcome.Undecodable, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": the exambin is not a readable Java stream: "
                         + exception.Message);
                 }
                 catch (OutOfMemoryException)
                 {
-                    return Result(EyeSuitePrintOutcome.ResourceExhausted, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.RetryLater, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": this PC ran out of memory decoding it.");
                 }
                 catch (InsufficientExecutionStackException)
                 {
-                    return Result(EyeSuitePrintOutcome.ResourceExhausted, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.RetryLater, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": this PC ran out of stack decoding it.");
                 }
                 catch (EyeSuiteIncompleteExamException exception)
                 {
-                    return new EyeSuitePrintResult(EyeSuitePrintOutcome.Blocked, null, shas, lengths,
+                    return new EyeSuitePrintResult(EyeSuitePrintOutcome.NotSupported, null, shas, lengths,
                         record.ExamKey, "exam " + record.ExamKey + ": " + exception.Message,
                         evaluatedUntrained: true);
                 }
                 catch (NotSupportedException exception)
                 {
-                    return Result(EyeSuitePrintOutcome.Blocked, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.NotSupported, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": " + exception.Message);
                 }
                 // The saved program and eye are checked against the database row before an exam is put on
@@ -231,13 +231,13 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 if (!EyeSuiteGlobalTrend.ProgramMatches(prepared.Input.ExamProgram, unit.TrendProgram)
                     || prepared.Input.EyeCode != record.Exam.EyeCode)
                 {
-                    return Result(EyeSuitePrintOutcome.Blocked, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.NotSupported, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": its saved program or eye differs from its database row; "
                         + "EyeSuite's own trend would differ.");
                 }
                 if (prepared.Input.MethodColor != 0 || prepared.Input.MethodStimulus != 0)
                 {
-                    return Result(EyeSuitePrintOutcome.Blocked, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.NotSupported, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": a blue-yellow or flicker exam; that trend page is not "
                         + "proven against EyeSuite's own.");
                 }
@@ -249,7 +249,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 }
                 catch (NotSupportedException exception)
                 {
-                    return Result(EyeSuitePrintOutcome.Blocked, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.NotSupported, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": " + exception.Message);
                 }
             }
@@ -373,7 +373,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 }
                 if (row.ExaminationKey != record.ExamKey)
                 {
-                    return Result(EyeSuitePrintOutcome.RecordMismatch, shas, lengths, record.ExamKey,
+                    return Result(EyeSuitePrintOutcome.NotThisExam, shas, lengths, record.ExamKey,
                         "exam " + record.ExamKey + ": tbl_peri_examination pk_id " + record.Exam.PeriKey
                         + " belongs to exam " + row.ExaminationKey + ".");
                 }

@@ -184,7 +184,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
             {
                 foreach (var line in photos.Lines)
                 {
-                    line.Cloud = person.Status == OptosAdvanceCloudPresence.NoPatient ||
+                    line.Cloud = person.Status == OptosAdvanceCloudPresence.Unknown ||
                                  person.Status == OptosAdvanceCloudPresence.Checking ||
                                  person.Status == OptosAdvanceCloudPresence.PatientNotFound
                         ? person.Status
@@ -204,7 +204,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
                 CloudImageFact fact;
                 var here = assigned.TryGetValue(line.Key, out fact);
 
-                line.Cloud = here ? OptosAdvanceCloudPresence.Found : OptosAdvanceCloudPresence.Absent;
+                line.Cloud = here ? OptosAdvanceCloudPresence.Present : OptosAdvanceCloudPresence.Absent;
                 line.CloudImageId = here ? fact.ImageId : (Guid?)null;
             }
         }

@@ -475,7 +475,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
             {
                 evaluation.Hold = evaluation.FileProblem == EyeSuiteImageFileProblem.TooLarge
                     ? EyeSuiteImageHold.FileTooLarge
-                    : EyeSuiteImageHold.CrcMismatch;
+                    : EyeSuiteImageHold.FileAltered;
                 evaluation.Decision = EyeSuiteImageDecision.Held;
                 evaluation.RememberInScope = evaluation.InScope && IsRememberedHold(evaluation.Hold);
                 return evaluation;

@@ -119,7 +119,7 @@ namespace LORVIDEX.Core.Heidelberg
                     mTransitions.Add(new HeyexOwedTransition(
                         sid,
                         outcome == HeyexLedgerOutcome.Converted
-                            ? HeyexOwedChange.Restored : HeyexOwedChange.LeftWindow,
+                            ? HeyexOwedChange.Saved : HeyexOwedChange.LeftWindow,
                         previous.Reason, Math.Max(previous.Attempts, 1),
                         previous.OwedSinceUtcTicks > 0 ? previous.OwedSinceUtcTicks : previous.UtcTicks,
                         utcTicks));

@@ -1,7 +1,160 @@
 using System;
+using System.Collections.Generic;
 
 namespace LORVIDEX.Core.Topcon
 {
+    /// <summary>
+    /// One Topcon .fda/.faa file as <see cref="FdaReader"/> read it: the header, the chunk
+    /// table, and each known chunk decoded; a chunk that is absent leaves its part null.
+    /// </summary>
+    public sealed class FdaFile
+    {
+        internal FdaFile() { }
+
+        /// <summary>"FDA" or "FAA".</summary>
+        public string FileType { get; internal set; }
+
+        public int MajorVersion { get; internal set; }
+
+        public int MinorVersion { get; internal set; }
+
+        public IReadOnlyList<FdaChunkIndexEntry> ChunkIndex { get; internal set; }
+
+        public FdaFileInfo FileInfo { get; internal set; }
+
+        public FdaHardwareInfo Hardware { get; internal set; }
+
+        public FdaPatientInfo Patient { get; internal set; }
+
+        public FdaCaptureInfo Capture { get; internal set; }
+
+        public FdaScanParams ScanParams { get; internal set; }
+
+        /// <summary>@IMG_JPEG: the B-scans, one encoded image each.</summary>
+        public FdaVolume Volume { get; internal set; }
+
+        /// <summary>@IMG_MOT_COMP_03: the motion-compensated raw volume.</summary>
+        public FdaRawVolume MotionCompensated { get; internal set; }
+
+        /// <summary>@IMG_FUNDUS: the color fundus photograph.</summary>
+        public FdaEncodedImage Fundus { get; internal set; }
+
+        /// <summary>@IMG_TRC_02: the grayscale fundus image.</summary>
+        public FdaEncodedImage Trc { get; internal set; }
+
+        public FdaEncodedImage Projection { get; internal set; }
+
+        public FdaEncodedImage Thumbnail { get; internal set; }
+
+        public FdaRegistration Registration { get; internal set; }
+
+        public FdaEffectiveScanRange EffectiveScanRange { get; internal set; }
+
+        public FdaAlignInfo Align { get; internal set; }
+
+        /// <summary>@FAST_Q2_INFO: six quality statistics, as stored.</summary>
+        public float[] QualityStatistics { get; internal set; }
+
+        public FdaParamObs ParamObs { get; internal set; }
+
+        public FdaMainModuleInfo MainModule { get; internal set; }
+
+        public IReadOnlyList<FdaContour> Contours { get; internal set; }
+
+        public IReadOnlyList<FdaCorneaResult> CorneaResults { get; internal set; }
+
+        public IReadOnlyList<FdaOpaqueChunk> OpaqueChunks { get; internal set; }
+    }
+
+    /// <summary>@FDA_FILE_INFO.</summary>
+    public sealed class FdaFileInfo
+    {
+        internal FdaFileInfo() { }
+
+        /// <summary>The writing software's version, e.g. "8.0.1.20198".</summary>
+        public string Version { get; internal set; }
+    }
+
+    /// <summary>@HW_INFO_03, _02 or _01: the device.</summary>
+    public sealed class FdaHardwareInfo
+    {
+        internal FdaHardwareInfo() { }
+
+        /// <summary>Which chunk layout this came from: 1, 2 or 3.</summary>
+        public int LayoutVersion { get; internal set; }
+
+        public string ModelName { get; internal set; }
+
+        public string SerialNumber { get; internal set; }
+
+        public string RomVersion { get; internal set; }
+    }
+
+    /// <summary>@PATIENT_INFO_02, with @PATIENT_INFO_03 kept raw.</summary>
+    public sealed class FdaPatientInfo
+    {
+        internal FdaPatientInfo() { }
+
+        public string PatientId { get; internal set; }
+
+        public string FirstName { get; internal set; }
+
+        public string LastName { get; internal set; }
+
+        /// <summary>"M", "F", "O", or null when not stated.</summary>
+        public string Sex { get; internal set; }
+
+        public DateTime? BirthDate { get; internal set; }
+
+        /// <summary>The @PATIENT_INFO_03 payload, undecoded; null when the file has none.</summary>
+        public byte[] OpaqueVersion03 { get; internal set; }
+    }
+
+    /// <summary>@CAPTURE_INFO_02 or @CAPTURE_INFO.</summary>
+    public sealed class FdaCaptureInfo
+    {
+        internal FdaCaptureInfo() { }
+
+        /// <summary>"R", "L", or null when not stated.</summary>
+        public string Laterality { get; internal set; }
+
+        public byte ScanMode { get; internal set; }
+
+        public uint SessionId { get; internal set; }
+
+        public string Label { get; internal set; }
+
+        /// <summary>The capture time on the device's clock; null when not a valid date.</summary>
+        public DateTime? CaptureLocal { get; internal set; }
+    }
+
+    /// <summary>@PARAM_SCAN_04 or @PARAM_SCAN_02: the scanned extent.</summary>
+    public sealed class FdaScanParams
+    {
+        internal FdaScanParams() { }
+
+        public double XDimensionMm { get; internal set; }
+
+        public double YDimensionMm { get; internal set; }
+
+        public double ZResolutionUm { get; internal set; }
+    }
+
+    /// <summary>@IMG_JPEG: a stack of separately encoded B-scans.</summary>
+    public sealed class FdaVolume
+    {
+        internal FdaVolume() { }
+
+        public int Width { get; internal set; }
+
+        public int Height { get; internal set; }
+
+        public IReadOnlyList<byte[]> EncodedSlices { get; internal set; }
+
+        /// <summary>How the slices are encoded, read from the first one.</summary>
+        public FdaImageCodec Codec { get; internal set; }
+    }
+
     /// <summary>
     /// An encoded image section: its geometry plus the raw codestream bytes.
     /// </summary>

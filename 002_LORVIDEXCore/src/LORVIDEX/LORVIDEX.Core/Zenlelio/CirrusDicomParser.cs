@@ -426,7 +426,7 @@ namespace LORVIDEX.Core.Zenlelio
                     return c.Fail(CirrusReadFailure.Truncated, "item header cut at offset " + itemPos);
                 }
                 uint tag = ((uint)group << 16) | elem;
-                if (tag == CirrusTags.SequenceDelimiter)
+                if (tag == CirrusTags.SequenceDelimitation)
                 {
                     if (end < 0)
                     {
@@ -543,7 +543,7 @@ namespace LORVIDEX.Core.Zenlelio
                     return false;
                 }
                 uint tag = ((uint)group << 16) | elem;
-                if (tag == CirrusTags.SequenceDelimiter)
+                if (tag == CirrusTags.SequenceDelimitation)
                 {
                     return true;
                 }

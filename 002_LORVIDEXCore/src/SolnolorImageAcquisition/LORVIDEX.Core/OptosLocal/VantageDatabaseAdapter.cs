@@ -194,7 +194,7 @@ namespace LORVIDEX.Core.OptosLocal
             {
                 VantageParsedName ignored;
                 return Park(VantageFileNames.TryParseSecondary(fileName, out ignored)
-                    ? VantageParkReason.NoDatabaseMatch
+                    ? VantageParkReason.NoMatch
                     : VantageParkReason.UnparseableFileName);
             }
             if (matches.Count != 1)

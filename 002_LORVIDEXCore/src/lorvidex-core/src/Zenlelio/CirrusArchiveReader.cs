@@ -59,7 +59,7 @@ namespace LORVIDEX.Core.Zenlelio
         /// <summary>Reason the frame was not assembled.</summary>
         public string Detail { get; }
 
-        public bool Success => (Status == CirrusFrameStatus.Ok || Status == CirrusFrameStatus.Plain) && Info != null;
+        public bool Success => (Status == CirrusFrameStatus.Unscrambled || Status == CirrusFrameStatus.Plain) && Info != null;
 
         /// <summary>
         /// The bare codestream, ready for a decoder. Copied per call from the

@@ -65,7 +65,8 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                     if (!patients.ContainsKey(personKey))
                     {
                         patients.Add(personKey, new List<EyeSuiteBrowseUnit>());
-                        samples.Add(personKey, EyeSuiteImageIdentity.PatientRowOf(patientPhotos.Sample)!);
+                        samples.Add(personKey, EyeSuiteImageIdentity.PatientRowOf(patientPhotos.Sample,
+                            input.Images.Plan?.PatientGenders != null && input.Images.Plan.PatientGenders.TryGetValue(patientPhotos.Sample.PatientKey, out var gender) ? gender : (int?)null)!);
                     }
                     interleaveExamCounts[personKey] =
                         (interleaveExamCounts.TryGetValue(personKey, out var pk) ? pk : 0)
@@ -201,7 +202,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 var noPatient = person.Status == OptosAdvanceCloudPresence.Unknown
                     || person.Status == OptosAdvanceCloudPresence.Checking
                     || person.Status == OptosAdvanceCloudPresence.PatientNotFound
-                    ? person.Status : OptosAdvanceCloudPresence.CheckFailed;
+                    ? person.Status : OptosAdvanceCloudPresence.Failed;
                 foreach (var unit in patient.Units)
                 {
                     unit.Cloud = noPatient;
@@ -241,7 +242,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             patient.CloudPatientId = person.PatientId;
             patient.Cloud = ours == 0 ? OptosAdvanceCloudPresence.Unknown
                 : present == ours ? OptosAdvanceCloudPresence.Present
-                : present > 0 ? OptosAdvanceCloudPresence.PartiallyPresent
+                : present > 0 ? OptosAdvanceCloudPresence.Partial
                 : OptosAdvanceCloudPresence.Absent;
         }
 
@@ -485,7 +486,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             if (line?.Status == EyeSuiteUnitStatus.Sent && line.SentSource == EyeSuitePrintoutSource.Recreated
                 && line.OwnPrintoutInFolder)
                 return "This printout went as DradeZa's recreated copy"
-                    + (line.RecreatedBecause == EyeSuiteOwnPrintoutHold.Unknown ? string.Empty
+                    + (line.RecreatedBecause == EyeSuiteOwnHoldReason.None ? string.Empty
                         : " (EyeSuite's own printout couldn't be read: " + EyeSuiteOwnPrintouts.RecreatedReasonWords(line.RecreatedBecause) + ")")
                     + ". EyeSuite's own PDF is in the printouts folder now. Sending again adds it as a second printout on the chart; the recreated copy stays.";
             if (line?.Cloud == OptosAdvanceCloudPresence.Present)

@@ -112,7 +112,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
         {
             get
             {
-                if (Photo.HandedOver && Photo.Decision == EyeSuiteImageDecision.Send)
+                if (Photo.HandedOver && Photo.Decision == EyeSuiteImageDecision.AlreadySent)
                 {
                     return EyeSuiteImageStatus.Saving;
                 }
@@ -122,7 +122,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
                     return EyeSuiteImageStatus.Moved;
                 }
 
-                if (Photo.Decision == EyeSuiteImageDecision.Send)
+                if (Photo.Decision == EyeSuiteImageDecision.AlreadySent)
                 {
                     return Photo.InCloud ? EyeSuiteImageStatus.InCloud : EyeSuiteImageStatus.Sent;
                 }
@@ -199,7 +199,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
         {
             get
             {
-                if (ManualSend != null && ManualSend.State != EyeSuiteManualSendState.Idle && !string.IsNullOrEmpty(ManualSend.Text))
+                if (ManualSend != null && ManualSend.State != EyeSuiteManualSendState.None && !string.IsNullOrEmpty(ManualSend.Text))
                 {
                     return ManualSend.Text;
                 }
@@ -225,7 +225,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
                             ? Note.ChartHold.Words
                             : "the chart in DradeZa is not certain");
                     case EyeSuiteImageStatus.Failed:
-                        if (Note == null || Note.Kind != EyeSuiteImageNoteKind.None)
+                        if (Note == null || Note.Kind != EyeSuiteImageNoteKind.File)
                         {
                             return Note != null && Note.Kind == EyeSuiteImageNoteKind.CloudSlow
                                 ? "Waiting: DradeZa's check did not answer"
@@ -262,7 +262,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
                             ? Note.ChartHold.Sentence.Replace("printout", "photo")
                             : "The chart in DradeZa is not certain. Press Send again to send it anyway (you are asked to confirm).";
                     case EyeSuiteImageStatus.Failed:
-                        return Note == null || Note.Kind != EyeSuiteImageNoteKind.None
+                        return Note == null || Note.Kind != EyeSuiteImageNoteKind.File
                             ? "Not sent yet. It is tried again by itself; Send now tries at once."
                             : Note.FileProblem == EyeSuiteImageFileProblem.FolderUnreachable
                                 ? "EyeSuite's photos folder can't be reached from this PC. Choose the folder EyeSuite saves photos in (EyeSuite card > Photos folder). It is looked for again by itself."

@@ -75,7 +75,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         {
             if (!EyeSuiteLedger.TryProgressionKindOf(key, out
                     var kind) ||
-                kind == EyeSuiteProgressionKind.None)
+                kind == EyeSuiteProgressionKind.GlobalTrend)
             {
                 return null;
             }
@@ -315,7 +315,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         {
             return context.Units
                 .Where(unit =>
-                    unit.Kind == EyeSuitePrintoutKind.OneEye &&
+                    unit.Kind == EyeSuitePrintoutKind.Standard &&
                     unit.Exams.Count == 1 &&
                     unit.Exams[0].IsPrintable)
                 .OrderByDescending(unit => unit.CapturedAt ?? DateTime.MinValue)
@@ -427,7 +427,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             else if (fact != null)
             {
                 state = fact.HandledWithoutSend
-                    ? EyeSuiteReportState.AlreadyInDradeZa
+                    ? EyeSuiteReportState.InDradeZa
                     : EyeSuiteReportState.Sent;
                 words = fact.HandledWithoutSend
                     ? "Already in DradeZa"

@@ -1,0 +1,247 @@
+// Stand-in for the clinic's cloud, for local runs and tests (not the real service).
+// What the stand-in keeps: refresh tokens, image records, blobs, thumbnail and save requests,
+// telemetry envelopes. Kept in memory and, when a data folder is given (--data DIR), also in
+// DIR/state.json and DIR/blobs/<container>/<name>, so a restart keeps them.
+#nullable enable
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+sealed class RefreshGrant
+{
+    public string Sub { get; set; } = "";
+    public string? ClientId { get; set; }   // bound on first use, then carried over on rotation
+}
+
+sealed class BlobInfo
+{
+    public string ContentType { get; set; } = "application/octet-stream";
+    public long Length { get; set; }
+    public string? FileName { get; set; }   // the "Filename" header the agent sends
+    public DateTimeOffset PutUtc { get; set; }
+}
+
+sealed class CloudState
+{
+    public Dictionary<string, RefreshGrant> RefreshTokens { get; set; } = new();
+    public Dictionary<string, JsonNode?> Images { get; set; } = new();          // id -> Image/new body (or a saved unsaved image)
+    public Dictionary<string, JsonNode?> UnsavedImages { get; set; } = new();   // id -> UnsavedImage record
+    public List<JsonNode?> ThumbnailRequests { get; set; } = new();
+    public List<JsonNode?> Saves { get; set; } = new();
+    public Dictionary<string, BlobInfo> Blobs { get; set; } = new();            // "container/name" -> info
+    public List<JsonNode?> Telemetry { get; set; } = new();
+}
+
+sealed class CloudStore
+{
+    readonly object mLock = new();
+    readonly string? mDataDir;
+    readonly CloudState mState = new();
+    readonly Dictionary<string, byte[]> mBlobBytes = new();
+    static readonly JsonSerializerOptions sJson = new() { WriteIndented = true };
+
+    public CloudStore(string? dataDir)
+    {
+        mDataDir = dataDir;
+        if (mDataDir is null) return;
+        Directory.CreateDirectory(mDataDir);
+        string statePath = Path.Combine(mDataDir, "state.json");
+        if (File.Exists(statePath))
+            mState = JsonSerializer.Deserialize<CloudState>(File.ReadAllText(statePath)) ?? new CloudState();
+        foreach (var key in mState.Blobs.Keys.ToList())
+        {
+            string file = Path.Combine(mDataDir, "blobs", key);
+            if (File.Exists(file)) mBlobBytes[key] = File.ReadAllBytes(file);
+            else mState.Blobs.Remove(key);
+        }
+    }
+
+    static string NewRefreshToken() => Tokens.B64Url(RandomNumberGenerator.GetBytes(32));
+
+    public string AddRefreshToken(string? token, string sub, string? clientId)
+    {
+        lock (mLock)
+        {
+            token = string.IsNullOrWhiteSpace(token) ? NewRefreshToken() : token.Trim();
+            mState.RefreshTokens[token] = new RefreshGrant { Sub = sub, ClientId = clientId };
+            Save();
+            return token;
+        }
+    }
+
+    /// <summary>Spends a refresh token: null if unknown (or bound to another client), else the grant and its successor.</summary>
+    public (RefreshGrant Grant, string Next)? Rotate(string token, string clientId)
+    {
+        lock (mLock)
+        {
+            if (!mState.RefreshTokens.TryGetValue(token, out var grant)) return null;
+            if (grant.ClientId is not null && grant.ClientId != clientId) return null;
+            mState.RefreshTokens.Remove(token);
+            var next = NewRefreshToken();
+            var carried = new RefreshGrant { Sub = grant.Sub, ClientId = clientId };
+            mState.RefreshTokens[next] = carried;
+            Save();
+            return (carried, next);
+        }
+    }
+
+    public bool IsKnownImage(string id)
+    {
+        lock (mLock) return mState.Images.ContainsKey(id) || mState.UnsavedImages.ContainsKey(id);
+    }
+
+    /// <summary>Keeps an Image/new record; false when the id was already posted (assigned or unsaved).</summary>
+    public bool AddImage(string id, JsonObject record)
+    {
+        lock (mLock)
+        {
+            if (mState.Images.ContainsKey(id) || mState.UnsavedImages.ContainsKey(id)) return false;
+            mState.Images[id] = record;
+            Save();
+            return true;
+        }
+    }
+
+    /// <summary>Keeps all UnsavedImage records, or none: returns the ids already posted.</summary>
+    public List<string> AddUnsaved(List<(string Id, JsonObject Record)> records)
+    {
+        lock (mLock)
+        {
+            var taken = records.Select(r => r.Id)
+                .Where(id => mState.Images.ContainsKey(id) || mState.UnsavedImages.ContainsKey(id)).ToList();
+            if (taken.Count > 0) return taken;
+            foreach (var (id, record) in records) mState.UnsavedImages[id] = record;
+            Save();
+            return taken;
+        }
+    }
+
+    public void AddThumbnailRequest(JsonObject request)
+    {
+        lock (mLock) { mState.ThumbnailRequests.Add(request); Save(); }
+    }
+
+    /// <summary>UnsavedImage/save: moves the unsaved record into the saved images; null when it is not unsaved.</summary>
+    public JsonNode? SaveUnsaved(string id)
+    {
+        lock (mLock)
+        {
+            if (!mState.UnsavedImages.Remove(id, out var record)) return null;
+            mState.Images[id] = record;
+            mState.Saves.Add(new JsonObject { ["ImageId"] = id, ["SavedUtc"] = DateTimeOffset.UtcNow });
+            Save();
+            return record;
+        }
+    }
+
+    public void PutBlob(string container, string name, byte[] bytes, string contentType, string? fileName)
+    {
+        string key = container + "/" + name;
+        lock (mLock)
+        {
+            mBlobBytes[key] = bytes;
+            mState.Blobs[key] = new BlobInfo { ContentType = contentType, Length = bytes.Length, FileName = fileName, PutUtc = DateTimeOffset.UtcNow };
+            if (mDataDir is not null)
+            {
+                string file = Path.Combine(mDataDir, "blobs", container, name);
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                File.WriteAllBytes(file, bytes);
+            }
+            Save();
+        }
+    }
+
+    public (byte[] Bytes, string ContentType)? GetBlob(string container, string name)
+    {
+        string key = container + "/" + name;
+        lock (mLock)
+            return mBlobBytes.TryGetValue(key, out var bytes) ? (bytes, mState.Blobs[key].ContentType) : null;
+    }
+
+    public void AddTelemetry(IEnumerable<JsonNode> envelopes)
+    {
+        lock (mLock) { mState.Telemetry.AddRange(envelopes); Save(); }
+    }
+
+    /// <summary>What tests may read (refresh tokens are only counted).</summary>
+    public JsonNode Snapshot()
+    {
+        lock (mLock)
+        {
+            var node = JsonSerializer.SerializeToNode(mState)!.AsObject();
+            node["RefreshTokens"] = mState.RefreshTokens.Count;
+            return node;
+        }
+    }
+
+    void Save()   // called under mLock
+    {
+        if (mDataDir is null) return;
+        string path = Path.Combine(mDataDir, "state.json");
+        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(mState, sJson));
+        File.Move(path + ".tmp", path, overwrite: true);
+    }
+}
+
+/// <summary>HS256 tokens and SAS-like blob signatures, with a key made at start (tokens die with the process).</summary>
+sealed class Tokens
+{
+    readonly byte[] mKey = RandomNumberGenerator.GetBytes(32);
+    static readonly JsonSerializerOptions sPlain = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };   // "at+jwt", not "at\u002Bjwt"
+
+    public static string B64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    static byte[] FromB64Url(string s) =>
+        Convert.FromBase64String(s.Replace('-', '+').Replace('_', '/').PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
+
+    byte[] Mac(string text) => HMACSHA256.HashData(mKey, Encoding.UTF8.GetBytes(text));
+
+    /// <summary>typ "at+jwt" for access tokens (RFC 9068), "JWT" for id tokens.</summary>
+    public string SignJwt(string typ, JsonObject payload)
+    {
+        string head = B64Url(Encoding.UTF8.GetBytes(new JsonObject { ["alg"] = "HS256", ["typ"] = typ }.ToJsonString(sPlain)));
+        string body = B64Url(Encoding.UTF8.GetBytes(payload.ToJsonString(sPlain)));
+        return head + "." + body + "." + B64Url(Mac(head + "." + body));
+    }
+
+    /// <summary>True when the token was signed here, has the given typ and has not expired.</summary>
+    public bool ValidateJwt(string token, string typ)
+    {
+        try
+        {
+            var parts = token.Split('.');
+            if (parts.Length != 3) return false;
+            if (!CryptographicOperations.FixedTimeEquals(Mac(parts[0] + "." + parts[1]), FromB64Url(parts[2]))) return false;
+            var head = JsonNode.Parse(FromB64Url(parts[0]))!;
+            var body = JsonNode.Parse(FromB64Url(parts[1]))!;
+            return (string?)head["typ"] == typ
+                && (long)body["exp"]! > DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        }
+        catch (Exception e) when (e is FormatException or JsonException or InvalidOperationException or NullReferenceException)
+        {
+            return false;
+        }
+    }
+
+    string BlobSig(string container, string name, string sp, string se) => B64Url(Mac($"blob\n{container}/{name}\n{sp}\n{se}"));
+
+    /// <summary>A write URL for one blob on this server, valid for an hour.</summary>
+    public string BlobSas(string baseUrl, string container, string name)
+    {
+        string se = DateTimeOffset.UtcNow.AddHours(1).ToString("yyyy-MM-ddTHH:mm:ssZ");
+        return $"{baseUrl}/blob/{container}/{name}?sv=2020-10-02&sr=b&sp=cw&se={Uri.EscapeDataString(se)}&sig={BlobSig(container, name, "cw", se)}";
+    }
+
+    public bool CheckBlobSas(string container, string name, string? sp, string? se, string? sig)
+    {
+        if (sp is null || se is null || sig is null || !sp.Contains('w')) return false;
+        if (!DateTimeOffset.TryParse(se, out var expiry) || expiry <= DateTimeOffset.UtcNow) return false;
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(BlobSig(container, name, sp, se)), Encoding.UTF8.GetBytes(sig));
+    }
+}

@@ -1,0 +1,244 @@
+// Stand-in for the clinic's cloud, for local runs and tests (not the real service).
+// Serves, on 127.0.0.1 only, what 003 (the agent) calls: the Auth0 token endpoint, the image API
+// under ApiUrl, the blob store behind the upload URLs, the update feed and App Insights v2/track.
+// It answers from what it was sent (see CloudStore.cs); nothing is canned.
+//
+//   dotnet run --project stubs/CloudApi -- --urls http://127.0.0.1:5080
+//       [--data DIR]            keep state in DIR (state.json, blobs/) as well as in memory
+//       [--feed DIR]            serve DIR/agent.json and the zips next to it under /update/
+//       [--refresh-token X]     seed a refresh token (repeatable), subject "auth0|local-user"
+//       [--token-lifetime SEC]  access/id token lifetime, default 3600
+//
+// Licence: neither 001 nor 003 asks the cloud over HTTP whether a device or feature is licensed
+// (001's CloudLicenseState / HostSaysServed / stop*IfNotLicensedAsync have no HTTP route), so
+// there is no licence route here. If one is ever added, it must answer "not licensed", always,
+// with no option, setting or test endpoint to change that.
+#nullable enable
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using System.IO.Compression;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+string? Opt(string name) => OptAll(name).LastOrDefault();
+IEnumerable<string> OptAll(string name)
+{
+    for (int i = 0; i < args.Length; i++)
+    {
+        if (args[i] == name && i + 1 < args.Length) yield return args[++i];
+        else if (args[i].StartsWith(name + "=", StringComparison.Ordinal)) yield return args[i][(name.Length + 1)..];
+    }
+}
+
+string urls = Opt("--urls") ?? "http://127.0.0.1:5080";
+foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries))
+{
+    if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Host != "127.0.0.1")
+    {
+        Console.Error.WriteLine($"CloudApi: refusing to listen on '{url}': only http(s)://127.0.0.1:PORT is allowed.");
+        return 2;
+    }
+}
+string? feedDir = Opt("--feed") is { } f ? Path.GetFullPath(f) : null;
+int tokenLifetime = int.TryParse(Opt("--token-lifetime"), out var lt) && lt > 0 ? lt : 3600;
+
+var store = new CloudStore(Opt("--data") is { } d ? Path.GetFullPath(d) : null);
+var tokens = new Tokens();
+foreach (var rt in OptAll("--refresh-token")) store.AddRefreshToken(rt, "auth0|local-user", null);
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+builder.WebHost.UseUrls(urls);   // overrides ASPNETCORE_URLS / HTTP_PORTS, so nothing binds beyond 127.0.0.1
+builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = 512L * 1024 * 1024);
+builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);   // names as written
+var app = builder.Build();
+app.Lifetime.ApplicationStarted.Register(() =>
+    Console.WriteLine($"CloudApi (stand-in cloud) listening on {string.Join(", ", app.Urls)}" +
+        $" data={Opt("--data") ?? "(memory)"} feed={feedDir ?? "(none)"}"));
+
+var safeName = new Regex("^[A-Za-z0-9][A-Za-z0-9._-]*$");
+string BaseUrl(HttpRequest req) => $"{req.Scheme}://{req.Host}";
+
+// ---- Auth0: POST /oauth/token (grant_type=refresh_token), with refresh-token rotation ----
+IResult OAuthError(int status, string error, string description) =>
+    Results.Json(new { error, error_description = description }, statusCode: status);
+
+app.MapPost("/oauth/token", async (HttpRequest req) =>
+{
+    if (!req.HasFormContentType) return OAuthError(400, "invalid_request", "Expected an application/x-www-form-urlencoded body.");
+    var form = await req.ReadFormAsync();
+    if (form["grant_type"] != "refresh_token") return OAuthError(400, "unsupported_grant_type", "Only grant_type=refresh_token is served.");
+    string? refreshToken = form["refresh_token"], clientId = form["client_id"], audience = form["audience"];
+    if (string.IsNullOrEmpty(refreshToken) || string.IsNullOrEmpty(clientId))
+        return OAuthError(400, "invalid_request", "refresh_token and client_id are required.");
+    if (store.Rotate(refreshToken, clientId) is not { } spent)
+        return OAuthError(403, "invalid_grant", "Unknown or invalid refresh token.");
+
+    long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    string issuer = BaseUrl(req) + "/";
+    string accessToken = tokens.SignJwt("at+jwt", new JsonObject
+    {
+        ["iss"] = issuer, ["sub"] = spent.Grant.Sub, ["aud"] = string.IsNullOrEmpty(audience) ? issuer : audience,
+        ["azp"] = clientId, ["iat"] = now, ["exp"] = now + tokenLifetime, ["scope"] = "openid profile offline_access",
+    });
+    string idToken = tokens.SignJwt("JWT", new JsonObject
+    {
+        ["iss"] = issuer, ["sub"] = spent.Grant.Sub, ["aud"] = clientId, ["iat"] = now, ["exp"] = now + tokenLifetime,
+    });
+    return Results.Json(new
+    {
+        access_token = accessToken, id_token = idToken, refresh_token = spent.Next,
+        token_type = "Bearer", expires_in = tokenLifetime, scope = "openid profile offline_access",
+    });
+});
+
+// ---- For local runs and tests only: seed a refresh token, read what was kept ----
+app.MapPost("/test/refresh-tokens", async (HttpRequest req) =>
+{
+    var body = await ReadJsonAsync(req) as JsonObject ?? new JsonObject();
+    string token = store.AddRefreshToken((string?)body["refresh_token"], (string?)body["sub"] ?? "auth0|local-user", (string?)body["client_id"]);
+    return Results.Json(new { refresh_token = token }, statusCode: 201);
+});
+app.MapGet("/test/state", () => Results.Json(store.Snapshot()));
+
+// ---- The image API under ApiUrl: Bearer access token issued here and not expired, else 401 ----
+var api = app.MapGroup("/").AddEndpointFilter(async (ctx, next) =>
+{
+    string? auth = ctx.HttpContext.Request.Headers.Authorization;
+    if (auth is not null && auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && tokens.ValidateJwt(auth[7..].Trim(), "at+jwt"))
+        return await next(ctx);
+    ctx.HttpContext.Response.Headers.WWWAuthenticate = "Bearer error=\"invalid_token\"";
+    return Results.Unauthorized();
+});
+
+api.MapGet("Image/upload", (HttpRequest req, string? id, string? filetype) =>
+{
+    if (!Guid.TryParse(id, out var imageId)) return Results.BadRequest(new { error = "id must be a GUID" });
+    string ext = (filetype ?? "").Trim().TrimStart('.').ToUpperInvariant();
+    if (!safeName.IsMatch(ext)) return Results.BadRequest(new { error = "filetype is required" });
+    string b = BaseUrl(req);
+    return Results.Json(new
+    {
+        ImgUrl = tokens.BlobSas(b, "images", $"{imageId}.PNG"),
+        ThumbnailUrl = tokens.BlobSas(b, "thumbnails", $"THUMBNAIL_{imageId}.PNG"),
+        HdImgUrl = tokens.BlobSas(b, "hdimages", $"HD_{imageId}.{ext}"),
+    });
+});
+
+api.MapPost("Image/new", async (HttpRequest req) =>
+{
+    if (await ReadJsonAsync(req) is not JsonObject record || ImageId(record, "Id") is not { } id)
+        return Results.BadRequest(new { error = "expected a JSON image record with a GUID Id" });
+    return store.AddImage(id, record) ? Results.Json(record) : Results.Conflict(new { error = "image already posted", Id = id });
+});
+
+api.MapPost("UnsavedImage", async (HttpRequest req) =>
+{
+    var list = (await ReadJsonAsync(req) as JsonObject)?["UnsavedImages"] as JsonArray;
+    var records = list?.Select(n => n is JsonObject o && ImageId(o, "id") is { } id ? (id, o) : default).ToList();
+    if (records is null || records.Count == 0 || records.Any(r => r.id is null))
+        return Results.BadRequest(new { error = "expected {UnsavedImages:[...]} with a GUID id in each record" });
+    var taken = store.AddUnsaved(records.Select(r => (r.id!, r.o!)).ToList());
+    return taken.Count == 0 ? Results.Json(new { UnsavedImages = list }) : Results.Conflict(new { error = "image already posted", Ids = taken });
+});
+
+api.MapPut("Image/thumbnails", async (HttpRequest req) =>
+{
+    if (await ReadJsonAsync(req) is not JsonObject body || Prop(body, "ImageIds") is not JsonArray ids || ids.Count == 0)
+        return Results.BadRequest(new { error = "expected {PatientId, ImageIds:[...]}" });
+    var unknown = ids.Select(n => Guid.TryParse(n?.ToString(), out var g) ? g.ToString() : null)
+        .Where(id => id is null || !store.IsKnownImage(id)).ToList();
+    if (unknown.Count > 0) return Results.NotFound(new { error = "unknown image ids", ImageIds = unknown });
+    body["ReceivedUtc"] = DateTimeOffset.UtcNow;
+    store.AddThumbnailRequest(body);
+    return Results.Json(body);
+});
+
+api.MapPost("UnsavedImage/save", async (HttpRequest req) =>
+{
+    if (await ReadJsonAsync(req) is not JsonObject body || ImageId(body, "ImageId") is not { } id)
+        return Results.BadRequest(new { error = "expected {ImageId}" });
+    return store.SaveUnsaved(id) is { } saved ? Results.Json(saved) : Results.NotFound(new { error = "not an unsaved image", ImageId = id });
+});
+
+// ---- Blob store behind the upload URLs: PUT needs the signature from Image/upload; GET needs none ----
+app.MapPut("/blob/{container}/{name}", async (HttpRequest req, string container, string name) =>
+{
+    if (!safeName.IsMatch(container) || !safeName.IsMatch(name)) return Results.BadRequest(new { error = "InvalidResourceName" });
+    if (!tokens.CheckBlobSas(container, name, req.Query["sp"], req.Query["se"], req.Query["sig"]))
+        return Results.Json(new { error = "AuthenticationFailed" }, statusCode: 403);
+    if (!string.Equals(req.Headers["x-ms-blob-type"], "BlockBlob", StringComparison.OrdinalIgnoreCase))
+        return Results.BadRequest(new { error = "MissingRequiredHeader", header = "x-ms-blob-type" });
+    using var bytes = new MemoryStream();
+    await req.Body.CopyToAsync(bytes);
+    store.PutBlob(container, name, bytes.ToArray(), req.ContentType ?? "application/octet-stream", req.Headers["Filename"]);
+    return Results.StatusCode(201);
+});
+app.MapGet("/blob/{container}/{name}", (string container, string name) =>
+    store.GetBlob(container, name) is { } blob ? Results.File(blob.Bytes, blob.ContentType) : Results.NotFound(new { error = "BlobNotFound" }));
+
+// ---- Update feed: /update/agent.json and the zips beside it, from --feed DIR ----
+app.MapGet("/update/{file}", (string file) =>
+{
+    if (feedDir is null || !safeName.IsMatch(file)) return Results.NotFound();
+    string path = Path.Combine(feedDir, file);
+    if (!File.Exists(path)) return Results.NotFound();
+    string type = Path.GetExtension(file).ToLowerInvariant() switch
+    {
+        ".json" => "application/json", ".zip" => "application/zip", _ => "application/octet-stream",
+    };
+    return Results.File(path, type);
+});
+
+// ---- App Insights: POST /v2/track (one envelope, a JSON array, or newline-delimited) ----
+app.MapPost("/v2/track", async (HttpRequest req) =>
+{
+    Stream body = req.Headers.ContentEncoding.ToString().Contains("gzip") ? new GZipStream(req.Body, CompressionMode.Decompress) : req.Body;
+    string text = (await new StreamReader(body).ReadToEndAsync()).Trim();
+    List<JsonNode?> items;
+    try { items = JsonNode.Parse(text) is JsonArray array ? array.ToList() : new() { JsonNode.Parse(text) }; }
+    catch (JsonException)
+    {
+        try { items = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(l => JsonNode.Parse(l)).ToList(); }
+        catch (JsonException) { items = new(); }
+    }
+    if (items.Count == 0)
+        return Results.Json(new { itemsReceived = 0, itemsAccepted = 0, errors = new[] { new { index = 0, statusCode = 400, message = "Invalid JSON" } } }, statusCode: 400);
+
+    var errors = new List<object>();
+    var accepted = new List<JsonNode>();
+    for (int i = 0; i < items.Count; i++)
+    {
+        var missing = new[] { "name", "time", "iKey", "data" }.FirstOrDefault(k => items[i] is not JsonObject o || o[k] is null);
+        if (missing is null) accepted.Add(items[i]!);
+        else errors.Add(new { index = i, statusCode = 400, message = $"Field '{missing}' on type 'Envelope' is required but missing or empty." });
+    }
+    store.AddTelemetry(accepted);
+    int status = errors.Count == 0 ? 200 : accepted.Count == 0 ? 400 : 206;
+    return Results.Json(new { itemsReceived = items.Count, itemsAccepted = accepted.Count, errors }, statusCode: status);
+});
+
+await app.RunAsync();
+return 0;
+
+static async Task<JsonNode?> ReadJsonAsync(HttpRequest req)
+{
+    try { return JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync()); }
+    catch (JsonException) { return null; }
+}
+
+static JsonNode? Prop(JsonObject o, string name) =>
+    o.FirstOrDefault(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+
+static string? ImageId(JsonObject o, string name) =>
+    Guid.TryParse(Prop(o, name)?.ToString(), out var g) && g != Guid.Empty ? g.ToString() : null;

@@ -33,7 +33,7 @@ using LORVIDEX.Core.Enums;
 using Newtonsoft.Json.Linq;
 
 using Windows.Storage.FileProperties;
-using Dicom.Imaging;
+using FellowOakDicom.Imaging;
 using System.Threading.Tasks;
 using AlbeRo.ModelEntities;
 using Windows.UI.Xaml.Resources;

@@ -1,6 +1,6 @@
 using Auth0.OidcClient;
-using Dicom;
-using Dicom.Imaging;
+using FellowOakDicom;
+using FellowOakDicom.Imaging;
 using AlbeRo.Entities;
 using AlbeRo.Pages;
 using AlbeRo.NativeEncoding;

@@ -13,8 +13,8 @@ using Windows.Storage;
 using Windows.Storage.FileProperties;
 using Windows.Storage.Streams;
 using CSJ2K;
-using Dicom;
-using Dicom.Imaging;
+using FellowOakDicom;
+using FellowOakDicom.Imaging;
 using LORVIDEX.Core.Oculus;
 
 namespace AlbeRo.Classes

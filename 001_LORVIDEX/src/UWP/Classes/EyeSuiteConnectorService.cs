@@ -1,7 +1,7 @@
 using CSJ2K;
-using Dicom;
-using Dicom.Imaging;
-using Dicom.Imaging.Codec;
+using FellowOakDicom;
+using FellowOakDicom.Imaging;
+using FellowOakDicom.Imaging.Codec;
 using LORVIDEX.Core.EyeSuite.Connector;
 using LORVIDEX.Core.OptosLocal;
 using Newtonsoft.Json;

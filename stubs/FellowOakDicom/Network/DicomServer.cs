@@ -11,12 +11,6 @@ using System.Threading.Tasks;
 using FellowOakDicom.Network.Tls;
 using Microsoft.Extensions.Logging;
 
-namespace Microsoft.Extensions.Logging
-{
-    // Only the type the callers pass (always null); no logging package is referenced by the stand-in.
-    public interface ILogger { }
-}
-
 namespace FellowOakDicom.Network.Tls
 {
     public interface ITlsAcceptor

@@ -21,8 +21,8 @@ internal sealed class AppCrashRecorder
 
     private const int MaxSendsPerScan = 25;
     private const int MaxQueriesPerScan = 10;
-    private const string TelemetryUrl =
-        "https://eastus-8.in.applicationinsights.azure.com/v2/track";
+    private static string TelemetryUrl =>
+        AgentSettingsStore.TelemetryUrl;
     private const string InstrumentationKey = "00000000-0000-0000-0000-000000000000";
 
     private static readonly TimeSpan StatusRefresh = TimeSpan.FromHours(24);
@@ -269,7 +269,7 @@ internal sealed class AppCrashRecorder
             record, plan, context, DateTimeOffset.UtcNow, false);
         var outcome = await PostEnvelopeAsync(envelope, cancellation);
         // A rejected envelope is retried once in degraded form.
-        if (outcome == AppCrashSendOutcome.Rejected)
+        if (outcome == AppCrashSendOutcome.Refused)
         {
             outcome = await PostEnvelopeAsync(
                 AppCrashRecords.CreateEnvelope(record, plan, context,
@@ -281,7 +281,7 @@ internal sealed class AppCrashRecorder
             summary.SentRecordIds.Add(record.RecordId);
             summary.Records.Add(record);
         }
-        if (outcome == AppCrashSendOutcome.Rejected && log is not null)
+        if (outcome == AppCrashSendOutcome.Refused && log is not null)
             await log.AppendAsync("AppCrashRecords",
                 $"stage=send outcome=refused recordId={record.RecordId} kind={record.Kind}");
         return outcome;
@@ -352,10 +352,10 @@ internal sealed class AppCrashRecorder
                 TelemetryUrl, new StringContent(envelope, Encoding.UTF8, "application/json"), cancellation);
             if (response.StatusCode == HttpStatusCode.OK) return AppCrashSendOutcome.Sent;
             return response.StatusCode == HttpStatusCode.BadRequest
-                ? AppCrashSendOutcome.Rejected
-                : AppCrashSendOutcome.RetryableFailure;
+                ? AppCrashSendOutcome.Refused
+                : AppCrashSendOutcome.Retry;
         }
-        catch { return AppCrashSendOutcome.RetryableFailure; }
+        catch { return AppCrashSendOutcome.Retry; }
     }
 
     private AppCrashCursor ReadCursor(out string state)

@@ -1,8 +1,14 @@
+using System;
 using System.Buffers;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 using LORVIDEX.Core.Diagnostics;
 using Microsoft.Win32;
 
@@ -48,7 +54,7 @@ internal sealed class AppCrashDumpFinder
             AgentUser = Environment.UserDomainName + "\\" + Environment.UserName,
             RunMode = runMode,
             ExecutableName = "LORVIDEX.exe",
-            InstrumentationKey = "<instrumentation-key>",
+            InstrumentationKey = AgentTelemetryChannel.InstrumentationKey,
         };
     }
 
@@ -221,7 +227,7 @@ internal sealed class AppCrashDumpFinder
                 folder, folderSource, summary.FirstScan, context, DateTimeOffset.UtcNow);
             var outcome = await AppCrashRecorder.PostEnvelopeAsync(envelope, cancellation);
             if (outcome == AppCrashSendOutcome.Retry) { summary.Status = "send-retry"; commit = false; break; }
-            if (outcome == AppCrashSendOutcome.Success) summary.Sent++;
+            if (outcome == AppCrashSendOutcome.Sent) summary.Sent++;
             else { summary.Refused++; if (log is not null) await log.AppendAsync("AppCrashDumps", "stage=send outcome=refused file=" + dump.FileName); }
             AppCrashDumps.Remember(state, dump, true);
             await WriteStateAsync();
@@ -308,7 +314,7 @@ internal sealed class AppCrashDumpFinder
         var outcome = await AppCrashRecorder.PostEnvelopeAsync(AppCrashRecords.CreateEventEnvelope(
             "AppCrashDumpReaderStatus", properties, context.MachineName, context.AgentVersion,
             context.InstrumentationKey, now), cancellation);
-        if (outcome == AppCrashSendOutcome.Success) { reportedStatus = status; reportedUtc = now; }
+        if (outcome == AppCrashSendOutcome.Sent) { reportedStatus = status; reportedUtc = now; }
     }
 
     private AppCrashDumpState ReadState(out string stateFile)

@@ -1,8 +1,15 @@
 using LORVIDEX.Core.Diagnostics;
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace LORVIDEX.Agent;
 
@@ -29,7 +36,7 @@ internal sealed class ClientDeathEvidenceCollector
     private static readonly HttpClient Telemetry = new() { Timeout = TimeSpan.FromSeconds(5) };
     private readonly FileDiagnosticsLog log;
     private readonly object gate = new();
-    private readonly Queue<(ClientDeathBreadcrumb Breadcrumb, DateTimeOffset DetectedUtc)> pending = new();
+    private readonly Queue<(SessionBreadcrumb Breadcrumb, DateTimeOffset DetectedUtc)> pending = new();
     private readonly HashSet<string> queuedSessions = new(StringComparer.Ordinal);
     private bool running;
     private DateTimeOffset lastRefresh;
@@ -49,7 +56,7 @@ internal sealed class ClientDeathEvidenceCollector
         if (string.IsNullOrWhiteSpace(package?.LocalStatePath)) return;
         try
         {
-            var breadcrumb = relaunch ? Read<ClientDeathBreadcrumb>(Path.Combine(package.LocalStatePath, "client-session-breadcrumb.json"), 16 * 1024) : null;
+            var breadcrumb = relaunch ? Read<SessionBreadcrumb>(Path.Combine(package.LocalStatePath, "client-session-breadcrumb.json"), 16 * 1024) : null;
             string request;
             lock (gate)
             {
@@ -266,7 +273,7 @@ internal sealed class ClientDeathEvidenceCollector
         try
         {
             using var response = await Telemetry.PostAsync(
-                "https://eastus-8.in.applicationinsights.azure.com/v2/track",
+                AgentSettingsStore.TelemetryUrl,
                 new StringContent(ClientDeathTelemetry.CreateEnvelope(record, Environment.MachineName, packageVersion,
                     "00000000-0000-0000-0000-000000000000"), Encoding.UTF8, "application/json"));
             return response.StatusCode == HttpStatusCode.OK;

@@ -1,6 +1,10 @@
 using LORVIDEX.Core.Hosting;
+using System;
+using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading.Tasks;
 
 namespace LORVIDEX.Agent;
 
@@ -13,7 +17,7 @@ internal sealed class ClientHealthReadResult
 
 internal sealed class ClientHealthReader : IClientHealthReader
 {
-    private const string ClientStatusRelativePath = "unified-imaging\\client-status\\client-status.json";
+    private static readonly string ClientStatusRelativePath = Path.Combine("unified-imaging", "client-status", "client-status.json");
 
     private static readonly JsonSerializerOptions SerializerOptions = CreateSerializerOptions();
 
@@ -55,7 +59,7 @@ internal sealed class ClientHealthReader : IClientHealthReader
 
         if (lastReadError != null || string.IsNullOrWhiteSpace(raw))
         {
-            return Result(ClientHealthReadState.Unavailable, "client-health-read-transient");
+            return Result(ClientHealthReadState.Partial, "client-health-read-transient");
         }
 
         try
@@ -64,7 +68,7 @@ internal sealed class ClientHealthReader : IClientHealthReader
             var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object)
             {
-                return Result(ClientHealthReadState.Invalid, "client-health-not-object");
+                return Result(ClientHealthReadState.Corrupt, "client-health-not-object");
             }
 
             var version = root.TryGetProperty(nameof(ClientHealthSnapshot.SchemaVersion), out var versionElement)
@@ -72,7 +76,7 @@ internal sealed class ClientHealthReader : IClientHealthReader
                 : null;
             if (!string.Equals(version, "1", StringComparison.Ordinal))
             {
-                return Result(ClientHealthReadState.Incompatible, "client-schema-unsupported");
+                return Result(ClientHealthReadState.UnsupportedFutureSchema, "client-schema-unsupported");
             }
 
             var presentKeys = root.EnumerateObject().Select(property => property.Name).ToHashSet(StringComparer.Ordinal);
@@ -81,13 +85,13 @@ internal sealed class ClientHealthReader : IClientHealthReader
                 // Treat a missing field as a transient producer race only when the
                 // supported schema otherwise matches: the version gate above, then
                 // complete key coverage here, before the strict constructor decides.
-                return Result(ClientHealthReadState.Unavailable, "client-health-required-field-missing");
+                return Result(ClientHealthReadState.Partial, "client-health-required-field-missing");
             }
 
             var snapshot = JsonSerializer.Deserialize<ClientHealthSnapshot>(raw, SerializerOptions);
             if (snapshot is null || !snapshot.HasSupportedSchema() || !snapshot.HasValidBoundedValues())
             {
-                return Result(ClientHealthReadState.Invalid, "client-health-values-invalid");
+                return Result(ClientHealthReadState.Corrupt, "client-health-values-invalid");
             }
 
             return new ClientHealthReadResult
@@ -99,7 +103,7 @@ internal sealed class ClientHealthReader : IClientHealthReader
         }
         catch (Exception first) when (first is JsonException || first is InvalidOperationException)
         {
-            return Result(ClientHealthReadState.Invalid, "client-health-json-invalid");
+            return Result(ClientHealthReadState.Corrupt, "client-health-json-invalid");
         }
     }
 

@@ -108,7 +108,7 @@ namespace LORVIDEX.Core.Diagnostics
             if (string.IsNullOrWhiteSpace(systemDirectory) || systemDirectory.IndexOf('"') >= 0) throw new ArgumentException("The Windows system folder is needed.", "systemDirectory");
             var reg = "\"" + Path.Combine(systemDirectory.Trim().TrimEnd('\\'), "reg.exe") + "\"";
             const string parent = @"HKLM\SOFTWARE\Microsoft\Windows\Windows Error Reporting\LocalDumps";
-            const string child = parent + @"\IAUWP.exe";
+            const string child = parent + @"\LORVIDEX.exe";
             var command = reg + " query \"" + child + "\" /reg:64 >nul 2>&1 || ((" + reg + " query \"" + parent + "\" /reg:64 >nul 2>&1 || " + reg + " add \"" + parent + "\" /v DumpCount /t REG_DWORD /d 0 /f /reg:64 >nul) && " + reg + " add \"" + child + "\" /v DumpType /t REG_DWORD /d " + 1.ToString(CultureInfo.InvariantCulture) + " /f /reg:64 >nul && " + reg + " add \"" + child + "\" /v DumpCount /t REG_DWORD /d " + 3.ToString(CultureInfo.InvariantCulture) + " /f /reg:64 >nul)";
             return "/d /s /c \"" + command + "\"";
         }

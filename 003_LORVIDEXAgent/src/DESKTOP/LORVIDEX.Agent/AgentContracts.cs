@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using LORVIDEX.Core.Hosting;
 
 namespace LORVIDEX.Agent;

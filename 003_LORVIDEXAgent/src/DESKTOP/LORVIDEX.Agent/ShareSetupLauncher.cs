@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
 using LORVIDEX.Core.Diagnostics;
 using LORVIDEX.Core.Ingest;
 
@@ -25,8 +30,8 @@ namespace LORVIDEX.Agent;
 /// </remarks>
 internal static class ShareSetupLauncher
 {
-    private const string PairingRelativeFolder = @"unified-imaging\agent-pairing";
-    private const string SetupRelativeFolder = @"unified-imaging\share-setup";
+    private static readonly string PairingRelativeFolder = Path.Combine("unified-imaging", "agent-pairing");
+    private static readonly string SetupRelativeFolder = Path.Combine("unified-imaging", "share-setup");
 
     /// <summary>
     /// <c>share-setup</c> is offered only when there is something to do it from. An elevated agent

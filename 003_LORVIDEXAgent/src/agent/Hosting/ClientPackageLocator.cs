@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.Core;
 using Windows.Management.Deployment;
@@ -32,7 +37,7 @@ internal sealed class ClientPackageLocator : IClientPackageLocator
         var familySeparator = aumid?.LastIndexOf('!') ?? -1;
         if (familySeparator <= 0 || familySeparator >= aumid!.Length - 1)
         {
-            return Unavailable(ClientPackageCompatibility.Invalid, "aumid-invalid");
+            return Unavailable(ClientPackageCompatibility.Incompatible, "aumid-invalid");
         }
 
         var expectedFamily = aumid[..familySeparator];
@@ -50,7 +55,7 @@ internal sealed class ClientPackageLocator : IClientPackageLocator
             var package = candidates.FirstOrDefault();
             if (package is null)
             {
-                return FallbackFromFileSystem(expectedFamily, aumid, ClientPackageCompatibility.NotInstalled, "package-not-installed");
+                return FallbackFromFileSystem(expectedFamily, aumid, ClientPackageCompatibility.PackageMissing, "package-not-installed");
             }
 
             var statusNotOk = !package.Status.VerifyIsOK();
@@ -79,7 +84,7 @@ internal sealed class ClientPackageLocator : IClientPackageLocator
 
             if (entryOutcome == "mismatch")
             {
-                return Unavailable(ClientPackageCompatibility.Invalid, "aumid-not-in-package", expectedFamily);
+                return Unavailable(ClientPackageCompatibility.Incompatible, "aumid-not-in-package", expectedFamily);
             }
 
             var localStatePath = Path.Combine(

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -24,7 +25,7 @@ internal sealed class ClientProcessObserver : IClientProcessObserver
     {
         if (package is null || !package.Installed || string.IsNullOrWhiteSpace(package.AppUserModelId))
         {
-            return ClientProcessObservation.NotObservable;
+            return ClientProcessObservation.Unknown;
         }
 
         Process[] processes;
@@ -35,7 +36,7 @@ internal sealed class ClientProcessObserver : IClientProcessObserver
         }
         catch
         {
-            return ClientProcessObservation.NotObservable;
+            return ClientProcessObservation.Unknown;
         }
 
         var queryFailures = false;
@@ -79,7 +80,7 @@ internal sealed class ClientProcessObserver : IClientProcessObserver
                     result = GetApplicationUserModelId(handle, ref length, buffer);
                     if (result == 0 && string.Equals(buffer.ToString(), package.AppUserModelId, StringComparison.OrdinalIgnoreCase))
                     {
-                        return ClientProcessObservation.Matched;
+                        return ClientProcessObservation.Present;
                     }
 
                     if (result != 0)
@@ -96,10 +97,10 @@ internal sealed class ClientProcessObserver : IClientProcessObserver
 
         if (!queryFailures)
         {
-            return ClientProcessObservation.NotRunning;
+            return ClientProcessObservation.Absent;
         }
 
         // Some LORVIDEX instance exists but could not be proven safe: fail closed.
-        return ClientProcessObservation.NotObservable;
+        return ClientProcessObservation.Unknown;
     }
 }

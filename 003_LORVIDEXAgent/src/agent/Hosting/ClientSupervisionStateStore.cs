@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
 using LORVIDEX.Core.Hosting;
 
 namespace LORVIDEX.Agent;
@@ -132,7 +136,7 @@ internal sealed class ClientSupervisionStateStore
         {
             SchemaVersion = "1",
             Enabled = settings?.Enabled ?? false,
-            Mode = ((settings?.Mode) ?? ClientSupervisionMode.Disabled).ToString(),
+            Mode = settings?.Mode.ToString() ?? "Disabled",
             MaintenanceActive = effectiveMaintenance,
             State = state
         }, SerializerOptions);

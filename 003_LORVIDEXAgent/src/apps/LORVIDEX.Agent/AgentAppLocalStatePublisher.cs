@@ -1,5 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading.Tasks;
 using LORVIDEX.Core.Diagnostics;
 
 namespace LORVIDEX.Agent;
@@ -7,9 +12,9 @@ namespace LORVIDEX.Agent;
 internal static class AgentAppLocalStatePublisher
 {
     public const string PackageFolderSearchPattern = "FensaRia.DradeZa_*";
-    public const string StatusRelativeFolder = "fensaria\\agent-status";
+    public static readonly string StatusRelativeFolder = Path.Combine("unified-imaging", "agent-status");
     public const string StatusFileName = "agent-status.json";
-    public const string RetainedInboxRelativeFolder = "fensaria\\agent-retained-inbox";
+    public static readonly string RetainedInboxRelativeFolder = Path.Combine("unified-imaging", "agent-retained-inbox");
     public const string RetainedInboxManifestFileName = "manifest.json";
 
     public static async Task<int> PublishStatusAsync(string snapshotJson)

@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Threading.Tasks;
 using LORVIDEX.Core.Auth;
 using LORVIDEX.Core.Diagnostics;
 using LORVIDEX.Core.Hosting;
@@ -80,7 +84,7 @@ internal sealed class AgentAuthService
             };
             using var body = new FormUrlEncodedContent(form);
             var response = await sHttpClient.PostAsync(
-                $"https://{mSettings.Auth0Domain}/oauth/token",
+                $"{(mSettings.Auth0Domain.Contains("://") ? "" : "https://")}{mSettings.Auth0Domain}/oauth/token",
                 body);
             var responseText = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)

@@ -1,4 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using FellowOakDicom;
 using FellowOakDicom.Network;
 using LORVIDEX.Core.Diagnostics;

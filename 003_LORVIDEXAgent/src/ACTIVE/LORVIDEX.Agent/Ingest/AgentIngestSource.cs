@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using LORVIDEX.Core.Diagnostics;
 using LORVIDEX.Core.Ingest;
 
@@ -220,6 +225,9 @@ internal sealed class AgentIngestSource : IDisposable
 /// </summary>
 internal sealed class AgentStagedImage
 {
+    /// <summary>The image id it is uploaded under, kept across retries.</summary>
+    public Guid ImageId { get; } = Guid.NewGuid();
+
     public string FilePath { get; set; }
 
     public string FileType { get; set; }

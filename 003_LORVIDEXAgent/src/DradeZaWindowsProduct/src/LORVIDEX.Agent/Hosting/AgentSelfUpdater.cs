@@ -1,8 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 using LORVIDEX.Core.Diagnostics;
 using LORVIDEX.Core.Hosting;
 
@@ -113,7 +119,7 @@ internal sealed class AgentSelfUpdater
                 "AgentUpdate",
                 $"stage=check current={mCurrentVersion} target={plan.TargetVersion?.ToString() ?? "(none)"} action={plan.Action} reason={plan.Reason}");
 
-            if (plan.Action != AgentUpdateAction.UpdateFromMirror) return false;
+            if (plan.Action != AgentUpdateAction.Download) return false;
 
             string updateRoot = Path.Combine(mDataRoot, "update");
 

@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using LORVIDEX.Core.Hosting;
 
@@ -6,15 +9,18 @@ namespace LORVIDEX.Agent;
 
 /// <summary>
 /// Tiny JSON settings store for the agent daemon.
-/// File: %LOCALAPPDATA%\ImageAnywhere\agent\agent-settings.json
+/// File: %LOCALAPPDATA%\DradeZa\agent\agent-settings.json
 /// </summary>
 internal static class AgentSettingsStore
 {
     private const string SettingsFileName = "agent-settings.json";
 
+    /// <summary>The telemetry endpoint (App Insights v2/track); "TelemetryUrl" in agent-settings.json replaces it.</summary>
+    public static string TelemetryUrl { get; private set; } = "https://eastus-8.in.applicationinsights.azure.com/v2/track";
+
     /// <summary>
     /// Resolve the agent's data root: explicit settings.DataRootPath, else
-    /// %LOCALAPPDATA%\ImageAnywhere\agent.
+    /// %LOCALAPPDATA%\DradeZa\agent.
     /// </summary>
     public static string ResolveDataRoot(AgentSettings? settings = null)
     {
@@ -30,7 +36,9 @@ internal static class AgentSettingsStore
         {
             try
             {
-                AgentSettings? loaded = JsonSerializer.Deserialize<AgentSettings>(File.ReadAllText(path), SerializerOptions);
+                string text = File.ReadAllText(path);
+                AgentSettings? loaded = JsonSerializer.Deserialize<AgentSettings>(text, SerializerOptions);
+                TelemetryUrl = JsonNode.Parse(text)?["TelemetryUrl"]?.GetValue<string>() ?? TelemetryUrl;
                 if (loaded is not null) return loaded;
             }
             catch

@@ -11,7 +11,7 @@ namespace LORVIDEX.Agent;
 
 internal static class AgentTelemetryChannel
 {
-    public const string Url = "https://eastus-8.in.applicationinsights.azure.com/v2/track";
+    public static string Url => AgentSettingsStore.TelemetryUrl;
     public const string InstrumentationKey = "00000000-0000-0000-0000-000000000000";
 
     private static readonly HttpClient Http = new()

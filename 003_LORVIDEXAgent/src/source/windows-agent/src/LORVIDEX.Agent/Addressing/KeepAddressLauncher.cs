@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using LORVIDEX.Core.Diagnostics;
 using LORVIDEX.Core.Net;
 
@@ -17,7 +22,7 @@ internal static class KeepAddressLauncher
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan PromptWait = TimeSpan.FromMinutes(10);
 
-    private const string PairingRelativeFolder = @"unified-imaging\agent-pairing";
+    private static readonly string PairingRelativeFolder = Path.Combine("unified-imaging", "agent-pairing");
 
     // Request ids this watcher has already acted on, so the same request
     // cannot start a second script.
@@ -98,7 +103,7 @@ internal static class KeepAddressLauncher
 
         var deleted = TryDelete(requestPath);
 
-        var networkFacts = NetworkFactsReader.Read();
+        var networkFacts = NetworkFactsReader.Read(false);
         // Whether the address in use was fixed by this agent, read from the
         // state file written after the last confirmed fix and handed to the
         // decision as a boolean.
@@ -201,7 +206,7 @@ internal static class KeepAddressLauncher
                         while (watch.Elapsed < KeepAddressAgentChannel.VerifyFor)
                         {
                             await Task.Delay(TimeSpan.FromSeconds(2));
-                            after = NetworkFactsReader.Read();
+                            after = NetworkFactsReader.Read(false);
                             if (KeepAddressAgentChannel.Verify(
                                     decision.Action, networkFacts, after, out phrase))
                             {
@@ -279,7 +284,7 @@ internal static class KeepAddressLauncher
         try
         {
             var folder = Path.Combine(
-                localState, @"unified-imaging\agent-status");
+                localState, "unified-imaging", "agent-status");
             Directory.CreateDirectory(folder);
             await File.WriteAllTextAsync(
                 Path.Combine(folder, "keep-address-response.json"),

@@ -1,5 +1,9 @@
+using System;
+using System.IO;
 using System.Net.NetworkInformation;
 using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
 using LORVIDEX.Core.Diagnostics;
 using LORVIDEX.Core.Net;
 
@@ -106,7 +110,7 @@ internal sealed class NetworkFactsPublisher
     {
         try
         {
-            var facts = await Task.Run(() => NetworkFactsReader.Read());
+            var facts = await Task.Run(() => NetworkFactsReader.Read(false));
 
             // Read the same file the keep-address watcher reads, so both agree
             // about whether a fix is in place.
@@ -191,7 +195,7 @@ internal sealed class NetworkFactsPublisher
         // found.
         foreach (var local in AgentAppLocalStatePublisher.EnumerateAppLocalStateFolders())
         {
-            if (await TryWriteAsync(Path.Combine(local, @"unified-imaging\agent-status"), json))
+            if (await TryWriteAsync(Path.Combine(local, "unified-imaging", "agent-status"), json))
             {
                 published++;
             }

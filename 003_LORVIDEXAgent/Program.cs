@@ -117,6 +117,10 @@ internal static class Program
             {
                 // A new hand-off is imported at once (once per signature); the heartbeat then runs now.
                 if (pairingPoll.ShouldTriggerEarlyImport(pairing.PendingSignature()) && await ImportPairingAsync()) break;
+                // A file the watcher saw is swept within one slice; what it staged goes up with the heartbeat, now.
+                var stagedBefore = ingest.StagedImages.Count;
+                await ingest.SweepIfRequestedAsync();
+                if (ingest.StagedImages.Count > stagedBefore) break;
                 try { await Task.Delay(PairingHandoffPollPlanner.GetSliceDelay(nextHeartbeatUtc - DateTime.UtcNow, settings.ResolvePairingPollInterval()), stop.Token); }
                 catch (OperationCanceledException) { }
             }

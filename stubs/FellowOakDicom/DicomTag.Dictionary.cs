@@ -27,6 +27,7 @@ namespace FellowOakDicom
         public static readonly DicomTag AccessionNumber = new DicomTag(0x0008, 0x0050);
         public static readonly DicomTag QueryRetrieveLevel = new DicomTag(0x0008, 0x0052);
         public static readonly DicomTag Modality = new DicomTag(0x0008, 0x0060);
+        public static readonly DicomTag ModalitiesInStudy = new DicomTag(0x0008, 0x0061);
         public static readonly DicomTag ConversionType = new DicomTag(0x0008, 0x0064);
         public static readonly DicomTag Manufacturer = new DicomTag(0x0008, 0x0070);
         public static readonly DicomTag ReferringPhysicianName = new DicomTag(0x0008, 0x0090);
@@ -43,6 +44,10 @@ namespace FellowOakDicom
         public static readonly DicomTag ReferencedInstanceSequence = new DicomTag(0x0008, 0x114A);
         public static readonly DicomTag ReferencedSOPClassUID = new DicomTag(0x0008, 0x1150);
         public static readonly DicomTag ReferencedSOPInstanceUID = new DicomTag(0x0008, 0x1155);
+        public static readonly DicomTag TransactionUID = new DicomTag(0x0008, 0x1195);
+        public static readonly DicomTag FailureReason = new DicomTag(0x0008, 0x1197);
+        public static readonly DicomTag FailedSOPSequence = new DicomTag(0x0008, 0x1198);
+        public static readonly DicomTag ReferencedSOPSequence = new DicomTag(0x0008, 0x1199);
         public static readonly DicomTag DerivationDescription = new DicomTag(0x0008, 0x2111);
         public static readonly DicomTag SourceImageSequence = new DicomTag(0x0008, 0x2112);
         public static readonly DicomTag AnatomicRegionSequence = new DicomTag(0x0008, 0x2218);
@@ -78,6 +83,8 @@ namespace FellowOakDicom
         public static readonly DicomTag ImageLaterality = new DicomTag(0x0020, 0x0062);
         public static readonly DicomTag SynchronizationFrameOfReferenceUID = new DicomTag(0x0020, 0x0200);
         public static readonly DicomTag PositionReferenceIndicator = new DicomTag(0x0020, 0x1040);
+        public static readonly DicomTag NumberOfStudyRelatedSeries = new DicomTag(0x0020, 0x1206);
+        public static readonly DicomTag NumberOfStudyRelatedInstances = new DicomTag(0x0020, 0x1208);
         public static readonly DicomTag ImageComments = new DicomTag(0x0020, 0x4000);
         public static readonly DicomTag StackID = new DicomTag(0x0020, 0x9056);
         public static readonly DicomTag InStackPositionNumber = new DicomTag(0x0020, 0x9057);
@@ -147,6 +154,7 @@ namespace FellowOakDicom
         public static readonly DicomTag ScheduledStationAETitle = new DicomTag(0x0040, 0x0001);
         public static readonly DicomTag ScheduledProcedureStepStartDate = new DicomTag(0x0040, 0x0002);
         public static readonly DicomTag ScheduledProcedureStepStartTime = new DicomTag(0x0040, 0x0003);
+        public static readonly DicomTag ScheduledPerformingPhysicianName = new DicomTag(0x0040, 0x0006);
         public static readonly DicomTag ScheduledProcedureStepDescription = new DicomTag(0x0040, 0x0007);
         public static readonly DicomTag ScheduledProtocolCodeSequence = new DicomTag(0x0040, 0x0008);
         public static readonly DicomTag ScheduledProcedureStepID = new DicomTag(0x0040, 0x0009);
@@ -218,6 +226,7 @@ namespace FellowOakDicom
             (0x00080050, "AccessionNumber", "SH"),
             (0x00080052, "QueryRetrieveLevel", "CS"),
             (0x00080060, "Modality", "CS"),
+            (0x00080061, "ModalitiesInStudy", "CS"),
             (0x00080064, "ConversionType", "CS"),
             (0x00080070, "Manufacturer", "LO"),
             (0x00080090, "ReferringPhysicianName", "PN"),
@@ -234,6 +243,10 @@ namespace FellowOakDicom
             (0x0008114A, "ReferencedInstanceSequence", "SQ"),
             (0x00081150, "ReferencedSOPClassUID", "UI"),
             (0x00081155, "ReferencedSOPInstanceUID", "UI"),
+            (0x00081195, "TransactionUID", "UI"),
+            (0x00081197, "FailureReason", "US"),
+            (0x00081198, "FailedSOPSequence", "SQ"),
+            (0x00081199, "ReferencedSOPSequence", "SQ"),
             (0x00082111, "DerivationDescription", "ST"),
             (0x00082112, "SourceImageSequence", "SQ"),
             (0x00082218, "AnatomicRegionSequence", "SQ"),
@@ -269,6 +282,8 @@ namespace FellowOakDicom
             (0x00200062, "ImageLaterality", "CS"),
             (0x00200200, "SynchronizationFrameOfReferenceUID", "UI"),
             (0x00201040, "PositionReferenceIndicator", "LO"),
+            (0x00201206, "NumberOfStudyRelatedSeries", "IS"),
+            (0x00201208, "NumberOfStudyRelatedInstances", "IS"),
             (0x00204000, "ImageComments", "LT"),
             (0x00209056, "StackID", "SH"),
             (0x00209057, "InStackPositionNumber", "UL"),
@@ -338,6 +353,7 @@ namespace FellowOakDicom
             (0x00400001, "ScheduledStationAETitle", "AE"),
             (0x00400002, "ScheduledProcedureStepStartDate", "DA"),
             (0x00400003, "ScheduledProcedureStepStartTime", "TM"),
+            (0x00400006, "ScheduledPerformingPhysicianName", "PN"),
             (0x00400007, "ScheduledProcedureStepDescription", "LO"),
             (0x00400008, "ScheduledProtocolCodeSequence", "SQ"),
             (0x00400009, "ScheduledProcedureStepID", "SH"),

@@ -13,7 +13,7 @@ namespace FellowOakDicom.Network
     {
         internal const ushort AffectedSOPClassUID = 0x0002, RequestedSOPClassUID = 0x0003, CommandField = 0x0100, MessageID = 0x0110,
             MessageIDBeingRespondedTo = 0x0120, MoveDestination = 0x0600, Priority = 0x0700, CommandDataSetType = 0x0800, Status = 0x0900,
-            ErrorComment = 0x0902, AffectedSOPInstanceUID = 0x1000, RequestedSOPInstanceUID = 0x1001, ActionTypeID = 0x1008,
+            ErrorComment = 0x0902, AffectedSOPInstanceUID = 0x1000, RequestedSOPInstanceUID = 0x1001, EventTypeID = 0x1002, ActionTypeID = 0x1008,
             Remaining = 0x1020, Completed = 0x1021, Failed = 0x1022, Warning = 0x1023;
         internal const ushort NoDataSet = 0x0101;
 
@@ -94,7 +94,7 @@ namespace FellowOakDicom.Network
     internal enum DicomCommandField : ushort
     {
         CStoreRequest = 0x0001, CGetRequest = 0x0010, CFindRequest = 0x0020, CMoveRequest = 0x0021, CEchoRequest = 0x0030,
-        NActionRequest = 0x0130, CCancelRequest = 0x0FFF
+        NEventReportRequest = 0x0100, NActionRequest = 0x0130, CCancelRequest = 0x0FFF
     }
 
     public abstract class DicomMessage
@@ -132,7 +132,8 @@ namespace FellowOakDicom.Network
         internal DicomRequest(DicomCommandField field, DicomUID sopClass, DicomPriority priority) : base(field)
         {
             SOPClassUID = sopClass;
-            if (field != DicomCommandField.CEchoRequest && field != DicomCommandField.NActionRequest) Priority = priority;
+            if (field != DicomCommandField.CEchoRequest && field != DicomCommandField.NActionRequest && field != DicomCommandField.NEventReportRequest)
+                Priority = priority;
         }
 
         internal ushort MessageID
@@ -161,7 +162,7 @@ namespace FellowOakDicom.Network
             Command.SetUShort(DimseCommand.CommandField, (ushort)(request.CommandFieldValue | 0x8000));
             Command.SetString(DimseCommand.AffectedSOPClassUID, request.SOPClassUID?.UID, true);
             Command.SetUShort(DimseCommand.MessageIDBeingRespondedTo, request.MessageID);
-            if (request is DicomCStoreRequest || request is DicomNActionRequest)
+            if (request is DicomCStoreRequest || request is DicomNActionRequest || request is DicomNEventReportRequest)
                 Command.SetString(DimseCommand.AffectedSOPInstanceUID,
                     request.Command.GetString(DimseCommand.AffectedSOPInstanceUID) ?? request.Command.GetString(DimseCommand.RequestedSOPInstanceUID), true);
             PresentationContextId = request.PresentationContextId;
@@ -399,6 +400,41 @@ namespace FellowOakDicom.Network
             => Command.SetUShort(DimseCommand.ActionTypeID, request.ActionTypeID);
 
         internal DicomNActionResponse(DimseCommand command) : base(command) { }
+    }
+
+    // N-EVENT-REPORT (PS3.7 §10.1.1, §10.3.1): the SOP class and instance are the Affected ones; no priority.
+    public sealed class DicomNEventReportRequest : DicomRequest
+    {
+        public delegate void ResponseDelegate(DicomNEventReportRequest request, DicomNEventReportResponse response);
+
+        public DicomNEventReportRequest(DicomUID requestedClassUid, DicomUID requestedInstanceUid, ushort eventTypeId)
+            : base(DicomCommandField.NEventReportRequest, requestedClassUid, DicomPriority.Medium)
+        {
+            Command.SetString(DimseCommand.AffectedSOPInstanceUID, requestedInstanceUid?.UID, true);
+            EventTypeID = eventTypeId;
+        }
+
+        internal DicomNEventReportRequest(DimseCommand command) : base(command) { }
+
+        public DicomUID SOPInstanceUID => Command.GetUid(DimseCommand.AffectedSOPInstanceUID);
+
+        public ushort EventTypeID
+        {
+            get => Command.GetUShort(DimseCommand.EventTypeID);
+            set => Command.SetUShort(DimseCommand.EventTypeID, value);
+        }
+
+        public ResponseDelegate OnResponseReceived { get; set; }
+        internal override DicomResponse CreateResponse(DimseCommand command) => new DicomNEventReportResponse(command);
+        internal override void PostResponse(DicomResponse response) => OnResponseReceived?.Invoke(this, (DicomNEventReportResponse)response);
+    }
+
+    public sealed class DicomNEventReportResponse : DicomResponse
+    {
+        public DicomNEventReportResponse(DicomNEventReportRequest request, DicomStatus status) : base(request, status)
+            => Command.SetUShort(DimseCommand.EventTypeID, request.EventTypeID);
+
+        internal DicomNEventReportResponse(DimseCommand command) : base(command) { }
     }
 
     // The Part 10 framing (PS3.10 §7.1) around a data set received or sent as is.

@@ -287,6 +287,7 @@ namespace FellowOakDicom.Network
                 DicomCommandField.CMoveRequest => new DicomCMoveRequest(command),
                 DicomCommandField.CGetRequest => new DicomCGetRequest(command),
                 DicomCommandField.NActionRequest => new DicomNActionRequest(command),
+                DicomCommandField.NEventReportRequest => new DicomNEventReportRequest(command),
                 _ => null
             };
             if (incoming == null) return Task.CompletedTask;   // C-CANCEL and the services not provided
@@ -327,7 +328,7 @@ namespace FellowOakDicom.Network
                     case DicomNActionRequest action when this is IDicomNServiceProvider p:
                         await SendResponseAsync(await p.OnNActionRequestAsync(action).ConfigureAwait(false)).ConfigureAwait(false);
                         break;
-                    default:
+                    default:   // N-EVENT-REPORT too: no provider here receives event reports
                         await SendResponseAsync(ResponseTo(request, DicomStatus.UnrecognizedOperation)).ConfigureAwait(false);
                         break;
                 }
@@ -398,6 +399,7 @@ namespace FellowOakDicom.Network
             DicomCMoveRequest r => new DicomCMoveResponse(r, status),
             DicomCGetRequest r => new DicomCGetResponse(r, status),
             DicomNActionRequest r => new DicomNActionResponse(r, status),
+            DicomNEventReportRequest r => new DicomNEventReportResponse(r, status),
             _ => throw new ArgumentException("Unknown request type")
         };
 

@@ -31,10 +31,15 @@ namespace FellowOakDicom.Network
         public static readonly DicomStatus Pending = new DicomStatus(0xFF00, "Pending");
         public static readonly DicomStatus PendingWarning = new DicomStatus(0xFF01, "Pending: Warning (optional keys not supported)");
         public static readonly DicomStatus ProcessingFailure = new DicomStatus(0x0110, "Processing failure");
+        public static readonly DicomStatus InvalidArgumentValue = new DicomStatus(0x0115, "Invalid argument value");
+        public static readonly DicomStatus NoSuchSOPClass = new DicomStatus(0x0118, "No such SOP class");
+        public static readonly DicomStatus NoSuchActionType = new DicomStatus(0x0123, "No such action type");
+        public static readonly DicomStatus NotAuthorized = new DicomStatus(0x0124, "Refused: Not authorized");
         public static readonly DicomStatus ResourceLimitation = new DicomStatus(0x0213, "Resource limitation");
         public static readonly DicomStatus QueryRetrieveUnableToPerformSuboperations = new DicomStatus(0xA702, "Refused: Out of resources - Unable to perform sub-operations");
         public static readonly DicomStatus QueryRetrieveMoveDestinationUnknown = new DicomStatus(0xA801, "Refused: Move destination unknown");
         public static readonly DicomStatus QueryRetrieveSubOpsOneOrMoreFailures = new DicomStatus(0xB000, "Warning: Sub-operations complete - One or more failures");
+        public static readonly DicomStatus QueryRetrieveIdentifierDoesNotMatchSOPClass = new DicomStatus(0xA900, "Failed: Identifier does not match SOP class");
         public static readonly DicomStatus QueryRetrieveUnableToProcess = new DicomStatus(0xC000, "Failed: Unable to process");
         internal static readonly DicomStatus SOPClassNotSupported = new DicomStatus(0x0122, "Refused: SOP class not supported");
         internal static readonly DicomStatus UnrecognizedOperation = new DicomStatus(0x0211, "Unrecognized operation");

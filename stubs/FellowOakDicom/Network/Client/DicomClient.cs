@@ -173,6 +173,8 @@ namespace FellowOakDicom.Network.Client
                     pc.AddTransferSyntax(DicomTransferSyntax.ImplicitVRLittleEndian);
                     if (own == DicomTransferSyntax.ExplicitVRBigEndian) pc.AddTransferSyntax(own);
                 }
+                // The sender of an event report is the SCP of the class, so it proposes that role (PS3.4 J.3.3, PS3.7 §D.3.3.4).
+                if (request is DicomNEventReportRequest) pc.SetRoles(false, true);
                 Propose(pc);
             }
             foreach (DicomPresentationContext extra in AdditionalPresentationContexts ?? new List<DicomPresentationContext>())

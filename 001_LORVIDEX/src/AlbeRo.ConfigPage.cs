@@ -95,8 +95,8 @@ namespace AlbeRo
             {
                 get
                 {
-                    bool inCloud = Row != null && Row.CloudPresence == OptosAdvanceCloudPresence.InCloud;
-                    if (!CanImport || inCloud || mStatus != OptosAdvanceVisitStatus.NotImported && mStatus != OptosAdvanceVisitStatus.Queued && mStatus != OptosAdvanceVisitStatus.Failed)
+                    bool inCloud = Row != null && Row.CloudPresence == OptosAdvanceCloudPresence.Present;
+                    if (!CanImport || inCloud || mStatus != OptosAdvanceVisitStatus.NotImported && mStatus != OptosAdvanceVisitStatus.Partial && mStatus != OptosAdvanceVisitStatus.Failed)
                     {
                         return Visibility.Collapsed;
                     }

@@ -17,7 +17,7 @@ namespace AlbeRo.Classes
     {
         // ---------------------------------------------------------------- lifecycle
 
-        private async Task RunPassAsync(long generation, CellChekSendTelemetry telemetry, CancellationToken ct)
+        private async Task RunPassAsync(long generation, PollTelemetrySample telemetry, CancellationToken ct)
         {
             // Without an authenticated local queue scope nothing this pass copies could be owned.
             if (!StorageMgr.Instance.TrySnapshotCurrentLocalQueueOwnership(out var persistedScope))
@@ -268,9 +268,9 @@ namespace AlbeRo.Classes
                 if (!IsRunActive(generation)) return;
 
                 sendAttempts++;
-                var outcome = await TrySendWorkAsync(work, context, CellChekSendMode.RecentTodayFirst).ConfigureAwait(false);
+                var outcome = await TrySendWorkAsync(work, context, CellChekSendMode.Auto).ConfigureAwait(false);
                 Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-                if (outcome == SendOutcome.Sent)
+                if (outcome == SendOutcome.HandedOver)
                 {
                     caughtUpSent++;
                     Interlocked.Exchange(ref mLastLiveHandoffUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
@@ -317,9 +317,9 @@ namespace AlbeRo.Classes
                     ct.ThrowIfCancellationRequested();
                     if (!IsRunActive(generation)) return;
                     sendAttempts++;
-                    var outcome = await TrySendWorkAsync(work, context, CellChekSendMode.RecentTodayFirst).ConfigureAwait(false);
+                    var outcome = await TrySendWorkAsync(work, context, CellChekSendMode.Auto).ConfigureAwait(false);
                     Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-                    if (outcome == SendOutcome.Sent) mineSent++;
+                    if (outcome == SendOutcome.HandedOver) mineSent++;
                     else if (outcome == SendOutcome.AlreadyInCloud) mineSent++;
                     else if (outcome == SendOutcome.Failed) return;
                 }
@@ -332,7 +332,7 @@ namespace AlbeRo.Classes
 
                     sendAttempts++;
                     mineSent++;
-                    var outcome = await TrySendWorkAsync(new CellChekWork { Report = report }, context, CellChekSendMode.RecentTodayFirst).ConfigureAwait(false);
+                    var outcome = await TrySendWorkAsync(new CellChekWork { Report = report }, context, CellChekSendMode.Auto).ConfigureAwait(false);
                     Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
                     if (outcome == SendOutcome.Failed) return;
                 }

@@ -368,17 +368,6 @@ namespace AlbeRo.Classes
 			}
 		}
 
-		static async Task<string> ComputeSha256Async(StorageFile file)
-		{
-			using (var stream = await file.OpenStreamForReadAsync())
-			using (var buffered = new BufferedStream(stream, 81920))
-			using (var sha256 = SHA256.Create())
-			{
-				var hash = await Task.Run(() => sha256.ComputeHash(buffered));
-				return BitConverter.ToString(hash).Replace("-", string.Empty).ToLowerInvariant();
-			}
-		}
-
 		static string BuildManifestPatientName(Patient patient, Img img)
 		{
 			var lastName = patient != null && !string.IsNullOrWhiteSpace(patient.Lastname) ? patient.Lastname.Trim() : img?.PatientLastName;
@@ -406,6 +395,7 @@ namespace AlbeRo.Classes
 
 		public sealed class VirtualDicomCandidateLedgerDryRunRequest
 		{
+			public int MaxPendingWindows { get; set; }
 			public VirtualDicomCandidateLedgerDryRunRequest()
 			{
 				ActivityCapThreshold = 1000;
@@ -430,6 +420,19 @@ namespace AlbeRo.Classes
 
 		public sealed class VirtualDicomCandidateLedgerDryRunResult
 		{
+			public DateTimeOffset StartedAt { get; set; }
+			public DateTimeOffset FinishedAt { get; set; }
+			public string PackageFolderPath { get; set; }
+			public string PackageDisplayName { get; set; }
+			public long LedgerRecordCount { get; set; }
+			public int VisitedWindowCount { get; set; }
+			public int CapSuspectWindowCount { get; set; }
+			public int UnsplitCapSuspectWindowCount { get; set; }
+			public int MaxObservedDepth { get; set; }
+			public int TotalActivityRowsSeen { get; set; }
+			public int TotalPatientCandidatesFound { get; set; }
+			public int SkippedPatientCandidateCount { get; set; }
+			public int HydratedPatientCount { get; set; }
 			public VirtualDicomCandidateLedgerDryRunResult()
 			{
 				CandidatePatientIds = new List<Guid>();
@@ -473,6 +476,7 @@ namespace AlbeRo.Classes
 
 		sealed class VirtualDicomCandidateWindow
 		{
+			public long DurationMillis { get { return UtcEnd - UtcStart; } }
 			public long UtcStart { get; set; }
 			public long UtcEnd { get; set; }
 			public int Depth { get; set; }

@@ -173,9 +173,9 @@ namespace AlbeRo.Classes
             attempts += 1;
             var outcome = await TrySendImageAsync(item, pass, EyeSuiteSendMode.Automatic, false).ConfigureAwait(false);
             Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-            state.LastWasRealSend = outcome == SendOutcome.Sent || outcome == SendOutcome.AlreadyInCloud;
+            state.LastWasRealSend = outcome == SendOutcome.HandedOver || outcome == SendOutcome.AlreadyInCloud;
 
-            if (outcome == SendOutcome.Sent)
+            if (outcome == SendOutcome.HandedOver)
             {
                sent += 1;
                if (today)

@@ -114,27 +114,6 @@ namespace AlbeRo.Classes
             return new[] { await EyeSuiteImageFile.NestedFoldersAsync(chosen, plan[0]) };
         }
 
-        /// <summary>Opens one saved path for the count, which may be
-        /// anywhere the machine can see — a drive, a UNC share or a path from
-        /// another machine's registry. A path with no parent of its own (a UNC
-        /// share's host view) is opened as it stands.</summary>
-        private static async Task<StorageFolder> OpenFolderForCountAsync(string path)
-        {
-            string? parent = null;
-            try
-            {
-                parent = Path.GetDirectoryName(path);
-            }
-            catch (Exception) { /* not a path this machine understands */ }
-            if (string.IsNullOrWhiteSpace(parent))
-            {
-                return await StorageFolder.GetFolderFromPathAsync(path);
-            }
-            return await EyeSuiteImageFile.NestedFolderAsync(
-                await StorageFolder.GetFolderFromPathAsync(parent),
-                Path.GetFileName(path));
-        }
-
         /// <summary>This PC's Pictures\WIDC root, or null when it cannot be
         /// read.</summary>
         private async Task<string> ThisPcImagesRootAsync(CancellationToken ct)

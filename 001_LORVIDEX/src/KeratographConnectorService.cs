@@ -28,10 +28,10 @@ namespace AlbeRo.Classes
 
             if (parkVerdict != null)
             {
-                return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.Held, parkVerdict, why).ConfigureAwait(false);
+                return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.ExamHeld, parkVerdict, why).ConfigureAwait(false);
             }
 
-            return await HoldPrintoutAsync(look, fileName, KeratographPrintoutState.Held, PrintoutGaveUpRecheck, why).ConfigureAwait(false);
+            return await HoldPrintoutAsync(look, fileName, KeratographPrintoutState.ExamHeld, PrintoutGaveUpRecheck, why).ConfigureAwait(false);
         }
 
         private async Task ListExportsAsync(CancellationToken ct)

@@ -24,7 +24,7 @@ using Windows.UI.Xaml.Media;
 
 namespace AlbeRo
 {
-    public sealed partial class ConfigPage : global::Windows.UI.Xaml.Controls.Page, global::Windows.UI.Xaml.Markup.IComponentConnector, global::Windows.UI.Xaml.Markup.IComponentConnector2
+    public sealed partial class ConfigPage : global::Windows.UI.Xaml.Controls.Page
     {
         private async Task RequestEyeSuitePhotosAsync(IReadOnlyList<EyeSuitePhotoLineVm> lines, EyeSuiteSendMode mode, bool chartHeld, bool visitLine, int alreadyThere)
         {

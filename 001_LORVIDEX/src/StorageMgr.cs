@@ -1,7 +1,6 @@
 using CSJ2K;
 using LORVIDEX.Core.Queueing;
 using LORVIDEX.Core.Trial;
-using LORVIDEX.Core.Validations;
 using AlbeRo.Entities;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.WindowsAzure.MobileServices;
@@ -25,7 +24,6 @@ using System.Threading.Tasks;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.System.Profile;
-using static LORVIDEX.Core.Constants;
 
 namespace AlbeRo.Classes
 {
@@ -63,11 +61,11 @@ namespace AlbeRo.Classes
                     primary.State,
                     backup.State,
                     temporary.State);
-                if (decision.SelectedSource == PendingTrialRegistryRecoverySource.OwnedBackup)
+                if (decision.SelectedSource == PendingTrialRegistryRecoverySource.Backup)
                 {
                     var repaired = TryHealPendingTrialRegistryUnsafe(
                         backup.Registry,
-                        PendingTrialRegistryRecoverySource.OwnedBackup,
+                        PendingTrialRegistryRecoverySource.Backup,
                         filePath,
                         backupPath,
                         temporaryPath);
@@ -77,11 +75,11 @@ namespace AlbeRo.Classes
                     return FinalizePendingTrialRegistryLoadUnsafe(backup.Registry);
                 }
 
-                if (decision.SelectedSource == PendingTrialRegistryRecoverySource.OwnedTemporary)
+                if (decision.SelectedSource == PendingTrialRegistryRecoverySource.Temp)
                 {
                     var repaired = TryHealPendingTrialRegistryUnsafe(
                         temporary.Registry,
-                        PendingTrialRegistryRecoverySource.OwnedTemporary,
+                        PendingTrialRegistryRecoverySource.Temp,
                         filePath,
                         backupPath,
                         temporaryPath);
@@ -91,7 +89,7 @@ namespace AlbeRo.Classes
                     return FinalizePendingTrialRegistryLoadUnsafe(temporary.Registry);
                 }
 
-                if (decision.SelectedSource == PendingTrialRegistryRecoverySource.LegacySetting)
+                if (decision.SelectedSource == PendingTrialRegistryRecoverySource.NewEmpty)
                 {
                     if (!ApplicationData.Current.LocalSettings.Values.TryGetValue(
                             PendingTrialWorkSettingsKey, out var legacyValue) ||
@@ -286,7 +284,7 @@ namespace AlbeRo.Classes
             var backupRepairTemporaryPath = backupPath + ".repair.tmp";
             try
             {
-                if (source == PendingTrialRegistryRecoverySource.OwnedTemporary &&
+                if (source == PendingTrialRegistryRecoverySource.Temp &&
                     !TryCommitPendingTrialRegistryFileUnsafe(
                         registry, backupPath, backupRepairTemporaryPath, null,
                         "temp-recovery-backup"))
@@ -296,13 +294,13 @@ namespace AlbeRo.Classes
 
                 if (!TryCommitPendingTrialRegistryFileUnsafe(
                         registry, filePath, repairTemporaryPath, null,
-                        source == PendingTrialRegistryRecoverySource.OwnedBackup
+                        source == PendingTrialRegistryRecoverySource.Backup
                             ? "backup-recovery-primary" : "temp-recovery-primary"))
                 {
                     return false;
                 }
 
-                if (source == PendingTrialRegistryRecoverySource.OwnedTemporary &&
+                if (source == PendingTrialRegistryRecoverySource.Temp &&
                     File.Exists(canonicalTemporaryPath))
                 {
                     File.Delete(canonicalTemporaryPath);
@@ -492,7 +490,7 @@ namespace AlbeRo.Classes
             pendingTrialImageCount = owned.Sum(
                 x => x.Images == null ? 0 : x.Images.Count);
             pendingTrialActionableSubjectCount = owned.Count(
-                x => x.State != PendingTrialWorkState.NeedsRecovery ||
+                x => x.State != PendingTrialWorkState.NeedsReview ||
                      IsSelfHealablePendingTrialSubject(x));
         }
 

@@ -10,12 +10,7 @@ using Windows.UI.Xaml.Media;
 using AlbeRo.Classes;
 
 using LORVIDEX.Core;
-using LORVIDEX.Core.Classes;
-using LORVIDEX.Core.DICOM;
-using LORVIDEX.Core.DICOM.Services;
 using LORVIDEX.Core.ImageNet5;
-using LORVIDEX.Core.Locales;
-using LORVIDEX.Core.MultiUpload;
 using LORVIDEX.Core.OptosAdvance;
 
 namespace AlbeRo {
@@ -84,78 +79,6 @@ namespace AlbeRo {
 			{
 				mImageNet5SearchInFlight = false;
 				UpdateImageNet5BrowseEnabled();
-			}
-		}
-
-		private async Task RunImageNet5ProbeAsync(bool userInitiated)
-		{
-			if (mImageNet5ProbeInFlight || txtImageNet5TestResult == null)
-				return;
-			mImageNet5ProbeInFlight = true;
-			btnImageNet5TestConnection.IsEnabled = false;
-			if (userInitiated)
-				txtImageNet5TestResult.Text = "Testing…";
-			var settingsKey = ImageNet5SettingsKey();
-			try
-			{
-				var probe = await InUiSection(
-					"ConfigPage.ImageNet.Probe",
-					() => ImageNet5ConnectorService.Instance.TryProbeAsync());
-				// Settings changed while the probe ran: its answer no longer applies.
-				if (!string.Equals(settingsKey, ImageNet5SettingsKey(), StringComparison.Ordinal))
-					return;
-				using (App.EnterUiSection("ConfigPage.ImageNet.ProbeShow"))
-				{
-					mImageNet5ProbeAttempted = true;
-					mImageNet5LastProbeOk = probe != null && probe.Ok;
-					var authModeIndex = ImageNet5AuthModeValueToIndex(App.aImageNet5AuthMode);
-					if (cmbImageNet5AuthMode != null && cmbImageNet5AuthMode.SelectedIndex != authModeIndex)
-					{
-						var wasHydrating = mImageNet5SettingsHydrating;
-						mImageNet5SettingsHydrating = true;
-						try
-						{
-							cmbImageNet5AuthMode.SelectedIndex = authModeIndex;
-						}
-						finally
-						{
-							mImageNet5SettingsHydrating = wasHydrating;
-						}
-						ApplyImageNet5PasswordPlaceholder();
-					}
-					RenderImageNet5Probe(probe);
-					if (!mImageNet5LastProbeOk)
-						SetImageNet5SetupExpanded(true);
-					if (mImageNet5LastProbeOk
-						&& (userInitiated || !string.Equals(mImageNet5DatabasesAutoListedFor, App.aImageNet5Server, StringComparison.OrdinalIgnoreCase)))
-						FillImageNet5DatabaseListAsync(false);
-				}
-			}
-			catch (Exception ex)
-			{
-				if (!string.Equals(settingsKey, ImageNet5SettingsKey(), StringComparison.Ordinal))
-					return;
-				mImageNet5ProbeAttempted = true;
-				mImageNet5LastProbeOk = false;
-				var detail = string.IsNullOrWhiteSpace(ex.Message)
-					? "no details"
-					: ex.Message.Replace("\r", " ").Replace("\n", " ").Trim();
-				if (detail.Length > 180)
-					detail = detail.Substring(0, 177) + "…";
-				txtImageNet5TestResult.Text = "The connection test failed: " + detail + " (" + ex.GetType().Name + ")";
-				txtImageNet5TestResult.Foreground = new SolidColorBrush(Colors.Orange);
-				SetImageNet5SetupExpanded(true);
-			}
-			finally
-			{
-				Volatile.Write(ref mImageNet5ProbeRefreshedUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-				btnImageNet5TestConnection.IsEnabled = true;
-				mImageNet5ProbeInFlight = false;
-				UpdateImageNet5BrowseEnabled();
-				RefreshImageNet5ActivityAsync();
-				if (mImageNet5LastProbeOk && !mImageNet5ListLoadedOnce
-					&& string.Equals(settingsKey, ImageNet5SettingsKey(), StringComparison.Ordinal))
-					RunImageNet5ListAsync(0);
 			}
 		}
 

@@ -1,6 +1,6 @@
 // Stand-in for the clinic's cloud, for local runs and tests (not the real service).
 // What the stand-in keeps: refresh tokens, image records, blobs, thumbnail and save requests,
-// telemetry envelopes. Kept in memory and, when a data folder is given (--data DIR), also in
+// telemetry envelopes, Mobile Services table rows. Kept in memory and, when a data folder is given (--data DIR), also in
 // DIR/state.json and DIR/blobs/<container>/<name>, so a restart keeps them.
 #nullable enable
 using System;
@@ -17,6 +17,7 @@ sealed class RefreshGrant
 {
     public string Sub { get; set; } = "";
     public string? ClientId { get; set; }   // bound on first use, then carried over on rotation
+    public Dictionary<string, string> Claims { get; set; } = new();   // the app's claims (email, tenantid, locationid, tenantstatus)
 }
 
 sealed class BlobInfo
@@ -32,10 +33,13 @@ sealed class CloudState
     public Dictionary<string, RefreshGrant> RefreshTokens { get; set; } = new();
     public Dictionary<string, JsonNode?> Images { get; set; } = new();          // id -> Image/new body (or a saved unsaved image)
     public Dictionary<string, JsonNode?> UnsavedImages { get; set; } = new();   // id -> UnsavedImage record
+    public Dictionary<string, JsonNode?> Patients { get; set; } = new();        // id -> patient record (001's PatientDTO)
+    public Dictionary<string, List<JsonNode?>> Entities { get; set; } = new();  // "Location" | "Modality" | "Device" -> records
     public List<JsonNode?> ThumbnailRequests { get; set; } = new();
     public List<JsonNode?> Saves { get; set; } = new();
     public Dictionary<string, BlobInfo> Blobs { get; set; } = new();            // "container/name" -> info
     public List<JsonNode?> Telemetry { get; set; } = new();
+    public Dictionary<string, Dictionary<string, JsonNode?>> Tables { get; set; } = new();   // table -> id -> {Item, Parameters, InsertedUtc}
 }
 
 sealed class CloudStore
@@ -64,12 +68,12 @@ sealed class CloudStore
 
     static string NewRefreshToken() => Tokens.B64Url(RandomNumberGenerator.GetBytes(32));
 
-    public string AddRefreshToken(string? token, string sub, string? clientId)
+    public string AddRefreshToken(string? token, string sub, string? clientId, Dictionary<string, string>? claims = null)
     {
         lock (mLock)
         {
             token = string.IsNullOrWhiteSpace(token) ? NewRefreshToken() : token.Trim();
-            mState.RefreshTokens[token] = new RefreshGrant { Sub = sub, ClientId = clientId };
+            mState.RefreshTokens[token] = new RefreshGrant { Sub = sub, ClientId = clientId, Claims = claims ?? new() };
             Save();
             return token;
         }
@@ -84,7 +88,7 @@ sealed class CloudStore
             if (grant.ClientId is not null && grant.ClientId != clientId) return null;
             mState.RefreshTokens.Remove(token);
             var next = NewRefreshToken();
-            var carried = new RefreshGrant { Sub = grant.Sub, ClientId = clientId };
+            var carried = new RefreshGrant { Sub = grant.Sub, ClientId = clientId, Claims = grant.Claims };
             mState.RefreshTokens[next] = carried;
             Save();
             return (carried, next);
@@ -164,9 +168,69 @@ sealed class CloudStore
             return mBlobBytes.TryGetValue(key, out var bytes) ? (bytes, mState.Blobs[key].ContentType) : null;
     }
 
+    /// <summary>Keeps a row inserted into a Mobile Services table; false when the table already has that id.</summary>
+    public bool AddTableRow(string table, string id, JsonNode item, JsonObject parameters)
+    {
+        lock (mLock)
+        {
+            if (!mState.Tables.TryGetValue(table, out var rows)) mState.Tables[table] = rows = new();
+            if (rows.ContainsKey(id)) return false;
+            rows[id] = new JsonObject { ["Item"] = item, ["Parameters"] = parameters, ["InsertedUtc"] = DateTimeOffset.UtcNow };
+            Save();
+            return true;
+        }
+    }
+
     public void AddTelemetry(IEnumerable<JsonNode> envelopes)
     {
         lock (mLock) { mState.Telemetry.AddRange(envelopes); Save(); }
+    }
+
+    /// <summary>Keeps a patient record (POST Patient, PUT Patient/{id}, /test/patients); false when the id is taken and not replacing.</summary>
+    public bool PutPatient(string id, JsonObject record, bool replace)
+    {
+        lock (mLock)
+        {
+            if (!replace && mState.Patients.ContainsKey(id)) return false;
+            if (replace && !mState.Patients.ContainsKey(id)) return false;
+            record["Id"] = id;
+            mState.Patients[id] = record;
+            Save();
+            return true;
+        }
+    }
+
+    public void AddEntities(string kind, IEnumerable<JsonObject> records)
+    {
+        lock (mLock)
+        {
+            if (!mState.Entities.TryGetValue(kind, out var list)) mState.Entities[kind] = list = new();
+            list.AddRange(records.Select(r => (JsonNode?)r.DeepClone()));
+            Save();
+        }
+    }
+
+    public List<JsonObject> EntitiesOf(string kind)
+    {
+        lock (mLock) return mState.Entities.TryGetValue(kind, out var list) ? list.OfType<JsonObject>().Select(r => (JsonObject)r.DeepClone()).ToList() : new();
+    }
+
+    public bool RemovePatient(string id)
+    {
+        lock (mLock) { bool had = mState.Patients.Remove(id); if (had) Save(); return had; }
+    }
+
+    public List<JsonObject> Patients()
+    {
+        lock (mLock) return mState.Patients.Values.OfType<JsonObject>().Select(p => (JsonObject)p.DeepClone()).ToList();
+    }
+
+    /// <summary>The image records (assigned, and unsaved ones that were saved) whose PatientId is the given one.</summary>
+    public List<JsonObject> ImagesOf(string patientId)
+    {
+        lock (mLock) return mState.Images.Values.OfType<JsonObject>()
+            .Where(i => string.Equals(i.FirstOrDefault(p => string.Equals(p.Key, "PatientId", StringComparison.OrdinalIgnoreCase)).Value?.ToString(), patientId, StringComparison.OrdinalIgnoreCase))
+            .Select(i => (JsonObject)i.DeepClone()).ToList();
     }
 
     /// <summary>What tests may read (refresh tokens are only counted).</summary>

@@ -1,12 +1,15 @@
 // Stand-in for the clinic's cloud, for local runs and tests (not the real service).
 // Serves, on 127.0.0.1 only, what 003 (the agent) calls: the Auth0 token endpoint, the image API
-// under ApiUrl, the blob store behind the upload URLs, the update feed and App Insights v2/track.
+// under ApiUrl, the blob store behind the upload URLs, the update feed and App Insights v2/track; and for
+// 001 (the app) the same token endpoint, the patient routes its ApiService calls, and the Mobile Services tables its
+// client inserts into.
 // It answers from what it was sent (see CloudStore.cs); nothing is canned.
 //
 //   dotnet run --project stubs/CloudApi -- --urls http://127.0.0.1:5080
 //       [--data DIR]            keep state in DIR (state.json, blobs/) as well as in memory
 //       [--feed DIR]            serve DIR/agent.json and the zips next to it under /update/
 //       [--refresh-token X]     seed a refresh token (repeatable), subject "auth0|local-user"
+//       [--claims K=V;K=V]      the app's claims for the seeded tokens (email, tenantid, locationid, tenantstatus)
 //       [--token-lifetime SEC]  access/id token lifetime, default 3600
 //
 // Licence: neither 001 nor 003 asks the cloud over HTTP whether a device or feature is licensed
@@ -54,7 +57,11 @@ int tokenLifetime = int.TryParse(Opt("--token-lifetime"), out var lt) && lt > 0 
 
 var store = new CloudStore(Opt("--data") is { } d ? Path.GetFullPath(d) : null);
 var tokens = new Tokens();
-foreach (var rt in OptAll("--refresh-token")) store.AddRefreshToken(rt, "auth0|local-user", null);
+// The app reads these from the access token under https://claims.example/ (AuthenticationService.ConfigureAppForUser).
+string[] appClaims = { "email", "tenantid", "locationid", "tenantstatus" };
+var seededClaims = (Opt("--claims") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).Select(kv => kv.Split('=', 2))
+    .Where(kv => kv.Length == 2 && appClaims.Contains(kv[0].Trim())).ToDictionary(kv => kv[0].Trim(), kv => kv[1].Trim());
+foreach (var rt in OptAll("--refresh-token")) store.AddRefreshToken(rt, "auth0|local-user", null, seededClaims);
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -86,11 +93,13 @@ app.MapPost("/oauth/token", async (HttpRequest req) =>
 
     long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
     string issuer = BaseUrl(req) + "/";
-    string accessToken = tokens.SignJwt("at+jwt", new JsonObject
+    var accessClaims = new JsonObject
     {
         ["iss"] = issuer, ["sub"] = spent.Grant.Sub, ["aud"] = string.IsNullOrEmpty(audience) ? issuer : audience,
         ["azp"] = clientId, ["iat"] = now, ["exp"] = now + tokenLifetime, ["scope"] = "openid profile offline_access",
-    });
+    };
+    foreach (var (name, value) in spent.Grant.Claims) accessClaims["https://claims.example/" + name] = value;
+    string accessToken = tokens.SignJwt("at+jwt", accessClaims);
     string idToken = tokens.SignJwt("JWT", new JsonObject
     {
         ["iss"] = issuer, ["sub"] = spent.Grant.Sub, ["aud"] = clientId, ["iat"] = now, ["exp"] = now + tokenLifetime,
@@ -106,7 +115,8 @@ app.MapPost("/oauth/token", async (HttpRequest req) =>
 app.MapPost("/test/refresh-tokens", async (HttpRequest req) =>
 {
     var body = await ReadJsonAsync(req) as JsonObject ?? new JsonObject();
-    string token = store.AddRefreshToken((string?)body["refresh_token"], (string?)body["sub"] ?? "auth0|local-user", (string?)body["client_id"]);
+    var claims = appClaims.Where(c => body[c] is not null).ToDictionary(c => c, c => body[c]!.ToString());
+    string token = store.AddRefreshToken((string?)body["refresh_token"], (string?)body["sub"] ?? "auth0|local-user", (string?)body["client_id"], claims);
     return Results.Json(new { refresh_token = token }, statusCode: 201);
 });
 app.MapGet("/test/state", () => Results.Json(store.Snapshot()));
@@ -171,6 +181,79 @@ api.MapPost("UnsavedImage/save", async (HttpRequest req) =>
     return store.SaveUnsaved(id) is { } saved ? Results.Json(saved) : Results.NotFound(new { error = "not an unsaved image", ImageId = id });
 });
 
+// ---- Patients (001's ApiService): search, today, list, match, create, update, delete; and the patient's images ----
+bool Has(JsonObject o, string name, string? value) =>
+    !string.IsNullOrWhiteSpace(value) && (Prop(o, name)?.ToString() ?? "").Contains(value.Trim(), StringComparison.OrdinalIgnoreCase);
+bool AtLocation(JsonObject o, string? locationId) =>
+    string.IsNullOrEmpty(locationId) || string.Equals(Prop(o, "LocationId")?.ToString(), locationId, StringComparison.OrdinalIgnoreCase);
+
+api.MapPost("Patient/search", async (HttpRequest req) =>
+{
+    if (await ReadJsonAsync(req) is not JsonObject q) return Results.BadRequest(new { error = "expected a JSON object of search fields" });
+    string? S(string k) => Prop(q, k)?.ToString();
+    string? query = S("query"), last = S("lastname"), first = S("firstname"), emr = S("emrid");
+    if (new[] { query, last, first, emr }.All(string.IsNullOrWhiteSpace))
+        return Results.BadRequest(new { error = "a search needs a name, an EMR id or a query" });
+    string? loc = S("searchAllLocations") == "True" ? null : S("locationid");
+    return Results.Json(store.Patients().Where(p => AtLocation(p, loc) && (!string.IsNullOrWhiteSpace(query)
+        ? Has(p, "LastName", query) || Has(p, "FirstName", query) || Has(p, "EmrId", query)
+        : (string.IsNullOrWhiteSpace(last) || Has(p, "LastName", last)) && (string.IsNullOrWhiteSpace(first) || Has(p, "FirstName", first))
+          && (string.IsNullOrWhiteSpace(emr) || string.Equals(Prop(p, "EmrId")?.ToString(), emr.Trim(), StringComparison.OrdinalIgnoreCase)))).ToList());
+});
+api.MapGet("Patient/today", (string? locationid) =>
+{
+    // today's patients: created today, or with an image captured today (UTC day)
+    long dayStart = new DateTimeOffset(DateTime.UtcNow.Date, TimeSpan.Zero).ToUnixTimeMilliseconds();
+    bool Today(JsonObject p) => (DateTimeOffset.TryParse(Prop(p, "CreatedAt")?.ToString(), out var c) && c.UtcDateTime.Date == DateTime.UtcNow.Date)
+        || store.ImagesOf(Prop(p, "Id")!.ToString()).Any(i => long.TryParse(Prop(i, "CaptureDate")?.ToString(), out var t) && t >= dayStart);
+    return Results.Json(store.Patients().Where(p => AtLocation(p, locationid) && Today(p)).ToList());
+});
+api.MapGet("Patient", (string? locationid, string? id) =>
+    Results.Json(store.Patients().Where(p => AtLocation(p, locationid) && (id is null || string.Equals(Prop(p, "Id")?.ToString(), id, StringComparison.OrdinalIgnoreCase))).ToList()));
+api.MapGet("Patient/match", (string? lastname, string? firstname, string? emrid, string? dateofbirth) =>
+    store.Patients().FirstOrDefault(p => !string.IsNullOrWhiteSpace(emrid)
+        ? string.Equals(Prop(p, "EmrId")?.ToString(), emrid.Trim(), StringComparison.OrdinalIgnoreCase)
+        : string.Equals(Prop(p, "LastName")?.ToString(), lastname?.Trim(), StringComparison.OrdinalIgnoreCase)
+          && string.Equals(Prop(p, "FirstName")?.ToString(), firstname?.Trim(), StringComparison.OrdinalIgnoreCase)) is { } m
+        ? Results.Json(m) : Results.Json<object?>(null));
+api.MapPost("Patient", async (HttpRequest req) =>
+{
+    if (await ReadJsonAsync(req) is not JsonObject p || ImageId(p, "Id") is not { } id) return Results.BadRequest(new { error = "expected a patient with a GUID Id" });
+    p["CreatedAt"] ??= DateTimeOffset.UtcNow.ToString("o");
+    return store.PutPatient(id, p, replace: false) ? Results.Json(p, statusCode: 201) : Results.Conflict(new { error = "patient already exists", Id = id });
+});
+api.MapPut("Patient/{id}", async (HttpRequest req, string id) =>
+    Guid.TryParse(id, out var g) && await ReadJsonAsync(req) is JsonObject p && store.PutPatient(g.ToString(), p, replace: true) ? Results.Json(p) : Results.NotFound(new { error = "unknown patient", Id = id }));
+api.MapDelete("Patient/{id}", (string id) => Guid.TryParse(id, out var g) && store.RemovePatient(g.ToString()) ? Results.NoContent() : Results.NotFound(new { error = "unknown patient", Id = id }));
+api.MapGet("Image", (string? patientid) =>
+    Guid.TryParse(patientid, out var g) ? Results.Json(store.ImagesOf(g.ToString())) : Results.BadRequest(new { error = "patientid must be a GUID" }));
+
+// Locations, modalities and devices (what the app matches an image's device against), filtered by location
+foreach (var kind in new[] { "Location", "Modality", "Device" })
+    api.MapGet(kind, (string? locationid) => Results.Json(store.EntitiesOf(kind).Where(e => kind == "Location" || AtLocation(e, locationid)).ToList()));
+app.MapPost("/test/entities/{kind}", async (HttpRequest req, string kind) =>
+{
+    if (kind is not ("Location" or "Modality" or "Device") || await ReadJsonAsync(req) is not JsonArray list)
+        return Results.BadRequest(new { error = "POST a JSON array to /test/entities/Location|Modality|Device" });
+    store.AddEntities(kind, list.OfType<JsonObject>());
+    return Results.StatusCode(201);
+});
+
+// For local runs and tests only: seed patients ({Patients:[{Id?, FirstName, LastName, EmrId, LocationId, ...}]})
+app.MapPost("/test/patients", async (HttpRequest req) =>
+{
+    var list = (await ReadJsonAsync(req) as JsonObject)?["Patients"] as JsonArray;
+    if (list is null) return Results.BadRequest(new { error = "expected {Patients:[...]}" });
+    var ids = new List<string>();
+    foreach (var p in list.OfType<JsonObject>().Select(p => (JsonObject)p.DeepClone()))
+    {
+        string id = ImageId(p, "Id") ?? Guid.NewGuid().ToString();
+        p["CreatedAt"] ??= DateTimeOffset.UtcNow.ToString("o");
+        if (store.PutPatient(id, p, replace: false)) ids.Add(id);
+    }
+    return Results.Json(new { Ids = ids }, statusCode: 201);
+});
+
 // ---- Blob store behind the upload URLs: PUT needs the signature from Image/upload; GET needs none ----
 app.MapPut("/blob/{container}/{name}", async (HttpRequest req, string container, string name) =>
 {
@@ -186,6 +269,19 @@ app.MapPut("/blob/{container}/{name}", async (HttpRequest req, string container,
 });
 app.MapGet("/blob/{container}/{name}", (string container, string name) =>
     store.GetBlob(container, name) is { } blob ? Results.File(blob.Bytes, blob.ContentType) : Results.NotFound(new { error = "BlobNotFound" }));
+
+// ---- Mobile Services tables (001's MobileServiceClient): POST /tables/{table}, X-ZUMO-AUTH = an id token issued here ----
+app.MapPost("/tables/{table}", async (HttpRequest req, string table) =>
+{
+    if (!tokens.ValidateJwt(req.Headers["X-ZUMO-AUTH"].ToString().Trim(), "JWT"))
+        return Results.Json(new { error = "The request could not be completed. (Unauthorized)" }, statusCode: 401);
+    if (!safeName.IsMatch(table) || await ReadJsonAsync(req) is not JsonObject item)
+        return Results.BadRequest(new { error = "expected a JSON object" });
+    if (Prop(item, "id")?.ToString() is not { Length: > 0 } id) item["id"] = id = Guid.NewGuid().ToString();
+    var parameters = new JsonObject(req.Query.Select(q => KeyValuePair.Create(q.Key, (JsonNode?)q.Value.ToString())));
+    return store.AddTableRow(table, id, item.DeepClone(), parameters)
+        ? Results.Json(item, statusCode: 201) : Results.Conflict(new { error = $"An item with id '{id}' already exists." });
+});
 
 // ---- Update feed: /update/agent.json and the zips beside it, from --feed DIR ----
 app.MapGet("/update/{file}", (string file) =>
@@ -227,6 +323,9 @@ app.MapPost("/v2/track", async (HttpRequest req) =>
     int status = errors.Count == 0 ? 200 : accepted.Count == 0 ? 400 : 206;
     return Results.Json(new { itemsReceived = items.Count, itemsAccepted = accepted.Count, errors }, statusCode: status);
 });
+
+// ---- TrialKit (the trial EDC) and the cloud's TrialKit journal mirror: TrialKitStandIn.cs ----
+new TrialKitStandIn().Map(app, api);
 
 await app.RunAsync();
 return 0;

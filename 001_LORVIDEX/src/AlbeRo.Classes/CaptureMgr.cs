@@ -1,6 +1,5 @@
 using LORVIDEX.Core;
 using LORVIDEX.Core.OptosLocal;
-using AlbeRo.Pages;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -23,7 +22,6 @@ namespace AlbeRo.Classes
 	public static partial class CaptureMgr
 	{
 	    private struct ExamDayRead { public DateTime? Day; public bool Cacheable; }
-	private struct InboxStampRead { public LORVIDEX.Core.Ingest.InboxSourceStamp? Stamp; public bool Gone; }
 
 		internal static async Task<bool> TryStopReceivedDicomDuplicateAsync(StorageFile sourceDicomFile, string originalFileName)
 		{

@@ -72,7 +72,7 @@ namespace AlbeRo
 
         static Guid? CloudImageIdOf(EyeSuiteImageLine photo) => photo.CloudImageId;
 
-        static bool IsUploadedPhotoLine(EyeSuitePhotoLineVm line) => line.Line.Status == EyeSuiteImageStatus.Uploaded;
+        static bool IsUploadedPhotoLine(EyeSuitePhotoLineVm line) => line.Line.Status == EyeSuiteImageStatus.Sent;
 
         static IReadOnlyCollection<string> ReadThisPcNames() => ConfigService.ThisPcNames();
 
@@ -263,7 +263,7 @@ namespace AlbeRo
             HeyexServerFinder.FindAsync(!automatic, cancel.Token);
 
         static Task<ConfigService.HeyexRootAdoption> AdoptHeyexServerCandidate(HeyexServerCandidate candidate) =>
-            ConfigService.SetHeyexRootFolderFromPathAsync(candidate.SharePath);
+            ConfigService.AdoptDiscoveredHeyexRootAsync(candidate.SharePath);
 
         private void ShowDicomSupportAt(double verticalOffset)
         {

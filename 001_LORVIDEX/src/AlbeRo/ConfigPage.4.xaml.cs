@@ -1,17 +1,9 @@
-using LORVIDEX.Core.Garvilia.Models;
-using LORVIDEX.Core.Models;
-using LORVIDEX.Core.NonPersist;
 using LORVIDEX.Core;
 using Windows.UI.Xaml.Controls;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using AlbeRo.Utils;
 using LORVIDEX.Core.Garvilia;
-using LORVIDEX.Core.Garvilia.Repos;
-using AlbeRo.MsgBoxes;
-using AlbeRo.Browse;
-using AlbeRo.Admin;
 using AlbeRo.Classes;
 using Windows.Storage;
 using LORVIDEX.Core.OptosAdvance;
@@ -41,7 +33,7 @@ namespace AlbeRo
                 return;
             }
 
-            if (mode == CellChekSendMode.SendAgain)
+            if (mode == CellChekSendMode.Again)
             {
                 this.mCellChekConfirmOpen = true;
                 try
@@ -50,7 +42,7 @@ namespace AlbeRo
                     using (App.EnterUiSection("ConfigPage.CellChek.Send"))
                     {
                         bool sendIsDefault = !line.IsReport
-                            && picture.Cloud == OptosAdvanceCloudPresence.Missing
+                            && picture.Cloud == OptosAdvanceCloudPresence.Absent
                             && picture.Status == CellChekPictureStatus.Sent;
                         dialog = new ContentDialog
                         {
@@ -99,7 +91,7 @@ namespace AlbeRo
                     "Waiting for its turn (after today's pictures)");
                 line.Refresh();
                 this.txtCellChekSendStatus.Text =
-                    (mode == CellChekSendMode.SendAgain ? "Send again" : "Send now")
+                    (mode == CellChekSendMode.Again ? "Send again" : "Send now")
                     + " asked for " + line.LogText
                     + ". It goes after today's pictures, usually within a minute.";
             }
@@ -145,7 +137,7 @@ namespace AlbeRo
 
             try
             {
-                await this.RefreshCellChekUiAsync();
+                await this.RefreshCellChekStatus();
             }
             catch (Exception ex)
             {

@@ -62,13 +62,13 @@ namespace AlbeRo
                             {
                                 var held = line.Unit.ChartHold != null;
                                 var sendByDefault = !held &&
-                                                    line.Unit.Cloud == OptosAdvanceCloudPresence.Confirmed &&
+                                                    line.Unit.Cloud == OptosAdvanceCloudPresence.Present &&
                                                     line.Unit.Status == EyeSuiteUnitStatus.Sent &&
                                                     !line.Unit.ChangedSinceSent;
                                 overrideHold = held;
                                 dialog = new ContentDialog
                                 {
-                                    Title = line.Unit.Status == EyeSuiteUnitStatus.Held ? "Send this held printout anyway?" : "Send this printout again?",
+                                    Title = line.Unit.Status == EyeSuiteUnitStatus.HeldBack ? "Send this held printout anyway?" : "Send this printout again?",
                                     Content = new TextBlock
                                     {
                                         TextWrapping = TextWrapping.Wrap,
@@ -104,7 +104,7 @@ namespace AlbeRo
                         RefuseEyeSuiteSend(line, refusal);
                         return;
                     }
-                    line.Unit.ManualSend = new EyeSuiteManualSend(EyeSuiteManualSendState.Waiting, "Waiting for its turn (after today's printouts)");
+                    line.Unit.ManualSend = new EyeSuiteManualSend(EyeSuiteManualSendState.Queued, "Waiting for its turn (after today's printouts)");
                     line.Refresh();
                     txtEyeSuiteSendStatus.Text = (mode == EyeSuiteSendMode.Again ? "Send again" : "Send now") +
                                                  " asked for " + line.LogText +
@@ -122,7 +122,7 @@ namespace AlbeRo
         {
             try
             {
-                await ShowEyeSuiteFilterAsync(EyeSuiteBrowseFilter.Held);
+                await ShowEyeSuiteFilterAsync(EyeSuiteBrowseFilter.HeldBack);
             }
             catch (Exception exception)
             {

@@ -250,7 +250,7 @@ namespace AlbeRo
                     AlbeRo.Classes.DeviceSharingService.DeleteStaleFiles();
                 }
                 ShowSharePassword();
-                await ApplyShareResultToCardsAsync(result);
+                await RefreshDevicesPanel(result);
                 if (!mSharingRunning && txtDeviceSharingStatus != null)
                 {
                     txtDeviceSharingStatus.Text = DescribeSharingRun(result);

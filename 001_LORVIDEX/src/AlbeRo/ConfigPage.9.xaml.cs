@@ -131,7 +131,7 @@ namespace AlbeRo
                 txtRemoteScuSourceAeTitle.Text = row.SourceAETitle ?? string.Empty;
             }
 
-            await LoadRemoteStudyDetailForSelectionAsync(row);
+            await LoadRemoteStudyDetailAsync(row);
         }
 
         private async void btnGetFile_Click(object sender, RoutedEventArgs e)
@@ -159,27 +159,6 @@ namespace AlbeRo
             catch (Exception)
             {
             }
-        }
-
-        private async void btnSetDefaultDevice_Click(object sender, RoutedEventArgs e)
-        {
-            Device device = (sender as Button)?.DataContext as Device;
-            string userName = App.aAuth0User?.Profile["name"]?.ToString();
-            if (!string.IsNullOrEmpty(userName) && device != null)
-            {
-                using (App.EnterUiSection("ConfigPage.Devices.SetDefault"))
-                {
-                    UserSettingsHelper.SetDefaultDevice(userName, device.Id.ToString());
-                    foreach (Device item in mDevices)
-                    {
-                        item.RaiseIdChanged();
-                    }
-
-                    ShowToast("Set " + device.Name + " as your default device.");
-                }
-            }
-
-            await Task.CompletedTask;
         }
     }
 }

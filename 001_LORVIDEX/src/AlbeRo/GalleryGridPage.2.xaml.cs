@@ -1,9 +1,7 @@
 using AlbeRo.Classes;
 using AlbeRo.Entities;
-using AlbeRo.Helpers;
 using LORVIDEX.Core.Net;
 using Microsoft.Data.Sqlite;
-using Microsoft.UI.Xaml.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,4 @@
 using FellowOakDicom;
-using LORVIDEX.Core.Data.Database;
-using LORVIDEX.Core.Models.Database;
-using AlbeRo.DAL;
 using Microsoft.Data.Sqlite;
 using System.Collections.Concurrent;
 

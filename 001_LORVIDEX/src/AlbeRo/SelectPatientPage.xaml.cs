@@ -21,7 +21,6 @@ using Windows.System;
 
 using System.Threading.Tasks;
 using Windows.Media;
-using AlbeRo.UserControls;
 using LORVIDEX.Core.Scheduling;
 
 
@@ -41,7 +40,7 @@ namespace AlbeRo
 
             try
             {
-                await StorageMgr.Instance.Load30UnsavedImgsAsync();
+                await StorageMgr.Instance.LoadUnsavedImgsAsync();
                 this.mPatients = SortPatientsByCurrentSort(BuildUnsavedPatientRows());
                 this.listViewResults.ItemsSource = this.mPatients;
                 this.searchAllLocationsMessage.Visibility = Visibility.Collapsed;
@@ -65,7 +64,7 @@ namespace AlbeRo
             btn.IsEnabled = false;
             this.btnAdd.IsEnabled = false;
 
-            if (await GetFormValuesWithValidation())
+            if (await ValidateFields())
             {
                 var p = new Patient
                 {
@@ -145,6 +144,7 @@ namespace AlbeRo
                 Patient p = new Patient();
                 p.Id = this.mPatientId;
                 await StorageMgr.Instance.CallDataStoreAsync(StorageMgr.DataStoreMethod.DeletePatientAsync, new DataStoreMethodArgs { Patient = p });
+                SuppressPatient(p.Id);
                 await this.SearchForTodaysPatients();
                 this.btnAdd.Content = "Add";
                 this.btnAdd.Width = 124;
@@ -242,7 +242,7 @@ namespace AlbeRo
             if (e.Key.ToString().ToUpper() == "END")
             {
                 StorageMgr.Instance.Patients = null;
-                await this.ShowTodaysPatients();
+                await this.SearchForTodaysPatients();
             }
         }
     }

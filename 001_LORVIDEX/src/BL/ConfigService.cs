@@ -7,8 +7,6 @@ using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.AccessCache;
 using Windows.Storage.Pickers;
-using static LORVIDEX.Core.Util;
-using static LORVIDEX.Core.Models.Globals;
 using static AlbeRo.Classes.Utils;
 
 
@@ -16,44 +14,6 @@ namespace AlbeRo.Classes
 {
     public static partial class ConfigService
     {
-
-        public static async Task<StorageFolder> SetHeyexExportFolder()
-        {
-            var folderPicker = new FolderPicker();
-            folderPicker.FileTypeFilter.Add("*");
-            var result = await folderPicker.PickSingleFolderAsync();
-            if (result != null)
-            {
-                // If the candidate is the Watch or Working folder or the HEYEX patient
-                // folder, or physically overlaps one of them, refuse it and leave the
-                // existing HEYEX export token untouched.
-                var inbox = await GetInboxRootFolder();
-                var workingFolder = App.aWorkingFolder;
-                // a HEYEX folder that cannot be opened must not break the dialog
-                StorageFolder heyexFolderCheck = null;
-                try
-                {
-                    heyexFolderCheck = await GetHeyexRootFolder();
-                }
-                catch { heyexFolderCheck = null; }
-                string ownFolderKind = null;
-                if (await FoldersOverlapPhysicalAsync(result, inbox))
-                    ownFolderKind = "Watch";
-                else if (workingFolder != null && await FoldersOverlapPhysicalAsync(result, workingFolder))
-                    ownFolderKind = "Working";
-                else if (heyexFolderCheck != null && await FoldersOverlapPhysicalAsync(result, heyexFolderCheck))
-                    ownFolderKind = "HEYEX patient";
-                if (ownFolderKind != null)
-                {
-                    await ShowOKDialogAsync("That folder is the " + ownFolderKind + " folder (or overlaps it), so DradeZa must not write exports there. Pick an empty folder of its own for the training export.", "Invalid HEYEX Export Folder");
-                    return await SetHeyexExportFolder();
-                }
-                StorageApplicationPermissions.FutureAccessList.AddOrReplace(HeyexExportToken, result, result.Path);
-            }
-            return result;
-        }
-
-
         /// <summary>
         /// HEYEX root folder picker. The chosen folder is refused when it overlaps
         /// DradeZa's own Watch, Working or Export folder, or when its layout
@@ -68,7 +28,7 @@ namespace AlbeRo.Classes
             {
                 var inbox = await GetInboxRootFolder();
                 var workingFolder = App.aWorkingFolder;
-                StorageFolder exportFolderCheck = await GetExportRootFolder(createIfMissing: false);
+                StorageFolder exportFolderCheck = await GetExportRootFolder(false);
 
                 string ownFolderKind = null;
                 if (await FoldersOverlapPhysicalAsync(result, inbox))
@@ -83,7 +43,7 @@ namespace AlbeRo.Classes
                     return await SetHeyexRootFolder();
                 }
 
-                string layoutProblem = await DescribeHeyexLayoutProblemGuardedAsync(result, null);
+                string layoutProblem = await TryVerifyHeyexLayoutAsync(result, null);
                 if (layoutProblem != null)
                 {
                     await ShowOKDialogAsync(layoutProblem, "Not the HEYEX folder");
@@ -143,7 +103,7 @@ namespace AlbeRo.Classes
                 // means the folder could not be opened
                 int win32 = LORVIDEX.Core.Heidelberg.HeyexServerDiscovery.Win32CodeOf(access.HResult);
                 var state = LORVIDEX.Core.Heidelberg.HeyexServerDiscovery.ClassifyOpenFailure(access.HResult, false);
-                if (state == LORVIDEX.Core.Heidelberg.HeyexShareState.CredentialRedirected)
+                if (state == LORVIDEX.Core.Heidelberg.HeyexShareState.NeedsAccount)
                 {
                     outcome.Denied = true;
                     outcome.Problem = trimmed + " refused this PC's sign-in (Windows error " + win32.ToString(System.Globalization.CultureInfo.InvariantCulture) + "). Press Use again and sign in with the HEYEX share account, or Choose HEYEX folder and sign in there.";
@@ -156,7 +116,7 @@ namespace AlbeRo.Classes
 
             var inbox = await GetInboxRootFolder();
             var workingFolder = App.aWorkingFolder;
-            StorageFolder exportFolderCheck = await GetExportRootFolder(createIfMissing: false);
+            StorageFolder exportFolderCheck = await GetExportRootFolder(false);
             string ownFolderKind = null;
             if (await FoldersOverlapPhysicalAsync(folder, inbox))
                 ownFolderKind = "Watch";
@@ -171,7 +131,7 @@ namespace AlbeRo.Classes
             }
 
             var verifications = new StringBuilder();
-            string layoutProblem = await DescribeHeyexLayoutProblemGuardedAsync(folder, verifications);
+            string layoutProblem = await TryVerifyHeyexLayoutAsync(folder, verifications);
             if (layoutProblem != null)
             {
                 outcome.Problem = layoutProblem;

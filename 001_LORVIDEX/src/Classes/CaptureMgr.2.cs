@@ -1,7 +1,5 @@
 using LORVIDEX.Core.Queueing;
 using LORVIDEX.Core.Trial;
-using albero;
-using AlbeRo.Server;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -232,7 +230,7 @@ namespace AlbeRo.Classes
         }
         #endregion ProcessNewPrnAsync
         #region Helper Classes
-        private sealed class SaveClaimHolder
+        private sealed partial class SaveClaimHolder
         {
             public FormDataPackageV1 LatestPreview;
             public string ClaimToken;
@@ -243,7 +241,7 @@ namespace AlbeRo.Classes
             public TrialSubjectProvenanceSnapshot TrialProvenance;
         }
 
-        private sealed class RetainedDicomStopResult
+        private sealed partial class RetainedDicomStopResult
         {
             public static RetainedDicomStopResult Completed()
             {

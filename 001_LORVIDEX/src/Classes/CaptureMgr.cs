@@ -1,9 +1,7 @@
 using BitMiracle.LibTiff.Classic;
 using CSJ2K;
 using AlbeRo.Entities;
-using AlbeRo.HelperClasses;
 using AlbeRo.Models;
-using AlbeRo.Repositories;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -34,7 +34,7 @@ namespace AlbeRo.Classes
                 return await CloudNotSureAsync(work.Key, "cellchek-cloud-check-slow", "DradeZa's already-there check of an exam report did not answer in time; nothing was sent.").ConfigureAwait(false);
             }
 
-            if (facts == null || facts.Status == OptosAdvanceCloudPresence.LookupFailed)
+            if (facts == null || facts.Status == OptosAdvanceCloudPresence.Failed)
             {
                 return await CloudNotSureAsync(work.Key, "cellchek-cloud-check-failed", "DradeZa's already-there check of an exam report could not look the patient up; nothing was sent.").ConfigureAwait(false);
             }

@@ -342,7 +342,7 @@ namespace AlbeRo.Classes
                 cancellationToken.ThrowIfCancellationRequested();
                 BasicProperties properties;
                 try { properties = await folder.GetBasicPropertiesAsync().AsTask(cancellationToken).ConfigureAwait(false); }
-                catch (Exception exception) when (!(exception is OperationCanceledException) && CirrusIoFailure.Classify(exception) == CirrusIoFailureKind.NotFound)
+                catch (Exception exception) when (!(exception is OperationCanceledException) && CirrusIoFailure.Classify(exception) == CirrusIoFailureKind.Gone)
                 {
                     sawMissing = true;
                     continue;
@@ -363,7 +363,7 @@ namespace AlbeRo.Classes
             }
             BasicProperties properties;
             try { properties = await folder.GetBasicPropertiesAsync().AsTask(cancellationToken).ConfigureAwait(false); }
-            catch (Exception exception) when (!(exception is OperationCanceledException) && CirrusIoFailure.Classify(exception) == CirrusIoFailureKind.NotFound)
+            catch (Exception exception) when (!(exception is OperationCanceledException) && CirrusIoFailure.Classify(exception) == CirrusIoFailureKind.Gone)
             {
                 InvalidateBuckets();
                 return null;
@@ -407,7 +407,7 @@ namespace AlbeRo.Classes
                     Interlocked.Increment(ref mFileStats);
                     BasicProperties properties;
                     try { properties = await file.GetBasicPropertiesAsync().AsTask(cancellationToken).ConfigureAwait(false); }
-                    catch (Exception exception) when (!(exception is OperationCanceledException) && CirrusIoFailure.Classify(exception) == CirrusIoFailureKind.NotFound) { continue; }
+                    catch (Exception exception) when (!(exception is OperationCanceledException) && CirrusIoFailure.Classify(exception) == CirrusIoFailureKind.Gone) { continue; }
                     stamps.Add(new CirrusFileStamp(file.Name, CheckedSize(properties.Size), WholeSecondUtc(properties.DateModified)));
                 }
                 // A listing shorter than the page means there is nothing after it.

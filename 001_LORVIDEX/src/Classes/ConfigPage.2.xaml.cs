@@ -66,22 +66,22 @@ namespace AlbeRo
         {
             switch (mOptosAdvanceCardView == null ? OptosAdvanceCardButton.None : mOptosAdvanceCardView.StatusButton)
             {
-                case OptosAdvanceCardButton.EditIndexServer:
+                case OptosAdvanceCardButton.OpenSqlServer:
                     OpenOptosAdvanceSetting(cmbOptosAdvanceIndexServer);
                     break;
-                case OptosAdvanceCardButton.EditIndexDatabase:
+                case OptosAdvanceCardButton.OpenDatabase:
                     OpenOptosAdvanceSetting(txtOptosAdvanceIndexDatabase);
                     break;
-                case OptosAdvanceCardButton.EditIndexAuth:
+                case OptosAdvanceCardButton.OpenSignIn:
                     OpenOptosAdvanceSetting(cmbOptosAdvanceIndexAuthMode);
                     break;
-                case OptosAdvanceCardButton.EditIndexLogin:
+                case OptosAdvanceCardButton.OpenLogin:
                     OpenOptosAdvanceSetting(txtOptosAdvanceIndexLogin);
                     break;
-                case OptosAdvanceCardButton.EditIndexPassword:
+                case OptosAdvanceCardButton.OpenPassword:
                     OpenOptosAdvanceSetting(pwdOptosAdvanceIndexPassword);
                     break;
-                case OptosAdvanceCardButton.ChooseDatabaseFile:
+                case OptosAdvanceCardButton.UseThisFolder:
                     await ChooseOptosAdvanceFolderAsync(true, "status-line");
                     break;
             }

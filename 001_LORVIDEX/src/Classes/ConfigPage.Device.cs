@@ -158,7 +158,7 @@ namespace AlbeRo
         private async void CreateDeviceFoldersButton_Click(object sender, RoutedEventArgs e)
         {
             await InUiSection("ConfigPage.Folders.CreateDeviceFolders", () => ConfigService.SetInboxSubFolders());
-            LoadInboxSubFolders();
+            await LoadImportFoldersAsync();
             await RefreshDeviceSharingAsync();
         }
 

@@ -1,6 +1,4 @@
 using LORVIDEX;
-using LORVIDEX.Entities;
-using LORVIDEX.Providers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,11 +15,8 @@ using Windows.UI.Xaml.Navigation;
 using System.Linq;
 using AlbeRo.Classes;
 using AlbeRo.Entities;
-using AlbeRo.Interfaces;
 using System.Globalization;
 using System.Threading.Tasks;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
 using LORVIDEX.Core;
 
 namespace AlbeRo
@@ -90,7 +85,7 @@ namespace AlbeRo
             try
             {
                 var detail = await InUiSection("ConfigPage.RemoteScu.Detail",
-                    () => ConfigService.LoadRemoteStudyDetailAsync(selectedResult));
+                    () => QueryRemoteStudyDetails(selectedResult));
                 if (loadVersion != mRemoteStudyDetailLoadVersion)
                     return;
 

@@ -4,7 +4,6 @@ using LORVIDEX.Core.Connections;
 using System.Threading.Tasks;
 using LORVIDEX.Core;
 using AlbeRo.Classes;
-using AlbeRo.Configuration;
 using AlbeRo.Controls;
 using AlbeRo.Models;
 using AlbeRo.Services;
@@ -48,7 +47,7 @@ namespace AlbeRo.ViewModels
                 mPairingPickupWatchActive = false;
             }
         }
-        private async Task WriteWorklistSetupReadinessSummaryAsync()
+        internal async Task WriteWorklistSetupReadinessSummaryAsync()
         {
             if (!CanWriteWorklistSetupSummary)
             {

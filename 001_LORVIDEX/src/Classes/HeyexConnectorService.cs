@@ -21,7 +21,7 @@ namespace AlbeRo.Classes
                 HeyexBackfillMode mode = ParseBackfillMode(App.aHeyexBackfillMode);
                 if (CaptureMgr.HistoryLanesPaused)
                 {
-                    mode = HeyexBackfillMode.Off;
+                    mode = HeyexBackfillMode.NewOnly;
                 }
                 lock (mStateLock)
                 {
@@ -46,7 +46,7 @@ namespace AlbeRo.Classes
                     string sid = transition.Sid.ToString(CultureInfo.InvariantCulture);
                     string lane = entry != null && HeyexCursorPolicy.IsBaseline(entry, baseline) ? "history" : "live";
                     bool emit = mOwedEventLimiter.TryTake(DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-                    if (transition.Change == HeyexOwedChange.Owed)
+                    if (transition.Change == HeyexOwedChange.BecameOwed)
                     {
                         if (emit)
                         {
@@ -62,7 +62,7 @@ namespace AlbeRo.Classes
                         if (emit)
                         {
                             ConnectorOwedTelemetry.Saved("heyex", lane, sid, transition.Reason, transition.OwedSinceUtcTicks, transition.Attempts,
-                                transition.Change == HeyexOwedChange.Retried ? "retry" : "already-in", owedNow);
+                                transition.Change == HeyexOwedChange.Saved ? "retry" : "already-in", owedNow);
                         }
                         Interlocked.Increment(ref mOwedClearedSinceLine);
                     }

@@ -24,7 +24,7 @@ namespace AlbeRo.Classes
 
             try
             {
-                await EnsureWalkAsync(reader, oct, window, nowLocalTicks, BackfillNewestFirst);
+                await AdvanceLaneWalkAsync(oct, BackfillNewestFirst, reader, window, nowLocalTicks);
             }
             catch (Exception ex)
             {
@@ -149,7 +149,7 @@ namespace AlbeRo.Classes
                         StopCore(AnyLaneEnabled ? "stopped" : "disabled");
                         return;
                     }
-                    await PollOnceAsync(runGeneration, sample);
+                    await PollAsync(runGeneration, sample);
                 }
                 catch (Exception ex)
                 {

@@ -42,7 +42,7 @@ namespace AlbeRo.Classes
                 return summary;
             }
 
-            if (!await TryEnterPollGateAsync(ImportGateTimeout))
+            if (!await TryEnterPollAsync(ImportGateTimeout))
             {
                 summary.FailureSentence = "The IMAGEnet watcher is busy converting a scan. Try again in a moment.";
                 return summary;
@@ -157,7 +157,7 @@ namespace AlbeRo.Classes
             string likePattern = ImageNet5Search.ToLikePattern(term);
             DateTime? sinceLocal = ImageNet5ImageWindow.SinceLocal(windowKey, DateTime.Now);
 
-            if (!await TryEnterPollGateAsync(BrowseGateTimeout))
+            if (!await TryEnterPollAsync(BrowseGateTimeout))
             {
                 page.FailureSentence = "The IMAGEnet watcher is busy converting a scan. Try again in a moment.";
                 return page;

@@ -608,7 +608,7 @@ namespace AlbeRo.Classes
         private void BackOffIfOld(string key, DateTimeOffset lastWrite, long nowUtcTicks)
         {
             if (DateTimeOffset.UtcNow - lastWrite > UnsettledExamAge)
-                Hold(key, KeratographExamNoteKind.Unsettled, nowUtcTicks + UnsettledExamRetry.Ticks);
+                Hold(key, KeratographExamNoteKind.NeverSettled, nowUtcTicks + UnsettledExamRetry.Ticks);
         }
 
         private static string LogTextOf(KeratographTransferItem item)

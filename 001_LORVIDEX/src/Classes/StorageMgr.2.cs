@@ -218,7 +218,7 @@ namespace AlbeRo.Classes
             {
                 using (IDisposable _lease = await AcquireLocalQueueMutationLeaseAsync())
                 {
-                    return await StampUnsavedReasonUnderLeaseAsync(imageId, tileReason);
+                    return await TryStampUnsavedReasonAsync(imageId, tileReason);
                 }
             }
             catch (Exception) { return false; }

@@ -1,6 +1,5 @@
 using Windows.Storage;
 using AlbeRo.Entities;
-using AlbeRo.States;
 using System;
 using Windows.Storage.Search;
 using System.Collections.Generic;
@@ -15,10 +14,7 @@ using System.Threading.Tasks;
 using System.Security.Cryptography;
 using CSJ2K;
 using LORVIDEX.Core.Dicom;
-using LORVIDEX.Core.Integrations;
-using LORVIDEX.Core.Platform;
 using LORVIDEX.Core.Queueing;
-using LORVIDEX.Core.ViewModels;
 using Microsoft.Data.Sqlite;
 
 namespace AlbeRo.Classes

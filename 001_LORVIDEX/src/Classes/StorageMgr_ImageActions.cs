@@ -49,10 +49,10 @@ namespace AlbeRo.Classes
             if (device == null)
             {
                 var missAction = DeviceListLoadGate.DecideMiss(allowCloudCreate, deviceListGate.IsLoadedFor(App.aLocationId));
-                if (missAction == DeviceMissAction.Skip)
+                if (missAction == DeviceMissAction.ReturnWithoutDevice)
                     return;
 
-                if (missAction == DeviceMissAction.HoldLocationListNotLoaded)
+                if (missAction == DeviceMissAction.HoldForRetry)
                 {
                     int missedLookups = 0;
                     if (deviceListGate.TryClaimHoldReport(ref missedLookups))

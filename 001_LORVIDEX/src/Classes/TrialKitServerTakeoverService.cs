@@ -23,7 +23,7 @@ namespace AlbeRo.Classes
         {
             string nodeId = PresenceBeaconService.GetOrCreateNodeId();
 
-            string json = await ApiService.Instance.GetTrialKitActivityJsonAsync(
+            string json = await ApiService.Instance.GetTrialKitActivityJson(
                 "nodeid=" + Uri.EscapeDataString(nodeId) + "&takenover=true&pagesize=" +
                 PageSize.ToString());
             if (json == null)

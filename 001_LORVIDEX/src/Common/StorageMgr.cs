@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Auth0.OidcClient;
-using LORVIDEX.Core.Classes;
 using LORVIDEX.Core.Ingest;
 using AlbeRo.Entities;
 using AlbeRo.Services;
@@ -75,42 +74,6 @@ namespace AlbeRo.Classes
             }
 
             return null;
-        }
-
-        public async Task<Patient> MatchExistingPatient(string lastname, string firstname, string emrid, long dob)
-        {
-            var matchingPatients = SnapshotPatientRoster()
-                .Where(p => p.Lastname.ToUpper() == lastname.ToUpper() && p.Firstname.ToUpper() == firstname.ToUpper())
-                .ToList();
-
-            Patient existingPatient = null;
-            var matchingPatients2 = matchingPatients.Where(p => p.EMRId == emrid || (dob >= DateTimeUtils.ResolveMillisToDay(p.DOB) && dob <= (DateTimeUtils.ResolveMillisToDay(p.DOB) + 86400000L))).ToList();
-            if (matchingPatients2.Count > 1)
-            {
-                foreach (var patient in matchingPatients2)
-                {
-                    if (patient.EMRId == emrid && patient.DOB == dob)
-                    {
-                        existingPatient = patient;
-                        break;
-                    }
-                    else if (patient.DOB == dob || patient.EMRId == emrid)
-                    {
-                        existingPatient = patient;
-                    }
-                }
-            }
-            else
-            {
-                existingPatient = matchingPatients2.SingleOrDefault();
-            }
-
-            if (existingPatient != null)
-            {
-                return existingPatient;
-            }
-
-            return await MatchExistingDbPatient(lastname, firstname, emrid, dob);
         }
 
         public async Task ApplyDevice(string importFolderPath, string scanModality, string modalityTypeName, Img img)

@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Threading;
 using Windows.Storage;
-using AlbeRo.Storage;
 using LORVIDEX.Core.Connectors;
 using LORVIDEX.Core.EyeSuite.Connector;
 using LORVIDEX.Core.EyeSuite;

@@ -7,7 +7,7 @@ using AlbeRo.Classes;
 
 namespace AlbeRo
 {
-    public sealed partial class App : Application, Windows.UI.Xaml.Markup.IXamlMetadataProvider
+    public sealed partial class App : Application
     {
         private async Task LaunchCoreAsync(string activationSource, ApplicationExecutionState previousExecutionState, string arguments)
         {
@@ -166,6 +166,8 @@ namespace AlbeRo
 
                     // let's get root uwp app folder
                     aAppFolder = Windows.ApplicationModel.Package.Current.InstalledLocation;
+                    LocalSidecarSweepService.NudgeIfDue();
+                    ConnectorStagingStartupSweep.StartOnce();
 
                     await StartupTaskService.DiagnoseAsync(activationSource);
 

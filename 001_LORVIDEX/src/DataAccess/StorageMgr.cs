@@ -109,7 +109,7 @@ namespace AlbeRo.Classes
                     await uploadingFile.MoveAsync(aUnsavedFolder,
                                                   uploadingFile.Name,
                                                   NameCollisionOption.FailIfExists);
-                    await StampUnsavedReasonUnderLeaseAsync(imageId, tileReason);
+                    await TryStampUnsavedReasonAsync(imageId, tileReason);
                     return true;
                 }
                 finally

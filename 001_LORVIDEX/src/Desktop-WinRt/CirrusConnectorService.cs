@@ -31,7 +31,7 @@ namespace AlbeRo.Classes
                 {
                     if (!followUp)
                     {
-                        run.Status = CirrusHandoffStatus.Completed;
+                        run.Status = CirrusHandoffStatus.Handed;
                         run.Reason = run.PachyOff || run.DiscOff
                             ? "analysis follow-up: report page switched off on the CIRRUS card"
                             : "analysis follow-up: sidecar deferred (no cube in the work item)";
@@ -70,11 +70,11 @@ namespace AlbeRo.Classes
                     App.WorkSection = "cirrus:copy " + need.Key;
                     CopyResult copied = await CopyOneAsync(need, localPath, ct).ConfigureAwait(false);
                     TouchActivity();
-                    if (copied.Outcome != CopyOutcome.Copied)
+                    if (copied.Outcome != CopyOutcome.Ok)
                     {
                         run.Status = copied.Outcome == CopyOutcome.Gone
                             ? CirrusHandoffStatus.Gone
-                            : (copied.Outcome == CopyOutcome.Failed ? CirrusHandoffStatus.Failed : CirrusHandoffStatus.Pending);
+                            : (copied.Outcome == CopyOutcome.Failed ? CirrusHandoffStatus.Failed : CirrusHandoffStatus.NotStarted);
                         run.Reason = "copy " + copied.Outcome.ToString() + " " + need.Key
                             + (copied.Problem == null ? string.Empty : " " + copied.Problem);
                         return;
@@ -103,7 +103,7 @@ namespace AlbeRo.Classes
 
                 // ---- convert: one output folder per acquisition -------------------------
                 run.Phase = "convert";
-                EnsembleConversionOptions options = CreateExportOptions();
+                CirrusExportOptions options = CreateExportOptions();
                 options.FrameWritten = frame => App.RecordOutputFile();
 
                 var written = new List<WrittenOutput>();
@@ -201,7 +201,7 @@ namespace AlbeRo.Classes
                 {
                     if (followUp)
                     {
-                        run.Status = CirrusHandoffStatus.Completed;
+                        run.Status = CirrusHandoffStatus.Handed;
                         if (run.PachyFailedKeys.Count > 0 || run.DiscFailedKeys.Count > 0)
                         {
                             run.Reason = run.PachyFailedKeys.Count > 0
@@ -223,7 +223,7 @@ namespace AlbeRo.Classes
 
                 if (!IsRunActive(generation) || !App.aAutoSave || !StorageMgr.CheckIfAuthenticated())
                 {
-                    run.Status = CirrusHandoffStatus.Pending;
+                    run.Status = CirrusHandoffStatus.NotStarted;
                     run.Reason = "stopped before staging";
                     return;
                 }
@@ -278,12 +278,12 @@ namespace AlbeRo.Classes
                 run.Phase = "sidecars";
                 run.Sidecars = await KeepSidecarsAsync(sidecarPaths, run.Flags);
 
-                run.Status = CirrusHandoffStatus.Completed;
+                run.Status = CirrusHandoffStatus.Handed;
                 run.Reason = run.NotConverted.Count == 0 ? null : Summarize(notConverted);
             }
             catch (OperationCanceledException)
             {
-                run.Status = CirrusHandoffStatus.Pending;
+                run.Status = CirrusHandoffStatus.NotStarted;
                 run.Reason = "interrupted in " + run.Phase + " (connector stopped)";
                 run.NotConverted.Clear();
             }
@@ -297,7 +297,7 @@ namespace AlbeRo.Classes
             {
                 try
                 {
-                    if (run.Status == CirrusHandoffStatus.Completed && run.NotConverted.Count > 0)
+                    if (run.Status == CirrusHandoffStatus.Handed && run.NotConverted.Count > 0)
                         engine.ReportHandoff(item.Key, run.NotConverted, run.Reason, run.UploadedBytes);
                     else
                         engine.ReportHandoff(item.Key, run.Status, run.Reason, run.UploadedBytes);

@@ -223,11 +223,11 @@ namespace AlbeRo
                 device.ShareState = shareLine.State;
                 if (addressGone != null)
                 {
-                    if (shareLine.State == DeviceShareState.Running || shareLine.State == DeviceShareState.Broken)
+                    if (shareLine.State == DeviceShareState.Shared || shareLine.State == DeviceShareState.SharedUntested)
                     {
                         device.ShareStatusText = shareLine.Text
                             + " · this PC's address " + addressGone + " has changed: device computers set up by it cannot save until set up again";
-                        device.ShareState = DeviceShareState.Fault;
+                        device.ShareState = DeviceShareState.Problem;
                     }
                 }
                 DeviceSetupTarget setupTarget = DeviceSharing.DeviceSetupTargetFor(result, inboxRootPath, folderName, computerName, myAddresses);
@@ -238,7 +238,7 @@ namespace AlbeRo
                 if (stale != null)
                 {
                     device.ShareStatusText += " · " + stale;
-                    device.ShareState = DeviceShareState.Fault;
+                    device.ShareState = DeviceShareState.Problem;
                     // Once per device per handout.
                     if (mReportedStaleSetups.Add(device.Id + "|" + handedOut))
                     {

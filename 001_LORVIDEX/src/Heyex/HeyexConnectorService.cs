@@ -193,6 +193,15 @@ namespace AlbeRo.Classes
             internal long SlowestStatMs = -1;
             internal long TotalMs = -1;
             internal string StatSource = "listing";
+            // The direct (native) listing route: whether it was eligible, why it stopped, its time,
+            // Win32 error and child count, and when (ms into the pass) the attempt ended.
+            internal string DirectListEligible;
+            internal string DirectListStopped;
+            internal long DirectListMs = -1;
+            internal int DirectListWin32;
+            internal int DirectListCount = -1;
+            internal long StopMs = -1;
+            internal int ConfirmedRestingCount;
         }
 
         private sealed class PoolChild

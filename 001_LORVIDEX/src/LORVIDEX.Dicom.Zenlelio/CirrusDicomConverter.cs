@@ -76,7 +76,7 @@ public static class CirrusDicomConverter
                 continue;
             }
             e.Planned = true;
-            e.IsOpt = o.Kind == CirrusSopKind.Oct;
+            e.IsOpt = o.Kind == CirrusSopKind.OctFrames;
             if (e.IsOpt)
             {
                 e.SeriesUid = CirrusDicomUids.OptSeriesInstanceUid(o.SeriesInstanceUid, o.SopInstanceUid, patientKey);
@@ -91,7 +91,7 @@ public static class CirrusDicomConverter
             }
         }
 
-        Entry? fundus = FindPlanned(entries, CirrusRole.Lso) ?? FindPlanned(entries, CirrusRole.FundusImage);
+        Entry? fundus = FindPlanned(entries, CirrusRole.LsoFundus) ?? FindPlanned(entries, CirrusRole.FundusImage);
         CirrusPreparedPhoto? fundusPixels = null;
         if (fundus is not null)
         {
@@ -111,8 +111,8 @@ public static class CirrusDicomConverter
         // ---- 4. OPTs -------------------------------------------------------
         // The structural cube is the primary cube, unless the scan codes show an
         // angio pair whose adjacent cube carries the structure.
-        Entry? primaryCube = FindPlanned(entries, CirrusRole.CubeScan);
-        Entry? adjacentCube = FindPlanned(entries, CirrusRole.AngioAdjacentCube);
+        Entry? primaryCube = FindPlanned(entries, CirrusRole.Cube);
+        Entry? adjacentCube = FindPlanned(entries, CirrusRole.AngioCube);
         Entry? structural = primaryCube;
         if (primaryCube is not null && adjacentCube is not null &&
             primaryCube.Facts!.ScanCode == "15" && adjacentCube.Facts!.ScanCode == "6")
@@ -135,7 +135,7 @@ public static class CirrusDicomConverter
             cancellationToken.ThrowIfCancellationRequested();
             CirrusObject o = e.Facts!.Object;
             CirrusScanPattern pattern = CirrusFrameLocationLinker.PatternOf(e.Facts.Role, o, structuralObject);
-            bool reverseOrder = e.Facts.Role == CirrusRole.CubeScan || e.Facts.Role == CirrusRole.AngioAdjacentCube;
+            bool reverseOrder = e.Facts.Role == CirrusRole.Cube || e.Facts.Role == CirrusRole.AngioCube;
             var placement = CirrusScanPlacement.FromFacts(e.Facts, e.Facts.Tracking ?? tracking, reverseOrder);
             if (placement.HeightFromWidth && !result.Flags.Contains("cube:slice-spacing-missing:square-cube-rule"))
                 result.Flags.Add("cube:slice-spacing-missing:square-cube-rule");
@@ -295,7 +295,7 @@ public static class CirrusDicomConverter
         {
             case CirrusRole.Unknown:
                 return CirrusConvertReason.UnknownRole;
-            case CirrusRole.RawLines:
+            case CirrusRole.RawLinePair:
                 if (!options.IncludeRawLinePairs) return CirrusConvertReason.RawLinePairsDisabled;
                 break;
             case CirrusRole.MlinSm:
@@ -338,8 +338,8 @@ public static class CirrusDicomConverter
         foreach (Entry? candidate in candidates)
         {
             if (candidate is null || !candidate.Planned || !candidate.IsOpt) continue;
-            if (candidate.Facts!.Role != CirrusRole.CubeScan &&
-                candidate.Facts!.Role != CirrusRole.AngioAdjacentCube) continue;
+            if (candidate.Facts!.Role != CirrusRole.Cube &&
+                candidate.Facts!.Role != CirrusRole.AngioCube) continue;
             CirrusObject co = candidate.Facts!.Object;
             // One en-face row per cube frame, one en-face column per cube row.
             if (co.Frames != eo.Rows || co.Rows != eo.Columns) continue;
@@ -549,12 +549,12 @@ public static class CirrusDicomConverter
         string protocol = CirrusDicomCommon.Protocol(o, "CIRRUS OCT");
         switch (role)
         {
-            case CirrusRole.CubeScan: return protocol;
-            case CirrusRole.AngioAdjacentCube: return protocol + " (angio second cube)";
-            case CirrusRole.HdCube: return protocol + " (HD lines)";
-            case CirrusRole.RawLines: return protocol + " (raw lines)";
+            case CirrusRole.Cube: return protocol;
+            case CirrusRole.AngioCube: return protocol + " (angio second cube)";
+            case CirrusRole.HdLinePair: return protocol + " (HD lines)";
+            case CirrusRole.RawLinePair: return protocol + " (raw lines)";
             case CirrusRole.FovealCenter: return protocol;
-            case CirrusRole.Lso: return protocol + " (LSO fundus)";
+            case CirrusRole.LsoFundus: return protocol + " (LSO fundus)";
             case CirrusRole.FundusImage: return protocol + " (fundus image)";
             case CirrusRole.EnFace: return protocol + " (en face)";
             default: return protocol;

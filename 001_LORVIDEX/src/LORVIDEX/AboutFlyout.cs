@@ -125,7 +125,7 @@ namespace AlbeRo
                             ["appVersion"] = App.version
                         });
                         break;
-                    case AppInstallerFeedAvailability.Error:
+                    case AppInstallerFeedAvailability.Malformed:
                         var detail = check.Detail ?? "unknown error";
                         txtUpdateStatus.Text = $"Update check failed: {detail}";
                         App.LogTelemetry("UpdateCheck", null, new System.Collections.Generic.Dictionary<string, string>

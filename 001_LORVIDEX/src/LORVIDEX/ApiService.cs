@@ -20,7 +20,7 @@ namespace AlbeRo.Classes
     {
         public async Task AutoSaveUnassignedImgAsync(AlbeRo.Entities.Img img)
         {
-            var imgStr = JsonConvert.SerializeObject(new q<string>(img.Id.ToString()));
+            var imgStr = JsonConvert.SerializeObject(new { ImageId = img.Id.ToString() });
             var content = new StringContent(imgStr, Encoding.UTF8, "application/json");
             var response = await ApiService.ApiClient.PostAsync("UnsavedImage/save", content);
             await ValidateResponse(response, "autosave unassigned image", imgStr, nameof(AutoSaveUnassignedImgAsync));
@@ -190,7 +190,7 @@ namespace AlbeRo.Classes
 
         public async Task CreateThumbnailsAsync(AlbeRo.Entities.Img img)
         {
-            var thumbnailRequest = JsonConvert.SerializeObject(new z<Guid, List<Guid>>(img.PatientId, new List<Guid> { img.Id }));
+            var thumbnailRequest = JsonConvert.SerializeObject(new { PatientId = img.PatientId, ImageIds = new List<Guid> { img.Id } });
             var content = new StringContent(thumbnailRequest, Encoding.UTF8, "application/json");
             var response = await ApiService.ApiClient.PutAsync("Image/thumbnails", content);
             await ValidateResponse(response, "create thumbnails", null, null);

@@ -134,7 +134,7 @@ namespace AlbeRo
                 // Shutdown logging diagnostics must not prevent deferral.Complete().
             }
 
-            suspendTimeline.Finish();
+            suspendTimeline.Finish(null);
 
             deferral.Complete();
             if (suspendException != null)
@@ -179,7 +179,7 @@ namespace AlbeRo
 
             try
             {
-                _ = await ConfigService.LoadDicomSettings();
+                await ConfigService.LoadDicomSettings();
             }
             catch (Exception ex)
             {

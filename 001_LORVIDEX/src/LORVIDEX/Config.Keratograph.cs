@@ -1,4 +1,3 @@
-using LORVIDEX.Core.Models;
 using AlbeRo.Classes;
 using System;
 using System.IO.Compression;

@@ -1,6 +1,4 @@
-using LORVIDEX.Core.Models;
 using AlbeRo.Classes;
-using Microsoft.Toolkit.Uwp.Helpers;
 using System;
 using System.IO.Compression;
 using System.Threading.Tasks;
@@ -43,7 +41,7 @@ namespace AlbeRo
 
         private async Task StopOctCellServicesIfNeededAsync(string source)
         {
-            if (!OctronConnectorService.IsRunningIfCreated && !CellChekConnectorService.IsRunningIfCreated)
+            if (!ImageNet5ConnectorService.IsRunningIfCreated && !CellChekConnectorService.IsRunningIfCreated)
                 return;
 
             if (App.aOctronConnectorEnabled && App.aCellChekConnectorEnabled && StorageMgr.CheckIfAuthenticated())
@@ -51,7 +49,7 @@ namespace AlbeRo
 
             await InUiSection("ConfigPage.OctCell.Stop", async () =>
             {
-                await OctronConnectorService.StopAsync(source);
+                await ImageNet5ConnectorService.Instance.StopAsync(source);
                 await CellChekConnectorService.StopAsync(source);
             });
             await Task.Yield();

@@ -1,7 +1,4 @@
-using LORVIDEX.Core.PacsConnector.Classes;
-using LORVIDEX.Core.PacsConnector.IA;
 using AlbeRo.Classes;
-using AlbeRo.Views;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -25,43 +22,6 @@ namespace AlbeRo
 {
     public sealed partial class ConfigPage : Page
     {
-        private async void OptosLocalConnectorToggle_Toggled(object sender, RoutedEventArgs e)
-        {
-            if (mOptosLocalSettingsHydrating)
-            {
-                return;
-            }
-            App.aOptosLocalConnectorEnabled = toggleOptosLocalConnector.IsOn;
-            mAppSettings.Values["optoslocalconnectorenabled"] = App.aOptosLocalConnectorEnabled ? "true" : "false";
-
-            if (!App.aOptosLocalConnectorEnabled)
-            {
-                await InUiSection("ConfigPage.OptosLocal.Stop", () =>
-                    Classes.ClientRuntimeCoordinator.StopOptosLocalConnectorAsync("ConfigPage.OptosLocalToggle"));
-                await RefreshOptosLocalUiAsync();
-                return;
-            }
-
-            StorageFolder optosLocalRootFolder = null;
-            bool optosLocalRootFolderInaccessible = false;
-            try
-            {
-                optosLocalRootFolder = await Task.Run(() => ConfigService.GetOptosLocalStoreFolder());
-            }
-            catch
-            {
-                optosLocalRootFolderInaccessible = true;
-            }
-            // No stored folder: let the user pick one before starting the connector.
-            if (optosLocalRootFolder == null && !optosLocalRootFolderInaccessible)
-            {
-                await ChooseOptosLocalFolderAsync();
-                return;
-            }
-            await EnsureOptosLocalConnectorStartedAsync("ConfigPage.OptosLocalToggle");
-            await RefreshOptosLocalUiAsync();
-        }
-
         // Hydrate the Optos Local store panel from the persisted settings and refresh it.
         private async void HydrateOptosLocalConnectorAsync()
         {
@@ -131,7 +91,7 @@ namespace AlbeRo
         {
             OptosVisitSource chosen = (sender as Button) == btnOptosVisitSourceVantage
                 ? OptosVisitSource.Vantage
-                : OptosVisitSource.Advanced;
+                : OptosVisitSource.OptosAdvance;
             mOptosVisitSourceChosen = true;
             // User clicked the already-active source - keep it, skip the reload + list refresh.
             if (chosen == mOptosVisitSource)
@@ -144,7 +104,7 @@ namespace AlbeRo
             {
                 v.IsSelected = false;
             }
-            await RunOptosAdvanceListAsync();
+            await RunOptosAdvanceListAsync(mOptosAdvancePageIndex);
         }
 
         private async void BtnKeratographPickExportFolder_Click(object sender, RoutedEventArgs e)

@@ -33,7 +33,7 @@ namespace AlbeRo
             txtDicomWebOperationStatus.Text = "Reloading DICOMweb endpoint registry...";
             try
             {
-                var reloaded = await LoadDicomWebProofPanelAsync(true);
+                var reloaded = await LoadDicomWebEndpointsAsync(true);
                 txtDicomWebOperationStatus.Text = reloaded
                     ? "Reloaded DICOMweb endpoint registry."
                     : "DICOMweb endpoint reload failed while reading the package-local registry.";
@@ -42,50 +42,6 @@ namespace AlbeRo
             {
                 txtDicomWebOperationStatus.Text = "DICOMweb endpoint reload failed: " + ex.Message;
                 await Utils.ShowSimpleDialogAsync(ex.Message, "DICOMweb Endpoint Reload Failed");
-            }
-            finally
-            {
-                SetRemoteQueryRetrieveButtonsEnabled(true);
-            }
-        }
-
-        private async void btnDicomWebRetrieve_Click(object sender, RoutedEventArgs e)
-        {
-            SetRemoteQueryRetrieveButtonsEnabled(false);
-            txtDicomWebOperationStatus.Text = "Running DICOMweb WADO-RS retrieve...";
-            try
-            {
-                if (!TryBuildDicomWebRetrieveCriteria(out var criteria, out var error))
-                {
-                    txtDicomWebOperationStatus.Text = "DICOMweb WADO-RS not run: " + error;
-                    await Utils.ShowSimpleDialogAsync(error, "DICOMweb WADO-RS");
-                    return;
-                }
-
-                var response = await InUiSection<DicomWebRetrieveInstanceResponse>(
-                    "ConfigPage.DicomWeb.Retrieve",
-                    () => ApiService.Instance.RetrieveDicomWebInstanceAsync(criteria));
-
-                txtDicomWebOperationStatus.Text = DescribeDicomWebRetrieveResponse(response);
-                mLastDicomWebAuditPath = response?.AuditCapture?.ArtifactFolderPath
-                    ?? response?.AuditFolderPath
-                    ?? mLastDicomWebAuditPath;
-                UpdateDicomWebEndpointValidationStatus(
-                    criteria.EndpointId,
-                    (response?.Succeeded ?? false) ? "succeeded" : "failed",
-                    BuildDicomWebRetrieveValidationDetail(response),
-                    response?.AuditCapture?.ArtifactFolderPath ?? response?.AuditFolderPath);
-
-                await LoadDicomWebProofPanelAsync(true);
-                if (response?.Succeeded ?? false)
-                {
-                    ShowToast("DICOMweb WADO-RS retained locally");
-                }
-            }
-            catch (Exception ex)
-            {
-                txtDicomWebOperationStatus.Text = "DICOMweb WADO-RS failed: " + ex.Message;
-                await Utils.ShowSimpleDialogAsync(ex.Message, "DICOMweb WADO-RS Failed");
             }
             finally
             {
@@ -121,7 +77,7 @@ namespace AlbeRo
                     BuildDicomWebStudySearchValidationDetail(response),
                     response?.AuditCapture?.ArtifactFolderPath ?? response?.AuditFolderPath);
 
-                await LoadDicomWebProofPanelAsync(true);
+                await LoadDicomWebEndpointsAsync(true);
                 if (response?.Succeeded ?? false)
                 {
                     ShowToast(string.Format("DICOMweb QIDO-RS returned {0} study result(s)", response.ResultCount));

@@ -23,83 +23,6 @@ namespace AlbeRo
 
         private bool mOptosAdvanceFolderPickerActive;
 
-        private async Task ChooseOptosAdvanceFolderAsync(bool useNamedFolder, string from)
-        {
-            if (mOptosAdvanceFolderPickerActive)
-                return;
-
-            mOptosAdvanceFolderPickerActive = true;
-            btnChooseOptosAdvanceFolder.IsEnabled = false;
-
-            bool lPickFailed = false;
-            bool lStartConnector = false;
-
-            try
-            {
-                OptosAdvanceCardView lCardView = await NameOptosAdvanceFolderBeforePickAsync();
-
-                StorageFolder lFolder;
-                if (useNamedFolder)
-                    lFolder = await UseOptosAdvanceNamedFolderAsync(lCardView, from);
-                else
-                    lFolder = null;
-
-                if (lFolder == null)
-                {
-                    PutOptosAdvanceFolderOnClipboard(lCardView);
-                    lFolder = await InUiSection(
-                        "ConfigPage.OptosAdvance.PickFolder",
-                        () => ConfigService.SetOptosAdvanceStoreFolder());
-                }
-
-                if (lFolder != null)
-                {
-                    txtOptosAdvancePreview.Visibility = Visibility.Collapsed;
-                    ShowOptosBusy(panelOptosAdvanceBusy, progressOptosAdvanceBusy, txtOptosAdvanceBusy, true,
-                        "Linking the OptosAdvance folder…");
-                }
-
-                if (lFolder != null && OptosAdvanceCard.PickTurnsSwitchOn(lCardView, lFolder.Path, App.aOptosAdvanceConnectorEnabled))
-                    toggleOptosAdvanceConnector.IsOn = true;
-                else if (lFolder != null && App.aOptosAdvanceConnectorEnabled)
-                    lStartConnector = true;
-
-                lCardView = null;
-            }
-            catch (Exception exs)
-            {
-                lPickFailed = true;
-                ShowOptosBusy(panelOptosAdvanceBusy, progressOptosAdvanceBusy, txtOptosAdvanceBusy, false, null);
-                txtOptosAdvanceHealth.Text = IsAccessDenied(exs)
-                    ? "No permission to read the OptosAdvance folder. Choose OptosAdvance folder again."
-                    : "OptosAdvance folder not found. Choose OptosAdvance folder again.";
-            }
-            finally
-            {
-                btnChooseOptosAdvanceFolder.IsEnabled = true;
-                mOptosAdvanceFolderPickerActive = false;
-            }
-
-            if (!lPickFailed)
-            {
-                await RefreshOptosAdvanceUiAsync();
-                RefreshOptosPreviewsAsync();
-            }
-
-            if (lStartConnector)
-            {
-                try
-                {
-                    await EnsureOptosAdvanceConnectorStartedAsync("ConfigPage.OptosAdvanceFolderPicker");
-                    await RefreshOptosAdvanceUiAsync();
-                }
-                catch (Exception exStart)
-                {
-                    App.LogTelemetry("OptosAdvance start after a folder pick failed", exStart);
-                }
-            }
-        }
-
         private async void btnChooseOptosAdvanceFolder_Tapped(object sender, TappedRoutedEventArgs e)
         {
             bool firstPickFlow = mOptosAdvanceCardView != null && mOptosAdvanceCardView.IsFirstPick;
@@ -131,49 +54,6 @@ namespace AlbeRo
             }
 
             await RefreshHeyexUiAsync();
-        }
-
-        private async Task ChooseHeyexRootAsync(bool waitForTest)
-        {
-            if (mHeyexPickerActive || mHeyexUseInFlight)
-                return;
-
-            mHeyexPickerActive = true;
-            btnChooseHeyexRoot.IsEnabled = false;
-            var lFolderWasPicked = false;
-            try
-            {
-                var folder = await InUiSection("ConfigPage.Heyex.PickRoot",
-                    () => ConfigService.SetHeyexRootFolder());
-                lFolderWasPicked = folder != null;
-                if (lFolderWasPicked)
-                    HeyexFolderChosen();
-
-                if (lFolderWasPicked && App.aHeyexConnectorEnabled)
-                    await EnsureHeyexConnectorStartedAsync("ConfigPage.HeyexRootPicker");
-            }
-            catch (Exception exr)
-            {
-                txtHeyexHealth.Text = IsAccessDenied(exr)
-                    ? "No permission to read the HEYEX folder. Choose HEYEX folder again."
-                    : "HEYEX folder not found. Choose HEYEX folder again.";
-            }
-            finally
-            {
-                btnChooseHeyexRoot.IsEnabled = true;
-                mHeyexPickerActive = false;
-            }
-
-            await RefreshHeyexUiAsync();
-
-            // A newly picked folder is tested right away.
-            if (lFolderWasPicked)
-            {
-                if (waitForTest)
-                    await RunHeyexProbeAsync();
-                else
-                    _ = RunHeyexProbeAsync();
-            }
         }
 
         private async void btnChooseHeyexRoot_Tapped(object sender, TappedRoutedEventArgs e)

@@ -21,15 +21,10 @@ using Windows.Graphics.Imaging;
 using AlbeRo.Entities;
 using AlbeRo.Classes;
 using System.Runtime.InteropServices;
-using UWP.IO;
-using AlbeRo.Cryptography.Utils;
-using AlbeRo.Cryptography.Decrypting;
 using Windows.UI.Xaml.Hosting;
 using Windows.Foundation.Metadata;
 using Windows.UI.ViewManagement;
 using Windows.Storage.Search;
-using static AlbeRo.Entities.Enums;
-using static AlbeRo.Classes.Methods;
 
 #nullable enable
 

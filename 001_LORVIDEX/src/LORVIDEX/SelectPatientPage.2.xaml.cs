@@ -10,7 +10,6 @@ using Windows.UI.Xaml.Media;
 using AlbeRo.Classes;
 using Windows.UI.Xaml.Media.Animation;
 using AlbeRo.Entities;
-using static AlbeRo.UIClasses;
 using Windows.Graphics.Display;
 using Windows.System;
 using Windows.UI.Xaml.Navigation;

@@ -18,7 +18,7 @@ using Windows.UI.Xaml.Markup;
 using Windows.UI.Xaml.Media;
 namespace AlbeRo
 {
-	public sealed partial class ConfigPage : Page, IComponentConnector, IComponentConnector2
+	public sealed partial class ConfigPage : Page
 	{
 		private static async Task<JObject> PickStudyAsync(JArray items)
 		{
@@ -70,70 +70,6 @@ namespace AlbeRo
 			}
 		}
 
-		private async Task RankImageNet5DatabasesAsync(ImageNet5ConnectionSettings settings, List<string> names)
-		{
-			int generation = ++mImageNet5SchemaScanGeneration;
-			string serverKey = ImageNet5ServerKey();
-			int namedCount = names.Count(IsImageNetDatabaseName);
-			string found = "Found " + names.Count.ToString(CultureInfo.CurrentCulture) + ((names.Count == 1) ? " database on " : " databases on ") + settings.Server + ". ";
-			ImageNet5SchemaScan scan = null;
-			try
-			{
-				scan = await Task.Run(() => ScanImageNet5SchemaAsync(settings, names));
-			}
-			catch (Exception)
-			{
-				scan = null;
-			}
-			if (generation != mImageNet5SchemaScanGeneration || txtImageNet5PickerHint == null || !string.Equals(serverKey, ImageNet5ServerKey(), StringComparison.Ordinal))
-			{
-				return;
-			}
-			for (int waited = 0; waited < 120 && cmbImageNet5Database != null && cmbImageNet5Database.IsDropDownOpen; waited++)
-			{
-				await Task.Delay(500);
-			}
-			if (generation != mImageNet5SchemaScanGeneration || !string.Equals(serverKey, ImageNet5ServerKey(), StringComparison.Ordinal))
-			{
-				return;
-			}
-			bool isDropDownOpen = cmbImageNet5Database != null && cmbImageNet5Database.IsDropDownOpen;
-			using (App.EnterUiSection("ConfigPage.ImageNet.RankDatabases"))
-			{
-				string namedFirst = (namedCount > 0) ? "IMAGEnet-named ones are listed first. " : string.Empty;
-				if (scan != null && isDropDownOpen)
-				{
-					txtImageNet5PickerHint.Text = found + namedFirst + ((scan.WithTables.Count > 0) ? ("With IMAGEnet's tables: " + string.Join(", ", scan.WithTables) + ". ") : string.Empty) + "Prefer picking from the lists; typing is the fallback.";
-					return;
-				}
-				if (scan == null)
-				{
-					txtImageNet5PickerHint.Text = found + namedFirst + "Prefer picking from the lists; typing is the fallback.";
-					return;
-				}
-				RefillImageNet5DatabaseList(names, scan.WithTables);
-				int count = scan.WithTables.Count;
-				string text;
-				if (count > 0)
-				{
-					text = count.ToString(CultureInfo.CurrentCulture) + ((count == 1) ? " has IMAGEnet's tables and is listed first. " : " have IMAGEnet's tables and are listed first. ");
-				}
-				else if (scan.Complete)
-				{
-					text = "None of them has IMAGEnet's tables for this login: is this the IMAGEnet PC's SQL Server? " + namedFirst;
-				}
-				else
-				{
-					text = namedFirst;
-				}
-				if (!scan.Complete)
-				{
-					text = text + "(Looked at " + scan.Looked.ToString(CultureInfo.CurrentCulture) + " of them in the time allowed.) ";
-				}
-				txtImageNet5PickerHint.Text = found + text + "Prefer picking from the lists; typing is the fallback.";
-			}
-		}
-
 		private static async Task<Dictionary<string, string>> FindInstalledConnectorsAsync()
 		{
 			Dictionary<string, string> found = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -175,55 +111,13 @@ namespace AlbeRo
 		{
 			try
 			{
-				await RefreshCellChekUiAsync();
+				await RefreshCellChekStatus();
 			}
 			catch (Exception ex)
 			{
 				App.LogTelemetry("CellChek card refresh failed", ex, null, null);
 			}
 			await RunCellChekTableGateSafelyAsync();
-		}
-
-		private async Task RefreshCellChekTableAsync()
-		{
-			if (!mCellChekTableWired)
-			{
-				return;
-			}
-			CellChekConnectorService instance = CellChekConnectorService.Instance;
-			UpdateCellChekBrowseEnabled();
-			ApplyCellChekManualStates(instance);
-			RunDueCellChekRechecks();
-			if (mCellChekBrowseInFlight || mCellChekConfirmOpen)
-			{
-				return;
-			}
-			int snapshotVersion = instance.SnapshotVersion;
-			if (snapshotVersion < 0)
-			{
-				string snapshotDropSentence = instance.SnapshotDropSentence;
-				if (mCellChekPatients.Count > 0 || (snapshotDropSentence != null && mCellChekListLoadedOnce))
-				{
-					ClearCellChekRows(snapshotDropSentence ?? CellChekWaitingSentence());
-				}
-				return;
-			}
-			bool isRunning = instance.IsRunning;
-			if (isRunning != mCellChekLoadedRunning)
-			{
-				mCellChekLoadedRunning = isRunning;
-				mCellChekReloadWanted = mCellChekListLoadedOnce;
-			}
-			if (!mCellChekListLoadedOnce || mCellChekReloadWanted)
-			{
-				await RunCellChekListAsync(mCellChekPageIndex);
-				return;
-			}
-			long ticks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
-			if (snapshotVersion != mCellChekLoadedVersion && mCellChekChecksInFlight == 0 && ticks - mCellChekReloadUtcTicks >= CellChekReloadDebounce.Ticks)
-			{
-				await RunCellChekListAsync(mCellChekPageIndex);
-			}
 		}
 	}
 }

@@ -158,38 +158,4 @@ public sealed partial class KeratographConnectorService
                 $"The Keratograph's printout folder could not be listed; pictures go on. exceptionType={problem.GetType().Name} hresult=0x{problem.HResult:X8}").ConfigureAwait(false);
         }
     }
-
-    /// <summary>
-    /// Load the exam sizes saved for the current state scope once, merging in
-    /// any sizes recorded before the load.
-    /// </summary>
-    private async Task LoadExamSizesAsync()
-    {
-        var scope = this.mStateScope;
-        if (scope == null || this.mExamSizesLoaded) return;
-        try
-        {
-            // Not created until a sizing is written: an API read answers null.
-            var file = await ApplicationData.Current.LocalFolder.TryGetItemAsync(ExamSizesFilePrefix + scope + ".tsv") as StorageFile;
-            KeratographExamSizes? loaded = null;
-            var unreadable = false;
-            if (file != null)
-                unreadable = !KeratographExamSizes.TryDeserialize(await FileIO.ReadTextAsync(file), out loaded);
-            if (!string.Equals(scope, this.mStateScope, StringComparison.Ordinal)) return;
-
-            var merged = loaded ?? new KeratographExamSizes();
-            merged.MergeFrom(this.mExamSizes);
-            this.mExamSizes = merged;
-            this.mExamSizesLoaded = true;
-            this.mExamSizesDirty |= unreadable;
-            if (unreadable)
-                await RecordStageAsync("keratograph-exam-sizes-reset",
-                    "The exam sizes file was unreadable and starts empty; earlier exams count as not sized.").ConfigureAwait(false);
-        }
-        catch (Exception problem)
-        {
-            await RecordThrottledStageAsync("keratograph-exam-sizes-io-failed",
-                $"read exceptionType={problem.GetType().Name} hresult=0x{problem.HResult:X8}").ConfigureAwait(false);
-        }
-    }
 }

@@ -1,8 +1,5 @@
 using AlbeRo.Classes;
 using AlbeRo.Controls;
-using AlbeRo.Core.Index;
-using AlbeRo.Core.Mesh;
-using AlbeRo.Interop;
 using AlbeRo.Models;
 using AlbeRo.Services;
 using LORVIDEX.Core.Connections;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using Windows.UI.Xaml.Controls;
 using LORVIDEX.Core.Net;
-using AlbeRo.Pages;
 using AlbeRo.Classes;
 using AlbeRo.Entities;
 
@@ -92,16 +91,6 @@ namespace AlbeRo
         {
             public bool HasPair;
             public DateTimeOffset ExpiresUtc;
-        }
-
-        private sealed class OctFrameDataLoadResult
-        {
-            public bool HasFrameNavigation { get; set; }
-            public OctFrameDataLoadOutcome Outcome { get; set; }
-            public TransientRetryBlockReason BlockReason { get; set; }
-            public DateTimeOffset? EligibleAtUtc { get; set; }
-            public bool Exhausted { get; set; }
-            public bool InFlight { get; set; }
         }
 
         private sealed class ReferenceLineProjection

@@ -2,7 +2,6 @@ using Auth0.OidcClient;
 using CSJ2K;
 using AlbeRo.Classes;
 using AlbeRo.Entities;
-using AlbeRo.Layouts;
 using Newtonsoft.Json.Linq;
 using SixLabors.ImageSharp;
 using System;

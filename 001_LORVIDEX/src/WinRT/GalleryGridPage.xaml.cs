@@ -29,7 +29,6 @@ using Windows.UI.Xaml.Printing;
 
 using AlbeRo.Classes;
 using AlbeRo.Entities;
-using AlbeRo.Constants;
 
 using System.Threading;
 using Windows.Storage;
@@ -41,8 +40,6 @@ namespace AlbeRo
 {
     public sealed partial class GalleryGridPage : BasePage
     {
-        private enum ViewModes { GridZoom, ImageZoom };
-
         private async Task PictureStyleSelected(string pictureStyle)
         {
             if (pictureStyle != null)

@@ -92,22 +92,22 @@ namespace AlbeRo.Classes
                 {
                     mNextRootAttemptUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks + RootRetryInterval.Ticks;
                     LogRootUnavailable(ex);
-                    await SetPathFailureAsync(ex);
+                    await RecordSourceRootFailureAsync(ex);
                     failed = true;
                 }
                 catch (FileNotFoundException ex)
                 {
                     mNextRootAttemptUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks + RootRetryInterval.Ticks;
                     LogRootUnavailable(ex);
-                    await SetPathFailureAsync(ex);
+                    await RecordSourceRootFailureAsync(ex);
                     failed = true;
                 }
             }
             finally
             {
-                await FlushTwinSupportLineAsync();
-                await ReportOwedAsync();
-                await PersistStateIfDirtyAsync();
+                await FlushTwinSkippedLineAsync();
+                await ReportOwedTransitionsAsync();
+                await PersistStateIfDirtyAsync(false);
             }
 
             if (!failed && IsRunActive(generation))

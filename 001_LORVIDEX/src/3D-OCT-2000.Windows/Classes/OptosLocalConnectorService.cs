@@ -88,7 +88,7 @@ namespace AlbeRo.Classes
 
             AdoptOutcomes(ledger);
             long nowUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
-            foreach (TransferOutcomeRow row in ledger.RowsOf(TransferOutcomeKind.Missing))
+            foreach (TransferOutcomeRow row in ledger.RowsOf(TransferOutcomeKind.NotInUnified))
             {
                 if (string.Equals(row.Reason, "fileMissing", StringComparison.Ordinal) &&
                     !mMissingRows.ContainsKey(row.Key))

@@ -266,7 +266,7 @@ namespace AlbeRo.Classes
             lock (this.mLedgerLock)
             {
                 ledgered = this.mCompletedCopies.DrainInto(
-                    this.mLedger, DateTimeOffset.UtcNow.UtcDateTime.Ticks, storePath, ref droppedOtherFolder);
+                    this.mLedger, DateTimeOffset.UtcNow.UtcDateTime.Ticks, storePath, out droppedOtherFolder);
             }
             if (ledgered > 0)
             {

@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
             if (toSetFolder is null)
                 return null;
 
-            var ownFolder = await KeratographFolderConflictAsync(toSetFolder);
+            var ownFolder = await GetOverlappingFolderCategoryAsync(toSetFolder);
             if (ownFolder != null)
             {
                 await Utils.ShowOKDialogAsync(

@@ -65,7 +65,7 @@ namespace AlbeRo.Classes
             sendClock.Stop();
             mProgressionTurns.NoteSend(sendClock.Elapsed);
             Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-            if (outcome == SendOutcome.Sent && next.IsToday)
+            if (outcome == SendOutcome.HandedOver && next.IsToday)
             {
                 // Only real transfers of today's items move the live-handoff clock.
                 Interlocked.Exchange(ref mLastLiveHandoffUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);

@@ -17,7 +17,7 @@ namespace AlbeRo.Classes
             {
                 if (!Guid.TryParseExact(owedKey.Key, "N", out var owedGuid))
                 {
-                    await GoneOwedAsync(owedKey, "bad-key");
+                    await ForgetOwedBesideProofAsync(owedKey, "bad-key");
                     continue;
                 }
 
@@ -45,7 +45,7 @@ namespace AlbeRo.Classes
             await FileIO.WriteTextAsync(file, ledger.Serialize());
             var text = await FileIO.ReadTextAsync(file);
             OptosLocalSeenLedger parsed = default;
-            if (!OptosLocalSeenLedger.TryDeserialize(text, "# imagenet5-ledger v1", ref parsed))
+            if (!OptosLocalSeenLedger.TryDeserialize(text, "# imagenet5-ledger v1", out parsed))
                 throw new InvalidDataException("The candidate IMAGEnet seen ledger failed validation.");
             await file.RenameAsync(fileName, NameCollisionOption.ReplaceExisting);
         }
@@ -70,7 +70,7 @@ namespace AlbeRo.Classes
             await FileIO.WriteTextAsync(file, mOwed.Serialize());
             var text = await FileIO.ReadTextAsync(file);
             ConnectorOwedList parsed = default;
-            if (!ConnectorOwedList.TryParse(text, ref parsed) || parsed.Count != mOwed.Count)
+            if (!ConnectorOwedList.TryParse(text, out parsed) || parsed.Count != mOwed.Count)
                 throw new InvalidDataException("The candidate IMAGEnet owed list failed validation.");
             await file.RenameAsync(OwedFileName, NameCollisionOption.ReplaceExisting);
             mOwedDirty = false;

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
-using AlbeRo.Auth;
 using AlbeRo.Entities;
 using System;
 using LORVIDEX.Core.Patients;

@@ -10,10 +10,11 @@ using Auth0.SDK;
 using IdentityModel.OidcClient;
 using Microsoft.WindowsAzure.MobileServices;
 using Newtonsoft.Json.Linq;
+using SessionRefreshOutcome = LORVIDEX.Core.Auth.SessionRefreshOutcomeKind;
 
 namespace AlbeRo.Classes {
     public class AuthenticationService {
-        private const string Auth0Domain = "login.example";
+        private static string Auth0Domain { get { return App.aAuth0Domain; } }
         private const string ClaimNamespace = "https://claims.example/";
 
         private const string RefreshTokenVaultResource = "LORVIDEX.Auth0.RefreshToken";
@@ -142,7 +143,7 @@ namespace AlbeRo.Classes {
                     { "durationMs", loginStopwatch.ElapsedMilliseconds }
                 });
 
-                ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Ready, LORVIDEX.Core.Hosting.ClientStatusCode.Ready);
+                ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Authenticated, LORVIDEX.Core.Hosting.ClientStatusCode.Authenticated);
                 await AgentPairingService.TryAutoPairAfterSignInAsync("AuthenticationService.Login(auto-repair)");
             }
             else
@@ -153,7 +154,7 @@ namespace AlbeRo.Classes {
                     { "stage", "auth0-login" },
                     { "error", tLoginResult.Error ?? "" }
                 }, null);
-                ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Unauthenticated, LORVIDEX.Core.Hosting.ClientStatusCode.Unauthenticated);
+                ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.SignInRequired, LORVIDEX.Core.Hosting.ClientStatusCode.SignInRequired);
             }
 
             return tLoginResult;
@@ -213,13 +214,13 @@ namespace AlbeRo.Classes {
 
             try
             {
-                ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.SigningInSilently, LORVIDEX.Core.Hosting.ClientStatusCode.SigningInSilently);
+                ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Restoring, LORVIDEX.Core.Hosting.ClientStatusCode.Starting);
 
                 if (DateTime.UtcNow - sLastSuccessfulRefreshUtc < RecentRefreshShortCircuitWindow
                     && !string.IsNullOrWhiteSpace(App.aApiToken)
                     && !Auth0.SDK.TokenValidator.ExpiresWithin(App.aApiToken, TimeSpan.FromMinutes(1)))
                 {
-                    ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Ready, LORVIDEX.Core.Hosting.ClientStatusCode.Ready);
+                    ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Authenticated, LORVIDEX.Core.Hosting.ClientStatusCode.Authenticated);
                     return SessionRefreshOutcome.Succeeded;
                 }
 
@@ -248,7 +249,7 @@ namespace AlbeRo.Classes {
                 if (string.IsNullOrWhiteSpace(tRefreshToken))
                 {
                     tDiagnosticAction = "Silent session refresh skipped because no refresh token is stored.";
-                    ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Unauthenticated, LORVIDEX.Core.Hosting.ClientStatusCode.Unauthenticated);
+                    ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.SignInRequired, LORVIDEX.Core.Hosting.ClientStatusCode.SignInRequired);
                     return SessionRefreshOutcome.NoRefreshToken;
                 }
 
@@ -277,10 +278,10 @@ namespace AlbeRo.Classes {
                         if (tIsTokenRejected)
                         {
                             ClearStoredRefreshToken();
-                            ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Unauthenticated, LORVIDEX.Core.Hosting.ClientStatusCode.Unauthenticated);
+                            ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.SignInRequired, LORVIDEX.Core.Hosting.ClientStatusCode.SignInRequired);
                             return SessionRefreshOutcome.Rejected;
                         }
-                        ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.AuthRejected, LORVIDEX.Core.Hosting.ClientStatusCode.AuthRejected);
+                        ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.WaitingForNetwork, LORVIDEX.Core.Hosting.ClientStatusCode.WaitingForNetwork);
                         return SessionRefreshOutcome.TransientError;
                     }
 
@@ -301,7 +302,7 @@ namespace AlbeRo.Classes {
                             { "stage", "incomplete-state" },
                             { "source", source }
                         }, null);
-                        ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.AuthRejected, LORVIDEX.Core.Hosting.ClientStatusCode.AuthRejected);
+                        ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.WaitingForNetwork, LORVIDEX.Core.Hosting.ClientStatusCode.WaitingForNetwork);
                         return SessionRefreshOutcome.IncompleteState;
                     }
 
@@ -318,7 +319,7 @@ namespace AlbeRo.Classes {
                         { "durationMs", tRefreshStopwatch.ElapsedMilliseconds }
                     });
 
-                    ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Ready, LORVIDEX.Core.Hosting.ClientStatusCode.Ready);
+                    ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Authenticated, LORVIDEX.Core.Hosting.ClientStatusCode.Authenticated);
                     return SessionRefreshOutcome.Succeeded;
                 }
                 catch (Exception tError)
@@ -332,7 +333,7 @@ namespace AlbeRo.Classes {
                         { "error", tError.Message },
                         { "source", source }
                     }, null);
-                    ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.AuthRejected, LORVIDEX.Core.Hosting.ClientStatusCode.AuthRejected);
+                    ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.WaitingForNetwork, LORVIDEX.Core.Hosting.ClientStatusCode.WaitingForNetwork);
                     return SessionRefreshOutcome.TransientError;
                 }
             }
@@ -377,7 +378,7 @@ namespace AlbeRo.Classes {
             App.aTenantId = null;
             App.aLocationId = String.Empty;
 
-            ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.Unauthenticated, LORVIDEX.Core.Hosting.ClientStatusCode.Unauthenticated);
+            ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.SignInRequired, LORVIDEX.Core.Hosting.ClientStatusCode.SignInRequired);
             ApiService.Instance.Clear();
         }
 
@@ -526,12 +527,12 @@ namespace AlbeRo.Classes {
                 var tEntry = Vault.TryRead(ResolveRefreshTokenUsername());
                 if (tEntry == null || string.IsNullOrWhiteSpace(tEntry.RefreshToken))
                 {
-                    status = LORVIDEX.Core.Auth.RefreshTokenReadStatus.Missing;
+                    status = LORVIDEX.Core.Auth.RefreshTokenReadStatus.NothingStored;
                     return null;
                 }
 
                 sRefreshTokenUsername = tEntry.Username;
-                status = LORVIDEX.Core.Auth.RefreshTokenReadStatus.Exists;
+                status = LORVIDEX.Core.Auth.RefreshTokenReadStatus.Found;
                 return tEntry.RefreshToken;
             }
             catch (LORVIDEX.Core.Auth.RefreshTokenVaultUnavailableException tUnavailable)

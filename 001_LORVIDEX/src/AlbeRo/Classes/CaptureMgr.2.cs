@@ -12,9 +12,7 @@ using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Media.Imaging;
-using AlbeRo.Dicom;
 using LORVIDEX.Core.Ingest;
-using LORVIDEX.Core.Views;
 
 namespace AlbeRo.Classes
 {

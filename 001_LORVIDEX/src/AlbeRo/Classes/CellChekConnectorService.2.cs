@@ -281,10 +281,10 @@ namespace AlbeRo.Classes
             // The reservation first — while a report sits under it the *handed over*
             // wording reads, whatever the ledger says.
             if (snapshot.ReservedKeys.Contains(key))
-                return new CellChekReportLine(key, exam, CellChekReportLineStatus.Saving, "Report handed over, saving", "The CellChek report of this exam was handed over to DradeZa; the save to the chart has not finished yet.", CellChekSendMode.Plain);
+                return new CellChekReportLine(key, exam, CellChekReportLineStatus.Saving, "Report handed over, saving", "The CellChek report of this exam was handed over to DradeZa; the save to the chart has not finished yet.", CellChekSendMode.None);
             if (snapshot.Ledger.TryGetValue(key, out var fact))
             {
-                CellChekSendMode recordOnlyMode = sendable ? CellChekSendMode.RecordOnly : CellChekSendMode.Plain;
+                CellChekSendMode recordOnlyMode = sendable ? CellChekSendMode.RecordOnly : CellChekSendMode.None;
                 if (fact.HandledWithoutSend && fact.CopyOfExam != null)
                 {
                     string original = fact.CopyOfExam.Value.ToString(CultureInfo.InvariantCulture);
@@ -311,9 +311,9 @@ namespace AlbeRo.Classes
                 return new CellChekReportLine(key, exam, CellChekReportLineStatus.Sent, "Report sent from this PC, " + when, "The CellChek report of this exam was sent from this PC, " + when + "." + made, recordOnlyMode);
             }
             if (!sendable)
-                return new CellChekReportLine(key, exam, CellChekReportLineStatus.HeldBack, "Report held back: " + HeldWordsOf(reason), HeldSentence(reason), CellChekSendMode.Plain);
+                return new CellChekReportLine(key, exam, CellChekReportLineStatus.HeldBack, "Report held back: " + HeldWordsOf(reason), HeldSentence(reason), CellChekSendMode.None);
             if (snapshot.Notes != null && snapshot.Notes.TryGetValue(key, out var note))
-                return new CellChekReportLine(key, exam, CellChekReportLineStatus.Problem, ReportNoteStatus(note.Kind), ReportNoteReason(note.Kind), CellChekSendMode.NonShowing);
+                return new CellChekReportLine(key, exam, CellChekReportLineStatus.Problem, ReportNoteStatus(note.Kind), ReportNoteReason(note.Kind), CellChekSendMode.None);
             bool inScope = IsInPlannerScope(exam.ExamDate, nowLocal, window, catchUpSinceLocal);
             var examAge = nowLocal - exam.ExamDate;
             // The pictures this exam's report waits for: every eye with a cell image that
@@ -338,21 +338,21 @@ namespace AlbeRo.Classes
             }
             string pictureWord = string.Join(" and ", missingEyeNames) + (missingEyeNames.Count == 1 ? " picture" : " pictures");
             if (missingEyeNames.Count > 0 && !bothGaveUp)
-                return new CellChekReportLine(key, exam, CellChekReportLineStatus.WaitingForPictures, "Report waits for the " + pictureWord, "The CellChek report of this exam goes once every picture of the exam is in DradeZa (not yet: the " + pictureWord + "). If a picture cannot go, the report goes without it 24 hours after the exam. Send now sends it without waiting.", CellChekSendMode.NonShowing);
+                return new CellChekReportLine(key, exam, CellChekReportLineStatus.WaitingForPictures, "Report waits for the " + pictureWord, "The CellChek report of this exam goes once every picture of the exam is in DradeZa (not yet: the " + pictureWord + "). If a picture cannot go, the report goes without it 24 hours after the exam. Send now sends it without waiting.", CellChekSendMode.None);
             if (!ReportResultsSettled(resultsMoved, nowLocal))
-                return new CellChekReportLine(key, exam, CellChekReportLineStatus.Settling, "Report waits for CellChek to finish", "CellChek changed this exam's results a moment ago; the report goes 2 minutes after the last change.", CellChekSendMode.Plain);
+                return new CellChekReportLine(key, exam, CellChekReportLineStatus.Settling, "Report waits for CellChek to finish", "CellChek changed this exam's results a moment ago; the report goes 2 minutes after the last change.", CellChekSendMode.None);
             // Wait for CellChek to analyse every picture eye, up to ReportAnalysisWaitFor,
             // so the report does not go with one eye un-analysed.
             if (examAge < ReportAnalysisWaitFor && !EveryPictureEyeAnalysed(exam))
-                return new CellChekReportLine(key, exam, CellChekReportLineStatus.WaitingForAnalysis, "Report waits for CellChek's analysis of both eyes", "One eye of this exam is not analysed in CellChek yet. The report goes once both are (at most an hour after the exam), so it is complete. Send now sends it as it is.", CellChekSendMode.NonShowing);
+                return new CellChekReportLine(key, exam, CellChekReportLineStatus.WaitingForAnalysis, "Report waits for CellChek's analysis of both eyes", "One eye of this exam is not analysed in CellChek yet. The report goes once both are (at most an hour after the exam), so it is complete. Send now sends it as it is.", CellChekSendMode.None);
             if (missingEyeNames.Count > 0)
-                return new CellChekReportLine(key, exam, CellChekReportLineStatus.Waiting, "Report waiting to send, without the " + pictureWord, "The " + pictureWord + " of this exam did not go to DradeZa (see its line). The report goes without it and says so.", CellChekSendMode.NonShowing);
+                return new CellChekReportLine(key, exam, CellChekReportLineStatus.Waiting, "Report waiting to send, without the " + pictureWord, "The " + pictureWord + " of this exam did not go to DradeZa (see its line). The report goes without it and says so.", CellChekSendMode.None);
             if (!waiting && !inScope)
-                return new CellChekReportLine(key, exam, CellChekReportLineStatus.OlderThanChoice, "Report older than 'Also bring in exams from'", "Older than 'Also bring in exams from'. Not sent unless you press Send now or widen that choice.", CellChekSendMode.NonShowing);
+                return new CellChekReportLine(key, exam, CellChekReportLineStatus.OlderThanChoice, "Report older than 'Also bring in exams from'", "Older than 'Also bring in exams from'. Not sent unless you press Send now or widen that choice.", CellChekSendMode.None);
             bool today = exam.ExamDate.Date == nowLocal.Date;
             return new CellChekReportLine(key, exam, CellChekReportLineStatus.Waiting, today ? "Report waiting to send (today)" : "Report waiting to send (history, in line)",
                 today ? "The CellChek report goes right after this exam's pictures."
-                    : "History reports go patient by patient, after that patient's pictures.", CellChekSendMode.NonShowing);
+                    : "History reports go patient by patient, after that patient's pictures.", CellChekSendMode.None);
         }
 
         /// <summary>The short status of a report line whose exam carries a problem note.</summary>

@@ -22,7 +22,7 @@ namespace AlbeRo.Classes
         /// <returns>Null when queued, otherwise the plain sentence the button shows.</returns>
         public string RequestSend(string key, CellChekSendMode mode)
         {
-            if (mode != CellChekSendMode.FirstSend && mode != CellChekSendMode.Resend)
+            if (mode != CellChekSendMode.FirstSend && mode != CellChekSendMode.Again)
             {
                 return "Only Send now and Send again can be asked for here.";
             }
@@ -76,7 +76,7 @@ namespace AlbeRo.Classes
             {
                 return "This was already sent. Press Refresh list.";
             }
-            if (mode == CellChekSendMode.Resend && !alreadySent)
+            if (mode == CellChekSendMode.Again && !alreadySent)
             {
                 return "This has not gone from this PC yet. Press Refresh list, then Send now.";
             }
@@ -86,12 +86,12 @@ namespace AlbeRo.Classes
                 ExpireManualRequestsLocked(nowUtcTicks);
                 if (mManualRequests.TryGetValue(key, out ManualRequest existing)
                     && (existing.State == CellChekManualSendState.Queued
-                    || existing.State == CellChekManualSendState.Sending))
+                    || existing.State == CellChekManualSendState.Working))
                 {
                     return "This is already being sent.";
                 }
                 if (mManualRequests.Values.Count(request => request.State == CellChekManualSendState.Queued
-                    || request.State == CellChekManualSendState.Sending) >= MaxManualOutstanding)
+                    || request.State == CellChekManualSendState.Working) >= MaxManualOutstanding)
                 {
                     return "Many pictures are already waiting to be sent by hand. Wait for them to finish, then try again.";
                 }
@@ -101,7 +101,7 @@ namespace AlbeRo.Classes
                     LogText = logText,
                     Mode = mode,
                     State = CellChekManualSendState.Queued,
-                    Text = mode == CellChekSendMode.Resend
+                    Text = mode == CellChekSendMode.Again
                         ? "Send again asked for: goes after today's pictures"
                         : "Send now asked for: goes after today's pictures",
                     QueuedUtcTicks = nowUtcTicks,
@@ -109,7 +109,7 @@ namespace AlbeRo.Classes
                 };
                 mManualVersion++;
             }
-            RecordStageAsync("cellchek-manual-send-requested", logText + " mode=" + (mode == CellChekSendMode.Resend ? "again" : "now"));
+            RecordStageAsync("cellchek-manual-send-requested", logText + " mode=" + (mode == CellChekSendMode.Again ? "again" : "now"));
             return null;
         }
 
@@ -185,7 +185,7 @@ namespace AlbeRo.Classes
             foreach (ManualRequest request in mManualRequests.Values)
             {
                 bool outstanding = request.State == CellChekManualSendState.Queued
-                    || request.State == CellChekManualSendState.Sending;
+                    || request.State == CellChekManualSendState.Working;
                 if (outstanding && nowUtcTicks - request.QueuedUtcTicks >= ManualRequestLifetime.Ticks)
                 {
                     request.State = CellChekManualSendState.Failed;

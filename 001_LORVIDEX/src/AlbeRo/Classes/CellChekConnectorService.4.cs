@@ -93,7 +93,7 @@ namespace AlbeRo.Classes
 
                 if (cloudFailed)
                 {
-                    progress.Report(new CellChekPersonCheck(patient, new CellChekPersonCloudFacts(OptosAdvanceCloudPresence.CheckFailed, null, null)));
+                    progress.Report(new CellChekPersonCheck(patient, new CellChekPersonCloudFacts(OptosAdvanceCloudPresence.Failed, null, null)));
                     continue;
                 }
 
@@ -119,7 +119,7 @@ namespace AlbeRo.Classes
                 catch (Exception)
                 {
                     cloudFailed = true;
-                    progress.Report(new CellChekPersonCheck(patient, new CellChekPersonCloudFacts(OptosAdvanceCloudPresence.CheckFailed, null, null)));
+                    progress.Report(new CellChekPersonCheck(patient, new CellChekPersonCloudFacts(OptosAdvanceCloudPresence.Failed, null, null)));
                 }
             }
         }

@@ -1,7 +1,6 @@
 using LORVIDEX.Core;
 using LORVIDEX.Core.Garvilia;
 using LORVIDEX.Core.Garvilia.Report;
-using LORVIDEX.Core.Photography;
 using System;
 using System.Globalization;
 using System.Text;

@@ -524,7 +524,7 @@ namespace AlbeRo.Classes
         private bool IsAlreadyHandled(string key, CellChekSendMode mode) {
             if (IsReservedInCurrentScope(key))
                 return true;
-            return mode != CellChekSendMode.Manual && IsLedgered(key);
+            return mode != CellChekSendMode.Again && IsLedgered(key);
         }
     }
 }

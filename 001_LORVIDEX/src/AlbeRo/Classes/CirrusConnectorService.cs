@@ -89,7 +89,7 @@ namespace AlbeRo.Classes
                     }
                     else
                     {
-                        await this.TickOnceAsync(tRunGeneration, tCt).ConfigureAwait(false);
+                        await this.RunTickAsync(tRunGeneration, tCt).ConfigureAwait(false);
                         // Launched only after the tick above has returned.
                         this.StartPachymetryNumbersLane(tRunGeneration, tCt);
                     }

@@ -40,5 +40,35 @@ namespace AlbeRo.Classes
 		public string ClockSource { get; internal set; }
 		/// <summary>Non-blocking diagnostics; empty list on a clean run.</summary>
 		public IReadOnlyList<string> Warnings { get; internal set; } = new string[0];
+		/// <summary>The folder the probe looked at (the chosen folder, or the reader's root when none is chosen).</summary>
+		public string ProbedPath { get; internal set; }
+		/// <summary>True when the probed folder is a drive-letter path, which exists only while the share is mapped.</summary>
+		public bool PathIsDriveAddressed { get; internal set; }
+		/// <summary>Acquisition record folders (UPSC DDAY) found.</summary>
+		public int UpscDdayDirs { get; internal set; }
+		/// <summary>Acquisition record folders (UPSC SFLDAY) found.</summary>
+		public int UpscSflDirs { get; internal set; }
+		/// <summary>Shared per-patient (AGUID) donation buckets found.</summary>
+		public int AguidBuckets { get; internal set; }
+		/// <summary>Folders of no known CIRRUS kind.</summary>
+		public int UnrecognisedDirs { get; internal set; }
+		/// <summary>Buckets under the right-eye folder.</summary>
+		public int EyesR { get; internal set; }
+		/// <summary>Buckets under the left-eye folder.</summary>
+		public int EyesL { get; internal set; }
+		/// <summary>Image data files in the acquisition buckets.</summary>
+		public int DataFiles { get; internal set; }
+		/// <summary>The first bucket names listed (at most eight), for the settings page.</summary>
+		public IReadOnlyList<string> FirstBucketNames { get; internal set; } = new string[0];
+		/// <summary>This computer's local time when the clock was probed.</summary>
+		public string NowLocal { get; internal set; }
+		/// <summary>The newest acquisition data file, relative to the archive.</summary>
+		public string NewestDataFile { get; internal set; }
+		/// <summary>That file's write time, local.</summary>
+		public string NewestDataFileLocal { get; internal set; }
+		/// <summary>True when this computer's clock and the newest data file's write time disagree.</summary>
+		public bool ClockSuspectNewestFile { get; internal set; }
+		/// <summary>True when the newest data file's own write and creation times disagree.</summary>
+		public bool ClockSuspectNewestFileInternal { get; internal set; }
 	}
 }

@@ -371,20 +371,6 @@ namespace AlbeRo
             return RunEyeSuiteTableGateSafelyAsync();
         }
 
-        // RefreshEyeSuiteNowAsync is fire-and-forget, so every path through the gate is caught
-        // here instead of at its caller.
-        private async Task RunEyeSuiteTableGateSafelyAsync()
-        {
-            try
-            {
-                await RunEyeSuiteTableGateAsync();
-            }
-            catch (Exception ex)
-            {
-                App.LogTelemetry("EyeSuite settings table failed", ex, null, null);
-            }
-        }
-
         private void SetEyeSuiteCardNote(string text)
         {
             txtEyeSuiteTestResult.Text = text ?? string.Empty;

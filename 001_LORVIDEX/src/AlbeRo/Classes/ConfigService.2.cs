@@ -1,10 +1,4 @@
-using LORVIDEX.Classes;
-using LORVIDEX.Core.Hardware;
-using LORVIDEX.Core.ReadConfigFile;
 using LORVIDEX.Core.Zenlelio;
-using AlbeRo.Data_Sources;
-using AlbeRo.Data_Sources.Enrichment;
-using AlbeRo.Data_Sources.Sqlite;
 using AlbeRo.Entities;
 using System;
 using System.IO;
@@ -32,7 +26,7 @@ namespace AlbeRo.Classes
             {
                 StorageFolder inboxRoot = await GetInboxRootFolder();
                 StorageFolder workingFolder = App.aWorkingFolder;
-                StorageFolder exportFolder = await GetExportRootFolder();
+                StorageFolder exportFolder = await GetExportRootFolder(false);
                 string logicalFolder = null;
 
                 if (await FoldersOverlapPhysicalAsync(pickedFolder, inboxRoot))
@@ -58,7 +52,7 @@ namespace AlbeRo.Classes
                     return await SetCellChekRootFolder();
                 }
 
-                string layoutProblem = await DescribeCellChekLayoutProblemAsync(pickedFolder);
+                string layoutProblem = await CellChekFolderProblemAsync(pickedFolder);
                 if (layoutProblem != null)
                 {
                     await Utils.ShowOKDialogAsync(layoutProblem, "Not the CellChek folder");
@@ -83,7 +77,7 @@ namespace AlbeRo.Classes
 
             if (pickedFolder != null)
             {
-                var problem = await CheckCirrusArchiveFolderAsync(pickedFolder);
+                var problem = await UnifiedArchiveSanityProblemAsync(pickedFolder);
                 if (problem != null)
                 {
                     await Utils.ShowOKDialogAsync(problem, "Not the CIRRUS archive folder");
@@ -117,7 +111,8 @@ namespace AlbeRo.Classes
                 folder = await CirrusGuard.RunAsync(
                     _ => StorageFolder.GetFolderFromPathAsync(trimmed).AsTask(),
                     CirrusArchiveLayout.LookupTimeout,
-                    "typed path");
+                    "typed path",
+                    System.Threading.CancellationToken.None);
             }
             catch (Exception)
             {
@@ -130,7 +125,7 @@ namespace AlbeRo.Classes
                 return "DradeZa cannot open that path. Press 'Choose CIRRUS folder' and pick the folder instead.";
             }
 
-            var problem = await CheckCirrusArchiveFolderAsync(folder);
+            var problem = await UnifiedArchiveSanityProblemAsync(folder);
             if (problem != null)
             {
                 return problem;

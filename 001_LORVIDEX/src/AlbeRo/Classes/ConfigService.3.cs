@@ -84,7 +84,7 @@ namespace AlbeRo.Classes
                     {
                         StorageFolder deliverableFolder = await possibleNewFolder;
                         StorageFolder storageFolder = deliverableFolder;
-                        string str = await ConfigService.OptosAdvanceFolderConflictAsync(storageFolder);
+                        string str = await ConfigService.GetOverlappingFolderCategoryAsync(storageFolder);
                         raceWon = str;
                         if (str != null)
                         {
@@ -160,7 +160,7 @@ namespace AlbeRo.Classes
                     StandardInboxPickPlan standardInboxPickPlan = StandardInbox.PlanForPickedFolder(pickedFolder.Path);
                     switch (standardInboxPickPlan)
                     {
-                        case StandardInboxPickPlan.CreateUnifiedImaging:
+                        case StandardInboxPickPlan.CreateRootAndInbox:
                             StorageFolder pickedUnifiedImagingFolder = await pickedFolder.CreateFolderAsync("unified_imaging", CreationCollisionOption.OpenIfExists);
                             inboxFolder = await pickedUnifiedImagingFolder.CreateFolderAsync("inbox", CreationCollisionOption.OpenIfExists);
                             break;
@@ -194,7 +194,7 @@ namespace AlbeRo.Classes
                     return null;
                 }
             }
-            return await ConfigService.CommitInboxAsync(inboxFolder, how, source);
+            return await ConfigService.AdoptInboxFolder(inboxFolder, how, source);
         }
 
         private static async Task<StorageFolder> FolderFromPathAsync(string text)

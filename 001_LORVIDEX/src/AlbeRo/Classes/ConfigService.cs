@@ -53,7 +53,7 @@ namespace AlbeRo.Classes
                 if (watchFolder != null && folder.Path == watchFolder.Path)
                 {
                     await Utils.ShowOKDialogAsync($"'{watchFolder.Path}' is already set as the Watch Folder. Please select a different Unified Folder.", "Invalid Unified Folder");
-                    folder = await PickUnifiedFolder();
+                    folder = await PickNonOverlappingUnifiedFolderAsync();
                 }
                 else
                 {
@@ -130,7 +130,7 @@ namespace AlbeRo.Classes
                 }
 
                 StorageFolder toolsFolder = await unifiedFolder.CreateFolderAsync("tools", CreationCollisionOption.OpenIfExists);
-                await WriteToolsFolderScriptsAsync(toolsFolder);
+                await CreateToolsFolderScripts(toolsFolder);
             }
             catch (Exception ex)
             {
@@ -140,7 +140,7 @@ namespace AlbeRo.Classes
 
         public static async Task EnsureLocalExportFoldersAreSetAsync()
         {
-            var devices = await GetDevices();
+            var devices = await GetDevicesAsync();
             await Task.WhenAll(devices.Select(x => SetDeviceExportFolderFromImportFolder(x)));
         }
     }

@@ -25,7 +25,7 @@ namespace AlbeRo.Classes
 {
     internal static class ConnectorWatchdog
     {
-        private sealed class Entry
+        internal sealed class Entry
         {
             public string Name;
             public Func<bool> Wanted;
@@ -35,6 +35,9 @@ namespace AlbeRo.Classes
 
             // Restarts a module whose loop is running but has stalled.
             public Action<string> RestartStalled;
+
+            // Stops the module (the runtime coordinator: a settings toggle, a suspend).
+            public Func<string, Task> Stop;
 
             // UTC ticks of the last watchdog attempt, 0 = never.
             // Single-writer (the watchdog's tick loop) — no Interlocked.
@@ -54,6 +57,7 @@ namespace AlbeRo.Classes
                 LastActivityUtc = () => ImageNet5ConnectorService.Instance.LastActivityUtc,
                 Start = () => ImageNet5ConnectorService.Instance.Start(),
                 RestartStalled = reason => ImageNet5ConnectorService.Instance.RestartAfterStall(reason),
+                Stop = source => ImageNet5ConnectorService.Instance.StopAsync(source),
             },
             new Entry
             {
@@ -63,6 +67,7 @@ namespace AlbeRo.Classes
                 LastActivityUtc = () => OptosLocalConnectorService.Instance.LastActivityUtc,
                 Start = () => OptosLocalConnectorService.Instance.Start(),
                 RestartStalled = reason => OptosLocalConnectorService.Instance.RestartAfterStall(reason),
+                Stop = source => OptosLocalConnectorService.Instance.StopAsync(source),
             },
             new Entry
             {
@@ -72,6 +77,7 @@ namespace AlbeRo.Classes
                 LastActivityUtc = () => OptosAdvanceConnectorService.Instance.LastActivityUtc,
                 Start = () => OptosAdvanceConnectorService.Instance.Start(),
                 RestartStalled = reason => OptosAdvanceConnectorService.Instance.RestartAfterStall(reason),
+                Stop = source => OptosAdvanceConnectorService.Instance.StopAsync(source),
             },
             new Entry
             {
@@ -81,6 +87,7 @@ namespace AlbeRo.Classes
                 LastActivityUtc = () => HeyexConnectorService.Instance.LastActivityUtc,
                 Start = () => HeyexConnectorService.Instance.Start(),
                 RestartStalled = reason => HeyexConnectorService.Instance.RestartAfterStall(reason),
+                Stop = source => HeyexConnectorService.Instance.StopAsync(source),
             },
             new Entry
             {
@@ -92,6 +99,7 @@ namespace AlbeRo.Classes
                     : DateTimeOffset.MinValue,
                 Start = () => CellChekConnectorService.Instance.Start(),
                 RestartStalled = reason => CellChekConnectorService.Instance.RestartAfterStall(reason),
+                Stop = source => CellChekConnectorService.StopAsync(source),
             },
             new Entry
             {
@@ -103,6 +111,7 @@ namespace AlbeRo.Classes
                     : DateTimeOffset.MinValue,
                 Start = () => EyeSuiteConnectorService.Instance.Start(),
                 RestartStalled = reason => EyeSuiteConnectorService.Instance.RestartAfterStall(reason),
+                Stop = source => EyeSuiteConnectorService.StopAsync(source),
             },
             new Entry
             {
@@ -112,6 +121,7 @@ namespace AlbeRo.Classes
                 LastActivityUtc = () => CirrusConnectorService.LastActivityIfCreated,
                 Start = () => CirrusConnectorService.Instance.Start(),
                 RestartStalled = reason => CirrusConnectorService.Instance.RestartAfterStall(reason),
+                Stop = source => CirrusConnectorService.StopAsync(source),
             },
             new Entry
             {
@@ -123,8 +133,15 @@ namespace AlbeRo.Classes
                     : DateTimeOffset.MinValue,
                 Start = () => KeratographConnectorService.Instance.Start(),
                 RestartStalled = reason => KeratographConnectorService.Instance.RestartAfterStall(reason),
+                Stop = source => KeratographConnectorService.StopAsync(source),
             },
         };
+
+        /// <summary>The shipped modules, for the runtime coordinator's start and stop.</summary>
+        internal static IReadOnlyList<Entry> Table
+        {
+            get { return Entries; }
+        }
 
         private static int sRunning;
 
@@ -152,7 +169,7 @@ namespace AlbeRo.Classes
             // its latches, so repeated pulses do not restart the hold.
             if (since != 0
                 && ConnectorWatchdogPolicy.Lifecycle(since, 0, now)
-                    == ConnectorWatchdogLifecycle.SuspendedAwaitingResume)
+                    == ConnectorWatchdogLifecycle.HoldSuspended)
             {
                 return;
             }
@@ -293,7 +310,7 @@ namespace AlbeRo.Classes
                     {
                         // Nothing is started into a process about to be
                         // frozen; the held modules are reported after the loop.
-                        if (lifecycle == ConnectorWatchdogLifecycle.SuspendedAwaitingResume)
+                        if (lifecycle == ConnectorWatchdogLifecycle.HoldSuspended)
                         {
                             if (held == null)
                             {
@@ -306,7 +323,7 @@ namespace AlbeRo.Classes
                         continue;
                     }
 
-                    if (lifecycle == ConnectorWatchdogLifecycle.HeldAwaitingResume)
+                    if (lifecycle == ConnectorWatchdogLifecycle.NoResumeReportedYet)
                     {
                         await ReportNoResumeReportedOnceAsync(entry.Name);
                     }

@@ -200,7 +200,7 @@ internal static class DicomDeviceAddressFollower
             {
                 App.PostLiveTower(false,
                     moved.AETitle + " moved from " + expectedOldHost + " to " + address
-                    + ": its storage confirmations now go to " + address, force: true, toast: false);
+                    + ": its storage confirmations now go to " + address, true, true);
             }
         }
         catch

@@ -96,7 +96,7 @@ namespace AlbeRo.Classes {
                                 ["outcome"] = incomingPreflight?.Outcome ?? "(unknown)",
                                 ["existingAppImageId"] = Convert.ToString(incomingPreflight?.ExistingAppImageId) ?? "(none)"
                             }, null);
-                            App.PostLiveTower(false, "Already in DradeZa — no duplicate saved", retained: true, operational: true);
+                            App.PostLiveTower(false, "Already in DradeZa — no duplicate saved", true, true);
                         }
                         else if (string.Equals(incomingPreflight?.Outcome, "retained-conflict-quarantined", StringComparison.Ordinal))
                         {
@@ -186,7 +186,7 @@ namespace AlbeRo.Classes {
                     }
 
                     string? sopClassUid = request.SOPClassUID?.UID ?? request.Dataset.GetSingleValueOrDefault<string?>(DicomTag.SOPClassUID, null);
-                    if (DicomReceiveAcceptanceCatalog.IsCompanionStorageSopClass(sopClassUid))
+                    if (LORVIDEX.Core.Ingest.DicomAcceptanceCatalog.IsCompanionStorageSopClass(sopClassUid))
                     {
                         RecordCStoreSettlementEvent(new CStoreSettlementEvent
                         {
@@ -232,7 +232,7 @@ namespace AlbeRo.Classes {
                     // Non-renderable SOP classes are retained but never reach the image-import drain.
                     var request_dataSha = request.Dataset;
                     bool request_hasPixelData = request_dataSha != null && request_dataSha.Contains(DicomTag.PixelData);
-                    string? nonRenderableReason = DicomReceiveAcceptanceCatalog.TryGetNonRenderableReason(
+                    string? nonRenderableReason = LORVIDEX.Core.Ingest.DicomAcceptanceCatalog.TryGetNonRenderableReason(
                         sopClassUid,
                         request_hasPixelData);
                     if (nonRenderableReason != null)

@@ -9,45 +9,6 @@ using Windows.Storage;
 
 namespace AlbeRo.Classes {
     public partial class ExportService {
-        private async Task<VirtualDicomDirectoryOriginalEntry> TryExportOriginalSidecarAsync(StorageFolder originalsFolder, Patient patient, Img img, bool includePatientInfoInFilename) {
-            var entry = new VirtualDicomDirectoryOriginalEntry {
-                Status = "pending",
-                FileNameMode = BuildOriginalSidecarFileNameMode(includePatientInfoInFilename)
-            };
-
-            string sourceUrl = ChooseOriginalSourceUrl(img);
-            if (string.IsNullOrWhiteSpace(sourceUrl)) {
-                entry.Status = "skipped";
-                entry.Detail = "missing-source-url";
-                return entry;
-            }
-
-            StorageFile sourceFile = await new ImgLoadMgr().EnsureLocalCacheFileAsync(sourceUrl, false).ConfigureAwait(false);
-            if (sourceFile == null) {
-                entry.Status = "skipped";
-                entry.Detail = "source-cache-unavailable";
-                return entry;
-            }
-
-            string querylessFileName = Utils.GetQuerylessBlobFilename(sourceUrl);
-            if (string.IsNullOrWhiteSpace(querylessFileName)) {
-                querylessFileName = sourceFile.Name;
-            }
-
-            string outputFileName = BuildOriginalSidecarFileName(patient, img, querylessFileName, sourceFile, includePatientInfoInFilename, out string fileNameMode);
-            outputFileName = EnsureUniqueOriginalSidecarFileName(outputFileName);
-            entry.FileNameMode = fileNameMode;
-
-            StorageFile exportedFile = await sourceFile.CopyAsync(originalsFolder, outputFileName, NameCollisionOption.ReplaceExisting);
-            entry.Status = "exported";
-            entry.RelativePath = BuildPackageRelativePath("originals", outputFileName);
-            entry.FileLength = await GetFileLengthAsync(exportedFile).ConfigureAwait(false);
-            entry.FileSha256 = await ComputeSha256Async(exportedFile).ConfigureAwait(false);
-            entry.SourceUrlKind = string.Equals(sourceUrl, img?.HdImgUrl, StringComparison.OrdinalIgnoreCase) ? "hd" : "display";
-
-            return entry;
-        }
-
         private static async Task<bool> TryReuseExistingDicomEntryAsync(StorageFolder packageFolder, VirtualDicomDirectoryManifestEntry existingEntry, VirtualDicomDirectoryManifestEntry currentEntry, bool includeOriginals, bool includePatientInfoInOriginalFilenames, bool includeDicomCompatibilityCopies, StorageFolder compatibilityFolder, string runId) {
             if (packageFolder == null || existingEntry == null || existingEntry.Dicom == null || !string.Equals(existingEntry.Status, "exported", StringComparison.OrdinalIgnoreCase)) {
                 return false;

@@ -9,7 +9,6 @@ using Windows.Storage.Pickers;
 using Windows.System;
 using Windows.UI.Popups;
 using Newtonsoft.Json;
-using AlbeRo.Pages;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Printing;
 using AlbeRo.Models;
@@ -25,8 +24,10 @@ namespace AlbeRo.Classes
 {
     public partial class ExportService
     {
-        public sealed class VirtualDicomDirectoryExportResult
+        public sealed partial class VirtualDicomDirectoryExportResult
         {
+            public int ExportedCount { get; set; }
+            public StorageFolder PackageFolder { get; set; }
             public int SkippedCount { get; set; }
             public int DuplicateSopConflictCount { get; set; }
             public ulong PackageBytesWritten { get; set; }
@@ -84,6 +85,7 @@ namespace AlbeRo.Classes
 
         public sealed class DicomExportScopeRequest
         {
+            public bool DiscoverOnly { get; set; }
             public DicomExportScopeRequest()
             {
                 ExportAllPatients = true;
@@ -138,6 +140,8 @@ namespace AlbeRo.Classes
 
         private sealed class DicomExportScopeLedgerPatientReadResult
         {
+            public Dictionary<string, int> ExcludedReasonCounts { get; set; } = new Dictionary<string, int>(StringComparer.Ordinal);
+            public int LedgerLinesRead { get; set; }
             public DicomExportScopeLedgerPatientReadResult()
             {
                 PatientIds = new List<Guid>();
@@ -204,6 +208,11 @@ namespace AlbeRo.Classes
 
         private sealed class VirtualDicomDirectoryManifest
         {
+            public int PatientCount { get; set; }
+            public int ImageCount { get; set; }
+            public string DicomDirFileName { get; set; }
+            public int DicomDirFileCount { get; set; }
+            public string LastRunId { get; set; }
             public string SchemaVersion { get; set; }
             public string BatchId { get; set; }
             public string Status { get; set; }
@@ -233,6 +242,10 @@ namespace AlbeRo.Classes
 
         private sealed class VirtualDicomDirectoryCheckpoint
         {
+            public int PatientCount { get; set; }
+            public int ImageCount { get; set; }
+            public string DicomDirFileName { get; set; }
+            public int DicomDirFileCount { get; set; }
             public string SchemaVersion { get; set; }
             public string BatchId { get; set; }
             public string RunId { get; set; }
@@ -301,6 +314,14 @@ namespace AlbeRo.Classes
 
         private sealed class VirtualDicomDirectoryRunSummary
         {
+            public string ScheduleId { get; set; }
+            public string PharmacyId { get; set; }
+            public int RequestedExpectedImageCount { get; set; }
+            public int DiscoveredMaterializerImageCount { get; set; }
+            public int UndiscoveredImageCount { get; set; }
+            public int PatientMaterializerInputCount { get; set; }
+            public int PatientUndiscoveredImageCount { get; set; }
+            public List<string> DiscoveryWarnings { get; set; } = new List<string>();
             public string RunId { get; set; }
             public string Mode { get; set; }
             public string Status { get; set; }
@@ -350,6 +371,19 @@ namespace AlbeRo.Classes
 
         private sealed class VirtualDicomDirectoryManifestEntry
         {
+            public string DicomFileNameOnDisk { get; set; }
+            public string DicomRelativePath { get; set; }
+            public string DicomValidationStatus { get; set; }
+            public string DicomValidationReason { get; set; }
+            public bool DicomValidationAcceptedForStatus { get; set; }
+            public List<VirtualDicomDirectoryOriginalEntry> ExportedOriginalFiles { get; set; }
+            public VirtualDicomDirectoryCompatibilityCopyEntry CompatibilityDicom { get; set; }
+            public string FailureStage { get; set; }
+            public string FailureReason { get; set; }
+            public string FailureCode { get; set; }
+            public string FailureMessage { get; set; }
+            public DateTimeOffset? LastAttemptAtLocal { get; set; }
+            public string Notes { get; set; }
             public string Status { get; set; }
             public string LedgerStatus { get; set; }
             public string EntryKey { get; set; }
@@ -392,6 +426,7 @@ namespace AlbeRo.Classes
 
         private sealed class VirtualDicomDirectoryDicomEntry
         {
+            public string FileName { get; set; }
             public string RelativePath { get; set; }
             public string DicomDirReferencedFileId { get; set; }
             public ulong FileLength { get; set; }
@@ -414,6 +449,13 @@ namespace AlbeRo.Classes
 
         private sealed class VirtualDicomDirectoryOriginalEntry
         {
+            public string FileName { get; set; }
+            public string Role { get; set; }
+            public string OriginalFileName { get; set; }
+            public string OriginalFileType { get; set; }
+            public string OriginalImageUrl { get; set; }
+            public long ByteLength { get; set; }
+            public string Sha256 { get; set; }
             public string Status { get; set; }
             public string Detail { get; set; }
             public string FileNameMode { get; set; }
@@ -425,6 +467,10 @@ namespace AlbeRo.Classes
 
         private sealed class VirtualDicomDirectoryCompatibilityCopyEntry
         {
+            public string FileName { get; set; }
+            public string SourceFileName { get; set; }
+            public long ByteLength { get; set; }
+            public string Sha256 { get; set; }
             public string Status { get; set; }
             public string Detail { get; set; }
             public string FolderName { get; set; }
@@ -433,6 +479,8 @@ namespace AlbeRo.Classes
             public string RelativePath { get; set; }
             public ulong FileLength { get; set; }
             public string FileSha256 { get; set; }
+            /// <summary>The name the DICOM file had when the copy was made (a later run reuses the copy only for the same name).</summary>
+            public string RuntimeFileName { get; set; }
         }
     }
 }

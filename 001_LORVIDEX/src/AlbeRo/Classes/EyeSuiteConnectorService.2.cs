@@ -47,7 +47,7 @@ namespace AlbeRo.Classes
 
                     if (!resolution.IsFound)
                     {
-                        var problem = EyeSuiteRootGuardProbe.ProblemOf(resolution.Misses, ref onlyBackingOff);
+                        var problem = EyeSuiteRootGuardProbe.ProblemOf(resolution.Misses, out onlyBackingOff);
                         if (lastMismatch != null && problem != EyeSuiteImageFileProblem.TimedOut)
                         {
                             lastMismatch.Misses = resolution.Misses;
@@ -88,7 +88,7 @@ namespace AlbeRo.Classes
                     step = "photo stat";
                     var after = await GuardAsync(file.GetBasicPropertiesAsync(), FolderLookupTimeout, ct, step).ConfigureAwait(false);
                     var readProblem = EyeSuiteImageFile.AfterRead(image, bytes, size, CheckedSize(after.Size),
-                        before.DateModified, after.DateModified, ref crc);
+                        before.DateModified, after.DateModified, out crc);
 
                     if (readProblem == EyeSuiteImageFileProblem.CrcMismatch
                         && EyeSuiteImageFile.TriesNextAfterMismatch(resolution.Found)
@@ -191,7 +191,7 @@ namespace AlbeRo.Classes
                     + " exceptionType=" + ex.GetType().Name + " message=" + SafeText(ex.Message, 300)).ConfigureAwait(false);
                 if (tornDown)
                 {
-                    var revived = await EnsureConnectedAsync(pass.Settings, pass.Generation, ct).ConfigureAwait(false);
+                    var revived = await EnsureClientAsync(pass.Generation, pass.Settings, ct).ConfigureAwait(false);
                     if (revived != null) pass.Client = revived;
                 }
                 return SendOutcome.Failed;

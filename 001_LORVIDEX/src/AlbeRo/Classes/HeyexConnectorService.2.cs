@@ -8,9 +8,7 @@ using Windows.Foundation;
 using Windows.Storage;
 using LORVIDEX.Core;
 using LORVIDEX.Core.Heidelberg;
-using LORVIDEX.Core.Import;
 using LORVIDEX.Core.ImageNet5;
-using LORVIDEX.Core.Schedule;
 using AlbeRo.Entities;
 
 namespace AlbeRo.Classes
@@ -54,11 +52,11 @@ namespace AlbeRo.Classes
                 if (cloudKey.Length == 0)
                     facts = new CloudPatientFacts { Status = HeyexCloudPresence.NoKey, FetchedUtc = DateTimeOffset.UtcNow };
                 else if (!signedIn)
-                    facts = new CloudPatientFacts { Status = HeyexCloudPresence.CloudUnavailable, FetchedUtc = DateTimeOffset.UtcNow };
+                    facts = new CloudPatientFacts { Status = HeyexCloudPresence.Failed, FetchedUtc = DateTimeOffset.UtcNow };
                 else
                     facts = await GetCloudFactsAsync(cloudKey, sample);
 
-                bool cloudChecked = facts.Status == HeyexCloudPresence.NotInCloud || facts.Status == HeyexCloudPresence.AlreadyInCloud;
+                bool cloudChecked = facts.Status == HeyexCloudPresence.Absent || facts.Status == HeyexCloudPresence.Present;
                 HashSet<Guid> claimed = new HashSet<Guid>();
 
                 foreach (HeyexBrowseRow row in group.Where(r => !r.AlreadyImported).OrderBy(r => r.Entry.ExamUtcTicks))
@@ -79,7 +77,7 @@ namespace AlbeRo.Classes
 
                         if (match != null)
                         {
-                            row.CloudPresence = HeyexCloudPresence.AlreadyInCloud;
+                            row.CloudPresence = HeyexCloudPresence.Present;
                             row.CloudMatchLocal = match.CapturedLocal;
                             row.CloudMatchSource = match.DeviceName;
                             row.CloudMatchDateOnly = match.IsDateOnly;
@@ -100,7 +98,7 @@ namespace AlbeRo.Classes
                             }
                             else
                             {
-                                row.CloudPresence = HeyexCloudPresence.NotInCloud;
+                                row.CloudPresence = HeyexCloudPresence.Absent;
                             }
                         }
                     }
@@ -179,7 +177,7 @@ namespace AlbeRo.Classes
             {
                 if (mCloudCache.TryGetValue(cloudKey, out CloudPatientFacts cached)
                     && DateTimeOffset.UtcNow - cached.FetchedUtc < CloudCacheTtl
-                    && cached.Status != HeyexCloudPresence.CloudUnavailable)
+                    && cached.Status != HeyexCloudPresence.Failed)
                     return cached;
             }
 
@@ -228,12 +226,12 @@ namespace AlbeRo.Classes
                             facts.Facts.Add(new CloudImageFact(img.Id, capturedLocal, img.Eye, img.ModalityName, img.DeviceName, img.FileType));
                         }
                     }
-                    facts.Status = HeyexCloudPresence.NotInCloud;
+                    facts.Status = HeyexCloudPresence.Absent;
                 }
             }
             catch (Exception ex)
             {
-                facts.Status = HeyexCloudPresence.CloudUnavailable;
+                facts.Status = HeyexCloudPresence.Failed;
                 await RecordThrottledStageAsync("heyex-cloud-presence-failed",
                     "The already-in-DradeZa check could not reach the cloud. exceptionType=" + ex.GetType().Name);
             }

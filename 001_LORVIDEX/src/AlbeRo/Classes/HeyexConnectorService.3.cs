@@ -205,7 +205,7 @@ namespace AlbeRo.Classes
 
                         // Already in DradeZa unless the caller forces a re-add
                         // or the HEYEX files changed since.
-                        if (hasLedgerRow && ledgerRow.Outcome == HeyexLedgerOutcome.Ingested && !reimport
+                        if (hasLedgerRow && ledgerRow.Outcome == HeyexLedgerOutcome.Converted && !reimport
                             && !ledgerRow.StampChanged(entry.SdbSizeBytes, entry.SdbLastWriteUtcTicks))
                         {
                             Report(progress, summary, sid, HeyexImportResult.AlreadyImported, "in DradeZa");
@@ -281,7 +281,7 @@ namespace AlbeRo.Classes
                             // No fresh ledger row: held, not missing.
                             Report(progress, summary, sid, HeyexImportResult.Held, StillWritingSentence);
                         }
-                        else if (after.Outcome == HeyexLedgerOutcome.Ingested)
+                        else if (after.Outcome == HeyexLedgerOutcome.Converted)
                         {
                             Report(progress, summary, sid, HeyexImportResult.Imported, "in DradeZa");
                         }

@@ -61,12 +61,12 @@ namespace AlbeRo.Classes
             int count = (int)Math.Min(size, 16384L);
             byte[] head = await ReadPrefixAsync(dicomFile, count, ct);
             bool needMore = false;
-            HeyexImagePoolDicomHeader header = HeyexImagePoolDicom.TryReadHeader(head, head.Length, head.Length >= size, ref needMore);
+            HeyexImagePoolDicomHeader header = HeyexImagePoolDicom.TryReadHeader(head, head.Length, head.Length >= size, out needMore);
             while (header != null && needMore && head.Length < size && head.Length < PoolHeadReadCapBytes)
             {
                 count = (int)Math.Min(size, Math.Min(4194304L, head.Length * 8L));
                 head = await ReadPrefixAsync(dicomFile, count, ct);
-                header = HeyexImagePoolDicom.TryReadHeader(head, head.Length, head.Length >= size, ref needMore);
+                header = HeyexImagePoolDicom.TryReadHeader(head, head.Length, head.Length >= size, out needMore);
             }
 
             if (header == null || (needMore && head.Length < size) || !header.Complete)

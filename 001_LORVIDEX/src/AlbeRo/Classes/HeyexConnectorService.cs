@@ -30,14 +30,6 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
-        /// As [BrowseAsync], with control over whether the server may START a refresh.
-        /// </summary>
-        public Task<HeyexBrowseResult> BrowseAsync(HeyexBrowseQuery query, bool refreshIndex, bool mayRefresh)
-        {
-            return Task.Run(() => BrowseCoreAsync(query, refreshIndex, mayRefresh));
-        }
-
-        /// <summary>
         /// Start the ONE shared refresh every caller waits on, and return it.
         /// </summary>
         Task<HeyexBrowseRefreshOutcome> StartBrowseRefresh(bool force)
@@ -265,7 +257,7 @@ namespace AlbeRo.Classes
                     bool twin = mLedger != null
                         && mLedger.TryGet(candidate.Sid, out row)
                         && row.Outcome == HeyexLedgerOutcome.Skipped
-                        && HeyexTwinSeriesPolicy.TryParseTwinReason(row.Reason, ref twinOrdinal);
+                        && HeyexTwinSeriesPolicy.TryParseTwinReason(row.Reason, out twinOrdinal);
                     if (twin)
                     {
                         continue;

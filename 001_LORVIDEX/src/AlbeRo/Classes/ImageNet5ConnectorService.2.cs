@@ -19,16 +19,16 @@ namespace AlbeRo.Classes
         /// the OCT ledger. Ready or changed files are then converted
         /// in row order, up to the conversion budget.
         /// </summary>
-        async Task<PageOutcome> WalkOctPageAsync(
-            ImageNet5Reader reader,
-            IReadOnlyList<OctRow> rows,
+        async Task<PageOutcome> ProcessOctPageAsync(
+            ImageNet5SqlReader reader,
+            IReadOnlyList<OctDatasetRow> rows,
             bool isBackfill,
-            bool todayFirst,
-            bool owedRetry,
-            ScanWindow window,
+            OptosLocalBackfillWindow window,
             long nowLocalTicks,
-            long generation,
-            int conversionBudget)
+            int conversionBudget,
+            int generation,
+            bool owedRetry,
+            bool todayFirst)
         {
             var outcome = new PageOutcome();
 
@@ -418,7 +418,7 @@ namespace AlbeRo.Classes
 
                 if (unchanged.Contains(fileName))
                 {
-                    await SettleOwedAsync(fileName, "ledger");
+                    await MarkOwedSavedAsync(fileName, "ledger");
                     outcome.AdvancedTo = candidate.Row.Cursor;
                     continue;
                 }

@@ -63,7 +63,7 @@ namespace AlbeRo.Classes
                     return false;
                 }
 
-                PageOutcome today = await RunTodayStepAsync(true, () => RunOctTodayPageAsync(reader, window, nowLocalTicks, generation, telemetry));
+                PageOutcome today = await RunTodayRowsStepAsync(true, () => RunOctTodayPageAsync(reader, window, nowLocalTicks, generation, telemetry));
                 if (today.Failed)
                 {
                     return true;
@@ -82,7 +82,7 @@ namespace AlbeRo.Classes
                 return false;
             }
 
-            await ListWalkOnceForTheScreenAsync(reader, true, window, nowLocalTicks);
+            await EnsureWalkOrBackOffAsync(reader, true, window, nowLocalTicks);
             if (await HistoryHeldForUploadsAsync())
             {
                 SetOctLaneStateIfIdle();
@@ -95,7 +95,7 @@ namespace AlbeRo.Classes
             }
 
             bool newestFirst = BackfillNewestFirst;
-            LaneWalk walk = await EnsureWalkAsync(reader, true, window, nowLocalTicks, newestFirst);
+            LaneWalk walk = await AdvanceLaneWalkAsync(true, newestFirst, reader, window, nowLocalTicks);
             int budget = 3;
             for (int page = 0; page < MaxBackfillPagesPerTick && budget > 0 && IsRunActive(generation); page++)
             {

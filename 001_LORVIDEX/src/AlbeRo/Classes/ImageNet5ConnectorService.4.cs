@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using LORVIDEX.Core;
-using LORVIDEX.Core.Classes.Cloud;
 using LORVIDEX.Core.Connectors;
 using LORVIDEX.Core.ImageNet5;
 using LORVIDEX.Core.Ingest;
@@ -28,8 +27,8 @@ namespace AlbeRo.Classes
             if (ReferenceEquals(window, OptosLocalBackfillWindow.Off) || mPhotoCursors.BackfillDone)
                 return outcome;
 
-            var walk = await EnsureWalkAsync(reader, false, window, nowLocalTicks, BackfillNewestFirst);
-            var today = await TodayRowsOfAsync(false, walk, nowLocalTicks);
+            var walk = await AdvanceLaneWalkAsync(false, BackfillNewestFirst, reader, window, nowLocalTicks);
+            var today = await GetTodayRowsAsync(walk, nowLocalTicks, false);
 
             for (var pageIndex = 0; pageIndex < MaxBackfillPagesPerTick && IsRunActive(generation); pageIndex++)
             {

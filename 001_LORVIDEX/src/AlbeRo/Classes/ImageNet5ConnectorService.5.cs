@@ -11,7 +11,6 @@ using Windows.Storage;
 using Windows.Storage.AccessCache;
 using LORVIDEX.Core.Reconciliation;
 using AlbeRo.Entities;
-using AlbeRo.Pages;
 using ImageNet5Domain = LORVIDEX.Core.ImageNet5;
 
 namespace AlbeRo.Classes

@@ -45,7 +45,7 @@ namespace AlbeRo.Classes
                     Interlocked.Exchange(ref mPassFailed, 0);
                     if (App.aKeratographConnectorEnabled && StorageMgr.CheckIfAuthenticated())
                     {
-                        await PollOnceAsync(generation, pollTelemetry, runToken).ConfigureAwait(false);
+                        await RunConnectorLoopAsync(generation, pollTelemetry, runToken).ConfigureAwait(false);
                     }
                     else
                     {

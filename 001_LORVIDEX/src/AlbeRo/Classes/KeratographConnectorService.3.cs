@@ -13,7 +13,7 @@ namespace AlbeRo.Classes
 {
     public sealed partial class KeratographConnectorService
     {
-        private async Task RunConnectorLoopAsync(int generation, KeratographPassTelemetry telemetry, CancellationToken ct)
+        private async Task RunConnectorLoopAsync(int generation, PollTelemetrySample telemetry, CancellationToken ct)
         {
             LocalQueueOwnershipStamp ownership;
             if (!StorageMgr.Instance.TrySnapshotCurrentLocalQueueOwnership(out ownership))
@@ -295,7 +295,7 @@ namespace AlbeRo.Classes
                 SendOutcome outcome = await TrySendExamAsync(item, pass).ConfigureAwait(false);
                 Interlocked.Exchange(ref mLastPollUtcTicks,
                     DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-                if (outcome == SendOutcome.Handed)
+                if (outcome == SendOutcome.HandedOver)
                 {
                     examHandoffs++;
                     Interlocked.Exchange(ref mLastLiveHandoffUtcTicks,
@@ -347,7 +347,7 @@ namespace AlbeRo.Classes
                     SendOutcome outcome = await TrySendExamAsync(item, pass).ConfigureAwait(false);
                     Interlocked.Exchange(ref mLastPollUtcTicks,
                         DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-                    if (outcome == SendOutcome.Handed || outcome == SendOutcome.Handled)
+                    if (outcome == SendOutcome.HandedOver || outcome == SendOutcome.Handled)
                         resumed++;
                     else if (outcome == SendOutcome.Failed) return;
                 }

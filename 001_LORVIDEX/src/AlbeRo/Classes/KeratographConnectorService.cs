@@ -15,7 +15,7 @@ namespace AlbeRo.Classes
                 || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.Unreadable
                 || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.AlreadySent
                 || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.OutOfScope
-                || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.Held;
+                || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.ExamHeld;
         }
 
         private void RememberSentScreen(string fileName,
@@ -185,7 +185,7 @@ namespace AlbeRo.Classes
                 look.HeldParkVerdict = parkVerdict;
             return HoldPrintoutAsync(
                 look, fileName,
-                LORVIDEX.Core.Oculus.KeratographPrintoutState.Held,
+                LORVIDEX.Core.Oculus.KeratographPrintoutState.ExamHeld,
                 TimeSpan.FromTicks(recheck - now),
                 why);
         }
@@ -238,7 +238,7 @@ namespace AlbeRo.Classes
             look.HeldSize = size;
             look.HeldLastWriteUtcTicks = size >= 0 ? lastWrite : -1;
             return HoldPrintoutAsync(look, fileName,
-                LORVIDEX.Core.Oculus.KeratographPrintoutState.Held,
+                LORVIDEX.Core.Oculus.KeratographPrintoutState.ExamHeld,
                 PrintoutGaveUpRecheck, why);
         }
 
@@ -310,7 +310,7 @@ namespace AlbeRo.Classes
                     0, settling, now);
                 if (step == LORVIDEX.Core.Transfers.HistoryTransferTracker.Step.Started)
                     EmitPrintoutRecord("started", looks, 0, now);
-                else if (step == LORVIDEX.Core.Transfers.HistoryTransferTracker.Step.Finished)
+                else if (step == LORVIDEX.Core.Transfers.HistoryTransferTracker.Step.Completed)
                     EmitPrintoutRecord("complete", looks, now, now);
             }
             catch (Exception ex)
@@ -427,12 +427,6 @@ namespace AlbeRo.Classes
                     "keratograph-recovered",
                     "from=" + previous + " stage=" + stage);
             }
-        }
-
-        private Task SetFailureAsync(string healthState, string stage, string detail)
-        {
-            SetHealthState(healthState);
-            return RecordStageAsync(stage, detail);
         }
 
         private Task SetRootFailureAsync(Exception ex)

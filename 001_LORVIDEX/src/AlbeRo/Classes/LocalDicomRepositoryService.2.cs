@@ -43,7 +43,7 @@ internal sealed partial class LocalDicomRepositoryService
         {
             await ReportUnsentImageCheckAsync
             (
-                UnsentImageVerdict.RetainedWait,
+                UnsentImageVerdict.Wait,
                 "unsent-mark-unreadable:" + ex.GetType().Name,
                 branch,
                 parsedAppImageId,
@@ -88,7 +88,7 @@ internal sealed partial class LocalDicomRepositoryService
             workingFile
         );
 
-        if (verdict == UnsentImageVerdict.RetainedResume)
+        if (verdict == UnsentImageVerdict.Resume)
         {
             return new LocalDicomRepositoryReceivePreflightResult
             {
@@ -112,7 +112,7 @@ internal sealed partial class LocalDicomRepositoryService
             CaptureMgr.ReleaseSave(parsedAppImageId, claimToken);
         }
 
-        if (verdict != UnsentImageVerdict.AllowNormalProcessing)
+        if (verdict != UnsentImageVerdict.Skip)
         {
             return CreateUnsentWaitResult(row, incoming);
         }
@@ -270,10 +270,10 @@ internal sealed partial class LocalDicomRepositoryService
             return null;
         }
 
-        var dradeZaMatch = await TryFindExistingDradeZaDicomBySopAsync(
+        var dradeZaMatch = await TryFindDradeZaMatchForCachedDicomAsync(
             cachedDicomFile,
-            incomingRecord.SopInstanceUid,
             sourceKind,
+            incomingRecord.SopInstanceUid,
             stats);
         if (dradeZaMatch == null || dradeZaMatch.AppImageId == Guid.Empty)
         {

@@ -1,7 +1,5 @@
-using LORVIDEX.Api;
 using LORVIDEX.Core.Dicom;
 using LORVIDEX.Core.Ingest;
-using LORVIDEX.Core.Update;
 
 using AlbeRo.Entities;
 using AlbeRo.Services;
@@ -43,7 +41,7 @@ namespace AlbeRo.Classes
                 return null;
             }
 
-            IReadOnlyList<Patient> candidatePatients = await LoadDradeZaPresenceCandidatePatientsAsync(
+            IReadOnlyList<Patient> candidatePatients = await TryFindExistingPatientsForPresenceAsync(
                 patientIdentity,
                 sourceKind,
                 sopInstanceUid).ConfigureAwait(false);
@@ -131,7 +129,7 @@ namespace AlbeRo.Classes
                 string candidateSopInstanceUid = NormalizeText(candidateImage.DicomSopInstanceUid);
                 if (String.IsNullOrWhiteSpace(candidateSopInstanceUid) || !candidateImage.IsDicomIdentityLoaded)
                 {
-                    candidateSopInstanceUid = await TryResolveKnownCloudImageSopAsync(
+                    candidateSopInstanceUid = await Instance.ResolveCachedDicomSopInstanceUidInnerAsync(
                         candidateImage.Id,
                         stats).ConfigureAwait(false);
                 }
@@ -139,7 +137,7 @@ namespace AlbeRo.Classes
                 if (String.IsNullOrWhiteSpace(candidateSopInstanceUid))
                 {
                     int knownUnavailableStatusCode = 0;
-                    if (sCloudImageIdentityCache.IsKnownUnavailable(candidateImage.Id, ref knownUnavailableStatusCode))
+                    if (sCloudImageIdentityCache.IsKnownUnavailable(candidateImage.Id, out knownUnavailableStatusCode))
                     {
                         if (stats != null)
                         {

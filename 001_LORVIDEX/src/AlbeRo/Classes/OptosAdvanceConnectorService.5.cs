@@ -107,7 +107,7 @@ namespace AlbeRo.Classes {
                     StoreSizeService.Forget("OptosAdvance", "photo");
                     return;
                 }
-                await PollOnceAsync(generation);
+                await PollAsync(generation);
             }
             catch (Exception ex) {
                 failed = true;
@@ -146,7 +146,7 @@ namespace AlbeRo.Classes {
             await FileIO.WriteTextAsync(temp, serialized);
             string verify = await FileIO.ReadTextAsync(temp);
             OptosLocalSeenLedger validation = default;
-            if (!OptosLocalSeenLedger.TryDeserialize(verify, ref validation)) {
+            if (!OptosLocalSeenLedger.TryDeserialize(verify, out validation)) {
                 throw new InvalidDataException("The candidate OptosAdvance seen ledger failed validation.");
             }
             await temp.RenameAsync(LedgerFileName, NameCollisionOption.ReplaceExisting);

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using LORVIDEX.Core.OptosLocal;
 using LORVIDEX.Core.OptosAdvance;
-using LORVIDEX.Core.OptosDirect;
 using LORVIDEX.Core.Reconciliation;
 using LORVIDEX.Core.Ingest;
 using LORVIDEX.Core.Garvilia;
@@ -171,7 +170,7 @@ namespace AlbeRo.Classes
                     : FirstNameOf(row.PatientGivenName);
                 row.IsCopiedToCloud = null;
                 row.IsLegacyCopiedToCloud = null;
-                row.CloudPresenceStatus = OptosAdvanceCloudPresenceStatus.Unknown;
+                row.CloudPresence = OptosAdvanceCloudPresence.Unknown;
                 row.IsSkippedAsKnownCopy = false;
                 row.SkipReason = null;
                 row.PostFireGraceUntil = null;
@@ -197,9 +196,9 @@ namespace AlbeRo.Classes
                             ? await TryFindExportConfidenceAsync(row).ConfigureAwait(false)
                             : TryFindActiveExportConfidence(row);
                         if (!reachedAnswer &&
-                            row.CloudPresenceStatus == OptosAdvanceCloudPresenceStatus.Unknown &&
+                            row.CloudPresence == OptosAdvanceCloudPresence.Unknown &&
                             row.IdentityStatus != OptosAdvanceProcedureIdentityStatus.Conflicting)
-                            row.CloudPresenceStatus = OptosAdvanceCloudPresenceStatus.Absent;
+                            row.CloudPresence = OptosAdvanceCloudPresence.Absent;
                         row.ApplyPatientStatus();
                     }
                     PublishBrowsePresence(row, progress);
@@ -224,7 +223,7 @@ namespace AlbeRo.Classes
                     RememberIncomplete(fingerprint, row);
                     row.AuditAutoMatch = null;
                     row.PatientIdentityConflict = true;
-                    row.CloudPresenceStatus = OptosAdvanceCloudPresenceStatus.Conflicting;
+                    row.CloudPresence = OptosAdvanceCloudPresence.PatientAmbiguous;
                     await ResolveFolderDecisionFingerprintAsync(row,
                             SharedPresenceSnapshot.TryDecisionFingerprint(
                                 key, patientIdIsClinicMrn, out var decision) ? decision : null)
@@ -285,7 +284,7 @@ namespace AlbeRo.Classes
                 row.LegacyNoteMentionsAnotherPatient = false;
                 row.IsSharedMrn = false;
                 row.PatientIdentityConflict = false;
-                row.CloudPresenceStatus = OptosAdvanceCloudPresenceStatus.Checking;
+                row.CloudPresence = OptosAdvanceCloudPresence.Checking;
                 row.ApplyPatientStatus();
                 PublishBrowsePresence(row, progress);
 
@@ -539,7 +538,7 @@ namespace AlbeRo.Classes
                 return new CellChekPersonCloudFacts
                 {
                     Checked = true,
-                    Status = OptosAdvanceCloudPresenceStatus.Unknown,
+                    Status = OptosAdvanceCloudPresence.Unknown,
                     HasPhotos = true,
                     LegacyPhotoCount = null,
                     ActivePhotoCount = null,
@@ -554,8 +553,8 @@ namespace AlbeRo.Classes
             {
                 Checked = true,
                 Status = facts.HasPhotos == true
-                    ? OptosAdvanceCloudPresenceStatus.Present
-                    : OptosAdvanceCloudPresenceStatus.Absent,
+                    ? OptosAdvanceCloudPresence.Present
+                    : OptosAdvanceCloudPresence.Absent,
                 HasPhotos = facts.HasPhotos,
                 LegacyPhotoCount = null,
                 ActivePhotoCount = facts.PhotoCount,
@@ -585,309 +584,6 @@ namespace AlbeRo.Classes
                 (dateOfBirth.HasValue
                     ? dateOfBirth.Value.ToString("yyyyMMdd", CultureInfo.InvariantCulture)
                     : string.Empty)).ToUpperInvariant();
-        }
-
-        private async Task<CloudPatientFacts> GetCloudFactsAsync(
-            string key, 
-            CloudPatientSample sample,
-            bool patientIdIsClinicMrn,
-            bool useSharedCache = true,
-            bool failClosed = false)
-        {
-            if (string.IsNullOrWhiteSpace(key))
-                return CloudPatientFacts.UnknownSnapshot;
-            string fingerprint = SharedPresenceSnapshot.Fingerprint(key, patientIdIsClinicMrn);
-            try
-            {
-                GalleryCloudFillLog.Display(fingerprint);
-                var shared = useSharedCache
-                    ? await SharedPresenceSnapshot.GetIfNewerAsync(key, patientIdIsClinicMrn, App.MainPageInstance.CloudClient).ConfigureAwait(false)
-                    : null;
-                if (shared != null)
-                    return shared;
-                if (failClosed && Volatile.Read(ref mCloudPresenceCirbaFailure) is { } failure)
-                {
-                    GalleryCloudFillLog.Reason(fingerprint, GalleryCloudFillLog.Reasons.CirbaUnavailable);
-                    return new CloudPatientFacts { HasPhotos = false, Incomplete = true, LocalOnly = true, PresenceFailure = failure };
-                }
-
-                lock (mCloudCache)
-                {
-                    if (mCloudCache.TryGetValue(key, out var cachedFacts))
-                        return cachedFacts;
-                }
-
-                var lookup = await FetchCloudPersonAsync(key, sample, patientIdIsClinicMrn).ConfigureAwait(false);
-                var patient = patientIdIsClinicMrn
-                    ? lookup.Path == CloudPersonLookupPath.Mrn && lookup.Patients.Count == 1
-                        ? lookup.Patients[0]
-                        : null
-                    : lookup.Patients
-                        .Where(candidate => sample.IsSamePerson(null, candidate.LastName, candidate.FirstName, candidate.DateOfBirth))
-                        .OrderBy(candidate => candidate.MrnResolutionStatus == MrnResolutionStatus.Active ? 0 : 1)
-                        .ThenBy(candidate => candidate.PatientId, StringComparer.Ordinal)
-                        .FirstOrDefault();
-                if (lookup.Failure == CloudReadFailure.CirbaUnavailable)
-                {
-                    Volatile.Write(ref mCloudPresenceCirbaFailure, lookup.CirbaFailure);
-                    GalleryCloudFillLog.Reason(fingerprint, GalleryCloudFillLog.Reasons.CirbaUnavailable);
-                    var cirbaConfirmation = new CloudPersonCatchUpConfirmation
-                    {
-                        SearchIncomplete = true,
-                        DateOfBirth = sample.DateOfBirth
-                    };
-                    lock (mRecentPersonCatchUpConfirmations)
-                        mRecentPersonCatchUpConfirmations[GalleryCloudFillLog.Fingerprint(key)] = cirbaConfirmation;
-                    var cirbaResult = new CloudPatientFacts
-                    {
-                        HasContactInfo = false,
-                        HasPhotos = false,
-                        Incomplete = true,
-                        LocalOnly = true,
-                        PresenceFailure = lookup.CirbaFailure
-                    };
-                    if (!failClosed)
-                        lock (mCloudCache)
-                        {
-                            var summary = lookup.Path == CloudPersonLookupPath.Mrn && patient?.MrnResolutionStatus == MrnResolutionStatus.Reused
-                                ? "demographic-fallback:mrn-reused"
-                                : "demographic-fallback:cirba-unavailable";
-                            if (!SharedPresenceSnapshot.ClearIfNotConfirmedAbsent(next => mCloudCache.Remove(next)))
-                                SharedPresenceSnapshot.WriteIfNotWorse(key, false, false, false, cirbaResult, DateTime.UtcNow, patientIdIsClinicMrn);
-                            mCloudCache.Remove(key);
-                            GalleryCloudFillLog.CacheResult(
-                            cacheKey: key,
-                            source: "cirba-couldnt-find-patient",
-                            snapshotAgeSeconds: null,
-                            invalidatedReason: null,
-                            summary: summary);
-                            SharedPresenceSnapshot.InvalidateMemo();
-                            PresenceSqliteCache.Delete(fingerprint);
-                        }
-                    if (failClosed)
-                        cirbaResult = new CloudPatientFacts { HasPhotos = false, Incomplete = true, LocalOnly = true, PresenceFailure = lookup.CirbaFailure, ProcedureCodes = [], ProcedureIds = [] };
-                    return cirbaResult;
-                }
-                if (lookup.Failure == CloudReadFailure.Authentication)
-                {
-                    GalleryCloudFillLog.Reason(fingerprint, GalleryCloudFillLog.Reasons.Authentication);
-                    if (failClosed)
-                        return new CloudPatientFacts { HasPhotos = false, Incomplete = true, LocalOnly = true, PresenceFailure = "authentication" };
-                    return new CloudPatientFacts { HasPhotos = false, Incomplete = true, LocalOnly = true, DecisiveAuthentication = true };
-                }
-                if (lookup.Failure == CloudReadFailure.Transport)
-                {
-                    GalleryCloudFillLog.Reason(fingerprint, GalleryCloudFillLog.Reasons.Transport);
-                    return new CloudPatientFacts { HasPhotos = false, Incomplete = true, LocalOnly = true, PresenceFailure = "transport" };
-                }
-
-                bool sawConflict = lookup.Incomplete;
-                string conflictingMrn = null;
-                string mismatchedMrn = patientIdIsClinicMrn && sample.LookupMrn != null
-                    ? lookup.Patients
-                        .Where(candidate =>
-                            candidate.MrnResolutionStatus == MrnResolutionStatus.Reused ||
-                            candidate.MrnResolutionStatus == MrnResolutionStatus.Active &&
-                            !MatcherCache.SameMrn(candidate.PatientId, sample.LookupMrn, "MRN"))
-                        .Select(candidate => candidate.PatientId)
-                        .FirstOrDefault()
-                    : null;
-                bool mrnConflict = lookup.MultiplePatients || mismatchedMrn != null;
-                if (conflictingMrn == null && mrnConflict)
-                    conflictingMrn = mismatchedMrn;
-                if (!mrnConflict && patientIdIsClinicMrn && patient != null)
-                {
-                    var mrnCandidates = lookup.Patients
-                        .Where(candidate =>
-                            candidate.MrnResolutionStatus == MrnResolutionStatus.Active &&
-                            MatcherCache.SameMrn(candidate.PatientId, sample.LookupMrn, "MRN") &&
-                            MatcherCache.SameName(candidate.LastName, patient.LastName) &&
-                            MatcherCache.SameName(candidate.FirstName, patient.FirstName) &&
-                            MatcherCache.SameDate(candidate.DateOfBirth, patient.DateOfBirth))
-                        .ToList();
-                    if (mrnCandidates.Count > 1)
-                    {
-                        mrnConflict = true;
-                        conflictingMrn = patient.PatientId;
-                    }
-                }
-                if (!patientIdIsClinicMrn && patient != null)
-                    sawConflict = lookup.MultiplePatients ||
-                        conflictingMrn != null ||
-                        lookup.Patients.Any(candidate => candidate.MrnResolutionStatus == MrnResolutionStatus.Reused) ||
-                        lookup.Patients.Count(candidate => candidate.MrnResolutionStatus == MrnResolutionStatus.Active) > 1;
-                int? photoCount = patient?.PhotoCount;
-                if (patientIdIsClinicMrn && mrnConflict)
-                    lock (mCloudCache) mCloudCache.Remove(key);
-                var patientFacts = sawConflict ? null : await BuildPatientFactsForEmrAsync(
-                    patient,
-                    photoCount,
-                    null).ConfigureAwait(false);
-
-                CloudPatientFacts facts;
-                if (patientIdIsClinicMrn &&
-                    sample.Source is ImportedVisitCatchUpSource.Cellchek or ImportedVisitCatchUpSource.Advance &&
-                    sample.EncounterDate.HasValue)
-                {
-                    var samples = new List<OptosAdvanceConnectorService.CloudPhotoSample>();
-                    if (!sawConflict && lookup.Patients.Count == 1 && lookup.Path == CloudPersonLookupPath.Mrn && patient is { PhotoCount: { } photos and > 0, PatientId: not null } confirmedPatient)
-                    {
-                        var encounterDay = sample.EncounterDate.Value.ToLocalTime().Date;
-                        var confirmation = await ConfirmPhotoEvidenceAsync(
-                            App.MainPageInstance.CloudClient,
-                            confirmedPatient.PatientId,
-                            encounterDay,
-                            encounterDay,
-                            photos).ConfigureAwait(false);
-                        var sampleCaptures = confirmation.IsReplacementEvent
-                            ? confirmation.Candidates
-                            : confirmation.TimestampIncompleteForQuestionedDay
-                                ? []
-                                : confirmation.QuestionedDayCandidates;
-                        var time = OptosAdvanceTimeRules.NormalizeLocalTime(sample.EncounterDate);
-                        samples.AddRange(sampleCaptures.Select(capture =>
-                            new OptosAdvanceConnectorService.CloudPhotoSample
-                            {
-                                CaptureType = capture.PhotoType,
-                                IsInDay = encounterDay == capture.CaptureDateUtc.ToLocalTime().Date &&
-                                    time.HasValue &&
-                                    Math.Abs((OptosAdvanceTimeRules.MinutesOf(capture.CaptureDateUtc.ToLocalTime().TimeOfDay) - time.Value.TotalMinutes +
-                                        OptosAdvance.MinutesPerDay) % OptosAdvance.MinutesPerDay) <= OptosAdvance.CloudCaptureTimeMatchWindowMinutes,
-                                IsInMonthDay = encounterDay == capture.CaptureDateUtc.ToLocalTime().Date,
-                                IsLowQuality = capture.IsLowQuality
-                            }));
-                    }
-
-                    var closedCandidate = patient == null
-                        ? null
-                        : LORVIDEX.Core.OptosAdvance.OptosAdvanceClosedVisitIndex.ForPatient(
-                            patient.PatientId,
-                            sample.EncounterDate.Value);
-                    var closed = closedCandidate == null ||
-                        await LORVIDEX.Core.OptosAdvance.OptosAdvanceClosedVisitIndex.TryClosedAsync(patient.PatientId, sample.EncounterDate.Value)
-                        ? null : closedCandidate;
-                    if (closed?.IsClosed == true)
-                    {
-                        var visitPhotos = (await App.MainPageInstance.CloudClient.GetPhotosAsync(closed.PhotographerPatientId)).Items
-                            .Where(photo => (int)photo.Status == 3 &&
-                                photo.Hash?.Path is { Length: > 0 } &&
-                                photo.CaptureDate.Date == sample.EncounterDate.Value.Date)
-                            .ToList();
-                        if (SharedPatientSnapshot.RemoteEvidenceCurrent(closed.ListingFingerprint, visitPhotos))
-                        closed = closed with
-                        {
-                            ManifestCaptures = visitPhotos.Select(photo => new OptosAdvanceConnectorService.CloudPhotoSample
-                            {
-                                CaptureType = photo.CaptureType?.Id ?? (int)PhotoCaptureType.Unspecified,
-                                IsInDay = true,
-                                IsInMonthDay = true,
-                                IsLowQuality = photo.IsLowQuality,
-                                HashByType = int.TryParse(photo.Hash?.Path, NumberStyles.None, CultureInfo.InvariantCulture, out var idByte)
-                                    ? new byte[] { (byte)idByte }
-                                    : null
-                            }).ToList()
-                        };
-                    }
-                    try { facts = BuildCloudPatientFacts(patient, photoCount, sample, patient?.PatientId, sawConflict, childCaptures: samples, closedVisit: closed); }
-                    catch
-                    {
-                        lock (mStateLock) mIllegibleClosedNotices++;
-                        facts = BuildCloudPatientFacts(patient, photoCount, sample, patient?.PatientId, sawConflict, childCaptures: samples);
-                    }
-                }
-                else
-                    facts = BuildCloudPatientFacts(patient, photoCount, sample, patient?.PatientId, sawConflict);
-                if (facts.RawPhotoCount != 0 && sample.IsOptos && sample.ActualCaptureType == PhotoCaptureType.Fundus && sample.EncounterDate.HasValue)
-                    facts = facts.WithFundusCaptureDateSeen(
-                        await LocalTargetedPhotoClient.Instance.HasFundusCaptureDateOnDayAsync(lookup.Patients.Select(candidate => candidate.PatientId), sample.EncounterDate.Value.ToLocalTime().Date));
-                if (facts.PhotoCount is null && patient?.PhotoCount is { } counted and > 0 &&
-                    patientFacts?.MatchingCaptureDates.Count is null or 0)
-                    facts = facts with { PhotoCount = counted };
-                bool localCopyingLesson = OptosAdvanceVisitBrowseRow.LocalCopyingLesson(sample.OptosCode, sample.EncounterDate, sample.EyeDescription, mCurrentStorePath, sample.PatientGivenName, sample.PatientFamilyName);
-                var mineChecked = localCopyingLesson && patient != null &&
-                    !(facts.Snapshot && string.IsNullOrWhiteSpace(facts.SnapshotSourcePatientKey));
-                bool confirmedMine = mineChecked && CachePatientMirrorCheckIn.PatientIdMatchesMineLocally(
-                    patient.PatientId, facts.SnapshotSourcePatientKey);
-                if (localCopyingLesson && !confirmedMine)
-                    facts = facts with { HasPhotos = null };
-                if (facts.Incomplete)
-                {
-                    if (facts.ConflictingPatientReferences is { Count: > 0 } &&
-                        patientFacts?.ActivePatientReferences is { } conflictingReferences &&
-                        conflictingReferences.Count == 1 && conflictingReferences[0].PatientId is { } conflictPatientId)
-                        facts = await ConfirmRemainingVisitConflictCaptureTimesAsync(conflictPatientId, sample.EncounterDate, facts, patientFacts.RecentPatientReference);
-                    RememberIncomplete(fingerprint, patientFacts, facts);
-                    return facts;
-                }
-                string mrnResolutionStatus = patient?.MrnResolutionStatus.ToString().ToLowerInvariant();
-                if (patientIdIsClinicMrn && mrnResolutionStatus != MrnResolutionStatus.Reused.ToString().ToLowerInvariant())
-                    PresenceSqliteCache.Delete(fingerprint);
-                else
-                    PresenceSqliteCache.Write(fingerprint, facts, mrnResolutionStatus);
-                if (patientIdIsClinicMrn && mrnResolutionStatus != MrnResolutionStatus.Reused.ToString().ToLowerInvariant())
-                {
-                    lock (mCloudCache)
-                    {
-                        if (!SharedPresenceSnapshot.ClearIfNotConfirmedAbsent(next => mCloudCache.Remove(next)))
-                            SharedPresenceSnapshot.WriteIfNotWorse(key, facts.HasContactInfo, facts.HasPhotos, facts.PatientIdConflict, facts, DateTime.UtcNow, patientIdIsClinicMrn);
-                    }
-                    SharedPresenceSnapshot.InvalidateMemo();
-                }
-                GalleryCloudFillLog.PutResult(fingerprint, facts.HasPhotos == true
-                    ? GalleryCloudFillLog.OutcomePresent
-                    : GalleryCloudFillLog.OutcomeAbsent);
-                return facts;
-            }
-            catch (CloudAuthenticationRequiredException)
-            {
-                GalleryCloudFillLog.Reason(fingerprint, GalleryCloudFillLog.Reasons.Authentication);
-                throw;
-            }
-            catch (Exception ex)
-            {
-                if (!App.IsCirbaBadMrnTransportException(ex))
-                {
-                    if (failClosed)
-                        return new CloudPatientFacts { HasPhotos = null, Incomplete = true, PresenceFailure = App.IsCirbaBadMrnAuthenticationException(ex) ? "authentication" : "transport" };
-                    RecordThrottledStageAsync("cache-patient-full-read-skip", ex.Message);
-                    var cachedFacts = OptosAdvanceConnectorService.CloudPatientFacts.Unavailable(OptosAdvanceConnectorService.CloudConnectorUnavailableReason.FullRead);
-                    SharedPresenceSnapshot.WriteIfNotWorse(key, false, false, false, cachedFacts, DateTime.UtcNow, patientIdIsClinicMrn);
-                    return cachedFacts;
-                }
-                var unavailableReason = App.IsCirbaBadMrnAuthenticationException(ex)
-                    ? OptosAdvanceConnectorService.CloudConnectorUnavailableReason.Authentication
-                    : OptosAdvanceConnectorService.CloudConnectorUnavailableReason.CloudSearch;
-                if (unavailableReason == OptosAdvanceConnectorService.CloudConnectorUnavailableReason.Authentication)
-                {
-                    GalleryCloudFillLog.Reason(fingerprint, GalleryCloudFillLog.Reasons.Authentication);
-                    if (failClosed)
-                        return new CloudPatientFacts { HasPhotos = null, Incomplete = true, PresenceFailure = "authentication" };
-                    return new CloudPatientFacts { HasPhotos = false, Incomplete = true, LocalOnly = true, DecisiveAuthentication = true };
-                }
-                GalleryCloudFillLog.Reason(fingerprint,
-                    App.IsCirbaMongoCommandTimeout(ex)
-                        ? GalleryCloudFillLog.Reasons.Timeout
-                        : GalleryCloudFillLog.Reasons.RequestFailure);
-                if (failClosed)
-                    return new CloudPatientFacts { HasPhotos = null, Incomplete = true, PresenceFailure = "transport" };
-                return OptosAdvanceConnectorService.CloudPatientFacts.Unavailable(unavailableReason);
-            }
-        }
-
-        private async Task RecordThrottledStageAsync(string stage, string detail)
-        {
-            if (string.IsNullOrWhiteSpace(stage))
-                return;
-
-            long nowTicks = DateTime.UtcNow.Ticks;
-            long sinceTicks = Volatile.Read(ref mLastCloudStageTelemetryTicks);
-            if (sinceTicks != 0 &&
-                TimeSpan.FromTicks(nowTicks - sinceTicks) < CloudStageTelemetryMinInterval)
-                return;
-
-            mLastCloudStageTelemetryTicks = nowTicks;
-            await CirbaTelemetry.TryRecordAsync("optos-advance", stage, detail,
-                request: "StageTelemetry", source: "OptosAdvanceConnectorService.RecordThrottledStageAsync");
         }
 
         public Task<OptosAdvanceImportSummary> ImportVisitsAsync(

@@ -9,7 +9,6 @@ using FellowOakDicom.Network;
 using FellowOakDicom.Network.Client;
 using AlbeRo;
 using LORVIDEX.Core.Ingest;
-using LORVIDEX.Core.Storage;
 using AlbeRo.Entities;
 using Windows.Storage;
 

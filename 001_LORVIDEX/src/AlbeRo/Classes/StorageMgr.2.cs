@@ -117,16 +117,6 @@ namespace AlbeRo.Classes
             return archived;
         }
 
-        private class SerializedLocalQueueAuthorization
-        {
-            public bool Found;
-            public bool Allowed;
-            public bool HasUnsaved;
-            public bool HasUploading;
-            public int TenantId;
-            public int LocationId;
-        }
-
         private async Task<SerializedLocalQueueAuthorization> AuthorizeSerializedLocalQueueImageAsync(
             Guid imageId,
             string consumer,

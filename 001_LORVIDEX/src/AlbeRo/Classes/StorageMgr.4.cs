@@ -1,6 +1,5 @@
 using AlbeRo.Entities;
 using LORVIDEX.Core.Queueing;
-using LORVIDEX.Core.Compatibility;
 using System;
 using System.IO;
 using System.Runtime.Serialization;

@@ -202,7 +202,7 @@ namespace AlbeRo.Classes
         /// </summary>
         public async Task ResumeUploadsAfterLoginAsync()
         {
-            await RetryUploadingImgsAsync();
+            await RunUploadingResumePassAsync();
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using LORVIDEX.Core.Edc;
+using LORVIDEX.Core.TrialKit;
 using Newtonsoft.Json.Linq;
 
 namespace AlbeRo.Classes

@@ -26,12 +26,6 @@ namespace AlbeRo.Classes
 {
     public partial class StorageMgr
     {
-        internal async Task<Img> DeserializeImgAsync(StorageFile imgFile)
-        {
-            var systemText = await LORVIDEX.Core.Serialization.ImgSerializer.LoadAsync(imgFile);
-            return JsonConvert.DeserializeObject<Img>(systemText);
-        }
-
         internal static bool IsCanonicalSerializedImageFile(StorageFile file) =>
             file != null &&
             string.Equals(file.FileType, ".SER", StringComparison.OrdinalIgnoreCase) &&
@@ -379,64 +373,6 @@ namespace AlbeRo.Classes
             }
         }
 
-        private async Task<bool> SerializeUnsavedImgCoreAsync(Img img)
-        {
-            var bytes = new byte[0];
-            try
-            {
-                var atomicSerialize = LORVIDEX.Core.Queueing.StorageAtomicRefusalPolicy
-                    .NormalizeForSerialize(img);
-                var atomStream = new MemoryStream();
-                try
-                {
-                    StampHistoryStudyIdentityBeforeSerialize(atomicSerialize, img);
-
-                    var serializedImg = CopyForSerialization(atomicSerialize);
-                    // Null the image bytes so we don't have to deserialize a massive amount of data
-                    // in the future.
-                    serializedImg.ImgBytes = null;
-
-                    var storageFile = await ImgSerializer.SaveAsync(
-                        ApplyAtomicWriteFidelity(serializedImg),
-                        id: atomicSerialize.Id,
-                        existingSerializedImageFile: String.IsNullOrWhiteSpace(img.SerializedFilepath) ?
-                            null :
-                            await StorageFile.GetFileFromPathAsync(img.SerializedFilepath.Replace(".empty", ".SER")),
-                        sourceRevision: KeepSync.SourceRevision.FromFileModifiedTime(img));
-
-                    if (storageFile == null)
-                    {
-                        throw new IOException("The image could not be serialized.");
-                    }
-
-                    img.SerializedFilepath = storageFile.Path;
-                    await (!KeepSync.SourceRevision.FromFileModifiedTime(img).HasValue
-                        ? KeepSync.Floko.AssertHeldAsync(KeepSync.Floko.Context.LocalQueue)
-                        : KeepSync.Lease.WriteAsync(
-                            KeepSync.Floko.Context.LocalQueue,
-                            KeepSync.SourceRevision.FromFileModifiedTime(img).Total)).ConfigureAwait(false);
-
-                    await atomStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(
-                        JsonConvert.SerializeObject(atomicSerialize))).ConfigureAwait(false);
-                    atomStream.Position = 0;
-                    bytes = atomStream.ToArray();
-                }
-                finally
-                {
-                    atomStream.Dispose();
-                }
-
-                SerializeFriendlyJson();
-                var commit = await App.CommitLocalQueueRevisionAsync(GetIdFromUnsavedImgSer(img), bytes);
-                return commit == LocalQueueCommitResult.Committed || commit == LocalQueueCommitResult.AlreadyCurrent;
-            }
-            catch (Exception ex)
-            {
-                App.TryErrorHistoryNow("SerializeUnsavedImgAsync", ex);
-                return false;
-            }
-        }
-
         // Re-render a carrier's ORIGINAL pixels through App.aAtomStudyFidelity and overwrite the .SER
         // artifact in place, so the next picker pass uploads the copy. A failed render leaves the old
         // carrier in place.
@@ -504,126 +440,6 @@ namespace AlbeRo.Classes
             {
                 App.TryErrorHistoryNow("RestampUploadingSerializedImageAsync", ex);
                 return null;
-            }
-        }
-        // Removes a possibly committed canonical SER after its owning row is already gone.
-        // Reserve the filename BEFORE the file disappears (its guarded MoveAsync can otherwise land on
-        // the reused name and rename that stranger into the inbox).
-        // Every caller — UI save failure, cleanup sweep, title-repair retire — sits in the same
-        // main-flow order: queue/project locks released before Floko outermost.
-        public async Task DeleteSerializedImgFileAsync(Img img)
-        {
-            var imageSerializedFile = await GetSerializedImageFileFromImg(img);
-            if (imageSerializedFile == null)
-            {
-                return;
-            }
-            {
-                await App.AppendSupportDiagnosticAsync(
-                    "GCDiag",
-                    "DeleteSerializedImgFileAsync begin " + imageSerializedFile.Name,
-                    new Dictionary<string, string>
-                    {
-                        { "imageId", GetIdFromUnsavedImgFile(imageSerializedFile).ToString("D") }
-                    }).ConfigureAwait(false);
-                // Before-image snapshot ahead of Floko.
-                Img observed = null;
-                try
-                {
-                    var snapshot = await imageSerializedFile.GetBasicPropertiesAsync().AsTask().ConfigureAwait(false);
-                    var sizeBefore = snapshot.Size;
-                    observed = await ImgSerializer.LoadAsync(imageSerializedFile);
-                    var removal = KeepSync.Floko.RemoveSourceAsync(KeepSync.Floko.Context.LocalQueue, async (_, cancel) =>
-                    {
-                        // The file leaves only after the row has, and a failure holds the earlier
-                        // durable evidence instead of orphaning the row.
-                        await LocalQueueDatabase.DeleteLocalQueueRowIdAsync(
-                                img.Id, cancel.AttachedProjectIds)
-                            .ConfigureAwait(false);
-                        cancel.ThrowIfCancellationRequested();
-                        if (!await ReplayTreeCanOwnDestructiveDeleteOutsideShimsAsync(observed).ConfigureAwait(false))
-                        {
-                            KeepSync.NewImgExclusions.ExcludePending(imageSerializedFile, "queue DB unsafe");
-                            cancel.ThrowIfCancellationRequested();
-                            await App.AppendSupportDiagnosticAsync(
-                                "GCDiag",
-                                "DeleteSerializedImgFileAsync Android replay-tree delete held " + imageSerializedFile.Name +
-                                    " — the standard and native views before the delete no longer agree",
-                                new Dictionary<string, string>
-                                {
-                                    { "imageId", GetIdFromUnsavedImgFile(imageSerializedFile).ToString("D") }
-                                }).ConfigureAwait(false);
-                            return;
-                        }
-                        var reserved = await KeepSync.NewImgExclusions.ExcludeConfirmedCleanupAsync(
-                            imageSerializedFile, GetIdFromUnsavedImgFile(imageSerializedFile))
-                            .ConfigureAwait(false);
-                        if (!reserved.IsSuccess ||
-                            (await imageSerializedFile.GetBasicPropertiesAsync().AsTask().ConfigureAwait(false)).Size != sizeBefore)
-                        {
-                            await App.AppendSupportDiagnosticAsync(
-                                "GCDiag",
-                                "DeleteSerializedImgFileAsync reserve unconfirmed, delete skipped " + imageSerializedFile.Name,
-                                new Dictionary<string, string>
-                                {
-                                    { "imageId", GetIdFromUnsavedImgFile(imageSerializedFile).ToString("D") }
-                                }).ConfigureAwait(false);
-                            return;
-                        }
-                        await imageSerializedFile.DeleteAsync(StorageDeleteOption.PermanentDelete).AsTask().ConfigureAwait(false);
-                        cancel.ThrowIfCancellationRequested();
-                        if (File.Exists(imageSerializedFile.Path) ||
-                            IsRawFileAlive(imageSerializedFile))
-                        {
-                            throw KeepSync.Floko.CancellationAfterStorageScopeAsync(cancel, async cancellation =>
-                            {
-                                var retained = KeepSync.NewImgExclusions.ExcludePending(
-                                    imageSerializedFile, "delete-rejected shim verify");
-                                ImgSerializer.PurgeDeletedFileShims(
-                                    imageSerializedFile.Path, keepExclusion: retained);
-                                App.TryErrorHistoryNow("DeleteSerializedImgFileAsync",
-                                    new IOException("File still present after Permanent delete."),
-                                    new Dictionary<string, string>
-                                    {
-                                        { "absName", imageSerializedFile.Name },
-                                        { "retainedExclusion", retained.ToString() },
-                                        { "cancelScope",
-                                            cancellation == KeepSync.CancellationScope.ProjectCrossing
-                                                ? "across the destructive project boundary"
-                                                : "before the destructive project boundary" }
-                                    });
-                                await App.AppendSupportDiagnosticAsync(
-                                    "GCDiag",
-                                    "DeleteSerializedImgFileAsync verify-throw (exclusion retained too) " + imageSerializedFile.Name +
-                                        (retained ? " (retained, shims already purged)" : " (released pre-delete, shims kept)"),
-                                    new Dictionary<string, string>
-                                    {
-                                        { "imageId", GetIdFromUnsavedImgFile(imageSerializedFile).ToString("D") },
-                                        { "retainedExclusion", retained.ToString() }
-                                    });
-                            });
-                        }
-                        App.ClearFreshPropertiesCache(null, imageSerializedFile.Path);
-                        KeepSync.NewImgExclusions.ExcludePending(imageSerializedFile);
-                        ImgSerializer.PurgeDeletedFileShims(imageSerializedFile.Path);
-                        await HistoryRetentionIdentityBarrier.NoteImageRetentionChangedCheckedAsync(
-                            GetIdFromUnsavedImgFile(imageSerializedFile), ImageId: GetIdFromUnsavedImgFile(imageSerializedFile)).ConfigureAwait(false);
-                    });
-                    // Normally awaited: a warning boundary has finished its native delete and released
-                    // locks.
-                    removal.WaitBounded();
-                }
-                catch (Exception ex)
-                {
-                    bool treeVeto = IsAdvertisedCompatibleTreeVeto(ex);
-                    if (STOEmpty() && !treeVeto)
-                    {
-                        ImgSerializer.PurgeDeletedFileShims(imageSerializedFile.Path);
-                    }
-
-                    KeepSync.NewImgExclusions.ExcludePending(imageSerializedFile, "delete had failed");
-                    App.TryErrorHistoryNow("DeleteSerializedImgFileAsync", ex);
-                }
             }
         }
 

@@ -210,12 +210,12 @@ namespace AlbeRo.Controls
             {
                 return;
             }
-            bool alert = check.Level == HealthLevel.Alert;
+            bool alert = check.Level == HealthLevel.NeedsPerson;
             row.Icon.Style = (Style)Resources[alert ? "RowIconAlert" : "RowIcon"];
             row.Answer.Style = (Style)Resources[alert ? "RowAnswerStrong" : "RowAnswer"];
             row.Answer.Text = check.Answer ?? "";
             row.Detail.Text = check.Detail ?? "";
-            string doLine = check.Level >= HealthLevel.Warn ? (check.Do ?? "") : "";
+            string doLine = check.Level >= HealthLevel.Slower ? (check.Do ?? "") : "";
             row.DoText.Text = doLine;
             row.Do.Visibility = doLine.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 
@@ -352,7 +352,7 @@ namespace AlbeRo.Controls
                     AutomationProperties.SetName(name, names[r - 1]);
                 }
                 grid.Children.Add(name);
-                grid.Children.Add(Cell(pc.Level == HealthLevel.Alert ? "PcLook" : "PcCell", pc.StateWord, r, 1));
+                grid.Children.Add(Cell(pc.Level == HealthLevel.NeedsPerson ? "PcLook" : "PcCell", pc.StateWord, r, 1));
                 grid.Children.Add(Cell("PcCell", pc.Detail, r, 2));
                 grid.Children.Add(Cell("PcCell", pc.AppVersion, r, 3));
                 r++;
@@ -449,9 +449,9 @@ namespace AlbeRo.Controls
         {
             switch (level)
             {
-                case HealthLevel.Ok: return "Working";
-                case HealthLevel.Warn: return "To watch";
-                case HealthLevel.Alert: return "Needs a person";
+                case HealthLevel.Working: return "Working";
+                case HealthLevel.Slower: return "To watch";
+                case HealthLevel.NeedsPerson: return "Needs a person";
                 default: return "Checking";
             }
         }

@@ -134,7 +134,7 @@ namespace AlbeRo.Classes
                         locationId,
                         force: false,
                         onPublish: () => mDevices = devices)
-                    == DeviceListPublishResult.Accepted)
+                    == DeviceListPublishResult.Published)
                 {
                     if (!resolveDeviceFolders)
                         return;

@@ -18,28 +18,6 @@ namespace AlbeRo
 {
     public sealed partial class GalleryGridPage : BasePage
     {
-        private enum ViewModes
-        {
-            GridZoom,
-            ImageZoom
-        }
-
-        private enum OctFrameDataLoadOutcome
-        {
-            Success,
-            EmptyFrameless,
-            TransientFailure,
-            HardFailure,
-            Blocked
-        }
-
-        private enum OctFrameDataRequestSource
-        {
-            Background,
-            UserInitiated,
-            Warmup
-        }
-
         // Change mode based on mode enum, and update menu buttons to reflect current mode.
         private async void CAM_Click()
         {

@@ -24,8 +24,6 @@ using Newtonsoft.Json.Linq;
 using System.Runtime.CompilerServices;
 using AlbeRo.Entities;
 using AlbeRo.Classes;
-using AlbeRo.Enums;
-using LORVIDEX.Core.Services;
 
 namespace AlbeRo
 {

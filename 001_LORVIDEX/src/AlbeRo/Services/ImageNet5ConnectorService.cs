@@ -12,9 +12,7 @@ using Windows.Security.Cryptography.Core;
 using LORVIDEX.Core.Connectors;
 using LORVIDEX.Core.Ingest;
 using LORVIDEX.Core.ImageNet5;
-using LORVIDEX.Core.Percentiles;
 using LORVIDEX.Core.OptosLocal;
-using LORVIDEX.Core.SessionSeries;
 using LORVIDEX.Core.Transfers;
 using LORVIDEX.Core;
 using LORVIDEX;
@@ -47,16 +45,6 @@ namespace AlbeRo.Classes
                     phase,
                     ExceptionDiagnosticText(ex)).ConfigureAwait(false);
             }
-        }
-
-        private async Task SetFailureAsync(
-            string healthState,
-            string stage,
-            string detail,
-            bool forceRecord = false)
-        {
-            await SetHealthStateAsync(healthState, forceRecord).ConfigureAwait(false);
-            await RecordStageAsync(stage, detail).ConfigureAwait(false);
         }
 
         private static async Task RecordStageAsync(string stage, string detail)
@@ -460,14 +448,14 @@ namespace AlbeRo.Classes
                 return;
             TransferOutcomeRow existing;
             if (mOutcomes.TryGet(key, out existing) &&
-                existing.Kind == TransferOutcomeKind.Passed &&
+                existing.Kind == TransferOutcomeKind.NotInUnified &&
                 string.Equals(existing.Reason, reason, StringComparison.Ordinal))
             {
                 return;
             }
             mOutcomesDirty |= mOutcomes.Set(
                 key,
-                TransferOutcomeKind.Passed,
+                TransferOutcomeKind.NotInUnified,
                 reason,
                 DateTimeOffset.UtcNow.UtcDateTime.Ticks);
         }
@@ -647,10 +635,10 @@ namespace AlbeRo.Classes
                     OptosLocalSeenLedgerRow ledgerRow;
                     TransferOutcomeRow outcome;
                     bool hasLedgerRow = ledger.TryGet(key, out ledgerRow);
-                    bool hasOwed = mOwed != null && mOwed.TryGet(key, ref owedEntry);
+                    bool hasOwed = mOwed != null && mOwed.TryGet(key, out owedEntry);
                     bool hasOutcome = mOutcomes.TryGet(key, out outcome);
                     bool hasSize = sizes != null &&
-                        sizes.TryGet(lane.Lane, key, ref uploadedBytes);
+                        sizes.TryGet(lane.Lane, key, out uploadedBytes);
                     count.Add(
                         hasLedgerRow ? ledgerRow : null,
                         hasOwed ? owedEntry : null,

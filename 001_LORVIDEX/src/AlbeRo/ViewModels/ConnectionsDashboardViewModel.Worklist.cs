@@ -11,7 +11,7 @@ namespace AlbeRo.ViewModels
 {
     public sealed partial class ConnectionsDashboardViewModel : INotifyPropertyChanged
     {
-        private async Task TestMwlQueryAsync()
+        internal async Task TestMwlQueryAsync()
         {
             if (IsWorklistBusy)
             {

@@ -1,14 +1,7 @@
 using LORVIDEX.Core;
-using LORVIDEX.Core.AiEyeNotes;
-using LORVIDEX.Core.FolderWatch;
-using LORVIDEX.Core.ImageCapture;
-using LORVIDEX.Core.IndexMatch;
-using LORVIDEX.Core.AlertNotes;
-using LORVIDEX.Core.HelpWindows;
 using AlbeRo.Classes;
 using BitMiracle.LibTiff.Classic;
 using LORVIDEX.Core.Connectors;
-using LORVIDEX.Core.Laterality;
 using LORVIDEX.Core.OptosLocal;
 using LORVIDEX.Core.OptosAdvance;
 using SQLitePCL;
@@ -134,33 +127,6 @@ namespace AlbeRo
             if (mOptosLocalHealthTimer != null)
             {
                 mOptosLocalHealthTimer.Stop();
-            }
-        }
-
-        private async void OptosLocalHealthTimer_Tick(object sender, object e)
-        {
-            if (mOptosLocalSettingsHydrating || !OptosLocalConfigSection_IsVisible())
-            {
-                return;
-            }
-            if (App.TryEnterUiSection("ConfigPage.OptosLocal.LiveCounts", out IDisposable uiGate))
-            {
-                string preview;
-                try
-                {
-                    preview = await OptosLocalConnectorSource.Instance.LoadLocalCountsAsync(CancellationToken.None);
-                }
-                finally
-                {
-                    uiGate.Dispose();
-                }
-                await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, delegate
-                {
-                    if (txtOptosLocalPreview != null)
-                    {
-                        txtOptosLocalPreview.Text = preview;
-                    }
-                });
             }
         }
 
@@ -517,22 +483,6 @@ namespace AlbeRo
                 return;
             }
             SaveOptosAdvanceIndexSettings(App.aOptosAdvanceIndexServer, txtOptosAdvanceIndexDatabase?.Text);
-        }
-
-        private async void SaveOptosAdvanceIndexSettings(string serverValue, string databaseValue)
-        {
-            string trimmedServer = OptosAdvanceIndexServer.TrimServer(serverValue);
-            bool serverChanged=!string.Equals(trimmedServer, (App.aOptosAdvanceIndexServer ?? string.Empty).Trim(),StringComparison.OrdinalIgnoreCase);
-            App.aOptosAdvanceIndexServer = trimmedServer;
-            App.aOptosAdvanceIndexDatabase = OptosAdvanceIndexServer.TrimDatabase(databaseValue);
-            mAppSettings.Values["optosadvanceindexserver"] = App.aOptosAdvanceIndexServer;
-            mAppSettings.Values["optosadvanceindexdatabase"] = App.aOptosAdvanceIndexDatabase;
-            ApplyOptosAdvanceIndexMatchUi();
-            if (serverChanged && trimmedServer.Length > 0)
-            {
-                // The database from the old server would not be listed on this one - retest it
-                await ProbeOptosAdvanceIndexAndRepaintAsync();
-            }
         }
 
         private async Task ProbeOptosAdvanceIndexAndRepaintAsync()

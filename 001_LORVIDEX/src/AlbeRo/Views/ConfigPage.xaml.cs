@@ -22,15 +22,12 @@ using Windows.Storage.Pickers;
 using Windows.UI.Popups;
 using AlbeRo.Entities;
 using AlbeRo.Classes;
-using AlbeRo.Interfaces;
-using Microsoft.WindowsAzure.Mobile;
 using Windows.UI.Xaml.Documents;
 using Windows.UI;
 using Windows.Storage.Streams;
 using Windows.Graphics.Imaging;
 using AlbeRo.Models;
 using System.Diagnostics;
-using AlbeRo.Managers;
 using LORVIDEX.Core.Ingest;
 using LORVIDEX.Core.EyeSuite.Connector;
 using LORVIDEX.Core.EyeSuite.Imaging;
@@ -107,28 +104,6 @@ namespace AlbeRo
 
 		private Task OpenEyeSuitePatientAsync(EyeSuitePatientVm vm, Guid? imgId)
 			=> OpenEyeSuitePatientAsync(vm, imgId, null);
-
-		private async Task OpenEyeSuitePatientAsync(EyeSuitePatientVm vm, Guid? imgId, Action<string> say)
-		{
-			await SendEyeSuiteAsync("ConfigPage.EyeSuite.OpenPatient", async () =>
-			{
-				EyeSuiteConnectionSettings settings = RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings());
-				string error = null;
-				if ((await AlbeRo.Classes.EyeSuiteConnectorService.OpenPatientInOptosAdvanceAsync(
-					FinalLinkTarget(), vm.Patient.LastName, vm.Patient.FirstName, vm.Patient.DateOfBirth,
-					imgId, settings,
-					m => Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => SayEyeSuiteSent(m)),
-					null, s => error = s)).Success)
-				{
-					(say ?? SayEyeSuiteSent)("Opened in OptosAdvance" +
-						(imgId == null ? EyeSuiteSeenConfirmation : EyeSuitePhotoSeenSuffix) + ".");
-				}
-				else
-					SayEyeSuiteSent(FriendlyEyeSuiteError(error) ??
-						"Could not open OptosAdvance to that patient. Check the OptosAdvance Connector a few lines above.");
-				AfterEyeSuitePatientOpenedAsync(vm, settings);
-			});
-		}
 
 		// One plain brush, shared by every photo line on the screen.
 		private static SolidColorBrush EyeSuiteImagesPlainBrush =>
@@ -249,50 +224,6 @@ namespace AlbeRo
 		private async void ChooseEyeSuiteImages_Click(object sender, RoutedEventArgs e)
 		{
 			await SendEyeSuiteAsync("ConfigPage.EyeSuite.ChooseImagesFolder", ChooseEyeSuiteImagesAsync);
-		}
-		private async Task ChooseEyeSuiteImagesAsync()
-		{
-			StorageFolder picked = null;
-			try
-			{
-				FolderPicker picker = new FolderPicker();
-				picker.SuggestedStartLocation = PickerLocationId.ComputerFolder;
-				picker.FileTypeFilter.Add("*");
-				picked = await picker.PickSingleFolderAsync();
-			}
-			catch (UnauthorizedAccessException)
-			{
-				picked = null;
-			}
-			if (picked == null)
-				return;
-			// Record a way back for this folder: with it, a mapped drive that stops assigning its
-			// letter still reaches the pictures again later.
-			string path = picked.Path;
-			await Dispatcher.RunAsync(CoreDispatcherPriority.Normal,
-				() => txtEyeSuiteImagesPhotosFolder.Text = TextOf(path));
-			string note = "Saving..";
-			await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => SetEyeSuiteCardNote(note));
-			await Task.Run(async () =>
-			{
-				try
-				{
-					StorageApplicationPermissions.MostRecentlyUsedList.Add(picked, "EyeSuitePhotosFolder");
-				}
-				catch (UnauthorizedAccessException)
-				{
-					path = string.Empty;
-				}
-				using (App.EnterUiSection("ConfigPage.EyeSuite.ChooseImagesFolder.Save"))
-				{
-					await picked.Path.BeRunOnAwaitAsync();
-					EyeSuiteConnectorService.ImagesFolderToken = path.Length > 0 ? EyeSuiteMruToken : string.Empty;
-					EyeSuiteConnectorService.ImagesFolderPath = path.Length > 0 ? picked.Path : string.Empty;
-					EyeSuiteConnectorService.SaveSettings();
-					await EyeSuiteConnectorService.LoadAsync();
-				}
-			});
-			await RefreshEyeSuiteImagesUiAsync(watching: false);
 		}
 
 		private async void ClearEyeSuiteImages_Click(object sender, RoutedEventArgs e)
@@ -466,11 +397,6 @@ namespace AlbeRo
 						: EyeSuiteFirstPhotoIgnoredLine));
 				await RefreshEyeSuiteImagesUiAsync(watching: false);
 			});
-		}
-		private async Task OpenEyeSuiteFirstPhotoAsync(AlbeRo.Classes.EyeSuiteFirstPhotoNote note)
-		{
-			await OpenEyeSuitePatientAsync(note.Vm, note.ImageId,
-				m => SayEyeSuiteFirstPhoto(m));
 		}
 		// The page's note on the most recent photo.
 		private void SayEyeSuiteFirstPhoto(string text)

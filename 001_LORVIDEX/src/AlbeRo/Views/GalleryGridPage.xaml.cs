@@ -14,12 +14,9 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Markup;
 using Windows.UI.Xaml.Navigation;
-using LORVIDEX.Core.Classes;
 using LORVIDEX.Core;
-using DbManager;
 using AlbeRo.Entities;
 using AlbeRo.Classes;
-using AlbeRo.Dialogs;
 using AlbeRo.Controls;
 using System.IO.Compression;
 
@@ -32,26 +29,6 @@ namespace AlbeRo
         private async void btnGridView_Click(object sender, RoutedEventArgs e)
         {
             GlobalHandlers.NavToManageImgsPage(Frame, typeof(ManageImgsPage), false, false);
-        }
-
-        private async void btnConnect_Click(object sender, RoutedEventArgs e)
-        {
-            CameraMgr.Instance.StatusText = string.Empty;
-
-            if (CameraMgr.Instance.IsCameraConnected)
-            {
-                await CloseSession();
-                return;
-            }
-
-            if (comboCameras.SelectedIndex > -1)
-            {
-                await OpenSession(comboCameras.Items[comboCameras.SelectedIndex].ToString());
-            }
-
-            radioShootingModesColor.IsChecked = false;
-            radioShootingModesFA.IsChecked = false;
-            radioShootingModesRedFree.IsChecked = false;
         }
 
         private async void btnDeleteImg_Click(object sender, RoutedEventArgs e)
@@ -71,18 +48,6 @@ namespace AlbeRo
 
 
         #endregion
-
-
-        private async void btnLargeStartFA_Click(object sender, RoutedEventArgs e)
-        {
-            if (MainViewPortGrid.Children.Contains(btnLargeStartFA))
-            {
-                MainViewPortGrid.Children.Remove(btnLargeStartFA);
-                btnLargeStartFA.Visibility = Visibility.Collapsed;
-            }
-
-            await StartFA();
-        }
 
         private async void btnNextFrame_Click(object sender, RoutedEventArgs e)
         {
@@ -106,17 +71,6 @@ namespace AlbeRo
                 ? mSelectedImageElement
                 : GetGalleryImageElement(img);
             await TryStepFrameAsync(img, -1, element);
-        }
-
-        private async void btnSnapPhoto_Click(object sender, RoutedEventArgs e)
-        {
-            CameraMgr.Instance.StatusText = string.Empty;
-
-            StorageFolder folder = await ConfigService.GetWatchFolder();
-            if (folder != null)
-            {
-                await SnapPhoto(folder.Path);
-            }
         }
 
         private async void btnStartFA_Click(object sender, RoutedEventArgs e)

@@ -208,7 +208,7 @@ namespace AlbeRo.Classes
         {
             var outcome = new FeedCheckOutcome
             {
-                Availability = AppInstallerFeedAvailability.Unreadable,
+                Availability = AppInstallerFeedAvailability.Malformed,
             };
             try
             {
@@ -248,7 +248,7 @@ namespace AlbeRo.Classes
                             out var feedVersion);
                         outcome.FeedVersionText = feedVersion?.ToString();
                         if (outcome.Availability ==
-                            AppInstallerFeedAvailability.Unreadable)
+                            AppInstallerFeedAvailability.Malformed)
                         {
                             outcome.Detail =
                                 "feed descriptor unreadable from " +
@@ -260,7 +260,7 @@ namespace AlbeRo.Classes
             }
             catch (Exception x)
             {
-                outcome.Availability = AppInstallerFeedAvailability.Unreadable;
+                outcome.Availability = AppInstallerFeedAvailability.Malformed;
                 outcome.Detail = x.GetType().Name + ": " + x.Message;
                 return outcome;
             }
@@ -325,7 +325,7 @@ namespace AlbeRo.Classes
                     properties["feedVersion"] = check.FeedVersionText;
                 }
 
-                if (check.Availability == AppInstallerFeedAvailability.Current)
+                if (check.Availability == AppInstallerFeedAvailability.NoUpdates)
                 {
                     WriteSettingUtc(PendingSinceSettingKey, DateTimeOffset.MinValue);
                     properties["result"] = "no-updates";
@@ -512,7 +512,7 @@ namespace AlbeRo.Classes
                         properties);
                     break;
 
-                case AppInstallerFeedAvailability.Current:
+                case AppInstallerFeedAvailability.NoUpdates:
                     WriteSettingUtc(PendingSinceSettingKey, DateTimeOffset.MinValue);
                     LogScheduledCheck(
                         "no-updates",
@@ -681,7 +681,7 @@ namespace AlbeRo.Classes
                   AgeMinutes(StorageMgr.NewestUploadProgressUtc, utcNow) },
             };
 
-            if (reason == ScheduledUpdateBlockReason.ApplyAttemptFailed)
+            if (reason == ScheduledUpdateBlockReason.ApplyBackoff)
             {
                 properties["lastApplyFailureAgeMinutes"] =
                     AgeMinutes(this.mLastApplyFailureUtc, utcNow);
@@ -736,7 +736,7 @@ namespace AlbeRo.Classes
                 wantsAuto &&
                 !agentCanRelaunch)
             {
-                gateReason = ScheduledUpdateBlockReason.NotProductInitiatedMode;
+                gateReason = ScheduledUpdateBlockReason.NoRelauncher;
             }
 
             this.LogDeferralOnTransition(gateReason, utcNow, agentFacts);

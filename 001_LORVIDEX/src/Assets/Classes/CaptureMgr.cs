@@ -45,16 +45,9 @@ namespace AlbeRo.Classes
         {
             get { return App.aAppFolder; }
         }
-        private static string mTempFileNameRoot;
-        private static Windows.Storage.ApplicationDataContainer mAppSettings = Windows.Storage.ApplicationData.Current.LocalSettings;
-
-        public static double presetEye;
-        private static StorageFileQueryResult newFileQuery;
-        private static StorageFileQueryResult workingFileQuery;
-        private static bool isWatcherWorking;
 
         /// <summary>Mutable tally of one inbox round.</summary>
-        private sealed class InboxRoundTally
+        private sealed partial class InboxRoundTally
         {
             public long FileCount;
             public long UnsupportedCount;
@@ -90,100 +83,31 @@ namespace AlbeRo.Classes
             public bool LostRound;
         }
 
-        private static Dictionary<string, string> workingFilesOrigins = new Dictionary<string, string>();
-        private static Dictionary<string, string> workingFilesOriginalNames = new Dictionary<string, string>();
-        private static readonly object sWorkingFileOriginLock = new object();
-        private static Dictionary<string, DateTimeOffset> workingFilesFirstSeenAtUtc = new Dictionary<string, DateTimeOffset>();
-        private static readonly LORVIDEX.Core.Diagnostics.InboxArrivalMarks sInboxArrivalMarks = new LORVIDEX.Core.Diagnostics.InboxArrivalMarks();
-        private static readonly object sCStoreReceivedWorkingDicomLock = new object();
-        private static readonly HashSet<string> sCStoreReceivedWorkingDicomKeys = new HashSet<string>();
-        private static readonly Dictionary<string, string> sCStoreSourceKeys = new Dictionary<string, string>();
-        private static readonly object sSaveClaimsLock = new object();
-        private static readonly Dictionary<Guid, SaveClaim> sSaveClaims = new Dictionary<Guid, SaveClaim>();
         private static long sSaveClaimTokens;
-        private static readonly TimeSpan SaveClaimExpiry = TimeSpan.FromMinutes(10);
 
-        private static readonly object sSerPublicationFailedLock = new object();
-        private static readonly Dictionary<string, DateTimeOffset> sSerPublicationFailedLastReport = new Dictionary<string, DateTimeOffset>();
-
-        private static readonly LORVIDEX.Core.Ingest.UnsentImageRetryPolicy sUnsentImageRetry = new LORVIDEX.Core.Ingest.UnsentImageRetryPolicy();
-
-        private static readonly TimeSpan CapturePipelineDiagnosticThrottle = TimeSpan.FromMinutes(5);
-        private static readonly TimeSpan CapturePipelineSlackThrottle = TimeSpan.FromMinutes(15);
-        private static readonly object sCapturePipelineSlackLock = new object();
-        private static Dictionary<string, DateTimeOffset> sLastCapturePipelineSlackAlertAt =
-            new Dictionary<string, DateTimeOffset>(StringComparer.Ordinal);
-        private static readonly HashSet<string> CapturePipelineSlackAlertStages = new HashSet<string>(StringComparer.Ordinal)
-        {
-            "publication_failed",
-            "transfer_failed",
-            "inbox_move_failed",
-            "ledger_write_failed",
-            "persistent_receipt_failed",
-            "persistent_receipt_slot_queue_full",
-            "transfer_marker_duplicate",
-            "transfer_marker_crosscase",
-            "transfer_queue_full",
-            "start_gate_timeout",
-            "start_gate_stuck",
-            diag_LiveLaneDestinationMissing,
-            diag_LiveLaneNotStarted,
-            diag_LiveLaneSaveException,
-            diag_PublicationDestinationMissing,
-            diag_PipelineMoveFailed,
-            "write_failed"
-        };
-        private static DateTimeOffset sLastBackgroundUploadGateDiagnosticAt;
-        private static DateTimeOffset sLastWorkerBusyDiagnosticAt;
-
-        private static readonly LORVIDEX.Core.Ingest.WorkingPassGate sWorkingPassGate = new LORVIDEX.Core.Ingest.WorkingPassGate();
-
-        private static DateTimeOffset sLastWatchSelfHealAttemptUtc;
         private static int sWatchSelfHealRunning;
-        private static readonly TimeSpan WatchSelfHealMinInterval = TimeSpan.FromSeconds(45);
-        private static readonly TimeSpan WatchSelfHealAgedWorkingFileAge = TimeSpan.FromMinutes(2);
-        private static readonly TimeSpan WorkingPassGateStuckCeiling = TimeSpan.FromMinutes(2);
         private static long sWatchStops;
         private static int sWatchStoppedForSignOut;
 
-        private static readonly InboxCopyLedger sInboxCopyLedger = new InboxCopyLedger();
-        private static readonly InboxRetryBook sInboxRetryBook = new InboxRetryBook();
-        private static readonly InboxRoundLock sInboxRoundLock = new InboxRoundLock();
-        private static readonly InboxRoundLock sInboxSweepLock = new InboxRoundLock();
         private static long sInboxRoundFailedUntilUtcTicks;
         private static long sInboxDiskFullUntilUtcTicks;
-        private static readonly DiskFullBackoff sInboxDiskFullBackoff = new DiskFullBackoff();
-        private static readonly object sInboxDiskFullLock = new object();
         private static int sInboxRoundScheduled;
         private static long sLastWatchStartUtcTicks;
         private static int sInboxSweeps;
         private static long sLastInboxListingUtcTicks;
         private static long sLastInboxSweepFailureTelemetryUtcTicks;
-        private static readonly TimeSpan InboxSettleRelistInterval = TimeSpan.FromSeconds(28);
-        private static readonly TimeSpan InboxRoundRelistWindow = TimeSpan.FromMinutes(10);
-        private static readonly TimeSpan InboxEventCoalesce = TimeSpan.FromMilliseconds(750);
-        private static readonly TimeSpan InboxPassStartSpacing = TimeSpan.FromMilliseconds(500);
 
-        private static readonly Stopwatch sInboxClock = Stopwatch.StartNew();
         private static long sNextStagingRecoveryUtcTicks;
 
-        private static readonly object sWatchHeartbeatLock = new object();
         private static long sLastWatchHeartbeatUtcTicks;
         private static long sReportedWatchPassUtcTicks;
         private static WatchPassObservation sLastWatchPass;
-        private static readonly Dictionary<string, DateTime?> sWorkingExamDayCache = new Dictionary<string, DateTime?>();
         private static long sWorkingPassYields;
-        private static readonly HistoryBacklogEstimate sWorkingHistoryBacklog = new HistoryBacklogEstimate();
         private static long sWorkingPassTodayYields;
         private static long sWorkingRelists;
         private static long sLastWorkingOrderTelemetryUtcTicks;
-        private static readonly WorkingFileClaims sWorkingFileClaims = new WorkingFileClaims();
-        private static readonly LiveLaneQueue sLiveLaneQueue = new LiveLaneQueue();
-        private static readonly HistoryLaneStatus sHistoryLaneStatus = new HistoryLaneStatus();
-        private static readonly HistoryFileTracker sHistoryFiles = new HistoryFileTracker();
         private static int sHistoryStuckReports;
         private const int MaxHistoryStuckReports = 25;
-        private static readonly WatchPassObservation sLiveLaneObservation = new WatchPassObservation();
         private static int sPassOnHistory;
         private static int sLiveLaneRunning;
         private static long sLiveLaneSaved;
@@ -191,43 +115,26 @@ namespace AlbeRo.Classes
         private static long sPassSkippedForLane;
         private static long sHistoryPauses;
         private static long sLastHistoryPauseTelemetryUtcTicks;
-        private static readonly AsyncLocal<QuietHistoryScope> sQuietHistoryScope = new AsyncLocal<QuietHistoryScope>();
         private static long sTodayLatchRaisedUtcTicks;
         private static int sTodayRelistPending;
         private static int sPassParkedForUpdate;
-        private static readonly WorkingRetryBook sWorkingRetry = new WorkingRetryBook();
         private static long sWorkingWatchArmedTicks;
-        private static readonly TimeSpan WorkingWatchRenewAfter = TimeSpan.FromMinutes(20);
         private static long sWorkingRetrySkips;
         private static long sWorkingRetryWakes;
         private static long sWorkingRetryWakeGeneration;
         private static long sWorkingRetryWakeDueTicks;
         private static CancellationTokenSource sWorkingRetryWakeCancel;
-        private static readonly object sWorkingRetryWakeLock = new object();
         private static int sWorkingRetryReports;
         private const int MaxWorkingRetryReports = 200;
         private static long sWorkingPassThrows;
         private static int sWorkingPassThrowReports;
         private static long sLastUnpacedThrowReportTicks;
 
-        private static readonly DateTimeOffset sWorkingRetryClockStart = DateTimeOffset.UtcNow;
-        private static readonly Stopwatch sWorkingRetryClock = Stopwatch.StartNew();
-        private static readonly LORVIDEX.Core.Diagnostics.OncePerKeyGate sUnsupportedFileLogged = new LORVIDEX.Core.Diagnostics.OncePerKeyGate();
-        private static readonly LORVIDEX.Core.Diagnostics.OncePerKeyGate sUnsupportedRenameFailedLogged = new LORVIDEX.Core.Diagnostics.OncePerKeyGate();
         private static int sUnsupportedFileGateFullLogged;
         private static int sUnsupportedRenameFailedGateFullLogged;
         private static long sUnsupportedRepeats;
-        private static DateTimeOffset sLastWorkingLeftoverRescanUtc;
         private static long sWorkingLeftoverRescans;
         private static long sLastWorkingLeftoverTelemetryUtcTicks;
-        private static readonly HashSet<string> sSolosFolderTags = new HashSet<string>(
-            new[] { "FDT", "IDT", "MET", "DRT" }, StringComparer.Ordinal);
-
-        private static readonly TimeSpan SolosPdfWaitForXml = TimeSpan.FromSeconds(20);
-
-        private static readonly TimeSpan SolosXmlWithoutPdfGrace = TimeSpan.FromMinutes(16);
-        private static readonly Dictionary<string, OwedEventLimiter> sHandoffUnassignedEvents =
-            new Dictionary<string, OwedEventLimiter>(StringComparer.Ordinal);
 
         public static bool IsWatchingFolder
         {
@@ -321,11 +228,6 @@ namespace AlbeRo.Classes
                 return;
             }
             StartInboxRoundFromEvent();
-        }
-
-        private static void PreProcessWatchFolder()
-        {
-            PreProcessWatchFolderAndLogAsync();
         }
 
         private static long InboxRoundsBlockedUntilUtcTicks()

@@ -28,7 +28,7 @@ namespace AlbeRo.Classes
         {
             if (sCloudImageIdentityCache.TryGet(appImageId, out var cached) && !string.IsNullOrWhiteSpace(cached))
             {
-                stats?.IdentityCacheHits++;
+                if (stats != null) stats.IdentityCacheHits++;
                 return cached;
             }
 
@@ -43,10 +43,10 @@ namespace AlbeRo.Classes
                 if (!string.IsNullOrWhiteSpace(sopUid))
                 {
                     RememberCloudIdentity(appImageId, new CachedDicomIdentity(
-                        PatientId: null,
-                        PatientName: null,
-                        SopInstanceUid: sopUid), "DicomReceive");
-                    stats?.IdentityLocalIndexHits++;
+                        studyInstanceUid: null,
+                        seriesInstanceUid: null,
+                        sopInstanceUid: sopUid, sopClassUid: null, rows: null, columns: null), "DicomReceive");
+                    if (stats != null) stats.IdentityLocalIndexHits++;
                     return sopUid;
                 }
             }
@@ -299,12 +299,10 @@ namespace AlbeRo.Classes
                 };
             }
 
-            if (LORVIDEX.Core.Ingest.UnsentImagePolicy.TryClassifyCloudDownloadVerdict(
-                    receivedLocally: true,
-                    hasVerifiedResponse: LORVIDEX.Core.Ingest.RetainedRegistration.HasVerifiedDicomResponse(
+            if (!HasVerifiedDicomResponse(
                         row.HttpStatusCode,
                         row.FailureDetail,
-                        row.ResponseBody)) != LORVIDEX.Core.Ingest.UnsentImageVerdict.SuccessLocalAndVerified)
+                        row.ResponseBody))
             {
                 var retainedPath = row.FilePath ?? workingFile?.Path;
                 await App.AppendSupportDiagnosticAsync(
@@ -330,7 +328,7 @@ namespace AlbeRo.Classes
                 workingFile,
                 appImageId,
                 branch,
-                knownIdentity: CachedDicomIdentity.PreserveIdentity(row, incoming)) ;
+                knownIdentity: PreserveIdentity(row, incoming)) ;
             if (workingFile != null)
             {
                 ApplyPatientScopeToRecord(row ?? incoming, patientGuard, sourceKind, workingFile);

@@ -1,12 +1,9 @@
 using CSJ2K;
-using LORVIDEX.Connect;
 using LORVIDEX.Core.EyeSuite.Connector;
 using LORVIDEX.Core.EyeSuite.Imaging;
 using LORVIDEX.Core.Garvilia;
 using LORVIDEX.Core.OptosAdvance;
 using LORVIDEX.Core.Queueing;
-using LORVIDEX.Core.Security;
-using LORVIDEX.Shared.Classes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
@@ -100,7 +97,7 @@ namespace AlbeRo.Classes
                         "DradeZa's already-there check did not answer in time; no photo was sent.")
                         .ConfigureAwait(false);
                 }
-                if (cloudFacts == null || cloudFacts.Status == OptosAdvanceCloudPresence.LookupFailed)
+                if (cloudFacts == null || cloudFacts.Status == OptosAdvanceCloudPresence.Failed)
                     return await ImageCloudNotSureAsync(key,
                         "DradeZa's already-there check could not look the patient up; no photo was sent.")
                         .ConfigureAwait(false);

@@ -86,7 +86,7 @@ namespace AlbeRo.Classes
 
             StorageFolder winRTFolder = await GetInboxRootFolder();
             StorageFolder workingFolder = App.aWorkingFolder;
-            StorageFolder exportFolder = await GetExportRootFolder();
+            StorageFolder exportFolder = await GetExportRootFolder(false);
 
             string invalidFolder = null;
             if (await FoldersOverlapPhysicalAsync(imageNet5Folder, winRTFolder))
@@ -125,7 +125,7 @@ namespace AlbeRo.Classes
 
             StorageFolder winRTFolder = await GetInboxRootFolder();
             StorageFolder workingFolder = App.aWorkingFolder;
-            StorageFolder exportFolder = await GetExportRootFolder();
+            StorageFolder exportFolder = await GetExportRootFolder(false);
 
             string invalidFolder = null;
             if (await FoldersOverlapPhysicalAsync(octFolder, winRTFolder))

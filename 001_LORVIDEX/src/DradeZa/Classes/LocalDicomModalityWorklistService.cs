@@ -1,5 +1,4 @@
 using LORVIDEX.Core.Scheduling;
-using AlbeRo.Data;
 using AlbeRo.Entities;
 using System;
 using System.Collections;
@@ -9,7 +8,7 @@ using System.Linq;
 
 namespace AlbeRo.Classes
 {
-    internal sealed class LocalDicomModalityWorklistService
+    internal sealed partial class LocalDicomModalityWorklistService
     {
         public async System.Threading.Tasks.Task<bool> AddScheduleEntryAsync(Patient patient, string reason, string source, string createdBy)
         {
@@ -71,7 +70,7 @@ namespace AlbeRo.Classes
                         entry.PatientSourceId,
                         result.Activated,
                         SanitizeDiagnosticDetail(reason)));
-            MarkCacheStale("schedule-add", forceNetwork: true);
+            MarkCacheStale("schedule-add", immediate: true);
             return true;
         }
 
@@ -235,7 +234,7 @@ namespace AlbeRo.Classes
                     continue;
                 }
 
-                var modality = NormalizeText(entry.StudyModality)?.ToUpperInvariant() ?? UnspecifiedEntryGroupKey;
+                var modality = NormalizeText(entry.Modality)?.ToUpperInvariant() ?? UnspecifiedEntryGroupKey;
                 if (!perModalityAccessions.TryGetValue(modality, out var accessions))
                 {
                     accessions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -32,11 +32,11 @@ namespace AlbeRo
             {
                 await LoadWatchFolder();
                 await LoadDeviceConfigs();
-                await LoadInboxSubFolders();
+                await LoadImportFoldersAsync();
                 await LoadDicom();
-                await LoadModalityWorklistPanelAsync();
+                await LoadModalityWorklistAsync();
                 await LoadRemoteQueryRetrievePanelAsync(false);
-                await LoadDicomWebProofPanelAsync(false);
+                await LoadDicomWebEndpointsAsync(false);
             }
             catch (Exception ex)
             {

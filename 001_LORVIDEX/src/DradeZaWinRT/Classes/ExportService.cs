@@ -394,14 +394,6 @@ namespace AlbeRo.Classes {
             return string.IsNullOrWhiteSpace(token) ? fallback : token;
         }
 
-        private static async Task<StorageFile> TryGetFileAsync(StorageFolder folder, string fileName) {
-            try {
-                return await folder.GetFileAsync(fileName);
-            } catch(FileNotFoundException) {
-                return null;
-            }
-        }
-
         private static bool ShouldExportModality(Img img, List<string> modalities) {
             if(img == null) {
                 return false;

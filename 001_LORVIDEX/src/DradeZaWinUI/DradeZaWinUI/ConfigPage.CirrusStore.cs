@@ -685,67 +685,6 @@ namespace AlbeRo
             await ChooseCirrusFolderAsync();
         }
 
-        private async Task ChooseCirrusFolderAsync()
-        {
-            Windows.Storage.StorageFolder folder = await PickFolderWithHandoffAsync(
-                Windows.Storage.Pickers.PickerLocationId.ComputerFolder,
-                handoffShortName: ".",
-                pickerTitle: "Choose the CIRRUS Photo Explorer archive folder",
-                hostWindow: m_window,
-                acquisitionSource: AcquisitionSourceEyeSuite,
-                confirmationCaption: "Archive folder");
-            if (folder == null)
-            {
-                return;
-            }
-
-            string cirrusShareError = ValidateRemoteShareSelection(
-                folder.Path, "CIRRUS_ARCHIVE_INVALID_FOLDER", AcquisitionSourceEyeSuite);
-            if (!string.IsNullOrEmpty(cirrusShareError))
-            {
-                ContentDialog refusal = new ContentDialog
-                {
-                    Title = "That is not a neutral share",
-                    Content = cirrusShareError,
-                    CloseButtonText = "OK",
-                    XamlRoot = Content.XamlRoot
-                };
-                await refusal.ShowAsync();
-                return;
-            }
-
-            // The same test the EyeSuite Images handoff runs first: if the picked path is not
-            // reachable by name, say so here instead of letting the next start fail silently
-            RemoteFolderResult reachable = await RemoteFolderService.ValidateAsync(
-                folder.Path, "Connect the CIRRUS Photo Explorer Archive folder, then try again.");
-            if (!reachable.Success)
-            {
-                ContentDialog blocked = new ContentDialog
-                {
-                    Title = "The CIRRUS folder cannot be reached",
-                    Content = reachable.UserMessage,
-                    CloseButtonText = "OK",
-                    XamlRoot = Content.XamlRoot
-                };
-                await blocked.ShowAsync();
-                return;
-            }
-            SaveCirrusArchiveFolder(folder.Path);
-            if (mCirrusHydrating)
-            {
-                return;
-            }
-
-            CirrusFolderCheck verdict = await WriteMapCheckCirrusArchiveAsync(folder.Path, picked: true);
-            if (!verdict.Ok)
-            {
-                return;
-            }
-            ShowCirrusReadyHint(verdict.Parked);
-            _ = CirrusConnectorSettingsService.SaveAsync(App.aCirrusConnectorEnabled, App.aCirrusBackfillWindow);
-            StartCirrusAfterFirstSetup();
-        }
-
         private async void CirrusUseTypedPath_Click(object sender, Windows.UI.Xaml.RoutedEventArgs e)
         {
             string pasted = ((sender as Button)?.Tag as TextBox)?.Text;

@@ -118,45 +118,6 @@ namespace AlbeRo.Classes
             }
         }
 
-        /// <summary>
-        /// Explains why a picked folder is not a Heyex Oct Export root.
-        /// </summary>
-        private static async Task<string> DescribeHeyexLayoutProblemAsync(StorageFolder picked, StringBuilder verified)
-        {
-            const uint cap = 500;
-            var children = await HeyexLayout.CaptureChildrenAsync(picked, cap).ConfigureAwait(false);
-            var names = new List<string>();
-            foreach (StorageFolder child in children) names.Add(child.Name);
-
-            // Not even raw material: the plain layout reason stands.
-            if (!HeyexLayout.LooksLikeCapturedFolder(names))
-                return $"That folder has no captured image folders or .vol files in it. Choose the Oct Export root inside …{DiagTail(picked.Path)}{verified}";
-
-            if (HeyexLayout.LooksLikeLane(ForBackup.NAME, names))
-                return $"That is a backup‑format folder, not the Heyex Oct Export root. To find the right folder — the one that holds '{LORVIDEX.Core.Ingest.Library.Show.LaneTag}' sibling lane folders — choose a parent folder, or leave the choice to CommonFiles\\Heyex.{verified}";
-
-            string def = await DescribeDefinitiveDifferenceAsync(picked).ConfigureAwait(false);
-            if (!string.IsNullOrEmpty(def))
-                return def + verified;
-            var proof = await PrefixProofEngine.EvaluateAsync(picked, children).ConfigureAwait(false);
-            if (!proof.CapReached && proof.Observations.Count > 0)
-                return "That folder's children disqualify every Heyex layout. " + string.Join("; ", proof.Observations) + verified;
-            return $"That folder is shaped like raw capture material, not the Heyex Oct Export root. Choose the Oct Export root inside …{DiagTail(picked.Path)}{verified}";
-        }
-
-        /// <summary>Why an ImageNet-5 OCT-pool pick failed.</summary>
-        private static async Task<string> DescribeImagePoolScanProblemAsync(StorageFolder picked, IReadOnlyList<StorageFolder> children, List<string> names, StringBuilder verified)
-        {
-            var kinds = new Dictionary<string, LORVIDEX.Core.ImageNet5.ImageNet5ChildKind>();
-            for (int i = 0; i < children.Count; i++)
-                kinds[names[i]] = LORVIDEX.Core.ImageNet5.ImageNet5PoolIndex.IsTransientOrVirtual(children[i].Path)
-                    ? LORVIDEX.Core.ImageNet5.ImageNet5ChildKind.Virtual : LORVIDEX.Core.ImageNet5.ImageNet5ChildKind.Unknown;
-            var classification = LORVIDEX.Core.ImageNet5.ImageNet5PoolIndex.ClassifyWitnesses(photo: kinds);
-            if (LORVIDEX.Core.ImageNet5.ImageNet5PoolIndex.ScanExcludesLayout(classification))
-                return $"That folder already IS a {LORVIDEX.Core.ImageNet5.ImageNet5PoolIndex.LayoutName} pool, but none of that pool's stamped case folders holds the study's photo label. Candidate folders must contain the case's .jpg and label image." + verified;
-            return $"That folder has no Retinal Photos case stamps, so it is not an {LORVIDEX.Core.ImageNet5.ImageNet5PoolIndex.LayoutName} pool. Choose an ImageNet-5 pool harvested with IA.ImageNetWP v2, inside …{DiagTail(picked.Path)}";
-        }
-
         public static async Task<StorageFolder> SetHeyexExportFolder()
         {
             Debugger.Log(0, "HeyexExportRootPick", "[ConfigService] SetHeyexExportFolder: called (picker will open).\n");
@@ -192,7 +153,7 @@ namespace AlbeRo.Classes
         /// </summary>
         public static string GetImageNet5RootToken(string declaredLocation)
         {
-            var normalized = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.RewriteLocation(declaredLocation ?? string.Empty)
+            var normalized = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.RewriteLocation(declaredLocation ?? string.Empty, null)
                 .ToLowerInvariant();
             var data = CryptographicBuffer.ConvertStringToBinary(normalized, BinaryStringEncoding.Utf8);
             var hash = HashAlgorithmProvider.OpenAlgorithm(HashAlgorithmNames.Sha256).HashData(data);
@@ -207,18 +168,24 @@ namespace AlbeRo.Classes
         public static async Task<ImageNet5RootGrant> FindImageNet5RootGrantAsync(string declaredLocation)
         {
             if (string.IsNullOrWhiteSpace(declaredLocation)) return null;
-            var rewritten = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.RewriteLocation(declaredLocation);
+            var rewritten = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.RewriteLocation(declaredLocation, null);
             if (string.IsNullOrEmpty(rewritten)) return null;
-            var ancestors = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.AncestorChain(rewritten);
-            var siblings = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.SharedDriveSiblingChain(rewritten);
-            for (var i = 0; i < ancestors.Count; i++)
+            // The nearest ancestor (the location itself first) granted under its own token serves the location.
+            foreach (var ancestor in LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.EnumerateAncestors(rewritten))
             {
-                var hit = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.ProbeAncestorWithSiblings(ancestors[i]).Resolved;
-                if (hit == LORVIDEX.Core.ImageNet5.ImageNet5ProbeTransition.ResolveResult.NotFound && i < siblings.Count)
-                    hit = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.ProbeAncestorWithSiblings(siblings[i]).Resolved;
-                if (hit != LORVIDEX.Core.ImageNet5.ImageNet5ProbeTransition.ResolveResult.NotFound &&
-                    hit != LORVIDEX.Core.ImageNet5.ImageNet5ProbeTransition.ResolveResult.Contradiction)
-                    return LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.BindGrant(ancestors[i], hit);
+                var token = GetImageNet5RootToken(ancestor);
+                if (StorageApplicationPermissions.FutureAccessList.ContainsItem(token))
+                {
+                    var grant = new ImageNet5RootGrant(token, ancestor);
+                    try
+                    {
+                        grant.ProcessFolder(await StorageApplicationPermissions.FutureAccessList.GetFolderAsync(token).AsTask().ConfigureAwait(false), declaredLocation);
+                    }
+                    catch
+                    {
+                    }
+                    return grant;
+                }
             }
             return null;
         }
@@ -242,47 +209,6 @@ namespace AlbeRo.Classes
             return folder != null ? grant.ProcessFolder(folder, declaredLocation) : null;
         }
 
-        /// <summary>
-        /// Pick the folder serving a study's hierarchy and grant it.
-        /// <c>null</c> when the user cancels, or when no local ancestor resolves.
-        /// </summary>
-        public static async Task<StorageFolder> SetImageNet5RootFolderAsync(string declaredLocation)
-        {
-            var picker = new FolderPicker();
-            picker.SuggestedStartLocation = PickerLocationId.ComputerFolder;
-            picker.FileTypeFilter.Add("*");
-            StorageFolder picked = await picker.PickSingleFolderAsync();
-            if (picked == null) return null; // user cancelled
-
-            // Probe picked, its parent, and ancestors until one resolves locally.
-            var chain = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.AncestorChain(picked.Path);
-            if (chain.Count == 0)
-                return null;
-
-            LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.Candidate? graftTop = null;
-            LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.Candidate? match = null;
-            foreach (var candidate in chain)
-            {
-                var probe = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.ProbeAncestorWithSiblings(candidate);
-                if (graftTop == null && probe.Present && probe.DriveTopLevel != null)
-                    graftTop = probe.DriveTopLevel;
-                var kind = probe.Resolved;
-                if (kind != LORVIDEX.Core.ImageNet5.ImageNet5ProbeTransition.ResolveResult.NotFound &&
-                    kind != LORVIDEX.Core.ImageNet5.ImageNet5ProbeTransition.ResolveResult.Contradiction)
-                {
-                    match = candidate;
-                    break;
-                }
-            }
-            if (match == null)
-                return null;
-
-            var synthesized = LORVIDEX.Core.ImageNet5.ImageNet5PathResolver.GraftPickedParent(match.Path, picked.Path, graftTop?.Path);
-            var token = ImageNet5RootTokenPrefix + HashPrefix(synthesized);
-            StorageApplicationPermissions.FutureAccessList.Add(picked, token);
-
-            return picked;
-        }
         #endregion ImageNet-5 hierarchy root
 
         public static void ClearImageNet5OctArchiveFolder()
@@ -359,7 +285,7 @@ namespace AlbeRo.Classes
 
         public static Task<LocalDataDriveSizes> ReadLocalDataDriveSizesAsync(StorageFolder folder)
         {
-            return ReadLocalDataDriveSizesAsync(folder, null);
+            return GetLocalDataDriveSizesAsync(folder, null);
         }
 
         public static void InvalidateLocalDataRootFolder()
@@ -403,8 +329,8 @@ namespace AlbeRo.Classes
         {
             var lanes = new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("fundus (Topcon)", Topcon.LOC_FUNDUS_TOKEN),
-                new KeyValuePair<string, string>("fundus (Optos)", Optos.ExportRootAndTokenPersistence.DEFAULT_ROOT_TOKEN),
+                new KeyValuePair<string, string>("fundus (Topcon)", TopconFundusToken),
+                new KeyValuePair<string, string>("fundus (Optos)", OptosLocalStoreToken),
                 new KeyValuePair<string, string>("Heyex OCT volumes", HeyexExportToken),
                 new KeyValuePair<string, string>("legacy ImageNet Free2Import lane", ImageNet5RootTokenPrefix),
                 new KeyValuePair<string, string>("known-FILES lane", "LocalDataRoot"),

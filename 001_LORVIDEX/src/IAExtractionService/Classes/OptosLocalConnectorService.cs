@@ -66,11 +66,6 @@ namespace AlbeRo.Classes
             await RecordStageAsync("optos-local-database-snapshot", BuildDatabaseDiagnosticSummary(diagnostics));
         }
 
-        private static async Task RecordStageAsync(string stage, string detail)
-        {
-            await CaptureMgr.AppendCapturePipelineDiagnosticAsync(stage, detail);
-        }
-
         private async Task RecoverHandoffReservationsAsync(int generation, StorageFolder secondaryFolder)
         {
             if (App.aWorkingFolder == null || !IsRunActive(generation))

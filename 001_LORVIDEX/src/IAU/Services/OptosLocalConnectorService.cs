@@ -176,6 +176,9 @@ namespace AlbeRo.Classes
             public long NextAttemptUtcTicks;
             public long SizeBytes;
             public long LastWriteUtcTicks;
+            // Why the clock runs (OptosLocalFileRetryPolicy.MissingReason …) and when it started (UTC ticks).
+            public string Reason;
+            public long AtUtcTicks;
         }
 
         // A file's source stamp as observed for the baseline.
@@ -223,7 +226,7 @@ namespace AlbeRo.Classes
         /// <summary>
         /// A byte snapshot of a source file together with its SHA-256 content hash.
         /// </summary>
-        private sealed class ValidatedSecondarySnapshot
+        private sealed partial class ValidatedSecondarySnapshot
         {
             internal ValidatedSecondarySnapshot(byte[] bytes, string contentSha256)
             {

@@ -1,17 +1,9 @@
 using System.Numerics;
 using LORVIDEX.Core;
-using LORVIDEX.Core.Guc;
 using LORVIDEX.Core.Heidelberg;
 using LORVIDEX.Core.Imaging;
-using LORVIDEX.Core.Quantum;
 using LORVIDEX.Core.Topcon;
-using LORVIDEX.Core.Topcon.Device;
-using LORVIDEX.Core.Topcon.Services;
-using LORVIDEX.Core.ZENLELIO;
-using LORVIDEX.Core.ZENLELIO.Constants;
-using LORVIDEX.Core.ZENLELIO.Model.Studies;
 using AlbeRo.Classes;
-using AlbeRo.XamlContent;
 using Newtonsoft.Json;
 using System;
 using System.Runtime.CompilerServices;
@@ -36,7 +28,7 @@ using Windows.Storage.Pickers;
 #nullable disable
 namespace AlbeRo
 {
-  public sealed partial class ConfigPage : Page, IComponentConnector, IComponentConnector2
+  public sealed partial class ConfigPage : Page
   {
     private async Task RunHeyexListAsync(int pageIndex = 0, bool refreshIndex = false, bool quiet = false, bool mayRefresh = true)
     {
@@ -188,46 +180,6 @@ namespace AlbeRo
       }
     }
 
-    private async Task RunHeyexProbeAsync()
-    {
-      if (!this.mHeyexProbeInFlight)
-      {
-        this.mHeyexProbeInFlight = true;
-        this.btnHeyexTestFolder.IsEnabled = false;
-        ConfigPage.ShowOptosBusy(this.panelHeyexBusy, this.progressHeyexBusy, this.txtHeyexBusy, true, "Reading HEYEX's list…");
-        try
-        {
-          HeyexProbeResult result = await ConfigPage.InUiSection<HeyexProbeResult>("ConfigPage.Heyex.Probe", (Func<Task<HeyexProbeResult>>) (() => HeyexConnectorService.Instance.TryProbeAsync())).ConfigureAwait(true);
-          string sentence;
-          using (App.EnterUiSection("ConfigPage.Heyex.ProbeShow"))
-          {
-            if (!result.Ok)
-            {
-              this.RememberHeyexProbe((string) null);
-              this.ShowHeyexTestProblem(result.FailureSentence ?? "HEYEX's database could not be read.");
-              return;
-            }
-            sentence = result.Sentence ?? HeyexConnectorService.BuildProbeSentence(result);
-            this.RememberHeyexProbe(sentence);
-            this.ShowHeyexTestOk(sentence, new DateTime?(DateTime.UtcNow));
-            this.mHeyexRootSet = true;
-            this.UpdateHeyexBrowseEnabled();
-          }
-          await this.RunHeyexListAsync().ConfigureAwait(true);
-        }
-        catch (Exception ex)
-        {
-          this.ShowHeyexTestProblem("Test HEYEX folder failed (" + ex.GetType().Name + "). Send support log if it repeats.");
-        }
-        finally
-        {
-          ConfigPage.ShowOptosBusy(this.panelHeyexBusy, this.progressHeyexBusy, this.txtHeyexBusy, false, (string) null);
-          this.btnHeyexTestFolder.IsEnabled = true;
-          this.mHeyexProbeInFlight = false;
-        }
-      }
-    }
-
     private async Task RunImageNet5CloudCheckAsync(IReadOnlyList<ImageNet5BrowseItem> items, int generation, long total, string scope)
     {
       Dictionary<ImageNet5BrowseItem, ConfigPage.ImageNet5ImageRowVm> byItem = this.mImageNet5Images.ToDictionary<ConfigPage.ImageNet5ImageRowVm, ImageNet5BrowseItem, ConfigPage.ImageNet5ImageRowVm>((Func<ConfigPage.ImageNet5ImageRowVm, ImageNet5BrowseItem>) (row => row.Item), (Func<ConfigPage.ImageNet5ImageRowVm, ConfigPage.ImageNet5ImageRowVm>) (row => row));
@@ -246,7 +198,7 @@ namespace AlbeRo
       }));
       try
       {
-        await ConfigPage.InUiSection("ConfigPage.ImageNet.CloudCheck", (Func<Task>) (() => ImageNetConnectorService.Instance.EnrichCloudPresenceAsync(items, this.mImageNet5ResultServer, progress))).ConfigureAwait(true);
+        await ConfigPage.InUiSection("ConfigPage.ImageNet.CloudCheck", (Func<Task>) (() => ImageNet5ConnectorService.Instance.EnrichCloudPresenceAsync(items, this.mImageNet5ResultServer, progress))).ConfigureAwait(true);
       }
       catch (Exception ex)
       {

@@ -2,9 +2,6 @@ using Auth0.OidcClient;
 using FellowOakDicom;
 using FellowOakDicom.Imaging;
 using AlbeRo.Entities;
-using AlbeRo.Pages;
-using AlbeRo.NativeEncoding;
-using AlbeRo.Utils;
 using Microsoft.ApplicationInsights;
 using Microsoft.WindowsAzure.MobileServices;
 using Newtonsoft.Json;
@@ -36,7 +33,6 @@ using System.IO.Enumeration;
 using CSJ2K;
 using System.Security.Cryptography;
 using LORVIDEX.Core.Patients;
-using LORVIDEX.Core.Reports;
 using LORVIDEX.Core.Dicom;
 
 namespace AlbeRo.Classes

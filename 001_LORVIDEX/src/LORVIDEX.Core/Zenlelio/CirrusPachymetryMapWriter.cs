@@ -64,7 +64,7 @@ namespace LORVIDEX.Dicom.Zenlelio
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
-                if (result.Failure == CirrusPachymetryReadFailure.None) result.Failure = CirrusPachymetryReadFailure.Unsupported;
+                if (result.Failure == CirrusPachymetryReadFailure.None) result.Failure = CirrusPachymetryReadFailure.UnexpectedShape;
                 result.WriteFailed = true;
                 result.Detail = "unexpected " + ex.GetType().Name;
             }

@@ -27,7 +27,7 @@ namespace LORVIDEX.Dicom.Zenlelio
         public CirrusDiscFacts Facts { get; set; }
         public CirrusDiscViews Views { get; set; }
 
-        public bool IsOnh => Failure != CirrusDiscReadFailure.Missing;
+        public bool IsOnh => Failure != CirrusDiscReadFailure.NotOnh;
         public bool Success => Failure == CirrusDiscReadFailure.None && !WriteFailed && FileName != null;
     }
 }

@@ -99,8 +99,8 @@ namespace LORVIDEX.Dicom.Zenlelio
             }
             catch (Exception ex)
             {
-                if (result.Failure == CirrusDiscReadFailure.Ok)
-                    result.Failure = CirrusDiscReadFailure.Malformed;
+                if (result.Failure == CirrusDiscReadFailure.None)
+                    result.Failure = CirrusDiscReadFailure.UnexpectedShape;
                 result.WriteFailed = true;
                 result.Detail = "unexpected " + ex.GetType().Name;
                 if (partial != null)

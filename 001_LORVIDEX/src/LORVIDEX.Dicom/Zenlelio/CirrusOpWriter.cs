@@ -259,7 +259,7 @@ namespace LORVIDEX.Dicom.Zenlelio
                     dataset.AddOrUpdate(DicomTag.PixelSpacingCalibrationDescription, SpacingFromCubeLabel);
             }
 
-            bool isEnFace = facts.Role == CirrusRole.EnFacePreview;
+            bool isEnFace = facts.Role == CirrusRole.EnFace;
             if (isEnFace)
             {
                 dataset.AddOrUpdate(DicomTag.WindowCenter, "127.5");

@@ -45,7 +45,7 @@ namespace LORVIDEX.Dicom.Zenlelio
         public static void DisplayWindow(CirrusRole role,
             out string center, out string width, out string explanation)
         {
-            if (role == CirrusRole.Angio)
+            if (role == CirrusRole.AngioCube)
             {
                 center = FullRangeWindowCenter; width = FullRangeWindowWidth;
                 explanation = null;
@@ -54,7 +54,7 @@ namespace LORVIDEX.Dicom.Zenlelio
         }
 
         public static bool IsLinePair(CirrusRole role) =>
-            role == CirrusRole.OctLow || role == CirrusRole.OctHigh;
+            role == CirrusRole.HdLinePair || role == CirrusRole.RawLinePair;
 
         /// <summary>
         /// Write the page and return the counters for the history. <paramref name="frames"/>
@@ -354,17 +354,17 @@ namespace LORVIDEX.Dicom.Zenlelio
                 // source images
                 shared.AddOrUpdate(new DicomSequence(DicomTag.ReferencedImageSequence,
                     FrameLocationLinker.Reference(request.Fundus.SopClassUid, request.Fundus.SopInstanceUid,
-                        includeRevision: true)));
+                        withPurpose: true)));
 
                 var referencedSeries = new DicomDataset();
                 referencedSeries.AddOrUpdate(DicomTag.SeriesInstanceUID, request.Fundus.SeriesInstanceUid);
                 referencedSeries.AddOrUpdate(new DicomSequence(DicomTag.ReferencedInstanceSequence,
                     FrameLocationLinker.Reference(request.Fundus.SopClassUid, request.Fundus.SopInstanceUid,
-                        includeRevision: false)));
+                        withPurpose: false)));
                 d.AddOrUpdate(new DicomSequence(DicomTag.ReferencedSeriesSequence, referencedSeries));
                 d.AddOrUpdate(new DicomSequence(DicomTag.SourceImageSequence,
                     FrameLocationLinker.Reference(request.Fundus.SopClassUid, request.Fundus.SopInstanceUid,
-                        includeRevision: true)));
+                        withPurpose: true)));
             }
             d.AddOrUpdate(new DicomSequence(DicomTag.SharedFunctionalGroupsSequence, shared));
 

@@ -22,7 +22,7 @@ namespace AlbeRo.Classes
 
             try
             {
-                var presenceMatch = await TryFindPresentDradeZaInstanceBySopAsync(instance, sourceAETitle, acceptanceReason)
+                var presenceMatch = await TryFindActivePatientDradeZaPresenceAsync(instance, sourceAETitle, acceptanceReason)
                     .ConfigureAwait(false);
                 if (presenceMatch != null &&
                     presenceMatch.AppImageId != Guid.Empty)

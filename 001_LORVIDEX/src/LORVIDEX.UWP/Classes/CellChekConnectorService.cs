@@ -13,7 +13,6 @@ using Windows.Storage.FileProperties;
 using System.Text;
 using LORVIDEX.Core.Diagnostics;
 using LORVIDEX.Core.Garvilia;
-using LORVIDEX.Core.Models;
 using LORVIDEX.Core.OptosLocal;
 using LORVIDEX.Core.Queueing;
 using LORVIDEX.Core.Transfers;
@@ -48,14 +47,14 @@ namespace AlbeRo.Classes
             LORVIDEXDatabase identity = mIdentity;
             if (ledger == null || identity == null || identity.DbTenantId <= 0 || identity.DbLocationId == Guid.Empty)
             {
-                Hold(key, CellChekPictureNoteKind.Handoff, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
+                Hold(key, CellChekPictureNoteKind.CopyFailed, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
                 return SendOutcome.HandedOff;
             }
             LocalQueueOwnershipStamp scope = new LocalQueueOwnershipStamp(identity.DbTenantId, identity.DbLocationId);
             if (!StorageMgr.Instance.TrySnapshotCurrentLocalQueueOwnership(out LocalQueueOwnershipStamp current)
                 || current.TenantId != scope.TenantId || current.LocationId != scope.LocationId)
             {
-                Hold(key, CellChekPictureNoteKind.Handoff, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
+                Hold(key, CellChekPictureNoteKind.CopyFailed, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
                 return SendOutcome.HandedOff;
             }
             int generation = Volatile.Read(ref mRunGeneration);
@@ -128,7 +127,7 @@ namespace AlbeRo.Classes
                 if (result.OwnedScope != null)
                 {
                     await CloudNotSureAsync(key, "prestage-ledger-commit", null);
-                    return SendOutcome.CloudNotSure;
+                    return SendOutcome.NotYet;
                 }
                 Hold(key, CellChekPictureNoteKind.Attachment);
                 return SendOutcome.MissingFile;
@@ -136,10 +135,10 @@ namespace AlbeRo.Classes
             switch (disposition)
             {
                 case LocalQueueIntakeDisposition.OwnershipChanged:
-                    Hold(key, CellChekPictureNoteKind.Handoff);
+                    Hold(key, CellChekPictureNoteKind.CopyFailed);
                     return CellChekSendCoordinator.MissingSourceOutcome;
                 case LocalQueueIntakeDisposition.ScopeFingerprintMismatch:
-                    Hold(key, CellChekPictureNoteKind.Handoff);
+                    Hold(key, CellChekPictureNoteKind.CopyFailed);
                     return CellChekSendCoordinator.MissingSourceOutcome;
                 case LocalQueueIntakeDisposition.SourceFileMissing:
                     string[] quarantined = CellChekConnectorIntakeAction.RememberMissing(
@@ -147,7 +146,7 @@ namespace AlbeRo.Classes
                     if (quarantined.Length > 0)
                     {
                         await RecordStageAsync("cellchek-identical-quarantine", quarantined.Length.ToString(CultureInfo.InvariantCulture) + " stable missing picture(s)");
-                        return SendOutcome.CloudNotSure;
+                        return SendOutcome.NotYet;
                     }
                     Hold(key, CellChekPictureNoteKind.Attachment);
                     return SendOutcome.MissingFile;
@@ -156,21 +155,21 @@ namespace AlbeRo.Classes
                     {
                         if (!mLedger.IsBoundToCloud(key))
                         {
-                            Hold(key, CellChekPictureNoteKind.Handoff);
-                            return SendOutcome.CloudNotSure;
+                            Hold(key, CellChekPictureNoteKind.CopyFailed);
+                            return SendOutcome.NotYet;
                         }
-                        mOwedSentVia[key] = mode == CellChekSendMode.Lane || mode == CellChekSendMode.PinnedSlice ? "lane" : "send-now";
+                        mOwedSentVia[key] = mode == CellChekSendMode.Auto ? "lane" : "send-now";
                     }
                     return SendOutcome.AlreadyInCloud;
                 case LocalQueueIntakeDisposition.RequiresAuthentication:
                 case LocalQueueIntakeDisposition.Discovered:
-                    mOwedSentVia[key] = mode == CellChekSendMode.Lane || mode == CellChekSendMode.PinnedSlice ? "lane" : "send-now";
+                    mOwedSentVia[key] = mode == CellChekSendMode.Auto ? "lane" : "send-now";
                     return disposition == LocalQueueIntakeDisposition.RequiresAuthentication
                         ? SendOutcome.AlreadyWaiting
-                        : SendOutcome.Staged;
+                        : SendOutcome.HandedOver;
                 default:
                     await CloudNotSureAsync(key, "staging-disposition", disposition.ToString());
-                    return SendOutcome.CloudNotSure;
+                    return SendOutcome.NotYet;
             }
         }
 
@@ -178,8 +177,8 @@ namespace AlbeRo.Classes
         {
             await RecordStageAsync(stage, detail);
             mOwedSentVia.Remove(key);
-            Hold(key, CellChekPictureNoteKind.Handoff, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
-            return SendOutcome.CloudNotSure;
+            Hold(key, CellChekPictureNoteKind.CopyFailed, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
+            return SendOutcome.NotYet;
         }
 
         private void BackOffIfOld(string key, DateTimeOffset lastWrite, long nowUtcTicks)
@@ -235,47 +234,6 @@ namespace AlbeRo.Classes
             }
         }
 
-        /// <summary>
-        /// Write the ledger file now, if it is dirty.
-        /// </summary>
-        private async Task FlushLedgerIfDirtyAsync()
-        {
-            CellChekLedger ledger = mLedger;
-            if (ledger == null)
-            {
-                return;
-            }
-            int generation = Volatile.Read(ref mRunGeneration);
-            // The dirty bit must clear with the last write, or an edit made DURING a
-            // write would ride along unpersisted.
-            bool wasDirty = mLedgerDirty;
-            mLedgerDirty = false;
-            try
-            {
-                await ledger.SaveForAsync(mIdentity);
-                mLedgerIoFailures = 0;
-            }
-            catch (Exception ex)
-            {
-                if (wasDirty)
-                {
-                    mLedgerDirty = true;
-                }
-                if (Volatile.Read(ref mRunGeneration) != generation)
-                {
-                    // Live switch: the write was for an old scope. Same exemption as
-                    // TryWriteLedgerAsync, nothing worsened.
-                    return;
-                }
-                HealthByCurrentScopeType[HealthState] = HealthByCurrentScopeType.TryGetValue(HealthState, out int failures) ? failures + 1 : 1;
-                if (Interlocked.Increment(ref mLedgerIoFailures) == LedgerWriteFailureLimit)
-                {
-                    // Stage only, the guarded raise owns the health label.
-                    RecordStageAsync("cellchek-send-write-failed", ex.GetType().Name);
-                }
-            }
-        }
-
         private static bool HasJpegEnd(byte[] bytes)
         {
             int stop = Math.Max(1, bytes.Length - 64);
@@ -293,20 +251,20 @@ namespace AlbeRo.Classes
         {
             if (handOver == null || Volatile.Read(ref mRunGeneration) != generation)
             {
-                return SendOutcome.Nothing;
+                return SendOutcome.NotYet;
             }
             CellChekLedger ledger = mLedger;
             PictureAdoption adoption = mAdoption;
             LORVIDEXDatabase identity = mIdentity;
             if (ledger == null || adoption == null || identity == null || identity.DbTenantId <= 0 || identity.DbLocationId == Guid.Empty)
             {
-                return SendOutcome.Nothing;
+                return SendOutcome.NotYet;
             }
             LocalQueueOwnershipStamp ownershipScope = new LocalQueueOwnershipStamp(identity.DbTenantId, identity.DbLocationId);
             if (!StorageMgr.Instance.TrySnapshotCurrentLocalQueueOwnership(out LocalQueueOwnershipStamp liveScope)
                 || liveScope.TenantId != ownershipScope.TenantId || liveScope.LocationId != ownershipScope.LocationId)
             {
-                return SendOutcome.Nothing;
+                return SendOutcome.NotYet;
             }
 
             HashSet<string> currentWorkingMarkers = null;
@@ -338,12 +296,12 @@ namespace AlbeRo.Classes
             }
             if (currentWorkingMarkers == null)
             {
-                return SendOutcome.Nothing;
+                return SendOutcome.NotYet;
             }
             if (Volatile.Read(ref mRunGeneration) != generation || !ReferenceEquals(mLedger, ledger) || !ReferenceEquals(mIdentity, identity)
                 || !OwnershipMatchesCurrentScope(liveScope))
             {
-                return SendOutcome.Nothing;
+                return SendOutcome.NotYet;
             }
 
             HashSet<string> reservedHandoffKeys = CurrentScopeReservedKeys(liveScope);
@@ -383,7 +341,7 @@ namespace AlbeRo.Classes
                 {
                     // A newer account/location/folder generation owns this queue.
                     // Leave every other grant for its own drain.
-                    return handedOver ? SendOutcome.Staged : SendOutcome.Nothing;
+                    return handedOver ? SendOutcome.HandedOver : SendOutcome.NotYet;
                 }
                 CellChekHandOver item = handOvers[index];
                 if (Volatile.Read(ref mHandOverEpoch) != item.Epoch)
@@ -496,27 +454,27 @@ namespace AlbeRo.Classes
             if (journalCompleted && !reservationJournal.TryComplete())
             {
                 await RecordStageAsync("cellchek-handoff-journal-skipped", "recovery did not finish");
-                return handedOver ? SendOutcome.Staged : SendOutcome.Nothing;
+                return handedOver ? SendOutcome.HandedOver : SendOutcome.NotYet;
             }
             if (!handedOver)
             {
-                return SendOutcome.Nothing;
+                return SendOutcome.NotYet;
             }
 
             if (Volatile.Read(ref mRunGeneration) != generation)
             {
-                return SendOutcome.Staged;
+                return SendOutcome.HandedOver;
             }
             PictureAdoptionResult shortcutResult = await adoption.CheckAndAdopt().ConfigureAwait(false);
             if (Volatile.Read(ref mRunGeneration) != generation)
             {
-                return SendOutcome.Staged;
+                return SendOutcome.HandedOver;
             }
             if (shortcutResult.UploadedCount > 0)
             {
                 await StorageMgr.Instance.RaiseAcceptedHandoffAsync().ConfigureAwait(false);
             }
-            return SendOutcome.Staged;
+            return SendOutcome.HandedOver;
         }
 
         private static bool OwnershipMatchesCurrentScope(LocalQueueOwnershipStamp expected)
@@ -739,29 +697,6 @@ namespace AlbeRo.Classes
             return mHeldInScope;
         }
 
-        private async Task UpdateHeldInScopeAsync(CellChekTransferPlan plan)
-        {
-            CellChekLedger ledger = mLedger;
-            if (ledger == null)
-            {
-                return;
-            }
-            CellChekHeldInScope record = CellChekHeldInScope.Build(
-                plan,
-                mNotes,
-                mLedger,
-                StorageMgr.Instance.CurrenttenantId,
-                StorageMgr.Instance.CuttentlocationId,
-                ScopeKeyOf(StorageMgr.Instance.CurrenttenantId, StorageMgr.Instance.CuttentlocationId),
-                DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-            if (ReferenceEquals(mLedger, ledger))
-            {
-                record.WriteTo(ledger);
-                mHeldInScope = null;
-            }
-            await Task.CompletedTask;
-        }
-
         // Record how a held-here picture left the owed set: by the lane or by a
         // direct send.
         private void NoteOwedSend(string key, CellChekSendMode mode, SendOutcome outcome)
@@ -772,7 +707,7 @@ namespace AlbeRo.Classes
             {
                 return;
             }
-            mOwedSentVia[key] = mode == CellChekSendMode.Lane || mode == CellChekSendMode.PinnedSlice ? "lane" : "send-now";
+            mOwedSentVia[key] = mode == CellChekSendMode.Auto ? "lane" : "send-now";
         }
 
         private void AddToLedger(string key, long size, long lastWriteUtcTicks, string sha)
@@ -1002,20 +937,6 @@ namespace AlbeRo.Classes
                     ConnectorHealthTelemetry.Report("cellchek", state, "cellchek-recovered", "from=" + recoveredFrom + " stage=" + recoveredStage);
                 }
             }
-        }
-
-        /// <summary>
-        /// Record WHY this pass could not send, for the health banner: publishes a
-        /// named state and its failure stage.
-        /// </summary>
-        private async Task SetFailureAsync(string healthState, string stage, string detail)
-        {
-            SetHealthState(healthState);
-            lock (mStateLock)
-            {
-                mLastFailureStage = stage;
-            }
-            await RecordStageAsync(stage, detail);
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using FellowOakDicom;
-using FellowOakDicom.Serialization;
 using LORVIDEX.Dicom.Worklist;
 
 namespace AlbeRo.Classes

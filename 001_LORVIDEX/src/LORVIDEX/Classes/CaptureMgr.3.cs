@@ -17,7 +17,6 @@ namespace AlbeRo.Classes
     using Windows.Storage.Streams;
     using Windows.UI.Core;
     using Windows.UI.Xaml.Media.Imaging;
-    using AlbeRo.Com;
     using AlbeRo.Entities;
 
     public static partial class CaptureMgr
@@ -107,39 +106,6 @@ namespace AlbeRo.Classes
                     "{0}FolderPath={1} {0}FolderErrorType={2} {0}FolderHResult=0x{3:X8} {0}FolderError={4}",
                     label,
                     folder.Path,
-                    ex.GetType().Name,
-                    ex.HResult,
-                    ex.Message);
-            }
-        }
-
-        private static async Task<string> BuildStorageFileDiagnosticAsync(string label, StorageFile file)
-        {
-            if (file == null)
-            {
-                return string.Format("{0}File=(null)", label);
-            }
-
-            try
-            {
-                var basic = await file.GetBasicPropertiesAsync();
-                return string.Format(
-                    "{0}FileName={1} {0}FilePath={2} {0}FileType={3} {0}IsAvailable={4} {0}Size={5} {0}DateCreated={6} {0}DateModified={7}",
-                    label,
-                    file.Name,
-                    file.Path,
-                    file.FileType,
-                    file.IsAvailable,
-                    basic.Size,
-                    file.DateCreated.ToString("O"),
-                    basic.DateModified.ToString("O"));
-            }
-            catch (Exception ex)
-            {
-                return string.Format(
-                    "{0}FileName={1} {0}FileErrorType={2} {0}FileHResult=0x{3:X8} {0}FileError={4}",
-                    label,
-                    file.Name,
                     ex.GetType().Name,
                     ex.HResult,
                     ex.Message);

@@ -1,6 +1,5 @@
 using LORVIDEX.Core;
 using LORVIDEX.Core.Ingest;
-using LORVIDEX.Pages;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SixLabors.ImageSharp;

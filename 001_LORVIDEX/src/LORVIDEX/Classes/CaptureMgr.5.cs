@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Globalization;
 using Windows.UI.Text;
-using LORVIDEX.Core.Data;
 using Windows.Storage;
 using Windows.Data.Xml.Dom;
 using Windows.UI.Xaml.Media.Imaging;
@@ -24,7 +23,6 @@ using Windows.Graphics.Imaging;
 using LORVIDEX;
 using AlbeRo;
 using LORVIDEX.Core.Ingest;
-using LORVIDEX.Core.Jpeg;
 
 namespace AlbeRo.Classes
 {

@@ -1,10 +1,6 @@
-using LORVIDEX.Core.AidxTransport;
-using LORVIDEX.Core.Bridge;
 using LORVIDEX.Core.Diagnostics;
-using LORVIDEX.Core.Reception;
 using LORVIDEX.Core.Imaging;
 using LORVIDEX.Core.Ingest;
-using LORVIDEX.Core.Network;
 using LORVIDEX.Core.Reconciliation;
 using AlbeRo;
 using AlbeRo.Classes;

@@ -15,14 +15,8 @@ using Windows.Storage.Search;
 using Windows.Storage.Streams;
 using LORVIDEX;
 using AlbeRo.Classes;
-using LORVIDEX.Core.Captures;
 using LORVIDEX.Core.Diagnostics;
 using LORVIDEX.Core.Ingest;
-using LORVIDEX.Core.Logos;
-using LORVIDEX.Core.Presets;
-using LORVIDEX.Core.Credentials;
-using LORVIDEX.Security;
-using LORVIDEX.Services;
 
 namespace AlbeRo.Classes
 {
@@ -85,14 +79,6 @@ namespace AlbeRo.Classes
                     exceptionType,
                     PayloadDiagnostics.Truncate(ex.Message, 192));
             }
-        }
-
-        private static async Task<string> BuildExpectedSidecarDiagnosticAsync(StorageFile sourceImgFile, string sourceImgFileName)
-        {
-            string xmlPath = Path.Combine(sourceImgFile.Path, sourceImgFileName + ".xml");
-            string wwPath = Path.Combine(sourceImgFile.Path, sourceImgFileName + ".ww");
-            return await BuildExpectedSidecarFileDiagnosticAsync("xml-pair", Path.GetFileName(xmlPath)) + "; " +
-                   await BuildExpectedSidecarFileDiagnosticAsync("ww-pair", Path.GetFileName(wwPath));
         }
 
         private static async Task<string> BuildExpectedSidecarFileDiagnosticAsync(string sidecarType, string sidecarName)
@@ -254,21 +240,6 @@ namespace AlbeRo.Classes
             return result;
         }
 
-        private static async Task CreateShapedThumbnailAsync(StorageFile sourceFile, StorageFile thumbnailFile, double widthStretch)
-        {
-            using (IRandomAccessStream sourceStream = await sourceFile.OpenAsync(FileAccessMode.Read))
-            using (IRandomAccessStream targetStream = await thumbnailFile.OpenAsync(FileAccessMode.ReadWrite))
-            {
-                targetStream.Size = 0L;
-                BitmapDecoder decoder = await BitmapDecoder.CreateAsync(sourceStream);
-                BitmapEncoder encoder = await BitmapEncoder.CreateForTranscodingAsync(targetStream, decoder);
-                double sourceHeight = (decoder.OrientedPixelHeight <= 0) ? 1.0 : ((double)decoder.OrientedPixelHeight);
-                encoder.BitmapTransform.ScaledHeight = 75;
-                encoder.BitmapTransform.ScaledWidth = (uint)Math.Round((double)decoder.OrientedPixelWidth * 75.0 / sourceHeight / widthStretch);
-                await encoder.FlushAsync();
-            }
-        }
-
         private static async Task<StorageFile> RescaleImage(
             StorageFile sourceFile,
             StorageFile resizedImageFile,
@@ -335,12 +306,6 @@ namespace AlbeRo.Classes
         public static async Task<Img> CopyImageEntityAsync(Img oldImg, StorageFile newImageFile)
         {
             return null;
-        }
-
-        private static async Task ProcessPrnSpoolFile(StorageFile sourcePrnFile)
-        {
-            byte[] prnBytes = await CaptureMgr.GetBtyesFromFile(sourcePrnFile);
-            string prnContent = Encoding.ASCII.GetString(prnBytes);
         }
 
         private static async Task ProcessPrnSendFile(StorageFile sourcePrnFile)
@@ -431,10 +396,6 @@ namespace AlbeRo.Classes
             }
             return inputBytes;
         }
-
-        private static string aLiveTowerProgressRing = App.aLiveTowerProgressRing;
-
-        private static string aLiveTowerProgressText = App.aLiveTowerProgressText;
 
         private static string mTempFileNameRoot = string.Empty;
 
@@ -606,19 +567,9 @@ namespace AlbeRo.Classes
             public int BudgetSeconds;
         }
 
-        private sealed class InboxRoundTally
+        private sealed partial class InboxRoundTally
         {
-            public long RoundToken;
-
-            public bool LostRound;
-
-            public int WorkingArrivals;
-
             public int FilesMoved;
-
-            public int PassStartedForArrivals;
-
-            public long LastPassStartUtcTicks;
         }
 
         private sealed class WatchPassObservation
@@ -673,7 +624,7 @@ namespace AlbeRo.Classes
             }
         }
 
-        private sealed class RetainedDicomStopResult
+        private sealed partial class RetainedDicomStopResult
         {
             public bool Stopped { get; set; }
             public bool RecoveredCStoreReceive { get; set; }
@@ -691,7 +642,7 @@ namespace AlbeRo.Classes
             public long Token;
         }
 
-        private sealed class SaveClaimHolder
+        private sealed partial class SaveClaimHolder
         {
             public Guid ImageId;
 

@@ -122,11 +122,11 @@ namespace AlbeRo.Classes
                     throw;
                 }
                 Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-                await RecordStageAsync("cellchek-manual-send", request.LogText + " mode=" + ((request.Mode == CellChekSendMode.Reprocess) ? "again" : "now") + " outcome=" + outcome).ConfigureAwait(continueOnCapturedContext: false);
+                await RecordStageAsync("cellchek-manual-send", request.LogText + " mode=" + ((request.Mode == CellChekSendMode.Again) ? "again" : "now") + " outcome=" + outcome).ConfigureAwait(continueOnCapturedContext: false);
                 switch (outcome)
                 {
                 case SendOutcome.HandedOver:
-                    FinishManual(request, CellChekManualSendState.Done, (request.Mode == CellChekSendMode.Reprocess) ? "Sent again: a second copy shows in DradeZa after the save" : "Sent: it shows in DradeZa after the save");
+                    FinishManual(request, CellChekManualSendState.Done, (request.Mode == CellChekSendMode.Again) ? "Sent again: a second copy shows in DradeZa after the save" : "Sent: it shows in DradeZa after the save");
                     break;
                 case SendOutcome.AlreadyWaiting:
                     FinishManual(request, CellChekManualSendState.Done, "Already waiting to be saved in DradeZa, so not copied again");
@@ -142,7 +142,7 @@ namespace AlbeRo.Classes
                     FinishManual(request, CellChekManualSendState.Failed, NoteSentence(request.Key) ?? "Not sent yet: CellChek may still be writing, or sign-in or Autosave changed. Press the button again in a minute.");
                     break;
                 case SendOutcome.Skipped:
-                    FinishManual(request, CellChekManualSendState.Failed, CopyWaitSentence(request.Key) ?? NoteSentence(request.Key) ?? ((IsLedgered(request.Key) && request.Mode != CellChekSendMode.Reprocess) ? "Already sent" : "Not sent. Press Refresh list and look at the line."));
+                    FinishManual(request, CellChekManualSendState.Failed, CopyWaitSentence(request.Key) ?? NoteSentence(request.Key) ?? ((IsLedgered(request.Key) && request.Mode != CellChekSendMode.Again) ? "Already sent" : "Not sent. Press Refresh list and look at the line."));
                     break;
                 default:
                     FinishManual(request, CellChekManualSendState.Failed, NoteSentence(request.Key) ?? "Not sent: the hand-over failed. The line above says why; press the button again in a minute.");

@@ -99,18 +99,6 @@ namespace AlbeRo.Classes {
                 }
             }
         }
-        private async Task<int> CountWaitingInSaveLaneAsync(CancellationToken ct) {
-            int waiting = 0;
-            try {
-                await mSaveLane.WaitAsync(0, ct).ConfigureAwait(false);
-                mSaveLane.Release();
-            } catch (OperationCanceledException) {
-                throw;
-            } catch {
-                waiting = 1;
-            }
-            return waiting;
-        }
 
         private string CreateWorkDirectory() {
             long sequence = Interlocked.Increment(ref mWorkSequence);
@@ -329,7 +317,7 @@ namespace AlbeRo.Classes {
             switch (progress.State) {
             case LORVIDEX.Core.Zenlelio.CirrusHealthState.FolderUnreachable:
                 state = StateFolderUnreachable; stage = "cirrus-folder-unreachable"; break;
-            case LORVIDEX.Core.Zenlelio.CirrusHealthState.AccessDenied:
+            case LORVIDEX.Core.Zenlelio.CirrusHealthState.NotAllowed:
                 state = StateAccessDenied; stage = "cirrus-access-denied"; break;
             case LORVIDEX.Core.Zenlelio.CirrusHealthState.ShareNotAnswering:
                 state = StateShareNotAnswering; stage = "cirrus-share-not-answering"; break;
@@ -348,7 +336,7 @@ namespace AlbeRo.Classes {
             // user sentence, so a support screenshot says exactly what happened.
             string detail = "reason=" + (progress.Reason ?? string.Empty) + " problem=" + (metrics == null ? string.Empty : (metrics.Problem ?? string.Empty)) + " " + progress.Describe();
             if (stage != null) {
-                if (progress.State == CirrusHealthState.FolderUnreachable || progress.State == CirrusHealthState.AccessDenied) {
+                if (progress.State == CirrusHealthState.FolderUnreachable || progress.State == CirrusHealthState.NotAllowed) {
                     BackOffRoot(DateTimeOffset.UtcNow.UtcDateTime.Ticks);
                     mFs.InvalidateBuckets();
                 }
@@ -523,7 +511,7 @@ namespace AlbeRo.Classes {
                         continue;
                     }
                     string eventName = change.BecameOwed ? "ImageOwed"
-                        : change.Outcome == CirrusOutcome.Emitted || change.Outcome == CirrusOutcome.Duplicate ? "ImageOwedSaved" : "ImageOwedGone";
+                        : change.Outcome == CirrusOutcome.Emitted || change.Outcome == CirrusOutcome.AlreadyInCloud ? "ImageOwedSaved" : "ImageOwedGone";
                     var properties = new Dictionary<string, string>();
                     properties.Add("connector", ConnectorName);
                     properties.Add("lane", change.Lane == CirrusLane.Live ? "live" : "history");
@@ -533,7 +521,7 @@ namespace AlbeRo.Classes {
                     properties.Add("attempts", change.Failures.ToString(CultureInfo.InvariantCulture));
                     properties.Add("owedNow", result.Retrying.ToString(CultureInfo.InvariantCulture));
                     if (!change.BecameOwed) {
-                        properties["via"] = change.Outcome == CirrusOutcome.Duplicate ? "alreadyIn"
+                        properties["via"] = change.Outcome == CirrusOutcome.AlreadyInCloud ? "alreadyIn"
                             : change.Outcome == CirrusOutcome.Emitted ? "retry" : "gone";
                         properties["owedMinutes"] = change.OwedSinceTicks <= 0
                             ? "(unknown)" : Math.Max(0D, Math.Round((DateTime.UtcNow.Ticks - change.OwedSinceTicks) / 600000000.0, 1))

@@ -14,7 +14,7 @@ namespace AlbeRo.Classes
         public static async Task<StorageFolder> GetToolsFolderAsync()
         {
             string toolsFolderName = "tools";
-            StorageFolder unifiedFolder = await SetupUnifiedFolder();
+            StorageFolder unifiedFolder = await GetUnifiedOutputFolder();
             if (unifiedFolder == null)
             {
                 throw new DirectoryNotFoundException("Unified Folder not set");
@@ -27,10 +27,10 @@ namespace AlbeRo.Classes
             }
             catch (FileNotFoundException)
             {
-                toolsFolder = await CreateToolsFolder(unifiedFolder, toolsFolderName);
+                toolsFolder = await CreateToolsFolderAsync(unifiedFolder, toolsFolderName);
             }
 
-            await WriteToolsFolderScriptsAsync(toolsFolder);
+            await CreateToolsFolderScripts(toolsFolder);
             return toolsFolder;
         }
 
@@ -91,7 +91,7 @@ namespace AlbeRo.Classes
 
             if (watchFolder == null && !NetworkWatchFolder)
             {
-                watchFolder = await TryAdoptDefaultInboxAsync();
+                watchFolder = await TryAdoptStandardInboxFolderAsync();
                 if (watchFolder != null)
                 {
                     mWatchFolder = watchFolder;
@@ -126,7 +126,7 @@ namespace AlbeRo.Classes
         {
             StorageFolder rootFolder = await GetOptosLocalStoreFolder();
             bool isOptosLocalStore = rootFolder != null
-                && string.Equals(NormalizeFolderPath(rootFolder.Path), NormalizeFolderPath(expectedRootPath), StringComparison.OrdinalIgnoreCase);
+                && string.Equals(NormalizedFolderPath(rootFolder.Path), NormalizedFolderPath(expectedRootPath), StringComparison.OrdinalIgnoreCase);
             if (isOptosLocalStore)
             {
                 isOptosLocalStore = await IsOptosLocalStoreIsolatedAsync(rootFolder);

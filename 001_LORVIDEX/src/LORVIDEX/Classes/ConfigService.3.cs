@@ -34,7 +34,7 @@ namespace AlbeRo.Classes
             var plan = LORVIDEX.Core.Setup.StandardInbox.PlanForPickedFolder(picked.Path);
             try
             {
-                if (plan == LORVIDEX.Core.Setup.StandardInboxPickPlan.CreateChild)
+                if (plan == LORVIDEX.Core.Setup.StandardInboxPickPlan.CreateRootAndInbox)
                 {
                     picked = await picked.CreateFolderAsync("unified_imaging",
                         CreationCollisionOption.OpenIfExists);
@@ -42,7 +42,7 @@ namespace AlbeRo.Classes
                         CreationCollisionOption.OpenIfExists);
                     chosenPath = "standard-picked";
                 }
-                else if (plan == LORVIDEX.Core.Setup.StandardInboxPickPlan.UseAsInbox)
+                else if (plan == LORVIDEX.Core.Setup.StandardInboxPickPlan.CreateInbox)
                 {
                     picked = await picked.CreateFolderAsync("inbox",
                         CreationCollisionOption.OpenIfExists);
@@ -98,7 +98,7 @@ namespace AlbeRo.Classes
 
         public static async Task LoadDevices()
         {
-            var result = await GetDevices();
+            var result = await GetDevicesAsync();
             var hostname = GetHostName();
 
             foreach (var device in result)

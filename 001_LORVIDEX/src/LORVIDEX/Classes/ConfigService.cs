@@ -135,7 +135,7 @@ namespace AlbeRo.Classes
                         sLocalDataCheckedMs = sLocalDataClock.ElapsedMilliseconds;
                         sLocalDataState = "fallback";
                     }
-                    await NoteLocalDataFallbackAsync(localDataRoot.Path, "unreachable", ex);
+                    await LogLocalDataFallbackAsync(ex, localDataRoot.Path, "unreachable");
                 }
             }
             return await ApplicationData.Current.LocalFolder.CreateFolderAsync(laneFolderName, CreationCollisionOption.OpenIfExists);

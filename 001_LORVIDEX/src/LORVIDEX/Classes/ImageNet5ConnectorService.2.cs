@@ -190,10 +190,5 @@ namespace AlbeRo.Classes
 				+ " total=" + OctDecodeFailed.ToString(CultureInfo.InvariantCulture));
 			return OctResult.DecodeFailed;
 		}
-
-		private static async Task RecordStageAsync(string stage, string detail)
-		{
-			await CaptureMgr.AppendCapturePipelineDiagnosticAsync(stage, detail);
-		}
 	}
 }

@@ -85,7 +85,7 @@ namespace AlbeRo.Classes
                 mPhotoLedger.Add(key, candidate.Observation.SizeBytes,
                     candidate.Observation.LastWriteUtcTicks, snapshot.ContentSha256, ingestedUtcTicks);
             await PersistPhotoLedgerAsync();
-            await SettleOwedAsync(key, "send-now");
+            await MarkOwedSavedAsync(key, "send-now");
 
             item.ImportedAtUtc = new DateTimeOffset(new DateTime(ingestedUtcTicks, DateTimeKind.Utc));
             return new ImageNet5ImportOutcome(item, ImageNet5ImportResult.Imported,
@@ -102,7 +102,7 @@ namespace AlbeRo.Classes
         {
             var summary = new ImageNet5ImportSummary();
             ImageNet5SqlReader reader;
-            try { reader = new ImageNet5SqlReader(); }
+            try { reader = await ImageNet5SqlReader.OpenAsync(ImageNet5ConnectionSettings.FromApp()); }
             catch (Exception) { summary.FatalMessage = "Couldn't reach IMAGEnet."; return summary; }
             var photosByPatient = new Dictionary<Guid, List<PatientPhotoRow>>();
             foreach (var item in items)

@@ -71,7 +71,7 @@ namespace AlbeRo.Classes
                 var settle_verdict = mSettle.Observe(file_key, first_size, first_modified, now);
                 if (settle_verdict == KeratographSettleVerdict.Unsettled)
                 {
-                    Hold(file_key, KeratographExamNoteKind.Unsettled, now + MissingExamRecheck.Ticks);
+                    Hold(file_key, KeratographExamNoteKind.NeverSettled, now + MissingExamRecheck.Ticks);
                     await RecordThrottledStageAsync("keratograph-exam-file-never-settled",
                         "An exam file kept changing or never read whole for 30 minutes; it is held and looked at again in 10 minutes. " +
                         LogTextOf(item)).ConfigureAwait(false);
@@ -197,8 +197,8 @@ namespace AlbeRo.Classes
                     HoldAfterFailure(item.Key, KeratographExamNoteKind.WriteFailed);
                     return hand_over_outcome;
                 }
-                if (hand_over_outcome != SendOutcome.Done && hand_over_outcome != SendOutcome.Handled) return hand_over_outcome;
-                if (hand_over_outcome == SendOutcome.Done)
+                if (hand_over_outcome != SendOutcome.Handled && hand_over_outcome != SendOutcome.Handled) return hand_over_outcome;
+                if (hand_over_outcome == SendOutcome.Handled)
                 {
                     stored++;
                     handed_total = handed_total + picture.Bytes.Length;

@@ -142,11 +142,11 @@ namespace AlbeRo.Classes
 			{
 				switch (KeratographPrintouts.WhenNotReady(settle, size, lastWrite, nowTicks, look.NotWholeSize, look.NotWholeLastWriteUtcTicks))
 				{
-				case KeratographPrintoutNotReady.Empty:
+				case KeratographPrintoutNotReady.HoldEmpty:
 					return await HoldPrintoutContentAsync(look, fileName, fileKey, size, lastWrite, "empty", "it is empty (0 bytes) and has not changed for 2 minutes").ConfigureAwait(false);
-				case KeratographPrintoutNotReady.NotWhole:
+				case KeratographPrintoutNotReady.HoldNotWhole:
 					return await HoldPrintoutContentAsync(look, fileName, fileKey, size, lastWrite, "not-whole", isScreen ? "not a whole picture" : "not a whole PDF").ConfigureAwait(false);
-				case KeratographPrintoutNotReady.GivenUp:
+				case KeratographPrintoutNotReady.HoldNeverSettled:
 					return await HoldPrintoutContentAsync(look, fileName, fileKey, -1L, -1L, "never-settled", "it kept changing for " + KeratographExamFileSettle.GiveUpAfter.TotalMinutes.ToString(CultureInfo.InvariantCulture) + " minutes").ConfigureAwait(false);
 				default:
 					if (look.State == KeratographPrintoutState.Printed && look.HeldSize >= 0L && (size != look.HeldSize || lastWrite != look.HeldLastWriteUtcTicks))
@@ -339,7 +339,7 @@ namespace AlbeRo.Classes
 				return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.BadExam, verdict, "its exam has no patient to send with").ConfigureAwait(false);
 			}
 			SendOutcome outcome = await HandOverAsync(handOver, pass.Generation).ConfigureAwait(false);
-			if (outcome == SendOutcome.Sent || outcome == SendOutcome.Handled)
+			if (outcome == SendOutcome.HandedOver || outcome == SendOutcome.Handled)
 			{
 				look.State = KeratographPrintoutState.Sent;
 				look.UploadedBytes = PrintoutUploadedBytes(key, sentKey);

@@ -137,7 +137,7 @@ namespace AlbeRo.Classes
                 _lastSyncShallowDropCount = droppedShallowCount;
                 lock (_leftOutLock)
                 {
-                    _lastSyncLeftOut = unreadPatients.Where(p => p.OnReject == OnSendToPAN.Later).ToList();
+                    _lastSyncLeftOut = unreadPatients.Where(p => chartsReadThisSync.Contains(p.Id)).ToList();
                     _lastSyncUnreadCount = unreadPatients.Count - _lastSyncLeftOut.Count;
                 }
                 HasSyncedThisSession = true;

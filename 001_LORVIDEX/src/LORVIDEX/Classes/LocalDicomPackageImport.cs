@@ -5,7 +5,6 @@ using Windows.Storage.Streams;
 using FellowOakDicom;
 using FellowOakDicom.IO;
 using FellowOakDicom.IO.Buffer;
-using FellowOakDicom.IO.Reader;
 
 namespace AlbeRo.Classes
 {

@@ -92,7 +92,7 @@ namespace AlbeRo.Classes
                                 differentContentSibling.InternalInstanceId).ConfigureAwait(false);
                             if (!string.IsNullOrWhiteSpace(evictedFileHash))
                             {
-                                var incomingFileHash = await Task.Run(() => DicomEvictionProof.TryComputeFileHash(cachedDicomFile.Path)).ConfigureAwait(false);
+                                var incomingFileHash = await Task.Run(() => LORVIDEX.Dicom.DicomDatasetHash.TryComputeSha256(cachedDicomFile.Path)).ConfigureAwait(false);
                                 if (DicomStoreEviction.IsEvictedMetaOnlyTwin(
                                         differentContentSibling.RetentionState,
                                         differentContentSibling.SourceKind,
@@ -179,7 +179,7 @@ namespace AlbeRo.Classes
                 {
                     if (DicomStoreEviction.IsSavedImageWithoutLocalCopy(
                             existing.RetentionState,
-                            hasRestoredFile: false,
+                            existingFilePresent: false,
                             existing.SourceKind,
                             existing.SopInstanceUid,
                             existing.AppImageId,

@@ -34,7 +34,7 @@ namespace AlbeRo.Classes
                 throw new ArgumentNullException("criteria");
             }
 
-            IReadOnlyList<LocalDicomIndexRecord> records = await LocalDicomIndexStore.Instance.QueryInstancesAsync(new LocalDicomQueryCriteria()
+            IReadOnlyList<LocalDicomIndexRecord> records = await LocalDicomIndexStore.Instance.QueryAsync(new LocalDicomQueryCriteria()
             {
                 Level = LocalDicomQueryLevel.Image,
                 StudyInstanceUid = criteria.StudyInstanceUid,

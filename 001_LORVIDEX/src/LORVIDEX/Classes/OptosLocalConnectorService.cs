@@ -3,17 +3,11 @@ using CSJ2K;
 using CSJ2K.j2k.image;
 using CSJ2K.j2k.image.input;
 using LORVIDEX.Core.Connectors;
-using LORVIDEX.Core.DicomGateCore;
-using LORVIDEX.Core.Email;
-using LORVIDEX.Core.Encoder;
 using LORVIDEX.Core.ImageNet5;
 using LORVIDEX.Core.Ingest;
-using LORVIDEX.Core.Local;
 using LORVIDEX.Core.OptosAdvance;
 using LORVIDEX.Core.OptosLocal;
 using LORVIDEX.Core.Queueing;
-using LORVIDEX.Core.Shares;
-using LORVIDEX.Core.WorkAccounting;
 using Microsoft.WindowsAzure.MobileServices;
 using Newtonsoft.Json;
 using SixLabors.ImageSharp.Formats;
@@ -239,7 +233,7 @@ namespace AlbeRo.Classes
             Volatile.Write(ref mMissingRowCount, mMissingRows.Count);
             lock (mLedgerLock)
             {
-                mOutcomesDirty |= mOutcomes.Set(name, LORVIDEX.Core.Transfers.TransferOutcomeKind.Missing, "fileMissing", nowUtcTicks);
+                mOutcomesDirty |= mOutcomes.Set(name, LORVIDEX.Core.Transfers.TransferOutcomeKind.NotInUnified, "fileMissing", nowUtcTicks);
                 mMissingRemovedWhileUnloaded.Remove(name);
             }
         }
@@ -252,7 +246,7 @@ namespace AlbeRo.Classes
             {
                 if (removed || !mOutcomesLoaded)
                 {
-                    RemoveOutcome(name, LORVIDEX.Core.Transfers.TransferOutcomeKind.Missing);
+                    RemoveOutcome(name, LORVIDEX.Core.Transfers.TransferOutcomeKind.NotInUnified);
                 }
             }
         }
@@ -278,7 +272,7 @@ namespace AlbeRo.Classes
                 }
                 foreach (string name in mMissingRemovedWhileUnloaded)
                 {
-                    if (loaded.Is(name, LORVIDEX.Core.Transfers.TransferOutcomeKind.Missing))
+                    if (loaded.Is(name, LORVIDEX.Core.Transfers.TransferOutcomeKind.NotInUnified))
                     {
                         mOutcomesDirty |= loaded.Remove(name);
                     }
@@ -528,18 +522,6 @@ namespace AlbeRo.Classes
             }
         }
 
-        /// <summary>
-        /// Hands the dialog's selected visits off for import on a worker thread.
-        /// </summary>
-        public Task<OptosAdvanceImportSummary> ImportVisitsAsync(
-            IReadOnlyList<string> visitKeys, bool reimport, IProgress<OptosAdvanceImportOutcome> progress)
-        {
-            return Task.Run<Task<OptosAdvanceImportSummary>>(() =>
-            {
-                return ImportVisitsCoreAsync(visitKeys, reimport, progress);
-            }).Unwrap();
-        }
-
         internal static LORVIDEX.Core.OptosLocal.OptosLocalBackfillWindow ParseBackfillWindow(string value)
         {
             switch ((value ?? string.Empty).Trim().ToLowerInvariant())
@@ -603,7 +585,7 @@ namespace AlbeRo.Classes
                 mTimer = Windows.System.Threading.ThreadPoolTimer.CreatePeriodicTimer(OnTimerElapsed, PollInterval);
             }
             RecordStageAsync("optos-local-watch-started", "Optos local connector timer started; vendor storage remains read-only.");
-            SweepStagingFilesAsync();
+            SweepLeftoverStagingFilesAsync();
         }
 
         public DateTimeOffset LastActivityUtc
@@ -626,7 +608,7 @@ namespace AlbeRo.Classes
         internal void RestartAfterStall(string reason)
         {
             StopCore("stalled");
-            bool evicted = mPollClaim.Evict();
+            bool evicted = mPollClaim.Evict() != LORVIDEX.Core.Connectors.ConnectorPollClaim.NoClaim;
             RecordStageAsync("optos-local-watch-restarted", "reason=" + reason + " evictedStalledPass=" + (evicted ? "True" : "False"));
             Start();
         }

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Auth0.SDK;
+using SessionRefreshOutcome = LORVIDEX.Core.Auth.SessionRefreshOutcomeKind;
 
 namespace AlbeRo.Classes
 {

@@ -12,19 +12,12 @@ using Windows.UI.Xaml.Media.Imaging;
 using AlbeRo.Entities;
 using Microsoft.Data.Sqlite;
 using System.Collections.ObjectModel;
-using AlbeRo.CustomControls;
-using AlbeRo.Managers;
 using System.Threading;
-using AlbeRo.Classes.Providers;
-using DicomComboFormFields = LORVIDEX.Core.Compat.Dicom.DicomComboFormFields;
 using Windows.Security.Credentials;
 using Microsoft.WindowsAzure.MobileServices;
 using Windows.Web.Http.Headers;
 using System.Net.Http;
 using System.Xml.Serialization;
-using AlbeRo.Windows_Pages.Tablet;
-using AlbeRo.Managers.Database;
-using IAGUp = AlbeRo.Middleware.IAGloballyUniqueId;
 namespace AlbeRo.Classes
 {
 	public partial class StorageMgr

@@ -282,7 +282,7 @@ namespace AlbeRo.Classes
                     view.TotalBytes += progress.TotalBytesToSend;
                     statuses.Add(DescribeTransferStatus(status));
                     if (UploadingResumePolicy.ClassifyTransfer(status, null) !=
-                        UploadingResumePolicy.TransferState.RunningActive) { continue; }
+                        UploadingResumePolicy.TransferState.Busy) { continue; }
                     active++;
                     DateTimeOffset observedStalled = sUploadingTransferProgress.Observe(operation.Guid, progress.BytesSent, nowUtc);
                     if (UploadingResumePolicy.IsPersistedTransferStalled(observedStalled, nowUtc))

@@ -5,6 +5,7 @@ namespace AlbeRo.Entities
         public string StudyInstanceUid { get; set; }
         public bool UseZenlelioWindow { get; set; }
         public double DisplayWidthStretch { get; set; } = 1.0;
+        public int FrameIndex { get; set; }
         public System.Collections.Generic.List<OctFrameMetadata> Frames { get; set; }
             = new System.Collections.Generic.List<OctFrameMetadata>();
     }

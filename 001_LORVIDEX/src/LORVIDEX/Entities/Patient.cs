@@ -51,6 +51,44 @@ namespace AlbeRo.Entities
         [JsonProperty(PropertyName = "modalityname")]
         public string ModalityName { get; set; }   //Modality Name
 
+        /// <summary>Whether the record is live or was merged into another patient.</summary>
+        public enum PatientMergeState
+        {
+            Active,
+            Merged
+        }
+
+        [JsonProperty(PropertyName = "mergestate")]
+        public PatientMergeState MergeState { get; set; }
+
+        /// <summary>"Y" when the left eye cannot be imaged: the camera then shoots the right eye only.</summary>
+        [JsonProperty(PropertyName = "invalidleft")]
+        public string InvalidLeft { get; set; }
+
+        /// <summary>The newest activity of the patient (capture, upload, creation), for the newest-first lists.</summary>
+        [JsonIgnore]
+        public DateTimeOffset SortDate
+        {
+            get
+            {
+                long captureMillis = Math.Max(LastCaptureDate, ActivityNewestCaptureMillis);
+                DateTimeOffset newest = LastCreated > CreatedAt ? LastCreated : CreatedAt;
+                if (captureMillis > 0)
+                {
+                    DateTimeOffset captured = DateTimeOffset.FromUnixTimeMilliseconds(captureMillis);
+                    newest = captured > newest ? captured : newest;
+                }
+                return newest;
+            }
+        }
+
+        /// <summary>
+        /// True when the record is a full one (as GET Patient/{id} answers) rather than a list row: the date of birth
+        /// and the sex a worklist entry reports are there.
+        /// </summary>
+        [JsonIgnore]
+        public bool HasClinicalOutcomeFields => DOB != 0 && Gender.HasValue;
+
         // Last capture timestamp in local time
         public string LastCaptureDateLocal
         {

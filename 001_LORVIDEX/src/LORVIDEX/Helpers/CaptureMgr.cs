@@ -94,7 +94,7 @@ namespace AlbeRo.Classes
                 if (!stampRead.Stamp.HasValue)
                 {
                     sInboxCopyLedger.RecordCopiedNotDeleted(newFile.Path, provenStamp, workingName, DateTimeOffset.UtcNow);
-                    return InboxFileOutcome.DeletePending;
+                    return InboxFileOutcome.DeleteFailed;
                 }
 
                 var currentStamp = stampRead.Stamp.Value;
@@ -125,13 +125,13 @@ namespace AlbeRo.Classes
                             ex.GetType().Name, ex.HResult, ex.Message, await BuildStorageFileDiagnosticAsync("incoming", newFile)));
                     _ = Utils.WriteErrorLogAsync(Utils.ErrorCategory.FileSystem.ToString(), ex.Message, "Failed to delete file from watch folder");
                     App.LogSlack("Failed to delete file from watch folder: " + newFile.Name, "File System Error", null, null);
-                    return InboxFileOutcome.DeletePending;
+                    return InboxFileOutcome.DeleteFailed;
                 }
             }
 
             sInboxCopyLedger.Forget(newFile.Path);
             NoteProductiveIngest();
-            return deleteRetry ? InboxFileOutcome.IngestedOnRetry : InboxFileOutcome.Ingested;
+            return deleteRetry ? InboxFileOutcome.DeleteRetried : InboxFileOutcome.Moved;
         }
     }
 }

@@ -1,5 +1,4 @@
 using AlbeRo.Entities;
-using AlbeRo.Events;
 using AlbeRo.Classes;
 using System;
 using System.Linq;
@@ -54,7 +53,7 @@ namespace AlbeRo
             finally
             {
                 SetModalityWorklistButtonsEnabled(true);
-                await LoadModalityWorklistPanelAsync().ConfigureAwait(true);
+                await LoadModalityWorklistAsync().ConfigureAwait(true);
             }
         }
 
@@ -78,7 +77,7 @@ namespace AlbeRo
             finally
             {
                 SetModalityWorklistButtonsEnabled(true);
-                await LoadModalityWorklistPanelAsync().ConfigureAwait(true);
+                await LoadModalityWorklistAsync().ConfigureAwait(true);
             }
         }
 
@@ -88,7 +87,7 @@ namespace AlbeRo
             txtMwlOperationStatus.Text = "Reloading cached MWL rows...";
             try
             {
-                bool ok = await LoadModalityWorklistPanelAsync().ConfigureAwait(true);
+                bool ok = await LoadModalityWorklistAsync().ConfigureAwait(true);
                 txtMwlOperationStatus.Text = ok ? "Reloaded cached MWL rows." : "Reload failed while loading cached MWL rows.";
             }
             catch (Exception ex)
@@ -121,7 +120,7 @@ namespace AlbeRo
                     bool removedFromSchedule = await InUiSection(
                         "ConfigPage.Mwl.RemoveSchedule",
                         () => App.ProfileManager.RemoveOnGoingScheduledPatientAsync(scheduledPatientId)).ConfigureAwait(true);
-                    await LoadModalityWorklistPanelAsync().ConfigureAwait(true);
+                    await LoadModalityWorklistAsync().ConfigureAwait(true);
                     if (removedFromSchedule)
                     {
                         txtMwlOperationStatus.Text = "Removed from today's worklist. This removal survives the feed refresh.";
@@ -137,7 +136,7 @@ namespace AlbeRo
                     LocalDicomModalityWorklistCacheMutationResult removalResult = await InUiSection(
                         "ConfigPage.Mwl.RemoveCached",
                         () => LocalDicomModalityWorklistService.Instance.RemoveCachedEntryAsync(selectedEntry, "ConfigPage.remove-selected")).ConfigureAwait(true);
-                    await LoadModalityWorklistPanelAsync().ConfigureAwait(true);
+                    await LoadModalityWorklistAsync().ConfigureAwait(true);
                     if (removalResult?.RemovedCount > 0)
                     {
                         txtMwlOperationStatus.Text = $"Removed selected cached row. Remaining rows: {removalResult.RemainingCount}. Cached rows can return on the next feed refresh.";

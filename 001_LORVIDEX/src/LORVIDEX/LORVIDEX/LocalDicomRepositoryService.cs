@@ -7,7 +7,6 @@ using Windows.Storage.Streams;
 using Windows.Storage.Search;
 using FellowOakDicom;
 using LORVIDEX.Core;
-using LORVIDEX.Core.Classes;
 using Newtonsoft.Json;
 
 namespace AlbeRo.Classes

@@ -53,47 +53,6 @@ public sealed partial class ConnectionsDashboardPage : Page
         }
     }
 
-    private void ViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName is null or "VerifyAllResult" or "SelectedConnection" or "SelectedConnectionHistory" or "SelectedConnectionDiagnosticSummary" or "HistoricalGapFill" or "RecoveryPlan" or "SelectedConnectionRequiredServiceTest" or "SelectedConnectionHasVerifyFailingService" or "SelectedConnectionFirstFailingService" or "SelectedConnectionEffectiveStatus" or "LoadError" or "ConnectionActionDetail")
-        {
-            UpdateVerifyResult();
-        }
-        if (e.PropertyName is null or "IsToolbarHelperDetailsExpanded" or "SelectedConnectionDiagnosticsTitle" or "IsSelectedConnectionDiagnosticsExpanded" or "SelectedConnectionDiagnosticsDetail")
-        {
-            UpdateHelperDetailsVisibility();
-            UpdateConnectionDiagnosticsVisibility();
-        }
-        if (e.PropertyName is null or "ActiveSection" or "IsConnectionsSectionActive" or "IsInboxSectionActive" or "IsOutboxSectionActive" or "IsWorklistSectionActive" or "IsRulesSectionActive")
-        {
-            ApplySideNavSelection();
-        }
-        if (e.PropertyName is null or "SummaryChips" or "ActiveChipKey" or "AgentStatusKind" or "ConnectionsTimeChipText" or "HelperChipText" or "ScansTimeChipText" or "ScansCountChipKind" or "OptosDiscovery")
-        {
-            UpdateSummaryStripVisibility();
-            ApplyHelperVisualState();
-        }
-        if (e.PropertyName is null or "AgentStatusKind")
-        {
-            ApplyHelperVisualState();
-        }
-        if (e.PropertyName is "VerifyBannerKind" or "VerifySmallEndpointNotice" or "VerifyPillBackground")
-        {
-            ApplyVerifyBannerVisualState();
-        }
-        if (e.PropertyName is null or "LoadError" or "ConnectionActionDetail")
-        {
-            ApplyQuietLines();
-        }
-        if (e.PropertyName is null or "ConnectionsSectionVisibility" or "CanVerifyAll" or "CanImportDicomFolder")
-        {
-            if (MoreFlyout?.IsOpen == true)
-            {
-                MoreFlyout_Opening(MoreButton, new object());
-            }
-        }
-    }
-
     private void ApplySideNavSelection()
     {
         ApplySideNavItem(ConnectionsNavItem, ConnectionsNavText, ViewModel.IsConnectionsSectionActive);

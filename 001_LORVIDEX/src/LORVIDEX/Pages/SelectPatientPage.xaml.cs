@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Windows.UI.Core;
 using Windows.UI.Xaml.Controls;
 using LORVIDEX.Core.Imaging;
-using LORVIDEX.Core.LocalPatients;
 using LORVIDEX.Core.Patients;
 using LORVIDEX.Core.Queueing;
 using LORVIDEX.Core.Presentation;
@@ -95,7 +94,7 @@ namespace AlbeRo
                 .ToList();
 
             var restored = await BackgroundBatch
-                .PrepareAsync(ids, id => CachedImgRepository.Get(id, tenantId, locationId), maxDegreeOfParallelism: 8)
+                .PrepareAsync(ids, id => CachedImgRepository.Get(id, tenantId, locationId), maxConcurrency: 8)
                 .ConfigureAwait(false);
 
             var result = new Dictionary<Guid, ObservableCollection<Img>>();

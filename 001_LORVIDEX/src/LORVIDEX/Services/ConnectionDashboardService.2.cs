@@ -47,7 +47,7 @@ namespace AlbeRo.Services
             AppendMarkdownField(builder, "Local receiver endpoint", localEndpoint);
             AppendMarkdownField(builder, "Local receiver state", listenerStatus?.IsListening == true ? "listening" : "not listening");
             AppendMarkdownField(builder, "Active MWL preset", BuildActiveMwlPresetText(mwlPresets, activeMwlPresetId));
-            AppendMarkdownField(builder, "Active preset source", Normalize(activePreset?.SourceDetail));
+            AppendMarkdownField(builder, "Active preset source", Normalize(activePreset?.SourceKind));
             AppendMarkdownField(builder, "Cached MWL rows", (mwlState?.CachedEntryCount ?? 0).ToString(CultureInfo.InvariantCulture));
             AppendMarkdownField(builder, "Enabled calling-AE filters", CountEnabledMwlCallingAeRules(activePreset).ToString(CultureInfo.InvariantCulture));
             AppendMarkdownField(builder, "Enabled DICOMweb endpoints", enabledDicomWebEndpointCount.ToString(CultureInfo.InvariantCulture));

@@ -48,7 +48,7 @@ namespace AlbeRo.Classes
                             && !HasAppImageIdentity(record)
                             && string.Equals((record.SourceKind ?? string.Empty).Trim(), "dicom-c-store", StringComparison.OrdinalIgnoreCase))
                         {
-                            RequeueOutcome outcome = await CopyRetainedToWorkingAsync(record, workingFolder);
+                            RequeueOutcome outcome = await Instance.CopyRetainedToWorkingAsync(record, workingFolder);
                             if (outcome == RequeueOutcome.Failed)
                             {
                                 failed++;
@@ -113,7 +113,7 @@ namespace AlbeRo.Classes
                             continue;
                         }
 
-                        RequeueOutcome outcome = await CopyRetainedToWorkingAsync(sibling, workingFolder);
+                        RequeueOutcome outcome = await Instance.CopyRetainedToWorkingAsync(sibling, workingFolder);
                         if (outcome == RequeueOutcome.Failed)
                         {
                             failed++;

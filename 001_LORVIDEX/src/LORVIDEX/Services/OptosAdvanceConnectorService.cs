@@ -229,7 +229,7 @@ namespace AlbeRo.Classes
                 CloudPatientFacts cloud;
                 if (study.Key.Length == 0)
                 {
-                    cloud = new CloudPatientFacts { Status = OptosAdvanceCloudPresence.Unavailable, FetchedUtc = DateTimeOffset.UtcNow };
+                    cloud = new CloudPatientFacts { Status = OptosAdvanceCloudPresence.Failed, FetchedUtc = DateTimeOffset.UtcNow };
                 }
                 else if (!signedIn)
                 {

@@ -13,7 +13,7 @@ namespace AlbeRo.ViewModels
 {
     public sealed partial class ConnectionsDashboardViewModel : INotifyPropertyChanged
     {
-        private async Task VerifySelectedAsync()
+        internal async Task VerifySelectedAsync()
         {
             if (!CanVerifySelected)
             {

@@ -118,7 +118,7 @@ namespace AlbeRo.ViewModels
  }
  }
 
- private async Task ClearWorklistCacheAsync()
+ internal async Task ClearWorklistCacheAsync()
  {
  if (IsWorklistBusy)
  {
@@ -183,7 +183,7 @@ namespace AlbeRo.ViewModels
  }
  }
 
- private async Task DeleteSelectedMwlCallingAeRuleAsync()
+ internal async Task DeleteSelectedMwlCallingAeRuleAsync()
  {
  if (!CanDeleteMwlCallingAeRule)
  {
@@ -214,7 +214,7 @@ namespace AlbeRo.ViewModels
  }
  }
 
- private async Task DeleteSelectedMwlPresetAsync()
+ internal async Task DeleteSelectedMwlPresetAsync()
  {
  if (!CanDeleteMwlPreset)
  {

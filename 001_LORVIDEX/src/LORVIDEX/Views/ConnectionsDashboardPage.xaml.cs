@@ -1,4 +1,3 @@
-using LORVIDEX.ViewModel;
 using System;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.AppExtensions;
@@ -42,12 +41,12 @@ namespace AlbeRo
 
         private async void QueryRemoteWorklistCandidates_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.QueryRemoteWorklistCandidatesAsync();
+            await ViewModel.QueryRemoteWorklistAsync();
         }
 
         private async void RemoveSelectedWorklistRow_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RemoveSelectedWorklistRowAsync();
+            await ViewModel.RemoveSelectedWorklistCachedRowAsync();
         }
 
         private async void ApplySelectedRemoteWorklistCandidatePullRule_Click(object sender, RoutedEventArgs e)

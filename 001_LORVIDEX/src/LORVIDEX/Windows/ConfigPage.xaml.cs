@@ -10,47 +10,6 @@ namespace AlbeRo
 {
     public sealed partial class ConfigPage
     {
-        private async Task ChooseOptosLocalFolderAsync()
-        {
-            if (mOptosLocalFolderPickerActive)
-            {
-                return;
-            }
-            mOptosLocalFolderPickerActive = true;
-            btnChooseOptosLocalFolder.IsEnabled = false;
-            bool failed = false;
-            try
-            {
-                StorageFolder result = await InUiSection("ConfigPage.OptosLocal.PickFolder", () => ConfigService.SetOptosLocalStoreFolder());
-                if (result != null)
-                {
-                    txtOptosLocalPreview.Visibility = Visibility.Collapsed;
-                    ShowOptosBusy(panelOptosLocalBusy, progressOptosLocalBusy, txtOptosLocalBusy, true, "Linking the Optos folder…");
-                }
-                if (result != null && App.aOptosLocalConnectorEnabled)
-                {
-                    await EnsureOptosLocalConnectorStartedAsync("ConfigPage.OptosLocalFolderPicker");
-                }
-            }
-            catch (Exception ex)
-            {
-                failed = true;
-                ShowOptosBusy(panelOptosLocalBusy, progressOptosLocalBusy, txtOptosLocalBusy, false, null);
-                txtOptosLocalHealth.Text = (IsAccessDenied(ex) ? "No permission to read the Optos folder. Choose Optos folder again." : "Optos folder not found. Choose Optos folder again.");
-            }
-            finally
-            {
-                btnChooseOptosLocalFolder.IsEnabled = true;
-                mOptosLocalFolderPickerActive = false;
-            }
-            if (failed)
-            {
-                return;
-            }
-            await RefreshOptosLocalUiAsync();
-            RefreshOptosPreviewsAsync();
-        }
-
         private async void btnChooseOptosLocalFolder_Click(object sender, RoutedEventArgs e)
         {
             await ChooseOptosLocalFolderAsync();

@@ -80,7 +80,7 @@ namespace AlbeRo
                 {
                     await InUiSection("ConfigPage.CellChek.Stop",
                         () => ClientRuntimeCoordinator.StopCellChekConnectorAsync("ConfigPage.CellChekToggle"));
-                    await RefreshCellChekUiAsync();
+                    await RefreshCellChekStatus();
                     return;
                 }
 
@@ -91,7 +91,7 @@ namespace AlbeRo
                 }
 
                 await EnsureCellChekConnectorStartedAsync("ConfigPage.CellChekToggle");
-                await RefreshCellChekUiAsync();
+                await RefreshCellChekStatus();
             }
             catch (Exception exception)
             {

@@ -80,7 +80,7 @@ namespace AlbeRo.Classes
             }
             catch (ImageNet5SqlException ex)
             {
-                await SetDatabaseFailureAsync(ex, "connect");
+                await ReportDatabaseFailureAsync("connect", ex);
                 return;
             }
             catch (InvalidOperationException)
@@ -90,7 +90,7 @@ namespace AlbeRo.Classes
             }
             catch (Exception ex)
             {
-                await SetDatabaseFailureAsync(new ImageNet5SqlException(ImageNet5SqlFailureCategory.Other, 0, ex), "connect-" + ex.GetType().Name);
+                await ReportDatabaseFailureAsync("connect-" + ex.GetType().Name, new ImageNet5SqlException(ImageNet5SqlFailureCategory.Other, 0, ex));
                 return;
             }
 
@@ -113,7 +113,7 @@ namespace AlbeRo.Classes
 
                     if (App.aImageNet5ConnectorEnabled)
                     {
-                        didWork |= await RunPhotoLaneAsync(reader, generation, telemetry);
+                        didWork |= await PollOnceAsync(reader, generation, telemetry);
                     }
 
                     if (!IsRunActive(generation))
@@ -123,7 +123,7 @@ namespace AlbeRo.Classes
 
                     if (App.aImageNet5OctEnabled)
                     {
-                        didWork |= await RunOctLaneAsync(reader, generation, telemetry);
+                        didWork |= await PollOctLaneAsync(reader, generation, telemetry);
                     }
                     else
                     {
@@ -132,7 +132,7 @@ namespace AlbeRo.Classes
                 }
                 catch (ImageNet5SqlException ex)
                 {
-                    await SetDatabaseFailureAsync(ex, "poll");
+                    await ReportDatabaseFailureAsync("poll", ex);
                     return;
                 }
 

@@ -6,7 +6,6 @@ using System.Threading;
 using Windows.Storage;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using AlbeRo.Backend;
 using AlbeRo.Classes;
 using LORVIDEX.Core.OptosLocal;
 
@@ -14,7 +13,7 @@ namespace AlbeRo.Classes
 {
     public sealed partial class OptosLocalConnectorService
     {
-        private async Task SweepAsync(int generation)
+        private async Task SweepAsync(int generation, PollTelemetryWindow telemetry)
         {
             if (!IsRunActive(generation))
             {
@@ -386,7 +385,7 @@ namespace AlbeRo.Classes
             }
             await LedgerSupersededCopiesAsync(generation, storePath);
 
-            OptosLocalScanEvaluation evaluation;
+            OptosLocalScanDecision evaluation;
             try
             {
                 var policy = mScanPolicy;

@@ -205,7 +205,7 @@ namespace AlbeRo.Classes
                 progress == null ? 0 : progress.IrPhotosHistoryLeft,
                 progress == null ? 0 : progress.Owed,
                 progress == null ? 0 : progress.OwedHistory,
-                HeyexConnectorService.ParseBackfillMode(App.aHeyexBackfillMode) == HeyexBackfillMode.EnrollExams,
+                HeyexConnectorService.ParseBackfillMode(App.aHeyexBackfillMode) == HeyexBackfillMode.All,
                 paused);
         }
 
@@ -281,7 +281,7 @@ namespace AlbeRo.Classes
             if (HistorySourceRules.NotStartedYet(armed, health))
             {
                 HistorySourceStatus early = NotStarted("IMAGEnet", "images");
-                if (early.State == HistorySourceState.NotStartedYet)
+                if (early.State == HistorySourceState.Unknown)
                     return early;
             }
 
@@ -352,12 +352,12 @@ namespace AlbeRo.Classes
             // A catch-up that has not taken its first pass reads WaitingForFirstPass
             // with zero frames and zero headers: say so, don't let the sentence drop
             // to empty.
-            if (progress.State == CirrusHealthState.WaitingForFirstPass)
+            if (progress.State == CirrusHealthState.Starting)
                 return HistorySourceRules.Starting("CIRRUS", "scans");
 
-            bool trusted = read && progress.State != CirrusHealthState.NotScanned
-                && progress.State != CirrusHealthState.CannotRead
-                && progress.State != CirrusHealthState.HistoryParked;
+            bool trusted = read && progress.State != CirrusHealthState.FolderUnreachable
+                && progress.State != CirrusHealthState.NotAllowed
+                && progress.State != CirrusHealthState.ShareNotAnswering;
 
             // Hold the count the office read until it stops moving for
             // CirrusCountSettle, so the headers-pass tail is not flung
@@ -432,13 +432,13 @@ namespace AlbeRo.Classes
         {
             switch (reason)
             {
-                case EyeSuitePauseReason.Paused:
+                case EyeSuitePauseReason.None:
                     return null;
                 case EyeSuitePauseReason.AnotherOffice:
                     return "another office sent from this database";
                 case EyeSuitePauseReason.DatabaseChanged:
                     return "the EyeSuite database changed";
-                case EyeSuitePauseReason.LedgerLost:
+                case EyeSuitePauseReason.LedgerMissing:
                     return "this office's sent-list is missing";
                 default:
                     return "waiting for someone to confirm the office";

@@ -145,7 +145,7 @@ namespace AlbeRo.Classes
             if (newFolder == null) return null;
 
             // Re-pick when the chosen folder conflicts with another configured folder.
-            var validated = await OptosAdvanceFolderConflictAsync(newFolder);
+            var validated = await GetOverlappingFolderCategoryAsync(newFolder);
             if (validated != null)
             {
                 await Utils.ShowOKDialogAsync(

@@ -14,7 +14,6 @@ using Windows.Storage;
 using LORVIDEX.Core.OptosLocal;
 using LORVIDEX.Core.Oculus;
 using LORVIDEX.Core.Queueing;
-using LORVIDEX.Core.WorkingFiles;
 
 namespace AlbeRo.Classes
 {
@@ -119,19 +118,6 @@ namespace AlbeRo.Classes
         {
             OptosLocalSeenLedgerRow ignored;
             return mLedger != null && mLedger.TryGet(key, out ignored);
-        }
-
-        private async Task PersistLedgerAsync()
-        {
-            var ledger = mLedger;
-            if (ledger == null) return;
-            try
-            {
-                var folder = await new StorageMgr().DatabasePathAsync();
-                if (string.IsNullOrEmpty(folder)) return;
-                ledger.Persist(MatlabExportLedger.LedgerPath(StorageMgr.FolderJoin(folder, "..")));
-            }
-            catch (Exception ex) { Debug.WriteLine("[Keratograph] ledger persist failed: " + ex.Message); }
         }
 
         private async Task LoadExamSizesAsync()
@@ -283,7 +269,7 @@ namespace AlbeRo.Classes
         {
             var heldInScope = mHeldInScope;
             if (key == null || heldInScope == null || !heldInScope.ContainsKey(key)
-                || outcome != SendOutcome.Sent && outcome != SendOutcome.Handled)
+                || outcome != SendOutcome.HandedOver && outcome != SendOutcome.Handled)
                 return;
             mOwedSentVia[key] = "lane";
         }

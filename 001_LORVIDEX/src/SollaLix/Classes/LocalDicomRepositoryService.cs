@@ -10,7 +10,7 @@ namespace AlbeRo.Classes
 {
     internal sealed partial class LocalDicomRepositoryService
     {
-        private enum RequeueOutcome
+        internal enum RequeueOutcome
         {
             Copied,
             AlreadyInWorking,

@@ -24,7 +24,7 @@ namespace AlbeRo.Classes
 
                     if (saved is not null)
                     {
-                        dataDrive = await ReadLocalDataDriveSizesAsync(saved, funcSw);
+                        dataDrive = await GetLocalDataDriveSizesAsync(saved, funcSw);
                     }
                 }
                 catch
@@ -108,7 +108,7 @@ namespace AlbeRo.Classes
                 // Outside the lock: these two pair old-home and new-home layer
                 // files, and new saves now land in the recovered folder - only
                 // existing pairs are ever moved.
-                MoveLeftoversAsync();
+                MoveLeftoverSidecarsAsync();
             }
 
             if (treatAsLocalDataFolder)
@@ -117,7 +117,7 @@ namespace AlbeRo.Classes
                 // the machine-local folder until the drive returns. "full" names
                 // the out-of-space case apart from an unreachable drive, which
                 // keeps the "unreachable" wording the clinics already know.
-                await NoteLocalDataFallbackAsync(saved.Path, "full");
+                await LogLocalDataFallbackAsync(null, saved.Path, "full");
             }
             else if (hasGrant && saved is null)
             {
@@ -125,7 +125,7 @@ namespace AlbeRo.Classes
                 // machine-local data; the choice is gone, so say so. Unset means
                 // a fresh install that has not chosen a drive, which is not an
                 // unreachability event at all.
-                await NoteLocalDataFallbackAsync(App.aLocalDataFolder, "unreachable");
+                await LogLocalDataFallbackAsync(null, App.aLocalDataFolder, "unreachable");
             }
 
             return result;
@@ -217,7 +217,7 @@ namespace AlbeRo.Classes
                 await sSidecarFilesGate.WaitAsync().ConfigureAwait(false);
                 try
                 {
-                    return await MoveExistingSidecarsCoreAsync(root, progress).ConfigureAwait(false);
+                    return await MoveExistingSidecarsAsync(root, progress).ConfigureAwait(false);
                 }
                 finally
                 {

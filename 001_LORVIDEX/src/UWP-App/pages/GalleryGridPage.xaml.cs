@@ -47,7 +47,6 @@ using System.Numerics;
 using Windows.Graphics.Display;
 using Windows.UI.ViewManagement;
 using Windows.Security;
-using Microsoft.UI.Xaml.Markup;
 using Windows.UI.Xaml.Automation.Peers;
 using Windows.UI.Xaml.Controls.Maps;
 using Windows.System;
@@ -55,7 +54,6 @@ using Windows.UI.StartScreen;
 using Windows.UI.Text;
 using Windows.Storage.Streams;
 using System.Runtime.InteropServices.WindowsRuntime;
-using AlbeRo.Pages;
 using System.Net.Http.Headers;
 using Windows.ApplicationModel.DataTransfer;
 using LORVIDEX;
@@ -572,41 +570,6 @@ namespace AlbeRo
         }
         #region GalleryGridView Events
 
-        private void GalleryGridView_SelectionChanged(object sender, SelectionChangedEventArgs e)
-        {
-            if (e.AddedItems.Count > 0)
-            {
-                foreach (Img img in e.AddedItems)
-                {
-                    mSelectedImg = img;
-                    SyncImgWithExisting(img);
-                }
-            }
-
-            if (e.RemovedItems.Count > 0)
-            {
-                foreach (Img img in e.RemovedItems)
-                {
-
-                    ScrollViewer sv = mSyncedScrollViewers.Where(s => s.Tag.ToString() == img.Id.ToString()).FirstOrDefault();
-                    if (sv != null)
-                    {
-                        mSyncedScrollViewers.Remove(sv);
-                        if (mIsSyncEnabled)
-                        {
-                            sv.IsScrollInertiaEnabled = true;
-                        }
-                    }
-                }
-            }
-
-            _ = UpdateOctReferenceLineOverlayAsync("GalleryGridView_SelectionChanged");
-            if (mIsSyncEnabled && mSelectedImgs != null && mSelectedImgs.Count > 1)
-            {
-                QueueSettledOctReferenceLineOverlayAsync("GalleryGridView_SelectionChanged");
-            }
-        }
-
         private Img GetActiveFrameNavigationImg()
         {
             if ((mSelectedImg != null) && (mSelectedImgs != null) && mSelectedImgs.Contains(mSelectedImg))
@@ -620,68 +583,6 @@ namespace AlbeRo
             }
 
             return null;
-        }
-
-        private async Task EnsureOctViewerDataAsync(Img img)
-        {
-            if ((img == null) || (img.FileType != "OCT"))
-            {
-                return;
-            }
-
-            OctViewer viewer = img.SavedOctViewer ?? img.OctViewer;
-            if (viewer == null)
-            {
-                string octPath = img.CachedHdImagePath ?? img.HdImagePath;
-                if (!string.IsNullOrEmpty(octPath))
-                {
-                    viewer = GetOctViewer(octPath);
-                }
-
-                if (viewer == null)
-                {
-                    viewer = await EnsureOctViewerForImgAsync(img);
-                }
-
-                if (viewer != null)
-                {
-                    mOctViewers[img.Id] = viewer;
-                    mOctImgs[img.Id] = img;
-                    img.OctViewer = viewer;
-                }
-            }
-
-            if ((viewer == null) || (viewer.Frames == null) || (viewer.Frames.Count == 0))
-            {
-                return;
-            }
-
-            if (img.OctMetadata == null)
-            {
-                OctImageMetadata metadata = await LoadOctImageMetadataAsync(img);
-                if (metadata != null)
-                {
-                    ApplyDisplayShape(img, metadata);
-                    bool isCenterSlice = viewer.TryConstructCenterSlice();
-                    metadata.IsCenterSlice = isCenterSlice;
-                    metadata.FrameIndex = isCenterSlice
-                        ? metadata.FrameIndex
-                        : Math.Min(metadata.FrameIndex, viewer.Frames.Count - 1);
-                    img.OctMetadata = metadata;
-                }
-            }
-
-            int frameIndex = Math.Min(Math.Max(0, img.OctMetadata?.FrameIndex ?? img.SelectedFrameIndex), viewer.Frames.Count - 1);
-            img.OctMetadata ??= new OctImageMetadata();
-            img.OctMetadata.FrameIndex = frameIndex;
-            img.OctMetadata.GammaCorrection = img.GammaCorrection;
-            img.OctMetadata.InvertGrayscale = img.InvertGrayscale;
-            img.OctMetadata.WindowWidth = img.WindowWidth;
-            img.OctMetadata.WindowLevel = img.WindowLevel;
-            if (img.HdBitmap == null)
-            {
-                await ApplyGrayscaleSettings(img.Id);
-            }
         }
 
         private void ApplyDisplayShape(Img img, OctImageMetadata metadata)

@@ -19,10 +19,7 @@ using Windows.UI.ViewManagement;
 using LORVIDEX.Core.Garvilia;
 using LORVIDEX.Core.Ingest;
 using LORVIDEX.Core.Heidelberg;
-using LORVIDEX.Core.ArcGis;
-using LORVIDEX.Core.Enum;
 using AlbeRo.Classes;
-using AlbeRo.Dialogs;
 using Auth0.OidcClient;
 
 namespace AlbeRo
@@ -811,37 +808,6 @@ namespace AlbeRo
         private async Task UseHeyexCandidateAsync(HeyexServerCandidate candidate)
         {
             await ApplyHeyexCandidateAsync(candidate, true, usedFoundList: true);
-        }
-
-        /// <summary>
-        /// Asks Windows for the HEYEX share account on <paramref name="host"/>. Returns "ok", "incomplete" or "cancelled".
-        /// </summary>
-        private static async Task<string> AskHeyexShareAccountAsync(string host)
-        {
-            int outcome = 0;
-            var dispatched = CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () =>
-            {
-                switch (ConfigPage.page.PromptHeyexShareCredentials(host, _watched_password: null, blankPasswordCheck: (user, secondAttempt) => LORVIDEX.Core.Util.IsMachineWideUser(user)))
-                {
-                    case PromptResult.Ok:
-                        outcome = 1;
-                        break;
-                    case PromptResult.Incomplete:
-                        outcome = 2;
-                        break;
-                }
-            });
-
-            await dispatched;
-            switch (outcome)
-            {
-                case 1:
-                    return "ok";
-                case 2:
-                    return "incomplete";
-                default:
-                    return "cancelled";
-            }
         }
 
         private static string HeyexSignInSentence(string signIn, HeyexServerCandidate candidate)

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.Storage;
 using LORVIDEX.Core.Zenlelio;
-using AlbeRo.Classes.Zenlelio;
 using Microsoft.ApplicationInsights;
 
 namespace AlbeRo.Classes
@@ -160,7 +159,7 @@ namespace AlbeRo.Classes
                     try
                     {
                         engine.ReportHandoff(ordered[leftover].Key,
-                            CirrusHandoffStatus.Interrupted, interruptStatus);
+                            CirrusHandoffStatus.NotStarted, interruptStatus);
                         Interlocked.Increment(ref mAcquisitionsInterrupted);
                     }
                     catch { /* diagnostics must never break the tick */ }

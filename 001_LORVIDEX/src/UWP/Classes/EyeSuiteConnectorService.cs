@@ -18,7 +18,6 @@ using Windows.Security.Cryptography;
 using Windows.Storage;
 using Windows.Storage.FileProperties;
 using LORVIDEX.Core.Queueing;
-using static LORVIDEX.Classes.EyeSuitePrintChain;
 
 namespace AlbeRo.Classes
 {
@@ -157,7 +156,7 @@ namespace AlbeRo.Classes
         {
             if (pass.OwnFolder == null || pass.OwnFolderState != EyeSuiteOwnFolderState.Usable)
             {
-                return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.NotFound };
+                return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.NoFile };
             }
             foreach (var candidateName in EyeSuiteOwnPrintouts.CandidateFileNames(unit))
             {
@@ -175,7 +174,7 @@ namespace AlbeRo.Classes
                     if (!EyeSuiteOwnPrintouts.IsUsableSize(candidateSize))
                     {
                         // Empty or oversized: never read or matched as the own file.
-                        return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.UnreadableOwn, FileName = candidateName, Size = candidateSize };
+                        return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.NotUsable, FileName = candidateName, Size = candidateSize };
                     }
                     reasonStage = "printout read";
                     var buffer = await GuardAsync(FileIO.ReadBufferAsync(candidate), FolderLookupTimeout, pass.Ct, reasonStage).ConfigureAwait(false);
@@ -188,7 +187,7 @@ namespace AlbeRo.Classes
                     if (!EyeSuiteOwnPrintouts.IsUsablePdf(candidateBytes))
                     {
                         // Right size, but not a usable PDF: not treated as ours.
-                        return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.UnreadableOwn, FileName = candidateName, Size = candidateSize };
+                        return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.NotUsable, FileName = candidateName, Size = candidateSize };
                     }
                     var manifest = this.mOwnManifest;
                     var manifestAgrees = manifest != null
@@ -227,7 +226,7 @@ namespace AlbeRo.Classes
                     };
                 }
             }
-            return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.NotFound };
+            return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.NoFile };
         }
     }
 }

@@ -137,7 +137,7 @@ namespace AlbeRo.Classes
             };
 
             SendOutcome outcome = await HandOverAsync(handOver, pass.Generation).ConfigureAwait(false);
-            if (outcome == SendOutcome.Sent || outcome == SendOutcome.Handled)
+            if (outcome == SendOutcome.HandedOver || outcome == SendOutcome.Handled)
             {
                 Int64 total = Interlocked.Increment(ref mExportsSentCount);
                 Interlocked.Exchange(ref mLastExportSentUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);

@@ -48,7 +48,7 @@ namespace AlbeRo.Classes {
 
             var blobState = ClassifyUploadingRecordBlobs(img, backgroundUploads);
 
-            if(blobState == UploadingResumePolicy.BlobState.Mixed) {
+            if(blobState == UploadingResumePolicy.BlobState.Incomplete) {
                 return result;
             }
 
@@ -56,18 +56,18 @@ namespace AlbeRo.Classes {
             // automatic-send backlog keeps its own distinct note.
             UploadingResumePolicy.Route route;
             if(img.PatientReferenceRecoveryAttempted && img.PatientMatchNeedsReview) {
-                route = UploadingResumePolicy.Route.MoveToReview;
+                route = UploadingResumePolicy.Route.Review;
             } else if(UploadingResumePolicy.IsCloudUnassignedWithPatient(
                           img.UnassignedAutoSaveCloudRecordCreated, !img.IsUnassigned())) {
-                route = UploadingResumePolicy.Route.MoveToCloudUnassigned;
+                route = UploadingResumePolicy.Route.CloudUnassigned;
             } else if(UploadingResumePolicy.IsTooOldForAutomaticSend(createdUtc, decidedUtc)) {
-                route = UploadingResumePolicy.Route.TooOldToSend;
+                route = UploadingResumePolicy.Route.Aged;
             } else if(UploadingResumePolicy.IsFilesMissing(blobState, !img.IsUnassigned(), hadCbaStart.Value)) {
                 route = UploadingResumePolicy.Route.FilesMissing;
-            } else if(blobState == UploadingResumePolicy.BlobState.Complete && !img.IsUnassigned()) {
+            } else if(blobState == UploadingResumePolicy.BlobState.AllExpectedCompleted && !img.IsUnassigned()) {
                 route = UploadingResumePolicy.Route.InsertOnly;
             } else {
-                route = UploadingResumePolicy.Route.UploadThenInsert;
+                route = UploadingResumePolicy.Route.Reupload;
             }
 
             if(UploadingResumePolicy.ShouldDeferOnCostedNetwork(route, IsCostedNetworkNow())) {
@@ -111,9 +111,9 @@ namespace AlbeRo.Classes {
             Exception driveError = null;
             var ranUploadThenInsert = false;
             var driveTrace = new UploadingDriveTrace();
-            if(route == UploadingResumePolicy.Route.MoveToReview ||
+            if(route == UploadingResumePolicy.Route.Review ||
                route == UploadingResumePolicy.Route.InsertOnly ||
-               route == UploadingResumePolicy.Route.UploadThenInsert) {
+               route == UploadingResumePolicy.Route.Reupload) {
                 try {
                     sUploadingResumeAttemptScope.Value = scope;
                     var step = await DriveUploadingRecordAsync(
@@ -121,30 +121,30 @@ namespace AlbeRo.Classes {
                         UploadingResumeConsumer, driveTrace);
                     switch(step) {
                     default:
-                        route = UploadingResumePolicy.Route.UploadThenInsert;
+                        route = UploadingResumePolicy.Route.Reupload;
                         ranUploadThenInsert = true;
                         break;
                     case UploadingRecordStep.SkippedInFlight:
                     case UploadingRecordStep.SkippedUploadRunning:
                         return result;
                     case UploadingRecordStep.MovedToReview:
-                        route = UploadingResumePolicy.Route.MoveToReview;
+                        route = UploadingResumePolicy.Route.Review;
                         break;
                     case UploadingRecordStep.MovedCloudUnassigned:
-                        route = UploadingResumePolicy.Route.MoveToCloudUnassigned;
+                        route = UploadingResumePolicy.Route.CloudUnassigned;
                         break;
                     case UploadingRecordStep.InsertOnly:
                         route = UploadingResumePolicy.Route.InsertOnly;
                         break;
                     case UploadingRecordStep.UnassignedBlobsCompleted:
-                        route = UploadingResumePolicy.Route.UploadThenInsert;
+                        route = UploadingResumePolicy.Route.Reupload;
                         ranUploadThenInsert = true;
                         await UploadThenInsertNewImgAsync(img, record, true);
                         break;
                     }
                 } catch(Exception ex) {
                     driveError = ex;
-                    ranUploadThenInsert = route == UploadingResumePolicy.Route.UploadThenInsert;
+                    ranUploadThenInsert = route == UploadingResumePolicy.Route.Reupload;
                 } finally {
                     scope.Active = false;
                     sUploadingResumeAttemptScope.Value = null;
@@ -202,7 +202,7 @@ namespace AlbeRo.Classes {
                                timer.ElapsedMilliseconds, driveError ?? driveTrace.InsertError, authStopSignal,
                                tokenChangedDuringAttempt, unsavedStalled);
             if(location == UploadingResumePolicy.RecordLocation.InUploadingQueue &&
-               route != UploadingResumePolicy.Route.MoveToReview) {
+               route != UploadingResumePolicy.Route.Review) {
                 await AppendUploadingResumeSupportLineAsync(img.Id, route, hadCbaStart.Value, unsavedStamp, record,
                                                             decidedUtc);
             }
@@ -229,7 +229,7 @@ namespace AlbeRo.Classes {
                 priorLastError = subject.LastError;
             }
 
-            if(!UpdatePendingTrialSubjectState(subject, PendingTrialWorkState.QueuedForMatching, null)) {
+            if(!UpdatePendingTrialSubjectState(subject, PendingTrialWorkState.Pending, null)) {
                 return false;
             }
 

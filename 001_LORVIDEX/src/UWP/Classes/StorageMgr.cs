@@ -1,11 +1,8 @@
 using LORVIDEX.Core;
-using LORVIDEX.Core.Domain.Identity;
 using LORVIDEX.Core.Queueing;
 using LORVIDEX.Core.Upload;
-using LORVIDEX.Core.Importing;
 using Auth0.OidcClient;
 using CSJ2K;
-using LORVIDEX.Services;
 using Newtonsoft.Json;
 using SixLabors.ImageSharp.Formats.Bmp;
 using SixLabors.ImageSharp.Formats.Gif;
@@ -28,7 +25,6 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media.Imaging;
 using System.Security.Cryptography;
 using Windows.Graphics.Imaging;
-using AlbeRo.Attributes;
 using AlbeRo.Entities;
 
 namespace AlbeRo.Classes

@@ -189,7 +189,7 @@ namespace AlbeRo
             {
                 var tb = (TextBlock)LayoutRoot.FindName("txtGlobalLabel");
                 if (tb != null) { tb.Text = "\uE8C8  Copied!"; tb.Opacity = 1; }
-                await Task.Delay(TimeSpan.FromSeconds(1), default);
+                await Task.Delay(TimeSpan.FromSeconds(1), System.Threading.CancellationToken.None);
                 if (tb != null) { tb.Text = oldTip; tb.Opacity = 0; }
             }
             catch { /* best-effort feedback */ }

@@ -503,7 +503,7 @@ namespace AlbeRo.Classes
                 int imports = counts.Walk.Converted;
                 var step = mTransfer.Observe(scope, imports, 0, LORVIDEX.Core.Heidelberg.HeyexTransferRecord.IsSettled(counts.Walk, counts.HistoryListed && (counts.PoolFoldersGivenUp == 0)), now);
                 if (step == HistoryTransferTracker.Step.Started) EmitTransfer("started", counts, 0, now);
-                else if (step == HistoryTransferTracker.Step.Finished) EmitTransfer("complete", counts, now, now);
+                else if (step == HistoryTransferTracker.Step.Completed) EmitTransfer("complete", counts, now, now);
             }
             catch (Exception ex) { RecordStageAsync("heyex-transfer-record-failed", ex.GetType().Name); }
         }

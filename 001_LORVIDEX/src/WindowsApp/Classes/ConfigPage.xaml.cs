@@ -238,7 +238,7 @@ namespace AlbeRo
             try
             {
                 ConfigService.LogTrace(nameof(btnDicomWebReloadEndpoints_Click) + " invoked");
-                await ReloadDicomWebEndpointsAsync();
+                await LoadDicomWebEndpointsAsync(true);
             }
             catch (Exception exc)
             {
@@ -307,7 +307,7 @@ namespace AlbeRo
                     response?.Attempted == true && response.Succeeded ? "verified" : "verification-failed",
                     BuildDicomWebStudySearchValidationDetail(response),
                     NormalizeConfigText(response?.AuditCapture?.ArtifactFolderPath) ?? NormalizeConfigText(response?.AuditFolderPath));
-                await ReloadDicomWebEndpointsAsync();
+                await LoadDicomWebEndpointsAsync(true);
                 ApplyDicomWebStudySearchResponse(response);
             }
             catch (Exception exc)
@@ -354,7 +354,7 @@ namespace AlbeRo
                     response?.Attempted == true && response.Succeeded ? "verified" : "verification-failed",
                     BuildDicomWebRetrieveValidationDetail(response),
                     NormalizeConfigText(response?.AuditCapture?.ArtifactFolderPath) ?? NormalizeConfigText(response?.AuditFolderPath));
-                await ReloadDicomWebEndpointsAsync();
+                await LoadDicomWebEndpointsAsync(true);
             }
             catch (Exception exc)
             {

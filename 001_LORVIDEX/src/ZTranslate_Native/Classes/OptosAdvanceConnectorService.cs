@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading;
 using System.Threading.Tasks;
-using LORVIDEX.Classes;
 using Windows.ApplicationModel;
 using Windows.Devices.Enumeration;
 using Windows.Storage;

@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.IO;
-using LORVIDEX.Core.Validation;
 using LORVIDEX.Core.Ingest;
 
 namespace AlbeRo.Classes

@@ -1,9 +1,6 @@
 using LORVIDEX.Core.Trial;
 using AlbeRo.Classes;
 using AlbeRo.Entities;
-using AlbeRo.Helpers;
-using AlbeRo.TwainObjects;
-using AlbeRo.Views.UserCtrls;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.ApplicationInsights.Extensibility.Implementation;

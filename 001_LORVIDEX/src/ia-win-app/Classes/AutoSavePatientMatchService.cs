@@ -34,38 +34,38 @@ namespace AlbeRo.Classes
             var patients = (roster ?? Enumerable.Empty<Entities.Patient>()).Where(patient => patient != null).ToList();
             var result = Evaluate(claims, patients, reviewEnabled: false);
             var matched = ResolvePatient(result, patients);
-            if (result.Tier == PatientMatchTier.Exact && matched != null)
+            if (result.Tier == PatientMatchTier.T1Exact && matched != null)
                 return Matched(matched, result, sourceKey);
 
             var owner = await databaseLookup(img.PatientLastName, img.PatientFirstName, img.PatientEmrId, img.PatientDob).ConfigureAwait(false);
             AddCandidate(patients, owner);
             result = Evaluate(claims, patients, reviewEnabled: false);
             matched = ResolvePatient(result, patients);
-            if (result.Tier == PatientMatchTier.Exact && matched != null)
+            if (result.Tier == PatientMatchTier.T1Exact && matched != null)
                 return Matched(matched, result, sourceKey);
 
             if (ConfigService.IsPatientSwappedNameMatchingEnabled())
             {
                 matched = ResolvePatient(result, patients);
-                if (result.Tier == PatientMatchTier.SwappedName && matched != null)
+                if (result.Tier == PatientMatchTier.T2SwappedName && matched != null)
                     return Matched(matched, result, sourceKey);
 
                 owner = await databaseLookup(img.PatientFirstName, img.PatientLastName, img.PatientEmrId, img.PatientDob).ConfigureAwait(false);
                 AddCandidate(patients, owner);
                 result = Evaluate(claims, patients, reviewEnabled: false);
                 matched = ResolvePatient(result, patients);
-                if (result.Tier == PatientMatchTier.SwappedName && matched != null)
+                if (result.Tier == PatientMatchTier.T2SwappedName && matched != null)
                     return Matched(matched, result, sourceKey);
             }
 
             var reviewEnabled = ConfigService.IsPatientReviewQueueMatchingEnabled() || SourceRequestsReview(img);
             result = Evaluate(claims, patients, reviewEnabled);
-            if (result.Disposition == PatientMatchDisposition.NeedsReview)
+            if (result.Disposition == PatientMatchDisposition.RouteToReview)
                 return new AutoSavePatientMatchResolution { MatchResult = result, SourceKey = sourceKey, NeedsReview = true };
             var mintReason = result.Evidence?.MintReason;
             if (string.IsNullOrWhiteSpace(mintReason))
-                mintReason = result.Tier == PatientMatchTier.SwappedName ? "swapped-name-tier-disabled"
-                    : result.Tier == PatientMatchTier.ReviewQueue ? "review-queue-tier-disabled"
+                mintReason = result.Tier == PatientMatchTier.T2SwappedName ? "swapped-name-tier-disabled"
+                    : result.Tier == PatientMatchTier.T3ReviewQueue ? "review-queue-tier-disabled"
                     : "no-candidate";
 
             return new AutoSavePatientMatchResolution { MatchResult = result, SourceKey = sourceKey, MintReason = mintReason };
@@ -126,7 +126,7 @@ namespace AlbeRo.Classes
                     AddCandidate(directRoster, directOwner);
                     var directEvaluation = Evaluate(directClaims, directRoster, reviewEnabled: false);
                     var directPatient = ResolvePatient(directEvaluation, directRoster);
-                    if (directEvaluation.Tier == PatientMatchTier.Exact && directPatient != null)
+                    if (directEvaluation.Tier == PatientMatchTier.T1Exact && directPatient != null)
                         return Matched(directPatient, directEvaluation, sourceKey);
                 }
 
@@ -182,7 +182,7 @@ namespace AlbeRo.Classes
                 var evidenceDetail = $"reason={decision.Reason} sameName={decision.ExactNames} withSameVisitImage={decision.WithEvidence}";
                 switch (decision.Outcome)
                 {
-                    case NameEvidenceOutcome.File:
+                    case NameEvidenceOutcome.Attach:
                         if (SourceRequestsReview(img))
                         {
                             return new AutoSavePatientMatchResolution
@@ -202,7 +202,7 @@ namespace AlbeRo.Classes
                             EvidenceTier = "NameSameVisit",
                             ReviewEvidence = evidenceDetail
                         };
-                    case NameEvidenceOutcome.Ask:
+                    case NameEvidenceOutcome.NeedsPerson:
                         return new AutoSavePatientMatchResolution
                         {
                             SourceKey = sourceKey,
@@ -282,7 +282,7 @@ namespace AlbeRo.Classes
             AutoSaveCreateGateMetrics gateMetrics = null,
             string evidenceTier = null)
         {
-            var swappedApplied = matchResult?.Tier == PatientMatchTier.SwappedName;
+            var swappedApplied = matchResult?.Tier == PatientMatchTier.T2SwappedName;
             var payload = new Dictionary<string, string>
             {
                 { "tier", evidenceTier ?? (swappedApplied ? "SwappedName" : "Exact") },

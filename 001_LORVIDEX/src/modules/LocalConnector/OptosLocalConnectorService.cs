@@ -44,7 +44,7 @@ namespace AlbeRo.Classes
                 bool failed = false;
                 try
                 {
-                    await PollOnceAsync(generation, telemetry);
+                    await SweepAsync(generation, telemetry);
                 }
                 catch
                 {
@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
             StorageFile candidate = await localFolder.CreateFileAsync(LedgerTempFileName, CreationCollisionOption.ReplaceExisting);
             await FileIO.WriteTextAsync(candidate, mLedger.Serialize());
             OptosLocalSeenLedger restored = default(OptosLocalSeenLedger);
-            if (!OptosLocalSeenLedger.TryDeserialize(await FileIO.ReadTextAsync(candidate), ref restored))
+            if (!OptosLocalSeenLedger.TryDeserialize(await FileIO.ReadTextAsync(candidate), out restored))
             {
                 throw new InvalidDataException("The candidate Optos local seen ledger failed validation.");
             }
@@ -142,7 +142,7 @@ namespace AlbeRo.Classes
             StorageFile candidate = await localFolder.CreateFileAsync(OutcomesTempFileName, CreationCollisionOption.ReplaceExisting);
             await FileIO.WriteTextAsync(candidate, serialized);
             TransferOutcomeLedger restored = default(TransferOutcomeLedger);
-            if (!TransferOutcomeLedger.TryDeserialize(await FileIO.ReadTextAsync(candidate), mOutcomes.Header, ref restored))
+            if (!TransferOutcomeLedger.TryDeserialize(await FileIO.ReadTextAsync(candidate), mOutcomes.Header, out restored))
             {
                 throw new InvalidDataException("The candidate Optos local outcome ledger failed validation.");
             }

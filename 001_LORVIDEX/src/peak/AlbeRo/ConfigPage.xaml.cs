@@ -1,7 +1,6 @@
 using Auth0.OidcClient;
 using LORVIDEX.Core;
 using LORVIDEX.Core.EyeSuite;
-using LORVIDEX.Core.ImageDrilldown;
 using LORVIDEX.Core.Ingest;
 using LORVIDEX.Core.OptosAdvance;
 using AlbeRo.Classes;
@@ -127,48 +126,6 @@ namespace AlbeRo
             catch
             {
                 Volatile.Write(ref mOptosAdvanceLookDueUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks + OptosAdvanceLookFailedEvery.Ticks);
-            }
-        }
-
-        private async Task RunQuarantineRecoveryAsync(QuarantineRecoveryOperation operation)
-        {
-            if (!int.TryParse(txtQuarantineMaxItems.Text?.Trim(), out var result) || result <= 0)
-            {
-                txtQuarantineRunSummary.Text = "Max items must be a positive number (the run is capped at " + 500.ToString() + ").";
-                return;
-            }
-
-            string text = txtQuarantineOwnerApprovalRef.Text?.Trim();
-            string text2 = txtQuarantineEvidenceRef.Text?.Trim();
-            LocalDicomQuarantineRecoveryRequest request = new LocalDicomQuarantineRecoveryRequest
-            {
-                Operation = operation,
-                RequestedMaxItems = result,
-                OwnerApprovalGranted = !string.IsNullOrWhiteSpace(text),
-                OwnerApprovalReference = text,
-                EvidenceTierGatePassed = !string.IsNullOrWhiteSpace(text2),
-                EvidenceTierGateReference = text2,
-                RequestedBy = App.aAuth0User?.Profile["name"]?.ToString()
-            };
-            btnQuarantineDryRun.IsEnabled = false;
-            btnQuarantineExecute.IsEnabled = false;
-            txtQuarantineRunSummary.Text = ((operation == QuarantineRecoveryOperation.Execute) ? "Restoring held images..." : "Checking what's held (nothing will change)...");
-
-            try
-            {
-                LocalDicomQuarantineRecoveryResult result2 = await InUiSection("ConfigPage.Quarantine.Run", () => RecoverQuarantineAsync(request));
-                txtQuarantineRunSummary.Text = string.Format("{0} — gate: {1}. Looked at {2} of at most {3} held files: {4} eligible, {5} recovered, {6} already stored, {7} held back, {8} failed. {9}", result2.DryRun ? "Checked what's held (nothing changed)" : "Restore run", result2.GateOutcome, result2.EnumeratedCount, result2.EffectiveMaxItems, result2.EligibleCount, result2.RecoveredCount, result2.ExactDuplicateCount, result2.HeldCount, result2.FailedCount, result2.Detail);
-                listViewQuarantineItems.ItemsSource = result2.Items;
-                listViewQuarantineItems.Visibility = ((result2.Items != null && result2.Items.Count > 0) ? Visibility.Visible : Visibility.Collapsed);
-            }
-            catch (Exception ex)
-            {
-                txtQuarantineRunSummary.Text = "Recovery run failed: " + ex.Message;
-            }
-            finally
-            {
-                btnQuarantineDryRun.IsEnabled = true;
-                btnQuarantineExecute.IsEnabled = true;
             }
         }
 

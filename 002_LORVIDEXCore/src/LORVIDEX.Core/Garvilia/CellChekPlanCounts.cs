@@ -34,5 +34,30 @@ namespace LORVIDEX.Core.Garvilia
         public int HeldNoBirthDate { get; }
         public int HeldDeleted { get; }
         public int HeldOwed { get; }
+
+        /// <summary>
+        /// The numbers of a plan over <paramref name="exams"/> exams. The plan carries no owed
+        /// pictures, so <see cref="HeldOwed"/> is 0.
+        /// </summary>
+        public static CellChekPlanCounts FromPlan(CellChekTransferPlan plan, int exams)
+        {
+            if (plan == null) return Empty;
+            int today = 0;
+            foreach (CellChekTransferItem item in plan.Pending)
+                if (item != null && item.IsToday) today++;
+            int held = 0;
+            foreach (var pair in plan.Held)
+                if (pair.Key != CellChekParkReason.None) held += pair.Value;
+            return new CellChekPlanCounts(exams, plan.Pictures, plan.AlreadySent, today, plan.Pending.Count - today,
+                plan.OutsideWindow, held, HeldFor(plan, CellChekParkReason.MissingName),
+                HeldFor(plan, CellChekParkReason.MissingOrInvalidBirthDate),
+                HeldFor(plan, CellChekParkReason.DeletedInCellChek), 0);
+        }
+
+        private static int HeldFor(CellChekTransferPlan plan, CellChekParkReason reason)
+        {
+            int count;
+            return plan.Held.TryGetValue(reason, out count) ? count : 0;
+        }
     }
 }

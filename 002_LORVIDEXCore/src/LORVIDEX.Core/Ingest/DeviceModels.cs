@@ -40,7 +40,11 @@ namespace LORVIDEX.Core.Ingest
         WrongPassword,
         NoPermission,
         NoShare,
-        Other
+        Other,
+        /// <summary>Windows did not keep (or was not given) the sign-in for the device PC.</summary>
+        SignInNotRemembered,
+        /// <summary>The app's file system permission is off, so it cannot open the share by path.</summary>
+        FileSystemPermissionOff
     }
 
     public enum DeviceShareState

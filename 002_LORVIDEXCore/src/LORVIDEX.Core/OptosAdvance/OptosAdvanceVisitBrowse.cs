@@ -53,6 +53,9 @@ namespace LORVIDEX.Core.OptosAdvance
 
         public OptosAdvanceCloudPresence CloudPresence { get; set; }
 
+        /// <summary>The cloud holds a patient under this visit's Medical Record Number whose name or birth date differ.</summary>
+        public bool PatientIdentityConflict { get; set; }
+
         public Guid? CloudPatientId { get; set; }
 
         public Guid? CloudImageId { get; set; }

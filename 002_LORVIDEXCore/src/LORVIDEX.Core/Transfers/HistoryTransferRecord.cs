@@ -116,6 +116,86 @@ namespace LORVIDEX.Core.Transfers
             }
         }
 
+        /// <summary>The telemetry event of this record: "HistoryTransfer" and its state ("HistoryTransferStarted" …).</summary>
+        public string EventName
+        {
+            get
+            {
+                string state = string.IsNullOrEmpty(State) ? "Snapshot" : char.ToUpperInvariant(State[0]) + State.Substring(1);
+                return "HistoryTransfer" + state;
+            }
+        }
+
+        /// <summary>A start or an end is sent as soon as it happens; snapshots wait for the next batch.</summary>
+        public bool IsSentOnce
+        {
+            get { return string.Equals(State, "started", StringComparison.Ordinal) || IsComplete; }
+        }
+
+        /// <summary>The words of the record, as telemetry properties.</summary>
+        public IDictionary<string, string> ToProperties()
+        {
+            var properties = new Dictionary<string, string>
+            {
+                ["connector"] = Connector ?? string.Empty,
+                ["lane"] = Lane ?? string.Empty,
+                ["state"] = State ?? string.Empty,
+                ["window"] = Window ?? string.Empty,
+                ["order"] = Order ?? string.Empty,
+                ["source"] = Source ?? string.Empty,
+                ["adopted"] = Adopted ?? string.Empty,
+                ["estimate"] = EstimateState ?? string.Empty,
+            };
+            foreach (KeyValuePair<string, int> skipped in mSkipped)
+                properties["skipped." + skipped.Key] = skipped.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            return properties;
+        }
+
+        /// <summary>The counts of the record, as telemetry measurements.</summary>
+        public IDictionary<string, double> ToMetrics()
+        {
+            var metrics = new Dictionary<string, double>
+            {
+                ["sourceRows"] = SourceRows,
+                ["notListable"] = NotListable,
+                ["listed"] = Listed,
+                ["came"] = Came,
+                ["cameAtStart"] = CameAtStart,
+                ["alreadyThere"] = AlreadyThere,
+                ["pending"] = Pending,
+                ["missingFiles"] = MissingFiles,
+                ["parked"] = Parked,
+                ["errors"] = Errors,
+                ["inUnified"] = InUnified,
+                ["notInUnified"] = NotInUnified,
+                ["unexplained"] = Unexplained,
+                ["sourceBytes"] = SourceBytes,
+                ["inUnifiedBytes"] = InUnifiedBytes,
+                ["uploadedBytes"] = UploadedBytes,
+                ["uploadedBytesRows"] = UploadedBytesRows,
+                ["ratePerMinute"] = RatePerMinute,
+                ["etaMinutes"] = EtaMinutes,
+            };
+            if (StartedUtcTicks > 0 && NowUtcTicks >= StartedUtcTicks)
+                metrics["elapsedMinutes"] = TimeSpan.FromTicks(NowUtcTicks - StartedUtcTicks).TotalMinutes;
+            return metrics;
+        }
+
+        /// <summary>One line for the stage log: "state lane listed= came= …".</summary>
+        public string ToStageDetail()
+        {
+            var text = new System.Text.StringBuilder();
+            text.Append(State ?? "snapshot").Append(' ').Append(Connector).Append('/').Append(Lane);
+            text.Append(" window=").Append(Window ?? string.Empty).Append(" listed=").Append(Listed)
+                .Append(" came=").Append(Came).Append(" alreadyThere=").Append(AlreadyThere)
+                .Append(" pending=").Append(Pending).Append(" missingFiles=").Append(MissingFiles)
+                .Append(" parked=").Append(Parked).Append(" errors=").Append(Errors)
+                .Append(" unexplained=").Append(Unexplained);
+            foreach (KeyValuePair<string, int> skipped in mSkipped)
+                text.Append(" skipped.").Append(skipped.Key).Append('=').Append(skipped.Value);
+            return text.ToString();
+        }
+
         public IReadOnlyDictionary<string, int> Skipped
         {
             get { return mSkipped; }

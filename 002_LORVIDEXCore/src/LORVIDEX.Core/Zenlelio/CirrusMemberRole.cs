@@ -18,6 +18,18 @@ namespace LORVIDEX.Core.Zenlelio
         IrisImage,
         EnFace,
         Raster,
-        Analysis
+        Analysis,
+
+        // Finer roles the DICOM writers name; appended so the values above keep their numbers.
+        FovealCenter,
+        MacularThickness,
+        OpticNerveHD,
+        OpticNerveImage,
+        CubeCfpPair,
+        FundusImageExternal,
+        FundusImageExternalAlt,
+        MlinSm,
+        Checksum,
+        VolumetricOverlay
     }
 }

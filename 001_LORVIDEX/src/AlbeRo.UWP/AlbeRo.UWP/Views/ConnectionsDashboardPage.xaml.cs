@@ -12,8 +12,6 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using AlbeRo.Classes;
 using AlbeRo.Controls;
-using AlbeRo.Core;
-using AlbeRo.Dialogs;
 using AlbeRo.Models;
 using LORVIDEX.Core.Connections;
 using LORVIDEX.Core.OptosLocal;
@@ -166,90 +164,6 @@ public sealed partial class ConnectionsDashboardPage : Page
 
         var existing = ViewModel.Connections.FirstOrDefault(
             row => string.Equals(row?.Kind, OptosLocalConnectionKind, StringComparison.OrdinalIgnoreCase));
-        ReplaceConnectionRowInPlace(existing, replacement);
-    }
-    private async Task RefreshOptosAdvanceConnectionAsync()
-    {
-        var service = OptosLocalConnectorService.Instance;
-        var settings = OptosLocalConnectionSettings.FromApp();
-        var enabled = App.aOptosAdvanceConnectorEnabled;
-        var configured = settings.IsConfigured;
-
-        mOptosAdvanceConfigured = configured;
-        ConnectionDashboardRow replacement = null;
-
-        if (!configured && !enabled)
-        {
-            mOptosAdvanceEdge = null;
-            mOptosAdvanceHealthState = "disabled";
-        }
-        else
-        {
-            var healthState = service.CurrentProductionHealthState;
-            if (enabled && !configured)
-            {
-                healthState = "path missing";
-            }
-
-            mOptosAdvanceHealthState = healthState;
-            DateTimeOffset? lastPollUtc = service.LastPollUtc == DateTimeOffset.MinValue
-                ? null
-                : service.LastPollUtc;
-
-            var evidence = new ConnectionEvidence
-            {
-                IsConfigured = configured,
-                IsEnabled = enabled,
-            };
-
-            if (string.Equals(healthState, "watching", StringComparison.OrdinalIgnoreCase))
-            {
-                evidence.LastSuccessUtc = lastPollUtc;
-            }
-            else if (IsOptosAdvanceFailureState(healthState))
-            {
-                evidence.LastFailureUtc = lastPollUtc ?? DateTimeOffset.UtcNow;
-            }
-
-            var evaluation = ConnectionGraphEvaluator.Evaluate(
-                ConnectionEdgeKind.OptosLocalDatabase,
-                evidence,
-                EdgeFreshnessPolicy.For(ConnectionEdgeKind.OptosLocalDatabase),
-                DateTimeOffset.UtcNow);
-
-            mOptosAdvanceEdge = new ConnectionEdge
-            {
-                Id = OptosAdvanceConnectionKind,
-                Kind = ConnectionEdgeKind.OptosLocalDatabase,
-                Direction = ConnectionEdgeDirection.Inbound,
-                DisplayName = OptosAdvanceDisplayName,
-                Evaluation = evaluation,
-                SettingsRoute = "optos",
-                Detail = BuildOptosAdvanceDashboardDetail(healthState, configured, enabled),
-            };
-
-            replacement = new ConnectionDashboardRow
-            {
-                Kind = OptosAdvanceConnectionKind,
-                Name = mOptosAdvanceEdge.DisplayName,
-                Role = "Optos Optomap (OptosAdvance Software)",
-                Direction = "INBOUND",
-                Endpoint = configured ? settings.TargetLabel : "Choose OptosAdvance database folder",
-                StatusKind = ToDashboardStatus(evaluation.Status),
-                StatusLabel = BuildStatusLabel(evaluation, fallbackWhenUnknown: "Not checked"),
-                Detail = mOptosAdvanceEdge.Detail,
-                ShortDetail = mOptosAdvanceEdge.Detail,
-                LastActivityText = lastPollUtc.HasValue
-                    ? "Last checked " + lastPollUtc.Value.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)
-                    : "Not checked yet",
-                MetricText = service.IngestedCount + " copied · " + service.ErrorCount + " issues",
-                IsConnectionEnabled = enabled,
-                AuditActionLabel = "Read-only source",
-            };
-        }
-
-        var existing = ViewModel.Connections.FirstOrDefault(
-            row => string.Equals(row?.Kind, OptosAdvanceConnectionKind, StringComparison.OrdinalIgnoreCase));
         ReplaceConnectionRowInPlace(existing, replacement);
     }
 
@@ -576,93 +490,6 @@ public sealed partial class ConnectionsDashboardPage : Page
         var sign = offset < TimeSpan.Zero ? "-" : "+";
         var absolute = offset.Duration();
         return sign + absolute.Hours.ToString("00", CultureInfo.InvariantCulture) + ":" + absolute.Minutes.ToString("00", CultureInfo.InvariantCulture);
-    }
-
-    private async Task RefreshHeyexConnectionAsync()
-    {
-        var enabled = App.aHeyexConnectorEnabled;
-        var configured = HeyexConnectionSettings.FromApp().IsConfigured;
-        mHeyexConfigured = configured;
-        ConnectionDashboardRow replacement = null;
-
-        if (!configured && !enabled)
-        {
-            mHeyexEdge = null;
-            mHeyexHealthState = "disabled";
-        }
-        else
-        {
-            var service = AlbeRo.Classes.HeyexConnectorService.Instance;
-            var healthState = service.CurrentProductionHealthState;
-            if (enabled && !configured)
-            {
-                healthState = "not configured";
-            }
-
-            mHeyexHealthState = healthState;
-            DateTimeOffset? lastPollUtc = service.LastPollUtc == DateTimeOffset.MinValue
-                ? null
-                : service.LastPollUtc;
-
-            var evidence = new ConnectionEvidence
-            {
-                IsConfigured = configured,
-                IsEnabled = enabled,
-            };
-
-            if (string.Equals(healthState, "watching", StringComparison.OrdinalIgnoreCase))
-            {
-                evidence.LastSuccessUtc = lastPollUtc;
-            }
-            else if (IsHeyexFailureState(healthState))
-            {
-                evidence.LastFailureUtc = lastPollUtc ?? DateTimeOffset.UtcNow;
-            }
-
-            var evaluation = ConnectionGraphEvaluator.Evaluate(
-                ConnectionEdgeKind.HeyexFilesystem,
-                evidence,
-                EdgeFreshnessPolicy.For(ConnectionEdgeKind.HeyexFilesystem),
-                DateTimeOffset.UtcNow);
-
-            mHeyexEdge = new ConnectionEdge
-            {
-                Id = HeyexConnectionKind,
-                Kind = ConnectionEdgeKind.HeyexFilesystem,
-                Direction = ConnectionEdgeDirection.Inbound,
-                DisplayName = "HEYEX OCT",
-                Evaluation = evaluation,
-                SettingsRoute = "heyex",
-                Detail = BuildHeyexDashboardDetail(healthState, configured, enabled),
-            };
-
-            replacement = new ConnectionDashboardRow
-            {
-                Kind = HeyexConnectionKind,
-                Name = mHeyexEdge.DisplayName,
-                Role = "Heidelberg HEYEX",
-                Direction = "INBOUND",
-                Endpoint = System.IO.Path.GetFileName(HeyexConnectionSettings.FromApp().StoreRoot) is { Length: > 0 } heyexFolder
-                    ? (string.Equals(heyexFolder, "DB", StringComparison.OrdinalIgnoreCase)
-                        ? "DB folder"
-                        : heyexFolder)
-                    : "Choose HEYEX patient folder",
-                StatusKind = ToDashboardStatus(evaluation.Status),
-                StatusLabel = BuildStatusLabel(evaluation, fallbackWhenUnknown: "Not checked"),
-                Detail = mHeyexEdge.Detail,
-                ShortDetail = mHeyexEdge.Detail,
-                LastActivityText = lastPollUtc.HasValue
-                    ? "Last checked " + lastPollUtc.Value.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)
-                    : "Not checked yet",
-                MetricText = service.OctScanCount + " scans · " + service.EyeMismatchCount + " flagged",
-                IsConnectionEnabled = enabled,
-                AuditActionLabel = "Read-only source",
-            };
-        }
-
-        var existing = ViewModel.Connections.FirstOrDefault(
-            row => string.Equals(row?.Kind, HeyexConnectionKind, StringComparison.OrdinalIgnoreCase));
-        ReplaceConnectionRowInPlace(existing, replacement);
     }
 
     private static bool IsHeyexFailureState(string healthState)

@@ -1,10 +1,6 @@
 using System;
-using AlbeRo.Adapters.Optos.Discovery;
 using AlbeRo.Classes;
-using AlbeRo.Classes.Api;
-using AlbeRo.Classes.Gateway.Services;
 using AlbeRo.Controls;
-using AlbeRo.Dialogs;
 using Microsoft.Data.Sqlite;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -14,7 +10,6 @@ using Windows.Storage;
 using FellowOakDicom;
 using FellowOakDicom.Imaging;
 using FellowOakDicom.Imaging.Codec;
-using LORVIDEX.Classes;
 using System.Security.Claims;
 using System.IdentityModel.Tokens.Jwt;
 using Windows.Foundation;

@@ -27,7 +27,7 @@ namespace AlbeRo.Classes
       try
       {
         var progress = new ActivityProgress(this);
-        long copied = await WithKeepAliveAsync(
+        long copied = await KeepWindowAsync(
           CirrusGuard.RunAsync(t => mFs.CopyToLocalAsync(bucket, name, localPath, progress, t), timeout, "copy", ct),
           timeout + TimeSpan.FromMinutes(1d), ct, () => !progress.Reported).ConfigureAwait(false);
         if (copied < 0L)
@@ -49,11 +49,11 @@ namespace AlbeRo.Classes
         {
           case CirrusIoFailureKind.InUse:
             return new CopyResult(CopyOutcome.InUse, detail);
-          case CirrusIoFailureKind.NotFound:
+          case CirrusIoFailureKind.Gone:
             return new CopyResult(CopyOutcome.Gone, detail);
-          case CirrusIoFailureKind.AccessDenied:
-          case CirrusIoFailureKind.NetworkPath:
-          case CirrusIoFailureKind.Disconnected:
+          case CirrusIoFailureKind.NotAllowed:
+          case CirrusIoFailureKind.Unreachable:
+          case CirrusIoFailureKind.NotAnswering:
             return new CopyResult(CopyOutcome.ShareTrouble, detail);
           default:
             return new CopyResult(CopyOutcome.Failed, detail);

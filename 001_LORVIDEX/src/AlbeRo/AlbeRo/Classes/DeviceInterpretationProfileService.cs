@@ -173,7 +173,7 @@ namespace AlbeRo.Classes
         {
             var normalized = DeviceInterpretationProfileRules.NormalizeSourceKey(sourceKey);
             var profile = TryGetProfile(normalized) ?? new DeviceInterpretationProfile { SourceKey = normalized };
-            profile.NameOrder = DeviceNameOrder.LastFirst;
+            profile.NameOrder = DeviceNameOrder.Swapped;
             UpsertProfile(profile);
 
             lock (Sync)

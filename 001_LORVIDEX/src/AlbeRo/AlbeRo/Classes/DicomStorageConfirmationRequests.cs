@@ -2,8 +2,6 @@ using LORVIDEX.Core.Dicom;
 using LORVIDEX.Core.Identity;
 using AlbeRo.Entities;
 using AlbeRo.Services;
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Xaml;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,8 +52,8 @@ namespace AlbeRo.Classes
                 App.PostLiveTower(
                     false,
                     $"{request.AeTitle} at {request.Host ?? "an unknown address"} wants storage confirmations: Config > DICOM > Allow",
-                    demand: true,
-                    persistDisconnected: true);
+                    true,
+                    false);
             }
             catch (Exception ex)
             {

@@ -1,10 +1,8 @@
 using CSJ2K;
 using FellowOakDicom;
 using FellowOakDicom.Imaging;
-using FellowOakDicom.Imaging.Render;
 using AlbeRo.Classes;
 using AlbeRo.Entities;
-using AlbeRo.ServiceOperationsLocalProcesses;
 using Newtonsoft.Json;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Bmp;
@@ -21,7 +19,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Windows.Data.Json;
 using Windows.Storage;
-using Windows.ViewManagement;
 
 #nullable disable
 
@@ -554,35 +551,6 @@ namespace AlbeRo.Classes
 			string left = existingValue?.Trim() ?? string.Empty;
 			string right = currentValue?.Trim() ?? string.Empty;
 			return string.Equals(left, right, StringComparison.Ordinal);
-		}
-
-		private static async Task<StorageFile> TryGetPackageRelativeFileAsync(StorageFolder packageFolder, string relativePath)
-		{
-			try
-			{
-				if (packageFolder == null || string.IsNullOrWhiteSpace(relativePath))
-				{
-					return null;
-				}
-
-				string[] segments = relativePath.Replace('/', '\\').Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-				if (segments.Length == 0)
-				{
-					return null;
-				}
-
-				StorageFolder currentFolder = packageFolder;
-				for (int index = 0; index < segments.Length - 1; index++)
-				{
-					currentFolder = await currentFolder.GetFolderAsync(segments[index]);
-				}
-
-				return await currentFolder.GetFileAsync(segments[segments.Length - 1]);
-			}
-			catch
-			{
-				return null;
-			}
 		}
 
 		private static void ReplaceOrAddManifestEntry(VirtualDicomDirectoryManifest manifest, VirtualDicomDirectoryManifestEntry existingEntry, VirtualDicomDirectoryManifestEntry replacement)

@@ -45,7 +45,7 @@ namespace AlbeRo.Classes
             return hasMorePostableErrorLogs;
         }
 
-        private async Task TryQueueTrialKitPushAsync(Entities.Img img, Entities.Patient patient, StorageFolder folder, string exportedFileName, bool explicitResend = false)
+        public async Task TryQueueTrialKitPushAsync(Entities.Img img, Entities.Patient patient, StorageFolder folder, string exportedFileName, bool explicitResend = false)
         {
             if (!App.aTrialKitEnabled || img == null || patient == null || string.IsNullOrWhiteSpace(patient.EMRId) || folder == null || string.IsNullOrWhiteSpace(exportedFileName))
                 return;

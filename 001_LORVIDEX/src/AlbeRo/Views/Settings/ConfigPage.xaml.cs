@@ -154,7 +154,7 @@ namespace AlbeRo
                 return;
             }
 
-            say(facts.Status == OptosAdvanceCloudPresence.NotFound
+            say(facts.Status == OptosAdvanceCloudPresence.PatientNotFound
                 ? "This patient is not in DradeZa yet. Press Send now and the save will find or create the chart by name and birth date."
                 : "Couldn't reach DradeZa just now. Try again in a moment.");
         }

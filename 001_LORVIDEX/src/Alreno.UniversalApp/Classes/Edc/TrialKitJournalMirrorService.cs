@@ -130,7 +130,7 @@ namespace AlbeRo.Classes
 
                 var json = JsonConvert.SerializeObject(lines);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
-                var response = await ApiService.Instance.PostTrialKitJournalAsync(content);
+                var response = await ApiService.PostTrialKitJournalAsync(content);
                 if (response == null || !response.IsSuccessStatusCode)
                 {
                     // Journal is the source of truth; the next nudge retries from this watermark.

@@ -48,7 +48,7 @@ namespace AlbeRo.Classes
             }
 
             var rows = new Dictionary<string, OctDatasetRow>(StringComparer.OrdinalIgnoreCase);
-            List<Guid> uids = await OwedUidsAsync(due);
+            List<Guid> uids = await GoneOwedAsync(due);
             if (uids.Count != 0)
             {
                 foreach (var row in await ReadPollPageAsync<OctDatasetRow>(() => ReadOwedOctRowsAsync(reader, uids), telemetry))
@@ -69,7 +69,7 @@ namespace AlbeRo.Classes
                 }
                 if (!rows.TryGetValue(entry.Key, out var row))
                 {
-                    await GoneOwedAsync(entry, "row-deleted");
+                    await ForgetOwedBesideProofAsync(entry, "row-deleted");
                     continue;
                 }
 
@@ -100,10 +100,10 @@ namespace AlbeRo.Classes
             }
 
             var rows = new Dictionary<string, MediaRow>(StringComparer.OrdinalIgnoreCase);
-            List<Guid> uids = await OwedUidsAsync(due);
+            List<Guid> uids = await GoneOwedAsync(due);
             if (uids.Count != 0)
             {
-                foreach (var row in await ReadPollPageAsync<MediaRow>(() => reader.ReadMediaRowsByUidAsync(uids), telemetry))
+                foreach (var row in await ReadPollPageAsync<MediaRow>(() => reader.ReadPhotoRowsAsync(uids), telemetry))
                 {
                     rows[LedgerKey(row.MediaUid)] = row;
                 }
@@ -121,17 +121,17 @@ namespace AlbeRo.Classes
                 }
                 if (!rows.TryGetValue(entry.Key, out var row))
                 {
-                    await GoneOwedAsync(entry, "row-deleted");
+                    await ForgetOwedBesideProofAsync(entry, "row-deleted");
                     continue;
                 }
                 if (!row.IsPhoto || !row.IsLive)
                 {
-                    await GoneOwedAsync(entry, "row-hidden");
+                    await ForgetOwedBesideProofAsync(entry, "row-hidden");
                     continue;
                 }
                 if (App.aImageNet5OctEnabled && row.IsOctSessionPhoto)
                 {
-                    await GoneOwedAsync(entry, "oct-lane-owns");
+                    await ForgetOwedBesideProofAsync(entry, "oct-lane-owns");
                     continue;
                 }
 

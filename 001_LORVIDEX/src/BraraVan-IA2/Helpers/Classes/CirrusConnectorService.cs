@@ -471,7 +471,7 @@ namespace AlbeRo.Classes
                 bool followUp = item.Lane == CirrusLane.FollowUp;
                 switch (run.Status)
                 {
-                    case CirrusHandoffStatus.Published:
+                    case CirrusHandoffStatus.Handed:
                         if (run.Deferred)
                         {
                             Interlocked.Increment(ref mFollowUpsDeferred);
@@ -515,7 +515,7 @@ namespace AlbeRo.Classes
                         break;
                 }
 
-                bool clean = run.Status == CirrusHandoffStatus.Published
+                bool clean = run.Status == CirrusHandoffStatus.Handed
                     && run.NotConverted.Count == 0
                     && !run.Deferred;
                 string description = DescribeItem(item, run, totalMs);
@@ -674,7 +674,7 @@ namespace AlbeRo.Classes
 
             if (pages > 0)
             {
-                return status == CirrusHandoffStatus.Published
+                return status == CirrusHandoffStatus.Handed
                     ? "staged" : "written-not-staged";
             }
 
@@ -719,7 +719,7 @@ namespace AlbeRo.Classes
 
             if (maps > 0)
             {
-                return status == CirrusHandoffStatus.Published ? "staged" : "written-not-staged";
+                return status == CirrusHandoffStatus.Handed ? "staged" : "written-not-staged";
             }
 
             if (analyses > 0)

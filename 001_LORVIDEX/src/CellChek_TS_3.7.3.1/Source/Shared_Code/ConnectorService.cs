@@ -81,7 +81,7 @@ namespace AlbeRo.Classes
 
                 try
                 {
-                    await PollOnceAsync(generation, sample, token).ConfigureAwait(continueOnCapturedContext: false);
+                    await RunPassAsync(generation, sample, token).ConfigureAwait(continueOnCapturedContext: false);
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {

@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using AlbeRo.Entities;
-using AlbeRo.Pages;
 using AlbeRo.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -19,14 +18,10 @@ using Windows.Storage.Streams;
 using Windows.UI.Core;
 using Microsoft.WindowsAzure.MobileServices;
 using Newtonsoft.Json;
-using LORVIDEX.Core.ApiClient;
 using LORVIDEX.Core.Dicom;
 using LORVIDEX.Core.Export;
-using LORVIDEX.Core.Media;
 using LORVIDEX.Core.Patients;
 using LORVIDEX.Core.Scheduling;
-using LORVIDEX.Core.Storage;
-using static LORVIDEX.Core.Media.SecondaryCaptureConstants;
 
 namespace AlbeRo.Classes
 {

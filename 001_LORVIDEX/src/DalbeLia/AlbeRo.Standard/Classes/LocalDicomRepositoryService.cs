@@ -84,10 +84,10 @@ namespace AlbeRo.Classes
                 await EnsureFoldersAsync();
 
                 var activeRecord = existingRecord != null
-                    ? await App.aLocalDicomIndexRepository.GetBySopInstanceUidAsync(existingRecord.SopInstanceUid)
+                    ? await LocalDicomIndexStore.Instance.TryGetInstanceAsync(existingRecord.SopInstanceUid)
                     : null;
                 var baseRecord = existingRecord ?? activeRecord ?? new LocalDicomIndexRecord();
-                var needsCloudMappingCheck = RetainedRegistration.ShouldRevalidateCloudMapping(baseRecord);
+                var needsCloudMappingCheck = ShouldRevalidateCloudMapping(baseRecord);
 
                 if (baseRecord.CloudOriginalState == RetainedRegistration.OriginalStateLikely
                     && !needsCloudMappingCheck
@@ -95,7 +95,7 @@ namespace AlbeRo.Classes
                     && await DoesFileExistAsync(baseRecord.FilePath))
                 {
                     var updatedExisting = MergeRecord(baseRecord, baseRecord, DateTimeOffset.UtcNow.ToString("O"));
-                    await App.aLocalDicomIndexRepository.UpdateAsync(updatedExisting);
+                    await LocalDicomIndexStore.Instance.UpsertAsync(updatedExisting);
                     return false;
                 }
 
@@ -103,7 +103,7 @@ namespace AlbeRo.Classes
                     incomingFile,
                     baseRecord.SourceKind,
                     baseRecord.SourceWorkingName,
-                    baseRecord.AppImageId);
+                    Guid.TryParse(baseRecord.AppImageId, out Guid baseAppImageId) ? baseAppImageId : Guid.Empty);
                 if (incomingRecord == null)
                 {
                     return false;
@@ -112,12 +112,12 @@ namespace AlbeRo.Classes
                 if (needsCloudMappingCheck
                     && await TryResolveCloudMappingAsync(baseRecord, incomingRecord, incomingFile))
                 {
-                    var refreshedRecord = await App.aLocalDicomIndexRepository.GetBySopInstanceUidAsync(baseRecord.SopInstanceUid);
+                    var refreshedRecord = await LocalDicomIndexStore.Instance.TryGetInstanceAsync(baseRecord.SopInstanceUid);
                     return refreshedRecord != null;
                 }
 
                 var persistedRecord = MergeRecord(baseRecord, incomingRecord);
-                await App.aLocalDicomIndexRepository.UpsertAsync(persistedRecord);
+                await LocalDicomIndexStore.Instance.UpsertAsync(persistedRecord);
                 return true;
             }
             catch (Exception ex)

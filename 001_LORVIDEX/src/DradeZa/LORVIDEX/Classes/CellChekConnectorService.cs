@@ -14,9 +14,7 @@ using LORVIDEX.Core.OptosLocal;
 using LORVIDEX.Core.Garvilia;
 using LORVIDEX.Core.Garvilia.Report;
 using LORVIDEX.Core.ImageNet5;
-using LORVIDEX.Core.Safety;
 using AlbeRo.Entities;
-using AlbeRo.Managers;
 using AlbeRo.Services;
 
 namespace AlbeRo.Classes

@@ -17,6 +17,9 @@ namespace AlbeRo.Classes
         /// </summary>
         public static async Task<StorageFolder> GetInboxRootFolder()
         {
+            if (mWatchFolder != null) return mWatchFolder;
+            StorageFolder granted = await GetFutureAccessFolderOrNullAsync("InboxRootToken");
+            if (granted != null) return mWatchFolder = granted;
             var token = ReadInboxGrantPath();
             if (token != null)
             {
@@ -46,7 +49,7 @@ namespace AlbeRo.Classes
                 StorageFolder chosen = null;
                 if (answer == "standard")
                 {
-                    chosen = await UseStandardInboxAsync("question");
+                    chosen = await SetUpStandardInboxAsync("question");
                 }
                 else if (answer == "other")
                 {
@@ -95,11 +98,11 @@ namespace AlbeRo.Classes
                 return "That folder is DradeZa's own " + where + " folder (or contains it), so it cannot also be the CIRRUS archive. Press 'Choose CIRRUS folder' and pick the DATAFILES folder.";
             }
 
-            CirrusArchiveLayout.Resolution resolution = await Task.Run(() => CirrusArchiveLayout.ResolveAsync(pickedFolder));
+            CirrusArchiveLayout.Resolution resolution = await Task.Run(() => CirrusArchiveLayout.ResolveAsync(pickedFolder, CancellationToken.None));
             if (resolution.Ok) return null;
 
             // An archive that could not be read right now is not judged wrong.
-            if (resolution.Failure == CirrusIoFailureKind.Unreachable || resolution.Failure == CirrusIoFailureKind.TimedOut)
+            if (resolution.Failure == CirrusIoFailureKind.Unreachable || resolution.Failure == CirrusIoFailureKind.NotAnswering)
             {
                 return null;
             }

@@ -1,5 +1,3 @@
-using LORVIDEX.Models;
-using LORVIDEX.ViewModels;
 using AlbeRo.Classes;
 using AlbeRo.Entities;
 using System;
@@ -27,9 +25,6 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Input;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Media.Imaging;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
-using AlbeRo.Resources;
 
 namespace AlbeRo
 {

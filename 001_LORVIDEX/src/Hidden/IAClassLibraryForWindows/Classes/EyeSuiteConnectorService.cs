@@ -30,18 +30,18 @@ namespace AlbeRo.Classes
                     {
                         return true;
                     }
-                    HoldAfterFailure(key, EyeSuiteUnitNoteKind.Held);
+                    HoldAfterFailure(key, EyeSuiteUnitNoteKind.OwnPrintoutHeld);
                     await RecordThrottledStageAsync("eyesuite-print-not-whole", "A recreated printout was not a whole PDF of at most 8 MB; tried again later. " + unit.LogText + " bytes=" + ((result.Pdf != null) ? result.Pdf.Length : 0).ToString(CultureInfo.InvariantCulture)).ConfigureAwait(continueOnCapturedContext: false);
                     return false;
                 case EyeSuitePrintOutcome.NotSupported:
                     if (result.Incomplete && IncompleteMayStillFinish(key))
                     {
-                        HoldAfterFailure(key, EyeSuiteUnitNoteKind.Held);
+                        HoldAfterFailure(key, EyeSuiteUnitNoteKind.OwnPrintoutHeld);
                         await RecordThrottledStageAsync("eyesuite-exam-incomplete", "An EyeSuite exam has test locations without a value (aborted, or still running); tried again shortly. " + unit.LogText + " detail=" + SafeText(result.Detail, MaxManualStates)).ConfigureAwait(continueOnCapturedContext: false);
                         return false;
                     }
                     mUnsupportedKeys.Add(key);
-                    Hold(key, EyeSuiteUnitNoteKind.Held, DateTimeOffset.UtcNow.UtcDateTime.Ticks + NotSupportedRetry.Ticks);
+                    Hold(key, EyeSuiteUnitNoteKind.OwnPrintoutHeld, DateTimeOffset.UtcNow.UtcDateTime.Ticks + NotSupportedRetry.Ticks);
                     TouchSnapshot();
                     await RecordThrottledStageAsync("eyesuite-printout-not-supported", "This EyeSuite printout type isn't supported yet; it is held back (EyeSuite's own PDF in the printouts folder would go instead). " + unit.LogText + " detail=" + SafeText(result.Detail, MaxManualStates)).ConfigureAwait(continueOnCapturedContext: false);
                     return false;
@@ -52,7 +52,7 @@ namespace AlbeRo.Classes
                 case EyeSuitePrintOutcome.UseOwnPrintout:
                     return ownPrintout;
                 case EyeSuitePrintOutcome.RetryLater:
-                    HoldAfterFailure(key, EyeSuiteUnitNoteKind.Held);
+                    HoldAfterFailure(key, EyeSuiteUnitNoteKind.OwnPrintoutHeld);
                     await RecordThrottledStageAsync("eyesuite-decode-retry-later", "An EyeSuite exam could not be decoded on this PC just now (memory or stack); tried again later. " + unit.LogText + " detail=" + SafeText(result.Detail, MaxManualStates)).ConfigureAwait(continueOnCapturedContext: false);
                     return false;
                 default:

@@ -67,7 +67,7 @@ namespace AlbeRo.Classes
                     return properties;
                 }
 
-                JObject snapshot = JObject.Parse(File.ReadAllText(path));
+                JObject snapshot = ParseSnapshot(File.ReadAllText(path));
                 string agentVersion = snapshot.Value<string>("AgentVersion");
                 if (!string.IsNullOrWhiteSpace(agentVersion))
                 {
@@ -156,7 +156,7 @@ namespace AlbeRo.Classes
                     Path.Combine(App.aAppDataRootPath, StatusFolderName));
                 StorageFile file = await root.GetFileAsync(StatusFileName);
                 string json = await FileIO.ReadTextAsync(file);
-                JObject snapshot = JObject.Parse(json);
+                JObject snapshot = ParseSnapshot(json);
                 return BuildSummary(snapshot, pairingHandoffPending);
             }
             catch
@@ -303,6 +303,16 @@ namespace AlbeRo.Classes
                 AppLocalStatePackageCount = retainedInbox.AppLocalStatePackageCount,
                 RetainedInboxDetail = retainedInbox.Detail
             };
+        }
+
+        // Timestamps stay the text the agent wrote (ISO with offset); parsing them into local
+        // DateTime values would lose the offset and re-read them in the current culture.
+        internal static JObject ParseSnapshot(string json)
+        {
+            using (var reader = new Newtonsoft.Json.JsonTextReader(new StringReader(json)) { DateParseHandling = Newtonsoft.Json.DateParseHandling.None })
+            {
+                return JObject.Load(reader);
+            }
         }
 
         private static string ValueOrUnknown(string value)

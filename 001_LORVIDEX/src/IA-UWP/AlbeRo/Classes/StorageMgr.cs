@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Storage;
-using LORVIDEX.Extentions;
-using AlbeRo.Extentions;
 using AlbeRo.Entities;
 using AlbeRo.Services;
 
@@ -64,52 +62,6 @@ namespace AlbeRo.Classes
             finally
             {
                 Interlocked.Exchange(ref sSessionTimeoutHandling, 0);
-            }
-        }
-
-        public async Task<bool> HasLocalQueueDurabilityFailureAsync(bool localQueueMutationLeaseHeld)
-        {
-            if (localQueueMutationLeaseHeld)
-            {
-                return await HasLocalQueueDurabilityFailureCoreAsync();
-            }
-
-            if (Volatile.Read(ref mLocalQueueDurabilityCleanFlag) == 1)
-            {
-                return false;
-            }
-
-            using (await AcquireLocalQueueMutationLeaseAsync())
-            {
-                return await HasLocalQueueDurabilityFailureCoreAsync();
-            }
-        }
-
-        private async Task<bool> HasLocalQueueDurabilityFailureCoreAsync()
-        {
-            if (Volatile.Read(ref mLocalQueueDurabilityCleanFlag) == 1)
-            {
-                return false;
-            }
-
-            try
-            {
-                var unsaved = await aUnsavedFolder.GetFilesAsync();
-
-                foreach (var file in unsaved.Where(IsSerializedImageStagingFile))
-                {
-                    if (!await TryRecoverSerializedImageTempAsync(file))
-                    {
-                        return true;
-                    }
-                }
-
-                Volatile.Write(ref mLocalQueueDurabilityCleanFlag, 1);
-                return false;
-            }
-            catch
-            {
-                return true;
             }
         }
 

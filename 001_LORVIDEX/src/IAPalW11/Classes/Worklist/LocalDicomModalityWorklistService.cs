@@ -290,17 +290,13 @@ namespace AlbeRo.Classes
             }
         }
 
-        public Task InitializeAsync()
-        {
-            return _store.InitializeAsync();
-        }
-
         private void AttachPatientCacheSubscription()
         {
             if (_patientCacheSubscriptionAttached) return;
             try
             {
                 StorageMgr.Instance.PatientCacheChanged += OnPatientCacheChanged;
+                StorageMgr.Instance.PatientCacheChanged += OnPatientCachePatientChanged;
                 _patientCacheSubscriptionAttached = true;
             }
             catch (Exception ex)
@@ -311,9 +307,9 @@ namespace AlbeRo.Classes
 
         private async void OnPatientCacheChanged(object sender, StorageMgr.PatientCacheChangedEventArgs args)
         {
-            switch (args.Kind)
+            switch (args?.AuthoritativePatient != null && !args.AuthoritativePatient.IsHidden)
             {
-                case StorageMgr.PatientCacheChangeKind.Added when args.Patient != null:
+                case true:
                 {
                     var state = await _store.GetSyncStateAsync().ConfigureAwait(false);
                     var locationId = NormalizeText(state?.ActiveLocationId);
@@ -323,7 +319,7 @@ namespace AlbeRo.Classes
                     MarkCacheStale("patient-created", immediate: true);
                     break;
                 }
-                case StorageMgr.PatientCacheChangeKind.Removed:
+                case false:
                     MarkCacheStale("patient-removed", immediate: true);
                     break;
             }
@@ -355,7 +351,7 @@ namespace AlbeRo.Classes
 
         public Task<LocalDicomModalityWorklistQueryResult> QueryAsync(DicomDataset requestDataset, string callingAETitle)
         {
-            return QueryAsync(requestDataset, callingAETitle, remoteHost: null);
+            return QueryAsync(callingAETitle, requestDataset, remoteHost: null);
         }
 
         internal static bool IsScheduledWorklistEntry(LocalDicomModalityWorklistEntry entry)
@@ -700,7 +696,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                var stored = await StorageMgr.Instance.GetPatientAsync(patientId).ConfigureAwait(false);
+                var stored = await StorageMgr.Instance.GetPatientAsync(patientId, false).ConfigureAwait(false);
                 if (stored != null && stored.HasClinicalOutcomeFields)
                     return stored;
 

@@ -128,20 +128,6 @@ namespace AlbeRo.Classes
             }
         }
 
-        public async Task<bool> SerializeUnsavedImgAsync(Img img, bool localQueueMutationLeaseHeld = false)
-        {
-            if (localQueueMutationLeaseHeld)
-            {
-                var wrote = await SerializeUnsavedImgCoreAsync(img);
-                if (wrote)
-                    CaptureMgr.NoteProductiveIngest();
-                return wrote;
-            }
-
-            using var localQueueLease = await AcquireLocalQueueMutationLeaseAsync();
-            return await SerializeUnsavedImgCoreAsync(img);
-        }
-
         async Task<bool> SerializeUnsavedImgCoreAsync(Img img)
         {
 

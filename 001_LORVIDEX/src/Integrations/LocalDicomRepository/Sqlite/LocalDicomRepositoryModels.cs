@@ -1,7 +1,4 @@
 using System;
-using LORVIDEX.Core.Common;
-using LORVIDEX.Core.Models;
-using LORVIDEX.Core.Models.ProteusXElements;
 
 namespace AlbeRo.Classes
 {
@@ -128,6 +125,17 @@ namespace AlbeRo.Classes
         /// Optional local-source presence-check performance stats for logging/testing.
         /// </summary>
         public LocalDicomPresenceCheckStats? PresenceCheckStats { get; set; }
+
+        /// <summary>The finalize result of a cloud-received instance: its working file, branch and outcome.</summary>
+        public string? SourceWorkingName { get; set; }
+        public Guid AppImageId { get; set; }
+        public LocalDicomIndexRecord? Record { get; set; }
+        public Windows.Storage.StorageFile? RetainedFile { get; set; }
+        public bool Success { get; set; }
+        public string? FailureDetail { get; set; }
+        public string? Branch { get; set; }
+        public string? AuthoritativePatientId { get; set; }
+        public string? PatientGuardSummary { get; set; }
         public long ResumeClaimToken { get; set; }
     }
 

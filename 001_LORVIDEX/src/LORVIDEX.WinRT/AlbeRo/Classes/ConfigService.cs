@@ -8,19 +8,11 @@ using AlbeRo.Entities;
 using Windows.ApplicationModel;
 using System.ServiceModel;
 using Newtonsoft.Json;
-using AlbeRo.Helpers;
-using AlbeRo.Web.Auth;
 using Windows.Storage.Search;
 using System;
-using AlbeRo.UWP.Helpers;
 using Microsoft.Data.Sqlite;
-using AlbeRo.UWP.Database;
-using AlbeRo.UWP.Database.Entities;
-using AlbeRo.Database;
-using AlbeRo.UWP.Database.Services;
 using Windows.Storage.Streams;
 using System.Diagnostics;
-using LORVIDEX.Core.Path;
 using LORVIDEX.Core.Ingest;
 using System.Collections.Concurrent;
 using BitMiracle.LibTiff.Classic;
@@ -140,7 +132,7 @@ namespace AlbeRo.Classes
             else
             {
                 // No usable saved folder, so fall back to the standard location for the device
-                importFolder = await SetStandardizedDeviceImportFolder(device);
+                importFolder = await CreateDefaultDeviceImportFolder(device);
             }
 
             return importFolder;

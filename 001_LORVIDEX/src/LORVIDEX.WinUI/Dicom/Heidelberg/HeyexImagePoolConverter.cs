@@ -39,8 +39,8 @@ namespace LORVIDEX.Dicom.Heidelberg
             result.Kind = KindOf(sopClass);
             result.FrameCount = ds.GetSingleValueOrDefault(DicomTag.NumberOfFrames, 1);
             var ts = file.FileMetaInfo.TransferSyntax ?? ds.InternalTransferSyntax;
-            bool wantsTranscode = result.Kind == HeyexImagePoolObjectKind.ExamImage
-                || result.Kind == HeyexImagePoolObjectKind.Scr;
+            bool wantsTranscode = result.Kind == HeyexImagePoolObjectKind.Opt
+                || result.Kind == HeyexImagePoolObjectKind.Op;
             bool encapsulated = ts == DicomTransferSyntax.JPEGProcess14SV1
                 || ts == DicomTransferSyntax.JPEGProcess14;
             DicomFile output;
@@ -128,9 +128,9 @@ namespace LORVIDEX.Dicom.Heidelberg
         {
             switch (sopClassUid)
             {
-                case "1.2.840.10008.5.1.4.1.1.77.1.5.4": return HeyexImagePoolObjectKind.ExamImage;
-                case "1.2.840.10008.5.1.4.1.1.77.1.5.1": return HeyexImagePoolObjectKind.Scr;
-                case "1.2.840.10008.5.1.4.1.1.104.1": return HeyexImagePoolObjectKind.Gsps;
+                case "1.2.840.10008.5.1.4.1.1.77.1.5.4": return HeyexImagePoolObjectKind.Opt;
+                case "1.2.840.10008.5.1.4.1.1.77.1.5.1": return HeyexImagePoolObjectKind.Op;
+                case "1.2.840.10008.5.1.4.1.1.104.1": return HeyexImagePoolObjectKind.Pdf;
                 default: return HeyexImagePoolObjectKind.Unknown;
             }
         }

@@ -1,8 +1,6 @@
 using FellowOakDicom;
-using FellowOakDicom.Imaging.ImageSharp;
 using LORVIDEX.Core.Ingest;
 using AlbeRo.Entities;
-using AlbeRo.Utilities;
 using Microsoft.Data.Sqlite;
 using Microsoft.WindowsAzure.MobileServices;
 using Newtonsoft.Json;

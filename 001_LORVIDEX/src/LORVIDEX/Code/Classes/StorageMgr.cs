@@ -9,8 +9,6 @@ using Windows.Networking.BackgroundTransfer;
 using System.Threading;
 using Windows.Foundation;
 using Windows.UI.Xaml;
-using static LORVIDEX.App;
-using LORVIDEX.Core.Models;
 using Windows.Graphics.Imaging;
 using Newtonsoft.Json.Linq;
 

@@ -1,5 +1,4 @@
 using BitMiracle.LibTiff.Classic;
-using csj2k;
 using FellowOakDicom;
 using FellowOakDicom.Imaging;
 using LORVIDEX.Core.Trial;
@@ -14,7 +13,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using UPdate;
 using Windows.Graphics.Imaging;
 using Windows.Networking.BackgroundTransfer;
 using Windows.Storage;

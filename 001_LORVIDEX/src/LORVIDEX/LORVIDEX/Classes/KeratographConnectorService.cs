@@ -10,7 +10,6 @@ using Windows.Security.Cryptography;
 using Windows.Storage;
 using LORVIDEX.Core;
 using LORVIDEX.Core.Oculus;
-using static LORVIDEX.Core.Oculus.KeratographImport;
 
 namespace AlbeRo.Classes
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LORVIDEX.Core;
-using LORVIDEX.Core.Classes;
 using LORVIDEX.Core.OptosLocal;
 using Windows.Graphics.Imaging;
 using Windows.Security.Cryptography;

@@ -182,7 +182,7 @@ namespace AlbeRo.Classes
                 {
                     return await CloudNotSureAsync(state.key, "cellchek-cloud-check-slow", "DradeZa's already-there check did not answer in time; nothing was sent.").ConfigureAwait(false);
                 }
-                if (facts == null || facts.Status == OptosAdvanceCloudPresence.LookupFailed)
+                if (facts == null || facts.Status == OptosAdvanceCloudPresence.Failed)
                 {
                     return await CloudNotSureAsync(state.key, "cellchek-cloud-check-failed", "DradeZa's already-there check could not look the patient up; nothing was sent.").ConfigureAwait(false);
                 }

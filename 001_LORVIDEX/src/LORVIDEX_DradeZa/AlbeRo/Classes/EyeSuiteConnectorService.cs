@@ -323,7 +323,7 @@ namespace AlbeRo.Classes
         /// </summary>
         public string RequestSend(string key, EyeSuiteSendMode mode, bool chartAcknowledged)
         {
-            if (mode != EyeSuiteSendMode.Send && mode != EyeSuiteSendMode.SendAgain) return "Only Send now and Send again can be asked for here.";
+            if (mode != EyeSuiteSendMode.Now && mode != EyeSuiteSendMode.Again) return "Only Send now and Send again can be asked for here.";
             if (!App.aEyeSuiteConnectorEnabled || !IsRunning) return "Not sent: EyeSuite watching is off. Turn on 'Watch EyeSuite' first.";
             if (!App.aAutoSave) return "Not sent: Autosave is off, so nothing is sent. Turn it on in Options > Auto-Save patients and images.";
             if (SignInOfficeDiffers()) return "Not sent: " + OfficeMismatchSentence();
@@ -339,8 +339,8 @@ namespace AlbeRo.Classes
             bool sent = snapshot.Ledger.ContainsKey(key);
             // A line that only has a printed copy may still be sent again.
             bool printedCopy = snapshot.Notes != null && snapshot.Notes.TryGetValue(key, out var printedNote) && printedNote.Kind == EyeSuiteUnitNoteKind.PrintedCopy;
-            if (mode == EyeSuiteSendMode.Send && sent) return "This was already sent. Press Refresh list.";
-            if (mode == EyeSuiteSendMode.SendAgain && !sent && !printedCopy) return "This has not gone from this PC yet. Press Refresh list, then Send now.";
+            if (mode == EyeSuiteSendMode.Now && sent) return "This was already sent. Press Refresh list.";
+            if (mode == EyeSuiteSendMode.Again && !sent && !printedCopy) return "This has not gone from this PC yet. Press Refresh list, then Send now.";
             return QueueManualRequest(key, unit.LogText, mode, chartAcknowledged);
         }
 
@@ -355,24 +355,24 @@ namespace AlbeRo.Classes
             {
                 ExpireManualRequestsLocked(nowUtcTicks);
                 if (mManualRequests.TryGetValue(key, out var current) &&
-                    (current.State == EyeSuiteManualSendState.Waiting || current.State == EyeSuiteManualSendState.Sending))
+                    (current.State == EyeSuiteManualSendState.Queued || current.State == EyeSuiteManualSendState.Working))
                     return "This is already being sent.";
-                if (mManualRequests.Values.Count(request => request.State == EyeSuiteManualSendState.Waiting || request.State == EyeSuiteManualSendState.Sending) >= MaxManualOutstanding)
+                if (mManualRequests.Values.Count(request => request.State == EyeSuiteManualSendState.Queued || request.State == EyeSuiteManualSendState.Working) >= MaxManualOutstanding)
                     return "Many printouts are already waiting to be sent by hand. Wait for them to finish, then try again.";
                 mManualRequests[key] = new ManualRequest
                 {
                     Key = key,
                     LogText = logText,
                     Mode = mode,
-                    ChartAcknowledged = mode == EyeSuiteSendMode.SendAgain && chartAcknowledged,
-                    State = EyeSuiteManualSendState.Waiting,
-                    Text = (mode == EyeSuiteSendMode.SendAgain) ? "Send again asked for: goes after today's printouts" : "Send now asked for: goes after today's printouts",
+                    ChartAcknowledged = mode == EyeSuiteSendMode.Again && chartAcknowledged,
+                    State = EyeSuiteManualSendState.Queued,
+                    Text = (mode == EyeSuiteSendMode.Again) ? "Send again asked for: goes after today's printouts" : "Send now asked for: goes after today's printouts",
                     QueuedUtcTicks = nowUtcTicks,
                     UpdatedUtcTicks = nowUtcTicks
                 };
                 mManualVersion++;
             }
-            RecordStageAsync("eyesuite-manual-send-requested", logText + " mode=" + ((mode == EyeSuiteSendMode.SendAgain) ? "again" : "now") + " chartAcknowledged=" + (mode == EyeSuiteSendMode.SendAgain && chartAcknowledged));
+            RecordStageAsync("eyesuite-manual-send-requested", logText + " mode=" + ((mode == EyeSuiteSendMode.Again) ? "again" : "now") + " chartAcknowledged=" + (mode == EyeSuiteSendMode.Again && chartAcknowledged));
             return null;
         }
 
@@ -435,7 +435,7 @@ namespace AlbeRo.Classes
                 {
                     ExpireManualRequestsLocked(nowUtcTicks);
                     // Waiting ones only.
-                    return mManualRequests.Values.Any(request => request.State == EyeSuiteManualSendState.Waiting);
+                    return mManualRequests.Values.Any(request => request.State == EyeSuiteManualSendState.Queued);
                 }
             }
         }
@@ -449,7 +449,7 @@ namespace AlbeRo.Classes
             List<string> forget = null;
             foreach (var request in mManualRequests.Values)
             {
-                bool outstanding = request.State == EyeSuiteManualSendState.Waiting || request.State == EyeSuiteManualSendState.Sending;
+                bool outstanding = request.State == EyeSuiteManualSendState.Queued || request.State == EyeSuiteManualSendState.Working;
                 if (outstanding && nowUtcTicks - request.QueuedUtcTicks >= ManualRequestLifetime.Ticks)
                 {
                     request.State = EyeSuiteManualSendState.Failed;

@@ -118,7 +118,7 @@ namespace LORVIDEX.Dicom.Topcon
             int rows    = slices[0].Height;
             int bits    = slices[0].BitsPerSample;
 
-            bool rawSource = v.Codec == FdaImageCodec.Hfa1 || v.Codec == FdaImageCodec.Hfa2;
+            bool rawSource = v.Codec == FdaImageCodec.Raw8 || v.Codec == FdaImageCodec.Raw16;
 
             OptEncoding encoding = options.Encoding;
             if (encoding == OptEncoding.Lossless && (!rawSource || options.FrameAveraging > 1))
@@ -190,7 +190,7 @@ namespace LORVIDEX.Dicom.Topcon
             TopconDicomCommon.AddStudy(ds, ctx, referenceDateTime, TopconDicomCommon.StudyDescription(fda));
             TopconDicomCommon.AddSeries(
                 ds, ctx, modality: "OPT", seriesNumber: 1,
-                laterality, TopconDicomCommon.SeriesDescription(fda, defaultDescription: "OCT"), seriesDateTime);
+                laterality, TopconDicomCommon.SeriesDescription(fda, fallback: "OCT"), seriesDateTime);
             TopconDicomCommon.AddEquipment(ds, fda, ctx);
             TopconDicomCommon.AddFrameOfReference(ds, ctx);
             TopconDicomCommon.AddSynchronization(ds);

@@ -259,7 +259,7 @@ namespace AlbeRo
                     TakeOverPasswords(result);
                     ShowSharePassword();
 
-                    await ApplyShareResultToCardsAsync(result);
+                    await RefreshDevicesPanel(result);
 
                     txtDeviceSharingStatus.Text = DescribeSharingRun(result);
 

@@ -268,7 +268,7 @@ namespace LORVIDEX.Dicom.Heidelberg
             for (int f = 0; f < bscans.Count; f++)
             {
                 HeyexImage image = bscans[f];
-                if (image == null || image.Kind != HeyexImageKind.Uf16 || image.Codes16 == null)
+                if (image == null || image.Kind != HeyexImageKind.UFloat16 || image.Codes16 == null)
                 {
                     throw new InvalidOperationException("B-scan " + f + " is not a uf16 raster.");
                 }

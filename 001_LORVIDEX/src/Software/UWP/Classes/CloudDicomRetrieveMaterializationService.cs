@@ -120,7 +120,7 @@ namespace AlbeRo.Classes
 
                 var dicomFile = new DicomFile(dataset);
                 dicomFile.Save(targetFile.Path);
-                await WriteGeneratedDicomSourceFingerprintAsync(
+                await AppendGeneratedDicomSourceFingerprintAsync(
                     image,
                     (ulong)(sourceDocument.DocumentBytes?.Length ?? 0));
 
@@ -249,7 +249,7 @@ namespace AlbeRo.Classes
 
                 var dicomFile = new DicomFile(dataset);
                 dicomFile.Save(targetFile.Path);
-                await WriteGeneratedDicomSourceFingerprintAsync(
+                await AppendGeneratedDicomSourceFingerprintAsync(
                     image,
                     (ulong)sourceImage.EncodedFrameLength);
 

@@ -1,5 +1,4 @@
 using AlbeRo.Classes;
-using AlbeRo.Views;
 using LORVIDEX.Core.Ingest;
 using LORVIDEX.Core.Patients;
 using Microsoft.Data.Sqlite;

@@ -40,7 +40,7 @@ namespace AlbeRo.Classes
 
                     foreach (PendingTrialSubjectIntent item in pendingTrialWorkRegistry.Subjects.Where((PendingTrialSubjectIntent x) => x != null && x.TenantId == CurrentPendingTrialTenantId && IsSelfHealablePendingTrialSubject(x)).ToList())
                     {
-                        if (UpdatePendingTrialSubjectState(item, PendingTrialWorkState.WaitingForMetadata, null))
+                        if (UpdatePendingTrialSubjectState(item, PendingTrialWorkState.Pending, null))
                         {
                             string telemetryMessage = "PendingTrial needs-review self-healed";
                             Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -98,7 +98,7 @@ namespace AlbeRo.Classes
                         TrialSubjectResolutionResult resolution = await ResolveTrialSubjectByExactEmrIdAsync(subject);
                         if (!resolution.Succeeded)
                         {
-                            if (!UpdatePendingTrialSubjectState(subject, resolution.NeedsReview ? PendingTrialWorkState.NeedsReview : PendingTrialWorkState.WaitingForMetadata, resolution.Message))
+                            if (!UpdatePendingTrialSubjectState(subject, resolution.NeedsReview ? PendingTrialWorkState.NeedsReview : PendingTrialWorkState.Pending, resolution.Message))
                             {
                                 break;
                             }
@@ -195,7 +195,7 @@ namespace AlbeRo.Classes
                                 }
                                 else
                                 {
-                                    UpdatePendingTrialSubjectState(subject, PendingTrialWorkState.WaitingForMetadata, "Image persistence is still pending.");
+                                    UpdatePendingTrialSubjectState(subject, PendingTrialWorkState.Pending, "Image persistence is still pending.");
                                     break;
                                 }
                             }

@@ -304,7 +304,7 @@ namespace AlbeRo.Classes
 				update.Parameters.AddWithValue("$filePath", retainedDocumentPath);
 				update.Parameters.AddWithValue("$fileSizeBytes", new FileInfo(incomingTempPath).Length);
 				update.Parameters.AddWithValue("$cStore", LocalDicomIndexSchema.SourceKindDicomCStore);
-				update.Parameters.AddWithValue("$receivedUtc", record.ReceivedUtc?.ToString("O") ?? DateTimeOffset.UtcNow.ToString("O"));
+				update.Parameters.AddWithValue("$receivedUtc", record.ReceivedUtc ?? DateTimeOffset.UtcNow.ToString("O"));
 				update.Parameters.AddWithValue("$sourceWorkingName", record.SourceWorkingName ?? (object)DBNull.Value);
 				update.Parameters.AddWithValue("$cloudHdImgUrl", record.CloudHdImgUrl ?? (object)DBNull.Value);
 				update.Parameters.AddWithValue("$cloudOriginalStateAbsent", LocalDicomIndexSchema.CloudOriginalStateAbsent);
@@ -336,7 +336,7 @@ namespace AlbeRo.Classes
 			gate.Parameters.AddWithValue("$sourceKind", LocalDicomIndexSchema.SourceKindDicomCStore);
 			gate.Parameters.AddWithValue("$decision", LocalDicomIndexSchema.DedupeDecisionDuplicateSaved);
 			gate.Parameters.AddWithValue("$reason", LocalDicomIndexSchema.StoreDedupeReasonSopImgIdMatch);
-			gate.Parameters.AddWithValue("$receivedUtc", record.ReceivedUtc?.ToString("O") ?? DateTimeOffset.UtcNow.ToString("O"));
+			gate.Parameters.AddWithValue("$receivedUtc", record.ReceivedUtc ?? DateTimeOffset.UtcNow.ToString("O"));
 			gate.Parameters.AddWithValue("$resolvedUtc", DateTimeOffset.UtcNow.ToString("O"));
 			gate.ExecuteNonQuery();
 

@@ -17,12 +17,8 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Navigation;
 using AlbeRo.Classes;
-using AlbeRo.Classes.Helpers;
 using LORVIDEX.Core;
 using LORVIDEX.Core.EyeSuite.Connector;
-using LORVIDEX.Core.Strings;
-using LORVIDEX.Core.UI.UWP;
-using FoDicomApplicationEntity = LORVIDEX.Core.UI.UWP.ApplicationEntity;
 
 namespace AlbeRo
 {

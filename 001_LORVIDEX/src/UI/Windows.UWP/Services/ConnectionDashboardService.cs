@@ -260,7 +260,7 @@ namespace AlbeRo.Services
                     ["activePresetBuiltIn"] = IsBuiltInMwlPresetId(activePreset?.PresetId),
                     ["activePresetEnabled"] = activePreset?.IsEnabled == true,
                     ["activePresetSourceKind"] = Normalize(activePreset?.SourceKind),
-                    ["activePresetSourceDetail"] = Normalize(activePreset?.SourceDetail),
+                    ["activePresetSourceDetail"] = Normalize(activePreset?.SourceKind),
                     ["cachedRowCount"] = mwlState?.CachedEntryCount ?? 0,
                     ["syncStatus"] = Normalize(mwlState?.LastResultStatus),
                     ["lastAttemptUtc"] = Normalize(mwlState?.LastAttemptUtc),

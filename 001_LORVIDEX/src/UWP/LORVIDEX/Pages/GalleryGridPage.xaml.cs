@@ -19,8 +19,6 @@ using Windows.UI.Xaml.Media;
 using Windows.Web.Http;
 using AlbeRo.Classes;
 using AlbeRo.Entities;
-using AlbeRo.Repository;
-using AlbeRo.UserControls;
 using Newtonsoft.Json;
 
 namespace AlbeRo {
@@ -149,9 +147,6 @@ namespace AlbeRo {
         }
 
         #region Web Language Methods
-        private async Task PictureStyleSelected(string pictureStyle) {
-            await CameraMgr.Instance.SendCommand("PictureStyleSelected", pictureStyle).ConfigureAwait(false);
-        }
         private async Task CameraSettings(string camDescription) {
             await CameraMgr.Instance.SendCommand("OpenSession", camDescription).ConfigureAwait(false);
         }

@@ -1,8 +1,5 @@
 using AlbeRo.Classes;
-using AlbeRo.CustomControls;
 using AlbeRo.Entities;
-using LORVIDEX.Core.Persistence.Repositories;
-using AlbeRo.WinRTGlue;
 using Microsoft.ApplicationInsights;
 using System;
 using System.Collections.Generic;

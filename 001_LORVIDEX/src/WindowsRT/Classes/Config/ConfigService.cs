@@ -19,7 +19,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                return await GetToolsFolder();
+                return await GetToolsFolderAsync();
             }
             catch { return null; }
         }
@@ -27,7 +27,7 @@ namespace AlbeRo.Classes
         /// <summary>Keratograph's own <c>C:\TOPO</c> folder, remembered when it is
         /// really a working Keratograph folder that no other setting claims.
         /// Null when one was remembered already or the folder does not qualify.</summary>
-        public static async Task<StorageFolder> GetExportRootFolder(bool chooseIfMissing)
+        public static async Task<StorageFolder> TryAdoptDefaultKeratographRootAsync()
         {
             try
             {
@@ -37,7 +37,7 @@ namespace AlbeRo.Classes
                 }
                 StorageFolder found = await StorageFolder.GetFolderFromPathAsync(@"C:\TOPO");
                 if (found != null && await DescribeKeratographLayoutProblemAsync(found) == null
-                                  && await KeratographFolderConflictAsync(found) == null)
+                                  && await GetOverlappingFolderCategoryAsync(found) == null)
                 {
                     StorageApplicationPermissions.FutureAccessList.AddOrReplace(KeratographRootToken, found, found.Path);
                     return found;
@@ -97,7 +97,7 @@ namespace AlbeRo.Classes
                 try
                 {
                     if (await Utils.ShowContinueDialogAsync("Please select the Unified Folder in the dialog that follows." + "\nIn most cases this should be set to c:\\unified_imaging\\.", "Unified Folder Not Set"))
-                        folder = await PickUnifiedFolder();
+                        folder = await PickNonOverlappingUnifiedFolderAsync();
                 }
                 catch { }
             }

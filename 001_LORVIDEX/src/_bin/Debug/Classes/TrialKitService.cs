@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 
 using LORVIDEX.Core;
 using LORVIDEX.Core.Edc;
+using LORVIDEX.Core.TrialKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -7,7 +7,6 @@ using FellowOakDicom;
 using FellowOakDicom.Network;
 using FellowOakDicom.Network.Client;
 using AlbeRo.Entities;
-using AlbeRo.Entities.Requests;
 using AlbeRo.Services;
 using AlbeRo.Classes;
 

@@ -212,11 +212,6 @@ namespace AlbeRo.Classes
                 App.SendTelemetrySoon();
             _ = RecordStageAsync("cirrus-transfer", record.ToStageDetail());
         }
-        private static Task RecordStageAsync(string stage, string detail)
-        {
-            StageCounter.Record(stage, detail);
-            return Task.CompletedTask;
-        }
         private Task RecordThrottledStageAsync(string stage, string detail)
         {
             if (!TryClaimProblemTelemetry(stage))
@@ -260,9 +255,9 @@ namespace AlbeRo.Classes
             switch (kind)
             {
                 case CirrusIoFailureKind.NotAnswering:
-                case CirrusIoFailureKind.FolderGone:
+                case CirrusIoFailureKind.Gone:
                     return StateShareNotAnswering;
-                case CirrusIoFailureKind.AccessDenied:
+                case CirrusIoFailureKind.NotAllowed:
                     return StateAccessDenied;
                 default:
                     return StateFolderUnreachable;
@@ -273,9 +268,9 @@ namespace AlbeRo.Classes
             switch (kind)
             {
                 case CirrusIoFailureKind.NotAnswering:
-                case CirrusIoFailureKind.FolderGone:
+                case CirrusIoFailureKind.Gone:
                     return "cirrus-share-not-answering";
-                case CirrusIoFailureKind.AccessDenied:
+                case CirrusIoFailureKind.NotAllowed:
                     return "cirrus-access-denied";
                 default:
                     return "cirrus-folder-unreachable";
@@ -286,9 +281,9 @@ namespace AlbeRo.Classes
         {
             switch (state)
             {
-                case CirrusHealthState.NoAccess: return CirrusIoFailureKind.AccessDenied;
-                case CirrusHealthState.FolderGone: return CirrusIoFailureKind.FolderGone;
-                case CirrusHealthState.FolderError: return CirrusIoFailureKind.Fault;
+                case CirrusHealthState.NotAllowed: return CirrusIoFailureKind.NotAllowed;
+                case CirrusHealthState.ShareNotAnswering: return CirrusIoFailureKind.Gone;
+                case CirrusHealthState.CannotSave: return CirrusIoFailureKind.Other;
                 default: return CirrusIoFailureKind.Unreachable;
             }
         }

@@ -88,7 +88,7 @@ namespace AlbeRo.Classes
             return lDeleted;
         }
         
-        private async Task DeleteSerializedImgFileAsync(Img? img)
+        public async Task DeleteSerializedImgFileAsync(Img? img)
         {
             var lAuthorization = await AuthorizeSerializedLocalQueueImageAsync(
                 img == null ? System.Guid.Empty : img.Id,

@@ -1,9 +1,7 @@
 using BitMiracle.LibTiff.Classic;
-using AlbeRo.Classes.DicomReceiver;
-using AlbeRo.Data;
+using static AlbeRo.Classes.DicomReceiver;
 using AlbeRo.Entities;
 using AlbeRo.Models;
-using AlbeRo.Storage;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -158,7 +158,7 @@ namespace AlbeRo.Classes
                 foreach (string f in mPoolQueuedFolders) mPoolLiveFirst.Add(f);
                 int added = HeyexPoolDirectListPolicy.Merge(mPoolFolderStamps, mPoolRecentStudies, mPoolListQueueLive, mPoolListQueueHistory, mPoolQueuedFolders, stamps, relativeFolder, serviceNow, mPoolLiveFirst);
             }
-            if (timing != null) { timing.ChildCount = stamps.Count; timing.DirectListStopped = "adopted"; timing.StopMs = lap.ElapsedMilliseconds; }
+            if (timing != null) { timing.Children = stamps.Count; timing.DirectListStopped = "adopted"; timing.StopMs = lap.ElapsedMilliseconds; }
             try
             {
                 long listMs = timing != null ? timing.DirectListMs : 0L;

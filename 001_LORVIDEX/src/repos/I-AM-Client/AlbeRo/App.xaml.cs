@@ -15,6 +15,7 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Navigation;
 using Windows.UI.Xaml.Media.Animation;
+using SessionRefreshOutcome = LORVIDEX.Core.Auth.SessionRefreshOutcomeKind;
 
 namespace AlbeRo
 {
@@ -23,7 +24,7 @@ namespace AlbeRo
     /// </summary>
     public sealed partial class App
     {
-        private static string aLocationId; //read from Package.appxmanifest Application
+        public static string aLocationId; //read from Package.appxmanifest Application
         private static string aThumbnailId;
 
         /// <summary>
@@ -111,7 +112,7 @@ namespace AlbeRo
                 {
                     _ = ClientHealthService.Instance.PublishAuthStateAsync(
                         LORVIDEX.Core.Hosting.ClientAuthState.Authenticated,
-                        LORVIDEX.Core.Hosting.ClientStatusCode.Connected);
+                        LORVIDEX.Core.Hosting.ClientStatusCode.Authenticated);
                     await AppendAuthDiagnosticAsync("App.OnResuming", "Authenticated session is available on resume; re-arming runtime services.", null);
 
                     SessionRefreshCoordinator.EnsureArmed("App.OnResuming");
@@ -203,70 +204,5 @@ namespace AlbeRo
                 // The notice is optional; cleanup failures are ignored.
             }
         }
-
-        /// <summary>
-        /// Invoked when application execution is being suspended.  Application state is saved
-        /// without knowing whether the application will be terminated or resumed with the contents
-        /// of memory still intact.
-        /// </summary>
-        /// <param name="sender">The source of the suspend request.</param>
-        /// <param name="e">Details about the suspend request.</param>
-        private async void OnSuspending(Object sender, SuspendingEventArgs e)
-        {
-            SuspendTimeline timeline = SuspendTimeline.Begin(e);
-            DateTimeOffset discoveredUtc = DateTimeOffset.UtcNow;
-            discoveredUtc = timeline.Mark(SuspendPhase.AppEnter, discoveredUtc);
-            await ClientRuntimeCoordinator.NotifyApplicationEnteringBackgroundAsync();
-            RecordSuspendSecondsUtc(discoveredUtc.UtcTicks);
-
-            bool immediateFreshnessSuspendReserved = false;
-            if (StorageMgr.CheckIfAuthenticated())
-            {
-                immediateFreshnessSuspendReserved = SessionRefreshCoordinator.TryReserveImmediateFreshnessSuspend();
-                if (!immediateFreshnessSuspendReserved)
-                    SessionRefreshCoordinator.EnsureArmed("App.OnSuspending");
-            }
-
-            try
-            {
-                discoveredUtc = timeline.Mark(SuspendPhase.RuntimeStopInvoked, discoveredUtc);
-                _ = await ClientRuntimeCoordinator.StopBackgroundServicesBeforeSuspendAsync(true);
-                discoveredUtc = timeline.Mark(SuspendPhase.RuntimeStopReturned, discoveredUtc);
-            }
-            catch { }
-
-            try { await FrameworkService.Instance.SaveState(); } catch { }
-
-            var deferral = e.SuspendingOperation?.GetDeferral();
-            try { deferral?.Complete(); } catch (Exception ex) { Debug.WriteLine($"bg-deferral: SERVICING deferral Complete() failed during OnSuspending -- {ex.GetType().Name}"); }
-            discoveredUtc = timeline.Mark(SuspendPhase.SuspendDeferralCompleted, discoveredUtc);
-            SuspendTimeline.Emit(timeline.Finish(discoveredUtc, PowerUtility.BatteryReportSafeWrappers.Status));
-
-            if (StorageMgr.CheckIfAuthenticated())
-            {
-                if (immediateFreshnessSuspendReserved)
-                {
-                }
-                else if (SessionRefreshCoordinator.IsServicing)
-                {
-                    _ = KeepExtendedExecutionUntilResolvedAsync("OnSuspending(servicing)");
-                }
-                else if (SessionRefreshCoordinator.TryReserveImmediateFreshnessSuspend())
-                {
-                }
-                else
-                {
-                    _ = KeepExtendedExecutionUntilResolvedAsync("OnSuspending(not-servicing)");
-                }
-            }
-            else
-            {
-                try { _ = await ClientRuntimeCoordinator.StopBackgroundServicesBeforeSuspendAsync(); } catch { }
-                discoveredUtc = timeline.Mark(SuspendPhase.SuspendDeferralCompleted, discoveredUtc);
-                SuspendTimeline.Emit(timeline.Finish(discoveredUtc, PowerUtility.BatteryReportSafeWrappers.Status));
-            }
-
-        }
-
     }
 }

@@ -1,8 +1,5 @@
-using LORVIDEX.IntegrationARM;
 using AlbeRo.Classes;
 using AlbeRo.Models;
-using LORVIDEX.IntegrationARM.Classes;
-using LORVIDEX.IntegrationARM.Classes.Orthanc;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using System;
@@ -813,77 +810,6 @@ namespace AlbeRo.ViewModels
         }
 
         /// <summary>
-        /// Creates a new connection profile from <paramref name="draft"/>, validating and persisting it via the helper-backed connections store.
-        /// </summary>
-        /// <param name="draft">The new connection's details as composed in the dashboard draft form.</param>
-        /// <returns>A result describing whether the connection was created, with the saved row on success or an error detail on failure.</returns>
-        public async Task<ConnectionDashboardConnectionActionResult> CreateConnectionAsync(
-            ConnectionDashboardConnectionDraft draft)
-        {
-            if (draft is null)
-            {
-                throw new ArgumentNullException(nameof(draft));
-            }
-
-            if (!ConnectionDashboardConnectionDraft.TryCreateDraft(draft, out var normalizedDraft) || normalizedDraft is null)
-            {
-                ConnectionActionDetail = "Connection draft is not valid. Check the highlighted fields before saving.";
-                return new ConnectionDashboardConnectionActionResult(false, null, ConnectionActionDetail);
-            }
-
-            if (!normalizedDraft.HasRemoteSourceCapability)
-            {
-                ConnectionActionDetail = "Connection draft is not valid. This dashboard can save remote pull-rule sources only; local library and local destination rows stay on their own setup surfaces.";
-                return new ConnectionDashboardConnectionActionResult(false, null, ConnectionActionDetail);
-            }
-
-            IsCreatingConnection = true;
-            ConnectionActionDetail = "Creating connection...";
-            var created = await ConnectionCatalog.CreateConnectionAsync(normalizedDraft);
-            if (!created.IsCreated || created.Connection is null)
-            {
-                ConnectionActionDetail = string.IsNullOrWhiteSpace(created.Detail)
-                    ? "Helper could not create this connection."
-                    : created.Detail;
-
-                IsCreatingConnection = false;
-                return new ConnectionDashboardConnectionActionResult(false, null, ConnectionActionDetail);
-            }
-
-            var createdId = created.Connection.Id ?? string.Empty;
-            var createdSnapshot = created.Snapshot;
-            if (createdSnapshot is null)
-            {
-                ConnectionActionDetail = $"Created connection {createdId}, but the helper did not return a refreshed dashboard snapshot. Refresh to confirm.";
-                RaiseSelectedConnectionPropertiesChanged();
-                OnPropertyChanged(nameof(DetailFieldsReadOnly));
-                OnPropertyChanged(nameof(CanSaveSelectedDetail));
-                IsCreatingConnection = false;
-                return new ConnectionDashboardConnectionActionResult(false, null, ConnectionActionDetail);
-            }
-
-            ApplySnapshot(createdSnapshot);
-            var selected = Connections.FirstOrDefault(item => string.Equals(item.Id, createdId, StringComparison.OrdinalIgnoreCase));
-            if (selected != null)
-            {
-                SelectConnection(selected);
-                ConnectionActionDetail = $"Created {selected.Name}. It is saved as a disabled connection so operator policy can stay conservative.";
-            }
-            else
-            {
-                ConnectionActionDetail = $"Created connection {createdId}, but the refreshed helper list did not contain it yet.";
-                RaiseSelectedConnectionPropertiesChanged();
-                OnPropertyChanged(nameof(DetailFieldsReadOnly));
-                OnPropertyChanged(nameof(CanSaveSelectedDetail));
-                IsCreatingConnection = false;
-                return new ConnectionDashboardConnectionActionResult(true, null, ConnectionActionDetail);
-            }
-
-            IsCreatingConnection = false;
-            return new ConnectionDashboardConnectionActionResult(true, selected, ConnectionActionDetail);
-        }
-
-        /// <summary>
         /// Applies the current Pull rule for the selected connection through the helper.
         /// </summary>
         /// <returns>A result describing whether the rule was applied, with a detail line suitable for the status banner.</returns>
@@ -1096,93 +1022,6 @@ namespace AlbeRo.ViewModels
                 destinationName,
                 dryRun: dryRun,
                 importMode: importMode);
-        }
-
-        /// <summary>
-        /// Saves the detail panel's editable fields back to the helper as a connection
-        /// profile/policy update, then refreshes the dashboard from the helper's response.
-        /// New connections are created (<see cref="CreateConnectionAsync"/>) rather than updated here.
-        /// </summary>
-        public async Task SaveSelectedDetailAsync()
-        {
-            if (IsCreatingConnection)
-            {
-                ConnectionActionDetail = "Wait for the new connection to finish creating before saving details.";
-                return;
-            }
-
-            var connection = SelectedConnection;
-            if (connection is null || !connection.IsRemoteSource)
-            {
-                ConnectionActionDetail = "Select a remote source before saving details.";
-                return;
-            }
-
-            ConnectionActionDetail = $"Saving {connection.Name} through the local agent...";
-            var detail = await ConnectionCatalog.SaveConnectionPolicyAsync(
-                connection,
-                DetailName,
-                DetailAETitle,
-                DetailHost,
-                DetailPort,
-                DetailRole,
-                DetailDirection,
-                DetailConnectionEnabled,
-                DetailUseTls,
-                DetailRequireAeAllowlist,
-                DetailMarkedOffline,
-                DetailAllowsRemoteQuery,
-                DetailAllowsRemoteRetrieve,
-                DetailAllowsRemoteModalityWorklist,
-                DetailAllowsPatientRootQuery,
-                DetailAllowsMoveDestination,
-                DetailAllowsStorageCommitmentCallback,
-                DetailNotes);
-
-            if (!detail.Saved || detail.Connection is null)
-            {
-                ConnectionActionDetail = string.IsNullOrWhiteSpace(detail.Detail)
-                    ? "Helper did not save the selected connection."
-                    : detail.Detail;
-                RaiseSelectedConnectionPropertiesChanged();
-                OnPropertyChanged(nameof(DetailFieldsReadOnly));
-                OnPropertyChanged(nameof(CanSaveSelectedDetail));
-                return;
-            }
-
-            var selectedId = detail.Connection.Id ?? connection.Id;
-            ApplySnapshot(detail.Snapshot ?? new ConnectionCatalogSnapshot(
-                connection.Name,
-                ConnectionsDashboardUiAudit.BuildConnectionAuthorityUiAudit(
-                    connection.Source,
-                    "local-aggregate",
-                    detail.Snapshot?.SendActivityRetry is not null || detail.Snapshot?.SessionState is not null || detail.Snapshot?.TransferReadiness is not null || detail.Snapshot?.ProductionReadiness is not null,
-                    connection.EndpointScope == ConnectionDashboardEndpointScope.Local),
-                ConnectionsDashboardUiAudit.BuildConnectionsApiUiAudit("connections", "local-aggregate"),
-                ConnectionAuthority.LocalAggregate,
-                ConnectionEndpointScope.Local,
-                ConnectionsHfa3ProofGates.Profile,
-                detail.Detail,
-                ConnectionConnectionCreationFlow.TemplateCatalogVersion,
-                ConnectionConnectionCreationFlow.BuildTemplateSummaries(),
-                new[] { detail.Connection },
-                ConnectionPullRuleApply.Hfa3FiltersToPullRuleApplyContracts(
-                    ConnectionsHfa3ProofGates.BuildDefaultPullRuleApply())));
-            var selected = Connections.FirstOrDefault(item => string.Equals(item.Id, selectedId, StringComparison.OrdinalIgnoreCase))
-                ?? Connections.FirstOrDefault();
-
-            if (selected is not null)
-            {
-                SelectConnection(selected);
-                ConnectionActionDetail = $"Saved {selected.Name} through helper policy. Config path: {ConfigPath}";
-            }
-            else
-            {
-                ConnectionActionDetail = "Helper returned an empty connection list.";
-                RaiseSelectedConnectionPropertiesChanged();
-                OnPropertyChanged(nameof(DetailFieldsReadOnly));
-                OnPropertyChanged(nameof(CanSaveSelectedDetail));
-            }
         }
     }
 }

@@ -96,7 +96,7 @@ namespace AlbeRo.Classes
             var sawTakeoverField = false;
             foreach (var status in RetryableStatuses)
             {
-                var json = await ApiService.Instance.GetTrialKitActivityJsonAsync(
+                var json = await ApiService.Instance.GetTrialKitActivityJson(
                     "nodeid=" + Uri.EscapeDataString(nodeId) +
                     "&status=" + status + "&pagesize=" + PageSize);
                 if (json == null)

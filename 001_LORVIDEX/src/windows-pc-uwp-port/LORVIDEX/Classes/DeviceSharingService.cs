@@ -1,3 +1,4 @@
+using System;
 using LORVIDEX.Core.Hosting;
 using LORVIDEX.Core.Ingest;
 using Newtonsoft.Json;
@@ -101,7 +102,7 @@ namespace AlbeRo.Classes
                 foreach (string candidate in new[] { SetupFolderPath, Path.GetDirectoryName(SetupFolderPath) })
                 {
                     if (Directory.Exists(candidate) &&
-                        (File.GetAttributes(candidate) & FileAttributes.ReparsePoint) != 0)
+                        (File.GetAttributes(candidate) & System.IO.FileAttributes.ReparsePoint) != 0)
                     {
                         return candidate;
                     }
@@ -328,7 +329,7 @@ namespace AlbeRo.Classes
                 return System.DateTimeOffset.TryParse(document.Value<string>("CapturedAtUtc"),
                         CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out captured)
                     && AgentStatusFreshness.Classify(captured, System.DateTimeOffset.UtcNow)
-                    == AgentStatusFreshnessState.Connected;
+                    == AgentStatusFreshnessState.Fresh;
             }
             catch
             {

@@ -29,6 +29,8 @@ namespace LORVIDEX.Core.Edc
         public string IntervalId { get; set; }
         public string CaptureDay { get; set; }
         public string CandidateVisits { get; set; }
+        /// <summary>Free-text detail of the failure (vendor body, exception text) for the technical report.</summary>
+        public string Detail { get; set; }
     }
 
     /// <summary>

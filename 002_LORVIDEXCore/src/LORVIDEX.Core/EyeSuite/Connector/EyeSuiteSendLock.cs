@@ -22,5 +22,28 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 ? "printouts and trends already in DradeZa are skipped"
                 : "printouts already in DradeZa are skipped";
         }
+
+        /// <summary>The state scope of a tenant and office: "tenant.location" (the location as 32 hex digits).</summary>
+        public static string ScopeKeyOf(int tenantId, System.Guid locationId)
+        {
+            return tenantId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "." + locationId.ToString("N");
+        }
+
+        /// <summary>The office (location) a scope key names; null when the key is not one.</summary>
+        public static System.Guid? LocationOfScopeKey(string scopeKey)
+        {
+            if (string.IsNullOrEmpty(scopeKey)) return null;
+            int dot = scopeKey.IndexOf('.');
+            System.Guid location;
+            return dot > 0 && System.Guid.TryParseExact(scopeKey.Substring(dot + 1), "N", out location) ? location : (System.Guid?)null;
+        }
+
+        /// <summary>What a connection is known by (host, port and database, in lower case), for the settings it keys.</summary>
+        public static string ConnectionKeyOf(EyeSuiteConnectionSettings settings)
+        {
+            if (settings == null) return string.Empty;
+            return (settings.Host + ":" + settings.Port.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/" + settings.Database)
+                .ToLowerInvariant();
+        }
     }
 }

@@ -45,7 +45,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                            options.NewestFirst)
                 .ThenBy(item => item.Unit.OrderRank)
                 .ThenBy(item => item.Unit.Key, StringComparer.Ordinal);
-            return new EyeSuiteTransferPlan(todayOrdered.Concat(historyOrdered).ToList());
+            return new EyeSuiteTransferPlan(todayOrdered.Concat(historyOrdered).ToList()) { Evaluated = evaluated };
         }
 
         /// <summary>Every printout of the exam list with its decision; trends after the visits they wait on.</summary>
@@ -155,7 +155,9 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 TodayPending = units.Count(unit => unit.Decision == EyeSuitePlanDecision.PendingToday),
                 HistoryPending = units.Count(unit => unit.Decision == EyeSuitePlanDecision.PendingHistory),
                 HeldBack = units.Count(unit => unit.Decision == EyeSuitePlanDecision.Held),
-                TrendsWaitingForVisit = units.Count(unit => unit.Decision == EyeSuitePlanDecision.WaitingForVisitPrintouts)
+                TrendsWaitingForVisit = units.Count(unit => unit.Decision == EyeSuitePlanDecision.WaitingForVisitPrintouts),
+                HistoryPaused = units.Count(unit => unit.Decision == EyeSuitePlanDecision.HistoryPaused),
+                WaitingForFellowEye = units.Count(unit => unit.Decision == EyeSuitePlanDecision.WaitingForFellowEye)
             };
         }
 
@@ -213,6 +215,9 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         }
 
         public IReadOnlyList<EyeSuiteTransferItem> Pending { get; }
+
+        /// <summary>Every printout the plan decided, with its decision (for the transfer record).</summary>
+        public IReadOnlyList<EyeSuiteEvaluatedUnit> Evaluated { get; internal set; } = new EyeSuiteEvaluatedUnit[0];
     }
 
     /// <summary>One printout to send, with the identity it goes under.</summary>
@@ -264,5 +269,14 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public int HistoryPending { get; internal set; }
         public int HeldBack { get; internal set; }
         public int TrendsWaitingForVisit { get; internal set; }
+        /// <summary>Printouts held by a pause (the office's or a missing ledger).</summary>
+        public int HistoryPaused { get; internal set; }
+        /// <summary>Lone exams of today waiting for the other eye.</summary>
+        public int WaitingForFellowEye { get; internal set; }
+        /// <summary>
+        /// Owed printouts (failed, kept on the connector's owed list) that are held. The plan carries no owed
+        /// printouts, so a plan's counts hold 0, as Keratograph's and CellChek's do.
+        /// </summary>
+        public int HeldOwed { get; internal set; }
     }
 }

@@ -64,6 +64,38 @@ namespace LORVIDEX.Core.Topcon
         public IReadOnlyList<FdaCorneaResult> CorneaResults { get; internal set; }
 
         public IReadOnlyList<FdaOpaqueChunk> OpaqueChunks { get; internal set; }
+
+        /// <summary>
+        /// A B-scan's pixel spacing in millimetres, in DICOM order: [0] between rows (axial,
+        /// from the scan's Z resolution), [1] between columns (lateral, the scan width over the
+        /// A-scans per B-scan). A part that cannot be worked out is 0.
+        /// </summary>
+        public double[] PixelSpacingMm
+        {
+            get
+            {
+                double axial = ScanParams != null && ScanParams.ZResolutionUm > 0 ? ScanParams.ZResolutionUm / 1000.0 : 0;
+                double lateral = ScanParams != null && ScanParams.XDimensionMm > 0 && Volume != null && Volume.Width > 0
+                    ? ScanParams.XDimensionMm / Volume.Width
+                    : 0;
+                return new[] { axial, lateral };
+            }
+        }
+
+        /// <summary>
+        /// The distance between neighbouring B-scans in millimetres: the scan height over the
+        /// gaps between the B-scans; 0 for a single B-scan or an unknown height.
+        /// </summary>
+        public double SliceThicknessMm
+        {
+            get
+            {
+                int slices = Volume != null && Volume.EncodedSlices != null ? Volume.EncodedSlices.Count : 0;
+                return ScanParams != null && ScanParams.YDimensionMm > 0 && slices > 1
+                    ? ScanParams.YDimensionMm / (slices - 1)
+                    : 0;
+            }
+        }
     }
 
     /// <summary>@FDA_FILE_INFO.</summary>

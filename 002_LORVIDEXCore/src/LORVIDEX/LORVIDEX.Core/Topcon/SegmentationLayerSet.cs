@@ -35,6 +35,9 @@ namespace LORVIDEX.Core.Topcon
 
         public List<SegmentationLayer> Layers { get; } = new List<SegmentationLayer>();
 
+        /// <summary>How many layers the set holds.</summary>
+        public int LayerCount => Layers.Count;
+
         /// <summary>Free key/value notes: the source, then one description per layer name.</summary>
         public List<KeyValuePair<string, string>> Description { get; } = new List<KeyValuePair<string, string>>();
     }

@@ -12,7 +12,6 @@ using FellowOakDicom.Network;
 using FellowOakDicom.Imaging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using LORVIDEX.Core.FileConvert;
 using LORVIDEX.Core.Ingest;
 
 namespace AlbeRo.Classes
@@ -193,7 +192,7 @@ namespace AlbeRo.Classes
 
                 var nextRetry = ListenerSelfHealIntervalFor(sConsecutiveListenerSelfHealFailures);
                 var reportedAeTitle = healedStatus?.AETitle ?? staleStatus?.AETitle;
-                App.LogTelemetry("DicomListenerSelfHeal", data: new Dictionary<string, string>
+                App.LogTelemetry("DicomListenerSelfHeal", messageData: new Dictionary<string, string>
                 {
                     ["reason"] = reason,
                     ["reportedState"] = staleStatus?.State.ToString() ?? "(unknown)",

@@ -13,7 +13,6 @@ using Windows.Storage.FileProperties;
 
 using Newtonsoft.Json;
 
-using LORVIDEX.Core.Storage;
 
 using LORVIDEX.Core.Imaging;
 using LORVIDEX.Core.Queueing;
@@ -199,12 +198,12 @@ namespace AlbeRo.Classes
                             UploadingResumePolicy.DecisionName(decision), observation,
                             effectiveQuietSince, now);
 
-                    if (decision == UploadingResumePolicy.Decision.WaitBusy)
+                    if (decision == UploadingResumePolicy.Decision.SkipBusy)
                     { busy++; continue; }
 
                     // Twin: another local copy of this record; a second upload would be
                     // a duplicate. One log line per studyId.
-                    if (decision == UploadingResumePolicy.Decision.SkipTwin)
+                    if (decision == UploadingResumePolicy.Decision.SkipDuplicateCopies)
                     {
                         twins++;
                         if (sUploadingResumeTwinReported.Add(img.Id))

@@ -1,6 +1,4 @@
 using LORVIDEX.Core;
-using LORVIDEX.Core.Services;
-using LORVIDEX_Win.Classes;
 using AlbeRo.Classes;
 using AlbeRo.Entities;
 using Newtonsoft.Json;

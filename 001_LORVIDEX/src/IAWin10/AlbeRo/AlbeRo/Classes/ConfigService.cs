@@ -5,10 +5,7 @@ using Windows.Storage;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Media;
 using AlbeRo.Entities;
-using AlbeRo.Interfaces;
 using LORVIDEX.Core.Ingest;
-using AlbeRo.Classes.Settings;
-using AlbeRo.Classes.Devices;
 
 
 namespace AlbeRo.Classes {
@@ -24,7 +21,7 @@ namespace AlbeRo.Classes {
 				var subfolderNames = new List<string>();
 				try
 				{
-					var devices = await GetDevices();
+					var devices = await GetDevicesAsync();
 					if (devices != null)
 					{
 						foreach (var device in devices)

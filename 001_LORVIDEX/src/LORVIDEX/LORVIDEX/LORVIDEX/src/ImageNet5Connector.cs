@@ -54,7 +54,7 @@ namespace AlbeRo.Classes
                     return false;
                 }
 
-                var todayFirstOutcome = await RunTodayStepAsync(false,
+                var todayFirstOutcome = await RunTodayRowsStepAsync(false,
                     () => TodayFirstPhotosAsync(reader, window, nowLocalTicks, telemetry, generation));
                 if (todayFirstOutcome.Failed) { return true; }
                 if (todayFirstOutcome.Copies != 0 || todayFirstOutcome.StoppedPending || !IsRunActive(generation))
@@ -70,7 +70,7 @@ namespace AlbeRo.Classes
                 return false;
             }
 
-            await ListWalkOnceForTheScreenAsync(reader, false, window, nowLocalTicks);
+            await EnsureWalkOrBackOffAsync(reader, false, window, nowLocalTicks);
 
             if (await HistoryHeldForUploadsAsync()) { return false; }
 
@@ -87,7 +87,7 @@ namespace AlbeRo.Classes
             if (sentBudget == 0) { return false; }
 
             var walkNewestFirst = BackfillNewestFirst;
-            var photoWalk = await EnsureWalkAsync(reader, false, window, nowLocalTicks, walkNewestFirst);
+            var photoWalk = await AdvanceLaneWalkAsync(false, walkNewestFirst, reader, window, nowLocalTicks);
             var ingested = 0;
 
             for (var pageIndex = 0; pageIndex < MaxBackfillPagesPerTick && sentBudget > 0 && IsRunActive(generation); pageIndex++)
@@ -156,8 +156,8 @@ namespace AlbeRo.Classes
                 return outcome;
             }
 
-            var octWalk = await EnsureWalkAsync(reader, true, window, nowLocalTicks, BackfillNewestFirst);
-            var todayRows = await TodayRowsOfAsync(true, octWalk, nowLocalTicks);
+            var octWalk = await AdvanceLaneWalkAsync(true, BackfillNewestFirst, reader, window, nowLocalTicks);
+            var todayRows = await GetTodayRowsAsync(octWalk, nowLocalTicks, true);
 
             for (var pageIndex = 0; pageIndex < MaxBackfillPagesPerTick && IsRunActive(generation); pageIndex++)
             {

@@ -56,7 +56,7 @@ namespace AlbeRo.Classes
             manifest.Ledger.LastSequence = sequence;
         }
 
-        public static async Task<VirtualDicomDirectoryLedgerSummary> ReadLedgerSummaryAsync(StorageFolder folder)
+        private static async Task<VirtualDicomDirectoryLedgerSummary> ReadLedgerSummaryAsync(StorageFolder folder)
         {
             StorageFile ledgerFile = await TryGetFileAsync(folder, PackageLedgerFileName).ConfigureAwait(false);
             if (ledgerFile == null)

@@ -66,12 +66,12 @@ public sealed partial class OptosAdvanceConnectorService
             {
                 cloud = await GetCloudFactsAsync(cloudKey, sample, true, true, false).ConfigureAwait(false);
                 string identityKey = OptosAdvanceCatchUpCloudBatch.IdentityKeyOf(row.PatientFamilyName, row.PatientGivenName, row.PatientDateOfBirth);
-                if (cloud.Status != OptosAdvanceCloudPresence.Unavailable && !string.Equals(cloud.IdentityKey, identityKey, StringComparison.Ordinal))
+                if (cloud.Status != OptosAdvanceCloudPresence.Failed && !string.Equals(cloud.IdentityKey, identityKey, StringComparison.Ordinal))
                 {
                     cloud = await GetCloudFactsAsync(cloudKey, sample, true, false, false).ConfigureAwait(false);
                 }
 
-                if (cloud.Status != OptosAdvanceCloudPresence.Unavailable)
+                if (cloud.Status != OptosAdvanceCloudPresence.Failed)
                 {
                     batch.Hold(personKey, visitKey, cloud, cloud.FetchedUtc.UtcDateTime.Ticks);
                 }
@@ -178,7 +178,7 @@ public sealed partial class OptosAdvanceConnectorService
 
         string text = await FileIO.ReadTextAsync(ledgerFile);
         OptosLocalSeenLedger ledger = null;
-        if (!OptosLocalSeenLedger.TryDeserialize(text, ref ledger))
+        if (!OptosLocalSeenLedger.TryDeserialize(text, out ledger))
         {
             throw new System.IO.InvalidDataException("The OptosAdvance seen ledger is invalid.");
         }
@@ -196,7 +196,7 @@ public sealed partial class OptosAdvanceConnectorService
         if (owedFile != null)
         {
             string text = await FileIO.ReadTextAsync(owedFile);
-            if (!OwedItemList.TryDeserialize(text, ref owed))
+            if (!OwedItemList.TryDeserialize(text, out owed))
             {
                 owed = null;
                 await owedFile.RenameAsync("optos-advance-owed.tsv.bad", NameCollisionOption.ReplaceExisting);

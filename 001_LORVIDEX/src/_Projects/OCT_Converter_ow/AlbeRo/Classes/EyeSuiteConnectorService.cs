@@ -60,7 +60,7 @@ namespace AlbeRo.Classes
             }
 
             await RefreshOwnPrintoutsIndexAsync(ct).ConfigureAwait(false);
-            MySqlWireClient? client = await EnsureConnectedAsync(settings, generation, ct).ConfigureAwait(false);
+            MySqlWireClient? client = await EnsureClientAsync(generation, settings, ct).ConfigureAwait(false);
             if (client is null)
                 return;
 
@@ -72,7 +72,7 @@ namespace AlbeRo.Classes
             // A broken link is re-made before this pass reads anything further.
             if (client.IsBroken)
             {
-                client = await EnsureConnectedAsync(settings, generation, ct).ConfigureAwait(false);
+                client = await EnsureClientAsync(generation, settings, ct).ConfigureAwait(false);
                 if (client is null)
                     return;
             }
@@ -234,7 +234,7 @@ namespace AlbeRo.Classes
 
                 // Watchdog heartbeat: any completed send attempt proves the link and the service are alive.
                 Interlocked.Exchange(ref mLastPollUtcTicks, DateTime.UtcNow.Ticks);
-                if (outcome == SendOutcome.Sent)
+                if (outcome == SendOutcome.HandedOver)
                 {
                     imagesSent++;
                     Interlocked.Exchange(ref mLastLiveHandoffUtcTicks, DateTime.UtcNow.Ticks);
@@ -325,7 +325,7 @@ namespace AlbeRo.Classes
                     studiesSent++;
                     SendOutcome outcome = await TrySendAsync(item, passContext, EyeSuiteSendMode.Automatic, false).ConfigureAwait(false);
                     Interlocked.Exchange(ref mLastPollUtcTicks, DateTime.UtcNow.Ticks);
-                    if (outcome == SendOutcome.Sent || outcome == SendOutcome.AlreadyInCloud)
+                    if (outcome == SendOutcome.HandedOver || outcome == SendOutcome.AlreadyInCloud)
                         imageLocal++;
                     else if (EndsPass(outcome))
                         return;

@@ -13,7 +13,7 @@ namespace AlbeRo.Classes
 {
     public sealed partial class OptosAdvanceConnectorService
     {
-            internal async Task<CloudPatientFacts> GetCloudFactsAsync(string key, CloudPatientSample sample, bool patientIdIsClinicMrn, bool useSharedCache, bool failClosed)
+            private async Task<CloudPatientFacts> GetCloudFactsAsync(string key, CloudPatientSample sample, bool patientIdIsClinicMrn, bool useSharedCache, bool failClosed)
             {
                 var useCache = useSharedCache;
             lock (mCloudCache)

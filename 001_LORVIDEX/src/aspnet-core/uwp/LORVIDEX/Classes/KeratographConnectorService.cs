@@ -1016,7 +1016,7 @@ namespace AlbeRo.Classes
 
             internal bool IsHeldDue(PrintoutLook look)
             {
-                return look.State == KeratographPrintoutState.Held
+                return look.State == KeratographPrintoutState.ExamHeld
                        && look.HeldSize >= 0
                        && look.File != null
                        && look.HeldCheckedUtcTicks <= now;

@@ -187,11 +187,6 @@ namespace AlbeRo
             RefreshConnectorsSoon();
         }
 
-        private void RefreshConnectorsSoon()
-        {
-            RefreshConnectorsAsync();
-        }
-
         // What the page knows about each connector in the catalog.
         private Dictionary<string, ConnectorListFacts> ReadConnectorFacts()
         {

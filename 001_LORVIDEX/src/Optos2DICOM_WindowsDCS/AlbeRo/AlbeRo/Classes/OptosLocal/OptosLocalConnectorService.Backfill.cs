@@ -11,7 +11,6 @@ using LORVIDEX.Core.OptosLocal;
 using Windows.ApplicationModel.Core;
 using Windows.Storage;
 using Windows.UI.Xaml;
-using AlbeRo.Repos;
 
 namespace AlbeRo.Classes
 {

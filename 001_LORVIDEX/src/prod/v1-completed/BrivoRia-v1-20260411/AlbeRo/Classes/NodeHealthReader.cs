@@ -92,7 +92,7 @@ namespace AlbeRo.Classes
 
         /// <summary>True while the last import read counted history as a live-save fact.</summary>
         internal static bool HistoryLiveFirst {
-            get { var h = Volatile.Read(ref sHistory); return h != null && h.Reason == HistoryPauseReason.LiveQueue; }
+            get { var h = Volatile.Read(ref sHistory); return h != null && h.Reason == HistoryPauseReason.LiveFirst; }
         }
 
         /// <summary>Called from the history watcher's timer thread (never the UI
@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
                 {
                     foreach (var s in sources)
                     {
-                        if (s == null || s.State != HistorySourceState.CantTell) continue;
+                        if (s == null || s.State != HistorySourceState.Unknown) continue;
                         cantTell[s.Name] = prior != null && prior.CantTellSince.TryGetValue(s.Name, out long t) ? t : now;
                     }
                 }
@@ -214,17 +214,17 @@ namespace AlbeRo.Classes
 
             switch (hist.Reason)
             {
-                case HistoryPauseReason.DiskPause:
+                case HistoryPauseReason.Disk:
                     facts.HistoryPause = "disk";
                     facts.HistoryPauseNote = DiskSpaceGuard.HistoryPauseNote ?? "";
                     break;
-                case HistoryPauseReason.UpdateReady:
+                case HistoryPauseReason.Update:
                     facts.HistoryPause = "update";
                     break;
-                case HistoryPauseReason.LiveUploads:
+                case HistoryPauseReason.Uploads:
                     facts.HistoryPause = "uploads";
                     break;
-                case HistoryPauseReason.LiveQueue:
+                case HistoryPauseReason.LiveFirst:
                     facts.HistoryPause = "live";
                     break;
                 case HistoryPauseReason.Offline:
@@ -242,9 +242,9 @@ namespace AlbeRo.Classes
                 switch (s.State)
                 {
                     case HistorySourceState.Counting: cs.State = "counting"; facts.HistoryCounting = true; break;
-                    case HistorySourceState.Importing: cs.State = "importing"; break;
+                    case HistorySourceState.Bringing: cs.State = "importing"; break;
                     case HistorySourceState.Paused: cs.State = "paused"; break;
-                    case HistorySourceState.CantTell:
+                    case HistorySourceState.Unknown:
                         cs.State = "can't tell";
                         long t;
                         cs.CantTellSinceUtcTicks = hist.CantTellSince.TryGetValue(s.Name, out t) ? t : now;
@@ -252,7 +252,7 @@ namespace AlbeRo.Classes
                     default: cs.State = "done"; break;
                 }
                 // "Left" counts only for a source that is still in progress.
-                if (s.Left > 0 && s.State != HistorySourceState.Done && s.State != HistorySourceState.Removed) waiting += s.Left;
+                if (s.Left > 0 && s.State != HistorySourceState.Done && s.State != HistorySourceState.FinishedBeforeRestart) waiting += s.Left;
                 stuck += s.NotBroughtIn;
                 facts.Connectors.Add(cs);
             }
@@ -359,9 +359,9 @@ namespace AlbeRo.Classes
                 }
                 else
                 {
-                    var json = await ApiService.Instance.GetPresenceNodesJsonAsync().ConfigureAwait(false);
+                    var json = await ApiService.Instance.GetPresenceNodesJson().ConfigureAwait(false);
                     List<PeerNode> peers = null;
-                    if (PresenceNodesJson.TryParse(json, ref peers))
+                    if (PresenceNodesJson.TryParse(json, out peers))
                     {
                         fresh.Peers = peers;
                         fresh.PeersReadUtcTicks = DateTime.UtcNow.Ticks;

@@ -50,7 +50,7 @@ namespace AlbeRo.Classes
                         ["level"] = report.Level ?? string.Empty,
                         ["kind"] = kind ?? string.Empty,
                     },
-                    metrics: new Dictionary<string, double>
+                    measurements: new Dictionary<string, double>
                     {
                         ["devices"] = report.Devices.Count,
                         ["onDevices"] = report.OnDevices,

@@ -24,12 +24,9 @@ using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml.Navigation;
 using Windows.UI.Xaml.Shapes;
 using AlbeRo.Classes;
-using AlbeRo.Entities.Barlow;
-using AlbeRo.Entities.FA;
 using Windows.Devices.Enumeration;
 using Windows.Graphics.Imaging;
 using Windows.Storage.AccessCache;
-using AlbeRo.Classes.IAApiService;
 using Windows.UI.Input;
 using AlbeRo.Entities;
 
@@ -155,21 +152,6 @@ namespace AlbeRo
                 e.AcceptedOperation = DataPackageOperation.Move;
             }
         }
-        private async void GalleryGridView_Drop(object sender, DragEventArgs e)
-        {
-            if (e.Data != null)
-            {
-                if (e.Data.GetView().Contains(StandardDataFormats.StorageItems))
-                {
-                    await LoadIAPackageFilesAndShowImgsSetAsync(e.Data);
-                }
-                else
-                {
-                    await Task.CompletedTask;
-                    return;
-                }
-            }
-        }
 
         private void GalleryImg_DragOver(object sender, DragEventArgs e)
         {
@@ -191,57 +173,6 @@ namespace AlbeRo
             var dragOverlay = FindGalleryDragOverlay(element, scroller, image);
             if (dragOverlay != null)
                 dragOverlay.Visibility = Visibility.Collapsed;
-        }
-
-        private async void GalleryImg_Drop(object sender, DragEventArgs e)
-        {
-
-            if (TryResolveGalleryInteractionContext(sender, out var element, out var scroller, out var image, out var img))
-            {
-                var dragOverlay = FindGalleryDragOverlay(element, scroller, image);
-                if (dragOverlay != null)
-                    dragOverlay.Visibility = Visibility.Collapsed;
-            }
-
-            if (e.DataView.Contains("externalFilepath"))
-            {
-                var imagePath = (await e.DataView.GetDataAsync("externalFilepath")) as string;
-                if (Directory.Exists(imagePath))
-                {
-                    await LoadImgsAndShowImgSetAsync(await StorageFolder.GetFolderFromPathAsync(imagePath));
-                    return;
-                }
-
-                if (File.Exists(imagePath))
-                {
-                   await LoadAndAddAsImgAsync(imagePath);
-                }
-                else
-                {
-                    return;
-                }
-            }
-            else
-            {
-                if (e.DataView.Contains(StandardDataFormats.StorageItems))
-                {
-                    try
-                    {
-                        var storageItems = await e.DataView.GetStorageItemsAsync();
-                        if (storageItems?.Count == 1)
-                        {
-                            if (storageItems[0] is StorageFile singleFile)
-                            {
-                                await LoadImgFileAndInsertToPositionAsync(singleFile);
-                            }
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        System.Diagnostics.Debug.WriteLine($"Error handling storage items drop: {ex}");
-                    }
-                }
-            }
         }
 
         private async void StatusBarGrid_Drop(object sender, DragEventArgs e)
@@ -904,14 +835,6 @@ namespace AlbeRo
             var lImageSavePath = mAppSettings.Values["pictureslibrary"].ToString();
 
             await SnapPhoto(lImageSavePath);
-        }
-        private async Task RefreshCamera()
-        {
-            comboOneTimeSnapOrSnaps.SelectedIndex = 0;
-            comboPictureStyle.SelectedIndex = comboPictureStyle.Items.Count - 1;
-            ToggleConnectAndCameraPanel(true);
-            AlbeRo.Classes.CameraMgr.Instance.LiveViewOn = false;
-            await AlbeRo.Classes.CameraMgr.Instance.shootingManager.liveViewService.StopLiveViewAsync();
         }
 
         private async Task OpenSession(string camDescription)

@@ -77,7 +77,7 @@ sRunRequested = true;
 sLastSeenDiskLevel = level;
 now = NowTicks;
 due = sLastRunTicks < 0
-? Int64.Compare(now, FirstRunAfter.Ticks) >= 0
+? now.CompareTo(FirstRunAfter.Ticks) >= 0
 : now - sLastRunTicks >= DicomStoreEviction.RunInterval.Ticks;
 due = due || sRunRequested;
 reason = sRunRequested ? "disk-low" :
@@ -345,8 +345,8 @@ report.Trigger = DicomStoreEviction.WithAgeLimit(report.Trigger,
 before.RetainedBytes, report.QueryRetrieveServesLocalCopies);
 report.CloudCallLimit = DicomStoreEviction.CloudCheckBudget(report.Trigger);
 report.FirstRunOfLowEpisode =
-report.Trigger == DicomStoreEvictionTrigger.BelowDiskFloor &&
-lastTrigger != DicomStoreEvictionTrigger.BelowDiskFloor;
+report.Trigger == DicomStoreEvictionTrigger.DiskLow &&
+lastTrigger != DicomStoreEvictionTrigger.DiskLow;
 lock (sLock) sLastTrigger = report.Trigger;
 if (report.Trigger == DicomStoreEvictionTrigger.None)
 {
@@ -837,9 +837,9 @@ lock (sLock) sOrphanSkippedIds.Add(file.InternalInstanceId);
 }
 private static void DeleteFileClearingReadOnly(String path)
 {
-FileAttributes attributes = File.GetAttributes(path);
-if ((attributes & FileAttributes.ReadOnly) != 0)
-File.SetAttributes(path, attributes & ~FileAttributes.ReadOnly);
+System.IO.FileAttributes attributes = File.GetAttributes(path);
+if ((attributes & System.IO.FileAttributes.ReadOnly) != 0)
+File.SetAttributes(path, attributes & ~System.IO.FileAttributes.ReadOnly);
 File.Delete(path);
 }
 
@@ -1013,7 +1013,7 @@ foreach (KeyValuePair<String, String> extra in collapsed!)
 properties[extra.Key] = extra.Value;
 App.LogTelemetry("DicomStoreEvicted", null, properties, null);
 }
-if (kind == DicomStoreEvictionEventKind.Idle && !sendEvent) return;
+if (kind == DicomStoreEvictionEventKind.Quiet && !sendEvent) return;
 var detail = new System.Text.StringBuilder("stage=run eventSent=")
 .Append(sendEvent ? "true" : "false");
 foreach (KeyValuePair<String, String> pair in properties)

@@ -15,7 +15,7 @@ namespace AlbeRo.Classes
         {
             if (pass.Images == null)
             {
-                FinishManual(request, EyeSuiteManualSendState.NotSent,
+                FinishManual(request, EyeSuiteManualSendState.Failed,
                     "Not sent: EyeSuite's photo list is not read yet. Press the button again in a minute.");
                 return 0;
             }
@@ -25,7 +25,7 @@ namespace AlbeRo.Classes
                 PatientGenders().TryGetValue(record.PatientKey, out int gender) ? gender : (int?)null, nowLocal);
             if (item == null)
             {
-                FinishManual(request, EyeSuiteManualSendState.NotSent,
+                FinishManual(request, EyeSuiteManualSendState.Failed,
                     record == null ? "Not sent: this photo is no longer in EyeSuite's list."
                         : "Not sent: " + EyeSuiteImageIdentity.HoldWords(
                             EyeSuiteImageIdentity.Resolve(record, null, nowLocal).HoldReason) + ".");
@@ -34,7 +34,7 @@ namespace AlbeRo.Classes
 
             if (IsReservedInCurrentScope(request.Key))
             {
-                FinishManual(request, EyeSuiteManualSendState.NotSent,
+                FinishManual(request, EyeSuiteManualSendState.Failed,
                     "Not sent: an earlier copy is still waiting to be saved. "
                     + "Press the button again once the line says Sent.");
                 return 0;
@@ -45,13 +45,13 @@ namespace AlbeRo.Classes
             if (request.Mode == EyeSuiteSendMode.FillGap && IsLedgered(request.Key)
                 && !IsImageSaveFailed(request.Key))
             {
-                FinishManual(request, EyeSuiteManualSendState.AlreadySent, "Already sent");
+                FinishManual(request, EyeSuiteManualSendState.Done, "Already sent");
                 return 0;
             }
 
             if (!EyeSuiteSendLock.AllowsManualSend(pass.Pause))
             {
-                FinishManual(request, EyeSuiteManualSendState.NotSent,
+                FinishManual(request, EyeSuiteManualSendState.Failed,
                     "Not sent: " + PauseSentence);
                 return 0;
             }
@@ -69,7 +69,7 @@ namespace AlbeRo.Classes
                 if (withdrawn != ParkedCopyWithdrawal.Withdrawn
                     && withdrawn != ParkedCopyWithdrawal.NotThere)
                 {
-                    FinishManual(request, EyeSuiteManualSendState.NotSent,
+                    FinishManual(request, EyeSuiteManualSendState.Failed,
                         withdrawn == ParkedCopyWithdrawal.Busy
                             ? "Not sent: its earlier copy is being saved from this PC's unsaved list "
                               + "right now. Press Send now again in a minute."
@@ -94,31 +94,31 @@ namespace AlbeRo.Classes
             SendOutcome outcome = await TrySendImageAsync(item, pass, request.Mode, request.ChartAcknowledged).ConfigureAwait(false);
             Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
             await RecordStageAsync("eyesuite-image-manual-send",
-                request.LogText + " mode=" + (request.Mode == EyeSuiteSendMode.ForceAgain ? "again" : "now")
+                request.LogText + " mode=" + (request.Mode == EyeSuiteSendMode.Again ? "again" : "now")
                 + " outcome=" + outcome).ConfigureAwait(false);
 
             switch (outcome)
             {
                 case SendOutcome.HandedOver:
-                    FinishManual(request, EyeSuiteManualSendState.AlreadySent,
-                        request.Mode == EyeSuiteSendMode.ForceAgain
+                    FinishManual(request, EyeSuiteManualSendState.Done,
+                        request.Mode == EyeSuiteSendMode.Again
                             ? "Sent again: a second copy shows in DradeZa after the save"
                             : "Sent: it shows in DradeZa after the save");
                     return 1;
                 case SendOutcome.AlreadyWaiting:
-                    FinishManual(request, EyeSuiteManualSendState.AlreadySent,
+                    FinishManual(request, EyeSuiteManualSendState.Done,
                         "Already waiting to be saved in DradeZa, so not copied again");
                     return 1;
                 case SendOutcome.AlreadyInCloud:
-                    FinishManual(request, EyeSuiteManualSendState.AlreadySent,
+                    FinishManual(request, EyeSuiteManualSendState.Done,
                         "Already in DradeZa, so not sent again");
                     return 1;
                 case SendOutcome.Refused:
-                    FinishManual(request, EyeSuiteManualSendState.NotSent,
+                    FinishManual(request, EyeSuiteManualSendState.Failed,
                         "Not sent: " + OfficeMismatchSentence());
                     return -1;
                 default:
-                    FinishManual(request, EyeSuiteManualSendState.NotSent,
+                    FinishManual(request, EyeSuiteManualSendState.Failed,
                         ImageNoteSentence(request.Key)
                         ?? "Not sent. Press Refresh list and look at the line.");
                     return 1;
@@ -199,7 +199,7 @@ namespace AlbeRo.Classes
                         pass.Options?.AlsoSendClusterTrends == true, pass.Options?.AlsoSendSeries == true);
                 if (printout == null)
                 {
-                    FinishManual(request, EyeSuiteManualSendState.NotSent,
+                    FinishManual(request, EyeSuiteManualSendState.Failed,
                         EyeSuiteReportCatalog.SwitchOffRefusal(request.Key,
                             pass.Options?.AlsoSendClusterTrends == true,
                             pass.Options?.AlsoSendSeries == true)
@@ -211,24 +211,24 @@ namespace AlbeRo.Classes
                     pass.Options?.SeriesLayoutConfirmed == true);
                 if (item == null)
                 {
-                    FinishManual(request, EyeSuiteManualSendState.NotSent, RefusalFor(printout));
+                    FinishManual(request, EyeSuiteManualSendState.Failed, RefusalFor(printout));
                     continue;
                 }
                 if (IsReservedInCurrentScope(request.Key))
                 {
-                    FinishManual(request, EyeSuiteManualSendState.NotSent,
+                    FinishManual(request, EyeSuiteManualSendState.Failed,
                         "Not sent: an earlier copy is still waiting to be saved. "
                         + "Press the button again once the line says Sent.");
                     continue;
                 }
                 if (request.Mode == EyeSuiteSendMode.FillGap && IsLedgered(request.Key))
                 {
-                    FinishManual(request, EyeSuiteManualSendState.AlreadySent, "Already sent");
+                    FinishManual(request, EyeSuiteManualSendState.Done, "Already sent");
                     continue;
                 }
                 if (!EyeSuiteSendLock.AllowsManualSend(pass.Pause))
                 {
-                    FinishManual(request, EyeSuiteManualSendState.NotSent, "Not sent: " + PauseSentence);
+                    FinishManual(request, EyeSuiteManualSendState.Failed, "Not sent: " + PauseSentence);
                     continue;
                 }
 
@@ -248,26 +248,26 @@ namespace AlbeRo.Classes
                 }
                 Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
                 await RecordStageAsync("eyesuite-manual-send",
-                    request.LogText + " mode=" + (request.Mode == EyeSuiteSendMode.ForceAgain ? "again" : "now")
+                    request.LogText + " mode=" + (request.Mode == EyeSuiteSendMode.Again ? "again" : "now")
                     + " outcome=" + outcome).ConfigureAwait(false);
                 switch (outcome)
                 {
                     case SendOutcome.HandedOver:
-                        FinishManual(request, EyeSuiteManualSendState.AlreadySent,
-                            request.Mode == EyeSuiteSendMode.ForceAgain
+                        FinishManual(request, EyeSuiteManualSendState.Done,
+                            request.Mode == EyeSuiteSendMode.Again
                                 ? "Sent again: a second copy shows in DradeZa after the save"
                                 : "Sent: it shows in DradeZa after the save");
                         break;
                     case SendOutcome.AlreadyWaiting:
-                        FinishManual(request, EyeSuiteManualSendState.AlreadySent,
+                        FinishManual(request, EyeSuiteManualSendState.Done,
                             "Already waiting to be saved in DradeZa, so not copied again");
                         break;
                     case SendOutcome.AlreadyInCloud:
-                        FinishManual(request, EyeSuiteManualSendState.AlreadySent,
+                        FinishManual(request, EyeSuiteManualSendState.Done,
                             "Already in DradeZa, so not sent again");
                         break;
                     case SendOutcome.ChartHeld:
-                        FinishManual(request, EyeSuiteManualSendState.NotSent,
+                        FinishManual(request, EyeSuiteManualSendState.Failed,
                             NoteSentence(request.Key)
                             ?? "Not sent: the chart in DradeZa is not certain. Press Send again to send it anyway.");
                         break;
@@ -275,18 +275,18 @@ namespace AlbeRo.Classes
                         FailManualRest(batch, requestIndex, "Not sent: " + OfficeMismatchSentence());
                         return -1;
                     case SendOutcome.NotYet:
-                        FinishManual(request, EyeSuiteManualSendState.NotSent,
+                        FinishManual(request, EyeSuiteManualSendState.Failed,
                             NoteSentence(request.Key) ?? "Not sent yet: sign-in or Autosave changed. Press the button again in a minute.");
                         break;
                     case SendOutcome.Skipped:
-                        FinishManual(request, EyeSuiteManualSendState.NotSent,
+                        FinishManual(request, EyeSuiteManualSendState.Failed,
                             NoteSentence(request.Key)
-                            ?? (IsLedgered(request.Key) && request.Mode != EyeSuiteSendMode.ForceAgain
+                            ?? (IsLedgered(request.Key) && request.Mode != EyeSuiteSendMode.Again
                                 ? "Already sent"
                                 : "Not sent. Press Refresh list and look at the line."));
                         break;
                     default:
-                        FinishManual(request, EyeSuiteManualSendState.NotSent,
+                        FinishManual(request, EyeSuiteManualSendState.Failed,
                             NoteSentence(request.Key)
                             ?? "Not sent: the hand-over failed. The line above says why; press the button again in a minute.");
                         foreach (ManualRequest rest in batch.Skip(requestIndex + 1))

@@ -1,5 +1,4 @@
 using LORVIDEX.Core.Ingest;
-using AlbeRo.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;

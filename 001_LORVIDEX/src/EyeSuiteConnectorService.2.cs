@@ -171,7 +171,7 @@ namespace AlbeRo.Classes
             }
 
             attempts += 1;
-            var outcome = await TrySendImageAsync(item, pass, EyeSuiteSendMode.Automatic, false).ConfigureAwait(false);
+            var outcome = await TrySendImageAsync(item, pass, EyeSuiteSendMode.None, false).ConfigureAwait(false);
             Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
             state.LastWasRealSend = outcome == SendOutcome.HandedOver || outcome == SendOutcome.AlreadyInCloud;
 

@@ -661,8 +661,8 @@ namespace AlbeRo.Classes
 
         public async Task<Patient> GetPatient(Guid iD, bool searchCloud)
         {
-            await Utils.LoadPatientsAsync();
-            Patient patientItem = mPatients.FirstOrDefault(item => item.ID == iD);
+            await GetPatientsAsync();
+            Patient patientItem = mPatients.FirstOrDefault(item => item.Id == iD);
 
             if (patientItem != null)
                 return patientItem;
@@ -674,16 +674,16 @@ namespace AlbeRo.Classes
                 var cachedPatients = new List<Patient>();
                 foreach (var patientSnapshot in SnapshotPatientRoster())
                 {
-                    cachedPatients.Add(await dsMgr.Instance.RefreshPhotoPaths(patientSnapshot));
+                    cachedPatients.Add(patientSnapshot);
                 }
-                patientItem = cachedPatients.LastOrDefault(item => item.ID == iD);
+                patientItem = cachedPatients.LastOrDefault(item => item.Id == iD);
                 if (patientItem != null)
                     return patientItem;
             }
 
             if (searchCloud)
             {
-                return await dsMgr.Instance.GetPatient(iD);
+                return await GetPatientFromApiAsync(iD);
             }
 
             return null;
@@ -711,8 +711,8 @@ namespace AlbeRo.Classes
                     if (!string.IsNullOrEmpty(emrid))
                     {
                         patient = patients.FirstOrDefault(p => p != null &&
-                                                               p.EMRID != null &&
-                                                               p.EMRID.Equals(emrid, StringComparison.CurrentCultureIgnoreCase));
+                                                               p.EMRId != null &&
+                                                               p.EMRId.Equals(emrid, StringComparison.CurrentCultureIgnoreCase));
                         if (patient != null) return;
                     }
 
@@ -720,11 +720,11 @@ namespace AlbeRo.Classes
                     {
                         patient = patients.FirstOrDefault(p =>
                             p != null &&
-                            p.DateOfBirth == dob &&
-                            p.LastName != null &&
-                            p.LastName.ToUpper().Contains(cleanInLast) &&
-                            p.FirstName != null &&
-                            p.FirstName.ToUpper().Contains(cleanInFirst));
+                            p.DOB == dob &&
+                            p.Lastname != null &&
+                            p.Lastname.ToUpper().Contains(cleanInLast) &&
+                            p.Firstname != null &&
+                            p.Firstname.ToUpper().Contains(cleanInFirst));
                     }
                 }
                 catch (System.InvalidOperationException ex)

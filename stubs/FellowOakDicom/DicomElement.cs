@@ -273,6 +273,8 @@ namespace FellowOakDicom
 
         internal static IByteBuffer ToBytes(DicomVR vr, object[] values)
         {
+            // An empty string gives no value to a binary VR (the element is kept with zero length).
+            values = values.Where(v => !(v is string e && e.Trim().Length == 0)).ToArray();
             if (vr == DicomVR.OB || vr == DicomVR.UN)
                 return new MemoryByteBuffer(values.Select(v => System.Convert.ToByte(v is string s ? decimal.Parse(s, CultureInfo.InvariantCulture) : v, CultureInfo.InvariantCulture)).ToArray());
             int size = vr == DicomVR.AT ? 4 : vr.UnitSize;

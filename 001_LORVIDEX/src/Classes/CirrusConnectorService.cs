@@ -130,5 +130,14 @@ namespace AlbeRo.Classes
 
             return layout.DataFiles;
         }
+
+        /// <summary>After a failed resolve the root is not asked again before the next refresh is due.</summary>
+        private void BackOffRoot(long nowTicks)
+        {
+            lock (mStateLock)
+            {
+                mNextRootAttemptUtcTicks = nowTicks + RootRefreshInterval.Ticks;
+            }
+        }
     }
 }

@@ -101,7 +101,7 @@ namespace AlbeRo.Classes
                     if (!img.UnassignedAutoSaveCloudRecordCreated)
                     {
                         if (img.UnassignedAutoSavePermanentFailure
-                            || img.UnassignedAutoSaveRetryState == UnsavedAutoSaveRetryPolicy.RetryState.Exhausted
+                            || img.UnassignedAutoSaveRetryState == UnsavedAutoSaveRetryPolicy.RetryState.Parked
                             || img.IsUnsentOptosDemoCase
                             || img.PatientMatchNeedsReview
                             || img.PatientIdentityNeedsEvidence

@@ -19,6 +19,12 @@ namespace AlbeRo
         /// <summary>The API access token of the signed-in user (a JWT); null or empty when signed out.</summary>
         public static string aApiToken;
 
+        /// <summary>The running app object.</summary>
+        public static App Instance => Current as App;
+
+        /// <summary>The token the app's integrations (worklist source, cloud API) are called with: the signed-in user's API token.</summary>
+        public string GetIntegrationAppToken() => aApiToken;
+
         /// <summary>The signed-in user: identity token and claims ("name", "tenantid", "locationid", "tenantstatus").</summary>
         public static Auth0User aAuth0User;
 

@@ -199,8 +199,8 @@ namespace AlbeRo.Classes
 
         private readonly Dictionary<string, long> mLastStageUtcTicks = new Dictionary<string, long>(StringComparer.Ordinal);
 
-        private readonly LaneTransfer mPhotoTransfer = new LaneTransfer(attachSegmentation: false);
-        private readonly LaneTransfer mOctTransfer = new LaneTransfer(attachSegmentation: true);
+        private readonly LaneTransfer mPhotoTransfer = new LaneTransfer(oct: false);
+        private readonly LaneTransfer mOctTransfer = new LaneTransfer(oct: true);
         private readonly List<ImageNet5ActivityEntry> mActivity = new List<ImageNet5ActivityEntry>();
         private readonly Dictionary<string, CloudPatientFacts> mCloudCache =
             new Dictionary<string, CloudPatientFacts>(StringComparer.Ordinal);

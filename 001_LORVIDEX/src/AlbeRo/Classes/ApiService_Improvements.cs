@@ -61,7 +61,7 @@ namespace AlbeRo.Classes
 
                 using (var response = await ApiClient.GetAsync(BuildUnifiedEntityUrl("AuditLog", query)))
                 {
-                    await ValidateResponse(response, "resolve merged patient", entityType: "PatientMergeResolution", objectId: sourcePatientId.ToString("D"));
+                    await ValidateResponse(response, "resolve merged patient", contextId: "PatientMergeResolution " + sourcePatientId.ToString("D"));
 
                     var responseText = await response.Content.ReadAsStringAsync();
                     var auditPage = JObject.Parse(responseText);
@@ -134,7 +134,7 @@ namespace AlbeRo.Classes
                 if (!response.IsSuccessStatusCode)
                 {
                     App.LogTelemetry("TrialKit activity fetch failed",
-                        data: new System.Collections.Generic.Dictionary<string, string> { { "httpStatus", ((int)response.StatusCode).ToString() } });
+                        messageData: new System.Collections.Generic.Dictionary<string, string> { { "httpStatus", ((int)response.StatusCode).ToString() } });
                     return null;
                 }
                 return await response.Content.ReadAsStringAsync();
@@ -155,11 +155,17 @@ namespace AlbeRo.Classes
             return JsonConvert.DeserializeObject<List<JObject>>(content).Select(x => DeserializeImageDTO(x)).ToList();
         }
 
+        /// <summary>Posts one error-log record (the coalesced error-log batches of StorageMgr).</summary>
+        public Task InsertErrorLogAsync(IAError iaError)
+        {
+            return LogError(iaError);
+        }
+
         public async Task LogError(IAError iaError)
         {
             var restContent = new StringContent(JsonConvert.SerializeObject(iaError), Encoding.UTF8, "application/json");
             var response = await ApiClient.PostAsync("IAError", restContent);
-            await ValidateResponse(response, "log error", suppressLog: true);
+            await ValidateResponse(response, "log error", suppressErrorLogReentry: true);
             await response.Content.ReadAsStringAsync();
         }
 
@@ -177,7 +183,7 @@ namespace AlbeRo.Classes
                 if (!response.IsSuccessStatusCode)
                 {
                     App.LogTelemetry("TrialKit deviceconfig fetch failed",
-                        data: new System.Collections.Generic.Dictionary<string, string> { { "httpStatus", ((int)response.StatusCode).ToString() } });
+                        messageData: new System.Collections.Generic.Dictionary<string, string> { { "httpStatus", ((int)response.StatusCode).ToString() } });
                     return null;
                 }
                 return await response.Content.ReadAsStringAsync();

@@ -50,7 +50,7 @@ namespace AlbeRo.Classes
 
                 CloudPatientFacts facts;
                 if (cloudKey.Length == 0)
-                    facts = new CloudPatientFacts { Status = HeyexCloudPresence.NoKey, FetchedUtc = DateTimeOffset.UtcNow };
+                    facts = new CloudPatientFacts { Status = HeyexCloudPresence.NoMrn, FetchedUtc = DateTimeOffset.UtcNow };
                 else if (!signedIn)
                     facts = new CloudPatientFacts { Status = HeyexCloudPresence.Failed, FetchedUtc = DateTimeOffset.UtcNow };
                 else
@@ -90,7 +90,7 @@ namespace AlbeRo.Classes
                                 : null;
                             if (export != null)
                             {
-                                row.CloudPresence = HeyexCloudPresence.InCloudAsExport;
+                                row.CloudPresence = HeyexCloudPresence.Present;
                                 row.CloudMatchLocal = export.CapturedLocal;
                                 row.CloudMatchSource = export.DeviceName;
                                 row.CloudMatchDateOnly = export.IsDateOnly;
@@ -206,11 +206,11 @@ namespace AlbeRo.Classes
 
                 if (candidates.Count == 0)
                 {
-                    facts.Status = HeyexCloudPresence.PatientNotInCloud;
+                    facts.Status = HeyexCloudPresence.PatientNotFound;
                 }
                 else if (candidates.Count > 1)
                 {
-                    facts.Status = HeyexCloudPresence.AmbiguousPatient;
+                    facts.Status = HeyexCloudPresence.PatientAmbiguous;
                 }
                 else
                 {

@@ -212,7 +212,7 @@ namespace AlbeRo.Classes
                             continue;
                         }
 
-                        StorageFolder folder = await TryGetPatientFolderAsync(root.Layout, entry, CancellationToken.None);
+                        StorageFolder folder = await TryGetSeriesFolderAsync(entry, root.Layout, CancellationToken.None);
                         if (folder == null)
                         {
                             // Gone since it was listed.

@@ -126,7 +126,7 @@ namespace AlbeRo.Classes
                 HeyexFileStamp? stamp;
                 try
                 {
-                    StorageFolder folder = await TryGetPatientFolderAsync(layout, entry, ct);
+                    StorageFolder folder = await TryGetSeriesFolderAsync(entry, layout, ct);
                     if (folder == null)
                     {
                         continue;

@@ -71,7 +71,7 @@ namespace AlbeRo.Classes
                 var patients = await GuardAsync(granted.TryGetItemAsync("patients"), HeyexSettlePolicy.StoreLookupTimeout, ct, "root: patients folder") as StorageFolder;
                 if (database != null && patients != null)
                 {
-                    resolution.Layout = new HeyexRootLayout { Granted = granted, Patients = patients, Database = database, Kind = HeyexStoreKind.Heyex1 };
+                    resolution.Layout = new HeyexRootLayout { Granted = granted, Patients = patients, Database = database, Kind = HeyexStoreKind.Heyex };
                     return resolution;
                 }
                 // A grant of the patients folder itself is never treated as an image pool.

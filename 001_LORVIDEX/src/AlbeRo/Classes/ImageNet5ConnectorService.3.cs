@@ -52,7 +52,7 @@ namespace AlbeRo.Classes
 
             if (live.Copies == 0 && !live.StoppedPending)
             {
-                PageOutcome owed = await RetryOwedOctAsync(reader, window, nowLocalTicks, generation, telemetry);
+                PageOutcome owed = await DrainOwedOctAsync(reader, telemetry, generation, window, nowLocalTicks);
                 if (owed.Failed)
                 {
                     return true;
@@ -63,7 +63,7 @@ namespace AlbeRo.Classes
                     return false;
                 }
 
-                PageOutcome today = await RunTodayRowsStepAsync(true, () => RunOctTodayPageAsync(reader, window, nowLocalTicks, generation, telemetry));
+                PageOutcome today = await RunTodayRowsStepAsync(true, () => TodayFirstOctAsync(reader, window, nowLocalTicks, telemetry, generation));
                 if (today.Failed)
                 {
                     return true;

@@ -187,7 +187,7 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>The row maps to an app image whose cloud original is confirmed.</summary>
-        private static bool IsCloudOriginalDurable(LocalDicomIndexRecord record)
+        internal static bool IsCloudOriginalDurable(LocalDicomIndexRecord record)
         {
             return HasAppImageIdentity(record)
                 && string.Equals(NormalizeText(record.CloudOriginalState), LORVIDEX.Core.Ingest.DicomStoreEviction.ConfirmedCloudOriginalState, StringComparison.OrdinalIgnoreCase);

@@ -126,6 +126,29 @@ namespace AlbeRo.Classes
                 || await TryGetSerializedImageAsync(aUnsavedFolder, imageId) != null;
         }
 
+        /// <summary>
+        /// The cloud committed the image's record but its queue record is still here: removes it from Uploading and
+        /// Unsaved so it is not sent again. Best effort; a record that cannot be removed now is noted and left for the next sweep.
+        /// </summary>
+        private async Task TryClearCommittedPersistenceArtifactAsync(Img img)
+        {
+            foreach (StorageFolder folder in new[] { aUploadingFolder, aUnsavedFolder })
+            {
+                try
+                {
+                    StorageFile record = folder == null ? null : await TryGetSerializedImageAsync(folder, img.Id);
+                    if (record != null)
+                    {
+                        await record.DeleteAsync(StorageDeleteOption.PermanentDelete);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    TrackImagePersistFailure(img, "committed-record-not-cleared", ex.Message);
+                }
+            }
+        }
+
         /// <summary>Reports an image whose save did not complete, with the times of the steps it got through.</summary>
         private static void TrackImagePersistFailure(Img img, string reason, string detail)
         {

@@ -42,6 +42,12 @@ namespace AlbeRo.Classes
         private ObservableCollection<Modality> mModalities;
         private ObservableCollection<Device> mDevices;
         private Microsoft.WindowsAzure.MobileServices.MobileServiceCollection<Device, Device> mImageCount;
+        private ObservableCollection<Img> mFundusImgs;
+        private System.Collections.Generic.List<ModalityType> mModalityTypes = new System.Collections.Generic.List<ModalityType>();
+        private Microsoft.WindowsAzure.MobileServices.MobileServiceCollection<Provider, Provider> mProviders;
+        private Microsoft.WindowsAzure.MobileServices.MobileServiceCollection<ConnectKit, ConnectKit> mConnectKits;
+        private Microsoft.WindowsAzure.MobileServices.MobileServiceClient MobileService;
+        private Microsoft.WindowsAzure.MobileServices.IMobileServiceTable<ConnectKit> mConnectKitTable;
 
         private static readonly ConcurrentDictionary<Guid, ConcurrentDictionary<string, long>> sPersistLaps =
             new ConcurrentDictionary<Guid, ConcurrentDictionary<string, long>>();
@@ -161,6 +167,24 @@ namespace AlbeRo.Classes
         {
             return !string.IsNullOrWhiteSpace(fileName) && App.aImgInboxFolder != null
                 && await App.aImgInboxFolder.TryGetItemAsync(Path.GetFileName(fileName)) is StorageFile;
+        }
+
+        /// <summary>Whether the image's HD file is still in the inbox (where the upload reads it); null when that cannot be told now.</summary>
+        private static async Task<bool?> TryIsHdFilePresentAsync(Img img)
+        {
+            if (img == null || App.aImgInboxFolder == null)
+            {
+                return null;
+            }
+            try
+            {
+                return await HasInboxFileAsync(GetPreferredLocalFileName(img, img.HdImgUrl));
+            }
+            catch (Exception ex)
+            {
+                App.LogTelemetry("HdFilePresenceCheckFailed", ex, null, null);
+                return null;
+            }
         }
 
         /// <summary>The Content-Type of a converted (display) version, read from its first bytes.</summary>

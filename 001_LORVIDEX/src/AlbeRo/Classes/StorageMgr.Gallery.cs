@@ -1,3 +1,5 @@
+using LORVIDEX.Core.Auth;
+using System.Net;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -156,6 +158,21 @@ namespace AlbeRo.Classes
             return name;
         }
 
+        /// <summary>
+        /// Auto-export (App.aAutoExport): copies the image's file (the local copy, fetched to the cache when needed) into
+        /// the device's export folder under the export file name. Null when the device has no export folder or there is no file.
+        /// </summary>
+        public async Task<StorageFile> AutoExportImg(Img img, Patient patient)
+        {
+            Device device = mDevices?.FirstOrDefault(d => d.Id == img.DeviceId);
+            StorageFolder folder = device == null ? null : await ConfigService.GetDeviceExportFolderAsync(device);
+            if (folder == null) return null;
+
+            StorageFile source = await new ImgLoadMgr().EnsureLocalCacheFileAsync(img.HdImgUrl, false);
+            if (source == null) return null;
+            return await source.CopyAsync(folder, BuildExportFileName(img, patient, source.FileType), NameCollisionOption.GenerateUniqueName);
+        }
+
         /// <summary>Writes the image's and patient's data as an XML file beside the exported image, in the device's export folder.</summary>
         public async Task ExportImgXML(Img img, Patient patient)
         {
@@ -203,7 +220,13 @@ namespace AlbeRo.Classes
             await App.AppendAuthDiagnosticAsync(source, message);
             NoteUnsavedPatientRetrySessionTimeout(source);
             NoteUploadingResumeSessionTimeout();
-            if (promptUser)
+            await DoSessionTimeoutAsync(promptUser);
+        }
+
+        /// <summary>The sign-out of an ended session (on the UI thread): the message when asked for, then back to the sign-in page.</summary>
+        private static async Task DoSessionTimeoutAsync(bool showDialog)
+        {
+            if (showDialog)
             {
                 try
                 {
@@ -211,11 +234,54 @@ namespace AlbeRo.Classes
                 }
                 catch (Exception ex)
                 {
-                    await App.AppendAuthDiagnosticAsync(source, "The session-expired message could not be shown.", ex);
+                    await App.AppendAuthDiagnosticAsync("StorageMgr.DoSessionTimeoutAsync", "The session-expired message could not be shown.", ex);
                 }
             }
             App.aSessionRecoveryPending = true;
             GlobalHandlers.GlobalLogoutButtonHandler(Window.Current?.Content as Frame);
+        }
+
+        /// <summary>Adds an image's modality to the gallery's type filter (once, whatever its case).</summary>
+        private void AddImgType(string modalityName)
+        {
+            if (string.IsNullOrWhiteSpace(modalityName) || mImgTypes == null)
+            {
+                return;
+            }
+            if (!mImgTypes.Any(t => string.Equals(t, modalityName, StringComparison.OrdinalIgnoreCase)))
+            {
+                mImgTypes.Add(modalityName);
+            }
+        }
+        /// <summary>True when a token of the session (API, mobile service, identity) is missing or past its expiry (Core's AuthExpiryRules).</summary>
+        private static bool HasAuthenticationExpired()
+        {
+            var tokens = new AuthSessionTokens(
+                App.aApiToken,
+                App.aMobileService?.CurrentUser?.MobileServiceAuthenticationToken,
+                App.aAuth0User?.IdToken);
+            return AuthExpiryRules.HasAuthenticationExpired(tokens, token => AuthExpiryRules.JwtHasExpired(token, DateTime.UtcNow));
+        }
+
+        /// <summary>A failure that means the session ended: the API check's "Session expired", or a 401 from the API.</summary>
+        internal static bool IsExpiredSessionException(Exception ex)
+        {
+            for (Exception current = ex; current != null; current = current.InnerException)
+            {
+                if (current is ApiRequestException apiEx
+                    && (apiEx.StatusCode == HttpStatusCode.Unauthorized && !ApiService.IsSessionRefreshedRetrySignal(apiEx)
+                        || string.Equals(apiEx.Message, "Session expired", StringComparison.Ordinal)))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>A failure that means the session was silently refreshed: the request can be sent once more.</summary>
+        internal static bool IsSessionRefreshedRetryException(Exception ex)
+        {
+            return ApiService.IsSessionRefreshedRetrySignal(ex);
         }
     }
 }

@@ -68,7 +68,7 @@ namespace AlbeRo.Classes
                             break;
                         }
 
-                        if (!await RunUnsavedPatientRetryAsync(true).ConfigureAwait(false))
+                        if (!await RunUnsavedPatientRetryPassAsync(true).ConfigureAwait(false))
                         {
                             break;
                         }

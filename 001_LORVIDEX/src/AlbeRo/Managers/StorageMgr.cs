@@ -160,7 +160,7 @@ namespace AlbeRo.Classes
                 ? new System.Collections.Generic.List<Patient>()
                 : lPatients
                     .Where(x => string.Equals(
-                        x.AEmrId?.Trim(),
+                        x.EMRId?.Trim(),
                         normalizedEmrId.Trim(),
                         StringComparison.OrdinalIgnoreCase))
                     .GroupBy(x => x.Id)

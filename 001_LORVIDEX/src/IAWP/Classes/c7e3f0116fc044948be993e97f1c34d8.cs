@@ -216,7 +216,7 @@ namespace AlbeRo.Classes
                 // Auto-save failures are not reported to Slack.
                 bool isAutoSaveFailure = string.Equals(
                     supportDiagnosticSource,
-                    nameof(ImageViewerModel.AutoSaveUnassignedImgAsync),
+                    nameof(AutoSaveUnassignedImgAsync),
                     System.StringComparison.Ordinal);
                 if (!suppressErrorLogReentry && !isAutoSaveFailure)
                 {
@@ -238,7 +238,7 @@ namespace AlbeRo.Classes
 
                 if (string.Equals(
                     supportDiagnosticSource,
-                    nameof(ImageViewerModel.AutoSaveUnassignedImgAsync),
+                    nameof(AutoSaveUnassignedImgAsync),
                     System.StringComparison.Ordinal))
                 {
                     throw new UnassignedAutoSaveApiException(

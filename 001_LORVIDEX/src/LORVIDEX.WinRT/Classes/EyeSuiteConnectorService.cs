@@ -124,14 +124,14 @@ public sealed partial class EyeSuiteConnectorService
         // user's folder copy must stop attaching photos.
         if (!ConfigService.HasEyeSuitePrintoutsGrant())
         {
-            if (mOwnFolderState != EyeSuiteOwnFolderState.Unknown || mOwnFolderNames != null)
-                SetOwnFolderIndex(EyeSuiteOwnFolderState.Unknown, null, null, null, null);
+            if (mOwnFolderState != EyeSuiteOwnFolderState.NotSet || mOwnFolderNames != null)
+                SetOwnFolderIndex(EyeSuiteOwnFolderState.NotSet, null, null, null, null);
             return;
         }
 
         var now = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
 
-        if (mOwnFolderState != EyeSuiteOwnFolderState.Unknown
+        if (mOwnFolderState != EyeSuiteOwnFolderState.NotSet
             && now < Interlocked.Read(ref mOwnFolderNextIndexUtcTicks))
             return;
 

@@ -89,7 +89,7 @@ namespace AlbeRo.Classes
 
             // Layer the synthetic schedule over the source feed (never instead of it).
             // Criteria filtering below still applies.
-            var scheduled = await BuildScheduledWorklistEntriesAsync(activeLocationId, allEntries);
+            var scheduled = await BuildScheduledEntriesAsync(activeLocationId, allEntries);
             var cachedEntries = SortWorklistEntries(LORVIDEX.Core.Scheduling.WorklistScheduleRules.Merge(
                 scheduled.Entries,
                 allEntries,

@@ -409,7 +409,7 @@ namespace AlbeRo.Classes {
                 ArchivePath = mFs.RootPath,
                 LastTickUtc = LastActivityUtc,
                 Progress = progress,
-                Running = IsRunning,
+                Running = IsArmed,
                 IsFailure = Array.IndexOf(FailureStates, state) >= 0,
                 AcquisitionsHanded = Interlocked.Read(ref mAcquisitionsHanded),
                 FilesStaged = Interlocked.Read(ref mFilesStaged),

@@ -369,7 +369,7 @@ namespace AlbeRo.Classes
                 StorageFile file = FileFor(path);
                 if (file == null || TimedOut)
                 {
-                    return new EyeSuiteCrcCheck(EyeSuiteCrcVerdict.NotChecked, image.Crc32, null, "not opened");
+                    return new EyeSuiteCrcCheck(EyeSuiteCrcVerdict.Unknown, image.Crc32, null, "not opened");
                 }
 
                 try
@@ -384,11 +384,11 @@ namespace AlbeRo.Classes
 
                     Interlocked.Exchange(ref mTimedOut, 1);
                     reading.ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
-                    return new EyeSuiteCrcCheck(EyeSuiteCrcVerdict.NotChecked, image.Crc32, null, "TimedOut");
+                    return new EyeSuiteCrcCheck(EyeSuiteCrcVerdict.Unknown, image.Crc32, null, "TimedOut");
                 }
                 catch (Exception ex)
                 {
-                    return new EyeSuiteCrcCheck(EyeSuiteCrcVerdict.NotChecked, image.Crc32, null, ex.GetType().Name);
+                    return new EyeSuiteCrcCheck(EyeSuiteCrcVerdict.Unknown, image.Crc32, null, ex.GetType().Name);
                 }
             }
 

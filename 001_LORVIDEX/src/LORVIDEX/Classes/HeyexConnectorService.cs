@@ -185,7 +185,7 @@ namespace AlbeRo.Classes
           newestExamUtc = this.mIndex.NewestExamUtc;
           if (result.IsImagePool)
           {
-            reports = CountKind(this.mIndex, HeyexIndexKind.Report);
+            reports = CountKind(this.mIndex, HeyexIndexKind.ImagePoolPdf);
           }
         }
         result.Patients = patients;

@@ -213,5 +213,65 @@ namespace AlbeRo.Classes
             bool inUnsaved = await TryGetSerializedImageAsync(aUnsavedFolder, imageId) != null;
             return LORVIDEX.Core.Queueing.UploadingResumePolicy.Locate(inUploading, inUnsaved);
         }
+        private string mModalitiesLocationId;
+
+        /// <summary>True while the user is still in the tenant and location a patient-list request was made for.</summary>
+        private static bool IsCurrentPatientListScope(int tenantId, string locationId)
+        {
+            return App.aTenantId.GetValueOrDefault() == tenantId
+                && string.Equals(App.aLocationId ?? string.Empty, locationId ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Publishes the modalities read for a location under the device-list generation the load started at.</summary>
+        private void StampModalities(ObservableCollection<Modality> modalities, string locationId, int generation)
+        {
+            lock (mModalitiesStampLock)
+            {
+                mModalities = modalities ?? new ObservableCollection<Modality>();
+                mModalitiesLocationId = locationId;
+                mModalitiesGeneration = generation;
+            }
+        }
+
+        /// <summary>The modalities on hand when they were read for this location in the current generation, else null.</summary>
+        private ObservableCollection<Modality> ModalitiesFor(string locationId)
+        {
+            lock (mModalitiesStampLock)
+            {
+                if (mModalities == null
+                    || mModalitiesGeneration != LORVIDEX.Core.Ingest.DeviceListLoadGate.Shared.Generation
+                    || !string.Equals(mModalitiesLocationId, locationId, StringComparison.OrdinalIgnoreCase))
+                {
+                    return null;
+                }
+                return mModalities;
+            }
+        }
+
+        /// <summary>A copy to read without holding the list (null when there is none or it changed during the copy).</summary>
+        private static List<Modality> SnapshotModalities(ObservableCollection<Modality> modalities)
+        {
+            if (modalities == null)
+            {
+                return null;
+            }
+            try
+            {
+                return modalities.Where(m => m != null).ToList();
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>Gives each device of a freshly published list its export folder (ConfigService's rule: the cached one, else the inbox sub folder's namesake).</summary>
+        private static async System.Threading.Tasks.Task ResolveDeviceFoldersAsync(IEnumerable<Device> devices)
+        {
+            foreach (Device device in devices.Where(d => d != null).ToList())
+            {
+                await ConfigService.SetDeviceExportFolderFromImportFolder(device).ConfigureAwait(false);
+            }
+        }
 	}
 }

@@ -67,8 +67,8 @@ namespace AlbeRo.Classes
         /// patient folders are stamped, recent ones promoted to the live lane, older ones
         /// queued for listing; aborts and the first working sweep are reported.
         /// </summary>
-        private async Task<PoolDirectSweepOutcome> ApplyPoolDirectSweepAsync(PoolDirectSweep sweep,
-            HeyexRootLayout layout, PoolDirectSweepOutcome outcome, bool late)
+        private async Task<PoolDirectSweepOutcome> ApplyPoolDirectSweepAsync(HeyexRootLayout layout,
+            PoolDirectSweep sweep, bool late, PoolDirectSweepOutcome outcome)
         {
             if (sweep == null
                 || !string.Equals(sweep.Root, layout.Granted.Path, StringComparison.OrdinalIgnoreCase)

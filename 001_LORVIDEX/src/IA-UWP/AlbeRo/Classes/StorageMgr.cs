@@ -67,7 +67,8 @@ namespace AlbeRo.Classes
 
         internal async Task HydrateUnsavedImgs()
         {
-            mSelectedImgs.Remove(img => img.IsDirty);
+            foreach (Img dirtyImg in mSelectedImgs.Where(img => img.IsDirty).ToList())
+                mSelectedImgs.Remove(dirtyImg);
 
             await HasLocalQueueDurabilityFailureAsync(false);
 

@@ -173,20 +173,9 @@ namespace AlbeRo.Classes
                         DicomMwlSourceFailureKind.SourceNotReady);
                 }
 
-                var presets = await StorageMgr.Instance.GetMwlPresetsForLocationAsync(locationId).ConfigureAwait(false);
-                var activePreset = presets.FirstOrDefault(p => p.IsActive) ?? new Entities.DicomMwlPreset();
-                Entities.FullSoftwareSettings settings = null;
-
-                if (MwlDeviceAttribution.ResolveSamplingScope(settings, activePreset, location) == null)
-                {
-                    throw new DicomMwlSourceException(
-                        "Instruments are listed once their detection is configured for this location.",
-                        DicomMwlSourceFailureKind.InstrumentsUnavailable);
-                }
-
-                var candidates = MwlDeviceAttribution.BuildCandidates(settings, activePreset, location);
+                // The instruments are the callers the store recorded as they queried the worklist.
+                var candidates = await _store.GetCallersAsync().ConfigureAwait(false);
                 return candidates
-                    .Select(candidate => new LocalDicomModalityWorklistCaller(candidate))
                     .Where(candidate => candidate.HasAnyIdentity)
                     .OrderBy(candidate => candidate.DisplayName, StringComparer.OrdinalIgnoreCase)
                     .ToList();

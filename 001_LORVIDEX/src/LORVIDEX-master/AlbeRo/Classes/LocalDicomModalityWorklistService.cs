@@ -64,7 +64,7 @@ namespace AlbeRo.Classes
             IReadOnlyList<LocalDicomModalityWorklistEntry> PersistedEntries = await _store
                 .GetEntriesAsync(ActiveLocationId);
             ScheduledLayerResult ScheduledLayer =
-                await BuildScheduledWorklistEntriesAsync(ActiveLocationId, PersistedEntries);
+                await BuildScheduledEntriesAsync(ActiveLocationId, PersistedEntries);
             DicomMwlPreset Preset = ConfigService.GetActiveDicomMwlPreset();
             return SortWorklistEntries(WorklistScheduleRules.Merge(
                 ScheduledLayer.Entries,

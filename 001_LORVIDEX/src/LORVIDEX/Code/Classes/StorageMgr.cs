@@ -1,3 +1,6 @@
+using LORVIDEX.Core.Patients;
+using System.Collections.ObjectModel;
+using AlbeRo.Entities;
 using Microsoft.WindowsAzure.MobileServices;
 using System;
 using System.Collections.Generic;
@@ -134,13 +137,132 @@ namespace AlbeRo.Classes
         public static async Task CancelBackgroundUploads()
         {
             IReadOnlyList<UploadOperation> uploads = await BackgroundUploader.GetCurrentUploadsAsync();
-            await Utils.WriteErrorLogAsync(Utils.ErrorCategory.Network.ToString(), (Exception)null, string.Format("Cancelling {0} background uploads", (object)uploads.Count));
+            await Utils.WriteErrorLogAsync(Utils.ErrorCategory.Network.ToString(), (string)null, string.Format("Cancelling {0} background uploads", (object)uploads.Count));
             foreach (UploadOperation upload in uploads)
             {
                 IAsyncOperationWithProgress<UploadOperation, UploadOperation> uploadOperation = upload.AttachAsync();
                 uploadOperation.Cancel();
                 uploadOperation.Close();
             }
+        }
+        /// <summary>Today's patients of the signed-in location (Patient/today), kept when the user is still in that scope.</summary>
+        public async Task LoadTodaysPatientsAsync()
+        {
+            int requestTenantId = App.aTenantId.GetValueOrDefault();
+            string requestLocationId = App.aLocationId;
+            ObservableCollection<Patient> results = await ApiService.Instance.LoadTodaysPatientsAsync().ConfigureAwait(false);
+            if (results != null && IsCurrentPatientListScope(requestTenantId, requestLocationId))
+            {
+                mPatients = VisiblePatients(results);
+            }
+        }
+
+        public Task LoadRecentActivityAsync()
+        {
+            return GetPatientsForRecentActivityAsync();
+        }
+
+        public Task LoadPatientsFromQueryAsync(string lastName, string firstName, string emrId, string locationId)
+        {
+            return GetPatientsFromQueryAsync(firstName, lastName, emrId, locationId);
+        }
+
+        public Task LoadPatientFromQueryAsync(Guid patientId)
+        {
+            return GetPatientsBySearchAsync(patientId);
+        }
+
+        public Task LoadPatientsByDeviceAsync(Guid deviceId)
+        {
+            return GetPatientsForDeviceAsync(deviceId);
+        }
+
+        /// <summary>The search over all locations (an empty location id) by the fields of the patient typed in.</summary>
+        public Task SuperSearchPatientsAsync(Patient inputPatient)
+        {
+            return GetPatientsFromQueryAsync(inputPatient?.Firstname ?? string.Empty, inputPatient?.Lastname ?? string.Empty,
+                inputPatient?.EMRId ?? string.Empty, string.Empty);
+        }
+
+        /// <summary>The auto-save's patient creation: null when created, else the error.</summary>
+        private Task<string> InsertPatientAutoAsync(Patient patient, string mintReason, AutoSaveCreateGateMetrics gateMetrics)
+        {
+            return InsertPatientAsync(patient, mintReason, gateMetrics);
+        }
+
+        /// <summary>Creates the patient when it has no id yet, else sends the edit; the roster keeps the result.</summary>
+        public async Task UpsertPatientAsync(Patient patient)
+        {
+            if (patient == null)
+            {
+                return;
+            }
+            if (patient.Id == Guid.Empty)
+            {
+                await InsertPatientAsync(patient).ConfigureAwait(false);
+                return;
+            }
+            await ApiService.Instance.UpdatePatientAsync(patient).ConfigureAwait(false);
+            await CachePatientAsync(patient).ConfigureAwait(false);
+        }
+
+        public Task AddNewPatientEmrIdAsync(Patient patient)
+        {
+            return ApiService.Instance.AddNewPatientEmrIDAsync(patient);
+        }
+
+        /// <summary>Sends an image's edit, with the patient it now belongs to when one is given.</summary>
+        public Task UpdateImgAsync(Img img, Patient patient)
+        {
+            if (patient != null)
+            {
+                img.PatientId = patient.Id;
+                img.PatientEmrId = patient.EMRId;
+                img.PatientFirstName = patient.Firstname;
+                img.PatientLastName = patient.Lastname;
+                img.PatientDob = patient.DOB;
+            }
+            return ApiService.Instance.UpdateImgAsync(img);
+        }
+
+        /// <summary>Deletes the image in the cloud, then takes it off the gallery's lists.</summary>
+        public async Task DeleteImgAsync(Img img)
+        {
+            await ApiService.Instance.DeleteImgAsync(img).ConfigureAwait(false);
+            await RunOnUiThreadAsync(() =>
+            {
+                mImgs.Remove(img);
+                mSelectedImgs.Remove(img);
+                return Task.CompletedTask;
+            }).ConfigureAwait(false);
+        }
+
+        public Task LoadLocationsAsync()
+        {
+            return GetLocationsAsync();
+        }
+
+        /// <summary>The signed-in location's devices with their image counts (the devices' imagecount), for ImageCount.</summary>
+        public async Task LoadImagesPerDeviceAsync()
+        {
+            ObservableCollection<Device> devices = await ApiService.Instance.LoadDevicesAsync(App.aLocationId).ConfigureAwait(false);
+            var counts = new Microsoft.WindowsAzure.MobileServices.MobileServiceCollection<Device, Device>();
+            foreach (Device device in (devices ?? new ObservableCollection<Device>()).Where(d => d != null))
+            {
+                counts.Add(device);
+            }
+            mImageCount = counts;
+        }
+
+        /// <summary>Deletes the patient in the cloud, then takes them off the roster.</summary>
+        public async Task DeletePatientAsync(Patient patient)
+        {
+            await ApiService.Instance.DeletePatientAsync(patient).ConfigureAwait(false);
+            await RunOnUiThreadAsync(() =>
+            {
+                mPatients?.Remove(patient);
+                return Task.CompletedTask;
+            }).ConfigureAwait(false);
         }
     }
 }

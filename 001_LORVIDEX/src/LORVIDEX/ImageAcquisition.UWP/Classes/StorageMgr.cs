@@ -52,7 +52,7 @@ namespace AlbeRo.Classes
                 if (mDevices == null)
                     await LoadDevicesAsync(App.aLocationId, false);
 
-                await MatchToExistingDevice(img, img.DeviceName, img.ModalityName, true, null);
+                await ProcessDeviceAndModalityFromName(img, img.DeviceName, img.ModalityName, null, true);
             }
 
             if (img.DeviceId == Guid.Empty)

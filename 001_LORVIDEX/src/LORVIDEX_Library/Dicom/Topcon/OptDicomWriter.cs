@@ -121,7 +121,7 @@ namespace LORVIDEX.Dicom.Topcon
             bool rawSource = v.Codec == FdaImageCodec.Raw8 || v.Codec == FdaImageCodec.Raw16;
 
             OptEncoding encoding = options.Encoding;
-            if (encoding == OptEncoding.Lossless && (!rawSource || options.FrameAveraging > 1))
+            if (encoding == OptEncoding.Lossless && (rawSource || options.FrameAveraging > 1))
                 encoding = OptEncoding.Raw;
             if (encoding == OptEncoding.JpegBaseline && (encoder == null || bits != 8))
                 encoding = OptEncoding.Raw;

@@ -43,7 +43,7 @@ namespace AlbeRo.Classes
 
             if (photoOutcome.Copies == 0 && !photoOutcome.StoppedPending)
             {
-                var retry = await RetryOwedPhotosAsync(reader, window, nowLocalTicks, generation, telemetry);
+                var retry = await DrainOwedPhotosAsync(reader, telemetry, generation, window, nowLocalTicks);
                 if (retry.Failed)
                 {
                     return true;
@@ -55,7 +55,7 @@ namespace AlbeRo.Classes
                 }
 
                 var todayFirstOutcome = await RunTodayRowsStepAsync(false,
-                    () => TodayFirstPhotosAsync(reader, window, nowLocalTicks, telemetry, generation));
+                    () => PhotoTodayFirstPageAsync(reader, window, nowLocalTicks, telemetry, generation));
                 if (todayFirstOutcome.Failed) { return true; }
                 if (todayFirstOutcome.Copies != 0 || todayFirstOutcome.StoppedPending || !IsRunActive(generation))
                 {
@@ -167,7 +167,7 @@ namespace AlbeRo.Classes
                     break;
                 }
 
-                var rows = await ReadPollPageAsync(() => reader.ReadOctDatasetsByIdsAsync(ids), telemetry);
+                var rows = await ReadPollPageAsync(() => ReadOctRowsByIdAsync(reader, ids), telemetry);
                 var page = HistoryWalk.InWalkOrder(rows, row => ImageNet5WalkRow.IdOf(row.Cursor), ids);
                 if (page.Count == 0)
                 {

@@ -114,8 +114,8 @@ namespace AlbeRo.Classes
             }
         }
 
-        /// <summary>The database file in dicom-store/index (created empty when missing).</summary>
-        private static async Task<StorageFile> EnsureDatabaseFileAsync()
+        /// <summary>A database file in dicom-store/index (created empty when missing); also the worklist and storage commitment stores' files.</summary>
+        internal static async Task<StorageFile> EnsureDatabaseFileAsync(string fileName = DatabaseFileName)
         {
             StorageFolder indexFolder = App.aDicomStoreIndexFolder;
             if (indexFolder == null)
@@ -125,7 +125,7 @@ namespace AlbeRo.Classes
                 indexFolder = await storeFolder.CreateFolderAsync(App.aDicomStoreIndexPath, CreationCollisionOption.OpenIfExists);
             }
 
-            return await indexFolder.CreateFileAsync(DatabaseFileName, CreationCollisionOption.OpenIfExists);
+            return await indexFolder.CreateFileAsync(fileName, CreationCollisionOption.OpenIfExists);
         }
 
         /// <summary>An open connection to the index database (WAL, so readers do not block the receiver's writes).</summary>

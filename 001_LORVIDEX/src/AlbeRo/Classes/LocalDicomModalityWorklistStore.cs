@@ -145,15 +145,7 @@ namespace AlbeRo.Classes
                     return;
                 }
 
-                StorageFolder indexFolder = App.aDicomStoreIndexFolder;
-                if (indexFolder == null)
-                {
-                    StorageFolder storeFolder = await ApplicationData.Current.LocalFolder
-                        .CreateFolderAsync(Path.Combine(App.aAppDataRootPath, App.aDicomStorePath), CreationCollisionOption.OpenIfExists);
-                    indexFolder = await storeFolder.CreateFolderAsync(App.aDicomStoreIndexPath, CreationCollisionOption.OpenIfExists);
-                }
-
-                StorageFile file = await indexFolder.CreateFileAsync(DatabaseFileName, CreationCollisionOption.OpenIfExists);
+                StorageFile file = await LocalDicomIndexStore.EnsureDatabaseFileAsync(DatabaseFileName);
                 using (var connection = Open(file.Path))
                 using (var command = connection.CreateCommand())
                 {
@@ -177,7 +169,8 @@ namespace AlbeRo.Classes
             }
         }
 
-        private static SqliteConnection Open(string path)
+        /// <summary>Opens a plain read-write connection (also used by the storage commitment store).</summary>
+        internal static SqliteConnection Open(string path)
         {
             var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadWriteCreate, DefaultTimeout = 30 }.ToString());
             connection.Open();

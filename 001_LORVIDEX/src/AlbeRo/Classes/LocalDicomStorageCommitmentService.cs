@@ -349,16 +349,8 @@ namespace AlbeRo.Classes
                     return;
                 }
 
-                StorageFolder indexFolder = App.aDicomStoreIndexFolder;
-                if (indexFolder == null)
-                {
-                    StorageFolder storeFolder = await ApplicationData.Current.LocalFolder
-                        .CreateFolderAsync(Path.Combine(App.aAppDataRootPath, App.aDicomStorePath), CreationCollisionOption.OpenIfExists);
-                    indexFolder = await storeFolder.CreateFolderAsync(App.aDicomStoreIndexPath, CreationCollisionOption.OpenIfExists);
-                }
-
-                StorageFile file = await indexFolder.CreateFileAsync(DatabaseFileName, CreationCollisionOption.OpenIfExists);
-                using (var connection = Open(file.Path))
+                StorageFile file = await LocalDicomIndexStore.EnsureDatabaseFileAsync(DatabaseFileName);
+                using (var connection = LocalDicomModalityWorklistStore.Open(file.Path))
                 using (var command = connection.CreateCommand())
                 {
                     command.CommandText =
@@ -383,17 +375,10 @@ namespace AlbeRo.Classes
             }
         }
 
-        private static SqliteConnection Open(string path)
-        {
-            var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadWriteCreate, DefaultTimeout = 30 }.ToString());
-            connection.Open();
-            return connection;
-        }
-
         private async Task<SqliteConnection> OpenAsync()
         {
             await InitializeAsync().ConfigureAwait(false);
-            return Open(mDatabasePath);
+            return LocalDicomModalityWorklistStore.Open(mDatabasePath);
         }
 
         public async Task SaveTransactionAsync(LocalDicomStorageCommitmentTransactionRecord transaction, IReadOnlyList<LocalDicomStorageCommitmentReferenceRecord> references)

@@ -287,17 +287,7 @@ namespace AlbeRo.Classes
 
         private static async Task<RemoteDicomAuditCaptureResult> CaptureMoveAuditAsync(RemoteDicomMoveCriteria criteria, DicomRemoteApplicationEntity source, RemoteDicomMoveResult result)
         {
-            StorageFolder folder = await CreateRemoteScuAuditFolderAsync("move");
-            StorageFile request = await WriteAuditJsonFileAsync(folder, "request.json", new Dictionary<string, object>
-            {
-                ["capturedAtLocal"] = DateTimeOffset.Now.ToString("o"),
-                ["operationKind"] = "move",
-                ["auditSource"] = criteria?.AuditSource ?? "unspecified",
-                ["criteria"] = criteria,
-                ["source"] = BuildRemoteApplicationEntityArtifact(source)
-            });
-            StorageFile answer = await WriteAuditJsonFileAsync(folder, "response.json", result);
-            var capture = CreateAuditCaptureResult("move", folder, request, answer, null, null, null);
+            var capture = await WriteRemoteScuAuditAsync("move", criteria?.AuditSource, criteria, source, result);
             capture.ItemCount = result?.CompletedSubOperations ?? 0;
             return capture;
         }

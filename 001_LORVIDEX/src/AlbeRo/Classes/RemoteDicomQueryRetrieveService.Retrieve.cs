@@ -268,17 +268,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                StorageFolder folder = await CreateRemoteScuAuditFolderAsync("retrieve");
-                StorageFile request = await WriteAuditJsonFileAsync(folder, "request.json", new Dictionary<string, object>
-                {
-                    ["capturedAtLocal"] = DateTimeOffset.Now.ToString("o"),
-                    ["operationKind"] = "retrieve",
-                    ["auditSource"] = criteria?.AuditSource ?? "unspecified",
-                    ["criteria"] = criteria,
-                    ["source"] = BuildRemoteApplicationEntityArtifact(source)
-                });
-                StorageFile answer = await WriteAuditJsonFileAsync(folder, "response.json", result);
-                result.AuditCapture = CreateAuditCaptureResult("retrieve", folder, request, answer, null, null, null);
+                result.AuditCapture = await WriteRemoteScuAuditAsync("retrieve", criteria?.AuditSource, criteria, source, result);
                 result.AuditCapture.ItemCount = result.Instances?.Count ?? 0;
             }
             catch (Exception ex)

@@ -424,6 +424,22 @@ namespace AlbeRo.Classes
             };
         }
 
+        /// <summary>Writes an operation's request (criteria and source) and answer to a new audit folder.</summary>
+        private static async Task<RemoteDicomAuditCaptureResult> WriteRemoteScuAuditAsync(string operationKind, string auditSource, object criteria, DicomRemoteApplicationEntity source, object answerValue)
+        {
+            StorageFolder folder = await CreateRemoteScuAuditFolderAsync(operationKind);
+            StorageFile request = await WriteAuditJsonFileAsync(folder, "request.json", new Dictionary<string, object>
+            {
+                ["capturedAtLocal"] = DateTimeOffset.Now.ToString("o"),
+                ["operationKind"] = operationKind,
+                ["auditSource"] = auditSource ?? "unspecified",
+                ["criteria"] = criteria,
+                ["source"] = BuildRemoteApplicationEntityArtifact(source)
+            });
+            StorageFile answer = await WriteAuditJsonFileAsync(folder, "response.json", answerValue);
+            return CreateAuditCaptureResult(operationKind, folder, request, answer, null, null, null);
+        }
+
         // ---- study details ----
 
         private static string ValidateStudyDetailCriteria(RemoteDicomStudyDetailCriteria criteria)
@@ -672,20 +688,10 @@ namespace AlbeRo.Classes
         {
             try
             {
-                StorageFolder folder = await CreateRemoteScuAuditFolderAsync("mwl-query");
-                StorageFile request = await WriteAuditJsonFileAsync(folder, "request.json", new Dictionary<string, object>
-                {
-                    ["capturedAtLocal"] = DateTimeOffset.Now.ToString("o"),
-                    ["operationKind"] = "mwl-query",
-                    ["auditSource"] = criteria?.AuditSource ?? "unspecified",
-                    ["criteria"] = criteria,
-                    ["source"] = BuildRemoteApplicationEntityArtifact(source)
-                });
-                StorageFile answer = await WriteAuditJsonFileAsync(folder, "response.json", response);
-                response.AuditCapture = CreateAuditCaptureResult("mwl-query", folder, request, answer, null, null, null);
+                response.AuditCapture = await WriteRemoteScuAuditAsync("mwl-query", criteria?.AuditSource, criteria, source, response);
                 response.AuditCapture.ItemCount = response.Results?.Count ?? 0;
                 response.AuditCapture.AuthoritativeZeroRowSuccess = response.Succeeded && response.AuditCapture.ItemCount == 0;
-                response.AuditFolderPath = folder.Path;
+                response.AuditFolderPath = response.AuditCapture.ArtifactFolderPath;
             }
             catch (Exception ex)
             {

@@ -219,17 +219,7 @@ namespace AlbeRo.Classes
 
             try
             {
-                StorageFolder folder = await CreateRemoteScuAuditFolderAsync("study-query");
-                StorageFile request = await WriteAuditJsonFileAsync(folder, "request.json", new Dictionary<string, object>
-                {
-                    ["capturedAtLocal"] = DateTimeOffset.Now.ToString("o"),
-                    ["operationKind"] = "study-query",
-                    ["auditSource"] = criteria?.AuditSource ?? "unspecified",
-                    ["criteria"] = criteria,
-                    ["source"] = BuildRemoteApplicationEntityArtifact(source)
-                });
-                StorageFile answer = await WriteAuditJsonFileAsync(folder, "response.json", response);
-                response.AuditCapture = CreateAuditCaptureResult("study-query", folder, request, answer, null, null, null);
+                response.AuditCapture = await WriteRemoteScuAuditAsync("study-query", criteria?.AuditSource, criteria, source, response);
                 response.AuditCapture.ItemCount = response.Results?.Count ?? 0;
                 response.AuditCapture.AuthoritativeZeroRowSuccess = response.Succeeded && response.AuditCapture.ItemCount == 0;
             }
@@ -324,17 +314,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                StorageFolder folder = await CreateRemoteScuAuditFolderAsync("patient-query");
-                StorageFile request = await WriteAuditJsonFileAsync(folder, "request.json", new Dictionary<string, object>
-                {
-                    ["capturedAtLocal"] = DateTimeOffset.Now.ToString("o"),
-                    ["operationKind"] = "patient-query",
-                    ["auditSource"] = criteria?.AuditSource ?? "unspecified",
-                    ["criteria"] = criteria,
-                    ["source"] = BuildRemoteApplicationEntityArtifact(source)
-                });
-                StorageFile answer = await WriteAuditJsonFileAsync(folder, "response.json", response);
-                response.AuditCapture = CreateAuditCaptureResult("patient-query", folder, request, answer, null, null, null);
+                response.AuditCapture = await WriteRemoteScuAuditAsync("patient-query", criteria?.AuditSource, criteria, source, response);
                 response.AuditCapture.ItemCount = response.Results?.Count ?? 0;
             }
             catch (Exception ex)

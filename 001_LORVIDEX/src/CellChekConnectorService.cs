@@ -17,7 +17,7 @@ namespace AlbeRo.Classes
     {
         // ---------------------------------------------------------------- lifecycle
 
-        private async Task RunPassAsync(long generation, PollTelemetrySample telemetry, CancellationToken ct)
+        private async Task RunPassAsync(int generation, PollTelemetrySample telemetry, CancellationToken ct)
         {
             // Without an authenticated local queue scope nothing this pass copies could be owned.
             if (!StorageMgr.Instance.TrySnapshotCurrentLocalQueueOwnership(out var persistedScope))
@@ -29,7 +29,7 @@ namespace AlbeRo.Classes
                     .ConfigureAwait(false);
                 return;
             }
-            await EnsureStateLoadedAsync(persistedScope).ConfigureAwait(false);
+            await LoadDurableStateAsync(persistedScope).ConfigureAwait(false);
 
             // The folder lookup and the layout check run behind one bounded guard, so a dead
             // CellChek path stops this pass with one quiet "folder not answering".
@@ -57,7 +57,7 @@ namespace AlbeRo.Classes
             }
             catch (Exception ex)
             {
-                await SetRootFailureAsync(ex).ConfigureAwait(false);
+                await ReportFolderFailureAsync(ex).ConfigureAwait(false);
                 return;
             }
 
@@ -78,7 +78,7 @@ namespace AlbeRo.Classes
             CellChekLayout layout;
             try
             {
-                layout = await GuardAsync(ResolveLayoutAsync(exportRoot), FolderLookupTimeout, ct, "folder layout")
+                layout = await GuardAsync(ReadLayoutAsync(exportRoot), FolderLookupTimeout, ct, "folder layout")
                     .ConfigureAwait(false);
             }
             catch (CellChekFolderTimeoutException ex)
@@ -137,9 +137,9 @@ namespace AlbeRo.Classes
 
             // Copies stranded mid-transfer by a cancel or crash are recovered before any lane
             // reads the working folder.
-            await RecoverPendingWorkingHandoffsAsync(generation).ConfigureAwait(false);
+            await TryCompleteHandoffsFromDurableImagesAsync(generation).ConfigureAwait(false);
 
-            await RefreshDatabaseIfChangedAsync(layout, telemetry, generation, ct).ConfigureAwait(false);
+            await ReadCellChekAsync(layout, ct, telemetry, generation).ConfigureAwait(false);
             if (!IsRunActive(generation) || mExamsDatabasePath == null || !string.Equals(mExamsDatabasePath, mLayoutDatabasePath, StringComparison.OrdinalIgnoreCase)) return;
 
             lock (mStateLock)
@@ -190,7 +190,7 @@ namespace AlbeRo.Classes
             catch (Exception reportException)
             {
                 reports = new List<CellChekReportWork>();
-                await RecordThrottledStageAsync(
+                await RecordStageThrottledAsync(
                     "cellchek-report-plan-failed",
                     "The exam reports could not be planned this pass; pictures go on. exceptionType="
                         + reportException.GetType().Name).ConfigureAwait(false);
@@ -252,7 +252,7 @@ namespace AlbeRo.Classes
             var nowUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
             // Metered per send attempt, not per queue.
             int sendAttempts = 0;
-            var safeWork = SafeLaneWork(() => plan.Pending.Select(item => new CellChekWork { Picture = item, Exam = item.Exam }), plan, true)
+            var safeWork = SafeLaneWork(() => plan.Pending.Select(item => new CellChekWork { Picture = item }), plan, true)
                 .Where(work => work.Picture != null && work.Exam != null)
                 .ToList();
             bool safeWorkPresent = safeWork.Count > 0;
@@ -292,7 +292,7 @@ namespace AlbeRo.Classes
             // MaxAttemptsPerPass, unless automatic picture work deferred.
             if (manualWaiting && !caughtUpDeferred && sendAttempts < MaxAttemptsPerPass)
             {
-                var manualSent = await RunManualRequestsAsync(context, examIndex, MaxAttemptsPerPass - sendAttempts).ConfigureAwait(false);
+                var manualSent = await SendQueuedManualRequestsAsync(MaxAttemptsPerPass - sendAttempts, context, examIndex).ConfigureAwait(false);
                 if (manualSent < 0) return;
                 sendAttempts += manualSent;
             }
@@ -345,7 +345,7 @@ namespace AlbeRo.Classes
             {
                 try
                 {
-                    await RunMeasurementsLaneAsync(context, reservedKeys).ConfigureAwait(false);
+                    await FindMeasurementsAsync(context, reservedKeys).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
@@ -353,7 +353,7 @@ namespace AlbeRo.Classes
                 }
                 catch (Exception measurementsException)
                 {
-                    await RecordThrottledStageAsync(
+                    await RecordStageThrottledAsync(
                         "cellchek-measurements-lane-failed",
                         "CellChek's numbers lane stopped this pass; pictures go on. exceptionType="
                             + measurementsException.GetType().Name).ConfigureAwait(false);

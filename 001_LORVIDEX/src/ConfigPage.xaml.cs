@@ -75,7 +75,7 @@ namespace AlbeRo
             try
             {
                 var names = await InUiSection("ConfigPage.OptosAdvance.ListDatabases",
-                    () => OptosAdvanceIndexer.ListUserDatabasesAsync(settings));
+                    () => OptosAdvanceConnectorService.TryListDatabasesAsync(settings));
 
                 if (names == null)
                 {

@@ -56,14 +56,13 @@ namespace AlbeRo.Classes
             ct.ThrowIfCancellationRequested();
 
             // Whether a parked copy of the photo is still in the local queue.
-            var parked = await StorageMgr.Instance.IsInLocalQueueAsync(failure.ImageId).ConfigureAwait(false);
+            var parked = await StorageMgr.Instance.IsImageUnsavedAsync(failure.ImageId).ConfigureAwait(false);
 
             // Whether EyeSuite still lists the photo; without a table read it counts as listed.
             var rows = mImageRows;
             var listed = rows == null
                || (EyeSuiteImageKeys.TryParse(failure.PhotoKey, out var listedParts)
-                  && rows.Any(row => row.Type == listedParts.Type && row.Wsi == listedParts.Wsi
-                     && row.Id == listedParts.Id && row.Date == listedParts.Date));
+                  && rows.Any(row => row != null && row.ImageKey == listedParts.ImageKey));
 
             if (EyeSuiteImageSaveFailures.IsAbandoned(failure, listed, parked, untilUtcTicks))
             {
@@ -90,7 +89,7 @@ namespace AlbeRo.Classes
             if (!parked && cloudCheckCount < 3 && cloudWindow > TimeSpan.FromSeconds(1))
             {
                cloudCheckCount += 1;
-               cloud = await IsImageIdInCloudAsync(failure, cloudWindow < CloudCheckTimeout ? cloudWindow : CloudCheckTimeout, ct)
+               cloud = await IsSaveFailureInCloudAsync(failure, cloudWindow < CloudCheckTimeout ? cloudWindow : CloudCheckTimeout, ct)
                   .ConfigureAwait(false);
             }
             else if (!parked)
@@ -171,7 +170,7 @@ namespace AlbeRo.Classes
             }
 
             attempts += 1;
-            var outcome = await TrySendImageAsync(item, pass, EyeSuiteSendMode.None, false).ConfigureAwait(false);
+            var outcome = await SendImageAsync(item, pass, EyeSuiteSendMode.None, false).ConfigureAwait(false);
             Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
             state.LastWasRealSend = outcome == SendOutcome.HandedOver || outcome == SendOutcome.AlreadyInCloud;
 

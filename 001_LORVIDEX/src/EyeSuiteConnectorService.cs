@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
                 }
                 return opened;
             }
-            return new[] { await EyeSuiteImageFile.NestedFoldersAsync(chosen, plan[0]) };
+            return await ResolveUncrossedPlanAsync(chosen, plan);
         }
 
         /// <summary>This PC's Pictures\WIDC root, or null when it cannot be
@@ -123,13 +123,13 @@ namespace AlbeRo.Classes
                 return await Task.Run(() =>
                 {
                     ct.ThrowIfCancellationRequested();
-                    return ReadThisPcImagesRootAsync(ct);
+                    return GetImageBoxBySearchAsync(ct);
                 }, ct);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
-                Log(null, "Could not read this PC's Pictures folder: " + ex.Reason());
+                _ = RecordThrottledStageAsync("eyesuite-image-this-pc-root-failed", "Could not read this PC's Pictures folder: exceptionType=" + ex.GetType().Name);
                 return null;
             }
         }
@@ -145,7 +145,7 @@ namespace AlbeRo.Classes
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
-                Log(null, "Could not open the EyeSuite images folder: " + ex.Reason());
+                _ = RecordThrottledStageAsync("eyesuite-image-folder-unreachable", "Could not open the EyeSuite images folder: exceptionType=" + ex.GetType().Name);
                 return null;
             }
         }
@@ -161,32 +161,6 @@ namespace AlbeRo.Classes
             }
             long nowUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
             return images.Plan.History.Any(item => !IsImageBackingOff(item.Key, nowUtcTicks));
-        }
-
-        /// <summary>After a history pass that got nothing done, waits a moment
-        /// and wakes the poll loop again, up to a limited number of restarts.</summary>
-        private async Task NoteImageHistoryPassAsync(bool tried, bool pending, Stopwatch passClock)
-        {
-            if (mImageHistoryRestarts >= ImageHistoryRestartCap)
-            {
-                return;
-            }
-            bool guardWantsTheNudge = mImageRootGuard != null && passClock.Elapsed < EyeSuiteBrowserSweepGuard.RootProbeTimeout;
-            if ((tried || pending) && !guardWantsTheNudge)
-            {
-                return;
-            }
-            mImageHistoryRestarts++;
-            try
-            {
-                await Task.Delay(ImageHistoryRestartDelay);
-            }
-            catch (OperationCanceledException) { return; }
-            if (!EnsureExpectedVersion())
-            {
-                return;
-            }
-            mNudge.Set();
         }
 
         /// <summary>The photo's keys as they are written to the log.</summary>
@@ -471,7 +445,7 @@ namespace AlbeRo.Classes
             }
             bool alreadySent = snapshot.Ledger.ContainsKey(key)
                 && !EyeSuiteImageSaveFailures.Read(snapshot.Ledger).ContainsKey(key);
-            if (mode == EyeSuiteSendMode.Send && alreadySent)
+            if (mode == EyeSuiteSendMode.Now && alreadySent)
             {
                 return "This was already sent. Press Refresh list.";
             }
@@ -488,20 +462,20 @@ namespace AlbeRo.Classes
             }
             switch (note.Kind)
             {
-                case EyeSuiteImageNoteKind.Held:
+                case EyeSuiteImageNoteKind.ChartUncertain:
                     return "Not sent: held back, "
                         + (note.ChartHold == null ? "the chart in DradeZa is not certain" : note.ChartHold.Words)
                         + ". Merge or correct the charts in Unified, or press Send again to send it anyway (you are asked to confirm).";
-                case EyeSuiteImageNoteKind.FileProblem:
+                case EyeSuiteImageNoteKind.File:
                     if (note.FileProblem != EyeSuiteImageFileProblem.FolderUnreachable
-                        && note.FileProblem != EyeSuiteImageFileProblem.FolderTimedOut)
+                        && note.FileProblem != EyeSuiteImageFileProblem.TimedOut)
                     {
                         return "Not sent: " + (EyeSuiteImageFile.ProblemWords(note.FileProblem) ?? "the file could not be used") + ".";
                     }
                     return "Not sent: EyeSuite's photos folder can't be reached from this PC. Choose it on the EyeSuite card (Photos folder).";
-                case EyeSuiteImageNoteKind.CloudCheck:
+                case EyeSuiteImageNoteKind.CloudSlow:
                     return "Not sent: DradeZa could not check whether it already has this photo. Press the button again in a minute.";
-                case EyeSuiteImageNoteKind.RowCheck:
+                case EyeSuiteImageNoteKind.RowCheckFailed:
                     return "Not sent: EyeSuite's database did not answer when the photo was checked a last time. Press the button again in a minute.";
                 default:
                     return "Not sent: the hand-over failed (DradeZa's save area, sign-in or disk not ready). Press the button again in a minute.";

@@ -69,7 +69,7 @@ namespace AlbeRo
         {
             try
             {
-                await SendSelectedToTrialKit();
+                await SendSelectedToTrialKitAsync();
             }
             catch (Exception ex)
             {
@@ -111,7 +111,7 @@ namespace AlbeRo
 
                 if (await Utils.ShowContinueDialogAsync(string.Format("Are you sure you want to delete these {0} selected images?", count), string.Format("Delete {0} images?", count)))
                 {
-                    await DeleteSelected();
+                    await DeleteSelectedGalleryImgsAsync();
                     UpdateSelectedThumbnails();
                 }
             }

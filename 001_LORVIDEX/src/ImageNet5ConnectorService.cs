@@ -252,7 +252,7 @@ namespace AlbeRo.Classes
         }
 
         // One folder a root may resolve through, plus how the grant for it was acquired.
-        private sealed class RootHandle
+        private sealed partial class RootHandle
         {
             internal RootHandle(string declaredLocation, string grantedLocation, StorageFolder folder,
                 ImageNet5RootState state, long resolvedAtUtcTicks)

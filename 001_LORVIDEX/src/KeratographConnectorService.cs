@@ -31,7 +31,7 @@ namespace AlbeRo.Classes
                 return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.ExamHeld, parkVerdict, why).ConfigureAwait(false);
             }
 
-            return await HoldPrintoutAsync(look, fileName, KeratographPrintoutState.ExamHeld, PrintoutGaveUpRecheck, why).ConfigureAwait(false);
+            return await HoldPrintoutAsync(fileName, look, KeratographPrintoutState.ExamHeld, PrintoutGaveUpRecheck, why).ConfigureAwait(false);
         }
 
         private async Task ListExportsAsync(CancellationToken ct)
@@ -93,9 +93,9 @@ namespace AlbeRo.Classes
 
                 mExportFolder = folder;
                 HashSet<string> previousNames = mExportsListedOnce ? mExportNamesListed : null;
-                List<StorageFile> listed = await ListNewestWrittenFirstAsync(folder, mExportListing, new[] { ".zip", ".xml" },
+                List<StorageFile> listed = await ListFolderAsync(folder,
                     file => KeratographExports.IsExportZipName(file.Name) || string.Equals(file.Name, "PatientExport.xml", StringComparison.OrdinalIgnoreCase),
-                    "export folder", ct).ConfigureAwait(false);
+                    mExportListing, new[] { ".zip", ".xml" }, ct, "export folder").ConfigureAwait(false);
 
                 List<StorageFile> chosen = KeratographPrintouts.ChooseListed(
                         listed.Select(file => file.Name).ToList(),

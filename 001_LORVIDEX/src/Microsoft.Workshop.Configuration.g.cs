@@ -61,7 +61,7 @@ namespace AlbeRo
                     return;
                 }
 
-                if (mode == EyeSuiteSendMode.SendAgain)
+                if (mode == EyeSuiteSendMode.Again)
                 {
                     mEyeSuiteConfirmOpen = true;
                     try
@@ -111,14 +111,14 @@ namespace AlbeRo
                         }
                         mEyeSuiteRefusals.Remove(line.Key);
                         line.Refusal = null;
-                        line.Line.ManualSend = new EyeSuiteManualSend(EyeSuiteManualSendState.Pending, "Waiting for its turn (after today's printouts)");
+                        line.Line.ManualSend = new EyeSuiteManualSend(EyeSuiteManualSendState.Queued, "Waiting for its turn (after today's printouts)");
                         line.Refresh();
                         asked++;
                     }
                 }
                 if (asked > 0)
                 {
-                    txtEyeSuiteSendStatus.Text = (mode == EyeSuiteSendMode.SendAgain ? "Send again" : "Send now") + " asked for " + asked.ToString(CultureInfo.CurrentCulture) + (asked == 1 ? " photo" : " photos") + ". They go after today's printouts, usually within a minute.";
+                    txtEyeSuiteSendStatus.Text = (mode == EyeSuiteSendMode.Again ? "Send again" : "Send now") + " asked for " + asked.ToString(CultureInfo.CurrentCulture) + (asked == 1 ? " photo" : " photos") + ". They go after today's printouts, usually within a minute.";
                 }
             }
             catch (Exception ex)
@@ -157,7 +157,7 @@ namespace AlbeRo
                     if (ConnectorList.AsksBeforeOff(entry, LastFactsOrNow(entry)))
                     {
                         SetListSwitchQuietly(listToggle, true);
-                        if (!await AskBeforeConnectorOffAsync(entry))
+                        if (!await ConfirmConnectorOffAsync(entry))
                         {
                             return;
                         }
@@ -243,7 +243,7 @@ namespace AlbeRo
             // The tour-page pair always asks about appointments for a day
             // first (DECISIONS 2026-07-25), and remembering Completed from
             // an earlier settings pass must not swallow the ask.
-            mEyeSuiteWindow = OptosAdvanceBrowseWindow.FromTour;
+            mEyeSuiteWindow = OptosAdvanceBrowseWindow.Today;
             ApplyEyeSuiteWindowButtons();
             mEyeSuiteFilter = filter;
             mEyeSuiteFilterHydrating = true;

@@ -248,7 +248,7 @@ namespace AlbeRo
             sDeviceFolderResolutionLocationId = locationId;
             try
             {
-                await StorageMgr.Instance.ResolveDeviceFoldersAsync(devices);
+                await StorageMgr.ResolveDeviceFoldersAsync(devices);
                 sDeviceFolderResolutionCompletedAt = DateTimeOffset.UtcNow;
             }
             catch (Exception ex)

@@ -38,7 +38,7 @@ namespace AlbeRo {
 			{
 				var result = await InUiSection(
 					"ConfigPage.ImageNet.ListImages",
-					() => ImageNet5ConnectorService.Instance.TryListImagesAsync(term, pageIndex, mImageNet5DefaultPageSize, mImageNet5Window ?? ImageNet5ImageWindow.Default));
+					() => ImageNet5ConnectorService.Instance.BrowseImagesAsync(term, mImageNet5Window ?? ImageNet5ImageWindow.Today, pageIndex));
 				using (App.EnterUiSection("ConfigPage.ImageNet.ListImagesShow"))
 				{
 					mImageNet5Images.Clear();
@@ -88,13 +88,7 @@ namespace AlbeRo {
 			OptosAdvanceFolderLook look;
 			try
 			{
-				var verdict = Task.Run(async () =>
-				{
-					var opened = await OpenHorizonFolderAsync(folder);
-					var present = OptosAdvancePhotoFolder.HoldsEveryListedPhoto(
-						opened.Path, newestPaths, App.aMirageDatabasePath);
-					return new OptosAdvanceFolderLook { Lacks = !present, Tried = opened.Tried };
-				});
+				var verdict = Task.Run(() => LookForStorageFamilyAsync(folder, storeFolder, newestPaths));
 				var finished = await Task.WhenAny(verdict, Task.Delay(OptosAdvanceFolderCheckLimit));
 				if (finished == verdict)
 				{
@@ -158,26 +152,23 @@ namespace AlbeRo {
 					.ToDictionary(vm => vm.Row, vm => vm);
 				foreach (var vm in mOptosAdvanceVisits.Where(vm => vm.Row != null && vm.CanImport && !vm.Row.AllLedgered))
 				{
-					vm.Row.CloudPresence = OptosAdvanceCloudPresence.CheckingCloud;
+					vm.Row.CloudPresence = OptosAdvanceCloudPresence.Checking;
 					vm.StatusText = OptosAdvanceBrowse.StatusText(vm.Row);
 				}
 			}
 			var progress = new Progress<OptosAdvanceVisitBrowseRow>(row =>
 			{
-				App.LogDebug("Optos Advance cloud check landed: " + row.EvidenceKey + " " + row.CloudPresence);
+				Log("Optos Advance cloud check landed: " + row.Visit.StudyInstanceUid + " " + row.CloudPresence);
 				if (byRow.TryGetValue(row, out var vm))
 				{
-					vm.OnPropertyChanged(nameof(OptosAdvanceVisitVm.PatientLabel));
-					vm.OnPropertyChanged(nameof(OptosAdvanceVisitVm.StatusText));
+					vm.RefreshCloud();
+					vm.StatusText = OptosAdvanceBrowse.StatusText(row);
 				}
 			});
 			try
 			{
 				await InUiSection("ConfigPage.OptosVisits.CloudCheck",
-					() => OptosAdvanceCloudCheckService.VerifyInCloudAsync(
-						rows,
-						lookupPatientByRoot: App.ConnectorLookupPatientByRoot,
-						progress: progress));
+					() => OptosAdvanceConnectorService.Instance.FillCloudPresenceAsync(rows, progress));
 			}
 			catch (Exception)
 			{

@@ -231,10 +231,24 @@ api.MapGet("Image", (string? patientid) =>
 // Locations, modalities and devices (what the app matches an image's device against), filtered by location
 foreach (var kind in new[] { "Location", "Modality", "Device" })
     api.MapGet(kind, (string? locationid) => Results.Json(store.EntitiesOf(kind).Where(e => kind == "Location" || AtLocation(e, locationid)).ToList()));
+api.MapGet("Device/types", () => Results.Json(store.EntitiesOf("DeviceType")));
+// What the app creates when an image names a modality or device the location does not have yet:
+// POST Modality {name, locationId}, POST Device {Name, locationid, ModalityId?, DeviceTypeId?, ModalityTypeName?}
+foreach (var kind in new[] { "Modality", "Device" })
+    api.MapPost(kind, async (HttpRequest req) =>
+    {
+        if (await ReadJsonAsync(req) is not JsonObject e || string.IsNullOrWhiteSpace(Prop(e, "Name")?.ToString()))
+            return Results.BadRequest(new { error = $"expected a {kind.ToLowerInvariant()} with a Name" });
+        string id = ImageId(e, "Id") ?? Guid.NewGuid().ToString();
+        foreach (var key in e.Select(p => p.Key).Where(k => k.Equals("Id", StringComparison.OrdinalIgnoreCase)).ToList()) e.Remove(key);
+        e["Id"] = id;
+        store.AddEntities(kind, new[] { e });
+        return Results.Json(e, statusCode: 201);
+    });
 app.MapPost("/test/entities/{kind}", async (HttpRequest req, string kind) =>
 {
-    if (kind is not ("Location" or "Modality" or "Device") || await ReadJsonAsync(req) is not JsonArray list)
-        return Results.BadRequest(new { error = "POST a JSON array to /test/entities/Location|Modality|Device" });
+    if (kind is not ("Location" or "Modality" or "Device" or "DeviceType") || await ReadJsonAsync(req) is not JsonArray list)
+        return Results.BadRequest(new { error = "POST a JSON array to /test/entities/Location|Modality|Device|DeviceType" });
     store.AddEntities(kind, list.OfType<JsonObject>());
     return Results.StatusCode(201);
 });

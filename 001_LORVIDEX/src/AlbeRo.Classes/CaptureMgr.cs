@@ -113,7 +113,7 @@ namespace AlbeRo.Classes
 
 				if (App.aRetryUploads)
 				{
-					await StorageMgr.Instance.SyncImgUploads();
+					await StorageMgr.Instance.ResumeUploadsAfterLoginAsync();
 				}
 
 				if (isWatcherWorking && InboxRoundIsHeld())
@@ -130,7 +130,7 @@ namespace AlbeRo.Classes
 					return;
 				}
 
-				mWatchFolder = await RunUiAffineStepAsync<StorageFolder>(() => ConfigService.GetWatchFolder());
+				mWatchFolder = await RunOnUiThreadAsync<StorageFolder>(() => ConfigService.GetWatchFolder());
 				if (mWatchFolder == null)
 				{
 					return;

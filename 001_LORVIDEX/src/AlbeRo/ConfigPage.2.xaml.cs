@@ -62,7 +62,7 @@ namespace AlbeRo
             btnOptosAdvanceRefreshList.IsEnabled = false;
             btnOptosAdvancePrevPage.IsEnabled = false;
             btnOptosAdvanceNextPage.IsEnabled = false;
-            txtOptosAdvanceBrowseStatus.Text = $"Loading OptosAdvance studies {OptosVisitScopeWords(mOptosAdvanceBrowseWindow)}…";
+            txtOptosAdvanceBrowseStatus.Text = $"Loading OptosAdvance studies {OptosVisitScopeWords(mOptosAdvanceWindow)}…";
             mOptosAdvanceSelected.Clear();
             mOptosAdvanceVisits.Clear();
             try
@@ -76,7 +76,7 @@ namespace AlbeRo
 
                 var request = new OptosAdvanceBrowseRequest
                 {
-                    RecentWindow = mOptosAdvanceBrowseWindow,
+                    RecentWindow = mOptosAdvanceWindow,
                     PageIndex = pageIndex,
                     PageSize = OptosAdvanceBrowse.DefaultPageSize,
                     UldsDirectory = txtOptosUldsDirectory.Text.Trim(),
@@ -90,7 +90,7 @@ namespace AlbeRo
                     Path.Combine(request.UldsDirectory, OPTOS_ADVANCE_USER_DATA_DB), () => OptosAdvanceBrowse.LoadPage(session, request));
                 if (result.Rows.Count == 0)
                 {
-                    bool inRange = mOptosAdvanceBrowseWindow == OptosAdvanceBrowseWindow.Today;
+                    bool inRange = mOptosAdvanceWindow == OptosAdvanceBrowseWindow.Today;
                     txtOptosAdvanceBrowseStatus.Text = (inRange
                         ? "No OptosAdvance studies in this period."
                         : "No OptosAdvance studies found for the selected period.") +

@@ -120,7 +120,7 @@ namespace AlbeRo
 
         static bool IsKeyedCirrusItem(CirrusParkedItem i) => i != null && !string.IsNullOrEmpty(i.Key);
 
-        static Task<Dictionary<string, string>> ReadConnectorFoundChecks() => ReadConnectorFoundChecksAsync();
+        static Task<Dictionary<string, string>> ReadConnectorFoundChecks() => FindInstalledConnectorsAsync();
 
         static Task RefreshToolsFolderQuietly() => ConfigService.RefreshToolsFolderQuietlyAsync();
 
@@ -145,7 +145,7 @@ namespace AlbeRo
         static bool NamesNilOrOptos(string name) =>
             name.IndexOf("NIL", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("Optos", StringComparison.OrdinalIgnoreCase) >= 0;
 
-        static Task<ImageNet5ProbeResult> ProbeImageNet5() => ImageNet5ConnectorService.Instance.TryProbeAsync();
+        static Task<ImageNet5ProbeResult> ProbeImageNet5() => ImageNet5ConnectorService.Instance.ProbeAsync();
 
         static Task<StorageFolder> SetImageNet5OctArchiveFolder() => ConfigService.SetImageNet5OctArchiveFolderAsync();
 

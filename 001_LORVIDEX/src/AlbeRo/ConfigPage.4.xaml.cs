@@ -176,7 +176,7 @@ namespace AlbeRo
 
             this.mCellChekWindow = OptosAdvanceBrowse.WindowFromTag(button.Tag as string);
             this.ApplyCellChekWindowButtons();
-            await this.RunCellChekListAsync(0);
+            await this.LoadCellChekPageAsync(0);
         }
 
         private async Task ChooseCirrusFolderAsync()
@@ -210,7 +210,7 @@ namespace AlbeRo
 
                 if (ok)
                 {
-                    await this.AfterCirrusFolderChosenAsync("ConfigPage.CirrusFolderPicker");
+                    await this.ApplyCirrusRootChangeAsync("ConfigPage.CirrusFolderPicker");
                 }
             }
             finally

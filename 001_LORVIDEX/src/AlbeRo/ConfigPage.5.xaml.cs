@@ -122,7 +122,7 @@ namespace AlbeRo
         {
             try
             {
-                await ShowEyeSuiteFilterAsync(EyeSuiteBrowseFilter.HeldBack);
+                await ShowEyeSuiteBrowseFromTourAsync(EyeSuiteBrowseFilter.HeldBack);
             }
             catch (Exception exception)
             {
@@ -137,8 +137,8 @@ namespace AlbeRo
             btnEyeSuiteTest.IsEnabled = false;
             try
             {
-                await SaveEyeSuiteConnectionAsync();
-                await SaveEyeSuitePasswordFromBoxAsync();
+                await SaveEyeSuiteSettingsAsync();
+                await SaveEyeSuitePasswordAsync();
                 var settings = EyeSuiteConnectorService.CurrentSettings();
                 SetEyeSuiteCardNote(settings.IsUsable
                     ? "Connecting to " + settings.Host + ":" + settings.Port.ToString(CultureInfo.InvariantCulture) + "…"
@@ -149,7 +149,7 @@ namespace AlbeRo
                     return;
                 }
                 var test = await InUiSection("ConfigPage.EyeSuite.Test",
-                    async () => await EyeSuiteConnectorService.RunEyeSuiteConnectionTestAsync(settings, true));
+                    async () => await EyeSuiteConnectorService.TestConnectionAsync(settings));
                 SetEyeSuiteCardNote(test.Sentence);
                 if (!test.Ok)
                     ShowEyeSuiteAdvanced(true);    // the details are the next thing to open
@@ -180,7 +180,7 @@ namespace AlbeRo
             {
                 var settings = EyeSuiteConnectorService.CurrentSettings();
                 var result = await InUiSection("ConfigPage.EyeSuite.TestImages",
-                    () => EyeSuiteConnectorService.TestImagesAsync(settings, false));
+                    () => EyeSuiteConnectorService.Instance.TestImagesStandaloneAsync(settings, false));
                 ShowEyeSuiteImagesTest(result.Text);
             }
             catch (Exception exception)
@@ -244,7 +244,7 @@ namespace AlbeRo
             try
             {
                 var databases = await InUiSection("ConfigPage.ImageNet.ListDatabases",
-                    () => ImageNet5Sql.ListDatabasesAsync(settings));
+                    () => ImageNet5SqlReader.ListDatabasesAsync(settings));
                 mImageNet5DatabasesAutoListedFor = settings.Server;
                 RefillImageNet5DatabaseList(databases);
                 if (databases.Count == 0)
@@ -286,7 +286,7 @@ namespace AlbeRo
 
         async void HeyexFindClicked(object sender, RoutedEventArgs e)
         {
-            await RunHeyexFindAsync(false);
+            await FindHeyexServerAsync(false);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace AlbeRo
     {
         private async void OnHeyexForceFreshListClick(object sender, RoutedEventArgs e)
         {
-            await RunHeyexListAsync(mHeyexPageIndex, force: true);
+            await RunHeyexListAsync(mHeyexPageIndex, refreshIndex: true);
         }
 
         private async void OnHeyexRunProbeClick(object sender, RoutedEventArgs e)
@@ -25,12 +25,12 @@ namespace AlbeRo
 
         private async void OnHeyexPreviousPageClick(object sender, RoutedEventArgs e)
         {
-            await RunHeyexListAsync(mHeyexPageIndex - 1, force: false);
+            await RunHeyexListAsync(mHeyexPageIndex - 1, refreshIndex: false);
         }
 
         private async void OnHeyexRefreshListClick(object sender, RoutedEventArgs e)
         {
-            await RunHeyexListAsync(0, force: false);
+            await RunHeyexListAsync(0, refreshIndex: false);
         }
 
         private async void OnHeyexWindowChanged(object sender, RoutedEventArgs e)
@@ -42,7 +42,7 @@ namespace AlbeRo
 
             mHeyexWindow = HeyexWindowFromTag(button.Tag as string);
             ApplyHeyexWindowButtons();
-            await RunHeyexListAsync(pageIndex: 0, force: false);
+            await RunHeyexListAsync(pageIndex: 0, refreshIndex: false);
         }
 
         private async void OnImageNet5BrowseMdfClick(object sender, RoutedEventArgs e)
@@ -100,7 +100,7 @@ namespace AlbeRo
                     " and opened that folder. IMAGEnet on this PC: double-click CONNECT-ImageNet.cmd " +
                     "there and say Yes when Windows asks. IMAGEnet on another PC: copy both files to " +
                     "that PC and run it there. It ends with a setup code: paste it above.",
-                    showPropertiesHint: false);
+                    problem: false);
                 await Launcher.LaunchFolderAsync(grantFolder);
             }
             catch (Exception ex)
@@ -110,7 +110,7 @@ namespace AlbeRo
                     "). Download both into one folder instead: " +
                     "https://downloads.example/lorvidex/pilot/latest/support/CONNECT-ImageNet.cmd" + " and " +
                     "https://downloads.example/lorvidex/pilot/latest/support/Enable-ImageNetAccess.ps1",
-                    showPropertiesHint: true);
+                    problem: true);
             }
             finally
             {
@@ -120,7 +120,7 @@ namespace AlbeRo
 
         private async void OnImageNet5RetryClick(object sender, RoutedEventArgs e)
         {
-            await RunImageNet5DiscoveryAsync(retryIfIncomplete: true);
+            await RunImageNet5DiscoveryAsync(userInitiated: true);
         }
 
         private async void OnImageNet5GrantFolderClick(object sender, RoutedEventArgs e)
@@ -169,7 +169,7 @@ namespace AlbeRo
                 StorageFolder folder = await InUiSection(
                     "ConfigPage.ImageNet.GrantFolder",
                     () => EnsureStorageFolderAtPathAsync(
-                        ImageNet5ConnectionState.GetImageNetReadRootsFolderPath()));
+                        row.DeclaredLocation));
                 if (folder != null)
                 {
                     txtImageNet5Health.Text = "Folder granted for " + row.UsageLabel +
@@ -192,7 +192,7 @@ namespace AlbeRo
 
             if (!failed)
             {
-                await RunImageNet5ProbeAsync(force: false);
+                await RunImageNet5ProbeAsync(userInitiated: false);
                 RefreshImageNet5Ui();
             }
         }

@@ -53,7 +53,7 @@ namespace AlbeRo
                 }
                 if (existing < 0)
                 {
-                    if (!cloudKnown && patient.HasUsableIdentity && patient.Cloud == OptosAdvanceCloudPresence.NoData)
+                    if (!cloudKnown && patient.HasUsableIdentity && patient.Cloud == OptosAdvanceCloudPresence.Unknown)
                         EyeSuiteBrowse.ApplyCloud(patient,
                             new EyeSuitePersonCloudFacts(OptosAdvanceCloudPresence.Unknown, null, null),
                             deviceName,
@@ -153,10 +153,10 @@ namespace AlbeRo
                 ? unit.CapturedAt.Value.ToString("F", CultureInfo.CurrentCulture) + " (EyeSuite PC's clock)"
                 : "EyeSuite stored no time for this exam.";
             line.ExamNumbers = String.Join(" · ", unit.Exams.Select(exam => exam.ExamKey.ToString(CultureInfo.InvariantCulture) + (exam.Deleted ? " (deleted)" : String.Empty)));
-            line.Eye = unit.Kind == EyeSuitePrintoutKind.Bilateral
+            line.Eye = unit.Kind == EyeSuitePrintoutKind.BothEyes
                 ? "Both eyes"
                 : unit.Eye ?? "eye unknown";
-            if (unit.Kind == EyeSuitePrintoutKind.Printout)
+            if (unit.Kind == EyeSuitePrintoutKind.Trend)
             {
                 line.Eye = EyeSuiteBrowse.KindText(unit);
                 line.ExamNumbers =
@@ -182,10 +182,10 @@ namespace AlbeRo
         private void UpdateEyeSuiteListStatus(bool checking)
         {
             List<EyeSuiteBrowseUnit> units = mEyeSuitePatients.SelectMany(vm => vm.Patient.Units).ToList();
-            int sent = units.Count(u => u.Status == EyeSuiteUnitStatus.Sent || u.Status == EyeSuiteUnitStatus.Filling || u.Status == EyeSuiteUnitStatus.PdfMade);
-            int pending = units.Count(u => u.Status == EyeSuiteUnitStatus.Captured || u.Status == EyeSuiteUnitStatus.NotInLibrary);
-            int needsIt = units.Count(u => u.Status == EyeSuiteUnitStatus.NotOnDevice || u.Status == EyeSuiteUnitStatus.Sending || u.Status == EyeSuiteUnitStatus.Stuck);
-            int beenRefused = units.Count(u => u.Status == EyeSuiteUnitStatus.Refused);
+            int sent = units.Count(u => u.Status == EyeSuiteUnitStatus.Sent || u.Status == EyeSuiteUnitStatus.Saving || u.Status == EyeSuiteUnitStatus.InCloud);
+            int pending = units.Count(u => u.Status == EyeSuiteUnitStatus.Waiting || u.Status == EyeSuiteUnitStatus.WaitingForFellowEye);
+            int needsIt = units.Count(u => u.Status == EyeSuiteUnitStatus.HeldBack || u.Status == EyeSuiteUnitStatus.ChartHeld || u.Status == EyeSuiteUnitStatus.Paused);
+            int beenRefused = units.Count(u => u.Status == EyeSuiteUnitStatus.Failed);
             string line = mEyeSuiteLastScope;
             if (units.Count > 0)
                 line += " This page: " + sent.ToString(CultureInfo.CurrentCulture) + " sent, " + pending.ToString(CultureInfo.CurrentCulture) + " waiting"
@@ -215,7 +215,7 @@ namespace AlbeRo
                 return checkingKnown;
             }
             EyeSuiteBrowse.ApplyCloud(patient, known.Facts, deviceName, EyeSuitePhotoDeviceOf);
-            TimeSpan maximumAge = known.Facts.Status == OptosAdvanceCloudPresence.ProviderFailed
+            TimeSpan maximumAge = known.Facts.Status == OptosAdvanceCloudPresence.Failed
                 ? EyeSuiteFailedAnswerAge
                 : EyeSuiteCloudAnswerAge;
             return checkingKnown || nowUtcTicks - known.FetchedUtcTicks < maximumAge.Ticks;
@@ -227,14 +227,14 @@ namespace AlbeRo
         private EyeSuitePersonCloudFacts RememberEyeSuiteCloud(string key, EyeSuitePersonCloudFacts? facts)
         {
             long nowUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
-            if ((facts == null || facts.Status == OptosAdvanceCloudPresence.ProviderFailed)
+            if ((facts == null || facts.Status == OptosAdvanceCloudPresence.Failed)
                 && mEyeSuiteCloudByPatient.TryGetValue(key, out EyeSuiteKnownCloud? known)
-                && known.Facts.Status != OptosAdvanceCloudPresence.ProviderFailed)
+                && known.Facts.Status != OptosAdvanceCloudPresence.Failed)
             {
                 known.FetchedUtcTicks = nowUtcTicks - EyeSuiteCloudAnswerAge.Ticks + EyeSuiteFailedAnswerAge.Ticks;
                 return known.Facts;
             }
-            EyeSuitePersonCloudFacts basis = facts ?? new EyeSuitePersonCloudFacts(OptosAdvanceCloudPresence.ProviderFailed, null, null);
+            EyeSuitePersonCloudFacts basis = facts ?? new EyeSuitePersonCloudFacts(OptosAdvanceCloudPresence.Failed, null, null);
             mEyeSuiteCloudByPatient[key] = new EyeSuiteKnownCloud
             {
                 Facts = basis,

@@ -121,7 +121,7 @@ namespace AlbeRo
             }
 
             var retryAttempt = mOctThumbnailRetryPolicy.BeginAttempt(img.Id.ToString("D"), DateTimeOffset.UtcNow,
-                source == OctFrameDataRequestSource.UserInitiated ? TransientRetryAttemptMode.UserInitiated : TransientRetryAttemptMode.Passive);
+                source == OctFrameDataRequestSource.UserInitiated ? TransientRetryAttemptMode.UserInitiated : TransientRetryAttemptMode.Background);
             if (!retryAttempt.Allowed)
             {
                 return new OctFrameDataLoadResult
@@ -155,7 +155,7 @@ namespace AlbeRo
                         // Keep navigation disabled when the API returns no frame URLs.
                     }
                     img.IsOctDataLoaded = true;
-                    RecordOctPolicyOutcome(img, retryAttempt, TransientRetryOutcome.EmptySuccess, source);
+                    RecordOctPolicyOutcome(img, retryAttempt, TransientRetryOutcome.EmptyFrameless, source);
                     return CreateOctFrameDataResult(false, OctFrameDataLoadOutcome.EmptyFrameless);
                 }
 
@@ -194,7 +194,7 @@ namespace AlbeRo
                     }
                 }
                 var transientFailure = IsTransientOctFailure(ex);
-                var retryOutcome = transientFailure ? TransientRetryOutcome.TransientFailure : TransientRetryOutcome.TerminalFailure;
+                var retryOutcome = transientFailure ? TransientRetryOutcome.TransientFailure : TransientRetryOutcome.NonTransientFailure;
                 var decision = RecordOctPolicyOutcome(img, retryAttempt, retryOutcome, source);
                 await Utils.WriteErrorLogAsync(Utils.ErrorCategory.Image.ToString(), ex.Message, "EnsureOctFrameDataAsync: failed loading OCT frame URLs for " + img.Id);
                 return new OctFrameDataLoadResult

@@ -99,12 +99,12 @@ namespace AlbeRo
                 savedStatusMsg.Text = msgSaved;
 
                 // Hydrate unsaved image HQ bitmap previews
-                await StorageMgr.Instance.HydrateUnsavedImgsAsync();
+                await StorageMgr.Instance.HydrateUnsavedImgs();
 
                 // Load dirty images from memory
                 dirtyImgs = StorageMgr.Instance.Imgs.Where(i => i.IsDirty == true && !i.ignored && i.IsSaving == false).ToList();
 
-                LoadThumbnailBitmapsThenWarmOctThumbnailsAsync();
+                _ = LoadThumbnailsAsync();
 
                 // Fade out statusMsg
                 savedStatusMsg.Visibility = Visibility.Collapsed;
@@ -219,7 +219,7 @@ namespace AlbeRo
                 ToggleViewMode(GetDefaultViewMode());
 
                 // If nav param includes a specific img number, restore specific dirty image
-                if (!await RestoreRequestedNavigationImgAsync(ops.ImgId))
+                if (!await TryRestoreGalleryRequestedImgAsync(ops.ImgId ?? Guid.Empty))
                 {   // Nav to default (saved) image
                     if (mSelectedImgs != null && GalleryThumbnailGridView.SelectedItems != null)
                     {
@@ -317,7 +317,7 @@ namespace AlbeRo
                             // Load and decrypt image HQ bitmap from saved file and wait until done
                             if (img.HdBitmap == null)
                             {
-                                await imgLoadMgr.LoadBitmapWithDecryptionAndCacheingAsync(img, saveCacheFile: false);
+                                await imgLoadMgr.LoadBitmapWithDecryptionAndCacheingAsync(img, false);
                             }
                         }
 

@@ -64,8 +64,8 @@ namespace AlbeRo
                 return true;
             }
 
-            var leftReferencedSopInstanceUids = await GetReferencedSopInstanceUidsAsync(leftImg);
-            var rightReferencedSopInstanceUids = await GetReferencedSopInstanceUidsAsync(rightImg);
+            var leftReferencedSopInstanceUids = await BuildOctIntegritySopSetAsync(leftImg);
+            var rightReferencedSopInstanceUids = await BuildOctIntegritySopSetAsync(rightImg);
 
             if (!string.IsNullOrWhiteSpace(leftImg.DicomSopInstanceUid) &&
                 rightReferencedSopInstanceUids.Contains(leftImg.DicomSopInstanceUid))
@@ -88,7 +88,7 @@ namespace AlbeRo
             if (img == null)
                 return false;
 
-            var frameDataLoaded = await EnsureOctFrameDataAsync(img, OctFrameDataRequestSource.UserInitiated);
+            var frameDataLoaded = await EnsureOctFrameNavigationAsync(img, OctFrameDataRequestSource.UserInitiated);
             return frameDataLoaded && img.FrameUrls != null && img.FrameUrls.Count > 1;
         }
         async Task EnterOctPairViewerAsync(Img img, int requestedFrameIndex = 0)
@@ -100,8 +100,8 @@ namespace AlbeRo
                 img,
                 requestedFrameIndex,
                 this.GetGalleryImageElement(img),
-                syncLinkedFrames: true,
-                updateThumbnailSelection: true);
+                activateImage: true,
+                synchronizeSelection: true);
         }
         private async Task CloseThumbnailPairAsync(IEnumerable<Img> openFamilyImgs, Img sourceImg, Img pairedImg)
         {
@@ -143,8 +143,8 @@ namespace AlbeRo
                 this.ApplyProgrammaticThumbnailSelection(null);
                 this.GalleryGridView?.SelectedItems?.Clear();
 
-                await this.TraceThumbnailPairOpenStateAsync("close-complete", sourceImg, pairedImg, 0, nonFamilySelectedImgs.Count);
-                await this.UpdateOctReferenceLineOverlayAsync("btnThumbnailOpenPair_Click");
+                await this.AppendThumbnailPairOpenResultDiagnosticAsync("close-complete", sourceImg, pairedImg, 0, nonFamilySelectedImgs.Count);
+                await this.ScheduleOctReferenceOverlayUpdateAsync("btnThumbnailOpenPair_Click");
                 return;
             }
 
@@ -165,8 +165,8 @@ namespace AlbeRo
                     this.SetActiveImage(followupElement, visible: true);
             }
 
-            await this.TraceThumbnailPairOpenStateAsync("close-complete", sourceImg, pairedImg, 0, nonFamilySelectedImgs.Count);
-            await this.UpdateOctReferenceLineOverlayAsync("btnThumbnailOpenPair_Click");
+            await this.AppendThumbnailPairOpenResultDiagnosticAsync("close-complete", sourceImg, pairedImg, 0, nonFamilySelectedImgs.Count);
+            await this.ScheduleOctReferenceOverlayUpdateAsync("btnThumbnailOpenPair_Click");
         }
         private async void GalleryGridPage_PreviewKeyDown(object sender, Windows.UI.Core.KeyEventArgs args)
         {

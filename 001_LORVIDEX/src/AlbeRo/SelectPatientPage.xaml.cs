@@ -128,12 +128,12 @@ namespace AlbeRo
         private async void ShowScanDialog(object sender, RoutedEventArgs e)
         {
            
-            var txt = await ShowScanDialogAsync();
+            var txt = await ScanPatientCodeAsync();
 
             if (string.IsNullOrWhiteSpace(txt))
                 return;
 
-            await HandleScannedPayloadAsync(txt.Trim());
+            await TryResolveTrialBarcodeAsync(txt.Trim());
         }
 
         private async void DeletePatientFromCore(object sender, RoutedEventArgs e)
@@ -241,7 +241,7 @@ namespace AlbeRo
         {
             if (e.Key.ToString().ToUpper() == "END")
             {
-                StorageMgr.Instance.Patients = null;
+                StorageMgr.Instance.Patients?.Clear();
                 await this.SearchForTodaysPatients();
             }
         }

@@ -66,7 +66,7 @@ namespace AlbeRo
 
             try
             {
-                var selectedPatient = await StorageMgr.Instance.GetPatient(newVal.Id, allowSessionExpiryPrompts: true);
+                var selectedPatient = await StorageMgr.Instance.GetPatient(newVal.Id, true);
                 if (selectedPatient == null)
                 {
                     selectedPatient = newVal;
@@ -106,7 +106,7 @@ namespace AlbeRo
                 Stopwatch sw = Stopwatch.StartNew();
                 var met = new Dictionary<string, double>();
 
-                patients = await this.BuildPatientsForDeviceAsync(
+                patients = await this.GetDeviceFilteredCandidateListAsync(
                     clickedDevice,
                     cachedPatients,
                     met);
@@ -197,7 +197,7 @@ namespace AlbeRo
             using (App.EnterUiSection("SelectPatient.LoadState.Initialize"))
             {
                 StatusMark.AttachTo(canvasLiveTower);
-                RefreshScheduledTodayIdsAsync();
+                _ = LoadScheduledTodayIdsAsync();
                 if (App.local)
                 {
                     LoadLocalMode();
@@ -277,12 +277,12 @@ namespace AlbeRo
                 }
                 else
                 {
-                    await ShowRememberedSearchOrRecentAsync();
+                    await RestoreQuickSearchAsync();
                 }
             }
             else
             {
-                await ShowRememberedSearchOrRecentAsync();
+                await RestoreQuickSearchAsync();
             }
 
             long searchDoneMs = sw.ElapsedMilliseconds;
@@ -298,7 +298,7 @@ namespace AlbeRo
                 LoadActivityFeed();
                 LoadDeviceStats(false);
                 StartLiveRefreshTimer();
-                ConfigService.GetUser();
+                ConfigService.ReadCurrentUserName();
 
                 sw.Stop();
                 long elapsedMs = sw.ElapsedMilliseconds;

@@ -99,7 +99,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                if (await ConfigService.TryMarkUnsentRetryFailureAsync(imageId, workingName))
+                if (await LocalDicomIndexStore.Instance.TryMarkUnsentSaveAsync(imageId, workingName))
                 {
                     return true;
                 }
@@ -131,10 +131,10 @@ namespace AlbeRo.Classes
 
         private static async Task<bool> PassUnsentImageGateAsync(StorageFile workingFile, string retryKey)
         {
-            bool allowRetry = await UnsentRetryPassGate.ShouldPassAsync(retryKey);
+            bool allowRetry = await ClaimOrKeepUnsentImageAsync(retryKey, workingFile);
             if (!allowRetry)
             {
-                CaptureMgr.RefreshWorkingFolderAfterIdleAsync();
+                ArmWorkingRetryWake();
             }
 
             return allowRetry;
@@ -426,7 +426,7 @@ namespace AlbeRo.Classes
                         break;
                 }
 
-                await ProcessNewWorkingFileAsync(workingFile, passObservation);
+                await ProcessStabilizedFile(workingFile, passObservation);
 
                 if (LORVIDEX.Core.Ingest.WorkingFileSettleJudge.CompanionSettleOwedOnDisk(App.TenantWorkingFolderPath, workingFile.Name, workingFile.FileType, workingFile.Path))
                 {
@@ -592,7 +592,7 @@ namespace AlbeRo.Classes
 
         private static Task RunUiAffineStepAsync(Func<Task> step)
         {
-            return RunUiAffineStepAsync<bool>(async () =>
+            return RunOnUiThreadAsync<bool>(async () =>
             {
                 await step();
                 return true;

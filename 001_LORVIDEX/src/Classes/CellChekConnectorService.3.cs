@@ -75,7 +75,7 @@ namespace AlbeRo.Classes
                 TouchSnapshot();
                 if (persistNow)
                 {
-                    await PersistLedgerAsync().ConfigureAwait(false);
+                    await WriteLedgerAsync().ConfigureAwait(false);
                 }
                 else
                 {
@@ -86,8 +86,8 @@ namespace AlbeRo.Classes
             }
             catch (Exception ex)
             {
-                HoldAfterFailure(key, CellChekPictureNoteKind.LedgerWriteFailed);
-                await RecordThrottledStageAsync("cellchek-ledger-write-failed",
+                HoldAfterFailure(key, CellChekPictureNoteKind.CopyFailed);
+                await RecordStageThrottledAsync("cellchek-ledger-write-failed",
                     "The CellChek seen ledger could not be written; it is looked at again later. " + logText
                     + " exceptionType=" + ex.GetType().Name
                     + " hresult=0x" + ex.HResult.ToString("X8", System.Globalization.CultureInfo.InvariantCulture)).ConfigureAwait(false);
@@ -128,7 +128,7 @@ namespace AlbeRo.Classes
             catch (Exception ex)
             {
                 mHeldInScope = null;
-                await RecordThrottledStageAsync("cellchek-held-in-scope-write-failed",
+                await RecordStageThrottledAsync("cellchek-held-in-scope-write-failed",
                     "The pictures held in scope could not be noted in the ledger; the next pass tries again. exceptionType=" + ex.GetType().Name).ConfigureAwait(false);
                 return;
             }
@@ -287,13 +287,13 @@ namespace AlbeRo.Classes
 
         public CellChekManualSend ManualSend { get; set; }
 
-        public bool CanSend => this.SendMode != CellChekSendMode.Passive && (this.ManualSend == null || !this.ManualSend.IsBusy);
+        public bool CanSend => this.SendMode != CellChekSendMode.None && (this.ManualSend == null || !this.ManualSend.IsBusy);
 
         public string LogText => "exam " + ExamNumber.ToString(System.Globalization.CultureInfo.InvariantCulture) + " report";
 
         public string SendTooltip =>
-            this.SendMode == CellChekSendMode.Due ? "Send this exam's report now instead of waiting for its turn."
-                : this.SendMode == CellChekSendMode.Forced ? "Send this exam's report again. DradeZa then holds a second copy of the report."
+            this.SendMode == CellChekSendMode.Now ? "Send this exam's report now instead of waiting for its turn."
+                : this.SendMode == CellChekSendMode.Again ? "Send this exam's report again. DradeZa then holds a second copy of the report."
                     : this.Reason;
     }
 

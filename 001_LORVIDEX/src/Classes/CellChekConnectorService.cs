@@ -31,12 +31,12 @@ namespace AlbeRo.Classes
 
             if (timedOut)
             {
-                return await CloudNotSureAsync(work.Key, "cellchek-cloud-check-slow", "DradeZa's already-there check of an exam report did not answer in time; nothing was sent.").ConfigureAwait(false);
+                return await HoldForSlowCloudAsync(work.Key, "cellchek-cloud-check-slow", "DradeZa's already-there check of an exam report did not answer in time; nothing was sent.").ConfigureAwait(false);
             }
 
             if (facts == null || facts.Status == OptosAdvanceCloudPresence.Failed)
             {
-                return await CloudNotSureAsync(work.Key, "cellchek-cloud-check-failed", "DradeZa's already-there check of an exam report could not look the patient up; nothing was sent.").ConfigureAwait(false);
+                return await HoldForSlowCloudAsync(work.Key, "cellchek-cloud-check-failed", "DradeZa's already-there check of an exam report could not look the patient up; nothing was sent.").ConfigureAwait(false);
             }
 
             if (!facts.PatientFound)
@@ -70,19 +70,19 @@ namespace AlbeRo.Classes
 
                 var changedTicks = ReportStamp(work.ChangedAt, -1);
                 string key = work.Key;
-                if (!await TryWriteLedgerAsync(key, logText, () => MarkReportAlreadyInCloud(key, changedTicks), false).ConfigureAwait(false))
+                if (!await WriteLedgerAsync(key, logText, false, () => MarkReportAlreadyInCloud(key, changedTicks)).ConfigureAwait(false))
                 {
                     return SendOutcome.Skipped;
                 }
 
                 ClearNote(key);
-                await RecordThrottledStageAsync("cellchek-report-cloud-skip", "An exam report the cloud already held (a PDF of this device at the exam time) was not sent again. " + logText).ConfigureAwait(false);
+                await RecordStageThrottledAsync("cellchek-report-cloud-skip", "An exam report the cloud already held (a PDF of this device at the exam time) was not sent again. " + logText).ConfigureAwait(false);
                 return SendOutcome.AlreadyInCloud;
             }
 
             if (typeUnknown)
             {
-                await RecordThrottledStageAsync("cellchek-report-cloud-unclear", "The cloud holds a file of this device at an exam's time whose type it does not say; the report goes by the ledger alone. " + logText).ConfigureAwait(false);
+                await RecordStageThrottledAsync("cellchek-report-cloud-unclear", "The cloud holds a file of this device at an exam's time whose type it does not say; the report goes by the ledger alone. " + logText).ConfigureAwait(false);
             }
 
             return null;
@@ -118,7 +118,7 @@ namespace AlbeRo.Classes
                     return null;
                 }
 
-                string sha = await PictureShaAsync(pass, picture).ConfigureAwait(false);
+                string sha = await GetPictureShaAsync(pass, picture).ConfigureAwait(false);
                 CellChekIdenticalVerdict verdict = await IdenticalPictureVerdictAsync(exam, eye.Eye, sha, pass).ConfigureAwait(false);
                 if (!verdict.IsCopy || (keeperNumber.HasValue && keeperNumber.Value != verdict.KeeperNumber))
                 {
@@ -147,7 +147,7 @@ namespace AlbeRo.Classes
             Dictionary<int, string> siblingShas = new Dictionary<int, string>();
             foreach (CellChekExam sibling in siblings)
             {
-                siblingShas[sibling.Number] = await this.PictureShaAsync(pass, CellChekIdenticalPictures.PictureOf(sibling, eye)).ConfigureAwait(false);
+                siblingShas[sibling.Number] = await this.GetPictureShaAsync(pass, CellChekIdenticalPictures.PictureOf(sibling, eye)).ConfigureAwait(false);
             }
             return CellChekIdenticalPictures.Evaluate(exam, sha, siblings, siblingShas);
         }

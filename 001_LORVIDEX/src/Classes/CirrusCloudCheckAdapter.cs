@@ -263,7 +263,7 @@ namespace AlbeRo.Classes
                 ct.ThrowIfCancellationRequested();
                 results = (candidates ?? new ObservableCollection<Patient>())
                     .Where(p => p != null && string.Equals(
-                        LORVIDEX.Core.Reconciliation.PatientIdentityRules.NormalizeEmrId(p.EMRId, keepAllZeros: false),
+                        LORVIDEX.Core.Reconciliation.PatientIdentityRules.NormalizeEmrId(p.EMRId, ignoreLeadingZeros: false),
                         HeyexCloudIdentity.IdOf(key), StringComparison.Ordinal))
                     .GroupBy(p => p.Id).Select(g => g.First()).ToList();
             }
@@ -328,7 +328,7 @@ namespace AlbeRo.Classes
                     return null;
 
                 bool byMrn = mrnKey != null && string.Equals(
-                    LORVIDEX.Core.Reconciliation.PatientIdentityRules.NormalizeEmrId(cloud.EMRId, keepAllZeros: false),
+                    LORVIDEX.Core.Reconciliation.PatientIdentityRules.NormalizeEmrId(cloud.EMRId, ignoreLeadingZeros: false),
                     mrnKey, StringComparison.Ordinal);
                 bool exact = HeyexCloudIdentity.IsExactMatch(
                     patient.PatientId, patient.FamilyName, patient.GivenName, birthDate,

@@ -14,7 +14,7 @@ using Windows.Storage.Streams;
 
 namespace AlbeRo.Classes
 {
-    internal sealed class CirrusFileSystemAdapter : ICirrusFileSystem, ICirrusBucketStampSource, ICirrusCheapListing
+    internal sealed partial class CirrusFileSystemAdapter : ICirrusFileSystem, ICirrusBucketStampSource, ICirrusCheapListing
     {
         private const uint ListingPageSize = 1000;
         private const int ReadBufferBytes = 64 * 1024;

@@ -161,10 +161,10 @@ namespace AlbeRo
                 txtLocalDataFolderState.Foreground = new SolidColorBrush(Colors.LightGray);
                 var dispatcher = Dispatcher;
 
-                var result = await Task.Run(() => LORVIDEX.Core.Ingest.LocalDataFolder.Apply(
-                    folder.Path,
+                var result = await ConfigService.MoveExistingSidecarsToLocalDataFolderAsync(
+                    folder,
                     progress: moved => dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Low,
-                        () => txtLocalDataFolderState.Text = LORVIDEX.Core.Ingest.LocalDataFolder.MovingText(moved, 0, 0)), force: true));
+                        () => txtLocalDataFolderState.Text = LORVIDEX.Core.Ingest.LocalDataFolder.MovingText(moved.Moved, 0, 0)));
 
                 mLocalDataMoveActive = false;
                 await RefreshLocalDataFolderRowAsync();

@@ -65,7 +65,7 @@ namespace AlbeRo.Classes
                         {
                             if (item.Kind == ImageNet5BrowseItemKind.Photo)
                             {
-                                outcome = await ImportOnePhotoAsync(reader, item, reimportLedgered, photoRowsByPatient);
+                                outcome = await ImportPhotoAsync(reader, item, reimportLedgered, photoRowsByPatient);
                             }
                             else
                             {
@@ -204,17 +204,17 @@ namespace AlbeRo.Classes
                             item.IsArchived = row.IsArchived;
                             if (row.IsArchived && !string.IsNullOrWhiteSpace(row.Location))
                             {
-                                await FillArchivedOctReachabilityAsync(item, row.DiskNumber.Value, row.DatasetIdent);
+                                await ProbeReachabilityAsync(item, row.DiskNumber.Value, row.DatasetIdent);
                             }
                             else
                             {
-                                await FillOctReachabilityAsync(item, row.Location, row.DatasetIdent);
+                                await BindRootAsync(item, row.Location, row.DatasetIdent);
                             }
                             FillImported(item, mOctLedger);
                         }
                         else
                         {
-                            await FillPhotoReachabilityAsync(item, row.Location, row.FileName, row.FileExt);
+                            await BindRootAsync(item, row.Location, row.FileName, row.FileExt);
                             FillImported(item, mPhotoLedger);
                         }
                         browseItems.Add(item);

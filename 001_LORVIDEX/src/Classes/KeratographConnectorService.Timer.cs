@@ -54,7 +54,7 @@ namespace AlbeRo.Classes
                     mExamSizesDirty = true;
                     return;
                 }
-                await file.RenameAsync(ExamSizesFilePrefix + scope + ".txt", NameCollisionOption.ReplaceExisting);
+                await file.RenameAsync(ExamSizesFilePrefix + scope + ".tsv", NameCollisionOption.ReplaceExisting);
             }
             catch (Exception ex)
             {

@@ -10,7 +10,7 @@ namespace AlbeRo.Classes
     /// computer on the network) and whether it is the default instance
     /// (MSSQLSERVER, which connects WITHOUT an \Instance suffix).
     /// </summary>
-    public sealed class DiscoveredSqlServerInstance
+    public sealed partial class DiscoveredSqlServerInstance
     {
         public DiscoveredSqlServerInstance(SqlServerInstanceInfo info, bool isLocal)
         {

@@ -104,11 +104,11 @@ namespace AlbeRo.Classes
 
                 if (serverModalityForCreate)
                 {
-                    await ApiService.Instance.AddDeviceAsync(
-                        deviceName, null,
+                    await ApiService.Instance.AddNewDeviceAsync(
+                        deviceName, resolvedAdd.LocationId,
                         resolvedAdd.Modality.Id,
                         registeredType?.DeviceTypeId,
-                        resolvedAdd.LocationId);
+                        null);
                 }
                 else
                 {
@@ -118,7 +118,7 @@ namespace AlbeRo.Classes
                     var modalityForCreate = family != null && family.Kind == ScanModalityKind.KnownRegisteredDevice
                         ? family.Names[0]
                         : null;
-                    await ApiService.Instance.AddDeviceAsync(deviceName, modalityForCreate, Guid.Empty, null, null);
+                    await ApiService.Instance.AddNewDeviceAsync(deviceName, null, Guid.Empty, null, modalityForCreate);
                 }
                 device = MatchDeviceByName(deviceName);
                 if (device != null && serverModalityForCreate && device.ModalityId == resolvedAdd.Modality.Id && string.IsNullOrWhiteSpace(device.ModalityName))
@@ -179,7 +179,7 @@ namespace AlbeRo.Classes
             img.IsDirty = true;
             try
             {
-                return await SerializeUnsavedImgAsync(img, deleteFile: false);
+                return await SerializeUnsavedImgAsync(img, localQueueMutationLeaseHeld: false);
             }
             catch (Exception ex)
             {

@@ -38,7 +38,7 @@ namespace AlbeRo.Common
             Frame frame = mPage.Frame;
             if (frame == null)
             {
-                LoadState?.Invoke(this, new LoadStateEventArgs(e?.Parameter, null));
+                RaiseLoadState(new LoadStateEventArgs(e?.Parameter, null));
                 return;
             }
 
@@ -56,13 +56,22 @@ namespace AlbeRo.Common
                     nextPageKey = "Page-" + nextPageIndex;
                 }
 
-                LoadState?.Invoke(this, new LoadStateEventArgs(e?.Parameter, null));
+                RaiseLoadState(new LoadStateEventArgs(e?.Parameter, null));
             }
             else
             {
                 frameState.TryGetValue(mPageKey, out object pageState);
-                LoadState?.Invoke(this, new LoadStateEventArgs(e.Parameter, pageState as Dictionary<string, object>));
+                RaiseLoadState(new LoadStateEventArgs(e.Parameter, pageState as Dictionary<string, object>));
             }
+        }
+
+        /// <summary>The arguments of the last LoadState raised (the navigation parameter of the page's current visit).</summary>
+        public LoadStateEventArgs LastLoadState { get; private set; }
+
+        private void RaiseLoadState(LoadStateEventArgs args)
+        {
+            LastLoadState = args;
+            LoadState?.Invoke(this, args);
         }
 
         public void OnNavigatedFrom(NavigationEventArgs e)

@@ -31,103 +31,6 @@ namespace AlbeRo.Classes
             get { return Volatile.Read(ref mPreviewFolderRunning) != 0; }
         }
 
-        /// <summary>Preview an exam's PDF, read from EyeSuite's own database.</summary>
-        public Task<EyeSuitePreviewOutcome> PreviewAsync(EyeSuiteReportChoice choice, EyeSuitePatientRow patient, CancellationToken ct)
-        {
-            return Task.Run(async () =>
-            {
-                var settings = CurrentSettings();
-                if (!settings.IsUsable)
-                {
-                    Diag.Log("Unset");
-                    return new EyeSuitePreviewOutcome(false, "Not connected to EyeSuite. Please refresh and try again.");
-                }
-                if (ConnectionNeedsAttention)
-                {
-                    return new EyeSuitePreviewOutcome(false, "Lost connection to EyeSuite's database.");
-                }
-                if (patient == null)
-                {
-                    return new EyeSuitePreviewOutcome(false, "There is no patient selected.");
-                }
-                try
-                {
-                    var plan = EyeSuitePrintoutPlan.Build(PlanInputOf(CurrentSnapshot, DateTime.Now).ForPatient(patient.PatientKey));
-                    var exam = plan.Exams.FirstOrDefault(c => c.Choice == choice);
-                    if (exam == null)
-                    {
-                        return new EyeSuitePreviewOutcome(false, "That report is not available for this patient.");
-                    }
-                    if (exam.Output == PrintoutOutput.Image || exam.Output == PrintoutOutput.Video)
-                    {
-                        return new EyeSuitePreviewOutcome(false, "This exam has no report preview.");
-                    }
-
-                    string failure;
-                    var client = ConnectForPreview(settings, ct, out failure);
-                    if (failure != null)
-                    {
-                        return new EyeSuitePreviewOutcome(false, failure);
-                    }
-                    EyeSuiteReportChoice? alsoFirst = null;
-                    EyeSuiteReportChoice? alsoLast = null;
-                    if (exam.Choice == EyeSuiteReportChoice.Series)
-                    {
-                        alsoFirst = EyeSuiteReportChoice.SingleField;
-                        alsoLast = EyeSuiteReportChoice.Progression;
-                    }
-                    else if (exam.Choice == EyeSuiteReportChoice.SingleField)
-                    {
-                        alsoFirst = EyeSuiteReportChoice.SingleField;
-                        alsoLast = EyeSuiteReportChoice.Progression;
-                    }
-                    var list = EyeSuiteExamList.FromDatabase(client, ct);
-                    var records = list.All;
-                    var units = ExamPreviewUnits(plan.ReadyUnits, list, exam.Choice, alsoFirst, alsoLast).ToList();
-                    var pause = await WhyNothingSendsRightNowAsync(settings, units, ct).ConfigureAwait(false);
-                    var result = await running.ProducePageAsync(client, settings, records, units, pause,
-                        DeviceName(settings), ct, burstCap: int.MaxValue).ConfigureAwait(false);
-                    if (result.Runs.Count == 0)
-                    {
-                        var why = Describe(pause, units);
-                        return new EyeSuitePreviewOutcome(false,
-                            (string.IsNullOrEmpty(why) ? "EyeSuite has no page of this exam for this patient." : why)
-                            + " DradeZa kept nothing.");
-                    }
-
-                    SweepOldPreviews(DateTimeOffset.UtcNow - PreviewKeptFor);
-                    var folder = await AppFolders.Strings.CreateFolderAsync(StagingFolder,
-                        AppFolders.StagingPath + "/" + Guid.NewGuid().ToString("N"),
-                        CreationCollisionOption.GenerateUniqueName);
-                    var name = PreviewFileName(patient, choice);
-                    var file = await folder.CreateFileAsync(name, CreationCollisionOption.ReplaceExisting);
-                    using (var stream = await file.OpenStreamForWriteAsync())
-                    {
-                        await stream.WriteAsync(result.Pdf, 0, result.Pdf.Length, ct).ConfigureAwait(false);
-                    }
-                    return new EyeSuitePreviewOutcome(true, null)
-                    {
-                        Pdf = result.Pdf,
-                        FileName = name,
-                        FolderPath = folder.Path,
-                        Pages = result.Pdf.Length == 0 ? 0 : CountPages(result.Pdf),
-                        Exam = choice.ToString(),
-                        Detail = EyeSuitePrintoutOptions.Describe(exam.Page),
-                    };
-                }
-                catch (OperationCanceledException) when (ct.IsCancellationRequested)
-                {
-                    throw;
-                }
-                catch (Exception error)
-                {
-                    RecordStageAsync("eyesuite-preview-failed", "choice=" + choice + " exceptionType=" + error.GetType().Name + " message=" + SafeText(error.Message, 300));
-                    return new EyeSuitePreviewOutcome(false,
-                        "The preview could not be read because of a " + error.GetType().Name + "; DradeZa kept nothing. Please try again.");
-                }
-            });
-        }
-
         public Task<EyeSuitePreviewRunResult> PreviewToFolderAsync(StorageFolder folder, IProgress<EyeSuitePreviewProgress> progress, CancellationToken ct)
         {
             return Task.Run(async () =>
@@ -135,7 +38,7 @@ namespace AlbeRo.Classes
                 var settings = CurrentSettings();
                 if (!settings.IsUsable)
                 {
-                    Diag.Log("Unset");
+                    _ = RecordStageAsync("eyesuite-preview-folder-refused", "reason=not-set-up");
                     return new EyeSuitePreviewRunResult(false, 0, 0, 0, "Not connected to EyeSuite. Please refresh and try again.");
                 }
                 if (folder == null)
@@ -148,7 +51,7 @@ namespace AlbeRo.Classes
                 }
                 try
                 {
-                    return await PreviewFolderPassAsync(settings, folder, progress, ct).ConfigureAwait(false);
+                    return await PreviewFolderAsync(folder, CurrentSnapshot, Interlocked.Read(ref mTableCatchUpTicks), ct, progress).ConfigureAwait(false);
                 }
                 finally
                 {
@@ -195,7 +98,7 @@ namespace AlbeRo.Classes
             }
             catch (Exception error)
             {
-                NotePreviewConnectionFailed(error);
+                NoteTestConnectionFailed(error);
                 var problem = EyeSuiteConnectionAdvice.Classify(error, true);
                 RecordStageAsync("eyesuite-preview-connect-failed",
                     "problem=" + problem + " server=" + settings.Describe() + " exceptionType=" + error.GetType().Name);
@@ -209,7 +112,7 @@ namespace AlbeRo.Classes
         {
             return new EyeSuitePrintoutOptions
             {
-                BrandMode = EyeSuiteBrandMode.Preview,
+                BrandMode = EyeSuiteBrandMode.RecreatedNotice,
                 CreationDate = TruncateToSecond(DateTime.Now),
             };
         }
@@ -220,9 +123,9 @@ namespace AlbeRo.Classes
             {
                 case EyeSuitePrintOutcome.NotSupported:
                     return "EyeSuite prints this one with a page DradeZa does not draw yet.";
-                case EyeSuitePrintOutcome.ReadFailed:
+                case EyeSuitePrintOutcome.Undecodable:
                     return "an exam's data could not be read.";
-                case EyeSuitePrintOutcome.OutOfMemory:
+                case EyeSuitePrintOutcome.RetryLater:
                     return "this PC ran out of memory making it; try again in a moment.";
                 default:
                     return "an exam's data is not in EyeSuite's database as listed; press Refresh list and try again.";

@@ -168,10 +168,10 @@ namespace AlbeRo.Classes
             metrics["imagesCloudSkipped"] = Interlocked.Read(ref mImagesCloudSkipped);
             metrics["imagesChartHeld"] = Interlocked.Read(ref mImagesChartHeld);
             metrics["imagesChangedSinceSent"] = counts.ChangedSinceSent;
-            metrics["imagesMoved"] = counts.HeldFor(EyeSuiteImageHold.Moved);
+            metrics["imagesMoved"] = counts.HeldFor(EyeSuiteImageHold.MovedToAnotherPatient);
             metrics["imagesFileUnavailable"] = counts.HeldFor(EyeSuiteImageHold.FileUnavailable);
             metrics["imagesSettling"] = counts.Settling;
-            metrics["imagesNoChecksumOnDrive"] = counts.HeldFor(EyeSuiteImageHold.NoChecksumOnDrive);
+            metrics["imagesNoChecksumOnDrive"] = counts.HeldFor(EyeSuiteImageHold.NoChecksumOnDrivePath);
             metrics["imagesHeldInScope"] = mImagesHeldInScope == null ? 0 : mImagesHeldInScope.Count;
             properties["imagesSavedOnThisPc"] = ImagesSavedOnThisPc ? "True" : "False";
             properties["imagesThisPcRoot"] = Volatile.Read(ref mImagesThisPcRoot) == null ? "none" : "set";

@@ -14,14 +14,14 @@ namespace AlbeRo.Classes
     public sealed partial class CirrusConnectorService
     {
         // Copy, bundle, convert, and stage one work item; the outcome is reported whatever happens.
-        private async Task RunItemCoreAsync(CirrusWorkItem item, CancellationToken ct, uint generation)
+        private async Task RunItemCoreAsync(CirrusWorkItem item, CancellationToken ct, int generation)
         {
             Stopwatch used = Stopwatch.StartNew();
             ItemRun run = new ItemRun();
             string workRoot = null;
             run.PachyOff = IsPachymetryItem(item) && !App.CirrusWantsReport(CirrusReport.Pachymetry);
             bool pachyEligible = IsPachymetryItem(item) && !run.PachyOff;
-            run.DiscOff = IsDiscItem(item) && !App.CirrusWantsReport(CirrusReport.Disc);
+            run.DiscOff = IsDiscItem(item) && !App.CirrusWantsReport(CirrusReport.OpticDisc);
             bool discEligible = IsDiscItem(item) && !run.DiscOff;
             bool followUp = (item.Uploads == null || item.Uploads.Count == 0)
                 && (pachyEligible || discEligible) && item.Analyses != null && item.Analyses.Count > 0;
@@ -68,7 +68,7 @@ namespace AlbeRo.Classes
                         copyIndex.ToString("D3", CultureInfo.InvariantCulture) + "_" + SafeLocalName(need.Name));
                     copyIndex += 1;
                     App.WorkSection = "cirrus:copy " + need.Key;
-                    CopyResult copied = await CopyOneAsync(need, localPath, ct).ConfigureAwait(false);
+                    CopyResult copied = await CopyToWorkingAsync(need, localPath, ct).ConfigureAwait(false);
                     TouchActivity();
                     if (copied.Outcome != CopyOutcome.Ok)
                     {
@@ -171,7 +171,7 @@ namespace AlbeRo.Classes
                     try
                     {
                         pachyWritten = await Task.Run(() =>
-                            RunPachymetryPass(item, localToKey, keyToFile, outputDir, options, run, ct), ct).ConfigureAwait(false);
+                            WritePachymetryMaps(item, localToKey, keyToFile, outputDir, options, run, ct), ct).ConfigureAwait(false);
                     }
                     catch (Exception ex) when (!(ex is OperationCanceledException))
                     {
@@ -235,7 +235,7 @@ namespace AlbeRo.Classes
                 {
                     App.WorkSection = "cirrus:stage " + output.WorkingName;
                     keyToFile.TryGetValue(output.SourceKey, out CirrusWorkFile source);
-                    if (await StageAsync(output, source).ConfigureAwait(false)) run.Staged += 1; else run.AlreadyInWorking += 1;
+                    if (await StageOutputAsync(output, source).ConfigureAwait(false)) run.Staged += 1; else run.AlreadyInWorking += 1;
                     TouchActivity();
                 }
                 run.StageMs = stageTime.ElapsedMilliseconds;
@@ -267,7 +267,7 @@ namespace AlbeRo.Classes
                     {
                         App.WorkSection = "cirrus:stage " + output.WorkingName;
                         keyToFile.TryGetValue(output.SourceKey, out CirrusWorkFile source);
-                        if (await StageAsync(output, source).ConfigureAwait(false)) run.Staged += 1; else run.AlreadyInWorking += 1;
+                        if (await StageOutputAsync(output, source).ConfigureAwait(false)) run.Staged += 1; else run.AlreadyInWorking += 1;
                         TouchActivity();
                     }
                 }
@@ -276,7 +276,7 @@ namespace AlbeRo.Classes
                 run.UploadedBytes = written.Concat(pachyWritten).Concat(discWritten).Sum(w => Math.Max(0L, w.Bytes));
 
                 run.Phase = "sidecars";
-                run.Sidecars = await KeepSidecarsAsync(sidecarPaths, run.Flags);
+                run.Sidecars = await KeepAcceptedSidecarsAsync(sidecarPaths, run.Flags);
 
                 run.Status = CirrusHandoffStatus.Handed;
                 run.Reason = run.NotConverted.Count == 0 ? null : Summarize(notConverted);
@@ -298,9 +298,9 @@ namespace AlbeRo.Classes
                 try
                 {
                     if (run.Status == CirrusHandoffStatus.Handed && run.NotConverted.Count > 0)
-                        engine.ReportHandoff(item.Key, run.NotConverted, run.Reason, run.UploadedBytes);
+                        mEngine.ReportHandoff(item.Key, run.NotConverted, run.Reason, run.UploadedBytes);
                     else
-                        engine.ReportHandoff(item.Key, run.Status, run.Reason, run.UploadedBytes);
+                        mEngine.ReportHandoff(item.Key, run.Status, run.Reason, run.UploadedBytes);
                 }
                 catch { }
 

@@ -144,6 +144,19 @@ namespace AlbeRo.Services
                 Detail = "Saved. " + BuildLeftOutPatientName(patient) + " is on the list.",
             };
         }
+        private static async Task<StorageFolder> EnsureDiagnosticsFolderAsync()
+        {
+            if (App.aDiagnosticsFolder != null)
+            {
+                return App.aDiagnosticsFolder;
+            }
+
+            App.aDiagnosticsFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(
+                Path.Combine(App.aAppDataRootPath, App.aDiagnosticsPath),
+                CreationCollisionOption.OpenIfExists);
+
+            return App.aDiagnosticsFolder;
+        }
 
         private static async Task<StorageFolder> EnsureHfa3InboundProofRunsFolderAsync(
             ConnectionDashboardRow row, DateTimeOffset collectedAt)

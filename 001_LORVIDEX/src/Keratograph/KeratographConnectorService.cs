@@ -119,7 +119,7 @@ namespace AlbeRo.Classes
 			{
 				mLastExamLocal = lastExam;
 			}
-			await NoteArrivalsAsync(read.Exams, layout.Database.Path).ConfigureAwait(false);
+			await PersistKnownKeysAsync(layout.Database.Path, read.Exams).ConfigureAwait(false);
 			mDbSizeBytes = sizeBytes;
 			mDbLastWriteUtcTicks = lastWriteUtcTicks;
 			mDbReadUtcTicks = nowUtcTicks;
@@ -162,7 +162,7 @@ namespace AlbeRo.Classes
 			Interlocked.Exchange(ref mLastExportSentUtcTicks, lastSentUtcTicks);
 			try
 			{
-				await LoadStoredMapsAsync().ConfigureAwait(false);
+				await HarvestSetAsideAsync().ConfigureAwait(false);
 			}
 			catch (Exception ex)
 			{

@@ -25,7 +25,7 @@ namespace AlbeRo.Classes
                     bool kindReset = false;
                     if (!string.Equals(mAppliedRootPath, root.Layout.Granted.Path, StringComparison.OrdinalIgnoreCase))
                     {
-                        await ResetForRootAsync(root.Layout.Granted.Path);
+                        await ApplyRootAsync(root.Layout.Granted.Path);
                         force = true;
                         kindReset = true;
                         outcome.Changed = true;
@@ -91,7 +91,7 @@ namespace AlbeRo.Classes
             }
             return outcome;
         }
-        private async Task<System.Collections.Generic.Dictionary<string, Windows.Storage.FileProperties.BasicProperties>> BulkFilePropertiesAsync(Windows.Storage.StorageFolder folder, CancellationToken ct)
+        private static async Task<System.Collections.Generic.Dictionary<string, Windows.Storage.FileProperties.BasicProperties>> BulkFilePropertiesAsync(Windows.Storage.StorageFolder folder, CancellationToken ct)
         {
             var properties = new System.Collections.Generic.Dictionary<string, Windows.Storage.FileProperties.BasicProperties>(StringComparer.OrdinalIgnoreCase);
             try

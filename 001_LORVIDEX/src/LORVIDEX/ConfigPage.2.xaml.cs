@@ -136,14 +136,14 @@ namespace AlbeRo
         {
             if (sender is FrameworkElement fe && fe.DataContext is ImageNet5ImageRowVm row
                 && row.Item != null && row.Item.CloudPatientId is Guid patientId)
-                await OpenImageNet5CloudLinkAsync(patientId, row.Item.CloudImageId);
+                await OpenImageNet5CloudPatientAsync(patientId, row.Item.CloudImageId);
         }
 
         private async void btnImageNet5ViewCloudCopy_Click(object sender, RoutedEventArgs e)
         {
             if (sender is FrameworkElement fe && fe.DataContext is ImageNet5ImageRowVm row
                 && row.Item != null && row.Item.CloudPatientId is Guid patientId)
-                await OpenImageNet5CloudLinkAsync(patientId, null);
+                await OpenImageNet5CloudPatientAsync(patientId, null);
         }
 
         private async void btnImageNet5ActivityRefresh_Click(object sender, RoutedEventArgs e)
@@ -161,7 +161,7 @@ namespace AlbeRo
             if (e.Key != VirtualKey.Enter)
                 return;
             e.Handled = true;
-            await ApplyImageNet5SetupCodeAsync();
+            await UseImageNet5SetupCodeIfPresent();
         }
 
         private async void txtImageNet5SetupCode_OnPaste(object sender, TextControlPasteEventArgs e)

@@ -37,7 +37,7 @@ namespace AlbeRo
             if (img == null)
                 return false;
 
-            if (!await EnsureOctFrameDataAsync(img, OctFrameDataRequestSource.UserInitiated) || img.FrameUrls == null || img.FrameUrls.Count == 0)
+            if (!await EnsureOctFrameNavigationAsync(img, OctFrameDataRequestSource.UserInitiated) || img.FrameUrls == null || img.FrameUrls.Count == 0)
                 return false;
 
             if (image == null)
@@ -61,9 +61,9 @@ namespace AlbeRo
                 {
                     img.Status = string.Empty;
                     _ = WarmOctFramesAsync(img);
-                    await UpdateOctReferenceLineOverlayAsync("TryDisplayFrameAsync");
+                    await ScheduleOctReferenceOverlayUpdateAsync("TryDisplayFrameAsync");
                     if (synchronizeSelection)
-                        await SyncSelectedFrameIndexAsync(img, targetIndex);
+                        await SynchronizeSelectedFramePartnerAsync(img, targetIndex);
                     return true;
                 }
                 else
@@ -91,7 +91,7 @@ namespace AlbeRo
 
             if (string.IsNullOrWhiteSpace(referenceImg.DicomSopInstanceUid))
             {
-                await TraceOctReferenceNavigationDiagnosticAsync("skip:no-reference-sop", referenceImg, GetActiveOctOverlaySource());
+                await AppendOctReferenceNavigationDiagnosticAsync("skip:no-reference-sop", referenceImg, GetActiveOctOverlaySource());
                 return;
             }
 
@@ -105,7 +105,7 @@ namespace AlbeRo
 
             foreach (var candidateImg in EnumerateDisplayedOctNavigationCandidates(referenceImg))
             {
-                if (!await EnsureOctFrameDataAsync(candidateImg, OctFrameDataRequestSource.UserInitiated))
+                if (!await EnsureOctFrameNavigationAsync(candidateImg, OctFrameDataRequestSource.UserInitiated))
                     continue;
 
                 if (candidateImg.OctFrames == null || candidateImg.OctFrames.Count == 0)
@@ -149,7 +149,7 @@ namespace AlbeRo
 
             if (bestMatchImg == null || bestMatchFrameIndex < 0)
             {
-                await TraceOctReferenceNavigationDiagnosticAsync(matchingFrameCount > 0 ? "skip:no-projected-match" : "skip:no-matching-oct", referenceImg, currentOctRef,
+                await AppendOctReferenceNavigationDiagnosticAsync(matchingFrameCount > 0 ? "skip:no-projected-match" : "skip:no-matching-oct", referenceImg, currentOctRef,
                     null, -1, double.NaN,
                     matchingOctCount, matchingFrameCount);
                 return;
@@ -159,13 +159,13 @@ namespace AlbeRo
                 bestMatchImg.Id == currentOctRef.Id &&
                 bestMatchFrameIndex == bestMatchImg.CurrentFrameIndex)
             {
-                await TraceOctReferenceNavigationDiagnosticAsync("skip:already-active-frame", referenceImg, currentOctRef,
+                await AppendOctReferenceNavigationDiagnosticAsync("skip:already-active-frame", referenceImg, currentOctRef,
                     bestMatchImg, bestMatchFrameIndex, bestMatchDistance,
                     matchingOctCount, matchingFrameCount);
                 return;
             }
 
-            await TraceOctReferenceNavigationDiagnosticAsync("navigate", referenceImg, currentOctRef,
+            await AppendOctReferenceNavigationDiagnosticAsync("navigate", referenceImg, currentOctRef,
                 bestMatchImg, bestMatchFrameIndex, bestMatchDistance,
                 matchingOctCount, matchingFrameCount);
             await TryDisplayFrameAsync(bestMatchImg, bestMatchFrameIndex, GetGalleryImageElement(bestMatchImg), true, true);
@@ -209,7 +209,7 @@ namespace AlbeRo
             }
         }
 
-        private async Task<StorageFile?> TryGetFileFromAppFolderAsync(string fileName)
+        private static async Task<StorageFile?> TryGetFileFromAppFolderAsync(string fileName)
         {
             if (string.IsNullOrWhiteSpace(fileName))
                 return null;

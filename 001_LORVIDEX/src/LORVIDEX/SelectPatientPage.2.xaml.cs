@@ -48,12 +48,12 @@ namespace AlbeRo
                         { "timeoutSeconds", RecentPatientsLoadTimeout.TotalSeconds.ToString() }
                     }, null);
                     loadMessage = BindRecentPatientsFallback("Recent Patients (the server is slow — showing the last list)");
-                    FinishSlowRecentsLoadAsync(recentsTask);
+                    _ = LoadRecentPatientsWithTimeoutAsync(recentsTask);
                 }
                 else
                 {
                     await recentsTask;
-                    loadMessage = await BindRecentPatientsAfterLoadAsync();
+                    loadMessage = await BindRecentPatientsAsync();
                 }
             }
             catch (Exception ex)
@@ -151,7 +151,7 @@ namespace AlbeRo
                 await SearchForTodaysPatients();
             else
                 // Then refresh the restored search in the background.
-                RefreshRestoredSearchAsync(quickSearchGeneration);
+                _ = QueueQuickSearchRefreshAsync(quickSearchGeneration);
         }
 
         async Task ShowTodayActivityPatients()
@@ -167,7 +167,7 @@ namespace AlbeRo
 
                 mPatients = SortPatientsByCurrentSort(BuildTodayActivityPatients());
                 listViewResults.ItemsSource = mPatients;
-                KickOffActivityRowHydration(mPatients);
+                _ = HydrateActivityRowsAsync(mPatients);
                 searchAllLocationsMessage.Visibility = Visibility.Collapsed;
                 loadMessage = mPatients.Count > 0 ? "Activity Today" : "No Activity Today";
                 UpdateTodayStats();
@@ -230,7 +230,7 @@ namespace AlbeRo
             ContentDialogResult result = await dialog.ShowAsync();
 
             // "Use Camera" hands off to the device's camera.
-            if (result == ContentDialogResult.Secondary) return await ScanWithCameraAsync();
+            if (result == ContentDialogResult.Secondary) return await PromptForBarcodeTextAsync();
 
             if (result == ContentDialogResult.Primary | submittedByScanner)
                 return scanBox.Text;

@@ -3,7 +3,7 @@ using AlbeRo.Models;
 
 namespace AlbeRo.Services
 {
-    public interface IConnectionDashboardService
+    public partial interface IConnectionDashboardService
     {
         Task<ConnectionDashboardSnapshot> GetSnapshotAsync();
 

@@ -80,7 +80,7 @@ public sealed partial class KeratographConnectorService
             this.mPrintoutFolder = folder;
             var priorListed = this.mPrintoutsListedOnce;
             var watchNames = priorListed ? this.mPrintoutNamesListed : null;
-            var all = await this.ListNewestWrittenFirstAsync(folder, this.mPrintoutListing, new string[0], _ => true, "printout folder", ct)
+            var all = await ListFolderAsync(folder, _ => true, this.mPrintoutListing, new string[0], ct, "printout folder")
                     .ConfigureAwait(false);
             var allNames = new HashSet<string>(all.Select(file => file.Name), StringComparer.OrdinalIgnoreCase);
             if (!priorListed || this.mPrintoutFirstNames == null)
@@ -113,7 +113,7 @@ public sealed partial class KeratographConnectorService
                         look.IsScreen = true;
                         if (KeratographScreenName.TryParse(file.Name, out var screenName))
                         {
-                            look.IsImageNet = screenName.Source == KeratographScreenSource.Named;
+                            look.IsImageNet = screenName.Source == KeratographScreenSource.ImageNet;
                             look.NameTimeTicks = screenName.ExamDate.Ticks;
                         }
                     }
@@ -132,8 +132,8 @@ public sealed partial class KeratographConnectorService
                     FormattableString.Invariant($"mode={this.mPrintoutListing.Mode} pdfs={Volatile.Read(ref this.mPrintoutsInFolder)} kept={keep.Count(file => IsPdfName(file.Name))} ms={sw.ElapsedMilliseconds}")).ConfigureAwait(false);
             }
 
-            await this.RecheckHeldPrintoutsAsync(ct, nowTicks).ConfigureAwait(false);
-            var oldestPending = await this.WatchPrintedAgainAsync(all, this.mPrintoutListing.LastSorted, ct, nowTicks).ConfigureAwait(false);
+            await this.SweepPrintoutLooksAsync(nowTicks, ct).ConfigureAwait(false);
+            var oldestPending = await this.CheckPrintedAgainAsync(all, this.mPrintoutListing.LastSorted, nowTicks, ct).ConfigureAwait(false);
             if (oldestPending != null && this.SecondFileTimedOut(oldestPending, nowTicks) && Volatile.Read(ref this.mPrintoutFolderPicks) == pass) this.BackOffPrintoutFolder();
             this.PublishPrintoutsHeld();
             this.mPrintoutsListedOnce = true;
@@ -156,6 +156,40 @@ public sealed partial class KeratographConnectorService
             }
             await this.RecordThrottledStageAsync("keratograph-printout-folder-failed",
                 $"The Keratograph's printout folder could not be listed; pictures go on. exceptionType={problem.GetType().Name} hresult=0x{problem.HResult:X8}").ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Load the exam sizes saved for the current state scope once, merging in
+    /// any sizes recorded before the load.
+    /// </summary>
+    private async Task LoadExamSizesAsync()
+    {
+        var scope = this.mStateScope;
+        if (scope == null || this.mExamSizesLoaded) return;
+        try
+        {
+            // Not created until a sizing is written: an API read answers null.
+            var file = await ApplicationData.Current.LocalFolder.TryGetItemAsync(ExamSizesFilePrefix + scope + ".tsv") as StorageFile;
+            KeratographExamSizes? loaded = null;
+            var unreadable = false;
+            if (file != null)
+                unreadable = !KeratographExamSizes.TryDeserialize(await FileIO.ReadTextAsync(file), out loaded);
+            if (!string.Equals(scope, this.mStateScope, StringComparison.Ordinal)) return;
+
+            var merged = loaded ?? new KeratographExamSizes();
+            merged.MergeFrom(this.mExamSizes);
+            this.mExamSizes = merged;
+            this.mExamSizesLoaded = true;
+            this.mExamSizesDirty |= unreadable;
+            if (unreadable)
+                await RecordStageAsync("keratograph-exam-sizes-reset",
+                    "The exam sizes file was unreadable and starts empty; earlier exams count as not sized.").ConfigureAwait(false);
+        }
+        catch (Exception problem)
+        {
+            await RecordThrottledStageAsync("keratograph-exam-sizes-io-failed",
+                $"read exceptionType={problem.GetType().Name} hresult=0x{problem.HResult:X8}").ConfigureAwait(false);
         }
     }
 }

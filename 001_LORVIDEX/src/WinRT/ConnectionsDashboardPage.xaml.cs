@@ -32,7 +32,7 @@ namespace AlbeRo
                 await RefreshImageNet5ConnectionAsync();
                 await RefreshHeyexConnectionAsync();
                 ApplyVerifyBannerVisualState();
-                ScheduleListenerStartupRefreshIfNeeded(bypassStableFollowUpThrottle: true);
+                ScheduleListenerStartupRefreshIfNeeded(true);
             }
             catch { }
         }
@@ -41,7 +41,7 @@ namespace AlbeRo
         {
             try
             {
-                var mode = await PickDicomImportModeAsync(dryRun);
+                var mode = await PromptLocalDicomFilesystemImportModeAsync(dryRun);
                 if (!mode.HasValue)
                     return;
 
@@ -75,7 +75,7 @@ namespace AlbeRo
         }
 
         async void OnPatientReviewChosen(
-            AlbeRo.Controls.PatientReviewQueueControl sender,
+            object sender,
             QueueDecisionEventArgs e)
         {
             try
@@ -133,15 +133,15 @@ namespace AlbeRo
                             : DateTimeOffset.UtcNow;
 
                     var eval = ConnectionGraphEvaluator.Evaluate(
-                        ConnectionEdgeKind.UserSelectedFolderDrop,
+                        ConnectionEdgeKind.HeyexFolder,
                         proofs,
-                        EdgeFreshnessPolicy.For(ConnectionEdgeKind.UserSelectedFolderDrop),
+                        EdgeFreshnessPolicy.For(ConnectionEdgeKind.HeyexFolder),
                         DateTimeOffset.UtcNow);
 
                     mHeyexEdge = new ConnectionEdge
                     {
                         Id = HeyexConnectionKind,
-                        Kind = ConnectionEdgeKind.UserSelectedFolderDrop,
+                        Kind = ConnectionEdgeKind.HeyexFolder,
                         Direction = ConnectionEdgeDirection.Inbound,
                         DisplayName = "Heidelberg HEYEX folder",
                         Evaluation = eval,
@@ -221,15 +221,15 @@ namespace AlbeRo
                             : DateTimeOffset.UtcNow;
 
                     var eval = ConnectionGraphEvaluator.Evaluate(
-                        ConnectionEdgeKind.RemoteAgentFileTransfer,
+                        ConnectionEdgeKind.OptosLocalStore,
                         proofs,
-                        EdgeFreshnessPolicy.For(ConnectionEdgeKind.RemoteAgentFileTransfer),
+                        EdgeFreshnessPolicy.For(ConnectionEdgeKind.OptosLocalStore),
                         DateTimeOffset.UtcNow);
 
                     mOptosAdvanceEdge = new ConnectionEdge
                     {
                         Id = OptosAdvanceConnectionKind,
-                        Kind = ConnectionEdgeKind.RemoteAgentFileTransfer,
+                        Kind = ConnectionEdgeKind.OptosLocalStore,
                         Direction = ConnectionEdgeDirection.Inbound,
                         DisplayName = "OptosAdvance image folder",
                         Evaluation = eval,

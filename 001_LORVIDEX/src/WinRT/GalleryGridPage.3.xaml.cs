@@ -242,7 +242,7 @@ namespace AlbeRo
             if (img == null)
                 return;
 
-            await TryStepFrameAsync(img, delta, GetGalleryImageElement(img));
+            await AnimateOctCineAsync(img, GetGalleryImageElement(img), delta);
         }
     }
 }

@@ -277,7 +277,7 @@ namespace AlbeRo
                         // Check to see if the object returned is a valid Image file
                         if (AddImgFromNonCameraSource(input) != null)
                         {
-                            StorageMgr.Instance.Imgs = StorageMgr.Instance.Imgs.OrderBy(X => X.Value.StudyNumber).ThenBy(X => X.Value.SeriesNumber).ThenByDescending(X => X.Value.PictureNumber).ToDictionary(k => k.Key, v => v.Value);
+                            OrderImgsByPictureNumber(StorageMgr.Instance.Imgs);
                         }
                     }
                     catch { }
@@ -368,10 +368,10 @@ namespace AlbeRo
                 DisableViewerSync(false);
             }
 
-            UpdateOctReferenceLineOverlayAsync("StatusBarSyncAllMenuChoice_Click");
+            ScheduleOctReferenceOverlayUpdateAsync("StatusBarSyncAllMenuChoice_Click");
             if (mIsSyncEnabled && mSelectedImgs != null && mSelectedImgs.Count > 1)
             {
-                QueueSettledOctReferenceLineOverlayAsync("StatusBarSyncAllMenuChoice_Click");
+                UpdateOctReferenceLineOverlaySettledAsync("StatusBarSyncAllMenuChoice_Click");
             }
         }
 
@@ -526,12 +526,12 @@ namespace AlbeRo
 
                     // Details or More settings button Print Quality
                     displayedOptions.Add(StandardPrintTaskOptions.MediaType);
-                    displayedOptions.Add(StandardPrintTaskOptions.Quality);
+                    displayedOptions.Add(StandardPrintTaskOptions.PrintQuality);
                     displayedOptions.Add(StandardPrintTaskOptions.Collation);
 
                     // DradeZa Page - Page Setup
                     displayedOptions.Add("photoPageSetup");
-                    displayedOptions.Add(StandardPrintTaskOptions.PageOrientation);
+                    displayedOptions.Add(StandardPrintTaskOptions.Orientation);
                     displayedOptions.Add(StandardPrintTaskOptions.MediaSize);
                     displayedOptions.Add("photoSize");
                     displayedOptions.Add("photoScaling");

@@ -59,7 +59,7 @@ namespace AlbeRo.Classes
 
             if (!string.Equals(mAppliedRootPath, root.Layout.Granted.Path, StringComparison.OrdinalIgnoreCase))
             {
-                await ResetForRootAsync(root.Layout.Granted.Path);
+                await ApplyRootAsync(root.Layout.Granted.Path);
             }
             await EnsureLedgerStoreKindAsync(root.Layout);
             if (!IsRunActive(generation))

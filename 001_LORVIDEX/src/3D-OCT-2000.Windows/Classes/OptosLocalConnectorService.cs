@@ -230,7 +230,7 @@ namespace AlbeRo.Classes
                 WriteSetting(TransferScopeSetting, null);
                 WriteSetting(TransferStartedSetting, null);
                 WriteSetting(TransferCompletedSetting, null);
-                await PersistLedgerAsync();
+                await RestoreLedgerAsync();
             }
 
             ApplicationData.Current.LocalSettings.Values[LedgerStorePathSetting] = rootPath;

@@ -66,8 +66,8 @@ namespace AlbeRo.Classes
                         LastWriteUtcTicks = entry.LastWriteUtcTicks
                     };
                     StorageFile file = entry.File ?? await secondaryFolder.GetFileAsync(entry.Name);
-                    ValidatedSecondarySnapshot snapshot = await this.ValidateDecodeAndHashAsync(file, observation);
-                    if (!await this.CopyIntoPipelineAsync(file, secondaryFolder, snapshot, false, generation, alreadySeen && reimport))
+                    ValidatedSecondarySnapshot snapshot = await this.ReadValidatedSecondaryAsync(file, observation);
+                    if (!await this.ProcessStableFileAsync(generation, secondaryFolder, file, snapshot, false, alreadySeen && reimport))
                     {
                         failed++;
                         lastFailure = "hand-over to DradeZa refused";
@@ -244,7 +244,7 @@ namespace AlbeRo.Classes
                 {
                     if (this.mLedgerDirty)
                     {
-                        await this.PersistLedgerAsync();
+                        await this.RestoreLedgerAsync();
                     }
                 }
                 catch

@@ -120,18 +120,18 @@ namespace AlbeRo.ViewModels
                     {
                         await AutoSignInSetupService.WriteAgentRequestAsync(requestId);
                         SetAutoSignInStatus("Waiting for the Windows admin prompt...");
-                        AutoSignInSetupAgentResponse answer = await WaitForAutoSignInAgentAnswerAsync(requestId, AutoSignInAgentFirstAnswerWait, null);
+                        AutoSignInSetupAgentResponse answer = await WaitForAgentAnswerAsync(requestId, AutoSignInAgentFirstAnswerWait, null);
                         if (answer != null && answer.Outcome == "fetching")
                         {
                             agentStillWorking = true;
                             SetAutoSignInStatus("Getting the setup files from the update feed, then the Windows admin prompt...");
-                            answer = await WaitForAutoSignInAgentAnswerAsync(requestId, AutoSignInAgentFetchWait, "fetching");
+                            answer = await WaitForAgentAnswerAsync(requestId, AutoSignInAgentFetchWait, "fetching");
                         }
                         if (answer != null && answer.Outcome == "prompt-shown")
                         {
                             agentStillWorking = true;
                             SetAutoSignInStatus("Approve the Windows admin prompt (if it is not in front, click the flashing shield in the taskbar).");
-                            answer = await WaitForAutoSignInAgentAnswerAsync(requestId, AutoSignInAgentPromptAnswerWait, "prompt-shown");
+                            answer = await WaitForAgentAnswerAsync(requestId, AutoSignInAgentPromptAnswerWait, "prompt-shown");
                         }
                         if (answer == null)
                         {
@@ -151,15 +151,15 @@ namespace AlbeRo.ViewModels
                             else if (answer.Outcome == "cancelled")
                             {
                                 SetAutoSignInStatus("Cancelled at the Windows admin prompt. Nothing was changed.");
-                                await LogAutoSignInSetupAsync("AutoSignInSetupStarted", "cancelled", agentOutcome, agentDetail, requestId, verdictBefore);
-                                await LogAutoSignInSetupAsync("AutoSignInSetupFinished", "cancelled", agentOutcome, agentDetail, requestId, verdictBefore);
+                                await RecordAutoSignInChangeAsync("AutoSignInSetupStarted", "cancelled", agentOutcome, agentDetail, verdictBefore, requestId);
+                                await RecordAutoSignInChangeAsync("AutoSignInSetupFinished", "cancelled", agentOutcome, agentDetail, verdictBefore, requestId);
                                 return;
                             }
                             else if (answer.Outcome == "busy")
                             {
                                 SetAutoSignInStatus("A setup window from an earlier press is still open on this PC: finish it there (or close it), then press Set up automatic sign-in again.");
-                                await LogAutoSignInSetupAsync("AutoSignInSetupStarted", "busy", agentOutcome, agentDetail, requestId, verdictBefore);
-                                await LogAutoSignInSetupAsync("AutoSignInSetupFinished", "busy", agentOutcome, agentDetail, requestId, verdictBefore);
+                                await RecordAutoSignInChangeAsync("AutoSignInSetupStarted", "busy", agentOutcome, agentDetail, verdictBefore, requestId);
+                                await RecordAutoSignInChangeAsync("AutoSignInSetupFinished", "busy", agentOutcome, agentDetail, verdictBefore, requestId);
                                 return;
                             }
                         }
@@ -176,14 +176,14 @@ namespace AlbeRo.ViewModels
                     }
                     else
                     {
-                        route = await OpenAutoSignInFallbackAsync(agentOutcome, agentDetail, scriptsFolder);
+                        route = await ShowAutoSignInManualStepsAsync(agentOutcome, agentDetail, scriptsFolder);
                     }
 
-                    await LogAutoSignInSetupAsync("AutoSignInSetupStarted", route, agentOutcome, agentDetail, requestId, verdictBefore);
+                    await RecordAutoSignInChangeAsync("AutoSignInSetupStarted", route, agentOutcome, agentDetail, verdictBefore, requestId);
                     if (route == "agent" || route == "agent-still-working")
-                        await WaitForAutoSignInFinishAsync(requestId, route, startedAt, verdictBefore);
+                        await FollowAutoSignInSetupAsync(route, requestId, startedAt, verdictBefore);
                     else
-                        await LogAutoSignInSetupAsync("AutoSignInSetupFinished", route, agentOutcome, agentDetail, requestId, verdictBefore);
+                        await RecordAutoSignInChangeAsync("AutoSignInSetupFinished", route, agentOutcome, agentDetail, verdictBefore, requestId);
                 }
                 catch (Exception ex)
                 {

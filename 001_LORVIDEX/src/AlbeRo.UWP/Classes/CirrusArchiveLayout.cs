@@ -167,10 +167,10 @@ namespace AlbeRo.Classes
         /// NOT failure kinds).</summary>
         public static string SentenceFor(CirrusIoFailureKind kind) => kind switch
         {
-            CirrusIoFailureKind.No_Access => NotAllowedSentence,
-            CirrusIoFailureKind.Timed_Out => NotAnsweringSentence,
-            CirrusIoFailureKind.Not_Found => UnreachableSentence,
-            CirrusIoFailureKind.Oversized => NotAnsweringSentence,
+            CirrusIoFailureKind.NotAllowed => NotAllowedSentence,
+            CirrusIoFailureKind.NotAnswering => NotAnsweringSentence,
+            CirrusIoFailureKind.Gone => UnreachableSentence,
+            CirrusIoFailureKind.InUse => NotAnsweringSentence,
             _ => UnreachableSentence,
         };
 

@@ -35,7 +35,7 @@ namespace AlbeRo.Classes
                 return 0;
 
             Stopwatch sendClock = Stopwatch.StartNew();
-            int sent = await RunImageLaneAsync(pass, false, 1, 1).ConfigureAwait(false);
+            int sent = await SendPlannedImagesAsync(pass, 1, 1, false).ConfigureAwait(false);
             sendClock.Stop();
             mImageTurns.NoteSend(sendClock.Elapsed, images.LastWasRealSend);
             return sent < 0 ? -1 : Math.Min(1, sent);
@@ -61,7 +61,7 @@ namespace AlbeRo.Classes
                 return -1;
 
             Stopwatch sendClock = Stopwatch.StartNew();
-            SendOutcome outcome = await TrySendAsync(next, pass, EyeSuiteSendMode.Normal, false).ConfigureAwait(false);
+            SendOutcome outcome = await TrySendAsync(next, pass, EyeSuiteSendMode.None, false).ConfigureAwait(false);
             sendClock.Stop();
             mProgressionTurns.NoteSend(sendClock.Elapsed);
             Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);

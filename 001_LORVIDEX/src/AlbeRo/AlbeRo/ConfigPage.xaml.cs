@@ -98,7 +98,7 @@ namespace AlbeRo
 				while (true)
 				{
 					await Task.Delay(TimeSpan.FromSeconds(1));
-					var reply = await Task.Run(() => KeepAddressAgentChannel.TryRead(requestId));
+					var reply = await Task.Run(() => ReadKeepAddressReply(requestId));
 					if (reply != null && reply.Outcome != "prompt-shown")
 					{
 						response = reply;

@@ -12,7 +12,7 @@ namespace AlbeRo.Classes
     /// <see cref="SendCommand"/>; a camera command file dropped in the watch folder (device tag CAMERA, one
     /// "Command[=value]" line) comes in through <see cref="ProcessCommand"/> the same way.
     /// </summary>
-    public class CameraMgr
+    public partial class CameraMgr
     {
         public enum ShootingModes { None, Color, FA, RedFree }
 

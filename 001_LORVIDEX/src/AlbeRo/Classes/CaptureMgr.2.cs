@@ -59,14 +59,14 @@ namespace AlbeRo.Classes
 
                     StorageFolder sWatchFolder = mWatchFolder;
 
-                    if ((App.aTenantStatus == (int)TenantStatus.TrialAuthenticated || App.aTenantStatus == (int)TenantStatus.Authenticated)
+                    if ((App.aTenantStatus == TenantStatus.Production || App.aTenantStatus == TenantStatus.Preprod)
                         && CaptureMgr.newFileQuery != null && sWatchFolder != null)
                     {
                         List<StorageFile> sRoundSnapshot = new List<StorageFile>();
 
                         try
                         {
-                            sRoundSnapshot = await ListInboxFilesToMoveAsync(sWatchFolder).ConfigureAwait(false);
+                            sRoundSnapshot = await ListInboxBatchAsync(sWatchFolder, InboxBatchRules.BatchSize, null).ConfigureAwait(false);
                             Interlocked.Exchange(ref sInboxRoundFailedUntilUtcTicks, 0L);
                         }
                         catch (Exception sPassEx)
@@ -103,7 +103,7 @@ namespace AlbeRo.Classes
 
                         if (!sHitFiveLimit && !inboxRound.LostRound && sInboxReport.Count > 0)
                         {
-                            await MoveSettlingInboxFilesAsync(sWatchFolder, sInboxReport, sSnapshotPaths, inboxRound).ConfigureAwait(false);
+                            await PreProcessWatchFolderAsync(sWatchFolder, inboxRound, sInboxReport, sSnapshotPaths).ConfigureAwait(false);
                         }
 
                         // A file that arrived while the round was moving is picked up by this round too.
@@ -112,16 +112,16 @@ namespace AlbeRo.Classes
                     else
                     {
                         // only sync files
-                        App.PostLiveTower(ignoreBackupSchedule: false);
+                        App.PostLiveTower(false);
                     }
 
                     // The capture staging orphan recovery, once per interval. A round that gave its lock away leaves it to the new holder.
                     if (!inboxRound.LostRound
                         && CaptureMgr.IsStagingRecoveryDue()
                         && StorageMgr.CheckIfAuthenticated()
-                        && (App.aTenantStatus == (int)TenantStatus.TrialAuthenticated || App.aTenantStatus == (int)TenantStatus.Authenticated))
+                        && (App.aTenantStatus == TenantStatus.Production || App.aTenantStatus == TenantStatus.Preprod))
                     {
-                        await RecoverInboxStagingOrphansCoreAsync().ConfigureAwait(false);
+                        await StagedCopyRecoveryAsync().ConfigureAwait(false);
                     }
                 }
                 finally
@@ -165,7 +165,7 @@ namespace AlbeRo.Classes
 
                 StorageFolder sStorageFolder = await newDicomFile.GetParentAsync();
 
-                if (await IsInAllowedExtensionlessFolderAsync(sStorageFolder))
+                if (await IsInboxParagonFolderAsync(sStorageFolder))
                 {
                     try
                     {
@@ -230,7 +230,7 @@ namespace AlbeRo.Classes
 
         public static async Task ProcessNewDicomAsync(StorageFile newDicomFile)
         {
-            await ProcessNewImgAsync(newDicomFile).ConfigureAwait(false);
+            await HandleNewImgFileAsync(newDicomFile).ConfigureAwait(false);
         }
     }
 }

@@ -206,7 +206,7 @@ namespace AlbeRo.Classes
                     Ledger = snapshot.Ledger,
                     ReservedKeys = snapshot.ReservedKeys,
                     Notes = snapshot.Notes,
-                    FileState = (name) => name != null && pictures.TryGetValue(name, out var look) ? look : CellChekFileState.Unknown,
+                    FileState = (name) => name != null && pictures.TryGetValue(name, out var look) ? look : CellChekFileState.NotChecked,
                     ManualSends = manual,
                     HistoryWindow = ParseBackfillWindow(window),
                     CatchUpSinceLocal = catchUpTicks > 0 ? new DateTime(catchUpTicks, DateTimeKind.Local) : (DateTime?)null,
@@ -284,7 +284,7 @@ namespace AlbeRo.Classes
                 return new CellChekReportLine(key, exam, CellChekReportLineStatus.Saving, "Report handed over, saving", "The CellChek report of this exam was handed over to DradeZa; the save to the chart has not finished yet.", CellChekSendMode.None);
             if (snapshot.Ledger.TryGetValue(key, out var fact))
             {
-                CellChekSendMode recordOnlyMode = sendable ? CellChekSendMode.RecordOnly : CellChekSendMode.None;
+                CellChekSendMode recordOnlyMode = sendable ? CellChekSendMode.Again : CellChekSendMode.None;
                 if (fact.HandledWithoutSend && fact.CopyOfExam != null)
                 {
                     string original = fact.CopyOfExam.Value.ToString(CultureInfo.InvariantCulture);
@@ -360,12 +360,12 @@ namespace AlbeRo.Classes
         {
             switch (kind)
             {
-                case CellChekPictureNoteKind.CellChekMissing: return "Report waits for CellChek's files";
-                case CellChekPictureNoteKind.FileChanged: return "Report waits: CellChek is writing its files";
-                case CellChekPictureNoteKind.SlowFolder: return "CellChek folder slow";
-                case CellChekPictureNoteKind.FileUnreadable: return "Couldn't read CellChek's files";
+                case CellChekPictureNoteKind.Missing: return "Report waits for CellChek's files";
+                case CellChekPictureNoteKind.StillWriting: return "Report waits: CellChek is writing its files";
+                case CellChekPictureNoteKind.FolderSlow: return "CellChek folder slow";
+                case CellChekPictureNoteKind.ReadFailed: return "Couldn't read CellChek's files";
                 case CellChekPictureNoteKind.Rejected: return "Report could not be made";
-                case CellChekPictureNoteKind.LookupSlow: return "DradeZa slow to answer";
+                case CellChekPictureNoteKind.CloudSlow: return "DradeZa slow to answer";
                 default: return "Couldn't hand the report over";
             }
         }
@@ -374,12 +374,12 @@ namespace AlbeRo.Classes
         {
             switch (kind)
             {
-                case CellChekPictureNoteKind.CellChekMissing: return "A file CellChek lists for this exam's report (tracing, histogram or picture) is not in CellChek's folders yet. The report waits up to an hour after the exam, then goes and says which file is missing.";
-                case CellChekPictureNoteKind.FileChanged: return "CellChek changed one of the report's files while it was read; it is read again in a minute.";
-                case CellChekPictureNoteKind.SlowFolder: return "The CellChek folder did not answer in time (the PC, share or disk is slow or asleep). Tried again soon.";
-                case CellChekPictureNoteKind.FileUnreadable: return "One of the report's files could not be read from the CellChek folder. Tried again soon.";
+                case CellChekPictureNoteKind.Missing: return "A file CellChek lists for this exam's report (tracing, histogram or picture) is not in CellChek's folders yet. The report waits up to an hour after the exam, then goes and says which file is missing.";
+                case CellChekPictureNoteKind.StillWriting: return "CellChek changed one of the report's files while it was read; it is read again in a minute.";
+                case CellChekPictureNoteKind.FolderSlow: return "The CellChek folder did not answer in time (the PC, share or disk is slow or asleep). Tried again soon.";
+                case CellChekPictureNoteKind.ReadFailed: return "One of the report's files could not be read from the CellChek folder. Tried again soon.";
                 case CellChekPictureNoteKind.Rejected: return "DradeZa could not make this exam's report from CellChek's files. Tried again later; Send support log if it stays.";
-                case CellChekPictureNoteKind.LookupSlow: return "DradeZa did not answer the already-there check in time, so nothing was sent. Tried again soon.";
+                case CellChekPictureNoteKind.CloudSlow: return "DradeZa did not answer the already-there check in time, so nothing was sent. Tried again soon.";
                 default: return "The report could not be handed over (DradeZa's save area, sign-in or disk was not ready). Tried again soon.";
             }
         }
@@ -391,8 +391,8 @@ namespace AlbeRo.Classes
             switch (reason)
             {
                 case CellChekParkReason.MissingName: return "no name in CellChek";
-                case CellChekParkReason.MissingBirthDate: return "no usable birth date in CellChek";
-                case CellChekParkReason.Deleted: return "deleted in CellChek";
+                case CellChekParkReason.MissingOrInvalidBirthDate: return "no usable birth date in CellChek";
+                case CellChekParkReason.DeletedInCellChek: return "deleted in CellChek";
                 default: return "no usable name and birth date in CellChek";
             }
         }

@@ -22,7 +22,7 @@ namespace AlbeRo.Classes
         /// <returns>Null when queued, otherwise the plain sentence the button shows.</returns>
         public string RequestSend(string key, CellChekSendMode mode)
         {
-            if (mode != CellChekSendMode.FirstSend && mode != CellChekSendMode.Again)
+            if (mode != CellChekSendMode.Now && mode != CellChekSendMode.Again)
             {
                 return "Only Send now and Send again can be asked for here.";
             }
@@ -72,7 +72,7 @@ namespace AlbeRo.Classes
                 return "An earlier copy is still waiting to be saved. Press the button again once the line says Sent.";
             }
             bool alreadySent = snapshot.Ledger.ContainsKey(key);
-            if (mode == CellChekSendMode.FirstSend && alreadySent)
+            if (mode == CellChekSendMode.Now && alreadySent)
             {
                 return "This was already sent. Press Refresh list.";
             }
@@ -155,7 +155,7 @@ namespace AlbeRo.Classes
             lock (mManualLock)
             {
                 ExpireManualRequestsLocked(nowUtcTicks);
-                return mManualRequests.Values.Where(request => request.State != CellChekManualSendState.Sent
+                return mManualRequests.Values.Where(request => request.State != CellChekManualSendState.Done
                     || nowUtcTicks - request.UpdatedUtcTicks < ManualDoneShownFor.Ticks)
                     .OrderByDescending(request => request.UpdatedUtcTicks)
                     .Take(MaxManualStates)
@@ -197,7 +197,7 @@ namespace AlbeRo.Classes
                 {
                     (staleSentenceKeys ?? (staleSentenceKeys = new List<string>())).Add(request.Key);
                 }
-                else if (request.State == CellChekManualSendState.Sent && !request.DoneHidden
+                else if (request.State == CellChekManualSendState.Done && !request.DoneHidden
                     && nowUtcTicks - request.UpdatedUtcTicks >= ManualDoneShownFor.Ticks)
                 {
                     request.DoneHidden = true;
@@ -317,23 +317,23 @@ namespace AlbeRo.Classes
             }
             switch (note.Kind)
             {
-                case CellChekPictureNoteKind.FileNotFound:
+                case CellChekPictureNoteKind.Missing:
                     return "Not sent: the picture file is not in CellChek's Image folder.";
-                case CellChekPictureNoteKind.Busy:
+                case CellChekPictureNoteKind.StillWriting:
                     return "Not sent yet: CellChek is still writing the picture. Press the button again in a minute.";
                 case CellChekPictureNoteKind.EmptyFile:
                     return "Not sent: The picture file in CellChek's Image folder is empty (0 bytes). It is looked at again later.";
-                case CellChekPictureNoteKind.WrongFile:
+                case CellChekPictureNoteKind.ForeignFileName:
                     return "Not sent: CellChek names a picture file that does not belong to this exam. Check the exam in CellChek.";
                 case CellChekPictureNoteKind.TooLarge:
                     return "Not sent: the picture is too large. Check it in CellChek.";
-                case CellChekPictureNoteKind.NotYetWhole:
+                case CellChekPictureNoteKind.NotWholeJpeg:
                     return "Not sent: the picture is not a whole JPEG (CellChek may still be saving it). Press the button again in a minute.";
-                case CellChekPictureNoteKind.FolderTimeout:
+                case CellChekPictureNoteKind.FolderSlow:
                     return "Not sent: CellChek's folder did not answer in time. Check the CellChek PC is on and its folder is reachable.";
                 case CellChekPictureNoteKind.ReadFailed:
                     return "Not sent: the picture could not be read from the CellChek folder. Press the button again in a minute.";
-                case CellChekPictureNoteKind.ArchiveLookupFailed:
+                case CellChekPictureNoteKind.CloudSlow:
                     return "Not sent: DradeZa could not check whether it already has this picture. Press the button again in a minute.";
                 default:
                     return "Not sent: the hand-over failed (DradeZa's save area, sign-in or disk not ready). If this stays, sign out and in again, or restart DradeZa.";
@@ -344,11 +344,11 @@ namespace AlbeRo.Classes
         {
             switch (reason)
             {
-                case CellChekParkReason.NoName:
+                case CellChekParkReason.MissingName:
                     return "Not sent: no name in CellChek. Add the name in CellChek first.";
-                case CellChekParkReason.NoBirthDate:
+                case CellChekParkReason.MissingOrInvalidBirthDate:
                     return "Not sent: no usable birth date in CellChek. Fix it in CellChek first.";
-                case CellChekParkReason.Deleted:
+                case CellChekParkReason.DeletedInCellChek:
                     return "Not sent: this exam is deleted in CellChek.";
                 case CellChekParkReason.NoPicture:
                     return "Nothing to send: this eye has no cell picture.";
@@ -442,11 +442,11 @@ namespace AlbeRo.Classes
             {
                 long nowUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
                 return nowUtcTicks >= Interlocked.Read(ref mMeasurementsLaneWaitUntilUtcTicks)
-                    && MeasurementCandidates(exams, reservedKeys, nowUtcTicks, DateTime.Now).Any();
+                    && MeasurementsCandidatesOf(exams, DateTime.Now, reservedKeys, nowUtcTicks).Any();
             }
             catch (Exception e)
             {
-                _ = RecordThrottledStageAsync("cellchek-measurements-plan-failed", "CellChek's numbers could not be planned this pass; pictures go on. exceptionType=" + e.GetType().Name);
+                _ = RecordStageThrottledAsync("cellchek-measurements-plan-failed", "CellChek's numbers could not be planned this pass; pictures go on. exceptionType=" + e.GetType().Name);
                 return false;
             }
         }

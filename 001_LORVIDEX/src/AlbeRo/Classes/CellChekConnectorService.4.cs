@@ -148,7 +148,7 @@ namespace AlbeRo.Classes
         {
             HoldAfterFailure(key, CellChekPictureNoteKind.CloudSlow);
             long slowSoFar = Interlocked.Increment(ref mCloudSlowCount);
-            await RecordThrottledStageAsync(stage, detail + " slowSoFar=" + slowSoFar.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
+            await RecordStageThrottledAsync(stage, detail + " slowSoFar=" + slowSoFar.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
             return SendOutcome.Failed;
         }
     }

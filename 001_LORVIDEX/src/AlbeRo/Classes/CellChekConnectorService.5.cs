@@ -43,7 +43,7 @@ namespace AlbeRo.Classes
                 Path.Combine(handOver.OriginFolderPath ?? string.Empty, handOver.OriginFileName ?? string.Empty),
                 ownership.TenantId, ownership.LocationId, mDatabaseFingerprint ?? Sha256Hex(new byte[0]), extractedData);
             TouchSnapshot();
-            await PersistHandoffReservationsAsync().ConfigureAwait(false);
+            await WriteHandoffJournalAsync().ConfigureAwait(false);
             ConnectorHandoffRegistry.Register(reservationKey, extractedData, ownership);
 
             StorageFile staged = null;
@@ -55,7 +55,7 @@ namespace AlbeRo.Classes
                     if (!(IsRunActive(generation) && App.aAutoSave && StorageMgr.CheckIfAuthenticated() && OwnershipMatchesCurrentScope(ownership)))
                     {
                         ConnectorHandoffRegistry.Discard(reservationKey);
-                        await RemoveHandoffReservationAsync(reservationKey).ConfigureAwait(false);
+                        await ReleaseHandoffReservationAsync(reservationKey).ConfigureAwait(false);
                         return SendOutcome.NotYet;
                     }
 
@@ -74,7 +74,7 @@ namespace AlbeRo.Classes
                     if (!(IsRunActive(generation) && App.aAutoSave && StorageMgr.CheckIfAuthenticated() && OwnershipMatchesCurrentScope(ownership)))
                     {
                         ConnectorHandoffRegistry.Discard(reservationKey);
-                        await RemoveHandoffReservationAsync(reservationKey).ConfigureAwait(false);
+                        await ReleaseHandoffReservationAsync(reservationKey).ConfigureAwait(false);
                         return SendOutcome.NotYet;
                     }
 
@@ -94,8 +94,8 @@ namespace AlbeRo.Classes
                 {
                     ConnectorHandoffRegistry.Discard(reservationKey);
                     CaptureMgr.RemoveFromWorkingFolderOrigins(reservationKey);
-                    await RemoveHandoffReservationAsync(reservationKey).ConfigureAwait(false);
-                    await SetFileFailureAsync("copy", failure).ConfigureAwait(false);
+                    await ReleaseHandoffReservationAsync(reservationKey).ConfigureAwait(false);
+                    await ReportCopyFailureAsync("copy", failure).ConfigureAwait(false);
                     return SendOutcome.Failed;
                 }
             }
@@ -110,18 +110,18 @@ namespace AlbeRo.Classes
                 }
             }
 
-            if (await TryWriteLedgerAsync(handOver.Key, handOver.LogText, handOver.RecordLedger, true).ConfigureAwait(false))
+            if (await WriteLedgerAsync(handOver.Key, handOver.LogText, true, handOver.RecordLedger).ConfigureAwait(false))
                 ClearNote(handOver.Key);
 
             if (alreadyWaiting)
             {
-                await RecordThrottledStageAsync("cellchek-already-waiting",
+                await RecordStageThrottledAsync("cellchek-already-waiting",
                     "A CellChek file was already waiting in DradeZa's save area under the same name; it was not copied again. " + handOver.LogText).ConfigureAwait(false);
                 return SendOutcome.AlreadyWaiting;
             }
 
             long total = Interlocked.Increment(ref mSentCount);
-            await RecordThrottledStageAsync("cellchek-ingested",
+            await RecordStageThrottledAsync("cellchek-ingested",
                 "CellChek files copied into the Working pipeline with their patient. total=" + total.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
             return SendOutcome.HandedOver;
         }

@@ -22,7 +22,7 @@ namespace AlbeRo.Classes
 			{
 				return null;
 			}
-			StorageFolder folder = await ReportFolderAsync(folders, "Result", ct).ConfigureAwait(continueOnCapturedContext: false);
+			StorageFolder folder = await FindReportFolderAsync(folders, "Result", ct).ConfigureAwait(continueOnCapturedContext: false);
 			if (folder == null)
 			{
 				return null;
@@ -50,7 +50,7 @@ namespace AlbeRo.Classes
 		private static async Task<ReportFileRead> ReadReportFileAsync(CellChekReportFolders folders, CellChekReportFile file, CancellationToken ct)
 		{
 			ReportFileRead read = default(ReportFileRead);
-			StorageFolder folder = await ReportFolderAsync(folders, file.Folder, ct).ConfigureAwait(continueOnCapturedContext: false);
+			StorageFolder folder = await FindReportFolderAsync(folders, file.Folder, ct).ConfigureAwait(continueOnCapturedContext: false);
 			if (folder == null)
 			{
 				return read;

@@ -362,7 +362,7 @@ namespace AlbeRo.Classes
             try {
                 return order().ToList();
             } catch (Exception ex) {
-                RecordThrottledStageAsync("cellchek-report-plan-failed",
+                RecordStageThrottledAsync("cellchek-report-plan-failed",
                     "The exam reports could not be put in line this pass; pictures go on. exceptionType=" +
                     ex.GetType().Name);
                 return plan.Pending

@@ -434,6 +434,8 @@ namespace AlbeRo.Classes
             public long PachyBytes;
             public long PachyMs;
             public readonly List<string> PachySops = new List<string>();
+            /// <summary>The numbers blocks of the eyes whose maps were written, queued for the numbers lane.</summary>
+            public readonly List<PendingNumbers> PachyNumbers = new List<PendingNumbers>();
             public int PachyNumbersQueued;
             public string PachyNumbersProblem;
             public string PachyNumbersNote;

@@ -219,7 +219,7 @@ namespace AlbeRo.Classes
                 }
                 if (tResolution.Buckets > 0)
                 {
-                    await ProbeNewestFileAsync(tResolution.DataFiles, tResult, tClockWarnings).ConfigureAwait(false);
+                    await ProbeSourceReadyAsync(tResult, tClockWarnings, tResolution.DataFiles).ConfigureAwait(false);
                 }
                 tResult.Warnings = tClockWarnings;
             }

@@ -36,7 +36,7 @@ namespace AlbeRo
                 if (App.aKeratographConnectorEnabled)
                     _ = EnsureKeratographConnectorStartedAsync("Keratograph settings");
                 else
-                    AlbeRo.Classes.KeratographConnectorService.StopAll();
+                    _ = AlbeRo.Classes.KeratographConnectorService.StopAsync("Keratograph settings");
                 RefreshKeratographUi();
             }
         }
@@ -51,7 +51,7 @@ namespace AlbeRo
                 folder = await picker.PickSingleFolderAsync();
             if (folder != null)
                 using (App.EnterUiSection("ConfigPage.KeratographTab.PickedRead"))
-                    Config.SaveFolderPath(Core.Settings.Category.Device, AlbeRo.Classes.ConfigService.DataModel.KeratographRootGrantKey, folder);
+                    AlbeRo.Classes.ConfigService.SaveFolderGrant(AlbeRo.Classes.ConfigService.DataModel.KeratographRootGrantKey, folder);
             return folder;
         }
 
@@ -94,7 +94,7 @@ namespace AlbeRo
                 if (folder == null)
                     return;
                 App.aKeratographPrintoutFolder = folder.Path;
-                Config.SaveFolderPath(Core.Settings.Category.Device, AlbeRo.Classes.ConfigService.DataModel.KeratographPrintoutsGrantKey, folder);
+                AlbeRo.Classes.ConfigService.SaveFolderGrant(AlbeRo.Classes.ConfigService.DataModel.KeratographPrintoutsGrantKey, folder);
                 mAppSettings.Values["keratographprintoutfolder"] = App.aKeratographPrintoutFolder;
                 RefreshKeratographUi();
             }
@@ -109,7 +109,7 @@ namespace AlbeRo
                 if (folder == null)
                     return;
                 App.aKeratographExportFolder = folder.Path;
-                Config.SaveFolderPath(Core.Settings.Category.Device, AlbeRo.Classes.ConfigService.DataModel.KeratographExportGrantKey, folder);
+                AlbeRo.Classes.ConfigService.SaveFolderGrant(AlbeRo.Classes.ConfigService.DataModel.KeratographExportGrantKey, folder);
                 mAppSettings.Values["keratographexportfolder"] = App.aKeratographExportFolder;
                 RefreshKeratographUi();
             }
@@ -185,7 +185,7 @@ namespace AlbeRo
         private async void ImageNet5UseSetupCode_Click(object sender, RoutedEventArgs e)
         {
             using (App.EnterUiSection("ConfigPage.ImageSetup.UseCodeClick"))
-                await ApplyImageNet5SetupCodeAsync();
+                await UseImageNet5SetupCodeIfPresent();
         }
 
         private async void ImageNet5SetupCode_KeyDown(object sender, Windows.UI.Xaml.Input.KeyRoutedEventArgs e)
@@ -194,7 +194,7 @@ namespace AlbeRo
                 return;
             e.Handled = true;
             using (App.EnterUiSection("ConfigPage.ImageSetup.SubmitCode"))
-                await ApplyImageNet5SetupCodeAsync();
+                await UseImageNet5SetupCodeIfPresent();
         }
 
         private async void ImageNet5SetupCode_Paste(object sender, Windows.UI.Xaml.Controls.TextControlPasteEventArgs e)
@@ -284,7 +284,7 @@ namespace AlbeRo
         {
             try
             {
-                var downloads = KnownFolders.GetFolderForUserAsync(null, KnownFolderId.DownloadsFolder).AsTask();
+                var downloads = StorageFolder.GetFolderFromPathAsync(UserDataPaths.GetDefault().Downloads).AsTask();
                 if (await Task.WhenAny(downloads, Task.Delay(5000)) != downloads)
                     return null;
                 return await downloads;

@@ -29,7 +29,8 @@ namespace AlbeRo.Classes
         MissingFile,
         NeedsGrant,
         DecodeFailed,
-        Failed
+        Failed,
+        Held
     }
 
     /// <summary>Which HEYEX store a root holds: HEYEX 1's database and patient folders, or HEYEX 2's ImagePool.</summary>

@@ -17,6 +17,9 @@ namespace AlbeRo.Classes
     public sealed class DicomWebEndpointPanelRow
     {
         public string EndpointId { get; set; }
+
+        /// <summary>The card's line: id, address, whether it is off, last check.</summary>
+        public string Summary { get; set; }
     }
 
     /// <summary>One QIDO-RS study search result as the settings page lists it.</summary>
@@ -34,6 +37,11 @@ namespace AlbeRo.Classes
         public string SourceId { get; set; }
         public string RemoteCalledAeTitle { get; set; }
         public string LocalCallingAeTitle { get; set; }
+        public string Host { get; set; }
+        public int Port { get; set; }
+
+        /// <summary>"auto" when retrieved images are accepted without review, else "manual".</summary>
+        public string RetrieveAcceptPolicy { get; set; }
         public bool SupportsStorageScp { get; set; }
         /// <summary>The query/retrieve information model levels the source answers (e.g. "STUDY,SERIES").</summary>
         public string SupportedQueryModelLevels { get; set; }

@@ -206,7 +206,7 @@ namespace AlbeRo.Classes
             public decimal FreeEgressPoolAppliedGb { get; set; }
         }
 
-        private sealed class VirtualDicomDirectoryManifest
+        private sealed partial class VirtualDicomDirectoryManifest
         {
             public int PatientCount { get; set; }
             public int ImageCount { get; set; }
@@ -240,7 +240,7 @@ namespace AlbeRo.Classes
             public List<VirtualDicomDirectoryRunSummary> RunHistory { get; set; }
         }
 
-        private sealed class VirtualDicomDirectoryCheckpoint
+        private sealed partial class VirtualDicomDirectoryCheckpoint
         {
             public int PatientCount { get; set; }
             public int ImageCount { get; set; }
@@ -369,7 +369,7 @@ namespace AlbeRo.Classes
             public VirtualDicomDirectoryManifestEntry Entry { get; set; }
         }
 
-        private sealed class VirtualDicomDirectoryManifestEntry
+        private sealed partial class VirtualDicomDirectoryManifestEntry
         {
             public string DicomFileNameOnDisk { get; set; }
             public string DicomRelativePath { get; set; }

@@ -22,7 +22,7 @@ namespace AlbeRo.Classes
         {
             EyeSuiteCrcCheck crc = default;
             bool onlyBackingOff = false;
-            var guard = mode == EyeSuiteSendMode.Normal
+            var guard = mode == EyeSuiteSendMode.None
                 ? images.Guard
                 : new EyeSuiteRootGuardProbe(images.Probe, null);
             string step = "photo lookup";
@@ -68,7 +68,7 @@ namespace AlbeRo.Classes
                     {
                         return new ImageFileRead
                         {
-                            Problem = EyeSuiteImageFileProblem.Unreadable,
+                            Problem = EyeSuiteImageFileProblem.ReadFailed,
                             Path = resolution.Path,
                             Detail = "no file handle"
                         };
@@ -136,7 +136,7 @@ namespace AlbeRo.Classes
             {
                 return new ImageFileRead
                 {
-                    Problem = EyeSuiteImageFileProblem.Unreadable,
+                    Problem = EyeSuiteImageFileProblem.ReadFailed,
                     Detail = step + " exceptionType=" + ex.GetType().Name
                         + " hresult=0x" + ex.HResult.ToString("X8", CultureInfo.InvariantCulture)
                 };
@@ -177,7 +177,7 @@ namespace AlbeRo.Classes
             try
             {
                 client = pass.Client;
-                current = await Task.Run(() => QueryOneImage(client, planned.ImageKey), ct).ConfigureAwait(false);
+                current = await Task.Run(() => EyeSuiteImageList.ReadOne(client, planned.ImageKey, ct), ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)

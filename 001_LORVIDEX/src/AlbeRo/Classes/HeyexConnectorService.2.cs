@@ -187,7 +187,7 @@ namespace AlbeRo.Classes
                 List<Patient> candidates = new List<Patient>();
                 string mrnKey = HeyexCloudIdentity.IdOf(cloudKey);
 
-                Patient matched = await TryMatchCloudPatientAsync(sample, mrnKey);
+                Patient matched = await MatchExistingPatient(sample, mrnKey);
                 if (matched != null)
                 {
                     candidates.Add(matched);

@@ -41,11 +41,11 @@ namespace AlbeRo.Classes
                 if (nowTicks - Interlocked.Read(ref mHistoryHeldPassRequestUtcTicks) >= TimeSpan.TicksPerMinute
                     && StorageMgr.CheckIfAuthenticated())
                 {
-                    if (App.aTenantStatus == TenantStatus.TenantAccessActive
-                        || App.aTenantStatus == TenantStatus.TenantAccessStale)
+                    if (App.aTenantStatus == TenantStatus.Production
+                        || App.aTenantStatus == TenantStatus.Preprod)
                     {
                         Interlocked.Exchange(ref mHistoryHeldPassRequestUtcTicks, nowTicks);
-                        _ = Task.Run(() => RequestBacklogPassOnWorkingAsync());
+                        _ = Task.Run(() => CaptureMgr.RequestWorkingFolderPassAsync());
                     }
                 }
             }
@@ -88,7 +88,7 @@ namespace AlbeRo.Classes
             }
             else
             {
-                mHeldNow[entry.Sid] = HeyexSettleState.Held;
+                mHeldNow[entry.Sid] = HeyexSettleState.InUseByHeyex;
             }
             await SetFailureAsync(
                 ShareNotAnsweringState,
@@ -131,7 +131,7 @@ namespace AlbeRo.Classes
                 return summary;
             }
 
-            if (!await TryEnterManualAsync())
+            if (!await WaitForPollSlotAsync())
             {
                 summary.FailureSentence = "The HEYEX watcher is busy right now. Try again in a minute.";
                 return summary;
@@ -235,7 +235,7 @@ namespace AlbeRo.Classes
                         catch (Exception inUse) when (HeyexSettlePolicy.IsInUseByAnotherProcess(inUse.HResult))
                         {
                             // Still being written: surface as held, retry later.
-                            mHeldNow[entry.Sid] = HeyexSettleState.Held;
+                            mHeldNow[entry.Sid] = HeyexSettleState.InUseByHeyex;
                             Report(progress, summary, sid, HeyexImportResult.Held, StillWritingSentence);
                             continue;
                         }
@@ -252,7 +252,7 @@ namespace AlbeRo.Classes
 
                         if (failure != null)
                         {
-                            await RecordFailedAsync(folder, entry, failure);
+                            await FinishAtClockAsync(entry, folder, failure);
                             mPending.Remove(entry.Sid);
                             await SetFailureAsync(
                                 "copy failed",

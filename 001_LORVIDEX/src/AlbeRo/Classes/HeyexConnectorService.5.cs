@@ -76,7 +76,7 @@ namespace AlbeRo.Classes
                 }
                 // A grant of the patients folder itself is never treated as an image pool.
                 var grantedIsPatients = string.Equals(granted.Name, "patients", StringComparison.OrdinalIgnoreCase);
-                if (!grantedIsPatients && await TryResolveImagePoolLayoutAsync(granted, resolution, ct))
+                if (!grantedIsPatients && await TryImagePoolLayoutAsync(granted, ct, resolution))
                     return resolution;
                 resolution.HealthState = "wrong folder";
                 resolution.Stage = "heyex-wrong-folder";
@@ -110,7 +110,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                return await RunPoolDirectSweepCoreAsync(layout, activeName, nowUtcTicks, ct);
+                return await RunPoolDirectSweepAsync(nowUtcTicks, layout, activeName, ct);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)

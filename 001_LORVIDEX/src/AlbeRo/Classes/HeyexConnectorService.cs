@@ -48,11 +48,11 @@ namespace AlbeRo.Classes
                     }
 
                     mBrowseRefreshForced = true;
-                    mBrowseRefresh = live.ContinueWith(_ => BrowseRefreshCoreAsync(true), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default).Unwrap();
+                    mBrowseRefresh = live.ContinueWith(_ => BrowseRefreshAsync(true), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default).Unwrap();
                     return mBrowseRefresh;
                 }
                 mBrowseRefreshForced = force;
-                mBrowseRefresh = Task.Run(() => BrowseRefreshCoreAsync(force));
+                mBrowseRefresh = Task.Run(() => BrowseRefreshAsync(force));
                 return mBrowseRefresh;
             }
         }
@@ -158,7 +158,7 @@ namespace AlbeRo.Classes
 
         public Task<HeyexImportSummary> ImportSelectedAsync(IReadOnlyList<int> sids, bool reimport, IProgress<HeyexImportOutcome> progress, string indexGeneration)
         {
-            return Task.Run(() => ImportSelectedCoreAsync(sids, reimport, progress, indexGeneration));
+            return Task.Run(() => ImportSelectedAsync(sids, indexGeneration, progress, reimport));
         }
 
         private static void Report(IProgress<HeyexImportOutcome> progress, HeyexImportSummary summary, int sid, HeyexImportResult result, string detail)

@@ -36,7 +36,7 @@ namespace AlbeRo.Classes
                 if (ids.Count == 0)
                     break;
 
-                var fetched = await ReadPollPageAsync<ImageNet5MediaRow>(() => reader.ReadPhotoRowsByIdAsync(walk, ids), telemetry);
+                var fetched = await ReadPollPageAsync<ImageNet5MediaRow>(() => reader.ReadPhotoRowsAsync(walk.UidsOf(ids)), telemetry);
                 var rows = HistoryWalk.InWalkOrder<ImageNet5MediaRow>(fetched, row => ImageNet5WalkRow.IdOf(row.Cursor), ids);
                 if (rows.Count == 0)
                 {

@@ -41,10 +41,10 @@ namespace AlbeRo.Classes
                 }
 
                 ImageNet5Domain.ImageNet5ResolvedIdentity? resolved =
-                    ImageNet5Domain.ImageNet5Identity.Resolve(candidate, "Topcon Maestro")
+                    ImageNet5Domain.ImageNet5Identity.Resolve(candidate, "Topcon Maestro", null, null)
                         as ImageNet5Domain.ImageNet5ResolvedIdentity;
                 if (resolved == null || !string.Equals(
-                    PatientIdentityRules.NormalizeEmrId(resolved.Mrn), mrnKey, StringComparison.OrdinalIgnoreCase))
+                    PatientIdentityRules.NormalizeEmrId(resolved.Mrn, false), mrnKey, StringComparison.OrdinalIgnoreCase))
                 {
                     return null;
                 }
@@ -131,7 +131,7 @@ namespace AlbeRo.Classes
                 result.OctDatasets = SynthesizeCounts(0, 0, 0, octPresence?.OctDatasets ?? 0, now);
 
                 // Probe stays cheap (only top-level root rows). Capacity-scan of subfolders happens on Diagnose only.
-                List<ImageNet5RootStatus> rootStatuses = await BuildGroupedRootStatusesAsync(diagnostics.StorageRoots);
+                List<ImageNet5RootStatus> rootStatuses = await DiscoverRootsAsync(diagnostics.StorageRoots);
                 result.Roots = rootStatuses.AsReadOnly();
                 result.Ok = diagnostics.CanIngest;
                 if (!result.Ok)
@@ -164,12 +164,14 @@ namespace AlbeRo.Classes
             {
                 // Known server-side failures carry their own operator sentence.
                 result.Ok = false;
+                result.Error = exception;
                 result.FailureSentence = DescribeSqlFailure(exception);
                 return result;
             }
             catch (Exception exception)
             {
                 result.Ok = false;
+                result.Error = exception;
                 result.FailureSentence = "The connection test failed: "
                     + TrimForOperator(exception.Message) + " (" + exception.GetType().Name + ")";
                 await RecordStageAsync("imagenet5-probe",

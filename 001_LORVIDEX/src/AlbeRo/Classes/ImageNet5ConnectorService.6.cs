@@ -112,7 +112,7 @@ namespace AlbeRo.Classes
         public IReadOnlyList<ImageNet5BrowseItem> Items { get; internal set; }
     }
 
-    public sealed class ImageNet5ImportOutcome
+    public sealed partial class ImageNet5ImportOutcome
     {
         internal ImageNet5ImportOutcome(ImageNet5BrowseItem item, ImageNet5ImportResult result, string detail)
         {
@@ -123,7 +123,7 @@ namespace AlbeRo.Classes
         public string Detail { get; private set; }
     }
 
-    public sealed class ImageNet5ImportSummary
+    public sealed partial class ImageNet5ImportSummary
     {
         internal ImageNet5ImportSummary() { Outcomes = new List<ImageNet5ImportOutcome>(); }
         public bool Ok { get; internal set; }
@@ -131,7 +131,7 @@ namespace AlbeRo.Classes
         public List<ImageNet5ImportOutcome> Outcomes { get; private set; }
         public int Imported { get { return Outcomes.Count(o => o.Result == ImageNet5ImportResult.Imported); } }
         public int Skipped { get { return Outcomes.Count(o => o.Result == ImageNet5ImportResult.AlreadyImported); } }
-        public int Failed { get { return Outcomes.Count(o => o.Result != ImageNet5ImportResult.Imported && o.Result != ImageNet5ImportResult.AlreadyImported); } }
+        public int Failed { get { return Outcomes.Count(o => o.Result != ImageNet5ImportResult.Imported && o.Result != ImageNet5ImportResult.AlreadyImported && o.Result != ImageNet5ImportResult.Held); } }
     }
 
     public sealed class ImageNet5ActivityEntry

@@ -154,7 +154,7 @@ namespace AlbeRo.Classes
             catch { authenticated = false; }
 
             foreach (var group in items.GroupBy(
-                item => PatientIdentityRules.NormalizeEmrId(item.Mrn, includeBan: false) ?? string.Empty,
+                item => PatientIdentityRules.NormalizeEmrId(item.Mrn, false) ?? string.Empty,
                 StringComparer.Ordinal))
             {
                 string mrn_norm = group.Key;
@@ -170,7 +170,7 @@ namespace AlbeRo.Classes
                 }
                 else
                 {
-                    facts = await GetCloudFactsAsync(mrn_norm, group.First().Mrn, group.First().PatientUid);
+                    facts = await BuildCloudFactsAsync(mrn_norm, group.First().PatientUid, group.First().Mrn);
                 }
 
                 var claimed = new HashSet<Guid>();
@@ -231,7 +231,7 @@ namespace AlbeRo.Classes
                     item.CloudImageId = null;
 
                     Guid? imported = item.Kind == ImageNet5BrowseItemKind.Oct
-                        ? await TryResolveImportedOctImageIdAsync(item) : null;
+                        ? await DatasetUidOfPublishedExamAsync(item) : null;
 
                     if (imported != null)
                     {

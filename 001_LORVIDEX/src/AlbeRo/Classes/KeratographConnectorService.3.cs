@@ -78,7 +78,7 @@ namespace AlbeRo.Classes
             KeratographLayout layout;
             try
             {
-                layout = await GuardAsync(ResolveLayoutAsync(root),
+                layout = await GuardAsync(DetectLayoutAsync(root),
                     FolderLookupTimeout, ct, "folder layout").ConfigureAwait(false);
             }
             catch (KeratographFolderTimeoutException timeout)
@@ -134,9 +134,9 @@ namespace AlbeRo.Classes
                     " examFolder=" + layout.ExamFolder.Path).ConfigureAwait(false);
             }
 
-            await RecoverPendingWorkingHandoffsAsync(generation).ConfigureAwait(false);
+            await RecoverHandoffReservationsAsync(generation).ConfigureAwait(false);
 
-            await RefreshDatabaseIfChangedAsync(layout, telemetry, generation, ct).ConfigureAwait(false);
+            await RefreshDatabaseAsync(layout, telemetry, generation, ct).ConfigureAwait(false);
 
             if (!IsRunActive(generation) || mExamsDatabasePath == null
                 || !string.Equals(mExamsDatabasePath, mLayoutDatabasePath, StringComparison.OrdinalIgnoreCase))
@@ -154,16 +154,16 @@ namespace AlbeRo.Classes
             var now = DateTime.Now;
             // Read once, here, so the judgments of this pass cannot disagree with
             // another pass that lands in between.
-            DateTime catchUpLocal = CatchUpPointFor(mExamsDatabasePath, now);
+            DateTime? catchUpLocal = CatchUpPointFor(mExamsDatabasePath, now);
             mPassCatchUpLocal = catchUpLocal;
-            TimeSpan backfillWindow = ParseBackfillWindow(App.aKeratographBackfillWindow);
+            LORVIDEX.Core.OptosLocal.OptosLocalBackfillWindow backfillWindow = ParseBackfillWindow(App.aKeratographBackfillWindow);
             var heldInScope = HeldInScopeFor();
             var arrivals = new HashSet<string>(heldInScope.Keys, StringComparer.Ordinal);
             arrivals.UnionWith(mArrivals);
             KeratographTransferPlan plan = KeratographTransferPlanner.Plan(
                 exams,
-                key => mArrivedOnThisMachine.Contains(key),
-                key => StorageMgr.Instance.IsKeratographExamKnownOffered(key),
+                IsLedgered,
+                key => KeratographLedger.IsNoPicture(mLedger, key),
                 now,
                 backfillWindow,
                 App.aProcessNewestFirst,
@@ -195,7 +195,7 @@ namespace AlbeRo.Classes
             {
                 if (printoutListingDue)
                 {
-                    await ListPrintoutsIfDueAsync(ct).ConfigureAwait(false);
+                    await RefreshPrintoutsAsync(ct).ConfigureAwait(false);
                     printoutWorkDue = PrintoutWorkDue(DateTimeOffset.UtcNow.UtcDateTime.Ticks);
                     printoutListingStillDue = printoutWorkDue;
                     if (!printoutWorkDue)
@@ -203,7 +203,7 @@ namespace AlbeRo.Classes
                 }
                 if (exportListingDue)
                 {
-                    await ListExportsIfDueAsync(ct).ConfigureAwait(false);
+                    await ListExportsAsync(ct).ConfigureAwait(false);
                     exportWorkDue = ExportWorkDue(DateTimeOffset.UtcNow.UtcDateTime.Ticks);
                     exportListingStillDue = exportWorkDue;
                 }
@@ -277,7 +277,7 @@ namespace AlbeRo.Classes
             int examHandoffs = 0;
             bool examsDeferredToLaterPass = false;
             List<KeratographTransferItem> lanePending = plan.Pending
-                .Where(item => !item.Exam.Performed.HasValue)
+                .Where(item => item.IsToday)
                 .ToList();
             const int MaxWorkPerPass = 8;
             foreach (var item in lanePending)
@@ -319,7 +319,7 @@ namespace AlbeRo.Classes
             }
 
             if (exportListingStillDue && examsSent < MaxWorkPerPass && IsRunActive(generation)
-                && await RunExportLaneAsync(pass, exams, now, backfillWindow, catchUpLocal)
+                && await ProcessExportsAsync(pass, exams, now, backfillWindow, catchUpLocal)
                         .ConfigureAwait(false))
                 return;
 
@@ -332,13 +332,13 @@ namespace AlbeRo.Classes
                 runPassCanContinue,
                 sinceLastHandoffTicks,
                 WaitingInSaveLane(),
-                maximumWaitingHandoffs: 3,
-                quietAfterHandoffTicks: 100000000L);
+                maxWaitingInSaveLane: 3,
+                liveQuietTicks: 100000000L);
             if (backfillAllowance > 0 && !CaptureMgr.HistoryLanesPaused)
             {
                 int resumed = 0;
                 foreach (KeratographTransferItem item in plan.Pending.Where(candidate =>
-                    !candidate.Exam.Performed.HasValue && candidate.InScopeBackfill))
+                    !candidate.IsToday))
                 {
                     if (resumed >= backfillAllowance || examsSent >= MaxWorkPerPass) break;
                     ct.ThrowIfCancellationRequested();

@@ -11,10 +11,10 @@ namespace AlbeRo.Classes
     {
         private static bool IsHeld(LORVIDEX.Core.Oculus.KeratographPrintoutState state)
         {
-            return state == LORVIDEX.Core.Oculus.KeratographPrintoutState.Deferred
-                || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.Unreadable
-                || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.AlreadySent
-                || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.OutOfScope
+            return state == LORVIDEX.Core.Oculus.KeratographPrintoutState.NoExam
+                || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.NotAPdf
+                || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.Ambiguous
+                || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.NameNotRead
                 || state == LORVIDEX.Core.Oculus.KeratographPrintoutState.ExamHeld;
         }
 
@@ -65,7 +65,7 @@ namespace AlbeRo.Classes
                 if (IsPdfName(file.Name))
                     continue;
                 LORVIDEX.Core.Oculus.KeratographScreenName screen = default;
-                if (LORVIDEX.Core.Oculus.KeratographScreenName.TryParse(file.Name, ref screen))
+                if (LORVIDEX.Core.Oculus.KeratographScreenName.TryParse(file.Name, out screen))
                 {
                     long created = file.DateCreated.LocalDateTime.Ticks;
                     screens.Add(new KeyValuePair<long, Windows.Storage.StorageFile>(
@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
                 if (!mScreenIdentities.TryGetValue(file.Name, out identity))
                 {
                     LORVIDEX.Core.Oculus.KeratographScreenName screen = default;
-                    identity = LORVIDEX.Core.Oculus.KeratographScreenName.TryParse(file.Name, ref screen)
+                    identity = LORVIDEX.Core.Oculus.KeratographScreenName.TryParse(file.Name, out screen)
                                && screen.Source == LORVIDEX.Core.Oculus.KeratographScreenSource.ImageNet
                         ? LORVIDEX.Core.Oculus.KeratographScreens.SentIdentityOf(screen)
                         : string.Empty;
@@ -180,11 +180,11 @@ namespace AlbeRo.Classes
                     now + TimeSpan.FromHours(5).Ticks,
                     now + App.KeratographBackfillWindowDuration().Ticks)
                 : now + TimeSpan.FromHours(5).Ticks;
-            look.HeldScreenReason = reason;
+            look.ScreenHeldReason = reason;
             if (parkVerdict != null)
-                look.HeldParkVerdict = parkVerdict;
+                look.Verdict = parkVerdict;
             return HoldPrintoutAsync(
-                look, fileName,
+                fileName, look,
                 LORVIDEX.Core.Oculus.KeratographPrintoutState.ExamHeld,
                 TimeSpan.FromTicks(recheck - now),
                 why);
@@ -194,8 +194,8 @@ namespace AlbeRo.Classes
             PrintoutLook look, string fileName,
             LORVIDEX.Core.Oculus.KeratographPrintoutState state, string verdict, string why)
         {
-            look.ParkVerdict = verdict;
-            return HoldPrintoutAsync(look, fileName, state, PrintoutGaveUpRecheck,
+            look.Verdict = verdict;
+            return HoldPrintoutAsync(fileName, look, state, PrintoutGaveUpRecheck,
                 why + " So it is not looked at again.");
         }
 
@@ -208,25 +208,6 @@ namespace AlbeRo.Classes
             look.WatchedUtcTicks = now;
         }
 
-        private Task<SendOutcome> HoldPrintoutAsync(
-            PrintoutLook look, string fileName,
-            LORVIDEX.Core.Oculus.KeratographPrintoutState state,
-            TimeSpan recheck, string why)
-        {
-            look.NextTryUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks + recheck.Ticks;
-            look.State = state;
-            HeldRetryDedupRecord retryHeldPrintout = TryRecordHeldRetryDedupFirstSeen(
-                "printout",
-                fileName,
-                state.ToString().ToLowerInvariant(),
-                why ?? string.Empty,
-                look.WatchedUtcTicks,
-                DateTimeOffset.UtcNow.UtcDateTime.Ticks);
-            if (retryHeldPrintout != null)
-                SendHeldRetryDedupRecord(retryHeldPrintout);
-            return Task.FromResult(SendOutcome.OnHold(why));
-        }
-
         private Task<SendOutcome> HoldPrintoutContentAsync(
             PrintoutLook look, string fileName, string settleKey,
             long size, long lastWrite, string reason, string why)
@@ -237,7 +218,7 @@ namespace AlbeRo.Classes
             look.HeldReason = reason;
             look.HeldSize = size;
             look.HeldLastWriteUtcTicks = size >= 0 ? lastWrite : -1;
-            return HoldPrintoutAsync(look, fileName,
+            return HoldPrintoutAsync(fileName, look,
                 LORVIDEX.Core.Oculus.KeratographPrintoutState.ExamHeld,
                 PrintoutGaveUpRecheck, why);
         }
@@ -300,8 +281,8 @@ namespace AlbeRo.Classes
 
                 bool settling = !adopting && looks.Count > 0
                     && looks.All(look =>
-                        look.State != LORVIDEX.Core.Oculus.KeratographPrintoutState.Changing
-                        && look.State != LORVIDEX.Core.Oculus.KeratographPrintoutState.Listed);
+                        look.State != LORVIDEX.Core.Oculus.KeratographPrintoutState.Waiting
+                        && look.State != LORVIDEX.Core.Oculus.KeratographPrintoutState.Pending);
 
                 var record = LORVIDEX.Core.Oculus.KeratographPrintouts.BuildRecord(looks);
                 var step = mPrintoutTransfer.Observe(

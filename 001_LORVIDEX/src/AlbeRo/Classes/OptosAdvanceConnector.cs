@@ -20,7 +20,7 @@ namespace AlbeRo.Classes
         {
             var now = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
             var laneChanged = !string.Equals(mLastListingMode, mLastReportedListingMode, StringComparison.Ordinal);
-            if (!IntakeHeartbeat.TryBegin(ref mLastPollTelemetryUtcTicks, now, immediate: laneChanged))
+            if (!IntakeHeartbeat.TryBegin(ref mLastPollTelemetryUtcTicks, now, force: laneChanged))
                 return;
             mLastReportedListingMode = mLastListingMode;
             try
@@ -199,7 +199,7 @@ namespace AlbeRo.Classes
         public static Task<DatabaseLook> LookAtDatabaseAsync()
         {
             var settings = OptosAdvanceIndexConnectionSettings.FromApp();
-            return Task.Run(() => LookAtDatabaseCoreAsync(settings));
+            return Task.Run(() => Instance.LookAtDatabaseAsync(settings));
         }
 
         private static bool IsCurrentIndexSettings(OptosAdvanceIndexConnectionSettings settings)
@@ -365,7 +365,7 @@ namespace AlbeRo.Classes
 
         public Task<OptosAdvanceBrowseResult> BrowseVisitsAsync(OptosAdvanceBrowseQuery query)
         {
-            return Task.Run(() => BrowseVisitsCoreAsync(query));
+            return Task.Run(() => BrowseIndexAsync(query));
         }
     }
 }

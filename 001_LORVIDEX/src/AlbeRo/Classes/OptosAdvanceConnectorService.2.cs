@@ -19,7 +19,7 @@ namespace AlbeRo.Classes {
                     return true;
                 }
             } catch (Exception ex) {
-                await MarkIndexUnavailableAsync(settings, ex).ConfigureAwait(false);
+                await NoteIndexUnreachableAsync(settings, ex).ConfigureAwait(false);
                 return false;
             }
         }
@@ -117,8 +117,8 @@ namespace AlbeRo.Classes {
             int remaining,
             long walkCeiling,
             DateTime since) {
-            return RunTransferCensusAsync(settings, rootPath, mapOntoGrant, storeDatabasePath, countedFolder, scope,
-                window, walkEnded, remaining, walkCeiling, since, generation);
+            return PublishHistoryTransferNumbersFromIndexAsync(rootPath, mapOntoGrant, storeDatabasePath, countedFolder, settings,
+                walkCeiling, since, generation, scope, remaining, window, walkEnded);
         }
 
         private void NoteFoundFile(

@@ -13,7 +13,7 @@ namespace AlbeRo.Classes
     public sealed partial class OptosAdvanceConnectorService
     {
         private async Task<IndexCopyOutcome> CopyIndexCandidateAsync(OptosAdvanceIndexCandidate candidate,
-            StorageFolder root, bool allowImmediateMissing, int generation, bool prepareAhead)
+            StorageFolder root, int generation, bool allowImmediateMissing, bool prepareAhead)
         {
             OptosAdvanceIndexRow row = candidate.Row;
             string sourcePath = candidate.SourcePath;
@@ -67,7 +67,7 @@ namespace AlbeRo.Classes
                 {
                     mIndexLastCopyFailure = mIndexLastCopyFailure + " brokered=missing";
 
-                    if (!await IsStoreRootReachableAsync(root, allowImmediateMissing))
+                    if (!await TouchStoreRootAsync(root, allowImmediateMissing))
                     {
                         mIndexLastCopyFailure = mIndexLastCopyFailure + " store=unreachable";
                         return IndexCopyOutcome.WaitForStore;
@@ -88,14 +88,14 @@ namespace AlbeRo.Classes
                         return IndexCopyOutcome.WaitForStore;
                     }
 
-                    await SetFileFailureAsync("index-open", ex);
+                    await PersistFatalFailureAsync("index-open", ex);
                     return IndexCopyOutcome.Retry;
                 }
             }
 
             observed.Observation = new MonacoFileObservation(candidate.LedgerKey, length, modifiedTicks,
                 false);
-            bool ok = await CopyOneAsync(observed, generation, prepareAhead);
+            bool ok = await CopyAndRecordAsync(observed, generation, prepareAhead);
 
             if (ok)
             {
@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
                 }
             }
 
-            return ok ? IndexCopyOutcome.Done : IndexCopyOutcome.Retry;
+            return ok ? IndexCopyOutcome.Copied : IndexCopyOutcome.Retry;
         }
     }
 }

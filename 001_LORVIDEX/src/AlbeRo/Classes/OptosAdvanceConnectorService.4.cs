@@ -52,10 +52,10 @@ namespace AlbeRo.Classes
                     if (IsRunActive(generation) && App.aAutoSave && StorageMgr.CheckIfAuthenticated())
                     {
                         CaptureMgr.TrackWorkingFileOrigin(
-                            workingFullPath: null,
-                            workingFileName: workingName,
-                            sourceFolderPath: source.SeriesFolderPath,
-                            sourceFileName: source.FileName);
+                            null,
+                            workingName,
+                            source.SeriesFolderPath,
+                            source.FileName);
                         if (prepareAhead)
                         {
                             PreparedPngCache.Prepare(
@@ -138,7 +138,7 @@ namespace AlbeRo.Classes
             }
             catch (Exception ex)
             {
-                await SetFileFailureAsync("copy", ex);
+                await PersistFatalFailureAsync("copy", ex);
             }
             finally
             {

@@ -49,7 +49,7 @@ namespace AlbeRo.Classes {
                         continue;
                     }
                 }
-                await ListStudyFolderBrokeredAsync(studyFolder, rawEntries);
+                await ListStudyFilesAsync(studyFolder, rawEntries);
             }
             var entries = new List<ObservedFile>(rawEntries.Count);
             foreach (ListedFile raw in rawEntries) {
@@ -133,7 +133,7 @@ namespace AlbeRo.Classes {
                     row.FilePath,
                     DateTimeOffset.UtcNow.UtcDateTime.Ticks);
             }
-            await NoteOwedAsync(row, isNew, reason, item.Lane);
+            await MarkOwedAsync(row, item.Lane, reason, isNew);
         }
 
         private async Task SaveLedgerAtomicallyAsync() {
@@ -151,7 +151,7 @@ namespace AlbeRo.Classes {
             }
             await temp.RenameAsync(LedgerFileName, NameCollisionOption.ReplaceExisting);
             mLedgerDirty = false;
-            await TryPersistSizesFilesAsync();
+            await PersistSizeFilesAsync();
         }
 
         private async Task<bool> FlushOwedAsync() {

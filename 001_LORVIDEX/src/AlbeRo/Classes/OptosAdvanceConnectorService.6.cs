@@ -185,12 +185,12 @@ namespace AlbeRo.Classes
 
                     if (this.IsRunActive(generation))
                     {
-                        await this.RetryOwedRowsAsync(reader, root, generation);
+                        await this.RetryOwedItemsAsync(reader, generation, root);
                     }
 
                     if (this.IsRunActive(generation))
                     {
-                        await this.CopyIndexBackfillPageAsync(reader, root, generation);
+                        await this.RunIndexBackfillAsync(reader, root, generation);
                     }
                 }
 
@@ -200,7 +200,7 @@ namespace AlbeRo.Classes
             }
             catch (Exception ex)
             {
-                await this.MarkIndexUnavailableAsync(settings, ex);
+                await this.NoteIndexUnreachableAsync(settings, ex);
 
                 return false;
             }

@@ -477,8 +477,8 @@ namespace AlbeRo.Classes
                 return false;
             var facts = await GetCloudFactsAsync(
                     key,
-                    OptosAdvanceConnectorService.CloudPatientSample.Cellchek(optosCode, dateOfBirth, capturedLocal, eye),
-                    false)
+                    OptosAdvanceConnectorService.CloudPatientSample.Cellchek(familyName, givenName, optosCode, dateOfBirth, capturedLocal, eye),
+                    false, true, true)
                 .ConfigureAwait(false);
             if (facts.Incomplete)
             {
@@ -506,8 +506,8 @@ namespace AlbeRo.Classes
                 return false;
             var facts = await GetCloudFactsAsync(
                     key,
-                    OptosAdvanceConnectorService.CloudPatientSample.Device(dateOfBirth, capturedLocal, eye, deviceName),
-                    false)
+                    OptosAdvanceConnectorService.CloudPatientSample.Device(familyName, givenName, dateOfBirth, capturedLocal, eye, deviceName),
+                    false, true, true)
                 .ConfigureAwait(false);
             if (facts.Incomplete)
             {
@@ -527,7 +527,7 @@ namespace AlbeRo.Classes
             string key = CellChekCloudKey(familyName, givenName, dateOfBirth);
             if (key == null)
                 return null;
-            var facts = await GetCloudFactsAsync(key, OptosAdvanceConnectorService.CloudPatientSample.Person(dateOfBirth), false, false, true).ConfigureAwait(false);
+            var facts = await GetCloudFactsAsync(key, OptosAdvanceConnectorService.CloudPatientSample.Person(familyName, givenName, dateOfBirth), false, false, true).ConfigureAwait(false);
             string conflictingMrn = facts.ConflictingMrn;
             bool sharedMrnProcedurePresence =
                 facts.SharedMrn && facts.ProcedureCodes != null && facts.ProcedureCodes.Count > 0;
@@ -767,19 +767,19 @@ namespace AlbeRo.Classes
                     mFoundSizesMapLooked = foundSizes;
 
                 string countedFolder = CountedStoreFolderPath();
-                Task.Run(() => RunTransferCensusAsync(
-                    settings,
+                Task.Run(() => PublishHistoryTransferNumbersFromIndexAsync(
                     rootPath,
                     mapOntoGrant,
                     storeDatabasePath,
                     countedFolder,
-                    scope,
-                    window,
-                    walkEnded,
-                    remaining,
+                    settings,
                     walkCeiling,
                     since,
-                    generation));
+                    generation,
+                    scope,
+                    remaining,
+                    window,
+                    walkEnded));
             }
             catch (Exception ex)
             {

@@ -8,7 +8,7 @@ namespace AlbeRo.Classes
 // A single OptosAdvance index connection profile: the server and
 // database of the index and the SQL login. The password is not stored
 // here; it is passed in when the connection string is built.
-public sealed class OptosAdvanceIndexConnectionSettings
+public sealed partial class OptosAdvanceIndexConnectionSettings
 {
 	public const string DefaultServer = ".\\SQLEXPRESS";
 	public const string DefaultDatabase = "NILDB";

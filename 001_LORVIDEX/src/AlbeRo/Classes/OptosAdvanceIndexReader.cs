@@ -16,7 +16,7 @@ namespace AlbeRo.Classes
 // (dbo.Patient, dbo.Study, dbo.Image and their columns) is inferred from the
 // callers (the connector's reads) and from Core's OptosAdvanceIndexRow,
 // OptosAdvanceVisitRow and OptosAdvanceIndexPlanner.
-public sealed class OptosAdvanceIndexReader : IDisposable
+public sealed partial class OptosAdvanceIndexReader : IDisposable
 {
 	private const int CommandTimeoutSeconds = 30;
 
@@ -98,6 +98,12 @@ public sealed class OptosAdvanceIndexReader : IDisposable
 		try
 		{
 			await connection.OpenAsync().ConfigureAwait(false);
+		}
+		catch (SqlException ex)
+		{
+			// The failure categories the connector's diagnosis words its causes by.
+			connection.Dispose();
+			throw ImageNet5SqlException.From(ex);
 		}
 		catch
 		{

@@ -61,7 +61,7 @@ public sealed partial class OptosLocalConnectorService
             item.LastWriteUtcTicks)).ToList();
 
         var decision = mDatabaseAdapter == null || provisionalStamp == null
-            ? OptosLocalDbRefreshScope.FullStore
+            ? OptosLocalDbRefreshScope.Full
             : mDbRefreshPolicy.DecideRefreshScope(
                 stampSnapshot,
                 mDatabaseCandidateStamps,
@@ -69,12 +69,12 @@ public sealed partial class OptosLocalConnectorService
                 tickNow,
                 mLastDatabaseRefreshUtcTicks,
                 mDatabasePickProvisional);
-        if (decision == OptosLocalDbRefreshScope.Unchanged)
+        if (decision == OptosLocalDbRefreshScope.None)
         {
             return true;
         }
 
-        var providerReReadOnly = decision == OptosLocalDbRefreshScope.SelectedStoreOnly;
+        var providerReReadOnly = decision == OptosLocalDbRefreshScope.SelectedOnly;
         List<VantageStoreCandidate> candidates = null;
         var providerFailure = false;
 

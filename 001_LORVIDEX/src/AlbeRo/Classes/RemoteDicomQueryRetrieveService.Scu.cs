@@ -54,7 +54,7 @@ namespace AlbeRo.Classes
         public string SeriesNumber { get; set; }
         public string SeriesDescription { get; set; }
         public int RemoteInstanceCount { get; set; }
-        public int MatchingInstanceCount { get; set; }
+        public int? MatchingInstanceCount { get; set; }
         public int LocalSavedInstanceCount { get; set; }
     }
 

@@ -23,7 +23,7 @@ namespace AlbeRo.Classes
                 SerializedLocalQueueAuthorization permission = await AuthorizeSerializedLocalQueueImageAsync(
                     img.Id,
                     "patient-merge-restamp",
-                    allowUploading: true);
+                    localQueueMutationLeaseHeld: true);
                 if (!permission.Found
                     || !permission.Allowed
                     || !permission.HasUploading

@@ -116,7 +116,7 @@ namespace AlbeRo.Classes
                 }
 
                 img.UnassignedAutoSaveCloudRecordCreated = true;
-                img.UnassignedAutoSaveRetryState = UnsavedAutoSaveRetryPolicy.RetryState.Pending;
+                img.UnassignedAutoSaveRetryState = UnsavedAutoSaveRetryPolicy.RetryState.Ready;
                 img.UnassignedAutoSaveLastAttemptSessionId = sUnassignedAutoSaveSessionId;
                 img.IsDirty = true;
                 if (!await SerializeUnsavedImgAsync(img))
@@ -268,7 +268,7 @@ namespace AlbeRo.Classes
                 {
                     await RecordUnassignedAutoSaveFailureAsync(
                         img,
-                        UnsavedAutoSaveRetryPolicy.FailureKind.PermanentClient,
+                        UnsavedAutoSaveRetryPolicy.FailureKind.Permanent,
                         attemptNowUtc,
                         ex.HttpStatusCode,
                         ex.ServerReason,
@@ -286,7 +286,7 @@ namespace AlbeRo.Classes
                 else
                 {
                     var failureKindForLogic = UnsavedAutoSaveFailureText.IsPermanentClientFailure(ex.HttpStatusCode, ex.ServerReason)
-                        ? UnsavedAutoSaveRetryPolicy.FailureKind.PermanentClient
+                        ? UnsavedAutoSaveRetryPolicy.FailureKind.Permanent
                         : (ex.HttpStatusCode >= 400 && ex.HttpStatusCode <= 499
                             ? UnsavedAutoSaveRetryPolicy.FailureKind.Client
                             : UnsavedAutoSaveRetryPolicy.FailureKind.Transient);

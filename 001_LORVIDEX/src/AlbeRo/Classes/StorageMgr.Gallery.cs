@@ -179,7 +179,12 @@ namespace AlbeRo.Classes
             Device device = mDevices?.FirstOrDefault(d => d.Id == img.DeviceId);
             StorageFolder folder = device == null ? null : await ConfigService.GetDeviceExportFolderAsync(device);
             if (folder == null) return;
+            await WriteXMLFile(folder, img, patient);
+        }
 
+        /// <summary>Writes the image's and patient's data as an XML file (named like the exported image) into <paramref name="folder"/>.</summary>
+        private async Task WriteXMLFile(StorageFolder folder, Img img, Patient patient)
+        {
             var xml = new XDocument(new XElement("Image",
                 new XElement("Id", img.Id),
                 new XElement("FileName", BuildExportFileName(img, patient)),

@@ -46,24 +46,7 @@ namespace AlbeRo.Classes
                 return true;
             }
 
-            bool logIndividually;
-            LocalQueueQuarantineSummary summary = null;
-            if (pass != null)
-            {
-                logIndividually = pass.Observe(decision.Reason, consumer, queue, img.Id);
-            }
-            else
-            {
-                logIndividually = sQuarantineTelemetry.ObserveWithoutPass(decision.Reason, consumer, queue, img.Id, out summary);
-            }
-            if (logIndividually)
-            {
-                App.LogTelemetry("LocalQueueItemQuarantined", null, LocalQueueOwnershipTelemetry.BuildQuarantineProperties(decision, img.Id, consumer, queue));
-            }
-            if (summary != null)
-            {
-                App.LogTelemetry("LocalQueueQuarantineSummary", null, LocalQueueOwnershipTelemetry.BuildQuarantineSummaryProperties(summary));
-            }
+            TrackLocalQueueQuarantine(decision, img.Id, consumer, queue, pass);
             return false;
         }
 

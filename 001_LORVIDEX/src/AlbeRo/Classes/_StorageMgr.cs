@@ -315,11 +315,7 @@ namespace AlbeRo.Classes
                         (envelope != null ? " (DEVICE_TAG envelope)" : " (raw Img, pre-tag format)"));
                     await App.AppendSupportDiagnosticAsync(
                         "RecoveredSave",
-                        "Recovered unsaved row from temp " + tempFile.Name,
-                        new Dictionary<string, string>
-                        {
-                            { "imageId", GetLocalQueueImageId(tempFile).ToString("D") }
-                        }).ConfigureAwait(false);
+                        "Recovered unsaved row from temp " + tempFile.Name + " imageId=" + GetLocalQueueImageId(tempFile).ToString("D")).ConfigureAwait(false);
                 }
                 catch { }
                 return true;
@@ -476,7 +472,7 @@ namespace AlbeRo.Classes
                 return;
             }
 
-            FlushDueErrorLogPostsAsync();
+            _ = FlushDueErrorLogPostsCoreAsync();
         }
 
         internal Task<int> ArchiveSentToWebUnassignedBacklogOncePerSessionAsync(string trigger)
@@ -737,7 +733,7 @@ namespace AlbeRo.Classes
                     System.Threading.Interlocked.CompareExchange(ref sUnsavedPatientRetryRunning, 1, 0) == 0)
                 {
                     sLastUnsavedPatientRetryAttemptUtc = hostNowUtc;
-                    Instance.RunUnsavedPatientRetryLaneAsync();
+                    _ = Instance.RunUnsavedPatientRetryTaskAsync();
                 }
                 if (!unsavedDue && !uploadingDue)
                 {
@@ -772,7 +768,7 @@ namespace AlbeRo.Classes
             if (!IAHelper.SafetyValve.TryAdd(value: 1, key: laneKey))
             {
                 NoteEvidenceNudgeStop(false, "lane busy — the next pass re-arms the nudge");
-                NoteUploadingResumeHeld("lane-busy");
+                NoteUploadingResumeHeld("lane-busy", DateTimeOffset.UtcNow);
                 System.Threading.Interlocked.Exchange(ref sUnsavedDrainRunning, 0);
                 return;
             }
@@ -812,7 +808,7 @@ namespace AlbeRo.Classes
                 if (uploadingDue)
                 {
                     var uploadingBegin = DateTimeOffset.UtcNow;
-                    await TryRunUploadingDriveResumeAsync(CommonOps.ConnectionCompletedAtOrBefore());
+                    await TryRunUploadingDriveResumeAsync();
                     App.AppendHostDiagnosticIfSlow(
                         "UploadingResume",
                         uploadingBegin,
@@ -972,7 +968,7 @@ namespace AlbeRo.Classes
                             Interlocked.Exchange(ref sEvidenceNudgeFollowUpScheduled, 0);
                             if (CloseEvidenceWaitersWithoutPlan() && MayRunUnsavedPatientRetryNow())
                             {
-                                Instance.RunUnsavedPatientRetryLaneAsync();
+                                _ = Instance.RunUnsavedPatientRetryTaskAsync();
                             }
                             else
                             {
@@ -998,7 +994,7 @@ namespace AlbeRo.Classes
             Task.Run(async () =>
             {
                 await App.AsyncTryCatchAllHandler(
-                    async () => await RunUnsavedPatientRetryPassAsync(),
+                    async () => await RunUnsavedPatientRetryPassAsync(evidenceNudge: true),
                     exThrownCatchBy: ex =>
                     {
                         App.TryErrorHistoryNow("RunEvidenceWaveNudgeAsync", ex);

@@ -14,7 +14,7 @@ namespace AlbeRo
     {
         private async void RunImageNet5ProbeButton_Click(object sender, RoutedEventArgs e) => await RunImageNet5ProbeAsync(true);
 
-        private async void ApplyImageNet5SetupButton_Click(object sender, RoutedEventArgs e) => await ApplyImageNet5SetupCodeAsync();
+        private async void ApplyImageNet5SetupButton_Click(object sender, RoutedEventArgs e) => await UseImageNet5SetupCodeIfPresent();
 
         private async void ImageNet5ImageWindowButton_Click(object sender, RoutedEventArgs e)
         {
@@ -39,7 +39,7 @@ namespace AlbeRo
                 txtHeyexImportStatus.Text = "Importing needs AutoSave turned on in DradeZa settings.";
                 return;
             }
-            int alreadyCount = selected.Count(row => row.Status == HeyexBrowseStatus.AlreadyImported || (row.Row != null && row.Row.InDradeZaAnySource));
+            int alreadyCount = selected.Count(row => row.Status == HeyexBrowseStatus.Imported || (row.Row != null && row.Row.InDradeZaAnySource));
             bool reimport = false;
             if (alreadyCount > 0)
             {
@@ -66,8 +66,8 @@ namespace AlbeRo
                 reimport = choice == Windows.UI.Xaml.Controls.ContentDialogResult.Primary;
                 if (!reimport)
                 {
-                    foreach (var r2 in selected.Where(r => r.Status == HeyexBrowseStatus.AlreadyImported || (r.Row != null && r.Row.InDradeZaAnySource))) r2.IsSelected = false;
-                    selected = selected.Where(r => r.Status != HeyexBrowseStatus.AlreadyImported && !(r.Row != null && r.Row.InDradeZaAnySource)).ToList();
+                    foreach (var r2 in selected.Where(r => r.Status == HeyexBrowseStatus.Imported || (r.Row != null && r.Row.InDradeZaAnySource))) r2.IsSelected = false;
+                    selected = selected.Where(r => r.Status != HeyexBrowseStatus.Imported && !(r.Row != null && r.Row.InDradeZaAnySource)).ToList();
                     if (selected.Count == 0)
                     {
                         txtHeyexImportStatus.Text = alreadyCount.ToString(System.Globalization.CultureInfo.CurrentCulture) + " skipped, nothing new to import.";
@@ -92,8 +92,8 @@ namespace AlbeRo
             {
                 // Run on a background thread so the window stays responsive for the
                 // whole (potentially long) batch.
-                HeyexImportSummary summary = await InUiSection("ConfigPage.Heyex.Import", () => Task.Run(() => HeyexConnectorService.Instance.ImportAsync(
-                    selected.Select(r => r.Row).ToList(), reimport, progress)));
+                HeyexImportSummary summary = await InUiSection("ConfigPage.Heyex.Import", () => Task.Run(() => HeyexConnectorService.Instance.ImportSelectedAsync(
+                    selected.Select(r => r.Sid).ToList(), reimport, progress)));
                 if (!summary.Ok)
                 {
                     txtHeyexImportStatus.Text = (summary.FailureSentence ?? "The import stopped.")
@@ -230,7 +230,7 @@ namespace AlbeRo
             await RefreshImageNet5UiAsync();
             if (batchFailure != null) throw batchFailure;
             mImageNet5KeepImportStatus = true;
-            await RunImageNet5ListAsync(mImageNet5PageIndex, recall: false);
+            await RunImageNet5ListAsync(mImageNet5PageIndex);
         }
     }
 }

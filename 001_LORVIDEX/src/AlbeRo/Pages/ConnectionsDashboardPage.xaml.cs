@@ -138,7 +138,7 @@ namespace AlbeRo
                     return StatusKind.Ok;
                 case ConnectionEdgeStatus.Warn:
                     return StatusKind.Warn;
-                case ConnectionEdgeStatus.Error:
+                case ConnectionEdgeStatus.Err:
                     return StatusKind.Err;
                 case ConnectionEdgeStatus.Pending:
                     return StatusKind.Pending;
@@ -159,13 +159,13 @@ namespace AlbeRo
                 case ConnectionEdgeStatus.Ok:
                     return "Watching";
                 case ConnectionEdgeStatus.Warn:
-                    return evaluation.Reason == ConnectionEdgeReason.ExportFolderUnset
+                    return evaluation.Reason == ConnectionEdgeReason.NotConfigured
                         ? "Choose folder"
                         : "Check status";
-                case ConnectionEdgeStatus.Error:
+                case ConnectionEdgeStatus.Err:
                     return "Needs attention";
                 default:
-                    return evaluation.Reason == ConnectionEdgeReason.FeatureDisabled ? "Off" : "Not checked";
+                    return evaluation.Reason == ConnectionEdgeReason.Disabled ? "Off" : "Not checked";
             }
         }
 
@@ -328,7 +328,7 @@ namespace AlbeRo
             if (await UIUtils.SimplePatientPromptDialog(this, false, false))
             {
                 string savedPatientId = UIUtils.GetSimplePatientPromptID();
-                IAMwlForms.AddConfiguredPatientId(savedPatientId);
+                await IAMwlForms.AddConfiguredPatientId(savedPatientId);
                 ViewModel.ReloadWorklistRules();
                 ViewModel.MarkWorklistSaveSucceeded($"Added a patient ID for {savedPatientId}.");
             }
@@ -375,13 +375,13 @@ namespace AlbeRo
 
         private async void WorklistRefreshButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RefreshVisibleWorklistAsync();
+            await ViewModel.RefreshLocalWorklistAsync();
             ApplyWorklistVisualState();
         }
 
         private async void WorklistApplyPresetButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.ApplySelectedWorklistPresetAsync();
+            await ViewModel.ApplySelectedMwlPresetAsync();
             ApplyWorklistVisualState();
         }
 
@@ -590,7 +590,7 @@ namespace AlbeRo
 
         private async void WorklistDeletePresetButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.DeleteMwlPresetAsync();
+            await ViewModel.DeleteSelectedMwlPresetAsync();
             ApplyWorklistVisualState();
         }
 
@@ -606,12 +606,12 @@ namespace AlbeRo
 
         private async void WorklistDeleteCallingAeRuleButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.DeleteMwlCallingAeRuleAsync();
+            await ViewModel.DeleteSelectedMwlCallingAeRuleAsync();
         }
 
         private async void WorklistReloadButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.ReloadMwlConfigurationFromDiskAsync();
+            await ViewModel.ReloadSelectedWorklistCachedRowAsync();
         }
 
         private async void WorklistTestQueryButton_Click(object sender, RoutedEventArgs e)
@@ -622,7 +622,7 @@ namespace AlbeRo
 
         private async void WorklistVerifySetupButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RunMwlSetupVerificationAsync();
+            await ViewModel.WriteWorklistSetupReadinessSummaryAsync();
             ApplyWorklistVisualState();
         }
 
@@ -643,51 +643,51 @@ namespace AlbeRo
 
         private async void WorklistRemoteQueryButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RunWorklistQueryAsync();
+            await ViewModel.QueryRemoteWorklistAsync();
             ApplyWorklistVisualState();
         }
 
         private async void WorklistRemoteCandidatePullRuleButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.CreatePullRuleFromRetrievedCandidateAsync();
+            await ViewModel.ApplyRemoteWorklistCandidatePullRuleAsync();
             ApplyWorklistVisualState();
         }
 
         private async void WorklistClearButton_Click(object sender, RoutedEventArgs e)
         {
             ViewModel.ClearFilters();
-            await ViewModel.ReloadWorklistCommand.ExecuteAsync(null);
+            await ViewModel.ClearWorklistCacheAsync();
             ApplyWorklistVisualState();
         }
 
         private async void WorklistRemoveSelectedButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RemoveSelectedPatientAsync();
+            await ViewModel.RemoveSelectedWorklistCachedRowAsync();
         }
 
         private async void RulesRunManualButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RunRulesManuallyAsync();
+            await ViewModel.RunManualRulesAsync();
         }
 
         private async void RulesRunSelectedButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RunSelectedPullRuleAsync();
+            await ViewModel.RunSelectedAutomationRuleAsync();
         }
 
         private async void RulesRunDueButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RunDuePullRulesNowAsync();
+            await ViewModel.RunDuePollRulesAsync();
         }
 
         private async void ApplyPullRuleButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.ApplyPullRuleDraftAsync();
+            await ViewModel.ApplyPullRuleAsync();
         }
 
         private async void ApplyRecentPollRuleButton_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.SetupRecentPresetPollRuleAsync();
+            await ViewModel.ApplyRecentSourcePollingRuleAsync();
         }
 
         private async void AdvancedDicomSettingsButton_Click(object sender, RoutedEventArgs e)

@@ -36,7 +36,7 @@ namespace AlbeRo
             if (requestId != mSettledOctReferenceOverlayRequestId)
                 return;
 
-            await UpdateOctReferenceLineOverlayAsync((string.IsNullOrWhiteSpace(reason) ? "unspecified" : reason) + ":settled");
+            await ScheduleOctReferenceOverlayUpdateAsync((string.IsNullOrWhiteSpace(reason) ? "unspecified" : reason) + ":settled");
         }
 
         private async Task SyncSelectedScrollViewersSettledAsync(ScrollViewer sourceScv)
@@ -165,7 +165,7 @@ namespace AlbeRo
                         continue;
 
                     foundCount++;
-                    UpdateThumbnailPairButtonVisibilityAsync(button);
+                    PairThumbnailButton_Click(button);
                 }
             }
             catch (Exception)
@@ -176,7 +176,7 @@ namespace AlbeRo
 
         private async Task GalleryGridView_DropOnRecycleBinAsync(object sender, DragEventArgs e)
         {
-            string srcUUID = await TryGetDraggedImgIndexAsync(e);
+            string srcUUID = await GetImgIdFromDropEventArgsAsync(e);
 
             if (TryResolveDraggedImg(srcUUID, out var img))
             {
@@ -194,12 +194,12 @@ namespace AlbeRo
 
             await EnsureDicomIdentityAsync(sourceImg);
 
-            await EnsureOctFrameDataAsync(sourceImg, OctFrameDataRequestSource.Background);
+            await EnsureOctFrameNavigationAsync(sourceImg, OctFrameDataRequestSource.Preload);
             var isFdaOctPair = sourceImg.OctFrames != null && sourceImg.OctFrames.Count > 0;
 
             var referencedPair = isFdaOctPair
-                ? await FindBestReferencedThumbnailPairAsync(sourceImg)
-                : await FindBestReferencingOctThumbnailPairAsync(sourceImg);
+                ? await ResolveSelectedThumbnailPairAsync(sourceImg)
+                : await ResolveOctFrameContextAsync(sourceImg);
             return new Tuple<Img, int, bool>(referencedPair?.Item1, referencedPair?.Item2 ?? 0, isFdaOctPair);
         }
 

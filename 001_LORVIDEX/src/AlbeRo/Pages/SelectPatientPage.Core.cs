@@ -131,7 +131,7 @@ namespace AlbeRo
             }
         }
 
-        private Task LoadActivityFeed()
+        internal Task LoadActivityFeed()
         {
             return LoadActivityFeedAsync();
         }

@@ -147,14 +147,14 @@ namespace AlbeRo
                 string normalized = LORVIDEX.Core.Trial.TrialSubjectMappingPreset.NormalizeCode(parsed.Identifier);
                 if (preset.MatchesCode(normalized))
                 {
-                    await ConfirmAndResolveTrialSubjectAsync(preset, normalized, false);
+                    await OfferTrialSubjectAsync(preset, false, normalized);
                     return;
                 }
 
                 if (!preset.IsEnabled && preset.PatternMatchesCode(normalized))
                 {
                     // Trial mode is off, but this code looks like a trial subject ID by pattern alone.
-                    await ConfirmAndResolveTrialSubjectAsync(preset, normalized, true);
+                    await OfferTrialSubjectAsync(preset, true, normalized);
                     return;
                 }
 

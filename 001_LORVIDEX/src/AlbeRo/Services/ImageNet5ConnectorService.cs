@@ -329,13 +329,13 @@ namespace AlbeRo.Classes
             {
                 await RecordThrottledStageAsync(
                     "imagenet5-source-guard-" +
-                    (guardState.Active
+                    (guardState.IsActive
                         ? mO5Guard.Guard.Reason
                         : "clear"),
                     "source=" +
                     ConnectorTelemetry.SourceGuardImg +
                     " reason=" +
-                    (guardState.Active
+                    (guardState.IsActive
                         ? mO5Guard.Guard.Reason
                         : "(none)"))
                     .ConfigureAwait(false);
@@ -600,16 +600,16 @@ namespace AlbeRo.Classes
             {
                 return;
             }
-            Task.Run(() => ReadTransferCensusAsync(
-                lane,
+            Task.Run(() => BuildTransferCensusAsync(
                 settings,
-                scope,
-                window,
-                walkName,
+                lane,
                 end,
                 walkEnded,
                 parsedWindow,
+                walkName,
                 newestFirst,
+                scope,
+                window,
                 generation));
         }
 
@@ -764,7 +764,7 @@ namespace AlbeRo.Classes
             TransferOutcomeLedger copy = mOutcomes.Snapshot();
             mOutcomesDirty = false;
             mLastOutcomesPersistUtcTicks = nowUtcTicks;
-            Task.Run(() => WriteOutcomesAsync(copy));
+            Task.Run(() => PersistCopyLedgerAsync(copy));
         }
 
         private bool UploadSizesLoaded

@@ -147,7 +147,7 @@ namespace AlbeRo
             catch (Exception ex)
             {
                 // Observe, never swallow (App.Telemetry): a probe fault must leave a trace.
-                App.Telemetry.SignalFromException(ex, true);
+                App.LogTelemetry("ConfigPage.ImageNet5 step failed", ex);
                 if (!mImageNet5TestInFlight)
                 {
                     try
@@ -192,7 +192,7 @@ namespace AlbeRo
             bool grantActiveBefore = mImageNet5GrantActive;
             mImageNet5GrantActive = true;
             mImageNet5TestInFlight = true;
-            using (App.EnterUiSection("ConfigPage.ImageNet5.Probe", probeOwner))
+            using (App.EnterUiSection("ConfigPage.ImageNet5.Probe"))
             try
             {
                 txtImageNet5TestResult.Foreground = new SolidColorBrush(Windows.UI.Colors.LightGray);
@@ -475,7 +475,7 @@ namespace AlbeRo
             mImageNet5GrantActive = true;
             row.GrantBusy = true;
             bool granted = false;
-            using (App.EnterUiSection("ConfigPage.ImageNet5.GrantRoot", row.DeclaredLocation))
+            using (App.EnterUiSection("ConfigPage.ImageNet5.GrantRoot"))
             try
             {
                 await AlbeRo.Classes.ImageNet5ConnectorService.Instance.BrokerPathForWriteAsync(
@@ -552,7 +552,7 @@ namespace AlbeRo
                 }
                 catch (Exception ex)
                 {
-                    App.Telemetry.SignalFromException(ex, true);
+                    App.LogTelemetry("ConfigPage.ImageNet5 step failed", ex);
                     txtImageNet5TestResult.Text = "Folder grant saved from here, but the database probe hit a problem: " + ex.Message;
                     txtImageNet5TestResult.Foreground = new SolidColorBrush(Windows.UI.Colors.Orange);
                     return;
@@ -579,7 +579,7 @@ namespace AlbeRo
             }
             catch (Exception ex)
             {
-                App.Telemetry.SignalFromException(ex, true);
+                App.LogTelemetry("ConfigPage.ImageNet5 step failed", ex);
                 try
                 {
                     AlbeRo.Classes.ImageNet5ConnectorService.Instance.Disable("grant folder: " + ex.Message);
@@ -693,7 +693,7 @@ namespace AlbeRo
             }
             catch (Exception ex)
             {
-                App.Telemetry.SignalFromException(ex, true);
+                App.LogTelemetry("ConfigPage.ImageNet5 step failed", ex);
                 txtImageNet5TestResult.Text = "The OCT archive folder could not be opened for writing: " + ex.Message;
                 txtImageNet5TestResult.Foreground = new SolidColorBrush(Windows.UI.Colors.Orange);
             }
@@ -714,7 +714,7 @@ namespace AlbeRo
                 var queue = await AlbeRo.Classes.UploadQueueDatabase.GetService();
                 backlog = await queue.GetPendingAuxiliaryDataCountAsync();
             }
-            catch (Exception ex) { Classes.Diag.Ignored("LocalDataFolder.Count", ex); }
+            catch (Exception ex) { App.LogTelemetry("LocalDataFolder.Count ignored", ex); }
             string found = BuildLocalDataFolderLine(chosen, backlog, planned);
             txtLocalDataFolders.Text = found;
             txtLocalDataFolders.Foreground = new SolidColorBrush(
@@ -762,7 +762,7 @@ namespace AlbeRo
             }
             catch (Exception ex)
             {
-                App.Telemetry.SignalFromException(ex, true);
+                App.LogTelemetry("ConfigPage.ImageNet5 step failed", ex);
                 txtLocalDataFolders.Text = "The backup folder could not be chosen: " + ex.Message;
                 txtLocalDataFolders.Foreground = new SolidColorBrush(Windows.UI.Colors.Orange);
             }
@@ -784,7 +784,7 @@ namespace AlbeRo
                 mAppSettings.Values.Remove("localdatafolder");
                 mAppSettings.Values.Remove("localdatafoldertoken");
                 AlbeRo.Classes.ConfigService.ClearLocalDataFolder();
-                AlbeRo.Classes.LocalDataFolderWalk.ReArmSoon();
+                AlbeRo.Classes.ConfigService.InvalidateLocalDataRootFolder();
                 await RefreshLocalDataFolderRowAsync();
 
                 var backup = AlbeRo.Classes.BackupManager.Instance;

@@ -56,14 +56,14 @@ namespace AlbeRo.ViewModels
                 return;
             }
 
-            await RefreshWorklistFromSourceAsync();
+            await RefreshLocalWorklistAsync();
         }
 
         /// <summary>
         /// Imports the retained DICOM instances found under the picked folder, or only takes an
         /// inventory of them on a dry run. An unpicked folder is reported, not traversed.
         /// </summary>
-        public async Task<LocalDicomFilesystemImportResult> ImportDicomFolderAsync(
+        internal async Task<LocalDicomFilesystemImportResult> ImportDicomFolderAsync(
             Windows.Storage.StorageFolder folder,
             LocalDicomFilesystemImportMode importMode,
             bool dryRun)
@@ -225,7 +225,7 @@ namespace AlbeRo.ViewModels
         {
             string reason = agentOutcome == "not-asked" || agentOutcome == "no-answer"
                 ? AutoSignInSetupService.DescribeWhyAgentCannot()
-                : "It did not run through the agent: " + AgentOutcomeWords(agentOutcome, agentDetail) + ".";
+                : "It did not run through the agent: " + AutoSignInSetupService.DescribeAgentOutcome(agentOutcome, agentDetail) + ".";
 
             if (agentScriptsFolder != null)
             {
@@ -269,7 +269,7 @@ namespace AlbeRo.ViewModels
             // Only when the handoff actually landed: after a failure there is nothing to pick up.
             if (ok)
             {
-                await WatchForPairingPickupAsync();
+                await WatchPairingPickupAsync();
             }
         }
     }

@@ -75,16 +75,17 @@ namespace AlbeRo.ViewModels
                     await CrashReportsSetupService.WriteAgentRequestAsync(requestId)
                         .ConfigureAwait(true);
                     SetCrashReportsStatus("Waiting for the Windows admin prompt...");
-                    var answer = await WaitForCrashReportsAnswerAsync(
+                    var answer = await WaitForCrashReportsAgentAnswerAsync(
                         requestId,
-                        CrashReportsFirstAnswerWait)
+                        CrashReportsFirstAnswerWait,
+                        null)
                         .ConfigureAwait(true);
                     if (answer != null && answer.Outcome == "prompt-shown")
                     {
                         SetCrashReportsStatus(
                             CrashReportsSetupAgentChannel.DescribeOutcome("prompt-shown", null) +
                             " If it is not in front, click the flashing shield in the taskbar.");
-                        answer = await WaitForCrashReportsAnswerAsync(
+                        answer = await WaitForCrashReportsAgentAnswerAsync(
                             requestId,
                             CrashReportsPromptAnswerWait,
                             "prompt-shown")
@@ -172,10 +173,10 @@ namespace AlbeRo.ViewModels
 
             SelectedMwlPreset = preset;
             await ApplySelectedMwlPresetAsync().ConfigureAwait(true);
-            await RefreshWorklistFromSourceAsync().ConfigureAwait(true);
+            await RefreshLocalWorklistAsync().ConfigureAwait(true);
         }
 
-        private async Task VerifyAllConnectionsAsync()
+        internal async Task VerifyAllConnectionsAsync()
         {
             if (!CanVerifyAll)
             {

@@ -12,7 +12,7 @@ namespace AlbeRo.ViewModels;
 
 public sealed partial class ConnectionsDashboardViewModel : INotifyPropertyChanged
 {
-    private async Task ApplyRemoteWorklistCandidatePullRuleAsync()
+    internal async Task ApplyRemoteWorklistCandidatePullRuleAsync()
     {
         if (!CanApplyRemoteWorklistCandidatePullRule)
         {
@@ -58,7 +58,7 @@ public sealed partial class ConnectionsDashboardViewModel : INotifyPropertyChang
         }
     }
 
-    private async Task<ConnectionDashboardPullRuleActionResult> ApplyPullRuleAsync()
+    internal async Task<ConnectionDashboardPullRuleActionResult> ApplyPullRuleAsync()
     {
         if (!CanApplyPullRule)
         {
@@ -104,7 +104,7 @@ public sealed partial class ConnectionsDashboardViewModel : INotifyPropertyChang
         }
     }
 
-    private async Task<ConnectionDashboardRecentPollRuleActionResult> ApplyRecentSourcePollingRuleAsync()
+    internal async Task<ConnectionDashboardRecentPollRuleActionResult> ApplyRecentSourcePollingRuleAsync()
     {
         if (!CanApplyRecentPollRule)
         {

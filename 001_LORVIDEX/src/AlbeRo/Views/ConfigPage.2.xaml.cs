@@ -41,7 +41,7 @@ namespace AlbeRo
     {
         private async Task RefreshOptosPreviewsAsync()
         {
-            string optosLocal = await OptosLocalConnectorSource.Instance.LoadLocalCountsAsync(CancellationToken.None);
+            string optosLocal = await OptosLocalConnectorService.Instance.LoadLocalCountsAsync(CancellationToken.None);
             string optosAdvance = await OptosAdvanceConnectorService.Instance.LoadLocalCountsAsync(CancellationToken.None);
             await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
             {
@@ -183,7 +183,7 @@ namespace AlbeRo
             {
                 return;
             }
-            StorageApplicationPermissions.FutureAccessList.AddOrReplace(OptosLocalConnectorSource.StoreFolderToken, chosen);
+            StorageApplicationPermissions.FutureAccessList.AddOrReplace(ConfigService.OptosLocalStoreToken, chosen);
             string recommended = OptosLocalStorePath.RecommendedStorePath;
             note("", "OptosLocal folder chosen:", chosen.Path);
             note("", "Recommended local folder:", recommended);
@@ -204,7 +204,7 @@ namespace AlbeRo
                 if (txtOptosLocalPath != null) txtOptosLocalPath.Text = storePath;
                 if (txtOptosLocalHealth != null)
                 {
-                    txtOptosLocalHealth.Text = BuildOptosLocalHealthMessage(OptosLocalConnectorService.Instance.LastHealthState, storePath);
+                    txtOptosLocalHealth.Text = BuildOptosLocalHealthMessage(OptosLocalConnectorService.Instance.LastHealthState);
                 }
                 if (tglOptosLocalConnector != null)
                 {
@@ -487,7 +487,7 @@ namespace AlbeRo
 
         private async Task ProbeOptosAdvanceIndexAndRepaintAsync()
         {
-            await OptosAdvanceIndexCatchUp.CheckAvailabilityAsync(CancellationToken.None);
+            await OptosAdvanceConnectorService.Instance.ProbeIndexNowAsync();
             ApplyOptosAdvanceIndexMatchUi();
         }
 
@@ -553,7 +553,7 @@ namespace AlbeRo
             }
 
             TypedSettingBoxLeave leave = TypedSettingBox.OnLeave(typed, App.aOptosAdvanceIndexServer);
-            if (leave == TypedSettingBoxLeave.PutBackOldText)
+            if (leave == TypedSettingBoxLeave.ShowSaved)
             {
                 // Put the saved server back in the box
                 ApplyOptosAdvanceServerToCombo(App.aOptosAdvanceIndexServer);
@@ -663,7 +663,7 @@ namespace AlbeRo
 
         private async void OptosAdvanceFindServers_Click(object sender, RoutedEventArgs e)
         {
-            OptosAdvanceFindServers.IsEnabled = false;
+            btnOptosAdvanceFindServers.IsEnabled = false;
             txtOptosAdvanceIndexHint.Text = "Looking for SQL Server on this PC and the local network (SQL Browser)...";
             try
             {
@@ -687,7 +687,7 @@ namespace AlbeRo
                         case 1:
                             cmbOptosAdvanceIndexServer.SelectedIndex = 0;
                             SaveOptosAdvanceIndexSettings(mOptosAdvanceServers[0].ConnectValue, txtOptosAdvanceIndexDatabase?.Text);
-                            txtOptosAdvanceIndexHint.Text = "Picked " + mOptosAdvanceServers[0].DisplayText + ".";
+                            txtOptosAdvanceIndexHint.Text = "Picked " + mOptosAdvanceServers[0].Info.DisplayName + ".";
                             break;
                         default:
                             txtOptosAdvanceIndexHint.Text = "Pick your server from the list.";
@@ -706,7 +706,7 @@ namespace AlbeRo
             }
             finally
             {
-                OptosAdvanceFindServers.IsEnabled = true;
+                btnOptosAdvanceFindServers.IsEnabled = true;
             }
         }
 
@@ -815,7 +815,7 @@ namespace AlbeRo
         private async void OptosAdvanceFindDatabases_Click(object sender, RoutedEventArgs e)
         {
             OptosAdvanceIndexSettings_LostFocus(sender, e);
-            OptosAdvanceFindDatabases.IsEnabled = false;
+            btnOptosAdvanceFindDatabases.IsEnabled = false;
             txtOptosAdvanceIndexHint.Text = "Looking for the OptosAdvance databases on " + OptosAdvanceIndexServer.Describe(App.aOptosAdvanceIndexServer) + "...";
             try
             {
@@ -872,7 +872,7 @@ namespace AlbeRo
                 ApplyOptosAdvanceServerToCombo(App.aOptosAdvanceIndexServer);
                 ApplyOptosAdvanceIndexMatchUi();
                 // The panel says no - don't let the line above still praise as connected.
-                OptosAdvanceIndexCatchUp.CheckAvailabilityAsync();
+                _ = OptosAdvanceConnectorService.Instance.ProbeIndexNowAsync();
             }
             catch (Exception ex)
             {
@@ -881,7 +881,7 @@ namespace AlbeRo
             }
             finally
             {
-                OptosAdvanceFindDatabases.IsEnabled = true;
+                btnOptosAdvanceFindDatabases.IsEnabled = true;
             }
         }
 
@@ -908,8 +908,8 @@ namespace AlbeRo
             // Provide them with the connection as typed, that's the answer they were after
             OptosAdvanceIndexSettings_LostFocus(sender, e);
 
-            OptosAdvanceTestIndex.IsEnabled = false;
-            OptosAdvanceFindDatabases.IsEnabled = false;
+            btnOptosAdvanceTestIndex.IsEnabled = false;
+            btnOptosAdvanceFindDatabases.IsEnabled = false;
             txtOptosAdvanceIndexHint.Text = "Checking the connection to the index...";
             try
             {
@@ -935,7 +935,7 @@ namespace AlbeRo
                 }
 
                 // This only repaints the line you are looking at, so a panel opened earlier does not go on praising a connection that no longer works
-                OptosAdvanceIndexCatchUp.CheckAvailabilityAsync();
+                _ = OptosAdvanceConnectorService.Instance.ProbeIndexNowAsync();
             }
             catch (Exception ex)
             {
@@ -944,8 +944,8 @@ namespace AlbeRo
             }
             finally
             {
-                OptosAdvanceTestIndex.IsEnabled = true;
-                OptosAdvanceFindDatabases.IsEnabled = true;
+                btnOptosAdvanceTestIndex.IsEnabled = true;
+                btnOptosAdvanceFindDatabases.IsEnabled = true;
             }
         }
 

@@ -137,7 +137,7 @@ namespace AlbeRo
                 try
                 {
                     var entries = await InUiSection("ConfigPage.ImageNet.Activity",
-                        () => ImageNet5ConnectorService.Instance.GetRecentActivityAsync());
+                        () => ImageNet5ConnectorService.Instance.GetActivityAsync());
                     using (App.EnterUiSection("ConfigPage.ImageNet.ActivityShow"))
                     {
                         mImageNet5Activity.Clear();

@@ -74,7 +74,7 @@ namespace AlbeRo
 				if (mEyeSuitePageCts == null)
 					mEyeSuitePageCts = new CancellationTokenSource();
 				RunEyeSuiteCloudCheckAsync(due, mEyeSuitePageGeneration,
-					mEyeSuitePageCts.Token, waitForFreeDatabase: false);
+					false, mEyeSuitePageCts.Token);
 			}
 		}
 
@@ -231,27 +231,11 @@ namespace AlbeRo
 			await SendEyeSuiteAsync("ConfigPage.EyeSuite.ClearImagesFolder", async () =>
 			{
 				txtEyeSuiteImagesPhotosFolder.Text = string.Empty;
-				await Task.Run(async () =>
+				using (App.EnterUiSection("ConfigPage.EyeSuite.ClearImagesFolder.Save"))
 				{
-					try
-					{
-						if (EyeSuiteConnectorService.ImagesFolderToken.Length > 0)
-							StorageApplicationPermissions.MostRecentlyUsedList
-								.Remove(EyeSuiteConnectorService.ImagesFolderToken);
-					}
-					catch (UnauthorizedAccessException)
-					{
-						;   // best effort
-					}
-					using (App.EnterUiSection("ConfigPage.EyeSuite.ClearImagesFolder.Save"))
-					{
-						await "clear".BeRunOnAwaitAsync();
-						EyeSuiteConnectorService.ImagesFolderToken = string.Empty;
-						EyeSuiteConnectorService.ImagesFolderPath = string.Empty;
-						EyeSuiteConnectorService.SaveSettings();
-						await EyeSuiteConnectorService.LoadAsync();
-					}
-				});
+					ConfigService.ClearEyeSuiteImagesFolder();
+					EyeSuiteConnectorService.Instance.NoteImagesFolderChanged();
+				}
 				await RefreshEyeSuiteImagesUiAsync(watching: false);
 			});
 		}
@@ -263,54 +247,12 @@ namespace AlbeRo
 			await SendEyeSuiteAsync("ConfigPage.EyeSuite.TestImagesFolder", async () =>
 			{
 				ShowEyeSuiteImagesTest(string.Empty);
-				await Task.Run(async () =>
-				{
-					string folder = EyeSuiteConnectorService.ImagesFolderPath;
-					EyeSuiteConnectionSettings connection = RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings());
-					string name = EyeSuiteTransfer.DeviceName(connection.FolderPath);
-					EyeSuiteImageFolderReading read = null;
-					string result;
-					if (string.IsNullOrWhiteSpace(folder))
-						result = EyeSuiteImagesTestNoFolderLine;
-					else
-					{
-						read = EyeSuiteConnectorService.ReadImageFolderState(name);
-						string line = read.Reachable
-							? ((read.Dated ? EyeSuiteImagesTestReadableLine : EyeSuiteImagesTestNoDatedLine) +
-								(read.DatedFolders.Count == 0
-									? EyeSuiteEmptyPeriod
-									: EyeSuiteImagesTestSeeingPrefix + string.Join(", ", read.DatedFolders) + ".") +
-								((LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageFolder.FolderIsNotDated(folder, name))
-									? EyeSuiteImagesTestLooksLikeDatedFolderSuffix
-									: (read.PatientFilesHere
-										? EyeSuiteImagesTestPatientFilesHereSuffix
-										: ((read.Dated && EyeSuiteImagesPatientFolderTable.HasMatchingJpgFolder(folder))
-											? EyeSuiteImagesTestMatchingFoldersSuffix
-											: string.Empty))))
-							: EyeSuiteImagesTestCannotReadLine;
-						result = line + EyeSuiteImagesTestRecheckLine;
-					}
-					await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => ShowEyeSuiteImagesTest(result));
-					if (read == null || !read.Reachable)
-						return;
-					Stopwatch first = Stopwatch.StartNew();
-					string firstFolder = EyeSuiteImageFolder.MostRecentFolderContaining(folder);
-					double firstSeconds = first.Elapsed.TotalSeconds;
-					int shown = EyeSuiteImageFolder.MostRecentImages(firstFolder).Count;
-					string quick = EyeSuiteImagesTestQuickPrefix + firstSeconds.ToString("F1") +
-						EyeSuiteImagesTestQuickSecondsSuffix +
-						EyeSuitePhotosTestLooksAtSuffix +
-						Path.GetFileName(firstFolder) + (string.IsNullOrEmpty(firstFolder)
-							? EyeSuiteEmptyPeriod
-							: (shown == 1
-								? EyeSuiteImagesTestQuickFirstSuffix
-								: EyeSuiteImagesTestQuickPluralPrefix + shown + EyeSuiteImagesTestQuickFirstSuffix)) +
-						EyeSuitePhotosTestCheckingLine;
-					await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => ShowEyeSuiteImagesTest(quick));
-				});
+				EyeSuiteImagesTest tested = await EyeSuiteConnectorService.Instance.TestImagesStandaloneAsync(
+					EyeSuiteConnectorService.CurrentSettings(), false);
+				ShowEyeSuiteImagesTest(tested.Text);
 				await RefreshEyeSuiteImagesUiAsync(watching: false);
 				// A supplementary line, last and never blocking the line above.
-				await AddEyeSuiteConnectionPhotoLineAsync(CurrentEyeSuiteConnectionSettings(), null);
+				await AddEyeSuiteConnectionPhotoLineAsync(EyeSuiteConnectorService.CurrentSettings(), null);
 			});
 		}
 
@@ -321,14 +263,7 @@ namespace AlbeRo
 		}
 		private static async Task<string> EyeSuiteConnectionPhotoLineAsync(EyeSuiteConnectionSettings settings)
 		{
-			if (!EyeSuiteImagesConnectionSettingsMatch(settings, EyeSuiteConnectorService.ImagesConnection))
-				return null;   // untested against THIS setup (or never tested) - keep the sentence out
-			return await Task.Run(() =>
-			{
-				string one = EyeSuiteConnectorService.ImagesSavedOnSingleFacility();
-				return LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageFolder.ShapedForTransfer(
-					EyeSuiteConnectorService.ImagesFolderPath, one == null, one ?? string.Empty);
-			});
+			return await QuickEyeSuiteImagesNoteAsync(settings);
 		}
 		// Adds one plain line about the shared Images folder to the connection message.
 		private async Task AddEyeSuiteConnectionPhotoLineAsync(EyeSuiteConnectionSettings settings, string sentence)
@@ -347,26 +282,15 @@ namespace AlbeRo
 
 		// The button under the work list: saves the chart folder shown above it and shows what
 		// that now makes of the spot-check.
-		private async void EyeSuiteImagesFix_Click(object sender, RoutedEventArgs e)
+		private void EyeSuiteImagesFix_Click(object sender, RoutedEventArgs e)
 		{
-			await SendEyeSuiteAsync("ConfigPage.EyeSuite.TestConnection.ImagesFix", async () =>
-			{
-				// The chart folder shown above the work list belongs to whichever route the list shows.
-				string folderPath = TextOf(mEyeSuiteImagesSpotCheckShowsEmr ? txtEyeSuiteEmrFolder.Text : txtEyeSuiteOptosFolder.Text);
-				EyeSuiteConnectionSettings settings = RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings());
-				using (App.EnterUiSection("ConfigPage.EyeSuite.TestConnection.ImagesFix.Save"))
-				{
-					await folderPath.BeRunOnAwaitAsync();
-					EyeSuiteConnectorService.SavePath(folderPath);
-				}
-				await RunEyeSuiteImagesSpotCheckAsync(settings);
-			});
+			btnEyeSuiteFilter_ClickAsync(sender, e);
 		}
 
 		// Opens the most recent photo in OptosAdvance.
 		private async void EyeSuiteImagesFirstSentOpen_Click(object sender, RoutedEventArgs e)
 		{
-			AlbeRo.Classes.EyeSuiteFirstPhotoNote note = mEyeSuiteFirstPhotoNote;
+			AlbeRo.Classes.EyeSuiteFirstPhotoNote note = mEyeSuiteFirstPhoto;
 			if (note == null)
 			{
 				SayEyeSuiteFirstPhoto(EyeSuiteFirstPhotoNoPhotoLine);
@@ -375,28 +299,9 @@ namespace AlbeRo
 			await SendEyeSuiteAsync("ConfigPage.EyeSuite.TestConnection.FirstPhotoOpen", () =>
 				OpenEyeSuiteFirstPhotoAsync(note));
 		}
-		private async void EyeSuiteImagesFirstSentGotIt_Click(object sender, RoutedEventArgs e)
+		private void EyeSuiteImagesFirstSentGotIt_Click(object sender, RoutedEventArgs e)
 		{
-			AlbeRo.Classes.EyeSuiteFirstPhotoNote note = mEyeSuiteFirstPhotoNote;
-			if (note == null)
-			{
-				SayEyeSuiteFirstPhoto(null);
-				return;
-			}
-			await SendEyeSuiteAsync("ConfigPage.EyeSuite.TestConnection.FirstPhotoGotIt", async () =>
-			{
-				EyeSuiteConnectionSettings connection = RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings());
-				EyeSuiteConnectionSettings images = EyeSuiteConnectorService.ImagesConnection;
-				string place = images == null || images.Mode != EyeSuiteCloudMode.Optos ? null :
-					(string.IsNullOrWhiteSpace(EyeSuiteConnectorService.ImagesFolderPath) ? connection.FolderPath : images.FolderPath);
-				string ignored = await Task.Run(() => LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageFolder.IgnoreMovedSentence(
-					place, note.ExamKey, note.Key, EyeSuiteConnectorService.DeviceName, note.Recorded.LocalDateTime));
-				await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
-					SayEyeSuiteFirstPhoto(ignored == null
-						? EyeSuiteFirstPhotoNothingToIgnoreLine
-						: EyeSuiteFirstPhotoIgnoredLine));
-				await RefreshEyeSuiteImagesUiAsync(watching: false);
-			});
+			btnEyeSuiteFirstPhotoGotIt_Click(sender, e);
 		}
 		// The page's note on the most recent photo.
 		private void SayEyeSuiteFirstPhoto(string text)
@@ -436,9 +341,9 @@ namespace AlbeRo
 				if (manual != null && manual.TryGetValue(line.Key, out item))
 					line.ManualSend = item;
 				LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus was;
-				if ((line.Status == EyeSuiteImageStatus.Sent || line.Status == EyeSuiteImageStatus.Refused) &&
+				if ((line.Status == EyeSuiteImageStatus.Sent || line.Status == EyeSuiteImageStatus.Failed) &&
 					statuses.TryGetValue(line.Key, out was) && was != EyeSuiteImageStatus.Sent &&
-					was != EyeSuiteImageStatus.Refused)
+					was != EyeSuiteImageStatus.Failed)
 					still = true;
 			}
 			// Same visits and the same photos? NO rebuild - the rows stay, their Line object
@@ -496,52 +401,27 @@ namespace AlbeRo
 			if (visitVm != null)
 				visitVm.Expanded = !visitVm.Expanded;
 		}
-		private async void EyeSuitePhotoVisitOpen_Click(object sender, RoutedEventArgs e)
+		private void EyeSuitePhotoVisitOpen_Click(object sender, RoutedEventArgs e)
 		{
-			await SendEyeSuiteAsync("ConfigPage.EyeSuite.OpenPhotoVisit", async () =>
-			{
-				EyeSuitePhotoVisitVm visitVm = (sender as FrameworkElement)?.DataContext as EyeSuitePhotoVisitVm;
-				System.Guid id;
-				string error = null;
-				if (visitVm == null || !visitVm.Owner.Patient.HasUsableIdentity || !TryFindOwnPhotoLine(
-					visitVm.Images().FirstOrDefault(line => line.ImageId != null)?.Key, out id, out _, out _))
-					SayEyeSuiteSent(EyeSuiteSentLotNo);
-				else if ((await AlbeRo.Classes.EyeSuiteConnectorService.OpenPatientInOptosAdvanceAsync(
-					FinalLinkTarget(), visitVm.Owner.Patient.LastName, visitVm.Owner.Patient.FirstName, visitVm.Owner.Patient.DateOfBirth, id, RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings()))).Success)
-					SayEyeSuiteSent("Opened that visit's photo in OptosAdvance.");
-				else
-					SayEyeSuiteSent(error ?? "Could not open OptosAdvance to that visit's photo.");
-			});
+			btnEyeSuiteOpenVisit_Click(sender, e);
 		}
 
-		private async void EyeSuitePhotoOpen_Click(object sender, RoutedEventArgs e)
+		private void EyeSuitePhotoOpen_Click(object sender, RoutedEventArgs e)
 		{
-			await SendEyeSuiteAsync("ConfigPage.EyeSuite.OpenPhoto", async () =>
-			{
-				EyeSuitePhotoLineVm photoVm = (sender as FrameworkElement)?.DataContext as EyeSuitePhotoLineVm;
-				System.Guid id;
-				string error = null;
-				if (photoVm == null || !photoVm.Owner.Patient.HasUsableIdentity || !TryResolveOwnPhotoId(photoVm, out id))
-					SayEyeSuitePhotoHere(EyeSuiteSentLotNo, photoVm?.Key);
-				else if ((await AlbeRo.Classes.EyeSuiteConnectorService.OpenPatientInOptosAdvanceAsync(
-					FinalLinkTarget(), photoVm.Owner.Patient.LastName, photoVm.Owner.Patient.FirstName, photoVm.Owner.Patient.DateOfBirth, id, RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings()))).Success)
-					SayEyeSuitePhotoHere("Opened that photo in OptosAdvance.", photoVm.Key);
-				else
-					SayEyeSuitePhotoHere(error ?? "Could not open OptosAdvance to that photo.", photoVm.Key);
-			});
+			btnEyeSuiteOpenPhoto_Click(sender, e);
 		}
 
 		private async void EyeSuitePhotoSend_Click(object sender, RoutedEventArgs e)
 		{
 			EyeSuitePhotoLineVm photoVm = (sender as FrameworkElement)?.DataContext as EyeSuitePhotoLineVm;
 			await SendEyeSuiteAsync("ConfigPage.EyeSuite.SendPhoto", () =>
-				SendEyeSuitePhotosAsync(photoVm == null ? null : new[] { photoVm }, EyeSuiteSendMode.All, chartHeld: false));
+				RequestEyeSuitePhotosAsync(photoVm == null ? null : new[] { photoVm }, photoVm == null ? EyeSuiteSendMode.None : photoVm.SendMode, chartHeld: false, visitLine: false, alreadyThere: 0));
 		}
 		private async void EyeSuitePhotoVisitSend_Click(object sender, RoutedEventArgs e)
 		{
 			EyeSuitePhotoVisitVm visitVm = (sender as FrameworkElement)?.DataContext as EyeSuitePhotoVisitVm;
 			await SendEyeSuiteAsync("ConfigPage.EyeSuite.SendPhotoVisit", () =>
-				SendEyeSuitePhotosAsync(visitVm == null ? null : visitVm.Photos, EyeSuiteSendMode.All, chartHeld: false, visitLine: true));
+				RequestEyeSuitePhotosAsync(visitVm == null ? null : visitVm.Photos, visitVm == null ? EyeSuiteSendMode.None : visitVm.SendMode, chartHeld: false, visitLine: true, alreadyThere: visitVm == null ? 0 : visitVm.Visit.VisitSendAgainAlreadyThere));
 		}
 
 		private void RefuseEyeSuitePhotos(IEnumerable<EyeSuitePhotoLineVm> lines, string text)

@@ -58,7 +58,7 @@ namespace AlbeRo
             var element = mSelectedImageElement != null && mSelectedImageElement.DataContext == img
                 ? mSelectedImageElement
                 : GetGalleryImageElement(img);
-            await TryStepFrameAsync(img, 1, element);
+            await AnimateOctCineAsync(img, element, 1);
         }
 
         private async void btnPrevFrame_Click(object sender, RoutedEventArgs e)
@@ -70,7 +70,7 @@ namespace AlbeRo
             var element = mSelectedImageElement != null && mSelectedImageElement.DataContext == img
                 ? mSelectedImageElement
                 : GetGalleryImageElement(img);
-            await TryStepFrameAsync(img, -1, element);
+            await AnimateOctCineAsync(img, element, -1);
         }
 
         private async void btnStartFA_Click(object sender, RoutedEventArgs e)
@@ -93,20 +93,20 @@ namespace AlbeRo
             bool trustRouteUsed = resolveResult?.Item3 ?? false;
             if (pairedImg == null)
             {
-                await TraceThumbnailPairOpenDiagnosticAsync("skip:no-pair", sourceImg, null, passUsed, trustRouteUsed);
+                await AppendThumbnailPairOpenDiagnosticAsync("skip:no-pair", sourceImg, trustRouteUsed, null, passUsed);
                 await Utils.ShowSimpleDialogAsync(
                     "No paired DICOM image could be resolved for this thumbnail yet.",
                     "Pair Unavailable");
                 return;
             }
 
-            await TraceThumbnailPairOpenDiagnosticAsync("open-pair", sourceImg, pairedImg, passUsed, trustRouteUsed);
-            var metadataFamily = await GetOpenMetadataLinkedFamilyAsync(sourceImg, pairedImg);
+            await AppendThumbnailPairOpenDiagnosticAsync("open-pair", sourceImg, trustRouteUsed, pairedImg, passUsed);
+            var metadataFamily = await CreateLinkedImageList(sourceImg, pairedImg);
             if (metadataFamily.Count >= 2
                 && metadataFamily.Any(i => i == sourceImg)
                 && metadataFamily.Any(i => i == pairedImg))
             {
-                await CloseOpenMetadataLinkedFamilyAsync(sourceImg, pairedImg, metadataFamily);
+                await CloseThumbnailPairAsync(metadataFamily, sourceImg, pairedImg);
                 return;
             }
 

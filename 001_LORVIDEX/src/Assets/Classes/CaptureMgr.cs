@@ -195,7 +195,7 @@ namespace AlbeRo.Classes
 
         public static Task WatchFolder(bool startWatching)
         {
-            return Task.Run(() => WatchFolderCoreAsync(startWatching));
+            return Task.Run(() => StartWatch(startWatching));
         }
 
         internal static void AllowWatchStarts()

@@ -17,7 +17,7 @@ namespace AlbeRo.Classes
             KeratographLayout layout = new KeratographLayout();
             try
             {
-                string settingsText = await TryReadSmallTextAsync(root, "GO.XML").ConfigureAwait(continueOnCapturedContext: false);
+                string settingsText = await ReadFileTextLimitedAsync(root, "GO.XML").ConfigureAwait(continueOnCapturedContext: false);
                 KeratographInstall install = KeratographInstall.Parse(root.Path, settingsText);
                 layout.Install = install;
                 if (install.UsesSqlServer)
@@ -32,9 +32,9 @@ namespace AlbeRo.Classes
                     layout.Detail = "deviceFound=" + install.KeratographDeviceFound.ToString();
                     return layout;
                 }
-                StorageFolder databaseFolder = await OpenFolderAsync(root, install.DatabaseFolder).ConfigureAwait(continueOnCapturedContext: false);
+                StorageFolder databaseFolder = await ResolveFolderAsync(install.DatabaseFolder, root).ConfigureAwait(continueOnCapturedContext: false);
                 layout.Database = (databaseFolder == null) ? null : ((await databaseFolder.TryGetItemAsync("catalog.mdb")) as StorageFile);
-                layout.ExamFolder = await OpenFolderAsync(root, install.BitmapFolder).ConfigureAwait(continueOnCapturedContext: false);
+                layout.ExamFolder = await ResolveFolderAsync(install.BitmapFolder, root).ConfigureAwait(continueOnCapturedContext: false);
                 if (layout.Database == null || layout.ExamFolder == null)
                 {
                     layout.Failure = "not a keratograph folder";
@@ -59,7 +59,7 @@ namespace AlbeRo.Classes
             CancellationToken ct = pass.Ct;
             if (ExportFolderConfigured() || mExportFolderState != null)
             {
-                await ListExportsIfDueAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+                await ListExportsAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
             }
             int iterations = 0;
             foreach (KeyValuePair<string, ExportLook> export in mExports.OrderByDescending((KeyValuePair<string, ExportLook> p) => p.Value.FirstSeenUtcTicks).ToList())
@@ -77,7 +77,7 @@ namespace AlbeRo.Classes
                 iterations++;
                 try
                 {
-                    await ReadExportFileAsync(export.Key, export.Value, ct, nowUtcTicks).ConfigureAwait(continueOnCapturedContext: false);
+                    await LookAtExportAsync(export.Value, export.Key, nowUtcTicks, ct).ConfigureAwait(continueOnCapturedContext: false);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
                 iterations++;
                 try
                 {
-                    if (await TrySendMapAsync(map, pass, exams, nowLocal, window, catchUpSinceLocal).ConfigureAwait(continueOnCapturedContext: false) == SendOutcome.Failed)
+                    if (await SendMapAsync(map, exams, pass, nowLocal, window, catchUpSinceLocal).ConfigureAwait(continueOnCapturedContext: false) == SendOutcome.Failed)
                     {
                         return true;
                     }

@@ -62,12 +62,12 @@ namespace AlbeRo
                 return;
             }
             e.Handled = true;
-            await SaveEyeSuiteConnectionAsync();
+            await SaveEyeSuiteSettingsAsync();
         }
 
         private async void txtEyeSuiteField_LostFocus(object sender, RoutedEventArgs e)
         {
-            await SaveEyeSuiteConnectionAsync();
+            await SaveEyeSuiteSettingsAsync();
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace AlbeRo
             }
             try
             {
-                AlbeRo.Classes.EyeSuiteImagesTest result = await ConfigPage.InUiSection<AlbeRo.Classes.EyeSuiteImagesTest>("ConfigPage.EyeSuite.TestImagesQuick", new Func<Task<AlbeRo.Classes.EyeSuiteImagesTest>>(() => Task.Run<AlbeRo.Classes.EyeSuiteImagesTest>(() => new EyeSuiteConnectorService().VerifyImageCapability(settings, null, 90))));
+                AlbeRo.Classes.EyeSuiteImagesTest result = await ConfigPage.InUiSection<AlbeRo.Classes.EyeSuiteImagesTest>("ConfigPage.EyeSuite.TestImagesQuick", new Func<Task<AlbeRo.Classes.EyeSuiteImagesTest>>(() => Task.Run<AlbeRo.Classes.EyeSuiteImagesTest>(() => EyeSuiteConnectorService.Instance.TestImagesStandaloneAsync(settings, true))));
                 return result.Summary ?? (result.Ok ? null : result.Text);
             }
             catch (Exception ex)
@@ -177,7 +177,7 @@ namespace AlbeRo
             {
                 this.txtEyeSuiteHost.Focus(FocusState.Programmatic);
             }
-            await SaveEyeSuiteConnectionAsync();
+            await SaveEyeSuiteSettingsAsync();
         }
 
         private async void btnEyeSuiteFirstPhotoGotIt_Click(object sender, RoutedEventArgs e)

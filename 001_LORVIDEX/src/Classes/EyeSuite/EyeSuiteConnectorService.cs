@@ -39,7 +39,7 @@ namespace AlbeRo.Classes
             if (images == null) return SendOutcome.NotYet;
             // Holding-off only defers the non-forced pass: a forced pass means the
             // operator asked to look again, so it checks every image at once.
-            if (mode == EyeSuiteSendMode.NewAndChanged)
+            if (mode == EyeSuiteSendMode.None)
             {
                 var nowTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
                 if (IsImageBackingOff(key, nowTicks)) return SendOutcome.Skipped;
@@ -50,7 +50,7 @@ namespace AlbeRo.Classes
                 // The operator's photos must not go to another office -- nor
                 // into that office's ledger. Nothing is read yet, so the
                 // wrong sign-in surfaces before any image file is touched.
-                await OfficeRefusedAsync("send").ConfigureAwait(false);
+                await ReportOfficeMismatchAsync("send").ConfigureAwait(false);
                 return SendOutcome.Refused;
             }
             // The local queue must still belong to the office this pass started
@@ -66,7 +66,7 @@ namespace AlbeRo.Classes
             if (extractedData == null) return SendOutcome.Skipped;
             var fileRead = await ReadImageFileAsync(image, images, mode, ct).ConfigureAwait(false);
             if (fileRead.Problem != EyeSuiteImageFileProblem.None)
-                return await ImageFileProblemAsync(key, image, fileRead, images, imageLog).ConfigureAwait(false);
+                return await HoldImageForFileProblemAsync(fileRead, key, image, imageLog, images).ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
             // ---- Already in DradeZa's cloud? ---------------------------
             // A question that does not answer -- a timeout or a lookup
@@ -93,17 +93,17 @@ namespace AlbeRo.Classes
                 {
                     // DradeZa's API did not answer inside the window; the
                     // dead call still drains on its own, this pass moves on.
-                    return await ImageCloudNotSureAsync(key,
+                    return await ImageCloudCheckFailedAsync(key,
                         "DradeZa's already-there check did not answer in time; no photo was sent.")
                         .ConfigureAwait(false);
                 }
                 if (cloudFacts == null || cloudFacts.Status == OptosAdvanceCloudPresence.Failed)
-                    return await ImageCloudNotSureAsync(key,
+                    return await ImageCloudCheckFailedAsync(key,
                         "DradeZa's already-there check could not look the patient up; no photo was sent.")
                         .ConfigureAwait(false);
                 cloudPresence = cloudFacts.Status;
             }
-            var recheck = await RecheckImageRowAsync(key, image, pass, imageLog).ConfigureAwait(false);
+            var recheck = await SendImageAsync(key, image, pass, imageLog).ConfigureAwait(false);
             if (recheck != SendOutcome.HandedOver) return recheck;
             if (cloudFacts != null)
             {
@@ -159,17 +159,17 @@ namespace AlbeRo.Classes
             {
                 lock (mStateLock)
                 {
-                    mImageFolderState = EyeSuiteImageFolderState.EyeSuiteObserverAbsent;
+                    mImageFolderState = EyeSuiteImageFolderState.Reachable;
                     mImageFolderRoot = null;
                     mImageFolderCheck = EyeSuiteImageFolderCheck.ByLane(
-                        EyeSuiteImageFolderState.EyeSuiteObserverAbsent, DateTime.Now);
+                        EyeSuiteImageFolderState.Reachable, DateTime.Now);
                 }
                 // ---- Step 1 preparation ------------------------------------
                 // The connector carries the verified identity, exact source bytes
                 // and destination context to the Hand-Over.
                 var bytes = fileRead.Bytes;
                 var sha = Sha256Hex(bytes);
-                var marker = mode == EyeSuiteSendMode.ContinuousRecheck ? sha : null;
+                var marker = mode == EyeSuiteSendMode.Again ? sha : null;
                 var databaseId = mDatabaseId;
                 var handover = new EyeSuiteHandOver
                 {
@@ -187,10 +187,10 @@ namespace AlbeRo.Classes
                     OriginFileName = item.WorkingName(databaseId, string.Empty, marker),
                     // The identity date was captured before any digest/hand-off.
                     ExamDate = identity.CapturedAt.Value,
-                    Source = EyeSuitePrintoutSource.EyeSuite,
+                    Source = EyeSuitePrintoutSource.EyeSuiteOwn,
                     DatabaseId = databaseId,
                     IsPhoto = true,
-                    RecordLedger = () => RecordImageDecided(key, databaseId),
+                    RecordLedger = () => RecordImageDecided(key, image, bytes.Length, sha),
                 };
                 // Watch first: the copy's events can begin before the Hand-Over
                 // call returns.
@@ -209,7 +209,7 @@ namespace AlbeRo.Classes
                 if (result == SendOutcome.Failed)
                     // Like the eye printouts: the ledger row is NOT written, so the
                     // next pass tries again on its own.
-                    ImageHoldAfterFailure(key, EyeSuiteImageNoteKind.HandOverFailed);
+                    ImageHoldAfterFailure(key, EyeSuiteImageNoteKind.HandOffFailed, EyeSuiteImageFileProblem.None);
                 else if (result == SendOutcome.HandedOver
                          || result == SendOutcome.AlreadyWaiting)
                 {
@@ -241,7 +241,7 @@ namespace AlbeRo.Classes
             catch (Exception exception)
             {
                 mLedgerDirty = true;
-                HoldAfterFailure(key, EyeSuiteUnitNoteKind.LedgerWriteFailed);
+                HoldAfterFailure(key, EyeSuiteUnitNoteKind.HandOffFailed);
                 await RecordThrottledStageAsync("eyesuite-ledger-write-failed",
                     "The EyeSuite seen ledger could not be written; it is looked at again later. "
                     + logText + " exceptionType=" + exception.GetType().Name

@@ -119,7 +119,7 @@ namespace AlbeRo.Classes
                     stage = "identity";
                     if (identity == null)
                     {
-                        identity = await ReadAnalysisIdentityAsync(entry, ct).ConfigureAwait(false);
+                        identity = await ReadNumbersIdentityAsync(entry, ct).ConfigureAwait(false);
                         if (identity == null)
                             return Outcome(attempt, NumbersOutcomeKind.NotYet,
                                 "identity-unreadable", "analysis header could not be read");

@@ -24,7 +24,7 @@ using Windows.Graphics.Imaging;
 
 namespace AlbeRo.Classes
 {
-    public class ImgLoadMgr
+    public partial class ImgLoadMgr
     {
         internal bool LosslessDisplayCopy = false;
         internal string LastDisplayCopyFormat = null;

@@ -237,7 +237,7 @@ namespace AlbeRo
             }
 
             var leave = TypedSettingBox.OnLeave(typed, App.aImageNet5Server);
-            if (leave == TypedSettingBoxLeave.Revert)
+            if (leave == TypedSettingBoxLeave.ShowSaved)
             {
                 ApplyImageNet5ServerToCombo(App.aImageNet5Server);
                 return;
@@ -314,7 +314,7 @@ namespace AlbeRo
             var typed = (cmbImageNet5Database.Text ?? string.Empty).Trim();
             switch (TypedSettingBox.OnLeave(typed, App.aImageNet5Database))
             {
-                case TypedSettingBoxLeave.Revert:
+                case TypedSettingBoxLeave.ShowSaved:
                     ApplyImageNet5DatabaseToCombo(App.aImageNet5Database);
                     return;
                 case TypedSettingBoxLeave.Save:
@@ -380,7 +380,7 @@ namespace AlbeRo
             btnImageNet5FindServers.IsEnabled = false;
             try
             {
-                var found = await Task.Run(() => ImageNet5Discovery.Discover());
+                var found = (await Task.Run(() => SqlServerDiscovery.DiscoverAsync(SqlServerDiscovery.DefaultTimeout))).Instances;
                 RefillImageNet5ServerList(found);
                 if (!userInitiated)
                 {
@@ -392,7 +392,7 @@ namespace AlbeRo
                         ? "No SQL Server instances found with this Windows user. If IMAGEnet's server is on another PC, leave it opened and sharing, press Get the setup file at the top of this page, then run CONNECT-ImageNet.cmd over there and paste the setup code it shows."
                         : "No SQL Server instances found on this PC or your network. Sign in as the account that ran IMAGEnet or OptosAdapter, or type the server name. You can still type your database and login by hand.")
                     : found.Count == 1
-                        ? "Found SQL Server " + found[0].DisplayName + ". Choose IMAGEnet as the database, then Test connection to log in."
+                        ? "Found SQL Server " + found[0].ConnectValue + ". Choose IMAGEnet as the database, then Test connection to log in."
                         : "Found SQL Server instances. If one is IMAGEnet's database server, pick it, then pick IMAGEnet as the database.";
             }
             finally
@@ -452,7 +452,7 @@ namespace AlbeRo
             btnImageNet5ListDatabases.IsEnabled = false;
             try
             {
-                var names = await Task.Run(() => ImageNet5Connector.ListDatabaseNames(settings));
+                var names = await Task.Run(() => ImageNet5SqlReader.ListDatabasesAsync(settings));
                 await RankImageNet5DatabasesAsync(settings, names);
                 if (!userInitiated)
                 {
@@ -479,7 +479,7 @@ namespace AlbeRo
 
         private async Task RankImageNet5DatabasesAsync(ImageNet5ConnectionSettings settings, List<string> names)
         {
-            var tables = await Task.Run(() => ImageNet5Connector.DatabaseNamesWithPictureTable(settings));
+            var tables = (await Task.Run(() => ImageNet5SqlReader.FindImageNetSchemaDatabasesAsync(settings, names, ImageNet5SchemaScanLimit))).WithTables;
             RefillImageNet5DatabaseList(names, tables);
         }
 
@@ -590,7 +590,7 @@ namespace AlbeRo
 
         private async Task ApplyImageNet5MdfPickAsync(StorageFile file)
         {
-            var attached = ImageNet5MdfDatabaseActions.GetAttachedDatabaseName(file.Path);
+            var attached = await ImageNet5MdfDatabaseActions.GetAttachedDatabaseNameAsync(file.Path);
             if (attached != null)
             {
                 SaveImageNet5Database(attached);
@@ -834,7 +834,7 @@ namespace AlbeRo
                 }
                 catch (Exception ex)
                 {
-                    txtImageNet5Health.Text = "Could not remove app records on the server: " + ImageNet5Connector.UsefulMessage(ex) + " You can still press Remove app records.";
+                    txtImageNet5Health.Text = "Could not remove app records on the server: " + ImageNet5ConnectorService.UsefulMessage(ex) + " You can still press Remove app records.";
                     LogImageNet("imagenet5 deprovision failed source=" + LORVIDEX.Core.Connectors.ConnectorLogSafety.ApplyRedactions(source ?? string.Empty) + " message=" + LORVIDEX.Core.Connectors.ConnectorLogSafety.ApplyRedactions(ex.Message));
                 }
                 RefreshImageNet5Ui();
@@ -862,7 +862,7 @@ namespace AlbeRo
                     ImageNet5LaneProvisioning.RecordAttached(false);
                 }
                 settings = ImageNet5ConnectionSettings.FromApp();
-                var probe = await Task.Run(() => ImageNet5Connector.Probe(settings));
+                var probe = await Task.Run(() => ImageNet5ConnectorService.Instance.ProbeAsync(settings));
                 if (probe.Ok && localData)
                 {
                     await ImageNet5LaneProvisioning.MirrorLocalDataToAppStorageAsync(settings);
@@ -892,7 +892,7 @@ namespace AlbeRo
                     if (armed)
                     {
                         settings = ImageNet5ConnectionSettings.FromApp();
-                        probe = await Task.Run(() => ImageNet5Connector.Probe(settings));
+                        probe = await Task.Run(() => ImageNet5ConnectorService.Instance.ProbeAsync(settings));
                         if (probe.Ok && localData)
                         {
                             await ImageNet5LaneProvisioning.MirrorLocalDataToAppStorageAsync(settings);
@@ -902,7 +902,7 @@ namespace AlbeRo
                     {
                         var message = ImageNet5PhotosToggleFailureMessage.Build(
                             settings,
-                            ImageNet5Connector.UsefulMessage(probe.Error),
+                            ImageNet5ConnectorService.UsefulMessage(probe.Error),
                             probe.Category,
                             probe.MissingDatabaseFileAttachStatus,
                             probe.MissingDatabaseFileAttachError,
@@ -924,7 +924,7 @@ namespace AlbeRo
                         }
 
                         txtImageNet5Health.Text = message;
-                        LogImageNet("imagenet5 toggle_reject source=" + ConnectorLogSafety.ApplyRedactions(source ?? string.Empty) + " message=" + ConnectorLogSafety.ApplyRedactions(ImageNet5Connector.UsefulMessage(probe.Error)));
+                        LogImageNet("imagenet5 toggle_reject source=" + ConnectorLogSafety.ApplyRedactions(source ?? string.Empty) + " message=" + ConnectorLogSafety.ApplyRedactions(ImageNet5ConnectorService.UsefulMessage(probe.Error)));
                         RefreshImageNet5Ui();
                         return;
                     }
@@ -992,7 +992,7 @@ namespace AlbeRo
                         : sharedServer
                             ? "DradeZa OCT pictures is on (C/J picture folders; delivery ~10s when this lane is active). Take an angiography in a macro case while watching IMAGEnet; OCT pictures may trail the rest (often 1–3 minutes). If a picture does not show, send support log."
                             : "DradeZa OCT pictures is on (C/J picture folders; delivery ~15s when this lane is active). Take an angiography in a macro case while watching IMAGEnet; OCT pictures may trail the rest (often 1–3 minutes). If a picture does not show, send support log.";
-                LogImageNet("imagenet5 toggle_ok source=" + ConnectorLogSafety.ApplyRedactions(source ?? string.Empty) + " existed=" + existed + " message=" + ConnectorLogSafety.ApplyRedactions(ImageNet5Connector.UsefulMessage(message)));
+                LogImageNet("imagenet5 toggle_ok source=" + ConnectorLogSafety.ApplyRedactions(source ?? string.Empty) + " existed=" + existed + " message=" + ConnectorLogSafety.ApplyRedactions(ImageNet5ConnectorService.UsefulMessage(message)));
                 txtImageNet5Health.Text = message;
             }
             catch (Exception ex)
@@ -1009,7 +1009,7 @@ namespace AlbeRo
                 }
 
                 toggle.IsOn = false;
-                var message = ImageNet5Connector.UsefulMessage(ex);
+                var message = ImageNet5ConnectorService.UsefulMessage(ex);
                 if (string.Equals((ex as ImageNet5SqlException)?.Number.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     "1808",
                     StringComparison.Ordinal))

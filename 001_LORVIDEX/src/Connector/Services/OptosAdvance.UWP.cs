@@ -65,7 +65,7 @@ namespace AlbeRo.Classes
                         WriteStringSetting(IndexBackfillWindowSetting, string.Empty);
                         mIndexBackfillWalkKey = null;
                         mLedgerDirty = true;
-                        await PersistLedgerAsync();
+                        await SaveLedgerAtomicallyAsync();
                     }
 
                     WriteLongSetting(CloudSkipRuleSetting, 2L);

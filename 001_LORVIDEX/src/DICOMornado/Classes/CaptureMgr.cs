@@ -27,7 +27,7 @@ namespace AlbeRo.Classes
                 return true;
 
             return !sInboxCopyLedger.Contains(file.Path) &&
-                await TryReadSizeAsync(file).ConfigureAwait(false) == 0UL;
+                await GetBasicSizeSafeAsync(file).ConfigureAwait(false) == 0UL;
         }
 
         private static async Task<bool> IsInboxParagonFolderAsync(StorageFolder folder)
@@ -103,7 +103,7 @@ namespace AlbeRo.Classes
             var reason = InboxCopyProof.WhyNotProven(before, after.Stamp, workingCopySize);
 
             bool copyKept;
-            if (copyAction == InboxCopyAction.CopyThenDelete || copyAction == InboxCopyAction.ReplaceThenDelete)
+            if (copyAction == InboxCopyAction.DiscardCopyKeepSource || copyAction == InboxCopyAction.KeepSource)
             {
                 var recheck = await ReadInboxStampAsync(newFile).ConfigureAwait(false);
                 var sourceChangedAfterCopy =
@@ -115,7 +115,7 @@ namespace AlbeRo.Classes
 
                 if (recheck.Stamp.HasValue && !sourceChangedAfterCopy)
                 {
-                    await TryDeleteStagedCopyAsync(stagedCopy).ConfigureAwait(false);
+                    await WithdrawUnsentToFolderLegacyAsync(stagedCopy).ConfigureAwait(false);
                     copyKept = false;
                 }
                 else
@@ -135,8 +135,8 @@ namespace AlbeRo.Classes
                 if (promoted is not null)
                 {
                     workingName = promoted.Name;
-                    await RegisterInboxArrivalAsync(promoted, newFileName, subFolder, newFile.Name, watchFileSeenAtUtc, tally).ConfigureAwait(false);
-                    if (copyAction == InboxCopyAction.CopyNotDeleted)
+                    await RecordWorkingArrivalAsync(promoted, newFileName, subFolder, newFile.Name, watchFileSeenAtUtc, tally).ConfigureAwait(false);
+                    if (copyAction == InboxCopyAction.KeepBothRememberCopy)
                         sInboxCopyLedger.RecordCopiedNotDeleted(newFile.Path, before, promoted.Name, DateTimeOffset.UtcNow);
                 }
                 else
@@ -173,12 +173,12 @@ namespace AlbeRo.Classes
                 });
 
             if (after.Gone)
-                return InboxFileOutcome.SourceGone;
+                return InboxFileOutcome.Gone;
 
             if (after.Stamp.HasValue && !after.Stamp.Value.Equals(before))
                 return SourceChangedOutcome(newFile);
 
-            return InboxFileOutcome.KeptForRetry;
+            return InboxFileOutcome.CopyUnverified;
         }
 
         /// <summary>

@@ -14,6 +14,7 @@ using Windows.Storage;
 using Windows.Storage.FileProperties;
 using Windows.Storage.Streams;
 using LORVIDEX.Core.Ingest;
+using LORVIDEX.Core.Oculus;
 using LORVIDEX.Core.Queueing;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
@@ -28,7 +29,7 @@ namespace AlbeRo.Classes
         private async Task SweepPrintoutLooksAsync(long now, CancellationToken ct)
         {
             foreach (PrintoutLook look in mPrintouts.Values
-                .Where(look => look.GaveUpUntilUtcTicks == 0 && now >= look.HeldCheckedUtcTicks)
+                .Where(look => look.State == KeratographPrintoutState.ExamHeld && look.HeldSize >= 0 && look.File != null && now >= look.HeldCheckedUtcTicks)
                 .OrderBy(look => look.HeldCheckedUtcTicks)
                 .Take(3)
                 .ToList())

@@ -24,16 +24,16 @@ namespace AlbeRo
                 chkReconciliationAutoMatch.IsChecked = ReadBoolSetting("dicomReconciliationAutoMatch", true);
                 chkReconciliationEmrIgnoreLeadingZeros.IsChecked = ReadBoolSetting("dicomReconciliationEmrIgnoreLeadingZeros", false);
                 StatusMark.AttachTo(canvasLiveTower);
-                LoadNetworkFacts();
-                StartConnectorFoundChecks();
+                ShowNetworkFactsOnUi();
+                _ = LoadConnectorFoundChecksAsync();
             }
             await App.UpdateLiveTower(true, "Loading settings...", false);
             try
             {
-                await LoadWatchFolder();
-                await LoadDeviceConfigs();
+                await WatchFolderLoad();
+                await LoadDevices();
                 await LoadImportFoldersAsync();
-                await LoadDicom();
+                await LoadDicomSettingsAsync();
                 await LoadModalityWorklistAsync();
                 await LoadRemoteQueryRetrievePanelAsync(false);
                 await LoadDicomWebEndpointsAsync(false);
@@ -59,7 +59,7 @@ namespace AlbeRo
             if (mLocalDataTimer == null)
             {
                 mLocalDataTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
-                mLocalDataTimer.Tick += LocalDataTimer_Tick;
+                mLocalDataTimer.Tick += (timer, args) => RefreshLocalDataFolderRowAsync();
             }
             mLocalDataTimer.Start();
         }
@@ -163,7 +163,7 @@ namespace AlbeRo
                 if (pulledOff && !mConnectorOffConfirmed && LORVIDEX.Core.Connectors.ConnectorList.AsksBeforeOff(entry, LastFactsOrNow(entry)))
                 {
                     SetTitleSwitchQuietly(toggle, true);
-                    if (!await AskBeforeConnectorOffAsync(entry))
+                    if (!await ConfirmConnectorOffAsync(entry))
                         return;
                     mConnectorOffConfirmed = true;
                     try { toggle.IsOn = false; }

@@ -151,7 +151,7 @@ namespace AlbeRo.Classes {
                 entry.DicomValidationReason = ex.Message;
                 entry.ExportedDicomFiles = new List<VirtualDicomDirectoryFileEntry>();
                 entry.ExportedOriginalFiles = new List<VirtualDicomDirectoryOriginalEntry>();
-                App.LogTelemetry("ExportService.ExportImageAsDicomPackageEntryAsync", ex, null, new Dictionary<string, string>
+                App.LogTelemetry("ExportService.ExportImageAsDicomPackageEntryAsync", ex, new Dictionary<string, string>
                 {
                     { "patientId", patient != null ? patient.Id.ToString() : null },
                     { "imageId", img != null ? img.Id.ToString() : null },

@@ -168,7 +168,7 @@ namespace AlbeRo.Classes
                 case ConnectionStoppedState: return "DradeZa stopped trying EyeSuite's database on its own, so EyeSuite does not block this PC. Fix the cause, then press Test connection.";
                 case "copy failed": return "A printout could not be handed over (DradeZa's save area, sign-in or disk was not ready); it tries again in a minute. If this stays, sign out and in again, or restart DradeZa.";
                 case OfficeMismatchState: return OfficeMismatchSentence();
-                case PrintoutsFolderState: return EyeSuiteOwnPrintouts.HoldSentence(sInstance.IsValueCreated ? sInstance.Value.mOwnFolderProblem : EyeSuiteOwnHoldReason.FolderNotChosen) + ".";
+                case PrintoutsFolderState: return EyeSuiteOwnPrintouts.HoldSentence(sInstance.IsValueCreated ? sInstance.Value.mOwnFolderProblem : EyeSuiteOwnHoldReason.FolderUnavailable) + ".";
                 default:
                     foreach (EyeSuiteConnectionProblem problem in Enum.GetValues(typeof(EyeSuiteConnectionProblem)))
                         if (problem != EyeSuiteConnectionProblem.None
@@ -181,7 +181,7 @@ namespace AlbeRo.Classes
         /// <summary>Publishes the pass's plan counts under the state lock.</summary>
         private void PublishPlan(EyeSuitePlanCounts counts)
         {
-            var chartHeld = mNotes.Values.Count(note => note.Kind == EyeSuiteUnitNoteKind.ChartHeld);
+            var chartHeld = mNotes.Values.Count(note => note.Kind == EyeSuiteUnitNoteKind.ChartUncertain);
             lock (mStateLock)
             {
                 mLastPlan = counts ?? EyeSuitePlanCounts.Empty;
@@ -244,9 +244,9 @@ namespace AlbeRo.Classes
                     values["alreadySent"] = plan.AlreadySent;
                     values["todayPending"] = plan.TodayPending; values["historyPending"] = plan.HistoryPending; values["revisionsPending"] = plan.RevisionsPending;
                     values["waitingForFellowEye"] = plan.WaitingForFellowEye; values["outsideWindow"] = plan.OutsideHistoryWindow;
-                    values["heldNoName"] = plan.HeldFor(EyeSuiteHoldReason.NoPatientName) + plan.HeldFor(EyeSuiteHoldReason.TooManyAttempts);
-                    values["heldNoBirthDate"] = plan.HeldFor(EyeSuiteHoldReason.NoBirthDate);
-                    values["heldDeleted"] = plan.HeldFor(EyeSuiteHoldReason.ExamDeleted) + plan.HeldFor(EyeSuiteHoldReason.PatientRowDeleted);
+                    values["heldNoName"] = plan.HeldFor(EyeSuiteHoldReason.MissingLastName) + plan.HeldFor(EyeSuiteHoldReason.MissingFirstName);
+                    values["heldNoBirthDate"] = plan.HeldFor(EyeSuiteHoldReason.MissingOrInvalidBirthDate);
+                    values["heldDeleted"] = plan.HeldFor(EyeSuiteHoldReason.ExamDeleted) + plan.HeldFor(EyeSuiteHoldReason.PatientDeleted);
                     values["heldOwed"] = plan.HeldOwed;
                     var printoutsInScope = mPrintoutsHeldInScope;
                     values["printoutsHeldInScope"] = printoutsInScope == null ? 0 : printoutsInScope.Count;

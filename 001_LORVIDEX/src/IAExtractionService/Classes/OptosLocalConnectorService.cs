@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
 
             if (changed)
             {
-                await PersistHandoffReservationsAsync();
+                await RestoreHandoffReservationsAsync();
             }
 
             if (recovered <= 0)
@@ -191,7 +191,7 @@ namespace AlbeRo.Classes
         {
             if (mHandoffReservations.Remove(workingDisplayName))
             {
-                await PersistHandoffReservationsAsync();
+                await RestoreHandoffReservationsAsync();
             }
         }
     }

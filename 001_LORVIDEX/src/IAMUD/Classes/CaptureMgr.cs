@@ -154,7 +154,7 @@ namespace AlbeRo.Classes
                 return;
             }
 
-            if (App.aTenantStatus != TenantStatus.Uploading && App.aTenantStatus != TenantStatus.Cancelling)
+            if (App.aTenantStatus != TenantStatus.Production && App.aTenantStatus != TenantStatus.Preprod)
             {
                 return;
             }

@@ -74,7 +74,7 @@ namespace AlbeRo.Classes
             {
                 StorageFile stampedCopy = await stagedCopy.CopyAsync(aWorkingFolder, inboxFallbackName,
                     NameCollisionOption.GenerateUniqueName);
-                await TryDeleteStagedCopyAsync(stagedCopy).ConfigureAwait(false);
+                await WithdrawUnsentToFolderLegacyAsync(stagedCopy).ConfigureAwait(false);
                 await AppendCapturePipelineDiagnosticAsync("watch-copy-promote-copied",
                     $"The working copy could not be renamed ({nameFailure.Message}); it was copied to " +
                     $"{stampedCopy.Name} instead.");
@@ -190,7 +190,7 @@ namespace AlbeRo.Classes
                 return;
             try
             {
-                await RecoverInboxStagingOrphansCoreAsync().ConfigureAwait(false);
+                await StagedCopyRecoveryAsync().ConfigureAwait(false);
             }
             finally
             {

@@ -11,7 +11,7 @@ namespace AlbeRo.Classes
     public sealed partial class OptosLocalConnectorService
     {
         /// <summary>Operator-facing preview of the observed store's retrievable photos.</summary>
-        public sealed class StorePreview
+        public sealed partial class StorePreview
         {
             public OptosLocalPreviewCounts Photos { get; set; }
             public string FolderPath { get; set; }

@@ -101,7 +101,7 @@ namespace AlbeRo
       }
       try
       {
-        HeyexBrowseResult heyexBrowseResult = await ConfigPage.InUiSection<HeyexBrowseResult>("ConfigPage.Heyex.List", (Func<Task<HeyexBrowseResult>>) (() => HeyexConnectorService.Instance.TryListAsync(heyexListRequest, refreshIndex, mayRefresh))).ConfigureAwait(true);
+        HeyexBrowseResult heyexBrowseResult = await ConfigPage.InUiSection<HeyexBrowseResult>("ConfigPage.Heyex.List", (Func<Task<HeyexBrowseResult>>) (() => HeyexConnectorService.Instance.BrowseAsync(heyexListRequest, mayRefresh, refreshIndex))).ConfigureAwait(true);
         if (listRequest != this.mHeyexListRequest)
           return;
         using (App.EnterUiSection("ConfigPage.Heyex.ListShow"))
@@ -155,7 +155,7 @@ namespace AlbeRo
           if (heyexBrowseResult.BackgroundRefresh != null)
             this.AwaitHeyexBackgroundRefresh(heyexBrowseResult.BackgroundRefresh, refreshIndex);
           this.UpdateHeyexListStatus(!quiet);
-          this.RunHeyexCloudCheckAsync(p.Rows, generation, flag2);
+          this.RunHeyexCloudCheckAsync(generation, p.Rows, flag2);
         }
       }
       catch (Exception ex)
@@ -198,7 +198,7 @@ namespace AlbeRo
       }));
       try
       {
-        await ConfigPage.InUiSection("ConfigPage.ImageNet.CloudCheck", (Func<Task>) (() => ImageNet5ConnectorService.Instance.EnrichCloudPresenceAsync(items, this.mImageNet5ResultServer, progress))).ConfigureAwait(true);
+        await ConfigPage.InUiSection("ConfigPage.ImageNet.CloudCheck", (Func<Task>) (() => ImageNet5ConnectorService.Instance.EnrichBrowseItemsFromCloudAsync(items, progress))).ConfigureAwait(true);
       }
       catch (Exception ex)
       {

@@ -9,7 +9,7 @@ namespace AlbeRo {
     public sealed partial class ConnectionsDashboardPage : Page {
         private async void VerifyAllButton_Click(object sender, RoutedEventArgs e) {
             try {
-                await ViewModel.VerifyAllAsync();
+                await ViewModel.VerifyAllConnectionsAsync();
                 await RefreshOptosLocalConnectionAsync();
                 await RefreshOptosAdvanceConnectionAsync();
                 await RefreshImageNet5ConnectionAsync();
@@ -115,11 +115,11 @@ namespace AlbeRo {
         }
 
         private async void RefreshWorklistButton_Click(object sender, RoutedEventArgs e) {
-            await ViewModel.RefreshWorklistFromSourceAsync();
+            await ViewModel.RefreshLocalWorklistAsync();
         }
 
         private async void ReloadWorklistButton_Click(object sender, RoutedEventArgs e) {
-            await ViewModel.ReloadWorklistRowsAsync();
+            await ViewModel.ReloadSelectedWorklistCachedRowAsync();
         }
     }
 }

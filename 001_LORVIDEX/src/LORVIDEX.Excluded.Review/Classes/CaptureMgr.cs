@@ -127,7 +127,7 @@ namespace AlbeRo.Classes
                 {
                 }
 
-                _ = Task.Run(() => RunWorkingFolderProcessFromDicomReceiveAsync(
+                _ = Task.Run(() => RunWorkingFolderTriggerAsync(
                     workingFileName, sopInstanceUid, studyInstanceUid, requestorAETitle));
                 return true;
             }
@@ -494,7 +494,7 @@ namespace AlbeRo.Classes
         /// </summary>
         private static async Task SaveLiveLaneItemAsync(LiveLaneItem item)
         {
-            var workingFile = await StorageFile.GetFileFromPathAsync(item.FilePath);
+            var workingFile = await StorageFile.GetFileFromPathAsync(item.Path);
 
             string newFileName;
             string fileType;

@@ -190,7 +190,7 @@ private async Task LoadConnectorFoundChecksAsync()
 {
     try
     {
-        Task<Dictionary<string, string>> found = Task.Run(() => ReadConnectorFoundChecksAsync());
+        Task<Dictionary<string, string>> found = Task.Run(() => FindInstalledConnectorsAsync());
         if (await Task.WhenAny(found, Task.Delay(FoundChecksTimeout)) != found || found.IsFaulted || found.IsCanceled)
         {
             return;

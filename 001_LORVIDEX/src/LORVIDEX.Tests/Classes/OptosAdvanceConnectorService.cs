@@ -102,7 +102,7 @@ namespace AlbeRo.Classes
             public string SeriesFolderPath;
         }
 
-        private sealed class IndexFailure
+        public sealed class IndexFailure
         {
             public string Cause;
             public OptosAdvanceIndexIssue Issue;
@@ -123,7 +123,7 @@ namespace AlbeRo.Classes
             public IReadOnlyList< string > NewestPaths;
         }
 
-        private sealed class CloudPatientFacts
+        private sealed partial class CloudPatientFacts
         {
             internal DateTimeOffset FetchedUtc;
             internal string IdentityKey;
@@ -135,7 +135,7 @@ namespace AlbeRo.Classes
             internal int ExactBirthDateRecordCount = -1;
         }
 
-        private sealed class CloudPatientSample
+        private sealed partial class CloudPatientSample
         {
             internal string FamilyName;
             internal string GivenName;

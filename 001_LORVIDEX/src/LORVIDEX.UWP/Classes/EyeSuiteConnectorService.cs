@@ -57,7 +57,7 @@ namespace AlbeRo.Classes
                             changed = true;
                         }
                         continue;
-                    case EyeSuiteHandoffRecovery.RememberHandled:
+                    case EyeSuiteHandoffRecovery.DropAndRememberHandled:
                         if (this.mLedger != null && EyeSuiteLedger.RememberHandledWithoutSend(this.mLedger, reservation.ItemKey, DateTimeOffset.UtcNow.UtcDateTime.Ticks))
                         {
                             this.mLedgerDirty = true;
@@ -66,7 +66,7 @@ namespace AlbeRo.Classes
                         if (EyeSuiteImageKeys.TryParse(reservation.ItemKey, out EyeSuiteImageKeyParts sentParts))
                             this.NoteFirstPhotoSent(sentParts.DatabaseId, reservation.ItemKey);
                         break;
-                    case EyeSuiteHandoffRecovery.Reoffer:
+                    case EyeSuiteHandoffRecovery.DropAndReoffer:
                         notCopiedReoffered++;
                         break;
                 }
@@ -109,7 +109,7 @@ namespace AlbeRo.Classes
             if (changed)
             {
                 this.TouchSnapshot();
-                await this.PersistHandoffReservationsAsync().ConfigureAwait(false);
+                await this.PersistHandoffJournalAsync().ConfigureAwait(false);
             }
 
             if (recovered > 0 && this.IsRunActive(generation) && StorageMgr.CheckIfAuthenticated())
@@ -132,7 +132,7 @@ namespace AlbeRo.Classes
             EyeSuiteDatabaseStamp stamp;
             try
             {
-                stamp = await Task.Run(() => EyeSuiteDatabaseProbe.ReadStamp(client, settings, ct), ct).ConfigureAwait(false);
+                stamp = await Task.Run(() => EyeSuiteDatabaseStamp.Read(client, ct), ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -140,7 +140,7 @@ namespace AlbeRo.Classes
             }
             catch (Exception ex)
             {
-                await this.DatabaseFailureAsync(ex, "stamp", settings).ConfigureAwait(false);
+                await this.NoteDatabaseFailureAsync(ex, "stamp", settings).ConfigureAwait(false);
                 return false;
             }
 
@@ -152,7 +152,7 @@ namespace AlbeRo.Classes
             EyeSuiteExamListRead list;
             try
             {
-                list = await Task.Run(() => EyeSuiteDatabaseProbe.ReadList(client, settings, ct), ct).ConfigureAwait(false);
+                list = await Task.Run(() => EyeSuiteExamList.Read(new EyeSuiteDatabase(client), settings, ct), ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -160,7 +160,7 @@ namespace AlbeRo.Classes
             }
             catch (Exception ex)
             {
-                await this.DatabaseFailureAsync(ex, "list", settings).ConfigureAwait(false);
+                await this.NoteDatabaseFailureAsync(ex, "list", settings).ConfigureAwait(false);
                 return false;
             }
 

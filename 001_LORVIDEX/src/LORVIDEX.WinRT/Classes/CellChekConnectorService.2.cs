@@ -31,7 +31,7 @@ namespace AlbeRo.Classes
 
             DateTime nowLocal = DateTime.Now;
             List<MeasurementsCandidate> candidates =
-                MeasurementCandidates(pass.Exams, reservedKeys, now, nowLocal).ToList();
+                MeasurementsCandidatesOf(pass.Exams, nowLocal, reservedKeys, now).ToList();
             if (candidates.Count == 0)
                 return;
 
@@ -66,7 +66,7 @@ namespace AlbeRo.Classes
                     await TrySendMeasurementsAsync(next, pass).ConfigureAwait(false);
                 Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
 
-                if (outcome == MeasurementsOutcome.Sent)
+                if (outcome == MeasurementsOutcome.Posted)
                 {
                     sent++;
                 }

@@ -26,7 +26,7 @@ namespace AlbeRo.Classes
 
             // Seen ledger: an unreadable one is renamed aside and a new one is started.
             string ledgerName = LedgerFilePrefix + scopeKey + ".tsv";
-            StorageFile ledgerFile = await AdoptLegacyFileAsync(folder, ledgerName, LegacyLedgerFileName, scope, "ledger").ConfigureAwait(false);
+            StorageFile ledgerFile = await AdoptLegacyFileAsync(folder, ledgerName, LegacyLedgerFileName, "ledger", scope).ConfigureAwait(false);
             OptosLocalSeenLedger ledger = null;
             if (ledgerFile != null)
             {
@@ -42,7 +42,7 @@ namespace AlbeRo.Classes
 
             // Handoff journal: an unreadable one is ignored.
             string handoffName = HandoffFilePrefix + scopeKey + ".tsv";
-            StorageFile handoffFile = await AdoptLegacyFileAsync(folder, handoffName, LegacyHandoffFileName, scope, "journal").ConfigureAwait(false);
+            StorageFile handoffFile = await AdoptLegacyFileAsync(folder, handoffName, LegacyHandoffFileName, "journal", scope).ConfigureAwait(false);
             Dictionary<string, DurableHandoffReservation> reservations = new Dictionary<string, DurableHandoffReservation>(StringComparer.OrdinalIgnoreCase);
             if (handoffFile != null)
             {
@@ -121,12 +121,12 @@ namespace AlbeRo.Classes
             try
             {
                 mLedgerDirty = false;
-                await PersistLedgerAsync().ConfigureAwait(false);
+                await WriteLedgerAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
                 mLedgerDirty = true;
-                await RecordThrottledStageAsync(
+                await RecordStageThrottledAsync(
                     "cellchek-ledger-write-failed",
                     "The CellChek seen ledger could not be written at the end of a pass; it is written again next pass. exceptionType=" + ex.GetType().Name
                         + " hresult=0x" + ex.HResult.ToString("X8", CultureInfo.InvariantCulture)).ConfigureAwait(false);

@@ -24,7 +24,7 @@ public sealed partial class EyeSuiteConnectorService
         {
             TouchSnapshot();
 
-            await PersistHandoffReservationsAsync().ConfigureAwait(false);
+            await PersistHandoffJournalAsync().ConfigureAwait(false);
         }
     }
 
@@ -54,7 +54,7 @@ public sealed partial class EyeSuiteConnectorService
         {
             if (mImageTablePresent == true && mImageRows != null && !stale)
             {
-                var currentStamp = await Task.Run(() => ReadImageStamp(client, ct), ct).ConfigureAwait(false);
+                var currentStamp = await Task.Run(() => EyeSuiteImageStamp.Read(client, ct), ct).ConfigureAwait(false);
 
                 if (currentStamp.Equals(mImageStamp))
                 {
@@ -68,10 +68,10 @@ public sealed partial class EyeSuiteConnectorService
                 return true;
             }
 
-            var read = await Task.Run(() => ReadImageList(client, ct), ct).ConfigureAwait(false);
+            var read = await Task.Run(() => EyeSuiteImageList.FromDatabase(client, new EyeSuiteImageListOptions { NewestFirst = App.aProcessNewestFirst }, ct, () => Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks)), ct).ConfigureAwait(false);
 
             var stamp = read.TablePresent
-                ? await Task.Run(() => ReadImageStamp(client, ct), ct).ConfigureAwait(false)
+                ? await Task.Run(() => EyeSuiteImageStamp.Read(client, ct), ct).ConfigureAwait(false)
                 : null;
 
             var changed = mImageRows == null
@@ -137,11 +137,11 @@ public sealed partial class EyeSuiteConnectorService
 
         Interlocked.Exchange(ref mOwnFolderNextIndexUtcTicks, now + FolderIndexMaxAge.Ticks);
 
-        var folder = await OwnPrintoutsFolderAsync(ct).ConfigureAwait(false);
+        var folder = await ResolvePrintoutsStateFolderAsync(ct).ConfigureAwait(false);
 
         if (folder == null)
         {
-            SetOwnFolderIndex(EyeSuiteOwnFolderState.Failed, null, null, null, null);
+            SetOwnFolderIndex(EyeSuiteOwnFolderState.Unavailable, null, null, null, null);
             return;
         }
 
@@ -155,7 +155,7 @@ public sealed partial class EyeSuiteConnectorService
         catch (Exception e)
         {
             await RecordThrottledStageAsync("eyesuite-printouts-folder-unavailable", $"EyeSuite's printouts folder could not be listed; printouts wait (looked at again in 10 minutes). exceptionType={e.GetType().Name} hresult=0x{e.HResult.ToString("X8", CultureInfo.InvariantCulture)}").ConfigureAwait(false);
-            SetOwnFolderIndex(EyeSuiteOwnFolderState.Failed, null, null, null, null);
+            SetOwnFolderIndex(EyeSuiteOwnFolderState.Unavailable, null, null, null, null);
             return;
         }
 

@@ -177,7 +177,7 @@ namespace AlbeRo
 
             foreach (Img lCandidateImg in EnumerateThumbnailPairCandidates(referenceImg))
             {
-                await EnsureOctFrameDataAsync(lCandidateImg, OctFrameDataRequestSource.Background);
+                await EnsureOctFrameNavigationAsync(lCandidateImg, OctFrameDataRequestSource.Preload);
 
                 if ((lCandidateImg.OctFrames == null) || (lCandidateImg.OctFrames.Count == 0)) continue;
 
@@ -196,7 +196,7 @@ namespace AlbeRo
 
         private async void GalleryGridView_Drop(object sender, Xaml.DragEventArgs e)
         {
-            string lFileName = await TryGetDraggedImgIndexAsync(e);
+            string lFileName = await GetImgIdFromDropEventArgsAsync(e);
             if (TryResolveDraggedImg(lFileName, out Img resolvedImg))
             {
                 if (mSelectedImgs.Contains(resolvedImg))
@@ -234,7 +234,7 @@ namespace AlbeRo
 
             Image lImage = GetScrollViewerImage(lScrollViewer);
 
-            if (await HandleFrameKeyDownAsync(lImg, lImage, e.Key))
+            if (await TryHandleOctFrameKeyAsync(e.Key, lImg, lImage))
             {
                 e.Handled = true;
             }

@@ -63,7 +63,7 @@ namespace AlbeRo.Classes
 
                     DateTimeOffset now = DateTimeOffset.UtcNow;
                     bool retryDue = sInboxRetryBook.HasRetryDue(now);
-                    List<StorageFile> files = await ListInboxFilesToMoveAsync(watchFolder, 1, null).ConfigureAwait(false);
+                    List<StorageFile> files = await ListInboxBatchAsync(watchFolder, 1, null).ConfigureAwait(false);
                     if (files.Count == 0)
                     {
                         if (retryDue)
@@ -122,7 +122,7 @@ namespace AlbeRo.Classes
                         try
                         {
                             LiveLaneItem item = default;
-                            if (!sLiveLaneQueue.TryDequeue(ref item))
+                            if (!sLiveLaneQueue.TryDequeue(out item))
                             {
                                 recheck = true;
                                 break;

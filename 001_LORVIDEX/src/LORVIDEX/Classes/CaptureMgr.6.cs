@@ -135,8 +135,8 @@ namespace AlbeRo.Classes
                     if (workingFile != null
                         && NoPatientHoldPolicy.NeedsExamDay(earlyProfile, inboxProfile, recordCarried, earlyWeb))
                     {
-                        var examRead = await ReadWorkingExamDayAsync(workingFile).ConfigureAwait(false);
-                        examDayKnownOldWhenRead = WorkingFilePriority.TierOf(examRead.Day, DateTime.Now) == WorkingFileTier.Old;
+                        var examRead = await ReadExamDayAsync(workingFile).ConfigureAwait(false);
+                        examDayKnownOldWhenRead = WorkingFilePriority.TierOf(examRead.Day, DateTime.Now) == WorkingFileTier.History;
                         examDayLabel = examRead.Day.HasValue ? examRead.Day.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
                     }
 
@@ -145,7 +145,7 @@ namespace AlbeRo.Classes
 
                     if (holdDecision.Held)
                     {
-                        App.LogTelemetry("UnsavedHeldForPatient", properties: new Dictionary<string, string> { { "imageId", img.Id.ToString() }, { "folder", fileOriginFolderPath }, { "profile", holdDecision.Rule == NoPatientHoldRule.AdoptedIngestFolder ? (earlyProfile?.SourceKey ?? string.Empty) : "INBOX" }, { "rule", holdDecision.Why }, { "examDay", examDayLabel }, { "nameRead", handoffRead }, { "web", earlyLookup } });
+                        App.LogTelemetry("UnsavedHeldForPatient", properties: new Dictionary<string, string> { { "imageId", img.Id.ToString() }, { "folder", fileOriginFolderPath }, { "profile", holdDecision.Rule == NoPatientHoldRule.FolderSetting ? (earlyProfile?.SourceKey ?? string.Empty) : "INBOX" }, { "rule", holdDecision.Why }, { "examDay", examDayLabel }, { "nameRead", handoffRead }, { "web", earlyLookup } });
                     }
                     else if (holdDecision.Why == "older-exam")
                     {

@@ -589,7 +589,7 @@ namespace AlbeRo.Classes
             public string UiThread = "unknown";
         }
 
-        private sealed class QuietHistoryScope
+        private sealed partial class QuietHistoryScope
         {
             public volatile bool Active = true;
         }

@@ -18,7 +18,7 @@ namespace AlbeRo.Classes
                 return;
             }
             TouchSnapshot();
-            await PersistHandoffReservationsAsync().ConfigureAwait(continueOnCapturedContext: false);
+            await WriteHandoffJournalAsync().ConfigureAwait(continueOnCapturedContext: false);
         }
 
         private static async Task<StorageFolder> FindReportFolderAsync(CellChekReportFolders folders, string name, CancellationToken ct)
@@ -46,8 +46,8 @@ namespace AlbeRo.Classes
             CellChekLayout layout = new CellChekLayout();
             try
             {
-                string pathText = await TryReadSmallTextAsync(root, "Path.dat").ConfigureAwait(continueOnCapturedContext: false);
-                string ecText = await TryReadSmallTextAsync(root, "EC.dat").ConfigureAwait(continueOnCapturedContext: false);
+                string pathText = await ReadSmallTextAsync(root, "Path.dat").ConfigureAwait(continueOnCapturedContext: false);
+                string ecText = await ReadSmallTextAsync(root, "EC.dat").ConfigureAwait(continueOnCapturedContext: false);
                 CellChekInstall install = CellChekInstall.Parse(root.Path, pathText, ecText);
                 layout.Install = install;
                 layout.Database = await root.TryGetItemAsync(install.DatabaseFileName) as StorageFile;
@@ -79,7 +79,7 @@ namespace AlbeRo.Classes
                     .ToList();
                 foreach (ManualRequest item in batch)
                 {
-                    item.State = CellChekManualSendState.Running;
+                    item.State = CellChekManualSendState.Working;
                     item.Text = "Being sent now";
                     item.UpdatedUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
                     mManualVersion++;
@@ -104,7 +104,7 @@ namespace AlbeRo.Classes
                     FinishManual(request, CellChekManualSendState.Failed, "Not sent: an earlier copy is still waiting to be saved. Press the button again once the line says Sent.");
                     continue;
                 }
-                if (request.Mode == CellChekSendMode.Normal && IsLedgered(request.Key))
+                if (request.Mode == CellChekSendMode.Now && IsLedgered(request.Key))
                 {
                     FinishManual(request, CellChekManualSendState.Done, "Already sent");
                     continue;

@@ -80,7 +80,7 @@ namespace AlbeRo.Classes
             if (expired)
             {
                 TouchSnapshot();
-                await PersistHandoffReservationsAsync()
+                await WriteHandoffJournalAsync()
                     .ConfigureAwait(false);
             }
             if (recovered > 0 && IsRunActive(generation)
@@ -165,7 +165,7 @@ namespace AlbeRo.Classes
                     || verify.DateModified.UtcDateTime.Ticks
                         != lastWriteUtcTicks)
                 {
-                    await RecordThrottledStageAsync(
+                    await RecordStageThrottledAsync(
                         "cellchek-database-busy",
                         "CellChek's database changed while it was being read; "
                         + "the previous exam list is kept.").ConfigureAwait(false);
@@ -208,15 +208,8 @@ namespace AlbeRo.Classes
             IReadOnlyDictionary<int, CellChekReportRowFacts> rowFacts;
             try
             {
-                CellChekDatabaseRead read = await Task.Run(() =>
-                {
-                    using (var database = CellChekReader.Open(bytes))
-                        return new CellChekDatabaseRead
-                        {
-                            Exams = database.ParseExams(),
-                            RowFacts = database.ReadReportRowFacts(),
-                        };
-                }, ct).ConfigureAwait(false);
+                CellChekDatabaseRead read = await Task.Run(
+                    () => new DatabaseParse { bytes = bytes }.Parse(), ct).ConfigureAwait(false);
                 exams = read.Exams;
                 rowFacts = read.RowFacts;
             }
@@ -264,7 +257,7 @@ namespace AlbeRo.Classes
             telemetry.DbParseMs = readTimer.ElapsedMilliseconds
                 - telemetry.DbReadMs;
             if (changed)
-                await RecordThrottledStageAsync(
+                await RecordStageThrottledAsync(
                     "cellchek-database-read",
                     "exams=" + exams.Count.ToString(
                         CultureInfo.InvariantCulture)

@@ -32,8 +32,8 @@ namespace AlbeRo.Classes
         private const string DICOM_STORAGE_CONFIRMATION_REQUESTS_TOKEN = "dicomstorageconfirmationrequests";
         private const string DEFAULT_LOCATION_ID_TOKEN = "defaultlocationid";
 
-        public const string SOURCE_VERIFICATION_STATUS_PASSED = "passed";
-        public const string SOURCE_VERIFICATION_STATUS_FAILED = "failed";
+        public const string SOURCE_VERIFICATION_STATUS_PASSED = "verified";
+        public const string SOURCE_VERIFICATION_STATUS_FAILED = "verification-failed";
 
         private static readonly object sDicomRegistryLock = new object();
 

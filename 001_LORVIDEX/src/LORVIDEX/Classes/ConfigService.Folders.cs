@@ -321,11 +321,11 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>Why the folder cannot be the Keratograph export folder (DradeZa's own folder, or the Keratograph's own folders), or null.</summary>
-        private static Task<string> DescribeKeratographExportConflictAsync(StorageFolder folder) =>
+        internal static Task<string> DescribeKeratographExportConflictAsync(StorageFolder folder) =>
             DescribeKeratographFolderConflictAsync(folder, "export", KeratographPrintoutsToken, "print");
 
         /// <summary>Why the folder cannot be the Keratograph print folder, or null.</summary>
-        private static Task<string> DescribeKeratographPrintoutsConflictAsync(StorageFolder folder) =>
+        internal static Task<string> DescribeKeratographPrintoutsConflictAsync(StorageFolder folder) =>
             DescribeKeratographFolderConflictAsync(folder, "print", KeratographExportToken, "export");
 
         private static async Task<string> DescribeKeratographFolderConflictAsync(StorageFolder folder, string role, string otherToken, string otherRole)

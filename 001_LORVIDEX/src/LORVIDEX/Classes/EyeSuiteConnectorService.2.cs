@@ -25,7 +25,7 @@ namespace AlbeRo.Classes
         /// <see cref="EyeSuitePreviewOutcome"/>; the PDF is written into the app's temporary
         /// preview folder.</remarks>
         public async Task<EyeSuitePreviewOutcome> PreviewAsync(
-            EyeSuitePatient patient, EyeSuitePreviewChoice choice, CancellationToken ct)
+            EyeSuitePatientRow patient, EyeSuiteReportChoice choice, CancellationToken ct)
         {
             if (choice == null || !choice.CanPreview)
                 return new EyeSuitePreviewOutcome(null, "Nothing to preview.");
@@ -70,7 +70,7 @@ namespace AlbeRo.Classes
 
                 var folder = await ApplicationData.Current.TemporaryFolder
                     .CreateFolderAsync(PreviewFolderName, CreationCollisionOption.OpenIfExists);
-                await SweepOldPreviewsAsync(folder).ConfigureAwait(false);
+                await SweepExpiredPreviewsAsync(folder).ConfigureAwait(false);
                 string name = EyeSuitePreviewFiles.FileName(
                     0,
                     choice.TypeId,
@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
         /// now, writing nothing but the files it makes. A folder inside one of the protected
         /// folders is refused before anything is opened. <paramref name="progress"/>, when set, is
         /// reported to after every unit that is done (made or not).</summary>
-        public async Task<EyeSuitePreviewRunResult> PreviewFolderAsync(
+        internal async Task<EyeSuitePreviewRunResult> PreviewFolderAsync(
             StorageFolder folder, EyeSuiteBrowseSnapshot snapshot, long catchUpTicks, CancellationToken ct,
             IProgress<EyeSuitePreviewProgress> progress = null)
         {
@@ -124,7 +124,7 @@ namespace AlbeRo.Classes
             {
                 // Before anything is opened: a folder inside one of the protected folders is refused.
                 var protectedFolders = new List<EyeSuiteProtectedFolder>();
-                string lookupProblem = await ProtectedFoldersAsync(protectedFolders, ct).ConfigureAwait(false);
+                string lookupProblem = await CollectProtectedFoldersAsync(protectedFolders, ct).ConfigureAwait(false);
                 if (lookupProblem != null)
                 {
                     RecordStageAsync("eyesuite-preview-folder-refused",
@@ -144,7 +144,7 @@ namespace AlbeRo.Classes
                     snapshot, DateTime.Now, catchUpTicks));
                 toSend = unsent.Count;
                 if (toSend == 0)
-                    return await FinishAsync(folder, rows, true, made, notMade, toSend,
+                    return await FinishPreviewFolderAsync(folder, rows, made, notMade, toSend, true,
                         "Nothing would be sent now with these settings, so no preview was made.")
                         .ConfigureAwait(false);
 
@@ -215,7 +215,7 @@ namespace AlbeRo.Classes
                     }
                 }
 
-                return await FinishAsync(folder, rows, refusal == null, made, notMade, toSend, refusal)
+                return await FinishPreviewFolderAsync(folder, rows, made, notMade, toSend, refusal == null, refusal)
                     .ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -234,7 +234,7 @@ namespace AlbeRo.Classes
                             ? "EyeSuite's database stopped answering. Try again in a moment."
                             : "The preview stopped (" + ex.GetType().Name
                               + "). Send support log if it repeats.";
-                return await FinishAsync(folder, rows, false, made, notMade, toSend, words)
+                return await FinishPreviewFolderAsync(folder, rows, made, notMade, toSend, false, words)
                     .ConfigureAwait(false);
             }
             finally

@@ -49,7 +49,7 @@ namespace AlbeRo.Classes
             var state = new ImagePassState
             {
                 Plan = plan,
-                DeviceOf = image => ImageDeviceOf(image, chosenDevice, devices),
+                DeviceOf = image => EyeSuiteImageIdentity.DeviceNameFor(image, chosenDevice, devices),
                 Roots = roots,
                 Probe = probe,
                 Guard = new EyeSuiteRootGuardProbe(probe, mImageRootBackoff.SlowRoots(nowTicks))
@@ -81,12 +81,12 @@ namespace AlbeRo.Classes
             }
             else if (ConfigService.HasEyeSuitePrintoutsGrant())
             {
-                failed ??= await AddProtectedAsync(folders, "EyeSuite's printouts folder",
-                    ConfigService.GetEyeSuitePrintoutsFolder(), ct).ConfigureAwait(false);
+                failed ??= await ProbeProtectedFolderAsync(ConfigService.GetEyeSuitePrintoutsFolder(),
+                    "EyeSuite's printouts folder", folders, ct).ConfigureAwait(false);
             }
 
-            failed ??= await AddProtectedAsync(folders, "the Inbox folder",
-                ConfigService.GetInboxRootFolder(), ct).ConfigureAwait(false);
+            failed ??= await ProbeProtectedFolderAsync(ConfigService.GetInboxRootFolder(),
+                "the Inbox folder", folders, ct).ConfigureAwait(false);
 
             StorageFolder? workingFolder = App.aWorkingFolder;
             if (workingFolder != null)
@@ -103,18 +103,18 @@ namespace AlbeRo.Classes
 
             if (ConfigService.HasCellChekRootGrant())
             {
-                failed ??= await AddProtectedAsync(folders, "the CellChek folder",
-                    ConfigService.GetCellChekRootFolder(), ct).ConfigureAwait(false);
+                failed ??= await ProbeProtectedFolderAsync(ConfigService.GetCellChekRootFolder(),
+                    "the CellChek folder", folders, ct).ConfigureAwait(false);
             }
 
-            failed ??= await AddProtectedAsync(folders, "the HEYEX folder",
-                ConfigService.GetHeyexRootFolder(), ct).ConfigureAwait(false);
-            failed ??= await AddProtectedAsync(folders, "the HEYEX export folder",
-                ConfigService.GetHeyexExportFolder(), ct).ConfigureAwait(false);
-            failed ??= await AddProtectedAsync(folders, "the Optos store folder",
-                ConfigService.GetOptosLocalStoreFolder(), ct).ConfigureAwait(false);
-            failed ??= await AddProtectedAsync(folders, "the Optos Advance store folder",
-                ConfigService.GetOptosAdvanceStoreFolder(), ct).ConfigureAwait(false);
+            failed ??= await ProbeProtectedFolderAsync(ConfigService.GetHeyexRootFolder(),
+                "the HEYEX folder", folders, ct).ConfigureAwait(false);
+            failed ??= await ProbeProtectedFolderAsync(ConfigService.GetHeyexExportFolder(),
+                "the HEYEX export folder", folders, ct).ConfigureAwait(false);
+            failed ??= await ProbeProtectedFolderAsync(ConfigService.GetOptosLocalStoreFolder(),
+                "the Optos store folder", folders, ct).ConfigureAwait(false);
+            failed ??= await ProbeProtectedFolderAsync(ConfigService.GetOptosAdvanceStoreFolder(),
+                "the Optos Advance store folder", folders, ct).ConfigureAwait(false);
 
             try
             {
@@ -123,9 +123,8 @@ namespace AlbeRo.Classes
                     if (entry.Token == null || !entry.Token.StartsWith("ImageNet5Root_", StringComparison.Ordinal))
                         continue;
 
-                    failed ??= await AddProtectedAsync(folders, "an IMAGEnet image location",
-                        StorageApplicationPermissions.FutureAccessList.GetFolderAsync(entry.Token).AsTask(),
-                        ct).ConfigureAwait(false);
+                    failed ??= await ProbeProtectedFolderAsync(StorageApplicationPermissions.FutureAccessList.GetFolderAsync(entry.Token).AsTask(),
+                        "an IMAGEnet image location", folders, ct).ConfigureAwait(false);
                 }
             }
             catch (Exception)

@@ -67,7 +67,7 @@ namespace AlbeRo.Classes
 
             internal void MarkOwnFolderUnavailable()
             {
-                if (OwnFolderState == EyeSuiteOwnFolderState.None)
+                if (OwnFolderState == EyeSuiteOwnFolderState.NotSet)
                 {
                     return;
                 }
@@ -242,7 +242,7 @@ namespace AlbeRo.Classes
                     string relative = UnderChosen(path);
                     if (relative == null)
                     {
-                        if (EyeSuiteImagePath.IsDrivePath(path) && !EyeSuiteImagePath.MayOpenDrivePath(path, mRoots))
+                        if (EyeSuiteImagePath.IsDrivePath(path) && !EyeSuiteImagePath.IsThisPcDrivePath(path, mRoots))
                         {
                             return new EyeSuiteFileProbeResult(EyeSuiteFileState.InvalidPath, null, "drive path of another PC");
                         }
@@ -257,7 +257,7 @@ namespace AlbeRo.Classes
                             bool folderExists = DirectoryExists(System.IO.Path.GetDirectoryName(path), out folderTimedOut);
                             if (folderTimedOut)
                             {
-                                return new EyeSuiteFileProbeResult(EyeSuiteFileState.Unreachable, null, "TimedOut");
+                                return new EyeSuiteFileProbeResult(EyeSuiteFileState.Error, null, "TimedOut");
                             }
                             return new EyeSuiteFileProbeResult(folderExists ? EyeSuiteFileState.FileMissing : EyeSuiteFileState.FolderMissing, null, null);
                         }
@@ -295,7 +295,7 @@ namespace AlbeRo.Classes
                 }
                 catch (TimeoutException)
                 {
-                    return new EyeSuiteFileProbeResult(EyeSuiteFileState.Unreachable, null, "TimedOut");
+                    return new EyeSuiteFileProbeResult(EyeSuiteFileState.Error, null, "TimedOut");
                 }
                 catch (UnauthorizedAccessException ex)
                 {
@@ -308,7 +308,7 @@ namespace AlbeRo.Classes
                 catch (Exception ex)
                 {
                     string detail = ex.GetType().Name + " 0x" + ex.HResult.ToString("X8", CultureInfo.InvariantCulture);
-                    return new EyeSuiteFileProbeResult(EyeSuiteFileState.Unreachable, null, detail);
+                    return new EyeSuiteFileProbeResult(EyeSuiteFileState.Error, null, detail);
                 }
             }
 
@@ -345,7 +345,7 @@ namespace AlbeRo.Classes
 
                     string trimmed = path.TrimEnd('\\', '/');
                     bool isDrivePath = EyeSuiteImagePath.IsDrivePath(path);
-                    if (isDrivePath && !EyeSuiteImagePath.MayOpenDrivePath(trimmed + "\\", mRoots))
+                    if (isDrivePath && !EyeSuiteImagePath.IsThisPcDrivePath(trimmed + "\\", mRoots))
                     {
                         return false;
                     }

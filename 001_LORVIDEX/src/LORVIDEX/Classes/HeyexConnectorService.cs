@@ -162,7 +162,7 @@ namespace AlbeRo.Classes
         await this.EnsureStateLoadedAsync();
         if (!string.Equals(this.mAppliedRootPath, resolution.Layout.Granted.Path, StringComparison.OrdinalIgnoreCase))
         {
-          await this.ResetForRootAsync(resolution.Layout.Granted.Path);
+          await this.ApplyRootAsync(resolution.Layout.Granted.Path);
         }
         await this.EnsureLedgerStoreKindAsync(resolution.Layout);
         DbRefreshOutcome refresh = await this.RefreshIndexAsync(resolution.Layout, true, ManualGeneration, CancellationToken.None);

@@ -29,7 +29,7 @@ namespace AlbeRo.Classes
                 photos = await reader.ReadPatientPhotosAsync(item.PatientUid);
                 photosByPatient[item.PatientUid] = photos;
             }
-            var photo = photos.FirstOrDefault(p => p.Media.Uid == item.Uid);
+            var photo = photos.FirstOrDefault(p => p.Media.MediaUid == item.Uid);
             if (photo == null)
                 return new ImageNet5ImportOutcome(item, ImageNet5ImportResult.MissingFile,
                     "No longer a live photo in IMAGEnet.");
@@ -65,7 +65,7 @@ namespace AlbeRo.Classes
             };
 
             ValidatedSnapshot snapshot;
-            try { snapshot = await ValidateDecodeAndHashAsync(file, candidate.Observation); }
+            try { snapshot = await ReadValidatedSnapshotAsync(file, candidate.Observation); }
             catch (Exception exc) when (IsPhotoDecodeFailure(exc))
             {
                 return new ImageNet5ImportOutcome(item, ImageNet5ImportResult.DecodeFailed,
@@ -73,7 +73,7 @@ namespace AlbeRo.Classes
             }
 
             var isRevision = alreadyLedgered;
-            if (!await CopyPhotoIntoPipelineAsync(reader, candidate, snapshot, isRevision, ManualGeneration))
+            if (!await IngestPhotoAsync(ManualGeneration, candidate, reader, snapshot, isRevision))
                 return new ImageNet5ImportOutcome(item, ImageNet5ImportResult.Failed,
                     "DradeZa did not accept the photo. Check the status line above; send support log if it repeats.");
 
@@ -103,25 +103,25 @@ namespace AlbeRo.Classes
             var summary = new ImageNet5ImportSummary();
             ImageNet5SqlReader reader;
             try { reader = await ImageNet5SqlReader.OpenAsync(ImageNet5ConnectionSettings.FromApp()); }
-            catch (Exception) { summary.FatalMessage = "Couldn't reach IMAGEnet."; return summary; }
+            catch (Exception) { summary.FailureSentence = "Couldn't reach IMAGEnet."; return summary; }
             var photosByPatient = new Dictionary<Guid, List<PatientPhotoRow>>();
             foreach (var item in items)
             {
                 ImageNet5ImportOutcome outcome;
-                switch (item.Modality)
+                switch (item.Kind)
                 {
-                    case ImageNet5CardDetailProvider.RetinalPhotoModality:
+                    case ImageNet5BrowseItemKind.Photo:
                         outcome = await ImportPhotoAsync(reader, item, reimportLedgered, photosByPatient);
                         break;
-                    case ImageNet5CardDetailProvider.OctSurfaceModality:
+                    case ImageNet5BrowseItemKind.Oct:
                         outcome = await ImportStudyAsync(item, reimportLedgered);
                         break;
                     default:
                         outcome = new ImageNet5ImportOutcome(item, ImageNet5ImportResult.Failed,
-                            $"{item.Modality} imports aren't built yet.");
+                            $"{item.Kind} imports aren't built yet.");
                         break;
                 }
-                summary.Tally(outcome);
+                summary.Outcomes.Add(outcome);
                 progress?.Report(outcome);
             }
             return summary;

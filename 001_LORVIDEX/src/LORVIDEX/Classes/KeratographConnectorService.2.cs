@@ -21,7 +21,7 @@ namespace AlbeRo.Classes
 {
     public sealed partial class KeratographConnectorService
     {
-        private async Task<SendOutcome> SendExamAsync(KeratographTransferItem item, Pass pass)
+        private async Task<SendOutcome> SendExamAsync(KeratographTransferItem item, KeratographPassContext pass)
         {
             StorageFile exam_file = null;
             BasicProperties exam_stat = null;
@@ -69,7 +69,7 @@ namespace AlbeRo.Classes
                 }
                 var first_modified = stat.DateModified.UtcDateTime.Ticks;
                 var settle_verdict = mSettle.Observe(file_key, first_size, first_modified, now);
-                if (settle_verdict == KeratographSettleVerdict.Unsettled)
+                if (settle_verdict == KeratographSettleVerdict.GaveUp)
                 {
                     Hold(file_key, KeratographExamNoteKind.NeverSettled, now + MissingExamRecheck.Ticks);
                     await RecordThrottledStageAsync("keratograph-exam-file-never-settled",
@@ -101,7 +101,7 @@ namespace AlbeRo.Classes
             catch (OperationCanceledException) { throw; }
             catch (KeratographFolderTimeoutException timeOut)
             {
-                HoldAfterFailure(file_key, KeratographExamNoteKind.FolderSilent);
+                HoldAfterFailure(file_key, KeratographExamNoteKind.FolderSlow);
                 await SetFailureAsync("folder not answering", "keratograph-folder-not-answering", "what=" + timeOut.What).ConfigureAwait(false);
                 return SendOutcome.Failed;
             }
@@ -113,7 +113,7 @@ namespace AlbeRo.Classes
                 return SendOutcome.Skipped;
             }
             try { parsed = await GuardAsync(
-                Task.Run(() => TryParseWholeExamFile(bytes), ct),
+                Task.Run(() => KeratographExamFile.Read(bytes), ct),
                 ExamFileParseTimeout, ct, "exam file parse").ConfigureAwait(false); }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
@@ -133,13 +133,13 @@ namespace AlbeRo.Classes
                         mSettle.NotWhole(file_key);
                         return SendOutcome.NotYet;
                     }
-                    if (!await TryWriteLedgerAsync(file_key, LogTextOf(item), () => mLedger.AddExamFile(file_key, bytes.Length, modified)).ConfigureAwait(false)) return SendOutcome.Skipped;
+                    if (!await TryWriteLedgerAsync(file_key, () => KeratographLedger.RememberNoPicture(mLedger, file_key, bytes.Length, modified, DateTimeOffset.UtcNow.UtcDateTime.Ticks), false, LogTextOf(item)).ConfigureAwait(false)) return SendOutcome.Skipped;
                     ClearNote(file_key);
                     var no_picture_count = Interlocked.Increment(ref mNoPictureCount);
                     await RecordThrottledStageAsync("keratograph-exam-no-picture",
                         "An exam file holds no picture this connector can read (an old Keratograph exam); it is counted, not sent. " + LogTextOf(item) + " detail=" + parsed.Detail + " soFar=" + no_picture_count.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
                     return SendOutcome.Handled;
-                case KeratographExamFileKind.SizeChanged:
+                case KeratographExamFileKind.Incomplete:
                     mSettle.NotWhole(file_key);
                     BackOffIfOld(file_key, exam_stat.DateModified, now);
                     return SendOutcome.NotYet;
@@ -149,13 +149,13 @@ namespace AlbeRo.Classes
                         mSettle.NotWhole(file_key);
                         return SendOutcome.NotYet;
                     }
-                    var note_kind = parsed.Kind == KeratographExamFileKind.Empty ? KeratographExamNoteKind.NoImages : KeratographExamNoteKind.Unreadable;
+                    var note_kind = parsed.Kind == KeratographExamFileKind.Damaged ? KeratographExamNoteKind.Damaged : KeratographExamNoteKind.NotRecognized;
                     Hold(file_key, note_kind, now + MissingExamRecheck.Ticks);
                     mSettle.Forget(file_key);
                     await RecordThrottledStageAsync("keratograph-exam-file-unreadable",
                         "A Keratograph exam file does not read whole; it is held and looked at again in 10 minutes. " + LogTextOf(item) + " kind=" + parsed.Kind + " detail=" + parsed.Detail).ConfigureAwait(false);
                     return SendOutcome.Skipped;
-                case KeratographExamFileKind.Whole:
+                case KeratographExamFileKind.PicturesPresent:
                     break;
             }
             if (!IsRunActive(pass.Generation) || !App.aAutoSave || !StorageMgr.CheckIfAuthenticated()) return SendOutcome.NotYet;
@@ -174,7 +174,7 @@ namespace AlbeRo.Classes
                 var sent_key = KeratographLedger.SentKeyOf(sha, extracted_data);
                 if (mSentPictureShas.Contains(sent_key))
                 {
-                    if (!await TryWriteLedgerAsync(picture_key, LogTextOf(item), () => { mLedger.AddPicture(picture_key); WriteSendSizeFor(picture_key, (long)picture.Bytes.Length); }).ConfigureAwait(false)) return SendOutcome.Skipped;
+                    if (!await TryWriteLedgerAsync(picture_key, () => KeratographLedger.RememberPictureAlreadySent(mLedger, picture_key, modified, DateTimeOffset.UtcNow.UtcDateTime.Ticks), false, LogTextOf(item)).ConfigureAwait(false)) return SendOutcome.Skipped;
                     Interlocked.Increment(ref mSamePictureCount);
                     continue;
                 }
@@ -189,16 +189,16 @@ namespace AlbeRo.Classes
                     OriginFolderPath = pass.ExamFolder.Path,
                     OriginFileName = bitmap_file_name,
                     ExamDate = item.Exam.ExamDate,
-                    RecordLedger = () => { mLedger.AddPicture(picture_key); WriteSendSizeFor(picture_key, picture.Bytes.Length); }
+                    RecordLedger = () => { KeratographLedger.RecordPictureSend(mLedger, picture_key, picture.Bytes.Length, modified, sent_key, DateTimeOffset.UtcNow.UtcDateTime.Ticks); mSentPictureShas.Add(sent_key); }
                 };
-                var hand_over_outcome = await HandOverAsync(hand, pass.Generation).ConfigureAwait(false);
+                var hand_over_outcome = await HandOverToWorkingFolderAsync(hand, pass.Generation).ConfigureAwait(false);
                 if (hand_over_outcome == SendOutcome.Failed)
                 {
-                    HoldAfterFailure(item.Key, KeratographExamNoteKind.WriteFailed);
+                    HoldAfterFailure(item.Key, KeratographExamNoteKind.CopyFailed);
                     return hand_over_outcome;
                 }
-                if (hand_over_outcome != SendOutcome.Handled && hand_over_outcome != SendOutcome.Handled) return hand_over_outcome;
-                if (hand_over_outcome == SendOutcome.Handled)
+                if (hand_over_outcome != SendOutcome.HandedOver && hand_over_outcome != SendOutcome.Handled) return hand_over_outcome;
+                if (hand_over_outcome == SendOutcome.HandedOver)
                 {
                     stored++;
                     handed_total = handed_total + picture.Bytes.Length;
@@ -216,7 +216,7 @@ namespace AlbeRo.Classes
                 mExamSizes.Record(file_key, (long)bytes.Length);
                 mExamSizesDirty = true;
             }
-            if (!await TryWriteLedgerAsync(file_key, LogTextOf(item), () => mLedger.AddExamFile(file_key, bytes.Length, modified, file_sha), true).ConfigureAwait(false)) return SendOutcome.Skipped;
+            if (!await TryWriteLedgerAsync(file_key, () => KeratographLedger.RecordExamDone(mLedger, file_key, handed_total, modified, file_sha, DateTimeOffset.UtcNow.UtcDateTime.Ticks), true, LogTextOf(item)).ConfigureAwait(false)) return SendOutcome.Skipped;
             ClearNote(file_key);
             if (stored == 0) return SendOutcome.Handled;
             if (item.Exam.EyeNotSet)

@@ -15,7 +15,7 @@ namespace AlbeRo.Classes
 {
 	public sealed partial class KeratographConnectorService
 	{
-		private async Task<SendOutcome> SendPrintoutAsync(PrintoutLook look, string fileName, List<KeratographExam> exams, PrintoutPass pass, DateTime nowLocal, KeratographTransferWindow window, DateTime? catchUpSinceLocal)
+		private async Task<SendOutcome> SendPrintoutAsync(PrintoutLook look, string fileName, List<KeratographExam> exams, KeratographPassContext pass, DateTime nowLocal, OptosLocalBackfillWindow window, DateTime? catchUpSinceLocal)
 		{
 			CancellationToken ct = pass.Ct;
 			long nowTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
@@ -29,9 +29,9 @@ namespace AlbeRo.Classes
 			KeratographPrintoutName pdfName = null;
 			KeratographScreenName screen = null;
 			bool isScreen = !string.Equals(Path.GetExtension(fileName), PrintoutStageSuffix, StringComparison.OrdinalIgnoreCase);
-			if (isScreen ? !KeratographScreenName.TryParse(fileName, ref screen) : !KeratographPrintoutName.TryParse(fileName, ref pdfName))
+			if (isScreen ? !KeratographScreenName.TryParse(fileName, out screen) : !KeratographPrintoutName.TryParse(fileName, out pdfName))
 			{
-				return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.WrongName, verdict, isScreen ? "its name is not one the Keratograph gives a screen picture (Last_First_Right|Left_date-time_screen.jpg, or ID_date_time_KERATOGRAPH_R|L_nn.png)" : "its name is not the Keratograph's printout name (Last_First_Right|Left_date-time_screen.pdf)").ConfigureAwait(false);
+				return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.NameNotRead, verdict, isScreen ? "its name is not one the Keratograph gives a screen picture (Last_First_Right|Left_date-time_screen.jpg, or ID_date_time_KERATOGRAPH_R|L_nn.png)" : "its name is not the Keratograph's printout name (Last_First_Right|Left_date-time_screen.pdf)").ConfigureAwait(false);
 			}
 			KeratographPrintoutMatch match = isScreen ? KeratographScreens.Find(screen, exams) : KeratographPrintoutMatch.Find(pdfName, exams);
 			if (match.Kind == KeratographPrintoutMatchKind.Ambiguous)
@@ -50,13 +50,13 @@ namespace AlbeRo.Classes
 					await TellHeldOnceAsync(look, fileName, "no exam of that patient, eye and time in the Keratograph's database yet; tried again whenever it changes").ConfigureAwait(false);
 					return SendOutcome.NotYet;
 				}
-				return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.NoExamForever, verdict, "no exam of that patient, eye and time after " + KeratographPrintouts.GiveUpAfter.TotalHours.ToString(CultureInfo.InvariantCulture) + " hours").ConfigureAwait(false);
+				return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.NoExam, verdict, "no exam of that patient, eye and time after " + KeratographPrintouts.GiveUpAfter.TotalHours.ToString(CultureInfo.InvariantCulture) + " hours").ConfigureAwait(false);
 			}
 			KeratographExam exam = match.Exam;
 			var identity = KeratographIdentity.Resolve(exam);
 			if (!identity.IsResolved && identity.ParkReason != KeratographParkReason.NoEyeOrDate)
 			{
-				return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.BadExam, verdict, "its exam is held in the Keratograph's database (" + identity.ParkReason.ToString() + ")").ConfigureAwait(false);
+				return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.ExamHeld, verdict, "its exam is held in the Keratograph's database (" + identity.ParkReason.ToString() + ")").ConfigureAwait(false);
 			}
 			string screenKey = isScreen ? KeratographScreens.KeyOf(exam, screen) : null;
 			string idVerdict = null;
@@ -149,15 +149,15 @@ namespace AlbeRo.Classes
 				case KeratographPrintoutNotReady.HoldNeverSettled:
 					return await HoldPrintoutContentAsync(look, fileName, fileKey, -1L, -1L, "never-settled", "it kept changing for " + KeratographExamFileSettle.GiveUpAfter.TotalMinutes.ToString(CultureInfo.InvariantCulture) + " minutes").ConfigureAwait(false);
 				default:
-					if (look.State == KeratographPrintoutState.Printed && look.HeldSize >= 0L && (size != look.HeldSize || lastWrite != look.HeldLastWriteUtcTicks))
+					if (look.State == KeratographPrintoutState.Sent && look.HeldSize >= 0L && (size != look.HeldSize || lastWrite != look.HeldLastWriteUtcTicks))
 					{
 						ReleasePrintedAgain(look, nowTicks);
 					}
-					if (look.State != KeratographPrintoutState.Printed)
+					if (look.State != KeratographPrintoutState.Sent)
 					{
 						look.State = KeratographPrintoutState.Waiting;
 					}
-					look.NextTryUtcTicks = nowTicks + ((look.State == KeratographPrintoutState.Printed) ? PrintoutGaveUpRecheck : KeratographExamFileSettle.MinPollGap).Ticks;
+					look.NextTryUtcTicks = nowTicks + ((look.State == KeratographPrintoutState.Sent) ? PrintoutGaveUpRecheck : KeratographExamFileSettle.MinPollGap).Ticks;
 					return SendOutcome.NotYet;
 				}
 			}
@@ -219,7 +219,7 @@ namespace AlbeRo.Classes
 							IBuffer emrBuffer = await GuardAsync<IBuffer>(FileIO.ReadBufferAsync(emrFile), ExamFileReadTimeout, ct, "screen EMR read").ConfigureAwait(false);
 							byte[] emrBytes;
 							CryptographicBuffer.CopyToByteArray(emrBuffer, out emrBytes);
-							KeratographEmr.TryParse(emrBytes, ref emr);
+							KeratographEmr.TryParse(emrBytes, out emr);
 						}
 					}
 					catch (OperationCanceledException)
@@ -336,9 +336,9 @@ namespace AlbeRo.Classes
 			};
 			if (handOver.ExtractedData.Count == 0)
 			{
-				return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.BadExam, verdict, "its exam has no patient to send with").ConfigureAwait(false);
+				return await ParkHeldPrintoutAsync(look, fileName, KeratographPrintoutState.ExamHeld, verdict, "its exam has no patient to send with").ConfigureAwait(false);
 			}
-			SendOutcome outcome = await HandOverAsync(handOver, pass.Generation).ConfigureAwait(false);
+			SendOutcome outcome = await HandOverToWorkingFolderAsync(handOver, pass.Generation).ConfigureAwait(false);
 			if (outcome == SendOutcome.HandedOver || outcome == SendOutcome.Handled)
 			{
 				look.State = KeratographPrintoutState.Sent;
@@ -353,7 +353,7 @@ namespace AlbeRo.Classes
 					Dictionary<string, string> properties = new Dictionary<string, string>();
 					properties.Add(OwedLane, KeratographLedger.TailOf(owedKey));
 					properties.Add("file", fileName);
-					properties.Add("source", (screen.Source == KeratographScreenSource.Imagenet) ? "imagenet" : "jpg");
+					properties.Add("source", (screen.Source == KeratographScreenSource.ImageNet) ? "imagenet" : "jpg");
 					properties.Add("screen", screen.ScreenName ?? string.Empty);
 					properties.Add("emr", emrVerdict);
 					properties.Add("id", idVerdict ?? string.Empty);

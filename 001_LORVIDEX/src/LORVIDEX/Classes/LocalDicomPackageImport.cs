@@ -259,7 +259,7 @@ namespace AlbeRo.Classes
         }
     }
 
-    internal sealed class LocalDicomFilesystemImportResult
+    internal sealed partial class LocalDicomFilesystemImportResult
     {
         public bool Attempted
         {

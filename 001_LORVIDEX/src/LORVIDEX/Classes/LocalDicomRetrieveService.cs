@@ -81,10 +81,10 @@ namespace AlbeRo.Classes
                     .Where(value => !string.IsNullOrWhiteSpace(value)),
                 StringComparer.OrdinalIgnoreCase);
 
-            IReadOnlyList<LocalDicomRetrieveInstance> cloudMaterialized = await CloudDicomRetrieveMaterializationService.Instance.ResolveAsync(
+            IReadOnlyList<LocalDicomRetrieveInstance> cloudMaterialized = await CloudDicomRetrieveMaterializationService.Instance.TryMaterializeAsync(
                 criteria,
-                excludedSopInstanceUids,
-                maxInstances - localMaterializedRows.Count);
+                maxInstances - localMaterializedRows.Count,
+                excludedSopInstanceUids);
 
             return localMaterializedRows
                 .Concat(cloudMaterialized ?? Array.Empty<LocalDicomRetrieveInstance>())

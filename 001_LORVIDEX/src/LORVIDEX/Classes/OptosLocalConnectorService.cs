@@ -405,7 +405,7 @@ namespace AlbeRo.Classes
         {
             return await Task.Run(() =>
             {
-                string storePath = LORVIDEX.Core.OptosLocal.OptosLocalStoreResolver.SessionPath;
+                string storePath = Instance.StorePath;
                 if (string.IsNullOrEmpty(storePath)) throw new IOException("The Optos image folder is not connected.");
 
                 StorageFolder folder = StorageFolder.GetFolderFromPathAsync(storePath).AsTask().GetAwaiter().GetResult();

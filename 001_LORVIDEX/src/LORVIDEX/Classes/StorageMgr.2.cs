@@ -266,7 +266,7 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>Gives each device of a freshly published list its export folder (ConfigService's rule: the cached one, else the inbox sub folder's namesake).</summary>
-        private static async System.Threading.Tasks.Task ResolveDeviceFoldersAsync(IEnumerable<Device> devices)
+        internal static async System.Threading.Tasks.Task ResolveDeviceFoldersAsync(IEnumerable<Device> devices)
         {
             foreach (Device device in devices.Where(d => d != null).ToList())
             {

@@ -23,7 +23,7 @@ namespace AlbeRo.Classes
 {
     public partial class StorageMgr
     {
-        public async Task<ModalityResolution> EnsureModalityForScanTypeAsync(ScanModalityFamily family, Guid deviceModalityId, string deviceModalityName, string purpose, bool ignoreWait = false)
+        internal async Task<ModalityResolution> EnsureModalityForScanTypeAsync(ScanModalityFamily family, Guid deviceModalityId, string deviceModalityName, string purpose, bool ignoreWait = false)
         {
             var locationId = App.aLocationId;
             if (family == null) return ModalityResolution.Failed("no-scan-modality", locationId);
@@ -74,7 +74,7 @@ namespace AlbeRo.Classes
                     var baseUri = new Uri(App.aApiUrl);
 
                     // Fresh list first (against the stale snapshot), deadline-capped.
-                    var listResult = await WithModalityDeadline(NonInteractiveApiGet.GetJsonAsync<ObservableCollection<Modality>>(http, NonInteractiveApiGet.BuildEntityUri(baseUri, "Modality", locationId), token)).ConfigureAwait(false);
+                    var listResult = await WithModalityDeadline(NonInteractiveApiGet.GetJsonAsync<ObservableCollection<Modality>>(http, NonInteractiveApiGet.BuildEntityUri(baseUri, "Modality", locationId), token, System.Threading.CancellationToken.None)).ConfigureAwait(false);
                     if (!listResult.Succeeded) { DelayModalityCreate(retryKey); return ModalityResolution.Failed("list-" + listResult.Failure, locationId); }
 
                     var loaded = listResult.Value;
@@ -92,7 +92,7 @@ namespace AlbeRo.Classes
                     if (IsModalityCreateWaiting(retryKey)) return ModalityResolution.Failed("retry-wait", locationId);
 
                     // Create exactly one missing family. Deadline-capped.
-                    var createResult = await WithModalityDeadline(NonInteractiveApiPost.PostJsonAsync<Modality>(http, NonInteractiveApiPost.BuildEntityUri(baseUri, "Modality"), new Dictionary<string, string> { { "name", choice.CreateName }, { "locationId", locationId } }, token)).ConfigureAwait(false);
+                    var createResult = await WithModalityDeadline(NonInteractiveApiPost.PostJsonAsync<Modality>(http, NonInteractiveApiPost.BuildEntityUri(baseUri, "Modality"), new Dictionary<string, string> { { "name", choice.CreateName }, { "locationId", locationId } }, token, System.Threading.CancellationToken.None)).ConfigureAwait(false);
                     created = createResult.Value;
                     var createFailure = createResult.Failure;
                     if (created != null && created.Id == Guid.Empty) { created = null; createFailure = "no-id"; }

@@ -7,7 +7,7 @@ namespace AlbeRo.Entities
     /// <summary>
     /// A registered remote DICOM application entity (PACS, modality or peer) that this computer may query, retrieve from or verify.
     /// </summary>
-    public class DicomRemoteApplicationEntity
+    public partial class DicomRemoteApplicationEntity
     {
         public string ProfileId { get; set; }
         public string FriendlyName { get; set; }

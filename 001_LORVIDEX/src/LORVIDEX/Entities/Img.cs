@@ -17,7 +17,7 @@ namespace AlbeRo.Entities
     /// The cloud fields carry the names of the image wire record (the agent's ImgWireRecord); local queue fields keep their
     /// property names; display state is not serialized.
     /// </summary>
-    public class Img : INotifyPropertyChanged
+    public partial class Img : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 

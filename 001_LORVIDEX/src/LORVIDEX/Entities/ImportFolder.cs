@@ -4,7 +4,7 @@ using Windows.Storage;
 
 namespace AlbeRo.Entities
 {
-    public class ImportFolder : INotifyPropertyChanged
+    public partial class ImportFolder : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -10,7 +10,7 @@ namespace AlbeRo.Entities
             = new System.Collections.Generic.List<OctFrameMetadata>();
     }
 
-    public class OctFrameMetadata
+    public partial class OctFrameMetadata
     {
         public int FrameZeroBasedIndex { get; set; }
         public string StackId { get; set; }

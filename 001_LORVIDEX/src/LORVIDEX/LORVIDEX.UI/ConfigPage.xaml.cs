@@ -119,7 +119,7 @@ namespace AlbeRo
                 {
                     bool removedFromSchedule = await InUiSection(
                         "ConfigPage.Mwl.RemoveSchedule",
-                        () => App.ProfileManager.RemoveOnGoingScheduledPatientAsync(scheduledPatientId)).ConfigureAwait(true);
+                        () => RemoveScheduleEntry(scheduledPatientId)).ConfigureAwait(true);
                     await LoadModalityWorklistAsync().ConfigureAwait(true);
                     if (removedFromSchedule)
                     {

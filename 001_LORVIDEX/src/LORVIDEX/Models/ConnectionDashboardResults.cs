@@ -124,7 +124,7 @@ namespace AlbeRo.Models
     }
 
     /// <summary>The retained-study index file the dashboard reads (its entries are read by the service).</summary>
-    public class ConnectionDashboardRetainedIndexFile
+    public partial class ConnectionDashboardRetainedIndexFile
     {
     }
 

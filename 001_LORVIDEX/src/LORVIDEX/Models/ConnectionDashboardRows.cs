@@ -6,7 +6,7 @@ namespace AlbeRo.Models
     /// One connection of the Connections dashboard: the local listener, a remote AE, a DICOMweb endpoint, the worklist
     /// cache or the automation scheduler (Kind), with its state and what the setup wizard edits.
     /// </summary>
-    public class ConnectionDashboardRow
+    public partial class ConnectionDashboardRow
     {
         public string Kind { get; set; }
         public string Name { get; set; }
@@ -159,7 +159,7 @@ namespace AlbeRo.Models
     }
 
     /// <summary>A patient the worklist left out (no patient id yet); the page offers to add one.</summary>
-    public class ConnectionDashboardWorklistLeftOutRow
+    public partial class ConnectionDashboardWorklistLeftOutRow
     {
     }
 

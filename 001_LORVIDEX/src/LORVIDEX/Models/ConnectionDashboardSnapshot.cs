@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace AlbeRo.Models
 {
     /// <summary>Everything the Connections dashboard shows after one refresh.</summary>
-    public class ConnectionDashboardSnapshot
+    public partial class ConnectionDashboardSnapshot
     {
         public StatusKind OverallStatusKind { get; set; }
         public string OverallStatusLabel { get; set; }

@@ -45,17 +45,17 @@ namespace AlbeRo.Classes
 
             if (size > (look.Flat ? 32L * 1024 * 1024 : MaxPrintoutBytes))
             {
-                await HoldExportFileAsync (look, fileName, size, lastWrite, "too-big").ConfigureAwait (false);
+                await HoldExportAsync (fileName, look, "too-big", size, lastWrite).ConfigureAwait (false);
                 return;
             }
 
             KeratographSettleVerdict verdict = mSettle.Observe (settleKey, size, lastWrite, now);
             if (verdict == KeratographSettleVerdict.GaveUp)
             {
-                await HoldExportFileAsync (look, fileName, size, lastWrite, size == 0 ? "empty" : "never-settled").ConfigureAwait (false);
+                await HoldExportAsync (fileName, look, size == 0 ? "empty" : "never-settled", size, lastWrite).ConfigureAwait (false);
                 return;
             }
-            if (verdict != KeratographSettleVerdict.Settled)
+            if (verdict != KeratographSettleVerdict.Ready)
             {
                 TimeSpan wait = look.State == KeratographConnectorService.ExportFileState.Held ? ExportHeldRecheck : KeratographExamFileSettle.MinPollGap;
                 look.NextTryUtcTicks = now + wait.Ticks;
@@ -124,7 +124,7 @@ namespace AlbeRo.Classes
                     look.LastWriteUtcTicks = lastWrite;
                     return;
                 }
-                await HoldExportFileAsync (look, fileName, size, lastWrite, read.Reason).ConfigureAwait (false);
+                await HoldExportAsync (fileName, look, read.Reason, size, lastWrite).ConfigureAwait (false);
                 return;
             }
 
@@ -169,7 +169,7 @@ namespace AlbeRo.Classes
                     "keratograph-export-over-cap",
                     "More than " + 500.ToString (CultureInfo.InvariantCulture) +
                     " Keratograph maps wait for their exams; this one waits in its file. file=" + fileName).ConfigureAwait (false);
-                await HoldExportFileAsync (look, fileName, size, lastWrite, "over-cap").ConfigureAwait (false);
+                await HoldExportAsync (fileName, look, "over-cap", size, lastWrite).ConfigureAwait (false);
                 return;
             }
 

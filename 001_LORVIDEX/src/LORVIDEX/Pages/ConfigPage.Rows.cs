@@ -210,7 +210,7 @@ namespace AlbeRo
         }
 
         /// <summary>One IMAGEnet 5 image or OCT in the browse list.</summary>
-        public sealed class ImageNet5ImageRowVm : RowVm
+        public sealed partial class ImageNet5ImageRowVm : RowVm
         {
             private bool mIsSelected;
             private string mStatusText;

@@ -45,7 +45,7 @@ public sealed partial class ConnectionsDashboardPage : Page
 
         try
         {
-            await ViewModel.RefreshCommand.ExecuteAsync(null);
+            await ViewModel.RefreshAsync();
         }
         catch
         {

@@ -16,7 +16,7 @@ namespace AlbeRo
 {
     public sealed partial class SelectPatientPage : Page
     {
-        private async Task CountUnsavedImgs()
+        internal async Task CountUnsavedImgs()
         {
             int pageGeneration = mPageGeneration;
             int tenantId = App.aTenantId ?? 0;

@@ -26,24 +26,6 @@ namespace AlbeRo.Services
 
         public static ConnectionDashboardService Instance => mInstance;
 
-        public async Task<ConnectionDashboardSnapshot> GetSnapshotAsync()
-        {
-            long sTrafficLoad = Interlocked.Increment(ref sTrafficLoads);
-
-            var sReportDirs = (await ConfigService.GetLocalModeExternalArg()).GetReportDirs();
-            var sDeadLetterFilePath = ConfigService.GetDeadLetterFilePath();
-
-            await EnsureHfa3MigrationRunSummaryAsync();
-
-            var sRetainedIndex = (await LoadRetainedIndexAsync(sReportDirs.RetainedRoot)) ?? new ConnectionDashboardRetainedIndexFile();
-            if (sTrafficLoad == 1)
-                await new HFA3MigrationEvidenceService().RefreshCurrentWitnessEvidenceAsync(sReportDirs.RetainedRoot, CancellationToken.None);
-
-            var sDeadLetterEntries = await LoadDeadLetterEntriesAsync(sDeadLetterFilePath);
-            var sCacheEntries = await LoadCacheEntriesAsync(ConfigService.ApplicationMainFolderPath + @"\" + ConfigService.CacheFolderName);
-            return BuildSnapshot(sReportDirs, sRetainedIndex, sDeadLetterEntries, sCacheEntries);
-        }
-
         public async Task<ConnectionDashboardHfa3MigrationRunSummaryResult> WriteHfa3MigrationRunSummaryAsync(ConnectionDashboardRow row)
         {
             row = row ?? new ConnectionDashboardRow();
@@ -682,7 +664,7 @@ namespace AlbeRo.Services
                 });
             }
 
-            var sSucceeded = ConfigService.SetActiveDicomMwlPreset(sNormalized);
+            var sSucceeded = ConfigService.TrySetActiveDicomMwlPreset(sNormalized);
             return Task.FromResult(new ConnectionDashboardMwlPresetActionResult
             {
                 Succeeded = sSucceeded,

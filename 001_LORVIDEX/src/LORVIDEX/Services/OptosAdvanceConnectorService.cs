@@ -34,14 +34,14 @@ namespace AlbeRo.Classes
             bool windows = settings.UsesWindowsAuth;
             string asWho = windows ? "the Windows account this PC is signed in as" : "SQL login " + settings.Login;
             string signedInAs = windows ? "The Windows account this PC is signed in as" : asWho;
-            OptosAdvanceIndexIssue doorIssue = remote ? OptosAdvanceIndexIssue.RunAccessKitOnOptosAdvancePc
-                : (windows ? OptosAdvanceIndexIssue.GetFixScriptAndRun : OptosAdvanceIndexIssue.Other);
+            OptosAdvanceIndexIssue doorIssue = remote ? OptosAdvanceIndexIssue.AnotherPc
+                : (windows ? OptosAdvanceIndexIssue.NoReadPermission : OptosAdvanceIndexIssue.Other);
             if (ex is InvalidOperationException && !windows && settings.Login.Length == 0)
             {
                 return new IndexFailure
                 {
                     Cause = "Sign in with is set to SQL login but the SQL login box is empty. Type the login, or pick Windows.",
-                    Issue = OptosAdvanceIndexIssue.TypeSqlLogin,
+                    Issue = OptosAdvanceIndexIssue.SqlLoginMissing,
                     Why = why + " login=missing",
                 };
             }
@@ -50,7 +50,7 @@ namespace AlbeRo.Classes
                 return new IndexFailure
                 {
                     Cause = "No password is saved for SQL login " + settings.Login + ". Type it in the Password box." + (remote ? string.Empty : " Or set Sign in with to Windows: OptosAdvance runs on this PC and needs no SQL login."),
-                    Issue = OptosAdvanceIndexIssue.TypeSqlPassword,
+                    Issue = OptosAdvanceIndexIssue.SqlPasswordMissing,
                     Why = why + " password=missing",
                 };
             }
@@ -81,7 +81,7 @@ namespace AlbeRo.Classes
                     {
                         Cause = "No database called " + settings.Database + " on " + settings.Server + ". Databases "
                             + "there: " + string.Join(", ", databases) + ". Press Open Database and type the right one.",
-                        Issue = OptosAdvanceIndexIssue.OpenDatabaseSettings,
+                        Issue = OptosAdvanceIndexIssue.NoSuchDatabase,
                         Why = why + " database=missing databases=" + string.Join("|", databases),
                     };
                 }
@@ -104,7 +104,7 @@ namespace AlbeRo.Classes
                 return new IndexFailure
                 {
                     Cause = "This Windows account may not read OptosAdvance's database (" + settings.Database + " on " + settings.Server + "). Press Get the fix script and run GRANT-OptosAdvanceRead.cmd once from this PC's Downloads folder.",
-                    Issue = OptosAdvanceIndexIssue.GetFixScriptAndRun,
+                    Issue = OptosAdvanceIndexIssue.NoReadPermission,
                     Why = why + " database=no-select",
                 };
             }
@@ -134,7 +134,7 @@ namespace AlbeRo.Classes
                 return new IndexFailure
                 {
                     Cause = cause,
-                    Issue = remote && !windows ? OptosAdvanceIndexIssue.ReadTheCode : doorIssue,
+                    Issue = remote && !windows ? OptosAdvanceIndexIssue.SqlLoginRefused : doorIssue,
                     Why = why,
                 };
             }
@@ -144,7 +144,7 @@ namespace AlbeRo.Classes
                 return new IndexFailure
                 {
                     Cause = "SQL Server on OptosAdvance's PC (" + settings.Host + ") is running but DradeZa cannot reach it over TCP: its TCP/IP protocol is off, the SQL Server Browser service is stopped, or the firewall blocks this PC. Run Enable-OptosAdvanceAccess.ps1 on the OptosAdvance PC (it opens SQL Server and the photo folder to this PC) and type its green box under Other settings: SQL Server as HOST,port or HOST\\SQLEXPRESS, Sign in with SQL login, the SQL login and password it shows. If TCP is already on, type the server as HOST,PORT (for example " + settings.Host + ",1433) in the SQL Server box to skip the Browser.",
-                    Issue = OptosAdvanceIndexIssue.RunAccessKitOnOptosAdvancePc,
+                    Issue = OptosAdvanceIndexIssue.AnotherPc,
                     Why = why,
                 };
             }
@@ -164,7 +164,7 @@ namespace AlbeRo.Classes
                 return new IndexFailure
                 {
                     Cause = cause,
-                    Issue = remote ? OptosAdvanceIndexIssue.RunAccessKitOnOptosAdvancePc : OptosAdvanceIndexIssue.OpenOptosAdvanceSettingsFromHere,
+                    Issue = remote ? OptosAdvanceIndexIssue.AnotherPc : OptosAdvanceIndexIssue.ServerNotAnswering,
                     Why = why,
                 };
             }
@@ -172,7 +172,7 @@ namespace AlbeRo.Classes
             return new IndexFailure
             {
                 Cause = "SQL Server at " + settings.Server + " refused the request (SQL error " + (sqlFailure == null ? ex.GetType().Name : sqlFailure.Number.ToString(CultureInfo.InvariantCulture)) + ").",
-                Issue = OptosAdvanceIndexIssue.TellUsYourMessage,
+                Issue = OptosAdvanceIndexIssue.Other,
                 Why = why,
             };
         }
@@ -233,14 +233,14 @@ namespace AlbeRo.Classes
                 }
                 else if (!signedIn)
                 {
-                    cloud = new CloudPatientFacts { Status = OptosAdvanceCloudPresence.NotSignedIn, FetchedUtc = DateTimeOffset.UtcNow };
+                    cloud = new CloudPatientFacts { Status = OptosAdvanceCloudPresence.Failed, FetchedUtc = DateTimeOffset.UtcNow };
                 }
                 else
                 {
-                    cloud = await GetCloudFactsAsync(study.Key, wanted1, patientIdIsClinicMrn, resolveByDemographicsIfNoId: true).ConfigureAwait(false);
+                    cloud = await GetCloudFactsAsync(study.Key, wanted1, patientIdIsClinicMrn, true, false).ConfigureAwait(false);
                 }
 
-                bool cloudIsTrusted = cloud.Status == OptosAdvanceCloudPresence.Complete || cloud.Status == OptosAdvanceCloudPresence.Partial;
+                bool cloudIsTrusted = cloud.Status == OptosAdvanceCloudPresence.Present || cloud.Status == OptosAdvanceCloudPresence.Partial;
                 var number = new HashSet<Guid>();
                 foreach (OptosAdvanceVisitBrowseRow row in study.OrderBy(r => r.Visit.VisitLocal ?? DateTime.MinValue))
                 {

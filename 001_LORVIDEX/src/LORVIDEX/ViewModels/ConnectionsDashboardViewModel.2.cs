@@ -240,7 +240,7 @@ namespace AlbeRo.ViewModels
 
             if (ok)
             {
-                await LoadPatientReviewQueueAsync();
+                await LoadPatientReviewAsync();
             }
 
             return ok;

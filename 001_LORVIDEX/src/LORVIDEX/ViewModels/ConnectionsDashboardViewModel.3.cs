@@ -227,7 +227,7 @@ namespace AlbeRo.ViewModels
             {
                 string folder = scriptsFolder ?? await AutoSignInSetupService.FolderWithScriptsAsync();
 
-                SetAutoSignInStatus("It did not run through the agent: " + AgentOutcomeWords(outcome, detail) + ". "
+                SetAutoSignInStatus("It did not run through the agent: " + AutoSignInSetupService.DescribeAgentOutcome(outcome, detail) + ". "
                     + (folder != null
                         ? "Double-click " + Path.Combine(folder, "ENABLE-AutoSignIn.cmd") + " as this Windows account instead"
                             + (scriptsFolder != null && AgentOpenedExplorer(detail) ? " (the agent opened that folder)." : ".")

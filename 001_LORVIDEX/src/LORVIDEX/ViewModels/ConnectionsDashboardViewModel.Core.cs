@@ -73,7 +73,13 @@ namespace AlbeRo.ViewModels
         public ConnectionDashboardRow SelectedConnection
         {
             get => mSelectedConnection;
-            set => SetProperty(ref mSelectedConnection, value);
+            set
+            {
+                if (SetProperty(ref mSelectedConnection, value))
+                {
+                    LoadSelectedDetail();
+                }
+            }
         }
 
         private string mRulesActionDetail;

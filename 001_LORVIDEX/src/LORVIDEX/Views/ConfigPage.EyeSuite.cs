@@ -31,10 +31,10 @@ namespace AlbeRo
         private async void btnEyeSuiteFilter_ClickAsync(object sender, RoutedEventArgs e)
         {
             try {
-                if (mEyeSuiteImagesFix == EyeSuiteImageFix.Filter) {
-                    await ShowEyeSuiteFilterAsync(EyeSuiteImageCardText.SeeWhyFilter(EyeSuiteConnectorService.Instance.LastImagePlan));
+                if (mEyeSuiteImagesFix == EyeSuiteImageFix.ShowHeld) {
+                    await ShowEyeSuiteBrowseFromTourAsync(EyeSuiteImageCardText.SeeWhyFilter(EyeSuiteConnectorService.Instance.LastImagePlan));
                 }
-                else if (mEyeSuiteImagesFix == EyeSuiteImageFix.ShareableFolder) {
+                else if (mEyeSuiteImagesFix == EyeSuiteImageFix.PhotosFolder) {
                     btnChooseEyeSuiteImages.StartBringIntoView();
                     btnChooseEyeSuiteImages.Focus(FocusState.Programmatic);
                 }
@@ -60,7 +60,7 @@ namespace AlbeRo
             var tagged = sender as FrameworkElement;
             var vm = tagged?.DataContext as EyeSuitePatientVm;
             if (vm == null) { return; }
-            await OpenEyeSuitePatientAsync(vm);
+            await OpenEyeSuitePatientAsync(vm, null);
         }
 
         private async void btnEyeSuiteOpenLine_Click(object sender, RoutedEventArgs e)
@@ -87,7 +87,7 @@ namespace AlbeRo
             var vm = tagged?.DataContext as EyeSuitePhotoLineVm;
             if (vm == null || vm.SendMode == EyeSuiteSendMode.None) { return; }
 
-            await SendEyeSuitePhotosAsync(new[] { vm }, vm.SendMode, vm.Line.Status == EyeSuiteImageStatus.Missing);
+            await RequestEyeSuitePhotosAsync(new[] { vm }, vm.SendMode, vm.Line.Status == EyeSuiteImageStatus.HeldBack, false, 0);
         }
 
         private async void btnEyeSuitePhotoSendVisit_Click(object sender, RoutedEventArgs e)
@@ -99,7 +99,7 @@ namespace AlbeRo
             var mode = vm.SendMode;
             var photos = vm.Photos.Where(line => line.SendMode == mode).ToList();
 
-            if (mode == EyeSuiteSendMode.VisitCorrection)
+            if (mode == EyeSuiteSendMode.Again)
             {
                 var refusal = vm.Visit.VisitSendAgainRefusal;
                 if (refusal != null)
@@ -118,14 +118,14 @@ namespace AlbeRo
                     return;
                 }
 
-                await SendEyeSuitePhotosAsync(unsent, mode,
-                    unsent.Any(line => line.Line.Status == EyeSuiteImageStatus.Missing),
-                    vm.Visit.VisitSendAgainAlreadyThere, true);
+                await RequestEyeSuitePhotosAsync(unsent, mode,
+                    unsent.Any(line => line.Line.Status == EyeSuiteImageStatus.HeldBack),
+                    true, vm.Visit.VisitSendAgainAlreadyThere);
                 return;
             }
 
-            await SendEyeSuitePhotosAsync(photos, mode,
-                photos.Any(line => line.Line.Status == EyeSuiteImageStatus.Missing));
+            await RequestEyeSuitePhotosAsync(photos, mode,
+                photos.Any(line => line.Line.Status == EyeSuiteImageStatus.HeldBack), false, 0);
         }
 
         private async void btnEyeSuiteOpenVisit_Click(object sender, RoutedEventArgs e)
@@ -143,12 +143,12 @@ namespace AlbeRo
         {
             if (e.Key != VirtualKey.Enter) { return; }
             e.Handled = true;
-            await SaveEyeSuitePasswordFromBoxAsync();
+            await SaveEyeSuitePasswordAsync();
         }
 
         private async void txtEyeSuitePassword_LostFocusAsync(object sender, RoutedEventArgs e)
         {
-            await SaveEyeSuitePasswordFromBoxAsync();
+            await SaveEyeSuitePasswordAsync();
         }
     }
 }

@@ -36,7 +36,7 @@ namespace AlbeRo
 
             if (mEyeSuiteBrowseInFlight)
             {
-                if (mode != EyeSuiteListMode.Show)
+                if (mode != EyeSuiteListMode.Quiet)
                 {
                     mEyeSuitePendingMode = mode;
                     mEyeSuitePendingPage = pageIndex;
@@ -94,7 +94,7 @@ namespace AlbeRo
             {
                 try
                 {
-                    EyeSuiteBrowseResult eyeSuiteBrowseResult = await InUiSection("ConfigPage.EyeSuite.List", () => AlbeRo.Classes.EyeSuiteConnectorService.Instance.GetBrowseAsync(query));
+                    EyeSuiteBrowseResult eyeSuiteBrowseResult = await InUiSection("ConfigPage.EyeSuite.List", () => AlbeRo.Classes.EyeSuiteConnectorService.Instance.BrowseAsync(query));
                     using (App.EnterUiSection(quiet ? "ConfigPage.EyeSuite.ListUpdate" : "ConfigPage.EyeSuite.ListShow"))
                     {
                         if (!eyeSuiteBrowseResult.Ok)
@@ -171,7 +171,7 @@ namespace AlbeRo
                                 mEyeSuitePageCts = new CancellationTokenSource();
                             }
 
-                            RunEyeSuiteCloudCheckAsync(checkNow, mEyeSuitePageGeneration, mEyeSuitePageCts.Token, lazyPatientCheck);
+                            RunEyeSuiteCloudCheckAsync(checkNow, mEyeSuitePageGeneration, lazyPatientCheck, mEyeSuitePageCts.Token);
                         }
 
                         UpdateEyeSuiteListStatus(mEyeSuiteChecksInFlight > 0 || checkNow.Count > 0);
@@ -194,7 +194,7 @@ namespace AlbeRo
         {
             try
             {
-                await RefreshEyeSuiteTableGateAsync();
+                await RunEyeSuiteTableGateSafelyAsync();
             }
             catch (Exception exception)
             {
@@ -212,9 +212,9 @@ namespace AlbeRo
                     .ToDictionary(vm => vm.Row, vm => vm);
                 foreach (HeyexRowVm heyexRowVm in mHeyexRows.Where(vm => vm.Row != null && !vm.Row.AlreadyImported))
                 {
-                    if (!quiet || heyexRowVm.Row.CloudPresence == HeyexCloudPresence.Unchecked || heyexRowVm.Row.CloudPresence == HeyexCloudPresence.Pending)
+                    if (!quiet || heyexRowVm.Row.CloudPresence == HeyexCloudPresence.Unknown || heyexRowVm.Row.CloudPresence == HeyexCloudPresence.Checking)
                     {
-                        heyexRowVm.Row.CloudPresence = HeyexCloudPresence.Pending;
+                        heyexRowVm.Row.CloudPresence = HeyexCloudPresence.Checking;
                         heyexRowVm.StatusText = DescribeHeyexInDradeZa(heyexRowVm.Row);
                     }
                 }
@@ -226,13 +226,13 @@ namespace AlbeRo
                 HeyexRowVm match;
                 if (byRow.TryGetValue(updated, out match))
                 {
-                    ApplyHeyexCloudState(match);
+                    ApplyHeyexCloud(match);
                 }
             });
 
             try
             {
-                await InUiSection("ConfigPage.Heyex.CloudCheck", () => HeyexConnectorService.Instance.RunCloudCheckAsync(rows, progress));
+                await InUiSection("ConfigPage.Heyex.CloudCheck", () => HeyexConnectorService.Instance.ResolveCloudPresenceAsync(rows, progress));
             }
             catch (Exception)
             {
@@ -271,7 +271,7 @@ namespace AlbeRo
             {
                 try
                 {
-                    HeyexServerFindResult result = await InUiSection("ConfigPage.Heyex.Find", () => HeyexConnectorService.Instance.FindServersOnNetworkAsync(automatic ? LORVIDEX.Core.Heidelberg.HeyexServerDiscovery.AutomaticServerNames : null, cancel.Token));
+                    HeyexServerFindResult result = await InUiSection("ConfigPage.Heyex.Find", () => FindHeyexServers(automatic, cancel));
                     using (App.EnterUiSection("ConfigPage.Heyex.FindShow"))
                     {
                         if (mHeyexFindCancelRequested || cancel.IsCancellationRequested)

@@ -31,7 +31,7 @@ namespace AlbeRo
 
         private async void TestWorklistQuery_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.TestWorklistQueryAsync();
+            await ViewModel.TestMwlQueryAsync();
         }
 
         private async void WriteWorklistSetupReadinessSummary_Click(object sender, RoutedEventArgs e)
@@ -51,7 +51,7 @@ namespace AlbeRo
 
         private async void ApplySelectedRemoteWorklistCandidatePullRule_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.ApplySelectedRemoteWorklistCandidatePullRuleAsync();
+            await ViewModel.ApplyRemoteWorklistCandidatePullRuleAsync();
         }
     }
 }

@@ -30,7 +30,7 @@ namespace AlbeRo
             if (lastTicks != 0 && (utcNow - lastTicks) < HeyexAutoFindInterval.Ticks)
                 return;
             Volatile.Write(ref sHeyexAutoFindUtcTicks, utcNow);
-            await RunHeyexFindAsync(true);
+            await FindHeyexServerAsync(true);
         }
 
         private async void RefreshHeyexAfterBackgroundFindAsync(
@@ -45,7 +45,7 @@ namespace AlbeRo
                 try { outcome = await refresh.ConfigureAwait(true); }
                 catch (Exception exception)
                 {
-                    File.SaveErrorToLogFile("ConfigPage.HeyexAutoFind", exception);
+                    App.LogTelemetry("ConfigPage.HeyexAutoFind", exception, null, null);
                     outcome = null;
                 }
                 if (!ReferenceEquals(mHeyexBackgroundRefresh, refresh))
@@ -58,11 +58,11 @@ namespace AlbeRo
                     mHeyexRefreshedWords = outcome.Changed
                         ? " HEYEX read again just now."
                         : " HEYEX read again just now: nothing new.";
-                await RunHeyexListAsync(mHeyexPageIndex, buttonPaging: false, userNavigation: true);
+                await RunHeyexListAsync(mHeyexPageIndex, refreshIndex: false);
             }
             catch (Exception exception)
             {
-                File.SaveErrorToLogFile("ConfigPage.HeyexAutoFind", exception);
+                App.LogTelemetry("ConfigPage.HeyexAutoFind", exception, null, null);
             }
         }
 
@@ -107,7 +107,7 @@ namespace AlbeRo
                 return;
 
             mCellChekFilter = (CellChekBrowseFilter)selectedItem.Tag;
-            await RunCellChekListAsync(0);
+            await LoadCellChekPageAsync(0);
         }
 
         private async void OnCellChekRefreshRequested(object sender, RoutedEventArgs e)
@@ -124,7 +124,7 @@ namespace AlbeRo
 
         private async void OnCellChekNextPageClick(object sender, RoutedEventArgs e)
         {
-            await RunCellChekListAsync(mCellChekPageIndex + 1);
+            await LoadCellChekPageAsync(mCellChekPageIndex + 1);
         }
 
         private async void OnCellChekPatientOpenClick(object sender, RoutedEventArgs e)
@@ -134,7 +134,7 @@ namespace AlbeRo
             if (patient == null)
                 return;
 
-            await OpenCellChekPatientAsync(patient, null);
+            await OpenCellChekPatientInDradeZaAsync(patient, null);
         }
 
         private async void OnCellChekLineOpenClick(object sender, RoutedEventArgs e)
@@ -144,22 +144,22 @@ namespace AlbeRo
             if (line == null || line.IsReport || line.Owner == null || !line.Picture.CloudImageId.HasValue)
                 return;
 
-            await OpenCellChekPatientAsync(line.Owner, line.Picture.CloudImageId);
+            await OpenCellChekPatientInDradeZaAsync(line.Owner, line.Picture.CloudImageId);
         }
 
         private async void OnCellChekPreviousPageClick(object sender, RoutedEventArgs e)
         {
-            await RunCellChekListAsync(mCellChekPageIndex - 1);
+            await LoadCellChekPageAsync(mCellChekPageIndex - 1);
         }
 
         private async void OnCellChekReloadPageClick(object sender, RoutedEventArgs e)
         {
-            await RunCellChekListAsync(mCellChekPageIndex);
+            await LoadCellChekPageAsync(mCellChekPageIndex);
         }
 
         private async void OnCellChekFirstPageClick(object sender, RoutedEventArgs e)
         {
-            await RunCellChekListAsync(0);
+            await LoadCellChekPageAsync(0);
         }
     }
 }

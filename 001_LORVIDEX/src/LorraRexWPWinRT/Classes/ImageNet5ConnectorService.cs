@@ -86,7 +86,7 @@ public sealed partial class ImageNet5ConnectorService
         try
         {
             var patients = new List<Patient>();
-            Patient? byIdentity = await TryMatchCloudPatientByIdentityAsync(patientUid, mrnKey);
+            Patient? byIdentity = await TryMatchDatabasePatientAsync(patientUid, mrnKey);
             if (byIdentity is not null)
             {
                 patients.Add(byIdentity);
@@ -96,7 +96,7 @@ public sealed partial class ImageNet5ConnectorService
                 IList<Patient>? fetched = await ApiService.Instance.LoadPatientsFromQueryAsync(
                     string.Empty, string.Empty, mrnAsTyped ?? mrnKey, App.aLocationId);
                 IList<Patient> onMrn = fetched ?? new List<Patient>();
-                IEnumerable<IGrouping<Guid, Patient>> groups = onMrn.Where(p => p.Mrn == mrnKey).GroupBy(p => p.Id);
+                IEnumerable<IGrouping<Guid, Patient>> groups = onMrn.Where(p => LORVIDEX.Core.Reconciliation.PatientIdentityRules.NormalizeEmrId(p.EMRId, false) == mrnKey).GroupBy(p => p.Id);
                 patients = groups.Select(g => g.First()).ToList();
             }
 
@@ -191,7 +191,7 @@ public sealed partial class ImageNet5ConnectorService
             if (nowTicks - Interlocked.Read(ref mHistoryHeldPassRequestUtcTicks) >= TimeSpan.TicksPerMinute && StorageMgr.CheckIfAuthenticated())
             {
                 Interlocked.Exchange(ref mHistoryHeldPassRequestUtcTicks, nowTicks);
-                _ = Task.Run(() => RequestHistoryHeldPassAsync());
+                _ = Task.Run(() => CaptureMgr.RequestWorkingFolderPassAsync());
             }
         }
 

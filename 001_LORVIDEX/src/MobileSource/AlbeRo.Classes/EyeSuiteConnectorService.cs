@@ -66,18 +66,18 @@ namespace AlbeRo.Classes
 
             switch (note.Kind)
             {
-                case EyeSuiteUnitNoteKind.HeldForCharts:
+                case EyeSuiteUnitNoteKind.ChartUncertain:
                     return "Not sent: held back, " + (note.ChartHold == null ? "the chart in DradeZa is not certain" : note.ChartHold.Words)
                         + ". Merge or correct the charts in Unified, or press Send again to send it anyway (you are asked to confirm).";
-                case EyeSuiteUnitNoteKind.PrintoutHeld:
+                case EyeSuiteUnitNoteKind.OwnPrintoutHeld:
                     return "Not sent: " + EyeSuiteOwnPrintouts.HoldSentence(note.OwnHold) + ".";
-                case EyeSuiteUnitNoteKind.NoAnswer:
+                case EyeSuiteUnitNoteKind.DatabaseSlow:
                     return "Not sent: EyeSuite's database did not answer in time. Check the EyeSuite PC is on; press the button again in a minute.";
-                case EyeSuiteUnitNoteKind.BadRows:
+                case EyeSuiteUnitNoteKind.ReadFailed:
                     return "Not sent: the exam could not be read from EyeSuite's database as listed. Press Refresh list and try again.";
-                case EyeSuiteUnitNoteKind.RenderFailed:
+                case EyeSuiteUnitNoteKind.PrintFailed:
                     return "Not sent: the printout could not be made. Press the button again in a minute; if it stays, send support log.";
-                case EyeSuiteUnitNoteKind.OwnPrintWaiting:
+                case EyeSuiteUnitNoteKind.CloudSlow:
                     return "Not sent: DradeZa could not check whether it already has this printout. Press the button again in a minute.";
                 default:
                     return "Not sent: the hand-over failed (DradeZa's save area, sign-in or disk not ready). If this stays, sign out and in again, or restart DradeZa.";
@@ -478,7 +478,7 @@ namespace AlbeRo.Classes
 
         public void NoteImagesFolderTested(EyeSuiteImageFolderCheck check, string recordedRoot)
         {
-            if (check == null || check.State == EyeSuiteImageFolderState.NotTested)
+            if (check == null || check.State == EyeSuiteImageFolderState.Unknown)
             {
                 return;
             }
@@ -487,7 +487,7 @@ namespace AlbeRo.Classes
             {
                 mImageFolderCheck = EyeSuiteImageFolderCheck.Newer(mImageFolderCheck, check);
                 mImageFolderState = check.State;
-                mImageFolderRoot = check.State == EyeSuiteImageFolderState.NotFound ? null : recordedRoot;
+                mImageFolderRoot = check.State == EyeSuiteImageFolderState.NotReachable ? null : recordedRoot;
             }
 
             TouchSnapshot();
@@ -539,7 +539,7 @@ namespace AlbeRo.Classes
                 mLastImagePlan = EyeSuiteImagePlanCounts.Empty;
                 mLastImageWouldSend = null;
                 mLastImageWouldSendDatabase = null;
-                mImageFolderState = EyeSuiteImageFolderState.NotTested;
+                mImageFolderState = EyeSuiteImageFolderState.Unknown;
                 mImageFolderRoot = null;
                 mImageFolderCheck = null;
                 mImageTableShown = true;
@@ -610,7 +610,7 @@ namespace AlbeRo.Classes
                 Options = new EyeSuiteImagePlanOptions
                 {
                     SavesOnThisPc = ImagesSavedOnThisPc,
-                    HistoryWindow = ParseBackfillWindow(App.aEyeSuiteBackfillWindow),
+                    HistoryWindow = OptosLocalConnectorService.ParseBackfillWindow(App.aEyeSuiteBackfillWindow),
                     NewestFirst = App.aProcessNewestFirst,
                     CatchUpSinceLocal = catchUpSinceLocal,
                     PrintoutHistoryPending = printoutHistoryPending,
@@ -642,7 +642,7 @@ namespace AlbeRo.Classes
                 }
             }
 
-            mImagePrintoutHistoryPending = printouts.Pending.Any(item => !item.IsToday && !IsBackingOff(item.Key, nowUtcTicks));
+            mImagePrintoutHistoryPending = printouts.Pending.Any(item => !item.IsToday && !IsBackingOff(item.Unit.Key, nowUtcTicks));
 
             var held = HeldInScopeFor(mDatabaseId);
             var plan = EyeSuiteImagePlanner.Plan(ImagePlanInputOf(
@@ -689,10 +689,10 @@ namespace AlbeRo.Classes
                     .Where(photo => photo.ChangedSinceSent)
                     .Take(MaxManualOutstanding)
                     .Select(photo => photo.Key
-                        + (photo.Hold == EyeSuiteImageHold.MovedSinceSent ? " moved" : " changed")
+                        + (photo.Hold == EyeSuiteImageHold.MovedToAnotherPatient ? " moved" : " changed")
                         + " sentAs=" + photo.SentKey));
                 RecordThrottledStageAsync("eyesuite-image-changed-since-sent", "Photos EyeSuite changed after they were sent (not sent again by themselves). changed="
-                    + changed.ToString(CultureInfo.InvariantCulture) + " moved=" + plan.Counts.HeldFor(EyeSuiteImageHold.MovedSinceSent).ToString(CultureInfo.InvariantCulture) + " keys=" + SafeText(detail, 1500));
+                    + changed.ToString(CultureInfo.InvariantCulture) + " moved=" + plan.Counts.HeldFor(EyeSuiteImageHold.MovedToAnotherPatient).ToString(CultureInfo.InvariantCulture) + " keys=" + SafeText(detail, 1500));
             }
 
             mLastChangedSinceSent = changed;

@@ -41,7 +41,7 @@ namespace AlbeRo.Classes
                 retryAtUtcTicks = Math.Max(nowUtcTicks + EyeSuiteImageFile.NewPhotoRecheck.Ticks, latestMissRetry);
             }
 
-            ImageHold(key, EyeSuiteImageNoteKind.FileProblem, retryAtUtcTicks, problem, null);
+            ImageHold(key, EyeSuiteImageNoteKind.File, retryAtUtcTicks, problem, null);
 
             string tried = string.Join(" | ", read.Misses.Select(miss =>
                 miss.Kind.ToString() + ":" + miss.State.ToString() + ":" + miss.Detail + ":" + (miss.Path ?? "-")));
@@ -63,8 +63,8 @@ namespace AlbeRo.Classes
 
             switch (problem)
             {
-                case EyeSuiteImageFileProblem.FolderTimedOut:
-                    SetImageFolderState(EyeSuiteImageFolderState.TimedOut, image);
+                case EyeSuiteImageFileProblem.TimedOut:
+                    SetImageFolderState(EyeSuiteImageFolderState.NotReachable, image);
                     if (!read.OnlyBackingOff)
                     {
                         await RecordThrottledStageAsync("eyesuite-image-folder-unreachable",
@@ -97,7 +97,7 @@ namespace AlbeRo.Classes
                         + " actual=" + (read.Crc.Actual.HasValue ? read.Crc.Actual.Value.ToString(CultureInfo.InvariantCulture) : "?")).ConfigureAwait(false);
                     return SendOutcome.Skipped;
 
-                case EyeSuiteImageFileProblem.StillWriting:
+                case EyeSuiteImageFileProblem.StillBeingWritten:
                     return SendOutcome.NotYet;
 
                 default:
@@ -153,7 +153,7 @@ namespace AlbeRo.Classes
                 return null;
             }
 
-            EyeSuiteImageRecord row = rows.FirstOrDefault(candidate => EyeSuiteImageKeys.Matches(candidate, parts));
+            EyeSuiteImageRecord row = rows.FirstOrDefault(candidate => candidate != null && candidate.ImageKey == parts.ImageKey);
             EyeSuiteImageIdentity identity = row == null ? null : EyeSuiteImageIdentity.Resolve(row, null, DateTime.Now, null);
             if (identity == null || !identity.IsResolved)
             {

@@ -90,7 +90,7 @@ namespace AlbeRo.Classes
                 }
             }
 
-            await HandleStoreBoundaryAsync(storePath);
+            await SetStorePathAsync(storePath);
 
             StorageFolder? secondaryFolder;
             StorageFolder? databaseFolder;
@@ -140,15 +140,15 @@ namespace AlbeRo.Classes
             try
             {
                 await EnsureLedgerLoadedAsync();
-                await EnsureHandoffReservationsLoadedAsync();
+                await LoadHandoffReservationsAsync();
                 await EnsureBaselineLoadedAsync();
                 await LedgerSupersededCopiesAsync(generation, storePath);
                 if (mLedgerDirty)
                 {
-                    await PersistLedgerAsync();
+                    await RestoreLedgerAsync();
                 }
 
-                await TryPersistUploadSizesAsync();
+                await PersistUploadSizesIfDueAsync();
             }
             catch (Exception ex)
             {
@@ -175,7 +175,7 @@ namespace AlbeRo.Classes
             bool adapterReady;
             try
             {
-                adapterReady = await EnsureDatabaseAdapterAsync(databaseFolder, CoverageSampleSnapshot(), generation);
+                adapterReady = await TryRefreshDatabaseAsync(databaseFolder, generation, CoverageSampleSnapshot());
             }
             catch
             {
@@ -278,7 +278,7 @@ namespace AlbeRo.Classes
                             mLedger = preserved!;
                         }
                         mLedgerDirty = true;
-                        await PersistLedgerAsync();
+                        await RestoreLedgerAsync();
                         if (mWatchBeganBeforeRepick > 0)
                         {
                             priorWatchBegan = mWatchBeganBeforeRepick;
@@ -360,12 +360,12 @@ namespace AlbeRo.Classes
                         mCurrentStorePath,
                         OptosLocalBaselinePolicy.CutoffUtcTicks(mStartedAtUtcTicks, priorWatchBegan));
                     mInitialBaselineCaptured = true;
-                    await PersistBaselineAsync();
+                    await RestoreBaselineAsync();
                     preserved = null;
                 }
                 secondaryCandidates = await TimedAsync(
                     "sweep",
-                    () => secondaryFolder.OpenStorePrimerAsync());
+                    () => CollectLiveObservationsAsync(secondaryFiles, generation, secondaryFolder));
             }
             catch (Exception ex)
             {
@@ -378,7 +378,7 @@ namespace AlbeRo.Classes
                 return;
             }
 
-            await TimedAsync("recover", () => RecoverPendingCopiesAsync());
+            await TimedAsync("recover", () => RecoverHandoffReservationsAsync(generation, secondaryFolder));
             if (!StillRunning(generation))
             {
                 return;
@@ -435,7 +435,7 @@ namespace AlbeRo.Classes
                     }
                     var revisedSnapshot = await TimedAsync(
                         "validate",
-                        () => ValidateSecondarySnapshotAsync(revisedFile, observation));
+                        () => ReadValidatedSecondaryAsync(revisedFile, observation));
                     if (!StillRunning(generation))
                     {
                         return;
@@ -470,7 +470,7 @@ namespace AlbeRo.Classes
 
                     var revised = await TimedAsync(
                         TransferLane,
-                        () => CopyAndUploadSecondaryAsync(revisedFile, observation, revisedSnapshot));
+                        () => ProcessStableFileAsync(generation, secondaryFolder, revisedFile, revisedSnapshot, true));
                     if (!revised)
                     {
                         requestRetry = true;
@@ -498,7 +498,7 @@ namespace AlbeRo.Classes
                             DateTimeOffset.UtcNow.UtcDateTime.Ticks);
                     }
                     mLedgerDirty = true;
-                    await PersistLedgerAsync();
+                    await RestoreLedgerAsync();
                     ClearRetryClock(observation.FileName);
                     Interlocked.Exchange(
                         ref mLastLiveIngestUtcTicks,
@@ -556,15 +556,15 @@ namespace AlbeRo.Classes
                     }
                     var snapshot = await TimedAsync(
                         "validate",
-                        () => ValidateSecondarySnapshotAsync(source, observation));
+                        () => ReadValidatedSecondaryAsync(source, observation));
                     if (!StillRunning(generation))
                     {
                         return;
                     }
-                    var ledgeredMeanwhile = await LedgeredMeanwhileAsync(
-                        observation.FileName,
+                    var ledgeredMeanwhile = await IsLedgeredAfterSupersededCopiesAsync(
                         generation,
-                        storePath);
+                        storePath,
+                        observation.FileName);
                     if (ledgeredMeanwhile)
                     {
                         continue;
@@ -572,7 +572,7 @@ namespace AlbeRo.Classes
 
                     var copied = await TimedAsync(
                         TransferLane,
-                        () => CopyAndUploadSecondaryAsync(source, observation, snapshot));
+                        () => ProcessStableFileAsync(generation, secondaryFolder, source, snapshot));
                     if (!copied)
                     {
                         requestRetry = true;
@@ -601,7 +601,7 @@ namespace AlbeRo.Classes
                             DateTimeOffset.UtcNow.UtcDateTime.Ticks);
                     }
                     mLedgerDirty = true;
-                    await PersistLedgerAsync();
+                    await RestoreLedgerAsync();
                     ClearRetryClock(observation.FileName);
                     Interlocked.Exchange(
                         ref mLastLiveIngestUtcTicks,
@@ -632,12 +632,12 @@ namespace AlbeRo.Classes
                 }
             }
 
-            var backfillSubmitted = await RunBackfillTickAsync(
-                secondaryFolder, activeFiles, evaluation, requestRetry, generation, storePath);
+            var backfillSubmitted = await TryReconcileAsync(
+                secondaryFolder, generation, requestRetry, evaluation, storePath, activeFiles);
 
             if (mLedgerDirty && IsRunActive(generation))
             {
-                try { await PersistLedgerAsync(); }
+                try { await RestoreLedgerAsync(); }
                 catch (Exception ex)
                 {
                     requestRetry = true;

@@ -18,7 +18,7 @@ namespace AlbeRo
 			{
 				foreach (Img img in EnumerateSynchronizedFrameImgs(sourceImg))
 				{
-					if (!await EnsureOctFrameDataAsync(img, OctFrameDataRequestSource.UserInitiated))
+					if (!await EnsureOctFrameNavigationAsync(img, OctFrameDataRequestSource.UserInitiated))
 						continue;
 					if (img.FrameUrls != null && targetIndex >= 0 && targetIndex < img.FrameUrls.Count)
 						await TryDisplayFrameAsync(img, targetIndex, GetGalleryImageElement(img), activateImage: false, synchronizeSelection: false);

@@ -42,37 +42,11 @@ namespace AlbeRo.Classes
             return false;
         }
 
-        private async Task<bool> TryWriteLedgerAsync(string key, string logText, Action write, bool persistNow)
-        {
-            if (write == null) return false;
-            StorageMgr storageMgr = new StorageMgr();
-            try
-            {
-                string databaseFolder = await storageMgr.DatabasePathAsync();
-                if (string.IsNullOrEmpty(databaseFolder)) return false;
-                string ledgerPath = MatlabExportLedger.LedgerPath(StorageMgr.FolderJoin(databaseFolder, ".."));
-                OptosLocalSeenLedger ledger = OptosLocalSeenLedger.Read(ledgerPath);
-                write();
-                if (key != null && logText != null) AddRunLog(key, logText);
-                if (persistNow) await ledger.PersistNowAsync(ledgerPath);
-                else ledger.Persist(ledgerPath);
-                TransferBarrierCoordinator.BumpKeratographLedgerVersion();
-                TransferBarrierCoordinator.BumpKeratographHeldInScopeRowsVersion();
-                TransferBarrierCoordinator.NoteKeratographHeldInScopeRows(mLedger, mExamsVersion);
-                return true;
-            }
-            catch (Exception writeEx)
-            {
-                Debug.WriteLine("[Keratograph] ledger write failed: " + writeEx.Message);
-                return false;
-            }
-        }
-
         private async Task FlushLedgerIfDirtyAsync()
         {
             if (!mLedgerDirty || mLedger == null) return;
             mLedgerDirty = false;
-            await TryWriteLedgerAsync(null, null, () => { }, persistNow: false);
+            await TryWriteLedgerAsync(null, () => { }, true, null);
         }
 
         private static async Task<T> GuardAsync<T>(IAsyncOperation<T> operation, TimeSpan timeout, CancellationToken ct, string what)
@@ -118,61 +92,6 @@ namespace AlbeRo.Classes
         {
             OptosLocalSeenLedgerRow ignored;
             return mLedger != null && mLedger.TryGet(key, out ignored);
-        }
-
-        private async Task LoadExamSizesAsync()
-        {
-            if (mSizesLoaded) return;
-            try
-            {
-                string txt = null;
-                var sizesLine = System.IO.Path.Combine(
-                    ProgramDataPath.Combine(await App.MachineAndUserPathAsync(), ProgramDataPath.Xmit()),
-                    "exam.sizes");
-                if (System.IO.File.Exists(sizesLine))
-                {
-                    var text = System.IO.File.ReadAllText(sizesLine, Encoding.UTF8);
-                    bool trusted = true;
-                    var linePath = MatlabImageExportMan.LedgerPathForDatabase(
-                        System.IO.Path.GetDirectoryName(sizesLine));
-                    try
-                    {
-                        if (System.IO.File.Exists(linePath)
-                            && MatlabExportLedger.FlagSet(linePath, await StorageMgr.SyncAreaFingerprintAsync()))
-                            trusted = false;
-                    }
-                    catch { }
-                    if (trusted)
-                    {
-                        int i = mExamSizes.CountSizesLine(text);
-                        if (i > 0) txt = text.Substring(i).TrimStart('#', ' ', '\t', '\r', '\n');
-                        mSizesLoaded = true;
-                    }
-                }
-                if (!mSizesLoaded)
-                {
-                    var installed = new FileInfo(await MatlabImageExportMan.ExamDataPathAsync());
-                    var target = System.IO.Path.Combine(App.aUserPath, XmlDataMatlab.examInsert);
-                    if (installed.Exists) installed.CopyTo(target, true);
-                    var staged = new FileInfo(target);
-                    try
-                    {
-                        if (staged.Exists)
-                        {
-                            using (var stream = System.IO.File.Open(staged.FullName,
-                                System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete))
-                            using (var reader = new System.IO.StreamReader(stream))
-                                txt = reader.ReadToEnd();
-                        }
-                    }
-                    catch { staged.Delete(); }
-                    mSizesLoaded = true;
-                }
-                mExamSizes = new KeratographExamSizes(mExamSizes.Fingerprint);
-                if (txt != null) mExamSizes.ApplyFreshSnapshot(txt);
-                mExamsVersion++;
-            }
-            catch (Exception ex) { Debug.WriteLine("[Keratograph] exam sizes read failed: " + ex.Message); }
         }
 
         private static string SerializeHandoffReservations(IDictionary<string, DurableHandoffReservation> reservations)
@@ -290,7 +209,7 @@ namespace AlbeRo.Classes
             if (!look.Looked) return !look.InBaseline;
             switch (look.State)
             {
-                case KeratographPrintoutState.Uploaded:
+                case KeratographPrintoutState.Downloaded:
                     return look.InScope;
                 case KeratographPrintoutState.Pending:
                     return look.InScope && (!look.Parked || look.NoExamYet && !look.InBaseline);
@@ -306,7 +225,7 @@ namespace AlbeRo.Classes
         private static bool IsWatchedForPrintAgain(PrintoutLook look)
         {
             return look.File != null
-                && (look.State == KeratographPrintoutState.Moved
+                && (look.State == KeratographPrintoutState.Sent
                     || look.Parked && !look.InScope && look.State == KeratographPrintoutState.Pending);
         }
 
@@ -333,7 +252,7 @@ namespace AlbeRo.Classes
             return now < Interlocked.Read(ref mPrintoutFolderBackoffUntilUtcTicks)
                 && mPrintouts.Values.Any(look =>
                     look.InScope
-                    && (look.State == KeratographPrintoutState.Pending || look.State == KeratographPrintoutState.Uploaded)
+                    && (look.State == KeratographPrintoutState.Pending || look.State == KeratographPrintoutState.Downloaded)
                     && !(look.NoExamYet && now - look.FirstSeenUtcTicks >= KeratographPrintouts.GiveUpAfter.Ticks)
                     && IsPrintoutDue(look, now));
         }
@@ -378,7 +297,7 @@ namespace AlbeRo.Classes
 
         private static bool IsPrintoutDue(PrintoutLook look, long now)
         {
-            return look.State != KeratographPrintoutState.Moved && now >= look.NextTryUtcTicks;
+            return look.State != KeratographPrintoutState.Sent && now >= look.NextTryUtcTicks;
         }
 
         private void RejudgeParkedPrintouts(IReadOnlyList<KeratographExam> exams, DateTime nowLocal, OptosLocalBackfillWindow window, DateTime? catchUpSinceLocal)
@@ -395,7 +314,7 @@ namespace AlbeRo.Classes
             foreach (var entry in mPrintouts)
             {
                 var look = entry.Value;
-                if (!look.Parked || look.State == KeratographPrintoutState.Moved || look.FailuresInARow > 0 || look.NextTryUtcTicks == 0L)
+                if (!look.Parked || look.State == KeratographPrintoutState.Sent || look.FailuresInARow > 0 || look.NextTryUtcTicks == 0L)
                     continue;
                 if (examsByDate == null)
                 {
@@ -428,7 +347,7 @@ namespace AlbeRo.Classes
         {
             return string.Join(",", mPrintouts.Values
                 .Where(look => IsHeld(look.State))
-                .Select(look => look.State != KeratographPrintoutState.Rejected
+                .Select(look => look.State != KeratographPrintoutState.NotAPdf
                     ? HeldWordOf(look.State)
                     : look.HeldReason ?? "not-a-pdf")
                 .GroupBy(reason => reason)

@@ -93,7 +93,7 @@ namespace AlbeRo.Classes
                             await FileIO.WriteBytesAsync(NewOutputFile, OutputRsp.OutputFileBytes);
                             await sourceFile.DeleteAsync(StorageDeleteOption.PermanentDelete);
                             App.PostLiveTower(true, "Associating Data...");
-                            await ProcessNewTifAsync(NewOutputFile, ExtractedData_);
+                            await HandleNewTifFileAsync(NewOutputFile, ExtractedData_);
                             App.PostLiveTower(false, "");
                             if (sourceFile.IsAvailable)
                             {

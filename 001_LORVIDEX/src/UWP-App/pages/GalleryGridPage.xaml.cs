@@ -322,7 +322,7 @@ namespace AlbeRo
                 UpdateStatusBarButtons(false);
             }
 
-            _ = UpdateOctReferenceLineOverlayAsync("Window_SizeChanged");
+            _ = ScheduleOctReferenceOverlayUpdateAsync("Window_SizeChanged");
         }
 
         private bool IsCompactThumbnailOverlayLayout()
@@ -566,7 +566,7 @@ namespace AlbeRo
         private void GalleryGridView_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             InitImgGrid();
-            _ = UpdateOctReferenceLineOverlayAsync("GalleryGridView_SizeChanged");
+            _ = ScheduleOctReferenceOverlayUpdateAsync("GalleryGridView_SizeChanged");
         }
         #region GalleryGridView Events
 
@@ -596,7 +596,7 @@ namespace AlbeRo
             img.DisplayWidthStretch = metadata.DisplayWidthStretch;
             if (img.DisplayWidthStretch != oldStretch)
             {
-                QueueSettledOctReferenceLineOverlayAsync("ApplyDisplayShape");
+                UpdateOctReferenceLineOverlaySettledAsync("ApplyDisplayShape");
             }
 
             // Only re-render when the window is turned ON and the rendered bitmap does not already
@@ -882,7 +882,7 @@ namespace AlbeRo
                 ToggleImgViewMode(img, mViewMode);
             }
 
-            UpdateOctReferenceLineOverlayAsync("GalleryImg_Loaded");
+            ScheduleOctReferenceOverlayUpdateAsync("GalleryImg_Loaded");
         }
 
         private async void GalleryImg_PointerPressed(object sender, PointerRoutedEventArgs e)

@@ -79,7 +79,7 @@ namespace AlbeRo.Classes
                 mTempCleaned = true;
                 CleanTempWork();
             }
-            StorageFolder root = await EnsureRootAsync(generation, ct).ConfigureAwait(false);
+            StorageFolder root = await ResolveDataFilesAsync(ct, generation).ConfigureAwait(false);
             if (root == null || !IsRunActive(generation)) return;
             if (!mAgentListingEnabled)
             {
@@ -140,7 +140,7 @@ namespace AlbeRo.Classes
                     if (ct.IsCancellationRequested || !IsRunActive(generation) || !App.aAutoSave
                         || !StorageMgr.CheckIfAuthenticated())
                         break;
-                    if (historyHandledThisTick && ordered[handoff].Lane == CirrusWorkLane.History)
+                    if (historyHandledThisTick && ordered[handoff].Lane == CirrusLane.History)
                     {
                         // One history item per tick; the rest yield to the next tick.
                         interruptStatus = "history yields to the next tick (live scans first)";
@@ -148,7 +148,7 @@ namespace AlbeRo.Classes
                     }
                     await HandleItemAsync(engine, ordered[handoff], generation, ct).ConfigureAwait(false);
                     TouchActivity();
-                    if (ordered[handoff].Lane == CirrusWorkLane.History) historyHandledThisTick = true;
+                    if (ordered[handoff].Lane == CirrusLane.History) historyHandledThisTick = true;
                 }
             }
             finally

@@ -46,7 +46,7 @@ namespace AlbeRo.Classes
             }
             catch { devices = new List<string>(); } // no cached names: the photo scan runs without the proof list
 
-            DeviceDropdownPossibility? chosenDevice = EyeSuiteConnectorService.ImageDeviceChoice;
+            string chosenDevice = EyeSuiteConnectorService.ImageDeviceChoice;
             bool ownSavesOnThisPc = EyeSuiteConnectorService.ImagesSavedOnThisPc;
             StorageFolder chosen = null;
             try
@@ -63,7 +63,7 @@ namespace AlbeRo.Classes
             catch { chosen = null; }
 
             // This PC's saved-photo root, read from EyeSuite's imaging settings.
-            string thisPcRoot = await EyeSuiteConnectorService.ReadThisPcImagesRootAsync(
+            string thisPcRoot = await EyeSuiteConnectorService.GetImageBoxBySearchAsync(
                 CancellationToken.None).ConfigureAwait(false);
             EyeSuiteImageRoots roots = new EyeSuiteImageRoots
             {
@@ -71,24 +71,13 @@ namespace AlbeRo.Classes
                 ThisPcRoot = thisPcRoot,
                 AlternateRoot = chosen?.Path
             };
-            List<EyeSuiteImageRecord> wouldSend = EyeSuiteConnectorService.sInstance.IsValueCreated
+            HashSet<uint> wouldSend = EyeSuiteConnectorService.sInstance.IsValueCreated
                 ? EyeSuiteConnectorService.sInstance.Value.LastImageWouldSend() : null;
-            Func<EyeSuiteImageRecord, bool> isUnsent = record => LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImagingRules.IsEligibleForDevice(record, devices)
-                && EyeSuiteConnectorService.ConfirmedReady(record.FileStem)
-                && (ownSavesOnThisPc
-                    || (!string.IsNullOrWhiteSpace(thisPcRoot)
-                        && record.FilePath.StartsWith(thisPcRoot, StringComparison.OrdinalIgnoreCase))
-                    || (chosen != null && !string.IsNullOrWhiteSpace(chosen.Path)
-                        && record.FilePath.StartsWith(chosen.Path, StringComparison.OrdinalIgnoreCase)))
-                && !(wouldSend != null && wouldSend.Contains(record));
+            Func<EyeSuiteImageRecord, bool> isUnsent = record => wouldSend == null || wouldSend.Contains(record.ImageKey);
 
             Task<EyeSuiteImagesTest> work = Task.Run(delegate
             {
-                EyeSuiteConnectorService service = EyeSuiteConnectorService.Instance;
-                service.ConfigureEndpoint(settings);
-                return service.TestImagesViaService(devices,
-                    isUnsent,
-                    roots, quick);
+                return RunImagesTest(settings, chosen, roots, chosenDevice, devices, quick, isUnsent);
             });
             EyeSuiteImagesTest tested;
             try
@@ -130,7 +119,7 @@ namespace AlbeRo.Classes
             }
             Interlocked.Exchange(ref this.mImagesThisPcRootNextLookUtcTicks,
                 nowTicks + EyeSuiteConnectorService.FolderIndexMaxAge.Ticks);
-            string root = await EyeSuiteConnectorService.ReadThisPcImagesRootAsync(ct).ConfigureAwait(false);
+            string root = await EyeSuiteConnectorService.GetImageBoxBySearchAsync(ct).ConfigureAwait(false);
             if (!string.Equals(Interlocked.Exchange(ref this.mImagesThisPcRoot, root), root, StringComparison.OrdinalIgnoreCase))
             {
                 await this.RecordThrottledStageAsync("eyesuite-image-this-pc-root",

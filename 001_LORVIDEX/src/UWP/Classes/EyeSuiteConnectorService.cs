@@ -35,7 +35,7 @@ namespace AlbeRo.Classes
             {
                 return;
             }
-            await this.FlushLedgerIfDirtyAsync().ConfigureAwait(false);
+            await this.FlushLedgerAsync().ConfigureAwait(false);
             var folder = ApplicationData.Current.LocalFolder;
 
             var ledgerFile = await folder.TryGetItemAsync($"{LedgerFilePrefix}{scopeKey}.tsv") as StorageFile;
@@ -154,7 +154,7 @@ namespace AlbeRo.Classes
         /// </summary>
         private async Task<OwnLookupResult> TryResolveOwnPrintoutCandidateAsync(EyeSuitePassContext pass, EyeSuitePrintoutUnit unit)
         {
-            if (pass.OwnFolder == null || pass.OwnFolderState != EyeSuiteOwnFolderState.Usable)
+            if (pass.OwnFolder == null || pass.OwnFolderState != EyeSuiteOwnFolderState.Healthy)
             {
                 return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.NoFile };
             }
@@ -195,7 +195,7 @@ namespace AlbeRo.Classes
                         && EyeSuiteOwnPrintouts.Agrees(manifestRow, unit, candidateSize);
                     return new OwnLookupResult
                     {
-                        Lookup = EyeSuiteOwnLookup.Ours,
+                        Lookup = EyeSuiteOwnLookup.Found,
                         FileName = candidateName,
                         Bytes = candidateBytes,
                         Size = candidateSize,
@@ -209,7 +209,7 @@ namespace AlbeRo.Classes
                 }
                 catch (EyeSuiteFolderTimeoutException)
                 {
-                    return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.FolderTimedOut, FileName = candidateName, Detail = reasonStage };
+                    return new OwnLookupResult { Lookup = EyeSuiteOwnLookup.TimedOut, FileName = candidateName, Detail = reasonStage };
                 }
                 catch (Exception exception)
                 {

@@ -70,7 +70,7 @@ namespace AlbeRo.Classes
             mPrintoutsHeldInScope = EyeSuitePrintoutHeldInScope.Read(mLedger, databaseId);
             mLedgerDirty = true;
             TouchSnapshot();
-            await FlushLedgerIfDirtyAsync().ConfigureAwait(false);
+            await FlushLedgerAsync().ConfigureAwait(false);
             var mark = mPrintoutsHeldInScope.Count;
             // Every mark landed and every cleared recollection filed from this pass's own
             // collection - the ledger is the record. Mark changes counted from the read after

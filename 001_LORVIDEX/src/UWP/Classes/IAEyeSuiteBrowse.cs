@@ -111,7 +111,7 @@ namespace AlbeRo.Classes
         internal string RecordedRoot { get; set; }
     }
 
-    public sealed class EyeSuiteFirstPhotoNote
+    public sealed partial class EyeSuiteFirstPhotoNote
     {
         internal EyeSuiteFirstPhotoNote(string databaseId, string key, EyeSuiteImageRecord image)
         {

@@ -20,7 +20,7 @@ namespace AlbeRo.Classes
         public string Sentence { get; }
     }
 
-    public sealed class EyeSuitePreviewProgress
+    public sealed partial class EyeSuitePreviewProgress
     {
         internal EyeSuitePreviewProgress(int made, int notMade, int total)
         {

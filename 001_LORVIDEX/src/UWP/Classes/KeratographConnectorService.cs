@@ -35,7 +35,7 @@ namespace AlbeRo.Classes
                     + " exams fit its patient, time and eye; it is never guessed").ConfigureAwait(false);
             }
 
-            if (match.Kind == KeratographExportMatchKind.NotFound)
+            if (match.Kind == KeratographExportMatchKind.NoExam)
             {
                 if (now - map.FirstSeenUtcTicks < KeratographExports.GiveUpAfter.Ticks)
                 {
@@ -69,7 +69,7 @@ namespace AlbeRo.Classes
                 // Outside the caller's range: the map waits where it is until the range opens over it.
                 map.State = MapState.Waiting;
                 map.NextTryUtcTicks = now + ExportHeldRecheck.Ticks;
-                await ForgetStoredMapAsync(map).ConfigureAwait(false);
+                await ForgetStoredMapCoreAsync(map).ConfigureAwait(false);
                 return SendOutcome.Skipped;
             }
 
@@ -136,7 +136,7 @@ namespace AlbeRo.Classes
                 }
             };
 
-            SendOutcome outcome = await HandOverAsync(handOver, pass.Generation).ConfigureAwait(false);
+            SendOutcome outcome = await HandOverToWorkingFolderAsync(handOver, pass.Generation).ConfigureAwait(false);
             if (outcome == SendOutcome.HandedOver || outcome == SendOutcome.Handled)
             {
                 Int64 total = Interlocked.Increment(ref mExportsSentCount);

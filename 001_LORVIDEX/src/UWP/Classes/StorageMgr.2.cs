@@ -12,7 +12,7 @@ using AlbeRo.Entities;
 
 namespace AlbeRo.Classes {
     public partial class StorageMgr {
-        public async Task<UploadingResumeAttempt> AttemptUploadingResumeAsync(Img img,
+        private async Task<UploadingResumeAttempt> AttemptUploadingResumeAsync(Img img,
                                                                               List<UploadOperation>
                                                                                   backgroundUploads,
                                                                               DateTimeOffset createdUtc,
@@ -39,7 +39,7 @@ namespace AlbeRo.Classes {
                 return result;
             }
             var unsavedStalled = 0;
-            if(transferView.Verdict == UploadingResumePolicy.BusyVerdict.Snoozed) {
+            if(transferView.Verdict == UploadingResumePolicy.BusyVerdict.PersistedStalled) {
                 var stalledIds = new HashSet<Guid>(
                     transferView.StalledOperations.Select(UploadOperationGuid));
                 backgroundUploads = backgroundUploads
@@ -71,7 +71,7 @@ namespace AlbeRo.Classes {
             }
 
             if(UploadingResumePolicy.ShouldDeferOnCostedNetwork(route, IsCostedNetworkNow())) {
-                LogUploadingResumeCostedOnce(img.Id, transferView.Verdict == UploadingResumePolicy.BusyVerdict.Snoozed);
+                LogUploadingResumeCostedOnce(img.Id, transferView.Verdict == UploadingResumePolicy.BusyVerdict.PersistedStalled);
                 return new UploadingResumeAttempt {Attempted = false, SkipReason = "costedNetwork"};
             }
 
@@ -99,7 +99,7 @@ namespace AlbeRo.Classes {
                                        "attempt-" + UploadingResumePolicy.RouteName(route), transferView, quietSince,
                                        decidedUtc);
 
-            if(transferView.Verdict == UploadingResumePolicy.BusyVerdict.Snoozed) {
+            if(transferView.Verdict == UploadingResumePolicy.BusyVerdict.PersistedStalled) {
                 unsavedStalled = CancelPersistedTransfers(transferView.StalledOperations);
             }
 
@@ -168,22 +168,22 @@ namespace AlbeRo.Classes {
                 tokenChangedDuringAttempt = !string.Equals(attemptToken, App.aApiToken, StringComparison.Ordinal);
             }
 
-            var location = UploadingResumePolicy.RecordLocation.InNeither;
+            var location = UploadingResumePolicy.RecordLocation.Gone;
             var unsavedStamp = "none";
             var unsavedReason = UploadingResumePolicy.UnsavedTileReason(route, hadCbaStart.Value);
             try {
-                location = await LocateQueueRecordAsync(img.Id);
-                if(location == UploadingResumePolicy.RecordLocation.InUploadingQueue) {
+                location = await LocateSerializedImageAsync(img.Id);
+                if(location == UploadingResumePolicy.RecordLocation.Uploading) {
                     unsavedStamp = "save-path";
                     await TryStampUnsavedReasonAsync(img.Id, unsavedReason);
                 } else {
                     var priorLocation = location;
                     if(UploadingResumePolicy.ShouldMoveToUnsavedAfterAttempt(
-                           priorLocation, await IsUploadingRecordBusyNowAsync(img))) {
-                        if(await TryMoveUploadingRecordToUnsavedAsync(img.Id, unsavedReason)) {
+                           priorLocation, await IsImageBusyAsync(img))) {
+                        if(await TryReturnUploadingImageToUnsavedAsync(img.Id, unsavedReason)) {
                             unsavedStamp = "resume";
                         }
-                        location = await LocateQueueRecordAsync(img.Id);
+                        location = await LocateSerializedImageAsync(img.Id);
                     }
                 }
             } catch(Exception ex) {
@@ -193,7 +193,7 @@ namespace AlbeRo.Classes {
             }
 
             if(ranUploadThenInsert) {
-                App.PostLiveTower(notify: false, note: String.Empty, live: false, adjacent: false);
+                App.PostLiveTower(false, String.Empty, false, false);
             }
             var resumeOutcome = UploadingResumePolicy.ClassifyOutcome(route, location);
             LogUploadingResume(img, record, UploadingResumePolicy.OutcomeName(resumeOutcome),
@@ -201,7 +201,7 @@ namespace AlbeRo.Classes {
                                lastWrite, quietSince, decidedUtc,
                                timer.ElapsedMilliseconds, driveError ?? driveTrace.InsertError, authStopSignal,
                                tokenChangedDuringAttempt, unsavedStalled);
-            if(location == UploadingResumePolicy.RecordLocation.InUploadingQueue &&
+            if(location == UploadingResumePolicy.RecordLocation.Uploading &&
                route != UploadingResumePolicy.Route.Review) {
                 await AppendUploadingResumeSupportLineAsync(img.Id, route, hadCbaStart.Value, unsavedStamp, record,
                                                             decidedUtc);

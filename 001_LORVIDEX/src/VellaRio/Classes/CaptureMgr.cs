@@ -29,7 +29,7 @@ namespace AlbeRo.Classes
         /// also treat it as a shutter candidate. False: not a SOLOS file;
         /// fall through to the normal flow (nothing counted).
         /// </summary>
-        public static async Task<bool> TryProcessSolosLensmeterFileAsync(
+        private static async Task<bool> TryProcessSolosLensmeterFileAsync(
             StorageFile? workingFile,
             string fileType,
             string fileName,
@@ -47,7 +47,7 @@ namespace AlbeRo.Classes
                 catch { }
                 if (duplicateAggregate != null)
                 {
-                    NoteWorkingFileKept(workingFile);
+                    NoteWorkingFileKept(workingFile, null);
                     return true;
                 }
 
@@ -135,7 +135,7 @@ namespace AlbeRo.Classes
             {
                 try
                 {
-                    var candidates = await LoadExactPatientsByTypedIdAsync(identity.PatientId);
+                    var candidates = await StorageMgr.Instance.LoadAllTrialPatientsByEmrIdAsync(identity.PatientId);
                     lookup = candidates.Count == 1 ? "matched"
                         : candidates.Count == 0 ? "none" : "multiple";
                     if (candidates.Count == 1)
@@ -179,7 +179,7 @@ namespace AlbeRo.Classes
                 }
             }
 
-            await ProcessNewPdfAsync(workingFile).ConfigureAwait(false);
+            await ProcessNewPdfFileAsync(workingFile).ConfigureAwait(false);
             passObservation.Processed++;
             return true;
         }

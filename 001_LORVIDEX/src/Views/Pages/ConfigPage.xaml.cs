@@ -32,8 +32,8 @@ namespace AlbeRo
             SaveDeviceProfileField(profile =>
             {
                 profile.NoPatientBehavior = index == 2
-                    ? NoPatientBehavior.OpenPatient
-                    : NoPatientBehavior.UnsavedSession;
+                    ? NoPatientBehavior.HoldForOpenPatient
+                    : NoPatientBehavior.SendToUnsaved;
                 profile.NoPatientBehaviorSetByUser = index > 0;
             }, "noPatient", index == 0 ? "site-setting" : index == 2 ? "open-patient" : "unsaved");
         }
@@ -187,7 +187,7 @@ namespace AlbeRo
             string oldTip = ToolTipService.GetToolTip(fe) as string;
             try
             {
-                var tb = (TextBlock)LayoutRoot.FindName("txtGlobalLabel");
+                var tb = (TextBlock)pageContent.FindName("txtGlobalLabel");
                 if (tb != null) { tb.Text = "\uE8C8  Copied!"; tb.Opacity = 1; }
                 await Task.Delay(TimeSpan.FromSeconds(1), System.Threading.CancellationToken.None);
                 if (tb != null) { tb.Text = oldTip; tb.Opacity = 0; }

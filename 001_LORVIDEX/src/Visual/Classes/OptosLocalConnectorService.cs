@@ -33,7 +33,7 @@ namespace AlbeRo.Classes
         public string IndexTarget;
     }
 
-    public sealed class OptosAdvanceImportOutcome
+    public sealed partial class OptosAdvanceImportOutcome
     {
         public int StudyDbId;
         public string VisitKey;
@@ -43,7 +43,7 @@ namespace AlbeRo.Classes
         public string Detail;
     }
 
-    public sealed class OptosAdvanceImportSummary
+    public sealed partial class OptosAdvanceImportSummary
     {
         public bool Ok;
         public string FailureSentence;

@@ -164,7 +164,7 @@ namespace AlbeRo.Classes
                         {
                             gone = mOwed.Clear(item.Key);
                         }
-                        await NoteOwedClearedAsync(gone, "gone", "retry");
+                        await ClearOwedFromMemoryAsync(null, gone, "gone", "retry");
                         continue;
                     }
 
@@ -176,7 +176,7 @@ namespace AlbeRo.Classes
                     {
                         if (row.IsOffline && !row.IsRejected)
                         {
-                            await OweAgainAsync(row, item, "offline");
+                            await RecordOwedAsync(row, item, "offline");
                             continue;
                         }
                         OwedItem settled;
@@ -184,14 +184,14 @@ namespace AlbeRo.Classes
                         {
                             settled = mOwed.Clear(item.Key);
                         }
-                        await NoteOwedClearedAsync(settled, row.IsRejected ? "gone" : "saved", "retry");
+                        await ClearOwedFromMemoryAsync(row, settled, row.IsRejected ? "gone" : "saved", "retry");
                         continue;
                     }
 
                     OptosAdvanceIndexCandidate candidate = plan.Candidates[0];
                     if (candidate.SourcePath == null)
                     {
-                        await OweAgainAsync(row, item, "unmapped");
+                        await RecordOwedAsync(row, item, "unmapped");
                         continue;
                     }
                     if (copied >= 2)
@@ -212,7 +212,7 @@ namespace AlbeRo.Classes
                         {
                             alreadyIn = mOwed.Clear(item.Key);
                         }
-                        await NoteOwedClearedAsync(alreadyIn, "alreadyIn", "retry");
+                        await ClearOwedFromMemoryAsync(row, alreadyIn, "alreadyIn", "retry");
                         continue;
                     }
 
@@ -235,14 +235,14 @@ namespace AlbeRo.Classes
                         {
                             saved = mOwed.Clear(item.Key);
                         }
-                        await NoteOwedClearedAsync(saved, "saved", "retry");
+                        await ClearOwedFromMemoryAsync(row, saved, "saved", "retry");
                         continue;
                     }
                     if (outcome == IndexCopyOutcome.WaitForStore)
                     {
                         break;
                     }
-                    await OweAgainAsync(row, item, outcome == IndexCopyOutcome.Missing
+                    await RecordOwedAsync(row, item, outcome == IndexCopyOutcome.Missing
                         ? "missing"
                         : string.Concat("copy:", mIndexLastCopyFailure ?? "(none)"));
                 }

@@ -69,7 +69,7 @@ namespace AlbeRo.Classes
 
                     if (!cached)
                     {
-                        var read = await ReadWorkingExamDayAsync(file).ConfigureAwait(false);
+                        var read = await ReadExamDayAsync(file).ConfigureAwait(false);
                         examDay = read.Day;
                         // Not cached when the read is not cacheable, so the next pass
                         // reads it again.
@@ -295,12 +295,12 @@ namespace AlbeRo.Classes
         {
             var decision = sUnsentImageRetry.Check(retryKey, DateTimeOffset.UtcNow);
 
-            if (decision.State == UnsentImageGateState.Claimed)
+            if (decision.State == UnsentImageGateState.Proceed)
                 return true;
 
-            NoteWorkingFileKept(workingFile, decision.State == UnsentImageGateState.BackingOff ? (DateTimeOffset?)decision.NextTryUtc : null, claimOnly: true);
+            NoteWorkingFileKept(workingFile, decision.State == UnsentImageGateState.NotYet ? (DateTimeOffset?)decision.NextTryUtc : null);
 
-            if (decision.State == UnsentImageGateState.GaveUp && decision.HeldNoticeDue)
+            if (decision.State == UnsentImageGateState.Held && decision.HeldNoticeDue)
             {
                 // Once, when the image is given up on: say so, with the count, so the
                 // diagnostics show it without opening the log.
@@ -330,7 +330,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                await PreProcessWatchFolderCoreAsync().ConfigureAwait(false);
+                await WatchFolder().ConfigureAwait(false);
             }
             catch (Exception exception)
             {

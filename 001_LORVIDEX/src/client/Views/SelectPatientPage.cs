@@ -49,14 +49,14 @@ namespace AlbeRo
             await sImageActivityFetchGate.WaitAsync().ConfigureAwait(false);
             try
             {
-                if (scope.tenantId != (App.aTenantId ?? Guid.Empty)
+                if (scope.tenantId != (App.aTenantId ?? 0)
                     || !string.Equals(scope.locationId, App.aLocationId, StringComparison.Ordinal))
                     return null;
 
                 ObservableCollection<Img> images = await ApiService.Instance
                     .LoadPatientImageActivityAsync(id)
                     .ConfigureAwait(false);
-                return scope.tenantId == (App.aTenantId ?? Guid.Empty)
+                return scope.tenantId == (App.aTenantId ?? 0)
                     && string.Equals(scope.locationId, App.aLocationId, StringComparison.Ordinal)
                     ? images
                     : null;
@@ -160,7 +160,7 @@ namespace AlbeRo
             int candidateCount = 0;
             var candidates = BuildDeviceFilterCandidatePatients(visiblePatients);
             candidateCount = candidates?.Count ?? 0;
-            latestFiltered = await FilterCandidatePatientsForDeviceAsync(candidates, selectedDevice);
+            latestFiltered = await BuildRecentActivityPatientsAsync(candidates, selectedDevice);
             if (metrics != null)
             {
                 metrics["scopedPassMs"] = scopedStopwatch.ElapsedMilliseconds;
@@ -185,7 +185,7 @@ namespace AlbeRo
                 var broadened = SnapshotVisiblePatients(StorageMgr.Instance.Patients);
                 int allPatientCount = broadened.Count;
                 ApplyRecentActivityMetadata(broadened);
-                latestFiltered = await FilterCandidatePatientsForDeviceAsync(broadened, selectedDevice);
+                latestFiltered = await BuildRecentActivityPatientsAsync(broadened, selectedDevice);
                 if (metrics != null)
                 {
                     metrics["fallbackUsed"] = 1;
@@ -254,7 +254,7 @@ namespace AlbeRo
                 App.SaveTrialSubjectPreset();
             }
 
-            await ResolveTrialSubjectAsync(draft);
+            await ConnectTrialSubjectAsync(draft);
         }
     }
 }

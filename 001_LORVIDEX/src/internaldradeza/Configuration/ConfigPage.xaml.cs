@@ -261,10 +261,10 @@ namespace AlbeRo
 
                 string cProblem = null;
                 string cOwedLine = EyeSuiteCardText.OwedLine(cPlan.HeldOwed);
-                if (cFailure || cState == EyeSuiteCardState.CouldNotRead
-                    || cState == EyeSuiteCardState.FilesNotFound
-                    || cState == EyeSuiteCardState.RecreatingPrintouts
-                    || cState == EyeSuiteCardState.SendingStopped)
+                if (cFailure || cState == EyeSuiteCardState.Stopped
+                    || cState == EyeSuiteCardState.NotSending
+                    || cState == EyeSuiteCardState.Restarting
+                    || cState == EyeSuiteCardState.NotSending)
                 {
                     cProblem = EyeSuiteProblemSentence(cConnector, cHealthState);
                 }

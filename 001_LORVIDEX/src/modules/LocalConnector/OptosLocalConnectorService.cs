@@ -117,8 +117,8 @@ namespace AlbeRo.Classes
             }
             await candidate.RenameAsync(LedgerFileName, NameCollisionOption.ReplaceExisting);
             mLedgerDirty = false;
-            await TryPersistOutcomesAsync();
-            await TryPersistUploadSizesAsync();
+            await PersistOutcomesIfDueAsync();
+            await PersistUploadSizesIfDueAsync();
         }
 
         private async Task RestoreOutcomesAsync()

@@ -86,7 +86,7 @@ namespace AlbeRo
                     btnOptosAdvancePrevPage.IsEnabled = page.HasPrevious;
                     btnOptosAdvanceNextPage.IsEnabled = page.HasNext;
                     mOptosAdvanceLastScope = ((page.Total == 0L) ? ("No visits " + scope + ".") : (page.Total.ToString("N0", global::System.Globalization.CultureInfo.CurrentCulture) + " visits " + scope + " (" + result.IndexTarget + ")."));
-                    UpdateOptosAdvanceListStatus(verdict: true);
+                    UpdateOptosAdvanceListStatus(checking: true);
                     RunOptosAdvanceCloudCheckAsync(page.Rows, optosAdvanceGeneration);
                 }
             }

@@ -157,8 +157,8 @@ namespace AlbeRo.Classes
         /// </summary>
         internal static bool IsLastingPictureProblem(CellChekPictureNoteKind kind)
         {
-            return kind == CellChekPictureNoteKind.Unreadable || kind == CellChekPictureNoteKind.Failed || kind == CellChekPictureNoteKind.Unavailable ||
-                kind == CellChekPictureNoteKind.InUse || kind == CellChekPictureNoteKind.Changed;
+            return kind == CellChekPictureNoteKind.NotWholeJpeg || kind == CellChekPictureNoteKind.EmptyFile || kind == CellChekPictureNoteKind.Missing ||
+                kind == CellChekPictureNoteKind.TooLarge || kind == CellChekPictureNoteKind.ForeignFileName;
         }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace AlbeRo.Classes
 
             if (lHistory.Count == 0) { return lHistory; }
 
-            return lHistory.ByPatient(lWork => CellChekTransferPlanner.PatientKey(lWork.Exam), lWork => lWork.Exam.ExamDate.Ticks, LatestByPatientOf(exams), newestFirst)
+            return HistoryOrder.ByPatient(lHistory, lWork => CellChekTransferPlanner.PatientKey(lWork.Exam), lWork => lWork.Exam.ExamDate.Ticks, LatestByPatientOf(exams), newestFirst)
                 .ThenBy(lWork => lWork.Exam.Number).ThenBy(lWork => lWork.Report != null ? 1 : 0)
                 .ThenBy(lWork => lWork.Picture == null ? string.Empty : lWork.Picture.EyeResult.Eye, StringComparer.Ordinal);
         }
@@ -364,8 +364,8 @@ namespace AlbeRo.Classes
         /// </summary>
         private static System.Collections.Generic.Dictionary<string, long> LatestByPatientOf(IReadOnlyList<CellChekExam> exams)
         {
-            return exams.Where(exam => exam != null && exam.Eyes.Any(eye => eye.HasCellImage))
-                .LatestByPatient(CellChekTransferPlanner.PatientKey, exam => exam.ExamDate.Ticks);
+            return HistoryOrder.LatestByPatient(exams.Where(exam => exam != null && exam.Eyes.Any(eye => eye.HasCellImage)),
+                CellChekTransferPlanner.PatientKey, exam => exam.ExamDate.Ticks);
         }
 
         /// <summary>

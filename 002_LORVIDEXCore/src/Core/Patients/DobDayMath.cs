@@ -3,7 +3,7 @@ namespace LORVIDEX.Core.Patients
     /// <summary>
     /// Day arithmetic on dates of birth held as Unix milliseconds.
     /// </summary>
-    public static class DobDayMath
+    public static partial class DobDayMath
     {
         private const long MillisecondsPerDay = 24L * 60 * 60 * 1000;
 

@@ -6,7 +6,7 @@ using LORVIDEX.Core.OptosAdvance;
 
 namespace LORVIDEX.Core.Garvilia
 {
-    public sealed class CellChekPersonCloudFacts
+    public sealed partial class CellChekPersonCloudFacts
     {
         public CellChekPersonCloudFacts(OptosAdvanceCloudPresence status, Guid? patientId, IEnumerable<CloudImageFact> facts)
             : this(status, patientId, facts, -1, -1)
@@ -24,7 +24,7 @@ namespace LORVIDEX.Core.Garvilia
             ExactBirthDateRecordCount = exactBirthDateRecordCount < 0 ? -1 : exactBirthDateRecordCount;
         }
 
-        public OptosAdvanceCloudPresence Status { get; }
+        public OptosAdvanceCloudPresence Status { get; init; }
 
         public Guid? PatientId { get; }
 

@@ -45,7 +45,9 @@ namespace LORVIDEX.Core.Garvilia
         CloudSlow,
         CopyFailed,
         EmptyFile,
-        ForeignFileName
+        ForeignFileName,
+        // A report DradeZa could not make from CellChek's files.
+        Rejected
     }
 
     public enum CellChekPictureStatus

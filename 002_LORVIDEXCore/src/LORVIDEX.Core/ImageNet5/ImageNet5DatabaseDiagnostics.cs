@@ -10,7 +10,7 @@ namespace LORVIDEX.Core.ImageNet5
     /// <summary>
     /// One StoragePaths row: where a kind of file lives, identified by <see cref="Usage"/>.
     /// </summary>
-    public sealed class ImageNet5StorageRoot
+    public sealed partial class ImageNet5StorageRoot
     {
         internal ImageNet5StorageRoot(int? usage, string? location, bool? available)
         {

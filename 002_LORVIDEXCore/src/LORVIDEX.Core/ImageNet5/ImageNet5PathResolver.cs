@@ -43,7 +43,7 @@ namespace LORVIDEX.Core.ImageNet5
     /// The recorded location is a prefix to rewrite against the granted roots, and the file
     /// name resolves against it.
     /// </summary>
-    public static class ImageNet5PathResolver
+    public static partial class ImageNet5PathResolver
     {
         public static readonly string[] OctExtensions = { ".fda", ".fds", ".fas" };
 

@@ -9,7 +9,7 @@ namespace LORVIDEX.Core.Ingest
     /// Writes the batch scripts that connect a device PC to its share and that
     /// share the device folders on this PC.
     /// </summary>
-    public static class DeviceShareSetupScript
+    public static partial class DeviceShareSetupScript
     {
         private const string Crlf = "\r\n";
 

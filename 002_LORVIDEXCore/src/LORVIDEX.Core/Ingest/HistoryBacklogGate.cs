@@ -5,7 +5,7 @@ namespace LORVIDEX.Core.Ingest
 {
     /// <summary>How the history cap holds back the older images, and when one more source's history
     /// may start.</summary>
-    public sealed class HistoryBacklogGate
+    public sealed partial class HistoryBacklogGate
     {
         /// <summary>The number of images a source may still be bringing in before the next source's
         /// history has to wait its turn.</summary>

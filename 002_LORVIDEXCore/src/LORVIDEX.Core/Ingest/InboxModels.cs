@@ -22,7 +22,15 @@ namespace LORVIDEX.Core.Ingest
         SourceChanged,
         AccessDenied,
         NoDevicePath,
-        PairNotConfirmed
+        PairNotConfirmed,
+        /// <summary>Left for a later round on purpose (still arriving); waits without counting as a failure.</summary>
+        Deferred,
+        /// <summary>Not taken (not a capture file); nothing is owed.</summary>
+        Skipped,
+        /// <summary>Taken in under a new name.</summary>
+        Renamed,
+        /// <summary>The source changed again while it was copied: tried again after the retry wait.</summary>
+        RetryLater
     }
 
     public enum NoPatientBehavior
@@ -43,13 +51,18 @@ namespace LORVIDEX.Core.Ingest
     {
         None,
         DryRun,
-        Execute
+        Execute,
+
+        /// <summary>Hands the quarantined files back to intake as they are.</summary>
+        Retry
     }
 
     public enum ScanModalityKind
     {
         Image,
-        Document
+        Document,
+        /// <summary>A scan of a family the cloud's device registry knows (OCT, fundus, visual field, biometry).</summary>
+        KnownRegisteredDevice
     }
 
     public enum UnassignedWebPush

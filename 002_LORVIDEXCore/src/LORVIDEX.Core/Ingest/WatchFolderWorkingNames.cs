@@ -8,7 +8,7 @@ namespace LORVIDEX.Core.Ingest
     /// Pure name building for the watch-folder working pass: folder-tag construction and hashed
     /// fallback names.
     /// </summary>
-    public static class WatchFolderWorkingNames
+    public static partial class WatchFolderWorkingNames
     {
         /// <summary>Prefix of a long-name placeholder working file.</summary>
         public const string LongNamePrefix = "LONG_FILE_NAME";

@@ -19,6 +19,8 @@ namespace LORVIDEX.Core.Oculus
         TooLarge,
         ReadFailed,
         CopyFailed,
-        FolderSlow
+        FolderSlow,
+        /// <summary>The seen ledger could not be written after the exam was handled.</summary>
+        LedgerWriteFailed
     }
 }

@@ -13,6 +13,8 @@ namespace LORVIDEX.Core.Oculus
         None,
         MissingName,
         MissingOrInvalidBirthDate,
-        NoExamFile
+        NoExamFile,
+        /// <summary>The exam row carries no eye or no exam date.</summary>
+        NoEyeOrDate
     }
 }

@@ -19,6 +19,8 @@ namespace LORVIDEX.Core.Oculus
         NoExam,
         ExamHeld,
         /// <summary>Not a PDF this tool can feed.</summary>
-        NotAPdf
+        NotAPdf,
+        /// <summary>Read whole from the folder; it waits for the save lane to take it.</summary>
+        Downloaded
     }
 }

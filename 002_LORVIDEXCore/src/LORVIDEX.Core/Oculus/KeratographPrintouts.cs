@@ -9,7 +9,7 @@ namespace LORVIDEX.Core.Oculus
     /// The rules of Keratograph's printouts (the PDFs the software prints for an exam): their ledger keys and
     /// working names, when a file counts as whole, and how long a printout waits for its exam.
     /// </summary>
-    public static class KeratographPrintouts
+    public static partial class KeratographPrintouts
     {
         /// <summary>The ledger name prefix of a printout row.</summary>
         public const string LedgerPrefix = "keratograph-printout|";
@@ -78,7 +78,7 @@ namespace LORVIDEX.Core.Oculus
     }
 
     /// <summary>The rules of Keratograph's screen pictures (the pictures saved of a screen of an exam).</summary>
-    public static class KeratographScreens
+    public static partial class KeratographScreens
     {
         /// <summary>The ledger name prefix of a screen picture's bytes row.</summary>
         public const string BytesPrefix = "keratograph-screen-bytes|";

@@ -41,7 +41,7 @@ namespace LORVIDEX.Core.Oculus
     }
 
     /// <summary>One keratograph exam to send: an exam whose identity resolved.</summary>
-    public sealed class KeratographTransferItem
+    public sealed partial class KeratographTransferItem
     {
         public KeratographTransferItem(KeratographIdentity identity, bool isToday)
         {

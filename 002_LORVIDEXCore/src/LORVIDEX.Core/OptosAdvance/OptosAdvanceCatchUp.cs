@@ -33,7 +33,7 @@ namespace LORVIDEX.Core.OptosAdvance
     /// <summary>
     /// One source's transfer, counted as the catch-up measures it.
     /// </summary>
-    public sealed class OptosAdvanceTransferCount
+    public sealed partial class OptosAdvanceTransferCount
     {
         public const string Lane = "photo";
         const string MissingReason = "missing";

@@ -6,7 +6,7 @@ namespace LORVIDEX.Core.OptosAdvance
     /// <summary>
     /// Planning rules over the Optos Advance index.
     /// </summary>
-    public static class OptosAdvanceIndexPlanner
+    public static partial class OptosAdvanceIndexPlanner
     {
         /// <summary>
         /// The patient key the history walk groups by: the ID, family name, given name and birth date,

@@ -12,7 +12,7 @@ namespace LORVIDEX.Core.OptosAdvance
     /// can tell "the cloud's list lags" from "another PC copied this visit".
     /// At most <see cref="MaxEntries"/> visits are kept; the least recently touched goes first.
     /// </summary>
-    public sealed class OptosAdvanceOwnCopies
+    public sealed partial class OptosAdvanceOwnCopies
     {
         public const int MaxEntries = 32;
         private const string Header = "optosadvance-own-copies v1";

@@ -28,7 +28,7 @@ namespace LORVIDEX.Core.OptosAdvance
     /// One visit row as the browse shows it: the visit, how many of its photos this PC copied, and what
     /// the cloud answered about it.
     /// </summary>
-    public sealed class OptosAdvanceVisitBrowseRow
+    public sealed partial class OptosAdvanceVisitBrowseRow
     {
         public OptosAdvanceVisitBrowseRow(OptosAdvanceVisitRow visit, int ledgeredPhotos)
         {

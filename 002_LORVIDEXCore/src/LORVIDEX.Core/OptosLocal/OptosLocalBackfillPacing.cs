@@ -5,7 +5,7 @@ namespace LORVIDEX.Core.OptosLocal
     /// <summary>
     /// How much history work one pass may hand over without getting in the way of live work.
     /// </summary>
-    public static class OptosLocalBackfillPacing
+    public static partial class OptosLocalBackfillPacing
     {
         /// <summary>
         /// Nothing while live work is running or ran less than <paramref name="liveQuietTicks"/> ago;

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace LORVIDEX.Core.OptosLocal
 {
-    public sealed class OptosUploadSizes
+    public sealed partial class OptosUploadSizes
     {
         public const string OptosLocalHeader = "# optos-local-upload-sizes v1";
         public const string OptosAdvanceHeader = "# optos-advance-upload-sizes v1";

@@ -20,16 +20,16 @@ using SQLitePCL;
 public sealed partial class ConnectionsDashboardPage : Page
 {
     private async void QueueList_Decision(object sender, QueueDecisionEventArgs e) =>
-        await AppService.Instance.ApplyQueueDecisionAsync(this, e?.PatientKey, e?.Decision, e?.ScanUidPrefix);
+        await ViewModel.ResolvePatientReviewRowAsync(e?.Tag as PatientReviewQueueRow, e?.Action);
 
     private async Task ResolvePatientReviewFromSenderAsync(object sender, string action)
     {
-        if (sender is not FrameworkElement element || element.Tag is not ReviewPatient patient)
+        if (sender is not FrameworkElement element || element.Tag is not PatientReviewQueueRow patient)
         {
             return;
         }
 
-        await AppService.Instance.ApplyQueueReviewActionAsync(this, patient.PatientKey, action);
+        await ViewModel.ResolvePatientReviewRowAsync(patient, action);
     }
 
     private string BuildCopyableConnectionStatusText()
@@ -126,20 +126,20 @@ public sealed partial class ConnectionsDashboardPage : Page
             }
 
             var evaluation = ConnectionGraphEvaluator.Evaluate(
-                ConnectionEdgeKind.OptosLocalDatabase,
+                ConnectionEdgeKind.OptosLocalStore,
                 evidence,
-                EdgeFreshnessPolicy.For(ConnectionEdgeKind.OptosLocalDatabase),
+                EdgeFreshnessPolicy.For(ConnectionEdgeKind.OptosLocalStore),
                 DateTimeOffset.UtcNow);
 
             mOptosLocalEdge = new ConnectionEdge
             {
                 Id = OptosLocalConnectionKind,
-                Kind = ConnectionEdgeKind.OptosLocalDatabase,
+                Kind = ConnectionEdgeKind.OptosLocalStore,
                 Direction = ConnectionEdgeDirection.Inbound,
                 DisplayName = "Optos local store",
                 Evaluation = evaluation,
                 SettingsRoute = "optos",
-                Detail = BuildOptosDashboardDetail(healthState, configured, enabled),
+                Detail = BuildOptosLocalDashboardDetail(healthState, configured, enabled),
             };
 
             replacement = new ConnectionDashboardRow
@@ -295,10 +295,10 @@ public sealed partial class ConnectionsDashboardPage : Page
 
         return evaluation.Status switch
         {
-            ConnectionEdgeStatus.Healthy => "Watching",
-            ConnectionEdgeStatus.Unknown =>
+            ConnectionEdgeStatus.Ok => "Watching",
+            ConnectionEdgeStatus.Warn =>
                 evaluation.Reason == ConnectionEdgeReason.NotConfigured ? "Enter connection" : "Check status",
-            ConnectionEdgeStatus.Failed => "Needs attention",
+            ConnectionEdgeStatus.Err => "Needs attention",
             _ => evaluation.Reason == ConnectionEdgeReason.Disabled ? "Off" : "Not checked",
         };
     }

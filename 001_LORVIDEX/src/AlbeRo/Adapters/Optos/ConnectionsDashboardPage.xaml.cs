@@ -47,17 +47,17 @@ namespace AlbeRo
             await RefreshHeyexConnectionAsync();
             StartOptosLocalRefreshTimer();
             ApplyVerifyBannerVisualState();
-            ScheduleListenerStartupRefreshIfNeeded(restartPending: true);
+            ScheduleListenerStartupRefreshIfNeeded(true);
             if (!skipVerifyAll)
             {
-                await ViewModel.VerifyAllAsync();
+                await ViewModel.VerifyAllConnectionsAsync();
                 // Re-probe after verify for the freshest evidence.
                 await RefreshOptosLocalConnectionAsync();
                 await RefreshOptosAdvanceConnectionAsync();
                 await RefreshImageNet5ConnectionAsync();
                 await RefreshHeyexConnectionAsync();
                 ApplyVerifyBannerVisualState();
-                ScheduleListenerStartupRefreshIfNeeded(restartPending: true);
+                ScheduleListenerStartupRefreshIfNeeded(true);
             }
 
             if (hasNavigationParameter)
@@ -90,7 +90,7 @@ namespace AlbeRo
         {
             try
             {
-                await ViewModel.PairAlwaysOnAgentAsync();
+                await ViewModel.PairLocalAgentAsync();
             }
             catch (Exception)
             {

@@ -73,7 +73,7 @@ namespace AlbeRo.Services
                     .Reverse()
                     .ToList();
                 long parseMilliseconds = stopwatch.ElapsedMilliseconds - elapsedMilliseconds;
-                int num2 = await ConnectionDashboardService.TryEnrichTrafficRowsWithRetainedIndexAsync(list);
+                int num2 = await ConnectionDashboardService.HydrateRetainedTrafficPreviewAsync(list);
                 long elapsedMilliseconds3 = stopwatch.ElapsedMilliseconds;
                 long num3 = Interlocked.Increment(ref ConnectionDashboardService.sTrafficLoads);
                 if (num3 == 1 || elapsedMilliseconds3 >= 300L)

@@ -153,7 +153,7 @@ namespace AlbeRo.Classes
                 img.PatientMatchReviewReason = null;
                 img.PatientMatchReviewEvidence = null;
 
-                StorageFile restamped = await RestampUploadingSerializedImageAsync(img);
+                StorageFile restamped = await RestampUploadingImageStampAfterPatientMergeAsync(img);
                 if (restamped == null)
                 {
                     img.PatientId = originalPatientId;
@@ -191,7 +191,7 @@ namespace AlbeRo.Classes
                     img.PatientMatchNeedsReview = true;
                     img.PatientMatchReviewReason = "The surviving patient was found, but the server still could not save this image. The image remains safe on this computer and needs attention.";
                     img.PatientMatchReviewEvidence = $"outcome=retry-failed sourcePatientId={originalPatientId} destinationPatientId={resolution.DestinationPatientId} evidence={resolution.EvidenceSource ?? "exact-merge"} message={retryEx.Message}";
-                    StorageFile parked = await RestampUploadingSerializedImageAsync(img);
+                    StorageFile parked = await RestampUploadingImageStampAfterPatientMergeAsync(img);
                     if (parked != null)
                         outcome.SerializedFile = parked;
                     App.LogTelemetry("PatientMergeRecoveryParked", retryEx, new Dictionary<string, string>

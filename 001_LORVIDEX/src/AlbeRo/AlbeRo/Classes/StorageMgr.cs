@@ -42,8 +42,8 @@ namespace AlbeRo.Classes
             int unsavedCount;
             try
             {
-                unsavedCount = await CollectLocalQueueCountsAsync(aUnsavedFolder, "unsaved", quarantined, unreadable, totals, quarantinePass);
-                await CollectLocalQueueCountsAsync(aUploadingFolder, "uploading", quarantined, unreadable, totals, quarantinePass);
+                unsavedCount = await QueueCountForAllPatientsAsync(aUnsavedFolder, unreadable, "unsaved", totals, quarantinePass, quarantined);
+                await QueueCountForAllPatientsAsync(aUploadingFolder, unreadable, "uploading", totals, quarantinePass, quarantined);
             }
             finally
             {
@@ -119,16 +119,9 @@ namespace AlbeRo.Classes
                 AutoSavePatientMatchResolution result = await AutoSavePatientMatchService.ResolveByEvidenceAsync(
                     img,
                     SnapshotPatientRoster(),
-                    (tenantId, mrn, name, birthDateNumber) => PatientHistoryDatabase.GetPatientForIAAsync(
-                        tenantId,
-                        mrn,
-                        name,
-                        birthDateNumber,
-                        null,
-                        "G1S-Upload-Strict-Demographics-V1",
-                        budget.Token),
-                    (tenantId, _) => XlinkDatabase.GetPatientsAsync(tenantId, budget.Token),
-                    candidateUploadId => UploadsDatabase.GetUnassignedUploadImageListForPatient(candidateUploadId, budget.Token));
+                    (lastName, firstName, emrId, dob) => ApiService.Instance.MatchExistingPatient(lastName, firstName, emrId, dob, budget.Token),
+                    (firstName, lastName) => ApiService.Instance.LoadPatientsFromQueryAsync(firstName, lastName, string.Empty, App.aLocationId, cancellation: budget.Token),
+                    patientId => ApiService.Instance.LoadImgsAsync(patientId));
 
                 setResolution(result);
                 return result.Patient;

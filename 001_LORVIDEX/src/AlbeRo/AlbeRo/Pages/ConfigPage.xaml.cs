@@ -31,9 +31,9 @@ namespace AlbeRo
                     states.TryGetValue(photo.Key, out state);
                     if (!SameEyeSuiteManualSend(photo.Line.ManualSend, state))
                     {
-                        if (state != null && state.State == EyeSuiteManualSendState.Sent)
+                        if (state != null && state.State == EyeSuiteManualSendState.Done)
                         {
-                            if (photo.Line.ManualSend == null || photo.Line.ManualSend.State != EyeSuiteManualSendState.Sent)
+                            if (photo.Line.ManualSend == null || photo.Line.ManualSend.State != EyeSuiteManualSendState.Done)
                             {
                                 finished = true;
                             }
@@ -186,7 +186,7 @@ namespace AlbeRo
         {
             if (mOptosAdvanceLookRun == null || mOptosAdvanceLookRun.IsCompleted)
             {
-                mOptosAdvanceLookRun = RunOptosAdvanceLookAsync();
+                mOptosAdvanceLookRun = LookAtOptosAdvanceAsync();
             }
             return mOptosAdvanceLookRun;
         }
@@ -242,7 +242,7 @@ namespace AlbeRo
                 ChosenFolderLacksNewestPhotos = mOptosAdvanceFolderLacksNewest && chosenFolder != null && look != null
                     && string.Equals(mOptosAdvanceFolderCheckKey, OptosAdvanceFolderCheckKey(chosenFolder, look.StoreFolder), StringComparison.OrdinalIgnoreCase),
                 RunLane = service.IndexLane,
-                RunIssue = service.IndexIssue,
+                RunIssue = service.IndexIssue ?? OptosAdvanceIndexIssue.None,
                 RunLine = service.IndexStatusLine,
                 RunShareUnreachable = service.IndexShareUnreachable,
                 RunPhotos = service.IndexPhotos,
@@ -278,7 +278,7 @@ namespace AlbeRo
                 return;
             }
 
-            mOptosAdvanceFolderCheckRun = RunOptosAdvanceFolderCheckAsync(folder, look.StoreFolder, look.NewestPaths, key, newest);
+            mOptosAdvanceFolderCheckRun = OptosAdvanceFolderCheckCoreAsync(folder, key, look.StoreFolder, look.NewestPaths, newest);
         }
 
         private void RenderOptosAdvanceStatusLine(OptosAdvanceCardView card)
@@ -287,9 +287,9 @@ namespace AlbeRo
             txtOptosAdvanceIndex.Visibility = card.StatusLine == null ? Visibility.Collapsed : Visibility.Visible;
             txtOptosAdvanceIndex.Foreground = new SolidColorBrush(
                 card.StatusTone == OptosAdvanceCardTone.Good ? Colors.LightGreen
-                : card.StatusTone == OptosAdvanceCardTone.Warning ? Colors.Orange
+                : card.StatusTone == OptosAdvanceCardTone.Slower ? Colors.Orange
                 : Colors.LightGray);
-            panelOptosAdvanceFixScript.Visibility = card.StatusButton == OptosAdvanceCardButton.FixScript ? Visibility.Visible : Visibility.Collapsed;
+            panelOptosAdvanceFixScript.Visibility = card.StatusButton == OptosAdvanceCardButton.GetFixScript ? Visibility.Visible : Visibility.Collapsed;
 
             string label = OptosAdvanceCard.ButtonLabel(card.StatusButton);
             btnOptosAdvanceLineAction.Content = label ?? string.Empty;

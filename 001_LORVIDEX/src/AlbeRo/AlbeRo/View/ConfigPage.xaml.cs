@@ -47,11 +47,9 @@ namespace AlbeRo
 
             say("Looking up this patient in DradeZa…");
             var cloudTask = InUiSection("ConfigPage.EyeSuite.OpenFirstPhoto",
-                () => LORVIDEX.Core.EyeSuite.Connector.EyeSuiteCloudPatientOpen.TryGetPersonForPatientAsync(
-                    LORVIDEX.DeviceSettingsService.Instance.Settings.DradeZaCloudEndpoint,
+                () => OptosAdvanceConnectorService.Instance.GetPersonCloudFactsAsync(
                     note.LastName,
                     note.FirstName,
-                    note.PatientId,
                     note.DateOfBirth));
             if (await Task.WhenAny(cloudTask, Task.Delay(EyeSuiteOpenPatientTimeout)) != cloudTask)
             {
@@ -63,7 +61,7 @@ namespace AlbeRo
 
             EyeSuitePersonCloudFacts result = found != null
                 ? new EyeSuitePersonCloudFacts(found.Status, found.PatientId, found.Facts)
-                : new EyeSuitePersonCloudFacts(OptosAdvanceCloudPresence.Unreachable, null, null);
+                : new EyeSuitePersonCloudFacts(OptosAdvanceCloudPresence.Failed, null, null);
             if (result.PatientFound && result.PatientId != null)
             {
                 say(string.Empty);
@@ -71,7 +69,7 @@ namespace AlbeRo
             }
             else
             {
-                say(result.Status == OptosAdvanceCloudPresence.PatientNotCloud
+                say(result.Status == OptosAdvanceCloudPresence.PatientNotFound
                     ? "This patient is not in DradeZa yet: the save may still be running. Try again in a minute."
                     : "Couldn't reach DradeZa just now. Try again in a moment.");
             }
@@ -82,7 +80,7 @@ namespace AlbeRo
         private async Task OpenEyeSuitePatientAsync(EyeSuitePatientVm vm, Guid? imgId, Action<string> say)
         {
             var patient = vm.Patient;
-            say ??= msg => this.DispatcherQueue.TryEnqueue(() => this.txtEyeSuiteBrowseStatus.Text = msg);
+            say ??= (Action<string>)(msg => _ = this.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () => this.txtEyeSuiteBrowseStatus.Text = msg));
 
             if (patient.CloudPatientId is Guid eyeSuiteUuid)
             { await this.OpenCellChekCloudPatientAsync(eyeSuiteUuid, imgId, say); return; }
@@ -95,11 +93,9 @@ namespace AlbeRo
 
             say("Looking up this patient in DradeZa…");
             var cloudTask = InUiSection("ConfigPage.EyeSuite.OpenPatient",
-                () => LORVIDEX.Core.EyeSuite.Connector.EyeSuiteCloudPatientOpen.TryGetPersonForPatientAsync(
-                    LORVIDEX.DeviceSettingsService.Instance.Settings.DradeZaCloudEndpoint,
-                    patient.Name,
-                    "",
-                    patient.PatientId,
+                () => OptosAdvanceConnectorService.Instance.GetPersonCloudFactsAsync(
+                    patient.LastName,
+                    patient.FirstName,
                     patient.DateOfBirth));
             if (await Task.WhenAny(cloudTask, Task.Delay(EyeSuiteOpenPatientTimeout)) != cloudTask)
             {
@@ -111,7 +107,7 @@ namespace AlbeRo
 
             EyeSuitePersonCloudFacts result = found != null
                 ? new EyeSuitePersonCloudFacts(found.Status, found.PatientId, found.Facts)
-                : new EyeSuitePersonCloudFacts(OptosAdvanceCloudPresence.Unreachable, null, null);
+                : new EyeSuitePersonCloudFacts(OptosAdvanceCloudPresence.Failed, null, null);
             if (result.PatientFound && result.PatientId != null)
             {
                 using (App.EnterUiSection("ConfigPage.EyeSuite.CloudShow"))
@@ -126,7 +122,7 @@ namespace AlbeRo
             }
             else
             {
-                say(result.Status == OptosAdvanceCloudPresence.PatientNotCloud
+                say(result.Status == OptosAdvanceCloudPresence.PatientNotFound
                     ? "This patient is not in DradeZa yet. Press Send now and the save will find or create the chart by name and birth date."
                     : "Couldn't reach DradeZa just now. Try again in a moment.");
             }

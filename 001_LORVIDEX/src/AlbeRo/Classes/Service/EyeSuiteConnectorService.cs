@@ -98,10 +98,10 @@ namespace AlbeRo.Classes
             EyeSuitePrintoutUnit unit,
             OwnLookupResult lookup)
         {
-            HoldAfterFailure(key, EyeSuiteUnitNoteKind.OwnHeld, reason);
+            HoldAfterFailure(key, EyeSuiteUnitNoteKind.OwnPrintoutHeld, reason);
             long heldSoFar = Interlocked.Increment(ref mOwnHeldCount);
 
-            if (reason == EyeSuiteOwnHoldReason.ManifestMismatch)
+            if (reason == EyeSuiteOwnHoldReason.ManifestDisagrees)
             {
                 long mismatches = Interlocked.Increment(ref mOwnMismatchCount);
                 await RecordThrottledStageAsync(
@@ -112,7 +112,7 @@ namespace AlbeRo.Classes
                 return SendOutcome.Skipped;
             }
 
-            if (reason == EyeSuiteOwnHoldReason.Unreadable)
+            if (reason == EyeSuiteOwnHoldReason.ReadFailed)
             {
                 long unreadable = Interlocked.Increment(ref mOwnUnreadableCount);
                 await RecordThrottledStageAsync(

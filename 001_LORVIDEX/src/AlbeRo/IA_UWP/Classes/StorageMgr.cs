@@ -26,7 +26,7 @@ namespace AlbeRo.Classes
         /// location, fills each device's modality name and publishes both through the gate.
         /// Returns whether the gate holds a loaded list for the location.
         /// </summary>
-        private async Task<bool> LoadGuardedDeviceList(int loadLocationId, int loadGeneration, string deviceName, DeviceListLoadGate deviceListGate)
+        private async Task<bool> LoadGuardedDeviceList(string loadLocationId, int loadGeneration, string deviceName, DeviceListLoadGate deviceListGate)
         {
             var stopwatch = Stopwatch.StartNew();
             string modalitiesOutcome = "already-loaded";

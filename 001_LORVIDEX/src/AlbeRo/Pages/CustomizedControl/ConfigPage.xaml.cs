@@ -38,13 +38,13 @@ namespace AlbeRo
           DeviceInterpretationProfileService.UpsertProfile(new DeviceInterpretationProfile
           {
             SourceKey = sourceKey,
-            NameOrder = cmbDeviceNameOrder.SelectedIndex == (int)DeviceNameOrder.LastFirst
-              ? DeviceNameOrder.LastFirst : DeviceNameOrder.FirstLast,
+            NameOrder = cmbDeviceNameOrder.SelectedIndex == (int)DeviceNameOrder.Swapped
+              ? DeviceNameOrder.Swapped : DeviceNameOrder.Standard,
             IdDomainLabel = txtDeviceIdDomain.Text,
-            DobPolicy = cmbDeviceDobPolicy.SelectedIndex == (int)DeviceDobPolicy.Rename
-              ? DeviceDobPolicy.Rename : DeviceDobPolicy.Block,
+            DobPolicy = cmbDeviceDobPolicy.SelectedIndex == (int)DeviceDobPolicy.ReviewQueue
+              ? DeviceDobPolicy.ReviewQueue : DeviceDobPolicy.Placeholder,
             NoPatientBehavior = cmbDeviceNoPatientBehavior.SelectedIndex == 2
-              ? NoPatientBehavior.Allow : NoPatientBehavior.Hold,
+              ? NoPatientBehavior.HoldForOpenPatient : NoPatientBehavior.SendToUnsaved,
             NoPatientBehaviorSetByUser = cmbDeviceNoPatientBehavior.SelectedIndex > 0,
             UnassignedWebPush = (UnassignedWebPush)Math.Max(0, cmbDeviceUnassignedWebPush.SelectedIndex),
             FilenameTemplate = CloneDeviceFilenameTemplate(mOpaqueLegacyDeviceTemplate),
@@ -99,13 +99,13 @@ namespace AlbeRo
         DeviceInterpretationProfileService.UpsertProfile(new DeviceInterpretationProfile
         {
           SourceKey = sourceKey,
-          NameOrder = cmbDeviceNameOrder.SelectedIndex == (int)DeviceNameOrder.LastFirst
-            ? DeviceNameOrder.LastFirst : DeviceNameOrder.FirstLast,
+          NameOrder = cmbDeviceNameOrder.SelectedIndex == (int)DeviceNameOrder.Swapped
+            ? DeviceNameOrder.Swapped : DeviceNameOrder.Standard,
           IdDomainLabel = txtDeviceIdDomain.Text,
-          DobPolicy = cmbDeviceDobPolicy.SelectedIndex == (int)DeviceDobPolicy.Rename
-            ? DeviceDobPolicy.Rename : DeviceDobPolicy.Block,
+          DobPolicy = cmbDeviceDobPolicy.SelectedIndex == (int)DeviceDobPolicy.ReviewQueue
+            ? DeviceDobPolicy.ReviewQueue : DeviceDobPolicy.Placeholder,
           NoPatientBehavior = cmbDeviceNoPatientBehavior.SelectedIndex == 2
-            ? NoPatientBehavior.Allow : NoPatientBehavior.Hold,
+            ? NoPatientBehavior.HoldForOpenPatient : NoPatientBehavior.SendToUnsaved,
           NoPatientBehaviorSetByUser = cmbDeviceNoPatientBehavior.SelectedIndex > 0,
           UnassignedWebPush = (UnassignedWebPush)Math.Max(0, cmbDeviceUnassignedWebPush.SelectedIndex),
           FilenameTemplate = fileNameTemplate,

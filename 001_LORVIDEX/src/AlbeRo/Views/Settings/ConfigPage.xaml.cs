@@ -57,7 +57,7 @@ namespace AlbeRo
                     if (!mNetworkFactsSubscribed)
                         return;
 
-                    ShowNetworkFacts(NetworkFactsService.Current);
+                    ShowKeepAddress(NetworkFactsService.Current);
                     ShowDicomDeviceHost();
                 });
             }
@@ -132,7 +132,7 @@ namespace AlbeRo
             }
 
             say("Looking up this patient in DradeZa…");
-            Task<CellChekPersonCloudFacts> lookup = InUiSection("ConfigPage.CellChek.OpenPatient", () => CellChekBrowse.FindInCloudAsync(patient));
+            Task<CellChekPersonCloudFacts> lookup = InUiSection("ConfigPage.CellChek.OpenPatient", () => OptosAdvanceConnectorService.Instance.GetPersonCloudFactsAsync(patient.LastName, patient.FirstName, patient.DateOfBirth));
             if (await Task.WhenAny(lookup, Task.Delay(CellChekOpenPatientTimeout)) != lookup)
             {
                 _ = lookup.ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);

@@ -43,7 +43,7 @@ namespace AlbeRo.Classes {
             hint = root?.Path;
             Volatile.Write(ref this.mIndexIsRemote, settings.IsRemote);
             this.mIndexMapsOntoGrant = MapsOntoGrant(settings, hint);
-            await this.ResolveStoreLayoutAsync(root).ConfigureAwait(false);
+            await this.CheckStoreLayoutAsync(root).ConfigureAwait(false);
           } catch {
             /* Losing the hint is not losing the rows. */
             hint = null;
@@ -53,7 +53,7 @@ namespace AlbeRo.Classes {
             /* Count the visit's ledgered photos only when a ledger is loaded. */
             VisitLedgerCounts outcomes = this.mLedger == null
               ? new VisitLedgerCounts()
-              : await CountLedgeredPhotosAsync(reader, row, hint)
+              : await CountCopiedSkippedForVisitAsync(row, reader, hint)
                   .ConfigureAwait(false);
             browseRows.Add(new OptosAdvanceVisitBrowseRow(row, outcomes.Copied) { CloudSkippedPhotos = outcomes.Skipped });
           }
@@ -83,7 +83,7 @@ namespace AlbeRo.Classes {
         cleared = this.mOwed.Clear(OptosAdvanceOwedGuard.KeyFor(rowId));
       }
       if (cleared == null) return;
-      await this.NoteOwedClearedAsync(cleared, outcome, "lane");
+      await this.ClearOwedFromMemoryAsync(null, cleared, outcome, "lane");
     }
   }
 }

@@ -71,7 +71,7 @@ namespace AlbeRo.ViewModels
             {
                 ApplySnapshot(await mConnectionDashboardService.GetSnapshotAsync());
                 await RefreshAgentStatusAsync();
-                await LoadPatientReviewQueueAsync();
+                await LoadPatientReviewAsync();
                 await RefreshOutboxUploadSummaryAsync();
             }
             catch (Exception exception)

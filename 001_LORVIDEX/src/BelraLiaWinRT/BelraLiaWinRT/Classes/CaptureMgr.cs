@@ -37,9 +37,9 @@ namespace AlbeRo.Classes
                 // the remaining work is deleting the Inbox original: retry that delete here.
                 string priorWorkingName = sInboxCopyLedger.WorkingNameFor(newFile.Path);
                 int priorDeleteRetries = sInboxCopyLedger.DeleteRetriesFor(newFile.Path);
-                InboxFileOutcome deleteOutcome = await DeleteInboxSourceAsync(
+                InboxFileOutcome deleteOutcome = await DeleteCopiedInboxFileAsync(
                     newFile, inboxRead.Stamp.Value, priorWorkingName,
-                    deferOnBlockingReader: true).ConfigureAwait(false);
+                    deleteRetry: true).ConfigureAwait(false);
                 await AppendCapturePipelineDiagnosticAsync(
                     "watch-recopy-suppressed",
                     $"Skipped re-copying {newFile.Name}: an earlier round copied it into the working folder as {priorWorkingName} and proved the copy ({inboxRead.Stamp.Value}, unchanged since). " +
@@ -125,7 +125,7 @@ namespace AlbeRo.Classes
                 await AppendCapturePipelineDiagnosticAsync(
                     "watch-source-unreadable",
                     $"Could not read the incoming file's size and date before copying it; it is kept and tried again later. {refusedItemDetail}");
-                return InboxFileOutcome.WriteFailure;
+                return InboxFileOutcome.CopyFailed;
             }
 
             // Stage under a disposable name; the only rename is the final promotion.
@@ -157,7 +157,7 @@ namespace AlbeRo.Classes
                 {
                     if (await aWorkingFolder.TryGetItemAsync(stageName) is StorageFile partialStaged)
                     {
-                        await TryDeleteStagedCopyAsync(partialStaged).ConfigureAwait(false);
+                        await WithdrawUnsentToFolderLegacyAsync(partialStaged).ConfigureAwait(false);
                     }
                 }
                 catch
@@ -180,43 +180,43 @@ namespace AlbeRo.Classes
                 // The Inbox original stays put for a later round.
                 if (diskFull)
                 {
-                    return InboxFileOutcome.DiskFull;
+                    return InboxFileOutcome.CopyFailedDiskFull;
                 }
 
                 InboxStampRead copyFailedRead = await ReadInboxStampAsync(newFile).ConfigureAwait(false);
-                return copyFailedRead.Gone ? InboxFileOutcome.Gone : InboxFileOutcome.WriteFailure;
+                return copyFailedRead.Gone ? InboxFileOutcome.Gone : InboxFileOutcome.CopyFailed;
             }
 
             // The staged copy succeeded, so close any disk-full episode.
             NoteInboxCopySucceeded();
 
             // Read the staged copy's own reported size.
-            System.Nullable<ulong> copiedReportedSize = await TryReadSizeAsync(stagedCopy).ConfigureAwait(false);
+            System.Nullable<ulong> copiedReportedSize = await GetBasicSizeSafeAsync(stagedCopy).ConfigureAwait(false);
 
             // Proof before deletion: the staged copy must be complete before the Inbox original
             // is removed. While it has not proven, the original stays put for the next round.
             InboxStampRead afterCopyRead = await ReadInboxStampAsync(newFile).ConfigureAwait(false);
 
             InboxCopyAction copyAction = InboxCopyProof.Decide(inboxRead.Stamp.Value, afterCopyRead.Stamp, copiedReportedSize);
-            if (copyAction != InboxCopyAction.Promote)
+            if (copyAction != InboxCopyAction.DeleteSource)
             {
                 // The staged copy did not prove: the Inbox original is kept and the file retried.
-                return await KeepUnprovenInboxCopyAsync(
-                    newFile, stagedCopy, renamedFileName, currentFolder, watchFileSeenAtUtc,
-                    inboxRead.Stamp.Value, afterCopyRead, copiedReportedSize, copyAction, tally).ConfigureAwait(false);
+                return await SettleUnprovenWatchCopyAsync(
+                    newFile, renamedFileName, currentFolder, stagedCopy, copyAction,
+                    inboxRead.Stamp.Value, afterCopyRead, copiedReportedSize, watchFileSeenAtUtc, tally).ConfigureAwait(false);
             }
 
             // The copy is proven: promote it, then remove the Inbox original.
             StorageFile workingCopy = await PromoteStagedCopyAsync(stagedCopy, renamedFileName, newFile.FileType).ConfigureAwait(false);
             if (workingCopy == null)
             {
-                await TryDeleteStagedCopyAsync(stagedCopy).ConfigureAwait(false);
-                return InboxFileOutcome.WriteFailure;
+                await WithdrawUnsentToFolderLegacyAsync(stagedCopy).ConfigureAwait(false);
+                return InboxFileOutcome.CopyFailed;
             }
 
-            await RegisterInboxArrivalAsync(workingCopy, renamedFileName, currentFolder, newFile.Name, watchFileSeenAtUtc, tally).ConfigureAwait(false);
+            await RecordWorkingArrivalAsync(workingCopy, renamedFileName, currentFolder, newFile.Name, watchFileSeenAtUtc, tally).ConfigureAwait(false);
 
-            return await DeleteInboxSourceAsync(newFile, inboxRead.Stamp.Value, workingCopy.Name, deferOnBlockingReader: false).ConfigureAwait(false);
+            return await DeleteCopiedInboxFileAsync(newFile, inboxRead.Stamp.Value, workingCopy.Name, deleteRetry: false).ConfigureAwait(false);
         }
     }
 }

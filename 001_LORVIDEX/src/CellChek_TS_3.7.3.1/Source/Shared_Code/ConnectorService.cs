@@ -23,7 +23,7 @@ namespace AlbeRo.Classes
             SetMeasurementsCopyGone(key, true);
             MeasurementsNotYet(key);
             ReportMeasurements(pass.DeviceName, eye.Eye, "copy-gone");
-            await RecordThrottledStageAsync(
+            await RecordStageThrottledAsync(
                 "cellchek-measurements-copy-gone",
                 "CellChek's changed numbers wait: Unified's copy was deleted or made by another sign-in (" + why + "). " + logText)
                 .ConfigureAwait(continueOnCapturedContext: false);
@@ -162,7 +162,7 @@ namespace AlbeRo.Classes
             catch (Exception exception)
             {
                 mSizeNotesDirty = true;
-                await RecordThrottledStageAsync(
+                await RecordStageThrottledAsync(
                     "cellchek-sizes-write-failed",
                     "The CellChek sizes file could not be written; it is tried again at the next ledger write. exceptionType=" + exception.GetType().Name + " hresult=0x" + exception.HResult.ToString("X8", CultureInfo.InvariantCulture))
                     .ConfigureAwait(continueOnCapturedContext: false);

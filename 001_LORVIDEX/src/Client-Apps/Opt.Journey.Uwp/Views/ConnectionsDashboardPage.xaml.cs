@@ -69,14 +69,14 @@ namespace AlbeRo
                     }
 
                     var optosEvaluation = LORVIDEX.Core.Connections.ConnectionGraphEvaluator.Evaluate(
-                        LORVIDEX.Core.Connections.ConnectionEdgeKind.LocalFolder,
+                        LORVIDEX.Core.Connections.ConnectionEdgeKind.OptosLocalStore,
                         optosEvidence,
-                        LORVIDEX.Core.Connections.EdgeFreshnessPolicy.For(LORVIDEX.Core.Connections.ConnectionEdgeKind.LocalFolder),
+                        LORVIDEX.Core.Connections.EdgeFreshnessPolicy.For(LORVIDEX.Core.Connections.ConnectionEdgeKind.OptosLocalStore),
                         DateTimeOffset.UtcNow);
                     mOptosLocalEdge = new LORVIDEX.Core.Connections.ConnectionEdge
                     {
                         Id = OptosLocalConnectionKind,
-                        Kind = LORVIDEX.Core.Connections.ConnectionEdgeKind.LocalFolder,
+                        Kind = LORVIDEX.Core.Connections.ConnectionEdgeKind.OptosLocalStore,
                         Direction = LORVIDEX.Core.Connections.ConnectionEdgeDirection.Inbound,
                         DisplayName = "Optos camera folder",
                         Evaluation = optosEvaluation,
@@ -239,7 +239,7 @@ namespace AlbeRo
 
         private async void RunAutomationRules_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RunDueAutomationRulesAsync();
+            await ViewModel.RunDuePollRulesAsync();
         }
 
         private async void RunSelectedAutomationRule_Click(object sender, RoutedEventArgs e)
@@ -249,7 +249,7 @@ namespace AlbeRo
 
         private async void RunManualAutomationRule_Click(object sender, RoutedEventArgs e)
         {
-            await ViewModel.RunManualAutomationRulesAsync();
+            await ViewModel.RunManualRulesAsync();
         }
     }
 }

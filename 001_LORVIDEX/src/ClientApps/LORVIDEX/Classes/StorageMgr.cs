@@ -89,8 +89,8 @@ namespace AlbeRo.Classes
                         bool worklistAdded = await LocalDicomModalityWorklistService.Instance.AddScheduleEntryAsync(
                             patient,
                             source: "auto-created",
-                            actor: App.aAuth0User?.Profile["name"]?.ToString(),
-                            whyCreated: "StorageMgr.InsertPatientAsync");
+                            createdBy: App.aAuth0User?.Profile["name"]?.ToString(),
+                            reason: "StorageMgr.InsertPatientAsync");
                         if (worklistAdded)
                         {
                             string worklistMessage = WorklistScheduleRules.IsServeableIdentity(patient.EMRId)
@@ -167,7 +167,7 @@ namespace AlbeRo.Classes
                     {
                         // test if patient guid on server
                         var result_return = string.Empty;
-                        result_return = await ApiService.Instance.PatientGuidExistsAsync(patient.Id, "subscriptionid", patient.Subscriptionid);
+                        result_return = await ApiService.Instance.PatientGuidExistsAsync(patient.Id, "subscriptionid", patient.TenantId.ToString());
                         patientGuidExistsOnServer = result_return.ToLower() == "true" ? true : false;
                     }
 
@@ -346,7 +346,7 @@ namespace AlbeRo.Classes
                 return false;
             }
 
-            var uploads = await TryListBackgroundUploadsAsync();
+            var uploads = await TryGetActiveBackgroundUploadsAsync();
             if (uploads == null)
             {
                 return false;

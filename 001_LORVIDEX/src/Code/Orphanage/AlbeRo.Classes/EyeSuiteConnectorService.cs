@@ -14,7 +14,7 @@ namespace AlbeRo.Classes
     {
         private void MarkOwnFolderSlow()
         {
-            SetOwnFolderIndex(CoreE.EyeSuiteOwnFolderState.Slow, null, null, null, null);
+            SetOwnFolderIndex(CoreE.EyeSuiteOwnFolderState.Unavailable, null, null, null, null);
             Interlocked.Exchange(ref mOwnFolderNextIndexUtcTicks,
                 DateTimeOffset.UtcNow.UtcDateTime.Ticks + FolderIndexMaxAge.Ticks);
         }

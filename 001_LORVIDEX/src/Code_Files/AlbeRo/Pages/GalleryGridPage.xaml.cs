@@ -123,7 +123,7 @@ namespace AlbeRo
                         continue;
                     }
 
-                    if (await this.AreImgsMetadataLinkedAsync(currentImg, candidate))
+                    if (await this.AreOctImagesLikelyPairedAsync(currentImg, candidate))
                     {
                         familyIds.Add(candidate.Id);
                         queue.Enqueue(candidate);
@@ -143,7 +143,7 @@ namespace AlbeRo
                 return validSopUids;
             }
 
-            await this.EnsureOctFrameDataAsync(img, OctFrameDataRequestSource.Background);
+            await this.EnsureOctFrameNavigationAsync(img, OctFrameDataRequestSource.Preload);
             if (img.OctFrames == null || img.OctFrames.Count == 0)
             {
                 return validSopUids;
@@ -187,7 +187,7 @@ namespace AlbeRo
                 return false;
             }
 
-            return await this.TryStepFrameAsync(img, direction.Value, image);
+            return await this.AnimateOctCineAsync(img, image, direction.Value);
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace AlbeRo
 
             if (!this.mThumbnailPairAvailabilityTasks.TryGetValue(img.Id, out var pairAvailabilityTask))
             {
-                pairAvailabilityTask = this.ResolveThumbnailPairAvailabilityAsync(img);
+                pairAvailabilityTask = this.ApplyThumbnailPairAvailabilityAsync(img);
                 this.mThumbnailPairAvailabilityTasks[img.Id] = pairAvailabilityTask;
             }
 

@@ -334,7 +334,7 @@ namespace AlbeRo.Classes
 
             internal bool IsProcessing(ManualRequest request)
             {
-                return request.State == CellChekManualSendState.Processing;
+                return request.State == CellChekManualSendState.Working;
             }
 
             internal long QueuedTicksOf(ManualRequest request)
@@ -503,7 +503,7 @@ namespace AlbeRo.Classes
                 {
                     Exams = snapshot.Exams, Ledger = snapshot.Ledger, ReservedKeys = snapshot.ReservedKeys,
                     Notes = snapshot.Notes,
-                    FileState = name => name != null && looks.TryGetValue(name, out CellChekFileState s) ? s : CellChekFileState.Unknown,
+                    FileState = name => name != null && looks.TryGetValue(name, out CellChekFileState s) ? s : CellChekFileState.NotChecked,
                     ManualSends = manual, HistoryWindow = ParseBackfillWindow(window),
                     CatchUpSinceLocal = catchUpTicks > 0 ? new DateTime(catchUpTicks, DateTimeKind.Local) : (DateTime?)null,
                     HeldInScope = snapshot.HeldInScope, NowLocal = DateTime.Now,
@@ -560,7 +560,7 @@ namespace AlbeRo.Classes
 
             internal CellChekFileState StateOf(string name)
             {
-                return name != null && looks.TryGetValue(name, out CellChekFileState seen) ? seen : CellChekFileState.Unknown;
+                return name != null && looks.TryGetValue(name, out CellChekFileState seen) ? seen : CellChekFileState.NotChecked;
             }
         }
 

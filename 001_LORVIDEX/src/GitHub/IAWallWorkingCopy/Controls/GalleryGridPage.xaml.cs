@@ -39,7 +39,7 @@ namespace AlbeRo
                 return false;
             }
 
-            var localDicomFile = await TryGetInboxFileAsync(Utils.GetQuerylessBlobFilename(img.HdImgUrl));
+            var localDicomFile = await TryGetFileFromAppFolderAsync(Utils.GetQuerylessBlobFilename(img.HdImgUrl));
             if (localDicomFile == null ||
                 !string.Equals(localDicomFile.FileType, ".DCM", StringComparison.OrdinalIgnoreCase))
             {
@@ -161,7 +161,7 @@ namespace AlbeRo
                         currentFrame.ReferenceCoordinates == null ||
                         currentFrame.ReferenceCoordinates.Count < 4)
                     {
-                        await TraceOctReferenceOverlayDiagnosticAsync(reason, "skip:no-current-frame", octImg, currentFrame, null, null, null);
+                        await AppendOctReferenceOverlayDiagnosticAsync("skip:no-current-frame", reason, octImg, currentFrame, null, null, null);
                         continue;
                     }
 
@@ -178,33 +178,33 @@ namespace AlbeRo
 
                     if (targetImg == null || !mSelectedImgs.Contains(targetImg))
                     {
-                        await TraceOctReferenceOverlayDiagnosticAsync(reason, "skip:no-target-image", octImg, currentFrame, targetImg, null, null);
+                        await AppendOctReferenceOverlayDiagnosticAsync("skip:no-target-image", reason, octImg, currentFrame, null, targetImg, null);
                         continue;
                     }
 
                     if (!projectedTargetIds.Add(targetImg.Id))
                     {
-                        await TraceOctReferenceOverlayDiagnosticAsync(reason, "skip:duplicate-target", octImg, currentFrame, targetImg, null, null);
+                        await AppendOctReferenceOverlayDiagnosticAsync("skip:duplicate-target", reason, octImg, currentFrame, null, targetImg, null);
                         continue;
                     }
 
                     var targetElement = GetGalleryImageElement(targetImg);
                     if (targetElement == null || targetImg.HdBitmap == null || targetElement.ActualWidth <= 0 || targetElement.ActualHeight <= 0)
                     {
-                        await TraceOctReferenceOverlayDiagnosticAsync(reason, "skip:target-not-ready", octImg, currentFrame, targetImg, targetElement, null);
+                        await AppendOctReferenceOverlayDiagnosticAsync("skip:target-not-ready", reason, octImg, currentFrame, targetElement, targetImg, null);
                         continue;
                     }
 
                     ReferenceLineProjection projection;
                     if (!TryProjectReferenceLine(targetImg, targetElement, octImg, currentFrame.ReferencedSopInstanceUid, currentFrame.ReferenceCoordinates, out projection))
                     {
-                        await TraceOctReferenceOverlayDiagnosticAsync(reason, "skip:projection-failed", octImg, currentFrame, targetImg, targetElement, null);
+                        await AppendOctReferenceOverlayDiagnosticAsync("skip:projection-failed", reason, octImg, currentFrame, targetElement, targetImg, null);
                         continue;
                     }
 
                     targetImg.SetReferenceLine(projection.X1, projection.Y1, projection.X2, projection.Y2);
                     renderedAtLeastOne = true;
-                    await TraceOctReferenceOverlayDiagnosticAsync(reason, "projected", octImg, currentFrame, targetImg, targetElement, projection);
+                    await AppendOctReferenceOverlayDiagnosticAsync("projected", reason, octImg, currentFrame, targetElement, targetImg, projection);
                 }
 
                 if (!renderedAtLeastOne)
@@ -227,7 +227,7 @@ namespace AlbeRo
                 button.Visibility = IsThumbnailPairButtonVisible(img) ? Visibility.Visible : Visibility.Collapsed;
                 if (button.Visibility == Visibility.Visible && IsThumbnailPairButtonEligible(img))
                 {
-                    var canResolvePairedThumbnail = await HasResolvableThumbnailPairAsync(img);
+                    var canResolvePairedThumbnail = await IsThumbnailPairButtonEligibleAsync(img);
                     var refreshedImg = button.DataContext as AlbeRo.Entities.Img;
                     if (refreshedImg != null && img != null && refreshedImg.Id == img.Id)
                     {

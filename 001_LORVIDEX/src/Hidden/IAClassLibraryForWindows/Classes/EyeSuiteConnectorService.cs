@@ -19,7 +19,7 @@ namespace AlbeRo.Classes
                     continue;
                 }
                 bool undecodable = result.Outcome == EyeSuitePrintOutcome.Undecodable && result.ProblemExamKey == record.ExamKey;
-                mRecordCache.Remember(record.Exam, value2, undecodable ? EyeSuiteRecordState.Undecodable : EyeSuiteRecordState.Ok, value);
+                mRecordCache.Remember(record.Exam, value2, undecodable ? EyeSuiteRecordState.Undecodable : EyeSuiteRecordState.Decoded, value);
                 mRecordsDirty = true;
             }
             switch (result.Outcome)
@@ -34,7 +34,7 @@ namespace AlbeRo.Classes
                     await RecordThrottledStageAsync("eyesuite-print-not-whole", "A recreated printout was not a whole PDF of at most 8 MB; tried again later. " + unit.LogText + " bytes=" + ((result.Pdf != null) ? result.Pdf.Length : 0).ToString(CultureInfo.InvariantCulture)).ConfigureAwait(continueOnCapturedContext: false);
                     return false;
                 case EyeSuitePrintOutcome.NotSupported:
-                    if (result.Incomplete && IncompleteMayStillFinish(key))
+                    if (result.EvaluatedUntrained && IncompleteMayStillFinish(key))
                     {
                         HoldAfterFailure(key, EyeSuiteUnitNoteKind.OwnPrintoutHeld);
                         await RecordThrottledStageAsync("eyesuite-exam-incomplete", "An EyeSuite exam has test locations without a value (aborted, or still running); tried again shortly. " + unit.LogText + " detail=" + SafeText(result.Detail, MaxManualStates)).ConfigureAwait(continueOnCapturedContext: false);
@@ -49,7 +49,7 @@ namespace AlbeRo.Classes
                     TouchSnapshot();
                     await RecordThrottledStageAsync("eyesuite-exam-undecodable", "An EyeSuite exam's data could not be read; it is held back. " + unit.LogText + " detail=" + SafeText(result.Detail, MaxManualStates)).ConfigureAwait(continueOnCapturedContext: false);
                     return false;
-                case EyeSuitePrintOutcome.UseOwnPrintout:
+                case EyeSuitePrintOutcome.RecordsRead:
                     return ownPrintout;
                 case EyeSuitePrintOutcome.RetryLater:
                     HoldAfterFailure(key, EyeSuiteUnitNoteKind.OwnPrintoutHeld);
@@ -57,8 +57,8 @@ namespace AlbeRo.Classes
                     return false;
                 default:
                     mDbReadUtcTicks = 0L;
-                    HoldAfterFailure(key, EyeSuiteUnitNoteKind.RecordProblem);
-                    await RecordThrottledStageAsync("eyesuite-record-" + ((result.Outcome == EyeSuitePrintOutcome.DecodedMismatch) ? "not-this-exam" : "missing"), "A printout's exam record was not as listed; it is not sent and the list is read again. " + unit.LogText + " detail=" + SafeText(result.Detail, MaxManualStates)).ConfigureAwait(continueOnCapturedContext: false);
+                    HoldAfterFailure(key, EyeSuiteUnitNoteKind.ReadFailed);
+                    await RecordThrottledStageAsync("eyesuite-record-" + ((result.Outcome == EyeSuitePrintOutcome.NotThisExam) ? "not-this-exam" : "missing"), "A printout's exam record was not as listed; it is not sent and the list is read again. " + unit.LogText + " detail=" + SafeText(result.Detail, MaxManualStates)).ConfigureAwait(continueOnCapturedContext: false);
                     return false;
             }
         }
@@ -73,7 +73,7 @@ namespace AlbeRo.Classes
             value.Copied = true;
             try
             {
-                await PersistHandoffReservationsAsync().ConfigureAwait(continueOnCapturedContext: false);
+                await PersistHandoffJournalAsync().ConfigureAwait(continueOnCapturedContext: false);
             }
             catch (Exception ex)
             {
@@ -92,11 +92,11 @@ namespace AlbeRo.Classes
 
         private async Task RecordRecreatedAsync(EyeSuiteOwnHoldReason reason, EyeSuitePrintoutUnit unit, OwnLookupResult lookup)
         {
-            if (reason == EyeSuiteOwnHoldReason.MakerMismatch)
+            if (reason == EyeSuiteOwnHoldReason.ManifestDisagrees)
             {
                 Interlocked.Increment(ref mOwnMismatchCount);
             }
-            else if (reason == EyeSuiteOwnHoldReason.UnreadableFile)
+            else if (reason == EyeSuiteOwnHoldReason.ReadFailed)
             {
                 Interlocked.Increment(ref mOwnUnreadableCount);
             }
@@ -142,7 +142,7 @@ namespace AlbeRo.Classes
                         StopCore(App.aEyeSuiteConnectorEnabled ? "stopped" : "disabled");
                         return;
                     }
-                    await PollOnceAsync(generation, sample, token).ConfigureAwait(continueOnCapturedContext: false);
+                    await MainLoopAsync(generation, sample, token).ConfigureAwait(continueOnCapturedContext: false);
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {
@@ -159,7 +159,7 @@ namespace AlbeRo.Classes
                 {
                     try
                     {
-                        await FlushLedgerIfDirtyAsync().ConfigureAwait(continueOnCapturedContext: false);
+                        await FlushLedgerAsync().ConfigureAwait(continueOnCapturedContext: false);
                     }
                     catch
                     {

@@ -70,12 +70,12 @@ namespace AlbeRo
 			try
 			{
 				// Make sure both connectors have been through their boot self-check before looking, so a wounded one isn't passed over.
-				TryStartEyeSuiteConnector();
-				if (!EyeSuiteConnectorService.IsRunningIfCreated) OpticalMirrorConnectorService.EnsureStarted();
-				else OpticalMirrorConnectorService.Instance.RequestRescan("Fill this report again when EyeSuite's printouts need to be cleaned up.");
-				await OpticalMirrorConnectorService.Instance.WaitUntilSettledAsync(TimeSpan.FromSeconds(15));
+				await EnsureEyeSuiteConnectorStartedAsync("ConfigPage.ClearEyeSuitePrintouts");
+				if (!EyeSuiteConnectorService.IsRunningIfCreated) EyeSuiteConnectorService.EnsureStarted();
+				else EyeSuiteConnectorService.Instance.RequestRescan("Fill this report again when EyeSuite's printouts need to be cleaned up.");
+				await EyeSuiteConnectorService.Instance.WaitUntilSettledAsync(TimeSpan.FromSeconds(15));
 
-				OpticalMirrorConnectorService.ClearOwnPrintoutsPlan plan = OpticalMirrorConnectorService.PlanClearingOwnPrintouts();
+				EyeSuiteConnectorService.ClearOwnPrintoutsPlan plan = await EyeSuiteConnectorService.Instance.PlanClearingOwnPrintoutsAsync();
 				if (plan.Items.Count == 0)
 				{
 					await ShowDeleteEyeSuitePrintoutsPlanAsync(plan, 0);
@@ -92,14 +92,14 @@ namespace AlbeRo
 						XamlRoot = XamlRoot
 					};
 					if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-					await ShowDeleteEyeSuitePrintoutsPlanAsync(plan, OpticalMirrorConnectorService.ClearOwnPrintouts(plan));
+					await ShowDeleteEyeSuitePrintoutsPlanAsync(plan, await EyeSuiteConnectorService.Instance.ClearOwnPrintoutsAsync(plan));
 				}
 
 				// Refresh the two informational lines so the count and last result read what's true now.
 				if (EyeSuiteConnectorService.IsRunningIfCreated) EyeSuiteConnectorService.Instance.RequestRescan("DradeZa cleaned up EyeSuite's printouts it found here.");
-				else OpticalMirrorConnectorService.Instance.RequestRescan("DradeZa cleaned up EyeSuite's printouts it found here.");
-				await OpticalMirrorConnectorService.Instance.WaitUntilSettledAsync(TimeSpan.FromSeconds(5));
-				UpdateOpticalMirrorControls();
+				else EyeSuiteConnectorService.Instance.RequestRescan("DradeZa cleaned up EyeSuite's printouts it found here.");
+				await EyeSuiteConnectorService.Instance.WaitUntilSettledAsync(TimeSpan.FromSeconds(5));
+				await RefreshEyeSuiteUiAsync();
 			}
 			finally
 			{
@@ -118,19 +118,19 @@ namespace AlbeRo
 			// Detach clean copies into the backup folder (a file the backup already has is only counted, never replaced); the live folder then holds no extra files. On success the button offers to bring EyeSuite's reports in once, now that the folder is clean.
 		{
 			// ---- Attachment: detach the extra files into the suite's own zipped backup folder ----
-			if (OpticalMirrorConnectorService.Instance.Attention == OpticalMirrorAttention.ExtraFiles)
+			if (EyeSuiteConnectorService.Instance.Attention == EyeSuiteConnectorService.PrintoutsAttention.ExtraFiles)
 			{
 				ContentDialog since = new ContentDialog { Title = "Attach these printouts?", Content = "DradeZa has had these printouts since 2026 without anyone attaching them, so they are sent with every nightly backup now, one zip file per printout, named by the patient's name, ID and birthdate. Only the printouts DradeZa put there are attached; anything else in this folder stays where it is.", PrimaryButtonText = "Attach them (these printouts only)", SecondaryButtonText = "Not now", DefaultButton = ContentDialogButton.Secondary, XamlRoot = XamlRoot };
 				if (await since.ShowAsync() != ContentDialogResult.Primary) return false;
-				OpticalMirrorConnectorService.DetachOutcome reversed = OpticalMirrorConnectorService.DetachExtraFilesWithConfirmation();
+				EyeSuiteConnectorService.DetachOutcome reversed = await EyeSuiteConnectorService.Instance.DetachExtraFilesWithConfirmationAsync();
 				ContentDialog reattached = new ContentDialog { Title = "Attachment reversed", Content = (reversed.Locked ? reversed.Detail : reversed.Moved + " of " + reversed.Found + " files are back in the suite's own folder" + (reversed.Missing > 0 ? "; " + reversed.Missing + " could not be moved" + (reversed.Detail != null ? ": " + reversed.Detail : ".") : ".")) + (reversed.Moved > 0 ? " This stops the nightly zip from carrying the printouts, but a backup already made keeps them until the prune drops that night's backup." : string.Empty), CloseButtonText = "OK", XamlRoot = XamlRoot };
 				await reattached.ShowAsync();
 				return false;
 			}
 			string chosen = await ChooseOutsideTheSuiteFolderAsync();
 			if (chosen == null) return false;
-			OpticalMirrorConnectorService.DetachOutcome attachment = OpticalMirrorConnectorService.MoveExtraFilesAway(chosen);
-			ContentDialog attachReport = new ContentDialog { Title = "Attachment", Content = "Moved " + attachment.Moved + " of " + attachment.Found + " files to the suite's own backup folder" + (attachment.Missing > 0 ? "; " + attachment.Missing + " could not be moved" + (attachment.Detail != null ? ": " + attachment.Detail : ".") : ".") + (attachment.Moved > 0 && attachment.Looks == OpticalMirrorFileLooks.EyeSuitePrintout ? " They are the same copies as EyeSuite's own printouts ticked through as sent, so the suite's backup has them." : attachment.Moved > 0 ? " They are DradeZa's printouts (those owned by another optical mirror connector), so the nightly backup zips each with the patient's ID." : string.Empty), CloseButtonText = "OK", XamlRoot = XamlRoot };
+			EyeSuiteConnectorService.DetachOutcome attachment = await EyeSuiteConnectorService.Instance.MoveExtraFilesAwayAsync(chosen);
+			ContentDialog attachReport = new ContentDialog { Title = "Attachment", Content = "Moved " + attachment.Moved + " of " + attachment.Found + " files to the suite's own backup folder" + (attachment.Missing > 0 ? "; " + attachment.Missing + " could not be moved" + (attachment.Detail != null ? ": " + attachment.Detail : ".") : ".") + (attachment.Moved > 0 && attachment.Looks == EyeSuiteConnectorService.PrintoutLooks.EyeSuitePrintout ? " They are the same copies as EyeSuite's own printouts ticked through as sent, so the suite's backup has them." : attachment.Moved > 0 ? " They are DradeZa's printouts (those owned by another optical mirror connector), so the nightly backup zips each with the patient's ID." : string.Empty), CloseButtonText = "OK", XamlRoot = XamlRoot };
 			await attachReport.ShowAsync();
 			// The detach updates its own records, so a fresh copy recognises the moved files; a library already had ticks (records) that no longer match, with "the library's own instructions as the reason" as the suite's last word.
 			EyeSuiteSendState state = EyeSuiteConnectorService.Instance.SendState;
@@ -151,7 +151,7 @@ namespace AlbeRo
 			try
 			{
 				txtEyeSuiteHeldDetail.Text = "Loading what's waiting…";
-				await RefreshEyeSuiteHeldListIfWantedAsync(forceLoad: true, StartLoginOnMissingUnlock: true);
+				await ShowEyeSuiteBrowseFromTourAsync(EyeSuiteBrowseFilter.HeldBack);
 			}
 			finally
 			{
@@ -169,9 +169,8 @@ namespace AlbeRo
 			if (!App.aEyeSuiteConnectorEnabled)
 			{
 				App.aEyeSuiteConnectorEnabled = true;
-				App.SaveMyAppData();
 			}
-			if (App.AzureTableService == null) return;
+			if (!StorageMgr.CheckIfAuthenticated()) return;
 			EyeSuiteConnectorService.EnsureStarted();
 		}
 
@@ -203,7 +202,7 @@ namespace AlbeRo
 			if (string.Equals(failureState, mEyeSuiteLastProblemState, StringComparison.Ordinal)) return;
 			mEyeSuiteLastProblemState = failureState;
 			if (failureState == null) return;
-			foreach (EyeSuiteConnectionProblem problem in new[] { EyeSuiteConnectionProblem.ServerNotFound, EyeSuiteConnectionProblem.LoginRejected, EyeSuiteConnectionProblem.DatabaseNotFound, EyeSuiteConnectionProblem.NoReadPermission, EyeSuiteConnectionProblem.EncryptionRefused, EyeSuiteConnectionProblem.PortBlocked })
+			foreach (EyeSuiteConnectionProblem problem in new[] { EyeSuiteConnectionProblem.PcNotFound, EyeSuiteConnectionProblem.AccessDenied, EyeSuiteConnectionProblem.DatabaseMissing, EyeSuiteConnectionProblem.PcNotAllowed, EyeSuiteConnectionProblem.ServerNotSupported, EyeSuiteConnectionProblem.CannotReach })
 			{
 				if (string.Equals(EyeSuiteConnectionAdvice.StateOf(problem), failureState, StringComparison.Ordinal))
 				{
@@ -222,8 +221,8 @@ namespace AlbeRo
 			lines.Add(plan.Exams.ToString("N0", culture) + " visual fields in EyeSuite · " + plan.Units.ToString("N0", culture) + " printouts (" + plan.BothEyesUnits.ToString("N0", culture) + " both eyes, " + plan.StandardUnits.ToString("N0", culture) + " single eye" + (plan.EyePageUnits > 0 ? ", " + plan.EyePageUnits.ToString("N0", culture) + " eye pages" : string.Empty) + (plan.TrendUnits > 0 ? ", " + plan.TrendUnits.ToString("N0", culture) + " trend printouts" : string.Empty) + ")");
 			lines.Add(plan.AlreadySent.ToString("N0", culture) + " in DradeZa · " + (plan.TodayPending + plan.HistoryPending).ToString("N0", culture) + " waiting to send" + (plan.WaitingForFellowEye > 0 ? " · " + plan.WaitingForFellowEye.ToString("N0", culture) + " waiting for the other eye" : string.Empty) + (plan.OutsideHistoryWindow > 0 ? " · " + plan.OutsideHistoryWindow.ToString("N0", culture) + " older than 'Also bring in exams from'" : string.Empty) + (plan.HistoryPaused > 0 ? " · " + plan.HistoryPaused.ToString("N0", culture) + " paused" : string.Empty));
 			List<string> held = new List<string>();
-			int noName = plan.HeldFor(EyeSuiteHoldReason.NoLastName) + plan.HeldFor(EyeSuiteHoldReason.NoFirstName);
-			int noBirthDate = plan.HeldFor(EyeSuiteHoldReason.NoUsableBirthDate);
+			int noName = plan.HeldFor(EyeSuiteHoldReason.MissingLastName) + plan.HeldFor(EyeSuiteHoldReason.MissingFirstName);
+			int noBirthDate = plan.HeldFor(EyeSuiteHoldReason.MissingOrInvalidBirthDate);
 			int deleted = plan.HeldFor(EyeSuiteHoldReason.PatientDeleted) + plan.HeldFor(EyeSuiteHoldReason.ExamDeleted);
 			if (noName > 0) held.Add(noName.ToString("N0", culture) + " no name in EyeSuite");
 			if (noBirthDate > 0) held.Add(noBirthDate.ToString("N0", culture) + " no usable birth date");
@@ -265,7 +264,7 @@ namespace AlbeRo
 			mEyeSuiteTableWired = true;
 			listEyeSuitePatients.ItemsSource = mEyeSuitePatients;
 			mEyeSuiteFilterHydrating = true;
-			foreach (EyeSuiteBrowseFilter filter in new[] { EyeSuiteBrowseFilter.All, EyeSuiteBrowseFilter.Waiting, EyeSuiteBrowseFilter.Held, EyeSuiteBrowseFilter.Sent, EyeSuiteBrowseFilter.Unsupported, EyeSuiteBrowseFilter.Problems })
+			foreach (EyeSuiteBrowseFilter filter in new[] { EyeSuiteBrowseFilter.Everything, EyeSuiteBrowseFilter.WaitingToSend, EyeSuiteBrowseFilter.HeldBack, EyeSuiteBrowseFilter.AlreadySent, EyeSuiteBrowseFilter.NotSentYet, EyeSuiteBrowseFilter.Failed })
 				cmbEyeSuiteFilter.Items.Add(new ComboBoxItem { Content = EyeSuiteBrowse.FilterLabel(filter), Tag = filter });
 			cmbEyeSuiteFilter.SelectedIndex = 0;
 			mEyeSuiteFilterHydrating = false;

@@ -112,7 +112,7 @@ namespace AlbeRo.Classes
             catch (UnsavedImageAlreadyInCloudException stillPresentEx)
             {
                 // The cloud already holds this image, so the failure is recorded instead of sending it again.
-                await RecordUnassignedAutoSaveFailureAsync(img, UnsavedAutoSaveRetryPolicy.FailureKind.StillPresentInCloud,
+                await RecordUnassignedAutoSaveFailureAsync(img, UnsavedAutoSaveRetryPolicy.FailureKind.Permanent,
                     DateTimeOffset.UtcNow, stillPresentEx.HttpStatus,
                     "DradeZa already has a record of this image, so it was not sent again. Check the patient's gallery; use Try again now only if it is really missing there, or delete it here.",
                     stillPresentEx.ResponseContent, "reinsert");

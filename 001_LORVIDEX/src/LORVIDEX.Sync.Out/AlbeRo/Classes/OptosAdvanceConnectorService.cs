@@ -65,12 +65,12 @@ namespace AlbeRo.Classes
                 }
             }
 
-            var observed = await this.ObserveStudyFoldersAsync(studyFolders, generation);
+            var observed = await this.ListBackupStudyEntriesWithCompanionFlagsAsync(studyFolders, generation);
 
             var folderBudget = await this.HistoryCopyBudgetAsync();
             if (folderBudget > 0)
             {
-                await this.PlanAndCopyAsync(observed, window, nowLocalTicks, folderBudget, false, generation, true);
+                await this.CopyScanCandidatesAsync(observed, false, window, nowLocalTicks, folderBudget, generation, true);
             }
 
             var plan = MonacoStoreScanner.Plan(observed.Select(entry => entry.Observation),
@@ -156,7 +156,7 @@ namespace AlbeRo.Classes
 
                     this.mTransferCensusGate.NoteNumbers(candidate);
                     var step = this.TrackAndEmit(scope, window, transferCount.Came, transferCount.EarliestCopiedUtcTicks, transferCount.IsSettled(walkEnded), candidate);
-                    if (walkEnded && step != HistoryTransferTracker.Step.SameSize)
+                    if (walkEnded && step != HistoryTransferTracker.Step.None)
                     {
                         this.mTransferCensusSawWalkEnd = true;
                     }

@@ -6,7 +6,7 @@ namespace AlbeRo.Classes
     /// <summary>
     /// Per-desktop / per-identity UI defaults (not synced to mobile or cloud).
     /// </summary>
-    public static class UserSettingsHelper
+    public static partial class UserSettingsHelper
     {
         public const string DeviceShareUserKey = "DeviceShareUser";
 

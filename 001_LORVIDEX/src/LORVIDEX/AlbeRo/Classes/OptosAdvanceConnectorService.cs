@@ -94,7 +94,7 @@ namespace AlbeRo.Classes
                         return summary;
                     }
 
-                    await ResolveStoreLayoutAsync(store).ConfigureAwait(false);
+                    await CheckStoreLayoutAsync(store).ConfigureAwait(false);
 
                     using (OptosAdvanceIndexReader reader = await OptosAdvanceIndexReader.OpenAsync(settings).ConfigureAwait(false))
                     {
@@ -206,7 +206,7 @@ namespace AlbeRo.Classes
                 {
                     try
                     {
-                        await PersistLedgerAsync().ConfigureAwait(false);
+                        await SaveLedgerAtomicallyAsync().ConfigureAwait(false);
                     }
                     catch
                     {
@@ -290,7 +290,7 @@ namespace AlbeRo.Classes
                         DateOfBirth = dateOfBirth,
                     },
                     false, true, false).ConfigureAwait(false);
-                if (facts.Status != OptosAdvanceCloudPresence.InCloudByName && facts.Status != OptosAdvanceCloudPresence.InCloud)
+                if (facts.Status != OptosAdvanceCloudPresence.Present)
                 {
                     return false;
                 }

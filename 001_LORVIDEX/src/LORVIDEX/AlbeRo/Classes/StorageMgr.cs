@@ -236,10 +236,10 @@ namespace AlbeRo.Classes
             }
 
             var expectedUnassignedRetryState = img.UnassignedAutoSaveRetryState;
-            img.UnassignedAutoSaveRetryState = LORVIDEX.Core.Queueing.UnsavedAutoSaveRetryPolicy.RetryState.SentToWebUnassigned;
+            img.UnassignedAutoSaveRetryState = LORVIDEX.Core.Queueing.UnsavedAutoSaveRetryPolicy.RetryState.Completed;
             img.UnassignedAutoSaveNextAttemptUtc = DateTimeOffset.MinValue;
             TrackUnassignedAutoSaveStateTransition(img, expectedUnassignedRetryState,
-                LORVIDEX.Core.Queueing.UnsavedAutoSaveRetryPolicy.RetryState.SentToWebUnassigned,
+                LORVIDEX.Core.Queueing.UnsavedAutoSaveRetryPolicy.RetryState.Completed,
                 httpStatus, "sent-to-web-unassigned", string.Empty, trigger);
 
             if (!liveQueueItem)
@@ -262,7 +262,7 @@ namespace AlbeRo.Classes
             }
 
             if (!string.IsNullOrEmpty(towerText))
-                App.PostLiveTower(false, towerText, assertiveForNextQueuedMessageOnly: true);
+                App.PostLiveTower(false, towerText, true, false);
 
             if (postActivityNotice)
             {

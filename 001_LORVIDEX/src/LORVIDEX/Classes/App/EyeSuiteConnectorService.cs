@@ -100,7 +100,7 @@ public sealed partial class EyeSuiteConnectorService
             {
                 try
                 {
-                    await RemoveHandoffReservationAsync(outcome.Handoff.DisplayName).ConfigureAwait(continueOnCapturedContext: false);
+                    await ReleaseHandoffReservationAsync(outcome.Handoff.DisplayName).ConfigureAwait(continueOnCapturedContext: false);
                 }
                 catch (Exception)
                 {
@@ -141,7 +141,7 @@ public sealed partial class EyeSuiteConnectorService
             {
                 continue;
             }
-            EyeSuiteImageSaveFailures.Update(mLedger, tracked, EyeSuiteImageSaveState.NeedsPerson, EyeSuiteImageSaveFailureReason.RefusedByServer);
+            EyeSuiteImageSaveFailures.Update(mLedger, tracked, EyeSuiteImageSaveState.NeedsPerson, EyeSuiteImageSaveFailureReason.ServerRefused);
             ledgerChanged = true;
             await RecordStageAsync("eyesuite-image-save-needs-person", "The Unsaved drain was refused for good on a failed photo's parked copy; it needs a person (Send now). key=" + tracked.PhotoKey + " imageId=" + report.ImageId.ToString() + " httpStatus=" + report.HttpStatus.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(continueOnCapturedContext: false);
         }

@@ -27,7 +27,7 @@ namespace AlbeRo.Classes
         public string SampleChild { get; private set; }
     }
 
-    public sealed class ImageNet5ProbeResult
+    public sealed partial class ImageNet5ProbeResult
     {
         public bool Ok { get; internal set; }
         public string FailureSentence { get; internal set; }

@@ -35,7 +35,7 @@ namespace AlbeRo.Classes
         /// </summary>
         private async Task<SendOutcome> TrySendExamAsync(KeratographTransferItem item, KeratographPassContext pass)
         {
-            var outcome = await TrySendExamCoreAsync(item, pass).ConfigureAwait(false);
+            var outcome = await SendExamAsync(item, pass).ConfigureAwait(false);
             NoteOwedSend(item.Key, outcome);
             return outcome;
         }

@@ -38,7 +38,7 @@ namespace AlbeRo.Classes
                     return await Task.Run(() => new StorePreview
                     {
                         RootPath = rootPath,
-                        SchemaStatus = live.SchemaStatus ?? string.Empty
+                        SchemaStatus = live.Capabilities.Detail ?? string.Empty
                     }).ConfigureAwait(false);
                 }
 
@@ -81,7 +81,7 @@ namespace AlbeRo.Classes
 
             try
             {
-                await PersistOutcomesUntimedAsync();
+                await RestoreOutcomesAsync();
                 mLastOutcomesPersistUtcTicks = now;
             }
             catch (Exception exception)

@@ -29,7 +29,7 @@ namespace AlbeRo.Classes
         /// Одна картинка CellChek: проверка имени и файла, совпадения, облако, затем передача в очередь.
         /// Файлы CellChek только читаются.
         /// </summary>
-        private async Task<SendOutcome> SendPictureAsync(CellChekTransferPass pass, CellChekTransferItem item, CellChekSendMode mode)
+        private async Task<SendOutcome> SendPictureAsync(CellChekPassContext pass, CellChekTransferItem item, CellChekSendMode mode)
         {
             PictureSend state = new PictureSend { owner = this, key = item.Key };
             CancellationToken ct = pass.Ct;
@@ -47,8 +47,8 @@ namespace AlbeRo.Classes
             string fileName = item.EyeResult.CellImageFile;
             if (!CellChekReportFiles.IsExamFileName(fileName, item.Exam, item.EyeResult.Eye))
             {
-                Hold(state.key, CellChekPictureNoteKind.BelongsToAnotherExam, nowTicks + MissingPictureRecheck.Ticks);
-                await RecordThrottledStageAsync("cellchek-picture-foreign-name", "CellChek names a picture file that does not belong to this exam; it is not sent. " + LogTextOf(item)).ConfigureAwait(false);
+                Hold(state.key, CellChekPictureNoteKind.ForeignFileName, nowTicks + MissingPictureRecheck.Ticks);
+                await RecordStageThrottledAsync("cellchek-picture-foreign-name", "CellChek names a picture file that does not belong to this exam; it is not sent. " + LogTextOf(item)).ConfigureAwait(false);
                 return SendOutcome.Skipped;
             }
 
@@ -66,13 +66,13 @@ namespace AlbeRo.Classes
                     {
                         return SendOutcome.NotYet;
                     }
-                    Hold(state.key, CellChekPictureNoteKind.FileMissing, nowTicks + (age < NewExamAge ? NewExamMissingRecheck : MissingPictureRecheck).Ticks);
+                    Hold(state.key, CellChekPictureNoteKind.Missing, nowTicks + (age < NewExamAge ? NewExamMissingRecheck : MissingPictureRecheck).Ticks);
                     if (mMissingKeys.Add(state.key))
                     {
                         Interlocked.Exchange(ref mMissingPictureCount, (long)mMissingKeys.Count);
                         mLastNewMissingUtcTicks = nowTicks;
                     }
-                    await RecordThrottledStageAsync("cellchek-picture-missing", "A picture CellChek's database names is not in the Image folder; it is looked for again later. missingNow=" + MissingPictureCount.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
+                    await RecordStageThrottledAsync("cellchek-picture-missing", "A picture CellChek's database names is not in the Image folder; it is looked for again later. missingNow=" + MissingPictureCount.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
                     return SendOutcome.Skipped;
                 }
                 if (mMissingKeys.Remove(state.key))
@@ -84,8 +84,8 @@ namespace AlbeRo.Classes
                 size = CheckedSize(props.Size);
                 if (size == 0 && DateTimeOffset.UtcNow - props.DateModified > EmptyPictureAge)
                 {
-                    Hold(state.key, CellChekPictureNoteKind.InterruptedCopy, nowTicks + MissingPictureRecheck.Ticks);
-                    await RecordThrottledStageAsync("cellchek-picture-empty", "A CellChek picture file is empty (0 bytes); it is looked at again in 10 minutes. " + LogTextOf(item)).ConfigureAwait(false);
+                    Hold(state.key, CellChekPictureNoteKind.EmptyFile, nowTicks + MissingPictureRecheck.Ticks);
+                    await RecordStageThrottledAsync("cellchek-picture-empty", "A CellChek picture file is empty (0 bytes); it is looked at again in 10 minutes. " + LogTextOf(item)).ConfigureAwait(false);
                     return SendOutcome.Skipped;
                 }
                 if (DateTimeOffset.UtcNow - props.DateModified < PictureSettle || size == 0)
@@ -96,7 +96,7 @@ namespace AlbeRo.Classes
                 if (size > MaxPictureBytes)
                 {
                     Hold(state.key, CellChekPictureNoteKind.TooLarge, nowTicks + MissingPictureRecheck.Ticks);
-                    await RecordThrottledStageAsync("cellchek-picture-too-large", "bytes=" + size.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
+                    await RecordStageThrottledAsync("cellchek-picture-too-large", "bytes=" + size.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
                     return SendOutcome.Skipped;
                 }
 
@@ -115,21 +115,21 @@ namespace AlbeRo.Classes
             }
             catch (CellChekFolderTimeoutException e)
             {
-                HoldAfterFailure(state.key, CellChekPictureNoteKind.FolderNotAnswering);
+                HoldAfterFailure(state.key, CellChekPictureNoteKind.FolderSlow);
                 await SetFailureAsync("folder not answering", "cellchek-folder-not-answering", "what=" + e.What).ConfigureAwait(false);
                 return SendOutcome.Failed;
             }
             catch (Exception e)
             {
                 HoldAfterFailure(state.key, CellChekPictureNoteKind.ReadFailed);
-                await RecordThrottledStageAsync("cellchek-picture-read-failed", "A CellChek picture could not be read; it is skipped for now. " + LogTextOf(item) + " exceptionType=" + e.GetType().Name + " hresult=0x" + e.HResult.ToString("X8", CultureInfo.InvariantCulture)).ConfigureAwait(false);
+                await RecordStageThrottledAsync("cellchek-picture-read-failed", "A CellChek picture could not be read; it is skipped for now. " + LogTextOf(item) + " exceptionType=" + e.GetType().Name + " hresult=0x" + e.HResult.ToString("X8", CultureInfo.InvariantCulture)).ConfigureAwait(false);
                 return SendOutcome.Skipped;
             }
 
             if (!(state.bytes.Length >= 4 && state.bytes[0] == 0xFF && state.bytes[1] == 0xD8 && state.bytes[2] == 0xFF && HasJpegEnd(state.bytes)))
             {
-                Hold(state.key, CellChekPictureNoteKind.NotJpeg, nowTicks + MissingPictureRecheck.Ticks);
-                await RecordThrottledStageAsync("cellchek-picture-not-jpeg", "A CellChek cell picture is not a whole JPEG; it is looked at again in 10 minutes.").ConfigureAwait(false);
+                Hold(state.key, CellChekPictureNoteKind.NotWholeJpeg, nowTicks + MissingPictureRecheck.Ticks);
+                await RecordStageThrottledAsync("cellchek-picture-not-jpeg", "A CellChek cell picture is not a whole JPEG; it is looked at again in 10 minutes.").ConfigureAwait(false);
                 return SendOutcome.Skipped;
             }
 
@@ -138,7 +138,7 @@ namespace AlbeRo.Classes
             ct.ThrowIfCancellationRequested();
             CellChekExam exam = item.Exam;
             state.identical = CellChekIdenticalVerdict.None;
-            if (mode != CellChekSendMode.CapturePicturesOnly)
+            if (mode != CellChekSendMode.Again)
             {
                 PrimePictureSha(fileName, props.Size, props.DateModified, state.sha);
                 try
@@ -147,7 +147,7 @@ namespace AlbeRo.Classes
                 }
                 catch (CellChekFolderTimeoutException e)
                 {
-                    HoldAfterFailure(state.key, CellChekPictureNoteKind.FolderNotAnswering);
+                    HoldAfterFailure(state.key, CellChekPictureNoteKind.FolderSlow);
                     await SetFailureAsync("folder not answering", "cellchek-folder-not-answering", "what=" + e.What).ConfigureAwait(false);
                     return SendOutcome.Failed;
                 }
@@ -163,12 +163,12 @@ namespace AlbeRo.Classes
                         return SendOutcome.Skipped;
                     }
                     ClearCopyWait(state.key);
-                    if (!await TryWriteLedgerAsync(state.key, LogTextOf(item), state.WriteCopyLedger, false).ConfigureAwait(false))
+                    if (!await WriteLedgerAsync(state.key, LogTextOf(item), false, state.WriteCopyLedger).ConfigureAwait(false))
                     {
                         return SendOutcome.Skipped;
                     }
                     ClearNote(state.key);
-                    await RecordIdenticalSkipAsync("picture", exam, item.EyeResult.Eye, state.identical.KeeperNumber).ConfigureAwait(false);
+                    await RecordIdenticalSkippedAsync("picture", exam, item.EyeResult.Eye, state.identical.KeeperNumber).ConfigureAwait(false);
                     return SendOutcome.AlreadyInCloud;
                 }
 
@@ -180,11 +180,11 @@ namespace AlbeRo.Classes
                 }
                 catch (CellChekFolderTimeoutException)
                 {
-                    return await CloudNotSureAsync(state.key, "cellchek-cloud-check-slow", "DradeZa's already-there check did not answer in time; nothing was sent.").ConfigureAwait(false);
+                    return await HoldForSlowCloudAsync(state.key, "cellchek-cloud-check-slow", "DradeZa's already-there check did not answer in time; nothing was sent.").ConfigureAwait(false);
                 }
                 if (facts == null || facts.Status == OptosAdvanceCloudPresence.Failed)
                 {
-                    return await CloudNotSureAsync(state.key, "cellchek-cloud-check-failed", "DradeZa's already-there check could not look the patient up; nothing was sent.").ConfigureAwait(false);
+                    return await HoldForSlowCloudAsync(state.key, "cellchek-cloud-check-failed", "DradeZa's already-there check could not look the patient up; nothing was sent.").ConfigureAwait(false);
                 }
                 int nearby = CellChekCloudMatch.PicturesOfThisEyeNearby(pass.Exams, exam, item.EyeResult.Eye);
                 int needed = CellChekIdenticalPictures.PicturesNeeded(pass.Exams, exam, item.EyeResult.Eye, state.identical.CopyNumbers, IsCopyKey);
@@ -195,13 +195,13 @@ namespace AlbeRo.Classes
                 }
                 if (inCloud)
                 {
-                    if (!await TryWriteLedgerAsync(state.key, LogTextOf(item), state.WriteCloudLedger, false).ConfigureAwait(false))
+                    if (!await WriteLedgerAsync(state.key, LogTextOf(item), false, state.WriteCloudLedger).ConfigureAwait(false))
                     {
                         return SendOutcome.Skipped;
                     }
                     ClearNote(state.key);
                     long skipped = Interlocked.Increment(ref mCloudSkippedCount);
-                    await RecordThrottledStageAsync("cellchek-cloud-skip", "Pictures the cloud already held were not copied again. skippedSoFar=" + skipped.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
+                    await RecordStageThrottledAsync("cellchek-cloud-skip", "Pictures the cloud already held were not copied again. skippedSoFar=" + skipped.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
                     return SendOutcome.AlreadyInCloud;
                 }
             }
@@ -219,7 +219,7 @@ namespace AlbeRo.Classes
             {
                 Key = state.key,
                 LogText = LogTextOf(item),
-                WorkingName = CellChekTransferItem.WorkingNameOf(item.Exam, item.EyeResult, WorkingNameMarker, mode == CellChekSendMode.CapturePicturesOnly ? state.sha : null),
+                WorkingName = CellChekTransferItem.WorkingNameOf(item.Exam, item.EyeResult, WorkingNameMarker, mode == CellChekSendMode.Again ? state.sha : null),
                 StageSuffix = PictureStageSuffix,
                 Bytes = state.bytes,
                 Sha = state.sha,
@@ -229,10 +229,10 @@ namespace AlbeRo.Classes
                 ExamDate = item.Exam.ExamDate,
                 RecordLedger = state.WriteSentLedger
             };
-            SendOutcome outcome = await HandOverAsync(handOver, pass.Generation).ConfigureAwait(false);
+            SendOutcome outcome = await CopyToWorkingFolderAsync(handOver, pass.Generation).ConfigureAwait(false);
             if (outcome == SendOutcome.Failed)
             {
-                HoldAfterFailure(state.key, CellChekPictureNoteKind.Other);
+                HoldAfterFailure(state.key, CellChekPictureNoteKind.CopyFailed);
             }
             return outcome;
         }

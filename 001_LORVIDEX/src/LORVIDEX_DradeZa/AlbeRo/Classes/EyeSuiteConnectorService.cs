@@ -131,7 +131,7 @@ namespace AlbeRo.Classes
                 }
                 mPublishedVersion = version;
             }
-            catch (Exception ex) { CrashLog.Write("eyesuite-table-snapshot", ex); }
+            catch (Exception ex) { _ = App.AppendSupportDiagnosticAsync("EyeSuiteConnector", "stage=eyesuite-table-snapshot", ex); }
         }
 
         /// <summary>The device name the table shows for EyeSuite printouts.</summary>
@@ -299,11 +299,9 @@ namespace AlbeRo.Classes
             {
                 try
                 {
-                    using (var linked = MtaCancellationScope.CreateLinked(ct, Cancellation.Token))
-                        EyeSuitePatientCheck.CheckPage(SqlOptions(), patients,
-                            checkedPatient => progress?.Report(checkedPatient), linked.Token);
+                    await CheckPersonsAsync(patients, progress, ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) { CrashLog.Write("eyesuite-table-cloud", ex); }
+                catch (Exception ex) { _ = App.AppendSupportDiagnosticAsync("EyeSuiteConnector", "stage=eyesuite-table-cloud", ex); }
             });
         }
 
@@ -338,7 +336,7 @@ namespace AlbeRo.Classes
             if (snapshot.ReservedKeys.Contains(key)) return "An earlier copy is still waiting to be saved. Press the button again once the line says Sent.";
             bool sent = snapshot.Ledger.ContainsKey(key);
             // A line that only has a printed copy may still be sent again.
-            bool printedCopy = snapshot.Notes != null && snapshot.Notes.TryGetValue(key, out var printedNote) && printedNote.Kind == EyeSuiteUnitNoteKind.PrintedCopy;
+            bool printedCopy = snapshot.Notes != null && snapshot.Notes.TryGetValue(key, out var printedNote) && printedNote.Kind == EyeSuiteUnitNoteKind.HandOffFailed;
             if (mode == EyeSuiteSendMode.Now && sent) return "This was already sent. Press Refresh list.";
             if (mode == EyeSuiteSendMode.Again && !sent && !printedCopy) return "This has not gone from this PC yet. Press Refresh list, then Send now.";
             return QueueManualRequest(key, unit.LogText, mode, chartAcknowledged);

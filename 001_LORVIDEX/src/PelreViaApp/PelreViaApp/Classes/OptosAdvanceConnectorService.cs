@@ -81,7 +81,7 @@ namespace AlbeRo.Classes
 
                 bool copyHistorically = historySweep &&
                     candidate.CapturedLocal.Date < DateTime.Today;
-                if (await CopyOneAsync(file, generation, copyHistorically))
+                if (await CopyAndRecordAsync(file, generation, copyHistorically))
                 {
                     if (historySweep && !copyHistorically)
                     {
@@ -129,7 +129,7 @@ namespace AlbeRo.Classes
             }
 
             mCurrentStorePath = root.Path;
-            await ResolveStoreLayoutAsync(root);
+            await CheckStoreLayoutAsync(root);
             WantStoreSize(root);
             if (App.aWorkingFolder == null || !App.aAutoSave)
             {
@@ -141,31 +141,31 @@ namespace AlbeRo.Classes
             {
                 await EnsureLedgerLoadedAsync();
                 if (mLedgerDirty)
-                    await PersistLedgerAsync();
-                await TryPersistSizesFilesAsync();
+                    await SaveLedgerAtomicallyAsync();
+                await PersistSizeFilesAsync();
             }
             catch (Exception exception)
             {
-                await SetFileFailureAsync("ledger-load", exception);
+                await PersistFatalFailureAsync("ledger-load", exception);
                 return;
             }
 
-            if (await TryPollIndexAsync(root, generation))
+            if (await ScanSelectedStoreAsync(root, generation))
             {
                 if (mLedgerDirty)
                 {
                     try
                     {
-                        await PersistLedgerAsync();
+                        await SaveLedgerAtomicallyAsync();
                     }
                     catch (Exception exception)
                     {
-                        await SetFileFailureAsync("ledger-flush", exception);
+                        await PersistFatalFailureAsync("ledger-flush", exception);
                         return;
                     }
                 }
 
-                await PersistOwedIfDirtyAsync().ConfigureAwait(true);
+                await FlushOwedAsync().ConfigureAwait(true);
 
                 if (IsRunActive(generation))
                     SetHealthState("watching");
@@ -211,15 +211,15 @@ namespace AlbeRo.Classes
             DateTime scanStarted = DateTime.Now;
             long refreshTicks = scanStarted.Ticks;
 
-            List<ObservedFile> observed = await ObserveStudyFoldersAsync(
+            List<ObservedFile> observed = await ListBackupStudyEntriesWithCompanionFlagsAsync(
                 studyFolders,
                 generation);
-            int copied = await PlanAndCopyAsync(
+            int copied = await CopyScanCandidatesAsync(
                 observed,
+                true,
                 OptosLocalBackfillWindow.Today,
                 refreshTicks,
                 4,
-                true,
                 generation,
                 false);
             if (copied > 0)
@@ -241,10 +241,10 @@ namespace AlbeRo.Classes
             }
             else if (!CaptureMgr.HistoryLanesPaused)
             {
-                await RunSweepPageAsync(
+                await IndexOptosStudyFoldersRecentAsync(
+                    totalStudyFolders,
                     root,
                     historyWindow,
-                    totalStudyFolders,
                     refreshTicks,
                     generation);
             }
@@ -253,11 +253,11 @@ namespace AlbeRo.Classes
             {
                 try
                 {
-                    await PersistLedgerAsync();
+                    await SaveLedgerAtomicallyAsync();
                 }
                 catch (Exception exception)
                 {
-                    await SetFileFailureAsync("ledger-flush", exception);
+                    await PersistFatalFailureAsync("ledger-flush", exception);
                     return;
                 }
             }

@@ -34,7 +34,7 @@ namespace AlbeRo.Classes
         {
             if (retainedDicomFile == null) throw new ArgumentNullException(nameof(retainedDicomFile));
 
-            string blockedVerdict = await TryGetBlockingReconciliationVerdictAsync(retainedDicomFile.Path).ConfigureAwait(false);
+            string blockedVerdict = await ConsultPatientReconciliationAsync(retainedDicomFile.Path).ConfigureAwait(false);
             if (blockedVerdict != null)
             {
                 await App.AppendSupportDiagnosticAsync("RemoteDicomScu",
@@ -92,7 +92,7 @@ namespace AlbeRo.Classes
             }
         }
 
-        private static async Task AppendCapturePipelineDiagnosticAsync(string stage, string detail)
+        internal static async Task AppendCapturePipelineDiagnosticAsync(string stage, string detail)
         {
             try
             {
@@ -140,11 +140,11 @@ namespace AlbeRo.Classes
                 string.Format("originMapCount={0}", originMapCount)
             };
 
-            parts.Add(await BuildFolderDiagnosticAsync("watch", mWatchFolder));
-            parts.Add(await BuildFolderDiagnosticAsync("working", aWorkingFolder));
-            parts.Add(await BuildFolderDiagnosticAsync("imginbox", aImgInboxFolder));
-            parts.Add(await BuildFolderDiagnosticAsync("unsaved", aUnsavedFolder));
-            parts.Add(await BuildFolderDiagnosticAsync("uploading", App.aUploadingFolder));
+            parts.Add(await DescribeFolderStateAsync(mWatchFolder, "watch"));
+            parts.Add(await DescribeFolderStateAsync(aWorkingFolder, "working"));
+            parts.Add(await DescribeFolderStateAsync(aImgInboxFolder, "imginbox"));
+            parts.Add(await DescribeFolderStateAsync(aUnsavedFolder, "unsaved"));
+            parts.Add(await DescribeFolderStateAsync(App.aUploadingFolder, "uploading"));
             parts.Add(await StorageMgr.Instance.GetBackgroundUploadDiagnosticSummaryAsync());
 
             return string.Join(" ", parts);

@@ -46,7 +46,7 @@ namespace AlbeRo
 					barEyeSuitePreviewFolder.Value = p.Done;
 					ShowEyeSuitePreviewFolderText(p.Sentence);
 				});
-				var result = await InUiSection<EyeSuitePreviewRunResult>("ConfigPage.EyeSuite.PreviewFolder", async () => await EyeSuiteReportPreview.SaveAllToFolderAsync(folder, mEyeSuitePageIndex, cts.Token, progress));
+				var result = await InUiSection<EyeSuitePreviewRunResult>("ConfigPage.EyeSuite.PreviewFolder", async () => await EyeSuiteConnectorService.Instance.PreviewToFolderAsync(folder, progress, cts.Token));
 				ShowEyeSuitePreviewFolderText(result.Sentence);
 			}
 			catch (Exception ex)
@@ -75,7 +75,7 @@ namespace AlbeRo
 			txtEyeSuiteReportsStatus.Text = "Making " + row.Label + " on this PC (nothing is sent)…";
 			try
 			{
-				var outcome = await InUiSection<EyeSuitePreviewOutcome>("ConfigPage.EyeSuite.Preview", async () => await EyeSuiteReportPreview.RenderAsync(row.Key));
+				var outcome = await InUiSection<EyeSuitePreviewOutcome>("ConfigPage.EyeSuite.Preview", async () => await EyeSuiteConnectorService.Instance.PreviewAsync(mEyeSuiteReportsPatient, row.Choice, System.Threading.CancellationToken.None));
 				if (!outcome.Ok)
 				{
 					row.Refusal = "Preview not made: " + outcome.Sentence;
@@ -106,7 +106,7 @@ namespace AlbeRo
 			if (!(sender is FrameworkElement el) || !(el.DataContext is EyeSuitePatientVm row)) return;
 			try
 			{
-				await OpenEyeSuiteReportsAsync(row.Key, row.Name, row.Dob);
+				await ShowEyeSuiteReportsAsync(row.Key, row.Name, row.Dob);
 			}
 			catch (Exception ex)
 			{
@@ -142,7 +142,7 @@ namespace AlbeRo
 					RefuseEyeSuiteReport(row, blocked);
 					return;
 				}
-				if (mode == EyeSuiteSendMode.SendAgain)
+				if (mode == EyeSuiteSendMode.Again)
 				{
 					mEyeSuiteConfirmOpen = true;
 					try
@@ -168,15 +168,15 @@ namespace AlbeRo
 				}
 				using (App.EnterUiSection("ConfigPage.EyeSuite.ReportSend"))
 				{
-					var refusal = service.RequestSend(row.Key, mode, force: false);
+					var refusal = service.RequestSend(row.Key, mode, false);
 					if (refusal != null)
 					{
 						RefuseEyeSuiteReport(row, refusal);
 						return;
 					}
-					row.Manual = new EyeSuiteManualSend(EyeSuiteManualSendState.Waiting, "Waiting for its turn (after today's printouts)");
+					row.Manual = new EyeSuiteManualSend(EyeSuiteManualSendState.Queued, "Waiting for its turn (after today's printouts)");
 					row.Refresh();
-					txtEyeSuiteReportsStatus.Text = (mode == EyeSuiteSendMode.SendAgain ? "Send again" : "Send to chart") + " asked for " + row.Label + ". It goes after today's printouts, usually within a minute.";
+					txtEyeSuiteReportsStatus.Text = (mode == EyeSuiteSendMode.Again ? "Send again" : "Send to chart") + " asked for " + row.Label + ". It goes after today's printouts, usually within a minute.";
 				}
 			}
 			catch (Exception ex)

@@ -71,7 +71,7 @@ namespace AlbeRo {
                 ? mSelectedImageElement
                 : GetGalleryImageElement(img);
 
-            await TryDisplayFrameAsync(img, sliderIndex, targetImageElement, logFrameDetails: true, userInitiated: true);
+            await TryDisplayFrameAsync(img, sliderIndex, targetImageElement, activateImage: true, synchronizeSelection: true);
         }
 
         private async void SelectedItems_ListChanging(IObservableVector<object> sender, IVectorChangedEventArgs e) {
@@ -94,7 +94,7 @@ namespace AlbeRo {
                 return;
 
             if (imgsToOpen.Count > 8) {
-                await TraceThumbnailPairOpenStateAsync("skip:capacity", sourceImg, pairedImg, 0, mSelectedImgs?.Count ?? 0);
+                await AppendThumbnailPairOpenResultDiagnosticAsync("skip:capacity", sourceImg, pairedImg, 0, mSelectedImgs?.Count ?? 0);
                 await Utils.ShowSimpleDialogAsync("Up to 4 pairs / 8 images can stay open at once. Close one pair before adding another.", "Viewer Full");
                 return;
             }
@@ -142,8 +142,8 @@ namespace AlbeRo {
                 FitWidth(sourceImgElement, true);
             }
 
-            await TraceThumbnailPairOpenStateAsync("open-complete", sourceImg, pairedImg, missingImgCount, imgsToOpen.Count);
-            await UpdateOctReferenceLineOverlayAsync("btnThumbnailOpenPair_Click");
+            await AppendThumbnailPairOpenResultDiagnosticAsync("open-complete", sourceImg, pairedImg, missingImgCount, imgsToOpen.Count);
+            await ScheduleOctReferenceOverlayUpdateAsync("btnThumbnailOpenPair_Click");
         }
 
         #region Web Language Methods

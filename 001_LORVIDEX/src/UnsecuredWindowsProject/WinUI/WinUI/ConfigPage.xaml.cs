@@ -41,18 +41,18 @@ namespace AlbeRo {
             public Windows.UI.Xaml.Media.SolidColorBrush CloudBrush {
                 get {
                     switch (Patient.Cloud) {
-                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.InTheCloud: return EyeSuiteGreenBrush;
-                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.InTheCloudUnconfirmed:
-                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.NotInTheCloud:
-                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.PatientNotInTheCloud: return EyeSuiteAmberBrush;
-                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.TwoMatch:
-                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.PossibleMismatch: return EyeSuiteRedBrush;
+                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Present: return EyeSuiteGreenBrush;
+                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Partial:
+                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Absent:
+                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.PatientNotFound: return EyeSuiteAmberBrush;
+                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.PatientAmbiguous:
+                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.NoMrn: return EyeSuiteRedBrush;
                         default: return EyeSuiteGreyBrush;
                     }
                 }
             }
 
-            public bool CanOpen { get { return Patient.HasUsableIdentity && Patient.Cloud != LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.PatientNotInTheCloud; } }
+            public bool CanOpen { get { return Patient.HasUsableIdentity && Patient.Cloud != LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.PatientNotFound; } }
             public Windows.UI.Xaml.Visibility NameLinkVisibility { get { return CanOpen ? Windows.UI.Xaml.Visibility.Visible : Windows.UI.Xaml.Visibility.Collapsed; } }
             public Windows.UI.Xaml.Visibility NameTextVisibility { get { return CanOpen ? Windows.UI.Xaml.Visibility.Collapsed : Windows.UI.Xaml.Visibility.Visible; } }
 
@@ -96,7 +96,7 @@ namespace AlbeRo {
             public string LogText { get { return Unit.LogText; } }
             private bool ManualShown { get { return Unit.ManualSend != null && Unit.ManualSend.State != LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.None && !string.IsNullOrEmpty(Unit.ManualSend.Text); } }
             private bool RefusalShown { get { return !string.IsNullOrEmpty(Refusal) && (Unit.ManualSend == null || !Unit.ManualSend.IsBusy); } }
-            private bool HeldNotSupported { get { return NotSupported && Unit.Status == LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.NotSent; } }
+            private bool HeldNotSupported { get { return NotSupported && Unit.Status == LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.HeldBack; } }
 
             public string StatusText {
                 get { return RefusalShown ? Refusal : ManualShown ? Unit.ManualSend.Text : HeldNotSupported ? "Held back: printout type not supported yet" : LORVIDEX.Core.EyeSuite.Connector.EyeSuiteBrowse.StatusText(Unit); }
@@ -115,22 +115,22 @@ namespace AlbeRo {
                     if (RefusalShown) return EyeSuiteRedBrush;
                     if (ManualShown) {
                         switch (Unit.ManualSend.State) {
-                            case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.Sent: return EyeSuiteGreenBrush;
+                            case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.Done: return EyeSuiteGreenBrush;
                             case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.Failed: return EyeSuiteRedBrush;
                             default: return EyeSuiteAmberBrush;
                         }
                     }
                     if (HeldNotSupported) return EyeSuiteRedBrush;
                     switch (Unit.Status) {
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.InFlight:
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.Saving:
                         case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.Sent:
                         case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.InCloud: return EyeSuiteGreenBrush;
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.WaitingForPatient:
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.WaitingForCloud: return EyeSuiteAmberBrush;
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.NotInCloud:
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.NotSent:
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.ChangedSent: return EyeSuiteRedBrush;
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.NoFile: return EyeSuiteAmberBrush;
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.WaitingForFellowEye:
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.Paused: return EyeSuiteAmberBrush;
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.Failed:
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.HeldBack:
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.Moved: return EyeSuiteRedBrush;
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.ChartHeld: return EyeSuiteAmberBrush;
                         default: return EyeSuiteGreyBrush;
                     }
                 }
@@ -143,7 +143,7 @@ namespace AlbeRo {
             public string SendTooltip { get { return Unit.SendTooltip; } }
             public string SendAutomationName { get { return SendText + " " + LogText; } }
             public string OpenAutomationName { get { return "Open " + LogText + " in DradeZa"; } }
-            public Windows.UI.Xaml.Visibility BusyVisibility { get { return Unit.ManualSend != null && Unit.ManualSend.IsBusy || Unit.Status == LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.InFlight ? Windows.UI.Xaml.Visibility.Visible : Windows.UI.Xaml.Visibility.Collapsed; } }
+            public Windows.UI.Xaml.Visibility BusyVisibility { get { return Unit.ManualSend != null && Unit.ManualSend.IsBusy || Unit.Status == LORVIDEX.Core.EyeSuite.Connector.EyeSuiteUnitStatus.Saving ? Windows.UI.Xaml.Visibility.Visible : Windows.UI.Xaml.Visibility.Collapsed; } }
 
             public Windows.UI.Xaml.Visibility OpenPrintoutVisibility { get { return !Unit.CloudImageId.HasValue || Owner == null || !Owner.Patient.CloudPatientId.HasValue ? Windows.UI.Xaml.Visibility.Collapsed : Windows.UI.Xaml.Visibility.Visible; } }
 
@@ -171,7 +171,7 @@ namespace AlbeRo {
 
             public string CloudText {
                 get {
-                    int confirmed = System.Linq.Enumerable.Count(Visit.Photos, (EyeSuiteImageLine photo) => { return photo.Cloud == LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.InTheCloud; });
+                    int confirmed = System.Linq.Enumerable.Count(Visit.Photos, (EyeSuiteImageLine photo) => { return photo.Cloud == LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Present; });
                     if (!System.Linq.Enumerable.All(Visit.Photos, (EyeSuiteImageLine photo) => { return photo.Cloud == LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Unknown || photo.Cloud == LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Checking; })) return confirmed + " of " + Visit.Photos.Count + " in DradeZa";
                     return System.Linq.Enumerable.Any(Visit.Photos, (EyeSuiteImageLine photo) => { return photo.Cloud == LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Checking; }) ? "checking…" : string.Empty;
                 }
@@ -208,13 +208,13 @@ namespace AlbeRo {
                     if (!string.IsNullOrEmpty(Refusal)) return EyeSuiteRedBrush;
                     switch (Line.Status) {
                         case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Sent:
-                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.NoChangeSince:
+                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Saving:
                         case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.InCloud: return EyeSuiteGreenBrush;
-                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.NotInCloud:
-                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.NotSent:
-                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.ChangedSent:
-                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Held: return EyeSuiteRedBrush;
-                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.NotYetSent: return EyeSuiteGreyBrush;
+                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Failed:
+                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Paused:
+                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Moved:
+                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.HeldBack: return EyeSuiteRedBrush;
+                        case LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.OlderThanChoice: return EyeSuiteGreyBrush;
                         default: return EyeSuiteAmberBrush;
                     }
                 }
@@ -223,9 +223,9 @@ namespace AlbeRo {
             public string CloudText {
                 get {
                     switch (Line.Cloud) {
-                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.InTheCloud: return "in DradeZa";
-                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.NotInTheCloud: return Line.Status == LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Sent ? "sent; not showing in DradeZa yet" : "not in DradeZa";
-                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.PatientNotInTheCloud: return Line.Status == LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Sent ? "sent; not showing in DradeZa yet" : "patient not in DradeZa yet";
+                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Present: return "in DradeZa";
+                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Absent: return Line.Status == LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Sent ? "sent; not showing in DradeZa yet" : "not in DradeZa";
+                        case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.PatientNotFound: return Line.Status == LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageStatus.Sent ? "sent; not showing in DradeZa yet" : "patient not in DradeZa yet";
                         case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Checking: return "checking…";
                         case LORVIDEX.Core.OptosAdvance.OptosAdvanceCloudPresence.Unknown: return string.Empty;
                         default: return "? couldn't check";
@@ -259,12 +259,12 @@ namespace AlbeRo {
             public Windows.UI.Xaml.Media.SolidColorBrush StateBrush {
                 get {
                     if (!string.IsNullOrEmpty(Refusal)) return EyeSuiteRedBrush;
-                    if (Manual != null && Manual.State != LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.None) return Manual.State == LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.Sent ? EyeSuiteGreenBrush : Manual.State == LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.Failed ? EyeSuiteRedBrush : EyeSuiteAmberBrush;
+                    if (Manual != null && Manual.State != LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.None) return Manual.State == LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.Done ? EyeSuiteGreenBrush : Manual.State == LORVIDEX.Core.EyeSuite.Connector.EyeSuiteManualSendState.Failed ? EyeSuiteRedBrush : EyeSuiteAmberBrush;
                     switch (Choice.State) {
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteReportState.Prepared:
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteReportState.Saving:
                         case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteReportState.Sent:
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteReportState.ChangedNotSent: return EyeSuiteGreenBrush;
-                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteReportState.FileNotHere: return EyeSuiteRedBrush;
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteReportState.InDradeZa: return EyeSuiteGreenBrush;
+                        case LORVIDEX.Core.EyeSuite.Connector.EyeSuiteReportState.Held: return EyeSuiteRedBrush;
                         default: return EyeSuiteGreyBrush;
                     }
                 }

@@ -40,16 +40,16 @@ namespace AlbeRo
             {
                 case ViewModes.GridZoom:
                     mGalleryScrollViewer ??= (ScrollViewer)FindChildControl<ScrollViewer>(GalleryGridView, "ScrollViewer");
-                    ReduceGalleryGridViewZoomFactor(e.GetPosition(mGalleryScrollViewer));
+                    GalleryImageDbClickHandler(e.GetPosition(mGalleryScrollViewer));
                     break;
                 case ViewModes.ImageZoom:
-                    ToggleImageScale(scrollViewer);
+                    DoubleTapZoom(scrollViewer);
                     if (mIsSyncEnabled)
                     {
                         foreach (ScrollViewer scrlViewer in mSyncedScrollViewers)
                         {
                             if (scrlViewer != scrollViewer)
-                                ToggleImageScale(scrlViewer, !IsFitMode(image));
+                                DoubleTapZoom(scrlViewer, !IsFitMode(image));
                         }
                     }
 
@@ -71,7 +71,7 @@ namespace AlbeRo
         private async void GalleryImg_Drop(object sender, DragEventArgs e)
         {
             AlbeRo.Entities.Img img;
-            string toParse = await TryGetDraggedImgIndexAsync(e);
+            string toParse = await GetImgIdFromDropEventArgsAsync(e);
             if (TryResolveDraggedImg(toParse, out img))
             {
                 if (!TryResolveGalleryInteractionContext(sender, out var interactionElement, out var scrollViewer, out var image, out var item))
@@ -79,7 +79,7 @@ namespace AlbeRo
                     return;
                 }
 
-                int droppedOnElementImgId = item.Id;
+                Guid droppedOnElementImgId = item.Id;
                 bool imgOrderchanged = mSelectedImgs.Contains(img);
                 int i1 = imgOrderchanged ? mSelectedImgs.IndexOf(img) : -1;
                 int i2 = mSelectedImgs.IndexOf(item);
@@ -154,7 +154,7 @@ namespace AlbeRo
                 var octPoint = TransformPointBetweenElements(interactionElement, image, pointerPoint.Position);
                 if (IsPointWithinElementBounds(image, octPoint))
                 {
-                    await TryNavigateOctFromReferenceImageAsync(image, octPoint);
+                    await TryNavigateToReferencedOctFrameAsync(image, octPoint);
                 }
             }
         }
@@ -188,7 +188,7 @@ namespace AlbeRo
                 var octPoint = TransformPointBetweenElements(interactionElement, image, releasePosition);
                 if (IsPointWithinElementBounds(image, octPoint))
                 {
-                    await TryNavigateOctFromReferenceImageAsync(image, octPoint);
+                    await TryNavigateToReferencedOctFrameAsync(image, octPoint);
                 }
             }
 
@@ -225,7 +225,7 @@ namespace AlbeRo
             if (!IsModifierDown(VirtualKey.Control) && canUseOctFrameWheelNavigation)
             {
                 int offset = wheelDelta > 0 ? -1 : 1;
-                if (await TryStepFrameAsync(img, offset, image))
+                if (await AnimateOctCineAsync(img, image, offset))
                 {
                     e.Handled = true;
                 }
@@ -237,7 +237,7 @@ namespace AlbeRo
             if (mIsSyncEnabled)
             {
                 SyncSelectedScrollViewers(scrlViewer);
-                QueueSettledViewerSyncAsync(scrlViewer);
+                SyncSelectedScrollViewersSettledAsync(scrlViewer);
             }
             e.Handled = true;
         }

@@ -189,7 +189,7 @@ namespace AlbeRo.Classes
                         return true;
                     }
 
-                    if (decision.Step == EyeSuiteDripStep.WaitUnitInterval)
+                    if (decision.Step == EyeSuiteDripStep.Wait)
                     {
                         await Task.Delay(EyeSuiteHistoryDrip.PollEvery, token).ConfigureAwait(false);
                         continue;
@@ -223,7 +223,7 @@ namespace AlbeRo.Classes
                     if (!EyeSuiteHistoryDrip.HasTimeForSend(
                             passClock.Elapsed, SlowestForDrip(pass), EyeSuiteConnectorService.PollInterval))
                     {
-                        mLaps.AddStop(EyeSuiteDripStopReason.OutOfTime);
+                        mLaps.AddStop(EyeSuiteDripStopReason.NoTimeLeft);
                         return true;
                     }
 
@@ -234,7 +234,7 @@ namespace AlbeRo.Classes
 
                     attempts += 1;
                     SendOutcome sendOutcome = await TrySendAsync(
-                        history.Current, pass, EyeSuiteSendMode.QueuedOutput, false).ConfigureAwait(false);
+                        history.Current, pass, EyeSuiteSendMode.None, false).ConfigureAwait(false);
 
                     Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
                     if (EndsPass(sendOutcome))

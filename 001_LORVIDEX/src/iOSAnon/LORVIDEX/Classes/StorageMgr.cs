@@ -46,7 +46,7 @@ namespace AlbeRo.Classes
                     return lDeleted;
                 if (await HasLocalQueueDurabilityFailureAsync(true))
                     return lDeleted;
-                await CountUnsavedFiles(true);
+                await GetUnsavedQueueCountAsync(true);
 
                 if (LocalQueueQuarantinedCount > 0 || LocalQueueUnreadableCount > 0)
                 {
@@ -65,7 +65,7 @@ namespace AlbeRo.Classes
 
                     var lItem = await App.aUnsavedFolder.TryGetItemAsync(lImg.Id.ToString() + ".SER");
                     if (lItem is StorageFile lFile &&
-                        await DeleteAuthorizedUnsavedQueueItemAsync(lImg, lFile, "delete-selected-unsaved"))
+                        await DeleteAuthorizedUnsavedImageAsync(lImg, lFile, "delete-selected-unsaved", true))
                     {
                         lDeleted.Add(lImg);
                         App.LogTelemetry("Deleting unsaved image", null, new Dictionary<string, string>

@@ -158,21 +158,6 @@ namespace AlbeRo.Services
                 .ConfigureAwait(false);
         }
 
-        private static async Task<StorageFolder> EnsureDiagnosticsFolderAsync()
-        {
-            StorageFolder baseFolder = StorageMigrationRuntime.ResolveRootFolder(
-                StorageMigrationManifestFactory.FolderDiagnostics) ??
-                ApplicationData.Current.LocalFolder;
-            if (!StorageMigrationRuntime.IsManagedFolderActive(StorageMigrationManifestFactory.FolderDiagnostics))
-            {
-                return await WinRtStorageHelper
-                    .EnsureSubFolderAsync(baseFolder, StorageMigrationManifestFactory.FolderDiagnostics)
-                    .ConfigureAwait(false);
-            }
-
-            return baseFolder;
-        }
-
         private static async Task<StorageFile> WriteArtifactJsonFileAsync(StorageFolder folder, string fileName, object value)
         {
             StorageFile file = await WinRtStorageHelper

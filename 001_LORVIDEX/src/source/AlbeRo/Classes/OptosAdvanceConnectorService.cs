@@ -49,7 +49,7 @@ namespace AlbeRo.Classes
             {
                 try
                 {
-                    IndexFailure failure = await DescribeIndexFailureAsync(settings, openError)
+                    IndexFailure failure = await DiagnoseIndexSelectionAsync(settings, openError)
                         .ConfigureAwait(false);
                     answer.Issue = failure.Issue;
                     answer.Cause = failure.Cause;
@@ -57,7 +57,7 @@ namespace AlbeRo.Classes
                 }
                 catch (Exception readError)
                 {
-                    answer.Issue = OptosAdvanceIndexIssue.RequestRejected;
+                    answer.Issue = OptosAdvanceIndexIssue.Other;
                     answer.Cause = "SQL Server at " + settings.Server + " refused the request (" + openError.GetType().Name + ").";
                     readDetail = readError.GetType().Name;
                 }
@@ -95,7 +95,7 @@ namespace AlbeRo.Classes
 
             Volatile.Write(ref mIndexUnavailableUntilUtcTicks, DateTime.UtcNow.Ticks + IndexRetryAfterFailure.Ticks);
 
-            IndexFailure failure = await DescribeIndexFailureAsync(settings, ex);
+            IndexFailure failure = await DiagnoseIndexSelectionAsync(settings, ex);
 
             bool firstForThisProblem;
             lock (mStateLock)

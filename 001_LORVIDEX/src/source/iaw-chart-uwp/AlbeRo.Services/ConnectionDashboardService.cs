@@ -203,7 +203,7 @@ namespace AlbeRo.Services
                 if (record == null && cacheKey != null)
                 {
                     hydrated++;
-                    record = await TryResolveRetainedTrafficRecordAsync(row, recordBySop, recordByReceipt).ConfigureAwait(false);
+                    record = await ResolveRetainedRecordAsync(row, recordBySop, recordByReceipt).ConfigureAwait(false);
                     if (record != null)
                     {
                         lock (sRetainedCache)

@@ -61,8 +61,8 @@ namespace AlbeRo.Classes
                             && long.TryParse(lParts[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out lWrite);
                         if (lShape && lNowTicks - lFirstSeen < StoredMapKeep.Ticks)
                         {
-                            byte[] lSidecar = await ReadStoredAsync(lXmlFile);
-                            byte[] lPng = await ReadStoredAsync(lPngFile);
+                            byte[] lSidecar = await ReadWholeFileAsync(lXmlFile);
+                            byte[] lPng = await ReadWholeFileAsync(lPngFile);
                             string lMapName = lParts[6];
                             KeratographExportRead lRead = KeratographExports.Read(
                                 lSidecar,

@@ -28,6 +28,9 @@ namespace LORVIDEX.Core.EyeSuite.Connector
 
         ReadFailed,
 
-        NotEyeSuiteMySql
+        NotEyeSuiteMySql,
+
+        /// <summary>The connection dropped during a pass; the next pass connects again.</summary>
+        LostMidRun
     }
 }

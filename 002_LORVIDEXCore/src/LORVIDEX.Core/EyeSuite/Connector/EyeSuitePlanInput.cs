@@ -26,6 +26,9 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public EyeSuitePauseReason Pause { get; set; }
 
         public EyeSuitePlanOptions Options { get; set; }
+
+        /// <summary>Exam keys remembered as held in scope: their printouts stay in scope past the history window.</summary>
+        public IReadOnlyCollection<uint> HeldInScope { get; set; }
     }
 
     public sealed class EyeSuitePlanOptions

@@ -19,6 +19,9 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         }
 
         public EyeSuitePrintOutcome Outcome { get; }
+
+        /// <summary>True when the unit was printed.</summary>
+        public bool IsPrinted => Outcome == EyeSuitePrintOutcome.Printed;
         public byte[] Pdf { get; }
 
         /// <summary>Each exam's record SHA-256 and length, for the exams read before the outcome.</summary>

@@ -45,7 +45,13 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                            options.NewestFirst)
                 .ThenBy(item => item.Unit.OrderRank)
                 .ThenBy(item => item.Unit.Key, StringComparer.Ordinal);
-            return new EyeSuiteTransferPlan(todayOrdered.Concat(historyOrdered).ToList()) { Evaluated = evaluated };
+            return new EyeSuiteTransferPlan(todayOrdered.Concat(historyOrdered).ToList())
+            {
+                Evaluated = evaluated,
+                Counts = CountsOf(evaluated, input.Exams == null ? 0 : input.Exams.Count),
+                PauseReason = EffectivePause(input.Pause, EyeSuiteLedger.IsLedgerMissing(
+                    (input.Ledger ?? new Dictionary<string, EyeSuiteLedgerFact>()).Keys, input.DatabaseId, input.HasSentBefore))
+            };
         }
 
         /// <summary>Every printout of the exam list with its decision; trends after the visits they wait on.</summary>
@@ -69,14 +75,15 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             IReadOnlyList<EyeSuitePrintoutUnit> units = EyeSuitePrintoutPairing.Group(input.Exams, input.DatabaseId,
                 options.EyeMode, ledger.Keys.Concat(reserved), options.AlsoSendEyePages, options.AlsoSendTrends,
                 options.AlsoSendClusterTrends, options.AlsoSendSeries);
+            var heldInScope = new HashSet<uint>(input.HeldInScope ?? new uint[0]);
             foreach (EyeSuitePrintoutUnit unit in units.OrderBy(unit => unit.IsTrend ? 1 : 0))
-                evaluated.Add(Classify(unit, input.NowLocal, options, ledger, reserved, heldAtHost, pause, evaluated));
+                evaluated.Add(Classify(unit, input.NowLocal, options, ledger, reserved, heldAtHost, pause, evaluated, heldInScope));
             return evaluated;
         }
 
         private static EyeSuiteEvaluatedUnit Classify(EyeSuitePrintoutUnit unit, DateTime now, EyeSuitePlanOptions options,
             Dictionary<string, EyeSuiteLedgerFact> ledger, HashSet<string> reserved, HashSet<string> heldAtHost,
-            EyeSuitePauseReason pause, List<EyeSuiteEvaluatedUnit> visits)
+            EyeSuitePauseReason pause, List<EyeSuiteEvaluatedUnit> visits, HashSet<uint> heldInScope)
         {
             bool isToday = unit.CapturedAt.HasValue && unit.CapturedAt.Value.Date == now.Date;
             EyeSuiteLedgerFact fact;
@@ -87,6 +94,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 Ledger = fact,
                 InScope = isToday || (unit.CapturedAt.HasValue
                                       && IsInScope(unit.CapturedAt.Value, now, options.HistoryWindow, options.CatchUpSinceLocal))
+                          || unit.Exams.Any(exam => heldInScope.Contains(exam.ExamKey))
             };
             if (reserved.Contains(unit.Key))
             {
@@ -149,9 +157,27 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         {
             List<EyeSuiteEvaluatedUnit> units = (evaluated ?? Enumerable.Empty<EyeSuiteEvaluatedUnit>())
                 .Where(unit => unit != null).ToList();
+            var held = new Dictionary<EyeSuiteHoldReason, int>();
+            foreach (EyeSuiteEvaluatedUnit unit in units.Where(unit => unit.Decision == EyeSuitePlanDecision.Held))
+            {
+                EyeSuiteHoldReason reason = unit.Identity == null ? EyeSuiteHoldReason.None : unit.Identity.HoldReason;
+                int count;
+                held.TryGetValue(reason, out count);
+                held[reason] = count + 1;
+            }
             return new EyeSuitePlanCounts
             {
                 Exams = exams,
+                Units = units.Count,
+                StandardUnits = units.Count(unit => unit.Unit.Kind == EyeSuitePrintoutKind.Standard && !unit.Unit.IsEyePage),
+                BothEyesUnits = units.Count(unit => unit.Unit.Kind == EyeSuitePrintoutKind.BothEyes),
+                EyePageUnits = units.Count(unit => unit.Unit.IsEyePage),
+                TrendUnits = units.Count(unit => unit.Unit.IsTrend),
+                AlreadySent = units.Count(unit => unit.Decision == EyeSuitePlanDecision.AlreadySent),
+                RevisionsPending = units.Count(unit => unit.ChangedSinceSent && (unit.Decision == EyeSuitePlanDecision.PendingToday
+                                                                                || unit.Decision == EyeSuitePlanDecision.PendingHistory)),
+                OutsideHistoryWindow = units.Count(unit => unit.Decision == EyeSuitePlanDecision.OutsideWindow),
+                Held = held,
                 TodayPending = units.Count(unit => unit.Decision == EyeSuitePlanDecision.PendingToday),
                 HistoryPending = units.Count(unit => unit.Decision == EyeSuitePlanDecision.PendingHistory),
                 HeldBack = units.Count(unit => unit.Decision == EyeSuitePlanDecision.Held),
@@ -196,6 +222,49 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 : null;
         }
 
+        /// <summary>
+        /// Keeps the exams remembered as held in scope to what the plan decided: a held printout in scope is
+        /// remembered (each of its exams, with the hold's reason), one since sent is forgotten, and an exam no longer
+        /// on the list is skipped. True when anything changed.
+        /// </summary>
+        public static bool UpdateHeldInScope(ISet<uint> watching, EyeSuiteTransferPlan plan,
+            ICollection<EyeSuiteHeldPrintout> remember, ICollection<uint> forget, ICollection<uint> skipped)
+        {
+            if (watching == null) throw new ArgumentNullException("watching");
+            if (plan == null) return false;
+            bool changed = false;
+            var listed = new HashSet<uint>();
+            foreach (EyeSuiteEvaluatedUnit unit in plan.Evaluated)
+            {
+                foreach (EyeSuiteExamRecord exam in unit.Unit.Exams)
+                {
+                    listed.Add(exam.ExamKey);
+                    if (unit.Decision == EyeSuitePlanDecision.Held && unit.InScope && unit.Identity != null
+                        && unit.Identity.HoldReason != EyeSuiteHoldReason.None)
+                    {
+                        if (watching.Add(exam.ExamKey))
+                        {
+                            changed = true;
+                            if (remember != null)
+                                remember.Add(new EyeSuiteHeldPrintout(exam.ExamKey, unit.Identity.HoldReason, unit.Unit.CapturedAt, unit.Unit.Key));
+                        }
+                    }
+                    else if (unit.Decision == EyeSuitePlanDecision.AlreadySent && watching.Remove(exam.ExamKey))
+                    {
+                        changed = true;
+                        if (forget != null) forget.Add(exam.ExamKey);
+                    }
+                }
+            }
+            foreach (uint examKey in watching.Where(key => !listed.Contains(key)).ToList())
+            {
+                watching.Remove(examKey);
+                if (skipped != null) skipped.Add(examKey);
+                changed = true;
+            }
+            return changed;
+        }
+
         /// <summary>The person a printout is grouped under: the same key as a photo's <see cref="EyeSuiteImageRecord.OrderKey"/>.</summary>
         public static string PatientKey(EyeSuitePrintoutUnit unit)
         {
@@ -218,6 +287,28 @@ namespace LORVIDEX.Core.EyeSuite.Connector
 
         /// <summary>Every printout the plan decided, with its decision (for the transfer record).</summary>
         public IReadOnlyList<EyeSuiteEvaluatedUnit> Evaluated { get; internal set; } = new EyeSuiteEvaluatedUnit[0];
+
+        /// <summary>How the printouts were decided, counted.</summary>
+        public EyeSuitePlanCounts Counts { get; internal set; } = EyeSuitePlanCounts.Empty;
+
+        /// <summary>The pause the plan ran under: the host's, or the missing ledger's.</summary>
+        public EyeSuitePauseReason PauseReason { get; internal set; }
+
+        /// <summary>Every printout the exam list makes, in the order they were decided.</summary>
+        public IReadOnlyList<EyeSuitePrintoutUnit> Units
+        {
+            get { return Evaluated.Select(unit => unit.Unit).ToList(); }
+        }
+
+        /// <summary>No history printout is still to go, paused or waiting for its visit.</summary>
+        public bool IsCaughtUp
+        {
+            get
+            {
+                return PauseReason != EyeSuitePauseReason.LedgerMissing && Counts.HistoryPending == 0
+                       && Counts.HistoryPaused == 0 && Counts.TrendsWaitingForVisit == 0;
+            }
+        }
     }
 
     /// <summary>One printout to send, with the identity it goes under.</summary>
@@ -234,6 +325,9 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public EyeSuitePrintoutUnit Unit { get; }
         public EyeSuiteIdentity Identity { get; }
         public bool IsToday { get; }
+
+        /// <summary>The printout's ledger key.</summary>
+        public string Key => Unit.Key;
 
         /// <summary>A new version of a printout already sent.</summary>
         public bool IsRevision { get; }
@@ -278,5 +372,23 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         /// printouts, so a plan's counts hold 0, as Keratograph's and CellChek's do.
         /// </summary>
         public int HeldOwed { get; internal set; }
+
+        /// <summary>The printouts the exam list makes, and of which kind.</summary>
+        public int Units { get; internal set; }
+        public int StandardUnits { get; internal set; }
+        public int BothEyesUnits { get; internal set; }
+        public int EyePageUnits { get; internal set; }
+        public int TrendUnits { get; internal set; }
+        public int AlreadySent { get; internal set; }
+        /// <summary>Sent printouts whose exams changed, going again as a new version.</summary>
+        public int RevisionsPending { get; internal set; }
+        public int OutsideHistoryWindow { get; internal set; }
+        public IReadOnlyDictionary<EyeSuiteHoldReason, int> Held { get; internal set; } = new Dictionary<EyeSuiteHoldReason, int>();
+
+        public int HeldFor(EyeSuiteHoldReason reason)
+        {
+            int count;
+            return Held.TryGetValue(reason, out count) ? count : 0;
+        }
     }
 }

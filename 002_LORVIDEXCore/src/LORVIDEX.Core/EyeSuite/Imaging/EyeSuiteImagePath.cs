@@ -102,6 +102,42 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
             return new EyeSuiteImageResolution(null, null, misses);
         }
 
+        /// <summary>
+        /// The same search, passing over the paths in <paramref name="notThisPhoto"/> (files already found not to
+        /// be this photo); each of those is a skipped miss.
+        /// </summary>
+        public static EyeSuiteImageResolution Resolve(EyeSuiteImageRecord image, EyeSuiteImageRoots roots,
+                                                      IEyeSuiteFileProbe probe, ICollection<string> notThisPhoto)
+        {
+            if (notThisPhoto == null || notThisPhoto.Count == 0)
+                return Resolve(image, roots, probe);
+            return Resolve(image, roots, new ExcludingProbe(probe ?? EyeSuiteSystemFileProbe.Instance, notThisPhoto));
+        }
+
+        sealed class ExcludingProbe : IEyeSuiteFileProbe
+        {
+            readonly IEyeSuiteFileProbe mInner;
+            readonly ICollection<string> mExcluded;
+
+            internal ExcludingProbe(IEyeSuiteFileProbe inner, ICollection<string> excluded)
+            {
+                mInner = inner;
+                mExcluded = excluded;
+            }
+
+            public EyeSuiteFileProbeResult ProbeFile(string path)
+            {
+                return mExcluded.Contains(path)
+                    ? new EyeSuiteFileProbeResult(EyeSuiteFileState.Skipped, (long?)null, "not this photo")
+                    : mInner.ProbeFile(path);
+            }
+
+            public bool DirectoryExists(string path)
+            {
+                return mInner.DirectoryExists(path);
+            }
+        }
+
         static void AddRecorded(List<EyeSuiteImageCandidate> candidates, string folder, string name, EyeSuiteImageRoots roots,
                                 EyeSuiteImageCandidateKind recorded, EyeSuiteImageCandidateKind mapped)
         {

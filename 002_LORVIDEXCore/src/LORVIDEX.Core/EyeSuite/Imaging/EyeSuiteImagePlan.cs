@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using LORVIDEX.Core.EyeSuite.Connector;
 
@@ -23,6 +25,12 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
         public IReadOnlyList<EyeSuiteImageEvaluation> Evaluated { get; }
         public bool LedgerMissing { get; }
         public EyeSuitePauseReason PauseReason { get; }
+
+        /// <summary>The photos of today still to go, in order.</summary>
+        public IEnumerable<EyeSuiteImageItem> Today => Pending.Where(item => item.IsToday);
+
+        /// <summary>The history photos still to go, in order.</summary>
+        public IEnumerable<EyeSuiteImageItem> History => Pending.Where(item => !item.IsToday);
 
         /// <summary>No history photo is still to go or paused, and no file is missing for hours.</summary>
         public bool IsCaughtUp
@@ -50,6 +58,24 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
         public EyeSuiteImageIdentity Identity { get; }
         public bool IsToday { get; }
         public EyeSuiteImageRecord Image => Identity.Image;
+
+        /// <summary>
+        /// The file name the photo is handed over under: its capture time, image key and eye, then
+        /// <paramref name="marker"/> and, for a second copy, the first eight digits of <paramref name="sha256"/>;
+        /// it keeps the photo's own extension.
+        /// </summary>
+        public string WorkingName(string databaseId, string marker, string sha256)
+        {
+            EyeSuiteImageRecord image = Image;
+            string extension = (image.Extension ?? string.Empty).Trim().TrimStart('.').ToLowerInvariant();
+            string captured = (image.ImageTimestamp ?? image.ExamTimestamp ?? DateTime.MinValue)
+                .ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+            string database = (databaseId ?? string.Empty).Length > 8 ? databaseId.Substring(0, 8) : databaseId ?? string.Empty;
+            return "eyesuite-photo_" + captured + "_" + database + "_" + image.ImageKey.ToString(CultureInfo.InvariantCulture)
+                + "_" + EyeSuiteImageKeys.EyeToken(image.Eye)
+                + (string.IsNullOrEmpty(sha256) ? string.Empty : "_" + sha256.Substring(0, Math.Min(8, sha256.Length)).ToLowerInvariant())
+                + (marker ?? string.Empty) + "." + (extension.Length == 0 ? "jpg" : extension);
+        }
     }
 
     /// <summary>How the photos were decided, counted.</summary>

@@ -77,5 +77,8 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
 
         /// <summary>True once the file has been looked for long enough that the photo is held.</summary>
         public bool GaveUp { get; }
+
+        /// <summary>A problem looked at again only at the long interval: a file too large, or not the one recorded.</summary>
+        public bool IsLasting => Problem == EyeSuiteImageFileProblem.TooLarge || Problem == EyeSuiteImageFileProblem.CrcMismatch;
     }
 }

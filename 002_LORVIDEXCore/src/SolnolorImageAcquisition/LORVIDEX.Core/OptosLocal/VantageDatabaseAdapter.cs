@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace LORVIDEX.Core.OptosLocal
 {
-    public sealed class VantageDatabaseAdapter
+    public sealed partial class VantageDatabaseAdapter
     {
         private readonly Dictionary<Guid, List<PatientRecord>> patientsById;
         private readonly Dictionary<string, List<ImageRecord>> imagesBySecondaryName;

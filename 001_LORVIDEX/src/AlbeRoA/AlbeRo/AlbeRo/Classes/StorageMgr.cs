@@ -34,7 +34,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                await RunUnsavedPatientRetryAsync(false);
+                await RunUnsavedPatientRetryPassAsync(false);
             }
             catch (Exception ex)
             {
@@ -121,7 +121,7 @@ namespace AlbeRo.Classes
                 // One transfer listing for the whole tick, and only when there is anyone
                 // to ask about.
                 var listingTimer = System.Diagnostics.Stopwatch.StartNew();
-                var operations = await TryListBackgroundUploadsAsync();
+                var operations = await TryGetActiveBackgroundUploadsAsync();
                 listingMs = listingTimer.ElapsedMilliseconds;
                 if (operations == null)
                 {
@@ -230,7 +230,7 @@ namespace AlbeRo.Classes
                     // the drain's first phase.
                     bool drainPhaseOne = sDrainPhaseOneAttempted.Add(img.Id);
 
-                    CaptureMgr.BeginQuietResumeScope(workerAmbient: CaptureMgr.IsWorkerWorking);
+                    CaptureMgr.BeginQuietResumeScope(CaptureMgr.IsWorkerWorking);
                     try
                     {
                         try
@@ -239,7 +239,7 @@ namespace AlbeRo.Classes
                             // the configured freshness window before another adoption decision.
                             if (listingTimer.Elapsed >= UploadingResumePolicy.TransferListingFreshFor)
                             {
-                                operations = await TryListBackgroundUploadsAsync();
+                                operations = await TryGetActiveBackgroundUploadsAsync();
                                 if (operations == null)
                                 {
                                     NoteUploadingResumeHeld("transfer-list-failed", DateTimeOffset.UtcNow);
@@ -252,17 +252,17 @@ namespace AlbeRo.Classes
                                 listingTimer.Restart();
                             }
 
-                            var move = await ResumeUploadingRecordAsync(file, img, operations,
-                                modified, effectiveQuietSince, created, now,
-                                allowFreshLookup: !UploadingResumePolicy.SessionCapReached(
-                                    sUploadingResumeApiAttempts));
+                            var move = await AttemptUploadingResumeAsync(img, operations,
+                                created, now,
+                                !UploadingResumePolicy.SessionCapReached(
+                                    sUploadingResumeApiAttempts), file, effectiveQuietSince, modified);
                             if (move.Attempted)
                             {
                                 attempted++;
                                 if (move.CalledApi)
                                     sUploadingResumeApiAttempts++;
-                                if (move.Outcome == UploadingResumePolicy.Outcome.Adopted ||
-                                    move.Outcome == UploadingResumePolicy.Outcome.Opened)
+                                if (move.Outcome == UploadingResumePolicy.Outcome.Inserted ||
+                                    move.Outcome == UploadingResumePolicy.Outcome.Reuploaded)
                                     started++;
                                 if (move.AuthStopSignal != null)
                                 {
@@ -352,7 +352,7 @@ namespace AlbeRo.Classes
             App.LogTelemetry("SaveDirtyImgsAsync");
             App.PostLiveTower(true, "Saving...");
 
-            try { await ExportDirtyImgsAsync(); } catch { }
+            try { await ExportAllImgs(); } catch { }
 
             var snapshot = mDirtyImgs.ToList();
             var tasks = new List<Task>();

@@ -27,7 +27,7 @@ namespace AlbeRo
                 await EnsureCirrusConnectorStartedAsync(source);
             }
 
-            await RunCirrusProbeAsync();
+            await TestCirrusFolderAsync();
         }
 
         private async Task AllowConfirmationRequestAsync(string aeTitle, string host, bool useNewAddress)
@@ -175,7 +175,7 @@ namespace AlbeRo
                         ApplyImageNet5DatabaseToCombo(databaseName);
 
                         txtImageNet5PickerHint.Text = $"Found {databaseName} on {candidate.ConnectValue}. Use Test connection to check it.";
-                        RunImageNet5ProbeAsync(openInWorkspace: false);
+                        RunImageNet5ProbeAsync(userInitiated: false);
                         return;
                     }
                 }

@@ -25,7 +25,7 @@ namespace AlbeRo.Classes
         {
             if (SignInOfficeDiffers())
             {
-                await OfficeRefusedAsync("hand-over").ConfigureAwait(false);
+                await ReportOfficeMismatchAsync("hand-over").ConfigureAwait(false);
                 return SendOutcome.Refused;
             }
             if (App.aWorkingFolder == null)
@@ -69,13 +69,13 @@ namespace AlbeRo.Classes
             {
                 try
                 {
-                    await PersistHandoffReservationsAsync().ConfigureAwait(false);
+                    await PersistHandoffJournalAsync().ConfigureAwait(false);
                     ConnectorHandoffRegistry.Register(baseName, data, ownership);
                     phase = "copy";
                     if (!(IsRunActive(generation) && App.aAutoSave && StorageMgr.CheckIfAuthenticated() && OwnershipMatchesCurrentScope(ownership)))
                     {
                         ConnectorHandoffRegistry.Discard(baseName);
-                        await RemoveHandoffReservationAsync(baseName).ConfigureAwait(false);
+                        await ReleaseHandoffReservationAsync(baseName).ConfigureAwait(false);
                         return SendOutcome.NotYet;
                     }
 
@@ -96,7 +96,7 @@ namespace AlbeRo.Classes
                     if (!(IsRunActive(generation) && App.aAutoSave && StorageMgr.CheckIfAuthenticated() && OwnershipMatchesCurrentScope(ownership)))
                     {
                         ConnectorHandoffRegistry.Discard(baseName);
-                        await RemoveHandoffReservationAsync(baseName).ConfigureAwait(false);
+                        await ReleaseHandoffReservationAsync(baseName).ConfigureAwait(false);
                         return SendOutcome.NotYet;
                     }
 
@@ -117,7 +117,7 @@ namespace AlbeRo.Classes
                     CaptureMgr.RemoveFromWorkingFolderOrigins(baseName);
                     try
                     {
-                        await RemoveHandoffReservationAsync(baseName).ConfigureAwait(false);
+                        await ReleaseHandoffReservationAsync(baseName).ConfigureAwait(false);
                     }
                     catch (Exception)
                     {
@@ -189,7 +189,7 @@ namespace AlbeRo.Classes
         /// </summary>
         private async Task<SendOutcome> ImageCloudCheckFailedAsync(string key, string detail)
         {
-            ImageHoldAfterFailure(key, EyeSuiteImageNoteKind.CloudCheckFailed, EyeSuiteImageFileProblem.None);
+            ImageHoldAfterFailure(key, EyeSuiteImageNoteKind.CloudSlow, EyeSuiteImageFileProblem.None);
             long slowSoFar = Interlocked.Increment(ref mCloudSlowCount);
             await RecordThrottledStageAsync("eyesuite-image-cloud-check-failed",
                 detail + " slowSoFar=" + slowSoFar.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);

@@ -93,7 +93,7 @@ namespace AlbeRo.Classes
     /// <summary>
     /// The settings the IMAGEnet connector needs to reach its database, assembled from App settings.
     /// </summary>
-    public sealed class ImageNet5ConnectionSettings
+    public sealed partial class ImageNet5ConnectionSettings
     {
         public const string AuthModeSql = "sql";
         public const string AuthModeWindows = "windows";

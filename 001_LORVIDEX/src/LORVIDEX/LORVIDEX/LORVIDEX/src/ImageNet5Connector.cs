@@ -24,7 +24,7 @@ namespace AlbeRo.Classes
             var nowLocalTicks = DateTime.Now.Ticks;
 
             var photoPage = await ReadPollPageAsync(
-                () => reader.ReadImageSetsAsync(mPhotoCursors.Local.RowId, mPhotoCursors.Local.RecordId), telemetry);
+                () => reader.PollAsync(mPhotoCursors.Live, PhotoPageSize), telemetry);
 
             var photoOutcome = await ProcessPhotoPageAsync(reader, photoPage, scanLaneFirst: false,
                 window, nowLocalTicks, pageLimit: 4, generation, markDayDecided: false);
@@ -103,7 +103,7 @@ namespace AlbeRo.Classes
                     break;
                 }
 
-                var rows = await ReadPollPageAsync(() => reader.ReadImageSetsByIdsAsync(ids), telemetry);
+                var rows = await ReadPollPageAsync(() => reader.ReadPhotoRowsAsync(photoWalk.UidsOf(ids)), telemetry);
                 var page = HistoryWalk.InWalkOrder(rows, row => ImageNet5WalkRow.IdOf(row.Cursor), ids);
                 if (page.Count == 0)
                 {

@@ -60,6 +60,7 @@ namespace AlbeRo
                 catch { }
 
                 ApplyDicomStatus(DicomReceiver.LastStatus);
+                ShowQuarantineRecoveryRules();
                 SubscribeConfirmationRequests();
                 RefreshConfirmationRequestsPanel(true);
             }
@@ -158,9 +159,7 @@ namespace AlbeRo
                 // The version the summary is read at.
                 var readingVersion = service.SnapshotVersion;
                 var reports = await InUiSection("ConfigPage.EyeSuite.Reports",
-                    () => EyeSuiteReportsResolver.ListFromSnapshotAsync(
-                        service,
-                        key));
+                    () => service.PatientReportsAsync(key));
                 // The patient signed in may have changed while EyeSuite was being asked.
                 if (!string.Equals(key, mEyeSuiteReportsKey, StringComparison.Ordinal))
                     return;

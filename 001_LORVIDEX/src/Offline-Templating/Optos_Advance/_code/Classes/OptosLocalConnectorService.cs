@@ -13,7 +13,7 @@ namespace AlbeRo.Classes
 {
     public sealed partial class OptosLocalConnectorService
     {
-        private async Task<bool> ProcessStableFileAsync(long generation, StorageFolder secondaryFolder, StorageFile sourceFile, OptosLocalSourceSnapshot snapshot, bool isRevision = false, bool bypassCloudGate = false)
+        private async Task<bool> ProcessStableFileAsync(int generation, StorageFolder secondaryFolder, StorageFile sourceFile, ValidatedSecondarySnapshot snapshot, bool isRevision = false, bool bypassCloudGate = false)
         {
             if (!IsRunActive(generation)) return false;
             if (!App.aOptosLocalConnectorEnabled || !App.aAutoSave || !StorageMgr.CheckIfAuthenticated())
@@ -49,7 +49,7 @@ namespace AlbeRo.Classes
                 return false;
             }
             if (!IsRunActive(generation)) return false;
-            OptosVantageRowResolveResult row;
+            VantageIdentityResult row;
             try { row = mDatabaseAdapter.ResolveSecondary(sourceFile.Name); }
             catch { row = null; }
             var resolvedRow = row as VantageResolvedIdentity;
@@ -92,7 +92,7 @@ namespace AlbeRo.Classes
                     outputStem, sourceFile.Name, localQueueOwnership.TenantId,
                     localQueueOwnership.LocationId,
                     HashDiagnosticText(mCurrentStorePath), extracted);
-                await PersistHandoffReservationsAsync();
+                await RestoreHandoffReservationsAsync();
                 RegisterPreResolvedIdentity(outputStem, extracted, localQueueOwnership);
             }
             StorageFile stagingFile = null;
@@ -115,7 +115,7 @@ namespace AlbeRo.Classes
                     {
                         DiscardPreResolvedIdentity(outputStem);
                         if (IsRunActive(generation))
-                            await RemoveHandoffReservationAsync(outputStem);
+                            await ReleaseHandoffReservationAsync(outputStem);
                         return false;
                     }
                     if (!IsRunActive(generation))
@@ -154,7 +154,7 @@ namespace AlbeRo.Classes
                     {
                         DiscardPreResolvedIdentity(outputStem);
                         if (IsRunActive(generation))
-                            await RemoveHandoffReservationAsync(outputStem);
+                            await ReleaseHandoffReservationAsync(outputStem);
                         return false;
                     }
                     if (!IsRunActive(generation))
@@ -178,7 +178,7 @@ namespace AlbeRo.Classes
                     DiscardPreResolvedIdentity(outputStem);
                     CaptureMgr.RemoveFromWorkingFolderOrigins(outputStem);
                     if (IsRunActive(generation))
-                        await RemoveHandoffReservationAsync(outputStem);
+                        await ReleaseHandoffReservationAsync(outputStem);
                     await SetFileFailureAsync(generation, isRevision ? "revision-copy" : "copy",
                         copyExc);
                     return false;
@@ -214,8 +214,8 @@ namespace AlbeRo.Classes
             {
                 Interlocked.Increment(ref mParkedCount);
                 var vantage = row as VantageParkedIdentity;
-                if (vantage != null && (vantage.Reason == VantageParkReason.NoImageRow ||
-                    vantage.Reason == VantageParkReason.CsvError))
+                if (vantage != null && (vantage.Reason == VantageParkReason.NoMatch ||
+                    vantage.Reason == VantageParkReason.InconsistentDatabase))
                     Interlocked.Increment(ref mNoImageRowCount);
                 var reasonSlug = vantage == null ? "adapter-error" : vantage.ReasonDetail;
                 await RecordStageAsync("optos-local-identity-parked",

@@ -40,7 +40,7 @@ public sealed partial class OptosAdvanceConnectorService
             if (batch == null)
             {
                 CloudPatientFacts facts = await GetCloudFactsAsync(cloudKey, sample, true, true, false).ConfigureAwait(false);
-                if (facts.Status != OptosAdvanceCloudPresence.ReadOk && facts.Status != OptosAdvanceCloudPresence.CachedFresh)
+                if (facts.Status != OptosAdvanceCloudPresence.Present && facts.Status != OptosAdvanceCloudPresence.Present)
                 {
                     return false;
                 }
@@ -77,7 +77,7 @@ public sealed partial class OptosAdvanceConnectorService
                 }
             }
 
-            if (cloud.Status != OptosAdvanceCloudPresence.ReadOk && cloud.Status != OptosAdvanceCloudPresence.CachedFresh)
+            if (cloud.Status != OptosAdvanceCloudPresence.Present && cloud.Status != OptosAdvanceCloudPresence.Present)
             {
                 return false;
             }
@@ -184,7 +184,7 @@ public sealed partial class OptosAdvanceConnectorService
         }
 
         mLedger = ledger;
-        await RecheckOldCloudSkipsAsync();
+        await RecheckCloudSkipGateAsync();
         mLedgerLoaded = true;
     }
 

@@ -20,7 +20,7 @@ namespace AlbeRo.Classes
     {
         #region Lifecycle
 
-        private async Task MainLoopAsync(long generation, EyeSuitePassTelemetry telemetry, CancellationToken ct)
+        private async Task MainLoopAsync(int generation, PollTelemetrySample telemetry, CancellationToken ct)
         {
             Stopwatch passStopwatch = Stopwatch.StartNew();
             if (!StorageMgr.Instance.TrySnapshotCurrentLocalQueueOwnership(out LocalQueueOwnershipStamp ownership))
@@ -31,20 +31,20 @@ namespace AlbeRo.Classes
 
             if (SignInOfficeDiffers())
             {
-                await DiscardRegisteredHandoffsAsync().ConfigureAwait(false);
-                await OfficeRefusedAsync("poll").ConfigureAwait(false);
+                await HoldHandoffsForOfficeAsync().ConfigureAwait(false);
+                await ReportOfficeMismatchAsync("poll").ConfigureAwait(false);
                 return;
             }
-            await EnsureStateLoadedAsync(ownership).ConfigureAwait(false);
-            await RecoverPendingWorkingHandoffsAsync(generation).ConfigureAwait(false);
+            await LoadScopeStateAsync(ownership).ConfigureAwait(false);
+            await ReconcileHandoffReservationsAsync(generation).ConfigureAwait(false);
 
-            ConnectorSettings settings = CurrentSettings();
+            EyeSuiteConnectionSettings settings = CurrentSettings();
             if (!settings.IsUsable)
             {
                 if (!settings.HasHost)
                     SetHealthState("not set up");
                 else
-                    await SetFailureAsync(EyeSuiteConnectionAdvice.StateOf(EyeSuiteConnectionProblem.EyeSuiteNotSetUp), "eyesuite-setting-not-usable", "server=" + settings.Describe()).ConfigureAwait(false);
+                    await SetFailureAsync(EyeSuiteConnectionAdvice.StateOf(EyeSuiteConnectionProblem.NotSetUp), "eyesuite-setting-not-usable", "server=" + settings.Describe()).ConfigureAwait(false);
                 return;
             }
 
@@ -59,16 +59,16 @@ namespace AlbeRo.Classes
                 DropSnapshot(wasActive ? "Reading the newly chosen EyeSuite database…" : null);
             }
 
-            await RefreshOwnPrintoutsIndexAsync(ct).ConfigureAwait(false);
+            await RefreshOwnFolderIndexAsync(ct).ConfigureAwait(false);
             MySqlWireClient? client = await EnsureClientAsync(generation, settings, ct).ConfigureAwait(false);
             if (client is null)
                 return;
 
-            if (!await RefreshExamListIfChangedAsync(client, settings, telemetry, generation, ct).ConfigureAwait(false))
+            if (!await FetchDatabaseAsync(client, ct, settings, telemetry, generation).ConfigureAwait(false))
                 return;
             if (!IsRunActive(generation) || mDatabaseId is null || mExamRows is null)
                 return;
-            await RefreshImageListIfChangedAsync(client, settings, ct).ConfigureAwait(false);
+            await FetchEyeSuiteImageListAsync(client, settings, ct).ConfigureAwait(false);
             // A broken link is re-made before this pass reads anything further.
             if (client.IsBroken)
             {
@@ -83,7 +83,7 @@ namespace AlbeRo.Classes
                 mRecordsDirty = false;
                 TouchSnapshot();
             }
-            long confirmVersion = Volatile.Read(ref mConfirmVersion);
+            int confirmVersion = Volatile.Read(ref mConfirmVersion);
 
             UpdateSendLock(settings);
             PublishSnapshotIfChanged(generation);
@@ -96,7 +96,7 @@ namespace AlbeRo.Classes
             }
 
             // Classify what the save log now says about each marker before anything below reads them.
-            await ApplyPhotoSaveOutcomesAsync().ConfigureAwait(false);
+            await ProcessImageSaveReportsAsync().ConfigureAwait(false);
 
             IReadOnlyList<EyeSuiteExamRecord> records = mRecords;
             DateTime nowLocal = DateTime.Now;
@@ -104,14 +104,14 @@ namespace AlbeRo.Classes
             HashSet<string> reservedKeys = CurrentScopeReservedKeys(ownership);
             DateTime? caughtUpAt = CatchUpPointFor(mDatabaseId, nowLocal);
             Interlocked.Exchange(ref mTableCatchUpTicks, caughtUpAt?.Ticks ?? 0L);
-            EyeSuitePassOptions options = PlanOptions(caughtUpAt);
+            EyeSuitePlanOptions options = PlanOptions(caughtUpAt);
             // Settings that turned off since the last plan drop that kind's history.
             if (!options.AlsoSendTrends)
-                DropTrendNotes(EyeSuiteProgressionKind.Trend);
+                DropTrendNotes(EyeSuiteProgressionKind.GlobalTrend);
             if (!options.AlsoSendClusterTrends)
             {
-                DropTrendNotes(EyeSuiteProgressionKind.ClusterPolar);
-                DropTrendNotes(EyeSuiteProgressionKind.ClusterDetail);
+                DropTrendNotes(EyeSuiteProgressionKind.PolarTrend);
+                DropTrendNotes(EyeSuiteProgressionKind.ClusterTrend);
             }
             if (!options.AlsoSendSeries)
                 DropTrendNotes(EyeSuiteProgressionKind.Series);
@@ -130,7 +130,7 @@ namespace AlbeRo.Classes
                 HeldAtHostKeys = HeldAtHostKeys(),
                 HeldInScope = new HashSet<uint>(PrintoutsHeldInScopeFor(mDatabaseId).Keys),
             });
-            await UpdatePrintoutsHeldInScopeAsync(plan).ConfigureAwait(false);
+            await ReconcileHeldInScopeAsync(plan).ConfigureAwait(false);
             PublishPlan(plan.Counts);
             LatchLedgerMissingIfFound(plan, confirmVersion);
             PublishPause(plan.PauseReason, settings, confirmVersion);
@@ -144,7 +144,7 @@ namespace AlbeRo.Classes
             if (plan.Pending.Count == 0 && !manualRequests && (imagePlan is null || imagePlan.Pending.Count == 0))
             {
                 // Nothing else to do: a failed save is re-offered only now, on a quiet pass.
-                if (await ResolveImageSaveFailuresAsync(ct).ConfigureAwait(false))
+                if (await ResendFailedImagesAsync(ct).ConfigureAwait(false))
                 {
                     mLedgerDirty = true;
                     TouchSnapshot();
@@ -183,10 +183,10 @@ namespace AlbeRo.Classes
                 return;
             }
             EyeSuiteOwnFolderState ownFolderState = EffectiveOwnFolderState();
-            StorageFolder? ownFolder = ownFolderState == EyeSuiteOwnFolderState.Available ? mOwnFolder : null;
+            StorageFolder? ownFolder = ownFolderState == EyeSuiteOwnFolderState.Healthy ? mOwnFolder : null;
             // A folder the walk found but could not enter must not read as a healthy empty one.
-            if (ownFolderState == EyeSuiteOwnFolderState.Available && ownFolder is null)
-                ownFolderState = EyeSuiteOwnFolderState.Unreadable;
+            if (ownFolderState == EyeSuiteOwnFolderState.Healthy && ownFolder is null)
+                ownFolderState = EyeSuiteOwnFolderState.Unavailable;
             bool recreateWhenOwnUnavailable = RecreateWhenOwnUnavailable;
             EyeSuiteOwnHoldReason ownFolderHold = EyeSuiteOwnPrintouts.FolderHoldOf(ownFolderState);
             if (ownFolderHold != EyeSuiteOwnHoldReason.None && !recreateWhenOwnUnavailable)
@@ -198,11 +198,11 @@ namespace AlbeRo.Classes
             }
 
             var passContext = new EyeSuitePassContext(
-                                connection: client,
+                                client: client,
                                 settings: settings,
                                 records: records,
                                 units: plan.Units,
-                                pauseReason: plan.PauseReason,
+                                pause: plan.PauseReason,
                                 options: options,
                                 deviceName: deviceName,
                                 ownFolder: ownFolder,
@@ -217,7 +217,7 @@ namespace AlbeRo.Classes
             int studiesSent = 0;
             int imagesSent = 0;
             bool handedOff = false;
-            foreach (EyeSuiteTransferItem item in plan.Pending.Where(item => item.TransferBytes is not null).ToList())
+            foreach (EyeSuiteTransferItem item in plan.Pending.Where(item => item.IsToday && !IsDeferredProgression(item)).ToList())
             {
                 if (imagesSent >= 6 || studiesSent >= MaxAttemptsPerPass)
                 {
@@ -230,7 +230,7 @@ namespace AlbeRo.Classes
                     return;
 
                 studiesSent++;
-                SendOutcome outcome = await TrySendAsync(item, passContext, EyeSuiteSendMode.Automatic, false).ConfigureAwait(false);
+                SendOutcome outcome = await TrySendAsync(item, passContext, EyeSuiteSendMode.None, false).ConfigureAwait(false);
 
                 // Watchdog heartbeat: any completed send attempt proves the link and the service are alive.
                 Interlocked.Exchange(ref mLastPollUtcTicks, DateTime.UtcNow.Ticks);
@@ -245,15 +245,15 @@ namespace AlbeRo.Classes
                 }
             }
 
-            passContext.Images = await PrepareImagePassAsync(imagePlan, devices, ledger.Keys.Concat(reservedKeys), ct).ConfigureAwait(false);
+            passContext.Images = await BuildImagePassStateAsync(imagePlan, devices, ledger.Keys.Concat(reservedKeys), ct).ConfigureAwait(false);
             if (passContext.Images is not null && !handedOff && studiesSent < MaxAttemptsPerPass)
             {
-                int sent = await RunImageLaneAsync(passContext, includeProven: true, maxSends: 6, maxOrderPairs: MaxAttemptsPerPass - studiesSent).ConfigureAwait(false);
+                int sent = await SendPlannedImagesAsync(passContext, MaxAttemptsPerPass - studiesSent, 6, true).ConfigureAwait(false);
                 if (sent < 0)
                     return;
                 studiesSent += sent;
             }
-            if (await ResolveImageSaveFailuresAsync(ct).ConfigureAwait(false))
+            if (await ResendFailedImagesAsync(ct).ConfigureAwait(false))
             {
                 mLedgerDirty = true;
                 TouchSnapshot();
@@ -261,7 +261,7 @@ namespace AlbeRo.Classes
             // Waiting manual sends use whatever remains of the pass's attempt budget.
             if (manualRequests && !handedOff && studiesSent < MaxAttemptsPerPass)
             {
-                int manualSent = await RunManualRequestsAsync(passContext, nowLocal, reservedKeys, MaxAttemptsPerPass - studiesSent).ConfigureAwait(false);
+                int manualSent = await RunManualSendPassAsync(passContext, MaxAttemptsPerPass - studiesSent, reservedKeys, nowLocal).ConfigureAwait(false);
                 if (manualSent < 0)
                     return;
                 studiesSent += manualSent;
@@ -269,7 +269,7 @@ namespace AlbeRo.Classes
             bool progressionTurnShared = false;
             if (!handedOff && imagesSent == 0 && studiesSent < MaxAttemptsPerPass)
             {
-                int progressionSent = await SendOneProgressionAsync(plan, passContext, oldestFirst: true, passStopwatch, nowUtcTicks).ConfigureAwait(false);
+                int progressionSent = await RunProgressionTurnAsync(passContext, plan, true, nowUtcTicks, passStopwatch).ConfigureAwait(false);
                 if (progressionSent < 0)
                     return;
                 if (progressionSent == 1)
@@ -280,12 +280,12 @@ namespace AlbeRo.Classes
             }
 
             bool imagesBusyThisPass = imagesSent > 0 || handedOff || (passContext.Images?.TodayBusy ?? false);
-            bool transferPending = plan.Pending.Any(item => item.TransferBytes is not null);
+            bool transferPending = plan.Pending.Any(item => !IsDeferredProgression(item));
             bool progressionShared = mProgressionTurns.ShouldYield(transferPending, progressionTurnShared);
             int laterProgressionSent = 0;
             if (progressionShared && !handedOff && studiesSent < MaxAttemptsPerPass && !CaptureMgr.HistoryLanesPaused)
             {
-                laterProgressionSent = await SendOneProgressionAsync(plan, passContext, oldestFirst: false, passStopwatch, nowUtcTicks).ConfigureAwait(false);
+                laterProgressionSent = await RunProgressionTurnAsync(passContext, plan, false, nowUtcTicks, passStopwatch).ConfigureAwait(false);
                 if (laterProgressionSent < 0)
                     return;
                 if (laterProgressionSent == 1)
@@ -307,7 +307,7 @@ namespace AlbeRo.Classes
 
             // No more than a small burst of fresh image saves in one pass; whatever is left over may
             // feed the history drip.
-            using (IEnumerator<EyeSuiteTransferItem> freshItems = plan.Pending.Where(item => item.ImageCaptureKeys.Length > 0).GetEnumerator())
+            using (IEnumerator<EyeSuiteTransferItem> freshItems = plan.Pending.Where(item => !item.IsToday && !IsDeferredProgression(item)).GetEnumerator())
             {
                 bool moreFresh = true;
                 int imageLocal = 0;
@@ -323,7 +323,7 @@ namespace AlbeRo.Classes
                     if (!IsRunActive(generation))
                         return;
                     studiesSent++;
-                    SendOutcome outcome = await TrySendAsync(item, passContext, EyeSuiteSendMode.Automatic, false).ConfigureAwait(false);
+                    SendOutcome outcome = await TrySendAsync(item, passContext, EyeSuiteSendMode.None, false).ConfigureAwait(false);
                     Interlocked.Exchange(ref mLastPollUtcTicks, DateTime.UtcNow.Ticks);
                     if (outcome == SendOutcome.HandedOver || outcome == SendOutcome.AlreadyInCloud)
                         imageLocal++;
@@ -335,14 +335,14 @@ namespace AlbeRo.Classes
                     && studiesSent < MaxAttemptsPerPass
                     && EyeSuiteHistoryDrip.MayRun(DripSwitchedOff, sDripClock.Elapsed, mDripOffUntil))
                 {
-                    if (!await DripHistoryAsync(passContext, freshItems, passStopwatch, studiesSent).ConfigureAwait(false))
+                    if (!await SendTodayAndDecidePollingAsync(passContext, passStopwatch, studiesSent, freshItems).ConfigureAwait(false))
                         return;
                 }
             }
 
             if (!progressionShared && !handedOff && !progressionTurnShared && studiesSent < MaxAttemptsPerPass && !historyPausedForManualTests)
             {
-                laterProgressionSent = await SendOneProgressionAsync(plan, passContext, oldestFirst: false, passStopwatch, nowUtcTicks).ConfigureAwait(false);
+                laterProgressionSent = await RunProgressionTurnAsync(passContext, plan, false, nowUtcTicks, passStopwatch).ConfigureAwait(false);
                 if (laterProgressionSent < 0)
                     return;
                 if (laterProgressionSent == 1)
@@ -363,11 +363,11 @@ namespace AlbeRo.Classes
             int imageHistorySent = 0;
             if (passContext.Images is not null && !handedOff && studiesSent < MaxAttemptsPerPass && !CaptureMgr.HistoryLanesPaused)
             {
-                imageHistorySent = await SendOneHistoryImageAsync(passContext, imagesBusyThisPass, passStopwatch, MaxAttemptsPerPass - studiesSent).ConfigureAwait(false);
+                imageHistorySent = await RunImageTurnAsync(passContext, imagesBusyThisPass, MaxAttemptsPerPass - studiesSent, passStopwatch).ConfigureAwait(false);
                 if (imageHistorySent < 0)
                     return;
             }
-            await NoteImageHistoryPassAsync(imageHistorySent > 0, historyPending, passStopwatch).ConfigureAwait(false);
+            await EndImagePassAsync(imageHistorySent > 0, historyPending, passStopwatch).ConfigureAwait(false);
             EndPassHealthy(generation);
         }
         #endregion

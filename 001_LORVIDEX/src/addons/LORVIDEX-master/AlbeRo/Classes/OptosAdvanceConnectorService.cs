@@ -20,7 +20,7 @@ namespace AlbeRo.Classes
             {
                 if (useCache && mCloudCache.TryGetValue(CloudCacheKey(key, patientIdIsClinicMrn), out var cached) && cached.Status != OptosAdvanceCloudPresence.Unknown)
                 {
-                    if (DateTimeOffset.UtcNow - cached.FetchedUtc < (cached.Status == OptosAdvanceCloudPresence.NotFound ? CloudNotFoundTtl : CloudCacheTtl))
+                    if (DateTimeOffset.UtcNow - cached.FetchedUtc < (cached.Status == OptosAdvanceCloudPresence.PatientNotFound ? CloudNotFoundTtl : CloudCacheTtl))
                         return cached;
                 }
             }
@@ -30,7 +30,7 @@ namespace AlbeRo.Classes
             try
             {
                 bool ambiguous = false;
-                var candidates = await GatherSamePersonRecordsAsync(sample, ownership).ConfigureAwait(false);
+                var candidates = await FindCloudPatientsAsync(sample, ownership).ConfigureAwait(false);
                 if (patientIdIsClinicMrn && candidates.Count == 0)
                 {
                     // The clinic ID search is a transport grain, while identity selection decides exactly whether the MRN matches.
@@ -46,17 +46,17 @@ namespace AlbeRo.Classes
                 }
                 else if (ambiguous)
                 {
-                    facts.Status = OptosAdvanceCloudPresence.Ambiguous;
+                    facts.Status = OptosAdvanceCloudPresence.PatientAmbiguous;
                 }
                 else if (candidates.Count == 0)
                 {
-                    facts.Status = OptosAdvanceCloudPresence.NotFound;
+                    facts.Status = OptosAdvanceCloudPresence.PatientNotFound;
                 }
                 else
                 {
                     facts.PatientId = candidates[0].Id;
                     facts.RecordCount = candidates.Count;
-                    facts.ExactBirthDateRecordCount = sample != null && sample.DateOfBirth.HasValue ? candidates.Count(p => p.BirthDate.Date == sample.DateOfBirth.Value.Date) : -1;
+                    facts.ExactBirthDateRecordCount = sample != null && sample.DateOfBirth.HasValue ? candidates.Count(p => DateTimeUtils.ConvertMillisToDateTime(p.DOB).Date == sample.DateOfBirth.Value.Date) : -1;
                     foreach (var candidate in candidates)
                     {
                         var imgs = await ApiService.Instance.LoadImgsAsync(candidate.Id).ConfigureAwait(false);

@@ -318,7 +318,7 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>What one printout's file is doing in the printout's folder.</summary>
-        private sealed class PrintoutLook
+        private sealed partial class PrintoutLook
         {
             internal StorageFile File;
             internal KeratographPrintoutState State = KeratographPrintoutState.Waiting;

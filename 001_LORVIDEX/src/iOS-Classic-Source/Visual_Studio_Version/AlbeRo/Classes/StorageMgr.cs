@@ -126,7 +126,7 @@ public partial class StorageMgr
         {
             foreach (var batch in sErrorLogPostCoalescer.TakeDue(DateTimeOffset.UtcNow))
             {
-                _ = await TryPostErrorLogBatchAsync(batch).ConfigureAwait(false);
+                _ = await DrainSerializedErrorLogPostBatchAsync(batch).ConfigureAwait(false);
             }
         }
         finally

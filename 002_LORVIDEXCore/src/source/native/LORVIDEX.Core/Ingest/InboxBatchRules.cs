@@ -30,6 +30,9 @@ namespace LORVIDEX.Core.Ingest {
                 case InboxFileOutcome.CopyFailedDiskFull:
                 case InboxFileOutcome.SettleTimeout:
                 case InboxFileOutcome.PairNotConfirmed:
+                case InboxFileOutcome.RetryLater:
+                case InboxFileOutcome.CopyUnverified:
+                case InboxFileOutcome.DeleteFailed:
                     return true;
                 default:
                     return false;

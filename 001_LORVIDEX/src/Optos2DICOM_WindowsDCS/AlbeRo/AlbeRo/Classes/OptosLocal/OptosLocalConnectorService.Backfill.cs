@@ -90,7 +90,7 @@ namespace AlbeRo.Classes
             TrackTransfer(plan.Status);
             if (!hadWork)
             {
-                await RelookAtMissingRowsAsync(secondaryFolder, filesByName, generation);
+                await ProbeMissingRowsAsync(generation, filesByName, secondaryFolder);
             }
             if (!IsRunActive(generation))
             {
@@ -98,7 +98,7 @@ namespace AlbeRo.Classes
             }
             if (maxPerPass == 0 || plan.Candidates.Count == 0)
             {
-                await TryPersistOutcomesAsync();
+                await PersistOutcomesIfDueAsync();
                 return false;
             }
             var anyFailure = false;
@@ -127,7 +127,7 @@ namespace AlbeRo.Classes
                 }
                 try
                 {
-                    await TimedAsync("stamp", () => RefreshStampAsync(secondaryFolder, entry));
+                    await TimedAsync("stamp", () => entry.EnsureStampAsync(secondaryFolder));
                     if (!StillRunning(generation))
                     {
                         return false;
@@ -152,17 +152,16 @@ namespace AlbeRo.Classes
                     StorageFile file = entry.File
                         ?? await secondaryFolder.GetFileAsync(entry.Name);
                     ValidatedSecondarySnapshot snapshot = await TimedAsync("validate", () =>
-                        OptosLocalValidatedSnapshotReader.ValidateAsync(
-                            file, entry.Name, DateTimeOffset.FromFileTime(entry.LastWriteUtcTicks).UtcDateTime));
+                        ReadValidatedSecondaryAsync(file, observation));
                     if (!StillRunning(generation))
                     {
                         return false;
                     }
-                    if (await LedgeredMeanwhileAsync(observation.FileName, generation, storePath))
+                    if (await IsLedgeredAfterSupersededCopiesAsync(generation, storePath, observation.FileName))
                     {
                         continue;
                     }
-                    if (!await TimedAsync(TransferLane, () => IngestValidatedCopyAsync(file, observation, snapshot, generation)))
+                    if (!await TimedAsync(TransferLane, () => ProcessStableFileAsync(generation, secondaryFolder, file, snapshot)))
                     {
                         anyFailure = true;
                         break;
@@ -209,15 +208,15 @@ namespace AlbeRo.Classes
             {
                 if (mLedgerDirty)
                 {
-                    await PersistLedgerAsync();
+                    await RestoreLedgerAsync();
                 }
                 else
                 {
-                    await TryPersistOutcomesAsync();
+                    await PersistOutcomesIfDueAsync();
                 }
                 if (mBaselineDirty)
                 {
-                    await PersistBaselineAsync();
+                    await RestoreBaselineAsync();
                 }
             }
             catch (Exception ex)

@@ -11,7 +11,7 @@ namespace AlbeRo.Classes
 {
     public sealed partial class HeyexConnectorService
     {
-        private async Task<DbRefreshOutcome> DoRefreshAsync(HeyexImagePoolLayout layout, bool force, int generation, CancellationToken ct)
+        private async Task<DbRefreshOutcome> DoRefreshAsync(HeyexRootLayout layout, bool force, int generation, CancellationToken ct)
         {
             DbRefreshOutcome outcome = new DbRefreshOutcome();
             PoolListTiming? restat = null;
@@ -25,7 +25,7 @@ namespace AlbeRo.Classes
                     bool firstRun;
                     lock (mStateLock) firstRun = mIndex is null || mIndex.Count == 0;
                     outcome.Checked = true;
-                    await EnsurePoolWatchRequestAsync(layout, epochTicks);
+                    await RequestPoolWatchAsync(layout, epochTicks);
                     List<HeyexPoolWatchChange> changes = TakePoolWatchChanges(layout, DateTimeOffset.UtcNow);
                     if (!force && !firstRun && epochTicks < mPoolNextRefreshUtcTicks && changes.Count == 0)
                     {
@@ -242,7 +242,7 @@ namespace AlbeRo.Classes
                         Exception? what = null;
                         try
                         {
-                            pc = await ReadPoolObjectHeadAsync(layout, item, ct);
+                            pc = await TryBuildEntryFromCandidateAsync(item, layout, ct);
                         }
                         catch (OperationCanceledException) { throw; }
                         catch (HeyexStoreTimeoutException) { throw; }
@@ -298,7 +298,7 @@ namespace AlbeRo.Classes
                             mIndexDirty = true;
                             mIndexVersion++;
                             mDbPatients = mIndex.DistinctPatients;
-                            mDbOctSeries = CountKind(mIndex, HeyexIndexKind.OctSeries);
+                            mDbOctSeries = CountKind(mIndex, HeyexIndexKind.ImagePoolOpt);
                         }
                         if (!mPoolWalkDone && mPoolHistoryQueued && mPoolListQueueLive.Count == 0 && mPoolListQueueHistory.Count == 0 && mPoolHeadQueue.Count == 0 && mPoolsPendingHistory.Count == 0)
                         {

@@ -138,7 +138,7 @@ namespace AlbeRo.Classes
                 }
             }
 
-            await TryWriteLedgerAsync(handOver.Key, handOver.LogText, handOver.RecordLedger, true).ConfigureAwait(false);
+            await TryWriteLedgerAsync(handOver.Key, handOver.RecordLedger, true, handOver.LogText).ConfigureAwait(false);
 
             if (alreadyWaiting)
             {
@@ -169,7 +169,7 @@ namespace AlbeRo.Classes
             string why = reason == "over-cap"
                 ? "more than " + 500.ToString(CultureInfo.InvariantCulture) + " Keratograph maps wait for their exams"
                 : "it does not read as a Keratograph map export (" + reason + ")";
-            await TellExportHeldAsync(reason, fileName, look.Flat, why).ConfigureAwait(false);
+            await RecordExportHeldAsync(why, fileName, reason, look.Flat).ConfigureAwait(false);
         }
 
         /// <summary>Holds a pending map for a later look and reports why, once.</summary>
@@ -181,7 +181,7 @@ namespace AlbeRo.Classes
             if (!map.HeldTold)
             {
                 map.HeldTold = true;
-                await TellExportHeldAsync(reason, map.SourceFile, map.Flat, why).ConfigureAwait(false);
+                await RecordExportHeldAsync(why, map.SourceFile, reason, map.Flat).ConfigureAwait(false);
             }
 
             return SendOutcome.Skipped;

@@ -61,7 +61,7 @@ namespace AlbeRo.Classes
             switch (workingFile.FileType.ToUpper())
             {
                 case ".PDF":
-                    await ProcessNewPdfAsync(workingFile).ConfigureAwait(false);
+                    await ProcessNewPdfFileAsync(workingFile).ConfigureAwait(false);
                     passObservation.Processed++;
                     break;
                 case ".PNG":
@@ -71,12 +71,12 @@ namespace AlbeRo.Classes
                 case ".MP4":
                 case ".JPEG":
                 case ".BMP":
-                    await ProcessNewImgAsync(workingFile).ConfigureAwait(false);
+                    await ProcessNewImgFileAsync(workingFile).ConfigureAwait(false);
                     passObservation.Processed++;
                     break;
                 case ".TIF":
                 case ".TIFF":
-                    await ProcessNewTifAsync(workingFile).ConfigureAwait(false);
+                    await HandleNewTifFileAsync(workingFile).ConfigureAwait(false);
                     passObservation.Processed++;
                     break;
                 case ".DCM":
@@ -87,7 +87,7 @@ namespace AlbeRo.Classes
                     try { await workingFile.DeleteAsync(StorageDeleteOption.PermanentDelete); } catch { }
                     break;
                 case ".PRN":
-                    await ProcessNewPrnAsync(workingFile).ConfigureAwait(false);
+                    await ProcessPrnFileAsync(workingFile).ConfigureAwait(false);
                     passObservation.Processed++;
                     break;
                 case ".CANON":

@@ -218,7 +218,7 @@ namespace AlbeRo
                     mImgs.RemoveAt(index);
                     UpdateImageCount();
                     File.Delete(filepath);
-                    filepath = Path.ChangeExtension(filepath, ".fb2");
+                    filepath = System.IO.Path.ChangeExtension(filepath, ".fb2");
                     if (File.Exists(filepath))
                         File.Delete(filepath);
 

@@ -22,13 +22,13 @@ namespace AlbeRo.Classes
 
             EyeSuiteImageRecord record = ImageOf(mImageRows, mDatabaseId, request.Key);
             EyeSuiteImageItem item = record == null ? null : EyeSuiteImagePlanner.ItemFor(record, mDatabaseId,
-                PatientGenders().TryGetValue(record.PatientKey, out int gender) ? gender : (int?)null, nowLocal);
+                PatientGenders().TryGetValue(record.PatientKey, out int gender) ? gender : (int?)null, nowLocal, null);
             if (item == null)
             {
                 FinishManual(request, EyeSuiteManualSendState.Failed,
                     record == null ? "Not sent: this photo is no longer in EyeSuite's list."
                         : "Not sent: " + EyeSuiteImageIdentity.HoldWords(
-                            EyeSuiteImageIdentity.Resolve(record, null, nowLocal).HoldReason) + ".");
+                            EyeSuiteImageIdentity.Resolve(record, null, nowLocal, null).HoldReason) + ".");
                 return 0;
             }
 
@@ -42,7 +42,7 @@ namespace AlbeRo.Classes
 
             // "Send now" writes the record it found missing. A photo the sweep
             // already wrote is no longer missing; clicking again is "Send again".
-            if (request.Mode == EyeSuiteSendMode.FillGap && IsLedgered(request.Key)
+            if (request.Mode == EyeSuiteSendMode.Now && IsLedgered(request.Key)
                 && !IsImageSaveFailed(request.Key))
             {
                 FinishManual(request, EyeSuiteManualSendState.Done, "Already sent");
@@ -91,7 +91,7 @@ namespace AlbeRo.Classes
             // Sending the record clears a SAVE failure note.
             if (mImageNotes.Remove(request.Key))
                 TouchSnapshot();
-            SendOutcome outcome = await TrySendImageAsync(item, pass, request.Mode, request.ChartAcknowledged).ConfigureAwait(false);
+            SendOutcome outcome = await SendImageAsync(item, pass, request.Mode, request.ChartAcknowledged).ConfigureAwait(false);
             Interlocked.Exchange(ref mLastPollUtcTicks, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
             await RecordStageAsync("eyesuite-image-manual-send",
                 request.LogText + " mode=" + (request.Mode == EyeSuiteSendMode.Again ? "again" : "now")
@@ -139,7 +139,7 @@ namespace AlbeRo.Classes
                     .ToList();
                 foreach (ManualRequest request in batch)
                 {
-                    request.State = EyeSuiteManualSendState.Sending;
+                    request.State = EyeSuiteManualSendState.Working;
                     request.Text = "Being sent now";
                     request.UpdatedUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
                     mManualVersion++;
@@ -150,7 +150,7 @@ namespace AlbeRo.Classes
                 return 0;
 
             IReadOnlyList<EyeSuitePrintoutUnit> printouts = EyeSuitePrintoutPairing.Group(
-                pass.Records, mDatabaseId, 1,
+                pass.Records, mDatabaseId, EyeSuiteEyeMode.Both,
                 EyeSuiteLedger.Snapshot(mLedger).Keys.Concat(reservedKeys),
                 pass.Options?.AlsoSendEyePages == true, pass.Options?.AlsoSendTrends == true,
                 pass.Options?.AlsoSendClusterTrends == true, pass.Options?.AlsoSendSeries == true);
@@ -221,7 +221,7 @@ namespace AlbeRo.Classes
                         + "Press the button again once the line says Sent.");
                     continue;
                 }
-                if (request.Mode == EyeSuiteSendMode.FillGap && IsLedgered(request.Key))
+                if (request.Mode == EyeSuiteSendMode.Now && IsLedgered(request.Key))
                 {
                     FinishManual(request, EyeSuiteManualSendState.Done, "Already sent");
                     continue;

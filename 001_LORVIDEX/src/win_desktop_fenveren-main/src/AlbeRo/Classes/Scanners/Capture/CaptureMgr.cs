@@ -29,7 +29,7 @@ namespace AlbeRo.Classes
 
 				if (folder != null && !InboxRoundIsHeld() && App.aTenantStatus is 1 or 2 && DateTimeOffset.UtcNow.UtcTicks >= InboxRoundsBlockedUntilUtcTicks())
 				{
-					var scheduledFiles = await ListInboxFilesToMoveAsync(folder, 1, null).ConfigureAwait(false);
+					var scheduledFiles = await ListInboxBatchAsync(folder, 1, null).ConfigureAwait(false);
 					if (scheduledFiles.Count > 0)
 						PreProcessWatchFolder();
 				}

@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using AlbeRo.Entities;
+using Windows.Storage;
+
+namespace AlbeRo.Classes
+{
+    public partial class StorageMgr
+    {
+        /// <summary>Whether the image has a .SER record in the unsaved or uploading folder; null while the folders are not known.</summary>
+        public bool? TryFindQueueRecordForImage(Guid imageId)
+        {
+            StorageFolder unsaved = aUnsavedFolder, uploading = aUploadingFolder;
+            if (unsaved == null || uploading == null || imageId == Guid.Empty)
+            {
+                return null;
+            }
+            string name = imageId.ToString("D") + NewImg.NewImgExt;
+            try
+            {
+                return File.Exists(Path.Combine(unsaved.Path, name)) || File.Exists(Path.Combine(uploading.Path, name));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>Loads the HD previews of the open patient's images not saved yet (the gallery shows them before the saved ones).</summary>
+        public async Task HydrateUnsavedImgsAsync()
+        {
+            foreach (Img img in mImgs.Where(i => i != null && i.IsDirty && !i.ignored && !i.IsHdBitmapLoaded).ToList())
+            {
+                try
+                {
+                    await new ImgLoadMgr().LoadBitmapWithDecryptionAndCacheingAsync(img, false);
+                    img.Status = string.Empty;
+                }
+                catch (Exception)
+                {
+                    img.Status = "Refresh";
+                }
+            }
+        }
+    }
+}

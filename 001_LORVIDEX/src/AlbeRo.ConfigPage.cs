@@ -27,7 +27,7 @@ namespace AlbeRo
             }
         }
 
-        private sealed class OptosAdvanceVisitVm : INotifyPropertyChanged
+        private sealed partial class OptosAdvanceVisitVm : INotifyPropertyChanged
         {
             private bool mSelected;
             private string mStatusText;

@@ -163,6 +163,32 @@ namespace AlbeRo.Classes
             return images.Plan.History.Any(item => !IsImageBackingOff(item.Key, nowUtcTicks));
         }
 
+        /// <summary>After a history pass that got nothing done, waits a moment
+        /// and wakes the poll loop again, up to a limited number of restarts.</summary>
+        private async Task NoteImageHistoryPassAsync(bool tried, bool pending, Stopwatch passClock)
+        {
+            if (mImageHistoryRestarts >= ImageHistoryRestartCap)
+            {
+                return;
+            }
+            bool guardWantsTheNudge = mImageRootGuard != null && passClock.Elapsed < EyeSuiteBrowserSweepGuard.RootProbeTimeout;
+            if ((tried || pending) && !guardWantsTheNudge)
+            {
+                return;
+            }
+            mImageHistoryRestarts++;
+            try
+            {
+                await Task.Delay(ImageHistoryRestartDelay);
+            }
+            catch (OperationCanceledException) { return; }
+            if (!EnsureExpectedVersion())
+            {
+                return;
+            }
+            mNudge.Set();
+        }
+
         /// <summary>The photo's keys as they are written to the log.</summary>
         private static string ImageLogText(string key, EyeSuiteImageRecord image)
         {

@@ -157,7 +157,7 @@ namespace AlbeRo
                     if (ConnectorList.AsksBeforeOff(entry, LastFactsOrNow(entry)))
                     {
                         SetListSwitchQuietly(listToggle, true);
-                        if (!await ConfirmConnectorOffAsync(entry))
+                        if (!await AskBeforeConnectorOffAsync(entry))
                         {
                             return;
                         }

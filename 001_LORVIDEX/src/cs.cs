@@ -88,7 +88,13 @@ namespace AlbeRo {
 			OptosAdvanceFolderLook look;
 			try
 			{
-				var verdict = Task.Run(() => LookForStorageFamilyAsync(folder, storeFolder, newestPaths));
+				var verdict = Task.Run(async () =>
+				{
+					var opened = await OpenHorizonFolderAsync(folder);
+					var present = OptosAdvancePhotoFolder.HoldsEveryListedPhoto(
+						opened.Path, newestPaths, App.aMirageDatabasePath);
+					return new OptosAdvanceFolderLook { Lacks = !present, Tried = opened.Tried };
+				});
 				var finished = await Task.WhenAny(verdict, Task.Delay(OptosAdvanceFolderCheckLimit));
 				if (finished == verdict)
 				{
@@ -158,17 +164,20 @@ namespace AlbeRo {
 			}
 			var progress = new Progress<OptosAdvanceVisitBrowseRow>(row =>
 			{
-				Log("Optos Advance cloud check landed: " + row.Visit.StudyInstanceUid + " " + row.CloudPresence);
+				App.LogDebug("Optos Advance cloud check landed: " + row.EvidenceKey + " " + row.CloudPresence);
 				if (byRow.TryGetValue(row, out var vm))
 				{
-					vm.RefreshCloud();
-					vm.StatusText = OptosAdvanceBrowse.StatusText(row);
+					vm.OnPropertyChanged(nameof(OptosAdvanceVisitVm.PatientLabel));
+					vm.OnPropertyChanged(nameof(OptosAdvanceVisitVm.StatusText));
 				}
 			});
 			try
 			{
 				await InUiSection("ConfigPage.OptosVisits.CloudCheck",
-					() => OptosAdvanceConnectorService.Instance.FillCloudPresenceAsync(rows, progress));
+					() => OptosAdvanceCloudCheckService.VerifyInCloudAsync(
+						rows,
+						lookupPatientByRoot: App.ConnectorLookupPatientByRoot,
+						progress: progress));
 			}
 			catch (Exception)
 			{

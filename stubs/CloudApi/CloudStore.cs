@@ -112,6 +112,17 @@ sealed class CloudStore
         }
     }
 
+    /// <summary>Keeps an image record under its id, replacing the one held (an unsaved one becomes assigned).</summary>
+    public void PutImage(string id, JsonObject record)
+    {
+        lock (mLock)
+        {
+            mState.UnsavedImages.Remove(id);
+            mState.Images[id] = record;
+            Save();
+        }
+    }
+
     /// <summary>Keeps all UnsavedImage records, or none: returns the ids already posted.</summary>
     public List<string> AddUnsaved(List<(string Id, JsonObject Record)> records)
     {

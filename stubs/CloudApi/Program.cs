@@ -152,6 +152,15 @@ api.MapPost("Image/new", async (HttpRequest req) =>
     return store.AddImage(id, record) ? Results.Json(record) : Results.Conflict(new { error = "image already posted", Id = id });
 });
 
+// The app's image update (ApiService InsertImg: PUT Image/ with the image's record): inserts it or replaces the one held.
+api.MapPut("Image", async (HttpRequest req) =>
+{
+    if (await ReadJsonAsync(req) is not JsonObject record || ImageId(record, "Id") is not { } id)
+        return Results.BadRequest(new { error = "expected a JSON image record with a GUID Id" });
+    store.PutImage(id, record);
+    return Results.Json(record);
+});
+
 api.MapPost("UnsavedImage", async (HttpRequest req) =>
 {
     var list = (await ReadJsonAsync(req) as JsonObject)?["UnsavedImages"] as JsonArray;

@@ -210,7 +210,7 @@ namespace AlbeRo
 
                 if (ok)
                 {
-                    await this.ApplyCirrusRootChangeAsync("ConfigPage.CirrusFolderPicker");
+                    await this.AfterCirrusFolderChosenAsync("ConfigPage.CirrusFolderPicker");
                 }
             }
             finally

@@ -286,7 +286,7 @@ namespace AlbeRo
 
         async void HeyexFindClicked(object sender, RoutedEventArgs e)
         {
-            await FindHeyexServerAsync(false);
+            await RunHeyexFindAsync(false);
         }
     }
 }

@@ -235,7 +235,7 @@ namespace AlbeRo.Classes
                 {
                     App.WorkSection = "cirrus:stage " + output.WorkingName;
                     keyToFile.TryGetValue(output.SourceKey, out CirrusWorkFile source);
-                    if (await StageOutputAsync(output, source).ConfigureAwait(false)) run.Staged += 1; else run.AlreadyInWorking += 1;
+                    if (await StageAsync(output, source).ConfigureAwait(false)) run.Staged += 1; else run.AlreadyInWorking += 1;
                     TouchActivity();
                 }
                 run.StageMs = stageTime.ElapsedMilliseconds;
@@ -267,7 +267,7 @@ namespace AlbeRo.Classes
                     {
                         App.WorkSection = "cirrus:stage " + output.WorkingName;
                         keyToFile.TryGetValue(output.SourceKey, out CirrusWorkFile source);
-                        if (await StageOutputAsync(output, source).ConfigureAwait(false)) run.Staged += 1; else run.AlreadyInWorking += 1;
+                        if (await StageAsync(output, source).ConfigureAwait(false)) run.Staged += 1; else run.AlreadyInWorking += 1;
                         TouchActivity();
                     }
                 }

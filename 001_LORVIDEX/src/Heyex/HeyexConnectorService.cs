@@ -66,7 +66,7 @@ namespace AlbeRo.Classes
             internal long Rows = -1;
         }
 
-        private sealed class HeyexRootLayout
+        private sealed partial class HeyexRootLayout
         {
             internal StorageFolder Granted;
             internal StorageFolder Patients;
@@ -172,7 +172,7 @@ namespace AlbeRo.Classes
             internal int Completed;
         }
 
-        private sealed class PoolDirectSweep
+        private sealed partial class PoolDirectSweep
         {
             internal string Root;
             internal string Pool;

@@ -42,7 +42,7 @@ namespace AlbeRo
                 string error = await ConfigService.SetCirrusArchiveFolderFromPathAsync(unc);
                 if (error != null)
                     return error;
-                await ApplyCirrusRootChangeAsync("ConfigPage.CirrusShareCode");
+                await AfterCirrusFolderChosenAsync("ConfigPage.CirrusShareCode");
                 return null;
             }
             finally

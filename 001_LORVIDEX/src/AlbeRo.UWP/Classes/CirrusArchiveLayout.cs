@@ -15,7 +15,7 @@ namespace AlbeRo.Classes
     /// folders. Accepted: the `DATAFILES` folder itself, a folder that holds `DATAFILES`, a folder whose
     /// `Database` subfolder holds `DATAFILES`, or a folder that directly holds bucket folders.
     /// </summary>
-    public static class CirrusArchiveLayout
+    public sealed partial class CirrusArchiveLayout
     {
         /// <summary>`FutureAccessList` entry name; never rename.</summary>
         public const string GrantToken = "CirrusArchiveToken";

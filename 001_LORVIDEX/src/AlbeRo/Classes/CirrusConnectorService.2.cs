@@ -66,8 +66,8 @@ namespace AlbeRo.Classes
 
                 if (newestTicks > 0)
                 {
-                    await ProbeArchiveClockAsync(
-                        probeFs, newestBucket, newestName, result, newestTicks, warnings)
+                    await ProbeClockAsync(
+                        probeFs, newestBucket, newestName, newestTicks, result, warnings)
                         .ConfigureAwait(false);
                 }
 
@@ -237,7 +237,7 @@ namespace AlbeRo.Classes
             {
                 return;
             }
-            var attempt = await ProcessNumbersAsync(next, identity, ct).ConfigureAwait(false);
+            var attempt = await TrySendNumbersAsync(next, identity, ct).ConfigureAwait(false);
             ApplyNumbersAttempt(next, attempt);
         }
     }

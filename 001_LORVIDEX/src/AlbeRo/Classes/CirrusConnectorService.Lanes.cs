@@ -231,6 +231,37 @@ namespace AlbeRo.Classes
         /// <summary>What one send of a numbers block came to.</summary>
         private sealed class NumbersAttempt
         {
+            private CirrusNumbersStore.Result mResult;
+
+            /// <summary>The numbers store's answer, when the send went through it; sets the kind and outcome it stands for.</summary>
+            public CirrusNumbersStore.Result Result
+            {
+                get { return mResult; }
+                set
+                {
+                    mResult = value;
+                    switch (value)
+                    {
+                        case CirrusNumbersStore.Result.Sent:
+                            Kind = NumbersOutcomeKind.Sent;
+                            Outcome = "ok";
+                            break;
+                        case CirrusNumbersStore.Result.AlreadyThere:
+                            Kind = NumbersOutcomeKind.AlreadyThere;
+                            Outcome = "already-there";
+                            break;
+                        case CirrusNumbersStore.Result.Refused:
+                            Kind = NumbersOutcomeKind.ServerNotReady;
+                            Outcome = CirrusPachymetryNumbersLedger.RefusedOutcome;
+                            break;
+                        default:
+                            Kind = NumbersOutcomeKind.NotYet;
+                            Outcome = "try-later";
+                            break;
+                    }
+                }
+            }
+
             public NumbersOutcomeKind Kind;
             public string Outcome;
             public string Detail;
@@ -268,33 +299,6 @@ namespace AlbeRo.Classes
         private static Task<CirrusReadResult> ReadNumbersHeaderAsync(Stream stream, CirrusNumbersEntry entry, CancellationToken ct)
         {
             return Task.Run(() => CirrusArchiveReader.ReadHeader(stream, entry.AnalysisName), ct);
-        }
-
-        /// <summary>
-        /// The numbers lane's pass on the thread pool: up to <see cref="NumbersLaneCapPerPass"/> drain steps; a failure
-        /// rides its own stage (numbers work never moves the main lane's failure streak); the lane is released at the end.
-        /// </summary>
-        private async Task RunPachymetryNumbersLaneAsync(int generation, CancellationToken ct)
-        {
-            try
-            {
-                for (int step = 0; step < NumbersLaneCapPerPass && !ct.IsCancellationRequested && IsRunActive(generation); step++)
-                {
-                    await DrainNumbersLaneAsync(generation, ct).ConfigureAwait(false);
-                }
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
-            {
-            }
-            catch (Exception ex)
-            {
-                _ = RecordStageAsync("cirrus-pachy-numbers-lane-failed",
-                    ex.GetType().Name + " hr=0x" + ex.HResult.ToString("X8", CultureInfo.InvariantCulture) + ". " + FailureDetail(ex));
-            }
-            finally
-            {
-                Interlocked.Exchange(ref mNumbersLaneInFlight, 0);
-            }
         }
 
         /// <summary>

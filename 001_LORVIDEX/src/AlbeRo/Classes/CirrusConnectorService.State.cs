@@ -353,7 +353,7 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>One DICOM file a conversion wrote, on its way to the Working folder.</summary>
-        private sealed class WrittenOutput
+        private sealed partial class WrittenOutput
         {
             public string LocalPath;
             public string WorkingName;

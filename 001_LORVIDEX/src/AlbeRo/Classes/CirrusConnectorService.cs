@@ -219,7 +219,7 @@ namespace AlbeRo.Classes
                 }
                 if (tResolution.Buckets > 0)
                 {
-                    await ProbeSourceReadyAsync(tResult, tClockWarnings, tResolution.DataFiles).ConfigureAwait(false);
+                    await ProbeNewestFileAsync(tResolution.DataFiles, tResult, tClockWarnings).ConfigureAwait(false);
                 }
                 tResult.Warnings = tClockWarnings;
             }

@@ -14,7 +14,8 @@ namespace AlbeRo.Classes
     /// <summary>
     /// Publishes this app's health where the agent's ClientHealthReader reads it:
     /// LocalState\unified-imaging\client-status\client-status.json, one ClientHealthSnapshot
-    /// (schema "1", all fourteen keys, enum words as text), replaced whole on every change.
+    /// (schema "1", all fourteen keys, enum words as text), replaced whole on every change and on every
+    /// tick of the runtime coordinator's heartbeat, so the agent sees it fresh (stale after 90 s).
     /// </summary>
     internal sealed class ClientHealthService
     {
@@ -190,6 +191,9 @@ namespace AlbeRo.Classes
                     mSnapshot.ProcessId = Process.GetCurrentProcess().Id;
                     mSnapshot.PackageVersion = Version.TryParse(App.version, out _) ? App.version : null;
                     mSnapshot.NetworkState = App.IsConnectedToInternet() ? ClientNetworkState.InternetAvailable : ClientNetworkState.Offline;
+                    PendingTrialQueueHealth queue = StorageMgr.GetExistingPendingTrialQueueHealth();
+                    mSnapshot.PendingTrialSubjectCount = queue.SubjectCount;
+                    mSnapshot.PendingTrialImageCount = queue.ImageCount;
                     json = JsonConvert.SerializeObject(mSnapshot, Formatting.Indented, sJson);
                 }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Windows.ApplicationModel.Core;
+using Windows.UI.Core;
 using Windows.UI.Xaml.Controls;
 
 namespace AlbeRo.Classes
@@ -38,9 +40,13 @@ namespace AlbeRo.Classes
             set { sConnectors = value; }
         }
 
-        /// <summary>Every page shown but the sign-in page runs inside a session: start what it needs.</summary>
+        /// <summary>
+        /// The launch and every page shown: the heartbeat runs from the launch on (what it ticks waits for
+        /// sign-in by itself); every page but the sign-in page runs inside a session: start what it needs.
+        /// </summary>
         public static async Task HandleNavigationAsync(Frame frame, Type pageType, string source)
         {
+            EnsureHeartbeat();
             if (pageType == null || pageType == typeof(LoginPage) || !IsAuthenticated())
             {
                 return;
@@ -226,7 +232,11 @@ namespace AlbeRo.Classes
             }
         }
 
-        /// <summary>One heartbeat per process: each tick lets the watchdog re-arm a dead connector and the DICOM listener.</summary>
+        /// <summary>
+        /// One heartbeat per process (the app's host timer): each tick lets the watchdog re-arm a dead connector and the
+        /// DICOM listener, writes client-status.json again for the agent, and nudges the sweeps, the disk and store
+        /// guards and the unsaved-queue drain when they are due.
+        /// </summary>
         private static void EnsureHeartbeat()
         {
             lock (sSync)
@@ -243,14 +253,28 @@ namespace AlbeRo.Classes
             ConnectorWatchdog.NudgeIfDead();
             try
             {
+                _ = ClientHealthService.Instance.PublishCurrentAsync();
                 _ = DicomReceiver.CheckListenerHealthAsync();
                 ScheduledUpdateService.Instance.MaybeTick();
                 DiskSpaceGuard.NudgeIfDue();
+                DicomStoreEvictionService.NudgeIfDue();
+                LocalSidecarSweepService.NudgeIfDue();
                 NodeHealthReader.NudgeIfDue();
+                NudgeUnsavedDrainOnUiThread();
             }
             catch (Exception ex)
             {
                 App.LogTelemetry("HeartbeatTick failed", ex);
+            }
+        }
+
+        /// <summary>The unsaved/uploading queue drain's gates run on the UI thread, at most one attempt per heartbeat.</summary>
+        private static void NudgeUnsavedDrainOnUiThread()
+        {
+            CoreDispatcher dispatcher = CoreApplication.MainView?.CoreWindow?.Dispatcher;
+            if (dispatcher != null)
+            {
+                _ = dispatcher.RunAsync(CoreDispatcherPriority.Low, () => StorageMgr.NudgeUnsavedAutoSaveDrainIfDue(HeartbeatInterval));
             }
         }
 
@@ -263,7 +287,7 @@ namespace AlbeRo.Classes
             DicomAutomationRuleRunnerService.Instance.StartPollScheduler();
             if (Interlocked.Exchange(ref sLaunchDrainStarted, 1) == 0)
             {
-                _ = TrialKitService.DrainPendingAsync("launch");
+                _ = TrialKitService.DrainPendingAsync("startup:launch");
                 TrialKitWebRetryService.Nudge("launch");
             }
 

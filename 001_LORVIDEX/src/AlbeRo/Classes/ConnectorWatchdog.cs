@@ -52,7 +52,7 @@ namespace AlbeRo.Classes
             new Entry
             {
                 Name = "imagenet5",
-                Wanted = () => App.aImageNet5ConnectorEnabled || App.aImageNet5OctEnabled,
+                Wanted = () => (App.aImageNet5ConnectorEnabled || App.aImageNet5OctEnabled) && LicenceServed(),
                 IsRunning = () => ImageNet5ConnectorService.Instance.IsRunning,
                 LastActivityUtc = () => ImageNet5ConnectorService.Instance.LastActivityUtc,
                 Start = () => ImageNet5ConnectorService.Instance.Start(),
@@ -92,7 +92,7 @@ namespace AlbeRo.Classes
             new Entry
             {
                 Name = "cellchek",
-                Wanted = () => CellChekConnectorService.IsWanted,
+                Wanted = () => CellChekConnectorService.IsWanted && LicenceServed(),
                 IsRunning = () => CellChekConnectorService.IsRunningIfCreated,
                 LastActivityUtc = () => CellChekConnectorService.IsRunningIfCreated
                     ? CellChekConnectorService.Instance.LastActivityUtc
@@ -136,6 +136,13 @@ namespace AlbeRo.Classes
                 Stop = source => KeratographConnectorService.StopAsync(source),
             },
         };
+
+        // IMAGEnet 5 (OCT) and CellChek run only where the cloud says this host is served, as the settings
+        // page's stopOctIfNotLicensedAsync/stopCellIfNotLicensedAsync require: otherwise they are not wanted.
+        private static bool LicenceServed()
+        {
+            return CellChekConnectorService.HostSaysServed(CellChekConnectorService.Instance.CloudLicenseState);
+        }
 
         /// <summary>The shipped modules, for the runtime coordinator's start and stop.</summary>
         internal static IReadOnlyList<Entry> Table

@@ -436,6 +436,11 @@ namespace AlbeRo.Classes
                 int error;
                 long stamp = DirectFolderStamp.TryRead(Path.Combine(rootPath, folder), out error);
                 stamps.Add(new HeyexDirectStamp(folder, stamp, error));
+                long passedId = TrailingId(folder);
+                if (passedId >= 0)
+                {
+                    sweep.NotePassed((int)passedId);
+                }
                 Interlocked.Increment(ref sweep.Progress);
                 failedInARow = HeyexPoolDirectStatPolicy.CountsTowardAbort(error) ? failedInARow + 1 : 0;
                 if (failedInARow >= HeyexPoolDirectStatPolicy.ConsecutiveFailuresToStop)

@@ -1,3 +1,4 @@
+using System.Runtime.Serialization;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
@@ -22,18 +23,18 @@ namespace AlbeRo.Entities
     public partial class Img
     {
         /// <summary>The frame viewer a user left this OCT in (kept while the image stays open).</summary>
-        [JsonIgnore]
+        [JsonIgnore, IgnoreDataMember]
         public OctViewer SavedOctViewer { get; set; }
 
         /// <summary>The frame viewer over this image's OCT frame metadata; null when it has none.</summary>
-        [JsonIgnore]
+        [JsonIgnore, IgnoreDataMember]
         public OctViewer OctViewer
         {
             get { return OctFrames == null || OctFrames.Count == 0 ? null : new OctViewer(OctFrames); }
         }
 
         /// <summary>Loading this image's pictures.</summary>
-        [JsonIgnore]
+        [JsonIgnore, IgnoreDataMember]
         public ImgDataAccess DataAccess
         {
             get { return new ImgDataAccess(this); }

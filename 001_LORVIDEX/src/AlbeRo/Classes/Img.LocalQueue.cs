@@ -1,3 +1,4 @@
+using System.Runtime.Serialization;
 using System;
 using AlbeRo.Classes;
 using Newtonsoft.Json;
@@ -14,7 +15,7 @@ namespace AlbeRo.Entities
         public long FileSize { get; set; }
 
         /// <summary>When the image was taken: its capture time, else when its record was created.</summary>
-        [JsonIgnore]
+        [JsonIgnore, IgnoreDataMember]
         public DateTimeOffset DateTimeTaken => CaptureDate > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(CaptureDate) : CreatedAt;
 
         /// <summary>Two reads of a queue record hold the same image for the same patient, files and capture.</summary>

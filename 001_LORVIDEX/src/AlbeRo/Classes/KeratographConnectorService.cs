@@ -184,7 +184,7 @@ namespace AlbeRo.Classes
             if (parkVerdict != null)
                 look.Verdict = parkVerdict;
             return HoldPrintoutAsync(
-                fileName, look,
+                look, fileName,
                 LORVIDEX.Core.Oculus.KeratographPrintoutState.ExamHeld,
                 TimeSpan.FromTicks(recheck - now),
                 why);
@@ -195,7 +195,7 @@ namespace AlbeRo.Classes
             LORVIDEX.Core.Oculus.KeratographPrintoutState state, string verdict, string why)
         {
             look.Verdict = verdict;
-            return HoldPrintoutAsync(fileName, look, state, PrintoutGaveUpRecheck,
+            return HoldPrintoutAsync(look, fileName, state, PrintoutGaveUpRecheck,
                 why + " So it is not looked at again.");
         }
 
@@ -208,6 +208,25 @@ namespace AlbeRo.Classes
             look.WatchedUtcTicks = now;
         }
 
+        private Task<SendOutcome> HoldPrintoutAsync(
+            PrintoutLook look, string fileName,
+            LORVIDEX.Core.Oculus.KeratographPrintoutState state,
+            TimeSpan recheck, string why)
+        {
+            look.NextTryUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks + recheck.Ticks;
+            look.State = state;
+            HeldRetryDedupRecord retryHeldPrintout = TryRecordHeldRetryDedupFirstSeen(
+                "printout",
+                fileName,
+                state.ToString().ToLowerInvariant(),
+                why ?? string.Empty,
+                look.WatchedUtcTicks,
+                DateTimeOffset.UtcNow.UtcDateTime.Ticks);
+            if (retryHeldPrintout != null)
+                SendHeldRetryDedupRecord(retryHeldPrintout);
+            return Task.FromResult(SendOutcome.Skipped);
+        }
+
         private Task<SendOutcome> HoldPrintoutContentAsync(
             PrintoutLook look, string fileName, string settleKey,
             long size, long lastWrite, string reason, string why)
@@ -218,7 +237,7 @@ namespace AlbeRo.Classes
             look.HeldReason = reason;
             look.HeldSize = size;
             look.HeldLastWriteUtcTicks = size >= 0 ? lastWrite : -1;
-            return HoldPrintoutAsync(fileName, look,
+            return HoldPrintoutAsync(look, fileName,
                 LORVIDEX.Core.Oculus.KeratographPrintoutState.ExamHeld,
                 PrintoutGaveUpRecheck, why);
         }

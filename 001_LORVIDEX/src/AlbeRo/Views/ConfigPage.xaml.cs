@@ -231,11 +231,27 @@ namespace AlbeRo
 			await SendEyeSuiteAsync("ConfigPage.EyeSuite.ClearImagesFolder", async () =>
 			{
 				txtEyeSuiteImagesPhotosFolder.Text = string.Empty;
-				using (App.EnterUiSection("ConfigPage.EyeSuite.ClearImagesFolder.Save"))
+				await Task.Run(async () =>
 				{
-					ConfigService.ClearEyeSuiteImagesFolder();
-					EyeSuiteConnectorService.Instance.NoteImagesFolderChanged();
-				}
+					try
+					{
+						if (EyeSuiteConnectorService.ImagesFolderToken.Length > 0)
+							StorageApplicationPermissions.MostRecentlyUsedList
+								.Remove(EyeSuiteConnectorService.ImagesFolderToken);
+					}
+					catch (UnauthorizedAccessException)
+					{
+						;   // best effort
+					}
+					using (App.EnterUiSection("ConfigPage.EyeSuite.ClearImagesFolder.Save"))
+					{
+						await "clear".BeRunOnAwaitAsync();
+						EyeSuiteConnectorService.ImagesFolderToken = string.Empty;
+						EyeSuiteConnectorService.Instance.ClearImagesFolderPath();
+						EyeSuiteConnectorService.SaveSettings();
+						await EyeSuiteConnectorService.LoadAsync();
+					}
+				});
 				await RefreshEyeSuiteImagesUiAsync(watching: false);
 			});
 		}
@@ -247,12 +263,54 @@ namespace AlbeRo
 			await SendEyeSuiteAsync("ConfigPage.EyeSuite.TestImagesFolder", async () =>
 			{
 				ShowEyeSuiteImagesTest(string.Empty);
-				EyeSuiteImagesTest tested = await EyeSuiteConnectorService.Instance.TestImagesStandaloneAsync(
-					EyeSuiteConnectorService.CurrentSettings(), false);
-				ShowEyeSuiteImagesTest(tested.Text);
+				await Task.Run(async () =>
+				{
+					string folder = EyeSuiteConnectorService.Instance.ImagesFolderPath;
+					EyeSuiteConnectionSettings connection = RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings());
+					string name = EyeSuiteTransfer.DeviceName(connection.FolderPath);
+					EyeSuiteImageFolderReading read = null;
+					string result;
+					if (string.IsNullOrWhiteSpace(folder))
+						result = EyeSuiteImagesTestNoFolderLine;
+					else
+					{
+						read = EyeSuiteConnectorService.ReadImageFolderState(name);
+						string line = read.Reachable
+							? ((read.Dated ? EyeSuiteImagesTestReadableLine : EyeSuiteImagesTestNoDatedLine) +
+								(read.DatedFolders.Count == 0
+									? EyeSuiteEmptyPeriod
+									: EyeSuiteImagesTestSeeingPrefix + string.Join(", ", read.DatedFolders) + ".") +
+								((LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageFolder.FolderIsNotDated(folder, name))
+									? EyeSuiteImagesTestLooksLikeDatedFolderSuffix
+									: (read.PatientFilesHere
+										? EyeSuiteImagesTestPatientFilesHereSuffix
+										: ((read.Dated && EyeSuiteImagesPatientFolderTable.HasMatchingJpgFolder(folder))
+											? EyeSuiteImagesTestMatchingFoldersSuffix
+											: string.Empty))))
+							: EyeSuiteImagesTestCannotReadLine;
+						result = line + EyeSuiteImagesTestRecheckLine;
+					}
+					await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => ShowEyeSuiteImagesTest(result));
+					if (read == null || !read.Reachable)
+						return;
+					Stopwatch first = Stopwatch.StartNew();
+					string firstFolder = EyeSuiteImageFolder.MostRecentFolderContaining(folder);
+					double firstSeconds = first.Elapsed.TotalSeconds;
+					int shown = EyeSuiteImageFolder.MostRecentImages(firstFolder).Count;
+					string quick = EyeSuiteImagesTestQuickPrefix + firstSeconds.ToString("F1") +
+						EyeSuiteImagesTestQuickSecondsSuffix +
+						EyeSuitePhotosTestLooksAtSuffix +
+						Path.GetFileName(firstFolder) + (string.IsNullOrEmpty(firstFolder)
+							? EyeSuiteEmptyPeriod
+							: (shown == 1
+								? EyeSuiteImagesTestQuickFirstSuffix
+								: EyeSuiteImagesTestQuickPluralPrefix + shown + EyeSuiteImagesTestQuickFirstSuffix)) +
+						EyeSuitePhotosTestCheckingLine;
+					await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => ShowEyeSuiteImagesTest(quick));
+				});
 				await RefreshEyeSuiteImagesUiAsync(watching: false);
 				// A supplementary line, last and never blocking the line above.
-				await AddEyeSuiteConnectionPhotoLineAsync(EyeSuiteConnectorService.CurrentSettings(), null);
+				await AddEyeSuiteConnectionPhotoLineAsync(CurrentEyeSuiteConnectionSettings(), null);
 			});
 		}
 
@@ -263,7 +321,14 @@ namespace AlbeRo
 		}
 		private static async Task<string> EyeSuiteConnectionPhotoLineAsync(EyeSuiteConnectionSettings settings)
 		{
-			return await QuickEyeSuiteImagesNoteAsync(settings);
+			if (!EyeSuiteImagesConnectionSettingsMatch(settings, EyeSuiteConnectorService.ImagesConnection))
+				return null;   // untested against THIS setup (or never tested) - keep the sentence out
+			return await Task.Run(() =>
+			{
+				string one = EyeSuiteConnectorService.ImagesSavedOnSingleFacility();
+				return LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageFolder.ShapedForTransfer(
+					EyeSuiteConnectorService.Instance.ImagesFolderPath, one == null, one ?? string.Empty);
+			});
 		}
 		// Adds one plain line about the shared Images folder to the connection message.
 		private async Task AddEyeSuiteConnectionPhotoLineAsync(EyeSuiteConnectionSettings settings, string sentence)
@@ -282,9 +347,20 @@ namespace AlbeRo
 
 		// The button under the work list: saves the chart folder shown above it and shows what
 		// that now makes of the spot-check.
-		private void EyeSuiteImagesFix_Click(object sender, RoutedEventArgs e)
+		private async void EyeSuiteImagesFix_Click(object sender, RoutedEventArgs e)
 		{
-			btnEyeSuiteFilter_ClickAsync(sender, e);
+			await SendEyeSuiteAsync("ConfigPage.EyeSuite.TestConnection.ImagesFix", async () =>
+			{
+				// The chart folder shown above the work list belongs to whichever route the list shows.
+				string folderPath = TextOf(mEyeSuiteImagesSpotCheckShowsEmr ? txtEyeSuiteEmrFolder.Text : txtEyeSuiteOptosFolder.Text);
+				EyeSuiteConnectionSettings settings = RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings());
+				using (App.EnterUiSection("ConfigPage.EyeSuite.TestConnection.ImagesFix.Save"))
+				{
+					await folderPath.BeRunOnAwaitAsync();
+					EyeSuiteConnectorService.SavePath(folderPath);
+				}
+				await RunEyeSuiteImagesSpotCheckAsync(settings);
+			});
 		}
 
 		// Opens the most recent photo in OptosAdvance.
@@ -299,9 +375,28 @@ namespace AlbeRo
 			await SendEyeSuiteAsync("ConfigPage.EyeSuite.TestConnection.FirstPhotoOpen", () =>
 				OpenEyeSuiteFirstPhotoAsync(note));
 		}
-		private void EyeSuiteImagesFirstSentGotIt_Click(object sender, RoutedEventArgs e)
+		private async void EyeSuiteImagesFirstSentGotIt_Click(object sender, RoutedEventArgs e)
 		{
-			btnEyeSuiteFirstPhotoGotIt_Click(sender, e);
+			AlbeRo.Classes.EyeSuiteFirstPhotoNote note = mEyeSuiteFirstPhoto;
+			if (note == null)
+			{
+				SayEyeSuiteFirstPhoto(null);
+				return;
+			}
+			await SendEyeSuiteAsync("ConfigPage.EyeSuite.TestConnection.FirstPhotoGotIt", async () =>
+			{
+				EyeSuiteConnectionSettings connection = RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings());
+				EyeSuiteConnectionSettings images = EyeSuiteConnectorService.ImagesConnection;
+				string place = images == null || images.Mode != EyeSuiteCloudMode.Optos ? null :
+					(string.IsNullOrWhiteSpace(EyeSuiteConnectorService.Instance.ImagesFolderPath) ? connection.FolderPath : images.FolderPath);
+				string ignored = await Task.Run(() => LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImageFolder.IgnoreMovedSentence(
+					place, note.ExamKey, note.Key, EyeSuiteConnectorService.DeviceName, note.Recorded.LocalDateTime));
+				await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
+					SayEyeSuiteFirstPhoto(ignored == null
+						? EyeSuiteFirstPhotoNothingToIgnoreLine
+						: EyeSuiteFirstPhotoIgnoredLine));
+				await RefreshEyeSuiteImagesUiAsync(watching: false);
+			});
 		}
 		// The page's note on the most recent photo.
 		private void SayEyeSuiteFirstPhoto(string text)
@@ -401,14 +496,39 @@ namespace AlbeRo
 			if (visitVm != null)
 				visitVm.Expanded = !visitVm.Expanded;
 		}
-		private void EyeSuitePhotoVisitOpen_Click(object sender, RoutedEventArgs e)
+		private async void EyeSuitePhotoVisitOpen_Click(object sender, RoutedEventArgs e)
 		{
-			btnEyeSuiteOpenVisit_Click(sender, e);
+			await SendEyeSuiteAsync("ConfigPage.EyeSuite.OpenPhotoVisit", async () =>
+			{
+				EyeSuitePhotoVisitVm visitVm = (sender as FrameworkElement)?.DataContext as EyeSuitePhotoVisitVm;
+				System.Guid id;
+				string error = null;
+				if (visitVm == null || !visitVm.Owner.Patient.HasUsableIdentity || !TryFindOwnPhotoLine(
+					visitVm.Images().FirstOrDefault(line => line.ImageId != null)?.Key, out id, out _, out _))
+					SayEyeSuiteSent(EyeSuiteSentLotNo);
+				else if ((await AlbeRo.Classes.EyeSuiteConnectorService.OpenPatientInOptosAdvanceAsync(
+					FinalLinkTarget(), visitVm.Owner.Patient.LastName, visitVm.Owner.Patient.FirstName, visitVm.Owner.Patient.DateOfBirth, id, RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings()))).Success)
+					SayEyeSuiteSent("Opened that visit's photo in OptosAdvance.");
+				else
+					SayEyeSuiteSent(error ?? "Could not open OptosAdvance to that visit's photo.");
+			});
 		}
 
-		private void EyeSuitePhotoOpen_Click(object sender, RoutedEventArgs e)
+		private async void EyeSuitePhotoOpen_Click(object sender, RoutedEventArgs e)
 		{
-			btnEyeSuiteOpenPhoto_Click(sender, e);
+			await SendEyeSuiteAsync("ConfigPage.EyeSuite.OpenPhoto", async () =>
+			{
+				EyeSuitePhotoLineVm photoVm = (sender as FrameworkElement)?.DataContext as EyeSuitePhotoLineVm;
+				System.Guid id;
+				string error = null;
+				if (photoVm == null || !photoVm.Owner.Patient.HasUsableIdentity || !TryResolveOwnPhotoId(photoVm, out id))
+					SayEyeSuitePhotoHere(EyeSuiteSentLotNo, photoVm?.Key);
+				else if ((await AlbeRo.Classes.EyeSuiteConnectorService.OpenPatientInOptosAdvanceAsync(
+					FinalLinkTarget(), photoVm.Owner.Patient.LastName, photoVm.Owner.Patient.FirstName, photoVm.Owner.Patient.DateOfBirth, id, RemoveTrailingSlash(CurrentEyeSuiteConnectionSettings()))).Success)
+					SayEyeSuitePhotoHere("Opened that photo in OptosAdvance.", photoVm.Key);
+				else
+					SayEyeSuitePhotoHere(error ?? "Could not open OptosAdvance to that photo.", photoVm.Key);
+			});
 		}
 
 		private async void EyeSuitePhotoSend_Click(object sender, RoutedEventArgs e)

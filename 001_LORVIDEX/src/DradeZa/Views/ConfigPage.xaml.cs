@@ -163,7 +163,7 @@ namespace AlbeRo
                 if (pulledOff && !mConnectorOffConfirmed && LORVIDEX.Core.Connectors.ConnectorList.AsksBeforeOff(entry, LastFactsOrNow(entry)))
                 {
                     SetTitleSwitchQuietly(toggle, true);
-                    if (!await ConfirmConnectorOffAsync(entry))
+                    if (!await AskBeforeConnectorOffAsync(entry))
                         return;
                     mConnectorOffConfirmed = true;
                     try { toggle.IsOn = false; }

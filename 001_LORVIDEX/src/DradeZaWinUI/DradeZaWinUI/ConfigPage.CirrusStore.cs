@@ -18,7 +18,7 @@ namespace AlbeRo
                 return;
             }
             mCirrusShareCode = new DeviceShareCodePanel(hostCirrusShareCode, "cirrus", "Choose CIRRUS folder",
-                "CirrusArchiveToken", UseCirrusShareCodeAsync, ChooseCirrusFolderAsync,
+                "CirrusArchiveToken", AdoptCirrusShareAsync, ChooseCirrusFolderAsync,
                 () => ConfigService.GetGrantPath("CirrusArchiveToken"));
         }
 
@@ -29,7 +29,7 @@ namespace AlbeRo
                 return;
             }
             mOptosLocalShareCode = new DeviceShareCodePanel(hostOptosLocalShareCode, "optos",
-                "Choose Optos folder", ConfigService.OptosLocalStoreGrantToken, UseOptosLocalShareCodeAsync,
+                "Choose Optos folder", ConfigService.OptosLocalStoreGrantToken, AdoptOptosLocalShareAsync,
                 ChooseOptosLocalFolderAsync, ConfigService.GetOptosLocalStoreGrantPath);
         }
 
@@ -40,8 +40,132 @@ namespace AlbeRo
                 return;
             }
             mEyeSuiteShareCode = new DeviceShareCodePanel(hostEyeSuiteShareCode, "eyesuite",
-                "Photos folder > Choose", ConfigService.EyeSuiteImagesGrantToken, UseEyeSuiteImagesShareCodeAsync,
+                "Photos folder > Choose", ConfigService.EyeSuiteImagesGrantToken, AdoptEyeSuiteShareAsync,
                 ChooseEyeSuiteImagesAsync, ConfigService.GetEyeSuiteImagesGrantPath);
+        }
+
+        private async Task<string> AdoptCirrusShareAsync(string unc)
+        {
+            if (mCirrusShareCode == null)
+            {
+                return null;
+            }
+            CirrusShareCode share = CirrusShareCode.Parse(unc);
+            unc = share.UncPath;
+            RemoteFolderResult result = await RemoteFolderService.ValidateAsync(unc,
+                "Connect the CIRRUS Photo Explorer archive folder, then try again.");
+            if (!result.Success)
+            {
+                App.LogTelemetry("CIRRUS share code refused: folder unreachable", null,
+                    new Dictionary<string, string>
+                    {
+                        { "unc", unc ?? string.Empty },
+                        { "reason", result.UserMessage ?? string.Empty }
+                    });
+                return result.UserMessage;
+            }
+            if (!string.Equals(System.IO.Path.GetFileName(result.FolderPath), "Archive", StringComparison.OrdinalIgnoreCase))
+            {
+                return "That code points at the folder on its own PC. Press 'Choose CIRRUS folder' to "
+                    + "pick the CIRRUS Photo Explorer Archive folder on this network.";
+            }
+            string cirrusShareError = ValidateRemoteShareSelection(result.FolderPath,
+                "CIRRUS_ARCHIVE_INVALID_FOLDER", AcquisitionSourceEyeSuite);
+            if (!string.IsNullOrEmpty(cirrusShareError))
+            {
+                App.LogTelemetry("CIRRUS share code refused: wrong folder", null,
+                    new Dictionary<string, string>
+                    {
+                        { "unc", unc ?? string.Empty },
+                        { "path", result.FolderPath ?? string.Empty },
+                        { "reason", cirrusShareError }
+                    });
+                return cirrusShareError;
+            }
+            SaveCirrusArchiveFolder(result.FolderPath);
+            SaveCirrusShareName(share.Name);
+            if (mCirrusHydrating)
+            {
+                return null;
+            }
+
+            CirrusFolderCheck verdict = await WriteMapCheckCirrusArchiveAsync(result.FolderPath);
+            if (!verdict.Ok)
+            {
+                return verdict.Headline;
+            }
+            ShowCirrusReadyHint(verdict.Parked);
+            _ = CirrusConnectorSettingsService.SaveAsync(App.aCirrusConnectorEnabled, App.aCirrusBackfillWindow);
+            _ = ApplyCirrusRootChangeAsync("ConfigPage.CirrusShareCode");
+            return null;
+        }
+
+        private async Task<string> AdoptOptosLocalShareAsync(string unc)
+        {
+            if (mOptosLocalShareCode == null)
+            {
+                return null;
+            }
+            CirrusShareCode share = CirrusShareCode.Parse(unc);
+            RemoteFolderResult result = await RemoteFolderService.ValidateAsync(share.UncPath,
+                "Could not reach the share handed over.");
+            if (!result.Success)
+            {
+                return result.UserMessage;
+            }
+            unc = result.FolderPath;
+            LocalFolderSelectionResult selection = SelectLocalFolderCore(unc,
+                "DVR_IMPORTER_OPTOS_LOCAL_INVALID_FOLDER",
+                "That folder is not the Topcon IMAGEnet 6 database. Pick the folder that holds "
+                + OptosLocalStoreReader.DatabaseFileName + ".",
+                AcquisitionSourceEyeSuite, AcquisitionSourceOptos);
+            if (!selection.Success)
+            {
+                return selection.ErrorMessage;
+            }
+            ConfigService.SetOptosLocalStoreGrantPath(unc);
+            ConfigService.SetOptosLocalStorePath(unc);
+            SaveOptosShareName(share.Name);
+            if (mSettingsHydrating)
+            {
+                return null;
+            }
+            OptosLocalStoreChecker checker = new OptosLocalStoreChecker();
+            OptosLocalStoreCheckResult check = checker.Check(unc);
+            RenderOptosCheck(check, null);
+            ApplyConnectorTabs();
+            return check.Ok ? null : check.Headline;
+        }
+
+        private async Task<string> AdoptEyeSuiteShareAsync(string unc)
+        {
+            if (mEyeSuiteShareCode == null)
+            {
+                return null;
+            }
+            RemoteFolderResult result = await RemoteFolderService.ValidateAsync(unc,
+                "Could not reach the share handed over. Check that it is still connected in Windows "
+                + "File Explorer.");
+            if (!result.Success)
+            {
+                return result.UserMessage;
+            }
+            LocalFolderSelectionResult selection = SelectLocalFolderCore(result.FolderPath,
+                "DVR_IMPORTER_EYESUITE_LOCAL_INVALID_FOLDER",
+                "EyeSuite Images is on the Heidelberg machine, not this one. Open its Task Manager, "
+                + "press Images to see the folder named in the title, then share that folder from "
+                + "Windows File Explorer and paste the link it gives here.",
+                AcquisitionSourceEyeSuite);
+            if (!selection.Success)
+            {
+                return selection.ErrorMessage;
+            }
+            ImageRootState.SetEyeSuiteImagesPath(result.FolderPath);
+            ImageRootState.SetEyeSuiteImagesGrantToken(result.FolderPath);
+            SaveEyeSuiteShareName(CirrusShareCode.Parse(unc).Name);
+            ShowTopconWatchersHint();
+            ApplyConnectorTabs();
+            return null;
         }
 
         private static Task<string> CirrusShareFailureAsync()
@@ -424,6 +548,41 @@ namespace AlbeRo
         {
         }
 
+        private async void CirrusConnectorToggle_Toggled(object sender, Windows.UI.Xaml.RoutedEventArgs e)
+        {
+            if (mCirrusHydrating)
+            {
+                return;
+            }
+            if (toggleCirrusConnector.IsOn && string.IsNullOrEmpty(mCirrusChosenPath))
+            {
+                mCirrusHydrating = true;
+                try
+                {
+                    toggleCirrusConnector.IsOn = false;
+                }
+                finally
+                {
+                    mCirrusHydrating = false;
+                }
+                ContentDialog blocked = new ContentDialog
+                {
+                    Title = "Choose the CIRRUS folder first",
+                    Content = "Turn this on after choosing the CIRRUS archive folder, so the test above can "
+                            + "show it would actually bring scans in.",
+                    CloseButtonText = "OK",
+                    XamlRoot = Content.XamlRoot
+                };
+                _ = blocked.ShowAsync();
+                return;
+            }
+            await CirrusConnectorSettingsService.SaveAsync(
+                toggleCirrusConnector.IsOn, AlbeRo.Classes.CirrusConnectorService.NormalizeWindow(
+                    App.aCirrusBackfillWindow));
+            await EnsureCirrusConnectorStartedAsync("Config.cirrusToggle");
+            RenderCirrus(true);
+        }
+
         private static async Task EnsureCirrusConnectorStartedAsync(string source)
         {
             _ = App.AppendSupportDiagnosticAsync("CirrusConnectorSupport",
@@ -525,10 +684,73 @@ namespace AlbeRo
             await ChooseCirrusFolderAsync();
         }
 
-        /// <summary>The typed-path button: the same as the card's 'Save this folder' button.</summary>
-        private void CirrusUseTypedPath_Click(object sender, Windows.UI.Xaml.RoutedEventArgs e)
+        private async void CirrusUseTypedPath_Click(object sender, Windows.UI.Xaml.RoutedEventArgs e)
         {
-            btnCirrusUseTypedPath_Click(sender, e);
+            string pasted = ((sender as Button)?.Tag as TextBox)?.Text;
+            if (string.IsNullOrWhiteSpace(pasted) && CirrusShareCode.Parse(pasted).Kind == CirrusShareCode.LinkKind.None)
+            {
+                pasted = (sender as Button)?.Tag is TextBox box
+                         && !string.IsNullOrWhiteSpace(box.Tag as string)
+                    ? Convert.ToString(box.Tag)
+                    : "Type or paste the folder's path, then press 'Save this folder'.";
+            }
+            if (CirrusShareCode.Parse(pasted).Kind != CirrusShareCode.LinkKind.None)
+            {
+                _ = AdoptCirrusShareAsync(pasted);
+                return;
+            }
+            string reason = AppendCirrusAccessReason(
+                CaptureCirrusAccessReason(), await ConfirmShareReachableAsync(pasted));
+            reason = await AppendCirrusAccessReasonAsync(reason);
+            Windows.Storage.StorageFolder folder;
+            try
+            {
+                folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(pasted);
+            }
+            catch (Exception failure)
+            {
+                ContentDialog blocked = new ContentDialog
+                {
+                    Title = "That is not a folder Windows can reach",
+                    Content = LORVIDEX.Core.LocationWriteDiagnostics.UserSentenceFor(
+                        failure, pasted, LocationWriteDiagnostics.CirrusArchiveKind),
+                    CloseButtonText = "OK",
+                    XamlRoot = Content.XamlRoot
+                };
+                _ = blocked.ShowAsync();
+                return;
+            }
+
+            string invalidMessage = null;
+            string selectionError = ValidateRemoteShareSelection(
+                folder.Path, "CIRRUS_ARCHIVE_INVALID_FOLDER", AcquisitionSourceEyeSuite);
+            string leaseMessage = null;
+            if (!string.IsNullOrEmpty(selectionError)
+                || (!CirrusArchiveReader.IsValidArchiveFolder(folder.Path, out invalidMessage)
+                    && !ImportLeaseService.CanWriteFolder(folder.Path, out leaseMessage)))
+            {
+                ContentDialog blocked = new ContentDialog
+                {
+                    Title = "That folder cannot be used",
+                    Content = selectionError
+                        ?? (invalidMessage + Environment.NewLine + Environment.NewLine + leaseMessage),
+                    CloseButtonText = "OK",
+                    XamlRoot = Content.XamlRoot
+                };
+                _ = blocked.ShowAsync();
+                return;
+            }
+            SaveCirrusArchiveFolder(folder.Path);
+            CirrusFolderCheck verdict = await WriteMapCheckCirrusArchiveAsync(
+                folder.Path, picked: true, accessReason: reason, openPathForDiagnosis: pasted);
+            if (!verdict.Ok)
+            {
+                ((TextBox)((Button)sender).Tag).Text = verdict.Headline;
+                return;
+            }
+            ShowCirrusReadyHint(verdict.Parked);
+            _ = CirrusConnectorSettingsService.SaveAsync(App.aCirrusConnectorEnabled, App.aCirrusBackfillWindow);
+            _ = ApplyCirrusRootChangeAsync("ConfigPage.CirrusTypedPath");
         }
     }
 }

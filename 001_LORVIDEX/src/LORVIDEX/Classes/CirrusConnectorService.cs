@@ -133,12 +133,159 @@ namespace AlbeRo.Classes {
         // ----------------------------------------------------------- probes
 
         public Task<CirrusProbeResult> TryProbeAsync() {
-            return Task.Run(() => ProbeTask());
+            return Task.Run(() => ProbeCoreAsync());
+        }
+
+        private async Task<CirrusProbeResult> ProbeCoreAsync() {
+            CirrusProbeResult result = new CirrusProbeResult();
+            List<string> warnings = new List<string>();
+            string chosen = null;
+            try {
+                chosen = await GetChosenFolderPathAsync().ConfigureAwait(false);
+            } catch {
+                chosen = null;
+            }
+            string driver = mFs.Driver;
+            CirrusFileSystemAdapter probeFs = driver == CirrusArchiveShape.DriverWindows
+                ? new CirrusFileSystemAdapter(driver) : mFs;
+            if (string.IsNullOrEmpty(chosen)) {
+                result.ProbedPath = probeFs.RootPath;
+                warnings.Add("no CIRRUS data folder chosen yet");
+                result.Sentence = warnings[0];
+                return result;
+            }
+            result.ProbedPath = chosen;
+            result.PathIsDriveAddressed = IsDriveLetterPath(chosen);
+            CirrusIoFailure failure;
+            if (!probeFs.DirectoryExists(chosen, out failure)) {
+                warnings.Add("CIRRUS data folder not found at " + chosen
+                    + (failure.Kind == CirrusIoFailureKind.None ? "" : " (" + failure.Kind.ToString() + ")"));
+                if (result.PathIsDriveAddressed) {
+                    warnings.Add("the drive letter only exists while the network share is connected as a drive");
+                }
+                result.Sentence = warnings[0];
+                return result;
+            }
+            CirrusArchiveLayout layout;
+            CirrusIoFailure buckets;
+            List<string> bucketNames = probeFs.ListBucketDirectoryNames(out layout, out buckets);
+            if (!buckets.IsNone() && bucketNames.Count == 0) {
+                warnings.Add("the folder is there but its contents cannot be listed (" + buckets.Describe() + ")");
+                result.Sentence = warnings[0];
+                return result;
+            }
+            result.Shape = layout != null ? layout.Shape : CirrusArchiveShape.ShapeUnrecognised;
+            int dataFiles = 0;
+            foreach (CirrusUploadBucket bucket in layout == null ? new CirrusUploadBucket[0] : layout.UploadBuckets) {
+                switch (bucket.Kind) {
+                case CirrusBucketKind.BareUpscDday:
+                    result.UpscDdayDirs++;
+                    dataFiles += bucket.Files == null ? 0 : bucket.Files.Count;
+                    break;
+                case CirrusBucketKind.BareUpscSflday:
+                    result.UpscSflDirs++;
+                    dataFiles += bucket.Files == null ? 0 : bucket.Files.Count;
+                    break;
+                case CirrusBucketKind.SharedAguid:
+                    result.AguidBuckets++;
+                    dataFiles += bucket.Files == null ? 0 : bucket.Files.Count;
+                    break;
+                default:
+                    result.UnrecognisedDirs++;
+                    break;
+                }
+                if (string.Equals(bucket.Eye, "R", StringComparison.OrdinalIgnoreCase)) {
+                    result.EyesR++;
+                } else if (string.Equals(bucket.Eye, "L", StringComparison.OrdinalIgnoreCase)) {
+                    result.EyesL++;
+                }
+            }
+            result.DataFiles = dataFiles;
+            result.FirstBucketNames = bucketNames.Take(8).ToList();
+            if (result.UpscDdayDirs == 0 && result.UpscSflDirs == 0) {
+                warnings.Add("no CIRRUS acquisition records were found in this folder");
+                if (layout != null && layout.ActualDataKinds.Length > 0) {
+                    warnings.Add("its image files appear to be " + string.Join(", ",
+                        layout.ActualDataKinds.Select(k => k.ToString())) + " rather than CIRRUS records");
+                }
+            }
+            if (layout == null || layout.PatientBuckets.Count == 0) {
+                warnings.Add("no per-patient donation buckets were found");
+            }
+            if (dataFiles == 0 && (result.UpscDdayDirs > 0 || result.UpscSflDirs > 0)) {
+                warnings.Add("the acquisition records are there but contain no image files");
+            }
+            mArchiveShape = result.Shape;
+            result.Warnings = warnings;
+            result.Sentence = warnings.Count == 0
+                ? layout.Sentence
+                : layout.Sentence + " But: " + string.Join("; ", warnings) + ".";
+            return result;
         }
 
         internal static bool IsDriveLetterPath(string path) {
             return !string.IsNullOrEmpty(path) && path.Length >= 2 && path[1] == ':'
                 && char.IsLetter(path[0]);
+        }
+
+        // CIRRUS stamps acquisition records from its own clock, and a wrong clock is
+        // a silent failure: a scan written half an hour ago carries a tomorrow date
+        // folder, so it lands in no bucket named "today" and no replay window. Two
+        // deliberately independent witnesses are read here: the Windows local clock
+        // and the write time of the newest scan data file on the share. Disagreement
+        // is a volunteer-actionable warning, not a guess.
+        private static async Task ProbeClockAsync(CirrusFileSystemAdapter probeFs, string bucket, string name, long writeUtcTicks, CirrusProbeResult result, List<string> warnings) {
+            DateTimeOffset nowUtc = DateTimeOffset.UtcNow;
+            result.NowLocal = nowUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture);
+            if (!string.IsNullOrEmpty(bucket) && !string.IsNullOrEmpty(name)) {
+                result.NewestDataFile = (result.EyesR > 0 && result.EyesL > 0 ? CirrusArchiveShape.EyeRight + "\\" : "")
+                    + CirrusArchiveShape.CleanDayName(bucket) + "\\" + name;
+                if (writeUtcTicks > 0) {
+                    DateTimeOffset written = new DateTimeOffset(writeUtcTicks, TimeSpan.Zero);
+                    result.NewestDataFileLocal = written.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture);
+                    string note;
+                    bool suspect = CirrusArchiveShape.ClockDisagrees(nowUtc.UtcDateTime.Ticks, writeUtcTicks, out note);
+                    result.ClockSuspectNewestFile = suspect;
+                    if (suspect) {
+                        warnings.Add("your computer's clock and the CIRRUS acquisition folder's newest data file do not match ("
+                            + (note ?? string.Empty) + "). That is a CIRRUS clock symptom: the machine stamps this folder from its own clock, and a wrong clock makes today's scans look like last year's to everything downstream");
+                    }
+                    uint attributes;
+                    CirrusIoFailure failure;
+                    if (probeFs.GetAttributes(probeFs.Combine(probeFs.Combine(probeFs.Combine(probeFs.Combine(
+                            probeFs.RootPath, bucket), CirrusArchiveShape.EyeDirectoryNames[CirrusArchiveShape.EyeRight]), bucket), name),
+                            out attributes, out failure) && failure.IsNone()) {
+                        DateTimeOffset? created = null;
+                        if (probeFs.GetCreationUtc(probeFs.Combine(probeFs.Combine(probeFs.Combine(probeFs.Combine(
+                                probeFs.RootPath, bucket), CirrusArchiveShape.EyeDirectoryNames[CirrusArchiveShape.EyeRight]), bucket), name),
+                                out created) && created != null) {
+                            bool internalSuspect = CirrusArchiveShape.ClockDisagrees(writeUtcTicks, created.Value.UtcDateTime.Ticks, out note);
+                            result.ClockSuspectNewestFileInternal = internalSuspect;
+                            if (internalSuspect) {
+                                warnings.Add("the newest acquisition data file's own write time and creation time disagree (" + (note ?? string.Empty) + ")");
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private static async Task ProbeNewestFileAsync(Windows.Storage.StorageFolder dataFiles, CirrusProbeResult result, List<string> warnings) {
+            try {
+                var newest = await dataFiles.CreateFileQuery(Windows.Storage.Search.CommonFileQuery.OrderByDate).
+                    GetFilesAsync(0, 1).AsTask().ConfigureAwait(false);
+                if (newest.Count > 0) {
+                    string bucketOfNewest = Path.GetFileName(Path.GetDirectoryName(newest[0].Path));
+                    string candidateName = (result.EyesR > 0 && result.EyesL > 0 ? CirrusArchiveShape.EyeRight + "\\" : "")
+                        + CirrusArchiveShape.CleanDayName(bucketOfNewest) + "\\" + newest[0].Name;
+                    result.NewestDataFile = candidateName;
+                    Windows.Storage.FileProperties.BasicProperties properties = await newest[0].GetBasicPropertiesAsync().AsTask().ConfigureAwait(false);
+                    DateTimeOffset written = properties.DateModified;
+                    result.NewestDataFileLocal = written.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture);
+                }
+            } catch (Exception ex) {
+                warnings.Add("could not read the newest acquisition data file event time: " + ex.Message);
+            }
         }
 
         public Task<string> GetChosenFolderPathAsync() {

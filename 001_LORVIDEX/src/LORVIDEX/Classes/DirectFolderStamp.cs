@@ -19,7 +19,7 @@ namespace AlbeRo.Classes {
     internal static class DirectFolderStamp
     {
         /// <summary>One child folder: its name and its last-write stamp (UTC ticks).</summary>
-        public struct Stamp
+        public struct Stamp : IHeyexListedFolder
         {
             public Stamp(string name, long stampUtcTicks)
             {

@@ -11,7 +11,7 @@ namespace AlbeRo.Classes {
     /// is trustworthy: "no Heyex server here" and "the sweep was too big to run"
     /// are different situations and must be told apart.
     /// </summary>
-    internal sealed class HeyexServerFindResult
+    internal sealed partial class HeyexServerFindResult
     {
         public IReadOnlyList<HeyexServerCandidate> Ranked { get; set; }
 

@@ -1,3 +1,4 @@
+using System.Runtime.Serialization;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -119,50 +120,50 @@ namespace AlbeRo.Entities
         public int Height { get; set; }
 
         // ---- display state (not serialized) ----
-        [JsonIgnore] public string SerializedFilepath { get; set; }
-        [JsonIgnore] public string Status { get; set; }
-        [JsonIgnore] public bool IsInProgress { get; set; }
-        [JsonIgnore] public bool IsSaving { get; set; }
-        [JsonIgnore] public BitmapImage HdBitmap { get; set; }
-        [JsonIgnore] public BitmapImage ThumbnailBitmap { get; set; }
-        [JsonIgnore] public string HdBitmapPath { get; set; }
-        [JsonIgnore] public bool IsHdBitmapLoaded { get; set; }
-        [JsonIgnore] public bool HdBitmapZenlelioWindowApplied { get; set; }
-        [JsonIgnore] public bool UseZenlelioWindow { get; set; }
-        [JsonIgnore] public double DisplayWidthStretch { get; set; } = 1.0;
-        [JsonIgnore] public int HdSourcePixelWidth { get; set; }
-        [JsonIgnore] public int HdSourcePixelHeight { get; set; }
-        [JsonIgnore] public string LastLoadedHdSourceUrl { get; set; }
-        [JsonIgnore] public string LastLoadedThumbnailSourceUrl { get; set; }
-        [JsonIgnore] public long ModifiedDate { get; set; }
-        [JsonIgnore] public int TotalPages { get; set; }
-        [JsonIgnore] public bool IsDicomIdentityLoaded { get; set; }
-        [JsonIgnore] public bool IsDicomIdentityLoading { get; set; }
-        [JsonIgnore] public bool IsOctDataLoaded { get; set; }
-        [JsonIgnore] public bool IsOctDataLoading { get; set; }
-        [JsonIgnore] public string OctStudyInstanceUid { get; set; }
-        [JsonIgnore] public List<OctFrameMetadata> OctFrames { get; set; }
-        [JsonIgnore] public OctImageMetadata OctMetadata { get; set; }
-        [JsonIgnore] public int SelectedFrameIndex { get; set; }
-        [JsonIgnore] public List<string> FrameUrls { get; set; }
-        [JsonIgnore] public int CurrentFrameIndex { get; set; }
-        [JsonIgnore] public string FullSizePath { get; set; }
-        [JsonIgnore] public int PictureNumber { get; set; }
-        [JsonIgnore] public double ReferenceLineX1 { get; private set; }
-        [JsonIgnore] public double ReferenceLineY1 { get; private set; }
-        [JsonIgnore] public double ReferenceLineX2 { get; private set; }
-        [JsonIgnore] public double ReferenceLineY2 { get; private set; }
-        [JsonIgnore] public bool HasReferenceLine { get; private set; }
+        [JsonIgnore, IgnoreDataMember] public string SerializedFilepath { get; set; }
+        [JsonIgnore, IgnoreDataMember] public string Status { get; set; }
+        [JsonIgnore, IgnoreDataMember] public bool IsInProgress { get; set; }
+        [JsonIgnore, IgnoreDataMember] public bool IsSaving { get; set; }
+        [JsonIgnore, IgnoreDataMember] public BitmapImage HdBitmap { get; set; }
+        [JsonIgnore, IgnoreDataMember] public BitmapImage ThumbnailBitmap { get; set; }
+        [JsonIgnore, IgnoreDataMember] public string HdBitmapPath { get; set; }
+        [JsonIgnore, IgnoreDataMember] public bool IsHdBitmapLoaded { get; set; }
+        [JsonIgnore, IgnoreDataMember] public bool HdBitmapZenlelioWindowApplied { get; set; }
+        [JsonIgnore, IgnoreDataMember] public bool UseZenlelioWindow { get; set; }
+        [JsonIgnore, IgnoreDataMember] public double DisplayWidthStretch { get; set; } = 1.0;
+        [JsonIgnore, IgnoreDataMember] public int HdSourcePixelWidth { get; set; }
+        [JsonIgnore, IgnoreDataMember] public int HdSourcePixelHeight { get; set; }
+        [JsonIgnore, IgnoreDataMember] public string LastLoadedHdSourceUrl { get; set; }
+        [JsonIgnore, IgnoreDataMember] public string LastLoadedThumbnailSourceUrl { get; set; }
+        [JsonIgnore, IgnoreDataMember] public long ModifiedDate { get; set; }
+        [JsonIgnore, IgnoreDataMember] public int TotalPages { get; set; }
+        [JsonIgnore, IgnoreDataMember] public bool IsDicomIdentityLoaded { get; set; }
+        [JsonIgnore, IgnoreDataMember] public bool IsDicomIdentityLoading { get; set; }
+        [JsonIgnore, IgnoreDataMember] public bool IsOctDataLoaded { get; set; }
+        [JsonIgnore, IgnoreDataMember] public bool IsOctDataLoading { get; set; }
+        [JsonIgnore, IgnoreDataMember] public string OctStudyInstanceUid { get; set; }
+        [JsonIgnore, IgnoreDataMember] public List<OctFrameMetadata> OctFrames { get; set; }
+        [JsonIgnore, IgnoreDataMember] public OctImageMetadata OctMetadata { get; set; }
+        [JsonIgnore, IgnoreDataMember] public int SelectedFrameIndex { get; set; }
+        [JsonIgnore, IgnoreDataMember] public List<string> FrameUrls { get; set; }
+        [JsonIgnore, IgnoreDataMember] public int CurrentFrameIndex { get; set; }
+        [JsonIgnore, IgnoreDataMember] public string FullSizePath { get; set; }
+        [JsonIgnore, IgnoreDataMember] public int PictureNumber { get; set; }
+        [JsonIgnore, IgnoreDataMember] public double ReferenceLineX1 { get; private set; }
+        [JsonIgnore, IgnoreDataMember] public double ReferenceLineY1 { get; private set; }
+        [JsonIgnore, IgnoreDataMember] public double ReferenceLineX2 { get; private set; }
+        [JsonIgnore, IgnoreDataMember] public double ReferenceLineY2 { get; private set; }
+        [JsonIgnore, IgnoreDataMember] public bool HasReferenceLine { get; private set; }
 
         /// <summary>True when the frame list holds more than one frame to step through.</summary>
-        [JsonIgnore]
+        [JsonIgnore, IgnoreDataMember]
         public bool HasFrameNavigation
         {
             get { return FrameUrls != null && FrameUrls.Count > 1; }
         }
 
         /// <summary>The URL of the current frame, or null when the index is outside the frame list.</summary>
-        [JsonIgnore]
+        [JsonIgnore, IgnoreDataMember]
         public string CurrentFrameUrl
         {
             get

@@ -16,6 +16,31 @@ namespace AlbeRo
 {
 	public sealed partial class ConfigPage
 	{
+		private async Task AfterCirrusFolderChosenAsync(string source)
+		{
+			SetCirrusBusy(true);
+			try
+			{
+				await CirrusConnectorService.Instance.RetryParkedNowAsync();
+			}
+			finally
+			{
+				SetCirrusBusy(false);
+			}
+			try
+			{
+				CirrusConnectorService.Instance.Start();
+				View.SaveRememberedStore(App.appStoreIdentifier, CirrusUploadKeys.StoreFolder, txtCirrusStorePath.Text);
+				UpdateCirrusHealthLine(source);
+				StatusM("Cirrus folder saved. We will read new scans there from now on.", false);
+			}
+			catch (Exception ex)
+			{
+				HandleUnexpectedFailure(ex, "Cirrus folder could not be restarted");
+				StatusM("We saved the folder, but could not restart Cirrus. Check that the folder is still there, then turn the Cirrus switch off and on.", true);
+			}
+		}
+
 		private async void CirrusTestFolder_Click(object sender, RoutedEventArgs e)
 		{
 			if (Windows.ApplicationModel.DesignMode.DesignModeEnabled)
@@ -27,12 +52,22 @@ namespace AlbeRo
 			txtCirrusTestResult.Foreground = new SolidColorBrush(Windows.UI.Colors.LightGray);
 			try
 			{
-				await TestCirrusFolderAsync();
+				await RunCirrusProbeAsync();
 			}
 			finally
 			{
 				SetCirrusBusy(false);
 			}
+		}
+
+		private async Task RunCirrusProbeAsync()
+		{
+			var probe = await CirrusArchiveProbeService.ProbeAsync(txtCirrusStorePath.Text.Trim());
+			ShowCirrusProbe(probe);
+
+			View.SaveRememberedStore(App.appStoreIdentifier, CirrusUploadKeys.StoreFolder, txtCirrusStorePath.Text);
+			UpdateCirrusHealthLine(probe.Ok ? "Folder reads OK; the connector starts when you turn the switch on." : probe.Sentence);
+			probe.AppendTo(txtCirrusmessage);
 		}
 
 		private void ShowCirrusProbe(CirrusProbeResult probe)
@@ -146,7 +181,7 @@ namespace AlbeRo
 			RegisterSwitch("optosadvance", toggleOptosAdvanceConnector, OptosAdvanceConnectorToggle_Toggled, () => mOptosLocalSettingsHydrating, () => ChooseOptosAdvanceFolderAsync(true, "connectors-list"));
 			RegisterSwitch("imagenet5", toggleImageNet5Connector, ImageNet5MasterSwitch_Apply, () => mImageNet5SettingsHydrating);
 			RegisterSwitch("heyex", toggleHeyexConnector, HeyexConnectorToggle_Toggled, () => mHeyexHydrating, () => ChooseHeyexRootAsync(false));
-			RegisterSwitch("cirrus", toggleCirrusConnector, toggleCirrusConnector_Toggled, () => mCirrusHydrating);
+			RegisterSwitch("cirrus", toggleCirrusConnector, CirrusConnectorToggle_Toggled, () => mCirrusHydrating);
 			RegisterSwitch("eyesuite", toggleEyeSuiteConnector, toggleEyeSuiteConnector_Toggled, () => mEyeSuiteHydrating);
 			RegisterSwitch("cellchek", toggleCellChekConnector, OnCellChekConnectorToggled, () => mCellChekHydrating);
 			RegisterSwitch("keratograph", toggleKeratographConnector, KeratographConnectorToggle_Toggled, () => mKeratographHydrating);
@@ -364,7 +399,7 @@ namespace AlbeRo
 			bool wanted = toggle.IsOn;
 			if (!wanted)
 			{
-				if (!await ConfirmConnectorOffAsync(entry))
+				if (!await AskBeforeConnectorOffAsync(entry))
 				{
 					SetTitleSwitchQuietly(toggle, true);
 					RefreshConnectorsSoon();
@@ -398,6 +433,33 @@ namespace AlbeRo
 				RefreshConnectorsSoon();
 			else
 				ShowConnectorRows(new[] { entry });
+		}
+
+		private async Task<bool> AskBeforeConnectorOffAsync(ConnectorCatalogEntry entry)
+		{
+			int connected = entry.Id.Equals(ConnectorCatalog.Dicom, StringComparison.OrdinalIgnoreCase)
+				? await DicomSendHistoryService.CountConnectedScansAsync(7)
+				: -1;
+			string detail = ConnectorList.RiskDetailForOff(entry, connected);
+
+			var panel = new StackPanel();
+			panel.Children.Add(new TextBlock
+			{
+				Foreground = new SolidColorBrush(Colors.LightGray),
+				TextWrapping = Windows.UI.Xaml.TextWrapping.WrapWholeWords,
+				Text = entry.Name + " scans will no longer be brought in or taken off when new ones come. Scans already in the app stay there."
+			});
+			if (detail.Length > 0)
+			{
+				panel.Children.Add(new TextBlock
+				{
+					Foreground = new SolidColorBrush(Colors.LightGray),
+					TextWrapping = Windows.UI.Xaml.TextWrapping.WrapWholeWords,
+					Margin = new Thickness(0, 10, 0, 0),
+					Text = detail
+				});
+			}
+			return await View.AskYesNoAsync(panel, "Turn off " + entry.Name + "?", "Turn off", "Leave it on");
 		}
 
 		private void ImageNet5MasterSwitch_Apply(object sender, RoutedEventArgs e)

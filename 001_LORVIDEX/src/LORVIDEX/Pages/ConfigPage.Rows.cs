@@ -44,7 +44,7 @@ namespace AlbeRo
         }
 
         /// <summary>One HEYEX scan in the browse list.</summary>
-        public sealed class HeyexRowVm : RowVm
+        public sealed partial class HeyexRowVm : RowVm
         {
             private bool mIsSelected;
             private string mStatusText;

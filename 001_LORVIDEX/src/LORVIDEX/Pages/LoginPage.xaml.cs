@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using AlbeRo.Classes;
 using LORVIDEX.Core.Auth;
+using LORVIDEX.Core.Hosting;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Navigation;
@@ -148,7 +149,7 @@ namespace AlbeRo
             }
         }
 
-        /// <summary>Remembers the account and opens patient selection (the services start on that navigation).</summary>
+        /// <summary>Remembers the account and opens patient selection through the app's main-frame navigation (the services start on that navigation).</summary>
         private async Task OnSignedInAsync()
         {
             App.aSessionRecoveryPending = false;
@@ -163,11 +164,12 @@ namespace AlbeRo
             }
 
             SetBusy(false, string.Empty);
-            await GlobalHandlers.NavToPage(Frame, typeof(SelectPatientPage));
+            await App.BeginMainFrameNavigationAsync();
         }
 
         private void ShowSignIn(string error)
         {
+            _ = ClientHealthService.Instance.PublishAuthStateAsync(ClientAuthState.SignInRequired, ClientStatusCode.SignInRequired);
             SetBusy(false, string.IsNullOrEmpty(error) ? string.Empty : "Sign-in did not complete: " + error);
         }
 

@@ -83,7 +83,7 @@ namespace AlbeRo
 
         private async void btnCirrusProbe_Click(object sender, RoutedEventArgs e)
         {
-            await TestCirrusFolderAsync();
+            await RunCirrusProbeAsync();
         }
 
         private async void btnCirrusUseTypedPath_Click(object sender, RoutedEventArgs e)
@@ -110,7 +110,7 @@ namespace AlbeRo
                     ShowCirrusProblem(text);
                     return;
                 }
-                await ApplyCirrusRootChangeAsync("ConfigPage.CirrusTypedPath");
+                await AfterCirrusFolderChosenAsync("ConfigPage.CirrusTypedPath");
             }
             finally
             {

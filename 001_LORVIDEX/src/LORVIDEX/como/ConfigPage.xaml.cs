@@ -30,7 +30,7 @@ namespace AlbeRo
             if (lastTicks != 0 && (utcNow - lastTicks) < HeyexAutoFindInterval.Ticks)
                 return;
             Volatile.Write(ref sHeyexAutoFindUtcTicks, utcNow);
-            await FindHeyexServerAsync(true);
+            await RunHeyexFindAsync(true);
         }
 
         private async void RefreshHeyexAfterBackgroundFindAsync(

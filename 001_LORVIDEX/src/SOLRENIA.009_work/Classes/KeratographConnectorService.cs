@@ -42,11 +42,37 @@ namespace AlbeRo.Classes
             return false;
         }
 
+        private async Task<bool> TryWriteLedgerAsync(string key, string logText, Action write, bool persistNow)
+        {
+            if (write == null) return false;
+            StorageMgr storageMgr = new StorageMgr();
+            try
+            {
+                string databaseFolder = await storageMgr.DatabasePathAsync();
+                if (string.IsNullOrEmpty(databaseFolder)) return false;
+                string ledgerPath = MatlabExportLedger.LedgerPath(StorageMgr.FolderJoin(databaseFolder, ".."));
+                OptosLocalSeenLedger ledger = OptosLocalSeenLedger.Read(ledgerPath);
+                write();
+                if (key != null && logText != null) AddRunLog(key, logText);
+                if (persistNow) await ledger.PersistNowAsync(ledgerPath);
+                else ledger.Persist(ledgerPath);
+                TransferBarrierCoordinator.BumpKeratographLedgerVersion();
+                TransferBarrierCoordinator.BumpKeratographHeldInScopeRowsVersion();
+                TransferBarrierCoordinator.NoteKeratographHeldInScopeRows(mLedger, mExamsVersion);
+                return true;
+            }
+            catch (Exception writeEx)
+            {
+                Debug.WriteLine("[Keratograph] ledger write failed: " + writeEx.Message);
+                return false;
+            }
+        }
+
         private async Task FlushLedgerIfDirtyAsync()
         {
             if (!mLedgerDirty || mLedger == null) return;
             mLedgerDirty = false;
-            await TryWriteLedgerAsync(null, () => { }, true, null);
+            await TryWriteLedgerAsync(null, null, () => { }, persistNow: false);
         }
 
         private static async Task<T> GuardAsync<T>(IAsyncOperation<T> operation, TimeSpan timeout, CancellationToken ct, string what)

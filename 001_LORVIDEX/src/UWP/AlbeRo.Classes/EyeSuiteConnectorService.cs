@@ -73,11 +73,22 @@ namespace AlbeRo.Classes
             };
             HashSet<uint> wouldSend = EyeSuiteConnectorService.sInstance.IsValueCreated
                 ? EyeSuiteConnectorService.sInstance.Value.LastImageWouldSend() : null;
-            Func<EyeSuiteImageRecord, bool> isUnsent = record => wouldSend == null || wouldSend.Contains(record.ImageKey);
+            Func<EyeSuiteImageRecord, bool> isUnsent = record => LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImagingRules.IsEligibleForDevice(record, devices)
+                && EyeSuiteConnectorService.ConfirmedReady(record.FileStem)
+                && (ownSavesOnThisPc
+                    || (!string.IsNullOrWhiteSpace(thisPcRoot)
+                        && record.FilePath.StartsWith(thisPcRoot, StringComparison.OrdinalIgnoreCase))
+                    || (chosen != null && !string.IsNullOrWhiteSpace(chosen.Path)
+                        && record.FilePath.StartsWith(chosen.Path, StringComparison.OrdinalIgnoreCase)))
+                && !(wouldSend != null && wouldSend.Contains(record.ImageKey));
 
             Task<EyeSuiteImagesTest> work = Task.Run(delegate
             {
-                return RunImagesTest(settings, chosen, roots, chosenDevice, devices, quick, isUnsent);
+                EyeSuiteConnectorService service = EyeSuiteConnectorService.Instance;
+                service.ConfigureEndpoint(settings);
+                return service.TestImagesViaService(devices,
+                    isUnsent,
+                    roots, quick);
             });
             EyeSuiteImagesTest tested;
             try

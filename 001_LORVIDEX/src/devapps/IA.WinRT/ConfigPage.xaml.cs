@@ -127,7 +127,7 @@ namespace AlbeRo {
 			HeyexRowVm row = (sender as FrameworkElement)?.DataContext as HeyexRowVm;
 			if (row == null || !row.CanImport)
 				return;
-			await ImportHeyexSelectedAsync(new List<HeyexRowVm> { row });
+			await ImportHeyexRowsAsync(new List<HeyexRowVm> { row });
 		}
 
 		private async void btnHeyexImport_Click(object sender, RoutedEventArgs e)
@@ -140,7 +140,7 @@ namespace AlbeRo {
 				txtHeyexImportStatus.Text = "Tick at least one OCT scan.";
 				return;
 			}
-			await ImportHeyexSelectedAsync(rows);
+			await ImportHeyexRowsAsync(rows);
 		}
 
 		private async void btnHeyexRefresh_Click(object sender, RoutedEventArgs e)

@@ -173,7 +173,7 @@ namespace LORVIDEX.Core.Connectors
 	/// The functions the Connectors page computes what it shows from: which group a connector is
 	/// in and what it is doing. The page fills in ConnectorListFacts and draws what comes back.
 	/// </summary>
-	public static class ConnectorList
+	public static partial class ConnectorList
 	{
 		// The words the page shows, named once so the tests and the spec compare to something.
 		public const string InUseLabel = "In use on this PC";

@@ -10,7 +10,7 @@ namespace LORVIDEX.Core.DeviceMeasurements
 	/// Writes a <see cref="DeviceMeasurementsBlock"/> as a compact JSON object: keys in a fixed order,
 	/// a missing value is omitted, and a value of zero is the number zero.
 	/// </summary>
-	public static class DeviceMeasurementsJson
+	public static partial class DeviceMeasurementsJson
 	{
 		/// <summary>
 		/// The largest size the block is offered at (docs/device-measurements-spec.md).

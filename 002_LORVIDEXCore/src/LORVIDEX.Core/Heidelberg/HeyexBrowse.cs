@@ -95,7 +95,7 @@ namespace LORVIDEX.Core.Heidelberg
     /// UI-free and OS-free; the host supplies the clock and the
     /// UTC-to-local conversion (the ledger and the index keep UTC).
     /// </summary>
-    public static class HeyexBrowse
+    public static partial class HeyexBrowse
     {
         /// <summary>
         /// One page of the master. Window bounds compare the entry's exam

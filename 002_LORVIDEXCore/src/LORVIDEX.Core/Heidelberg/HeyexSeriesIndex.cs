@@ -5,7 +5,7 @@ namespace LORVIDEX.Core.Heidelberg
     /// <summary>
     /// One exam series in the index, as one folder of the device's storage.
     /// </summary>
-    public sealed class HeyexSeriesIndexEntry
+    public sealed partial class HeyexSeriesIndexEntry
     {
         public string FolderName { get; set; }
 

@@ -16,7 +16,7 @@ namespace LORVIDEX.Core.Heidelberg
     ///
     /// The sweep is confined to private addresses on a local subnet of /22 to /30.
     /// </summary>
-    public static class HeyexServerDiscovery
+    public static partial class HeyexServerDiscovery
     {
         /// <summary>The share a HEYEX server publishes.</summary>
         public const string ShareName = "ImagePool";

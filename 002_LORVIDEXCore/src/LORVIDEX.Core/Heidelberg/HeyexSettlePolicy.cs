@@ -8,7 +8,7 @@ namespace LORVIDEX.Core.Heidelberg
     ///
     /// Pure: clock readings and sizes arrive as parameters.
     /// </summary>
-    public static class HeyexSettlePolicy
+    public static partial class HeyexSettlePolicy
     {
         /// <summary>An .sdb of this size or smaller holds only a placeholder header.</summary>
         public const long PlaceholderSdbBytes = 88;

@@ -9,7 +9,7 @@ namespace LORVIDEX.Core.OptosLocal
     /// Local connector's seen-file persistence: one TSV row per file (FileName, SizeBytes,
     /// LastWriteUtcTicks, ContentSha256, IngestedUtcTicks) under a local-specific version header.
     /// </summary>
-    public sealed class OptosLocalSeenLedger
+    public sealed partial class OptosLocalSeenLedger
     {
         public const string VersionHeader = "# optos-local-ledger v1";
 

@@ -176,7 +176,7 @@ namespace LORVIDEX.Core.Zenlelio
     /// <summary>
     /// Classifies an I/O failure by its HResult and its type.
     /// </summary>
-    public static class CirrusIoFailure
+    public sealed partial class CirrusIoFailure
     {
         private const int FileNotFound = unchecked((int)0x80070002);
         private const int PathNotFound = unchecked((int)0x80070003);

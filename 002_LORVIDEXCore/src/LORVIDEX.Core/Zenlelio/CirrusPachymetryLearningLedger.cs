@@ -33,7 +33,7 @@ namespace LORVIDEX.Core.Zenlelio
     /// while the entry is pending, and is dropped once it is sent or given up.
     /// </para>
     /// </remarks>
-    public sealed class CirrusPachymetryNumbersLedger
+    public sealed partial class CirrusPachymetryNumbersLedger
     {
         public const string DocumentName = "cirrus-pachymetry-numbers";
         public const int Version = 1;

@@ -369,6 +369,97 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
+        /// Stages one converted file at its final destination: write a temp file as a sibling, prove
+        /// it against the source, then copy it into place under the working name. A file already
+        /// present at the exact working name is treated as staged.
+        /// </summary>
+        private async Task<bool> StageAsync(WrittenOutput output, CirrusWorkFile source)
+        {
+            try
+            {
+                StorageFolder workingFolder;
+                try
+                {
+                    workingFolder = await ResolveWorkingFolderAsync();
+                }
+                catch
+                {
+                    return false;
+                }
+
+                if (workingFolder == null || output == null || string.IsNullOrEmpty(output.LocalPath))
+                {
+                    return false;
+                }
+
+                if (File.Exists(SettingsUtilities.GetLocalPath("volume\\" + output.WorkingName)))
+                {
+                    return true;
+                }
+
+                FileInfo info = new FileInfo(output.LocalPath);
+                if (!info.Exists)
+                {
+                    return false;
+                }
+
+                StorageFile tempFile = await workingFolder.CreateFileAsync(
+                    IaDeviceDiscovery.CirrusStagingTempPrefix + output.WorkingName + ".tmp",
+                    CreationCollisionOption.GenerateUniqueName);
+                using (Stream source_ = File.Open(output.LocalPath, FileMode.Open,
+                           FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (Stream sink = await tempFile.OpenStreamForWriteAsync())
+                {
+                    await source_.CopyToAsync(sink);
+                    await sink.FlushAsync();
+                }
+
+                if (File.Exists(SettingsUtilities.GetLocalPath("volume\\" + output.WorkingName)))
+                {
+                    return true;
+                }
+
+                StorageFile destination;
+                using (Stream tempRead = await tempFile.OpenStreamForReadAsync())
+                {
+                    if (!ProofsOf(tempRead).Equals(
+                            ProofsOf(File.Open(output.LocalPath, FileMode.Open, FileAccess.Read,
+                                FileShare.ReadWrite | FileShare.Delete))))
+                    {
+                        await DeleteTempAsync(tempFile);
+                        return false;
+                    }
+
+                    // A failed fixity proof deletes the temp; the working name never appears.
+                    if (!await CloudFolderFixity.ProveAsync(tempRead))
+                    {
+                        await DeleteTempAsync(tempFile);
+                        return false;
+                    }
+
+                    tempRead.Position = 0;
+                    destination = await workingFolder.CreateFileAsync(
+                        output.WorkingName, CreationCollisionOption.ReplaceExisting);
+                    using (Stream sink = await destination.OpenStreamForWriteAsync())
+                    {
+                        await tempRead.CopyToAsync(sink);
+                        await sink.FlushAsync();
+                    }
+                }
+
+                RevocationGeneration.Capture(destination);
+                output.GrantedFile = destination;
+                output.GrantedLease = await CommittedLease.ForCloudAsync(destination);
+                await DeleteTempAsync(tempFile);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Counts the item's outcome and records its status line and telemetry: live and problem
         /// handoffs always, history progress throttled.
         /// </summary>

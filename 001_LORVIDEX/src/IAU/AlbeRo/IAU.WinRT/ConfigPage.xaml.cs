@@ -169,6 +169,7 @@ namespace AlbeRo
 			if (!App.aEyeSuiteConnectorEnabled)
 			{
 				App.aEyeSuiteConnectorEnabled = true;
+				App.SaveMyAppData();
 			}
 			if (!StorageMgr.CheckIfAuthenticated()) return;
 			EyeSuiteConnectorService.EnsureStarted();

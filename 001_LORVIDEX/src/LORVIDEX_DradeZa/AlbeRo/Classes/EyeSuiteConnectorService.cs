@@ -299,7 +299,9 @@ namespace AlbeRo.Classes
             {
                 try
                 {
-                    await CheckPersonsAsync(patients, progress, ct).ConfigureAwait(false);
+                    using (var linked = MtaCancellationScope.CreateLinked(ct, Cancellation.Token))
+                        EyeSuitePatientCheck.CheckPage(SqlOptions(), patients,
+                            checkedPatient => progress?.Report(checkedPatient), linked.Token);
                 }
                 catch (Exception ex) { _ = App.AppendSupportDiagnosticAsync("EyeSuiteConnector", "stage=eyesuite-table-cloud", ex); }
             });

@@ -153,7 +153,7 @@ namespace AlbeRo {
         }
 
         // One visit's photos, collapsed down to a count.
-        private sealed class EyeSuitePhotoVisitVm : INotifyPropertyChanged {
+        private sealed partial class EyeSuitePhotoVisitVm : INotifyPropertyChanged {
             public EyeSuitePatientVm Owner { get; set; }
             public EyeSuiteImageVisit Visit { get; set; }
             public uint ExamKey { get { return Visit.ExamKey; } }
@@ -193,7 +193,7 @@ namespace AlbeRo {
             public ObservableCollection<EyeSuitePhotoLineVm> Photos { get; } = new ObservableCollection<EyeSuitePhotoLineVm>();
         }
 
-        private sealed class EyeSuitePhotoLineVm : INotifyPropertyChanged {
+        private sealed partial class EyeSuitePhotoLineVm : INotifyPropertyChanged {
             public EyeSuitePatientVm Owner { get; set; }
             public EyeSuiteImageLine Line { get; set; }
             public string Refusal { get; set; }

@@ -483,6 +483,66 @@ namespace AlbeRo.Classes
                 Interlocked.Exchange(ref mNumbersLaneInFlight, 0);   // a failed start may not hold the lane shut for good
             }
         }
+        private async Task RunPachymetryNumbersLaneAsync(int generation, CancellationToken ct)
+        {
+            try
+            {
+                bool stopSendingNumbers = false;
+                CirrusPachymetryNumbersLedger.Row[] rows;
+                lock (mNumbersLock)
+                    rows = EnsureNumbersLedgerLocked().Due(DateTime.UtcNow).ToArray();
+                for (int i = 0; i < rows.Length && i < NumbersLaneCapPerPass; i++)
+                {
+                    if (ct.IsCancellationRequested || generation != Volatile.Read(ref mRunGeneration))
+                        break;
+                    LORVIDEX.Core.Zenlelio.CirrusNumbersEntry row;
+                    LORVIDEX.Core.Zenlelio.CirrusPatientIdentity identity;
+                    lock (mNumbersLock)
+                    {
+                        if (!EnsureNumbersLedgerLocked().TryGet(rows[i].MapSop, out row))
+                            continue;
+                        // Never mutate the stored ledger row: the sender reads a copy.
+                        row = Copy(row);
+                        mNumbersIdentity.TryGetValue(row.MapSop, out identity);
+                    }
+                    var attempt = await TrySendNumbersAsync(row, identity, ct).ConfigureAwait(false);
+                    if (attempt.Result == LORVIDEX.Core.Zenlelio.CirrusNumbersStore.Result.Refused && !stopSendingNumbers &&
+                        LORVIDEX.Core.DeviceMeasurements.DeviceMeasurementsJson.IsScanDateColumnRefusal(attempt.Detail))
+                    {
+                        // Stays off for this pass only.
+                        stopSendingNumbers = true;
+                        if (!NumbersWaitingForServer)
+                        {
+                            Interlocked.Exchange(ref mNumbersServerNotReady, 1);
+                            _ = RecordStageAsync("cirrus-pachy-numbers-waiting",
+                                "The cloud server has no scan-date column yet; the rows stay queued until it deploys, then send with no action here.");
+                        }
+                        break;
+                    }
+                }
+                bool refused = false, parked = false;
+                lock (mNumbersLock)
+                {
+                    var ledger = EnsureNumbersLedgerLocked();
+                    refused = ledger.RefusedCount > 0;
+                    parked = ledger.HistoricalAwaitingEntryCount > 0;
+                }
+                if (parked)
+                    _ = RecordThrottledStageAsync("cirrus-pachy-numbers-parked",
+                        refused ? "Some pachymetry numbers blocks were refused by the cloud. They are set aside; everything else still sends."
+                                : "Pachymetry numbers are backing off: the cloud has not taken them in this pass. They are retried on a pace.");
+            }
+            catch (Exception ex)
+            {
+                // A failed lane rides its own stage; numbers work never moves the main lane's failure streak.
+                _ = RecordStageAsync("cirrus-pachy-numbers-lane-failed",
+                    ex.GetType().Name + " hr=0x" + ex.HResult.ToString("X8", CultureInfo.InvariantCulture) + ". " + FailureDetail(ex));
+            }
+            finally
+            {
+                Interlocked.Exchange(ref mNumbersLaneInFlight, 0);
+            }
+        }
         /// <summary>A copy of one eye's stored row, so a send works from the state it started with.</summary>
         private static LORVIDEX.Core.Zenlelio.CirrusNumbersEntry Copy(LORVIDEX.Core.Zenlelio.CirrusNumbersEntry e)
         {
@@ -496,6 +556,38 @@ namespace AlbeRo.Classes
                 ImageId = e.ImageId, CloudPatientId = e.CloudPatientId,
                 AnnotationId = e.AnnotationId, LastOutcome = e.LastOutcome, DoneUtc = e.DoneUtc
             };
+        }
+        /// <summary>One send of one row: sends its identity first if it still owes one, then its block. A failed identity send never consumes the block's retry.</summary>
+        private async Task<NumbersAttempt> TrySendNumbersAsync(LORVIDEX.Core.Zenlelio.CirrusNumbersEntry entry,
+            LORVIDEX.Core.Zenlelio.CirrusPatientIdentity identity, CancellationToken ct)
+        {
+            try
+            {
+                var store = PicturesLedgerHost.OpenExisting(() => mStore);
+                if (store == null)
+                    return new NumbersAttempt { Result = CirrusNumbersStore.Result.TryLater, Detail = "the ledger database is not open" };
+                string customerId = null;
+                lock (mAudit.ObservationLock)
+                    customerId = mLastObservation.CustomerId;
+                using (var client = Cirrus.CreateCloudClient("Settings"))
+                {
+                    using (var audit = new CirrusNumbersStore(client, store, customerId ?? "", App.aCIPHparms, 60))
+                    {
+                        if (identity != null)
+                        {
+                            var idResult = await audit.SendPatientIdentityAsync(entry.MapSop, identity, ct).ConfigureAwait(false);
+                            if (idResult == CirrusNumbersStore.Result.TryLater)
+                                return new NumbersAttempt { Result = CirrusNumbersStore.Result.TryLater, Detail = audit.LastFailureDetail ?? "" };
+                        }
+                        var result = await audit.SendEntryAsync(entry, ct).ConfigureAwait(false);
+                        return new NumbersAttempt { Result = result, Detail = audit.LastFailureDetail ?? "" };
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                return new NumbersAttempt { Result = LORVIDEX.Core.Zenlelio.CirrusNumbersStore.Result.TryLater, Detail = FailureDetail(ex) };
+            }
         }
         private static string FailureDetail(Exception ex)
         {

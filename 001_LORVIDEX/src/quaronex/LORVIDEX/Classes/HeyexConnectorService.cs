@@ -60,6 +60,123 @@ namespace AlbeRo.Classes
             }
         }
 
+        /// <param name="relativeFolder">
+        /// Null is the pool root.
+        /// </param>
+        async Task<List<PoolChild>> TryListPoolChildrenDirectAsync(HeyexRootLayout layout, string relativeFolder, CancellationToken ct, PoolListTiming timing, Stopwatch lap)
+        {
+            if (relativeFolder != null)
+            {
+                HeyexPoolConfirmedList.Note(mPoolDirectListConfirmed, relativeFolder);
+                if (timing != null) timing.ConfirmedRestingCount = mPoolDirectListConfirmed.Count;
+            }
+            if (!DirectRouteOn(DateTimeOffset.UtcNow.UtcDateTime.Ticks, layout))
+            {
+                if (timing != null) { timing.DirectListStopped = "gated"; timing.StopMs = lap.ElapsedMilliseconds; }
+                return null;
+            }
+            if (DateTimeOffset.UtcNow.UtcDateTime.Ticks < mPoolDirectListRetryUtcTicks)
+            {
+                if (timing != null) { timing.DirectListStopped = "resting"; timing.StopMs = lap.ElapsedMilliseconds; }
+                return null;
+            }
+            if ((layout.RemoteMachine == null && Currently.State != Currently.Attached) || !HeyexProductClaim.Holds(Settings.HeyexProductClaim))
+            {
+                if (timing != null) { timing.DirectListEligible = "gated"; timing.StopMs = lap.ElapsedMilliseconds; }
+                return null;
+            }
+            if (timing != null) timing.DirectListEligible = "1";
+            // A sweep in flight owns the direct route; try again shortly.
+            if (mPoolDirectSweepInFlight != null)
+            {
+                mPoolDirectListRetryUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks + TimeSpan.FromSeconds(5).Ticks;
+                if (timing != null) { timing.DirectListStopped = "busy"; timing.StopMs = lap.ElapsedMilliseconds; }
+                return null;
+            }
+            DirectFolderStamp.StampResult r;
+            try
+            {
+                r = await Task.Run(() => DirectFolderStamp.ListLive(layout.Granted.Path, relativeFolder, Settings.HeyexListTotalBudget));
+            }
+            catch
+            {
+                r = default(DirectFolderStamp.StampResult);
+            }
+            if (timing != null)
+            {
+                timing.DirectListMs = lap.ElapsedMilliseconds;
+                timing.DirectListWin32 = r.Error;
+                timing.DirectListCount = r.Stamps == null ? -1 : r.Stamps.Count;
+            }
+            NoteDirectListOutcome(r.Error, "list", timing != null ? lap.ElapsedMilliseconds : 0L, r.Stamps == null ? -1 : r.Stamps.Count);
+            if (HeyexPoolDirectListPolicy.IsOwnRefusal(r.Error, "list"))
+            {
+                DropPoolDirectSweep();
+            }
+            if (r.Stamps == null || r.Stamps.Count == 0)
+            {
+                // An empty answer is not a refusal: retry after a while without
+                // recording an error.
+                if (r.Stamps != null)
+                {
+                    if (relativeFolder != null)
+                    {
+                        mPoolDirectListRetryUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks + TimeSpan.FromMinutes(5).Ticks;
+                        if (timing != null) { timing.DirectListStopped = "answeredEmpty"; timing.StopMs = lap.ElapsedMilliseconds; }
+                    }
+                }
+                return null;
+            }
+            List<DirectFolderStamp.Stamp> stamps = r.Stamps;
+            int serviceNow = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            lock (mStateLock)
+            {
+                // While a sweep runs, only folders in buckets it has already passed
+                // are adopted here.
+                if (mPoolDirectSweepRunning != null)
+                {
+                    HashSet<int> passed = mPoolDirectSweepRunning.PassedBuckets;
+                    if (passed.Count == 0)
+                    {
+                        if (timing != null) { timing.DirectListStopped = "sweepRunning"; timing.StopMs = lap.ElapsedMilliseconds; }
+                        return null;
+                    }
+                    List<DirectFolderStamp.Stamp> kept = new List<DirectFolderStamp.Stamp>(stamps.Count);
+                    foreach (DirectFolderStamp.Stamp s in stamps)
+                    {
+                        int id;
+                        if (!HeyexImagePoolLayout.TryParseId(s.Name, out id) || !passed.Contains(id)) kept.Add(s);
+                    }
+                    if (kept.Count == 0)
+                    {
+                        if (timing != null) { timing.DirectListStopped = "sweepRunning"; timing.StopMs = lap.ElapsedMilliseconds; }
+                        return null;
+                    }
+                    stamps = kept;
+                }
+                // Anything already queued gets re-checked first.
+                foreach (string f in mPoolQueuedFolders) mPoolLiveFirst.Add(f);
+                int added = HeyexPoolDirectListPolicy.Merge(mPoolFolderStamps, mPoolRecentStudies, mPoolListQueueLive, mPoolListQueueHistory, mPoolQueuedFolders, stamps, relativeFolder, serviceNow, mPoolLiveFirst);
+            }
+            if (timing != null) { timing.Children = stamps.Count; timing.DirectListStopped = "adopted"; timing.StopMs = lap.ElapsedMilliseconds; }
+            try
+            {
+                long listMs = timing != null ? timing.DirectListMs : 0L;
+                var sweept = new Dictionary<string, string>();
+                sweept.Add("win32", "0");
+                sweept.Add("at", relativeFolder != null ? relativeFolder : "pool-root");
+                sweept.Add("viaStamp", "list");
+                sweept.Add("scope", relativeFolder == null ? "pool-root" : (DirectFolderStamp.CutsScansBranches ? "scans-branch" : "whole"));
+                var sweepn = new Dictionary<string, double>();
+                sweepn.Add("children", stamps.Count);
+                sweepn.Add("listMs", listMs);
+                sweepn.Add("uptimeMin", Math.Round(sPoolServiceClock.Elapsed.TotalMinutes, 1));
+                App.LogTelemetry("HeyexPoolDirectSweepFinished", null, sweept, sweepn);
+            }
+            catch { }
+            return RankDirectChildren(stamps);
+        }
+
         /// <summary>
         /// Records the direct listing's outcome, sets the rest period after an error,
         /// and reports the state when it changes.

@@ -130,7 +130,7 @@ namespace AlbeRo
                 await AppendSupportDiagnosticAsync("App.OnResuming", "Resume startup/auth diagnostic handling failed.", ex);
             }
         }
-        private static async Task BeginMainFrameNavigationAsync()
+        internal static async Task BeginMainFrameNavigationAsync()
         {
             StorageMgr.Instance.ClearDirtyImgs();
             StorageMgr.Instance.CurrentPatient = null;

@@ -10,7 +10,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
     /// address, a TCP port, a database name and a user. Checked when the settings are built: the
     /// usable values, and the plain reason when one is off.
     /// </summary>
-    public sealed class EyeSuiteConnectionSettings
+    public sealed partial class EyeSuiteConnectionSettings
     {
         /// <summary>Where EyeSuite's database is on the same PC.</summary>
         public const string ThisPcHost = "127.0.0.1";

@@ -9,7 +9,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
   /// One row of EyeSuite's image list: a still or a video EyeSuite filed, the exam it belongs to and, once the exam is
   /// read, the patient.
   /// </summary>
-  public sealed class EyeSuiteImageRecord
+  public sealed partial class EyeSuiteImageRecord
   {
     /// <summary>How a row whose eye EyeSuite never set is written.</summary>
     public const string UnknownEyeFiledAs = "OU";

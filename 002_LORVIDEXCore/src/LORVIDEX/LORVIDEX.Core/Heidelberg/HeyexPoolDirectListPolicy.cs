@@ -28,7 +28,7 @@ namespace LORVIDEX.Core.Heidelberg
     /// entry (attributes, last write, name), ordering of id folder names, and the rest to spend after
     /// a failed lookup.
     /// </summary>
-    public static class HeyexPoolDirectListPolicy
+    public static partial class HeyexPoolDirectListPolicy
     {
         /// <summary>sizeof(WIN32_FIND_DATAW): 44 header bytes + 260 UTF-16 name + 14 UTF-16 short name = 592.</summary>
         public const int FindDataSize = 592;

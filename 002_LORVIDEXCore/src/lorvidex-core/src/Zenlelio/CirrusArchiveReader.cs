@@ -119,7 +119,7 @@ namespace LORVIDEX.Core.Zenlelio
     /// Nothing here decodes pixels: it yields the codestream bytes and leaves decoding
     /// to a later stage. Reading the header records the pixel span but never copies it.
     /// </summary>
-    public static class CirrusArchiveReader
+    public static partial class CirrusArchiveReader
     {
         private const int FrameWalkChunkBytes = 256;
         private const int SequentialChunkBytes = 64 * 1024;

@@ -27,7 +27,7 @@ namespace AlbeRo
                 await EnsureCirrusConnectorStartedAsync(source);
             }
 
-            await TestCirrusFolderAsync();
+            await RunCirrusProbeAsync();
         }
 
         private async Task AllowConfirmationRequestAsync(string aeTitle, string host, bool useNewAddress)

@@ -251,7 +251,7 @@ namespace AlbeRo.Classes
 
                         var lookUtc = DateTimeOffset.UtcNow;
                         bool evidenceJustArrived = needsEvidence && nudged.ContainsKey(img.Id);
-                        var facts = await BuildUnsavedPatientRetryFactsAsync(img, file.DateCreated, modifiedUtc);
+                        var facts = await BuildUnsavedRecordFactsAsync(img, file.DateCreated, modifiedUtc);
                         facts.EvidenceJustArrived = evidenceJustArrived;
                         var decision = UnsavedPatientRetryPolicy.Decide(facts, lookUtc);
                         if (decision != UnsavedPatientRetryPolicy.Decision.Attempt)

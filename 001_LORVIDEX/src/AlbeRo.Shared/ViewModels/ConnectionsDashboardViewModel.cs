@@ -208,7 +208,7 @@ namespace AlbeRo.ViewModels
                     current.AgentAutoSignInSetupEnabled = true;
                 try
                 {
-                    await RefreshAutoSignInCardAsync();
+                    await RefreshAutoSignInStatusAfterCheckAsync();
                 }
                 catch
                 {

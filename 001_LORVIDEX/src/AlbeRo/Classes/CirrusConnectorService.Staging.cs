@@ -49,20 +49,9 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>Removes a staging temp file; one that cannot be removed now is left for the temp sweep.</summary>
-        private static async Task DeleteTempAsync(StorageFile file)
+        private static Task DeleteTempAsync(StorageFile file)
         {
-            if (file == null)
-            {
-                return;
-            }
-            try
-            {
-                await file.DeleteAsync(StorageDeleteOption.PermanentDelete);
-            }
-            catch (Exception)
-            {
-                // Still open or already gone.
-            }
+            return CsjExport.DeleteIfExistsQuietlyAsync(file);
         }
     }
 

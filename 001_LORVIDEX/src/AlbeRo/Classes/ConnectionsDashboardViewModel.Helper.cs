@@ -55,13 +55,6 @@ namespace AlbeRo.ViewModels
             }
         }
 
-        /// <summary>Reads the agent's status again for the dashboard on screen (its auto sign-in line follows).</summary>
-        private static Task RefreshAutoSignInCardAsync()
-        {
-            ConnectionsDashboardViewModel current = sAutoSignInCurrent;
-            return current == null ? Task.CompletedTask : current.RefreshAgentStatusAsync();
-        }
-
         /// <summary>True when the agent's answer says it opened the scripts folder in Explorer.</summary>
         private static bool AgentOpenedExplorer(string agentDetail)
         {

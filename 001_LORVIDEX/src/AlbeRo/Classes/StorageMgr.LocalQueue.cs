@@ -363,33 +363,6 @@ namespace AlbeRo.Classes
 
         // ---------------- the unsaved-patient retry of one record ----------------
 
-        private async Task<UnsavedPatientRetryPolicy.RecordFacts> BuildUnsavedPatientRetryFactsAsync(Img img, DateTimeOffset createdUtc, DateTimeOffset lastWriteUtc)
-        {
-            bool knownDevice = img.DeviceId != Guid.Empty && (mDevices ?? new System.Collections.ObjectModel.ObservableCollection<Device>()).Any(d => d != null && d.Id == img.DeviceId);
-            return new UnsavedPatientRetryPolicy.RecordFacts
-            {
-                AutoSaveEnabled = App.aAutoSave,
-                AutoExportEnabled = App.aAutoExport,
-                Ignored = img.ignored,
-                PendingTrial = IsPendingTrialImage(img.Id),
-                HeldForOpenPatient = img.IsHeldForOpenPatient(),
-                PatientMatchNeedsReview = img.PatientMatchNeedsReview,
-                PatientReferenceRecoveryAttempted = img.PatientReferenceRecoveryAttempted,
-                PermanentFailureOrParked = img.UnassignedAutoSavePermanentFailure || img.UnassignedAutoSaveRetryState == UnsavedAutoSaveRetryPolicy.RetryState.Parked,
-                CloudRecordCreated = img.UnassignedAutoSaveCloudRecordCreated,
-                LastHttpStatus = img.UnassignedAutoSaveLastHttpStatus,
-                HasServerReason = !string.IsNullOrEmpty(img.UnassignedAutoSaveLastServerReason),
-                KnownDevice = knownDevice,
-                HasLastName = !string.IsNullOrWhiteSpace(img.PatientLastName),
-                HasFirstName = !string.IsNullOrWhiteSpace(img.PatientFirstName),
-                HasDobOrId = img.PatientDob != 0 || !string.IsNullOrWhiteSpace(img.PatientEmrId) || img.PatientId != Guid.Empty,
-                HdFilePresent = await TryIsHdFilePresentAsync(img),
-                CreatedUtc = createdUtc,
-                LastWriteUtc = lastWriteUtc,
-                OpenInGallery = App.aCurrentView == typeof(GalleryGridPage) && mImgs.Any(i => i != null && i.Id == img.Id),
-            };
-        }
-
         /// <summary>
         /// One retry of an unsaved record: its stored patient, or the patient its name, birth date and id (or its evidence)
         /// match, created when none does; then the image is saved to that patient. The record's claim is given back at the end.

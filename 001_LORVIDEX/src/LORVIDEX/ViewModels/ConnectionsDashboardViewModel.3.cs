@@ -299,13 +299,13 @@ namespace AlbeRo.ViewModels
                         SetAutoSignInStatus(doneSummary.Replace(
                             " The agent still reads partly set up: the guard task runs within 10 minutes and this card updates by itself after that.",
                             " The agent now reads it as on."));
-                        await RefreshAutoSignInCardAsync();
+                        await RefreshAutoSignInStatusAfterCheckAsync();
                         return;
                     }
 
                     if (observed != "partial")
                     {
-                        await RefreshAutoSignInCardAsync();
+                        await RefreshAutoSignInStatusAfterCheckAsync();
                         return;
                     }
                 }

@@ -261,9 +261,9 @@ namespace AlbeRo
 
                 string cProblem = null;
                 string cOwedLine = EyeSuiteCardText.OwedLine(cPlan.HeldOwed);
-                if (cFailure || cState == EyeSuiteCardState.Stopped
-                    || cState == EyeSuiteCardState.NotSending
-                    || cState == EyeSuiteCardState.Restarting
+                if (cFailure || cState == EyeSuiteCardState.CouldNotRead
+                    || cState == EyeSuiteCardState.FilesNotFound
+                    || cState == EyeSuiteCardState.RecreatingPrintouts
                     || cState == EyeSuiteCardState.NotSending)
                 {
                     cProblem = EyeSuiteProblemSentence(cConnector, cHealthState);

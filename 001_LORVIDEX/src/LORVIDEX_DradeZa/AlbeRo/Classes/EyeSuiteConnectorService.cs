@@ -338,7 +338,7 @@ namespace AlbeRo.Classes
             if (snapshot.ReservedKeys.Contains(key)) return "An earlier copy is still waiting to be saved. Press the button again once the line says Sent.";
             bool sent = snapshot.Ledger.ContainsKey(key);
             // A line that only has a printed copy may still be sent again.
-            bool printedCopy = snapshot.Notes != null && snapshot.Notes.TryGetValue(key, out var printedNote) && printedNote.Kind == EyeSuiteUnitNoteKind.HandOffFailed;
+            bool printedCopy = snapshot.Notes != null && snapshot.Notes.TryGetValue(key, out var printedNote) && printedNote.Kind == EyeSuiteUnitNoteKind.PrintedCopy;
             if (mode == EyeSuiteSendMode.Now && sent) return "This was already sent. Press Refresh list.";
             if (mode == EyeSuiteSendMode.Again && !sent && !printedCopy) return "This has not gone from this PC yet. Press Refresh list, then Send now.";
             return QueueManualRequest(key, unit.LogText, mode, chartAcknowledged);

@@ -23,6 +23,12 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         HistoryPaused,
 
 
-        NotSending
+        NotSending,
+
+        CouldNotRead,
+
+        FilesNotFound,
+
+        RecreatingPrintouts
     }
 }

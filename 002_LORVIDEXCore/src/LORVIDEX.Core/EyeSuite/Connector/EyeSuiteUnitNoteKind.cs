@@ -17,6 +17,8 @@ namespace LORVIDEX.Core.EyeSuite.Connector
 
         ChartUncertain,
 
-        OwnPrintoutHeld
+        OwnPrintoutHeld,
+
+        PrintedCopy
     }
 }

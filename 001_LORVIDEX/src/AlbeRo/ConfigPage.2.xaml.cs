@@ -11,11 +11,13 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.UI;
+using IAHardware;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Navigation;
 using static LORVIDEX.Core.Constants;
+using static LORVIDEX.Core.Logging;
 using LORVIDEX.Core.Ingest;
 using LORVIDEX.Core.OptosAdvance;
 using OptosAdvance = AlbeRo.Classes.OptosAdvance;
@@ -62,7 +64,7 @@ namespace AlbeRo
             btnOptosAdvanceRefreshList.IsEnabled = false;
             btnOptosAdvancePrevPage.IsEnabled = false;
             btnOptosAdvanceNextPage.IsEnabled = false;
-            txtOptosAdvanceBrowseStatus.Text = $"Loading OptosAdvance studies {OptosVisitScopeWords(mOptosAdvanceWindow)}…";
+            txtOptosAdvanceBrowseStatus.Text = $"Loading OptosAdvance studies {OptosVisitScopeWords(mOptosAdvanceBrowseWindow)}…";
             mOptosAdvanceSelected.Clear();
             mOptosAdvanceVisits.Clear();
             try
@@ -76,7 +78,7 @@ namespace AlbeRo
 
                 var request = new OptosAdvanceBrowseRequest
                 {
-                    RecentWindow = mOptosAdvanceWindow,
+                    RecentWindow = mOptosAdvanceBrowseWindow,
                     PageIndex = pageIndex,
                     PageSize = OptosAdvanceBrowse.DefaultPageSize,
                     UldsDirectory = txtOptosUldsDirectory.Text.Trim(),
@@ -90,7 +92,7 @@ namespace AlbeRo
                     Path.Combine(request.UldsDirectory, OPTOS_ADVANCE_USER_DATA_DB), () => OptosAdvanceBrowse.LoadPage(session, request));
                 if (result.Rows.Count == 0)
                 {
-                    bool inRange = mOptosAdvanceWindow == OptosAdvanceBrowseWindow.Today;
+                    bool inRange = mOptosAdvanceBrowseWindow == OptosAdvanceBrowseWindow.Today;
                     txtOptosAdvanceBrowseStatus.Text = (inRange
                         ? "No OptosAdvance studies in this period."
                         : "No OptosAdvance studies found for the selected period.") +

@@ -1,3 +1,5 @@
+using LORVIDEX.Core.Classes;
+using LORVIDEX.Core.Interfaces;
 using LORVIDEX.Core.Garvilia;
 using LORVIDEX.Core.Oculus;
 using LORVIDEX.Core.OptosAdvance;
@@ -21,6 +23,8 @@ using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Navigation;
 using AlbeRo.Classes;
+using Microsoft.UI.Xaml.Controls;
+using LORVIDEX.Core.Classes.DICOM;
 
 namespace AlbeRo
 {
@@ -929,6 +933,84 @@ namespace AlbeRo
             }
         }
 
+        private async Task OpenCellChekCloudPatientAsync(Guid patientId, Guid? imgId, Action<string> say)
+        {
+            if (imgId != null)
+            {
+                ImageQueryTab tab = null;
+                for (int attempt = 0; attempt < 100 && tab == null; attempt++)
+                {
+                    tab = DradeZa.FindCellChekPictureTab(imgId);
+                    if (tab == null) await System.Threading.Tasks.Task.Delay(50);
+                }
+                if (tab != null)
+                {
+                    say("This picture is already downloaded into DradeZa; its order tab is open.");
+                    return;
+                }
+            }
+
+            await System.Threading.Tasks.Task.Run(() =>
+            {
+                string orderName = "CellChek " + patientId.ToString("N").Substring(0, 8);
+                var patient = App.oCloudAPI.PatientRead(patientId, App.aCloudInstancesWithoutHistory ?? new List<SourcePacsInstance>(), abt_guicd: App.aCloudGuid);
+                patient.orders.Clear();
+                var study = new velbeZa_dev.Order
+                {
+                    firstName = "test",
+                    insuranceCarrier = "AlmostFinished",
+                    patientLocationNurseStation = "ZYT",
+                    nwAction = "NW",
+                    orderType = "Radiology",
+                    orderedBy = "orders@clinic.example",
+                    visitNumber = "ASDF123",
+                    timeOrderPlaced = DateTime.Now.ToString(Const.CloudDbDatetimeFormat),
+                    message = orderName,
+                    orderingLocationFacility = "Test"
+                };
+                patient.orders.Add(study);
+                query cQuery = new query
+                {
+                    patient = patient,
+                    abt_guicd = App.aCloudGuid,
+                    aETitle = App.oCloudAPI.AeTitle,
+                    hostInstanceName = CellChekConnectorService.Instance.HostInstanceName,
+                    ips = App.aCloudInstancesWithoutHistory ?? new List<SourcePacsInstance>(),
+                    studyInstanceUidsToQuery = new List<string> { ImportDate.ParseDateTime(study.timeOrderPlaced).ToString() }
+                };
+                App.oCloudAPI.StartStudyQueryFromServerPacsAsync(cQuery);
+            });
+
+            say("Looking for the picture in CellChek…");
+            CellChekBrowsePatient match = null;
+            for (int attempt = 0; attempt < 100; attempt++)
+            {
+                string orderName = "CellChek " + patientId.ToString("N").Substring(0, 8);
+                match = null;
+                try
+                {
+                    match = CellChekBrowsePage.FindPatientByOrderForName(App.oCloudAPI, patientId, orderName);
+                }
+                catch (Exception ex)
+                {
+                    App.logger.LogError("ConfigPage.CellChek.OpenByOrderForName", ex);
+                    break;
+                }
+                if (match != null && ((imgId == null && match.Pictures.Count > 0) || (imgId != null && match.Pictures.Any(p => p.ImgId == imgId))))
+                    break;
+                await System.Threading.Tasks.Task.Delay(3000);
+            }
+            CellChekBrowsePicture picture = (imgId == null || match == null)
+                ? CellChekBrowsePage.PrimaryPicture(match)
+                : match.Pictures.FirstOrDefault(p => p.ImgId == imgId);
+            if (match == null || picture == null)
+            {
+                say("No patient with that CellChek order showed up in the PACS query cache. If the other PC just came back online, try Open again.");
+                return;
+            }
+            UpdateCellChekBrowseRow(match);
+            await OpenCellChekPictureFromCloudAsync(match, picture);
+        }
         #endregion
 
         #region Keratograph reports

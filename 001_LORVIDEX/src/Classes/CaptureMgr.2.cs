@@ -1,5 +1,7 @@
 using LORVIDEX.Core.Queueing;
 using LORVIDEX.Core.Trial;
+using albero;
+using AlbeRo.Server;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -230,7 +232,7 @@ namespace AlbeRo.Classes
         }
         #endregion ProcessNewPrnAsync
         #region Helper Classes
-        private sealed partial class SaveClaimHolder
+        private sealed class SaveClaimHolder
         {
             public FormDataPackageV1 LatestPreview;
             public string ClaimToken;
@@ -241,7 +243,7 @@ namespace AlbeRo.Classes
             public TrialSubjectProvenanceSnapshot TrialProvenance;
         }
 
-        private sealed partial class RetainedDicomStopResult
+        private sealed class RetainedDicomStopResult
         {
             public static RetainedDicomStopResult Completed()
             {

@@ -1,8 +1,17 @@
+using AlbeRo.Classes.Dicom.Export;
+using LORVIDEX.Core.Customers;
+using LORVIDEX.Core.Network;
 using LORVIDEX.Core.Edc;
-using FellowOakDicom;
-using FellowOakDicom.Imaging;
-using FellowOakDicom.IO.Buffer;
+using LORVIDEX.Core.Boost;
+using LORVIDEX.Core.Boost.Export;
+using Dicom;
+using Dicom.Imaging;
+using Dicom.IO.Buffer;
+using Dicom.Log;
+using AlbeRo.Classes.Dicom;
 using AlbeRo.Entities;
+using VeldeRa.Common;
+using AlbeRo.UIUtils;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -80,6 +89,26 @@ namespace AlbeRo.Classes
         public string LastTrialKitSyncSummary { get; private set; }
 
         public TrialKitDiagnosis LastTrialKitDiagnosis { get; private set; }
+
+        public async Task ExportPatients(List<Patient> patients, List<string> modalities)
+        {
+            foreach (var patient in patients)
+            {
+                // Loop de IMGs do paciente
+                var imgs = await GetImgsByPatientId(patient.Id);
+                if (imgs != null)
+                {
+                    foreach (var img in imgs)
+                    {
+                        if (modalities.Contains(img.Modality))
+                        {
+                        }
+                    }
+                }
+            }
+
+            return;
+        }
 
         public async Task<VirtualDicomDirectoryExportResult> ExportPatientsAsDicomPackage(List<Patient> patients, List<string> modalities, bool includeOriginals)
         {

@@ -144,6 +144,23 @@ namespace AlbeRo
 			mHeyexHealthTimer?.Stop();
 		}
 
+		private async void HeyexHealthTimer_Tick(object sender, object e)
+		{
+			if (App.Exiting || !IsAppWindowVisible() || !IsConnectedActivePage())
+			{
+				return;
+			}
+
+			try
+			{
+				await RefreshHeyexUiAsync();
+			}
+			catch
+			{
+				// Best-effort live status only.
+			}
+		}
+
 		private static bool IsAppWindowVisible()
 		{
 			try
@@ -177,12 +194,12 @@ namespace AlbeRo
 				catch (Exception ex)
 				{
 					IALog.Warn("HEYEX connector could not start from settings", ex.Message);
-					_ = HeyexConnectorService.Instance.StopAsync("manual settings toggle failed");
+					HeyexConnectorService.Stop("manual settings toggle failed");
 				}
 			}
 			else
 			{
-				_ = HeyexConnectorService.Instance.StopAsync("manual settings toggle");
+				HeyexConnectorService.Stop("manual settings toggle");
 			}
 
 			try
@@ -199,19 +216,19 @@ namespace AlbeRo
 		{
 			if (App.Exiting)
 			{
-				_ = HeyexConnectorService.Instance.StopAsync(source + " during exit");
+				HeyexConnectorService.Stop(source + " during exit");
 				return;
 			}
 
 			if (App.aHeyexConnectorEnabled != true)
 			{
-				_ = HeyexConnectorService.Instance.StopAsync(source + " disabled");
+				HeyexConnectorService.Stop(source + " disabled");
 				return;
 			}
 
 			if (!AlbeRo.Auth0.IsAccessTokenAccessible())
 			{
-				_ = HeyexConnectorService.Instance.StopAsync(source + " waiting for sign-in");
+				HeyexConnectorService.Stop(source + " waiting for sign-in");
 				return;
 			}
 
@@ -635,6 +652,96 @@ namespace AlbeRo
 			return RunHeyexListAsync(pageIndex, refreshIndex, quiet: false, mayRefresh: true);
 		}
 
+		private async Task RunHeyexListAsync(int pageIndex, bool refreshIndex, bool quiet, bool mayRefresh)
+		{
+			if (mHeyexBrowseInFlight)
+			{
+				// A listing is already running; mark the summary unfinished so it is fetched again.
+				MarkHeyexUnsummarized();
+				return;
+			}
+
+			mHeyexBrowseInFlight = true;
+			mHeyexStale = false;
+			// A manual press drops any background refresh still running and clears its mark.
+			if (!quiet)
+			{
+				mHeyexBackgroundRefresh = null;
+				mHeyexBackgroundRefreshLanded = false;
+				mHeyexNoticeShown = false;
+				SetHeyexAttention(false);
+			}
+
+			bool asked = false;
+			UpdateHeyexBrowseEnabled();
+			string message;
+			IReadOnlyList<LORVIDEX.Core.Heidelberg.HeyexBrowseRow> rows = null;
+			try
+			{
+				HeyexListRequest request = new HeyexListRequest
+				{
+					SearchText = txtHeyexSearch.Text ?? string.Empty,
+					PageSize = cmbHeyexPageSize.SelectedIndex == 0 ? 10 : 20,
+					Window = mHeyexWindow,
+					RefreshIndex = refreshIndex,
+					Quiet = quiet,
+					HideImported = App.aHeyexHideImported,
+					PageIndex = pageIndex
+				};
+				rows = await HeyexConnectorService.ListScansAsync(request);
+				HeyexListResult list = HeyexConnectorService.LastListResult;
+
+				if (list != null && list.Generation != mHeyexListGeneration)
+				{
+					// A newer listing overtook this one while it read: these rows are stale.
+					MarkHeyexUnsummarized();
+					return;
+				}
+
+				RememberHeyexListPage(pageIndex);
+				mHeyexRefreshWanted = false;
+				ShowHeyexRowsInPlace(rows);
+				asked = mayRefresh && RefreshHeyexInBackground(request);
+				await AnnounceHeyexBackgroundRefresh(asked);
+				if (rows.Count == 0)
+				{
+					var totals = await HeyexConnectorService.ReadListTotalsAsync();
+					message = AnnounceHeyexEmptyList(totals);
+				}
+				else
+				{
+					message = string.Empty;
+				}
+				UpdateHeyexListStatus(checking: false);
+			}
+			catch (ArgumentException ex)
+			{
+				// A deliberate refusal: the user is told, not warned.
+				IALog.Info("HEYEX list request refused", ex.Message);
+				ClearHeyexRows();
+				message = ex.Message;
+			}
+			finally
+			{
+				mHeyexBrowseInFlight = false;
+				UpdateHeyexBrowseEnabled();
+				// Say that a background check is still running.
+				if (rows != null && !mayRefresh && MarkHeyexUnsummarized())
+				{
+					txtHeyexBrowseStatus.Text += " Background check still running\u2026";
+				}
+			}
+			mHeyexBrowseInFlight = false;
+
+			if (!quiet)
+			{
+				if (message.Length > 0)
+				{
+					await AnnounceToUser(message);
+				}
+			}
+		}
+
 		private async void AwaitHeyexBackgroundRefresh(Task<HeyexBrowseRefreshOutcome> refresh, bool asked)
 		{
 			HeyexBrowseRefreshOutcome outcome = null;
@@ -863,14 +970,14 @@ namespace AlbeRo
 			var button = sender as Button;
 			var row = button == null ? null : button.DataContext as ConfigPage.HeyexRowVm;
 			Guid? pid = null;
-			if (row != null && row.Row != null && row.Row.CloudPatientId != null && row.Row.CloudPatientId.Value != default(Guid))
+			if (row != null && row.CloudMatchLocal != null && row.CloudMatchLocal.pid != null && row.CloudMatchLocal.pid.Value != default(Guid))
 			{
-				pid = row.Row.CloudPatientId;
+				pid = row.CloudMatchLocal.pid;
 			}
 			Guid? imgId = null;
-			if (row != null && row.Row != null && row.Row.CloudImageId != null && row.Row.CloudImageId.Value != default(Guid))
+			if (row != null && row.CloudMatchLocal != null && row.CloudMatchLocal.imgId != null && row.CloudMatchLocal.imgId.Value != default(Guid))
 			{
-				imgId = row.Row.CloudImageId;
+				imgId = row.CloudMatchLocal.imgId;
 			}
 			Guid? pidCap = pid;
 			if (pidCap == null || pidCap.Value == default(Guid))
@@ -895,13 +1002,13 @@ namespace AlbeRo
 
 			var button = sender as Button;
 			var row = button == null ? null : button.DataContext as ConfigPage.HeyexRowVm;
-			if (row == null || row.Row == null || row.Row.CloudPatientId == null || row.Row.CloudPatientId.Value == default(Guid)
-				|| row.Row.CloudImageId == null || row.Row.CloudImageId.Value == default(Guid))
+			if (row == null || row.CloudMatchLocal == null || row.CloudMatchLocal.pid == null || row.CloudMatchLocal.pid.Value == default(Guid)
+				|| row.CloudMatchLocal.imgId == null || row.CloudMatchLocal.imgId.Value == default(Guid))
 			{
 				await AnnounceToUser("This scan has no image record to open.");
 				return;
 			}
-			await OpenHeyexCloudLinkAsync(row.Row.CloudPatientId.Value, row.Row.CloudImageId.Value);
+			await OpenHeyexCloudLinkAsync(row.CloudMatchLocal.pid.Value, row.CloudMatchLocal.imgId.Value);
 		}
 
 		private async Task OpenHeyexCloudLinkAsync(Guid patientId, Guid? imgId)

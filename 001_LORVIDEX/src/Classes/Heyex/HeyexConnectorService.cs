@@ -16,6 +16,8 @@ using FellowOakDicom.Imaging;
 using FellowOakDicom.IO.Buffer;
 using LORVIDEX.Core.Ingest;
 using LORVIDEX.Core.Heidelberg;
+using LORVIDEX.Core.Models;
+using LORVIDEX.Core.Storage;
 using LORVIDEX.Dicom;
 using LORVIDEX.Dicom.Heidelberg;
 using CSJ2K;

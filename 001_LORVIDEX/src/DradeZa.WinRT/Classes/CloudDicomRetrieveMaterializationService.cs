@@ -1,6 +1,8 @@
 using FellowOakDicom;
 using FellowOakDicom.Imaging;
 using FellowOakDicom.IO.Buffer;
+using AlbeRo.Clients;
+using AlbeRo.Components;
 using AlbeRo.Entities;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;

@@ -13,6 +13,7 @@ using Windows.Storage.FileProperties;
 using System.Text;
 using LORVIDEX.Core.Diagnostics;
 using LORVIDEX.Core.Garvilia;
+using LORVIDEX.Core.Models;
 using LORVIDEX.Core.OptosLocal;
 using LORVIDEX.Core.Queueing;
 using LORVIDEX.Core.Transfers;
@@ -47,14 +48,14 @@ namespace AlbeRo.Classes
             LORVIDEXDatabase identity = mIdentity;
             if (ledger == null || identity == null || identity.DbTenantId <= 0 || identity.DbLocationId == Guid.Empty)
             {
-                Hold(key, CellChekPictureNoteKind.CopyFailed, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
+                Hold(key, CellChekPictureNoteKind.Handoff, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
                 return SendOutcome.HandedOff;
             }
             LocalQueueOwnershipStamp scope = new LocalQueueOwnershipStamp(identity.DbTenantId, identity.DbLocationId);
             if (!StorageMgr.Instance.TrySnapshotCurrentLocalQueueOwnership(out LocalQueueOwnershipStamp current)
                 || current.TenantId != scope.TenantId || current.LocationId != scope.LocationId)
             {
-                Hold(key, CellChekPictureNoteKind.CopyFailed, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
+                Hold(key, CellChekPictureNoteKind.Handoff, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
                 return SendOutcome.HandedOff;
             }
             int generation = Volatile.Read(ref mRunGeneration);
@@ -127,7 +128,7 @@ namespace AlbeRo.Classes
                 if (result.OwnedScope != null)
                 {
                     await CloudNotSureAsync(key, "prestage-ledger-commit", null);
-                    return SendOutcome.NotYet;
+                    return SendOutcome.CloudNotSure;
                 }
                 Hold(key, CellChekPictureNoteKind.Attachment);
                 return SendOutcome.MissingFile;
@@ -135,10 +136,10 @@ namespace AlbeRo.Classes
             switch (disposition)
             {
                 case LocalQueueIntakeDisposition.OwnershipChanged:
-                    Hold(key, CellChekPictureNoteKind.CopyFailed);
+                    Hold(key, CellChekPictureNoteKind.Handoff);
                     return CellChekSendCoordinator.MissingSourceOutcome;
                 case LocalQueueIntakeDisposition.ScopeFingerprintMismatch:
-                    Hold(key, CellChekPictureNoteKind.CopyFailed);
+                    Hold(key, CellChekPictureNoteKind.Handoff);
                     return CellChekSendCoordinator.MissingSourceOutcome;
                 case LocalQueueIntakeDisposition.SourceFileMissing:
                     string[] quarantined = CellChekConnectorIntakeAction.RememberMissing(
@@ -146,7 +147,7 @@ namespace AlbeRo.Classes
                     if (quarantined.Length > 0)
                     {
                         await RecordStageAsync("cellchek-identical-quarantine", quarantined.Length.ToString(CultureInfo.InvariantCulture) + " stable missing picture(s)");
-                        return SendOutcome.NotYet;
+                        return SendOutcome.CloudNotSure;
                     }
                     Hold(key, CellChekPictureNoteKind.Attachment);
                     return SendOutcome.MissingFile;
@@ -155,21 +156,21 @@ namespace AlbeRo.Classes
                     {
                         if (!mLedger.IsBoundToCloud(key))
                         {
-                            Hold(key, CellChekPictureNoteKind.CopyFailed);
-                            return SendOutcome.NotYet;
+                            Hold(key, CellChekPictureNoteKind.Handoff);
+                            return SendOutcome.CloudNotSure;
                         }
-                        mOwedSentVia[key] = mode == CellChekSendMode.Auto ? "lane" : "send-now";
+                        mOwedSentVia[key] = mode == CellChekSendMode.Lane || mode == CellChekSendMode.PinnedSlice ? "lane" : "send-now";
                     }
                     return SendOutcome.AlreadyInCloud;
                 case LocalQueueIntakeDisposition.RequiresAuthentication:
                 case LocalQueueIntakeDisposition.Discovered:
-                    mOwedSentVia[key] = mode == CellChekSendMode.Auto ? "lane" : "send-now";
+                    mOwedSentVia[key] = mode == CellChekSendMode.Lane || mode == CellChekSendMode.PinnedSlice ? "lane" : "send-now";
                     return disposition == LocalQueueIntakeDisposition.RequiresAuthentication
                         ? SendOutcome.AlreadyWaiting
-                        : SendOutcome.HandedOver;
+                        : SendOutcome.Staged;
                 default:
                     await CloudNotSureAsync(key, "staging-disposition", disposition.ToString());
-                    return SendOutcome.NotYet;
+                    return SendOutcome.CloudNotSure;
             }
         }
 
@@ -177,8 +178,8 @@ namespace AlbeRo.Classes
         {
             await RecordStageAsync(stage, detail);
             mOwedSentVia.Remove(key);
-            Hold(key, CellChekPictureNoteKind.CopyFailed, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
-            return SendOutcome.NotYet;
+            Hold(key, CellChekPictureNoteKind.Handoff, DateTimeOffset.UtcNow.UtcDateTime.Ticks + IntakeRetry.Ticks);
+            return SendOutcome.CloudNotSure;
         }
 
         private void BackOffIfOld(string key, DateTimeOffset lastWrite, long nowUtcTicks)
@@ -234,6 +235,47 @@ namespace AlbeRo.Classes
             }
         }
 
+        /// <summary>
+        /// Write the ledger file now, if it is dirty.
+        /// </summary>
+        private async Task FlushLedgerIfDirtyAsync()
+        {
+            CellChekLedger ledger = mLedger;
+            if (ledger == null)
+            {
+                return;
+            }
+            int generation = Volatile.Read(ref mRunGeneration);
+            // The dirty bit must clear with the last write, or an edit made DURING a
+            // write would ride along unpersisted.
+            bool wasDirty = mLedgerDirty;
+            mLedgerDirty = false;
+            try
+            {
+                await ledger.SaveForAsync(mIdentity);
+                mLedgerIoFailures = 0;
+            }
+            catch (Exception ex)
+            {
+                if (wasDirty)
+                {
+                    mLedgerDirty = true;
+                }
+                if (Volatile.Read(ref mRunGeneration) != generation)
+                {
+                    // Live switch: the write was for an old scope. Same exemption as
+                    // TryWriteLedgerAsync, nothing worsened.
+                    return;
+                }
+                HealthByCurrentScopeType[HealthState] = HealthByCurrentScopeType.TryGetValue(HealthState, out int failures) ? failures + 1 : 1;
+                if (Interlocked.Increment(ref mLedgerIoFailures) == LedgerWriteFailureLimit)
+                {
+                    // Stage only, the guarded raise owns the health label.
+                    RecordStageAsync("cellchek-send-write-failed", ex.GetType().Name);
+                }
+            }
+        }
+
         private static bool HasJpegEnd(byte[] bytes)
         {
             int stop = Math.Max(1, bytes.Length - 64);
@@ -251,20 +293,20 @@ namespace AlbeRo.Classes
         {
             if (handOver == null || Volatile.Read(ref mRunGeneration) != generation)
             {
-                return SendOutcome.NotYet;
+                return SendOutcome.Nothing;
             }
             CellChekLedger ledger = mLedger;
             PictureAdoption adoption = mAdoption;
             LORVIDEXDatabase identity = mIdentity;
             if (ledger == null || adoption == null || identity == null || identity.DbTenantId <= 0 || identity.DbLocationId == Guid.Empty)
             {
-                return SendOutcome.NotYet;
+                return SendOutcome.Nothing;
             }
             LocalQueueOwnershipStamp ownershipScope = new LocalQueueOwnershipStamp(identity.DbTenantId, identity.DbLocationId);
             if (!StorageMgr.Instance.TrySnapshotCurrentLocalQueueOwnership(out LocalQueueOwnershipStamp liveScope)
                 || liveScope.TenantId != ownershipScope.TenantId || liveScope.LocationId != ownershipScope.LocationId)
             {
-                return SendOutcome.NotYet;
+                return SendOutcome.Nothing;
             }
 
             HashSet<string> currentWorkingMarkers = null;
@@ -296,12 +338,12 @@ namespace AlbeRo.Classes
             }
             if (currentWorkingMarkers == null)
             {
-                return SendOutcome.NotYet;
+                return SendOutcome.Nothing;
             }
             if (Volatile.Read(ref mRunGeneration) != generation || !ReferenceEquals(mLedger, ledger) || !ReferenceEquals(mIdentity, identity)
                 || !OwnershipMatchesCurrentScope(liveScope))
             {
-                return SendOutcome.NotYet;
+                return SendOutcome.Nothing;
             }
 
             HashSet<string> reservedHandoffKeys = CurrentScopeReservedKeys(liveScope);
@@ -341,7 +383,7 @@ namespace AlbeRo.Classes
                 {
                     // A newer account/location/folder generation owns this queue.
                     // Leave every other grant for its own drain.
-                    return handedOver ? SendOutcome.HandedOver : SendOutcome.NotYet;
+                    return handedOver ? SendOutcome.Staged : SendOutcome.Nothing;
                 }
                 CellChekHandOver item = handOvers[index];
                 if (Volatile.Read(ref mHandOverEpoch) != item.Epoch)
@@ -454,27 +496,27 @@ namespace AlbeRo.Classes
             if (journalCompleted && !reservationJournal.TryComplete())
             {
                 await RecordStageAsync("cellchek-handoff-journal-skipped", "recovery did not finish");
-                return handedOver ? SendOutcome.HandedOver : SendOutcome.NotYet;
+                return handedOver ? SendOutcome.Staged : SendOutcome.Nothing;
             }
             if (!handedOver)
             {
-                return SendOutcome.NotYet;
+                return SendOutcome.Nothing;
             }
 
             if (Volatile.Read(ref mRunGeneration) != generation)
             {
-                return SendOutcome.HandedOver;
+                return SendOutcome.Staged;
             }
             PictureAdoptionResult shortcutResult = await adoption.CheckAndAdopt().ConfigureAwait(false);
             if (Volatile.Read(ref mRunGeneration) != generation)
             {
-                return SendOutcome.HandedOver;
+                return SendOutcome.Staged;
             }
             if (shortcutResult.UploadedCount > 0)
             {
                 await StorageMgr.Instance.RaiseAcceptedHandoffAsync().ConfigureAwait(false);
             }
-            return SendOutcome.HandedOver;
+            return SendOutcome.Staged;
         }
 
         private static bool OwnershipMatchesCurrentScope(LocalQueueOwnershipStamp expected)
@@ -697,6 +739,29 @@ namespace AlbeRo.Classes
             return mHeldInScope;
         }
 
+        private async Task UpdateHeldInScopeAsync(CellChekTransferPlan plan)
+        {
+            CellChekLedger ledger = mLedger;
+            if (ledger == null)
+            {
+                return;
+            }
+            CellChekHeldInScope record = CellChekHeldInScope.Build(
+                plan,
+                mNotes,
+                mLedger,
+                StorageMgr.Instance.CurrenttenantId,
+                StorageMgr.Instance.CuttentlocationId,
+                ScopeKeyOf(StorageMgr.Instance.CurrenttenantId, StorageMgr.Instance.CuttentlocationId),
+                DateTimeOffset.UtcNow.UtcDateTime.Ticks);
+            if (ReferenceEquals(mLedger, ledger))
+            {
+                record.WriteTo(ledger);
+                mHeldInScope = null;
+            }
+            await Task.CompletedTask;
+        }
+
         // Record how a held-here picture left the owed set: by the lane or by a
         // direct send.
         private void NoteOwedSend(string key, CellChekSendMode mode, SendOutcome outcome)
@@ -707,7 +772,7 @@ namespace AlbeRo.Classes
             {
                 return;
             }
-            mOwedSentVia[key] = mode == CellChekSendMode.Auto ? "lane" : "send-now";
+            mOwedSentVia[key] = mode == CellChekSendMode.Lane || mode == CellChekSendMode.PinnedSlice ? "lane" : "send-now";
         }
 
         private void AddToLedger(string key, long size, long lastWriteUtcTicks, string sha)
@@ -937,6 +1002,20 @@ namespace AlbeRo.Classes
                     ConnectorHealthTelemetry.Report("cellchek", state, "cellchek-recovered", "from=" + recoveredFrom + " stage=" + recoveredStage);
                 }
             }
+        }
+
+        /// <summary>
+        /// Record WHY this pass could not send, for the health banner: publishes a
+        /// named state and its failure stage.
+        /// </summary>
+        private async Task SetFailureAsync(string healthState, string stage, string detail)
+        {
+            SetHealthState(healthState);
+            lock (mStateLock)
+            {
+                mLastFailureStage = stage;
+            }
+            await RecordStageAsync(stage, detail);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using AlbeRo.Classes;
 using AlbeRo.Common;
 using AlbeRo.Controls;
 using AlbeRo.Entities;
+using AlbeRo.Objects;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -18,6 +19,44 @@ using Windows.UI.Xaml.Navigation;
 
 namespace AlbeRo {
     public sealed partial class GalleryGridPage : BasePage {
+
+        private async void comboISO_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+            if (CameraMgr.Instance.IsISOSelectedIndexHandlerEnabled) {
+                CameraMgr.Instance.StatusText = String.Empty;
+
+                if (e.AddedItems.Count > 0) {
+                    int selectionIndex = comboISO.Items.IndexOf(e.AddedItems[0]);
+                    await ISOSelected(selectionIndex.ToString());
+                }
+                btnActionBarCameraSettings.Label = "Camera";
+            }
+            CameraMgr.Instance.IsISOSelectedIndexHandlerEnabled = true;
+        }
+        private async void comboPictureStyle_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+            if (CameraMgr.Instance.IsPictureStyleSelectedIndexHandlerEnabled) {
+                CameraMgr.Instance.StatusText = String.Empty;
+
+                if (e.AddedItems.Count > 0) {
+                    int selectionIndex = comboPictureStyle.Items.IndexOf(e.AddedItems[0]);
+                    await PictureStyleSelected(selectionIndex.ToString());
+                }
+                btnActionBarCameraSettings.Label = "Camera";
+            }
+            CameraMgr.Instance.IsPictureStyleSelectedIndexHandlerEnabled = true;
+        }
+        private async void comboTv_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+            if (CameraMgr.Instance.IsTvSelectedIndexHandlerEnabled) {
+                CameraMgr.Instance.StatusText = String.Empty;
+
+                if (e.AddedItems.Count > 0) {
+                    int selectionIndex = comboTv.Items.IndexOf(e.AddedItems[0]);
+                    await TvSelected(selectionIndex.ToString());
+                }
+                btnActionBarCameraSettings.Label = "Camera";
+            }
+            CameraMgr.Instance.IsTvSelectedIndexHandlerEnabled = true;
+        }
+
         private async void ResetShootingModes() {
             radioShootingModesColor.IsChecked = false;
             radioShootingModesFA.IsChecked = false;

@@ -13,6 +13,7 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls.Primitives;
 using BitMiracle.LibTiff.Classic;
 using System.IO.Compression;
+using Settings = LORVIDEX.Core.Models.Settings;
 
 namespace AlbeRo.Classes
 {

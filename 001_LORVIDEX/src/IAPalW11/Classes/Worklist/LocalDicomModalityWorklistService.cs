@@ -173,9 +173,20 @@ namespace AlbeRo.Classes
                         DicomMwlSourceFailureKind.SourceNotReady);
                 }
 
-                // The instruments are the callers the store recorded as they queried the worklist.
-                var candidates = await _store.GetCallersAsync().ConfigureAwait(false);
+                var presets = await StorageMgr.Instance.GetMwlPresetsForLocationAsync(locationId).ConfigureAwait(false);
+                var activePreset = presets.FirstOrDefault(p => p.IsActive) ?? new Entities.DicomMwlPreset();
+                Entities.FullSoftwareSettings settings = null;
+
+                if (MwlDeviceAttribution.ResolveSamplingScope(settings, activePreset, location) == null)
+                {
+                    throw new DicomMwlSourceException(
+                        "Instruments are listed once their detection is configured for this location.",
+                        DicomMwlSourceFailureKind.InstrumentsUnavailable);
+                }
+
+                var candidates = MwlDeviceAttribution.BuildCandidates(settings, activePreset, location);
                 return candidates
+                    .Select(candidate => new LocalDicomModalityWorklistCaller(candidate))
                     .Where(candidate => candidate.HasAnyIdentity)
                     .OrderBy(candidate => candidate.DisplayName, StringComparer.OrdinalIgnoreCase)
                     .ToList();
@@ -279,13 +290,17 @@ namespace AlbeRo.Classes
             }
         }
 
+        public Task InitializeAsync()
+        {
+            return _store.InitializeAsync();
+        }
+
         private void AttachPatientCacheSubscription()
         {
             if (_patientCacheSubscriptionAttached) return;
             try
             {
                 StorageMgr.Instance.PatientCacheChanged += OnPatientCacheChanged;
-                StorageMgr.Instance.PatientCacheChanged += OnPatientCachePatientChanged;
                 _patientCacheSubscriptionAttached = true;
             }
             catch (Exception ex)
@@ -296,9 +311,9 @@ namespace AlbeRo.Classes
 
         private async void OnPatientCacheChanged(object sender, StorageMgr.PatientCacheChangedEventArgs args)
         {
-            switch (args?.AuthoritativePatient != null && !args.AuthoritativePatient.IsHidden)
+            switch (args.Kind)
             {
-                case true:
+                case StorageMgr.PatientCacheChangeKind.Added when args.Patient != null:
                 {
                     var state = await _store.GetSyncStateAsync().ConfigureAwait(false);
                     var locationId = NormalizeText(state?.ActiveLocationId);
@@ -308,7 +323,7 @@ namespace AlbeRo.Classes
                     MarkCacheStale("patient-created", immediate: true);
                     break;
                 }
-                case false:
+                case StorageMgr.PatientCacheChangeKind.Removed:
                     MarkCacheStale("patient-removed", immediate: true);
                     break;
             }
@@ -340,7 +355,7 @@ namespace AlbeRo.Classes
 
         public Task<LocalDicomModalityWorklistQueryResult> QueryAsync(DicomDataset requestDataset, string callingAETitle)
         {
-            return QueryAsync(callingAETitle, requestDataset, remoteHost: null);
+            return QueryAsync(requestDataset, callingAETitle, remoteHost: null);
         }
 
         internal static bool IsScheduledWorklistEntry(LocalDicomModalityWorklistEntry entry)
@@ -685,7 +700,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                var stored = await StorageMgr.Instance.GetPatientAsync(patientId, false).ConfigureAwait(false);
+                var stored = await StorageMgr.Instance.GetPatientAsync(patientId).ConfigureAwait(false);
                 if (stored != null && stored.HasClinicalOutcomeFields)
                     return stored;
 

@@ -44,6 +44,45 @@ namespace AlbeRo.Classes
             }
         }
 
+        private async Task EnsureUploadSizesLoadedAsync()
+        {
+            Task<HashSet<string>> lTask;
+            lock (mPersistLock)
+            {
+                if (mUploadSizesLoaded)
+                {
+                    return;
+                }
+
+                if (mLoadUploadSizesTask == null)
+                {
+                    mLoadUploadSizesTask = LoadUploadSizesAsync();
+                }
+
+                lTask = mLoadUploadSizesTask;
+            }
+
+            HashSet<string> lConfirmed = await lTask.ConfigureAwait(false);
+            lock (mPersistLock)
+            {
+                if (mUploadSizesLoaded)
+                {
+                    return;
+                }
+
+                foreach (string lName in lConfirmed)
+                {
+                    mUploadConfirmedNames.Add(lName);
+                    mUploadSizes.Remove(lName);
+                }
+
+                mUploadSizesDirty = 0;
+                mUploadSizesLoaded = true;
+            }
+
+            await TryPersistUploadSizesAsync().ConfigureAwait(false);
+        }
+
         private async Task TryPersistOutcomesAsync()
         {
             try
@@ -111,6 +150,59 @@ namespace AlbeRo.Classes
                 }
                 Debug.WriteLine("Optos-local outcomes non-timed persist failed " + ex.Message);
             }
+        }
+
+        private async Task EnsureOutcomesLoadedAsync()
+        {
+            Task<UploadSizeLedger.LedgerContents> lTask;
+            lock (mPersistLock)
+            {
+                if (mUploadOutcomesLoaded)
+                {
+                    return;
+                }
+
+                if (mLoadUploadOutcomesTask == null)
+                {
+                    mLoadUploadOutcomesTask = LoadUploadOutcomesAsync();
+                }
+
+                lTask = mLoadUploadOutcomesTask;
+            }
+
+            UploadSizeLedger.LedgerContents lContents = await lTask.ConfigureAwait(false);
+            lock (mPersistLock)
+            {
+                if (mUploadOutcomesLoaded)
+                {
+                    return;
+                }
+
+                lock (mFileRetryClocks)
+                {
+                    foreach (string lName in lContents.Outcomes.Keys)
+                    {
+                        mFileRetryClocks.Remove(lName);
+                        mFileRetryClocks["#" + lName] = new FileRetryClock
+                        {
+                            SizeBytes = 0,
+                            LastWriteUtcTicks = 0,
+                            Attempts = 0,
+                            NextAttemptUtcTicks = lContents.RetryDueTicks.TryGetValue(lName, out long lDue) ? lDue : 0,
+                            Reason = "",
+                            AtUtcTicks = lContents.WriteTimesTicks.TryGetValue(lName, out long lAt) ? lAt : DateTimeOffset.UtcNow.UtcDateTime.Ticks,
+                        };
+                    }                  }
+                foreach (KeyValuePair<string, long> lKeptSize in lContents.Sizes)
+                {
+                    mUploadSizes[lKeptSize.Key] = lKeptSize.Value;
+                }
+
+                mUploadOutcomesDirty = 0;
+                mUploadOutcomesLoaded = true;
+            }
+
+            await TryPersistOutcomesAsync().ConfigureAwait(false);
         }
 
         public int RetryWaitingCount
@@ -200,6 +292,65 @@ namespace AlbeRo.Classes
             {
                 ConnectorOwedTelemetry.Saved("optos-local", "live", fileName, lOwed.Reason, lOwed.OwedSinceUtcTicks, lOwed.Attempts, "retry", OwedCount);
             }
+        }
+
+        private async Task<bool> ScheduleFileRetryAsync(string phase, string fileName, long sizeBytes, long lastWriteUtcTicks, Exception ex)
+        {
+            long lNowUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
+            FileFailure lFailure = new FileFailure(phase, fileName, sizeBytes, lastWriteUtcTicks, ex);
+            FileRetryClock lClockSnapshot;
+            TimeSpan lInterval;
+            Exception? lSaveFailure;
+            lock (mFileRetryClocks)
+            {
+                if (mFileRetryClocks.TryGetValue(fileName, out FileRetryClock lExisting)
+                    && lExisting.SizeBytes == sizeBytes
+                    && lExisting.LastWriteUtcTicks == lastWriteUtcTicks)
+                {
+                    lock (mTimerLock)
+                    {
+                        if (!IsFileRetryPhase(mConsecutiveFailurePhase) && lExisting.NextAttemptUtcTicks > lNowUtcTicks)
+                        {
+                            return false;
+                        }
+                    }
+                }
+
+                FileRetryClocks lNewClocks = OptosLocalFileRetryPolicy.Update(new FileRetryClocks(mFileRetryClocks), fileName, sizeBytes, lastWriteUtcTicks, lFailure, lNowUtcTicks);
+                mFileRetryClocks = lNewClocks.ToDictionary();
+                lClockSnapshot = mFileRetryClocks[fileName];
+                mFileRetryClocks[OptosLocalFileRetryPolicy.LastFailureKey] = new FileRetryClock
+                {
+                    SizeBytes = 0,
+                    LastWriteUtcTicks = 0,
+                    Attempts = 0,
+                    NextAttemptUtcTicks = 0,
+                    Reason = lFailure.Type,
+                    AtUtcTicks = lNowUtcTicks,
+                };
+                lInterval = OptosLocalFileRetryPolicy.IntervalFor(lClockSnapshot);
+                NoteOwed(fileName, lFailure.Type);
+            }
+
+            lSaveFailure = null;
+            try
+            {
+                await TryPersistOutcomesAsync().ConfigureAwait(false);
+            }
+            catch (Exception lPersist)
+            {
+                lSaveFailure = lPersist;
+            }
+
+            string lMessage = OptosLocalFileRetryPolicy.FormatBackoffMessage(fileName, phase, lClockSnapshot, lInterval, lSaveFailure == null ? "" : ": " + lSaveFailure.Message);
+
+            int lGeneration;
+            lock (mTimerLock)
+            {
+                lGeneration = mRunGeneration;
+            }
+            await SetFileFailureAsync(lGeneration, phase, fileName, new Exception(lMessage, ex)).ConfigureAwait(false);
+            return true;
         }
 
         private async Task SetPathFailureAsync(int generation, Exception ex)
@@ -302,6 +453,19 @@ namespace AlbeRo.Classes
                 unreadable ? OptosLocalHealthStates.Unreadable : OptosLocalHealthStates.WatchingFileMissing,
                 phase,
                 phase + "|" + exceptionType + "|0x" + hresult.ToString("X8", CultureInfo.InvariantCulture)).ConfigureAwait(false);
+        }
+
+        private async Task SetFailureAsync(int generation, string healthState, string stage, string detail, bool forceRecord = false)
+        {
+            if (!IsRunActive(generation))
+            {
+                return;
+            }
+
+            SetHealthState(healthState);
+            Progress(stage);
+            ConnectorHealthTelemetry.Report(App.kOwedConnectorOptosLocal, healthState, stage, detail, forceRecord);
+            await RecordStageAsync(stage, detail).ConfigureAwait(false);
         }
 
         private static async Task RecordStageAsync(string stage, string detail)

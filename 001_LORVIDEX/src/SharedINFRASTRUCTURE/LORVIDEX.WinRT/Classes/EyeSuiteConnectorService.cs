@@ -126,7 +126,7 @@ namespace AlbeRo.Classes
                         /* One failure stops the rest. */
                         progress.Report(new EyeSuitePersonCheck(patient,
                             new EyeSuitePersonCloudFacts(
-                                OptosAdvanceCloudPresence.Failed, null, null)));
+                                OptosAdvanceCloudPresence.LookupFailed, null, null)));
                         continue;
                     }
 
@@ -146,7 +146,7 @@ namespace AlbeRo.Classes
                         progress.Report(new EyeSuitePersonCheck(patient,
                             facts == null
                                 ? new EyeSuitePersonCloudFacts(
-                                    OptosAdvanceCloudPresence.Failed, null, null)
+                                    OptosAdvanceCloudPresence.LookupFailed, null, null)
                                 : PersonFactsOf(facts)));
                     }
                     catch (OperationCanceledException)
@@ -159,7 +159,7 @@ namespace AlbeRo.Classes
                         failed = true;
                         progress.Report(new EyeSuitePersonCheck(patient,
                             new EyeSuitePersonCloudFacts(
-                                OptosAdvanceCloudPresence.Failed, null, null)));
+                                OptosAdvanceCloudPresence.LookupFailed, null, null)));
                     }
                 }
             }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using LORVIDEX.Core.Oidc;
 using LORVIDEX.Core.OptosLocal;
 using Newtonsoft.Json;
 using Windows.Storage;

@@ -11,6 +11,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using CoreSDK.Generated;
 using LORVIDEX.Core.Ingest;
 using LORVIDEX.Core.Upload;
 using LORVIDEX.Core.OptosLocal;
@@ -285,7 +286,7 @@ namespace AlbeRo.Classes
             public string ShaHex { get; }
         }
 
-        private sealed partial class ValidatedSecondarySnapshot
+        private sealed class ValidatedSecondarySnapshot
         {
             public ValidatedSecondarySnapshot(
                 string path,
@@ -545,6 +546,85 @@ namespace AlbeRo.Classes
             fileName = Path.GetFileNameWithoutExtension(sourceFile.Name) + "_" + random + "_-optoslocal-_" + sourceFile.FileType;
 
             return Task.FromResult(fileName);
+        }
+
+        private async Task EnsureLedgerLoadedAsync()
+        {
+            if (mLedgerLoaded) return;
+            try
+            {
+                await mFileLoadContext.Guarded("SECONDARY-53 durable Optos ledger load", async () =>
+                {
+                    StorageFolder folder;
+                    try
+                    {
+                        folder = await GetLocalFolderAsync();
+                    }
+                    catch (FileNotFoundException) { return; }
+                    var file = await folder.TryGetItemAsync(LedgerFileName) as StorageFile;
+                    if (file == null) return;
+                    var loaded = await FileIO.ReadTextAsync(file);
+                    TryDeserializeLedger(loaded, out var seen);
+                    mSeenFingerprints.Clear();
+                    foreach (var snapshot in seen) mSeenFingerprints.Add(snapshot);
+                    // Load persisted park-family raw paths so a retry can distinguish retry-safe
+                    // losses from the case where the original PDF was already consumed, across restarts.
+                    TryDeserializeLedgerExtras(loaded, out var pathHashes);
+                    if (pathHashes != null)
+                        foreach (var entry in pathHashes)
+                            mLedgerRawPathByFamilyHash[entry.Key] = entry.Value;
+                    foreach (var owner in mFingerprintOwnerFileNames)
+                    {
+                        string fileName;
+                        long stamp;
+                        string sha;
+                        ulong size;
+                        if (FileProofIdentity.IsSha256FingerprintProof(owner)
+                            && FileProofIdentity.TryDecodeSha256FingerprintProof(
+                                owner, out fileName, out stamp, out sha, out size))
+                        {
+                            mSeenFingerprints.Add(FileProofIdentity.MakeSha256Fingerprint(fileName, sha, stamp, size));
+                            continue;
+                        }
+                        if (FileProofIdentity.TryDecodeLegacyFileLeaseOwner(
+                                owner, out fileName, out stamp)
+                            && FileProofIdentity.TryBuild(fileName, stamp, out var legacyProof))
+                            mSeenFingerprints.Add(FileProofIdentity.MakeLegacyFingerprint(fileName, legacyProof.Stamp));
+                    }
+                    mLedgerLoaded = true;
+                });
+            }
+            catch { }
+        }
+
+        private async Task EnsureBaselineLoadedAsync()
+        {
+            try
+            {
+                StorageFolder folder;
+                try
+                {
+                    folder = await GetLocalFolderAsync();
+                }
+                catch (FileNotFoundException)
+                {
+                    return;
+                }
+
+                var file = await folder.TryGetItemAsync(BaselineFileName) as StorageFile;
+                if (file == null)
+                    return;
+
+                var serialized = await FileIO.ReadTextAsync(file);
+                if (TryDeserializeBaseline(serialized, StorePath, out var baseline, out var cutoff))
+                {
+                    mBaselineCutoffUtcTicks = cutoff;
+                    mIngestBaseline = baseline;
+                }
+            }
+            catch
+            {
+            }
         }
 
         private Task PersistBaselineAsync() => TimedAsync("persist", PersistBaselineUntimedAsync);

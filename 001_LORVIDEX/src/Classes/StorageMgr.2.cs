@@ -132,10 +132,12 @@ namespace AlbeRo.Classes
                 if (!auth.Found || !auth.Allowed) return;
             }
 
-            //post image update to API
-            await ApiService.Instance.UpdateImgAsync(img);
-
-            if (isRetrying)
+            if (!isRetrying)
+            {
+                //post image update to API
+                await ApiService.Instance.UpdateImgAsync(img);
+            }
+            else
             {
                 auth = await AuthorizeSerializedLocalQueueImageAsync(img.Id, "patient-transfer", false);
                 if (!auth.Found || !auth.Allowed) return;
@@ -145,61 +147,15 @@ namespace AlbeRo.Classes
                 //move the serialized image to Uploading
                 await serfile.MoveAsync(aUploadingFolder);
 
-                //get the images from ImgInbox
-                StorageFile file = await aImgInboxFolder.GetFileAsync(Path.GetFileName(img.HdImgUrl));
-                StorageFile file2 = await aImgInboxFolder.GetFileAsync(Path.GetFileName(img.ThumbnailUrl));
-
-                Uri diagimg = new Uri(img.HdImgUploadUrl.Trim());
-                Uri thumbimg = new Uri(img.ThumbnailUploadUrl.Trim());
-
-                BackgroundUploader uploader = new BackgroundUploader { Method = "PUT" };
-                uploader.SetRequestHeader("Filename", file.Name);
-
-                UploadOperation upload = uploader.CreateUpload(diagimg, file);
-
-                uploader = new BackgroundUploader { Method = "PUT" };
-                uploader.SetRequestHeader("Filename", file2.Name);
-
-                UploadOperation upload2 = uploader.CreateUpload(thumbimg, file2);
-
-                auth = await AuthorizeSerializedLocalQueueImageAsync(img.Id, "patient-transfer", false);
-                if (!auth.Found || !auth.Allowed) return;
-
                 img.TenantId = auth.TenantId;
                 img.LocationId = auth.LocationId;
 
-                upload.StartAsync();
-                upload2.StartAsync();
+                //upload the images from ImgInbox through their upload URLs, then insert the image (Image/new);
+                //the serialized image file is removed from Uploading once the cloud holds it
+                await UploadThenInsertNewImgAsync(img, serfile, true);
             }
 
             App.PostLiveTower(false, "");
-
-            if (isRetrying == false)
-            {
-                img.IsDirty = false;
-                return;
-            }
-
-            auth = await AuthorizeSerializedLocalQueueImageAsync(img.Id, "patient-transfer", false);
-            if (!auth.Found || !auth.Allowed) return;
-
-            //remove the serialized image file from Uploading
-            string errmsg = string.Empty;
-            try
-            {
-                await serfile.DeleteAsync(StorageDeleteOption.PermanentDelete);
-            }
-            catch (Exception exn)
-            {
-                errmsg = exn.Message;
-            }
-
-            if (!string.IsNullOrWhiteSpace(errmsg) || App.aDebug)
-            {
-                //log exception but do not raise, otherwise client will perceive an error
-                Utils.WriteErrorLogAsync(Utils.ErrorCategory.FileSystem.ToString(), errmsg,
-                    "UpsertImgAsync: upsert complete, deleting serialized image file " + serFileName);
-            }
 
             img.IsDirty = false;
         }

@@ -1072,7 +1072,7 @@ namespace AlbeRo
 
             if (result == ContentDialogResult.Primary)
             {
-                if (StorageMgr.Instance.RemovePatient() == false)
+                if (await StorageMgr.Instance.RemovePatient() == false)
                 {
                     System.Diagnostics.Debug.WriteLine("Unable to delete the patient");
                 }

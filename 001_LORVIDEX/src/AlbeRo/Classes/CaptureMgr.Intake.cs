@@ -106,6 +106,7 @@ namespace AlbeRo.Classes
             {
                 App.PostLiveTower(true, "Processing " + (img.DeviceName ?? "image"));
                 StorageFile hdFile = await sourceImgFile.CopyAsync(aImgInboxFolder, "HD_" + img.Id + "." + img.FileType, NameCollisionOption.ReplaceExisting);
+                img.HdImgUrl = hdFile.Name;
                 img.FullSizePath = hdFile.Path;
                 img.HdBitmapPath = hdFile.Path;
 
@@ -118,7 +119,9 @@ namespace AlbeRo.Classes
                 bool saved = false;
                 if (patient != null)
                 {
-                    saved = await StorageMgr.Instance.SaveImgAsync(img, patient);
+                    // kept first as an unsaved image is, so the save finds its record and uploads its files (UpsertImgAsync)
+                    saved = await StorageMgr.Instance.SerializeUnsavedImgAsync(img, false)
+                        && await StorageMgr.Instance.SaveImgAsync(img, patient);
                 }
                 else
                 {
@@ -221,7 +224,7 @@ namespace AlbeRo.Classes
             return img;
         }
 
-        /// <summary>The display PNG (TIF, PDF, DICOM) and the thumbnail of a new image, beside its HD copy in the image inbox.</summary>
+        /// <summary>The display PNG (TIF, PDF, DICOM) and the thumbnail of a new image, beside its HD copy in the image inbox; the record names each file made (ImgUrl, ThumbnailUrl).</summary>
         private static async Task PrepareIngestMediaAsync(Img img, StorageFile hdFile)
         {
             StorageFile displayFile = hdFile;
@@ -232,8 +235,10 @@ namespace AlbeRo.Classes
                 {
                     StorageFile placeholder = await aAppFolder.GetFileAsync(@"Assets\PlaceholderImage.png");
                     displayFile = await placeholder.CopyAsync(aImgInboxFolder, img.Id + ".PNG", NameCollisionOption.ReplaceExisting);
+                    img.ImgUrl = displayFile.Name;
                     return;
                 }
+                img.ImgUrl = displayFile.Name;
             }
 
             if (!App.aCreateLocalThumbnails)
@@ -242,6 +247,7 @@ namespace AlbeRo.Classes
             }
             StorageFile thumbnailFile = await aImgInboxFolder.CreateFileAsync("THUMBNAIL_" + img.Id + ".PNG", CreationCollisionOption.ReplaceExisting);
             await CreateThumbnail(img, displayFile, thumbnailFile, sBitmapTypes.Contains(img.FileType) ? hdFile : null);
+            img.ThumbnailUrl = thumbnailFile.Name;
         }
 
         /// <summary>Splits a multi-page TIF into one working file per page (the pages come back through the pass); false when it has one page.</summary>

@@ -67,13 +67,13 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>Deletes the open patient in the cloud and drops them from the list; false when none is open or the cloud refused.</summary>
-        public bool RemovePatient()
+        public async Task<bool> RemovePatient()
         {
             Patient patient = CurrentPatient;
             if (patient == null || patient.Id == Guid.Empty) return false;
             try
             {
-                ApiService.Instance.DeletePatientAsync(patient).GetAwaiter().GetResult();
+                await ApiService.Instance.DeletePatientAsync(patient);
             }
             catch (Exception ex)
             {

@@ -87,14 +87,28 @@ namespace AlbeRo
             CloseAll();
         }
 
-        /// <summary>Deletes one image in the cloud and takes it out of the gallery.</summary>
+        /// <summary>
+        /// Deletes one image as DeleteThumbnailImgAsync does: its serialized record (.SER), and in the cloud only when it
+        /// was saved there (not dirty); then takes it out of the gallery.
+        /// </summary>
         private async Task Delete(Img img)
         {
             if (img == null)
             {
                 return;
             }
-            await ApiService.Instance.DeleteImgAsync(img);
+            try
+            {
+                await StorageMgr.Instance.DeleteSerializedImgFileAsync(img);
+            }
+            catch
+            {
+            }
+            if (!img.IsDirty)
+            {
+                img.IsHidden = true;
+                await StorageMgr.Instance.CallDataStoreAsync(StorageMgr.DataStoreMethod.DeleteImgAsync, new DataStoreMethodArgs { Img = img });
+            }
             mSelectedImgs?.Remove(img);
             mImgs?.Remove(img);
             StorageMgr.Instance.Imgs?.Remove(StorageMgr.Instance.Imgs.FirstOrDefault(i => i.Id == img.Id));

@@ -1,5 +1,5 @@
 // Stand-in for the clinic's cloud, for local runs and tests (not the real service).
-// What the stand-in keeps: refresh tokens, image records, blobs, thumbnail and save requests,
+// What the stand-in keeps: refresh tokens, image records, patients, locations/modalities/devices/modality types, blobs, thumbnail and save requests,
 // telemetry envelopes, Mobile Services table rows. Kept in memory and, when a data folder is given (--data DIR), also in
 // DIR/state.json and DIR/blobs/<container>/<name>, so a restart keeps them.
 #nullable enable
@@ -112,15 +112,49 @@ sealed class CloudStore
         }
     }
 
-    /// <summary>Keeps an image record under its id, replacing the one held (an unsaved one becomes assigned).</summary>
-    public void PutImage(string id, JsonObject record)
+    /// <summary>Keeps an image record under its id, the fields sent merged over the one held (an unsaved one becomes assigned); answers the record kept.</summary>
+    public JsonObject PutImage(string id, JsonObject record)
     {
         lock (mLock)
         {
+            JsonNode? held = mState.Images.TryGetValue(id, out var saved) ? saved : mState.UnsavedImages.GetValueOrDefault(id);
             mState.UnsavedImages.Remove(id);
-            mState.Images[id] = record;
+            var merged = Merge(held as JsonObject, record);
+            mState.Images[id] = merged;
             Save();
+            return (JsonObject)merged.DeepClone();
         }
+    }
+
+    /// <summary>The held record with each field sent (names ignoring case) put over it; fields sent as null leave the held value.</summary>
+    public static JsonObject Merge(JsonObject? held, JsonObject sent)
+    {
+        var merged = (JsonObject?)held?.DeepClone() ?? new JsonObject();
+        foreach (var (name, value) in sent)
+        {
+            if (value is null) continue;
+            foreach (var key in merged.Select(p => p.Key).Where(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase)).ToList()) merged.Remove(key);
+            merged[name] = value.DeepClone();
+        }
+        return merged;
+    }
+
+    /// <summary>A saved image's record (a copy); null when none is held.</summary>
+    public JsonObject? Image(string id)
+    {
+        lock (mLock) return mState.Images.TryGetValue(id, out var record) ? (JsonObject?)record?.DeepClone() : null;
+    }
+
+    /// <summary>DELETE Image/{id}: forgets a saved image's record; false when none is held.</summary>
+    public bool RemoveImage(string id)
+    {
+        lock (mLock) { bool had = mState.Images.Remove(id); if (had) Save(); return had; }
+    }
+
+    /// <summary>An unsaved image's record (a copy); null when it is not unsaved.</summary>
+    public JsonObject? UnsavedImage(string id)
+    {
+        lock (mLock) return mState.UnsavedImages.TryGetValue(id, out var record) ? (JsonObject?)record?.DeepClone() : null;
     }
 
     /// <summary>Keeps all UnsavedImage records, or none: returns the ids already posted.</summary>
@@ -142,12 +176,13 @@ sealed class CloudStore
         lock (mLock) { mState.ThumbnailRequests.Add(request); Save(); }
     }
 
-    /// <summary>UnsavedImage/save: moves the unsaved record into the saved images; null when it is not unsaved.</summary>
-    public JsonNode? SaveUnsaved(string id)
+    /// <summary>UnsavedImage/save: moves the unsaved record, with the fields given (its patient), into the saved images; null when it is not unsaved.</summary>
+    public JsonNode? SaveUnsaved(string id, JsonObject patientFields)
     {
         lock (mLock)
         {
-            if (!mState.UnsavedImages.Remove(id, out var record)) return null;
+            if (!mState.UnsavedImages.Remove(id, out var held)) return null;
+            var record = Merge(held as JsonObject, patientFields);
             mState.Images[id] = record;
             mState.Saves.Add(new JsonObject { ["ImageId"] = id, ["SavedUtc"] = DateTimeOffset.UtcNow });
             Save();
@@ -197,13 +232,15 @@ sealed class CloudStore
         lock (mLock) { mState.Telemetry.AddRange(envelopes); Save(); }
     }
 
-    /// <summary>Keeps a patient record (POST Patient, PUT Patient/{id}, /test/patients); false when the id is taken and not replacing.</summary>
+    /// <summary>Keeps a patient record (POST Patient, /test/patients; PUT Patient/{id} merges the fields sent over the one held); false when the id is taken and not replacing.</summary>
     public bool PutPatient(string id, JsonObject record, bool replace)
     {
         lock (mLock)
         {
             if (!replace && mState.Patients.ContainsKey(id)) return false;
             if (replace && !mState.Patients.ContainsKey(id)) return false;
+            if (replace) record = Merge(mState.Patients[id] as JsonObject, record);
+            foreach (var key in record.Select(p => p.Key).Where(k => k != "Id" && k.Equals("Id", StringComparison.OrdinalIgnoreCase)).ToList()) record.Remove(key);
             record["Id"] = id;
             mState.Patients[id] = record;
             Save();

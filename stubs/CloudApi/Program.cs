@@ -1,8 +1,8 @@
 // Stand-in for the clinic's cloud, for local runs and tests (not the real service).
 // Serves, on 127.0.0.1 only, what 003 (the agent) calls: the Auth0 token endpoint, the image API
 // under ApiUrl, the blob store behind the upload URLs, the update feed and App Insights v2/track; and for
-// 001 (the app) the same token endpoint, the patient routes its ApiService calls, and the Mobile Services tables its
-// client inserts into.
+// 001 (the app) the same token endpoint, the patient, image and activity-feed routes its ApiService calls, and the Mobile
+// Services tables its client inserts into.
 // It answers from what it was sent (see CloudStore.cs); nothing is canned.
 //
 //   dotnet run --project stubs/CloudApi -- --urls http://127.0.0.1:5080
@@ -152,14 +152,36 @@ api.MapPost("Image/new", async (HttpRequest req) =>
     return store.AddImage(id, record) ? Results.Json(record) : Results.Conflict(new { error = "image already posted", Id = id });
 });
 
-// The app's image update (ApiService InsertImg: PUT Image/ with the image's record): inserts it or replaces the one held.
+// The app's image update (ApiService InsertImg: PUT Image/ with the image's record, CaptureDate sent as null): inserts it,
+// or merges the fields sent (not null) over the one held.
 api.MapPut("Image", async (HttpRequest req) =>
 {
     if (await ReadJsonAsync(req) is not JsonObject record || ImageId(record, "Id") is not { } id)
         return Results.BadRequest(new { error = "expected a JSON image record with a GUID Id" });
-    store.PutImage(id, record);
-    return Results.Json(record);
+    return Results.Json(store.PutImage(id, record));
 });
+
+// ApiService.DeleteImageAsync (the gallery's delete of a saved image): DELETE Image/{id}; 404 when no saved image has that id.
+api.MapDelete("Image/{id}", (string id) =>
+    Guid.TryParse(id, out var g) && store.RemoveImage(g.ToString()) ? Results.NoContent() : Results.NotFound(new { error = "unknown image", Id = id }));
+
+// ApiService.GetDicomImageIdentityAsync / GetOctImageMetadataAsync: GET Image/dicomtags?id= answers the DICOM fields the
+// image's record holds (the UIDs, Rows, Columns, Frames of a DICOM or OCT image) and its FileType; 404 for an unknown image.
+string[] dicomFields = { "StudyInstanceUid", "SeriesInstanceUid", "SopInstanceUid", "SopClassUid", "FileType", "Rows", "Columns", "Frames" };
+api.MapGet("Image/dicomtags", (string? id) =>
+{
+    if (!Guid.TryParse(id, out var g) || store.Image(g.ToString()) is not { } record) return Results.NotFound(new { error = "unknown image", Id = id });
+    var tags = new JsonObject();
+    foreach (var name in dicomFields)
+        if (Prop(record, name) is { } value) tags[name] = value.DeepClone();
+    return Results.Json(tags);
+});
+
+// ApiService.GetAllFrameUrlsAsync: GET Image/frames?id= answers the frames the image's record holds ([{url}] or [url]), [] when none.
+api.MapGet("Image/frames", (string? id) =>
+    Guid.TryParse(id, out var g) && store.Image(g.ToString()) is { } record
+        ? Results.Json(Prop(record, "Frames")?.DeepClone() as JsonArray ?? new JsonArray())
+        : Results.NotFound(new { error = "unknown image", Id = id }));
 
 api.MapPost("UnsavedImage", async (HttpRequest req) =>
 {
@@ -183,11 +205,35 @@ api.MapPut("Image/thumbnails", async (HttpRequest req) =>
     return Results.Json(body);
 });
 
+// ApiService.AutoSaveUnassignedImgAsync: saves an unsaved image to the patient its record names (patientemrid, or
+// patientlastname + patientfirstname + patientdob, as Patient/match finds them), creating that patient when none matches;
+// answers the saved record with its PatientId and PatientName ("First Last"). 404 when it is not unsaved.
 api.MapPost("UnsavedImage/save", async (HttpRequest req) =>
 {
     if (await ReadJsonAsync(req) is not JsonObject body || ImageId(body, "ImageId") is not { } id)
         return Results.BadRequest(new { error = "expected {ImageId}" });
-    return store.SaveUnsaved(id) is { } saved ? Results.Json(saved) : Results.NotFound(new { error = "not an unsaved image", ImageId = id });
+    if (store.UnsavedImage(id) is not { } record) return Results.NotFound(new { error = "not an unsaved image", ImageId = id });
+    string? S(string name) => string.IsNullOrWhiteSpace(Prop(record, name)?.ToString()) ? null : Prop(record, name)!.ToString().Trim();
+    string? last = S("PatientLastName"), first = S("PatientFirstName"), emr = S("PatientEmrId"), dob = S("PatientDob");
+    if (emr is null && (last is null || first is null))
+        return Results.BadRequest(new { error = "the unsaved image names no patient (an EMR id, or a last and first name)", ImageId = id });
+    var patient = MatchPatient(last, first, emr, dob);
+    if (patient is null)
+    {
+        string patientId = Guid.NewGuid().ToString();
+        patient = new JsonObject
+        {
+            ["FirstName"] = first, ["LastName"] = last, ["EmrId"] = emr, ["LocationId"] = S("LocationId"),
+            ["DateOfBirth"] = DobDate(dob) is { } date ? date.ToString("yyyy-MM-ddT00:00:00Z") : null, ["CreatedAt"] = DateTimeOffset.UtcNow.ToString("o"),
+        };
+        store.PutPatient(patientId, patient, replace: false);
+    }
+    var fields = new JsonObject
+    {
+        ["PatientId"] = Prop(patient, "Id")!.ToString(),
+        ["PatientName"] = $"{Prop(patient, "FirstName")} {Prop(patient, "LastName")}".Trim(),
+    };
+    return store.SaveUnsaved(id, fields) is { } saved ? Results.Json(saved) : Results.NotFound(new { error = "not an unsaved image", ImageId = id });
 });
 
 // ---- Patients (001's ApiService): search, today, list, match, create, update, delete; and the patient's images ----
@@ -219,20 +265,62 @@ api.MapGet("Patient/today", (string? locationid) =>
 });
 api.MapGet("Patient", (string? locationid, string? id) =>
     Results.Json(store.Patients().Where(p => AtLocation(p, locationid) && (id is null || string.Equals(Prop(p, "Id")?.ToString(), id, StringComparison.OrdinalIgnoreCase))).ToList()));
-api.MapGet("Patient/match", (string? lastname, string? firstname, string? emrid, string? dateofbirth) =>
+// The date of birth the app sends (epoch milliseconds of the date's midnight UTC, DateTimeUtils.ConvertDOBToMillis; 0 for none)
+// and the one a patient record holds (PatientDTO.DateOfBirth), as a calendar date.
+DateTime? DobDate(string? millis) =>
+    long.TryParse(millis, out var ms) && ms != 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ms).UtcDateTime.Date : null;
+DateTime? RecordDob(JsonObject p) =>
+    DateTime.TryParse(Prop(p, "DateOfBirth")?.ToString(), System.Globalization.CultureInfo.InvariantCulture,
+        System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var d) ? d.Date : null;
+// By EMR id when one is given; else by last name, first name and date of birth.
+JsonObject? MatchPatient(string? lastname, string? firstname, string? emrid, string? dateofbirth) =>
     store.Patients().FirstOrDefault(p => !string.IsNullOrWhiteSpace(emrid)
         ? string.Equals(Prop(p, "EmrId")?.ToString(), emrid.Trim(), StringComparison.OrdinalIgnoreCase)
         : string.Equals(Prop(p, "LastName")?.ToString(), lastname?.Trim(), StringComparison.OrdinalIgnoreCase)
-          && string.Equals(Prop(p, "FirstName")?.ToString(), firstname?.Trim(), StringComparison.OrdinalIgnoreCase)) is { } m
-        ? Results.Json(m) : Results.Json<object?>(null));
+          && string.Equals(Prop(p, "FirstName")?.ToString(), firstname?.Trim(), StringComparison.OrdinalIgnoreCase)
+          && RecordDob(p) == DobDate(dateofbirth));
+api.MapGet("Patient/match", (string? lastname, string? firstname, string? emrid, string? dateofbirth) =>
+    MatchPatient(lastname, firstname, emrid, dateofbirth) is { } m ? Results.Json(m) : Results.Json<object?>(null));
+
+// The activity feed (ApiService.LoadRecentActivityAsync, LoadRecentActivityWindowAsync): one row per patient, newest first,
+// the patient's record with PatientId, ModalityCount, ModalityName (of the newest image) and LastCaptureDate, from the
+// images kept for them. v2/recent: the images captured between utcStart and utcEnd at the location (every location with
+// allLocations=true); fullrecent: every patient of the location, with or without images.
+long CaptureOf(JsonObject i) => long.TryParse(Prop(i, "CaptureDate")?.ToString(), out var t) ? t : 0L;
+JsonObject ActivityRow(JsonObject p, List<JsonObject> images)
+{
+    var newest = images.OrderByDescending(CaptureOf).FirstOrDefault();
+    p["PatientId"] = Prop(p, "Id")?.ToString();
+    p["ModalityCount"] = images.Select(i => Prop(i, "ModalityName")?.ToString()).Where(n => !string.IsNullOrEmpty(n)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+    p["ModalityName"] = newest is null ? null : Prop(newest, "ModalityName")?.ToString();
+    p["LastCaptureDate"] = newest is null ? null : CaptureOf(newest);
+    return p;
+}
+long ActivityOf(JsonObject row) => Math.Max((long?)row["LastCaptureDate"] ?? 0L,
+    DateTimeOffset.TryParse(Prop(row, "CreatedAt")?.ToString(), out var c) ? c.ToUnixTimeMilliseconds() : 0L);
+api.MapGet("Patient/v2/recent", (string? locationid, long? utcStart, long? utcEnd, bool? allLocations) =>
+{
+    string? loc = allLocations == true ? null : locationid;
+    return Results.Json(store.Patients()
+        .Select(p => ActivityRow(p, store.ImagesOf(Prop(p, "Id")!.ToString()).Where(i => CaptureOf(i) >= (utcStart ?? long.MinValue)
+            && CaptureOf(i) <= (utcEnd ?? long.MaxValue) && (AtLocation(i, loc) || AtLocation(p, loc))).ToList()))
+        .Where(r => r["LastCaptureDate"] is not null).OrderByDescending(ActivityOf).ToList());
+});
+api.MapGet("Patient/fullrecent", (string? locationid) =>
+    Results.Json(store.Patients()
+        .Select(p => (p, images: store.ImagesOf(Prop(p, "Id")!.ToString())))
+        .Where(x => AtLocation(x.p, locationid) || x.images.Any(i => AtLocation(i, locationid)))
+        .Select(x => ActivityRow(x.p, x.images)).OrderByDescending(ActivityOf).ToList()));
 api.MapPost("Patient", async (HttpRequest req) =>
 {
     if (await ReadJsonAsync(req) is not JsonObject p || ImageId(p, "Id") is not { } id) return Results.BadRequest(new { error = "expected a patient with a GUID Id" });
     p["CreatedAt"] ??= DateTimeOffset.UtcNow.ToString("o");
     return store.PutPatient(id, p, replace: false) ? Results.Json(p, statusCode: 201) : Results.Conflict(new { error = "patient already exists", Id = id });
 });
+// ApiService.UpdatePatient sends some of the patient's fields (no location, no creation date): they are merged over the record held.
 api.MapPut("Patient/{id}", async (HttpRequest req, string id) =>
-    Guid.TryParse(id, out var g) && await ReadJsonAsync(req) is JsonObject p && store.PutPatient(g.ToString(), p, replace: true) ? Results.Json(p) : Results.NotFound(new { error = "unknown patient", Id = id }));
+    Guid.TryParse(id, out var g) && await ReadJsonAsync(req) is JsonObject p && store.PutPatient(g.ToString(), p, replace: true)
+        ? Results.Json(store.Patients().First(k => Prop(k, "Id")?.ToString() == g.ToString())) : Results.NotFound(new { error = "unknown patient", Id = id }));
 api.MapDelete("Patient/{id}", (string id) => Guid.TryParse(id, out var g) && store.RemovePatient(g.ToString()) ? Results.NoContent() : Results.NotFound(new { error = "unknown patient", Id = id }));
 api.MapGet("Image", (string? patientid) =>
     Guid.TryParse(patientid, out var g) ? Results.Json(store.ImagesOf(g.ToString())) : Results.BadRequest(new { error = "patientid must be a GUID" }));
@@ -240,6 +328,8 @@ api.MapGet("Image", (string? patientid) =>
 // Locations, modalities and devices (what the app matches an image's device against), filtered by location
 foreach (var kind in new[] { "Location", "Modality", "Device" })
     api.MapGet(kind, (string? locationid) => Results.Json(store.EntitiesOf(kind).Where(e => kind == "Location" || AtLocation(e, locationid)).ToList()));
+// The DICOM modality types (ApiService.GetDicomModalityTypesAsync, read by StorageMgr.LoadModalitiesAsync): those kept ({id, name}).
+api.MapGet("ModalityType", () => Results.Json(store.EntitiesOf("ModalityType")));
 api.MapGet("Device/types", () => Results.Json(store.EntitiesOf("DeviceType")));
 // What the app creates when an image names a modality or device the location does not have yet:
 // POST Modality {name, locationId}, POST Device {Name, locationid, ModalityId?, DeviceTypeId?, ModalityTypeName?}
@@ -256,8 +346,8 @@ foreach (var kind in new[] { "Modality", "Device" })
     });
 app.MapPost("/test/entities/{kind}", async (HttpRequest req, string kind) =>
 {
-    if (kind is not ("Location" or "Modality" or "Device" or "DeviceType") || await ReadJsonAsync(req) is not JsonArray list)
-        return Results.BadRequest(new { error = "POST a JSON array to /test/entities/Location|Modality|Device|DeviceType" });
+    if (kind is not ("Location" or "Modality" or "Device" or "DeviceType" or "ModalityType") || await ReadJsonAsync(req) is not JsonArray list)
+        return Results.BadRequest(new { error = "POST a JSON array to /test/entities/Location|Modality|Device|DeviceType|ModalityType" });
     store.AddEntities(kind, list.OfType<JsonObject>());
     return Results.StatusCode(201);
 });

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -97,34 +99,119 @@ namespace LORVIDEX.Tests.App
             Assert.Null(search);   // thrown by the call itself: no task, so no request, was started
         }
 
-        // StorageMgr.UploadThenInsertNewImgAsync's steps: the SAS URLs (Image/upload), the HD file PUT to its URL (the app's
-        // BackgroundUploader, WinRT, done here with the headers GetUploadOperationAsync sets), the record (Image/new); the
-        // patient's images then list it.
+        // A captured image's upload as StorageMgr.UploadThenInsertNewImgAsync runs it, with the record's file names as
+        // CaptureMgr.HandleNewImgFileAsync gives them (StorageMgr.NameInboxFiles; CaptureMgr itself is not run: its first use
+        // reads LocalSettings, a WinRT activation). The path takes the upload URLs for the record's files (Image/upload), then
+        // looks up the HD file in the image inbox for its BackgroundUploader PUT (StorageFolder, BackgroundUploader: WinRT,
+        // absent in the test host), where it stops, naming the record's file, with nothing registered before the files are
+        // up; its last step (Image/new) then lists the image for its patient with its file names.
         [Fact]
-        public async Task UploadedImageReachesTheBlobStoreAndIsListedForItsPatient()
+        public async Task CapturedImageGoesThroughTheUploadPath()
         {
             string patientId = (await mApp.SeedPatientsAsync(new { FirstName = "Dee", LastName = "Upload", EmrId = "U-1" }))[0];
             var img = new Img
             {
                 Id = Guid.NewGuid(), PatientId = Guid.Parse(patientId), FileType = "JPG", ModalityName = "Fundus", Eye = "OD",
-                DeviceId = Guid.NewGuid(), CaptureDate = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                DeviceId = Guid.NewGuid(), LocationId = Guid.Parse(AlbeRo.App.aLocationId), CaptureDate = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                CreatedAt = DateTimeOffset.UtcNow, IsDirty = true,
             };
-            img.HdImgUrl = "HD_" + img.Id + ".JPG";
-            byte[] bytes = { 0xFF, 0xD8, 0xFF, 0xE0, 0x10, 0x4A, 0x46, 0x49, 0x46 };
+            StorageMgr.NameInboxFiles(img);
+            var storage = (StorageMgr)RuntimeHelpers.GetUninitializedObject(typeof(StorageMgr));   // its constructor opens the Mobile Services table and the trial queue file, which the upload does not use
+            var upload = typeof(StorageMgr).GetMethod("UploadThenInsertNewImgAsync", BindingFlags.NonPublic | BindingFlags.Instance);
 
-            await ApiService.Instance.GetImageUploadUrlsAsync(img);
-            using (var put = new HttpRequestMessage(HttpMethod.Put, img.HdImgUploadUrl.Trim()) { Content = new ByteArrayContent(bytes) })
-            {
-                put.Headers.Add("Filename", img.HdImgUrl);
-                put.Headers.Add("x-ms-version", "2020-10-02");
-                put.Headers.Add("x-ms-blob-type", "BlockBlob");
-                (await AppCloud.Http.SendAsync(put)).EnsureSuccessStatusCode();
-            }
+            var stopped = await Assert.ThrowsAsync<FileNotFoundException>(() => (Task)upload.Invoke(storage, new object[] { img, null, true }));
+
+            Assert.Equal("HD_" + img.Id + ".JPG", stopped.Message);
+            Assert.Equal(mApp.Cloud.Url + "/blob/hdimages/" + img.HdImgUrl, new Uri(img.HdImgUploadUrl).GetLeftPart(UriPartial.Path));
+            Assert.Equal(mApp.Cloud.Url + "/blob/thumbnails/" + img.ThumbnailUrl, new Uri(img.ThumbnailUploadUrl).GetLeftPart(UriPartial.Path));
+            Assert.Null((await mApp.Cloud.StateAsync())["Images"][img.Id.ToString()]);
+
+            await ApiService.Instance.InsertImgAsync(img);
+            var listed = Assert.Single(await ApiService.Instance.LoadImgsAsync(img.PatientId));
+            Assert.Equal((img.Id, "OD", "JPG", "HD_" + img.Id + ".JPG", "THUMBNAIL_" + img.Id + ".PNG"),
+                (listed.Id, listed.Eye, listed.FileType, listed.HdImgUrl, listed.ThumbnailUrl));
+        }
+
+        // The gallery's delete of a saved image (GalleryGridPage.Delete, through StorageMgr.DeleteImgAsync): the cloud no
+        // longer lists it. An image the cloud does not hold (an unsaved one) is refused there, which is why Delete sends only
+        // saved (not dirty) images to the cloud.
+        [Fact]
+        public async Task DeletedImageLeavesThePatientsImages()
+        {
+            string patientId = (await mApp.SeedPatientsAsync(new { FirstName = "Del", LastName = "Ete", EmrId = "D-1" }))[0];
+            var img = new Img { Id = Guid.NewGuid(), PatientId = Guid.Parse(patientId), FileType = "JPG", CaptureDate = 1773133200000 };
             await ApiService.Instance.InsertImgAsync(img);
 
-            var listed = Assert.Single(await ApiService.Instance.LoadImgsAsync(img.PatientId));
-            Assert.Equal((img.Id, "OD", "JPG"), (listed.Id, listed.Eye, listed.FileType));
-            Assert.Equal(bytes, await AppCloud.Http.GetByteArrayAsync(new Uri(img.HdImgUploadUrl).GetLeftPart(UriPartial.Path)));
+            await ApiService.Instance.DeleteImgAsync(img);
+
+            Assert.Empty(await ApiService.Instance.LoadImgsAsync(img.PatientId));
+            Assert.Equal("Image not found", (await Assert.ThrowsAsync<Exception>(() => ApiService.Instance.DeleteImgAsync(img))).Message);
+        }
+
+        // Edits send only some fields: the patient edit (UpdatePatient: no location) keeps the patient at their location, and
+        // the image update (InsertImg: PUT Image/ with CaptureDate null) keeps the capture date.
+        [Fact]
+        public async Task EditsKeepTheFieldsTheAppDoesNotSend()
+        {
+            string here = Guid.NewGuid().ToString();
+            string id = (await mApp.SeedPatientsAsync(new { FirstName = "Ed", LastName = "Itor", EmrId = "E-1", LocationId = here }))[0];
+            var patient = Assert.Single(await ApiService.Instance.LoadAllPatientsAsync(here));
+            var img = new Img { Id = Guid.NewGuid(), PatientId = patient.Id, FileType = "JPG", Eye = "OD", CaptureDate = 1773133200000 };
+            await ApiService.Instance.InsertImgAsync(img);
+
+            patient.Firstname = "Edna";
+            await ApiService.Instance.UpdatePatientAsync(patient);
+            img.Eye = "OS";
+            await ApiService.Instance.UpdateImgAsync(img);
+
+            var kept = Assert.Single(await ApiService.Instance.LoadAllPatientsAsync(here));
+            Assert.Equal((Guid.Parse(id), "Edna"), (kept.Id, kept.Firstname));
+            var updated = Assert.Single(await ApiService.Instance.LoadImgsAsync(patient.Id));
+            Assert.Equal(("OS", 1773133200000L), (updated.Eye, updated.CaptureDate));
+        }
+
+        // The auto-save of an unsaved image (AutoSaveUnassignedImgAsync, UnsavedImage/save) takes the patient its record names:
+        // the one with those names and that date of birth, or, for another date of birth, a new patient.
+        [Fact]
+        public async Task UnsavedImageIsSavedToThePatientItNames()
+        {
+            string eve = (await mApp.SeedPatientsAsync(new { FirstName = "Eve", LastName = "Saved", DateOfBirth = "1980-05-17T00:00:00Z" }))[0];
+            Img Unsaved(DateTime dob) => new Img
+            {
+                Id = Guid.NewGuid(), FileType = "JPG", CaptureDate = 1773133200000, PatientFirstName = "Eve", PatientLastName = "Saved",
+                PatientDob = DateTimeUtils.ConvertDOBToMillis(dob), LocationId = Guid.Parse(AlbeRo.App.aLocationId),
+            };
+            var same = Unsaved(new DateTime(1980, 5, 17));
+            var other = Unsaved(new DateTime(1990, 1, 2));
+            await ApiService.Instance.InsertUnsavedImgAsync(same);
+            await ApiService.Instance.InsertUnsavedImgAsync(other);
+
+            await ApiService.Instance.AutoSaveUnassignedImgAsync(same);
+            await ApiService.Instance.AutoSaveUnassignedImgAsync(other);
+
+            Assert.Equal(Guid.Parse(eve), same.PatientId);
+            Assert.NotEqual(Guid.Empty, other.PatientId);
+            Assert.NotEqual(same.PatientId, other.PatientId);
+            Assert.Equal(other.Id, Assert.Single(await ApiService.Instance.LoadImgsAsync(other.PatientId)).Id);
+        }
+
+        // The patient list's activity feed (LoadRecentActivityAsync: Patient/v2/recent over the last year at the user's
+        // location): a patient with an image captured there shows as a row with that capture.
+        [Fact]
+        public async Task ActivityFeedShowsThePatientsWithCaptures()
+        {
+            string id = (await mApp.SeedPatientsAsync(new { FirstName = "Ava", LastName = "Feed", EmrId = "F-1" }))[0];
+            long captured = DateTimeOffset.UtcNow.AddDays(-2).ToUnixTimeMilliseconds();
+            await ApiService.Instance.InsertImgAsync(new Img
+            {
+                Id = Guid.NewGuid(), PatientId = Guid.Parse(id), FileType = "JPG", ModalityName = "Fundus",
+                LocationId = Guid.Parse(AlbeRo.App.aLocationId), CaptureDate = captured,
+            });
+
+            var rows = await ApiService.Instance.LoadRecentActivity();
+
+            var row = Assert.Single(rows, p => p.Id == Guid.Parse(id));
+            Assert.Equal(("Ava", "Fundus", captured), (row.Firstname, row.ModalityName, row.LastCaptureDate));
         }
 
         // ExportService.ExportImgsAsync (the gallery's export) names each selected image's file by BuildNativeExportFileName

@@ -105,8 +105,8 @@ namespace AlbeRo.Classes
             try
             {
                 App.PostLiveTower(true, "Processing " + (img.DeviceName ?? "image"));
-                StorageFile hdFile = await sourceImgFile.CopyAsync(aImgInboxFolder, "HD_" + img.Id + "." + img.FileType, NameCollisionOption.ReplaceExisting);
-                img.HdImgUrl = hdFile.Name;
+                StorageMgr.NameInboxFiles(img);
+                StorageFile hdFile = await sourceImgFile.CopyAsync(aImgInboxFolder, img.HdImgUrl, NameCollisionOption.ReplaceExisting);
                 img.FullSizePath = hdFile.Path;
                 img.HdBitmapPath = hdFile.Path;
 
@@ -224,7 +224,7 @@ namespace AlbeRo.Classes
             return img;
         }
 
-        /// <summary>The display PNG (TIF, PDF, DICOM) and the thumbnail of a new image, beside its HD copy in the image inbox; the record names each file made (ImgUrl, ThumbnailUrl).</summary>
+        /// <summary>The display PNG (TIF, PDF, DICOM) and the thumbnail of a new image, beside its HD copy in the image inbox, under the names its record gives them.</summary>
         private static async Task PrepareIngestMediaAsync(Img img, StorageFile hdFile)
         {
             StorageFile displayFile = hdFile;
@@ -234,20 +234,17 @@ namespace AlbeRo.Classes
                 if (displayFile == null)
                 {
                     StorageFile placeholder = await aAppFolder.GetFileAsync(@"Assets\PlaceholderImage.png");
-                    displayFile = await placeholder.CopyAsync(aImgInboxFolder, img.Id + ".PNG", NameCollisionOption.ReplaceExisting);
-                    img.ImgUrl = displayFile.Name;
+                    displayFile = await placeholder.CopyAsync(aImgInboxFolder, img.ImgUrl, NameCollisionOption.ReplaceExisting);
                     return;
                 }
-                img.ImgUrl = displayFile.Name;
             }
 
             if (!App.aCreateLocalThumbnails)
             {
                 return;
             }
-            StorageFile thumbnailFile = await aImgInboxFolder.CreateFileAsync("THUMBNAIL_" + img.Id + ".PNG", CreationCollisionOption.ReplaceExisting);
+            StorageFile thumbnailFile = await aImgInboxFolder.CreateFileAsync(img.ThumbnailUrl, CreationCollisionOption.ReplaceExisting);
             await CreateThumbnail(img, displayFile, thumbnailFile, sBitmapTypes.Contains(img.FileType) ? hdFile : null);
-            img.ThumbnailUrl = thumbnailFile.Name;
         }
 
         /// <summary>Splits a multi-page TIF into one working file per page (the pages come back through the pass); false when it has one page.</summary>

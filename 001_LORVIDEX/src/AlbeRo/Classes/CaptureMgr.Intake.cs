@@ -105,7 +105,8 @@ namespace AlbeRo.Classes
             try
             {
                 App.PostLiveTower(true, "Processing " + (img.DeviceName ?? "image"));
-                StorageFile hdFile = await sourceImgFile.CopyAsync(aImgInboxFolder, "HD_" + img.Id + "." + img.FileType, NameCollisionOption.ReplaceExisting);
+                StorageMgr.NameInboxFiles(img);
+                StorageFile hdFile = await sourceImgFile.CopyAsync(aImgInboxFolder, img.HdImgUrl, NameCollisionOption.ReplaceExisting);
                 img.FullSizePath = hdFile.Path;
                 img.HdBitmapPath = hdFile.Path;
 
@@ -118,7 +119,9 @@ namespace AlbeRo.Classes
                 bool saved = false;
                 if (patient != null)
                 {
-                    saved = await StorageMgr.Instance.SaveImgAsync(img, patient);
+                    // kept first as an unsaved image is, so the save finds its record and uploads its files (UpsertImgAsync)
+                    saved = await StorageMgr.Instance.SerializeUnsavedImgAsync(img, false)
+                        && await StorageMgr.Instance.SaveImgAsync(img, patient);
                 }
                 else
                 {
@@ -221,7 +224,7 @@ namespace AlbeRo.Classes
             return img;
         }
 
-        /// <summary>The display PNG (TIF, PDF, DICOM) and the thumbnail of a new image, beside its HD copy in the image inbox.</summary>
+        /// <summary>The display PNG (TIF, PDF, DICOM) and the thumbnail of a new image, beside its HD copy in the image inbox, under the names its record gives them.</summary>
         private static async Task PrepareIngestMediaAsync(Img img, StorageFile hdFile)
         {
             StorageFile displayFile = hdFile;
@@ -231,7 +234,7 @@ namespace AlbeRo.Classes
                 if (displayFile == null)
                 {
                     StorageFile placeholder = await aAppFolder.GetFileAsync(@"Assets\PlaceholderImage.png");
-                    displayFile = await placeholder.CopyAsync(aImgInboxFolder, img.Id + ".PNG", NameCollisionOption.ReplaceExisting);
+                    displayFile = await placeholder.CopyAsync(aImgInboxFolder, img.ImgUrl, NameCollisionOption.ReplaceExisting);
                     return;
                 }
             }
@@ -240,7 +243,7 @@ namespace AlbeRo.Classes
             {
                 return;
             }
-            StorageFile thumbnailFile = await aImgInboxFolder.CreateFileAsync("THUMBNAIL_" + img.Id + ".PNG", CreationCollisionOption.ReplaceExisting);
+            StorageFile thumbnailFile = await aImgInboxFolder.CreateFileAsync(img.ThumbnailUrl, CreationCollisionOption.ReplaceExisting);
             await CreateThumbnail(img, displayFile, thumbnailFile, sBitmapTypes.Contains(img.FileType) ? hdFile : null);
         }
 

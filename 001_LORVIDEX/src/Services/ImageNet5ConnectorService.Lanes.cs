@@ -295,7 +295,7 @@ namespace AlbeRo.Classes
             OptosLocalScanPolicy policy,
             string via)
         {
-            if (!IsGenerationActive(generation) || (!manual && !App.aImageNet5ConnectorEnabled) || !App.aAutoSave || !StorageMgr.CheckIfAuthenticated())
+            if (!IsGenerationActive(generation) || (!manual && !App.aImageNet5OctEnabled) || !App.aAutoSave || !StorageMgr.CheckIfAuthenticated())
                 return OctResult.Retry;
             if (App.aWorkingFolder == null)
             {

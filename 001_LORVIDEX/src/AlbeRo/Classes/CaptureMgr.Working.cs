@@ -20,7 +20,8 @@ namespace AlbeRo.Classes
 
         /// <summary>
         /// One pass over the working folder, oldest file first. A pass asked for while one runs is latched and
-        /// the running pass scans again when it ends. Files a live-lane save holds (claimed) are left to it.
+        /// the running pass scans again when it ends. Files a live-lane save holds (claimed) are left to it, and so
+        /// are the CIRRUS connector's staging temps.
         /// </summary>
         private static async Task ProcessWorkingFolder()
         {
@@ -49,6 +50,11 @@ namespace AlbeRo.Classes
                     observation.Files = files.Count;
                     foreach (StorageFile file in files.OrderBy(f => f.DateCreated))
                     {
+                        if (file.Name.StartsWith(IaDeviceDiscovery.CirrusStagingTempPrefix, StringComparison.OrdinalIgnoreCase))
+                        {
+                            // A CIRRUS copy still being staged: the connector renames it to its working name when whole.
+                            continue;
+                        }
                         string claim = LiveLaneRules.ClaimKey(WorkingFileKey.Of(file.Name));
                         if (!sWorkingFileClaims.TryClaim(claim))
                         {

@@ -45,7 +45,7 @@ namespace AlbeRo.Classes
 
         private const string SidecarFolderName = "cirrus-sidecars";
         private const string WorkFolderName = "cirrus-work";
-        private const string WorkingNameMarker = "_-cirrus-native-_";
+        private const string WorkingNameMarker = "_-cirrus-_";
         private const int MaxTrackedStagedNames = 2000;
         private const int NumbersLaneCapPerPass = 5;
 

@@ -95,6 +95,28 @@ namespace AlbeRo.Classes
             LogSkipped(entry.Sid, reason);
         }
 
+        private void RecordTwinSkip(HeyexSeriesIndexEntry entry, int twinOfSid, LoadedFolder loaded, bool isBackfill, long nowTicks) {
+            lock (mStateLock) {
+                mLedger.Record(entry.Sid, loaded.SdbStamp.SizeBytes, loaded.SdbStamp.LastWriteUtcTicks, loaded.SdbSha256, HeyexLedgerOutcome.Skipped, HeyexTwinSeriesPolicy.TwinReason(twinOfSid), nowTicks);
+                mLedgerDirty = true;
+            }
+            Interlocked.Increment(ref mSkippedCount);
+            Interlocked.Increment(ref mTwinSkippedCount);
+            Interlocked.Increment(ref mTwinSkippedSincePoll);
+            Interlocked.Increment(ref mTwinSkippedSinceLine);
+            string sid = entry.Sid.ToString(CultureInfo.InvariantCulture);
+            string twinOf = twinOfSid.ToString(CultureInfo.InvariantCulture);
+            Volatile.Write(ref mLastTwinPair, sid + "->" + twinOf);
+            App.LogTelemetry("HeyexSeriesSkipped", null, new Dictionary<string, string> {
+                { "sid", sid },
+                { "reason", "twin" },
+                { "twinOf", twinOf },
+                { "pid", entry.Pid.ToString(CultureInfo.InvariantCulture) },
+                { "eid", entry.Eid.ToString(CultureInfo.InvariantCulture) },
+                { "isBackfill", isBackfill.ToString() }
+            }, null);
+        }
+
         private static void LogSkipped(int sid, string reason) {
             App.LogTelemetry("HeyexSeriesSkipped", null, new Dictionary<string, string> {
                 { "sid", sid.ToString(CultureInfo.InvariantCulture) },

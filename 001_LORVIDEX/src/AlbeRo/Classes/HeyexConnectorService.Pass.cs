@@ -207,6 +207,11 @@ namespace AlbeRo.Classes
                 RecordSkip(entry, "notOct", DateTimeOffset.UtcNow.UtcDateTime.Ticks, loaded.SdbStamp, loaded.SdbSha256);
                 return;
             }
+            HeyexScanFingerprint fingerprint = HeyexTwinSeriesPolicy.FingerprintOf(entry, series, loaded.SdbStamp, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
+            if (!manual && await SkipTwinOrCloudDuplicateAsync(entry, loaded, fingerprint, isBackfill))
+            {
+                return;
+            }
             HeyexConversionResult conversion = HeyexDicomConverter.Convert(series, null);
             HeyexExportBundle bundle = HeyexExportBundle.Build(series, conversion);
             byte[] optBytes = SaveDicomToBytes(conversion.Opt);
@@ -218,7 +223,58 @@ namespace AlbeRo.Classes
                 await StageWorkingCopyAsync(irBytes, stem + "-ir" + WorkingNameMarker + ".dcm", loaded.FolderPath, loaded.SdbName, StageIrSuffix);
             }
             RecordConverted(entry, loaded.SdbStamp, loaded.SdbSha256, optBytes.Length + (irBytes == null ? 0L : irBytes.Length), conversion.FrameCount);
+            lock (mStateLock)
+            {
+                if (mSavedScans != null && mSavedScans.Record(fingerprint))
+                {
+                    mSavedScansDirty = true;
+                }
+            }
             await ExportTrainingBundleAsync(bundle, optBytes, irBytes);
+        }
+
+        /// <summary>
+        /// The twin-series check of the ordinary pass, before a HEYEX 1 scan is converted: a scan HEYEX holds twice
+        /// (another series number, every scan fact equal to one already converted) is skipped as a twin; otherwise
+        /// a scan whose patient's cloud images already hold it (enough distinct captures for it and the series that
+        /// compete for them) is skipped as a duplicate. Returns true when the scan was skipped.
+        /// </summary>
+        private async Task<bool> SkipTwinOrCloudDuplicateAsync(HeyexSeriesIndexEntry entry, LoadedFolder loaded, HeyexScanFingerprint fingerprint, bool isBackfill)
+        {
+            long nowTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
+            HeyexTwinDecision twin;
+            lock (mStateLock)
+            {
+                twin = HeyexTwinSeriesPolicy.Decide(fingerprint, mSavedScans, mLedger, isBackfill ? HeyexTwinLane.History : HeyexTwinLane.Live);
+            }
+            if (twin.Outcome == HeyexTwinOutcome.SkipAsTwin)
+            {
+                RecordTwinSkip(entry, twin.TwinOfSid, loaded, isBackfill, nowTicks);
+                return true;
+            }
+            string cloudKey = CloudKeyOf(entry);
+            if (cloudKey == null || !StorageMgr.CheckIfAuthenticated())
+            {
+                return false;
+            }
+            CloudPatientFacts facts = await GetCloudFactsAsync(cloudKey, entry);
+            if (facts.Status != HeyexCloudPresence.Absent)
+            {
+                return false;
+            }
+            DateTime? examLocal = entry.ExamUtc.HasValue ? entry.ExamUtc.Value.ToLocalTime() : (DateTime?)null;
+            HeyexCloudDuplicateDecision cloud = HeyexCloudDuplicatePolicy.Decide(facts.Facts, entry.Eye, examLocal, CloudSiblingsOf(entry, cloudKey));
+            if (cloud.NoFreeMatch)
+            {
+                Interlocked.Increment(ref mCloudDuplicateNoFreeMatchSincePoll);
+            }
+            if (!cloud.IsDuplicate)
+            {
+                return false;
+            }
+            Interlocked.Increment(ref mCloudDuplicateConsumedSincePoll);
+            RecordSkip(entry, "duplicate", nowTicks, loaded.SdbStamp, loaded.SdbSha256);
+            return true;
         }
 
         /// <summary>

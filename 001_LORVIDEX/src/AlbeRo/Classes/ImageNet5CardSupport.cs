@@ -283,20 +283,69 @@ namespace AlbeRo.Classes
             _ = App.AppendSupportDiagnosticAsync("ImageNet5Connector", "database file attached=" + attached.ToString());
         }
 
-        /// <summary>IMAGEnet's data on this PC is read where it is: nothing is copied, only the fact is noted.</summary>
+        /// <summary>
+        /// A connection to IMAGEnet's data on this PC tested good: it is kept in the app's storage (server,
+        /// database, login and sign-in kind; the password stays in the credential vault), so a later switch-on
+        /// can revive it (<see cref="ImageNet5LocalStorageSync.TryReviveFromMirrorAsync"/>) when the saved
+        /// settings no longer reach the database.
+        /// </summary>
         public static Task MirrorLocalDataToAppStorageAsync(ImageNet5ConnectionSettings settings)
         {
+            if (settings == null || !settings.IsConfigured)
+                return Task.CompletedTask;
+            Windows.Storage.ApplicationData.Current.LocalSettings.Values[ImageNet5LocalStorageSync.MirrorSetting] =
+                string.Join("\n", settings.Server, settings.Database, settings.Login, settings.AuthMode);
             return App.AppendSupportDiagnosticAsync("ImageNet5Connector",
-                "local IMAGEnet data read in place target=" + (settings == null ? string.Empty : settings.TargetLabel));
+                "local IMAGEnet connection kept in app storage target=" + settings.TargetLabel);
         }
     }
 
-    /// <summary>The connector keeps no mirror of IMAGEnet's local data, so there is none to revive.</summary>
+    /// <summary>The IMAGEnet connection on this PC kept in the app's storage, and its revival.</summary>
     public static class ImageNet5LocalStorageSync
     {
-        public static Task<bool> TryReviveFromMirrorAsync()
+        /// <summary>The app setting that holds the kept connection: server, database, login, sign-in kind, one a line.</summary>
+        public const string MirrorSetting = "imagenet5-local-mirror";
+
+        /// <summary>
+        /// When the saved IMAGEnet settings no longer reach their database (not set, or their server does not
+        /// serve it) while the connection kept by <see cref="ImageNet5LaneProvisioning.MirrorLocalDataToAppStorageAsync"/>
+        /// still does, the saved settings are put back to the kept ones. True when they were.
+        /// </summary>
+        public static async Task<bool> TryReviveFromMirrorAsync()
         {
-            return Task.FromResult(false);
+            object raw;
+            string[] kept = Windows.Storage.ApplicationData.Current.LocalSettings.Values.TryGetValue(MirrorSetting, out raw) && raw is string text
+                ? text.Split('\n')
+                : null;
+            if (kept == null || kept.Length != 4)
+                return false;
+            var mirror = new ImageNet5ConnectionSettings(kept[0], kept[1], kept[2], kept[3]);
+            ImageNet5ConnectionSettings saved = ImageNet5ConnectionSettings.FromApp();
+            if (!mirror.IsConfigured || string.Equals(saved.TargetLabel, mirror.TargetLabel, StringComparison.OrdinalIgnoreCase)
+                || (saved.IsConfigured && await ServesAsync(saved).ConfigureAwait(false))
+                || !await ServesAsync(mirror).ConfigureAwait(false))
+                return false;
+            App.aImageNet5Server = mirror.Server;
+            App.aImageNet5Database = mirror.Database;
+            App.aImageNet5Login = mirror.Login;
+            App.aImageNet5AuthMode = mirror.AuthMode;
+            await App.AppendSupportDiagnosticAsync("ImageNet5Connector",
+                "local IMAGEnet connection revived from app storage was=" + saved.TargetLabel + " now=" + mirror.TargetLabel).ConfigureAwait(false);
+            return true;
+        }
+
+        /// <summary>Whether the server of <paramref name="settings"/> lists its database; false when it cannot be asked.</summary>
+        private static async Task<bool> ServesAsync(ImageNet5ConnectionSettings settings)
+        {
+            try
+            {
+                List<string> names = await ImageNet5SqlReader.ListDatabasesAsync(settings).ConfigureAwait(false);
+                return names.Any(name => string.Equals(name, settings.Database, StringComparison.OrdinalIgnoreCase));
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 
@@ -337,10 +386,24 @@ namespace AlbeRo.Classes
     /// <summary>SQL error 1808: the database file sits on a disk whose sector size the server cannot use.</summary>
     public static class ImageNet5BytesPerSectorActions
     {
-        public static Task<string> RefreshReadyStatusAsync()
+        /// <summary>
+        /// Making that disk usable is administering IMAGEnet's SQL Server (its sector-size setting on the server's
+        /// own PC), which only that PC's server can do; the connector only reads. What this does: it tests the saved
+        /// connection again and says whether the database opens now, or what still stops it.
+        /// </summary>
+        public static async Task<string> RefreshReadyStatusAsync()
         {
-            return Task.FromResult(" The IMAGEnet database file is on a disk whose sector size this SQL Server cannot use;"
-                + " IMAGEnet's SQL Server has to be set up for it on that PC (Microsoft: SQL Server on disks with more than 4 KB sectors).");
+            ImageNet5ConnectionSettings settings = ImageNet5ConnectionSettings.FromApp();
+            if (!settings.IsConfigured)
+                return " " + settings.Error;
+            ImageNet5ProbeResult probe = await ImageNet5ConnectorService.Instance.ProbeAsync(settings);
+            if (probe.Ok)
+                return " A new test reaches the database now (" + probe.Message + "); switch the lane on again.";
+            var sql = probe.Error as ImageNet5SqlException;
+            if (sql != null && sql.Number == 1808)
+                return " The IMAGEnet database file is on a disk whose sector size this SQL Server cannot use;"
+                    + " IMAGEnet's SQL Server has to be set up for it on that PC (Microsoft: SQL Server on disks with more than 4 KB sectors).";
+            return " A new test: " + probe.Message;
         }
     }
 

@@ -40,14 +40,15 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
-        /// Copies the visits' files not yet in DradeZa from the store folder. Visits found already imported are
+        /// Copies the visits' files not yet in DradeZa from the store folder (all of them again when
+        /// <paramref name="reimport"/>, the user's "Import again"). Visits found already imported are
         /// remembered, a failed one becomes <see cref="MostRecentImportFailure"/>.
         /// </summary>
         private async Task<OptosAdvanceImportSummary> ImportNeededFilesAsync(IReadOnlyList<int> studyDbIds, string rootPath, bool fromBackfill,
-            IProgress<OptosAdvanceImportOutcome> progress, string storeFolderPath, HashSet<string> copiedKeys = null)
+            IProgress<OptosAdvanceImportOutcome> progress, string storeFolderPath, HashSet<string> copiedKeys = null, bool reimport = false)
         {
             var outcomes = new List<OptosAdvanceImportOutcome>();
-            OptosAdvanceImportSummary summary = await ImportStudiesAsync(studyDbIds ?? new int[0], false, new ImportWatch(outcomes, progress)).ConfigureAwait(false);
+            OptosAdvanceImportSummary summary = await ImportStudiesAsync(studyDbIds ?? new int[0], reimport, new ImportWatch(outcomes, progress)).ConfigureAwait(false);
             summary.Requested = studyDbIds == null ? 0 : studyDbIds.Count;
             foreach (OptosAdvanceImportOutcome outcome in outcomes)
             {

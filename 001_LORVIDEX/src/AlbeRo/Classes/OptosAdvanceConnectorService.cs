@@ -616,7 +616,8 @@ namespace AlbeRo.Classes
                         settings.FolderRootPath,
                         fromBackfill: false,
                         progress: progress,
-                        storeFolderPath: settings.StorePath)
+                        storeFolderPath: settings.StorePath,
+                        reimport: reimport)
                     .ConfigureAwait(false);
             }
             using (var source = await OptosAdvanceLocalIndexConnector.OpenSourceAsync().ConfigureAwait(false))
@@ -632,7 +633,8 @@ namespace AlbeRo.Classes
                             fromBackfill: false,
                             progress: progress,
                             storeFolderPath: null,
-                            copiedKeys: OptosAdvanceCloudSkips.CopiedKeys(ledger))
+                            copiedKeys: OptosAdvanceCloudSkips.CopiedKeys(ledger),
+                            reimport: reimport)
                         .ConfigureAwait(false);
                 }
                 var storeSummary = await store.ImportBySourceIdAsync(
@@ -653,7 +655,8 @@ namespace AlbeRo.Classes
                             settings.FolderRootPath,
                             fromBackfill: false,
                             progress: progress,
-                            storeFolderPath: settings.StorePath)
+                            storeFolderPath: settings.StorePath,
+                            reimport: reimport)
                         .ConfigureAwait(false);
                     return new OptosAdvanceImportSummary
                     {

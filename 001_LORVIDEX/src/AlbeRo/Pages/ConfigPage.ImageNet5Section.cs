@@ -125,11 +125,14 @@ namespace AlbeRo
                 && IsImageNetDatabaseName(Path.GetFileNameWithoutExtension(file.Name));
         }
 
-        /// <summary>The server's own settings for an attached database file are IMAGEnet's; this connector only
-        /// reads, so it records the choice here and changes nothing on the server.</summary>
+        /// <summary>
+        /// Not done here: writing a database file's extended settings into SQL Server is administering IMAGEnet's
+        /// SQL Server, which only that PC's server (its administrator, in SQL Server's own tools) can do; the
+        /// connector only reads (ApplicationIntent.ReadOnly). The choice of this PC's server is noted in the log.
+        /// </summary>
         private Task MirrorImageNet5MdfExtendedSettingsToServerAsync()
         {
-            LogImageNet("imagenet5 mdf server=" + (App.aImageNet5Server ?? string.Empty) + " read-only: no server settings written");
+            LogImageNet("imagenet5 mdf server=" + (App.aImageNet5Server ?? string.Empty) + " read-only: server settings are IMAGEnet's SQL Server's own");
             return Task.CompletedTask;
         }
 
@@ -182,12 +185,17 @@ namespace AlbeRo
                 "lane switched on source=" + (source ?? string.Empty) + " target=" + ImageNet5ConnectionSettings.FromApp().TargetLabel);
         }
 
-        /// <summary>The OCT lane went off: OCT scans already in Working stay there and go on as usual; nothing
-        /// of the lane is kept on the server to retire.</summary>
+        /// <summary>
+        /// The OCT lane went off. Retiring OCT export jobs on IMAGEnet's SQL Server is administering that server,
+        /// which only that PC's server can do; the connector keeps nothing there. What is kept here: the OCT roots
+        /// the retired jobs name keep their folder grants (nothing is removed), OCT scans already in Working go on
+        /// as usual, and each retired root is named in the support log.
+        /// </summary>
         private Task PreserveRetiredOctAppRootsAsync(IReadOnlyList<ImageNet5OctAppExportJob> retired)
         {
             if (retired != null && retired.Count > 0)
-                LogImageNet("imagenet5 oct lane off retired=" + retired.Count.ToString(CultureInfo.InvariantCulture));
+                LogImageNet("imagenet5 oct lane off retired=" + retired.Count.ToString(CultureInfo.InvariantCulture)
+                    + " roots=" + string.Join(";", retired.Where(job => job != null && !string.IsNullOrWhiteSpace(job.Root)).Select(job => job.Root)));
             return Task.CompletedTask;
         }
 

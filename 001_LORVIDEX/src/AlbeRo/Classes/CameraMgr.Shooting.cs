@@ -96,10 +96,10 @@ namespace AlbeRo.Classes
             public Task SetPictureStyle(string pictureStyle)
             {
                 mOwner.WorkingCamera.PictureStyle = pictureStyle;
-                int index = mOwner.PictureStyleList.IndexOf(pictureStyle);
-                if (mOwner.CameraSessionIsOpen && index >= 0)
+                int? value = mOwner.PropertyValueOf(EDSDK_.PropID_PictureStyle, mOwner.PictureStyleList, pictureStyle);
+                if (mOwner.CameraSessionIsOpen && value != null)
                 {
-                    Check(EDSDK_.EdsSetPropertyData(mOwner.WorkingCamera.Ref, EDSDK_.PropID_PictureStyle, 0, sizeof(int), index), "picture style");
+                    Check(EDSDK_.EdsSetPropertyData(mOwner.WorkingCamera.Ref, EDSDK_.PropID_PictureStyle, 0, sizeof(int), value.Value), "picture style");
                 }
                 return Task.CompletedTask;
             }

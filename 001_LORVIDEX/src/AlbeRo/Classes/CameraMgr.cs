@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using EDSDKLib;
 using Windows.Storage;
@@ -33,6 +35,12 @@ namespace AlbeRo.Classes
 
         private readonly List<IntPtr> mCameraRefs = new List<IntPtr>();
         private bool mSdkInitialized;
+
+        // how long a snap waits for the camera to hand its picture over (kEdsObjectEvent_DirItemRequestTransfer)
+        private static readonly TimeSpan PictureTransferTimeout = TimeSpan.FromSeconds(30);
+        private EDSDK.EdsObjectEventHandler mObjectEventHandler;
+        private string mPictureFolder;
+        private TaskCompletionSource<string> mPictureArrival;
 
         public CameraAPIs CameraAPI { get; set; } = CameraAPIs.EDSDK;
         public ShootingModes ShootingMode { get; set; } = ShootingModes.None;
@@ -146,6 +154,9 @@ namespace AlbeRo.Classes
             CamerasSelectedIndex = index;
             WorkingCamera = new Camera { Description = Cameras[index], Ref = cameraRef, PictureStyle = WorkingCamera.PictureStyle, Lefty = WorkingCamera.Lefty };
             CameraSessionIsOpen = true;
+            FillFromPropertyDesc(EDSDK.PropID_ISOSpeed, ISOList);
+            FillFromPropertyDesc(EDSDK.PropID_Tv, TvList);
+            FillFromPropertyDesc(EDSDK.PropID_PictureStyle, PictureStyleList);
             StatusText = "Camera is ready";
         }
 
@@ -160,6 +171,7 @@ namespace AlbeRo.Classes
             ISOList.Clear();
             TvList.Clear();
             PictureStyleList.Clear();
+            mPropertyValues.Clear();
             return Task.CompletedTask;
         }
 
@@ -173,37 +185,110 @@ namespace AlbeRo.Classes
             return SetPropertyAsync(EDSDK.PropID_Tv, TvList, tv, v => WorkingCamera.Tv = v);
         }
 
-        /// <summary>Takes <paramref name="snapCount"/> pictures; the camera hands them to the working folder. Null when nothing was captured.</summary>
-        public Task<object> TakePhoto(string pictureStyle, int snapCount, string imageSaveDirectory)
+        /// <summary>
+        /// Takes <paramref name="snapCount"/> pictures the way the EDSDK hands them to the PC: saved to the host (the camera
+        /// told the host's room), each one announced by kEdsObjectEvent_DirItemRequestTransfer and downloaded into
+        /// <paramref name="imageSaveDirectory"/> (the working folder when none is given). The files saved; null when none came.
+        /// </summary>
+        public async Task<object> TakePhoto(string pictureStyle, int snapCount, string imageSaveDirectory)
         {
             if (!CameraSessionIsOpen)
             {
                 StatusText = "No camera session is open.";
-                return Task.FromResult<object>(null);
+                return null;
             }
 
             if (!string.IsNullOrEmpty(pictureStyle))
             {
-                WorkingCamera.PictureStyle = pictureStyle;
-                int styleIndex = PictureStyleList.IndexOf(pictureStyle);
-                if (styleIndex >= 0)
-                {
-                    EDSDK.EdsSetPropertyData(WorkingCamera.Ref, EDSDK.PropID_PictureStyle, 0, sizeof(int), styleIndex);
-                }
+                await shootingManager.SetPictureStyle(pictureStyle).ConfigureAwait(false);
             }
 
-            int taken = 0;
+            mPictureFolder = imageSaveDirectory ?? App.aWorkingFolder?.Path;
+            mObjectEventHandler = mObjectEventHandler ?? new EDSDK.EdsObjectEventHandler(OnObjectEvent);
+            uint err = EDSDK.EdsSetPropertyData(WorkingCamera.Ref, EDSDK.PropID_SaveTo, 0, sizeof(uint), (uint)EDSDK.EdsSaveTo.Host);
+            if (err == EDSDK.EDS_ERR_OK)
+            {
+                // the room left on the host, in clusters: as much as the camera can count
+                err = EDSDK.EdsSetCapacity(WorkingCamera.Ref, new EDSDK.EdsCapacity { NumberOfFreeClusters = 0x7FFFFFFF, BytesPerSector = 0x1000, Reset = 1 });
+            }
+            if (err == EDSDK.EDS_ERR_OK)
+            {
+                err = EDSDK.EdsSetObjectEventHandler(WorkingCamera.Ref, EDSDK.ObjectEvent_All, mObjectEventHandler, IntPtr.Zero);
+            }
+            if (err != EDSDK.EDS_ERR_OK)
+            {
+                StatusText = $"The camera cannot send its pictures to the PC (EDSDK error 0x{err:X}).";
+                return null;
+            }
+
+            var saved = new List<string>();
             for (int i = 0; i < Math.Max(1, snapCount); i++)
             {
-                uint err = EDSDK.EdsSendCommand(WorkingCamera.Ref, EDSDK.CameraCommand_TakePicture, 0);
+                var arrival = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+                mPictureArrival = arrival;
+                err = EDSDK.EdsSendCommand(WorkingCamera.Ref, EDSDK.CameraCommand_TakePicture, 0);
                 if (err != EDSDK.EDS_ERR_OK)
                 {
                     StatusText = $"The camera did not take the picture (EDSDK error 0x{err:X}).";
                     break;
                 }
-                taken++;
+
+                string file = await Task.WhenAny(arrival.Task, Task.Delay(PictureTransferTimeout)).ConfigureAwait(false) == arrival.Task ? arrival.Task.Result : null;
+                if (file == null)
+                {
+                    StatusText = "The camera sent no picture to save.";
+                    break;
+                }
+                saved.Add(file);
             }
-            return Task.FromResult<object>(taken > 0 ? (object)taken : null);
+            mPictureArrival = null;
+            return saved.Count > 0 ? saved : null;
+        }
+
+        /// <summary>The camera's object events: a picture it asks to transfer is downloaded, and a snap waiting for it told where it went.</summary>
+        private uint OnObjectEvent(uint inEvent, IntPtr inRef, IntPtr inContext)
+        {
+            if (inEvent == EDSDK.ObjectEvent_DirItemRequestTransfer)
+            {
+                string file = DownloadPicture(inRef, mPictureFolder);
+                Interlocked.Exchange(ref mPictureArrival, null)?.TrySetResult(file);
+            }
+            if (inRef != IntPtr.Zero)
+            {
+                EDSDK.EdsRelease(inRef);
+            }
+            return EDSDK.EDS_ERR_OK;
+        }
+
+        /// <summary>Downloads the directory item into <paramref name="folder"/> under its camera name and completes the transfer; the file, or null when it failed (the transfer is then cancelled).</summary>
+        private string DownloadPicture(IntPtr dirItem, string folder)
+        {
+            IntPtr stream = IntPtr.Zero;
+            string path = null;
+            uint err = EDSDK.EdsGetDirectoryItemInfo(dirItem, out EDSDK.EdsDirectoryItemInfo info);
+            if (err == EDSDK.EDS_ERR_OK && folder != null)
+            {
+                path = Path.Combine(folder, info.szFileName);
+                err = EDSDK.EdsCreateFileStream(path, EDSDK.EdsFileCreateDisposition.CreateAlways, EDSDK.EdsAccess.ReadWrite, out stream);
+                if (err == EDSDK.EDS_ERR_OK)
+                {
+                    err = EDSDK.EdsDownload(dirItem, info.Size, stream);
+                }
+            }
+            if (err == EDSDK.EDS_ERR_OK && folder != null)
+            {
+                err = EDSDK.EdsDownloadComplete(dirItem);
+            }
+            else
+            {
+                EDSDK.EdsDownloadCancel(dirItem);
+                StatusText = folder == null ? "No folder to save the picture in." : $"The picture could not be downloaded (EDSDK error 0x{err:X}).";
+            }
+            if (stream != IntPtr.Zero)
+            {
+                EDSDK.EdsRelease(stream);
+            }
+            return err == EDSDK.EDS_ERR_OK && folder != null ? path : null;
         }
 
         private Task SetPropertyAsync(uint propertyId, List<string> values, string value, Action<string> keep)
@@ -213,8 +298,13 @@ namespace AlbeRo.Classes
                 return Task.CompletedTask;
             }
 
-            int index = values.IndexOf(value);
-            uint err = EDSDK.EdsSetPropertyData(WorkingCamera.Ref, propertyId, 0, sizeof(int), index < 0 ? 0 : index);
+            int? cameraValue = PropertyValueOf(propertyId, values, value);
+            if (cameraValue == null)
+            {
+                StatusText = $"The camera does not offer {value}.";
+                return Task.CompletedTask;
+            }
+            uint err = EDSDK.EdsSetPropertyData(WorkingCamera.Ref, propertyId, 0, sizeof(int), cameraValue.Value);
             if (err == EDSDK.EDS_ERR_OK)
             {
                 keep(value);

@@ -11,7 +11,7 @@ namespace AlbeRo.Classes
 {
     /// <summary>
     /// Starts and stops what a signed-in session runs: each enabled connector (through the table
-    /// ConnectorWatchdog holds), the DICOM receiver, the worklist and storage-commitment services,
+    /// ConnectorWatchdog holds), the DICOM receiver, the inbox/working-folder watch, the worklist and storage-commitment services,
     /// the proactive session refresh and the heartbeat that ticks ConnectorWatchdog.NudgeIfDead.
     /// The app calls it after each navigation, on resume and on suspend; the settings page calls it
     /// when a connector is turned on or off.
@@ -280,7 +280,8 @@ namespace AlbeRo.Classes
 
         /// <summary>
         /// The automation-rule poll, the TrialKit sends left from the last run (once per launch),
-        /// the DICOM receiver, the worklist from the cloud schedule, and the event reports still owed.
+        /// the inbox/working-folder watch (when not already watching), the DICOM receiver, the worklist
+        /// from the cloud schedule, and the event reports still owed.
         /// </summary>
         private static async Task StartDicomServicesAsync(string source)
         {
@@ -291,6 +292,10 @@ namespace AlbeRo.Classes
                 TrialKitWebRetryService.Nudge("launch");
             }
 
+            if (!CaptureMgr.IsWatchingFolder)
+            {
+                await CaptureMgr.RefreshWatchProcess();
+            }
             await DicomReceiver.StartAsync();
 
             if (!LocalDicomModalityWorklistService.Instance.HasSyncedThisSession)

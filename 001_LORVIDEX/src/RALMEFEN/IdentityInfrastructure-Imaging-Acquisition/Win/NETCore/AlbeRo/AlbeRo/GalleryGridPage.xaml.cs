@@ -624,8 +624,10 @@ namespace AlbeRo
                 ShowFATimer(true);
                 await StartFA();
                 if (AlbeRo.Classes.CameraMgr.Instance.FAMinutesTotal == 0 && AlbeRo.Classes.CameraMgr.Instance.FASecondsTotal == 0)
+                {
                 btnStartFATimer.Label = "START FA";
                 ShowFATimer(false);
+                }
             }
             else
             {
@@ -834,6 +836,7 @@ namespace AlbeRo
 
             var lImageSavePath = mAppSettings.Values["pictureslibrary"].ToString();
 
+            await StartFATimer_Click(null, null);
             await SnapPhoto(lImageSavePath);
         }
 

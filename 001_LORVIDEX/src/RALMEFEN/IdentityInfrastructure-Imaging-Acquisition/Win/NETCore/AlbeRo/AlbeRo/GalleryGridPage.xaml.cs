@@ -625,8 +625,8 @@ namespace AlbeRo
                 await StartFA();
                 if (AlbeRo.Classes.CameraMgr.Instance.FAMinutesTotal == 0 && AlbeRo.Classes.CameraMgr.Instance.FASecondsTotal == 0)
                 {
-                btnStartFATimer.Label = "START FA";
-                ShowFATimer(false);
+                    btnStartFATimer.Label = "START FA";
+                    ShowFATimer(false);
                 }
             }
             else

@@ -350,6 +350,9 @@ app.MapPost("/v2/track", async (HttpRequest req) =>
 // ---- TrialKit (the trial EDC) and the cloud's TrialKit journal mirror: TrialKitStandIn.cs ----
 new TrialKitStandIn().Map(app, api);
 
+// ---- Presence (the app's beacons and the nodes read back): Presence.cs ----
+new PresenceStandIn().Map(api);
+
 await app.RunAsync();
 return 0;
 

@@ -55,7 +55,7 @@ namespace AlbeRo.Classes
                     string line = stamp + queued;
                     if (maxLineChars > 0 && line.Length > maxLineChars)
                         line = line.Substring(0, maxLineChars);
-                    written &= App.DiagnosticLog.Enqueue((logName ?? stage ?? "connector") + ".log", line);
+                    written &= App.DiagnosticLog.Enqueue((logName ?? stage ?? "connector") + ".log", line + Environment.NewLine);
                 }
             }
             catch

@@ -34,7 +34,7 @@ namespace AlbeRo
 
         public static readonly DateTimeOffset aSessionStartedAtUtc = DateTimeOffset.UtcNow;
 
-        /// <summary>The Application Insights client; its connection string comes from the default configuration.</summary>
+        /// <summary>The Application Insights client; its endpoint is the TelemetryUrl setting (<see cref="ApplyTelemetryEndpoint"/>).</summary>
         public static readonly TelemetryClient aTelemetry = CreateTelemetryClient();
 
         public static TelemetryClient TelemetryClient
@@ -52,15 +52,39 @@ namespace AlbeRo
         private static readonly HashSet<string> sGatedUiSections = new HashSet<string>(StringComparer.Ordinal);
         private static string sWorkSection = string.Empty;
 
+        /// <summary>The instrumentation key of the envelopes where the configuration names none (the agent's, AgentTelemetryChannel); the endpoint is <see cref="TelemetryUrl"/>.</summary>
+        private const string TelemetryInstrumentationKey = "00000000-0000-0000-0000-000000000000";
+
         private static TelemetryClient CreateTelemetryClient()
         {
-            var client = new TelemetryClient(TelemetryConfiguration.CreateDefault());
+            TelemetryConfiguration configuration = TelemetryConfiguration.CreateDefault();
+            if (string.IsNullOrEmpty(configuration.InstrumentationKey))
+            {
+                configuration.ConnectionString = "InstrumentationKey=" + TelemetryInstrumentationKey;
+            }
+            var client = new TelemetryClient(configuration);
             client.Context.Session.Id = Guid.NewGuid().ToString("N");
             client.Context.Device.OperatingSystem = Environment.OSVersion.VersionString;
             return client;
         }
 
         #region Telemetry
+        /// <summary>Sends the telemetry to the endpoint the TelemetryUrl setting names (read at launch, as the agent reads its own).</summary>
+        public static void ApplyTelemetryEndpoint()
+        {
+            try
+            {
+                string url = TelemetryUrl;
+                if (!string.IsNullOrWhiteSpace(url))
+                {
+                    aTelemetry.TelemetryConfiguration.TelemetryChannel.EndpointAddress = url.Trim();
+                }
+            }
+            catch
+            {
+            }
+        }
+
         /// <summary>
         /// Tracks an event, or the exception when one is given, with its properties and metrics.
         /// </summary>
@@ -304,7 +328,7 @@ namespace AlbeRo
             try
             {
                 string line = FormatSupportLine(category, message, exception);
-                return Task.FromResult(DiagnosticLog.Enqueue(SupportLogFileName, line) ? line : null);
+                return Task.FromResult(DiagnosticLog.Enqueue(SupportLogFileName, line + Environment.NewLine) ? line : null);
             }
             catch
             {

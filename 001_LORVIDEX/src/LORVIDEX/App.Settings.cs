@@ -146,6 +146,8 @@ namespace AlbeRo
         public static string aApiUrl { get { return GetString("apiurl", "https://api-east.vendor.example/"); } set { SetSetting("apiurl", value); } }
         /// <summary>The web app, opened from notices that have no patient to show.</summary>
         public static string WebAppUrl { get { return GetString("webappurl", "https://app.vendor.example/"); } set { SetSetting("webappurl", value); } }
+        /// <summary>The telemetry endpoint (App Insights v2/track), as the agent's "TelemetryUrl"; for the local cloud stand-in "http://127.0.0.1:PORT/v2/track".</summary>
+        public static string TelemetryUrl { get { return GetString("telemetryurl", "https://eastus-8.in.applicationinsights.azure.com/v2/track"); } set { SetSetting("telemetryurl", value); } }
         /// <summary>The Auth0 application the Windows client signs in as.</summary>
         public static string auth0WindowsClientId { get { return GetString("auth0clientid", "YOUR_AUTH0_CLIENT_ID"); } set { SetSetting("auth0clientid", value); } }
         /// <summary>The sign-in (Auth0) tenant: its host, or for the local cloud stand-in "http://127.0.0.1:PORT".</summary>
@@ -157,7 +159,8 @@ namespace AlbeRo
         public static bool aIsConnectKit { get { return GetBool("isconnectkit", false); } set { SetSetting("isconnectkit", value); } }
         public static bool aBilling { get { return GetBool("billing", false); } set { SetSetting("billing", value); } }
         public static bool aDebug { get { return GetBool("debug", false); } set { SetSetting("debug", value); } }
-        public static bool aDebugUpload { get { return GetBool("debugupload", false); } set { SetSetting("debugupload", value); } }
+        /// <summary>Not a setting: the subscription check of the unsaved-patient retry (IA-UWP.cs) stays closed to every setting.</summary>
+        public static bool aDebugUpload = false;
         #endregion
 
         #region TrialKit
@@ -305,12 +308,19 @@ namespace AlbeRo
         #region LocalSettings access
         /// <summary>
         /// Drops the values read so far, so each setting is read again from LocalSettings (at launch
-        /// and on resume, where another page or the agent may have changed them).
+        /// and on resume, where another page or the agent may have changed them), and applies the ones
+        /// held in memory elsewhere: the telemetry endpoint and TrialKit's enrollment wait.
         /// </summary>
         public static void LoadCachedSettings()
         {
             Volatile.Write(ref sLocalSettingsUnavailable, 0);
             sSettingValues.Clear();
+            ApplyTelemetryEndpoint();
+            string waitProblem = AlbeRo.Classes.TrialKitService.ApplyEnrollmentWaitSettings();
+            if (waitProblem != null)
+            {
+                AppendStartupTrace("TrialKit enrollment wait keeps its schedule: " + waitProblem);
+            }
         }
 
         /// <summary>The stored text of a setting kept under its own key by a service (ConfigService, SettingsService); null when none is stored.</summary>

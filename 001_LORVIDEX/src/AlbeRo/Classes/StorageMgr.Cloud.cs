@@ -60,10 +60,11 @@ namespace AlbeRo.Classes
         /// <summary>The tenant pending trial work belongs to: the signed-in tenant, 0 when none.</summary>
         public static int CurrentPendingTrialTenantId => App.aTenantId.GetValueOrDefault();
 
-        /// <summary>True when a user is signed in with an API token, so cloud calls can be made.</summary>
+        /// <summary>True when a user is signed in with an API token that has not expired, so cloud calls can be made.</summary>
         public static bool CheckIfAuthenticated()
         {
-            return App.aAuth0User != null && !string.IsNullOrWhiteSpace(App.aApiToken);
+            return App.aAuth0User != null
+                && !LORVIDEX.Core.Auth.AuthExpiryRules.HasExpiredToken(App.aApiToken, token => LORVIDEX.Core.Auth.AuthExpiryRules.JwtHasExpired(token, DateTime.UtcNow));
         }
 
         /// <summary>Opens a capture series for the live camera when none is open.</summary>

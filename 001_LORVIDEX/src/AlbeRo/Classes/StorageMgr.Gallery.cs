@@ -243,7 +243,21 @@ namespace AlbeRo.Classes
                 }
             }
             App.aSessionRecoveryPending = true;
-            GlobalHandlers.GlobalLogoutButtonHandler(Window.Current?.Content as Frame);
+            try
+            {
+                // The stored refresh token and the agent's session stay: LoginPage's recovery signs back in with them.
+                await AuthenticationService.Logout(false);
+            }
+            catch (Exception ex)
+            {
+                await App.AppendAuthDiagnosticAsync("StorageMgr.DoSessionTimeoutAsync", "Sign-out failed.", ex);
+            }
+
+            if (Window.Current?.Content is Frame frame)
+            {
+                frame.Navigate(typeof(LoginPage));
+                frame.BackStack.Clear();
+            }
         }
 
         /// <summary>Adds an image's modality to the gallery's type filter (once, whatever its case).</summary>

@@ -29,7 +29,7 @@ namespace AlbeRo.Classes
             try
             {
                 string line = "[" + DateTimeOffset.Now.ToString("o", CultureInfo.InvariantCulture) + "] stage=" + (stage ?? string.Empty)
-                    + " detail=" + (detail ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ');
+                    + " detail=" + (detail ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ') + Environment.NewLine;
                 return Task.FromResult(App.DiagnosticLog.Enqueue(fileName, line));
             }
             catch

@@ -77,9 +77,11 @@ namespace AlbeRo
         {
             string scanned = NormalizeConfigText(txtTrialKitIdScanned.Text);
             string trialKit = NormalizeConfigText(txtTrialKitIdTrialKit.Text);
-            txtTrialKitIdPreview.Text = scanned == null || trialKit == null
+            // No rule when an example is missing or the two don't match one: the IDs go as scanned.
+            TrialKitSubjectIdRule rule = scanned == null || trialKit == null ? null : TrialKitSubjectIdRule.FromExamples(scanned, trialKit);
+            txtTrialKitIdPreview.Text = rule == null
                 ? "Scanned subject IDs are sent to TrialKit as they are."
-                : TrialKitSubjectIdRule.FromExamples(scanned, trialKit).Describe();
+                : rule.Describe();
         }
 
         /// <summary>Lists the device rules (which device's photos go to which form and field).</summary>

@@ -86,7 +86,7 @@ namespace AlbeRo.Classes
 
         private static bool IsOpen(EdcUploadIntent intent)
         {
-            return intent.Status == EdcUploadStatus.Pending;
+            return intent.Status == EdcUploadStatus.Pending || TrialKitEnrollmentWait.IsWaiting(intent);
         }
 
         /// <summary>
@@ -245,7 +245,7 @@ namespace AlbeRo.Classes
                 DateTime now = DateTime.UtcNow;
                 bool eventTrigger = !TrialKitEnrollmentWait.IsJitteredTrigger(trigger);
                 List<EdcUploadIntent> due = CurrentTrialKitIntents(journal)
-                    .Where(i => i.Status == EdcUploadStatus.Pending && i.Attempts < MaxAttempts)
+                    .Where(i => (i.Status == EdcUploadStatus.Pending && i.Attempts < MaxAttempts) || TrialKitEnrollmentWait.WillLookUpEnrollment(i, now, MaxAttempts))
                     .Where(i => TrialKitEnrollmentWait.Decide(i, now, eventTrigger) != TrialKitEnrollmentWaitVerdict.Skip)
                     .ToList();
                 if (due.Count == 0)
@@ -342,13 +342,62 @@ namespace AlbeRo.Classes
             return sequence <= 1 ? name : Path.GetFileNameWithoutExtension(name) + "_" + sequence.ToString(CultureInfo.InvariantCulture) + Path.GetExtension(name);
         }
 
+        /// <summary>
+        /// A subject TrialKit does not list yet waits for enrollment (uncharged, checked again on the wait's schedule;
+        /// once its window has passed it is marked failed, once); any other failure is charged as an attempt unless
+        /// the photo is already waiting.
+        /// </summary>
         private void RecordGroupFailure(EdcUploadJournal journal, IEnumerable<EdcUploadIntent> intents, TrialKitPushSummary summary, Exception ex)
         {
+            TrialKitApiException apiException = ex as TrialKitApiException;
+            bool enrollmentRefusal = apiException != null && apiException.Facts.SubjectNotFound;
             foreach (EdcUploadIntent intent in intents.ToList())
             {
-                TrialKitEnrollmentWait.ChargeAttempt(intent, MaxAttempts);
+                if (enrollmentRefusal)
+                {
+                    RecordEnrollmentWait(journal, intent, summary, apiException.Facts);
+                    continue;
+                }
+                if (TrialKitEnrollmentWait.ShouldChargeAttempt(intent, false, false))
+                    TrialKitEnrollmentWait.ChargeAttempt(intent, MaxAttempts);
                 RecordUploadFailure(journal, intent, summary, ex);
             }
+        }
+
+        private static void RecordEnrollmentWait(EdcUploadJournal journal, EdcUploadIntent intent, TrialKitPushSummary summary, TrialKitCallFacts facts)
+        {
+            DateTime now = DateTime.UtcNow;
+            intent.Status = EdcUploadStatus.Failed;
+            TrialKitEnrollmentWait.RecordRefusal(intent, now);
+            if (TrialKitEnrollmentWait.IsExpired(intent, now))
+            {
+                // The window has passed: parked for a person, no longer checked.
+                intent.Attempts = MaxAttempts;
+                intent.LastError = TrialKitEnrollmentWait.BuildLastError(TrialKitEnrollmentWait.DescribeExpired(intent), intent, now, facts.TriedSubjectIds);
+                summary.Failed++;
+                if (summary.FirstError == null)
+                    summary.FirstError = TrialKitLastError.Message(intent.LastError);
+            }
+            else
+            {
+                intent.LastError = TrialKitEnrollmentWait.BuildLastError(intent, now, true, facts.TriedSubjectIds);
+                summary.WaitingForEnrollment++;
+            }
+            journal.Append(intent);
+        }
+
+        /// <summary>
+        /// Applies the enrollment wait's schedule the TrialKit settings hold (the standard one where they are empty);
+        /// a stored value out of range leaves the schedule as it is and is returned as the reason.
+        /// </summary>
+        public static string ApplyEnrollmentWaitSettings()
+        {
+            string problem;
+            TrialKitEnrollmentWaitSettings settings = TrialKitEnrollmentWaitSettings.Parse(App.aTrialKitWaitWindowDays,
+                App.aTrialKitWaitFirstCheckMinutes, App.aTrialKitWaitFastWindowHours, App.aTrialKitWaitCheckSpacingMinutes, out problem);
+            if (settings != null)
+                TrialKitEnrollmentWait.Configure(settings);
+            return problem;
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using AlbeRo.Classes;
+using LORVIDEX.Core.Edc;
 using Windows.UI.Xaml.Controls;
 
 namespace AlbeRo
@@ -11,22 +12,19 @@ namespace AlbeRo
     {
         private const string TrialKitLastCheckKey = "trialkit.lastcheck";
 
-        /// <summary>Saves the TrialKit fields to the settings the TrialKit service reads; false (with why in the status line) when a number is not a number.</summary>
+        /// <summary>
+        /// Saves the TrialKit fields to the settings the TrialKit service reads and applies the enrollment wait's schedule;
+        /// false (with why in the status line) when a wait number is not one the schedule takes.
+        /// </summary>
         private bool SaveTrialKitSettingsFromUi()
         {
-            string[] numbers =
+            TrialKitEnrollmentWaitSettings waitSettings = TrialKitEnrollmentWaitSettings.Parse(
+                txtTrialKitWaitWindowDays.Text, txtTrialKitWaitFirstCheckMinutes.Text,
+                txtTrialKitWaitFastWindowHours.Text, txtTrialKitWaitCheckSpacingMinutes.Text, out string waitProblem);
+            if (waitSettings == null)
             {
-                txtTrialKitWaitWindowDays.Text, txtTrialKitWaitCheckSpacingMinutes.Text,
-                txtTrialKitWaitFirstCheckMinutes.Text, txtTrialKitWaitFastWindowHours.Text,
-            };
-            foreach (string number in numbers)
-            {
-                string text = (number ?? string.Empty).Trim();
-                if (text.Length > 0 && (!double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value) || value < 0))
-                {
-                    txtTrialKitStatus.Text = "'" + text + "' is not a number of days, hours or minutes.";
-                    return false;
-                }
+                txtTrialKitStatus.Text = waitProblem;
+                return false;
             }
 
             App.aTrialKitEnabled = toggleTrialKitSync.IsOn;
@@ -46,6 +44,7 @@ namespace AlbeRo
             App.aTrialKitWaitCheckSpacingMinutes = (txtTrialKitWaitCheckSpacingMinutes.Text ?? string.Empty).Trim();
             App.aTrialKitWaitFirstCheckMinutes = (txtTrialKitWaitFirstCheckMinutes.Text ?? string.Empty).Trim();
             App.aTrialKitWaitFastWindowHours = (txtTrialKitWaitFastWindowHours.Text ?? string.Empty).Trim();
+            TrialKitEnrollmentWait.Configure(waitSettings);
             return true;
         }
 

@@ -62,6 +62,11 @@ namespace AlbeRo.Classes
                     foreach (KeyValuePair<TrialKitExportEntry, EdcUploadIntent> pair in subjectGroup)
                     {
                         pair.Value.SiteKey = resolution.SiteKeyUsed;
+                        // Enrolled now: a photo that waited for the subject goes along, fresh.
+                        if (TrialKitEnrollmentWait.HasWaitHistory(pair.Value))
+                        {
+                            TrialKitEnrollmentWait.TakeAlongAfterEnrollment(pair.Value);
+                        }
                     }
                 }
                 catch (Exception ex)

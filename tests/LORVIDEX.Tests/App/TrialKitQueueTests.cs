@@ -61,5 +61,47 @@ namespace LORVIDEX.Tests.App
                 try { edc.Delete(true); } catch (IOException) { }
             }
         }
+
+        // A photo for a subject TrialKit does not list yet (the drain's lookup ends in SubjectNotFound) waits for enrollment:
+        // no attempt is charged, now or at the next check, and the drain's re-push takes the same waiting row along.
+        // The send itself signs in with the PasswordVault secrets and reads the photo as a StorageFile (WinRT), so it is
+        // followed by reading: PushBatchAsync, on finding the subject, takes the row along fresh (TakeAlongAfterEnrollment).
+        [Fact]
+        public async Task NotYetEnrolledSubjectWaitsUncharged()
+        {
+            AlbeRo.App.aTrialKitFormId = "7";
+            AlbeRo.App.aTrialKitFieldId = "3";
+            var edc = Directory.CreateTempSubdirectory("lorvidex-edc-");
+            try
+            {
+                var journal = new EdcUploadJournal(Path.Combine(edc.FullName, "trialkit-journal.jsonl"));
+                var entry = new TrialKitExportEntry { EmrId = "1001-009", ImageId = Guid.NewGuid(), FileName = "1001-009_OS.jpg", DeviceName = "Fundus camera" };
+                await (Task)Call(null, "JournalIntentsAsync", new List<TrialKitExportEntry> { entry }, journal);
+                var resolution = Activator.CreateInstance(typeof(TrialKitService).Assembly.GetType("AlbeRo.Classes.TrialKitSubjectResolution", true));
+                resolution.GetType().GetProperty("RawId").SetValue(resolution, "1001-009");
+                var notFound = (Exception)Call(null, "SubjectNotFound", resolution);
+                var service = new TrialKitService();
+                var summary = new TrialKitService.TrialKitPushSummary();
+
+                Call(service, "RecordGroupFailure", journal, new[] { Assert.Single(journal.ReadCurrent()) }, summary, notFound);
+                var waiting = Assert.Single(journal.ReadCurrent());
+                Assert.Equal((EdcUploadStatus.Failed, 0, 1, 0), (waiting.Status, waiting.Attempts, summary.WaitingForEnrollment, summary.Failed));
+                Assert.True(TrialKitEnrollmentWait.IsWaiting(waiting));
+                Assert.Equal(TrialKitEnrollmentWait.ReasonCode, TrialKitLastError.Field(waiting.LastError, "reason"));
+
+                DateTime? started = waiting.EnrollmentWaitStartedUtc;
+                Call(service, "RecordGroupFailure", journal, new[] { waiting }, new TrialKitService.TrialKitPushSummary(), notFound);
+                var checkedAgain = Assert.Single(journal.ReadCurrent());
+                Assert.Equal((0, 2, started), (checkedAgain.Attempts, checkedAgain.EnrollmentChecks, checkedAgain.EnrollmentWaitStartedUtc));
+
+                var again = await (Task<List<KeyValuePair<TrialKitExportEntry, EdcUploadIntent>>>)Call(null, "JournalIntentsAsync", new List<TrialKitExportEntry> { entry }, journal);
+                Assert.Equal(waiting.IntentId, Assert.Single(again).Value.IntentId);
+                Assert.Single(journal.ReadCurrent());
+            }
+            finally
+            {
+                try { edc.Delete(true); } catch (IOException) { }
+            }
+        }
     }
 }

@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using AlbeRo.Classes;
+using AlbeRo.Models;
+using AlbeRo.Services;
+using Auth0.SDK;
+using LORVIDEX.Core.Diagnostics;
+using LORVIDEX.Core.Health;
+using LORVIDEX.Tests.Agent;
+using Xunit;
+
+namespace LORVIDEX.Tests.App
+{
+    // The app's services as a launch and a signed-in session run them, against the cloud stand-in. The support log's
+    // writer finds its folder through ApplicationData (WinRT), so here it is given a temporary folder first; the session
+    // timeout (Window.Current, the auth state published to LocalState) and the launch itself (LoadCachedSettings reads
+    // LocalSettings) are WinRT and are followed by reading.
+    [Collection(AppCloud.Name)]
+    public class AppServicesTests
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
+        readonly AppCloud mApp;
+        public AppServicesTests(AppCloud app) => mApp = app;
+
+        static string Jwt(DateTimeOffset expires) =>
+            "eyJhbGciOiJSUzI1NiJ9." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sub\":\"auth0|x\",\"exp\":" + expires.ToUnixTimeSeconds() + "}"))
+                .TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".c2ln";
+
+        // Two support-log appends read back as two lines, and the connections dashboard parses each as DICOM traffic.
+        [Fact]
+        public async Task SupportLogReadsBackLineByLineAndTheDashboardListsItsTraffic()
+        {
+            FieldInfo logField = typeof(AlbeRo.App).GetField("aDiagnosticLog", Private);
+            object before = logField.GetValue(null);
+            var folder = Directory.CreateTempSubdirectory("lorvidex-diag-");
+            try
+            {
+                logField.SetValue(null, new DiagnosticLogWriter(folder.FullName));
+                await AlbeRo.App.AppendSupportDiagnosticAsync("DicomReceive", "stage=c-store-accepted callingAe=FUNDUS1 sop=1.2.3");
+                await AlbeRo.App.AppendSupportDiagnosticAsync("DicomQuery", "stage=completed calledAe=PACS matches=2");
+                Assert.True(await AlbeRo.App.DiagnosticLog.FlushAsync(TimeSpan.FromSeconds(10)));
+
+                string[] lines = AlbeRo.App.DiagnosticLog.ReadTailLines(AlbeRo.App.SupportLogFileName, int.MaxValue, 262144L);
+                MethodInfo parse = typeof(ConnectionDashboardService).GetMethod("TryParseDicomTrafficEvent", Private);
+                var rows = lines.Select(line => (DicomTrafficEventRow)parse.Invoke(null, new object[] { line })).ToList();
+
+                Assert.Equal(2, lines.Length);
+                Assert.Equal(new[] { "FUNDUS1", "PACS" }, rows.Select(r => r?.PeerAETitle));
+            }
+            finally
+            {
+                logField.SetValue(null, before);
+                try { folder.Delete(true); } catch (IOException) { }
+            }
+        }
+
+        // A signed-in user whose access token has expired is not signed in for the cloud work that asks.
+        [Fact]
+        public void ExpiredTokenIsNotSignedIn()
+        {
+            Auth0User user = AlbeRo.App.aAuth0User;
+            string token = AlbeRo.App.aApiToken;
+            try
+            {
+                AlbeRo.App.aAuth0User = new Auth0User { IdToken = Jwt(DateTimeOffset.UtcNow.AddHours(1)) };
+                AlbeRo.App.aApiToken = Jwt(DateTimeOffset.UtcNow.AddMinutes(-1));
+                Assert.False(StorageMgr.CheckIfAuthenticated());
+                AlbeRo.App.aApiToken = token;
+                Assert.True(StorageMgr.CheckIfAuthenticated());
+            }
+            finally
+            {
+                AlbeRo.App.aAuth0User = user;
+                AlbeRo.App.aApiToken = token;
+            }
+        }
+
+        // With TelemetryUrl pointed at the stand-in (as the launch applies it), an event reaches its /v2/track.
+        [Fact]
+        public async Task TelemetryReachesTheTrackEndpointTheSettingNames()
+        {
+            string name = "AppServicesTests " + Guid.NewGuid().ToString("N");
+            AlbeRo.App.TelemetryUrl = mApp.Cloud.Url + "/v2/track";
+            AlbeRo.App.ApplyTelemetryEndpoint();
+
+            AlbeRo.App.LogTelemetry(name);
+            await AlbeRo.App.SendTelemetryAsync(TimeSpan.FromSeconds(10));
+
+            await Wait.Until(async () => (await mApp.Cloud.StateAsync())["Telemetry"].AsArray()
+                .Any(e => (string)e?["data"]?["baseData"]?["name"] == name), "the event at the stand-in's /v2/track");
+        }
+
+        // A beacon the app posts is read back from Presence/nodes as a peer, online, in the shape NodeHealthReader reads.
+        [Fact]
+        public async Task BeaconIsReadBackAsAnOnlinePeer()
+        {
+            string nodeId = Guid.NewGuid().ToString("N");
+            var beacon = new JsonObject { ["nodeId"] = nodeId, ["deviceName"] = "EXAM-2", ["role"] = "client", ["appVersion"] = "5.1.0.0" };
+
+            await ApiService.SendPresenceBeaconAsync(new StringContent(beacon.ToJsonString(), Encoding.UTF8, "application/json"));
+            string json = await ApiService.Instance.GetPresenceNodesJson();
+
+            Assert.True(PresenceNodesJson.TryParse(json, out var peers));
+            PeerNode peer = Assert.Single(peers, p => p.NodeId == nodeId);
+            Assert.Equal(("EXAM-2", "client", "5.1.0.0", PeerNode.Online), (peer.DeviceName, peer.Role, peer.AppVersion, peer.State));
+            Assert.InRange(new DateTime(peer.LastSeenUtcTicks, DateTimeKind.Utc), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+        }
+    }
+}

@@ -30,8 +30,8 @@ namespace AlbeRo
         }
 
         #region Connectors
-        public static bool aImageNet5ConnectorEnabled { get { return GetBool("imagenet5connector_enabled", false); } set { SetSetting("imagenet5connector_enabled", value); } }
-        public static bool aImageNet5OctEnabled { get { return GetBool("imagenet5oct_enabled", false); } set { SetSetting("imagenet5oct_enabled", value); } }
+        public static bool aImageNet5ConnectorEnabled { get { return GetBool("imagenet5connectorenabled", false); } set { SetSwitch("imagenet5connectorenabled", value); } }
+        public static bool aImageNet5OctEnabled { get { return GetBool("imagenet5octenabled", false); } set { SetSwitch("imagenet5octenabled", value); } }
         public static string aImageNet5Server { get { return GetString("imagenet5server", string.Empty); } set { SetSetting("imagenet5server", value); } }
         public static string aImageNet5Database { get { return GetString("imagenet5database", string.Empty); } set { SetSetting("imagenet5database", value); } }
         public static string aImageNet5Login { get { return GetString("imagenet5login", string.Empty); } set { SetSetting("imagenet5login", value); } }
@@ -47,7 +47,7 @@ namespace AlbeRo
         public static int aImageNet5OctAveraging { get { return GetInt("imagenet5octaveraging", 0); } set { SetSetting("imagenet5octaveraging", value); } }
         public static int aImageNet5OctJpegQuality { get { return GetInt("imagenet5octjpegquality", 90); } set { SetSetting("imagenet5octjpegquality", value); } }
 
-        public static bool aOptosLocalConnectorEnabled { get { return GetBool("optoslocalconnectorenabled", false); } set { SetSetting("optoslocalconnectorenabled", value); } }
+        public static bool aOptosLocalConnectorEnabled { get { return GetBool("optoslocalconnectorenabled", false); } set { SetSwitch("optoslocalconnectorenabled", value); } }
         public static string aOptosLocalBackfillWindow { get { return GetString("optoslocalbackfillwindow", "today"); } set { SetSetting("optoslocalbackfillwindow", value); } }
         public static bool aOptosLocalBackfillEnabled { get { return GetBool("optoslocalbackfillenabled", true); } set { SetSetting("optoslocalbackfillenabled", value); } }
         public static string aOptosLocalDiscoveryMode { get { return GetString("optoslocaldiscoverymode", string.Empty); } set { SetSetting("optoslocaldiscoverymode", value); } }
@@ -55,7 +55,7 @@ namespace AlbeRo
         /// <summary>How often a long Optos pass reports that it is still alive: well inside the watchdog's stall threshold.</summary>
         public static readonly TimeSpan aOptosLocalMidPassHeartbeatInterval = TimeSpan.FromMinutes(1);
 
-        public static bool aOptosAdvanceConnectorEnabled { get { return GetBool("optosadvanceconnectorenabled", false); } set { SetSetting("optosadvanceconnectorenabled", value); } }
+        public static bool aOptosAdvanceConnectorEnabled { get { return GetBool("optosadvanceconnectorenabled", false); } set { SetSwitch("optosadvanceconnectorenabled", value); } }
         public static string aOptosAdvanceBackfillWindow { get { return GetString("optosadvancebackfillwindow", "today"); } set { SetSetting("optosadvancebackfillwindow", value); } }
         public static bool aOptosAdvanceBackfillEnabled { get { return GetBool("optosadvancebackfillenabled", true); } set { SetSetting("optosadvancebackfillenabled", value); } }
         public static string aOptosAdvanceIndexServer { get { return GetString("optosadvanceindexserver", string.Empty); } set { SetSetting("optosadvanceindexserver", value); } }
@@ -66,31 +66,31 @@ namespace AlbeRo
         /// <summary>How many history copies the Optos Advance walk may keep waiting in the working folder at once.</summary>
         public static int aOptosAdvanceMaxHistoryInWorking { get { return GetInt("optosadvancemaxhistoryinworking", 20); } set { SetSetting("optosadvancemaxhistoryinworking", value); } }
 
-        public static bool aCellChekConnectorEnabled { get { return GetBool("cellchekconnectorenabled", false); } set { SetSetting("cellchekconnectorenabled", value); } }
+        public static bool aCellChekConnectorEnabled { get { return GetBool("cellchekconnectorenabled", false); } set { SetSwitch("cellchekconnectorenabled", value); } }
         public static string aCellChekBackfillWindow { get { return GetString("cellchekbackfillwindow", "today"); } set { SetSetting("cellchekbackfillwindow", value); } }
         public static bool aOctronConnectorEnabled { get { return GetBool("octronconnectorenabled", false); } set { SetSetting("octronconnectorenabled", value); } }
 
-        public static bool aEyeSuiteConnectorEnabled { get { return GetBool("eyesuiteconnectorenabled", false); } set { SetSetting("eyesuiteconnectorenabled", value); } }
+        public static bool aEyeSuiteConnectorEnabled { get { return GetBool("eyesuiteconnectorenabled", false); } set { SetSwitch("eyesuiteconnectorenabled", value); } }
         public static string aEyeSuiteBackfillWindow { get { return GetString("eyesuitebackfillwindow", "today"); } set { SetSetting("eyesuitebackfillwindow", value); } }
         public static string aEyeSuiteHost { get { return GetString("eyesuitehost", string.Empty); } set { SetSetting("eyesuitehost", value); } }
         public static string aEyeSuitePort { get { return GetString("eyesuiteport", string.Empty); } set { SetSetting("eyesuiteport", value); } }
         public static string aEyeSuiteDatabase { get { return GetString("eyesuitedatabase", string.Empty); } set { SetSetting("eyesuitedatabase", value); } }
         public static string aEyeSuiteUser { get { return GetString("eyesuiteuser", string.Empty); } set { SetSetting("eyesuiteuser", value); } }
 
-        public static bool aCirrusConnectorEnabled { get { return GetBool("cirrusconnectorenabled", false); } set { SetSetting("cirrusconnectorenabled", value); } }
+        public static bool aCirrusConnectorEnabled { get { return GetBool("cirrusconnectorenabled", false); } set { SetSwitch("cirrusconnectorenabled", value); } }
         public static string aCirrusBackfillWindow { get { return GetString("cirrusbackfillwindow", "today"); } set { SetSetting("cirrusbackfillwindow", value); } }
         /// <summary>Whether CIRRUS report pages are sent at all; the two below choose which.</summary>
         public static bool aCirrusReportPages { get { return GetBool("cirrusreportpages", false); } set { SetSetting("cirrusreportpages", value); } }
         public static bool aCirrusReportOpticDisc { get { return GetBool("cirrusreportopticdisc", true); } set { SetSetting("cirrusreportopticdisc", value); } }
         public static bool aCirrusReportPachymetry { get { return GetBool("cirrusreportpachymetry", true); } set { SetSetting("cirrusreportpachymetry", value); } }
 
-        public static bool aHeyexConnectorEnabled { get { return GetBool("heyexconnectorenabled", false); } set { SetSetting("heyexconnectorenabled", value); } }
+        public static bool aHeyexConnectorEnabled { get { return GetBool("heyexconnectorenabled", false); } set { SetSwitch("heyexconnectorenabled", value); } }
         /// <summary>"new" or "all".</summary>
         public static string aHeyexBackfillMode { get { return GetString("heyexbackfillmode", "new"); } set { SetSetting("heyexbackfillmode", value); } }
         public static bool aHeyexPatientGatewayEnabled { get { return GetBool("heyexpatientgatewayenabled", false); } set { SetSetting("heyexpatientgatewayenabled", value); } }
         public static bool aHeyexHideImported { get { return GetBool("heyexhideimported", false); } set { SetSetting("heyexhideimported", value); } }
 
-        public static bool aKeratographConnectorEnabled { get { return GetBool("keratographconnectorenabled", false); } set { SetSetting("keratographconnectorenabled", value); } }
+        public static bool aKeratographConnectorEnabled { get { return GetBool("keratographconnectorenabled", false); } set { SetSwitch("keratographconnectorenabled", value); } }
         public static string aKeratographBackfillWindow { get { return GetString("keratographbackfillwindow", "today"); } set { SetSetting("keratographbackfillwindow", value); } }
         public static string aKeratographExportFolder { get { return GetString("keratographexportfolder", string.Empty); } set { SetSetting("keratographexportfolder", value); } }
         public static string aKeratographPrintoutFolder { get { return GetString("keratographprintoutfolder", string.Empty); } set { SetSetting("keratographprintoutfolder", value); } }
@@ -119,6 +119,10 @@ namespace AlbeRo
         public static string aExportFileNameTemplate { get { return GetString("exportfilenametemplate", string.Empty); } set { SetSetting("exportfilenametemplate", value); } }
         public static bool aVirtualDvdExportRequireCompatibilityCopies { get { return GetBool("virtualdvdexportrequirecompatibilitycopies", false); } set { SetSetting("virtualdvdexportrequirecompatibilitycopies", value); } }
         public static bool aLimitDicomTraffic { get { return GetBool("limitdicom", false); } set { SetSetting("limitdicom", value); } }
+        /// <summary>Whether a retained DICOM study whose patient agrees is matched without review (PatientReconciliationService); the settings page's DICOM tab.</summary>
+        public static bool aDicomReconciliationAutoMatch { get { return GetBool("dicomReconciliationAutoMatch", true); } set { SetSwitch("dicomReconciliationAutoMatch", value); } }
+        /// <summary>Whether leading zeros are ignored when a device's EMR number is compared with the patient's.</summary>
+        public static bool aDicomReconciliationEmrIgnoreLeadingZeros { get { return GetBool("dicomReconciliationEmrIgnoreLeadingZeros", false); } set { SetSwitch("dicomReconciliationEmrIgnoreLeadingZeros", value); } }
         public static string aLocalDataFolder { get { return GetString("localdatafolder", string.Empty); } set { SetSetting("localdatafolder", value); } }
         public static bool aAutosavePipelineSlackAlertsEnabled { get { return GetBool("autosavepipelineslackalerts", false); } set { SetSetting("autosavepipelineslackalerts", value); } }
         #endregion
@@ -379,6 +383,16 @@ namespace AlbeRo
         {
             sSettingValues[key] = value;
             WriteLocalSetting(key, value);
+        }
+
+        /// <summary>
+        /// Stores an on/off switch as the text "true" or "false": the shape the settings page writes and
+        /// ConnectorCatalog.IsOnFromSettings reads (GetBool reads it back).
+        /// </summary>
+        private static void SetSwitch(string key, bool value)
+        {
+            sSettingValues[key] = value;
+            WriteLocalSetting(key, value ? "true" : "false");
         }
 
         private static object ReadLocalSetting(string key)

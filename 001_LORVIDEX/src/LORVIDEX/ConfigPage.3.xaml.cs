@@ -22,6 +22,43 @@ namespace AlbeRo
 {
     public sealed partial class ConfigPage : Page
     {
+        private async void OptosLocalConnectorToggle_Toggled(object sender, RoutedEventArgs e)
+        {
+            if (mOptosLocalSettingsHydrating)
+            {
+                return;
+            }
+            App.aOptosLocalConnectorEnabled = toggleOptosLocalConnector.IsOn;
+            mAppSettings.Values["optoslocalconnectorenabled"] = App.aOptosLocalConnectorEnabled ? "true" : "false";
+
+            if (!App.aOptosLocalConnectorEnabled)
+            {
+                await InUiSection("ConfigPage.OptosLocal.Stop", () =>
+                    Classes.ClientRuntimeCoordinator.StopOptosLocalConnectorAsync("ConfigPage.OptosLocalToggle"));
+                await RefreshOptosLocalUiAsync();
+                return;
+            }
+
+            StorageFolder optosLocalRootFolder = null;
+            bool optosLocalRootFolderInaccessible = false;
+            try
+            {
+                optosLocalRootFolder = await Task.Run(() => ConfigService.GetOptosLocalStoreFolder());
+            }
+            catch
+            {
+                optosLocalRootFolderInaccessible = true;
+            }
+            // No stored folder: let the user pick one before starting the connector.
+            if (optosLocalRootFolder == null && !optosLocalRootFolderInaccessible)
+            {
+                await ChooseOptosLocalFolderAsync();
+                return;
+            }
+            await EnsureOptosLocalConnectorStartedAsync("ConfigPage.OptosLocalToggle");
+            await RefreshOptosLocalUiAsync();
+        }
+
         // Hydrate the Optos Local store panel from the persisted settings and refresh it.
         private async void HydrateOptosLocalConnectorAsync()
         {

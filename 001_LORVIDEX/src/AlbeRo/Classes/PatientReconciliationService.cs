@@ -54,15 +54,17 @@ namespace AlbeRo.Classes
                 }
 
                 SplitPersonName(record.PatientName, out string deviceLast, out string deviceFirst);
-                string deviceEmr = PatientIdentityRules.NormalizeEmrId(record.PatientId, true);
-                string patientEmr = PatientIdentityRules.NormalizeEmrId(patient.EMRId, true);
+                // The DICOM tab's two reconciliation settings (ConfigPage).
+                bool ignoreLeadingZeros = App.aDicomReconciliationEmrIgnoreLeadingZeros;
+                string deviceEmr = PatientIdentityRules.NormalizeEmrId(record.PatientId, ignoreLeadingZeros);
+                string patientEmr = PatientIdentityRules.NormalizeEmrId(patient.EMRId, ignoreLeadingZeros);
                 bool emrAgrees = deviceEmr != null && string.Equals(deviceEmr, patientEmr, StringComparison.Ordinal);
                 bool emrConflict = deviceEmr != null && patientEmr != null && !emrAgrees;
                 bool nameAgrees = PatientIdentityRules.NamesAgree(deviceLast, deviceFirst, patient.Lastname, patient.Firstname);
 
                 // The index row carries no birth date: the DOB is missing on the device side.
                 TierClassification classification = PatientIdentityRules.Classify(
-                    emrAgrees, emrConflict, dobAgrees: false, dobConflict: false, dobMissing: true, nameAgrees, autoMatchEnabled: true);
+                    emrAgrees, emrConflict, dobAgrees: false, dobConflict: false, dobMissing: true, nameAgrees, autoMatchEnabled: App.aDicomReconciliationAutoMatch);
 
                 await LocalDicomIndexStore.Instance.UpsertPatientReconciliationAsync(new LocalDicomPatientReconciliationRecord
                 {

@@ -130,43 +130,6 @@ namespace AlbeRo
             }
         }
 
-        private async void OptosLocalConnectorToggle_Toggled(object sender, RoutedEventArgs e)
-        {
-            if (mOptosLocalSettingsHydrating || tglOptosLocalConnector == null)
-            {
-                return;
-            }
-            bool wantOn = tglOptosLocalConnector.IsOn == true;
-            if (wantOn)
-            {
-                MessageDialog consent = new MessageDialog(
-                    "Switch on the OptosLocal connector?\n\nDradeZa will look in the OptosLocal photo folder, find new OptosLocal photos, and make them ready in the same spot as a scanned photo - for DradeZa, if it is watching, to print or save.\n\nIt reads the OptosLocal photos only where they already sit, and writes only to DradeZa's own place. It never changes anything inside OptosLocal's folder.\n\nBefore your first run, back up your data to a different hard drive - Options \u00BB Back up my data.",
-                    "Enable OptosLocal connector");
-                IUICommand enable = new UICommand("Turn on");
-                IUICommand keepOff = new UICommand("Leave off");
-                consent.Commands.Add(enable);
-                consent.Commands.Add(keepOff);
-                consent.DefaultCommandIndex = 1;
-                consent.CancelCommandIndex = 1;
-                IUICommand chosen = await consent.ShowAsync();
-                if (chosen != enable)
-                {
-                    tglOptosLocalConnector.IsOn = false;
-                    return;
-                }
-            }
-            App.aOptosLocalConnectorEnabled = wantOn;
-            mAppSettings.Values["optoslocalconnector"] = wantOn ? "yes" : "false";
-            OptosLocalConnectorSettings.LoadFrom(mAppSettings);
-            OptosLocalConnectorService.Instance.ApplyEnabled(wantOn);
-            if (!wantOn)
-            {
-                OptosLocalConnectorService.Instance.Reset();
-            }
-            await RefreshOptosLocalUiAsync();
-            SyncHistoryIndicatorIfVisible();
-        }
-
         private async void ChooseOptosLocalFolder_Click(object sender, RoutedEventArgs e)
         {
             await ChooseOptosLocalFolderAsync();
@@ -206,13 +169,7 @@ namespace AlbeRo
                 {
                     txtOptosLocalHealth.Text = BuildOptosLocalHealthMessage(OptosLocalConnectorService.Instance.LastHealthState);
                 }
-                if (tglOptosLocalConnector != null)
-                {
-                    if (tglOptosLocalConnector.IsOn != App.aOptosLocalConnectorEnabled)
-                    {
-                        tglOptosLocalConnector.IsOn = App.aOptosLocalConnectorEnabled;
-                    }
-                }
+                SetTitleSwitchQuietly(toggleOptosLocalConnector, App.aOptosLocalConnectorEnabled);
                 if (chkOptosLocalBackfill != null)
                 {
                     chkOptosLocalBackfill.IsChecked = App.aOptosLocalBackfillEnabled;
@@ -297,45 +254,6 @@ namespace AlbeRo
             }
         }
 
-        private async void OptosAdvanceConnectorToggle_Toggled(object sender, RoutedEventArgs e)
-        {
-            if (mOptosLocalSettingsHydrating || tglOptosAdvanceConnector == null)
-            {
-                return;
-            }
-
-            bool wantOn = tglOptosAdvanceConnector.IsOn == true;
-            if (wantOn)
-            {
-                MessageDialog consent = new MessageDialog(
-                    "Switch on the OptosAdvance connector?\n\nDradeZa will look in the OptosAdvance photo folder, find new OptosAdvance photos, and make them ready in the same spot as a scanned photo - for DradeZa, if it is watching, to print or save.\n\nIt reads the OptosAdvance photos only where they already sit, and writes only to DradeZa's own place. It never changes anything inside OptosAdvance's folder.\n\nBefore your first run, back up your data to a different hard drive - Options \u00BB Back up my data.",
-                    "Enable OptosAdvance connector");
-                IUICommand enable = new UICommand("Turn on");
-                IUICommand keepOff = new UICommand("Leave off");
-                consent.Commands.Add(enable);
-                consent.Commands.Add(keepOff);
-                consent.DefaultCommandIndex = 1;
-                consent.CancelCommandIndex = 1;
-                IUICommand chosen = await consent.ShowAsync();
-                if (chosen != enable)
-                {
-                    tglOptosAdvanceConnector.IsOn = false;
-                    return;
-                }
-            }
-
-            App.aOptosAdvanceConnectorEnabled = wantOn;
-            mAppSettings.Values["optosadvanceconnector"] = wantOn ? "yes" : "false";
-            OptosAdvanceConnectorSettings.LoadFrom(mAppSettings);
-            OptosAdvanceConnectorService.Instance.ApplyEnabled(wantOn);
-            if (!wantOn)
-            {
-                OptosAdvanceConnectorService.Instance.Reset();
-            }
-            await RefreshOptosAdvanceUiAsync();
-            SyncHistoryIndicatorIfVisible();
-        }
-
         private async void ChooseOptosAdvanceFolder_Click(object sender, RoutedEventArgs e)
         {
             await ChooseOptosAdvanceFolderAsync();
@@ -391,13 +309,7 @@ namespace AlbeRo
                             OptosAdvanceConnectorService.Instance.LastHealthState,
                             effective);
                     }
-                    if (tglOptosAdvanceConnector != null)
-                    {
-                        if (tglOptosAdvanceConnector.IsOn != App.aOptosAdvanceConnectorEnabled)
-                        {
-                            tglOptosAdvanceConnector.IsOn = App.aOptosAdvanceConnectorEnabled;
-                        }
-                    }
+                    SetTitleSwitchQuietly(toggleOptosAdvanceConnector, App.aOptosAdvanceConnectorEnabled);
                     if (chkOptosAdvanceBackfill != null)
                     {
                         chkOptosAdvanceBackfill.IsChecked = App.aOptosAdvanceBackfillEnabled;

@@ -794,12 +794,12 @@ namespace AlbeRo
             if (photoLane)
             {
                 App.aImageNet5ConnectorEnabled = on;
-                mAppSettings.Values["imagenet5connector_enabled"] = App.aImageNet5ConnectorEnabled;
+                mAppSettings.Values["imagenet5connectorenabled"] = App.aImageNet5ConnectorEnabled ? "true" : "false";
             }
             else
             {
                 App.aImageNet5OctEnabled = on;
-                mAppSettings.Values["imagenet5oct_enabled"] = App.aImageNet5OctEnabled;
+                mAppSettings.Values["imagenet5octenabled"] = App.aImageNet5OctEnabled ? "true" : "false";
             }
 
             RefreshImageNet5Ui();
@@ -915,12 +915,12 @@ namespace AlbeRo
                         if (photoLane)
                         {
                             App.aImageNet5ConnectorEnabled = false;
-                            mAppSettings.Values["imagenet5connector_enabled"] = App.aImageNet5ConnectorEnabled;
+                            mAppSettings.Values["imagenet5connectorenabled"] = App.aImageNet5ConnectorEnabled ? "true" : "false";
                         }
                         else
                         {
                             App.aImageNet5OctEnabled = false;
-                            mAppSettings.Values["imagenet5oct_enabled"] = App.aImageNet5OctEnabled;
+                            mAppSettings.Values["imagenet5octenabled"] = App.aImageNet5OctEnabled ? "true" : "false";
                         }
 
                         txtImageNet5Health.Text = message;
@@ -939,12 +939,12 @@ namespace AlbeRo
                     if (photoLane)
                     {
                         App.aImageNet5ConnectorEnabled = false;
-                        mAppSettings.Values["imagenet5connector_enabled"] = App.aImageNet5ConnectorEnabled;
+                        mAppSettings.Values["imagenet5connectorenabled"] = App.aImageNet5ConnectorEnabled ? "true" : "false";
                     }
                     else
                     {
                         App.aImageNet5OctEnabled = false;
-                        mAppSettings.Values["imagenet5oct_enabled"] = App.aImageNet5OctEnabled;
+                        mAppSettings.Values["imagenet5octenabled"] = App.aImageNet5OctEnabled ? "true" : "false";
                     }
 
                     txtImageNet5Health.Text = offer;
@@ -1000,12 +1000,12 @@ namespace AlbeRo
                 if (photoLane)
                 {
                     App.aImageNet5ConnectorEnabled = false;
-                    mAppSettings.Values["imagenet5connector_enabled"] = App.aImageNet5ConnectorEnabled;
+                    mAppSettings.Values["imagenet5connectorenabled"] = App.aImageNet5ConnectorEnabled ? "true" : "false";
                 }
                 else
                 {
                     App.aImageNet5OctEnabled = false;
-                    mAppSettings.Values["imagenet5oct_enabled"] = App.aImageNet5OctEnabled;
+                    mAppSettings.Values["imagenet5octenabled"] = App.aImageNet5OctEnabled ? "true" : "false";
                 }
 
                 toggle.IsOn = false;

@@ -178,7 +178,7 @@ namespace AlbeRo
 			mConnectorSwitchesById = new Dictionary<string, ConnectorSwitch>(StringComparer.OrdinalIgnoreCase);
 			mConnectorSwitchesByToggle = new Dictionary<ToggleSwitch, ConnectorSwitch>();
 			RegisterSwitch("optoslocal", toggleOptosLocalConnector, OptosLocalConnectorToggle_Toggled, () => mOptosLocalSettingsHydrating, ChooseOptosLocalFolderAsync);
-			RegisterSwitch("optosadvance", toggleOptosAdvanceConnector, OptosAdvanceConnectorToggle_Toggled, () => mOptosLocalSettingsHydrating, () => ChooseOptosAdvanceFolderAsync(true, "connectors-list"));
+			RegisterSwitch("optosadvance", toggleOptosAdvanceConnector, ToggleOptosAdvanceConnector_Toggled, () => mOptosLocalSettingsHydrating, () => ChooseOptosAdvanceFolderAsync(true, "connectors-list"));
 			RegisterSwitch("imagenet5", toggleImageNet5Connector, ImageNet5MasterSwitch_Apply, () => mImageNet5SettingsHydrating);
 			RegisterSwitch("heyex", toggleHeyexConnector, HeyexConnectorToggle_Toggled, () => mHeyexHydrating, () => ChooseHeyexRootAsync(false));
 			RegisterSwitch("cirrus", toggleCirrusConnector, CirrusConnectorToggle_Toggled, () => mCirrusHydrating);

@@ -248,7 +248,7 @@ namespace AlbeRo
         private Dictionary<string, PivotItem> mConnectorTabs;
         private bool? mConnectorsMoreOpen;
         private bool mConnectorsNavigatedAway;
-        private HashSet<string> mConnectorsOpenedThisVisit;
+        private readonly HashSet<string> mConnectorsOpenedThisVisit = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private bool mConnectorsRefreshAgain;
         private bool mConnectorsRefreshInFlight;
         private string mConnectorsSignature;

@@ -8,12 +8,46 @@ using AlbeRo.Entities;
 using LORVIDEX.Core.Connectors;
 using LORVIDEX.Core.OptosAdvance;
 using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Navigation;
 
 namespace AlbeRo
 {
     /// <summary>The settings page's own state that several pieces share: caches, timings, the running background work.</summary>
     public sealed partial class ConfigPage : Page
     {
+        /// <summary>
+        /// Builds the view, then the connector switches and tabs (InitializeConnectors: the tabs the route in OnNavigatedTo
+        /// picks from); Page_Loaded loads the settings once the page is shown.
+        /// </summary>
+        public ConfigPage()
+        {
+            InitializeComponent();
+            InitializeConnectors();
+            Loaded += Page_Loaded;
+        }
+
+        /// <summary>
+        /// Opens the section a caller names: "network" (AddressChangeBanner), "optos", "imagenet", "heyex" (the connections
+        /// dashboard), or any route ShowConfigRoute knows; without one the Connectors list shows.
+        /// </summary>
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            if (e.Parameter is string route)
+            {
+                ShowConfigRoute(route);
+            }
+        }
+
+        /// <summary>Leaving the page: the work it started stops updating it.</summary>
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
+        {
+            mConnectorsNavigatedAway = true;
+            mLocalDataNavigatedAway = true;
+            mLocalDataTimer?.Stop();
+            base.OnNavigatedFrom(e);
+        }
+
         /// <summary>The folder chosen for support downloads (bundles, reports), kept in the FutureAccessList under this token.</summary>
         private const string SupportDownloadsFolderToken = "SupportDownloadsFolderToken";
 

@@ -430,22 +430,22 @@ namespace AlbeRo
         }
         private void chkReconciliationAutoMatch_Checked(object sender, RoutedEventArgs e)
         {
-            mAppSettings.Values["dicomReconciliationAutoMatch"] = "true";
+            App.aDicomReconciliationAutoMatch = true;
         }
 
         private void chkReconciliationAutoMatch_Unchecked(object sender, RoutedEventArgs e)
         {
-            mAppSettings.Values["dicomReconciliationAutoMatch"] = "false";
+            App.aDicomReconciliationAutoMatch = false;
         }
 
         private void chkReconciliationEmrIgnoreLeadingZeros_Checked(object sender, RoutedEventArgs e)
         {
-            mAppSettings.Values["dicomReconciliationEmrIgnoreLeadingZeros"] = "true";
+            App.aDicomReconciliationEmrIgnoreLeadingZeros = true;
         }
 
         private void chkReconciliationEmrIgnoreLeadingZeros_Unchecked(object sender, RoutedEventArgs e)
         {
-            mAppSettings.Values["dicomReconciliationEmrIgnoreLeadingZeros"] = "false";
+            App.aDicomReconciliationEmrIgnoreLeadingZeros = false;
         }
 
         /// <summary>

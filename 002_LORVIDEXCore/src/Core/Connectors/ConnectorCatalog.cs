@@ -315,7 +315,7 @@ namespace LORVIDEX.Core.Connectors
 			new ConnectorCatalogEntry(
 				ImageNet5, "Topcon IMAGEnet 5", "IMAGEnet", "Photos and OCT", ImageNet5Tab,
 				new[] { "imagenet5connectorenabled", "imagenet5octenabled" },
-				null, new[] { ImageNet5 },
+				null, new[] { ImageNet5, "imagenet" },
 				ConnectorNeed.Database, false, true, null, GlyphEye),
 			new ConnectorCatalogEntry(
 				Heyex, "Heidelberg HEYEX", "HEYEX", "Spectralis OCT and photos", HeyexTab,

@@ -372,6 +372,13 @@ namespace AlbeRo
             Log((string.IsNullOrEmpty(area) ? string.Empty : "[" + area + "] ") + label + " " + (value ?? string.Empty));
         }
 
+        /// <summary>The Optos section is shown: its switches and choices are read from the settings and its health timer runs
+        /// (OptosLocalConfigSection_Unloaded stops it).</summary>
+        private void OptosLocalConfigSection_Loaded(object sender, RoutedEventArgs e)
+        {
+            HydrateOptosLocalConnectorAsync();
+        }
+
         /// <summary>Gives the SQL Server box the servers already known when it has no list yet.</summary>
         private void PrefillOptosAdvanceServersIfEmpty()
         {

@@ -31,7 +31,7 @@ namespace AlbeRo
             try
             {
                 await WatchFolderLoad();
-                await LoadDevices();
+                await LoadAppSettings();
                 await LoadImportFoldersAsync();
                 await LoadDicomSettingsAsync();
                 await LoadModalityWorklistAsync();

@@ -372,19 +372,11 @@ namespace AlbeRo
             Log((string.IsNullOrEmpty(area) ? string.Empty : "[" + area + "] ") + label + " " + (value ?? string.Empty));
         }
 
-        /// <summary>After a connector is switched, shows the history state at once instead of at the indicator's next tick.</summary>
-        private void SyncHistoryIndicatorIfVisible()
+        /// <summary>The Optos section is shown: its switches and choices are read from the settings and its health timer runs
+        /// (OptosLocalConfigSection_Unloaded stops it).</summary>
+        private void OptosLocalConfigSection_Loaded(object sender, RoutedEventArgs e)
         {
-            if (!this.IsLoaded || !IsAppWindowVisible())
-                return;
-            try
-            {
-                StatusMark.Show(HistoryIndicator.CurrentView());
-            }
-            catch (Exception ex)
-            {
-                App.LogTelemetry("History indicator sync failed", ex, null, null);
-            }
+            HydrateOptosLocalConnectorAsync();
         }
 
         /// <summary>Gives the SQL Server box the servers already known when it has no list yet.</summary>

@@ -48,7 +48,7 @@ namespace AlbeRo
                         { "timeoutSeconds", RecentPatientsLoadTimeout.TotalSeconds.ToString() }
                     }, null);
                     loadMessage = BindRecentPatientsFallback("Recent Patients (the server is slow — showing the last list)");
-                    _ = LoadRecentPatientsWithTimeoutAsync(recentsTask);
+                    _ = LoadRecentPatientsWithTimeoutAsync(((Func<Task>)(async () => { await recentsTask; if (mActiveScope == ScopeRecent && IsCurrentPageRequest(selectPatientGeneration, selectPatientTenant, selectPatientLocation)) UpdateListViewProgressRing(false, await BindRecentPatientsAsync()); }))());
                 }
                 else
                 {

@@ -41,8 +41,8 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
-        /// Navigates to <paramref name="page"/>; with <paramref name="passPatientId"/> the page loads the
-        /// current patient by id, and <paramref name="imgId"/> names the image to bring into view.
+        /// Navigates to <paramref name="page"/>; the page loads the current patient by id whenever there is one,
+        /// and <paramref name="imgId"/> names the image to bring into view.
         /// </summary>
         public static bool GlobalNavToPage(Frame frame, Type page, bool passPatientId = false, Guid? imgId = null)
         {
@@ -57,7 +57,7 @@ namespace AlbeRo.Classes
                 ImgId = imgId
             };
             Entities.Patient patient = StorageMgr.Instance.CurrentPatient;
-            if (passPatientId && patient != null)
+            if (patient != null)
             {
                 parameters.PatientId = patient.Id;
             }

@@ -256,6 +256,10 @@ namespace AlbeRo
         private async void flyoutCameraSettings_Opened(object sender, object e)
         {
             await AlbeRo.Classes.CameraMgr.Instance.OpenSession();
+            // OpenSession refills the camera's lists, which raise no change notice: hand the combos the new ones
+            comboISO.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.ISOList?.ToList();
+            comboTv.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.TvList?.ToList();
+            comboPictureStyle.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.PictureStyleList?.ToList();
             comboPictureStyle.SelectedIndex = comboPictureStyle.Items.Count - 1;
             comboOneTimeSnapOrSnaps.SelectedIndex = 0;
             comboISO.SelectedItem = 0;

@@ -21,6 +21,9 @@ namespace AlbeRo.Services
 
         Task<ConnectionDashboardRemoteWorklistQueryResult> QueryRemoteWorklistAsync(ConnectionDashboardRemoteWorklistQueryDraft draft);
 
+        /// <summary>The remote worklist's rows matching the draft's patient, accession, modality and date (MWL C-FIND).</summary>
+        Task<ConnectionDashboardRemoteWorklistQueryResult> TryQueryRemoteWorklistCandidatesAsync(ConnectionDashboardRemoteWorklistQueryDraft draft);
+
         Task<ConnectionDashboardRecentPollRuleActionResult> ApplyRecentSourcePollingRuleAsync(ConnectionDashboardRecentPollRuleDraft draft);
 
         Task<ConnectionDashboardMwlPresetActionResult> SetActiveMwlPresetAsync(string presetId);

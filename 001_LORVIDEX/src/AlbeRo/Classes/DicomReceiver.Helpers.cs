@@ -244,7 +244,10 @@ namespace AlbeRo.Classes
             return true;
         }
 
-        /// <summary>A C-MOVE destination is an enabled registered remote AE with a host and port.</summary>
+        /// <summary>
+        /// A C-MOVE destination is a registered remote AE that is on and allowed as a move destination (the dashboard's
+        /// "move-destination" service, as the SCU resolves it), with a host and port.
+        /// </summary>
         private static bool TryResolveConfiguredMoveDestination(string destinationAe, out DicomRemoteApplicationEntity destination, out string destinationSource)
         {
             destination = null;
@@ -254,17 +257,15 @@ namespace AlbeRo.Classes
                 return false;
             }
 
-            var registered = ConfigService.GetRegisteredDicomRemoteApplicationEntities() ?? Array.Empty<DicomRemoteApplicationEntity>();
-            var match = registered.FirstOrDefault(entity => entity != null && LORVIDEX.Core.Identity.AeTitle.Equals(entity.AETitle, destinationAe));
-            if (match == null)
+            if (!ConfigService.TryResolveEnabledDicomMoveDestination(destinationAe.Trim(), out var match, out var failure))
             {
-                destinationSource = "destination-not-registered";
+                destinationSource = failure;
                 return false;
             }
 
-            if (!match.IsEnabled || string.IsNullOrWhiteSpace(match.Host) || match.Port <= 0)
+            if (string.IsNullOrWhiteSpace(match.Host) || match.Port <= 0)
             {
-                destinationSource = !match.IsEnabled ? "destination-disabled" : "destination-address-missing";
+                destinationSource = "destination-address-missing";
                 return false;
             }
 

@@ -273,6 +273,8 @@ namespace AlbeRo.Classes
                     }
                 }
 
+                // Where each device calls from: a report that fails at its registered address follows it there.
+                DicomDeviceAddressFollower.ObserveAssociation(association.CallingAE, association.RemoteHost);
                 await SendAssociationAcceptAsync(association);
             }
 
@@ -349,6 +351,21 @@ namespace AlbeRo.Classes
                     foreach (var dataset in BuildQueryResponseDatasets(request.Dataset, request.Level, records))
                     {
                         responses.Add(new DicomCFindResponse(request, DicomStatus.Pending) { Dataset = dataset });
+                    }
+
+                    // With cloud query/retrieve discovery on, a study-level query lists the cloud's studies after the ones
+                    // kept here; the query is what records each study's patients for a later C-MOVE/C-GET to materialize.
+                    if (request.Level == DicomQueryRetrieveLevel.Study && ConfigService.IsCloudQueryRetrieveDiscoveryEnabled())
+                    {
+                        var localStudies = new HashSet<string>((records ?? Array.Empty<LocalDicomIndexRecord>())
+                            .Select(r => r.StudyInstanceUid).Where(uid => !string.IsNullOrWhiteSpace(uid)), StringComparer.OrdinalIgnoreCase);
+                        int room = criteria.MaxResults - localStudies.Count;
+                        var cloudStudies = room <= 0 ? Array.Empty<LocalDicomQueryResult>()
+                            : CloudDicomQueryService.Instance.QueryStudiesAsync(criteria, localStudies, room).GetAwaiter().GetResult();
+                        foreach (var dataset in BuildCloudStudyResponseDatasets(request.Dataset, cloudStudies))
+                        {
+                            responses.Add(new DicomCFindResponse(request, DicomStatus.Pending) { Dataset = dataset });
+                        }
                     }
 
                     responses.Add(new DicomCFindResponse(request, DicomStatus.Success));
@@ -527,6 +544,31 @@ namespace AlbeRo.Classes
                 StudyDate = Value(DicomTag.StudyDate),
                 MaxResults = 1000
             };
+        }
+
+        /// <summary>One study-level response dataset per study found in the cloud.</summary>
+        private static IEnumerable<DicomDataset> BuildCloudStudyResponseDatasets(DicomDataset identifier, IReadOnlyList<LocalDicomQueryResult> studies)
+        {
+            foreach (var study in (studies ?? Array.Empty<LocalDicomQueryResult>()).Where(s => !string.IsNullOrWhiteSpace(s?.StudyInstanceUid)))
+            {
+                var dataset = new DicomDataset();
+                dataset.AddOrUpdate(DicomTag.QueryRetrieveLevel, "STUDY");
+                dataset.AddOrUpdate(DicomTag.PatientID, study.PatientId ?? string.Empty);
+                dataset.AddOrUpdate(DicomTag.PatientName, study.PatientName ?? string.Empty);
+                dataset.AddOrUpdate(DicomTag.StudyInstanceUID, study.StudyInstanceUid);
+                dataset.AddOrUpdate(DicomTag.StudyDate, study.StudyDate ?? string.Empty);
+                if (study.MatchingInstanceCount.HasValue)
+                {
+                    dataset.AddOrUpdate(DicomTag.NumberOfStudyRelatedInstances, study.MatchingInstanceCount.Value.ToString(CultureInfo.InvariantCulture));
+                }
+
+                if (identifier != null && identifier.Contains(DicomTag.SpecificCharacterSet))
+                {
+                    dataset.AddOrUpdate(DicomTag.SpecificCharacterSet, identifier.GetSingleValueOrDefault<string>(DicomTag.SpecificCharacterSet, "ISO_IR 192"));
+                }
+
+                yield return dataset;
+            }
         }
 
         /// <summary>One response dataset per study, series or instance, with the keys the identifier asked for.</summary>

@@ -360,7 +360,7 @@ namespace AlbeRo.Classes
 
                 try
                 {
-                    var response = SendRetrieveSubOperationAsync(instance).GetAwaiter().GetResult();
+                    var response = SendRetrieveInstanceAsync(this, instance).GetAwaiter().GetResult();
                     if (response == null)
                     {
                         failureDetail = "store-response-timeout";
@@ -377,30 +377,6 @@ namespace AlbeRo.Classes
                     failureDetail = "suboperation-exception";
                     return null;
                 }
-            }
-
-            private async Task<DicomCStoreResponse> SendRetrieveSubOperationAsync(LocalDicomRetrieveInstance instance)
-            {
-                var local = ConfigService.dicomSettings;
-                int portNumber = int.TryParse(local.PortNumber, out var parsedPort) ? parsedPort : 4000;
-                var request = new DicomCStoreRequest(instance.FilePath);
-                DicomCStoreResponse response = null;
-
-                request.OnResponseReceived += (_, storeResponse) =>
-                {
-                    response = storeResponse;
-                };
-
-                var client = DicomClientFactory.Create(
-                    "localhost",
-                    portNumber,
-                    false,
-                    local.AETitle,
-                    local.AETitle);
-
-                await client.AddRequestAsync(request);
-                await client.SendAsync().ConfigureAwait(false);
-                return response;
             }
 
             private static readonly DicomTransferSyntax[] AcceptedTransferSyntaxes = new[]

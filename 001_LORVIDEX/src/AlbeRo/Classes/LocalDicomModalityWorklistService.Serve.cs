@@ -43,10 +43,13 @@ namespace AlbeRo.Classes
             return SyncAsync(forceRefresh, reason, hydrationBudget);
         }
 
-        /// <summary>The rows a worklist C-FIND is answered from (the active location's cached rows).</summary>
+        /// <summary>
+        /// The rows a worklist C-FIND is answered from: the active location's feed rows with the schedule layer merged over
+        /// them, as QueryAsync serves them (settings page list and dashboard).
+        /// </summary>
         public Task<IReadOnlyList<LocalDicomModalityWorklistEntry>> GetServedEntriesAsync()
         {
-            return GetCachedEntriesAsync();
+            return BuildEntriesAsync();
         }
 
         public Task ClearCacheAsync(string reason)

@@ -52,17 +52,15 @@ namespace AlbeRo.Classes
                 throw new ArgumentNullException(nameof(request));
             }
 
-            var registered = ConfigService.GetRegisteredDicomRemoteApplicationEntities() ?? Array.Empty<DicomRemoteApplicationEntity>();
-            var requestor = registered.FirstOrDefault(entity => entity != null
-                && entity.IsEnabled
-                && LORVIDEX.Core.Identity.AeTitle.Equals(entity.AETitle, request.RequestorAETitle));
-            if (requestor == null || string.IsNullOrWhiteSpace(requestor.Host) || requestor.Port <= 0)
+            // The report goes only to a registered AE that is on and allowed the "storage-commitment-callback" service.
+            if (!ConfigService.TryResolveEnabledDicomStorageCommitmentCallbackDestination(request.RequestorAETitle, out var requestor, out var refusal)
+                || string.IsNullOrWhiteSpace(requestor.Host) || requestor.Port <= 0)
             {
                 return new LocalDicomStorageCommitmentPrepareResult
                 {
                     Accepted = false,
                     FailureDetail = "untrusted-callback-destination",
-                    CallbackResolutionDetail = requestor == null ? "requestor-ae-not-registered" : "requestor-address-missing"
+                    CallbackResolutionDetail = refusal ?? "requestor-address-missing"
                 };
             }
 
@@ -148,8 +146,8 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
-        /// Sends the event report of an outstanding transaction (to the registered address; when that fails, once more
-        /// to the host the request came from). A transaction with pending references waits.
+        /// Sends the event report of an outstanding transaction (to the registered address; when that fails and the device
+        /// is followed to the address it last called from, once more there). A transaction with pending references waits.
         /// </summary>
         public async Task<LocalDicomStorageCommitmentReportDeliveryResult> DeliverPendingEventReportAsync(string transactionUid, string associationHost = null)
         {
@@ -187,12 +185,17 @@ namespace AlbeRo.Classes
 
                 var result = new LocalDicomStorageCommitmentReportDeliveryResult { Attempted = true, Transaction = transaction };
                 string status = await SendEventReportAsync(transaction, references, transaction.ReportDestinationHost).ConfigureAwait(false);
-                if (!IsSuccessStatus(status)
-                    && !string.IsNullOrWhiteSpace(associationHost)
-                    && !string.Equals(associationHost.Trim(), transaction.ReportDestinationHost, StringComparison.OrdinalIgnoreCase))
+                if (!IsSuccessStatus(status))
                 {
-                    result.RetriedHost = associationHost.Trim();
-                    status = await SendEventReportAsync(transaction, references, result.RetriedHost).ConfigureAwait(false);
+                    // The device may have moved: follow it to the address it last called from (the follower takes it only
+                    // once it answers C-ECHO there and moves the Registry and the outstanding reports), then retry there.
+                    string newHost = DicomDeviceAddressFollower.LatestAddress(transaction.ReportDestinationAETitle) ?? associationHost;
+                    if (await DicomDeviceAddressFollower.FollowAsync(transaction.ReportDestinationAETitle, transaction.ReportDestinationHost, newHost).ConfigureAwait(false))
+                    {
+                        result.RetriedHost = LORVIDEX.Core.Dicom.StorageConfirmationRequestBook.NormalizeHost(newHost);
+                        transaction.ReportDestinationHost = result.RetriedHost;
+                        status = await SendEventReportAsync(transaction, references, result.RetriedHost).ConfigureAwait(false);
+                    }
                 }
 
                 result.ResponseStatus = status;

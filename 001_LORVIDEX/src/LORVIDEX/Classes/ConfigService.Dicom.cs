@@ -200,21 +200,30 @@ namespace AlbeRo.Classes
         public static bool TryResolveEnabledDicomMoveDestination(string aeTitle, out DicomRemoteApplicationEntity entity, out string failure) =>
             TryResolveEnabledRemote(aeTitle, "move-destination", out entity, out failure);
 
+        /// <summary>
+        /// The AE storage commitment reports go to; refused, <paramref name="failure"/> is the reason as the refusal records it
+        /// ("destination-not-registered", "destination-disabled", "destination-offline", "destination-service-not-allowed").
+        /// </summary>
         public static bool TryResolveEnabledDicomStorageCommitmentCallbackDestination(string aeTitle, out DicomRemoteApplicationEntity entity, out string failure) =>
-            TryResolveEnabledRemote(aeTitle, "storage-commitment-callback", out entity, out failure);
+            TryResolveEnabledRemote(aeTitle, "storage-commitment-callback", out entity, out _, out failure);
 
-        private static bool TryResolveEnabledRemote(string aeTitle, string service, out DicomRemoteApplicationEntity entity, out string failure)
+        private static bool TryResolveEnabledRemote(string aeTitle, string service, out DicomRemoteApplicationEntity entity, out string failure) =>
+            TryResolveEnabledRemote(aeTitle, service, out entity, out failure, out _);
+
+        private static bool TryResolveEnabledRemote(string aeTitle, string service, out DicomRemoteApplicationEntity entity, out string failure, out string reason)
         {
             entity = GetRegisteredDicomRemoteApplicationEntity(aeTitle);
             if (entity == null)
             {
                 failure = "No remote DICOM source is registered with AE title '" + (aeTitle ?? string.Empty).Trim() + "'.";
+                reason = "destination-not-registered";
                 return false;
             }
 
             if (!entity.IsEnabled || entity.IsMarkedOffline)
             {
                 failure = "The remote DICOM source '" + entity.AETitle + "' is turned off.";
+                reason = !entity.IsEnabled ? "destination-disabled" : "destination-offline";
                 entity = null;
                 return false;
             }
@@ -222,11 +231,13 @@ namespace AlbeRo.Classes
             if (!HasService(entity.AllowedServices, service))
             {
                 failure = "The remote DICOM source '" + entity.AETitle + "' is not allowed to do " + service + ".";
+                reason = "destination-service-not-allowed";
                 entity = null;
                 return false;
             }
 
             failure = null;
+            reason = null;
             return true;
         }
         #endregion

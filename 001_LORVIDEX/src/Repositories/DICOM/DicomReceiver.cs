@@ -156,12 +156,21 @@ namespace AlbeRo.Classes
                 App.PostLiveTower(false, "DICOM receive could not be queued - retry the send or contact support", true, true);
             }
 
-            private async Task<DicomCStoreResponse> SendRetrieveInstanceAsync(LocalDicomRetrieveInstance instance)
+            /// <summary>
+            /// One C-GET sub-operation: the instance as a C-STORE on the requester's own association, answered before the
+            /// next is sent; null when no answer came in time.
+            /// </summary>
+            private static async Task<DicomCStoreResponse> SendRetrieveInstanceAsync(DicomService association, LocalDicomRetrieveInstance instance)
             {
                 var storeRequest = new DicomCStoreRequest(instance.FilePath, DicomPriority.Medium);
-                await SendRequestAsync(storeRequest);
-                return new DicomCStoreResponse(storeRequest, DicomStatus.Success);
+                var answered = new TaskCompletionSource<DicomCStoreResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
+                storeRequest.OnResponseReceived = (_, response) => answered.TrySetResult(response);
+                await association.SendRequestAsync(storeRequest);
+                var first = await Task.WhenAny(answered.Task, Task.Delay(RetrieveSubOperationAnswerTimeout));
+                return first == answered.Task ? answered.Task.Result : null;
             }
+
+            private static readonly TimeSpan RetrieveSubOperationAnswerTimeout = TimeSpan.FromMinutes(2);
 
             private static async Task DeleteWorkingFileAsync(StorageFile workingFile, string reason, string outcome, string sopInstanceUid)
             {

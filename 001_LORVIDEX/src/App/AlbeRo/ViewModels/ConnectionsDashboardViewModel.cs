@@ -127,7 +127,7 @@ namespace AlbeRo.ViewModels
 
             try
             {
-                ConnectionDashboardRemoteWorklistQueryResult result = await mConnectionDashboardService.QueryRemoteWorklistAsync(new ConnectionDashboardRemoteWorklistQueryDraft
+                ConnectionDashboardRemoteWorklistQueryResult result = await mConnectionDashboardService.TryQueryRemoteWorklistCandidatesAsync(new ConnectionDashboardRemoteWorklistQueryDraft
                 {
                     SourceAETitle = SelectedRemoteWorklistSource.SourceAETitle,
                     PatientId = RemoteWorklistPatientId,

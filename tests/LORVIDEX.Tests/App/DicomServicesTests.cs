@@ -18,7 +18,7 @@ using Xunit;
 
 namespace LORVIDEX.Tests.App
 {
-    // Issue 11 with dcmtk as the peer. Every public entry of the app's DICOM services (the receiver's handlers,
+    // Issues 11 and 22 with dcmtk as the peer. Every public entry of the app's DICOM services (the receiver's handlers,
     // RemoteDicomQueryRetrieveService's Query*/Retrieve*, storage commitment) first writes the support log, the
     // settings or the DICOM index under ApplicationData (WinRT), and any WinRT activation here ends the test host
     // when its module is finalized. So these tests call, by name, the WinRT-free steps those entries run on the
@@ -163,7 +163,7 @@ namespace LORVIDEX.Tests.App
             Assert.Contains("(0010,0030) DA [19800517]", find.Out);
             Assert.Contains("(0040,0001) AE [FUNDUSCAM", find.Out);   // the calling AE as the scheduled station
             Assert.Contains("(0010,2000) LO (no value available)", find.Out);   // asked for, none kept: echoed empty
-            Assert.Matches(@"\(0020,000d\) UI \[2\.25\.\d+\]", find.Out);   // the stable UID made for the row
+            Assert.Matches(@"\(0020,000d\) UI \[2\.25\.\d+\0?\]", find.Out);   // the stable UID made for the row (findscu prints an odd one with its NUL pad)
             Assert.DoesNotContain("PID8", find.Out);
         }
 
@@ -197,6 +197,123 @@ namespace LORVIDEX.Tests.App
             Assert.Equal(DicomStatus.InvalidArgumentValue, Read(Request(1, null, Item(sc, "1.2.3.1"))).Refusal);
             Assert.Equal(DicomStatus.InvalidArgumentValue, Read(Request(1, "1.2.3.9")).Refusal);
             Assert.Equal(DicomStatus.InvalidArgumentValue, Read(Request(1, "1.2.3.9", Item(sc, "1.2.3.1"), Item(sc, ""))).Refusal);
+        }
+
+        // Issue 22. A secondary capture instance of one study, as the app keeps them.
+        Task<string> InstanceAsync(string name, string sop) => DicomFileAsync(name, "(0008,0016) UI =SecondaryCaptureImageStorage\n(0008,0018) UI [" + sop + "]\n" +
+            "(0008,0060) CS [OP]\n(0010,0010) PN [DOE^JOHN]\n(0010,0020) LO [PID1]\n(0020,000d) UI [1.2.826.0.1.3680043.10.999.20]\n" +
+            "(0020,000e) UI [1.2.826.0.1.3680043.10.999.21]\n");
+
+        static DicomRemoteApplicationEntity Peer(string ae, int port, bool enabled, params string[] services)
+        {
+            var peer = Peer(ae, port);
+            peer.IsEnabled = enabled;
+            peer.AllowedServices = services.ToList();
+            return peer;
+        }
+
+        // C-GET: each sub-operation is a C-STORE on getscu's own association (the receiver's SendRetrieveInstanceAsync),
+        // answered before the next is sent. Resolving the instances reads the DICOM index under ApplicationData (WinRT),
+        // so the test's provider hands the receiver the kept files.
+        [Fact]
+        public async Task GetscuReceivesTheInstancesOnItsOwnAssociation()
+        {
+            GetScp.Files = new[] { await InstanceAsync("a.dcm", "1.2.826.0.1.3680043.10.999.22"), await InstanceAsync("b.dcm", "1.2.826.0.1.3680043.10.999.23") };
+            int port = Wait.FreePort();
+            using var server = DicomServerFactory.Create<GetScp>("127.0.0.1", port);
+            string got = Directory.CreateDirectory(Path.Combine(mDir, "got")).FullName;
+
+            var get = await Child.RunAsync(null, "getscu", "-v", "-S", "-aet", "GETSCU", "-aec", "LORVIDEX", "-od", got,
+                "-k", "0008,0052=STUDY", "-k", "0020,000d=1.2.826.0.1.3680043.10.999.20", "127.0.0.1", port.ToString());
+
+            Assert.True(get.Code == 0, get.Out);
+            Assert.Equal(new[] { DicomStatus.Success, DicomStatus.Success }, GetScp.Answers);
+            Assert.Equal(new[] { "SC.1.2.826.0.1.3680043.10.999.22", "SC.1.2.826.0.1.3680043.10.999.23" }, Directory.GetFiles(got).Select(Path.GetFileName).OrderBy(n => n));
+        }
+
+        // C-MOVE: the destination resolves through the registry's "move-destination" permission (TryResolveConfiguredMoveDestination):
+        // a registered AE not allowed it is refused, an allowed one gets the instance (sent as the receiver sends it, by DicomClient).
+        [Fact]
+        public async Task MoveIsRefusedToAnAeNotAllowedAndDeliveredToAnAllowedOne()
+        {
+            MoveScp.File = await InstanceAsync("m.dcm", "1.2.826.0.1.3680043.10.999.24");
+            int storePort = Wait.FreePort(), port = Wait.FreePort();
+            string stored = Directory.CreateDirectory(Path.Combine(mDir, "stored")).FullName;
+            using var destination = await PeerProcess.StartAsync(storePort, "storescp", "-od", stored, "-aet", "ALLOWED", storePort.ToString());
+            ConfigService.dicomSettings.RemoteApplicationEntities = new List<DicomRemoteApplicationEntity>
+            {
+                Peer("ALLOWED", storePort, true, "move-destination"), Peer("QUERYONLY", storePort, true, "remote-query"),
+            };
+            using var server = DicomServerFactory.Create<MoveScp>("127.0.0.1", port);
+            Task<(int Code, string Out)> Move(string ae) => Child.RunAsync(null, "movescu", "-v", "-S", "-aet", "MOVESCU", "-aec", "LORVIDEX", "-aem", ae,
+                "-k", "0008,0052=STUDY", "-k", "0020,000d=1.2.826.0.1.3680043.10.999.20", "127.0.0.1", port.ToString());
+
+            var refused = await Move("QUERYONLY");
+            Assert.Empty(Directory.GetFiles(stored));
+            var moved = await Move("ALLOWED");
+
+            Assert.True(refused.Out.Contains("Refused: MoveDestinationUnknown"), refused.Out);
+            Assert.Equal("The remote DICOM source 'QUERYONLY' is not allowed to do move-destination.", Assert.Single(MoveScp.Refusals));
+            Assert.True(moved.Code == 0, moved.Out);
+            Assert.Equal(new[] { "SC.1.2.826.0.1.3680043.10.999.24" }, Directory.GetFiles(stored).Select(Path.GetFileName));
+        }
+
+        // Storage commitment: an N-ACTION from an AE registered but not allowed the callback, or turned off, is refused
+        // (NotAuthorized) with the reason the registry gives (a turned-off one is then not asked about again).
+        [Fact]
+        public async Task StorageCommitmentFromAnAeNotAllowedTheCallbackIsRefusedWithItsReason()
+        {
+            ConfigService.dicomSettings.RemoteApplicationEntities = new List<DicomRemoteApplicationEntity>
+            {
+                Peer("QUERYONLY", 104, true, "remote-query"), Peer("OFF", 104, false, "storage-commitment-callback"),
+            };
+            var service = App("LocalDicomStorageCommitmentService").GetProperty("Instance").GetValue(null);
+            async Task<(string, string, DicomStatus)> Ask(string ae)
+            {
+                var action = new DicomNActionRequest(DicomUID.StorageCommitmentPushModel, DicomUID.StorageCommitmentPushModelInstance, 1)
+                {
+                    Dataset = new DicomDataset { { DicomTag.TransactionUID, "1.2.3.9" } }
+                };
+                action.Dataset.Add(new DicomSequence(DicomTag.ReferencedSOPSequence,
+                    new DicomDataset { { DicomTag.ReferencedSOPClassUID, DicomUID.SecondaryCaptureImageStorage.UID }, { DicomTag.ReferencedSOPInstanceUID, "1.2.3.1" } }));
+                var args = new object[] { action, ae, null, null };
+                Assert.True((bool)Internal.Call(typeof(DicomReceiver), "TryBuildStorageCommitmentRequest", args));
+                var prepared = await Internal.Await(Internal.Call(service, "PrepareAndJournalAsync", args[2]));
+                Assert.False((bool)Internal.Get(prepared, "Accepted"));
+                string failure = (string)Internal.Get(prepared, "FailureDetail");
+                return (failure, (string)Internal.Get(prepared, "CallbackResolutionDetail"), (DicomStatus)Internal.Call(typeof(DicomReceiver), "GetStorageCommitmentFailureStatus", failure));
+            }
+
+            Assert.Equal(("untrusted-callback-destination", "destination-service-not-allowed", DicomStatus.NotAuthorized), await Ask("QUERYONLY"));
+            Assert.Equal(("untrusted-callback-destination", "destination-disabled", DicomStatus.NotAuthorized), await Ask("OFF"));
+        }
+
+        // The dashboard's remote worklist query (TryQueryRemoteWorklistCandidatesAsync): the criteria it builds from the
+        // patient, accession and date, the SCU's MWL C-FIND to a wlmscpfs peer, and the candidate rows it makes of the answer.
+        // (QueryWorklistAsync itself writes the support log and the audit under ApplicationData: WinRT.)
+        [Fact]
+        public async Task DashboardRemoteWorklistQueryListsThePeersMatchingRows()
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(mDir, "wl", "WLSCP")).FullName;
+            File.WriteAllText(Path.Combine(folder, "lockfile"), "");
+            foreach (var n in new[] { "81", "82" })
+                await DicomFileAsync(Path.Combine("wl", "WLSCP", n + ".wl"), "(0008,0050) SH [ACC" + n + "]\n(0010,0010) PN [ROE^JANE" + n + "]\n(0010,0020) LO [PID" + n + "]\n" +
+                    "(0020,000d) UI [1.2.826.0.1.3680043.10.999." + n + "]\n(0032,1060) LO [Fundus photo]\n(0040,1001) SH [RP" + n + "]\n(0040,0100) SQ\n(fffe,e000) -\n" +
+                    "(0008,0060) CS [OP]\n(0040,0001) AE [LORVIDEX]\n(0040,0002) DA [" + Today + "]\n(0040,0003) TM [0900]\n(0040,0007) LO [Fundus]\n" +
+                    "(0040,0009) SH [SPS" + n + "]\n(fffe,e00d) -\n(fffe,e0dd) -\n");
+            int port = Wait.FreePort();
+            using var archive = await PeerProcess.StartAsync(port, "wlmscpfs", "-dfp", Path.Combine(mDir, "wl"), port.ToString());
+
+            var found = await FindAsync<RemoteDicomMwlQueryResult>(Peer("WLSCP", port), "BuildMwlQueryRequest", new RemoteDicomMwlQueryCriteria
+            {
+                AuditSource = "ConnectionsDashboard.remote-mwl-candidates", SourceAETitle = "WLSCP", PatientId = "PID82", AccessionNumber = "ACC82",
+                ScheduledStartDate = Today, MaxResults = 25, OrderByScheduledStartBeforeLimit = true,
+            }, "ReadMwlQueryResult");
+            var rows = (IList<AlbeRo.Models.ConnectionDashboardWorklistRow>)Internal.Call(typeof(AlbeRo.Services.ConnectionDashboardService), "BuildRemoteWorklistRows",
+                new RemoteDicomMwlQueryResponse { Succeeded = true, ResponseStatus = found.Final.ToString(), Results = found.Results });
+
+            var row = Assert.Single(rows);
+            Assert.Equal(("PID82", "ROE^JANE82", "ACC82", "OP", true), (row.PatientId, row.PatientName, row.AccessionNumber, row.Modality, row.IsRemoteCandidate));
         }
 
         static string[] Regex(string text, string pattern) =>
@@ -237,6 +354,77 @@ namespace LORVIDEX.Tests.App
 
                 await Task.CompletedTask;
                 yield return new DicomCFindResponse(request, DicomStatus.Success);
+            }
+        }
+
+        /// <summary>A C-GET provider that sends its files as the receiver's C-GET sub-operations and keeps each answer.</summary>
+        sealed class GetScp : DicomService, IDicomServiceProvider, IDicomCGetProvider
+        {
+            static readonly System.Reflection.MethodInfo SendInstance = typeof(DicomReceiver).GetNestedType("CStoreSCP", System.Reflection.BindingFlags.NonPublic)
+                .GetMethod("SendRetrieveInstanceAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            public static string[] Files;
+            public static readonly List<DicomStatus> Answers = new List<DicomStatus>();
+
+            public GetScp(INetworkStream stream, Encoding encoding, ILogger log, DicomServiceDependencies dependencies) : base(stream, encoding, log, dependencies) { }
+
+            public Task OnReceiveAssociationRequestAsync(DicomAssociation association)
+            {
+                foreach (var pc in association.PresentationContexts) pc.AcceptTransferSyntaxes(DicomTransferSyntax.ExplicitVRLittleEndian, DicomTransferSyntax.ImplicitVRLittleEndian);
+                return SendAssociationAcceptAsync(association);
+            }
+
+            public Task OnReceiveAssociationReleaseRequestAsync() => SendAssociationReleaseResponseAsync();
+            public void OnReceiveAbort(DicomAbortSource source, DicomAbortReason reason) { }
+            public void OnConnectionClosed(Exception exception) { }
+
+            public async IAsyncEnumerable<DicomCGetResponse> OnCGetRequestAsync(DicomCGetRequest request)
+            {
+                int completed = 0;
+                foreach (var file in Files)
+                {
+                    var answer = await (Task<DicomCStoreResponse>)SendInstance.Invoke(null, new object[] { this, new LocalDicomRetrieveInstance { FilePath = file } });
+                    Answers.Add(answer?.Status);
+                    if (answer?.Status == DicomStatus.Success) completed++;
+                    yield return new DicomCGetResponse(request, DicomStatus.Pending) { Remaining = Files.Length - Answers.Count, Completed = completed };
+                }
+
+                yield return new DicomCGetResponse(request, DicomStatus.Success) { Remaining = 0, Completed = completed };
+            }
+        }
+
+        /// <summary>A C-MOVE provider that resolves the destination as the receiver does and sends its file there.</summary>
+        sealed class MoveScp : DicomService, IDicomServiceProvider, IDicomCMoveProvider
+        {
+            public static string File;
+            public static readonly List<string> Refusals = new List<string>();
+
+            public MoveScp(INetworkStream stream, Encoding encoding, ILogger log, DicomServiceDependencies dependencies) : base(stream, encoding, log, dependencies) { }
+
+            public Task OnReceiveAssociationRequestAsync(DicomAssociation association)
+            {
+                foreach (var pc in association.PresentationContexts) pc.AcceptTransferSyntaxes(DicomTransferSyntax.ExplicitVRLittleEndian, DicomTransferSyntax.ImplicitVRLittleEndian);
+                return SendAssociationAcceptAsync(association);
+            }
+
+            public Task OnReceiveAssociationReleaseRequestAsync() => SendAssociationReleaseResponseAsync();
+            public void OnReceiveAbort(DicomAbortSource source, DicomAbortReason reason) { }
+            public void OnConnectionClosed(Exception exception) { }
+
+            public async IAsyncEnumerable<DicomCMoveResponse> OnCMoveRequestAsync(DicomCMoveRequest request)
+            {
+                var resolve = new object[] { request.DestinationAE, null, null };
+                if (!(bool)Internal.Call(typeof(DicomReceiver), "TryResolveConfiguredMoveDestination", resolve))
+                {
+                    Refusals.Add((string)resolve[2]);
+                    yield return new DicomCMoveResponse(request, DicomStatus.QueryRetrieveMoveDestinationUnknown);
+                    yield break;
+                }
+
+                var destination = (DicomRemoteApplicationEntity)resolve[1];
+                var client = DicomClientFactory.Create(destination.Host, destination.Port, destination.UseTls, "LORVIDEX", destination.AETitle);
+                await client.AddRequestAsync(new DicomCStoreRequest(File));
+                await client.SendAsync();
+                yield return new DicomCMoveResponse(request, DicomStatus.Success) { Remaining = 0, Completed = 1 };
             }
         }
 

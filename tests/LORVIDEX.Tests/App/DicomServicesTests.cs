@@ -319,12 +319,10 @@ namespace LORVIDEX.Tests.App
         static string[] Regex(string text, string pattern) =>
             System.Text.RegularExpressions.Regex.Matches(text, pattern).Select(m => m.Value).ToArray();
 
-        sealed class WorklistScp : DicomService, IDicomServiceProvider, IDicomCFindProvider
+        /// <summary>A peer that accepts every association it is offered, in explicit or implicit little endian.</summary>
+        abstract class TestScp : DicomService, IDicomServiceProvider
         {
-            static readonly Type Mwl = App("LocalDicomModalityWorklistService");
-            public static IReadOnlyList<LocalDicomModalityWorklistEntry> Rows;
-
-            public WorklistScp(INetworkStream stream, Encoding encoding, ILogger log, DicomServiceDependencies dependencies) : base(stream, encoding, log, dependencies) { }
+            protected TestScp(INetworkStream stream, Encoding encoding, ILogger log, DicomServiceDependencies dependencies) : base(stream, encoding, log, dependencies) { }
 
             public Task OnReceiveAssociationRequestAsync(DicomAssociation association)
             {
@@ -335,6 +333,14 @@ namespace LORVIDEX.Tests.App
             public Task OnReceiveAssociationReleaseRequestAsync() => SendAssociationReleaseResponseAsync();
             public void OnReceiveAbort(DicomAbortSource source, DicomAbortReason reason) { }
             public void OnConnectionClosed(Exception exception) { }
+        }
+
+        sealed class WorklistScp : TestScp, IDicomCFindProvider
+        {
+            static readonly Type Mwl = App("LocalDicomModalityWorklistService");
+            public static IReadOnlyList<LocalDicomModalityWorklistEntry> Rows;
+
+            public WorklistScp(INetworkStream stream, Encoding encoding, ILogger log, DicomServiceDependencies dependencies) : base(stream, encoding, log, dependencies) { }
 
             public async IAsyncEnumerable<DicomCFindResponse> OnCFindRequestAsync(DicomCFindRequest request)
             {
@@ -358,7 +364,7 @@ namespace LORVIDEX.Tests.App
         }
 
         /// <summary>A C-GET provider that sends its files as the receiver's C-GET sub-operations and keeps each answer.</summary>
-        sealed class GetScp : DicomService, IDicomServiceProvider, IDicomCGetProvider
+        sealed class GetScp : TestScp, IDicomCGetProvider
         {
             static readonly System.Reflection.MethodInfo SendInstance = typeof(DicomReceiver).GetNestedType("CStoreSCP", System.Reflection.BindingFlags.NonPublic)
                 .GetMethod("SendRetrieveInstanceAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
@@ -366,16 +372,6 @@ namespace LORVIDEX.Tests.App
             public static readonly List<DicomStatus> Answers = new List<DicomStatus>();
 
             public GetScp(INetworkStream stream, Encoding encoding, ILogger log, DicomServiceDependencies dependencies) : base(stream, encoding, log, dependencies) { }
-
-            public Task OnReceiveAssociationRequestAsync(DicomAssociation association)
-            {
-                foreach (var pc in association.PresentationContexts) pc.AcceptTransferSyntaxes(DicomTransferSyntax.ExplicitVRLittleEndian, DicomTransferSyntax.ImplicitVRLittleEndian);
-                return SendAssociationAcceptAsync(association);
-            }
-
-            public Task OnReceiveAssociationReleaseRequestAsync() => SendAssociationReleaseResponseAsync();
-            public void OnReceiveAbort(DicomAbortSource source, DicomAbortReason reason) { }
-            public void OnConnectionClosed(Exception exception) { }
 
             public async IAsyncEnumerable<DicomCGetResponse> OnCGetRequestAsync(DicomCGetRequest request)
             {
@@ -393,22 +389,12 @@ namespace LORVIDEX.Tests.App
         }
 
         /// <summary>A C-MOVE provider that resolves the destination as the receiver does and sends its file there.</summary>
-        sealed class MoveScp : DicomService, IDicomServiceProvider, IDicomCMoveProvider
+        sealed class MoveScp : TestScp, IDicomCMoveProvider
         {
             public static string File;
             public static readonly List<string> Refusals = new List<string>();
 
             public MoveScp(INetworkStream stream, Encoding encoding, ILogger log, DicomServiceDependencies dependencies) : base(stream, encoding, log, dependencies) { }
-
-            public Task OnReceiveAssociationRequestAsync(DicomAssociation association)
-            {
-                foreach (var pc in association.PresentationContexts) pc.AcceptTransferSyntaxes(DicomTransferSyntax.ExplicitVRLittleEndian, DicomTransferSyntax.ImplicitVRLittleEndian);
-                return SendAssociationAcceptAsync(association);
-            }
-
-            public Task OnReceiveAssociationReleaseRequestAsync() => SendAssociationReleaseResponseAsync();
-            public void OnReceiveAbort(DicomAbortSource source, DicomAbortReason reason) { }
-            public void OnConnectionClosed(Exception exception) { }
 
             public async IAsyncEnumerable<DicomCMoveResponse> OnCMoveRequestAsync(DicomCMoveRequest request)
             {

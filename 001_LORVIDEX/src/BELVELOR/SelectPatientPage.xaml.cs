@@ -297,6 +297,7 @@ namespace AlbeRo
                 CountUnsavedImgs();
                 LoadActivityFeed();
                 LoadDeviceStats(false);
+                LoadLocations();
                 StartLiveRefreshTimer();
                 ConfigService.ReadCurrentUserName();
 

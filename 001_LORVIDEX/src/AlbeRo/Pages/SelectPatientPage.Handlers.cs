@@ -74,7 +74,7 @@ namespace AlbeRo
         private async void comboLocations_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!(comboLocations.SelectedItem is Location location)
-                || string.Equals(location.Id.ToString(), App.aLocationId, StringComparison.OrdinalIgnoreCase))
+                || (Guid.TryParse(App.aLocationId, out Guid currentId) && currentId == location.Id))
             {
                 return;
             }

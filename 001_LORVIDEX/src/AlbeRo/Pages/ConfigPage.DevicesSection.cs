@@ -47,6 +47,9 @@ namespace AlbeRo
             listViewDevices.ItemsSource = mDevices == null
                 ? null
                 : new List<Device>(mDevices.Where(device => device != null && !string.IsNullOrWhiteSpace(device.Name)));
+            cmbDevicesList.ItemsSource = mDevices == null
+                ? null
+                : mDevices.Where(device => device != null && !string.IsNullOrWhiteSpace(device.Name)).Select(device => device.Name).ToList();
         }
 
         /// <summary>Reads the device folders again after the watch folder changed (the subfolders are made, the list refreshed).</summary>

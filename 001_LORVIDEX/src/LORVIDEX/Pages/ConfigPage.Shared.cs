@@ -289,6 +289,7 @@ namespace AlbeRo
             }
 
             txtTrialKitTestDetails.Text = report.TechnicalReport ?? string.Empty;
+            btnTrialKitTestDetails.Visibility = string.IsNullOrWhiteSpace(report.TechnicalReport) ? Visibility.Collapsed : Visibility.Visible;
             txtTrialKitTestHint.Text = report.AllOk
                 ? "Every check passed."
                 : "Stopped at: " + report.FirstFailedStep + (string.IsNullOrEmpty(report.SavedReportPath) ? string.Empty : ". Report saved to " + report.SavedReportPath);
@@ -303,6 +304,7 @@ namespace AlbeRo
                     .Where(i => string.Equals(i.ConnectorKind, TrialKitService.ConnectorKind, StringComparison.OrdinalIgnoreCase))
                     .ToList();
                 List<EdcSyncHistoryRow> rows = EdcSyncHistory.VisibleRows(EdcSyncHistory.GroupBySubject(intents, TrialKitMaxAttempts), 20);
+                listTrialSync.ItemsSource = rows;
                 if (rows.Count == 0)
                 {
                     txtTrialSyncStatus.Text = "Nothing sent to TrialKit yet.";

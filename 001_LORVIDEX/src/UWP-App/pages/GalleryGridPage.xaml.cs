@@ -283,6 +283,7 @@ namespace AlbeRo
             print_Provider = string.Empty;
 
             this.InitializeComponent();
+            mGridPictureStyleContent = gridCameraControls;
 
             this.pageCollection = new Dictionary<int, UIElement>();
             //set up event handlers

@@ -348,7 +348,7 @@ namespace AlbeRo
             {
                 try
                 {
-                    var camDescription = (comboCameras.SelectedItem as DeviceInformation)?.Name;
+                    var camDescription = comboCameras.SelectedItem as string;
                     await OpenSession(camDescription);
                 }
                 catch (Exception ex)

@@ -379,6 +379,30 @@ namespace AlbeRo.Classes
                 }
             }
 
+            private async Task<DicomCStoreResponse> SendRetrieveSubOperationAsync(LocalDicomRetrieveInstance instance)
+            {
+                var local = ConfigService.dicomSettings;
+                int portNumber = int.TryParse(local.PortNumber, out var parsedPort) ? parsedPort : 4000;
+                var request = new DicomCStoreRequest(instance.FilePath);
+                DicomCStoreResponse response = null;
+
+                request.OnResponseReceived += (_, storeResponse) =>
+                {
+                    response = storeResponse;
+                };
+
+                var client = DicomClientFactory.Create(
+                    "localhost",
+                    portNumber,
+                    false,
+                    local.AETitle,
+                    local.AETitle);
+
+                await client.AddRequestAsync(request);
+                await client.SendAsync().ConfigureAwait(false);
+                return response;
+            }
+
             private static readonly DicomTransferSyntax[] AcceptedTransferSyntaxes = new[]
             {
                 DicomTransferSyntax.ExplicitVRLittleEndian,

@@ -6,6 +6,13 @@ namespace AlbeRo.Classes
     /// <summary>The Optos camera PC connector's settings as the settings page saves them.</summary>
     public static class OptosLocalConnectorSettings
     {
+        /// <summary>Reads the toggle's saved value ("yes"/"false") into the app's switch.</summary>
+        public static void LoadFrom(ApplicationDataContainer settings)
+        {
+            if (settings != null && settings.Values.TryGetValue("optoslocalconnector", out object stored) && stored is string text)
+                App.aOptosLocalConnectorEnabled = string.Equals(text, "yes", StringComparison.OrdinalIgnoreCase);
+        }
+
         /// <summary>Whether an Optos folder has been chosen on this PC.</summary>
         public static bool HasSavedFolder
         {
@@ -16,6 +23,13 @@ namespace AlbeRo.Classes
     /// <summary>The OptosAdvance connector's settings as the settings page saves them.</summary>
     public static class OptosAdvanceConnectorSettings
     {
+        /// <summary>Reads the toggle's saved value ("yes"/"false") into the app's switch.</summary>
+        public static void LoadFrom(ApplicationDataContainer settings)
+        {
+            if (settings != null && settings.Values.TryGetValue("optosadvanceconnector", out object stored) && stored is string text)
+                App.aOptosAdvanceConnectorEnabled = string.Equals(text, "yes", StringComparison.OrdinalIgnoreCase);
+        }
+
         /// <summary>Whether an OptosAdvance folder has been chosen on this PC.</summary>
         public static bool HasSavedFolder
         {

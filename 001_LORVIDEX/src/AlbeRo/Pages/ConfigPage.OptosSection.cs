@@ -379,6 +379,21 @@ namespace AlbeRo
             HydrateOptosLocalConnectorAsync();
         }
 
+        /// <summary>After a connector is switched, shows the history state at once instead of at the indicator's next tick.</summary>
+        private void SyncHistoryIndicatorIfVisible()
+        {
+            if (!this.IsLoaded || !IsAppWindowVisible())
+                return;
+            try
+            {
+                StatusMark.Show(HistoryIndicator.CurrentView());
+            }
+            catch (Exception ex)
+            {
+                App.LogTelemetry("History indicator sync failed", ex, null, null);
+            }
+        }
+
         /// <summary>Gives the SQL Server box the servers already known when it has no list yet.</summary>
         private void PrefillOptosAdvanceServersIfEmpty()
         {

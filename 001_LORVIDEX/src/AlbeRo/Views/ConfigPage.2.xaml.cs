@@ -254,6 +254,45 @@ namespace AlbeRo
             }
         }
 
+        private async void OptosAdvanceConnectorToggle_Toggled(object sender, RoutedEventArgs e)
+        {
+            if (mOptosLocalSettingsHydrating || toggleOptosAdvanceConnector == null)
+            {
+                return;
+            }
+
+            bool wantOn = toggleOptosAdvanceConnector.IsOn == true;
+            if (wantOn)
+            {
+                MessageDialog consent = new MessageDialog(
+                    "Switch on the OptosAdvance connector?\n\nDradeZa will look in the OptosAdvance photo folder, find new OptosAdvance photos, and make them ready in the same spot as a scanned photo - for DradeZa, if it is watching, to print or save.\n\nIt reads the OptosAdvance photos only where they already sit, and writes only to DradeZa's own place. It never changes anything inside OptosAdvance's folder.\n\nBefore your first run, back up your data to a different hard drive - Options \u00BB Back up my data.",
+                    "Enable OptosAdvance connector");
+                IUICommand enable = new UICommand("Turn on");
+                IUICommand keepOff = new UICommand("Leave off");
+                consent.Commands.Add(enable);
+                consent.Commands.Add(keepOff);
+                consent.DefaultCommandIndex = 1;
+                consent.CancelCommandIndex = 1;
+                IUICommand chosen = await consent.ShowAsync();
+                if (chosen != enable)
+                {
+                    toggleOptosAdvanceConnector.IsOn = false;
+                    return;
+                }
+            }
+
+            App.aOptosAdvanceConnectorEnabled = wantOn;
+            mAppSettings.Values["optosadvanceconnector"] = wantOn ? "yes" : "false";
+            OptosAdvanceConnectorSettings.LoadFrom(mAppSettings);
+            OptosAdvanceConnectorService.Instance.ApplyEnabled(wantOn);
+            if (!wantOn)
+            {
+                OptosAdvanceConnectorService.Instance.Reset();
+            }
+            await RefreshOptosAdvanceUiAsync();
+            SyncHistoryIndicatorIfVisible();
+        }
+
         private async void ChooseOptosAdvanceFolder_Click(object sender, RoutedEventArgs e)
         {
             await ChooseOptosAdvanceFolderAsync();

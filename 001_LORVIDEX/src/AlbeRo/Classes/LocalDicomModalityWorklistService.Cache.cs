@@ -1,7 +1,8 @@
 // The worklist service's base piece (instance, cache freshness, sync state, C-FIND answer, kept charts, instrument
 // callers), carried from IAPalW11/Classes/Worklist/LocalDicomModalityWorklistService.cs, which is out of the build,
-// with these changes: GetInstrumentsAsync reads the store's callers, OnPatientCacheChanged is rewritten, and QueryAsync
-// passes (callingAETitle, requestDataset) in the order its other overload takes. That file's
+// with these changes: GetInstrumentsAsync reads the store's callers, OnPatientCacheChanged is rewritten,
+// AttachPatientCacheSubscription also subscribes OnPatientCachePatientChanged, TryGetFullPatientRecordAsync passes
+// GetPatientAsync(id, false), and QueryAsync passes (callingAETitle, requestDataset) in the order its other overload takes. That file's
 // BuildScheduledWorklistEntriesAsync reads a microdosing schedule store that exists nowhere; its first-commit callers now
 // call this version's scheduled layer, BuildScheduledEntriesAsync (DradeZa/Classes/LocalDicomModalityWorklistService.cs).
 using System;

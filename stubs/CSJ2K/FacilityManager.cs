@@ -1,5 +1,5 @@
 // Stand-in for CSJ2K's CSJ2K.j2k.util.FacilityManager and IMsgLogger: where the codec sends its messages.
-// The stand-in's decoder writes no messages, so the logger is only kept.
+// The stand-in writes no messages (its decoder is Sdcb.SimdCodecs.Jpeg2000, its encoder Magick.NET), so the logger is only kept.
 namespace CSJ2K.j2k.util
 {
     public interface IMsgLogger

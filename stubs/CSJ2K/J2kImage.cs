@@ -1,20 +1,17 @@
 // Stand-in for CSJ2K's CSJ2K.J2kImage (the CSJ2K library is not served here). Decoding is handed on to
-// Sdcb.SimdCodecs.Jpeg2000; encoding is not available: no served package encodes JPEG 2000, so the encoder
-// entry points throw NotSupportedException.
+// Sdcb.SimdCodecs.Jpeg2000; encoding is handed on to Magick.NET (Magick.NET-Q8-AnyCPU).
 using System;
 using System.IO;
 using CSJ2K.j2k.image;
 using CSJ2K.j2k.util;
 using CSJ2K.Util;
+using ImageMagick;
 using Sdcb.SimdCodecs.Jpeg2000;
 
 namespace CSJ2K
 {
     public static class J2kImage
     {
-        private const string EncodeUnsupported =
-            "JPEG 2000 encoding is not available: this build uses a CSJ2K stand-in that only decodes (via Sdcb.SimdCodecs.Jpeg2000).";
-
         /// <summary>Decodes a raw J2K codestream or a JP2 file. The parameters are not used by the stand-in.</summary>
         public static PortableImage FromBytes(byte[] j2kdata, ParameterList parameters)
         {
@@ -42,14 +39,29 @@ namespace CSJ2K
             return list;
         }
 
+        /// <summary>The PNM image (PGM or PPM) read from stream, as the source to encode.</summary>
         public static BlkImgDataSrc CreateEncodableSource(Stream stream)
         {
-            throw new NotSupportedException(EncodeUnsupported);
+            MemoryStream pnm = new MemoryStream();
+            stream.CopyTo(pnm);
+            return new PnmImageSource(pnm.ToArray());
         }
 
+        /// <summary>Encodes through Magick.NET: a raw codestream when "file_format" is "off", a JP2 file otherwise;
+        /// the reversible 5/3 wavelet when "lossless" is "on". The other parameters are not used by the stand-in.</summary>
         public static byte[] ToBytes(BlkImgDataSrc imgsrc, ParameterList parameters)
         {
-            throw new NotSupportedException(EncodeUnsupported);
+            string value;
+            using (MagickImage image = new MagickImage(((PnmImageSource)imgsrc).Pnm, new MagickReadSettings { Format = MagickFormat.Pnm }))
+            {
+                if (parameters.TryGetValue("lossless", out value) && value == "on")
+                {
+                    image.Quality = 100;
+                }
+
+                bool raw = parameters.TryGetValue("file_format", out value) && value == "off";
+                return image.ToByteArray(raw ? MagickFormat.J2k : MagickFormat.Jp2);
+            }
         }
     }
 }

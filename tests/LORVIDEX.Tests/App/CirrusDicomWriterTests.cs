@@ -108,11 +108,10 @@ namespace LORVIDEX.Tests.App
             }
         }
 
-        // The connector's options (CreateExportOptions) except the pixel mode: TransposeLossless re-encodes
-        // JPEG 2000, which the CSJ2K stand-in cannot, so the device codestreams are carried as they are.
+        // The connector's options (CreateExportOptions): each B-scan is decoded, transposed and re-encoded lossless.
         static CirrusExportOptions Options() => new CirrusExportOptions
         {
-            OctPixelMode = CirrusOctPixelMode.PreservePlane,
+            OctPixelMode = CirrusOctPixelMode.TransposeLossless,
             IncludeRawLinePairs = true,
             WriteFrameLocations = true,
             WriteAnalysisSidecars = true,
@@ -127,7 +126,8 @@ namespace LORVIDEX.Tests.App
             Directory.CreateDirectory(root);
             try
             {
-                byte[][] frames = { Codestream(Columns, Rows, 0x11), Codestream(Columns, Rows, 0x22) };
+                byte[][] pixels = { Enumerable.Range(0, Columns * Rows).Select(i => (byte)(i * 7)).ToArray(), Enumerable.Range(0, Columns * Rows).Select(i => (byte)(255 - i)).ToArray() };
+                byte[][] frames = { CirrusJ2kCodec.EncodeLossless(pixels[0], Columns, Rows, 0), CirrusJ2kCodec.EncodeLossless(pixels[1], Columns, Rows, 1) };
                 string source = Path.Combine(root, "000_scan.dcm");
                 File.WriteAllBytes(source, Archive("CZ-4411", frames));
                 string folder = Path.Combine(root, "00");
@@ -144,11 +144,11 @@ namespace LORVIDEX.Tests.App
                 Assert.Equal(result.StudyInstanceUid, ds.GetString(DicomTag.StudyInstanceUID));
                 Assert.Equal("1.2.840.10008.5.1.4.1.1.77.1.5.4", ds.GetString(DicomTag.SOPClassUID));
                 Assert.Equal(report.SopInstanceUid, ds.GetString(DicomTag.SOPInstanceUID));
-                Assert.Equal((Rows, Columns), ((int)ds.GetSingleValue<ushort>(DicomTag.Rows), (int)ds.GetSingleValue<ushort>(DicomTag.Columns)));
-                DicomPixelData pixels = DicomPixelData.Create(ds);
-                Assert.Equal(2, pixels.NumberOfFrames);
-                Assert.Equal(frames[0], pixels.GetFrame(0).Data.Take(frames[0].Length).ToArray());
-                Assert.Equal(frames[1], pixels.GetFrame(1).Data.Take(frames[1].Length).ToArray());
+                Assert.Equal((Columns, Rows), ((int)ds.GetSingleValue<ushort>(DicomTag.Rows), (int)ds.GetSingleValue<ushort>(DicomTag.Columns)));
+                DicomPixelData written = DicomPixelData.Create(ds);
+                Assert.Equal(2, written.NumberOfFrames);
+                for (int f = 0; f < 2; f++)
+                    Assert.Equal(CirrusJ2kCodec.Transpose(pixels[f], Columns, Rows), Sdcb.SimdCodecs.Jpeg2000.Jpeg2000Decoder.Decode(written.GetFrame(f).Data).Samples.Select(v => (byte)v));
             }
             finally
             {

@@ -367,7 +367,7 @@ namespace AlbeRo.Classes
                 if (imageHistorySent < 0)
                     return;
             }
-            await EndImagePassAsync(imageHistorySent > 0, historyPending, passStopwatch).ConfigureAwait(false);
+            await NoteImageHistoryPassAsync(imageHistorySent > 0, historyPending, passStopwatch).ConfigureAwait(false);
             EndPassHealthy(generation);
         }
         #endregion

@@ -49,7 +49,6 @@ namespace AlbeRo
         private static DiagnosticLogWriter aDiagnosticLog;
 
         private static readonly UiSectionTracker sUiSections = new UiSectionTracker();
-        private static readonly HashSet<string> sGatedUiSections = new HashSet<string>(StringComparer.Ordinal);
         private static string sWorkSection = string.Empty;
 
         /// <summary>The instrumentation key of the envelopes where the configuration names none (the agent's, AgentTelemetryChannel); the endpoint is <see cref="TelemetryUrl"/>.</summary>
@@ -383,53 +382,6 @@ namespace AlbeRo
             catch
             {
                 return UiSectionTracker.EmptyScope;
-            }
-        }
-
-        /// <summary>
-        /// Enters the section unless a section of that name is already open (a timer tick that
-        /// finds its previous tick still running); false then, and <paramref name="section"/> is null.
-        /// </summary>
-        public static bool TryEnterUiSection(string name, out IDisposable section)
-        {
-            string key = name ?? string.Empty;
-            lock (sGatedUiSections)
-            {
-                if (!sGatedUiSections.Add(key))
-                {
-                    section = null;
-                    return false;
-                }
-            }
-
-            IDisposable scope = EnterUiSection(key);
-            section = new GatedUiSection(key, scope);
-            return true;
-        }
-
-        private sealed class GatedUiSection : IDisposable
-        {
-            private readonly string mName;
-            private IDisposable mScope;
-
-            public GatedUiSection(string name, IDisposable scope)
-            {
-                mName = name;
-                mScope = scope;
-            }
-
-            public void Dispose()
-            {
-                IDisposable scope = Interlocked.Exchange(ref mScope, null);
-                if (scope == null)
-                {
-                    return;
-                }
-                scope.Dispose();
-                lock (sGatedUiSections)
-                {
-                    sGatedUiSections.Remove(mName);
-                }
             }
         }
 

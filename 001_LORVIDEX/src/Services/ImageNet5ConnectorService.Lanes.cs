@@ -830,12 +830,6 @@ namespace AlbeRo.Classes
             lock (sBlocked)
                 sBlocked.Add(key);
         }
-
-        internal static void Unblock(string key)
-        {
-            lock (sBlocked)
-                sBlocked.Remove(key);
-        }
     }
 
     /// <summary>The reason a source guard gives when the source cannot be reached by design.</summary>

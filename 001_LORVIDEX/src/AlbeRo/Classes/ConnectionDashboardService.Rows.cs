@@ -119,21 +119,6 @@ namespace AlbeRo.Services
         private readonly ConnectionStatusEvaluator mStatusEvaluator = new ConnectionStatusEvaluator(ConnectionEdgeKind.DicomPeer);
         private readonly ConnectionStatusEvaluator mWorklistStatusEvaluator = new ConnectionStatusEvaluator(ConnectionEdgeKind.WorklistServed);
 
-        /// <summary>
-        /// The dashboard rows of these remote AEs, each with the status Core's connection graph gives it (a verified one
-        /// working, a failed verification failing, a turned-off one idle), with the rules linked to it.
-        /// Reads nothing but what it is given.
-        /// </summary>
-        public IList<ConnectionDashboardRow> BuildRemoteSourceRows(
-            IEnumerable<DicomRemoteApplicationEntity> sources,
-            IReadOnlyList<DicomAutomationRule> automationRules)
-        {
-            return (sources ?? Enumerable.Empty<DicomRemoteApplicationEntity>())
-                .Where(source => source != null)
-                .Select(source => BuildRemoteSourceRow(source, null, automationRules ?? Array.Empty<DicomAutomationRule>(), null, null, null))
-                .ToList();
-        }
-
         private ConnectionDashboardRow BuildRemoteSourceRow(
             DicomRemoteApplicationEntity source,
             IReadOnlyDictionary<string, StorageCommitmentJournalSummary> commitmentSummaries)

@@ -12,8 +12,6 @@ namespace AlbeRo.Classes
     /// </summary>
     public static class DateTimeUtils
     {
-        private const long MillisecondsPerDay = 86400000L;
-
         private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         /// <summary>The UTC DateTime (Kind Utc) of epoch milliseconds.</summary>
@@ -50,13 +48,6 @@ namespace AlbeRo.Classes
         public static long GetEmptyDateTimeMillis()
         {
             return PatientMatchEvidenceEvaluator.NoDobPlaceholderMillis;
-        }
-
-        /// <summary>The start (midnight UTC) of the day holding the epoch milliseconds.</summary>
-        public static long ResolveMillisToDay(long millis)
-        {
-            long remainder = millis % MillisecondsPerDay;
-            return remainder < 0 ? millis - remainder - MillisecondsPerDay : millis - remainder;
         }
 
         /// <summary>The date at midnight, Kind Utc, as dates of birth are kept.</summary>

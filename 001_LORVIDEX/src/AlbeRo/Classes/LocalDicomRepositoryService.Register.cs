@@ -425,28 +425,6 @@ namespace AlbeRo.Classes
             return QueryPatientReconciliationAsync(verdict, maxResults);
         }
 
-        /// <summary>How many studies hold each reconciliation verdict.</summary>
-        public async Task<IReadOnlyDictionary<string, int>> GetPatientReconciliationVerdictCountsAsync()
-        {
-            await InitializeAsync().ConfigureAwait(false);
-            StorageFile databaseFile = await EnsureDatabaseFileAsync().ConfigureAwait(false);
-            var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            using (var connection = OpenConnection(databaseFile.Path))
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = "SELECT COALESCE(verdict, 'unmatched'), COUNT(*) FROM dicom_patient_reconciliation GROUP BY COALESCE(verdict, 'unmatched');";
-                using (var reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        counts[reader.GetString(0)] = reader.GetInt32(1);
-                    }
-                }
-            }
-
-            return counts;
-        }
-
         public Task<IReadOnlyList<LocalDicomIndexRecord>> QueryInstancesAsync(LocalDicomQueryCriteria criteria)
         {
             return QueryAsync(criteria);

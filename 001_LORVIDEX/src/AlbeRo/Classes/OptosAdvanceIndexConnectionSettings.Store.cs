@@ -122,12 +122,6 @@ public static class OptosAdvanceIndexServer
 		lock (sCheckedLock)
 			sPermissionChecked.Add(TrimServer(server) + "|" + NormalizeAuthMode(authMode) + "|" + TrimDatabase(catalog));
 	}
-
-	public static bool IsPermissionChecked(string server, string authMode, string catalog)
-	{
-		lock (sCheckedLock)
-			return sPermissionChecked.Contains(TrimServer(server) + "|" + NormalizeAuthMode(authMode) + "|" + TrimDatabase(catalog));
-	}
 }
 
 // The host the reachability probe dials: the configured index server's host.

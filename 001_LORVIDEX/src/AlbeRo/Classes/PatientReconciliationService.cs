@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using AlbeRo.Entities;
-using LORVIDEX.Core.Patients;
 using LORVIDEX.Core.Reconciliation;
 using Newtonsoft.Json;
 
@@ -83,57 +82,6 @@ namespace AlbeRo.Classes
             {
                 await App.AppendSupportDiagnosticAsync("PatientReconciliation", "stage=evaluate-retained-failed study=" + (record?.StudyInstanceUid ?? "(none)"), ex);
             }
-        }
-
-        /// <summary>
-        /// The app patient a study was matched to (auto-matched or matched by the operator), when the label being saved is the
-        /// same device patient the verdict was made for; else null.
-        /// </summary>
-        public async Task<Guid?> TryGetAttachedPatientIdForStudyAsync(string studyInstanceUid, string emrId, string lastName, string firstName)
-        {
-            string study = Normalize(studyInstanceUid);
-            if (study == null)
-            {
-                return null;
-            }
-
-            LocalDicomPatientReconciliationRecord decision = await LocalDicomIndexStore.Instance.TryGetPatientReconciliationAsync(study).ConfigureAwait(false);
-            if (decision == null
-                || !(string.Equals(decision.Verdict, VerdictMatched, StringComparison.OrdinalIgnoreCase)
-                     || string.Equals(decision.Verdict, PatientIdentityRules.VerdictAutoMatched, StringComparison.OrdinalIgnoreCase))
-                || !Guid.TryParse(decision.MatchedUnifiedPatientId, out Guid patientId)
-                || patientId == Guid.Empty)
-            {
-                return null;
-            }
-
-            return StudyVerdictIdentityGuard.SameDevicePatient(decision.DevicePatientId, decision.DevicePatientName, emrId, lastName, firstName)
-                ? patientId
-                : (Guid?)null;
-        }
-
-        /// <summary>Holds an auto-save's study for review with the evidence of the match it could not settle.</summary>
-        public Task RecordAutoSaveEvidenceReviewAsync(Img img, PatientMatchResult matchResult, string sourceKey)
-        {
-            string study = Normalize(img?.DicomStudyInstanceUid);
-            if (study == null)
-            {
-                return Task.CompletedTask;
-            }
-
-            return LocalDicomIndexStore.Instance.UpsertPatientReconciliationAsync(new LocalDicomPatientReconciliationRecord
-            {
-                StudyInstanceUid = study,
-                SourceKind = sourceKey,
-                DevicePatientId = Normalize(img.PatientEmrId),
-                DevicePatientName = Normalize((img.PatientLastName ?? string.Empty) + "^" + (img.PatientFirstName ?? string.Empty)),
-                DevicePatientSex = img.PatientGender.HasValue ? (img.PatientGender.Value ? "M" : "F") : null,
-                Verdict = PatientIdentityRules.VerdictNeedsReview,
-                MatchedUnifiedPatientId = matchResult?.Patient != null && matchResult.Patient.Id != Guid.Empty ? matchResult.Patient.Id.ToString("D") : null,
-                MatchTier = matchResult?.Tier.ToString(),
-                EvidenceJson = JsonConvert.SerializeObject(new { tier = matchResult?.Tier.ToString(), disposition = matchResult?.Disposition.ToString() }),
-                CreatedUtc = DateTimeOffset.UtcNow.ToString("O")
-            });
         }
 
         public Task<bool> ResolveAsCreateNewAsync(string studyInstanceUid, string decidedBy)

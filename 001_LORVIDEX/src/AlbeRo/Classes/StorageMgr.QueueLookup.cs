@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
-using AlbeRo.Entities;
 using Windows.Storage;
 
 namespace AlbeRo.Classes
@@ -25,23 +22,6 @@ namespace AlbeRo.Classes
             catch (Exception)
             {
                 return null;
-            }
-        }
-
-        /// <summary>Loads the HD previews of the open patient's images not saved yet (the gallery shows them before the saved ones).</summary>
-        public async Task HydrateUnsavedImgsAsync()
-        {
-            foreach (Img img in mImgs.Where(i => i != null && i.IsDirty && !i.ignored && !i.IsHdBitmapLoaded).ToList())
-            {
-                try
-                {
-                    await new ImgLoadMgr().LoadBitmapWithDecryptionAndCacheingAsync(img, false);
-                    img.Status = string.Empty;
-                }
-                catch (Exception)
-                {
-                    img.Status = "Refresh";
-                }
             }
         }
     }

@@ -21,8 +21,6 @@ namespace AlbeRo.Classes
     /// </summary>
     public partial class StorageMgr
     {
-        private static readonly TimeSpan LocalQueueOwnershipWaitLimit = TimeSpan.FromMinutes(2);
-
         private static int sUploadsInFlight;
         private static readonly ConcurrentDictionary<Guid, int> sUploadsInFlightByImage = new ConcurrentDictionary<Guid, int>();
         private static long sOldestUploadStartedUtcTicks;
@@ -130,22 +128,6 @@ namespace AlbeRo.Classes
         {
             return img != null && img.UnassignedAutoSaveCloudRecordCreated
                 && img.UnassignedAutoSaveRetryState == UnsavedAutoSaveRetryPolicy.RetryState.Parked;
-        }
-
-        /// <summary>Waits (up to two minutes) for a signed-in owner of the local queue; null when none came.</summary>
-        public async Task<LocalQueueOwnershipStamp> WaitForLocalQueueOwnershipAsync()
-        {
-            DateTimeOffset deadline = DateTimeOffset.UtcNow + LocalQueueOwnershipWaitLimit;
-            LocalQueueOwnershipStamp ownership;
-            while (!TrySnapshotCurrentLocalQueueOwnership(out ownership))
-            {
-                if (DateTimeOffset.UtcNow >= deadline)
-                {
-                    return null;
-                }
-                await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
-            }
-            return ownership;
         }
 
         /// <summary>Empties the gallery's selection.</summary>

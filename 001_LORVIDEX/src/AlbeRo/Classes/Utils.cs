@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 using Windows.ApplicationModel.Core;
 using Windows.Storage;
 using Windows.System;
@@ -258,19 +256,6 @@ namespace AlbeRo.Classes
             return path.Substring(path.LastIndexOf('/') + 1);
         }
 
-        /// <summary>Writes an object's properties, as JSON, to the debug output.</summary>
-        public static void DisplayObjectInfo(object value, string label)
-        {
-            try
-            {
-                Debug.WriteLine((label ?? string.Empty) + ": " + JsonConvert.SerializeObject(value, Formatting.Indented));
-            }
-            catch (Exception ex)
-            {
-                Debug.WriteLine((label ?? string.Empty) + ": " + (value?.GetType().FullName ?? "null") + " (" + ex.Message + ")");
-            }
-        }
-
         /// <summary>Reads an image file's pixel size from its header.</summary>
         public static ImgFileDimensions CaptureImgFileDimensions(string path)
         {
@@ -346,23 +331,6 @@ namespace AlbeRo.Classes
                 Math.Max(1, (int)Math.Round(width * scale)),
                 Math.Max(1, (int)Math.Round(height * scale))
             };
-        }
-
-        /// <summary>True when a file can be created and removed in the working folder (the app's local folder before sign-in).</summary>
-        public static bool CanWriteToCurrentStorageFolder()
-        {
-            try
-            {
-                string folder = App.aWorkingFolder?.Path ?? ApplicationData.Current.LocalFolder.Path;
-                string probe = Path.Combine(folder, "write-probe-" + Guid.NewGuid().ToString("N") + ".tmp");
-                File.WriteAllBytes(probe, new byte[] { 0 });
-                File.Delete(probe);
-                return true;
-            }
-            catch
-            {
-                return false;
-            }
         }
 
         /// <summary>

@@ -83,11 +83,5 @@ namespace AlbeRo.Entities
         private string setupNote;
         [JsonIgnore]
         public string SetupNote { get => setupNote; set => Set(ref setupNote, value); }
-
-        /// <summary>Tells the bindings on Id (the default-device mark) to read it again.</summary>
-        public void RaiseIdChanged()
-        {
-            NotifyPropertyChanged(nameof(Id));
-        }
     }
 }

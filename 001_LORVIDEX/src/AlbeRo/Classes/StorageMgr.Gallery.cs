@@ -95,12 +95,6 @@ namespace AlbeRo.Classes
             mPrintImgs.Clear();
         }
 
-        /// <summary>The export ledger's handle of an image: its id without dashes.</summary>
-        public string GetHandle(Img img)
-        {
-            return img == null || img.Id == Guid.Empty ? null : img.Id.ToString("N");
-        }
-
         /// <summary>The name of the local copy of an image file: the last segment of its URL, without the SAS query.</summary>
         public static string GetPreferredLocalFileName(Img img, string sourceUrl)
         {
@@ -220,12 +214,9 @@ namespace AlbeRo.Classes
         /// The session ended (a 401 the refresh could not heal, or auth state gone): note it for the queues, tell the
         /// user when asked to, sign out and go back to the sign-in page.
         /// </summary>
-        public static async Task HandleSessionTimeoutAsync(string source, string message, bool promptUser = false)
+        public static Task HandleSessionTimeoutAsync(string source, string message, bool promptUser = false)
         {
-            await App.AppendAuthDiagnosticAsync(source, message);
-            NoteUnsavedPatientRetrySessionTimeout(source);
-            NoteUploadingResumeSessionTimeout();
-            await DoSessionTimeoutAsync(promptUser);
+            return HandleTokenExpiredAsync(promptUser, source, message);
         }
 
         /// <summary>The sign-out of an ended session (on the UI thread): the message when asked for, then back to the sign-in page.</summary>

@@ -79,15 +79,6 @@ namespace AlbeRo.Classes
             }
         }
 
-        public static void SaveSecret(string name, string value)
-        {
-            var vault = new Windows.Security.Credentials.PasswordVault();
-            try { vault.Remove(vault.Retrieve(VaultResource, name)); } catch (Exception) { }
-            if (!string.IsNullOrEmpty(value))
-                vault.Add(new Windows.Security.Credentials.PasswordCredential(VaultResource, name, value));
-            InvalidateCachedContext("secret-changed");
-        }
-
         // ------------------------------------------------- session
 
         private static void InvalidateCachedContext(string reason)

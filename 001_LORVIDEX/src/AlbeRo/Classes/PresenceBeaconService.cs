@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using LORVIDEX.Core.Health;
 using Newtonsoft.Json.Linq;
 
 namespace AlbeRo.Classes
@@ -75,7 +76,7 @@ namespace AlbeRo.Classes
                 {
                     ["nodeId"] = GetOrCreateNodeId(),
                     ["deviceName"] = Environment.MachineName,
-                    ["role"] = "client",
+                    ["role"] = PeerNode.WindowsApp,
                     ["appVersion"] = App.version ?? string.Empty
                 };
                 await ApiService.SendPresenceBeaconAsync(new StringContent(beacon.ToString(), Encoding.UTF8, "application/json"));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using LORVIDEX.Core.Edc;
 using Windows.ApplicationModel.Core;
 using Windows.UI.Core;
 using Windows.UI.Xaml.Controls;
@@ -26,6 +27,8 @@ namespace AlbeRo.Classes
         private static IReadOnlyList<ConnectorWatchdog.Entry> sConnectors;
         private static Timer sHeartbeat;
         private static int sLaunchDrainStarted;
+        private static DateTime? sSuspendedUtc;
+        private static DateTime? sLastResumeKickUtc;
 
         /// <summary>Whether a session is signed in (replaceable in tests).</summary>
         internal static Func<bool> IsAuthenticated = () => StorageMgr.CheckIfAuthenticated();
@@ -118,6 +121,7 @@ namespace AlbeRo.Classes
             lock (sSync)
             {
                 sStoppedAtSuspend.Clear();
+                sSuspendedUtc = DateTime.UtcNow;
             }
 
             foreach (ConnectorWatchdog.Entry connector in Connectors)
@@ -156,15 +160,24 @@ namespace AlbeRo.Classes
         {
             ConnectorWatchdog.NoteResumed();
             List<string> stopped;
+            DateTime? suspendedUtc;
             lock (sSync)
             {
                 stopped = new List<string>(sStoppedAtSuspend);
                 sStoppedAtSuspend.Clear();
+                suspendedUtc = sSuspendedUtc;
             }
 
             if (!IsAuthenticated())
             {
                 return;
+            }
+
+            DateTime now = DateTime.UtcNow;
+            if (TrialKitEnrollmentWait.ShouldKickOnResume(suspendedUtc, sLastResumeKickUtc, now))
+            {
+                sLastResumeKickUtc = now;
+                _ = TrialKitService.DrainPendingAsync("resume");
             }
 
             foreach (ConnectorWatchdog.Entry connector in Connectors.Where(c => stopped.Contains(c.Name)))
@@ -235,7 +248,7 @@ namespace AlbeRo.Classes
         /// <summary>
         /// One heartbeat per process (the app's host timer): each tick lets the watchdog re-arm a dead connector and the
         /// DICOM listener, writes client-status.json again for the agent, and nudges the sweeps, the disk and store
-        /// guards and the unsaved-queue drain when they are due.
+        /// guards, the unsaved-queue drain and the TrialKit enrollment wait when they are due.
         /// </summary>
         private static void EnsureHeartbeat()
         {
@@ -260,6 +273,7 @@ namespace AlbeRo.Classes
                 DicomStoreEvictionService.NudgeIfDue();
                 LocalSidecarSweepService.NudgeIfDue();
                 NodeHealthReader.NudgeIfDue();
+                TrialKitService.NudgeEnrollmentWaitIfDue();
                 NudgeUnsavedDrainOnUiThread();
             }
             catch (Exception ex)

@@ -287,6 +287,19 @@ namespace AlbeRo.Classes
             }
         }
 
+        /// <summary>
+        /// The heartbeat's look at the photos waiting for enrollment, once signed in: a drain, on the wait's schedule
+        /// as the launch drain's, when one of them is due its check.
+        /// </summary>
+        public static void NudgeEnrollmentWaitIfDue()
+        {
+            if (!App.aTrialKitEnabled || !StorageMgr.CheckIfAuthenticated())
+                return;
+            DateTime now = DateTime.UtcNow;
+            if (CurrentTrialKitIntents(OpenJournal()).Any(i => TrialKitEnrollmentWait.Decide(i, now, false) == TrialKitEnrollmentWaitVerdict.CheckNow))
+                _ = DrainPendingAsync("startup:heartbeat");
+        }
+
         /// <summary>Pushes an export batch now (the Export page's "push to TrialKit").</summary>
         public async Task<TrialKitPushSummary> PushBatchAsync(List<TrialKitExportEntry> entries, Action<string> updateStatus)
         {

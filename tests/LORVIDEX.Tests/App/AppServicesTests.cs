@@ -96,20 +96,22 @@ namespace LORVIDEX.Tests.App
                 .Any(e => (string)e?["data"]?["baseData"]?["name"] == name), "the event at the stand-in's /v2/track");
         }
 
-        // A beacon the app posts is read back from Presence/nodes as a peer, online, in the shape NodeHealthReader reads.
+        // A beacon as PresenceBeaconService posts it (its send first asks NetworkInformation, WinRT, whether the PC is offline,
+        // so the beacon is posted here as it builds it, with the app's role as the Core names it) is read back from
+        // Presence/nodes as NodeHealthReader reads the peers, and another PC's site health lists it on its row, running.
         [Fact]
-        public async Task BeaconIsReadBackAsAnOnlinePeer()
+        public async Task BeaconIsListedOnAnotherPcsSiteHealth()
         {
             string nodeId = Guid.NewGuid().ToString("N");
-            var beacon = new JsonObject { ["nodeId"] = nodeId, ["deviceName"] = "EXAM-2", ["role"] = "client", ["appVersion"] = "5.1.0.0" };
+            var beacon = new JsonObject { ["nodeId"] = nodeId, ["deviceName"] = "EXAM-2", ["role"] = PeerNode.WindowsApp, ["appVersion"] = "5.1.0.0" };
 
             await ApiService.SendPresenceBeaconAsync(new StringContent(beacon.ToJsonString(), Encoding.UTF8, "application/json"));
-            string json = await ApiService.Instance.GetPresenceNodesJson();
+            Assert.True(PresenceNodesJson.TryParse(await ApiService.Instance.GetPresenceNodesJson(), out var peers));
+            long now = DateTime.UtcNow.Ticks;
+            var otherPc = NodeHealthRules.Evaluate(new NodeHealthFacts { NodeId = Guid.NewGuid().ToString("N"), MachineName = "EXAM-1" }, now, TimeSpan.Zero);
 
-            Assert.True(PresenceNodesJson.TryParse(json, out var peers));
-            PeerNode peer = Assert.Single(peers, p => p.NodeId == nodeId);
-            Assert.Equal(("EXAM-2", "client", "5.1.0.0", PeerNode.Online), (peer.DeviceName, peer.Role, peer.AppVersion, peer.State));
-            Assert.InRange(new DateTime(peer.LastSeenUtcTicks, DateTimeKind.Utc), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+            PcLine line = Assert.Single(SiteHealth.Compose(otherPc, peers, true, now, TimeSpan.Zero).Pcs, p => p.Name == "EXAM-2");
+            Assert.Equal((false, HealthLevel.Working, "Running", "5.1.0.0"), (line.IsThisPc, line.Level, line.StateWord, line.AppVersion));
         }
     }
 }

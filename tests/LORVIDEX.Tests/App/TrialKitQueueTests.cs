@@ -63,7 +63,9 @@ namespace LORVIDEX.Tests.App
         }
 
         // A photo for a subject TrialKit does not list yet (the drain's lookup ends in SubjectNotFound) waits for enrollment:
-        // no attempt is charged, now or at the next check, and the drain's re-push takes the same waiting row along.
+        // no attempt is charged, now or at the next check, and the drain's re-push takes the same waiting row along. The
+        // heartbeat (NudgeEnrollmentWaitIfDue; it and its drain open the journal through ApplicationData, WinRT, so only its
+        // question is asked here) finds the row due once the wait's first spacing has passed since its last check, not before.
         // The send itself signs in with the PasswordVault secrets and reads the photo as a StorageFile (WinRT), so it is
         // followed by reading: PushBatchAsync, on finding the subject, takes the row along fresh (TakeAlongAfterEnrollment).
         [Fact]
@@ -93,6 +95,9 @@ namespace LORVIDEX.Tests.App
                 Call(service, "RecordGroupFailure", journal, new[] { waiting }, new TrialKitService.TrialKitPushSummary(), notFound);
                 var checkedAgain = Assert.Single(journal.ReadCurrent());
                 Assert.Equal((0, 2, started), (checkedAgain.Attempts, checkedAgain.EnrollmentChecks, checkedAgain.EnrollmentWaitStartedUtc));
+                DateTime lastChecked = checkedAgain.EnrollmentLastCheckedUtc.Value;
+                Assert.Equal(TrialKitEnrollmentWaitVerdict.Skip, TrialKitEnrollmentWait.Decide(checkedAgain, lastChecked.AddMinutes(1), false));
+                Assert.Equal(TrialKitEnrollmentWaitVerdict.CheckNow, TrialKitEnrollmentWait.Decide(checkedAgain, lastChecked + TrialKitEnrollmentWait.FirstCheckSpacing, false));
 
                 var again = await (Task<List<KeyValuePair<TrialKitExportEntry, EdcUploadIntent>>>)Call(null, "JournalIntentsAsync", new List<TrialKitExportEntry> { entry }, journal);
                 Assert.Equal(waiting.IntentId, Assert.Single(again).Value.IntentId);

@@ -262,7 +262,7 @@ namespace AlbeRo
             mCirrusFolderLineUtcTicks = 0;
             mCirrusParkedUtcTicks = 0;
             RenderCirrus(true);
-            _ = RefreshCirrusFolderLineAsync();
+            _ = RefreshCirrusSetup();
         }
 
         private void CirrusConfigSection_Unloaded(object sender, Windows.UI.Xaml.RoutedEventArgs e)
@@ -284,7 +284,7 @@ namespace AlbeRo
             RenderCirrus(includeParked);
             if (now - mCirrusFolderLineUtcTicks >= CirrusFolderLineInterval.Ticks)
             {
-                _ = RefreshCirrusFolderLineAsync();
+                _ = RefreshCirrusSetup();
             }
         }
 
@@ -556,15 +556,7 @@ namespace AlbeRo
             }
             if (toggleCirrusConnector.IsOn && string.IsNullOrEmpty(mCirrusChosenPath))
             {
-                mCirrusHydrating = true;
-                try
-                {
-                    toggleCirrusConnector.IsOn = false;
-                }
-                finally
-                {
-                    mCirrusHydrating = false;
-                }
+                SetTitleSwitchQuietly(toggleCirrusConnector, false);
                 ContentDialog blocked = new ContentDialog
                 {
                     Title = "Choose the CIRRUS folder first",

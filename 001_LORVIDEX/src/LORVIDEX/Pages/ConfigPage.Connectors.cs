@@ -18,6 +18,7 @@ namespace AlbeRo
 	{
 		private async Task AfterCirrusFolderChosenAsync(string source)
 		{
+			await RefreshCirrusSetup();
 			SetCirrusBusy(true);
 			try
 			{

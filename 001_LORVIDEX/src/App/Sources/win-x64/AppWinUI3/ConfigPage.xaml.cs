@@ -20,7 +20,7 @@ namespace AlbeRo
 
             CirrusConnectorService.Instance.InvalidateRoot();
             RenderCirrus(false);
-            await RefreshCirrusFolderLineAsync();
+            await RefreshCirrusSetup();
 
             if (App.aCirrusConnectorEnabled)
             {

@@ -442,7 +442,6 @@ namespace AlbeRo
                     })
                 })
                 .ToList();
-            listViewDicomWebEndpointCards.DisplayMemberPath = nameof(DicomWebEndpointPanelRow.Summary);
             listViewDicomWebEndpointCards.ItemsSource = rows;
             listViewDicomWebEndpointCards.SelectedItem = rows.FirstOrDefault(row => string.Equals(row.EndpointId, currentEndpointId, StringComparison.OrdinalIgnoreCase));
         }
@@ -490,7 +489,6 @@ namespace AlbeRo
         {
             string selectedId = (listViewMwlEntries.SelectedItem as LocalDicomModalityWorklistEntry)?.WorklistItemId;
             mCachedModalityWorklistEntries = entries ?? Array.Empty<LocalDicomModalityWorklistEntry>();
-            listViewMwlEntries.DisplayMemberPath = nameof(LocalDicomModalityWorklistEntry.PatientName);
             listViewMwlEntries.ItemsSource = mCachedModalityWorklistEntries;
             ApplySelectedModalityWorklistEntry(mCachedModalityWorklistEntries.FirstOrDefault(entry => selectedId != null && entry.WorklistItemId == selectedId));
         }

@@ -56,6 +56,49 @@ namespace AlbeRo
             await RefreshHeyexUiAsync();
         }
 
+        private async Task ChooseHeyexRootAsync(bool waitForTest)
+        {
+            if (mHeyexPickerActive || mHeyexUseInFlight)
+                return;
+
+            mHeyexPickerActive = true;
+            btnChooseHeyexRoot.IsEnabled = false;
+            var lFolderWasPicked = false;
+            try
+            {
+                var folder = await InUiSection("ConfigPage.Heyex.PickRoot",
+                    () => ConfigService.SetHeyexRootFolder());
+                lFolderWasPicked = folder != null;
+                if (lFolderWasPicked)
+                    HeyexFolderChosen();
+
+                if (lFolderWasPicked && App.aHeyexConnectorEnabled)
+                    await EnsureHeyexConnectorStartedAsync("ConfigPage.HeyexRootPicker");
+            }
+            catch (Exception exr)
+            {
+                txtHeyexHealth.Text = IsAccessDenied(exr)
+                    ? "No permission to read the HEYEX folder. Choose HEYEX folder again."
+                    : "HEYEX folder not found. Choose HEYEX folder again.";
+            }
+            finally
+            {
+                btnChooseHeyexRoot.IsEnabled = true;
+                mHeyexPickerActive = false;
+            }
+
+            await RefreshHeyexUiAsync();
+
+            // A newly picked folder is tested right away.
+            if (lFolderWasPicked)
+            {
+                if (waitForTest)
+                    await RunHeyexProbeAsync();
+                else
+                    _ = RunHeyexProbeAsync();
+            }
+        }
+
         private async void btnChooseHeyexRoot_Tapped(object sender, TappedRoutedEventArgs e)
         {
             await ChooseHeyexRootAsync(true);

@@ -69,52 +69,6 @@ namespace AlbeRo
             btnHeyexClearExport_Click(sender, e);
         }
 
-        /// <summary>
-        /// The HEYEX folder picker (ConfigService refuses DradeZa's own folders and a folder that is not HEYEX's). A chosen
-        /// folder starts the connector when it is switched on and is tested; waitForTest false lets the test run on.
-        /// </summary>
-        private async Task ChooseHeyexRootAsync(bool waitForTest = true)
-        {
-            if (mHeyexPickerActive)
-            {
-                return;
-            }
-            mHeyexPickerActive = true;
-            StorageFolder folder = null;
-            try
-            {
-                folder = await ConfigService.SetHeyexRootFolder();
-            }
-            catch (Exception ex)
-            {
-                ShowHeyexTestProblem(IsAccessDenied(ex)
-                    ? "No permission to read that folder. Choose HEYEX folder again."
-                    : "That folder could not be used. Choose HEYEX folder again.");
-            }
-            finally
-            {
-                mHeyexPickerActive = false;
-            }
-            mHeyexFolderCacheUtcTicks = 0L;
-            if (folder == null)
-            {
-                await RefreshHeyexUiAsync();
-                return;
-            }
-            HeyexFolderChosen();
-            mHeyexRootSet = true;
-            UpdateHeyexBrowseEnabled();
-            if (App.aHeyexConnectorEnabled)
-            {
-                await EnsureHeyexConnectorStartedAsync("ConfigPage.HeyexFolderPicker");
-            }
-            Task test = RunHeyexProbeAsync();
-            if (waitForTest)
-            {
-                await test;
-            }
-        }
-
         /// <summary>Tests the chosen HEYEX folder through the connector (root, index read, counts) and shows and remembers the answer.</summary>
         private async Task RunHeyexProbeAsync()
         {
@@ -363,7 +317,7 @@ namespace AlbeRo
 
         private async void ChooseHeyexRoot_Click(object sender, RoutedEventArgs e)
         {
-            await ChooseHeyexRootAsync();
+            await ChooseHeyexRootAsync(true);
         }
 
         private async void HeyexTestFolder_Click(object sender, RoutedEventArgs e)

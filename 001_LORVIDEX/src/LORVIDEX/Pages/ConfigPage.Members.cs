@@ -9,29 +9,6 @@ using Windows.UI.Xaml.Controls;
 
 namespace AlbeRo
 {
-    /// <summary>The buttons a ConfigPage warning offers.</summary>
-    public enum ConfirmationMode
-    {
-        OK,
-        YESnNO,
-        CANCELOK
-    }
-
-    /// <summary>The button the user chose in a ConfigPage warning.</summary>
-    public enum ResultCode
-    {
-        OK,
-        YES,
-        NO,
-        CANCEL
-    }
-
-    /// <summary>The answer of a ConfigPage warning or message.</summary>
-    public sealed class ConfirmationResult
-    {
-        public ResultCode Result { get; set; }
-    }
-
     /// <summary>
     /// Shared helpers of the settings page's pieces: the settings container, the UI sections each piece's
     /// awaited work runs in (named for telemetry and breadcrumbs), text normalising and the messages.
@@ -177,29 +154,6 @@ namespace AlbeRo
         private static Task ShowErrorMessageAsync(string message)
         {
             return Utils.ShowOKDialogAsync(message, "Something went wrong");
-        }
-
-        private static async Task<ConfirmationResult> ShowInfo(string title, string message, Page owner)
-        {
-            await Utils.ShowOKDialogAsync(message, title);
-            return new ConfirmationResult { Result = ResultCode.OK };
-        }
-
-        /// <summary>A warning with the buttons the mode asks for (OK alone by default).</summary>
-        private static async Task<ConfirmationResult> ShowWarning(string title, string message, Page owner, ConfirmationMode mode = ConfirmationMode.OK)
-        {
-            switch (mode)
-            {
-                case ConfirmationMode.YESnNO:
-                    string answer = await Utils.ShowCustomChoiceDialogAsync(message, title, "Yes", "No", false);
-                    return new ConfirmationResult { Result = answer == "1" ? ResultCode.YES : ResultCode.NO };
-                case ConfirmationMode.CANCELOK:
-                    bool go = await Utils.ShowContinueDialogAsync(message, title);
-                    return new ConfirmationResult { Result = go ? ResultCode.OK : ResultCode.CANCEL };
-                default:
-                    await Utils.ShowOKDialogAsync(message, title);
-                    return new ConfirmationResult { Result = ResultCode.OK };
-            }
         }
     }
 

@@ -120,12 +120,27 @@ namespace AlbeRo.Entities
         public int Height { get; set; }
 
         // ---- display state (not serialized) ----
+        private string mStatus;
+        private BitmapImage mHdBitmap;
+        private BitmapImage mThumbnailBitmap;
         [JsonIgnore, IgnoreDataMember] public string SerializedFilepath { get; set; }
-        [JsonIgnore, IgnoreDataMember] public string Status { get; set; }
+        [JsonIgnore, IgnoreDataMember] public string Status
+        {
+            get { return mStatus; }
+            set { mStatus = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Status))); }
+        }
         [JsonIgnore, IgnoreDataMember] public bool IsInProgress { get; set; }
         [JsonIgnore, IgnoreDataMember] public bool IsSaving { get; set; }
-        [JsonIgnore, IgnoreDataMember] public BitmapImage HdBitmap { get; set; }
-        [JsonIgnore, IgnoreDataMember] public BitmapImage ThumbnailBitmap { get; set; }
+        [JsonIgnore, IgnoreDataMember] public BitmapImage HdBitmap
+        {
+            get { return mHdBitmap; }
+            set { mHdBitmap = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HdBitmap))); }
+        }
+        [JsonIgnore, IgnoreDataMember] public BitmapImage ThumbnailBitmap
+        {
+            get { return mThumbnailBitmap; }
+            set { mThumbnailBitmap = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ThumbnailBitmap))); }
+        }
         [JsonIgnore, IgnoreDataMember] public string HdBitmapPath { get; set; }
         [JsonIgnore, IgnoreDataMember] public bool IsHdBitmapLoaded { get; set; }
         [JsonIgnore, IgnoreDataMember] public bool HdBitmapZenlelioWindowApplied { get; set; }

@@ -257,6 +257,8 @@ namespace AlbeRo
         {
             await AlbeRo.Classes.CameraMgr.Instance.OpenSession();
             // OpenSession refills the camera's lists, which raise no change notice: hand the combos the new ones
+            comboCameras.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.Cameras?.ToList();
+            comboCameras.SelectedIndex = AlbeRo.Classes.CameraMgr.Instance.CamerasSelectedIndex;
             comboISO.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.ISOList?.ToList();
             comboTv.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.TvList?.ToList();
             comboPictureStyle.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.PictureStyleList?.ToList();

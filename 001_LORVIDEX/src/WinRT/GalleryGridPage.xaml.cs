@@ -1018,17 +1018,21 @@ namespace AlbeRo
         #region Image Menu Bar
         private void menuActionBarImgSave_Click(object sender, RoutedEventArgs e)
         {
-
+            if (mSelectedImg != null)
+            {
+                StorageMgr.Instance.AddDirtyImg(mSelectedImg);
+                GlobalHandlers.GlobalNavToPage(Frame, typeof(SaveImgsPage), true);
+            }
         }
 
         private void menuActionBarImgSaveSelected_Click(object sender, RoutedEventArgs e)
         {
-
+            ImageActionsSave_Click(sender, e);
         }
 
         private void menuActionBarImgSaveAll_Click(object sender, RoutedEventArgs e)
         {
-
+            SaveAll();
         }
 
         private void btnActionBarMontage_Click(object sender, RoutedEventArgs e)

@@ -655,7 +655,7 @@ namespace AlbeRo
                 txtFASecondsTotal.Text = "";
                 txtFAMinutesInterval.Text = "";
                 txtFASecondsInterval.Text = "";
-                btnStartFATimer.Label = "Start FA";
+                btnStartFATimer.Label = "START FA";
             }
             else if (isEnabled == false && StatusBarGrid.Children.Contains(stackStatusBarFATimer))
             {

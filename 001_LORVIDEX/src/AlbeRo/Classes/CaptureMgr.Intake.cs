@@ -128,6 +128,7 @@ namespace AlbeRo.Classes
                     string origin = GetWorkingFolderOriginPath(key);
                     await ProcessNewImgAsync(img, isConnectorHandoff, origin, pageData, workingFile);
                 }
+                bool savedToPatient = saved;
                 if (!saved)
                 {
                     saved = await StorageMgr.Instance.SerializeUnsavedImgAsync(img, false);
@@ -147,7 +148,7 @@ namespace AlbeRo.Classes
                     {
                         claim.Published = true;
                     }
-                    App.PostLiveTower(false, patient != null ? "Saved to " + patient.FullName : "Image kept as unsaved", true);
+                    App.PostLiveTower(false, savedToPatient ? "Saved to " + patient.FullName : "Image kept as unsaved", true);
                     return img;
                 }
                 else

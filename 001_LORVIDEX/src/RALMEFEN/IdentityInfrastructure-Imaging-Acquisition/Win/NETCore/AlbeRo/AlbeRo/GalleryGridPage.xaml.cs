@@ -257,6 +257,8 @@ namespace AlbeRo
         {
             await AlbeRo.Classes.CameraMgr.Instance.OpenSession();
             // OpenSession refills the camera's lists, which raise no change notice: hand the combos the new ones
+            comboCameras.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.Cameras?.ToList();
+            comboCameras.SelectedIndex = AlbeRo.Classes.CameraMgr.Instance.CamerasSelectedIndex;
             comboISO.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.ISOList?.ToList();
             comboTv.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.TvList?.ToList();
             comboPictureStyle.ItemsSource = AlbeRo.Classes.CameraMgr.Instance.PictureStyleList?.ToList();
@@ -653,7 +655,7 @@ namespace AlbeRo
                 txtFASecondsTotal.Text = "";
                 txtFAMinutesInterval.Text = "";
                 txtFASecondsInterval.Text = "";
-                btnStartFATimer.Label = "Start FA";
+                btnStartFATimer.Label = "START FA";
             }
             else if (isEnabled == false && StatusBarGrid.Children.Contains(stackStatusBarFATimer))
             {

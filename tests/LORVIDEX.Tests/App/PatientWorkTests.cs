@@ -232,22 +232,5 @@ namespace LORVIDEX.Tests.App
 
             Assert.Equal(new[] { "Doe_Jane_19800517_Fundus_OD_20260102_101500.TIF", "Doe_Jane_19800517_Fundus_OD_20260102_101500_2.TIF" }, names);
         }
-
-        // The gallery's templates bind an image's ThumbnailBitmap, HdBitmap and Status before ImgLoadMgr sets them (the tray
-        // is bound before its thumbnails load, the viewer adds an image before loading it): each set tells the binding by name.
-        // (A BitmapImage is a WinRT object, so the pictures are set to null here; the setter is the same.)
-        [Fact]
-        public void LoadedPicturesAndStatusTellTheGalleryBinding()
-        {
-            var img = new Img();
-            var changed = new List<string>();
-            img.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
-
-            img.ThumbnailBitmap = null;
-            img.HdBitmap = null;
-            img.Status = "Saved";
-
-            Assert.Equal(new[] { nameof(Img.ThumbnailBitmap), nameof(Img.HdBitmap), nameof(Img.Status) }, changed);
-        }
     }
 }

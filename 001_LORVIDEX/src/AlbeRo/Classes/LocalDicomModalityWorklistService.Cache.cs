@@ -1,6 +1,6 @@
 // The worklist service's base piece (instance, cache freshness, sync state, C-FIND answer, kept charts, instrument
 // callers), carried from IAPalW11/Classes/Worklist/LocalDicomModalityWorklistService.cs, which is out of the build,
-// with these changes: GetInstrumentsAsync reads the store's callers, OnPatientCacheChanged is rewritten,
+// but for GetCachedEntriesAsync, which nothing calls, with these changes: GetInstrumentsAsync reads the store's callers, OnPatientCacheChanged is rewritten,
 // AttachPatientCacheSubscription also subscribes OnPatientCachePatientChanged, TryGetFullPatientRecordAsync passes
 // GetPatientAsync(id, false), and QueryAsync passes (callingAETitle, requestDataset) in the order its other overload takes. That file's
 // BuildScheduledWorklistEntriesAsync reads a microdosing schedule store that exists nowhere; its first-commit callers now
@@ -324,20 +324,6 @@ namespace AlbeRo.Classes
         public Task<LocalDicomModalityWorklistSyncState> GetSyncStateAsync()
         {
             return _store.GetSyncStateAsync();
-        }
-
-        public async Task<IReadOnlyList<LocalDicomModalityWorklistEntry>> GetCachedEntriesAsync()
-        {
-            var allEntries = await _store.GetEntriesAsync().ConfigureAwait(false);
-            var state = await _store.GetSyncStateAsync().ConfigureAwait(false);
-            var activeLocationId = NormalizeText(state?.ActiveLocationId);
-            if (activeLocationId == null) return allEntries;
-
-            return allEntries
-                .Where(entry =>
-                    string.IsNullOrWhiteSpace(entry.LocationId)
-                    || string.Equals(entry.LocationId, activeLocationId, StringComparison.OrdinalIgnoreCase))
-                .ToList();
         }
 
         public Task<LocalDicomModalityWorklistSyncResult> RefreshFromUnifiedAsync(string reason, bool forceRefresh = true)

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using FellowOakDicom;
 using FellowOakDicom.Imaging;
+using AlbeRo.Classes;
 using LORVIDEX.Core.Zenlelio;
 using LORVIDEX.Dicom.Zenlelio;
 using Xunit;
@@ -149,6 +151,16 @@ namespace LORVIDEX.Tests.App
                 Assert.Equal(2, written.NumberOfFrames);
                 for (int f = 0; f < 2; f++)
                     Assert.Equal(CirrusJ2kCodec.Transpose(pixels[f], Columns, Rows), Sdcb.SimdCodecs.Jpeg2000.Jpeg2000Decoder.Decode(written.GetFrame(f).Data).Samples.Select(v => (byte)v));
+
+                // The connector's MapConversion hands the written file on for staging under its source file's key.
+                MethodInfo map = typeof(CirrusConnectorService).GetMethod("MapConversion", BindingFlags.NonPublic | BindingFlags.Static);
+                object[] args = map.GetParameters().Select(p => p.ParameterType == typeof(CirrusConversionResult) ? result
+                    : p.ParameterType == typeof(string) ? (object)folder : Activator.CreateInstance(p.ParameterType)).ToArray();
+                ((Dictionary<string, string>)args[2])[source] = "cirrus/000_scan.dcm";
+                map.Invoke(null, args);
+                Assert.Empty((Dictionary<string, string>)args[5]);
+                object staged = ((System.Collections.IList)args[4]).Cast<object>().Single();
+                Assert.Equal(Path.Combine(folder, report.OutputFileName), staged.GetType().GetField("LocalPath").GetValue(staged));
             }
             finally
             {

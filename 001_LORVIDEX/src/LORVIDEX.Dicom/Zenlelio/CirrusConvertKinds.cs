@@ -28,8 +28,9 @@ public enum CirrusConvertReason
 /// <summary>What became of one CIRRUS object in a conversion.</summary>
 public enum CirrusObjectOutcome
 {
-    Converted,
     Written,
+    /// <summary>The connector's name for Written: one outcome.</summary>
+    Converted = Written,
     Skipped,
     Stub,
     Failed

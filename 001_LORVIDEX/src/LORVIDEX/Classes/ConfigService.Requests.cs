@@ -174,11 +174,7 @@ namespace AlbeRo.Classes
         /// package) and its double-click launcher into the folder; the launcher is returned.</summary>
         public static async Task<StorageFile> CreateDicomListenerScript(StorageFolder outputDir)
         {
-            StorageFile script = await outputDir.CreateFileAsync(DicomInboundSetupScript.PowerShellFileName, CreationCollisionOption.ReplaceExisting);
-            await FileIO.WriteTextAsync(script, DicomInboundSetupScript.PowerShellFor(GetAppPackageName()));
-            StorageFile launcher = await outputDir.CreateFileAsync(DicomInboundSetupScript.LauncherFileName, CreationCollisionOption.ReplaceExisting);
-            await FileIO.WriteTextAsync(launcher, DicomInboundSetupScript.LauncherText);
-            return launcher;
+            return await DicomReceiver.WriteDicomInboundSetupScriptsAsync(outputDir);
         }
 
         private static bool ReadFlag(string key, bool fallback)

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using AlbeRo.Entities;
-using LORVIDEX.Core.Ingest;
 using Windows.Storage;
 
 namespace AlbeRo.Classes

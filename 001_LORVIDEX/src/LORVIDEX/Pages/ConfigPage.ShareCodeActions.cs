@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using AlbeRo.Classes;
 using Windows.Storage;
 using Windows.UI;
 using Windows.UI.Xaml;
@@ -13,7 +14,7 @@ namespace AlbeRo
         {
             private static readonly TimeSpan ShareTestTimeout = TimeSpan.FromSeconds(10);
 
-            /// <summary>Takes the pasted connection code: each of the device PC's addresses (then its name) is offered as the folder until one is accepted.</summary>
+            /// <summary>Takes the pasted connection code: DeviceShareConnector reaches and signs in to the share, and the folder it opened is offered to the card.</summary>
             private async void Use_Click(object sender, RoutedEventArgs e)
             {
                 if (mBusy)
@@ -36,19 +37,25 @@ namespace AlbeRo
                 SetBusy(true);
                 try
                 {
-                    string problem = "The code names no PC to try.";
-                    foreach (string host in code.Hosts)
+                    DeviceShareConnector.Result result = await DeviceShareConnector.ConnectAsync(code, mGrantToken);
+                    if (!result.Ok)
                     {
-                        string unc = code.UncFor(host);
-                        problem = await mAdopt(unc);
-                        if (problem == null)
+                        Show(result.Sentence, Amber);
+                        if (result.NeedsPicker)
                         {
-                            Show("Connected: the " + mLabel + " folder is " + unc + ".", Green);
-                            return;
+                            await mPick();
                         }
+                        return;
                     }
 
-                    Show(problem + " If the share needs its sign-in (" + code.Account + "), press " + mPickerName + " and sign in there.", Amber);
+                    string problem = await mAdopt(result.Unc);
+                    if (problem == null)
+                    {
+                        Show("Connected: the " + mLabel + " folder is " + result.Unc + ".", Green);
+                        return;
+                    }
+
+                    Show(problem, Amber);
                 }
                 catch (Exception ex)
                 {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using AlbeRo.Entities;
+using LORVIDEX.Core.Ingest;
 using Windows.Storage;
 
 namespace AlbeRo.Classes

@@ -1,5 +1,5 @@
 # Share-Inbox.ps1 - DradeZa's Set up sharing (Config > Devices), started as administrator by Set-Up-Sharing.cmd.
-# Shares each device folder under the inbox for the one device account, checks each share, and writes
+# Shares the inbox and each device folder under it for the one device account, checks each share, and writes
 # result.json for the Devices cards (and, when the password works, secret.txt: the run id, then the password).
 param(
     [string]$InboxRoot,
@@ -82,14 +82,12 @@ if ($mode -eq 'new' -and $password -ne '' -and -not (Get-LocalUser -Name $user -
 $works = $passwordCheck -eq 'works' -or $passwordCheck -eq 'set-now'
 Write-Host "Password check: $passwordCheck"
 
-# Each device folder: shared under its own name for the account (change), the account may save in it (NTFS modify),
-# and, when the password works, a file is written and removed through the share as the account.
+# The inbox and each device folder: shared under its own folder name for the account (change), the account may save in it
+# (NTFS modify), and, when the password works, a file is written and removed through the share as the account.
 $everyone = ([Security.Principal.SecurityIdentifier]'S-1-1-0').Translate([Security.Principal.NTAccount]).Value
 $names = @($DeviceFolders -split '\|' | Where-Object { $_ -ne '' })
-$shares = @()
 $failures = 0
-foreach ($folder in $names) {
-    $path = Join-Path $InboxRoot $folder
+function Set-AccountShare([string]$folder, [string]$path) {
     $outcome = ''
     $problem = ''
     $test = ''
@@ -137,14 +135,17 @@ foreach ($folder in $names) {
         if ($outcome -eq '') { $outcome = 'failed' }
         $problem = $_.Exception.Message
     }
-    if (-not ($outcome -eq 'created' -or $outcome -eq 'reused' -or $outcome -eq 'reused-access-added') -or $test -eq 'failed' -or $problem -ne '') { $failures++ }
+    if (-not ($outcome -eq 'created' -or $outcome -eq 'reused' -or $outcome -eq 'reused-access-added') -or $test -eq 'failed' -or $problem -ne '') { $script:failures++ }
     Write-Host "$folder : $outcome $test $problem"
-    $shares += [pscustomobject]@{ Folder = $folder; ShareName = $folder; Outcome = $outcome; Problem = $problem; Test = $test; OpenToEveryone = $open }
+    [pscustomobject]@{ Folder = $folder; ShareName = $folder; Outcome = $outcome; Problem = $problem; Test = $test; OpenToEveryone = $open }
 }
+$inboxName = $InboxRoot.TrimEnd('\').Substring($InboxRoot.TrimEnd('\').LastIndexOf('\') + 1)
+$inbox = Set-AccountShare $inboxName $InboxRoot
+$shares = @($names | ForEach-Object { Set-AccountShare $_ (Join-Path $InboxRoot $_) })
 
 # What else this PC shares, and its addresses (the Devices cards use them to choose how device computers connect).
 try {
-    $otherShares = @(Get-SmbShare -ErrorAction Stop | Where-Object { -not $_.Special -and $names -notcontains $_.Name } | ForEach-Object { $_.Name })
+    $otherShares = @(Get-SmbShare -ErrorAction Stop | Where-Object { -not $_.Special -and $names -notcontains $_.Name -and $_.Name -ne $inboxName } | ForEach-Object { $_.Name })
 } catch {
     $otherShares = @("(this PC's list of shares could not be read)")
 }
@@ -158,6 +159,9 @@ if ($works) { Set-Content -LiteralPath $SecretOutPath -Value @($RunId, $password
     RunId = $RunId
     ComputerName = $env:COMPUTERNAME
     InboxRoot = $InboxRoot
+    ShareName = $inboxName
+    ShareOutcome = $inbox.Outcome
+    EndToEndTest = $inbox.Test
     HandoverRead = $handoverRead
     DeviceUser = $user
     DeviceAccount = $deviceAccount

@@ -79,7 +79,7 @@ namespace AlbeRo.Classes
 
             lock (Sync)
             {
-                var profiles = ReadProfiles();
+                var profiles = ReadProfilesForUpdate();
                 profiles.RemoveAll(candidate => string.Equals(
                     DeviceInterpretationProfileRules.NormalizeSourceKey(candidate?.SourceKey),
                     sourceKey,
@@ -96,7 +96,7 @@ namespace AlbeRo.Classes
             var normalized = DeviceInterpretationProfileRules.NormalizeSourceKey(sourceKey);
             lock (Sync)
             {
-                var profiles = ReadProfiles();
+                var profiles = ReadProfilesForUpdate();
                 var removed = profiles.RemoveAll(candidate => string.Equals(
                     DeviceInterpretationProfileRules.NormalizeSourceKey(candidate?.SourceKey),
                     normalized,
@@ -209,6 +209,12 @@ namespace AlbeRo.Classes
             {
                 return new List<DeviceInterpretationProfile>();
             }
+        }
+
+        private static List<DeviceInterpretationProfile> ReadProfilesForUpdate()
+        {
+            return JsonConvert.DeserializeObject<List<DeviceInterpretationProfile>>(
+                ConfigService.GetDeviceInterpretationProfilesJson()) ?? new List<DeviceInterpretationProfile>();
         }
 
         private static void WriteProfiles(IEnumerable<DeviceInterpretationProfile> profiles)

@@ -241,6 +241,7 @@ namespace AlbeRo
 
 			using (App.EnterUiSection("ConfigPage.Devices.ApplyPaths"))
 			{
+				if (StorageMgr.Instance.Devices != null)
 				foreach (var lDevice in StorageMgr.Instance.Devices)
 				{
 					if (string.IsNullOrEmpty(lDevice.ImportFolderPath) && lInboxRootFolder != null)

@@ -455,7 +455,8 @@ namespace AlbeRo.Classes {
                 }, null);
             }
 
-            App.aTenantStatus = Convert.ToInt32(App.aAuth0User.Profile["tenantstatus"].ToString());
+            var tTenantStatus = App.aAuth0User.Profile["tenantstatus"].ToString();
+            App.aTenantStatus = string.IsNullOrEmpty(tTenantStatus) ? 0 : Convert.ToInt32(tTenantStatus);
             App.aTelemetry.Context.User.AccountId = App.aAuth0User.Profile["name"].ToString();
         }
 

@@ -38,7 +38,7 @@ namespace AlbeRo.Classes
         /// <summary>Opens a session on <paramref name="camDescription"/> with <paramref name="shootingVia"/> as its shooting manager (the cable's when null).</summary>
         public async Task OpenSession(string camDescription, ShootingManager shootingVia)
         {
-            mShootingManager = shootingVia ?? shootingManager;
+            mShootingManager = shootingVia ?? (mShootingManager != null && !mShootingManager.shootingViaBluetooth ? mShootingManager : CreateShootingManager(false));
             await OpenSession(camDescription).ConfigureAwait(false);
         }
 
@@ -132,7 +132,10 @@ namespace AlbeRo.Classes
             public Task SetSimpleAFMode(string on)
             {
                 SimpleAFMode = string.Equals(on, "true", StringComparison.OrdinalIgnoreCase);
-                return SetAFMethod(SimpleAFMode ? 0 : AFMethod);
+                int method = AFMethod;
+                Task task = SetAFMethod(SimpleAFMode ? 0 : method);
+                AFMethod = method;
+                return task;
             }
 
             /// <summary>Sends the working camera's Tv again (after the camera may have changed it).</summary>

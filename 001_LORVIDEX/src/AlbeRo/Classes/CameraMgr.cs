@@ -323,6 +323,10 @@ namespace AlbeRo.Classes
                 mSdkInitialized = EDSDK.EdsInitializeSDK() == EDSDK.EDS_ERR_OK;
             }
 
+            if (CameraSessionIsOpen)
+            {
+                CloseSession();
+            }
             foreach (IntPtr old in mCameraRefs)
             {
                 EDSDK.EdsRelease(old);

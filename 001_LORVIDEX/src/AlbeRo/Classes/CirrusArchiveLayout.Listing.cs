@@ -55,7 +55,7 @@ namespace AlbeRo.Classes
             {
                 return CirrusBucketKind.BareUpscSflday;
             }
-            if (Guid.TryParse(trimmed.StartsWith("A", StringComparison.OrdinalIgnoreCase) && trimmed.Length > 32 ? trimmed.Substring(1) : trimmed, out guid))
+            if (Guid.TryParse(trimmed, out guid) || (trimmed.StartsWith("A", StringComparison.OrdinalIgnoreCase) && trimmed.Length > 32 && Guid.TryParse(trimmed.Substring(1), out guid)))
             {
                 return CirrusBucketKind.SharedAguid;
             }

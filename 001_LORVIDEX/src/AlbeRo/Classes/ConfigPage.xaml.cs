@@ -42,14 +42,14 @@ namespace AlbeRo
         }
 
         // Pick where Windows mounted the Keratograph's share.
-        private async Task<StorageFolder> PickKeratographRootAsync()
+        private async Task<StorageFolder> PickKeratographRootAsync(bool saveAsRoot = true)
         {
             var picker = new Windows.Storage.Pickers.FolderPicker { SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.ComputerFolder };
             picker.FileTypeFilter.Add("*");
             StorageFolder folder;
             using (App.EnterUiSection("ConfigPage.KeratographTab.PickFolder"))
                 folder = await picker.PickSingleFolderAsync();
-            if (folder != null)
+            if (folder != null && saveAsRoot)
                 using (App.EnterUiSection("ConfigPage.KeratographTab.PickedRead"))
                     AlbeRo.Classes.ConfigService.SaveFolderGrant(AlbeRo.Classes.ConfigService.DataModel.KeratographRootGrantKey, folder);
             return folder;
@@ -90,7 +90,7 @@ namespace AlbeRo
         {
             using (App.EnterUiSection("ConfigPage.KeratographTab.PrintFolderClick"))
             {
-                var folder = await PickKeratographRootAsync();
+                var folder = await PickKeratographRootAsync(false);
                 if (folder == null)
                     return;
                 App.aKeratographPrintoutFolder = folder.Path;
@@ -105,7 +105,7 @@ namespace AlbeRo
         {
             using (App.EnterUiSection("ConfigPage.KeratographTab.ExportFolderClick"))
             {
-                var folder = await PickKeratographRootAsync();
+                var folder = await PickKeratographRootAsync(false);
                 if (folder == null)
                     return;
                 App.aKeratographExportFolder = folder.Path;

@@ -78,7 +78,7 @@ namespace AlbeRo.Classes
                 if (mActivePollGeneration == generation)
                 {
                     try { await FlushLedgerIfDirtyAsync().ConfigureAwait(false); } catch { }
-                    await FlushExamSizesIfDirtyAsync().ConfigureAwait(false);
+                    try { await FlushExamSizesIfDirtyAsync().ConfigureAwait(false); } catch { }
                 }
                 Interlocked.Exchange(
                     ref mLastPollUtcTicks,

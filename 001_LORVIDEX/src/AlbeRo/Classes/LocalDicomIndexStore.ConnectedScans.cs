@@ -15,7 +15,7 @@ namespace AlbeRo.Classes
             using (SqliteConnection connection = OpenConnection(databaseFile.Path))
             using (SqliteCommand command = connection.CreateCommand())
             {
-                command.CommandText = "SELECT COUNT(DISTINCT COALESCE(study_instance_uid, sop_instance_uid)) FROM dicom_instances WHERE received_utc >= $since;";
+                command.CommandText = "SELECT COUNT(DISTINCT COALESCE(study_instance_uid, sop_instance_uid)) FROM dicom_instances WHERE received_utc >= $since AND (source_kind IS NULL OR source_kind <> 'imginbox-cache');";
                 command.Parameters.AddWithValue("$since", sinceUtc.ToUniversalTime().ToString("O"));
                 object count = command.ExecuteScalar();
                 return count == null || count is DBNull ? 0 : Convert.ToInt32(count);

@@ -144,17 +144,19 @@ namespace AlbeRo.Classes
                 for (var i = walked.Count - 1; i >= 0; i--)
                 {
                     string path;
+                    bool present;
                     lock (mHistoryInWorking)
                     {
-                        // Re-read atomically in case the ingest wrote it after enumeration; only then drop it.
-                        if (mHistoryInWorking.TryGetValue(walked[i], out var consumedTicks))
-                            mHistoryInWorking.Remove(walked[i]);
-
                         // If not absent, the file still sits in Working\.
                         path = Path.Combine(WorkingDirectory,
                             Path.GetFileNameWithoutExtension(walked[i]) + App.aPingExtension);
+                        present = File.Exists(path);
+
+                        // Re-read atomically in case the ingest wrote it after enumeration; only then drop it.
+                        if (!present && mHistoryInWorking.TryGetValue(walked[i], out var consumedTicks))
+                            mHistoryInWorking.Remove(walked[i]);
                     }
-                    if (File.Exists(path)) stillThere++;
+                    if (present) stillThere++;
                 }
                 return stillThere;
             });

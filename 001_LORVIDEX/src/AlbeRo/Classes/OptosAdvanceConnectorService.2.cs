@@ -97,7 +97,7 @@ namespace AlbeRo.Classes {
         }
 
         private static bool SharesBirthDay(AlbeRo.Entities.Patient person, CloudPatientSample sample) {
-            if (person.DOB != 0L) {
+            if (person.DOB != 0L && sample.DateOfBirth.HasValue) {
                 return LORVIDEX.Core.Patients.DobDayMath.IsSameUtcDay(
                     person.DOB, DateTimeUtils.ConvertDOBToMillis(sample.DateOfBirth.Value.Date));
             }

@@ -100,6 +100,10 @@ namespace AlbeRo.Classes
                             }
                         }
                     }
+                    else
+                    {
+                        return false;
+                    }
                     lock (mLedgerLock)
                     {
                         if (!mLedger.MarkRevision(

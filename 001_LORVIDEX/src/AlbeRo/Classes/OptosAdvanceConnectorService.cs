@@ -637,6 +637,13 @@ namespace AlbeRo.Classes
                             reimport: reimport)
                         .ConfigureAwait(false);
                 }
+                if (store == null)
+                    return new OptosAdvanceImportSummary
+                    {
+                        Requested = studies.Count,
+                        Failed = studies.Count,
+                        FatalMessage = "The image store could not be opened.",
+                    };
                 var storeSummary = await store.ImportBySourceIdAsync(
                         studies,
                         (id, ct) => source.ReadStudyAsync(id, ct),

@@ -106,7 +106,7 @@ namespace AlbeRo.Classes
 
             lap.Restart();
             await UploadVersionAsync(img, ImgFileVersion.HD);
-            bool localThumbnail = App.aCreateLocalThumbnails && await HasInboxFileAsync(img.ThumbnailUrl);
+            bool localThumbnail = App.aCreateLocalThumbnails && await HasInboxFileAsync(img.ThumbnailUrl?.Split('?')[0]);
             if (localThumbnail)
             {
                 await UploadVersionAsync(img, ImgFileVersion.Thumbnail);

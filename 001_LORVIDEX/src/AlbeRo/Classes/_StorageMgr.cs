@@ -146,6 +146,10 @@ namespace AlbeRo.Classes
 
         internal async Task<bool> HasLocalQueueDurabilityFailureAsync(bool localQueueMutationLeaseHeld = false)
         {
+            if (localQueueMutationLeaseHeld || KeepSync.Floko.HoldsLease(KeepSync.Floko.Context.LocalQueue))
+            {
+                return await HasLocalQueueDurabilityFailureCoreAsync().ConfigureAwait(false);
+            }
             var recovery = App.aLocalQueueRecoveryLock;
             await recovery.WaitAsync().ConfigureAwait(false);
             try
@@ -186,7 +190,7 @@ namespace AlbeRo.Classes
         private async Task<bool> HasLocalQueueDurabilityFailureCoreAsync()
         {
             var failureRecords = await LocalQueueDatabase.GetLocalQueueRecordsAsync().ConfigureAwait(false);
-            if (failureRecords.Any(record => record.ImageBytes?.Length == 0
+            if (failureRecords.Any(record => record.ImageBytes == null || record.ImageBytes.Length == 0
                     || (record.ImageBytes[0] != (byte)'{'
                             && ServerSyncUnsavedEnvelope.TryExtractStudyImage(record.ImageBytes) == null)))
             {
@@ -398,7 +402,6 @@ namespace AlbeRo.Classes
                 if (await App.AndroidModifiedDateTimeOf(file).ConfigureAwait(false) != img.FileModifiedDateTime ||
                     Convert.ToUInt64(snapshot.Size) != CommonOps.ConvertBytesToBytesUIntDouble(img.FileSize))
                 {
-                    await file.DeleteAsync(StorageDeleteOption.PermanentDelete);
                     return null;
                 }
 
@@ -413,7 +416,7 @@ namespace AlbeRo.Classes
                     await stream.FlushAsync();
                     stream.Position = 0;
                     var verified = await ImgSerializer.LoadAsync(new KeepSync.ByteBudgetStream(stream, ImgSerializerOptions.MaximumJsonCharacters), null);
-                    if (verified?.ImgBytes != null ||
+                    if (verified?.ImgBytes == null ||
                         verified?.IsUsable() != true ||
                         !Img.AreReplayIdentical(source, verified) ||
                         UInt64.Parse((await file.GetBasicPropertiesAsync()).ItemDate.ToString("yyyyMMddHHmmssff")) !=

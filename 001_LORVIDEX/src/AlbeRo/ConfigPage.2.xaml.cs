@@ -443,6 +443,7 @@ namespace AlbeRo
                     App.Instance.BucketOptionsByExternalGuid,
                     () => importON.CreateImportSession());
                 RunOptosAdvanceMetadataPurge();
+                mOptosAdvanceImportInFlight = false;
 
                 await RunOptosAdvanceListAsync(0);
                 string summary = "Import finished: " + result.Summary + "\nDetail log: " + result.DetailLogPath;

@@ -182,12 +182,14 @@ namespace AlbeRo
             }
         }
 
-        private void CellChekSearch_KeyDown(object sender, Windows.UI.Xaml.Input.KeyRoutedEventArgs e)
+        private async void CellChekSearch_KeyDown(object sender, Windows.UI.Xaml.Input.KeyRoutedEventArgs e)
         {
             if (e.Key == Windows.System.VirtualKey.Enter)
             {
                 e.Handled = true;
-                RunCellChekListAsync(0);
+                CancelCellChekCloudChecks();
+                mCellChekQuery = txtCellChekSearch.Text;
+                await RunCellChekListAsync(0);
             }
         }
 

@@ -64,7 +64,7 @@ namespace AlbeRo
             _ = ops;
 
             // Set sending page
-            mSendingPage = ops.SendingPage;
+            mSendingPage = ops?.SendingPage;
 
             if (mSendingPage == typeof(SaveImgsPage))
             {
@@ -73,7 +73,7 @@ namespace AlbeRo
             }
 
             // Hydrate DataContext=Patient0 by fetching from storage if ID is passed via nav op. Else assume transient DataContext is set
-            if (ops.PatientId != Guid.Empty)
+            if (ops != null && ops.PatientId != Guid.Empty)
             {
                 DataContext = await StorageMgr.Instance.GetPatient(ops.PatientId, true);
 
@@ -219,7 +219,7 @@ namespace AlbeRo
                 ToggleViewMode(GetDefaultViewMode());
 
                 // If nav param includes a specific img number, restore specific dirty image
-                if (!await TryRestoreGalleryRequestedImgAsync(ops.ImgId ?? Guid.Empty))
+                if (!await TryRestoreGalleryRequestedImgAsync(ops?.ImgId ?? Guid.Empty))
                 {   // Nav to default (saved) image
                     if (mSelectedImgs != null && GalleryThumbnailGridView.SelectedItems != null)
                     {

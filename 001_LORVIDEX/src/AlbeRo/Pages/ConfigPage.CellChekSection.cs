@@ -110,6 +110,7 @@ namespace AlbeRo
             if (e.Key == Windows.System.VirtualKey.Enter)
             {
                 e.Handled = true;
+                mCellChekQuery = txtCellChekSearch.Text;
                 _ = LoadCellChekPageAsync(0);
             }
         }

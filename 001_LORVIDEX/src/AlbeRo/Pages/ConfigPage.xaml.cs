@@ -228,7 +228,6 @@ namespace AlbeRo
                 UpdateImageNet5BrowseEnabled();
             }
             await RefreshImageNet5UiAsync();
-            if (batchFailure != null) throw batchFailure;
             mImageNet5KeepImportStatus = true;
             await RunImageNet5ListAsync(mImageNet5PageIndex);
         }

@@ -531,7 +531,6 @@ namespace AlbeRo
                 string remembered = string.Empty;
                 try
                 {
-                    StorageApplicationPermissions.FutureAccessList.Clear();
                     remembered = StorageApplicationPermissions.FutureAccessList.Add(
                         picked, "ImageNet5 root grant");
                 }
@@ -555,6 +554,11 @@ namespace AlbeRo
                     App.LogTelemetry("ConfigPage.ImageNet5 step failed", ex);
                     txtImageNet5TestResult.Text = "Folder grant saved from here, but the database probe hit a problem: " + ex.Message;
                     txtImageNet5TestResult.Foreground = new SolidColorBrush(Windows.UI.Colors.Orange);
+                    return;
+                }
+                if (probe == null)
+                {
+                    txtImageNet5TestResult.Text = "Folder grant saved from here; the database check is still waiting for an answer at a prompt.";
                     return;
                 }
                 mImageNet5Roots.Clear();
@@ -688,7 +692,9 @@ namespace AlbeRo
 
                 // The probe counts archived scans from the database; re-probe against the new folder.
                 svc.InvalidateOctArchiveRoot();
-                await svc.ProbeAsync(Classes.ImageNet5ConnectionSettings.FromApp());
+                var probe = await svc.ProbeAsync(Classes.ImageNet5ConnectionSettings.FromApp());
+                UpdateImageNet5OctArchiveRow(probe);
+                mImageNet5GrantActive = false;
                 RefreshImageNet5Ui();
             }
             catch (Exception ex)
@@ -746,7 +752,6 @@ namespace AlbeRo
                     return;
                 }
                 // The folder stays reachable through its future-access token.
-                StorageApplicationPermissions.FutureAccessList.Clear();
                 string token = StorageApplicationPermissions.FutureAccessList.Add(picked, "LocalDataFolder");
                 App.aLocalDataFolder = picked.Path;
                 mAppSettings.Values["localdatafolder"] = picked.Path;

@@ -172,7 +172,7 @@ namespace AlbeRo.Classes
             catch (System.Exception ex)
             {
                 if (ex is System.UnauthorizedAccessException || ex is System.IO.FileNotFoundException
-                    || ex is System.IO.IOException || ex.HResult < 0)
+                    || ex is System.IO.IOException)
                 {
                     if (tally != null && tally.SecurityFaultError == null)
                     {

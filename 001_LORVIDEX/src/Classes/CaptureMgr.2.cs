@@ -210,8 +210,7 @@ namespace AlbeRo.Classes
                 using (var dataInputStream = await prnDataFile.OpenReadAsync())
                 using (var dataReader = new DataReader(dataInputStream))
                 {
-                    uint CHUNK_SIZE = 200;
-                    uint numBytesInData = Math.Min(CHUNK_SIZE, (uint)dataInputStream.Size);
+                    uint numBytesInData = (uint)dataInputStream.Size;
                     await dataReader.LoadAsync(numBytesInData);
                     var prnText = dataReader.ReadString(numBytesInData);
                     await LocalTimingTraceLog.TimeOperationAsync(

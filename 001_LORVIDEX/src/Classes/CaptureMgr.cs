@@ -388,7 +388,7 @@ namespace AlbeRo.Classes
             System.Diagnostics.Stopwatch passStopwatch = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                switch (workingFile.FileType)
+                switch ((workingFile.FileType ?? string.Empty).ToLowerInvariant())
                 {
                     case ".jpg":
                     case ".gif":

@@ -218,20 +218,15 @@ namespace AlbeRo
             IReadOnlyList<string> newestPaths)
         {
             var tried = new List<string>();
+            var sawNoPlaces = false;
             foreach (var newestPath in newestPaths)
             {
                 var places = LORVIDEX.Core.OptosAdvance.OptosAdvanceIndexPlanner
                     .PlacesInChosenFolder(folder.Path, storeFolder, newestPath);
                 if (places.Count == 0)
                 {
-                    // Never fabricate a "needed but missing" state: the
-                    // choice named no family lacking advance data, so no
-                    // look is needed.
-                    return new OptosAdvanceFolderLook
-                    {
-                        Lacks = false,
-                        Tried = "no look needed"
-                    };
+                    sawNoPlaces = true;
+                    continue;
                 }
 
                 foreach (var place in places)
@@ -259,6 +254,18 @@ namespace AlbeRo
                         };
                     }
                 }
+            }
+
+            if (sawNoPlaces && tried.Count == 0)
+            {
+                // Never fabricate a "needed but missing" state: the
+                // choice named no family lacking advance data, so no
+                // look is needed.
+                return new OptosAdvanceFolderLook
+                {
+                    Lacks = false,
+                    Tried = "no look needed"
+                };
             }
 
             return new OptosAdvanceFolderLook

@@ -302,10 +302,10 @@ namespace AlbeRo.Classes
                 string dir = Path.GetDirectoryName(databasePath);
                 IReadOnlyList<string> imageDirs = layout.SeriesFolderNames;
                 Task<DbRefreshOutcome> walk = Task.Run(delegate {
-                    HeyexStorePaths.RunGuarded(delegate {
+                    string lastDatabase = HeyexStorePaths.RunGuarded(delegate {
                         return HeyexStorePaths.FindLastSqliteDatabase(dir, imageDirs);
                     }, HeyexStorePaths.StoreOperationTimeout, "HEYEX SQLite fallback scan");
-                    string replacedDatabase = HeyexStorePaths.CompleteDatabasePath(dir, null);
+                    string replacedDatabase = HeyexStorePaths.CompleteDatabasePath(dir, lastDatabase);
                     mIndex = new HeyexIndex(replacedDatabase);
                     DbRefreshOutcome replacementOutcome = mIndex.RefreshAsync(true, ct).GetAwaiter().GetResult();
                     HeyexRootAvailability replacementAvailability = replacementOutcome.Availability;

@@ -125,6 +125,24 @@ namespace AlbeRo
 
                 await ViewModel.ResolvePatientReviewRowAsync(row, action);
             }
+            catch (Exception ex)
+            {
+                await ShowOperationErrorAsync("Could not resolve review row", ex);
+            }
+        }
+
+        private async Task ShowOperationErrorAsync(string title, Exception ex)
+        {
+            try
+            {
+                var dialog = new ContentDialog
+                {
+                    Title = title,
+                    Content = ex.Message,
+                    CloseButtonText = "Close"
+                };
+                await dialog.ShowAsync();
+            }
             catch (Exception)
             {
             }
@@ -210,8 +228,9 @@ namespace AlbeRo
                 ApplyVerifyBannerVisualState();
                 ScheduleListenerStartupRefreshIfNeeded(true);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await ShowOperationErrorAsync("Could not save connection settings", ex);
             }
         }
 

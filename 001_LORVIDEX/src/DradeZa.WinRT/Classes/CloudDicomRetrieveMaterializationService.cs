@@ -1066,6 +1066,13 @@ ORDER BY p.LastOpened DESC, i.DateTime DESC;";
                         "generated-wrapper-source-unavailable",
                         $"rendered-source-unavailable-no-document-payload: {ex.Message}; hdUrlState={hdUrlState}; renderedLayout={DicomRenderedImageSourceService.DescribeLayout(hdUrlState).LayoutKind}; cacheRoot={documentPayload.SourceCacheRootPath ?? "none"}");
                 }
+                catch (Exception ex)
+                    when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    return CreateGeneratedSourceImageFailure(
+                        "content-source-unavailable",
+                        $"{ex.GetType().Name}: {ex.Message}");
+                }
             }
             else
             {

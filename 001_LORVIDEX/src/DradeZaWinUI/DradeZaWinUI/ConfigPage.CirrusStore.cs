@@ -143,7 +143,7 @@ namespace AlbeRo
             {
                 return null;
             }
-            RemoteFolderResult result = await RemoteFolderService.ValidateAsync(unc,
+            RemoteFolderResult result = await RemoteFolderService.ValidateAsync(CirrusShareCode.Parse(unc).UncPath,
                 "Could not reach the share handed over. Check that it is still connected in Windows "
                 + "File Explorer.");
             if (!result.Success)

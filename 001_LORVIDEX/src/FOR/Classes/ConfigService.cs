@@ -332,9 +332,13 @@ namespace AlbeRo.Classes
                 new KeyValuePair<string, string>("fundus (Topcon)", TopconFundusToken),
                 new KeyValuePair<string, string>("fundus (Optos)", OptosLocalStoreToken),
                 new KeyValuePair<string, string>("Heyex OCT volumes", HeyexExportToken),
-                new KeyValuePair<string, string>("legacy ImageNet Free2Import lane", ImageNet5RootTokenPrefix),
                 new KeyValuePair<string, string>("known-FILES lane", "LocalDataRoot"),
             };
+            foreach (var entry in StorageApplicationPermissions.FutureAccessList.Entries)
+            {
+                if (entry.Token != null && entry.Token.StartsWith(ImageNet5RootTokenPrefix, StringComparison.Ordinal))
+                    lanes.Insert(lanes.Count - 1, new KeyValuePair<string, string>("legacy ImageNet Free2Import lane", entry.Token));
+            }
             var diag = new List<string> { $"picked=<{pickedFolder.Path}>" };
             string result = null;
             var deadline = Stopwatch.StartNew();

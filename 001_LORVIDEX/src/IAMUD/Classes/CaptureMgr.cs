@@ -176,7 +176,8 @@ namespace AlbeRo.Classes
 
         public static async Task<StorageFile> ResizeImageAsync(StorageFile sourceFile, StorageFile resizedImageFile, int toWidth)
         {
-            BitmapDecoder decoder = await BitmapDecoder.CreateAsync(await sourceFile.OpenReadAsync());
+            using IRandomAccessStream sourceStream = await sourceFile.OpenReadAsync();
+            BitmapDecoder decoder = await BitmapDecoder.CreateAsync(sourceStream);
 
             using (IRandomAccessStream resizedStream = await resizedImageFile.OpenAsync(FileAccessMode.ReadWrite))
             {

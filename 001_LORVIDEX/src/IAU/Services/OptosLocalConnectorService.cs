@@ -79,7 +79,7 @@ namespace AlbeRo.Classes
         private sealed class SecondaryEntry
         {
             public string Name;
-            public bool HasStamp = true;
+            public bool HasStamp;
             public long SizeBytes;
             public long LastWriteUtcTicks;
             public long CreatedUtcTicks;

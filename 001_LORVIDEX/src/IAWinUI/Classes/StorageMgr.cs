@@ -154,6 +154,10 @@ namespace AlbeRo.Classes
                       },
                       async () =>
                       {
+                           if (matchResolution?.NeedsReview ?? false)
+                           {
+                                return null;
+                           }
                            await PatientCodeRangeService.Instance.EnsureFreshAsync();
                            var patientCodeRange = PatientCodeRangeService.Instance.Reserve();
                            int patientCode = patientCodeRange?.Allocate()

@@ -89,6 +89,9 @@ namespace AlbeRo.Classes
                     if (img.IsDirty)
                     {
                         await Utils.WriteErrorLogAsync(category, $"Unassigned upload/insert did not clear dirty state for image {img.Id}", "SaveUnassignedImgAsync did not complete cloud persistence");
+                        img.IsInProgress = false;
+                        img.IsSaving = false;
+                        App.PostLiveTower(false, "", false, false);
                         return false;
                     }
                 }
@@ -118,11 +121,18 @@ namespace AlbeRo.Classes
                     stillPresentEx.ResponseContent, "reinsert");
                 img.IsInProgress = false;
                 img.IsSaving = false;
+                App.PostLiveTower(false, "", false, false);
                 return false;
             }
             catch (Exception ex)
             {
                 await Utils.WriteErrorLogAsync(category, ex.Message, $"SaveUnassignedImgAsync failed for image {img?.Id ?? Guid.Empty}");
+                if (img != null)
+                {
+                    img.IsInProgress = false;
+                    img.IsSaving = false;
+                }
+                App.PostLiveTower(false, "", false, false);
 
                 return false;
             }

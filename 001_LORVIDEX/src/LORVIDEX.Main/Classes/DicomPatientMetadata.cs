@@ -21,8 +21,7 @@ namespace AlbeRo.Classes
             try
             {
                 IEnumerable<Patient> patients = await ApiService.Instance.GetPatientAsync(patient.Id).ConfigureAwait(false);
-                Patient detail = patients?.FirstOrDefault(candidate => candidate != null && candidate.Id == patient.Id)
-                                 ?? patients?.FirstOrDefault(candidate => candidate != null && candidate.Id != Guid.Empty);
+                Patient detail = patients?.FirstOrDefault(candidate => candidate != null && candidate.Id == patient.Id);
 
                 return Merge(patient, detail);
             }

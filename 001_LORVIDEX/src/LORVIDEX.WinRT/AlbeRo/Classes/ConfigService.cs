@@ -219,7 +219,10 @@ namespace AlbeRo.Classes
 
             if (inbox != null)
             {
-                (await inbox.GetFoldersAsync()).ToList().ForEach(folder => AddImportFolder(folder));
+                foreach (StorageFolder folder in await inbox.GetFoldersAsync())
+                {
+                    await AddImportFolder(folder);
+                }
             }
 
             return null;

@@ -209,7 +209,7 @@ namespace AlbeRo.Classes
         {
             get
             {
-                lock (mFileRetryClocks) return mFileRetryClocks.Count;
+                lock (mFileRetryClocks) return mFileRetryClocks.Count(k => !k.Key.StartsWith("#", StringComparison.Ordinal) && !string.Equals(k.Key, OptosLocalFileRetryPolicy.LastFailureKey, StringComparison.Ordinal));
             }
         }
 
@@ -317,7 +317,12 @@ namespace AlbeRo.Classes
                 }
 
                 FileRetryClocks lNewClocks = OptosLocalFileRetryPolicy.Update(new FileRetryClocks(mFileRetryClocks), fileName, sizeBytes, lastWriteUtcTicks, lFailure, lNowUtcTicks);
-                mFileRetryClocks = lNewClocks.ToDictionary();
+                List<KeyValuePair<string, FileRetryClock>> lUpdated = lNewClocks.ToDictionary().ToList();
+                mFileRetryClocks.Clear();
+                foreach (KeyValuePair<string, FileRetryClock> lPair in lUpdated)
+                {
+                    mFileRetryClocks[lPair.Key] = lPair.Value;
+                }
                 lClockSnapshot = mFileRetryClocks[fileName];
                 mFileRetryClocks[OptosLocalFileRetryPolicy.LastFailureKey] = new FileRetryClock
                 {

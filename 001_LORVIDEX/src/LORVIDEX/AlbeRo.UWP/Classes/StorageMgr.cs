@@ -150,7 +150,8 @@ namespace AlbeRo.Classes
             try
             {
                 await aImgInboxFolder.GetFileAsync(fileName);
-                return new Uri(Path.Combine("ms-appdata:///local", aImgInboxFolder.Path, fileName));
+                string relativeFolder = aImgInboxFolder.Path.Substring(ApplicationData.Current.LocalFolder.Path.Length).Replace('\\', '/').Trim('/');
+                return new Uri("ms-appdata:///local/" + (relativeFolder.Length > 0 ? relativeFolder + "/" : string.Empty) + fileName);
             }
             catch
             {

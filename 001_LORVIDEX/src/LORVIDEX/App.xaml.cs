@@ -139,7 +139,10 @@ namespace AlbeRo
             deferral.Complete();
             if (suspendException != null)
             {
-                ExceptionDispatchInfo.Capture(suspendException).Throw();
+                _ = AppendSupportDiagnosticAsync(
+                    "Lifecycle",
+                    "Suspend step failed.",
+                    suspendException);
             }
         }
 

@@ -19,8 +19,8 @@ namespace AlbeRo.Classes
         {
             try
             {
-                await bitmapDecoder.GetFrameAsync(frameIndex);
-                PixelDataProvider pixelDataProvider = await bitmapDecoder.GetPixelDataAsync();
+                BitmapFrame bitmapFrame = await bitmapDecoder.GetFrameAsync(frameIndex);
+                PixelDataProvider pixelDataProvider = await bitmapFrame.GetPixelDataAsync();
                 byte[] pixels = pixelDataProvider.DetachPixelData();
                 pixelDataProvider = null;
                 byte[] buffer = null;
@@ -156,7 +156,7 @@ namespace AlbeRo.Classes
                 }
                 else
                 {
-                    displayFile = pngFile;
+                    displayFile = convertedFile;
                 }
             }
 
@@ -218,7 +218,7 @@ namespace AlbeRo.Classes
                     var iaFile = await aAppFolder.CreateFileAsync(Img.imgsFilepath + "\\" + retainedDicomFile.Name, CreationCollisionOption.ReplaceExisting);
                     await FileIO.WriteTextAsync(iaFile, hdrInOverlay);
                 }
-                retainedDicomFile = await aAppFolder.CreateFileAsync(Img.imgsFilepath + "\\" + retainedDicomFile.Name, CreationCollisionOption.ReplaceExisting);
+                retainedDicomFile = await aAppFolder.CreateFileAsync(Img.imgsFilepath + "\\" + retainedDicomFile.Name, string.IsNullOrWhiteSpace(hdrInOverlay) ? CreationCollisionOption.ReplaceExisting : CreationCollisionOption.OpenIfExists);
                 mRetainedDicomFile = retainedDicomFile;
 
                 if (Utils.CanWriteToCurrentStorageFolder())
@@ -242,7 +242,7 @@ namespace AlbeRo.Classes
                         {
                             int patientIdCandidateIndex           = PatientManagement.IndexOfPatientCandidate(objToPatientDemographics.PatientID,
                                                                                                               objToPatientDemographics.PatientNameNormalized);
-                            int patientIdAndNameCandidateIndex    = (patientIdCandidateIndex >= PatientManagement.patientCandidateIndices.Count) ?
+                            int patientIdAndNameCandidateIndex    = (patientIdCandidateIndex < 0 || patientIdCandidateIndex >= PatientManagement.patientCandidateIndices.Count) ?
                                                                      -1 : PatientManagement.patientCandidateIndices[patientIdCandidateIndex];
                             int patientIdAndNameAndWithinClinic   = PatientManagement.IndexOfAValidPatientForCurrentSite(patientIdAndNameCandidateIndex);
 
@@ -280,8 +280,8 @@ namespace AlbeRo.Classes
                             else if (patientIdAndNameAndWithinClinic != -1)
                                 PatientManagement.regardCandidatePropertiesWithCurrentPatientAsSelected(register: false);
 
-                            var readCandidateProperties = PatientManagement.patientCandidatesList[patientIdAndNameCandidateIndex];
-                            var readPatientWasRelocated  = readCandidateProperties.NonIdIndex == 0;
+                            var readCandidateProperties = patientIdAndNameCandidateIndex < 0 ? null : PatientManagement.patientCandidatesList[patientIdAndNameCandidateIndex];
+                            var readPatientWasRelocated  = readCandidateProperties != null && readCandidateProperties.NonIdIndex == 0;
                             // match across non-ID case?
                             if (readPatientWasRelocated)
                                 readCandidateProperties.NonIdIndex = PatientManagement.patientCandidatesList[patientIdAndNameCandidateIndex + 1].NonIdIndex;
@@ -330,7 +330,7 @@ namespace AlbeRo.Classes
                                     Utils.DisplayObjectInfo(objToPatientDemographics, "match for WithinClinic and notRelativePatient and notRemainingWorkspacePatient handlePatientInfo");
 
                                     string msg = "Read tuple of PatientId and case id " + objToPatientDemographics.PatientID + ", " + objToPatientDemographics.PatientNameNormalized +
-                                                     " not equal to " + PatientManagement.currentPatient.PatientIdAndNameSerialized;
+                                                     " not equal to " + PatientManagement.currentPatient?.PatientIdAndNameSerialized;
 
                                     if (App.HideProtectedHealthInformation)
                                         msg = "Obviously, the data you see in panel \"Patient\" does not fit to what has been read from the file with most recent eMail from outside. Restart app first!";

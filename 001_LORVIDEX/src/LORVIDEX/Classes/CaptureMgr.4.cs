@@ -54,7 +54,10 @@ namespace AlbeRo.Classes
                         await newImgFile.RenameAsync(payloadFile + newImgFile.FileType);
                         TrackWorkingFileRename(wfKey, newImgFile);
                     }
-                    catch (Exception) { }
+                    catch (Exception ex) {
+                        App.LogTelemetry("Failed to encode extracted image data", ex);
+                        App.LogSlack("Failed to encode extracted image data", "AutoSave Failure", ex);
+                    }
                 }
             }
 

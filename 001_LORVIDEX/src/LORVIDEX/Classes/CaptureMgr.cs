@@ -367,7 +367,7 @@ namespace AlbeRo.Classes
         {
             string detectionSourceName = await ResolveOriginalFileNameAsync(sourceFile);
             FileExtensionDetection detection = FileExtensionDetector.DetectFromFileName(detectionSourceName);
-            if (!detection.IsKnown && string.IsNullOrEmpty(sourceFile.FileType))
+            if (!detection.IsKnown && !string.IsNullOrEmpty(sourceFile.FileType))
             {
                 return;
             }

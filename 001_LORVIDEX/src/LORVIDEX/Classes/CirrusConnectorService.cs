@@ -219,7 +219,7 @@ namespace AlbeRo.Classes {
             result.Warnings = warnings;
             result.Sentence = warnings.Count == 0
                 ? layout.Sentence
-                : layout.Sentence + " But: " + string.Join("; ", warnings) + ".";
+                : (layout == null ? string.Empty : layout.Sentence + " But: ") + string.Join("; ", warnings) + ".";
             return result;
         }
 

@@ -52,6 +52,10 @@ namespace AlbeRo.Classes
             User currentUser = users
                 .Where(p => p.AuthenticationStatus == UserAuthenticationStatus.LocallyAuthenticated && p.Type == UserType.LocalUser)
                 .FirstOrDefault();
+            if (currentUser == null)
+            {
+                return;
+            }
 
             string[] desiredProperties = new string[]
             {

@@ -81,6 +81,7 @@ namespace AlbeRo.Classes {
                                             lock (found) found.Add(new KeyValuePair<string, string>(address, machine));
                                     }
                                     catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
+                                    catch (SocketException) { }
                                     finally { gate.Release(); }
                                 });
                                 await Task.WhenAll(asks).ConfigureAwait(false);

@@ -156,7 +156,7 @@ namespace AlbeRo.Classes
             string token;
             lock (sSessionLock)
             {
-                baseUrl = sHostApiBaseUrl ?? mHostApiBaseUrl;
+                baseUrl = sHostApiBaseUrl;
                 token = sHostToken;
             }
             if (baseUrl == null)
@@ -196,7 +196,9 @@ namespace AlbeRo.Classes
                 {
                     if (!string.IsNullOrEmpty(token))
                         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    else if (!string.IsNullOrEmpty(App.aApiToken))
+                    else if (!string.IsNullOrEmpty(App.aApiToken)
+                        && (string.Equals((baseUrl ?? string.Empty).TrimEnd('/'), (App.aApiUrl ?? string.Empty).TrimEnd('/') + "/trialkit", StringComparison.OrdinalIgnoreCase)
+                            || string.Equals((baseUrl ?? string.Empty).TrimEnd('/'), TocBaseUrlInUse, StringComparison.OrdinalIgnoreCase)))
                         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", App.aApiToken);
                     response = await sHttp.SendAsync(request);
                     body = await response.Content.ReadAsStringAsync();

@@ -60,7 +60,9 @@ namespace AlbeRo.Classes
                         await InsertPatientAsync(args.Patient).ConfigureAwait(false);
                         break;
                     case StorageMgr.DataStoreMethod.InsertPatientAutoAsync:
-                        await InsertPatientAutoAsync(args.Patient, null, null).ConfigureAwait(false);
+                        string autoInsertError = await InsertPatientAutoAsync(args.Patient, null, null).ConfigureAwait(false);
+                        if (autoInsertError != null)
+                            throw new InvalidOperationException(autoInsertError);
                         break;
                     case StorageMgr.DataStoreMethod.UpsertPatientAsync:
                         await UpsertPatientAsync(args.Patient).ConfigureAwait(false);

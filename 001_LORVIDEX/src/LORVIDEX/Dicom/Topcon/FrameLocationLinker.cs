@@ -97,7 +97,7 @@ namespace LORVIDEX.Dicom.Topcon
             // OP → OPT.
             var opRefSeries = new DicomDataset();
             opRefSeries.AddOrUpdate(DicomTag.SeriesInstanceUID, optSeries);
-            opRefSeries.AddOrUpdate(new DicomSequence(DicomTag.ReferencedImageSequence,
+            opRefSeries.AddOrUpdate(new DicomSequence(DicomTag.ReferencedInstanceSequence,
                 Reference(optClass, optSop, withPurpose: false)));
             opDs.AddOrUpdate(new DicomSequence(DicomTag.ReferencedSeriesSequence, opRefSeries));
             opDs.AddOrUpdate(new DicomSequence(DicomTag.SourceImageSequence,

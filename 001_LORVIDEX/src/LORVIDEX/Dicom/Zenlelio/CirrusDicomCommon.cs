@@ -203,7 +203,7 @@ namespace LORVIDEX.Dicom.Zenlelio
         /// </summary>
         public static string AcquisitionDateTime(CirrusObject o, CirrusSourceFacts facts)
         {
-            string combined = Dt(o.AcquisitionDateTime);
+            string combined = Dt(Regex.Replace(o.AcquisitionDateTime ?? string.Empty, @"^(\s*[0-9]{4,14}\.[0-9]{6})[0-9]+", "$1"));
             if (combined.Length > 0) return combined;
 
             string day = FirstNonEmpty(Da(facts.AcquisitionDate), AcquisitionDay(o));

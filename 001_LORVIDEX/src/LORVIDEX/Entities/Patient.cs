@@ -119,7 +119,8 @@ namespace AlbeRo.Entities
                 string msg = string.Empty;
                 try
                 {
-                    msg = DateTimeUtils.ConvertMillisToDateTime(DOB).ToString("d");
+                    if (DOB != 0)
+                        msg = DateTimeUtils.ConvertMillisToDateTime(DOB).ToString("d");
                 }
                 catch (Exception ex)
                 {
@@ -174,7 +175,7 @@ namespace AlbeRo.Entities
             {
                 string genderShort = Gender.HasValue ? (Gender.Value ? "M" : "F") : string.Empty;
                 string age = string.Empty;
-                string dobShort = GetShortDOBString();
+                string dobShort = DOB != 0 ? GetShortDOBString() : string.Empty;
                 try
                 {
                     if (DOB != 0)
@@ -302,7 +303,7 @@ namespace AlbeRo.Entities
             get
             {
                 string emrIdDOB = string.Empty;
-                if (!string.IsNullOrWhiteSpace(GetShortDOBString()))
+                if (DOB != 0 && !string.IsNullOrWhiteSpace(GetShortDOBString()))
                     emrIdDOB = GetShortDOBString();
                 if (!string.IsNullOrWhiteSpace(EMRId))
                     emrIdDOB += "    " + EMRId;

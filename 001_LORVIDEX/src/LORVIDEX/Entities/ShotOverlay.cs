@@ -4,7 +4,7 @@ using Windows.UI.Xaml.Media.Imaging;
 
 namespace AlbeRo.Entities
 {
-    public class ShotOverlay
+    public class ShotOverlay : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 

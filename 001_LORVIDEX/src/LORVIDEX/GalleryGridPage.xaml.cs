@@ -51,9 +51,9 @@ namespace AlbeRo
                 return false;
 
             img.IsInProgress = true;
+            var previousIndex = img.CurrentFrameIndex;
             try
             {
-                var previousIndex = img.CurrentFrameIndex;
                 img.CurrentFrameIndex = targetIndex;
 
                 await new ImgLoadMgr().LoadBitmapWithDecryptionAndCacheingAsync(img, false);
@@ -73,6 +73,7 @@ namespace AlbeRo
             }
             catch (Exception ex)
             {
+                img.CurrentFrameIndex = previousIndex;
                 await Utils.WriteErrorLogAsync(Utils.ErrorCategory.Image.ToString(), ex.Message, "TryStepFrameAsync: failed loading OCT frame " + targetIndex + " for " + img.Id);
             }
             finally

@@ -483,6 +483,8 @@ namespace AlbeRo.Classes
                 return null;
 
             var upper = value.ToUpperInvariant();
+            if (string.Equals(upper, "OCT", StringComparison.Ordinal))
+                return "OPT";
             if (upper.Length <= 8 && upper.All(character => char.IsLetterOrDigit(character) || character == '_'))
                 return upper;
             if (upper.IndexOf("VISUAL FIELD", StringComparison.OrdinalIgnoreCase) >= 0)

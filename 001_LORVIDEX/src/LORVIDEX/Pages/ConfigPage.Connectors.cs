@@ -132,9 +132,20 @@ namespace AlbeRo
 
 			SetCirrusBusy(true);
 
-			int freed = await CirrusConnectorService.Instance.RetryParkedNowAsync();
-
-			SetCirrusBusy(false);
+			int freed;
+			try
+			{
+				freed = await CirrusConnectorService.Instance.RetryParkedNowAsync();
+			}
+			catch (Exception ex)
+			{
+				HandleUnexpectedFailure(ex, "Parked Cirrus matches could not be retried");
+				return;
+			}
+			finally
+			{
+				SetCirrusBusy(false);
+			}
 			UpdateCirrusHealthLine("Parked matches switched on again. Trying them shortly.");
 
 			if (freed == 0)

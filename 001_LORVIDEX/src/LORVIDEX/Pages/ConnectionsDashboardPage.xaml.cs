@@ -380,8 +380,8 @@ public sealed partial class ConnectionsDashboardPage : Page
         draft.IsMarkedOffline = mAddConnectionIsEditing && (ViewModel.SelectedConnection?.IsConnectionEnabled ?? false) && (ViewModel.SelectedConnection?.IsMarkedOffline ?? false);
         draft.AllowedServices = BuildAddConnectionAllowedServices();
         draft.PreferredQueryModels = BuildAddConnectionPreferredQueryModels();
-        draft.AllowedCapabilities = new List<string>(ViewModel.SelectedConnection?.AllowedCapabilities ?? new List<string>());
-        draft.ObservedCapabilities = new List<string>(ViewModel.SelectedConnection?.ObservedCapabilities ?? new List<string>());
+        draft.AllowedCapabilities = new List<string>((mAddConnectionIsEditing ? ViewModel.SelectedConnection?.AllowedCapabilities : null) ?? new List<string>());
+        draft.ObservedCapabilities = new List<string>((mAddConnectionIsEditing ? ViewModel.SelectedConnection?.ObservedCapabilities : null) ?? new List<string>());
         ApplyCurrentVerificationToDraft(draft);
 
         return draft;

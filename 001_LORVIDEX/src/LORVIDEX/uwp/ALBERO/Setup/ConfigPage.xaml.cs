@@ -162,7 +162,11 @@ namespace AlbeRo
                     () => service.PatientReportsAsync(key));
                 // The patient signed in may have changed while EyeSuite was being asked.
                 if (!string.Equals(key, mEyeSuiteReportsKey, StringComparison.Ordinal))
+                {
+                    mEyeSuiteReportsLoading = false;
+                    await LoadEyeSuiteReportsAsync(false);
                     return;
+                }
 
                 mEyeSuiteReportsVersion = readingVersion;
                 mEyeSuiteReportsLoadedUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;

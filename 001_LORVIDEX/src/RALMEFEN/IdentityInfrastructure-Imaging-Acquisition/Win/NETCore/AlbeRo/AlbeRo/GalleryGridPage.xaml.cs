@@ -638,6 +638,10 @@ namespace AlbeRo
             else
             {
                 btnStartFATimer.Label = "START FA";
+                mFATimer?.Stop();
+                AlbeRo.Classes.CameraMgr.Instance.FAMinutesTotal = 0;
+                AlbeRo.Classes.CameraMgr.Instance.FASecondsTotal = 0;
+                FATimerLap();
             }
         }
 
@@ -901,7 +905,6 @@ namespace AlbeRo
                 }
 
                 AlbeRo.Classes.CameraMgr.Instance.PhotoLoaded = null;
-                AlbeRo.Classes.CameraMgr.Instance.ShootingInProgress = true;
 
                 var snapCount = 1;
                 switch (comboOneTimeSnapOrSnaps.SelectedItem.ToString())
@@ -924,6 +927,8 @@ namespace AlbeRo
                     default:
                         return;
                 }
+
+                AlbeRo.Classes.CameraMgr.Instance.ShootingInProgress = true;
 
                 try
                 {

@@ -45,17 +45,11 @@ namespace AlbeRo.Classes
         private async Task<bool> TryWriteLedgerAsync(string key, string logText, Action write, bool persistNow)
         {
             if (write == null) return false;
-            StorageMgr storageMgr = new StorageMgr();
             try
             {
-                string databaseFolder = await storageMgr.DatabasePathAsync();
-                if (string.IsNullOrEmpty(databaseFolder)) return false;
-                string ledgerPath = MatlabExportLedger.LedgerPath(StorageMgr.FolderJoin(databaseFolder, ".."));
-                OptosLocalSeenLedger ledger = OptosLocalSeenLedger.Read(ledgerPath);
                 write();
                 if (key != null && logText != null) AddRunLog(key, logText);
-                if (persistNow) await ledger.PersistNowAsync(ledgerPath);
-                else ledger.Persist(ledgerPath);
+                await PersistLedgerAsync();
                 TransferBarrierCoordinator.BumpKeratographLedgerVersion();
                 TransferBarrierCoordinator.BumpKeratographHeldInScopeRowsVersion();
                 TransferBarrierCoordinator.NoteKeratographHeldInScopeRows(mLedger, mExamsVersion);

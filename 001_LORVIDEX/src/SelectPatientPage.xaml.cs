@@ -88,6 +88,9 @@ namespace AlbeRo
         private async Task RunWiderQuickSearchAsync(string query,
             int searchGeneration)
         {
+            if (searchGeneration != mQuickSearchGeneration)
+                return;
+
             try { await RunQuickSearchAsync(query, 1); }
             catch (Exception ex)
             {

@@ -210,7 +210,8 @@ namespace AlbeRo.Classes
                     TransferSyntaxUid = DicomTransferSyntax.ExplicitVRLittleEndian.UID.UID,
                     FilePath = existingFile.Path,
                     InstanceNumber = 1,
-                    Detail = "imageId=" + image.Id + " generatedCache=existing identity=" + BuildGeneratedIdentityKind(identity)
+                    Detail = "imageId=" + image.Id + " generatedCache=existing identity=" + BuildGeneratedIdentityKind(identity),
+                    IsTiff = true
                 };
                 return CreateGeneratedMaterializationSuccess(
                     existingMaterialization,

@@ -64,7 +64,8 @@ namespace AlbeRo.Classes
                     AlbeRo.RenderingSvc.FileDTO OutputRsp = await RSvcClient.RenderFileAsync(sourceFileDTO);
                     if (string.IsNullOrWhiteSpace(OutputRsp.Errors) == false)
                     {
-                        await sourceFile.DeleteAsync(StorageDeleteOption.PermanentDelete);
+                        _ = Utils.WriteErrorLogAsync(Utils.ErrorCategory.Render.ToString(), OutputRsp.Errors, "ProcessPrnPayloadFile: rendering service returned an error for file " + sourceFile.Name);
+                        await sourceFile.DeleteAsync(StorageDeleteOption.Default);
                         App.PostLiveTower(false, "Error: " + baseFileName);
                         return;
                     }

@@ -671,12 +671,8 @@ namespace AlbeRo.Classes
 
             if ((await cacheFolder.TryGetItemAsync(iD.ToString() + ".json")) != null)
             {
-                var cachedPatients = new List<Patient>();
-                foreach (var patientSnapshot in SnapshotPatientRoster())
-                {
-                    cachedPatients.Add(patientSnapshot);
-                }
-                patientItem = cachedPatients.LastOrDefault(item => item.Id == iD);
+                var cacheFile = await cacheFolder.GetFileAsync(iD.ToString() + ".json");
+                patientItem = Newtonsoft.Json.JsonConvert.DeserializeObject<Patient>(await FileIO.ReadTextAsync(cacheFile));
                 if (patientItem != null)
                     return patientItem;
             }

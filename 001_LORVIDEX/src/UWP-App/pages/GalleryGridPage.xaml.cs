@@ -653,7 +653,8 @@ namespace AlbeRo
                 }
 
                 img.OctMetadata.FrameIndex = frameIndex;
-                GalleryImg_Loaded(null, new RoutedEventArgs());
+                ToggleImgViewMode(img, mViewMode);
+                _ = ScheduleOctReferenceOverlayUpdateAsync("ChangeOctFrameAsync");
             }
             catch (Exception ex)
             {

@@ -589,7 +589,7 @@ namespace AlbeRo
 
                 if (lines.Count == 0)
                 {
-                    result.Message = single ? "Imported." : (maintenance ? "Imported what was ready. A few scans may be missing — essential maintenance copied them in during the import's heartbeat window; ask the clinic to re-run the import." : "Imported what was ready. A few scans may be missing — ask the clinic to re-run the import.");
+                    result.Message = single || any_success ? "Imported." : (maintenance ? "Imported what was ready. A few scans may be missing — essential maintenance copied them in during the import's heartbeat window; ask the clinic to re-run the import." : "Imported what was ready. A few scans may be missing — ask the clinic to re-run the import.");
                 }
                 else
                 {
@@ -601,7 +601,7 @@ namespace AlbeRo
                 txtHeyexImportStatus.Text = result.Message ?? string.Empty;
 
                 // Anything that came across only requires promptly broadcasting the atomic refresh markers.
-                if (result.Results.Any(r => r.Success) && !single_patient_name.HasNonWhiteSpace())
+                if (result.Results.Any(r => r.Success))
                 {
                     _ = LiveDataRefreshSignalSet();
                 }
@@ -619,6 +619,7 @@ namespace AlbeRo
             }
             catch (Exception ex)
             {
+                mHeyexImportInFlight = false;
                 App.LogTelemetry(App.TelemetryGenericExceptionName, exception: ex);
                 ShowError(ex);
                 MessageDialog dialog = new MessageDialog($"{ex.GetType()}{Environment.NewLine}{Environment.NewLine}{ex.Message}", "Error importing from HEYEX");

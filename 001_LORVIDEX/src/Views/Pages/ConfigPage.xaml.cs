@@ -125,13 +125,16 @@ namespace AlbeRo
             using var _ = App.EnterUiSection("ConfigPage.QuarantineRecovery.Run");
             var rule = cmbQuarantineRecoveryRule.SelectedItem as Classes.StructuredDicomQuarantineRecovery.RecoveryRule?
                 ?? Classes.StructuredDicomQuarantineRecovery.RecoveryRule.SwapWordNamesWithDot;
+            var recoveryFolder = txtQuarantineRecoveryFolder.Text;
+            var recoveryCustomFrom = txtQuarantineRecoveryCustomFrom.Text;
+            var recoveryCustomReplacement = txtQuarantineRecoveryCustomReplacement.Text;
             var result = await Task.Run(() =>
                 Classes.StructuredDicomQuarantineRecovery.Recover(
-                    txtQuarantineRecoveryFolder.Text,
+                    recoveryFolder,
                     rule,
                     operation,
-                    txtQuarantineRecoveryCustomFrom.Text,
-                    txtQuarantineRecoveryCustomReplacement.Text));
+                    recoveryCustomFrom,
+                    recoveryCustomReplacement));
             if (operation == QuarantineRecoveryOperation.DryRun)
             {
                 _lastQuarantineRecoveryMode = result.Mode;
@@ -346,8 +349,8 @@ namespace AlbeRo
         {
             var device = DeviceOf(sender);
             if (device == null) return;
-            await Task.Delay(TimeSpan.FromMilliseconds(650));
             int token = mFolderPathRetryToken.IncrementAndGet();
+            await Task.Delay(TimeSpan.FromMilliseconds(650));
             for (int attempt = 0; attempt < 10 && mFolderPathRetryToken.Value == token; attempt++)
             {
                 var folderPath = txtDriveFolderPath.Text;

@@ -139,7 +139,7 @@ namespace AlbeRo
         {
             if (StorageMgr.Instance.ContainsUnsaved())
             {
-                await StorageMgr.Instance.SaveImgsFile();
+                ContentDialogResult result = ContentDialogResult.Primary;
 
                 //There are some changed Imgs
                 ContentDialog contentDialogSaveAll = new ContentDialog
@@ -153,7 +153,11 @@ namespace AlbeRo
                 };
                 if (DateTime.Now.Subtract(StorageMgr.Instance.LastTimeStarted).TotalSeconds < UIHelpers.NAVIGATE_AWAY_DIALOG_TIMEOUT)
                 {
-                    await contentDialogSaveAll.ShowAsync();
+                    result = await contentDialogSaveAll.ShowAsync();
+                }
+                if (result == ContentDialogResult.Primary)
+                {
+                    await StorageMgr.Instance.SaveImgsFile();
                 }
             }
         }

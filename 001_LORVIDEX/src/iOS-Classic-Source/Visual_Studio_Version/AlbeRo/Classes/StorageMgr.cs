@@ -189,7 +189,7 @@ public partial class StorageMgr
         foreach (UploadOperation upload in uploads)
         {
             IAsyncOperationWithProgress<UploadOperation, UploadOperation> attachedOp = upload.AttachAsync();
-            if (attachedOp.Completed != null)
+            if (attachedOp.Completed == null)
             {
                 attachedOp.Completed = UploadCompletedHandler;
             }

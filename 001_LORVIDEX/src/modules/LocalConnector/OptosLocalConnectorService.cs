@@ -107,9 +107,14 @@ namespace AlbeRo.Classes
 
         private async Task RestoreLedgerAsync()
         {
+            string serialized;
+            lock (mLedgerLock)
+            {
+                serialized = mLedger.Serialize();
+            }
             StorageFolder localFolder = ApplicationData.Current.LocalFolder;
             StorageFile candidate = await localFolder.CreateFileAsync(LedgerTempFileName, CreationCollisionOption.ReplaceExisting);
-            await FileIO.WriteTextAsync(candidate, mLedger.Serialize());
+            await FileIO.WriteTextAsync(candidate, serialized);
             OptosLocalSeenLedger restored = default(OptosLocalSeenLedger);
             if (!OptosLocalSeenLedger.TryDeserialize(await FileIO.ReadTextAsync(candidate), out restored))
             {

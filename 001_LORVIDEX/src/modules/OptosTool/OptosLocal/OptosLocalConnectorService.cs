@@ -249,6 +249,7 @@ namespace AlbeRo.Classes
                 displayName = ValidDisplayValue(displayName) ? displayName.Trim() : null;
                 mrn = ValidDisplayValue(mrn) ? mrn.Trim() : null;
                 bool isDuplicate = !string.IsNullOrWhiteSpace(existingFile);
+                dedupExistingFile = existingFile;
                 var status = string.IsNullOrWhiteSpace(displayName) || string.IsNullOrWhiteSpace(mrn)
                     ? LORVIDEX.Core.Queueing.LocalQueueItemStatus.Waiting
                     : isDuplicate

@@ -145,7 +145,7 @@ namespace AlbeRo.Classes
                     foreach (DirectFolderStamp.Stamp s in stamps)
                     {
                         int id;
-                        if (!HeyexImagePoolLayout.TryParseId(s.Name, out id) || !passed.Contains(id)) kept.Add(s);
+                        if (HeyexImagePoolLayout.TryParseId(s.Name, out id) && passed.Contains(id)) kept.Add(s);
                     }
                     if (kept.Count == 0)
                     {

@@ -216,7 +216,7 @@ namespace LORVIDEX.Core.Connections
             Dictionary<string, List<QueueEntry>> byKey = new Dictionary<string, List<QueueEntry>>(StringComparer.Ordinal);
             foreach (QueueEntry entry in kept)
             {
-                string key = entry.FoldKey ?? string.Empty;
+                string key = kind.Fold ? (entry.FoldKey ?? string.Empty) : string.Empty;
                 List<QueueEntry> members;
                 if (key.Length > 0 && byKey.TryGetValue(key, out members)) { members.Add(entry); continue; }
                 members = new List<QueueEntry> { entry };

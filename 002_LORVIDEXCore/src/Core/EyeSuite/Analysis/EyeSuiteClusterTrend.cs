@@ -23,7 +23,7 @@ namespace LORVIDEX.Core.EyeSuite.Analysis
 
         private static readonly double[] Fluct95WhiteWhite = new double[]
         {
-            0, 2.84, 2.03, 2.33, 2.02, 1.98, 1.91, 1.00, 65.00, 2.16, 2.05, 2.46, 3.78,
+            0, 2.84, 2.03, 2.33, 2.02, 1.98, 1.91, 1.00, 2.16, 2.05, 2.46, 3.78,
         };
 
         private static readonly double[] Fluct99WhiteWhite = new double[]
@@ -216,14 +216,14 @@ namespace LORVIDEX.Core.EyeSuite.Analysis
             {
                 throw new NotSupportedException("EyeSuite has no cluster fluctuation limits for this stimulus colour (its own printout fails).");
             }
-            if (Fluctuation[cluster] > f95[cluster])
-            {
-                return EyeSuiteTrendIcon.Fluctuation5;
-            }
-
             if (Fluctuation[cluster] > f99[cluster])
             {
                 return EyeSuiteTrendIcon.Fluctuation1;
+            }
+
+            if (Fluctuation[cluster] > f95[cluster])
+            {
+                return EyeSuiteTrendIcon.Fluctuation5;
             }
 
             return TrendLast[cluster] >= 20

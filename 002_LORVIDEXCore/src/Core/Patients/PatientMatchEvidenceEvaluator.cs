@@ -178,6 +178,7 @@ namespace LORVIDEX.Core.Patients
             }
 
             PatientCandidateMatchEvidence partialIdentity = null;
+            int partialIdentityCount = 0;
             foreach (PatientCandidateMatchEvidence match in matches)
             {
                 bool dobExact = claims.DobMillis.HasValue
@@ -190,9 +191,10 @@ namespace LORVIDEX.Core.Patients
                 if (match.EmrExact || dobExact)
                 {
                     partialIdentity = match;
+                    partialIdentityCount++;
                 }
             }
-            return partialIdentity;
+            return partialIdentityCount == 1 ? partialIdentity : null;
         }
 
         private static PatientCandidateMatchEvidence SelectStrongest(

@@ -95,6 +95,8 @@ namespace LORVIDEX.Core.Auth
                     // The store could not be read at all. This is neither "no session" nor a
                     // rejected sign-in, so nothing is cleared.
                     await host.AppendDiagnosticAsync(source, "Silent session refresh waits: the refresh-token store could not be read.", null).ConfigureAwait(true);
+                    host.PublishAuthState(SessionAuthState.WaitingForNetwork);
+
                     return SessionRefreshOutcomeKind.VaultUnavailable;
                 }
 

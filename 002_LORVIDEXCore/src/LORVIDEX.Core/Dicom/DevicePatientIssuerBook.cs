@@ -557,6 +557,11 @@ namespace LORVIDEX.Core.Dicom
             try
             {
                 json = _load?.Invoke();
+                if (!string.IsNullOrWhiteSpace(json))
+                {
+                    // Stored text that does not parse is as untrustworthy as a read that threw.
+                    JsonConvert.DeserializeObject<List<DevicePatientIssuer>>(json);
+                }
                 if (string.IsNullOrWhiteSpace(json) && _storeExists != null && _storeExists())
                 {
                     _loadFailed = true;

@@ -304,7 +304,7 @@ namespace LORVIDEX.Core.EyeSuite.Analysis
                         table[row, 0] = (short)Cluster(x, y);
                         table[row, 1] = (short)x;
                         table[row, 2] = (short)y;
-                        table[row, 3] = (short)(Round(Math.Atan2(-y - 1.5, 15 - x) * 180 / Math.PI + 180) % 360);
+                        table[row, 3] = (short)(Round(Math.Atan2(-y - 1.5, 15 - x) * 180 / Math.PI + 360) % 360);
                     }
                 }
                 allocation = table;

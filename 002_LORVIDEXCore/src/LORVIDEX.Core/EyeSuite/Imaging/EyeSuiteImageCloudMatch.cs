@@ -97,7 +97,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
                 foreach (var slot in ordered.Where(slot => slot.Claimed == claimed))
                 {
                     foreach (var fact in candidates.Where(fact => IsExactFor(fact, slot)))
-                        candidacies.Add(Tuple.Create(slot.Key, fact, (fact.CapturedLocal - slot.CapturedLocal.Value).Duration()));
+                        candidacies.Add(Tuple.Create(slot.Key, fact, slot.CapturedLocal.HasValue ? (fact.CapturedLocal - slot.CapturedLocal.Value).Duration() : TimeSpan.Zero));
                 }
 
                 // Zuerst der engste Zeitstempel, dann der Schlüssel des

@@ -160,7 +160,7 @@ namespace LORVIDEX.Core.EyeSuite
                 }
 
                 // A call is a word followed directly by "("; a number before "(" is not one.
-                if (call && token.Text[0] >= '0' && token.Text[0] <= '9') continue;
+                if (call && IsAllDigits(token.Text)) continue;
                 if (call && !AllowedFunctions.Contains(token.Upper) && !KeywordsBeforeParenthesis.Contains(token.Upper))
                 {
                     reason = "the function " + token.Upper + "() is not on the allowed list (" +
@@ -182,8 +182,7 @@ namespace LORVIDEX.Core.EyeSuite
             if (index < 2) return false;
             Token separator = tokens[index - 1];
             Token qualifier = tokens[index - 2];
-            if (separator.Kind != TokenKind.Symbol || separator.Text != "." ||
-                separator.End != tokens[index].Start || qualifier.End != separator.Start)
+            if (separator.Kind != TokenKind.Symbol || separator.Text != ".")
                 return false;
             // The qualifier is a backtick-quoted name or a word that does not start with a digit.
             if (qualifier.Kind == TokenKind.Quoted)
@@ -369,6 +368,15 @@ namespace LORVIDEX.Core.EyeSuite
         /// </summary>
         private static bool IsControl(char c) =>
             (c < ' ' && c != '\t' && c != '\r' && c != '\n') || c == 0x7F;
+
+        private static bool IsAllDigits(string text)
+        {
+            foreach (char c in text)
+            {
+                if (c < '0' || c > '9') return false;
+            }
+            return text.Length > 0;
+        }
 
         private static bool IsWordChar(char c) =>
             (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') ||

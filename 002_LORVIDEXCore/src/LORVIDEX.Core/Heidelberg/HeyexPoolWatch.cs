@@ -252,8 +252,9 @@ namespace LORVIDEX.Core.Heidelberg
             var r = Normalize(root);
             var f = Normalize(fullPath);
             if (r.Length == 0 || f.Length <= r.Length) return null;
-            if (!f.StartsWith(r, StringComparison.OrdinalIgnoreCase) || f[r.Length] != '\\') return null;
-            return f.Substring(r.Length + 1);
+            var sep = r.EndsWith("\\", StringComparison.Ordinal) ? 0 : 1;
+            if (!f.StartsWith(r, StringComparison.OrdinalIgnoreCase) || (sep == 1 && f[r.Length] != '\\')) return null;
+            return f.Substring(r.Length + sep);
         }
 
         private static string Normalize(string path)

@@ -477,7 +477,8 @@ namespace LORVIDEX.Core.Ingest
             var culture = System.Globalization.CultureInfo.InvariantCulture;
             if (!string.IsNullOrWhiteSpace(raw) && System.DateTime.TryParseExact(
                     raw.Trim(), formats, culture,
-                    System.Globalization.DateTimeStyles.None, out parsed))
+                    System.Globalization.DateTimeStyles.None, out parsed)
+                && !IsAmbiguousDate(raw.Trim(), formats, culture, parsed))
             {
                 var millis = dob
                     ? IngestDateParsing.ConvertDOBToMillis(parsed)
@@ -488,6 +489,20 @@ namespace LORVIDEX.Core.Ingest
                 // A wrong customer field pattern is a site mistake, not source
                 // evidence, so the raw value is dropped.
                 result.Remove(field);
+        }
+
+        private static bool IsAmbiguousDate(string raw, string[] formats,
+            System.Globalization.CultureInfo culture, System.DateTime parsed)
+        {
+            foreach (var format in formats)
+            {
+                System.DateTime other;
+                if (System.DateTime.TryParseExact(raw, format, culture,
+                        System.Globalization.DateTimeStyles.None, out other)
+                    && other.Year == parsed.Year && other != parsed)
+                    return true;
+            }
+            return false;
         }
 
         /// <summary>Whether this profile's dates go to the review queue.</summary>

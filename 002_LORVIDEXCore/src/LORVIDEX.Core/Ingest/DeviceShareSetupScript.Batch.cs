@@ -63,14 +63,20 @@ namespace LORVIDEX.Core.Ingest
             script.AppendLine("cmdkey \"/add:" + machine + "\" \"/user:" + account + "\" \"/pass:" + password + "\" >nul");
             script.AppendLine("echo PASS: " + letter + ": is " + path + ". In the device software, save to " + letter + ":\\");
             script.AppendLine("pause");
-            return script.ToString();
+            // Only a script with non-ASCII text switches cmd.exe to UTF-8; a plain one stays as it was.
+            string text = script.ToString();
+            foreach (char c in text)
+            {
+                if (c > 127) return text.Insert(text.IndexOf('\n') + 1, "chcp 65001 >nul" + Environment.NewLine);
+            }
+            return text;
         }
 
-        /// <summary>The script's bytes as cmd.exe reads them: ASCII text with CRLF line ends.</summary>
+        /// <summary>The script's bytes as cmd.exe reads them: UTF-8 text without a byte order mark, with CRLF line ends.</summary>
         public static byte[] EncodeForWriting(string content)
         {
             string text = (content ?? string.Empty).Replace("\r\n", "\n").Replace("\n", "\r\n");
-            return Encoding.ASCII.GetBytes(text);
+            return new UTF8Encoding(false).GetBytes(text);
         }
     }
 }

@@ -490,7 +490,7 @@ namespace LORVIDEX.Core.OptosAdvance
         /// <summary>A visit without a clinic ID that can still be matched by name and birth date.</summary>
         public static bool HasEyeLessonBackfillCandidate(OptosAdvanceVisitBrowseRow row)
         {
-            return row != null && !row.HasIncompleteIdentity;
+            return row != null && !HasValidCloudPatient(row.PatientId) && !row.HasIncompleteIdentity;
         }
 
         /// <summary>Sets the identity status from what the cloud answered about the patient.</summary>

@@ -729,8 +729,7 @@ namespace LORVIDEX.Core.OptosLocal
 
             private static Guid ParseGuid(byte[] data)
             {
-                string hex = BitConverter.ToString(data, 0, 16).Replace("-", string.Empty);
-                return Guid.ParseExact(hex.Substring(0, 8) + "-" + hex.Substring(8, 4) + "-" + hex.Substring(12, 4) + "-" + hex.Substring(16, 4) + "-" + hex.Substring(20), "D");
+                return new Guid(Slice(data, 0, 16));
             }
 
             private static T GetCatalogValue<T>(IReadOnlyDictionary<string, object> row, string column)

@@ -246,11 +246,11 @@ namespace LORVIDEX.Core.Trial
         {
             string trimmed = value.Trim();
 
-            if (DateTime.TryParse(
+            if (DateTimeOffset.TryParse(
                 trimmed,
                 CultureInfo.InvariantCulture,
-                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal,
-                out DateTime roundTrip)
+                DateTimeStyles.AssumeUniversal,
+                out DateTimeOffset roundTrip)
                 && trimmed.Contains("T"))
             {
                 return roundTrip.Date;

@@ -396,7 +396,10 @@ namespace LORVIDEX.Core.Zenlelio
                             List<CirrusCatalogRow> fresh = mCatalog.Index.AnalysesOf(group)
                                 .Where(a => !a.Gone && a.HeaderState == CirrusHeaderState.Read
                                     && !mLedger.IsAnalysisResolved(a.Key, a.Size, a.WriteTicks)
-                                    && !mInFlight.ContainsKey(FollowUpKey(group, a)))
+                                    && !mInFlight.ContainsKey(FollowUpKey(group, a))
+                                    && !mInFlight.Values.Any(w => w.IsFollowUp
+                                        && string.Equals(w.AcquisitionKey, group.Key, StringComparison.Ordinal)
+                                        && w.Analyses.Any(f => string.Equals(f.Key, a.Key, StringComparison.Ordinal))))
                                 .ToList();
                             if (fresh.Count > 0)
                             {

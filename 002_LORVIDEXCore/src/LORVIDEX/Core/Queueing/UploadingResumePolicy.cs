@@ -168,7 +168,7 @@ namespace LORVIDEX.Core.Queueing
             bool allSucceeded = true;
             foreach (UploadOperationSnapshot operation in operations)
             {
-                if (operation == null || operation.State != TransferState.Succeeded)
+                if (operation == null || operation.State == TransferState.Busy)
                 {
                     allSucceeded = false;
                 }

@@ -279,7 +279,7 @@ namespace LORVIDEX.Core.Edc
 
             // The spacings the ladder passes through between the first and the steady one.
             var between = new List<int>();
-            for (var guard = settings.FirstCheckSpacingMinutes; guard < settings.CheckSpacingMinutes;)
+            for (var guard = settings.FirstCheckSpacingMinutes; guard > 0 && guard < settings.CheckSpacingMinutes;)
             {
                 guard = Math.Min(guard * 2, settings.CheckSpacingMinutes);
                 if (guard < settings.CheckSpacingMinutes) between.Add(guard);

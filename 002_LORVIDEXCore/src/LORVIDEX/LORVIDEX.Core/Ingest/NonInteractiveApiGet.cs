@@ -25,7 +25,7 @@ namespace LORVIDEX.Core.Ingest
 
             return new UriBuilder(apiBase)
             {
-                Path = entityName ?? string.Empty,
+                Path = apiBase.AbsolutePath.TrimEnd('/') + "/" + (entityName ?? string.Empty),
                 Query = "locationid=" + Uri.EscapeDataString(locationId ?? string.Empty)
             }.Uri;
         }

@@ -281,6 +281,12 @@ namespace LORVIDEX.Core.Topcon
             ushort[] top = new ushort[bottom.Length];
             for (int i = 0; i < bottom.Length; i++)
             {
+                if (bottom[i] == NoValueSentinel)
+                {
+                    top[i] = NoValueSentinel;
+                    continue;
+                }
+
                 int v = volumeHeight - bottom[i];
                 if (v < 0)
                 {

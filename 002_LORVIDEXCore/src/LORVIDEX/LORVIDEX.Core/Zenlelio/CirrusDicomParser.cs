@@ -127,7 +127,7 @@ namespace LORVIDEX.Core.Zenlelio
             }
             string ts = CirrusText.FirstValue(meta.GetString(CirrusTags.TransferSyntaxUid));
             c.Result.TransferSyntaxUid = ts;
-            bool dsExplicit = true;
+            bool dsExplicit = ts != null;
             if (ts == ImplicitVrLittleEndian)
             {
                 dsExplicit = false;

@@ -74,6 +74,11 @@ namespace LORVIDEX.Core.Trial
             var subject = UpsertSubject(draft, tenantId, originLocationId, createdUtcMillis);
             EnsureImages(subject);
             var normalizedImageId = id.ToString("D");
+            var previousOwner = FindByImageId(tenantId, id);
+            if (previousOwner != null && !ReferenceEquals(previousOwner, subject))
+            {
+                previousOwner.Images.RemoveAll(x => x != null && string.Equals(x.ImageId, normalizedImageId, StringComparison.OrdinalIgnoreCase));
+            }
             if (subject.Images.FirstOrDefault(x => x != null && string.Equals(x.ImageId, normalizedImageId, StringComparison.OrdinalIgnoreCase)) == null)
             {
                 subject.Images.Add(new PendingTrialImageIntent

@@ -265,9 +265,9 @@ namespace LORVIDEX.Core.Zenlelio
             {
                 foreach (CirrusCatalogRow row in rows)
                 {
-                    if (GroupsOf(row).Count == 0)
+                    if (GroupsOf(row).Count == 0 && mUnlinked.Add(row))
                     {
-                        mUnlinked.Add(row);
+                        mTouchedAnalyses.Add(row);
                     }
                 }
             }

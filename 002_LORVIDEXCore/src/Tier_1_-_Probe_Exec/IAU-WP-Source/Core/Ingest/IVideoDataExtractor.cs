@@ -403,7 +403,7 @@ namespace LORVIDEX.Core.Ingest
 
                         extractedData.Add("type", splitString[6]);
 
-                        if (splitString[6].ToUpper().Contains("C"))
+                        if (splitString[6].ToUpper().Contains("C") && !splitString[6].ToUpper().Contains("BSCAN"))
                         {
                             extractedData.Add("device", "Cirrus Photo");
                         }
@@ -942,7 +942,7 @@ namespace LORVIDEX.Core.Ingest
                     extractedData.Add("device", "Maestro");
                     var partCount = sourceImgFileName.Split(underscoreChar, StringSplitOptions.None);
 
-                    if (partCount.Length < 6)
+                    if (partCount.Length < 7)
                         return extractedData;
 
                     //Read From End - Maestro
@@ -992,7 +992,7 @@ namespace LORVIDEX.Core.Ingest
                     extractedData.Add("device", "Triton");
                     var partCount = sourceImgFileName.Split(underscoreChar, StringSplitOptions.None);
 
-                    if (partCount.Length < 6)
+                    if (partCount.Length < 7)
                         return extractedData;
 
                     //Read From End - Triton
@@ -1541,7 +1541,7 @@ namespace LORVIDEX.Core.Ingest
                     extractedData.Add("device", "CA-800");
                     var splitString = sourceImgFileName.Split(underscoreChar, StringSplitOptions.None);
 
-                    if (splitString.Length < 7)
+                    if (splitString.Length < 15 || (splitString.Length == 15 && !string.IsNullOrEmpty(splitString[10])))
                         return extractedData;
 
                     var firstName = splitString[2];
@@ -1597,7 +1597,7 @@ namespace LORVIDEX.Core.Ingest
                     extractedData.Add("device", "3D-OCT");
                     var splitString = sourceImgFileName.Split(underscoreChar, StringSplitOptions.None);
 
-                    if (splitString.Length < 6)
+                    if (splitString.Length < 7)
                         return extractedData;
 
                     var firstName = splitString[5];

@@ -313,6 +313,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
         private bool WritePath(EsPath path)
         {
             int segments = 0;
+            float curX = 0, curY = 0, startX = 0, startY = 0;
             foreach (KeyValuePair<char, float[]> pair in path.Segments)
             {
                 segments++;
@@ -321,21 +322,29 @@ namespace LORVIDEX.Core.EyeSuite.Report
                 {
                     case 'm':
                         ops.Append(Num(X(c[0], c[1]))).Append(' ').Append(Num(Y(c[0], c[1]))).Append(" m\n");
+                        curX = startX = c[0]; curY = startY = c[1];
                         break;
                     case 'l':
                         ops.Append(Num(X(c[0], c[1]))).Append(' ').Append(Num(Y(c[0], c[1]))).Append(" l\n");
+                        curX = c[0]; curY = c[1];
                         break;
                     case 'c':
                         ops.Append(Num(X(c[0], c[1]))).Append(' ').Append(Num(Y(c[0], c[1]))).Append(' ')
                             .Append(Num(X(c[2], c[3]))).Append(' ').Append(Num(Y(c[2], c[3]))).Append(' ')
                             .Append(Num(X(c[4], c[5]))).Append(' ').Append(Num(Y(c[4], c[5]))).Append(" c\n");
+                        curX = c[4]; curY = c[5];
                         break;
                     case 'q':
-                        ops.Append(Num(X(c[0], c[1]))).Append(' ').Append(Num(Y(c[0], c[1]))).Append(' ')
-                            .Append(Num(X(c[2], c[3]))).Append(' ').Append(Num(Y(c[2], c[3]))).Append(" v\n");
+                        float qx1 = curX + 2f / 3f * (c[0] - curX), qy1 = curY + 2f / 3f * (c[1] - curY);
+                        float qx2 = c[2] + 2f / 3f * (c[0] - c[2]), qy2 = c[3] + 2f / 3f * (c[1] - c[3]);
+                        ops.Append(Num(X(qx1, qy1))).Append(' ').Append(Num(Y(qx1, qy1))).Append(' ')
+                            .Append(Num(X(qx2, qy2))).Append(' ').Append(Num(Y(qx2, qy2))).Append(' ')
+                            .Append(Num(X(c[2], c[3]))).Append(' ').Append(Num(Y(c[2], c[3]))).Append(" c\n");
+                        curX = c[2]; curY = c[3];
                         break;
                     default:
                         ops.Append("h\n");
+                        curX = startX; curY = startY;
                         break;
                 }
             }

@@ -32,8 +32,8 @@ namespace LORVIDEX.Core.Reconciliation
                 return true;
 
             // Same Family^Given order. Given names agree when either is missing,
-            // when they are equal, or when they share a first character, which
-            // admits an initial such as "M" against "Michael".
+            // when they are equal, or when one is a single-character initial that
+            // matches the other's first character, such as "M" against "Michael".
             bool sameNameOrder = incomingFamily != null
                 && string.Equals(decidedFamily, incomingFamily, StringComparison.Ordinal)
                 && GivenNamesAgree(decidedGiven, incomingGiven);
@@ -72,7 +72,8 @@ namespace LORVIDEX.Core.Reconciliation
         {
             if (a == null || b == null)
                 return true;
-            return string.Equals(a, b, StringComparison.Ordinal) || a[0] == b[0];
+            return string.Equals(a, b, StringComparison.Ordinal)
+                || ((a.Length == 1 || b.Length == 1) && a[0] == b[0]);
         }
 
         private static void SplitPersonName(string personName, out string family, out string given)

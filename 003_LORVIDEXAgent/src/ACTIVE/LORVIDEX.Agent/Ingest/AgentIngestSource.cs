@@ -159,10 +159,20 @@ internal sealed class AgentIngestSource : IDisposable
 
         if (string.Equals(extension, ".dcm", StringComparison.OrdinalIgnoreCase))
         {
-            DicomCount++;
             var dicomFolder = Path.Combine(mWorkingFolderPath, "dicom");
             Directory.CreateDirectory(dicomFolder);
-            File.Move(stagedPath, Path.Combine(dicomFolder, fileName), overwrite: false);
+            var dicomPath = Path.Combine(dicomFolder, fileName);
+            var duplicate = 1;
+            while (File.Exists(dicomPath))
+            {
+                dicomPath = Path.Combine(
+                    dicomFolder,
+                    baseName + " (" + duplicate.ToString() + ")" + extension);
+                duplicate++;
+            }
+
+            File.Move(stagedPath, dicomPath, overwrite: false);
+            DicomCount++;
             await mLog.AppendAsync("AgentIngest", "stage=classified kind=dicom note=listener-hosting-pending");
             return;
         }

@@ -85,6 +85,7 @@ internal static class ShareSetupLauncher
 
         var outcome = decision.Outcome;
         var detail = decision.Detail;
+        FileStream? launcherLock = null;
         if (decision.Start)
         {
             // A request id is acted on at most once.
@@ -100,9 +101,10 @@ internal static class ShareSetupLauncher
                 outcome = "agent-elevated";
                 detail = "this agent runs as administrator, so Windows would not ask; the app opens Explorer instead";
             }
-            else if (!LauncherIsTheApps(launcher))
+            else if ((launcherLock = LockLauncher(launcher)) is null || !LauncherIsTheApps(launcher))
             {
-                // Only the exact launcher the app writes is ever started.
+                // Only the exact launcher the app writes is ever started; it stays held read-only
+                // from the check until the started setup has finished, so it cannot be rewritten.
                 outcome = "launcher-changed";
                 detail = "Set-Up-Sharing.cmd is not exactly what the app writes";
             }
@@ -121,7 +123,17 @@ internal static class ShareSetupLauncher
                         Verb = "runas",
                         WorkingDirectory = setupFolder,
                     };
-                    using var started = Process.Start(startInfo);
+                    var started = Process.Start(startInfo);
+                    var held = launcherLock;
+                    launcherLock = null;
+                    _ = Task.Run(() =>
+                    {
+                        using (held)
+                        using (started)
+                        {
+                            started?.WaitForExit();
+                        }
+                    });
                     outcome = "started";
                     detail = "Windows admin prompt approved; the setup window is running";
                 }
@@ -138,6 +150,7 @@ internal static class ShareSetupLauncher
             }
         }
 
+        launcherLock?.Dispose();
         await log.AppendAsync("ShareSetup",
             $"stage=request requestId={decision.RequestId} outcome={outcome} detail={detail} launcher={launcher}");
         await WriteResponseAsync(localState, decision.RequestId, outcome, detail, log);
@@ -151,6 +164,15 @@ internal static class ShareSetupLauncher
     {
         try { return DeviceSharing.IsLauncherText(File.ReadAllText(launcher)); }
         catch { return false; }
+    }
+
+    /// <summary>
+    /// Opens the launcher so that others may read it but not write, rename or delete it.
+    /// </summary>
+    private static FileStream? LockLauncher(string launcher)
+    {
+        try { return new FileStream(launcher, FileMode.Open, FileAccess.Read, FileShare.Read); }
+        catch { return null; }
     }
 
     /// <summary>

@@ -34,6 +34,7 @@ internal sealed class NetworkFactsPublisher
     private readonly SemaphoreSlim changed = new(0, 1);
 
     private Task<PcNameCheckResult?>? nameCheckInFlight;
+    private NetworkFacts? nameCheckFor;
     private readonly FileDiagnosticsLog log;
     private readonly string dataRoot;
 
@@ -127,6 +128,10 @@ internal sealed class NetworkFactsPublisher
             facts.NameCheck = facts.Ipv4 is not null && !addressMoved
                 ? this.lastNameCheck
                 : null;
+            if (addressMoved)
+            {
+                this.lastNameCheck = null;
+            }
             this.Latest = facts;
 
             var published = await this.WriteEverywhereAsync(facts.ToJson());
@@ -137,6 +142,7 @@ internal sealed class NetworkFactsPublisher
               && (this.nameCheckInFlight is null || this.nameCheckInFlight.IsCompleted))
             {
                 var forCheck = facts;
+                this.nameCheckFor = forCheck;
                 this.nameCheckInFlight = Task.Run(() => NetworkFactsReader.CheckNames(forCheck));
             }
 
@@ -155,7 +161,9 @@ internal sealed class NetworkFactsPublisher
                 this.nameCheckInFlight = null;
 
                 // Only while no newer publication has replaced these facts.
-                if (done is not null && ReferenceEquals(this.Latest, facts))
+                if (done is not null && ReferenceEquals(this.Latest, facts)
+                    && this.nameCheckFor is not null
+                    && NetworkFacts.SameIpv4(this.nameCheckFor.Ipv4, facts.Ipv4))
                 {
                     this.lastNameCheck = done;
                     facts.NameCheck = done;

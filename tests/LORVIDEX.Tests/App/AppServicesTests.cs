@@ -1,4 +1,5 @@
 using System;
+using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -78,6 +79,27 @@ namespace LORVIDEX.Tests.App
             {
                 AlbeRo.App.aAuth0User = user;
                 AlbeRo.App.aApiToken = token;
+            }
+        }
+
+        // A sign-in whose token has no tenant status claim (as it may have no tenant id) goes through, and keeps no
+        // status of an earlier sign-in.
+        [Fact]
+        public void SignInWithoutTenantStatusClaimGoesThrough()
+        {
+            Auth0User user = AlbeRo.App.aAuth0User;
+            int status = AlbeRo.App.aTenantStatus;
+            try
+            {
+                AlbeRo.App.aTenantStatus = TenantStatus.Production;
+                typeof(AuthenticationService).GetMethod("ConfigureAppForUser", Private)
+                    .Invoke(null, new object[] { Jwt(DateTimeOffset.UtcNow.AddHours(1)), new JwtSecurityToken() });
+                Assert.Equal(0, AlbeRo.App.aTenantStatus);
+            }
+            finally
+            {
+                AlbeRo.App.aAuth0User = user;
+                AlbeRo.App.aTenantStatus = status;
             }
         }
 

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
+using LORVIDEX.Tests.Agent;
 using LORVIDEX.Core.ImageNet5;
 using LORVIDEX.Core.OptosAdvance;
 using LORVIDEX.Core.OptosLocal;
@@ -131,6 +134,29 @@ namespace LORVIDEX.Tests.Core
             var facts = new[] { Fact(10, 15, "Optos California"), Fact(10, 16, "Optos California") };
             DateTime? at = hasCaptureTime ? new DateTime(2026, 3, 10, 10, 15, 0) : (DateTime?)null;
             Assert.False(OptosAdvanceCatchUpGate.IsWholeVisitInCloud(facts, 2, at, copiedPart, 0));
+        }
+
+        // OptosAdvance history walk: a copy still in Working\ counts against the budget at every check, not only the first.
+        [Fact]
+        public async Task HistoryCopyStillInWorkingCountsAtEveryBudgetCheck()
+        {
+            var service = AlbeRo.Classes.OptosAdvanceConnectorService.Instance;
+            var tracked = (Dictionary<string, long>)service.GetType().GetField("mHistoryInWorking",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(service);
+            string name = "optos-walk-" + Guid.NewGuid().ToString("N");
+            string copy = Path.GetFullPath(name + ".dcm");   // no Working folder chosen here: the copy's path is relative
+            File.WriteAllBytes(copy, new byte[] { 1 });
+            try
+            {
+                lock (tracked) tracked[name + ".stage"] = DateTime.UtcNow.Ticks;
+                Assert.Equal(1, await (Task<int>)Internal.Call(service, "CountHistoryStillInWorkingAsync"));
+                Assert.Equal(1, await (Task<int>)Internal.Call(service, "CountHistoryStillInWorkingAsync"));
+            }
+            finally
+            {
+                lock (tracked) tracked.Remove(name + ".stage");
+                File.Delete(copy);
+            }
         }
     }
 }

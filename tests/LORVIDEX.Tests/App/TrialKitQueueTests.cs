@@ -62,6 +62,28 @@ namespace LORVIDEX.Tests.App
             }
         }
 
+        // After the session is dropped (an unauthorized answer), a service that signed in before signs in again (here it
+        // stops at the missing e-mail) instead of calling its old TrialKit host without a session token.
+        [Fact]
+        public async Task DroppedSessionSignsInAgainBeforeCallingTheHost()
+        {
+            int port = LORVIDEX.Tests.Agent.Wait.FreePort();
+            using var host = new System.Net.HttpListener();
+            host.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            host.Start();
+            var asked = host.GetContextAsync();
+            _ = asked.ContinueWith(t => t.Result.Response.Close(), TaskContinuationOptions.OnlyOnRanToCompletion);
+            var service = new TrialKitService();
+            typeof(TrialKitService).GetField("mHostApiBaseUrl", Private).SetValue(service, "http://127.0.0.1:" + port + "/api");
+            Call(null, "InvalidateCachedContext", "unauthorized");
+            AlbeRo.App.aTrialKitEmail = string.Empty;
+
+            var failure = await Record.ExceptionAsync(() => (Task)Call(service, "HostCallAsync", HttpMethod.Get, "subjects", null));
+
+            Assert.False(asked.IsCompleted);
+            Assert.Equal("email", Assert.IsType<TrialKitApiException>(failure).Facts.MissingSetting);
+        }
+
         // A photo for a subject TrialKit does not list yet (the drain's lookup ends in SubjectNotFound) waits for enrollment:
         // no attempt is charged, now or at the next check, and the drain's re-push takes the same waiting row along. The
         // heartbeat (NudgeEnrollmentWaitIfDue; it and its drain open the journal through ApplicationData, WinRT, so only its

@@ -137,6 +137,21 @@ namespace LORVIDEX.Tests.App
             AssertOptHolds(back, result, slices);
         }
 
+        // The fundus points back at its OPT the way the OPT points at the fundus: the series item names the instance
+        // in its ReferencedInstanceSequence.
+        [Fact]
+        public void FundusReferencesItsOptInstanceWithinTheReferencedSeries()
+        {
+            DicomFile Instance(string sop, string series) => new DicomFile(new DicomDataset { { DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.77.1.5.4" }, { DicomTag.SOPInstanceUID, sop }, { DicomTag.SeriesInstanceUID, series } });
+            DicomFile opt = Instance("1.2.3.1", "1.2.3.10"), op = Instance("1.2.3.2", "1.2.3.20");
+
+            FrameLocationLinker.Link(opt, op, FdaReader.Read(Fda("P-77", Slice(0))));
+
+            DicomDataset series = op.Dataset.GetSequence(DicomTag.ReferencedSeriesSequence).Items.Single();
+            Assert.Equal("1.2.3.10", series.GetString(DicomTag.SeriesInstanceUID));
+            Assert.Equal("1.2.3.1", series.GetSequence(DicomTag.ReferencedInstanceSequence).Items.Single().GetString(DicomTag.ReferencedSOPInstanceUID));
+        }
+
         // An exam whose B-scan stack is empty: nothing is written as an OPT.
         [Fact]
         public void ExamWithAnEmptyBscanStackIsRefused()

@@ -243,6 +243,7 @@ namespace AlbeRo.Classes {
                             { "source", source }
                         }, null);
                     }
+                    ClientHealthService.Instance.PublishAuthStateAsync(LORVIDEX.Core.Hosting.ClientAuthState.WaitingForNetwork, LORVIDEX.Core.Hosting.ClientStatusCode.WaitingForNetwork);
                     return SessionRefreshOutcome.VaultUnavailable;
                 }
 

@@ -60,6 +60,21 @@ namespace LORVIDEX.Tests.Core
             Assert.Equal("86400000", parsed["dob"]);
         }
 
+        // A reviewed template's compact birth date that reads as two dates (day and month both 12 or lower) is dropped,
+        // not taken month-first; one that reads as only one date is kept.
+        [Fact]
+        public void TemplateDropsBirthDateThatReadsBothWays()
+        {
+            var profile = new DeviceInterpretationProfile { FilenameTemplate = new DeviceFilenameTemplate { Delimiter = "_",
+                PositionToField = new Dictionary<int, string> { { 0, "lastname" }, { 1, "firstname" }, { 2, "dob" } } } };
+
+            Assert.True(DeviceInterpretationProfileRules.TryParseFilenameTemplate("DOE_JANE_05121980", profile, out var ambiguous));
+            Assert.True(DeviceInterpretationProfileRules.TryParseFilenameTemplate("DOE_JANE_20050315", profile, out var plain));
+
+            Assert.False(ambiguous.ContainsKey("dob"));
+            Assert.True(plain.ContainsKey("dob"));
+        }
+
         // Names the parser cannot use: a bad birth date and an untagged unknown shape give no metadata (the agent
         // then counts the file unrecognised); a tagged name cut short is reported to the host, not thrown.
         [Theory]

@@ -23,7 +23,7 @@ namespace LORVIDEX.Core.Ingest
 
             return new UriBuilder(apiBase)
             {
-                Path = entityName ?? string.Empty,
+                Path = apiBase.AbsolutePath.TrimEnd('/') + "/" + (entityName ?? string.Empty),
                 Query = string.Empty
             }.Uri;
         }

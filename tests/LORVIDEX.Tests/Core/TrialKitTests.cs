@@ -46,5 +46,14 @@ namespace LORVIDEX.Tests.Core
             Assert.Equal(kind, envelope.Kind);
             Assert.Equal(vendorError, envelope.VendorErrorText);
         }
+
+        // A scanned birth date stamped with a site's positive UTC offset keeps the day it names.
+        [Fact]
+        public void BarcodeBirthDateKeepsTheDayOfItsOwnOffset()
+        {
+            var parsed = LORVIDEX.Core.Trial.PatientBarcodeParser.Parse("mrn:42\ndob:1980-05-01T00:00:00+02:00", null);
+
+            Assert.Equal(new DateTime(1980, 5, 1), parsed.DateOfBirth);
+        }
     }
 }

@@ -334,7 +334,7 @@ namespace AlbeRo
             txtCirrusState.Text = state;
             txtCirrusState.Foreground = showAsProblem
                 ? new Windows.UI.Xaml.Media.SolidColorBrush(
-                    Windows.UI.Color.FromArgb(255, (byte)0xE8, (byte)0xA0, (byte)0x9A))
+                    Windows.UI.Color.FromArgb(255, 0xE8, 0xA0, 0x9A))
                 : new Windows.UI.Xaml.Media.SolidColorBrush(Windows.UI.Colors.LightGray);
             Windows.UI.Xaml.Controls.ToolTipService.SetToolTip(txtCirrusState,
                 showAsProblem && !string.IsNullOrEmpty(status.Reason) ? "Detail for support: " + status.Reason : null);

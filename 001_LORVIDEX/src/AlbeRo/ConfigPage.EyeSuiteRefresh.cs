@@ -251,7 +251,7 @@ namespace AlbeRo
                 int cHeldHere = EyeSuiteCardText.HeldCount(cPlan, cHeld);
                 DateTimeOffset cLastPoll = cConnector.LastPollUtc;
                 DateTime? cPolled = cLastPoll == DateTimeOffset.MinValue
-                    ? null : (DateTime?)cLastPoll.ToLocalTime().DateTime;
+                    ? null : cLastPoll.ToLocalTime().DateTime;
                 txtEyeSuiteHealth.Text = EyeSuiteCardText.StatusLine(
                     cState, cPolled, cPlan.AlreadySent,
                     cHeldHere, cConnector.ErrorCount);

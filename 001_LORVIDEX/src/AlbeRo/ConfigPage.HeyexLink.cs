@@ -76,7 +76,7 @@ namespace AlbeRo
         private static HeyexRowVm BuildHeyexRow(HeyexBrowseRow row)
         {
             var entry = row.Entry;
-            DateTime? examLocal = entry.ExamUtc.HasValue ? (DateTime?)entry.ExamUtc.Value.ToLocalTime() : null;
+            DateTime? examLocal = entry.ExamUtc.HasValue ? entry.ExamUtc.Value.ToLocalTime() : null;
 
             var vm = new HeyexRowVm
             {

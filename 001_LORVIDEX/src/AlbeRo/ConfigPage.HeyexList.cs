@@ -101,7 +101,7 @@ namespace AlbeRo
       }
       try
       {
-        HeyexBrowseResult heyexBrowseResult = await ConfigPage.InUiSection<HeyexBrowseResult>("ConfigPage.Heyex.List", (Func<Task<HeyexBrowseResult>>) (() => HeyexConnectorService.Instance.BrowseAsync(heyexListRequest, mayRefresh, refreshIndex))).ConfigureAwait(true);
+        HeyexBrowseResult heyexBrowseResult = await ConfigPage.InUiSection<HeyexBrowseResult>("ConfigPage.Heyex.List", () => HeyexConnectorService.Instance.BrowseAsync(heyexListRequest, mayRefresh, refreshIndex)).ConfigureAwait(true);
         if (listRequest != this.mHeyexListRequest)
           return;
         using (App.EnterUiSection("ConfigPage.Heyex.ListShow"))
@@ -132,7 +132,7 @@ namespace AlbeRo
           }
           else
           {
-            HashSet<int> selectedSids = flag ? new HashSet<int>() : new HashSet<int>(this.mHeyexRows.Where<HeyexRowVm>((Func<HeyexRowVm, bool>) (r => r.IsSelected)).Select<HeyexRowVm, int>((Func<HeyexRowVm, int>) (r => r.Sid)));
+            HashSet<int> selectedSids = flag ? new HashSet<int>() : new HashSet<int>(this.mHeyexRows.Where<HeyexRowVm>(r => r.IsSelected).Select<HeyexRowVm, int>(r => r.Sid));
             this.mHeyexRows.Clear();
             foreach (HeyexBrowseRow row in p.Rows)
             {
@@ -142,16 +142,16 @@ namespace AlbeRo
             }
             this.UpdateHeyexSelectionControls();
           }
-          this.txtHeyexPage.Text = p.PageCount > 1 ? "Page " + (p.PageIndex + 1).ToString((IFormatProvider) CultureInfo.CurrentCulture) + " of " + p.PageCount.ToString((IFormatProvider) CultureInfo.CurrentCulture) : string.Empty;
+          this.txtHeyexPage.Text = p.PageCount > 1 ? "Page " + (p.PageIndex + 1).ToString(CultureInfo.CurrentCulture) + " of " + p.PageCount.ToString(CultureInfo.CurrentCulture) : string.Empty;
           this.btnHeyexPrevPage.IsEnabled = p.HasPrevious;
           this.btnHeyexNextPage.IsEnabled = p.HasNext;
           string str = heyexBrowseResult.NothingReadYet ? " Nothing read from HEYEX yet; the table fills in by itself as HEYEX is read." : string.Empty;
           if (this.mHeyexRefreshedWords != null)
           {
             str += this.mHeyexRefreshedWords;
-            this.mHeyexRefreshedWords = (string) null;
+            this.mHeyexRefreshedWords = null;
           }
-          this.mHeyexLastScope = (p.Total != 0 ? p.Total.ToString("N0", (IFormatProvider) CultureInfo.CurrentCulture) + " scans for " + queryScope + "." : "No scans for " + queryScope + ".") + str + (string.IsNullOrEmpty(heyexBrowseResult.Note) ? string.Empty : " " + heyexBrowseResult.Note) + (string.IsNullOrEmpty(heyexBrowseResult.FailureSentence) ? string.Empty : " " + heyexBrowseResult.FailureSentence);
+          this.mHeyexLastScope = (p.Total != 0 ? p.Total.ToString("N0", CultureInfo.CurrentCulture) + " scans for " + queryScope + "." : "No scans for " + queryScope + ".") + str + (string.IsNullOrEmpty(heyexBrowseResult.Note) ? string.Empty : " " + heyexBrowseResult.Note) + (string.IsNullOrEmpty(heyexBrowseResult.FailureSentence) ? string.Empty : " " + heyexBrowseResult.FailureSentence);
           if (heyexBrowseResult.BackgroundRefresh != null)
             this.AwaitHeyexBackgroundRefresh(heyexBrowseResult.BackgroundRefresh, refreshIndex);
           this.UpdateHeyexListStatus(!quiet);
@@ -182,23 +182,23 @@ namespace AlbeRo
 
     private async Task RunImageNet5CloudCheckAsync(IReadOnlyList<ImageNet5BrowseItem> items, int generation, long total, string scope)
     {
-      Dictionary<ImageNet5BrowseItem, ConfigPage.ImageNet5ImageRowVm> byItem = this.mImageNet5Images.ToDictionary<ConfigPage.ImageNet5ImageRowVm, ImageNet5BrowseItem, ConfigPage.ImageNet5ImageRowVm>((Func<ConfigPage.ImageNet5ImageRowVm, ImageNet5BrowseItem>) (row => row.Item), (Func<ConfigPage.ImageNet5ImageRowVm, ConfigPage.ImageNet5ImageRowVm>) (row => row));
-      foreach (ConfigPage.ImageNet5ImageRowVm row1 in this.mImageNet5Images.Where<ConfigPage.ImageNet5ImageRowVm>((Func<ConfigPage.ImageNet5ImageRowVm, bool>) (row => !row.Item.AlreadyImported)))
+      Dictionary<ImageNet5BrowseItem, ConfigPage.ImageNet5ImageRowVm> byItem = this.mImageNet5Images.ToDictionary<ConfigPage.ImageNet5ImageRowVm, ImageNet5BrowseItem, ConfigPage.ImageNet5ImageRowVm>(row => row.Item, row => row);
+      foreach (ConfigPage.ImageNet5ImageRowVm row1 in this.mImageNet5Images.Where<ConfigPage.ImageNet5ImageRowVm>(row => !row.Item.AlreadyImported))
       {
         row1.Item.CloudPresence = ImageNet5CloudPresence.Checking;
         row1.InDradeZa = ConfigPage.DescribeImageNet5Imported(row1.Item);
       }
-      IProgress<ImageNet5BrowseItem> progress = (IProgress<ImageNet5BrowseItem>) new Progress<ImageNet5BrowseItem>((Action<ImageNet5BrowseItem>) (rich =>
+      IProgress<ImageNet5BrowseItem> progress = new Progress<ImageNet5BrowseItem>(rich =>
       {
-        ConfigPage.ImageNet5ImageRowVm row2;
-        if (rich == null || !byItem.TryGetValue(rich, out row2))
-          return;
-        row2.Item.CloudPresence = rich.CloudPresence;
-        row2.InDradeZa = ConfigPage.DescribeImageNet5Imported(row2.Item);
-      }));
+          ConfigPage.ImageNet5ImageRowVm row2;
+          if (rich == null || !byItem.TryGetValue(rich, out row2))
+              return;
+          row2.Item.CloudPresence = rich.CloudPresence;
+          row2.InDradeZa = ConfigPage.DescribeImageNet5Imported(row2.Item);
+      });
       try
       {
-        await ConfigPage.InUiSection("ConfigPage.ImageNet.CloudCheck", (Func<Task>) (() => ImageNet5ConnectorService.Instance.EnrichBrowseItemsFromCloudAsync(items, progress))).ConfigureAwait(true);
+        await ConfigPage.InUiSection("ConfigPage.ImageNet.CloudCheck", () => ImageNet5ConnectorService.Instance.EnrichBrowseItemsFromCloudAsync(items, progress)).ConfigureAwait(true);
       }
       catch (Exception ex)
       {
@@ -217,7 +217,7 @@ namespace AlbeRo
           this.txtImageNet5PickerHint.Text = "Looking for SQL Servers on this machine and the network…";
         try
         {
-          SqlServerDiscoveryResult result = await Task.Run<SqlServerDiscoveryResult>((Func<Task<SqlServerDiscoveryResult>>) (() => SqlServerDiscovery.DiscoverAsync(SqlServerDiscovery.DefaultTimeout))).ConfigureAwait(true);
+          SqlServerDiscoveryResult result = await Task.Run<SqlServerDiscoveryResult>(() => SqlServerDiscovery.DiscoverAsync(SqlServerDiscovery.DefaultTimeout)).ConfigureAwait(true);
           using (App.EnterUiSection("ConfigPage.ImageNet.DiscoveryShow"))
           {
             this.RefillImageNet5ServerList(result.Instances);
@@ -227,8 +227,8 @@ namespace AlbeRo
             }
             else
             {
-              int count = result.Instances.Count<DiscoveredSqlServerInstance>((Func<DiscoveredSqlServerInstance, bool>) (item => item.IsLocal));
-              string str = "Found " + result.Instances.Count.ToString((IFormatProvider) CultureInfo.CurrentCulture) + " SQL Server instance" + (result.Instances.Count == 1 ? "" : "s") + " (" + count.ToString((IFormatProvider) CultureInfo.CurrentCulture) + " on this PC). ";
+              int count = result.Instances.Count<DiscoveredSqlServerInstance>(item => item.IsLocal);
+              string str = "Found " + result.Instances.Count.ToString(CultureInfo.CurrentCulture) + " SQL Server instance" + (result.Instances.Count == 1 ? "" : "s") + " (" + count.ToString(CultureInfo.CurrentCulture) + " on this PC). ";
               if (count == 0)
               {
                 str += "If IMAGEnet is installed on this PC, DradeZa has not been allowed to reach it yet: press Get the setup file above and run CONNECT-ImageNet.cmd on this PC once (one admin approval), then paste its setup code. Only pick a server on another computer if this site really keeps IMAGEnet there.";

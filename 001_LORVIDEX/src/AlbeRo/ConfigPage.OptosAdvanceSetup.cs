@@ -41,7 +41,7 @@ namespace AlbeRo
                         typeof(GalleryGridPage),
                         true,
                         imgId.HasValue && imgId.Value != Guid.Empty
-                            ? imgId : (Guid?)null);
+                            ? imgId : null);
                 }
                 else
                 {

@@ -236,7 +236,7 @@ namespace AlbeRo
                 LookIssue = look != null ? look.Issue : OptosAdvanceIndexIssue.None,
                 LookCause = look != null ? look.Cause : null,
                 LookPhotos = look != null ? look.Photos : 0L,
-                LookNewestLocal = look != null ? look.NewestLocal : (DateTime?)null,
+                LookNewestLocal = look != null ? look.NewestLocal : null,
                 LookStoreFolder = look != null ? look.StoreFolder : null,
                 ThisPcNames = mThisPcNames,
                 ChosenFolderLacksNewestPhotos = mOptosAdvanceFolderLacksNewest && chosenFolder != null && look != null

@@ -80,7 +80,7 @@ namespace AlbeRo
         private async Task OpenEyeSuitePatientAsync(EyeSuitePatientVm vm, Guid? imgId, Action<string> say)
         {
             var patient = vm.Patient;
-            say ??= (Action<string>)(msg => _ = this.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () => this.txtEyeSuiteBrowseStatus.Text = msg));
+            say ??= (msg => _ = this.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () => this.txtEyeSuiteBrowseStatus.Text = msg));
 
             if (patient.CloudPatientId is Guid eyeSuiteUuid)
             { await this.OpenCellChekCloudPatientAsync(eyeSuiteUuid, imgId, say); return; }

@@ -49,7 +49,7 @@ namespace AlbeRo
                     string optosHealthState = optosFolderFailure ?? optosConnector.CurrentHealthState;
                     mOptosLocalHealthState = optosHealthState;
                     DateTimeOffset? optosLastCheckedUtc = optosConnector.LastPollUtc == DateTimeOffset.MinValue
-                        ? (DateTimeOffset?)null
+                        ? null
                         : optosConnector.LastPollUtc;
                     var optosEvidence = new LORVIDEX.Core.Connections.ConnectionEvidence
                     {

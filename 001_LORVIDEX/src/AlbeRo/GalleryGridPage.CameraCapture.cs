@@ -39,7 +39,7 @@ namespace AlbeRo
             if (groups == null || img == null || img.IsFAMarker || groups.Any(g => g.Contains(img))) return;
 
             var descendingByIndex = groups.Count > 0 && groups[0].Key is string;
-            var key = descendingByIndex ? (object)(img.ModalityName ?? string.Empty) : (object)img.GetCaptureDateLocalized();
+            var key = descendingByIndex ? img.ModalityName ?? string.Empty : (object)img.GetCaptureDateLocalized();
             var withSameKey = groups.FirstOrDefault(g => Equals(g.Key, key));
             if (withSameKey != null)
             {
@@ -60,7 +60,7 @@ namespace AlbeRo
         private void AddAndScrollToThumbnail(Img img)
         {
             if (GalleryThumbnailGridView.Items.Count <= 0) return;
-            GalleryThumbnailGridView.SelectedItems.Add((AlbeRo.Entities.Img)img);
+            GalleryThumbnailGridView.SelectedItems.Add(img);
             GalleryThumbnailGridView.UpdateLayout();
             GalleryThumbnailGridView.ScrollIntoView(img);
         }
@@ -131,7 +131,7 @@ namespace AlbeRo
                     catch { }
 
                     if (img != null)
-                        GalleryThumbnailGridView.SelectedItems.Insert(0, (AlbeRo.Entities.Img)img);
+                        GalleryThumbnailGridView.SelectedItems.Insert(0, img);
                 }
             }
         }

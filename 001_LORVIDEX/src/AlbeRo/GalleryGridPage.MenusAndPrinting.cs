@@ -192,7 +192,7 @@ namespace AlbeRo
         private async void menuActionBarGlobalAddSnapPhoto_Click(object sender, RoutedEventArgs e)
         {
             // Only allow live mode if Image Capture is checked
-            if (((System.Collections.Generic.IDictionary<string, object>)ApplicationData.Current.LocalSettings.Values).ContainsKey("imageCapture"))
+            if (ApplicationData.Current.LocalSettings.Values.ContainsKey("imageCapture"))
             {
 
                 if (CameraMgr.Instance.IsQuickLookActive == false)
@@ -266,7 +266,7 @@ namespace AlbeRo
                     }
 
                     // Anatomy (Macula, Disc, Optic, Cornea)
-                    if ((int)bitmapImage.PixelWidth < (int)bitmapImage.PixelHeight)
+                    if (bitmapImage.PixelWidth < bitmapImage.PixelHeight)
                     {
                         workingCamera.ExamView = GlobalConstants.StorageExamViewOptic;
                     }
@@ -835,7 +835,7 @@ namespace AlbeRo
             // Create a empty page
             Grid grid = BuildImgGrid(pageDescription);
 
-            double normScale = ((pageDescription.ViewablePageSize.Width - (double)((_cellsAcross * 2) * UIHelpers.PRINT_IMAGE_GRID_BORDER_EXPECTED_WIDTH)) / (double)_cellsAcross);
+            double normScale = ((pageDescription.ViewablePageSize.Width - (double)((_cellsAcross * 2) * UIHelpers.PRINT_IMAGE_GRID_BORDER_EXPECTED_WIDTH)) / _cellsAcross);
             for (int row = 0; row < _cellsHeight; row++)
             {
                 if ((pageNumber * (_cellsAcross * _cellsHeight) + (row * _cellsAcross) < print_NumberOfPhotos))

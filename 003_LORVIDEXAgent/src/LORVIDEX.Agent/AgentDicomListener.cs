@@ -71,9 +71,9 @@ internal sealed class AgentDicomListener : IDisposable
             mServer = DicomServerFactory.Create<AgentStoreScp>(
                 "0.0.0.0",
                 Port,
-                (FellowOakDicom.Network.Tls.ITlsAcceptor?)null,
-                (Encoding?)null,
-                (Microsoft.Extensions.Logging.ILogger?)null,
+                null,
+                null,
+                null,
                 mState);
 
             mState.Log.AppendAsync(

@@ -155,7 +155,7 @@ namespace LORVIDEX.Tests.App
                 // The connector's MapConversion hands the written file on for staging under its source file's key.
                 MethodInfo map = typeof(CirrusConnectorService).GetMethod("MapConversion", BindingFlags.NonPublic | BindingFlags.Static);
                 object[] args = map.GetParameters().Select(p => p.ParameterType == typeof(CirrusConversionResult) ? result
-                    : p.ParameterType == typeof(string) ? (object)folder : Activator.CreateInstance(p.ParameterType)).ToArray();
+                    : p.ParameterType == typeof(string) ? folder : Activator.CreateInstance(p.ParameterType)).ToArray();
                 ((Dictionary<string, string>)args[2])[source] = "cirrus/000_scan.dcm";
                 map.Invoke(null, args);
                 Assert.Empty((Dictionary<string, string>)args[5]);

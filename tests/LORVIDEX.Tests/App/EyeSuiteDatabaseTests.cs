@@ -106,7 +106,7 @@ namespace LORVIDEX.Tests.App
                 Assert.Equal((EyeSuiteLedger.DatabaseIdFromPatientUuid(Uuid), false), (read.DatabaseId, read.DatabaseIdFromServer));
                 Assert.Equal(new uint[] { 1, 2 }, read.Patients.Select(p => p.PatientKey));
                 EyeSuitePatientRow anna = read.Patients[0];
-                Assert.Equal(("P-100", "Muster", "Anna", new DateTime(1960, 5, 1), 2, (int?)null, new DateTime(2025, 3, 4, 10, 0, 0)),
+                Assert.Equal(("P-100", "Muster", "Anna", new DateTime(1960, 5, 1), 2, null, new DateTime(2025, 3, 4, 10, 0, 0)),
                     (anna.PatientId, anna.LastName, anna.FirstName, anna.BirthDate, anna.GenderCode, anna.EthnicityCode, anna.LastCall));
 
                 var records = EyeSuiteExamList.Records(read.Exams, read.Patients, new EyeSuiteRecordCache());

@@ -64,7 +64,7 @@ namespace LORVIDEX.Tests.App
                 HdFilePath = img.HdImgUrl, ThumbnailFilePath = img.ThumbnailUrl,
             };
             using var upload = (IDisposable)Internal.New("AgentUploadService", new AgentSettings { ApiUrl = cloud.Url + "/" },
-                (Func<Task<string>>)(() => Task.FromResult(token)), new FileDiagnosticsLog(Path.Combine(folder, "agent.log")), null);
+                () => Task.FromResult(token), new FileDiagnosticsLog(Path.Combine(folder, "agent.log")), null);
             var outcome = (UploadOutcome)await Internal.Await(Internal.Call(upload, "UploadNewImageAsync", request, CancellationToken.None));
             Assert.True(outcome.Succeeded, outcome.Error);
             return (await cloud.StateAsync())[assigned ? "Images" : "UnsavedImages"][request.Id.ToString()].AsObject();

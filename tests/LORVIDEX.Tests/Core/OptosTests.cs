@@ -132,7 +132,7 @@ namespace LORVIDEX.Tests.Core
         public void CatchUpGateRefusesWhatItCannotCheck(bool copiedPart, bool hasCaptureTime)
         {
             var facts = new[] { Fact(10, 15, "Optos California"), Fact(10, 16, "Optos California") };
-            DateTime? at = hasCaptureTime ? new DateTime(2026, 3, 10, 10, 15, 0) : (DateTime?)null;
+            DateTime? at = hasCaptureTime ? new DateTime(2026, 3, 10, 10, 15, 0) : null;
             Assert.False(OptosAdvanceCatchUpGate.IsWholeVisitInCloud(facts, 2, at, copiedPart, 0));
         }
 

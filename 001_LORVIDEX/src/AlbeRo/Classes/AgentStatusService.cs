@@ -185,7 +185,7 @@ namespace AlbeRo.Classes
         {
             DateTimeOffset capturedAtUtc;
             bool hasTimestamp = DateTimeOffset.TryParse(snapshot.Value<string>("CapturedAtUtc"), out capturedAtUtc);
-            AgentStatusFreshnessState freshness = AgentStatusFreshness.Classify(hasTimestamp ? (DateTimeOffset?)capturedAtUtc : null, DateTimeOffset.UtcNow);
+            AgentStatusFreshnessState freshness = AgentStatusFreshness.Classify(hasTimestamp ? capturedAtUtc : null, DateTimeOffset.UtcNow);
             string agentVersion = snapshot.Value<string>("AgentVersion");
             string authStatus = snapshot.Value<string>("AuthStatus") ?? "auth=unknown";
             JObject ingest = snapshot["Ingest"] as JObject;
@@ -271,8 +271,8 @@ namespace AlbeRo.Classes
             string heartbeatText = "heartbeats=" + heartbeatCount.ToString();
             string ingestText = ingestEnabled ? (ingestWatching ? "ingest watching" : "ingest not watching") : "ingest disabled";
             string dicomText = !dicomEnabled ? "DICOM disabled" : (!dicomListening ? "DICOM enabled but not listening" : "DICOM listening on " + (dicom.Value<int?>("Port") ?? 0).ToString());
-            string receivedText = "received=" + (dicom == null ? (int?)null : dicom.Value<int?>("ReceivedCount")).GetValueOrDefault().ToString();
-            string rejectedText = "rejected=" + (dicom == null ? (int?)null : dicom.Value<int?>("RejectedAssociationCount")).GetValueOrDefault().ToString();
+            string receivedText = "received=" + (dicom == null ? null : dicom.Value<int?>("ReceivedCount")).GetValueOrDefault().ToString();
+            string rejectedText = "rejected=" + (dicom == null ? null : dicom.Value<int?>("RejectedAssociationCount")).GetValueOrDefault().ToString();
 
             string detail = JoinDisplayParts("; ",
                 stateNote,

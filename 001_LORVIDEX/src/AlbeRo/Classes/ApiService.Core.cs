@@ -70,7 +70,7 @@ namespace AlbeRo.Classes
                 ModalityName = dto.ModalityName,
                 DeviceId = Guid.TryParse(dto.DeviceId, out Guid deviceId) ? deviceId : Guid.Empty,
                 DeviceName = dto.DeviceName,
-                DeviceTypeId = Guid.TryParse(dto.DeviceTypeId, out Guid deviceTypeId) ? deviceTypeId : (Guid?)null,
+                DeviceTypeId = Guid.TryParse(dto.DeviceTypeId, out Guid deviceTypeId) ? deviceTypeId : null,
                 LocationId = Guid.TryParse(dto.LocationId, out Guid locationId) ? locationId : Guid.Empty,
                 CaptureDate = dto.CaptureDate ?? 0L,
                 CreatedAt = dto.CreatedAt ?? default(DateTimeOffset),

@@ -12,7 +12,7 @@ namespace AlbeRo
         {
             var all = properties == null ? new Dictionary<string, string>() : new Dictionary<string, string>(properties);
             all["severity"] = severity.ToString();
-            LogTelemetry(name, exception, all, (IDictionary<string, double>)null);
+            LogTelemetry(name, exception, all, null);
         }
     }
 }

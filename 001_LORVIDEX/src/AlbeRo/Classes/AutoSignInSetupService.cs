@@ -108,7 +108,7 @@ namespace AlbeRo.Classes
             DateTimeOffset capturedAt;
             return snapshot != null
                 && DateTimeOffset.TryParse(
-                    ((JToken)snapshot).Value<string>("CapturedAtUtc"),
+                    snapshot.Value<string>("CapturedAtUtc"),
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.RoundtripKind,
                     out capturedAt)
@@ -138,7 +138,7 @@ namespace AlbeRo.Classes
             if (snapshot == null)
                 return "No agent status on this PC (the always-on agent is not installed or has never run), so the agent cannot run it.";
 
-            var version = ((JToken)snapshot).Value<string>("AgentVersion") ?? "unknown";
+            var version = snapshot.Value<string>("AgentVersion") ?? "unknown";
             if (!SnapshotIsFresh(snapshot))
                 return "The agent on this PC is not responding (its last status is old), so it cannot run it.";
             if (snapshot["AutoSignIn"] == null && snapshot["Capabilities"] == null)
@@ -207,11 +207,11 @@ namespace AlbeRo.Classes
             DateTimeOffset readAt;
             return autoSignIn != null
                 && DateTimeOffset.TryParse(
-                    ((JToken)autoSignIn).Value<string>("ReadAtUtc"),
+                    autoSignIn.Value<string>("ReadAtUtc"),
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.RoundtripKind,
                     out readAt)
-                ? (DateTimeOffset?)readAt : null;
+                ? readAt : null;
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace AlbeRo.Classes
         internal static int? PropertyValueOf(List<string> names, List<int> values, string name)
         {
             int index = names.IndexOf(name);
-            return index >= 0 && index < values.Count ? values[index] : (int?)null;
+            return index >= 0 && index < values.Count ? values[index] : null;
         }
 
         /// <summary>The value the open camera is sent for <paramref name="name"/> of <paramref name="propertyId"/>; null when it does not offer it.</summary>

@@ -183,7 +183,7 @@ namespace AlbeRo.Classes
 
                 long lastUnpacedReportTicks = Interlocked.Read(ref sLastUnpacedThrowReportTicks);
                 DateTimeOffset? lastUnpacedReportUtc = lastUnpacedReportTicks == 0
-                    ? (DateTimeOffset?)null
+                    ? null
                     : new DateTimeOffset(lastUnpacedReportTicks, TimeSpan.Zero);
 
                 if (thrown != null
@@ -287,7 +287,7 @@ namespace AlbeRo.Classes
             }
 
             DateTimeOffset? promiseUtc = untilUtc == null
-                ? (DateTimeOffset?)null
+                ? null
                 : WorkingRetryNow() + (untilUtc.Value - DateTimeOffset.UtcNow);
 
             sWorkingRetry.NoteKept(file.Key, promiseUtc, failing);

@@ -233,8 +233,8 @@ namespace AlbeRo.Classes
             using (IRandomAccessStream stream = await originalFile.OpenAsync(FileAccessMode.Read))
             {
                 BitmapDecoder decoder = await BitmapDecoder.CreateAsync(stream);
-                double width = (decoder.OrientedPixelWidth <= 0) ? 1.0 : ((double)decoder.OrientedPixelWidth);
-                double height = (decoder.OrientedPixelHeight <= 0) ? 1.0 : ((double)decoder.OrientedPixelHeight);
+                double width = (decoder.OrientedPixelWidth <= 0) ? 1.0 : decoder.OrientedPixelWidth;
+                double height = (decoder.OrientedPixelHeight <= 0) ? 1.0 : decoder.OrientedPixelHeight;
                 result = (width / height) / 1.5;
             }
             return result;

@@ -298,7 +298,7 @@ namespace AlbeRo.Classes
             if (decision.State == UnsentImageGateState.Proceed)
                 return true;
 
-            NoteWorkingFileKept(workingFile, decision.State == UnsentImageGateState.NotYet ? (DateTimeOffset?)decision.NextTryUtc : null);
+            NoteWorkingFileKept(workingFile, decision.State == UnsentImageGateState.NotYet ? decision.NextTryUtc : null);
 
             if (decision.State == UnsentImageGateState.Held && decision.HeldNoticeDue)
             {

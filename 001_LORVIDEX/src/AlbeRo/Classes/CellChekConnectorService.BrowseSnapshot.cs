@@ -18,7 +18,7 @@ namespace AlbeRo.Classes
         /// <summary>A file size as a long, capped at long.MaxValue.</summary>
         private static long CheckedSize(ulong size)
         {
-            return size <= (ulong)long.MaxValue ? (long)size : long.MaxValue;
+            return size <= long.MaxValue ? (long)size : long.MaxValue;
         }
 
         /// <summary>The lower-case hex SHA-256 of the bytes (no bytes hash as empty).</summary>
@@ -209,7 +209,7 @@ namespace AlbeRo.Classes
                     FileState = (name) => name != null && pictures.TryGetValue(name, out var look) ? look : CellChekFileState.NotChecked,
                     ManualSends = manual,
                     HistoryWindow = ParseBackfillWindow(window),
-                    CatchUpSinceLocal = catchUpTicks > 0 ? new DateTime(catchUpTicks, DateTimeKind.Local) : (DateTime?)null,
+                    CatchUpSinceLocal = catchUpTicks > 0 ? new DateTime(catchUpTicks, DateTimeKind.Local) : null,
                     HeldInScope = snapshot.HeldInScope,
                     NowLocal = DateTime.Now,
                     // An exam with results shows one more line (its report line).

@@ -505,7 +505,7 @@ namespace AlbeRo.Classes
                     Notes = snapshot.Notes,
                     FileState = name => name != null && looks.TryGetValue(name, out CellChekFileState s) ? s : CellChekFileState.NotChecked,
                     ManualSends = manual, HistoryWindow = ParseBackfillWindow(window),
-                    CatchUpSinceLocal = catchUpTicks > 0 ? new DateTime(catchUpTicks, DateTimeKind.Local) : (DateTime?)null,
+                    CatchUpSinceLocal = catchUpTicks > 0 ? new DateTime(catchUpTicks, DateTimeKind.Local) : null,
                     HeldInScope = snapshot.HeldInScope, NowLocal = DateTime.Now,
                     ExtraLinesPerExam = exam => CellChekReport.HasResults(exam) ? 1 : 0
                 };

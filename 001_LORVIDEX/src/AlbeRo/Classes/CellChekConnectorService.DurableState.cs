@@ -103,7 +103,7 @@ namespace AlbeRo.Classes
 
             bool hadPreviousScope = mStateScope != null;
             mStateScope = scopeKey;
-            Volatile.Write(ref mLastDeviceName, (string)null);
+            Volatile.Write(ref mLastDeviceName, null);
             DropSnapshot(hadPreviousScope ? "Reading CellChek's list for this sign-in…" : null);
             if (hadPreviousScope)
             {

@@ -45,7 +45,7 @@ namespace AlbeRo.Classes
                     candidates.Where(candidate => candidate.Exam.ExamDate.Date != nowLocal.Date),
                     candidate => CellChekTransferPlanner.PatientKey(candidate.Exam),
                     candidate => candidate.Exam.ExamDate.Ticks,
-                    (IReadOnlyDictionary<string, long>)LatestByPatientOf(pass.Exams),
+                    LatestByPatientOf(pass.Exams),
                     App.aProcessNewestFirst)
                 .ThenBy(candidate => candidate.Exam.Number)
                 .ThenBy(candidate => candidate.Eye.Eye, StringComparer.Ordinal);

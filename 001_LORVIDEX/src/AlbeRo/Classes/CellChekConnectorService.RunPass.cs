@@ -324,7 +324,7 @@ namespace AlbeRo.Classes
                     else if (outcome == SendOutcome.Failed) return;
                 }
                 foreach (var report in
-                    (IEnumerable<CellChekReportWork>)reports.Where(report => !report.IsFilesRecheck).Take(2))
+                    reports.Where(report => !report.IsFilesRecheck).Take(2))
                 {
                     if (mineSent >= measurementBudget || sendAttempts >= MaxAttemptsPerPass || !IsRunActive(generation)) break;
 

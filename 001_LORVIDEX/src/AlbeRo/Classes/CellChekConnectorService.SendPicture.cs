@@ -69,7 +69,7 @@ namespace AlbeRo.Classes
                     Hold(state.key, CellChekPictureNoteKind.Missing, nowTicks + (age < NewExamAge ? NewExamMissingRecheck : MissingPictureRecheck).Ticks);
                     if (mMissingKeys.Add(state.key))
                     {
-                        Interlocked.Exchange(ref mMissingPictureCount, (long)mMissingKeys.Count);
+                        Interlocked.Exchange(ref mMissingPictureCount, mMissingKeys.Count);
                         mLastNewMissingUtcTicks = nowTicks;
                     }
                     await RecordStageThrottledAsync("cellchek-picture-missing", "A picture CellChek's database names is not in the Image folder; it is looked for again later. missingNow=" + MissingPictureCount.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
@@ -77,7 +77,7 @@ namespace AlbeRo.Classes
                 }
                 if (mMissingKeys.Remove(state.key))
                 {
-                    Interlocked.Exchange(ref mMissingPictureCount, (long)mMissingKeys.Count);
+                    Interlocked.Exchange(ref mMissingPictureCount, mMissingKeys.Count);
                 }
 
                 props = await GuardAsync<BasicProperties>(file.GetBasicPropertiesAsync(), PictureReadTimeout, ct, "picture stat").ConfigureAwait(false);

@@ -214,7 +214,7 @@ namespace AlbeRo.Classes
         public static bool? LastWanted {
             get {
                 int wanted = Volatile.Read(ref sLastWanted);
-                return wanted >= 0 ? wanted == 1 : (bool?)null;
+                return wanted >= 0 ? wanted == 1 : null;
             }
         }
 

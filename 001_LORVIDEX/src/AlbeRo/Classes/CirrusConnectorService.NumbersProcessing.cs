@@ -143,7 +143,7 @@ namespace AlbeRo.Classes
                     stage = "map";
                     const int MapCandidateLimit = 8;
                     List<CloudImageFact> mapCandidates = CirrusPachymetryMeasurements
-                        .PickMapCandidates((IEnumerable<CloudImageFact>)found.Images,
+                        .PickMapCandidates(found.Images,
                             entry.Eye, entry.ScanLocal, MapCandidateLimit);
                     attempt.Candidates = mapCandidates.Count;
                     Guid? mapImage = null;

@@ -103,7 +103,7 @@ namespace AlbeRo.Classes
                 WaitingInSaveLane = waitingInSaveLane,
                 OtherFastLaneBusy = false,
                 LastLiveIngestUtc = lastLiveTicks != 0
-                    ? new DateTime(lastLiveTicks, DateTimeKind.Utc) : (DateTime?)null,
+                    ? new DateTime(lastLiveTicks, DateTimeKind.Utc) : null,
                 HistoryPaused = CaptureMgr.HistoryLanesPaused
             };
             ApplyLiveAnalysisWait(tick.Settings.HistoryWindow);

@@ -292,13 +292,13 @@ namespace AlbeRo.Classes {
             return Task.Run(async () => {
                 string token = CirrusArchiveLayout.GrantToken;
                 if (string.IsNullOrEmpty(token)) {
-                    return (string)null;
+                    return null;
                 }
                 try {
                     var folder = await Windows.Storage.AccessCache.StorageApplicationPermissions.FutureAccessList.GetFolderAsync(token).AsTask().ConfigureAwait(false);
                     return folder == null ? null : folder.Path;
                 } catch {
-                    return (string)null;
+                    return null;
                 }
             });
         }
@@ -466,7 +466,7 @@ namespace AlbeRo.Classes {
             }
         }
         internal static int? ClockSuspectAppearancesOf(LORVIDEX.Core.Zenlelio.CirrusProgress p) {
-            return p == null ? (int?)null : p.ClockSuspectAppearances;
+            return p == null ? null : p.ClockSuspectAppearances;
         }
         private void ReportClockSuspect(LORVIDEX.Core.Zenlelio.CirrusProgress progress) {
             try {

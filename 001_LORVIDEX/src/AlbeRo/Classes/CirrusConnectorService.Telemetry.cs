@@ -377,7 +377,7 @@ namespace AlbeRo.Classes
                         OtherMapSop = epithelial == null ? null : epithelial.SopInstanceUid,
                         WorkingName = corneal.WorkingName,
                         Eye = document.Exam == null ? null : document.Exam.Eye,
-                        ScanLocal = document.Exam == null ? (DateTime?)null : document.Exam.ExamTime,
+                        ScanLocal = document.Exam == null ? null : document.Exam.ExamTime,
                         AnalysisBucket = source == null ? null : source.Bucket,
                         AnalysisName = source == null ? null : source.Name,
                         Json = json

@@ -140,7 +140,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                return App.mAppSettings.Values.TryGetValue(SupervisionOverrideKey, out object stored) && stored is bool value ? value : (bool?)null;
+                return App.mAppSettings.Values.TryGetValue(SupervisionOverrideKey, out object stored) && stored is bool value ? value : null;
             }
             catch
             {

@@ -221,7 +221,7 @@ namespace AlbeRo.Classes
                     RetrieveAvailability = BuildRetrieveAvailability(study),
                     MatchingInstanceCount = study.SopInstanceUids.Count > 0
                         ? study.SopInstanceUids.Count
-                        : (int?)null
+                        : null
                 })
                 .ToList();
         }

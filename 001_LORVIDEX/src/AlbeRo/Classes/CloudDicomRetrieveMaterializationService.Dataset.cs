@@ -45,7 +45,7 @@ namespace AlbeRo.Classes
                 }
             }
 
-            return image != null && image.CreatedAt > DateTimeOffset.MinValue.AddYears(1) ? image.CreatedAt.ToLocalTime() : (DateTimeOffset?)null;
+            return image != null && image.CreatedAt > DateTimeOffset.MinValue.AddYears(1) ? image.CreatedAt.ToLocalTime() : null;
         }
 
         /// <summary>Image Laterality (R or L) from the image's eye (OD/OS, right/left); null when unknown or both.</summary>

@@ -293,7 +293,7 @@ namespace AlbeRo.Classes
             string kind = NormalizeText(image?.ModalityName) ?? "DradeZa document";
             DateTimeOffset? taken = image != null && image.CaptureDate != 0
                 ? new DateTimeOffset(DateTimeUtils.ConvertMillisToDateTime(image.CaptureDate))
-                : (DateTimeOffset?)null;
+                : null;
             return TrimDicomText(kind + (taken.HasValue ? " " + taken.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : string.Empty), 64);
         }
 

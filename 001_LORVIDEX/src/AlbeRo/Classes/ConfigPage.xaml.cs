@@ -167,7 +167,7 @@ namespace AlbeRo
                 string exportRefusal = service == null ? null : service.ExportRefusal;
                 txtKeratographExportFolder.Text = exportFolder ?? "Off";
                 txtKeratographExportNote.Text = exportFolder != null
-                    ? exportRefusal ?? LORVIDEX.Core.Oculus.KeratographCard.LastMapWords(service == null ? (DateTime?)null : service.LastExportSentLocal, DateTime.Now)
+                    ? exportRefusal ?? LORVIDEX.Core.Oculus.KeratographCard.LastMapWords(service == null ? null : service.LastExportSentLocal, DateTime.Now)
                     : "Pick the folder the Keratograph exports into";
             }
             catch (Exception ex)

@@ -42,7 +42,7 @@ namespace AlbeRo.Classes
             var grant = await FindImageNet5RootGrantAsync(declaredLocation);
             if (grant == null) return null;
 
-            var rewritten = ImageNet5PathResolver.RewriteLocation(declaredLocation, (IEnumerable<ImageNet5GrantedRoot>)null);
+            var rewritten = ImageNet5PathResolver.RewriteLocation(declaredLocation, null);
             if (rewritten.Length <= grant.GrantedLocation.Length) return grant.Folder;
 
             var remainder = rewritten.Substring(grant.GrantedLocation.Length).Trim('\\');

@@ -238,8 +238,8 @@ namespace AlbeRo.Classes
                     Source = new DicomAppQuerySource
                     {
                         AETitle = source?.AETitle,
-                        Inspected = mwl?.Attempted == true ? count + (mwl.PendingResponseCount > count ? mwl.PendingResponseCount - count : 0) : (int?)null,
-                        Matched = mwl?.Attempted == true ? count : (int?)null,
+                        Inspected = mwl?.Attempted == true ? count + (mwl.PendingResponseCount > count ? mwl.PendingResponseCount - count : 0) : null,
+                        Matched = mwl?.Attempted == true ? count : null,
                         TruncationState = count >= max ? "truncated" : "complete",
                     },
                 };
@@ -262,8 +262,8 @@ namespace AlbeRo.Classes
                 Source = new DicomAppQuerySource
                 {
                     AETitle = source?.AETitle,
-                    Inspected = studies?.Attempted == true ? found : (int?)null,
-                    Matched = studies?.Attempted == true ? found : (int?)null,
+                    Inspected = studies?.Attempted == true ? found : null,
+                    Matched = studies?.Attempted == true ? found : null,
                     TruncationState = found >= max ? "truncated" : "complete",
                 },
             };

@@ -421,7 +421,7 @@ namespace AlbeRo.Services
             return mWorklistStatusEvaluator.Evaluate(new StatusEvaluationInput
             {
                 LastSuccessUtc = ParseTimestamp(state.LastSuccessUtc),
-                LastFailureUtc = failed ? ParseTimestamp(state.LastAttemptUtc) ?? DateTimeOffset.UtcNow : (DateTimeOffset?)null,
+                LastFailureUtc = failed ? ParseTimestamp(state.LastAttemptUtc) ?? DateTimeOffset.UtcNow : null,
                 SuccessLabel = "Synced",
                 ErrorLabel = "Sync failed",
                 IdleLabel = state.CachedEntryCount > 0 ? "Cached" : "Not synced",

@@ -742,7 +742,7 @@ namespace AlbeRo.Classes
                     if (!probe.ReadSessionSetupChallenge(await ExchangeAsync(writer, reader, probe.SessionSetupNegotiate(), cancel.Token)))
                     {
                         detail.Add("smb challenge 0x" + probe.SessionStatus.ToString("X8", CultureInfo.InvariantCulture));
-                        return probe.SessionStatus != 0xC000006Du ? probe.ResultHResult() : (int?)null;
+                        return probe.SessionStatus != 0xC000006Du ? probe.ResultHResult() : null;
                     }
                     if (probe.ReadSessionSetupResult(await ExchangeAsync(writer, reader, probe.SessionSetupAuthenticate(), cancel.Token)))
                     {

@@ -122,7 +122,7 @@ namespace AlbeRo.Classes
             try
             {
                 return File.Exists(ResultPath)
-                    ? (System.DateTimeOffset?)new System.DateTimeOffset(File.GetLastWriteTimeUtc(ResultPath),
+                    ? new System.DateTimeOffset(File.GetLastWriteTimeUtc(ResultPath),
                         System.TimeSpan.Zero)
                     : null;
             }

@@ -577,7 +577,7 @@ namespace AlbeRo.Classes
             Func<LocalDicomIndexRecord, string> key = level == DicomQueryRetrieveLevel.Image ? r => r.SopInstanceUid
                 : level == DicomQueryRetrieveLevel.Series ? r => r.SeriesInstanceUid
                 : level == DicomQueryRetrieveLevel.Patient ? r => r.PatientId
-                : (Func<LocalDicomIndexRecord, string>)(r => r.StudyInstanceUid);
+                : (r => r.StudyInstanceUid);
             foreach (var group in (records ?? Array.Empty<LocalDicomIndexRecord>()).Where(r => !string.IsNullOrWhiteSpace(key(r))).GroupBy(key, StringComparer.Ordinal))
             {
                 var first = group.First();

@@ -166,7 +166,7 @@ namespace AlbeRo.Classes
 
             var ports = row.Kind == StorageConfirmationRowKind.NotRegistered
                 ? StorageConfirmationRequestBook.CandidatePorts(0)
-                : (IReadOnlyList<int>)new[] { source.Port };
+                : (new[] { source.Port });
             RemoteDicomVerificationResponse firstEcho = null;
             RemoteDicomVerificationResponse successfulEcho = null;
             var answeredPort = ports[0];

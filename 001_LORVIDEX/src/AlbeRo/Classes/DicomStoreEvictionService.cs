@@ -133,14 +133,14 @@ private static DateTimeOffset? ReadLastQueryRetrieveServedUtc()
 DateTimeOffset? ticksRead = Interlocked.Read(ref sQueryRetrieveServedUtcTicks) > 0
 ? new DateTimeOffset(
 Interlocked.Read(ref sQueryRetrieveServedUtcTicks), TimeSpan.Zero)
-: (DateTimeOffset?)null;
+: null;
 String? folder = App.aDicomStoreIndexFolder?.Path;
 if (String.IsNullOrWhiteSpace(folder)) return ticksRead;
 String path = Path.Combine(folder, QueryRetrieveServedFileName);
 DateTimeOffset? fromFile;
 try
 {
-if (!File.Exists(path)) return ticksRead ?? (DateTimeOffset?)null;
+if (!File.Exists(path)) return ticksRead ?? null;
 DateTimeOffset? writtenUtc = null;
 try { writtenUtc = new DateTimeOffset(File.GetLastWriteTimeUtc(path), TimeSpan.Zero); }
 catch { }
@@ -907,7 +907,7 @@ private static Boolean MayBeOverCap()
 lock (sLock)
 {
 TimeSpan? statsAge = sLastStats != null && sLastStatsTicks >= 0
-? TimeSpan.FromTicks(NowTicks - sLastStatsTicks) : (TimeSpan?)null;
+? TimeSpan.FromTicks(NowTicks - sLastStatsTicks) : null;
 Int64 capBytes = sLastCapBytes > 0 ? sLastCapBytes :
 DicomStoreEviction.CapBytes(DiskSpaceGuard.CapacityBytes);
 return DicomStoreEvictionRunRules.MayBeOverCap(

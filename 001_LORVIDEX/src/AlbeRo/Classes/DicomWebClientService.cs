@@ -138,7 +138,7 @@ namespace AlbeRo.Classes
 
         private static int? Number(JObject item, string tag)
         {
-            return int.TryParse(Value(item, tag), NumberStyles.Integer, CultureInfo.InvariantCulture, out int number) ? number : (int?)null;
+            return int.TryParse(Value(item, tag), NumberStyles.Integer, CultureInfo.InvariantCulture, out int number) ? number : null;
         }
 
         /// <summary>QIDO-RS: GET {base}/studies with the given matching keys (PS3.18 10.6).</summary>

@@ -32,7 +32,7 @@ namespace AlbeRo.Classes
             {
                 Title = candidates.Count == 0 ? "No Duplicate Patients" : "Possible Duplicate Patients",
                 Content = candidates.Count == 0
-                    ? (object)new TextBlock { Text = "No patients of this location look like the same patient twice.", TextWrapping = TextWrapping.Wrap }
+                    ? new TextBlock { Text = "No patients of this location look like the same patient twice.", TextWrapping = TextWrapping.Wrap }
                     : list,
                 PrimaryButtonText = candidates.Count == 0 ? string.Empty : "Merge in Web App",
                 SecondaryButtonText = candidates.Count == 0 || frame == null ? string.Empty : "Open Patient",

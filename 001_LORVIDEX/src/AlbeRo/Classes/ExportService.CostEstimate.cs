@@ -253,7 +253,7 @@ namespace AlbeRo.Classes
 			foreach (KeyValuePair<string, int> pair in estimate.SourceReadOperationsByAccessTier)
 			{
 				decimal readUsdPer10k = GetReadOperationUsdPer10k(pair.Key, policy);
-				estimate.SourceReadOperationCostUsd += ((decimal)pair.Value / 10000m) * readUsdPer10k;
+				estimate.SourceReadOperationCostUsd += (pair.Value / 10000m) * readUsdPer10k;
 			}
 
 			decimal freeEgressGb = policy.FreeEgressPoolAppliedGb;
@@ -353,7 +353,7 @@ namespace AlbeRo.Classes
 
 		private static decimal BytesToDecimalGb(ulong bytes)
 		{
-			return bytes == 0 ? 0m : ((decimal)bytes / 1000000000m);
+			return bytes == 0 ? 0m : (bytes / 1000000000m);
 		}
 
 		private static decimal RoundMoney(decimal value)

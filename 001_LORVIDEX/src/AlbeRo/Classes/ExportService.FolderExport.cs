@@ -68,7 +68,7 @@ namespace AlbeRo.Classes
                             FileName = fileName,
                             DeviceName = ResolveDeviceNameForTrialRouting(img),
                             CaptureDateUtc = img.CaptureDate > 0
-                                ? (DateTime?)DateTimeOffset.FromUnixTimeMilliseconds(img.CaptureDate).UtcDateTime
+                                ? DateTimeOffset.FromUnixTimeMilliseconds(img.CaptureDate).UtcDateTime
                                 : null
                         });
                     }

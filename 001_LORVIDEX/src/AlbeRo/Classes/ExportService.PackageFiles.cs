@@ -45,7 +45,7 @@ namespace AlbeRo.Classes {
                 CaptureDate = image.CaptureDate,
                 CaptureDateLocal = FormatCandidateMillis(image.CaptureDate),
                 CreatedAtLocal = image.CreatedAt == DateTimeOffset.MinValue
-                    ? (string)null
+                    ? null
                     : image.CreatedAt.ToString("o", CultureInfo.InvariantCulture) };
         }
 

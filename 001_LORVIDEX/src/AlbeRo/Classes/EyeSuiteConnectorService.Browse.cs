@@ -208,7 +208,7 @@ namespace AlbeRo.Classes
                 Ledger = snapshot.Ledger,
                 ReservedKeys = snapshot.ReservedKeys,
                 NowLocal = nowLocal,
-                Options = PlanOptions((catchUpTicks <= 0) ? (DateTime?)null : new DateTime(catchUpTicks, DateTimeKind.Utc)),
+                Options = PlanOptions((catchUpTicks <= 0) ? null : new DateTime(catchUpTicks, DateTimeKind.Utc)),
                 HasSentBefore = snapshot.HasSentBefore,
                 Pause = snapshot.HostPause,
                 HeldAtHostKeys = snapshot.HeldAtHostKeys,
@@ -243,7 +243,7 @@ namespace AlbeRo.Classes
                 {
                     var imagePlan = ImagePlanInputOf(snapshot.ImageRows, snapshot.ImageGenders, snapshot.DatabaseId,
                         snapshot.Ledger, snapshot.ReservedKeys, nowLocal,
-                        (catchUpTicks <= 0) ? (DateTime?)null : new DateTime(catchUpTicks, DateTimeKind.Utc),
+                        (catchUpTicks <= 0) ? null : new DateTime(catchUpTicks, DateTimeKind.Utc),
                         snapshot.HasSentBefore, snapshot.HostPause, snapshot.ImageFileHolds, snapshot.ImagePrintoutHistoryPending,
                         snapshot.ImageFirstSeen, snapshot.ImagePresentAtFirstRead, snapshot.ImageChangedWhileWatched,
                         snapshot.ImageHeldInScope);
@@ -254,7 +254,7 @@ namespace AlbeRo.Classes
                 var reportWords = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var line in browse.Patients.SelectMany(p => p.Units))
                 {
-                    line.SentSource = (snapshot.Sources != null && snapshot.Sources.TryGetValue(line.Key, out var source)) ? (EyeSuitePrintoutSource?)source : null;
+                    line.SentSource = (snapshot.Sources != null && snapshot.Sources.TryGetValue(line.Key, out var source)) ? source : null;
                     line.RecreatedBecause = (snapshot.RecreatedBecause != null && snapshot.RecreatedBecause.TryGetValue(line.Key, out var reason)) ? reason : EyeSuiteOwnHoldReason.None;
                     line.OwnPrintoutInFolder = snapshot.OwnFolderNames != null && EyeSuiteOwnPrintouts.FindIn(snapshot.OwnFolderNames, line.Unit) != null;
                     reportWords[line.Key] = ReportWordsOf(snapshot, line);

@@ -459,7 +459,7 @@ namespace AlbeRo.Classes
             logText = ImageLogText(key, image);
             int? gender = snapshot.ImageGenders != null && snapshot.ImageGenders.TryGetValue(image.PatientKey, out int known)
                 ? known
-                : (int?)null;
+                : null;
             EyeSuiteImageIdentity identity = EyeSuiteImageIdentity.Resolve(image, gender, DateTime.Now, null);
             if (!identity.IsResolved)
             {

@@ -181,7 +181,7 @@ namespace AlbeRo.Classes
                 return new EyeSuiteOpenOutcome(false, "DradeZa did not return the patient");
             StorageMgr.Instance.CurrentPatient = patient;
             _ = RecordStageAsync("eyesuite-open-patient", "server=" + (settings == null ? "none" : settings.Describe()));
-            bool opened = GlobalHandlers.GlobalNavToPage(target, typeof(GalleryGridPage), true, imgId == Guid.Empty ? (Guid?)null : imgId);
+            bool opened = GlobalHandlers.GlobalNavToPage(target, typeof(GalleryGridPage), true, imgId == Guid.Empty ? null : imgId);
             return new EyeSuiteOpenOutcome(opened, opened ? null : "the gallery could not be opened");
         }
     }

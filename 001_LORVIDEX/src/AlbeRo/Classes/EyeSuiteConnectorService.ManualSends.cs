@@ -22,7 +22,7 @@ namespace AlbeRo.Classes
 
             EyeSuiteImageRecord record = ImageOf(mImageRows, mDatabaseId, request.Key);
             EyeSuiteImageItem item = record == null ? null : EyeSuiteImagePlanner.ItemFor(record, mDatabaseId,
-                PatientGenders().TryGetValue(record.PatientKey, out int gender) ? gender : (int?)null, nowLocal, null);
+                PatientGenders().TryGetValue(record.PatientKey, out int gender) ? gender : null, nowLocal, null);
             if (item == null)
             {
                 FinishManual(request, EyeSuiteManualSendState.Failed,

@@ -48,7 +48,7 @@ namespace AlbeRo.Classes
         /// </summary>
         private async Task<int> RunProgressionTurnAsync(EyeSuitePassContext pass, EyeSuiteTransferPlan plan, bool today, long nowUtcTicks, Stopwatch passClock)
         {
-            EyeSuiteTransferItem next = ((IEnumerable<EyeSuiteTransferItem>)plan.Pending).FirstOrDefault((EyeSuiteTransferItem candidate) =>
+            EyeSuiteTransferItem next = plan.Pending.FirstOrDefault((EyeSuiteTransferItem candidate) =>
                 IsDeferredProgression(candidate) && candidate.IsToday == today && !IsBackingOff(candidate.Key, nowUtcTicks));
             if (next == null)
                 return 0;

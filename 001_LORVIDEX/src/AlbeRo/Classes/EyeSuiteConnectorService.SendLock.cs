@@ -120,10 +120,10 @@ namespace AlbeRo.Classes
         internal static string OfficeMismatchSentence()
         {
             Guid loaded;
-            Guid? serverId = Guid.TryParse(SignInLocationClaim(), out loaded) ? (Guid?)loaded : null;
+            Guid? serverId = Guid.TryParse(SignInLocationClaim(), out loaded) ? loaded : null;
             string serverName = OfficeNameOf(serverId);
             Guid loggedIn;
-            Guid? signedInId = Guid.TryParse(App.aLocationId ?? string.Empty, out loggedIn) ? (Guid?)loggedIn : null;
+            Guid? signedInId = Guid.TryParse(App.aLocationId ?? string.Empty, out loggedIn) ? loggedIn : null;
             string signedInName = OfficeNameOf(signedInId);
             return CoreE.EyeSuiteSendLock.OfficeMismatchSentence(serverName, signedInName);
         }

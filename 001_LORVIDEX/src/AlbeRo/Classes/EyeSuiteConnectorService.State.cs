@@ -578,7 +578,7 @@ namespace AlbeRo.Classes
 					transportFailures,
 					serverFailures,
 					ticks > 0 ? new System.DateTime(ticks, System.DateTimeKind.Utc)
-					          : (System.DateTime?)null,
+					          : null,
 					lastError as string,
 					attention is bool && (bool)attention,
 					string.IsNullOrEmpty(reason as string) ? null : (string)reason);

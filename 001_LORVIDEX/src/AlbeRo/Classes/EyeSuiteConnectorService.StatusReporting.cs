@@ -392,7 +392,7 @@ namespace AlbeRo.Classes
 
         private static long CheckedSize(ulong size)
         {
-            if (size <= (ulong)long.MaxValue)
+            if (size <= long.MaxValue)
                 return (long)size;
             return long.MaxValue;
         }

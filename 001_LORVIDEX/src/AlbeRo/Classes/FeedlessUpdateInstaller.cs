@@ -899,7 +899,7 @@ namespace AlbeRo.Classes
             Exception error = null;
             try
             {
-                error = ((IAsyncInfo)op).ErrorCode;
+                error = op.ErrorCode;
             }
             catch
             {

@@ -44,7 +44,7 @@ namespace AlbeRo.Classes
                 else if (CurrentStoreKind() == "imagepool" && !ImagePoolHistoryListed)
                     result.Note = "Still listing older HEYEX history (" + ImagePoolFoldersQueued.ToString("N0", CultureInfo.CurrentCulture) + " folders to go); the newest scans are here already.";
                 var indexUtcTicks = IndexUtcTicks;
-                result.IndexUtc = indexUtcTicks > 0 ? new DateTime(indexUtcTicks, DateTimeKind.Utc) : (DateTime?)null;
+                result.IndexUtc = indexUtcTicks > 0 ? new DateTime(indexUtcTicks, DateTimeKind.Utc) : null;
                 result.IndexMilliseconds = LastIndexMilliseconds;
                 result.Ok = true;
                 if (CardCountsDue)

@@ -67,7 +67,7 @@ namespace AlbeRo.Classes
                     {
                         DateTime? examLocal = row.Entry.ExamUtc.HasValue
                             ? row.Entry.ExamUtc.Value.ToLocalTime()
-                            : (DateTime?)null;
+                            : null;
 
                         CloudImageFact match = row.Entry.IsOct
                             ? ImageNet5CloudMatch.FindMatch(facts.Facts, true, row.Entry.Eye, examLocal, claimed)
@@ -118,7 +118,7 @@ namespace AlbeRo.Classes
                     {
                         DateTime? examLocal = row.Entry.ExamUtc.HasValue
                             ? row.Entry.ExamUtc.Value.ToLocalTime()
-                            : (DateTime?)null;
+                            : null;
 
                         CloudImageFact match = ImageNet5CloudMatch.FindMatch(facts.Facts, true, row.Entry.Eye, examLocal, claimed)
                             ?? ImageNet5CloudMatch.FindConnectorUpload(facts.Facts, row.Entry.Eye, examLocal, claimed);

@@ -24,7 +24,7 @@ namespace AlbeRo.Classes
         private int RefreshHistoryBacklogCap() {
             const int FallbackCap = 200;
             long utcNow = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
-            if (utcNow - Interlocked.Read(ref mHistoryBacklogCapReadUtcTicks) < (long) TimeSpan.FromMinutes(10).Ticks) {
+            if (utcNow - Interlocked.Read(ref mHistoryBacklogCapReadUtcTicks) < TimeSpan.FromMinutes(10).Ticks) {
                 return Volatile.Read(ref mHistoryBacklogCapCache);
             }
             Interlocked.Exchange(ref mHistoryBacklogCapReadUtcTicks, utcNow);

@@ -284,7 +284,7 @@ namespace AlbeRo.Classes
         /// <summary>
         /// Newest exam seen in the index. Null before the first scan library load.
         /// </summary>
-        public DateTime? NewestExamUtc { get { lock (mStateLock) return mIndex == null ? (DateTime?)null : mIndex.NewestExamUtc; } }
+        public DateTime? NewestExamUtc { get { lock (mStateLock) return mIndex == null ? null : mIndex.NewestExamUtc; } }
         public long ExportedCount { get { return Interlocked.Read(ref mExportedCount); } }
         public long ExportFailedCount { get { return Interlocked.Read(ref mExportFailedCount); } }
         public long FramesCount { get { return Interlocked.Read(ref mFramesCount); } }

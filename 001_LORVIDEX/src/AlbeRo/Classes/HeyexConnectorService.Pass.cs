@@ -262,7 +262,7 @@ namespace AlbeRo.Classes
             {
                 return false;
             }
-            DateTime? examLocal = entry.ExamUtc.HasValue ? entry.ExamUtc.Value.ToLocalTime() : (DateTime?)null;
+            DateTime? examLocal = entry.ExamUtc.HasValue ? entry.ExamUtc.Value.ToLocalTime() : null;
             HeyexCloudDuplicateDecision cloud = HeyexCloudDuplicatePolicy.Decide(facts.Facts, entry.Eye, examLocal, CloudSiblingsOf(entry, cloudKey));
             if (cloud.NoFreeMatch)
             {
@@ -587,7 +587,7 @@ namespace AlbeRo.Classes
             public DateTime? EntryLastWrite(string name)
             {
                 HeyexFileStamp? stamp = result.Stamp(name);
-                return stamp.HasValue ? new DateTime(stamp.Value.LastWriteUtcTicks, DateTimeKind.Utc) : (DateTime?)null;
+                return stamp.HasValue ? new DateTime(stamp.Value.LastWriteUtcTicks, DateTimeKind.Utc) : null;
             }
         }
     }

@@ -51,7 +51,7 @@ namespace AlbeRo.Classes
                         if (emit)
                         {
                             DateTime? examLocal = entry == null || entry.ExamUtcTicks <= 0
-                                ? (DateTime?)null
+                                ? null
                                 : new DateTime(entry.ExamUtcTicks, DateTimeKind.Utc).ToLocalTime();
                             ConnectorOwedTelemetry.Owed("heyex", lane, sid, transition.Reason, examLocal, owedNow);
                         }

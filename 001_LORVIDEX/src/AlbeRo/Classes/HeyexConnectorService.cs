@@ -262,7 +262,7 @@ namespace AlbeRo.Classes
                     {
                         continue;
                     }
-                    DateTime? examLocal = candidate.ExamUtc.HasValue ? candidate.ExamUtc.Value.ToLocalTime() : (DateTime?)null;
+                    DateTime? examLocal = candidate.ExamUtc.HasValue ? candidate.ExamUtc.Value.ToLocalTime() : null;
                     siblings.Add(new HeyexCloudSibling(candidate.Sid, candidate.Eye, examLocal));
                 }
             }
@@ -363,7 +363,7 @@ namespace AlbeRo.Classes
 
         private static long CheckedSize(ulong size)
         {
-            if (size > (ulong)long.MaxValue)
+            if (size > long.MaxValue)
             {
                 throw new System.IO.IOException("File size exceeds the supported range.");
             }

@@ -120,7 +120,7 @@ namespace AlbeRo.Classes
             CurrentKey = EyeSuiteImageKeys.Key(databaseId, image);
             LastName = image.LastName;
             FirstName = image.FirstName;
-            DateOfBirth = image.BirthDate.HasValue ? image.BirthDate.Value.Date : (DateTime?)null;
+            DateOfBirth = image.BirthDate.HasValue ? image.BirthDate.Value.Date : null;
             Eye = EyeSuiteImageRecord.EyeTextOf(image.Eye);
             CapturedAt = image.CaptureTime;
             PersonKey = image.OrderKey;

@@ -417,7 +417,7 @@ namespace AlbeRo.Classes
             get
             {
                 long ticks = Interlocked.Read(ref sLastLocalMutationTicks);
-                return ticks == 0 ? (DateTimeOffset?)null : new DateTimeOffset(ticks, TimeSpan.Zero);
+                return ticks == 0 ? null : new DateTimeOffset(ticks, TimeSpan.Zero);
             }
         }
 

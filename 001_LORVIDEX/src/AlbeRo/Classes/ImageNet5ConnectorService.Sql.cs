@@ -112,7 +112,7 @@ namespace AlbeRo.Classes
                 long raw;
                 capture = fields[7].Length != 0 && long.TryParse(fields[7],
                         NumberStyles.None, CultureInfo.InvariantCulture, out raw)
-                        && raw > 0 && raw <= DateTime.MaxValue.Ticks ? new DateTime(raw) : (DateTime?)null;
+                        && raw > 0 && raw <= DateTime.MaxValue.Ticks ? new DateTime(raw) : null;
                 entries.Add(new ImageNet5ActivityEntry(
                     new DateTimeOffset(new DateTime(
                         Math.Min(whenTicks, DateTime.MaxValue.Ticks), DateTimeKind.Utc)),

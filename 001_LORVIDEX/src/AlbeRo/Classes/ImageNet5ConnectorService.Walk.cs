@@ -237,7 +237,7 @@ namespace AlbeRo.Classes
         private DateTime? WatchingSinceLocal()
         {
             long ticks = Interlocked.Read(ref mWatchingSinceUtcTicks);
-            return ticks > 0L ? new DateTime(ticks, DateTimeKind.Utc).ToLocalTime() : (DateTime?)null;
+            return ticks > 0L ? new DateTime(ticks, DateTimeKind.Utc).ToLocalTime() : null;
         }
 
         /// <summary>Whether a row captured at <paramref name="capturedLocal"/> belongs to this pass (Core's IMAGEnet live scope).</summary>

@@ -139,8 +139,8 @@ public sealed class ImageNet5SqlReader : IDisposable
             record => new ImageNet5WalkRow(
                 ImageNet5Cursor.FromBytes((byte[])record.GetValue(0)),
                 record.GetGuid(1),
-                record.IsDBNull(2) ? (Guid?)null : record.GetGuid(2),
-                record.IsDBNull(3) ? (DateTime?)null : record.GetDateTime(3)));
+                record.IsDBNull(2) ? null : record.GetGuid(2),
+                record.IsDBNull(3) ? null : record.GetDateTime(3)));
     }
 
     public Task<List<ImageNet5WalkRow>> ReadOctWalkListAsync(ImageNet5Cursor end)
@@ -151,9 +151,9 @@ public sealed class ImageNet5SqlReader : IDisposable
             record => new ImageNet5WalkRow(
                 ImageNet5Cursor.FromBytes((byte[])record.GetValue(0)),
                 record.GetGuid(1),
-                record.IsDBNull(2) ? (Guid?)null : record.GetGuid(2),
+                record.IsDBNull(2) ? null : record.GetGuid(2),
                 // MeasurementDateTime, else SessionDate.
-                record.IsDBNull(3) ? (record.IsDBNull(4) ? (DateTime?)null : record.GetDateTime(4))
+                record.IsDBNull(3) ? (record.IsDBNull(4) ? null : record.GetDateTime(4))
                     : record.GetDateTime(3)));
     }
 
@@ -228,7 +228,7 @@ public sealed class ImageNet5SqlReader : IDisposable
         {
             var row = await ReadSingleAsync("SELECT COUNT(*) AS archived FROM dbo.OCTDS WHERE Archive = 1;", null,
                 record => new[] { Convert.ToInt64(record.GetValue(0), CultureInfo.InvariantCulture) });
-            return row == null ? null : (long?)row[0];
+            return row == null ? null : row[0];
         }
         catch
         {
@@ -251,7 +251,7 @@ public sealed class ImageNet5SqlReader : IDisposable
             };
 
             var row = await ReadSingleAsync(sql, parameters, CountRow.From);
-            return row == null ? (long?)null : row.Total;
+            return row == null ? null : row.Total;
         }
         catch (Exception)
         {
@@ -300,7 +300,7 @@ public sealed class ImageNet5SqlReader : IDisposable
     {
         return new System.Data.SqlClient.SqlParameter("@since", SqlDbType.DateTime)
         {
-            Value = sinceLocal.HasValue ? (object)ClampSqlDateTime(sinceLocal.Value) : DBNull.Value
+            Value = sinceLocal.HasValue ? ClampSqlDateTime(sinceLocal.Value) : DBNull.Value
         };
     }
 
@@ -332,7 +332,7 @@ public sealed class ImageNet5SqlReader : IDisposable
     {
         return new System.Data.SqlClient.SqlParameter("@q", SqlDbType.NVarChar, 128)
         {
-            Value = !string.IsNullOrEmpty(likePattern) ? (object)likePattern : DBNull.Value
+            Value = !string.IsNullOrEmpty(likePattern) ? likePattern : DBNull.Value
         };
     }
 

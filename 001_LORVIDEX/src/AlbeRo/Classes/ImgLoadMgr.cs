@@ -246,7 +246,7 @@ namespace AlbeRo.Classes
 
             if (getThumbnail)
             {
-                bmp.DecodePixelWidth = (int)160;
+                bmp.DecodePixelWidth = 160;
                 if (img.HasFrameNavigation && !string.IsNullOrWhiteSpace(img.CurrentFrameUrl))
                 {
                     usedImageSource = img.CurrentFrameUrl;
@@ -259,7 +259,7 @@ namespace AlbeRo.Classes
             }
             else
             {
-                bmp.DecodePixelWidth = (int)1024;
+                bmp.DecodePixelWidth = 1024;
                 if (img.HasFrameNavigation && !string.IsNullOrWhiteSpace(img.CurrentFrameUrl))
                 {
                     usedImageSource = img.CurrentFrameUrl;

@@ -15,7 +15,7 @@ namespace AlbeRo.Classes
             get
             {
                 long ticks = Interlocked.Read(ref mLastExportSentUtcTicks);
-                return ticks == 0 ? (DateTime?)null : new DateTime(ticks, DateTimeKind.Utc).ToLocalTime();
+                return ticks == 0 ? null : new DateTime(ticks, DateTimeKind.Utc).ToLocalTime();
             }
         }
 

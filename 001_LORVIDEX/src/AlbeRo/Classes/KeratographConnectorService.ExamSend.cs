@@ -213,7 +213,7 @@ namespace AlbeRo.Classes
             var file_sha = Sha256Hex(bytes);
             if (mExamSizes != null)
             {
-                mExamSizes.Record(file_key, (long)bytes.Length);
+                mExamSizes.Record(file_key, bytes.Length);
                 mExamSizesDirty = true;
             }
             if (!await TryWriteLedgerAsync(file_key, () => KeratographLedger.RecordExamDone(mLedger, file_key, handed_total, modified, file_sha, DateTimeOffset.UtcNow.UtcDateTime.Ticks), true, LogTextOf(item)).ConfigureAwait(false)) return SendOutcome.Skipped;

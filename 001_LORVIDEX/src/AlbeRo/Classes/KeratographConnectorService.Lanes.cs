@@ -275,7 +275,7 @@ namespace AlbeRo.Classes
                 return "name";
             IEnumerable<KeratographExam> near = examsByDate != null
                 ? examsByDate[when]
-                : (IEnumerable<KeratographExam>)(exams ?? new KeratographExam[0]);
+                : exams ?? new KeratographExam[0];
             KeratographPrintoutMatch match;
             if (pdfName != null)
                 match = KeratographPrintoutMatch.Find(pdfName, near);

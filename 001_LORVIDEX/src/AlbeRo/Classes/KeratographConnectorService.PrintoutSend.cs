@@ -272,10 +272,10 @@ namespace AlbeRo.Classes
 				string workingName = Path.GetFileNameWithoutExtension(isScreen ? KeratographScreens.WorkingNameOf(exam, sha, WorkingNameMarker, screen.Extension) : KeratographPrintouts.WorkingNameOf(exam, sha, WorkingNameMarker));
 				if (IsReservedInCurrentScope(key, workingName))
 				{
-					KeratographLedger.RecordPictureSend(mLedger, key, (long)bytes.Length, lastWrite, sentKey, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
+					KeratographLedger.RecordPictureSend(mLedger, key, bytes.Length, lastWrite, sentKey, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
 					if (isScreen)
 					{
-						KeratographLedger.RecordPictureSend(mLedger, KeratographScreens.BytesKeyOf(sha), (long)bytes.Length, lastWrite, sentKey, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
+						KeratographLedger.RecordPictureSend(mLedger, KeratographScreens.BytesKeyOf(sha), bytes.Length, lastWrite, sentKey, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
 					}
 					mSentPictureShas.Add(sentKey);
 					mLedgerDirty = true;
@@ -326,10 +326,10 @@ namespace AlbeRo.Classes
 			handOver.ExamDate = exam.ExamDate;
 			handOver.RecordLedger = delegate()
 			{
-				KeratographLedger.RecordPictureSend(mLedger, key, (long)bytes.Length, lastWrite, sentKey, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
+				KeratographLedger.RecordPictureSend(mLedger, key, bytes.Length, lastWrite, sentKey, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
 				if (isScreen)
 				{
-					KeratographLedger.RecordPictureSend(mLedger, KeratographScreens.BytesKeyOf(sha), (long)bytes.Length, lastWrite, sentKey, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
+					KeratographLedger.RecordPictureSend(mLedger, KeratographScreens.BytesKeyOf(sha), bytes.Length, lastWrite, sentKey, DateTimeOffset.UtcNow.UtcDateTime.Ticks);
 				}
 				mSentPictureShas.Add(sentKey);
 				mLedgerDirty = true;
@@ -358,7 +358,7 @@ namespace AlbeRo.Classes
 					properties.Add("emr", emrVerdict);
 					properties.Add("id", idVerdict ?? string.Empty);
 					Dictionary<string, double> metrics = new Dictionary<string, double>();
-					metrics.Add("bytes", (double)bytes.Length);
+					metrics.Add("bytes", bytes.Length);
 					metrics.Add("examAgeMinutes", Math.Floor((DateTime.Now - exam.ExamDate).TotalMinutes));
 					metrics.Add("seenToSentSeconds", Math.Round(TimeSpan.FromTicks(DateTimeOffset.UtcNow.UtcDateTime.Ticks - look.FirstSeenUtcTicks).TotalSeconds, 1));
 					App.LogTelemetry("KeratographScreen", null, properties, metrics);

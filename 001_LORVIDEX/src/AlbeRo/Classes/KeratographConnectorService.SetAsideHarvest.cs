@@ -82,7 +82,7 @@ namespace AlbeRo.Classes
                                         SourceFile = lParts[5],
                                         Flat = lParts[4] == "1",
                                         FirstSeenUtcTicks = lFirstSeen,
-                                        WrittenLocal = lWrite > 0 ? new DateTime(lWrite) : (DateTime?)null,
+                                        WrittenLocal = lWrite > 0 ? new DateTime(lWrite) : null,
                                         InBaseline = lParts[2] == "1",
                                         Stored = true,
                                     };

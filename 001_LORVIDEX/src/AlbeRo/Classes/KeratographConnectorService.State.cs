@@ -299,7 +299,7 @@ namespace AlbeRo.Classes
             get
             {
                 var current = Volatile.Read(ref sLastWanted);
-                return current < 0 ? (bool?)null : current == 1;
+                return current < 0 ? null : current == 1;
             }
         }
 

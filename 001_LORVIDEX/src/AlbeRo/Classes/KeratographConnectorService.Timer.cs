@@ -96,7 +96,7 @@ namespace AlbeRo.Classes
         /// <summary>A file size as a long, capped at long.MaxValue.</summary>
         private static long CheckedSize(ulong size)
         {
-            return size <= (ulong)long.MaxValue ? (long)size : long.MaxValue;
+            return size <= long.MaxValue ? (long)size : long.MaxValue;
         }
 
         /// <summary>The lower-case hex SHA-256 of the bytes (no bytes hash as empty).</summary>

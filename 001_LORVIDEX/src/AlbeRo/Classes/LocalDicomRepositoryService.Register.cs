@@ -19,7 +19,7 @@ namespace AlbeRo.Classes
         private static int? GetNullableInt(DicomDataset dataset, DicomTag tag)
         {
             string text = dataset?.GetSingleValueOrDefault<string>(tag, null);
-            return int.TryParse(text?.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int value) ? value : (int?)null;
+            return int.TryParse(text?.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int value) ? value : null;
         }
 
         private Task<StorageFolder> GetInstanceBucketFolderAsync(string contentSha256)

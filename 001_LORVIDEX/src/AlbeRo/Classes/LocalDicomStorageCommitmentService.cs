@@ -511,7 +511,7 @@ namespace AlbeRo.Classes
                             SopClassUid = Text(reader, 2),
                             SopInstanceUid = Text(reader, 3),
                             CommitmentState = Text(reader, 4),
-                            FailureReasonCode = reader.IsDBNull(5) ? (int?)null : reader.GetInt32(5),
+                            FailureReasonCode = reader.IsDBNull(5) ? null : reader.GetInt32(5),
                             FailureDetail = Text(reader, 6),
                             RetainedFilePath = Text(reader, 7),
                             RetainedContentSha256 = Text(reader, 8),

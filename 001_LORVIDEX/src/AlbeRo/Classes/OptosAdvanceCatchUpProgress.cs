@@ -87,7 +87,7 @@ namespace AlbeRo.Classes
             get
             {
                 double rate = RatePerSecond;
-                return Done || rate <= 0 || Total <= Checked ? (TimeSpan?)null : TimeSpan.FromSeconds((Total - Checked) / rate);
+                return Done || rate <= 0 || Total <= Checked ? null : TimeSpan.FromSeconds((Total - Checked) / rate);
             }
         }
     }

@@ -68,7 +68,7 @@ namespace AlbeRo.Classes {
           bool reverse = processNewestFirst;
           HistoryWalkKey? walkResumeKey = resuming
             ? OptosAdvanceConnectorService.ReadBackfillKey()
-            : (HistoryWalkKey?)null;
+            : null;
           walk = HistoryWalk.Create(entries, reverse, walkResumeKey);
           listElapsedMs = listClock.ElapsedMilliseconds;
         }

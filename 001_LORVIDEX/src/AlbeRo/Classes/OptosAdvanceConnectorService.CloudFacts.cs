@@ -367,7 +367,7 @@ namespace AlbeRo.Classes
             {
                 if (row == null || row.IsCopiedToCloud.HasValue)
                     continue;
-                row.IsCopiedToCloud = row.AllLedgered ? true : row.LedgeredPhotos > 0 ? (bool?)null : false;
+                row.IsCopiedToCloud = row.AllLedgered ? true : row.LedgeredPhotos > 0 ? null : false;
             }
         }
 

@@ -295,7 +295,7 @@ namespace AlbeRo.Classes
 
             long? dob = sample.DateOfBirth.HasValue
                 ? DateTimeUtils.ConvertDOBToMillis(sample.DateOfBirth.Value)
-                : (long?)null;
+                : null;
 
             // Asked by name alone; the date of birth is compared below.
             ObservableCollection<Patient> candidates;

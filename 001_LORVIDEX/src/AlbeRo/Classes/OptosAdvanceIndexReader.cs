@@ -263,7 +263,7 @@ public sealed partial class OptosAdvanceIndexReader : IDisposable
 
 	private static DateTime? NullableDate(IDataRecord record, int i)
 	{
-		return record.IsDBNull(i) ? (DateTime?)null : record.GetDateTime(i);
+		return record.IsDBNull(i) ? null : record.GetDateTime(i);
 	}
 
 	private static bool Flag(IDataRecord record, int i)
@@ -280,8 +280,8 @@ public sealed partial class OptosAdvanceIndexReader : IDisposable
 	private static SqlParameter SearchParameter(string search)
 	{
 		string text = (search ?? string.Empty).Trim();
-		object value = text.Length == 0 ? (object)DBNull.Value
-			: "%" + text.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "%";
+		object value = text.Length == 0 ? DBNull.Value
+            : "%" + text.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "%";
 		return new SqlParameter("@search", SqlDbType.NVarChar, 256) { Value = value };
 	}
 

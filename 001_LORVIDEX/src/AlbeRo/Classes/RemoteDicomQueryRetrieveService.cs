@@ -217,8 +217,8 @@ namespace AlbeRo.Classes
                                 null,
                                 candidateSopInstanceUid,
                                 null,
-                                candidateImage.DicomRows > 0 ? candidateImage.DicomRows : (int?)null,
-                                candidateImage.DicomColumns > 0 ? candidateImage.DicomColumns : (int?)null,
+                                candidateImage.DicomRows > 0 ? candidateImage.DicomRows : null,
+                                candidateImage.DicomColumns > 0 ? candidateImage.DicomColumns : null,
                                 false),
                             "RemoteDicomScu");
                     }

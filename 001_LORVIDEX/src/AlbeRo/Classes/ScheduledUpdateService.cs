@@ -1020,7 +1020,7 @@ namespace AlbeRo.Classes
                         appliedVia,
                         policy.FeedlessMethod,
                         banner
-                            ? (Func<string>)this.RecheckGateBeforeShutdown
+                            ? RecheckGateBeforeShutdown
                             : this.RecheckBytesInFlightBeforeShutdown);
                 }
             }

@@ -120,7 +120,7 @@ namespace AlbeRo.Classes
             {
                 try
                 {
-                    await App.AppendAuthDiagnosticAsync("StorageMgr.CallDataStoreAsync", string.Format("Retrying method {0} after silent session refresh.", (object)method), null);
+                    await App.AppendAuthDiagnosticAsync("StorageMgr.CallDataStoreAsync", string.Format("Retrying method {0} after silent session refresh.", method), null);
                     await CallDataStoreAsync(method, args);
                 }
                 finally
@@ -132,14 +132,14 @@ namespace AlbeRo.Classes
 
             if (StorageMgr.IsExpiredSessionException(failure))
             {
-                await StorageMgr.HandleSessionTimeoutAsync("StorageMgr.CallDataStoreAsync", string.Format("Method {0} observed an expired-session exception: {1}", (object)method, (object)failure.Message), true);
+                await StorageMgr.HandleSessionTimeoutAsync("StorageMgr.CallDataStoreAsync", string.Format("Method {0} observed an expired-session exception: {1}", method, failure.Message), true);
             }
         }
 
         public static async Task CancelBackgroundUploads()
         {
             IReadOnlyList<UploadOperation> uploads = await BackgroundUploader.GetCurrentUploadsAsync();
-            await Utils.WriteErrorLogAsync(Utils.ErrorCategory.Network.ToString(), (string)null, string.Format("Cancelling {0} background uploads", (object)uploads.Count));
+            await Utils.WriteErrorLogAsync(Utils.ErrorCategory.Network.ToString(), null, string.Format("Cancelling {0} background uploads", uploads.Count));
             foreach (UploadOperation upload in uploads)
             {
                 IAsyncOperationWithProgress<UploadOperation, UploadOperation> uploadOperation = upload.AttachAsync();

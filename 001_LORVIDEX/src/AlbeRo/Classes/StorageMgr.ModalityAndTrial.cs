@@ -102,7 +102,7 @@ namespace AlbeRo.Classes
                         App.LogTelemetry("ImageModalityCreateFailed",
                             null,
                             new Dictionary<string, string> { { "name", choice.CreateName ?? string.Empty }, { "scanModality", family.Abbreviation ?? string.Empty }, { "purpose", purpose ?? string.Empty }, { "failure", createFailure ?? string.Empty }, { "locationId", locationId } },
-                            new Dictionary<string, double> { { "status", (double)createResult.StatusCode }, { "durationMs", sw.ElapsedMilliseconds } });
+                            new Dictionary<string, double> { { "status", createResult.StatusCode }, { "durationMs", sw.ElapsedMilliseconds } });
                         return ModalityResolution.Failed("create-" + createFailure, locationId);
                     }
 

@@ -71,7 +71,7 @@ namespace AlbeRo.Classes
                         FileName = exportedFileName,
                         ExplicitResend = explicitResend,
                         DeviceName = deviceName,
-                        CaptureDateUtc = img.CaptureDate <= 0 ? (DateTime?)null : DateTimeOffset.FromUnixTimeMilliseconds(img.CaptureDate).UtcDateTime
+                        CaptureDateUtc = img.CaptureDate <= 0 ? null : DateTimeOffset.FromUnixTimeMilliseconds(img.CaptureDate).UtcDateTime
                     }
                 };
                 await TrialKitService.QueueForDrainAsync(batch, "capture");

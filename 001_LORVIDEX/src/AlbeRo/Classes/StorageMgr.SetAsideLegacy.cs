@@ -109,8 +109,8 @@ namespace AlbeRo.Classes
             };
             Dictionary<string, double> nums = new Dictionary<string, double>()
             {
-                { "moved", (double)moved },
-                { "failed", (double)failed }
+                { "moved", moved },
+                { "failed", failed }
             };
             App.LogTelemetry("LocalQueueLegacyItemsSetAside", null, strs, nums);
             return moved;

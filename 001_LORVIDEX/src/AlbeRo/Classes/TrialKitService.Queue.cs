@@ -131,7 +131,7 @@ namespace AlbeRo.Classes
                 try { folderPath = entry.Folder == null ? null : entry.Folder.Path; } catch (Exception) { }
                 EdcUploadIntent intent = EdcUploadIntent.Create(ConnectorKind, subject,
                     string.IsNullOrEmpty(folderPath) ? null : Path.Combine(folderPath, entry.FileName), entry.FileName, DateTime.UtcNow);
-                intent.ImageId = entry.ImageId == Guid.Empty ? (Guid?)null : entry.ImageId;
+                intent.ImageId = entry.ImageId == Guid.Empty ? null : entry.ImageId;
                 intent.FormKey = formKey;
                 intent.FieldKey = fieldKey;
                 intent.SiteKey = string.IsNullOrWhiteSpace(App.aTrialKitSiteId) ? null : App.aTrialKitSiteId.Trim();

@@ -130,7 +130,7 @@ namespace AlbeRo.Classes
                 DateTime parsedDay;
                 DateTime? captureDay = TrialKitSchedule.TryParseTrialKitDate(recordDate, out parsedDay)
                     ? parsedDay
-                    : (DateTime?)null;
+                    : null;
                 string targetIntervalId = string.IsNullOrWhiteSpace(App.aTrialKitIntervalId) ? null : App.aTrialKitIntervalId.Trim();
                 string signal = targetIntervalId != null ? "config-override" : null;
                 string intervalName = null;

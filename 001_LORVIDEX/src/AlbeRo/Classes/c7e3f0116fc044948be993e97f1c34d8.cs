@@ -51,7 +51,7 @@ namespace AlbeRo.Classes
             var patientDTOs = JsonConvert.DeserializeObject<List<PatientDTO>>(json);
             App.LogTelemetry("PatientSearch", null, null, new Dictionary<string, double> {
                 { "durationMs", sw.ElapsedMilliseconds },
-                { "resultCount", (double)(patientDTOs?.Count ?? 0) }
+                { "resultCount", patientDTOs?.Count ?? 0 }
             });
             var patients = (patientDTOs ?? new List<PatientDTO>()).Aggregate(workspaceCollection, (acc, dto) =>
             {
@@ -72,7 +72,7 @@ namespace AlbeRo.Classes
                 Id = patient.Id.ToString(),
                 FirstName = patient.Firstname,
                 LastName = patient.Lastname,
-                DateOfBirth = patient.DOB == 0 ? (DateTime?)null : DateTimeUtils.ConvertMillisToDateTime(patient.DOB),
+                DateOfBirth = patient.DOB == 0 ? null : DateTimeUtils.ConvertMillisToDateTime(patient.DOB),
                 EmrId = patient.EMRId,
                 Gender = patient.Gender
             };

@@ -32,7 +32,7 @@ namespace AlbeRo.Entities
             FirstName = patient.Firstname;
             LastName = patient.Lastname;
             MiddleInitial = patient.MiddleInitial;
-            DateOfBirth = patient.DOB == 0 ? (DateTime?)null : DateTimeUtils.ConvertMillisToDateTime(patient.DOB);
+            DateOfBirth = patient.DOB == 0 ? null : DateTimeUtils.ConvertMillisToDateTime(patient.DOB);
             EmrId = patient.EMRId;
             Gender = patient.Gender;
             IsHidden = patient.IsHidden;
@@ -44,7 +44,7 @@ namespace AlbeRo.Entities
             {
                 Id = Guid.TryParse(Id, out Guid id) ? id : Guid.Empty,
                 TenantId = TenantId,
-                LocationId = Guid.TryParse(LocationId, out Guid locationId) ? locationId : (Guid?)null,
+                LocationId = Guid.TryParse(LocationId, out Guid locationId) ? locationId : null,
                 Firstname = FirstName,
                 Lastname = LastName,
                 MiddleInitial = MiddleInitial,

@@ -224,7 +224,7 @@ namespace AlbeRo
         private void ShowRememberedHeyexProbe()
         {
             object value;
-            string sentence = ((IDictionary<string, object>)mAppSettings.Values).TryGetValue(HeyexLastProbeSetting, out value) && value != null ? value.ToString() : null;
+            string sentence = mAppSettings.Values.TryGetValue(HeyexLastProbeSetting, out value) && value != null ? value.ToString() : null;
             if (string.IsNullOrWhiteSpace(sentence))
             {
                 ShowHeyexTestProblem(null);
@@ -232,7 +232,7 @@ namespace AlbeRo
             }
 
             long ticks = 0;
-            bool hasTime = ((IDictionary<string, object>)mAppSettings.Values).TryGetValue(HeyexLastProbeUtcSetting, out value) && value != null && long.TryParse(value.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out ticks) && ticks > 0;
+            bool hasTime = mAppSettings.Values.TryGetValue(HeyexLastProbeUtcSetting, out value) && value != null && long.TryParse(value.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out ticks) && ticks > 0;
             ShowHeyexTestOk(sentence, hasTime ? new DateTime(ticks, DateTimeKind.Utc) : default(DateTime?));
         }
 

@@ -156,7 +156,7 @@ namespace AlbeRo
 
                     mThumbnailPairAvailabilityCache.Remove(host.Id);
 
-                    var container = GalleryThumbnailGridView.ContainerFromItem(item) as DependencyObject;
+                    var container = GalleryThumbnailGridView.ContainerFromItem(item);
                     if (container == null)
                         continue;
 

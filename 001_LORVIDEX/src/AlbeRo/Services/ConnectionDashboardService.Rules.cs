@@ -68,7 +68,7 @@ namespace AlbeRo.Services
         {
             return DateTimeOffset.TryParse(Normalize(stored), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset value)
                 ? value
-                : (DateTimeOffset?)null;
+                : null;
         }
 
         /// <summary>Why the patient is on the worklist: the requested procedure.</summary>

@@ -162,9 +162,9 @@ namespace AlbeRo.Services
                     ["acceptedRecentTail"] = evidence.RecentAcceptedCount,
                     ["duplicateRecentTail"] = evidence.RecentDuplicateCount,
                     ["conflictRecentTail"] = evidence.RecentConflictCount,
-                    ["retainedIndex"] = evidence.RetainedIndexAvailable ? evidence.RetainedIndexCount : (object)null,
-                    ["cloudConfirmedIndex"] = evidence.RetainedIndexAvailable ? evidence.CloudConfirmedIndexCount : (object)null,
-                    ["pendingCommitmentsJournal"] = evidence.CommitmentJournalAvailable ? evidence.PendingCommitmentCount : (object)null,
+                    ["retainedIndex"] = evidence.RetainedIndexAvailable ? evidence.RetainedIndexCount : null,
+                    ["cloudConfirmedIndex"] = evidence.RetainedIndexAvailable ? evidence.CloudConfirmedIndexCount : null,
+                    ["pendingCommitmentsJournal"] = evidence.CommitmentJournalAvailable ? evidence.PendingCommitmentCount : null,
                     ["succeededCommitmentsRecentTail"] = evidence.RecentSucceededCommitmentCount,
                     ["failedCommitmentsRecentTail"] = evidence.RecentFailedCommitmentCount
                 },

@@ -615,8 +615,8 @@ namespace AlbeRo
                 ? probe.OctArchived
                 : (svc.CurrentDatabaseDiagnostics == null ? 0L : svc.CurrentDatabaseDiagnostics.OctArchivedCount);
             bool? readable = folder.Length == 0
-                ? (bool?)null
-                : (probe != null ? (bool?)probe.OctArchiveFolderReadable : svc.OctArchiveFolderReadable);
+                ? null
+                : (probe != null ? probe.OctArchiveFolderReadable : svc.OctArchiveFolderReadable);
             string count = archived.ToString(System.Globalization.CultureInfo.CurrentCulture);
             string text;
             if (folder.Length == 0)

@@ -154,7 +154,7 @@ namespace AlbeRo.ViewModels
                 string summary = result != null
                     ? AutoSignInSetupAgentChannel.DescribeResult(result)
                     : string.IsNullOrWhiteSpace(detail)
-                        ? AutoSignInSetupAgentChannel.DescribeResult((AutoSignInSetupResult)null)
+                        ? AutoSignInSetupAgentChannel.DescribeResult(null)
                         : detail;
 
                 if (outcome == "finished")

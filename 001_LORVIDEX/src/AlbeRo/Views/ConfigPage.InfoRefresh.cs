@@ -207,7 +207,7 @@ namespace AlbeRo
                     var onSystemDrive = await ConfigService.CountSidecarsOnSystemDriveAsync();
                     var free = ConfigService.LocalDataFreeBytes;
                     text = LocalDataFolder.SetText(folder.Path, measure.Files, measure.Bytes,
-                        free < 0 ? (long?)null : free, onSystemDrive);
+                        free < 0 ? null : free, onSystemDrive);
                 }
 
                 if (mLocalDataMoveActive) return;

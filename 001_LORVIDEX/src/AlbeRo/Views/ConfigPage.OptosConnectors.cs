@@ -840,7 +840,7 @@ namespace AlbeRo
         {
             try
             {
-                StorageFile saved = await SaveOptosAdvanceIndexHelpScript(await IndexMatchEngine.GetFixScript(CancellationToken.None)) as StorageFile;
+                StorageFile saved = await SaveOptosAdvanceIndexHelpScript(await IndexMatchEngine.GetFixScript(CancellationToken.None));
                 if (saved != null)
                 {
                     ShowToast("Saved " + saved.Name + " in your Documents \u2014 fix-optosadvance-index-access.sql");

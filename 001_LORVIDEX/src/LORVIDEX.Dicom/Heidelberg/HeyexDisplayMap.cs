@@ -34,7 +34,7 @@ namespace LORVIDEX.Dicom.Heidelberg
             }
             if (logValue >= 1.0)
             {
-                return (ushort)MaxValue;
+                return MaxValue;
             }
             long scaled = (long)Math.Round(logValue * MaxValue);
             return (ushort)scaled;
@@ -102,7 +102,7 @@ namespace LORVIDEX.Dicom.Heidelberg
             }
             if (logValue >= 1.0)
             {
-                return (byte)MaxValue8;
+                return MaxValue8;
             }
             long scaled = (long)Math.Round(logValue * MaxValue8);
             return (byte)scaled;

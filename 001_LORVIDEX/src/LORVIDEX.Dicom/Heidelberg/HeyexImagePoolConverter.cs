@@ -27,7 +27,7 @@ namespace LORVIDEX.Dicom.Heidelberg
         {
             if (vendorFile == null) throw new ArgumentNullException("vendorFile");
             var result = new HeyexImagePoolConversion { BytesIn = vendorFile.Length };
-            var stripped = HeyexImagePoolDicom.StripPrivateGroup(vendorFile, (ushort)0x0051);
+            var stripped = HeyexImagePoolDicom.StripPrivateGroup(vendorFile, 0x0051);
             result.PrivateStripped = !ReferenceEquals(stripped, vendorFile);
             DicomFile file;
             using (var input = new MemoryStream(stripped, false))

@@ -159,7 +159,7 @@ namespace LORVIDEX.Dicom.Heidelberg
 				{
 					"0",
 					"0",
-					TopconDicomCommon.Ds((double)j * sliceSpacingMm)
+					TopconDicomCommon.Ds(j * sliceSpacingMm)
 				});
 				DicomDataset frameGroups = new DicomDataset();
 				frameGroups.AddOrUpdate(new DicomSequence(DicomTag.FrameContentSequence, new DicomDataset[1] { frameContent }));
@@ -170,7 +170,7 @@ namespace LORVIDEX.Dicom.Heidelberg
 			DicomPixelData pixelData = DicomPixelData.Create(dataset, true);
 			for (int k = 0; k < frameCount; k++)
 			{
-				pixelData.AddFrame((IByteBuffer)new MemoryByteBuffer(pixels[k]));
+				pixelData.AddFrame(new MemoryByteBuffer(pixels[k]));
 			}
 			dataset.AddOrUpdate(DicomTag.NumberOfFrames, new string[1] { frameCount.ToString(CultureInfo.InvariantCulture) });
 			stats = new WriteStats
@@ -216,7 +216,7 @@ namespace LORVIDEX.Dicom.Heidelberg
 				HeyexBscanMeta lastMeta = series.Bscans[series.Bscans.Count - 1].Meta;
 				double dx = (double)lastMeta.StartX - (double)meta.StartX;
 				double dy = (double)lastMeta.StartY - (double)meta.StartY;
-				sliceSpacingMm = Math.Sqrt(dx * dx + dy * dy) * options.DegreesToMm / (double)(series.Bscans.Count - 1);
+				sliceSpacingMm = Math.Sqrt(dx * dx + dy * dy) * options.DegreesToMm / (series.Bscans.Count - 1);
 			}
 		}
 

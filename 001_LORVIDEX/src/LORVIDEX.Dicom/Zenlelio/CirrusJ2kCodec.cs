@@ -150,7 +150,7 @@ namespace LORVIDEX.Dicom.Zenlelio
                 src.Write(pgm, 0, pgm.Length);
                 src.Write(pixels, 0, pixels.Length);
                 src.Position = 0;
-                var parameters = CSJ2K.J2kImage.GetDefaultEncoderParameterList((string[][])null);
+                var parameters = CSJ2K.J2kImage.GetDefaultEncoderParameterList(null);
                 parameters["file_format"] = "off";
                 parameters["lossless"] = "on";
                 parameters["verbose"] = "off";

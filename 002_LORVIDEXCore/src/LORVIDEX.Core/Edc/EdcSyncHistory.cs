@@ -108,7 +108,7 @@ namespace LORVIDEX.Core.Edc
                         // The newest wait reason is also kept on its own fold.
                         if (!string.IsNullOrEmpty(intent.LastError))
                         {
-                            DateTime? waitingSoFar = latestWaitingProblemUtc.TryGetValue(row, out DateTime seen) ? (DateTime?)seen : null;
+                            DateTime? waitingSoFar = latestWaitingProblemUtc.TryGetValue(row, out DateTime seen) ? seen : null;
                             if (waitingSoFar == null || intentActivityUtc >= waitingSoFar.Value)
                             {
                                 row.LatestWaitingProblem = TrialKitLastError.Message(intent.LastError);

@@ -103,7 +103,7 @@ namespace LORVIDEX.Core.Edc
 
         /// When the wait runs out, or null when the row has none.
         public static DateTime? ExpiresUtc(EdcUploadIntent intent)
-            => intent?.EnrollmentWaitStartedUtc is DateTime started ? started.Add(Window) : (DateTime?)null;
+            => intent?.EnrollmentWaitStartedUtc is DateTime started ? started.Add(Window) : null;
 
         public static bool IsExpired(EdcUploadIntent intent, DateTime nowUtc)
             => IsWaiting(intent) && nowUtc - intent.EnrollmentWaitStartedUtc.Value >= Window;

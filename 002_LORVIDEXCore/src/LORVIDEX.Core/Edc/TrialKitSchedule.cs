@@ -267,7 +267,7 @@ namespace LORVIDEX.Core.Edc
                 }
                 return new TrialKitVisitPick { Signal = FormNotOfferedUnscheduledSignal };
             }
-            DateTime? day = captureDay.HasValue ? captureDay.Value.Date : (DateTime?)null;
+            DateTime? day = captureDay.HasValue ? captureDay.Value.Date : null;
             if (candidates.Count == 1)
             {
                 TrialKitScheduledForm only = candidates[0];

@@ -619,7 +619,7 @@ namespace LORVIDEX.Core.EyeSuite
             private object Handle(int referenceStart)
             {
                 var handle = unchecked((uint)I32());
-                var index = handle - (uint)BaseWireHandle;
+                var index = handle - BaseWireHandle;
                 if (index >= (uint)handles.Count)
                     throw Format("Back-reference 0x" + handle.ToString("X8") +
                         " names no earlier item.", referenceStart);

@@ -72,7 +72,7 @@ namespace LORVIDEX.Core.EyeSuite
 
         public DateTime? NextAttempt =>
             RequiresAttention || LastFailure == null
-                ? (DateTime?)null
+                ? null
                 : MySqlConnectBackoff.NextAttempt(LastFailure.Value, ConsecutiveFailures);
 
         /// <summary>

@@ -177,7 +177,7 @@ namespace LORVIDEX.Core.EyeSuite
             long? value = GetInt64(ordinal);
             if (value != null && (value < int.MinValue || value > int.MaxValue))
                 throw new FormatException("Column " + ordinal + " does not fit a 32-bit integer.");
-            return value == null ? (int?)null : (int)value.Value;
+            return value == null ? null : (int)value.Value;
         }
 
         public uint? GetUInt32(int ordinal)
@@ -185,7 +185,7 @@ namespace LORVIDEX.Core.EyeSuite
             ulong? value = GetUInt64(ordinal);
             if (value != null && value > uint.MaxValue)
                 throw new FormatException("Column " + ordinal + " does not fit an unsigned 32-bit integer.");
-            return value == null ? (uint?)null : (uint)value.Value;
+            return value == null ? null : (uint)value.Value;
         }
 
         private static readonly string[] DateFormats =

@@ -155,7 +155,7 @@ namespace LORVIDEX.Core.EyeSuite
                 if (cause is Wire.MySqlException wire && wire.SqlState == null
                     && wire.ErrorCode == Wire.MySqlErrorCode.UnableToConnectToHost) return false;
             }
-            return FailureServerVersion(error) != null ? true : (bool?)null;
+            return FailureServerVersion(error) != null ? true : null;
         }
 
         /// <summary>True for this PC's own name, localhost, a loopback address or an address of this PC.</summary>

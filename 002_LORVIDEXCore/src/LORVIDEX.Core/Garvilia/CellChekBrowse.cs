@@ -191,7 +191,7 @@ namespace LORVIDEX.Core.Garvilia
                 CloudImageFact first = verdict.Matched > 0
                     ? CellChekCloudMatch.Evaluate(person.Facts, deviceName, picture.Eye, picture.ExamDate, 1, claimed).FirstMatch
                     : null;
-                picture.CloudImageId = first != null ? (Guid?)first.ImageId : null;
+                picture.CloudImageId = first != null ? first.ImageId : null;
                 if (picture.Cloud == OptosAdvanceCloudPresence.Present) present++;
                 else if (picture.Cloud == OptosAdvanceCloudPresence.Partial) partial++;
             }

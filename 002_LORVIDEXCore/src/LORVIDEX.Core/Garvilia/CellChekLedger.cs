@@ -105,7 +105,7 @@ namespace LORVIDEX.Core.Garvilia
                 bool handled = IsHandledWithoutSend(row.SizeBytes);
                 int keeper;
                 result[row.FileName] = new CellChekLedgerFact(row.IngestedUtcTicks, handled,
-                    handled && TryReadCopyMarker(row.ContentSha256, out keeper) ? (int?)keeper : null);
+                    handled && TryReadCopyMarker(row.ContentSha256, out keeper) ? keeper : null);
             }
             return result;
         }

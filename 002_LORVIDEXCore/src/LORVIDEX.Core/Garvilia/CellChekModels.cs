@@ -141,7 +141,7 @@ namespace LORVIDEX.Core.Garvilia
 
         public int? CopyOfExam
         {
-            get { return mLedger == null ? (int?)null : mLedger.CopyOfExam; }
+            get { return mLedger == null ? null : mLedger.CopyOfExam; }
         }
 
         public int PicturesNearby { get; }

@@ -249,7 +249,7 @@ namespace LORVIDEX.Core.Heidelberg
                 }
 
                 byte[] data = reader.ReadBytes((int)entryBytes);
-                for (int i = 0; i < (long)count; i++)
+                for (int i = 0; i < count; i++)
                 {
                     int off = i * EntrySize;
                     CmDbEntry entry = new CmDbEntry();

@@ -376,7 +376,7 @@ namespace LORVIDEX.Core.Heidelberg
             if (raw is DateTime)
             {
                 DateTime value = (DateTime)raw;
-                return value.Year >= 1900 ? DateTime.SpecifyKind(value, DateTimeKind.Unspecified) : (DateTime?)null;
+                return value.Year >= 1900 ? DateTime.SpecifyKind(value, DateTimeKind.Unspecified) : null;
             }
             return null;
         }

@@ -350,7 +350,7 @@ namespace LORVIDEX.Core.Heidelberg
             HeyexImagePoolDicomHeader h = TryReadHeader(file, file.Length, true, out _);
             if (h == null || h.PrivateBlobOffset < 0 || h.PrivateBlobLength <= 0)
             { return null; }
-            if (h.PrivateBlobOffset + h.PrivateBlobLength > (long)file.Length) { return null; }
+            if (h.PrivateBlobOffset + h.PrivateBlobLength > file.Length) { return null; }
 
             var blob = new byte[h.PrivateBlobLength];
             Buffer.BlockCopy(file, (int)h.PrivateBlobOffset, blob, 0, blob.Length);
@@ -396,7 +396,7 @@ namespace LORVIDEX.Core.Heidelberg
                 mBytes = bytes; mCount = count; mPos = start; mExplicit = explicitVr;
             }
 
-            public int Position { get { return (int)Math.Min(mPos, (long)mCount); } }
+            public int Position { get { return (int)Math.Min(mPos, mCount); } }
 
             public WalkStatus Next(out ElementSpan e)
             {

@@ -318,7 +318,7 @@ namespace LORVIDEX.Core.Heidelberg {
             get {
                 long best = 0;
                 foreach (HeyexSeriesIndexEntry r in mBySid.Values) if (r.ExamUtcTicks > best) best = r.ExamUtcTicks;
-                return best > 0 ? new DateTime(best, DateTimeKind.Utc) : (DateTime?)null;
+                return best > 0 ? new DateTime(best, DateTimeKind.Utc) : null;
             }
         }
 

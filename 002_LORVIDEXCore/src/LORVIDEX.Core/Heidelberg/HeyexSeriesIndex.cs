@@ -103,7 +103,7 @@ namespace LORVIDEX.Core.Heidelberg
         /// </summary>
         public DateTime? ExamUtc
         {
-            get { return ExamUtcTicks > 0 ? new DateTime(ExamUtcTicks, DateTimeKind.Utc) : (DateTime?)null; }
+            get { return ExamUtcTicks > 0 ? new DateTime(ExamUtcTicks, DateTimeKind.Utc) : null; }
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace LORVIDEX.Core.Hosting
                 return Decision(ClientSupervisionObservedState.UpdateGrace, "update-grace", attempts);
 
             var health = observation.ClientHealth;
-            TimeSpan? heartbeatAge = health == null ? null : (TimeSpan?)(observation.NowUtc - health.CapturedAtUtc);
+            TimeSpan? heartbeatAge = health == null ? null : observation.NowUtc - health.CapturedAtUtc;
             if ((observation.HealthReadState == ClientHealthReadState.Valid && health == null)
                 || (observation.HealthReadState != ClientHealthReadState.Valid && health != null))
                 return Decision(ClientSupervisionObservedState.Degraded, "client-health-inconsistent", attempts, heartbeatAge);

@@ -103,13 +103,13 @@ namespace LORVIDEX.Core.ImageNet5
         public static int? GetInt32(IDataRecord record, string column)
         {
             var value = Raw(record, column);
-            return value == null ? (int?)null : Convert.ToInt32(value, CultureInfo.InvariantCulture);
+            return value == null ? null : Convert.ToInt32(value, CultureInfo.InvariantCulture);
         }
 
         public static long? GetInt64(IDataRecord record, string column)
         {
             var value = Raw(record, column);
-            return value == null ? (long?)null : Convert.ToInt64(value, CultureInfo.InvariantCulture);
+            return value == null ? null : Convert.ToInt64(value, CultureInfo.InvariantCulture);
         }
 
         /// <summary>

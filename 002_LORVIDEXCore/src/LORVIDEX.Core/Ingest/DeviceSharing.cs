@@ -440,7 +440,7 @@ namespace LORVIDEX.Core.Ingest
 			if (t.Type == JTokenType.Boolean)
 				return (bool)t;
 			bool value;
-			return Boolean.TryParse(t.ToString(), out value) ? (bool?)value : null;
+			return Boolean.TryParse(t.ToString(), out value) ? value : null;
 		}
 
 		private static int ReadInt(JObject o, string name)
@@ -464,7 +464,7 @@ namespace LORVIDEX.Core.Ingest
 					return new DateTimeOffset((DateTime)raw);
 			}
 			DateTimeOffset value;
-			return DateTimeOffset.TryParse(t.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out value) ? (DateTimeOffset?)value : null;
+			return DateTimeOffset.TryParse(t.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out value) ? value : null;
 		}
 
 		/// <summary>

@@ -214,7 +214,7 @@ namespace LORVIDEX.Core.Ingest
             {
                 return null;
             }
-            return (long)(gib * (double)GiB);
+            return (long)(gib * GiB);
         }
 
         // Parses an operator cloud-check limit; null outside 1 ... 1000.

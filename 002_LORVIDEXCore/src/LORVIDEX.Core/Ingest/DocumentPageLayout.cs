@@ -99,7 +99,7 @@ namespace LORVIDEX.Core.Ingest
                 double width = widths[i];
                 double height = heights[i];
                 if (!IsUsable(width) || !IsUsable(height)) return null;
-                double scale = Math.Min(1.0, (double)MaxPageLongSide / Math.Max(width, height));
+                double scale = Math.Min(1.0, MaxPageLongSide / Math.Max(width, height));
                 w[i] = Math.Max(1, (int)Math.Round(width * scale));
                 h[i] = Math.Max(1, (int)Math.Round(height * scale));
             }

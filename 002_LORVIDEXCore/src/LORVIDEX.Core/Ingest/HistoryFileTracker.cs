@@ -184,7 +184,7 @@ namespace LORVIDEX.Core.Ingest
                 int waiting = mListed < 0 ? -1 : Math.Max(0, mListed + mHandedSinceListing - mLeftSinceListing - mStuck);
                 DateTime? since = mStuck > 0 && mOldestStuckArrivedUtcTicks > 0
                     ? new DateTime(mOldestStuckArrivedUtcTicks, DateTimeKind.Utc)
-                    : (DateTime?)null;
+                    : null;
                 return new HistoryFilesSnapshot(mDone, waiting, mStuck, since, mLastDoneUtcTicks, mSetAside);
             }
         }

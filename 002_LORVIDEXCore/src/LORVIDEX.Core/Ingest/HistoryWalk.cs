@@ -156,7 +156,7 @@ namespace LORVIDEX.Core.Ingest
         }
 
         /// <summary>The capture time of the next unwalked image, or none when the walk is through.</summary>
-        public DateTime? NextCaptured => IsDone ? (DateTime?)null : new DateTime(mItems[mPosition].Key.CapturedTicks);
+        public DateTime? NextCaptured => IsDone ? null : new DateTime(mItems[mPosition].Key.CapturedTicks);
 
         /// <summary>The ids of the next unwalked images, in walk order but without advancing.</summary>
         public IReadOnlyList<long> Peek(int count)
@@ -205,11 +205,11 @@ namespace LORVIDEX.Core.Ingest
         {
             if (position < 0 || position >= mPosition)
             {
-                return mPosition == 0 ? null : (HistoryWalkKey?)mItems[mPosition - 1].Key;
+                return mPosition == 0 ? null : mItems[mPosition - 1].Key;
             }
 
             mPosition = position;
-            return position == 0 ? null : (HistoryWalkKey?)mItems[position - 1].Key;
+            return position == 0 ? null : mItems[position - 1].Key;
         }
 
         /// <summary>A new walk of the rows not yet walked whose capture stamp falls in [fromTicks, toTicks), in this walk's order, minus the ids <paramref name="leaveOut"/> rejects. This walk's own state is never touched.</summary>

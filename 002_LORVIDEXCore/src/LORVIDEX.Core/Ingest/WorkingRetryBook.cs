@@ -269,7 +269,7 @@ namespace LORVIDEX.Core.Ingest
                         earliest = wake.Value;
                 }
 
-                return earliest.HasValue ? earliest.Value < utcNow + MinWake ? utcNow + MinWake : earliest.Value : (DateTimeOffset?)null;
+                return earliest.HasValue ? earliest.Value < utcNow + MinWake ? utcNow + MinWake : earliest.Value : null;
             }
         }
 

@@ -152,7 +152,7 @@ namespace LORVIDEX.Core.Oculus
 		/// <summary>Rounded to the second, so the same exam read twice has equal dates.</summary>
 		static DateTime? Date(IReadOnlyDictionary<string, object> row, string column)
 		{
-			return Raw(row, column) is DateTime value ? RoundToSecond(value) : (DateTime?)null;
+			return Raw(row, column) is DateTime value ? RoundToSecond(value) : null;
 		}
 
 		public static DateTime RoundToSecond(DateTime value)

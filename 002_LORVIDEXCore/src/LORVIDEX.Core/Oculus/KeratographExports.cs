@@ -175,7 +175,7 @@ namespace LORVIDEX.Core.Oculus
             DateTime dateOfBirth;
             DateTime? birthDate = TryReadExact(Text(patient, "BirthDate"), BirthDateFormats, out dateOfBirth)
                 && KeratographIdentity.IsPlausibleBirthDate(dateOfBirth.Date, examDate)
-                    ? dateOfBirth.Date : (DateTime?)null;
+                    ? dateOfBirth.Date : null;
 
             XElement image = Child(exam, "TopographyImage");
             string fileName = image == null ? null : Text(image, "Path");

@@ -555,7 +555,7 @@ namespace LORVIDEX.Core.OptosLocal
                         // column's declared scale.
                         case 16:
                             RequireLength(data, 17, column, context);
-                            double magnitude = (double)ReadUInt32(data, 1, context);
+                            double magnitude = ReadUInt32(data, 1, context);
                             magnitude = magnitude * 4294967296.0 + ReadUInt32(data, 5, context);
                             magnitude = magnitude * 4294967296.0 + ReadUInt32(data, 9, context);
                             magnitude = magnitude * 4294967296.0 + ReadUInt32(data, 13, context);
@@ -578,7 +578,7 @@ namespace LORVIDEX.Core.OptosLocal
             {
                 if (descriptor.Length == 0)
                 {
-                    return returnRaw ? (object)descriptor : string.Empty;
+                    return returnRaw ? descriptor : string.Empty;
                 }
                 if (descriptor.Length < 12)
                 {
@@ -624,7 +624,7 @@ namespace LORVIDEX.Core.OptosLocal
                     }
                     value = chained.ToArray();
                 }
-                return returnRaw ? (object)value : DecodeText(value);
+                return returnRaw ? value : DecodeText(value);
             }
 
             private byte[] TryGetRecord(uint recordPointer, string context, bool allowUnreadable)
@@ -848,7 +848,7 @@ namespace LORVIDEX.Core.OptosLocal
             private static uint ReadUInt32(byte[] source, int offset, string context)
             {
                 EnsureRange(source.Length, offset, 4, context);
-                return unchecked((uint)(source[offset] | ((uint)source[offset + 1] << 8) | ((uint)source[offset + 2] << 16) | ((uint)source[offset + 3] << 24)));
+                return unchecked(source[offset] | ((uint)source[offset + 1] << 8) | ((uint)source[offset + 2] << 16) | ((uint)source[offset + 3] << 24));
             }
 
             private static long ReadInt64(byte[] source, int offset, string context)

@@ -338,7 +338,7 @@ namespace LORVIDEX.Core.OptosLocal
                     ? new ImageRecord(secondaryName, patientId, sessionId, captured, eye)
                     : new ImageRecord(
                         secondaryName,
-                        capturedOk ? (DateTime?)captured : null,
+                        capturedOk ? captured : null,
                         invalid);
                 Add(imagesBySecondaryName, secondaryName, image);
             }
@@ -370,7 +370,7 @@ namespace LORVIDEX.Core.OptosLocal
                 image.Captured.Value,
                 databaseEye,
                 filenameEye,
-                parsed == null ? (DateTime?)null : parsed.SessionDateTime,
+                parsed == null ? null : parsed.SessionDateTime,
                 eyeMismatch,
                 matchedIgnoringCase);
         }

@@ -207,7 +207,7 @@ namespace LORVIDEX.Core.Setup
                 {
                     StartedAtUtc = ReadTime(root["StartedAt"]),
                     FinishedAtUtc = ReadTime(root["GeneratedAt"]),
-                    DurationSeconds = hasDuration ? duration : (int?)null,
+                    DurationSeconds = hasDuration ? duration : null,
                     AppPackageVersion = !string.IsNullOrWhiteSpace(registeredVersion)
                         ? registeredVersion
                         : string.IsNullOrWhiteSpace(packageVersion) ? null : packageVersion,

@@ -427,7 +427,7 @@ namespace LORVIDEX.Core.Topcon
         private static FdaEncodedImage Image(BinaryReader reader, long offset, long size, string name, int headerSize,
             uint payloadSize, int width, int height, int bitsPerPixel, int sliceCount, string formatTag)
         {
-            if (headerSize + (long)payloadSize > size)
+            if (headerSize + payloadSize > size)
             {
                 throw FdaFormatException.ForChunk(name, offset, "image of " + payloadSize + " bytes runs past the chunk end (truncated)");
             }

@@ -621,9 +621,9 @@ namespace LORVIDEX.Core.TrialKit
                             IntervalName = intervalName,
                             FormId = fo["form_id"].ToString().Trim(),
                             FormStatus = formStatus,
-                            WindowStart = intervalHasRange ? (DateTime?)intervalStart : null,
-                            WindowEnd = intervalHasRange ? (DateTime?)intervalEnd : null,
-                            RecordDate = hasFormRange ? (DateTime?)formStart : null,
+                            WindowStart = intervalHasRange ? intervalStart : null,
+                            WindowEnd = intervalHasRange ? intervalEnd : null,
+                            RecordDate = hasFormRange ? formStart : null,
                         });
                     }
                 }

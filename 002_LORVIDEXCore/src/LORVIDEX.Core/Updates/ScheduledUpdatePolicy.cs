@@ -64,7 +64,7 @@ namespace LORVIDEX.Core.Updates
                 }
             }
             long rangeTicks = MaxCheckJitter.Ticks + 1L;
-            return TimeSpan.FromTicks((long)(hash / ((double)uint.MaxValue + 1.0) * rangeTicks));
+            return TimeSpan.FromTicks((long)(hash / (uint.MaxValue + 1.0) * rangeTicks));
         }
 
         public static bool IsCheckDue(

@@ -144,7 +144,7 @@ namespace LORVIDEX.Core.Zenlelio
             }
             // A nonempty group's own hash is authoritative: adding a member may change its
             // facts in place, which would otherwise orphan the entry under its old bucket.
-            ulong? oldLink = group.Members.Count > 0 ? (ulong?)group.LinkHash : null;
+            ulong? oldLink = group.Members.Count > 0 ? group.LinkHash : null;
             group.Add(row);
             row.IndexedAs = CirrusIndexedAs.Image;
             row.IndexRef = group;

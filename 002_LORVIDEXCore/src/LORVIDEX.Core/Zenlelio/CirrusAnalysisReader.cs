@@ -193,7 +193,7 @@ namespace LORVIDEX.Core.Zenlelio
             if (byteLength <= 0 || byteLength % 2 != 0) return false;
             long cells = byteLength / 2;
             if (cells == 512L * 128L) { rows = 128; columns = 512; return true; }
-            long side = (long)Math.Round(Math.Sqrt((double)cells));
+            long side = (long)Math.Round(Math.Sqrt(cells));
             if (side > 0 && side * side == cells) { rows = (int)side; columns = (int)side; return true; }
             return false;
         }

@@ -389,7 +389,7 @@ namespace LORVIDEX.Core.Zenlelio {
                     Kind = (CirrusSopKind)kindCode, PatientHash = f[13], Eye = f[14],
                     StudyUid = f[15], SeriesUid = f[16], PpsDate = f[17], PpsTime = f[18],
                     AcquisitionDateTime = f[19], StudyDate = f[20],
-                    Instance = CirrusJournal.TryI(f[21], out int ins) ? ins : (int?)null,
+                    Instance = CirrusJournal.TryI(f[21], out int ins) ? ins : null,
                     Rows = rows, Columns = cols, Frames = frames,
                     FrameOfReferenceEmpty = f[25][0] == '1',
                     IsStub = f[25][1] == '1',
@@ -553,7 +553,7 @@ namespace LORVIDEX.Core.Zenlelio {
         // many times this file has already failed, and null means give up.
         public static TimeSpan? Next(int failures) {
             if (failures <= 0) return TimeSpan.Zero;
-            return failures <= Rungs.Length ? Rungs[failures - 1] : (TimeSpan?)null;
+            return failures <= Rungs.Length ? Rungs[failures - 1] : null;
         }
     }
 

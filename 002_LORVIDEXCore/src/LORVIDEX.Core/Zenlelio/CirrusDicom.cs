@@ -80,27 +80,27 @@ namespace LORVIDEX.Core.Zenlelio
             switch (e.Vr)
             {
                 case "US":
-                    return index * 2 + 2 <= b.Length ? (double?)ReadUInt16(b, index * 2) : null;
+                    return index * 2 + 2 <= b.Length ? ReadUInt16(b, index * 2) : null;
                 case "SS":
-                    return index * 2 + 2 <= b.Length ? (double?)unchecked((short)ReadUInt16(b, index * 2)) : null;
+                    return index * 2 + 2 <= b.Length ? unchecked((short)ReadUInt16(b, index * 2)) : null;
                 case "UL":
-                    return index * 4 + 4 <= b.Length ? (double?)ReadUInt32(b, index * 4) : null;
+                    return index * 4 + 4 <= b.Length ? ReadUInt32(b, index * 4) : null;
                 case "SL":
-                    return index * 4 + 4 <= b.Length ? (double?)unchecked((int)ReadUInt32(b, index * 4)) : null;
+                    return index * 4 + 4 <= b.Length ? unchecked((int)ReadUInt32(b, index * 4)) : null;
                 case "FL":
                     if (index * 4 + 4 > b.Length)
                     {
                         return null;
                     }
                     float f = BitConverter.ToSingle(LittleEndianSlice(b, index * 4, 4), 0);
-                    return float.IsNaN(f) || float.IsInfinity(f) ? (double?)null : f;
+                    return float.IsNaN(f) || float.IsInfinity(f) ? null : f;
                 case "FD":
                     if (index * 8 + 8 > b.Length)
                     {
                         return null;
                     }
                     double d = BitConverter.ToDouble(LittleEndianSlice(b, index * 8, 8), 0);
-                    return double.IsNaN(d) || double.IsInfinity(d) ? (double?)null : d;
+                    return double.IsNaN(d) || double.IsInfinity(d) ? null : d;
                 default:
                     string[] values = CirrusText.Values(CirrusText.Clean(b));
                     if (values.Length == 1 && values[0].IndexOf(',') >= 0)
@@ -109,7 +109,7 @@ namespace LORVIDEX.Core.Zenlelio
                     }
                     double numeric;
                     return index < values.Length && CirrusText.TryParseNumber(values[index], out numeric)
-                        ? (double?)numeric
+                        ? numeric
                         : null;
             }
         }
@@ -118,7 +118,7 @@ namespace LORVIDEX.Core.Zenlelio
         {
             double? value = GetNumber(tag);
             return !value.HasValue || value < int.MinValue || value > int.MaxValue || Math.Floor(value.Value) != value.Value
-                ? (int?)null
+                ? null
                 : (int)value.Value;
         }
 

@@ -79,9 +79,9 @@ namespace LORVIDEX.Core.Zenlelio
         public byte[] CupMask { get; internal set; }
 
         /// <summary>Disc centre x in MILLIMETRES: (offset_x - 100) * 0.030.</summary>
-        public double? DiscCenterXMm => DiscOffsetX.HasValue ? (DiscOffsetX.Value - 100) * GridMm : (double?)null;
+        public double? DiscCenterXMm => DiscOffsetX.HasValue ? (DiscOffsetX.Value - 100) * GridMm : null;
 
         /// <summary>Disc centre y in MILLIMETRES, y up: (100 - offset_y) * 0.030.</summary>
-        public double? DiscCenterYMm => DiscOffsetY.HasValue ? (100 - DiscOffsetY.Value) * GridMm : (double?)null;
+        public double? DiscCenterYMm => DiscOffsetY.HasValue ? (100 - DiscOffsetY.Value) * GridMm : null;
     }
 }

@@ -9,7 +9,7 @@ namespace LORVIDEX.Core.Zenlelio
         /// <summary>True when the clinical facts were reached.</summary>
         public bool Success
         {
-            get { return (int)Failure == 0 && Facts != null; }
+            get { return Failure == 0 && Facts != null; }
         }
 
         public CirrusDiscFacts Facts { get; internal set; }

@@ -222,7 +222,7 @@ namespace LORVIDEX.Core.Zenlelio
         public static double? Number(string xml, string name)
         {
             string text = XmlValue(xml, name);
-            return text != null && CirrusText.TryParseNumber(text, out double value) && !double.IsInfinity(value) && value >= 0 ? (double?)value : null;
+            return text != null && CirrusText.TryParseNumber(text, out double value) && !double.IsInfinity(value) && value >= 0 ? value : null;
         }
 
         private static string XmlValue(string xml, string name)

@@ -420,7 +420,7 @@ namespace LORVIDEX.Core.Zenlelio
                     }
                     DateTime appeared = group.FirstAppearedTicks > 0
                         ? mClock.ToLocal(new DateTime(group.FirstAppearedTicks, DateTimeKind.Utc)) : nowLocal;
-                    DateTime appearedFloor = CirrusPlanner.AppearedFloorLocal(group.FirstAppearedTicks > 0 ? appeared : (DateTime?)null, nowLocal, Options.MaxLiveCatchUp);
+                    DateTime appearedFloor = CirrusPlanner.AppearedFloorLocal(group.FirstAppearedTicks > 0 ? appeared : null, nowLocal, Options.MaxLiveCatchUp);
                     if (CirrusPlanner.IsLive(group, liveFloor, appearedFloor))
                     {
                         bool analysisDue = Options.AnalysisWait <= TimeSpan.Zero

@@ -26,7 +26,7 @@ namespace LORVIDEX.Core.Zenlelio
         public string PpsTime { get => mShared.PpsTime; internal set => Own().PpsTime = value ?? string.Empty; }
         public string AcquisitionDateTime { get => mAcquisitionDateTime ?? string.Empty; internal set => mAcquisitionDateTime = string.IsNullOrEmpty(value) ? null : value; }
         public string StudyDate { get => mShared.StudyDate; internal set => Own().StudyDate = value ?? string.Empty; }
-        public int? Instance { get => mInstance == NoInstance ? (int?)null : mInstance; internal set => mInstance = value.GetValueOrDefault(NoInstance); }
+        public int? Instance { get => mInstance == NoInstance ? null : mInstance; internal set => mInstance = value.GetValueOrDefault(NoInstance); }
         public int Rows { get; internal set; }
         public int Columns { get; internal set; }
         public int Frames { get; internal set; }

@@ -435,7 +435,7 @@ namespace LORVIDEX.Core.Zenlelio
         public void MarkSent(CirrusNumbersEntry entry, Guid annotationId, string outcome, DateTime nowUtc)
         {
             entry.State = CirrusNumbersState.Sent;
-            entry.AnnotationId = annotationId == Guid.Empty ? (Guid?)null : annotationId;
+            entry.AnnotationId = annotationId == Guid.Empty ? null : annotationId;
             entry.LastOutcome = outcome;
             entry.LastTryUtc = Utc(nowUtc);
             entry.DoneUtc = Utc(nowUtc);

@@ -288,7 +288,7 @@ namespace LORVIDEX.Core.Zenlelio
             string canonical = FloatText(stored);
             decimal dec;
             return new DeviceMeasurementValue(code, label,
-                decimal.TryParse(canonical, NumberStyles.Float, CultureInfo.InvariantCulture, out dec) ? dec : (decimal?)null,
+                decimal.TryParse(canonical, NumberStyles.Float, CultureInfo.InvariantCulture, out dec) ? dec : null,
                 canonical, unit);
         }
 

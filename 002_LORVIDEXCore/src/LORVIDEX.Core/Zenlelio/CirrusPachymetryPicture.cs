@@ -302,9 +302,9 @@ namespace LORVIDEX.Core.Zenlelio
             }
             y += 12;
             c.DrawText("Center 2 mm", 790, y, 16, Ink, -1, true); y += 30;
-            y = Row(c, 790, 1028, y, "Minimum", Microns(map.SectorMin == null ? (double?)null : map.SectorMin[0]));
-            y = Row(c, 790, 1028, y, "Average", Microns(map.SectorMean == null ? (double?)null : map.SectorMean[0]));
-            y = Row(c, 790, 1028, y, "Maximum", Microns(map.SectorMax == null ? (double?)null : map.SectorMax[0]));
+            y = Row(c, 790, 1028, y, "Minimum", Microns(map.SectorMin == null ? null : map.SectorMin[0]));
+            y = Row(c, 790, 1028, y, "Average", Microns(map.SectorMean == null ? null : map.SectorMean[0]));
+            y = Row(c, 790, 1028, y, "Maximum", Microns(map.SectorMax == null ? null : map.SectorMax[0]));
             y += 12;
             c.DrawText("Numbers on the map:", 790, y, 13, Muted, -1, false);
             y += 20;

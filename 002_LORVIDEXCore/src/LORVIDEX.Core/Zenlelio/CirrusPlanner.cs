@@ -169,7 +169,7 @@ namespace LORVIDEX.Core.Zenlelio
             {
                 Generation = parts[1], Scope = parts[2], Ceiling = ceiling, Round = round,
                 Key = parts[5] == "1"
-                    ? (HistoryWalkKey?)new HistoryWalkKey(latest, patient, captured, id) : null,
+                    ? new HistoryWalkKey(latest, patient, captured, id) : null,
                 Position = position, Count = count
             };
         }

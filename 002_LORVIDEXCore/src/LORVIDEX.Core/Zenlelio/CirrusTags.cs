@@ -77,10 +77,10 @@ namespace LORVIDEX.Core.Zenlelio
         public const uint AnteriorXml0073_1400 = 0x00731400;
         public const uint AngioQuantificationXml = 0x00731500;
         public const uint AngioOnhXml = 0x007316C0;
-        public const uint PixelData = unchecked((uint)0x7FE00010);
-        public const uint Item = unchecked((uint)0xFFFEE000);
-        public const uint ItemDelimitation = unchecked((uint)0xFFFEE00D);
-        public const uint SequenceDelimitation = unchecked((uint)0xFFFEE0DD);
+        public const uint PixelData = unchecked(0x7FE00010);
+        public const uint Item = unchecked(0xFFFEE000);
+        public const uint ItemDelimitation = unchecked(0xFFFEE00D);
+        public const uint SequenceDelimitation = unchecked(0xFFFEE0DD);
 
         /// <summary>
         /// "(gggg,eeee)" in upper case hex.

@@ -41,7 +41,7 @@ namespace LORVIDEX.Core.EyeSuite.Analysis
             model = input.MethodStimulus == 1 ? EyeSuiteNormalModelKind.Flicker300
                 : input.MethodColor == 1 ? EyeSuiteNormalModelKind.BlueYellow300
                 : input.MethodColor == 0 || input.MethodColor == 5 ? EyeSuiteNormalModelKind.WhiteWhite300
-                : (EyeSuiteNormalModelKind?)null;
+                : null;
             LowerLimit = 0;
             UpperLimit = 510; // the highest threshold a perimeter reports (51 dB)
 

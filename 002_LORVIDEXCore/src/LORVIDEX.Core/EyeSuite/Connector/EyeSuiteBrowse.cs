@@ -66,7 +66,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                     {
                         patients.Add(personKey, new List<EyeSuiteBrowseUnit>());
                         samples.Add(personKey, EyeSuiteImageIdentity.PatientRowOf(patientPhotos.Sample,
-                            input.Images.Plan?.PatientGenders != null && input.Images.Plan.PatientGenders.TryGetValue(patientPhotos.Sample.PatientKey, out var gender) ? gender : (int?)null)!);
+                            input.Images.Plan?.PatientGenders != null && input.Images.Plan.PatientGenders.TryGetValue(patientPhotos.Sample.PatientKey, out var gender) ? gender : null)!);
                     }
                     interleaveExamCounts[personKey] =
                         (interleaveExamCounts.TryGetValue(personKey, out var pk) ? pk : 0)

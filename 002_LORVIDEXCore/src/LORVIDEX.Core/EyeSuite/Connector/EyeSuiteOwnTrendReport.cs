@@ -58,7 +58,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector {
             List<EyeSuiteTrendExam> series = EyeSuiteOwnTrendReport.ComparableSeries(read.Exams, "OD").Concat(EyeSuiteOwnTrendReport.ComparableSeries(read.Exams, "OS")).ToList();
             if (series.Count == 0) return null;
             return EyeSuiteOwnTrendReport.Render(new EyeSuiteOwnTrendInput {
-                Patient = new EyeSuitePrintoutPatient { LastName = patient == null ? null : patient.LastName, FirstName = patient == null ? null : patient.FirstName, BirthDate = patient == null ? (DateTime?)null : patient.BirthDate, PatientId = patient == null ? null : patient.PatientId },
+                Patient = new EyeSuitePrintoutPatient { LastName = patient == null ? null : patient.LastName, FirstName = patient == null ? null : patient.FirstName, BirthDate = patient == null ? null : patient.BirthDate, PatientId = patient == null ? null : patient.PatientId },
                 Exams = series, Mode = EyeSuiteRepresentationMode.Hfa, CreatedAt = createdAt,
             });
         }

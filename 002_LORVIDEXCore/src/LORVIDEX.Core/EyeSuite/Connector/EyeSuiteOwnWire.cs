@@ -255,7 +255,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 }
                 keyList.Add(key);
                 DateTime stamp;
-                stampList.Add(DateTime.TryParseExact(examTimes[i].Trim(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out stamp) ? (DateTime?)stamp : null);
+                stampList.Add(DateTime.TryParseExact(examTimes[i].Trim(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out stamp) ? stamp : null);
             }
             long byteCount = -1;
             long parsedBytes;

@@ -149,7 +149,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector {
                 PatientRow = unit.PatientKey,
                 LastName = patient == null ? null : patient.LastName,
                 FirstName = patient == null ? null : patient.FirstName,
-                BirthDate = patient == null ? (DateTime?)null : patient.BirthDate,
+                BirthDate = patient == null ? null : patient.BirthDate,
                 Report = ReportWords(unit),
                 Program = program == null ? string.Empty : program.Trim(),
                 Eye = unit.Eye,

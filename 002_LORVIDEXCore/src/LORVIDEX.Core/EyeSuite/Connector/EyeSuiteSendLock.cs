@@ -35,7 +35,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             if (string.IsNullOrEmpty(scopeKey)) return null;
             int dot = scopeKey.IndexOf('.');
             System.Guid location;
-            return dot > 0 && System.Guid.TryParseExact(scopeKey.Substring(dot + 1), "N", out location) ? location : (System.Guid?)null;
+            return dot > 0 && System.Guid.TryParseExact(scopeKey.Substring(dot + 1), "N", out location) ? location : null;
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             {
                 LastName = patient == null ? null : patient.LastName,
                 FirstName = patient == null ? null : patient.FirstName,
-                BirthDate = patient == null ? (DateTime?)null : patient.BirthDate,
+                BirthDate = patient == null ? null : patient.BirthDate,
                 PatientId = patient == null ? null : patient.PatientId,
             };
 
@@ -161,7 +161,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             var shas = new Dictionary<uint, string>();
             var lengths = new Dictionary<uint, long>();
             EyeSuitePatientRow patient = unit.Patient;
-            DateTime? birthDate = patient == null ? (DateTime?)null : patient.BirthDate;
+            DateTime? birthDate = patient == null ? null : patient.BirthDate;
 
             var sources = new List<EyeSuiteTrendSourceExam>(unit.Exams.Count);
             var progressionSources = new List<EyeSuiteProgressionSource>(unit.Exams.Count);

@@ -205,7 +205,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
                 var here = assigned.TryGetValue(line.Key, out fact);
 
                 line.Cloud = here ? OptosAdvanceCloudPresence.Present : OptosAdvanceCloudPresence.Absent;
-                line.CloudImageId = here ? fact.ImageId : (Guid?)null;
+                line.CloudImageId = here ? fact.ImageId : null;
             }
         }
 

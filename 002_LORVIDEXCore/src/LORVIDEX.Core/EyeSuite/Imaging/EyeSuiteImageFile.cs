@@ -137,8 +137,8 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
                     if (!littleEndian && !bigEndian) return false;
 
                     long offset = littleEndian
-                        ? (long)((uint)bytes[4] | ((uint)bytes[5] << 8) | ((uint)bytes[6] << 16) | ((uint)bytes[7] << 24))
-                        : (long)(((uint)bytes[4] << 24) | ((uint)bytes[5] << 16) | ((uint)bytes[6] << 8) | (uint)bytes[7]);
+                        ? bytes[4] | ((uint)bytes[5] << 8) | ((uint)bytes[6] << 16) | ((uint)bytes[7] << 24)
+                        : ((uint)bytes[4] << 24) | ((uint)bytes[5] << 16) | ((uint)bytes[6] << 8) | bytes[7];
                     return offset >= 8 && offset + 2 <= bytes.Length;
                 }
 

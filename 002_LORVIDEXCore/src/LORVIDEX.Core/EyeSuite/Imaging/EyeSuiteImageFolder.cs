@@ -22,7 +22,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
             return DateTime.TryParseExact((name ?? string.Empty).Trim(), DateFormats, CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out day)
                 ? day
-                : (DateTime?)null;
+                : null;
         }
 
         /// <summary>

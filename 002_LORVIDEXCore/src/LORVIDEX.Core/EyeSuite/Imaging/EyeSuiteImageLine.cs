@@ -301,7 +301,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
                 .Select(photo => photo.CapturedAt.Value)
                 .ToArray();
 
-            When = captures.Length == 0 ? (DateTime?)null : captures.Min();
+            When = captures.Length == 0 ? null : captures.Min();
             Newest = captures.Length == 0 ? DateTime.MinValue : captures.Max();
         }
 

@@ -139,7 +139,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging {
 
         public static DateTime? WallTime(DateTime? value) =>
             value.HasValue ? DateTime.SpecifyKind(value.Value, DateTimeKind.Unspecified)
-                : (DateTime?)null;
+                : null;
 
         private static List<EyeSuiteImageRecord> WithSettings(
                 IMySqlQueryExecutor executor, List<EyeSuiteImageRecord> page,

@@ -128,7 +128,7 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
             public EyeSuiteFileProbeResult ProbeFile(string path)
             {
                 return mExcluded.Contains(path)
-                    ? new EyeSuiteFileProbeResult(EyeSuiteFileState.Skipped, (long?)null, "not this photo")
+                    ? new EyeSuiteFileProbeResult(EyeSuiteFileState.Skipped, null, "not this photo")
                     : mInner.ProbeFile(path);
             }
 

@@ -44,10 +44,10 @@ namespace LORVIDEX.Core.EyeSuite.Imaging
 
     public EyeSuiteFileProbeResult ProbeFile(string path)
     {
-      if (IsSkipped(path)) return new EyeSuiteFileProbeResult(EyeSuiteFileState.Error, (long?)null, RootBackingOffDetail);
+      if (IsSkipped(path)) return new EyeSuiteFileProbeResult(EyeSuiteFileState.Error, null, RootBackingOffDetail);
       EyeSuiteFileProbeResult result;
       try { result = mInner.ProbeFile(path); }
-      catch (Exception e) { result = new EyeSuiteFileProbeResult(EyeSuiteFileState.Error, (long?)null, e.GetType().Name); }
+      catch (Exception e) { result = new EyeSuiteFileProbeResult(EyeSuiteFileState.Error, null, e.GetType().Name); }
       if (result.State == EyeSuiteFileState.Error && string.Equals(result.Detail, TimedOutDetail, StringComparison.Ordinal)) NoteTimedOut(path);
       return result;
     }

@@ -354,7 +354,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
             float factor = .22f * 10;
             g.StrokeWidth = .5f;
             g.SetColor(colour);
-            int diameter = (int)(JavaRoundFloat(33 + factor * db) * width / 100);
+            int diameter = JavaRoundFloat(33 + factor * db) * width / 100;
             if (fill)
             {
                 g.Fill(EsPath.Ellipse(xPos - diameter / 2, yPos - diameter / 2, diameter, diameter));

@@ -168,7 +168,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
             int axisHeight = p12b.Height - p12b.Descent;
             int chartWidth = JavaRound(width - 6f);
             float xYear = JavaRound((float)(chartWidth - 30) / countYear);
-            int chartHeight = JavaRound((int)(height - axisHeight - 15));
+            int chartHeight = JavaRound(height - axisHeight - 15);
             int originey = 20 + chartHeight - 25;
 
             // A negative lower bound shortens the chart by its share of the range.

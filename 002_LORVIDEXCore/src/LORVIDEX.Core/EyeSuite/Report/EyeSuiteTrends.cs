@@ -113,21 +113,21 @@ namespace LORVIDEX.Core.EyeSuite.Report
                 Program = exam.ProgramLabel,
                 ProgramCode = input.ExamProgram,
                 StrategyCode = input.ExamStrategy,
-                MeanSensitivity = idx.MS == -999 ? (double?)null : idx.MS / 10.0,
+                MeanSensitivity = idx.MS == -999 ? null : idx.MS / 10.0,
                 MeanDefect = idx.MD == -999
-                    ? (double?)null
+                    ? null
                     : idx.MdDisplay(mode, right),
                 Psd = psdRaw == -999
-                    ? (double?)null
+                    ? null
                     : idx.PsdDisplay(mode, right),
                 PositiveCatchTrials = input.PositiveCatchTrials,
                 PositiveCatchAnswers = input.PositiveCatchTrialAnswers,
                 NegativeCatchTrials = input.NegativeCatchTrials,
                 NegativeCatchMisses = input.NegativeCatchTrialAnswers,
-                FalsePositivePercent = input.PositiveCatchTrials <= 0 ? (double?)null : idx.RFP / 10.0,
-                FalseNegativePercent = input.NegativeCatchTrials <= 0 ? (double?)null : idx.RFN / 10.0,
+                FalsePositivePercent = input.PositiveCatchTrials <= 0 ? null : idx.RFP / 10.0,
+                FalseNegativePercent = input.NegativeCatchTrials <= 0 ? null : idx.RFN / 10.0,
                 ReliabilityFactorPercent =
-                    input.PositiveCatchTrials + input.NegativeCatchTrials <= 0 ? (double?)null : idx.RF / 10.0,
+                    input.PositiveCatchTrials + input.NegativeCatchTrials <= 0 ? null : idx.RF / 10.0,
             };
         }
     }

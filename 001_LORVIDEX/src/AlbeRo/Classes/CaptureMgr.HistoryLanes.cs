@@ -351,7 +351,7 @@ namespace AlbeRo.Classes
                 var freshSince = now - LiveLaneRules.TodayWorkFreshFor.Ticks;
 
                 // REVIEW history and dictation live queues also HOLD the outer
-                // loop (tolerance card §2: "pass_hold_seconds — the longest a
+                // loop ("pass_hold_seconds — the longest a
                 // queued live case waited"); without the disjunct their hold
                 // is invisible to every backstop — the 120-RESCUE walk-idle
                 // window ran two back-to-back 28-statement history batches
@@ -362,12 +362,11 @@ namespace AlbeRo.Classes
                     return true;
                 }
 
-                // REVIEW bridge evidence with the streak cap (backstop, correctness gate,
-                // tolerance card §4):
+                // REVIEW bridge evidence with the streak cap (backstop, correctness gate):
                 //   (a) a live case is WAITING for the outer loop right now; or
                 //   (b) the outer loop is mid-scan and the LAST live case handed
-                //       back in "rare-today" time — REVIEW 5-landing/5-live-case-
-                //       kick; REVIEW 10-B and REVIEW 13-A do not lift the save cap,
+                //       back in "rare-today" time; the two other raisers do not lift
+                //       the save cap,
                 //       because both write on the WORKER task and an inner
                 //       re-entry would serialise every save write on one
                 //       thread.
@@ -388,9 +387,9 @@ namespace AlbeRo.Classes
         /// REVIEW bridge latch raise: the case is handed back to the outer loop
         /// while a pass is running. REVIEW/REVIEW callers raise
         /// on the WORKER task, whose finally RELISTS — the "loop restarts once"
-        /// satisfies the latch in-line (RCA 5 Adversarial). REVIEW callers raise
+        /// satisfies the latch in-line. REVIEW callers raise
         /// on the RACE's task and may kick the worker inside the 0.25 s join;
-        /// the cap stays deliberately untouched (RPN 112, tolerance (e)).
+        /// the cap stays deliberately untouched.
         /// </summary>
         private static void RaiseTodayLatch()
         {
@@ -398,7 +397,7 @@ namespace AlbeRo.Classes
             sWorkingPassGate.NoteTodayArrival();
         }
 
-        /// <summary>REVIEW 10 quiet-scope seam.</summary>
+        /// <summary>Quiet-scope seam.</summary>
         private static void EnterQuietHistoryScope(bool history)
         {
             ExitQuietHistoryScope();
@@ -408,7 +407,7 @@ namespace AlbeRo.Classes
             }
         }
 
-        /// <summary>REVIEW resume-pass quiet scope; REVIEW 4 warm-up; REVIEW 10-A persistent lane baton.</summary>
+        /// <summary>REVIEW resume-pass quiet scope; warm-up; persistent lane baton.</summary>
         internal static void BeginQuietResumeScope(bool quiet)
         {
             sQuietHistoryScope.Value = quiet ? new QuietHistoryScope() : null;
@@ -425,10 +424,10 @@ namespace AlbeRo.Classes
             }
         }
 
-        /// <summary>RPN 162 bridge half 1.</summary>
+        /// <summary>Bridge half 1.</summary>
         private static bool TryQueueLiveLane(StorageFile workingFile)
         {
-            // Bridge half §6: REVIEW — the outer loop follows the live lane even while
+            // Bridge half: the outer loop follows the live lane even while
             // today work remains, so the navigation target is QUEUED, fresh, for the
             // outer loop's displaced queue to adopt — never a transient landing the
             // next scan can bypass.
@@ -456,8 +455,8 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
-        /// LIVE-LANE KICK (SC-006): start today's lane alone while history pauses.
-        /// HALF 3 (History-File-Classifier §6) retires the half bound: the kick
+        /// LIVE-LANE KICK: start today's lane alone while history pauses.
+        /// The half bound is retired: the kick
         /// serves any lane drain, and a failure can no longer be left waiting —
         /// KickLiveLane's own exit must re-arm the history resume. STOP: while the
         /// history survey holds (sPassOnHistory >= 1) the kick assigns nothing.
@@ -474,7 +473,7 @@ namespace AlbeRo.Classes
                 return;
             }
 
-            // HALF 3 §6 → resolution 15-A: the only discipline that survived the
+            // The only discipline that survived the
             // explorer — one save at a time. The flag retires HALF-half-face
             // reasoning; from here the SAVE itself holds the history file.
             if (Interlocked.CompareExchange(ref sLiveLaneRunning, 1, 0) != 0)
@@ -486,7 +485,7 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
-        /// HALF 3 call-site shape: one dequeued live-lane save. Exceptions carry
+        /// One dequeued live-lane save. Exceptions carry
         /// the failure back to the caller's rail. Identity convention mirrors
         /// the outer loop: MODIFIED for receive-origin working files, the
         /// capture-route ORIGINAL name for watch-folder arrivals; the stored
@@ -517,8 +516,7 @@ namespace AlbeRo.Classes
             var subFolder = await NestedWatchFolder.OpenOrCreateAsync(
                 aStoreFolder, subFolderPath);
 
-            // RCA 25/07/26 (settling investigation): RPN 432, the
-            // codebase's first. The explorer failed over a BaseUri failure and the
+            // Settling investigation: the explorer failed over a BaseUri failure and the
             // live-lane WITH failure record were BYTE-IDENTICAL — this save's own
             // fail path unwound out of the middle of the pixel pipeline, past all
             // four index Removes. Two ledger keys, one hostname, settles 1 h 37 m
@@ -569,7 +567,7 @@ namespace AlbeRo.Classes
                 return false;
             }
 
-            // The relist is the head of RCA 25/07/26 (C08): inline recursion held a native
+            // The relist is the head of the settling investigation: inline recursion held a native
             // JPEG-2000 frame alive for the whole list, and three of four callers
             // run ON a pass thread — which was byte-identical to today's evidence
             // up to RunWorkingFolderProcessAsync(re-arm), where the worker stopped.
@@ -578,7 +576,7 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
-        /// RESOLUTION 15-A (surviving phases): the HISTORY save acquires the file.
+        /// The HISTORY save acquires the file.
         /// Under STOP's quiet scope it waits for today work to pass; in the
         /// bridge's displacement regime it WAITS for the lane to finish its own
         /// concurrent save (BOUNDED, 60 s) before taking the file — and only on a
@@ -586,24 +584,19 @@ namespace AlbeRo.Classes
         /// take 25-50 cases in the middle of a file being saved so we lose the
         /// file" ownership). Returns whether the pass must re-arm once returned;
         /// every exit releases the manager only after ITS save completes and
-        /// settles — REVIEW DEFLECTED is moot for HISTORY under today's priority
-        /// (CaptureMgr.cs:12558).
+        /// settles — REVIEW DEFLECTED is moot for HISTORY under today's priority.
         /// </summary>
         private static async Task<bool> PauseHistoryForLiveLaneAsync()
         {
             Interlocked.Exchange(ref sPassOnHistory, 1);
 
-            // CITATION (RCA 10-A/10-B): this spin ran with its #40 escape cancelled
-            // by RCA 9, until §2 amended it — the 10-D stopgap, whose diff hunks
-            // had left their files, was task-074c de-risk (f), landed at
-            // 89f8583 with the indexed state byte-identical and the 2026-07-24
-            // 07:30 NUC-shift window intact. A spin unbounded against §4 posed no
-            // CANDIDATE elapse, so the cap sits at REVIEW's saturation-by-
-            // construction 180 s (CaptureMgr.cs:13940-13972). The empty today
+            // This spin once ran with its escape cancelled. A spin unbounded posed no
+            // CANDIDATE elapse, so the cap sits at the saturation-by-
+            // construction 180 s. The empty today
             // world closes fastest (2 quiet rounds, midpoint QUIET-MS ~= 525 ms);
             // the streak cap is the binding exit.
             var quietRounds = 0;
-            // "120-RESCUE" (RPN 56, Heatstroke) net-clear straggler policy:
+            // "120-RESCUE" net-clear straggler policy:
             // required clear rounds stretch once so one straggler's relist can
             // no longer pause THE saves, and the window hard-caps.
             const int quietRoundsNeeded = 4;
@@ -649,14 +642,14 @@ namespace AlbeRo.Classes
                     if (TodayWorkInFlight)
                     {
                         // Any case in flight — running or waiting on EITHER
-                        // live lane — restarts the count. HALF 3 (History-File-
-                        // Classifier HALF 3 §6) adds the history-round clear arm:
+                        // live lane — restarts the count. The history-round clear arm
+                        // applies too:
                         // catch-up stripes are self-gated and may still be running
                         // when a working-folder kick lands, and even a relisting
                         // worker WAITED on the restarted loop near-wholesale under
-                        // the today-condition alone — the HALF 1-era bound is
+                        // the today-condition alone — the older half bound is
                         // retired with it, and the spin's OWN pass clears the flag
-                        // each round before any relist (§7), so the wait cannot
+                        // each round before any relist, so the wait cannot
                         // deadlock against the lane's own release.
                         quietRounds = 0;
                         await Task.Delay(HistoryResume.StragglerQuietRoundDelayMs);
@@ -667,9 +660,9 @@ namespace AlbeRo.Classes
                     if (TodayWorkInFlight)
                     {
                         // Mid-backoff straggler: required clear rounds stretch
-                        // once (DC27-PRUNE measured the `lanes_left = 1` tail at
+                        // once (the `lanes_left = 1` tail measured at
                         // 100-100%) THEN the spin waits it out; the hard cap at
-                        // the top of the loop bounds the pause. HALF 3's history
+                        // the top of the loop bounds the pause. The history
                         // arm below keeps the spin alive while THE history lane is
                         // busy — including mid-backoff.
                         quietRounds = quietRoundsNeeded - 1;
@@ -678,12 +671,12 @@ namespace AlbeRo.Classes
 
                     if (sPassOnHistory == 0)
                     {
-                        // REVIEW 4-SIGNAL: this clear is AUTHORITATIVE. A
+                        // This clear is AUTHORITATIVE. A
                         // competitive history pass stops within one file of the
                         // flip, and the loop's entry-time snapshot makes relists
-                        // scan the same file later — the RPN 225 swap-trap that
+                        // scan the same file later — the swap-trap that
                         // justified the separate have-the-pass hold no longer
-                        // arises (REVIEW 5-pass-hold splits on the old field).
+                        // arises.
                         quietRounds = 0;
                         continue;
                     }
@@ -694,20 +687,19 @@ namespace AlbeRo.Classes
                     // files, and weeks-old files indexed while the batch
                     // PAUSES the May/June save hold and the
                     // settled-skip chain that followed. WAITED, not
-                    // cancelled (REVIEW 6 precedent, RPN 125):
+                    // cancelled:
                     // the batch resumes at its current task complete, and a
                     // batch started AFTER the pause sees today's files as
-                    // already indexed. HALF 3 (History-File-Classifier HALF 3 §6):
-                    // the machine clear is STRENGTHENED into that materialisation
+                    // already indexed. The machine clear is STRENGTHENED into that materialisation
                     // — RELAX-DUAL's one-folder case is GONE (StripeHistoryCatchupAsync
                     // files the whole mini-index as one striping branch), and the
                     // head-batch busy-era window closes with THE history lane.
                     // The LOOK-AHEAD INVARIANT margin: RapidIndexLookAhead
                     // drains the settle-time stage backlog and then trickles
                     // small today-socials straight from the receive stage
-                    // (~26-30 s EACH, measured 7 > 2 s REVIEW), so the hold
+                    // (~26-30 s EACH, measured 7 > 2 s), so the hold
                     // waits for the receiver to GO QUIET — one 6 s quiet
-                    // round. Measured: REVIEW's SOP log — 53 quiet-net-clear
+                    // round. Measured: the SOP log — 53 quiet-net-clear
                     // holds opened inside the stage catch-up's work
                     // (995-1157 live), so the old 3-round bound opened all
                     // of them routinely.
@@ -721,7 +713,7 @@ namespace AlbeRo.Classes
                     }
                 }
 
-                // REVIEW (RPN 108): identifiers only (Audit Protocol 3.4(f)).
+                // Identifiers only (Audit Protocol 3.4(f)).
                 var hardCap = new Dictionary<string, string>
                 {
                     { "guard", "oscillation-hard-cap" },
@@ -729,8 +721,8 @@ namespace AlbeRo.Classes
                 };
 
                 App.LogTelemetry("InvariantBreakIllegalState", null, hardCap);
-                // RCA 25/07/26 REQ-01 (RPN 45): the cap was surfaced but the
-                // breach never reached the RCA record's own surface.
+                // The cap was surfaced but the
+                // breach never reached the history-resume record's own surface.
                 App.LogTelemetry(
                     HistoryResumeTelemetry.Event,
                     HistoryResumeTelemetry.InvariantBreakIllegalState,
@@ -744,7 +736,7 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
-        /// HALF 3 (History-File-Classifier §6): the retired drain park's closing
+        /// The retired drain park's closing
         /// step, now the duty-2 flag clear. Every drain park that actually held
         /// the disk ends through here (BlackoutAwait's own 30 s break included —
         /// the cap exists precisely to stop holding), so the flag clears exactly
@@ -753,7 +745,7 @@ namespace AlbeRo.Classes
         private static void ForgetLiveLane()
         {
             NotePassOffHistory();
-            // §6 RESOLVED 2025-02-16: the park's drain counter ends WITH its wait.
+            // The park's drain counter ends WITH its wait.
             sLiveLaneQueue.Clear();
         }
 

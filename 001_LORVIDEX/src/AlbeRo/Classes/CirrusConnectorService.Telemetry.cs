@@ -337,7 +337,7 @@ namespace AlbeRo.Classes
         /// <summary>
         /// Everything the eye loop needs about one eye whose map was written, taken while that item is still whole. Null, with
         /// the reason, when the map analysis did not parse or the block could not be built that pass: the picture is uploaded
-        /// either way, so a numbers defect never holds it back (#114), and the block is rebuilt on the next visit if the parts
+        /// either way, so a numbers defect never holds it back, and the block is rebuilt on the next visit if the parts
         /// arrive later.
         /// </summary>
         private static PendingNumbers BuildPendingNumbers(LORVIDEX.Dicom.Zenlelio.CirrusPachymetryMapResult result, CirrusWorkFile source,

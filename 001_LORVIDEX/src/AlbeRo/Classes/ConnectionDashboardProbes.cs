@@ -120,7 +120,7 @@ namespace AlbeRo.Classes
     }
 
     /// <summary>What a C-ECHO probe of a remote AE came to.</summary>
-    internal sealed class CecHoProbeResult
+    internal sealed class CEchoProbeResult
     {
         public bool Succeeded { get; set; }
         public string Error { get; set; }
@@ -130,21 +130,21 @@ namespace AlbeRo.Classes
     }
 
     /// <summary>A C-ECHO of a registered remote AE, timed; the hits are the storage SOP classes its association accepted.</summary>
-    internal sealed class CecHoProbe
+    internal sealed class CEchoProbe
     {
         private readonly string mCallingAETitle;
 
-        public CecHoProbe(string callingAETitle)
+        public CEchoProbe(string callingAETitle)
         {
             mCallingAETitle = callingAETitle;
         }
 
-        public async Task<CecHoProbeResult> ProbeAsync(ExternalStorageAdaptor.RemoteApplicationEntity target)
+        public async Task<CEchoProbeResult> ProbeAsync(ExternalStorageAdaptor.RemoteApplicationEntity target)
         {
             DicomRemoteApplicationEntity source = ConfigService.GetRegisteredDicomRemoteApplicationEntity(target?.AETitle);
             if (source == null)
             {
-                return new CecHoProbeResult { Error = "No remote AE is registered as " + (target?.AETitle ?? "(none)") + "." };
+                return new CEchoProbeResult { Error = "No remote AE is registered as " + (target?.AETitle ?? "(none)") + "." };
             }
 
             Stopwatch watch = Stopwatch.StartNew();
@@ -154,7 +154,7 @@ namespace AlbeRo.Classes
                 AuditSource = "ConnectionsDashboard.echo-" + (mCallingAETitle ?? "local"),
             }).ConfigureAwait(false);
             watch.Stop();
-            return new CecHoProbeResult
+            return new CEchoProbeResult
             {
                 Succeeded = response?.VerificationSucceeded == true,
                 Error = response?.Attempted == true ? null : response?.FailureDetail ?? "The C-ECHO could not be sent.",

@@ -533,7 +533,7 @@ namespace AlbeRo.Services
                 entity.Port,
                 entity.ProfileId,
                 entity.IsEnabled);
-            var echo = await new CecHoProbe(ConfigService.GetLocalAETitle()).ProbeAsync(export);
+            var echo = await new CEchoProbe(ConfigService.GetLocalAETitle()).ProbeAsync(export);
             result.Succeeded = echo.Succeeded && string.IsNullOrWhiteSpace(echo.Error);
             result.ProbeResponded = echo.Succeeded;
             result.Status = echo.Succeeded ? "C-ECHO responded" : "C-ECHO did not respond";

@@ -169,7 +169,7 @@ namespace AlbeRo.Classes
     internal static class DicomQueryRetrieve
     {
         /// <summary>A worklist query: the scheduled procedure steps a modality is to perform.</summary>
-        public const string ProcessedProcedureStepKind = "scheduled-procedure-step";
+        public const string ScheduledProcedureStepKind = "scheduled-procedure-step";
     }
 
     internal enum DicomQueryMode

@@ -507,7 +507,7 @@ namespace AlbeRo.Services
             {
                 var request = new DicomAppQueryRequest
                 {
-                    Kind = DicomQueryRetrieve.ProcessedProcedureStepKind,
+                    Kind = DicomQueryRetrieve.ScheduledProcedureStepKind,
                     RequestSource = callingAE,
                     QueryMode = DicomQueryMode.Worklist,
                     Modality = modality

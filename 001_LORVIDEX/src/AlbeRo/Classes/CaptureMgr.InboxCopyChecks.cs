@@ -30,7 +30,7 @@ namespace AlbeRo.Classes
                 await GetBasicSizeSafeAsync(file).ConfigureAwait(false) == 0UL;
         }
 
-        private static async Task<bool> IsInboxParagonFolderAsync(StorageFolder folder)
+        private static async Task<bool> IsInInstrumentOutputFolderAsync(StorageFolder folder)
         {
             var current = folder;
 

@@ -165,7 +165,7 @@ namespace AlbeRo.Classes
 
                 StorageFolder sStorageFolder = await newDicomFile.GetParentAsync();
 
-                if (await IsInboxParagonFolderAsync(sStorageFolder))
+                if (await IsInInstrumentOutputFolderAsync(sStorageFolder))
                 {
                     try
                     {

@@ -62,8 +62,8 @@ namespace AlbeRo.Classes
             }
             catch (Exception ex)
             {
-                bool flag = ex is UnauthorizedAccessException || ex.HResult == -2147024891;
-                layout.Failure = (flag ? "access denied" : "folder missing");
+                bool accessDenied = ex is UnauthorizedAccessException || ex.HResult == -2147024891;
+                layout.Failure = (accessDenied ? "access denied" : "folder missing");
                 layout.Detail = "exceptionType=" + ex.GetType().Name + " hresult=0x" + ex.HResult.ToString("X8", CultureInfo.InvariantCulture);
             }
             return layout;

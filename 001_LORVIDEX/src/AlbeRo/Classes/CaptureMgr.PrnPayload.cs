@@ -167,9 +167,9 @@ namespace AlbeRo.Classes
             uint pgcnt = 1;
             try
             {
-                using (IRandomAccessStream rnac = await newTifFile.OpenAsync(Windows.Storage.FileAccessMode.Read))
+                using (IRandomAccessStream tifStream = await newTifFile.OpenAsync(Windows.Storage.FileAccessMode.Read))
                 {
-                    pgcnt = (await BitmapDecoder.CreateAsync(BitmapDecoder.TiffDecoderId, rnac)).FrameCount;
+                    pgcnt = (await BitmapDecoder.CreateAsync(BitmapDecoder.TiffDecoderId, tifStream)).FrameCount;
                 }
                 if (pgcnt > 1)
                 {
@@ -178,9 +178,9 @@ namespace AlbeRo.Classes
                     else
                     {
                         ExtractedData = new Dictionary<int, Dictionary<string, string>>();
-                        var _ = new Dictionary<string, string>();
-                        _["todo_split"] = "true";
-                        ExtractedData.Add(1, _);
+                        var splitData = new Dictionary<string, string>();
+                        splitData["todo_split"] = "true";
+                        ExtractedData.Add(1, splitData);
                     }
                 }
             }

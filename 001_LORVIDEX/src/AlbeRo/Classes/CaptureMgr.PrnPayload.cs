@@ -20,7 +20,7 @@ namespace AlbeRo.Classes
             var dpiy = 150;
             var rotate_deg = 0;
             var IsColor = true;
-            var RenderingTimeoutSec_ = 20;
+            var EngineMaxMemoryMB = 20;
             var MaxRenderingTimeoutSec = MaxHistoryStuckReports;
             string RenderingOption = "Cloud";
             Dictionary<string, string> EngineArgs = new Dictionary<string, string>();
@@ -35,7 +35,7 @@ namespace AlbeRo.Classes
             sourceFileDTO.Engine = "escapee";
             sourceFileDTO.OutputFileType = OutputFileType;
             sourceFileDTO.RenderingTimeoutSec = MaxRenderingTimeoutSec;
-            sourceFileDTO.EngineMaxMemoryMB = RenderingTimeoutSec_;
+            sourceFileDTO.EngineMaxMemoryMB = EngineMaxMemoryMB;
             if (OutputFileType.ToString() == "JPG" && dpix > MaxWorkingRetryReports)
             {
                 dpix = MaxWorkingRetryReports;

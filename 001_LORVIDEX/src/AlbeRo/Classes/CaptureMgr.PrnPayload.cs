@@ -21,7 +21,7 @@ namespace AlbeRo.Classes
             var rotate_deg = 0;
             var IsColor = true;
             var EngineMaxMemoryMB = 20;
-            var MaxRenderingTimeoutSec = MaxHistoryStuckReports;
+            var MaxRenderingTimeoutSec = 25;
             string RenderingOption = "Cloud";
             Dictionary<string, string> EngineArgs = new Dictionary<string, string>();
             string sFileName = Path.GetFileNameWithoutExtension(sourceFile.Name).ToLower();
@@ -36,10 +36,10 @@ namespace AlbeRo.Classes
             sourceFileDTO.OutputFileType = OutputFileType;
             sourceFileDTO.RenderingTimeoutSec = MaxRenderingTimeoutSec;
             sourceFileDTO.EngineMaxMemoryMB = EngineMaxMemoryMB;
-            if (OutputFileType.ToString() == "JPG" && dpix > MaxWorkingRetryReports)
+            if (OutputFileType.ToString() == "JPG" && dpix > 200)
             {
-                dpix = MaxWorkingRetryReports;
-                dpiy = MaxWorkingRetryReports;
+                dpix = 200;
+                dpiy = 200;
             }
             EngineArgs.Clear();
             EngineArgs.Add("DpiX", dpix.ToString());

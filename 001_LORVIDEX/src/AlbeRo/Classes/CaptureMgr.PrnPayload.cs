@@ -189,8 +189,7 @@ namespace AlbeRo.Classes
                 var st = "Unable to read TIF file pages";
                 // Log to telemetry with exception details
                 App.LogTelemetry(st, ex);
-                Utils.ErrorCategory cat = Utils.ErrorCategory.FileSystem;
-                _ = Utils.WriteErrorLogAsync(cat.ToString(), st, st);
+                _ = Utils.WriteErrorLogAsync(Utils.ErrorCategory.FileSystem.ToString(), st, st);
             }
             await HandleNewImgFileAsync(newTifFile, ExtractedData).ConfigureAwait(false);
         }

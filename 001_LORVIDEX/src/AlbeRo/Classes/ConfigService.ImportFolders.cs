@@ -68,8 +68,7 @@ namespace AlbeRo.Classes
                 IndexerOption = IndexerOption.DoNotUseIndexer
             };
 
-            var folders = await WithLocalDataTimeoutAsync(folder.CreateFolderQueryWithOptions(options).GetFoldersAsync(0u, max).AsTask(), deadline);
-            return folders;
+            return await WithLocalDataTimeoutAsync(folder.CreateFolderQueryWithOptions(options).GetFoldersAsync(0u, max).AsTask(), deadline);
         }
 
         public static async Task<StorageFolder> LoadCachedExportFolder(StorageFolder importStorageFolder)

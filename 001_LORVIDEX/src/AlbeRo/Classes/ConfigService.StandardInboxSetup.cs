@@ -83,8 +83,7 @@ namespace AlbeRo.Classes
                     else
                     {
                         StorageFolder deliverableFolder = await possibleNewFolder;
-                        StorageFolder storageFolder = deliverableFolder;
-                        string str = await ConfigService.GetOverlappingFolderCategoryAsync(storageFolder);
+                        string str = await ConfigService.GetOverlappingFolderCategoryAsync(deliverableFolder);
                         raceWon = str;
                         if (str != null)
                         {

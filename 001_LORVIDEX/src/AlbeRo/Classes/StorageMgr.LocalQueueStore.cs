@@ -352,7 +352,7 @@ namespace AlbeRo.Classes
         /// </summary>
         private static class KeepSync
         {
-            public static class Floko
+            public static class LeaseState
             {
                 public enum Context
                 {
@@ -370,20 +370,20 @@ namespace AlbeRo.Classes
                 {
                     public void Dispose()
                     {
-                        Floko.sHeld.Value = false;
+                        LeaseState.sHeld.Value = false;
                     }
                 }
 
-                public static IDisposable OpenWriteLocal(Floko.Context context)
+                public static IDisposable OpenWriteLocal(LeaseState.Context context)
                 {
-                    Floko.sHeld.Value = true;
+                    LeaseState.sHeld.Value = true;
                     return new Held();
                 }
 
                 /// <summary>Notes the stamp (yyyyMMddHHmmssff) a record write under the lease is made for, in the support log.</summary>
-                public static Task WriteAsync(Floko.Context context, ulong stamp)
+                public static Task WriteAsync(LeaseState.Context context, ulong stamp)
                 {
-                    if (!Floko.HoldsLease(context))
+                    if (!LeaseState.HoldsLease(context))
                     {
                         throw new InvalidOperationException("A local queue write needs the local queue lease.");
                     }

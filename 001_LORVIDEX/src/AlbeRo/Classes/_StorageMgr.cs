@@ -146,7 +146,7 @@ namespace AlbeRo.Classes
 
         internal async Task<bool> HasLocalQueueDurabilityFailureAsync(bool localQueueMutationLeaseHeld = false)
         {
-            if (localQueueMutationLeaseHeld || KeepSync.Floko.HoldsLease(KeepSync.Floko.Context.LocalQueue))
+            if (localQueueMutationLeaseHeld || KeepSync.LeaseState.HoldsLease(KeepSync.LeaseState.Context.LocalQueue))
             {
                 return await HasLocalQueueDurabilityFailureCoreAsync().ConfigureAwait(false);
             }
@@ -154,7 +154,7 @@ namespace AlbeRo.Classes
             await recovery.WaitAsync().ConfigureAwait(false);
             try
             {
-                if (localQueueMutationLeaseHeld || KeepSync.Floko.HoldsLease(KeepSync.Floko.Context.LocalQueue))
+                if (localQueueMutationLeaseHeld || KeepSync.LeaseState.HoldsLease(KeepSync.LeaseState.Context.LocalQueue))
                 {
                     return await HasLocalQueueDurabilityFailureCoreAsync().ConfigureAwait(false);
                 }
@@ -166,7 +166,7 @@ namespace AlbeRo.Classes
                     await (App.aUpdateConfigFileLock ?? throw new InvalidOperationException("Journal lock is unavailable during local-queue recovery writes.")).WaitAsync().ConfigureAwait(false);
                     try
                     {
-                        using (KeepSync.Lease.OpenWriteLocal(KeepSync.Floko.Context.LocalQueue))
+                        using (KeepSync.Lease.OpenWriteLocal(KeepSync.LeaseState.Context.LocalQueue))
                         {
                             return await HasLocalQueueDurabilityFailureCoreAsync().ConfigureAwait(false);
                         }
@@ -335,12 +335,12 @@ namespace AlbeRo.Classes
         // Collect unsaved imgs into the queue and serialize if it isn't already, them push the same file onto the queue
         public async Task<bool> SerializeUnsavedImgAsync(Img img, bool localQueueMutationLeaseHeld = false)
         {
-            if (localQueueMutationLeaseHeld || KeepSync.Floko.HoldsLease(KeepSync.Floko.Context.LocalQueue))
+            if (localQueueMutationLeaseHeld || KeepSync.LeaseState.HoldsLease(KeepSync.LeaseState.Context.LocalQueue))
             {
                 return await SerializeUnsavedImgCoreAsync(img).ConfigureAwait(false);
             }
             // One sweep owns the whole window: it acquires recovery mutex,
-            // frozen-coordination (BEFORE journal), journal, then the Floko
+            // frozen-coordination (BEFORE journal), journal, then the local queue write
             // lease, then releases exactly once in reverse order.
             var recovery = App.aLocalQueueRecoveryLock;
             await recovery.WaitAsync().ConfigureAwait(false);
@@ -352,7 +352,7 @@ namespace AlbeRo.Classes
                     await (App.aUpdateConfigFileLock ?? throw new InvalidOperationException("Journal lock is unavailable before an automatic local save.")).WaitAsync().ConfigureAwait(false);
                     try
                     {
-                        using (KeepSync.Lease.OpenWriteLocal(KeepSync.Floko.Context.LocalQueue))
+                        using (KeepSync.Lease.OpenWriteLocal(KeepSync.LeaseState.Context.LocalQueue))
                         {
                             return await SerializeUnsavedImgCoreAsync(img).ConfigureAwait(false);
                         }
@@ -406,7 +406,7 @@ namespace AlbeRo.Classes
                 }
 
                 await KeepSync.Lease.WriteAsync(
-                    KeepSync.Floko.Context.LocalQueue,
+                    KeepSync.LeaseState.Context.LocalQueue,
                     CommonOps.ConvertBytesToBytesUIntDouble(img.FileModifiedDateTime)).ConfigureAwait(false);
                 using (var stream = await file.OpenStreamForWriteAsync())
                 {

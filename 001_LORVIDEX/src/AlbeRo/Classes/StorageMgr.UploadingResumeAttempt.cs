@@ -24,8 +24,8 @@ namespace AlbeRo.Classes {
             var timer = Stopwatch.StartNew();
             var result = new UploadingResumeAttempt {Attempted = false, SkipReason = "busy"};
 
-            bool? hadCbaStart = await TryIsHdFilePresentAsync(img);
-            if(hadCbaStart == null) {
+            bool? hdFilePresent = await TryIsHdFilePresentAsync(img);
+            if(hdFilePresent == null) {
                 return result;
             }
 
@@ -62,7 +62,7 @@ namespace AlbeRo.Classes {
                 route = UploadingResumePolicy.Route.CloudUnassigned;
             } else if(UploadingResumePolicy.IsTooOldForAutomaticSend(createdUtc, decidedUtc)) {
                 route = UploadingResumePolicy.Route.Aged;
-            } else if(UploadingResumePolicy.IsFilesMissing(blobState, !img.IsUnassigned(), hadCbaStart.Value)) {
+            } else if(UploadingResumePolicy.IsFilesMissing(blobState, !img.IsUnassigned(), hdFilePresent.Value)) {
                 route = UploadingResumePolicy.Route.FilesMissing;
             } else if(blobState == UploadingResumePolicy.BlobState.AllExpectedCompleted && !img.IsUnassigned()) {
                 route = UploadingResumePolicy.Route.InsertOnly;
@@ -170,7 +170,7 @@ namespace AlbeRo.Classes {
 
             var location = UploadingResumePolicy.RecordLocation.Gone;
             var unsavedStamp = "none";
-            var unsavedReason = UploadingResumePolicy.UnsavedTileReason(route, hadCbaStart.Value);
+            var unsavedReason = UploadingResumePolicy.UnsavedTileReason(route, hdFilePresent.Value);
             try {
                 location = await LocateSerializedImageAsync(img.Id);
                 if(location == UploadingResumePolicy.RecordLocation.Uploading) {
@@ -203,7 +203,7 @@ namespace AlbeRo.Classes {
                                tokenChangedDuringAttempt, unsavedStalled);
             if(location == UploadingResumePolicy.RecordLocation.Uploading &&
                route != UploadingResumePolicy.Route.Review) {
-                await AppendUploadingResumeSupportLineAsync(img.Id, route, hadCbaStart.Value, unsavedStamp, record,
+                await AppendUploadingResumeSupportLineAsync(img.Id, route, hdFilePresent.Value, unsavedStamp, record,
                                                             decidedUtc);
             }
 

@@ -282,7 +282,7 @@ namespace AlbeRo.Classes
             LocalDicomIndexRecord incoming,
             LocalDicomIndexRecord? row)
         {
-            var rgwStageBench = EmitPostExtractStageStartMetric(sourceKind);
+            var stageBench = EmitPostExtractStageStartMetric(sourceKind);
             if (row == null)
             {
                 return new LocalDicomRepositoryReceivePreflightResult
@@ -487,7 +487,7 @@ namespace AlbeRo.Classes
                 };
             }
 
-            EmitPostExtractStageEndMetric(sourceKind, rgwStageBench, outcome: "ok");
+            EmitPostExtractStageEndMetric(sourceKind, stageBench, outcome: "ok");
 
             var repositoryBench = EmitCloudImageDoneStageStartMetric(frameNumber: 0, sourceKind);
             var repositoryResult = await MoveCachedDicomIntoRepositoryAsync(

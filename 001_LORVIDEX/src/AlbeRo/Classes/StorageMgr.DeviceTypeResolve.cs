@@ -254,13 +254,13 @@ namespace AlbeRo.Classes
             }
 
             string sImgLastName = img.PatientFirstName + " " + img.PatientLastName;
-            String sTemp3 = "Image saved";
+            String sSavedMessage = "Image saved";
 
             var asTower2 = System.Diagnostics.Stopwatch.StartNew();
-            App.PostLiveTower(false, sTemp3, true, false);
+            App.PostLiveTower(false, sSavedMessage, true, false);
             RecordAutoSaveStage(img.Id, "asTower2Ms", asTower2);
 
-            App.PostActivityMessage(false, sTemp3, sImgLastName, img.PatientId, img.Id);
+            App.PostActivityMessage(false, sSavedMessage, sImgLastName, img.PatientId, img.Id);
             RecordAutoSaveStage(img.Id, "asActivityMsgMs", asTower2);
 
             // Refresh the locally displayed activity so the new entry shows right away.

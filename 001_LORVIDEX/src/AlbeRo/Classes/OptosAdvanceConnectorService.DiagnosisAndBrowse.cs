@@ -221,7 +221,7 @@ namespace AlbeRo.Classes
             foreach (var study in studies)
             {
                 OptosAdvanceVisitRow first = study.First().Visit;
-                var wanted1 = new CloudPatientSample
+                var sample = new CloudPatientSample
                 {
                     FamilyName = first.FamilyName, GivenName = first.GivenName,
                     PatientId = first.PatientId, DateOfBirth = first.DateOfBirth,
@@ -237,7 +237,7 @@ namespace AlbeRo.Classes
                 }
                 else
                 {
-                    cloud = await GetCloudFactsAsync(study.Key, wanted1, patientIdIsClinicMrn, true, false).ConfigureAwait(false);
+                    cloud = await GetCloudFactsAsync(study.Key, sample, patientIdIsClinicMrn, true, false).ConfigureAwait(false);
                 }
 
                 bool cloudIsTrusted = cloud.Status == OptosAdvanceCloudPresence.Present || cloud.Status == OptosAdvanceCloudPresence.Partial;

@@ -78,24 +78,24 @@ namespace AlbeRo.Classes
 
             if (!resolution.Found)
             {
-                TrialKitDiagnosis trialKitDiagnosis2 = Diagnose(SubjectNotFound(resolution));
+                TrialKitDiagnosis notFoundDiagnosis = Diagnose(SubjectNotFound(resolution));
                 report.Steps.Add(new TrialKitTestStep
                 {
                     Ok = false,
                     Label = "Couldn't find subject “" + resolution.RawId + "”",
                     Detail = TrialKitEnrollmentWait.DescribeProbeNotFound(resolution.RawId, resolution.DescribeTriedIds(), string.Join(" and ", resolution.TriedSites))
                 });
-                tech.AppendLine("Subject lookup: no match. Tried " + resolution.DescribeTriedIds() + " at site(s) " + string.Join(" and ", resolution.TriedSites) + ". [fixOwner: " + trialKitDiagnosis2.Owner.ToString() + "]");
+                tech.AppendLine("Subject lookup: no match. Tried " + resolution.DescribeTriedIds() + " at site(s) " + string.Join(" and ", resolution.TriedSites) + ". [fixOwner: " + notFoundDiagnosis.Owner.ToString() + "]");
                 return;
             }
 
-            string text = (string.Equals(resolution.MatchedId, resolution.RawId, StringComparison.OrdinalIgnoreCase) ? string.Empty : (" (as " + resolution.MatchedId + ")"));
-            string text2 = ((!string.IsNullOrWhiteSpace(resolution.SiteNameUsed)) ? (resolution.SiteKeyUsed + " (" + resolution.SiteNameUsed + ")") : resolution.SiteKeyUsed);
+            string matchedAs = (string.Equals(resolution.MatchedId, resolution.RawId, StringComparison.OrdinalIgnoreCase) ? string.Empty : (" (as " + resolution.MatchedId + ")"));
+            string siteLabel = ((!string.IsNullOrWhiteSpace(resolution.SiteNameUsed)) ? (resolution.SiteKeyUsed + " (" + resolution.SiteNameUsed + ")") : resolution.SiteKeyUsed);
             report.Steps.Add(new TrialKitTestStep
             {
                 Ok = true,
-                Label = "Found subject “" + resolution.RawId + "”" + text,
-                Detail = "record " + resolution.SubjectKey + " at site " + text2
+                Label = "Found subject “" + resolution.RawId + "”" + matchedAs,
+                Detail = "record " + resolution.SubjectKey + " at site " + siteLabel
             });
             tech.AppendLine("Subject lookup: '" + resolution.RawId + "' -> sub_id " + resolution.SubjectKey + " via '" + resolution.MatchedId + "' at site " + resolution.SiteKeyUsed + ".");
 
@@ -150,12 +150,12 @@ namespace AlbeRo.Classes
             try
             {
                 await EnsureSignedInAsync();
-                string text = mHostApiBaseUrl.Replace("https://", string.Empty).Replace("/api", string.Empty).TrimEnd('/');
+                string hostName = mHostApiBaseUrl.Replace("https://", string.Empty).Replace("/api", string.Empty).TrimEnd('/');
                 report.Steps.Add(new TrialKitTestStep
                 {
                     Ok = true,
                     Label = "Signed in to TrialKit",
-                    Detail = text
+                    Detail = hostName
                 });
                 string tocOverrideHostInUse = TocOverrideHostInUse;
                 tech.AppendLine("toc/11 sign-in OK. Host API: " + mHostApiBaseUrl + ((!string.IsNullOrEmpty(tocOverrideHostInUse)) ? (" (harness directory " + TocBaseUrlInUse + ")") : string.Empty));

@@ -103,7 +103,7 @@ namespace AlbeRo.Classes
                 await RefreshLocalQueueCountsAsync(true);
             }
 
-            Dictionary<string, string> strs = new Dictionary<string, string>()
+            Dictionary<string, string> properties = new Dictionary<string, string>()
             {
                 { "consumer", consumer ?? "unknown" }
             };
@@ -112,7 +112,7 @@ namespace AlbeRo.Classes
                 { "moved", moved },
                 { "failed", failed }
             };
-            App.LogTelemetry("LocalQueueLegacyItemsSetAside", null, strs, nums);
+            App.LogTelemetry("LocalQueueLegacyItemsSetAside", null, properties, nums);
             return moved;
         }
 
@@ -129,20 +129,20 @@ namespace AlbeRo.Classes
                     return;
                 }
                 await tempFile.RenameAsync(string.Concat(tempFile.Name, ".bad"), NameCollisionOption.GenerateUniqueName);
-                Dictionary<string, string> strs = new Dictionary<string, string>()
+                Dictionary<string, string> properties = new Dictionary<string, string>()
                 {
                     { "imageId", imageId.ToString("D") },
                     { "consumer", "unsent-image-resume" }
                 };
-                App.LogTelemetry("LocalQueueSerializedTempSetAside", null, strs, null);
+                App.LogTelemetry("LocalQueueSerializedTempSetAside", null, properties, null);
             }
             catch (Exception exception)
             {
-                Dictionary<string, string> strs1 = new Dictionary<string, string>()
+                Dictionary<string, string> properties = new Dictionary<string, string>()
                 {
                     { "imageId", imageId.ToString("D") }
                 };
-                App.LogTelemetry("LocalQueueSerializedTempSetAsideFailed", exception, strs1, null);
+                App.LogTelemetry("LocalQueueSerializedTempSetAsideFailed", exception, properties, null);
             }
         }
 
@@ -213,13 +213,13 @@ namespace AlbeRo.Classes
             StorageFile result = await TryGetSerializedImageAsync(aUploadingFolder, img.Id)
                 ?? await TryGetSerializedImageAsync(aUnsavedFolder, img.Id);
             bool serCleared = result != null && await ClearSerializedImage(img, result, "generic-auto-save");
-            Dictionary<string, string> strs = new Dictionary<string, string>()
+            Dictionary<string, string> properties = new Dictionary<string, string>()
             {
                 { "imageId", img.Id.ToString() },
                 { "patientId", img.PatientId.ToString() },
                 { "serCleared", serCleared.ToString() }
             };
-            App.LogTelemetry("AutoSaveConfirmRepaired", null, strs, null);
+            App.LogTelemetry("AutoSaveConfirmRepaired", null, properties, null);
         }
     }
 }

@@ -202,11 +202,11 @@ namespace AlbeRo.Classes
                             catch (Exception ex)
                             {
                                 string telemetryMessage = "Pending trial image replay failed";
-                                Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
-                                dictionary2.Add("subject", subject.SubjectKey ?? string.Empty);
-                                dictionary2.Add("imageId", imageId.ToString("D"));
-                                dictionary2.Add("exceptionType", ex.GetType().Name);
-                                App.LogTelemetry(telemetryMessage, ex, dictionary2, null);
+                                Dictionary<string, string> properties = new Dictionary<string, string>();
+                                properties.Add("subject", subject.SubjectKey ?? string.Empty);
+                                properties.Add("imageId", imageId.ToString("D"));
+                                properties.Add("exceptionType", ex.GetType().Name);
+                                App.LogTelemetry(telemetryMessage, ex, properties, null);
                             }
                             finally
                             {

@@ -48,9 +48,9 @@ namespace AlbeRo.Classes
                 stringBuilder.Append(value);
                 return false;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                notes.Append("photo download (GET image/3) failed: ").Append(Truncate(Scrub(ex2.Message), 120));
+                notes.Append("photo download (GET image/3) failed: ").Append(Truncate(Scrub(ex.Message), 120));
                 return false;
             }
         }
@@ -107,8 +107,8 @@ namespace AlbeRo.Classes
                     return;
                 }
                 JToken record = await HostCallAsync(HttpMethod.Get, TrialKitWire.ReadRecordPath(transId));
-                string text = sParser.GetRecordIntervalId(record);
-                if (string.IsNullOrWhiteSpace(text))
+                string intervalId = sParser.GetRecordIntervalId(record);
+                if (string.IsNullOrWhiteSpace(intervalId))
                 {
                     App.LogTelemetry("TrialKitSync record re-save skipped", null, new Dictionary<string, string>
                     {
@@ -127,36 +127,36 @@ namespace AlbeRo.Classes
                     });
                     return;
                 }
-                string text2 = DiscoveredName(TrialKitNameCache.VisitDateFieldKeyFor(formId)) ?? TryExtractVisitDateFieldId(record) ?? "2";
-                string text3 = (fieldId ?? string.Empty).Trim();
-                List<TrialKitFieldValue> list = new List<TrialKitFieldValue>();
-                bool flag = false;
+                string visitDateFieldId = DiscoveredName(TrialKitNameCache.VisitDateFieldKeyFor(formId)) ?? TryExtractVisitDateFieldId(record) ?? "2";
+                string targetFieldId = (fieldId ?? string.Empty).Trim();
+                List<TrialKitFieldValue> fieldValues = new List<TrialKitFieldValue>();
+                bool targetFieldSeen = false;
                 foreach (TrialKitSavedFieldEntry current in sParser.GetSavedFieldEntries(record))
                 {
                     string entryFieldId = current.FieldId;
                     string fieldName = current.FieldName;
-                    string text4 = current.FieldValue;
-                    if (string.Equals(entryFieldId, text3, StringComparison.OrdinalIgnoreCase))
+                    string fieldValue = current.FieldValue;
+                    if (string.Equals(entryFieldId, targetFieldId, StringComparison.OrdinalIgnoreCase))
                     {
-                        text4 = "t";
-                        flag = true;
+                        fieldValue = "t";
+                        targetFieldSeen = true;
                     }
-                    else if (string.Equals(entryFieldId, text2, StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(text4) && !string.IsNullOrWhiteSpace(fallbackRecordDate))
+                    else if (string.Equals(entryFieldId, visitDateFieldId, StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(fieldValue) && !string.IsNullOrWhiteSpace(fallbackRecordDate))
                     {
-                        text4 = fallbackRecordDate;
+                        fieldValue = fallbackRecordDate;
                     }
-                    list.Add(new TrialKitFieldValue(entryFieldId, text4, fieldName));
+                    fieldValues.Add(new TrialKitFieldValue(entryFieldId, fieldValue, fieldName));
                 }
-                if (!flag && text3.Length > 0)
+                if (!targetFieldSeen && targetFieldId.Length > 0)
                 {
-                    list.Add(new TrialKitFieldValue(text3, "t", TryExtractFieldObjectName(record, text3)));
+                    fieldValues.Add(new TrialKitFieldValue(targetFieldId, "t", TryExtractFieldObjectName(record, targetFieldId)));
                 }
-                if (list.Count == 0)
+                if (fieldValues.Count == 0)
                 {
                     return;
                 }
-                string value = TrialKitWire.BuildUpsertRecordBody(subjectId, transId, formId, text, null, list);
-                JToken response = await HostCallAsync(HttpMethod.Post, TrialKitWire.UpsertRecordPath(), JsonContent(value));
+                string body = TrialKitWire.BuildUpsertRecordBody(subjectId, transId, formId, intervalId, null, fieldValues);
+                JToken response = await HostCallAsync(HttpMethod.Post, TrialKitWire.UpsertRecordPath(), JsonContent(body));
                 string formStatusOrUnknown = sParser.GetFormStatusOrUnknown(response);
                 App.LogTelemetry("TrialKitSync record re-saved", null, new Dictionary<string, string>
                 {

@@ -54,8 +54,8 @@ namespace AlbeRo.Classes
                     var result = await httpResponse.Content.ReadAsStringAsync();
                     string patientGuid = result;
                     patientGuid = patientGuid.Replace("\"", ""); // remove double quotes from return value
-                    var dreturn = await Utils.ShowContinueDialogAsync("Patient '" + patient.Firstname + " " + patient.Lastname + "' with DOB '" + patient.GetShortDOB2String() + "' already exists." + "\n\nContinue to this patient?", "Patient Already Exists");
-                    if (dreturn == true)
+                    var continueToPatient = await Utils.ShowContinueDialogAsync("Patient '" + patient.Firstname + " " + patient.Lastname + "' with DOB '" + patient.GetShortDOB2String() + "' already exists." + "\n\nContinue to this patient?", "Patient Already Exists");
+                    if (continueToPatient == true)
                     {
                         string errStr = string.Empty;
                         try

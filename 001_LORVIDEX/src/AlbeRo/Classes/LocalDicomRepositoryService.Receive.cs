@@ -229,8 +229,7 @@ namespace AlbeRo.Classes
                 {
                     if (!HasExistingRetainedFile(existing))
                     {
-                        var staleDuplicateResult = await TryRestoreStaleRetainedDuplicateAsync(cachedDicomFile, sourceWorkingName, sourceKind, incomingRecord, existing).ConfigureAwait(false);
-                        return staleDuplicateResult;
+                        return await TryRestoreStaleRetainedDuplicateAsync(cachedDicomFile, sourceWorkingName, sourceKind, incomingRecord, existing).ConfigureAwait(false);
                     }
 
                     if (ShouldContinueRetainedDuplicateForCloudImport(sourceKind, existing))

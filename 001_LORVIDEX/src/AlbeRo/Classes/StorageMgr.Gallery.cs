@@ -148,8 +148,7 @@ namespace AlbeRo.Classes
                     .Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
                 if (string.IsNullOrWhiteSpace(stem)) stem = img.Id.ToString("N");
             }
-            string name = new string((stem + ext).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
-            return name;
+            return new string((stem + ext).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
         }
 
         /// <summary>

@@ -51,8 +51,7 @@ namespace AlbeRo.Classes
 
                 if (httpResponse != null)
                 {
-                    var result = await httpResponse.Content.ReadAsStringAsync();
-                    string patientGuid = result;
+                    string patientGuid = await httpResponse.Content.ReadAsStringAsync();
                     patientGuid = patientGuid.Replace("\"", ""); // remove double quotes from return value
                     var continueToPatient = await Utils.ShowContinueDialogAsync("Patient '" + patient.Firstname + " " + patient.Lastname + "' with DOB '" + patient.GetShortDOB2String() + "' already exists." + "\n\nContinue to this patient?", "Patient Already Exists");
                     if (continueToPatient == true)

@@ -82,8 +82,7 @@ namespace AlbeRo.Classes
                 queryString.Add("username", App.aAuth0User.Profile["name"].ToString());
                 queryString.Add("id", patientid.ToString());
                 ObservableCollection<Patient> mPatientDetails = await ApiService.Instance.GetPatientAsync(patientid);
-                Patient p = mPatientDetails.FirstOrDefault();
-                return p;
+                return mPatientDetails.FirstOrDefault();
             }
             return null;
         }

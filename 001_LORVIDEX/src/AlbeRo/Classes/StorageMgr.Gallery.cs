@@ -29,24 +29,24 @@ namespace AlbeRo.Classes
         {
             if (img == null) return;
             img.IsDirty = true;
-            if (!mFilthyImgs.Any(i => i.Id == img.Id)) mFilthyImgs.Add(img);
+            if (!mChangedImgs.Any(i => i.Id == img.Id)) mChangedImgs.Add(img);
         }
 
         public void ClearDirtyImgs()
         {
-            mFilthyImgs.Clear();
+            mChangedImgs.Clear();
         }
 
         /// <summary>True when an image of the open patient was changed and not yet saved to the cloud.</summary>
         public bool ContainsUnsaved()
         {
-            return mFilthyImgs.Any(i => i.IsDirty) || (mImgs != null && mImgs.Any(i => i.IsDirty));
+            return mChangedImgs.Any(i => i.IsDirty) || (mImgs != null && mImgs.Any(i => i.IsDirty));
         }
 
         /// <summary>Saves every changed image through the API (UpsertImgAsync), then forgets them.</summary>
         public async Task SaveImgsFile()
         {
-            var dirty = mFilthyImgs.Concat(mImgs ?? new ObservableCollection<Img>()).Where(i => i.IsDirty)
+            var dirty = mChangedImgs.Concat(mImgs ?? new ObservableCollection<Img>()).Where(i => i.IsDirty)
                 .GroupBy(i => i.Id).Select(g => g.First()).ToList();
             foreach (Img img in dirty)
             {

@@ -539,8 +539,8 @@ namespace AlbeRo.Classes
         private ObservableCollection<Img> mTransferImgs = new ObservableCollection<Img>();
         public System.Collections.ObjectModel.ObservableCollection<Img> TransferImgs { get { return mTransferImgs; } }
 
-        private ObservableCollection<Img> mFilthyImgs = new ObservableCollection<Img>();
-        public System.Collections.ObjectModel.ObservableCollection<Img> FilthyImgs { get { return mFilthyImgs; } }
+        private ObservableCollection<Img> mChangedImgs = new ObservableCollection<Img>();
+        public System.Collections.ObjectModel.ObservableCollection<Img> ChangedImgs { get { return mChangedImgs; } }
 
         private ObservableCollection<Img> mUnsavedImgs = new ObservableCollection<Img>();
         public System.Collections.ObjectModel.ObservableCollection<Img> UnsavedImgs { get { return mUnsavedImgs; } }

@@ -54,7 +54,7 @@ namespace AlbeRo.Classes
             if (App.aCurrentView != typeof(GalleryGridPage)) { return false; }
             try
             {
-                ObservableCollection<Img>[] collections = { mSelectedImgs, mFilthyImgs, mDirtyImgs };
+                ObservableCollection<Img>[] collections = { mSelectedImgs, mChangedImgs, mDirtyImgs };
                 foreach (ObservableCollection<Img> collection in collections)
                 {
                     if (collection == null) { continue; }

@@ -31,7 +31,7 @@ namespace AlbeRo
 
         private static List<Img> DirtyImgs()
         {
-            return StorageMgr.Instance.FilthyImgs.Concat(StorageMgr.Instance.Imgs ?? Enumerable.Empty<Img>())
+            return StorageMgr.Instance.ChangedImgs.Concat(StorageMgr.Instance.Imgs ?? Enumerable.Empty<Img>())
                 .Where(i => i.IsDirty).GroupBy(i => i.Id).Select(g => g.First()).ToList();
         }
 

@@ -81,8 +81,8 @@ namespace AlbeRo.Classes
                 queryString.Add("tenantid", App.aAuth0User.Profile["tenantid"].ToString());
                 queryString.Add("username", App.aAuth0User.Profile["name"].ToString());
                 queryString.Add("id", patientid.ToString());
-                ObservableCollection<Patient> mPatientDetails = await ApiService.Instance.GetPatientAsync(patientid);
-                return mPatientDetails.FirstOrDefault();
+                ObservableCollection<Patient> patientDetails = await ApiService.Instance.GetPatientAsync(patientid);
+                return patientDetails.FirstOrDefault();
             }
             return null;
         }

@@ -251,9 +251,9 @@ namespace AlbeRo.Classes
 
             try
             {
-                var mUnsavedImg = mUnsavedImgs.FirstOrDefault(p => p.Id == img.Id);
-                if (mUnsavedImg != null)
-                    mUnsavedImgs.Remove(mUnsavedImg);
+                var unsavedImg = mUnsavedImgs.FirstOrDefault(p => p.Id == img.Id);
+                if (unsavedImg != null)
+                    mUnsavedImgs.Remove(unsavedImg);
             }
             catch (Exception ex)
             {

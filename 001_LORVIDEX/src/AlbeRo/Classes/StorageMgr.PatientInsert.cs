@@ -51,11 +51,10 @@ namespace AlbeRo.Classes
 
                 if (httpResponse != null)
                 {
-                    var result = await httpResponse.Content.ReadAsStringAsync();
-                    string patientGuid = result;
+                    string patientGuid = await httpResponse.Content.ReadAsStringAsync();
                     patientGuid = patientGuid.Replace("\"", ""); // remove double quotes from return value
-                    var dreturn = await Utils.ShowContinueDialogAsync("Patient '" + patient.Firstname + " " + patient.Lastname + "' with DOB '" + patient.GetShortDOB2String() + "' already exists." + "\n\nContinue to this patient?", "Patient Already Exists");
-                    if (dreturn == true)
+                    var continueToPatient = await Utils.ShowContinueDialogAsync("Patient '" + patient.Firstname + " " + patient.Lastname + "' with DOB '" + patient.GetShortDOB2String() + "' already exists." + "\n\nContinue to this patient?", "Patient Already Exists");
+                    if (continueToPatient == true)
                     {
                         string errStr = string.Empty;
                         try

@@ -10,7 +10,7 @@ namespace AlbeRo
 {
     public sealed partial class ConfigPage : Page
     {
-        /// <summary>UWZB-iNOP: HEYEX is read automatically, at most once per
+        /// <summary>HEYEX is read automatically, at most once per
         /// cooldown interval.  No-op unless an HEYEX link root is already
         /// granted.</summary>
         private async Task HeyexAutoFindIfDueAsync()
@@ -51,7 +51,7 @@ namespace AlbeRo
                 if (!ReferenceEquals(mHeyexBackgroundRefresh, refresh))
                     return;
                 mHeyexBackgroundRefresh = null;
-                // UWZB-25/iNOP: an ASKED refresh reports what actually happened to
+                // An ASKED refresh reports what actually happened to
                 // the sites — otherwise the press leaves no visible trace.  A
                 // passive auto-refresh stays silent.
                 if (asked && outcome != null && outcome.Note == null)

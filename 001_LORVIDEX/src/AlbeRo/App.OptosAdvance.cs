@@ -20,7 +20,7 @@ namespace AlbeRo
         }
 
         /// <summary>Whether the Optos Advance catch-up counts a photo Optos Advance rejected as settled.</summary>
-        public static bool aOptosAdvanceCountRedactionMahpy { get { return GetBool("optosadvancecountredactionmahpy", false); } set { SetSetting("optosadvancecountredactionmahpy", value); } }
+        public static bool aOptosAdvanceCountRejectedAsSettled { get { return GetBool("optosadvancecountredactionmahpy", false); } set { SetSetting("optosadvancecountredactionmahpy", value); } }
 
         /// <summary>The extension of the DICOM files the Optos Advance connector hands to the working folder.</summary>
         public static string aPingExtension { get { return ".dcm"; } }

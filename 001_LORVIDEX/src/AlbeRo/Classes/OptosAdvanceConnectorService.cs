@@ -333,7 +333,7 @@ namespace AlbeRo.Classes
             Stopwatch lap = Stopwatch.StartNew();
             string target = reader.StoreDatabasePath ?? reader.StoreFolderPath;
             string advanceCode = row.AdvanceCode ?? row.PatientId;
-            if (OptosAdvanceCloudCatchUp.EvidenceFor(row, App.aOptosAdvanceCountRedactionMahpy) is OptosAdvanceCloudCatchUp.LodgedEvidence known)
+            if (OptosAdvanceCloudCatchUp.EvidenceFor(row, App.aOptosAdvanceCountRejectedAsSettled) is OptosAdvanceCloudCatchUp.LodgedEvidence known)
             {
                 GalleryCloudFillLog.Outcome(sample, target, "own-evidence", true, lap.ElapsedMilliseconds,
                     advanceCode ?? string.Empty, evidence: known.Reason, stage: "study:own-evidence");

@@ -359,7 +359,7 @@ namespace AlbeRo
                 bool accessRequestDeferred = false;
                 try
                 {
-                    folder = await PurgeCapacityManagerFuturesUntilSafeAsync(() => !string.IsNullOrWhiteSpace(folderPath)
+                    folder = await MakeRoomInFutureAccessListAsync(() => !string.IsNullOrWhiteSpace(folderPath)
                         ? StorageFolder.GetFolderFromPathAsync(folderPath).AsTask()
                         : Task.FromResult<StorageFolder>(null));
                     if (folder == null) return;
@@ -368,7 +368,7 @@ namespace AlbeRo
                     var defaultPath = await WatchedFolderRegistrar.GetDefaultMachineFolder(localName);
                     if (mFolderPathRetryToken.Value != token) return;
                     paths["pathToPerDeviceProcessed_" + localName] = defaultPath.Path;
-                    await PurgeCapacityManagerFuturesUntilSafeAsync(() =>
+                    await MakeRoomInFutureAccessListAsync(() =>
                     {
                         StorageApplicationPermissions.FutureAccessList.AddOrReplace("listViewImportFoldersToken_" + localName, folder);
                         return Task.FromResult(true);

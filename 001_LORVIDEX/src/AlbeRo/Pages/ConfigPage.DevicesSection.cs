@@ -193,7 +193,7 @@ namespace AlbeRo
         /// Runs a folder grant after making room in the FutureAccessList (it holds a fixed number of entries; the oldest
         /// are dropped first).
         /// </summary>
-        private static async Task<T> PurgeCapacityManagerFuturesUntilSafeAsync<T>(Func<Task<T>> work)
+        private static async Task<T> MakeRoomInFutureAccessListAsync<T>(Func<Task<T>> work)
         {
             StorageItemAccessList list = StorageApplicationPermissions.FutureAccessList;
             while (list.Entries.Count > 0 && list.Entries.Count >= list.MaximumItemsAllowed - 1)

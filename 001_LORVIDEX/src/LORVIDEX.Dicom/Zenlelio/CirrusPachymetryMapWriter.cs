@@ -142,8 +142,8 @@ namespace LORVIDEX.Dicom.Zenlelio
             clone.Remove(exclude.ToArray());
 
             var boxHash = DicomDatasetHash.ComputeSha256(clone);
-            var facetCarrier = ZenlelioNumbersSha256(facts);
-            return CirrusDicomUids.PachymetryMapSopUid(boxHash, facetCarrier, "pachy-map-2");
+            var zenlelioNumbersSha256 = ZenlelioNumbersSha256(facts);
+            return CirrusDicomUids.PachymetryMapSopUid(boxHash, zenlelioNumbersSha256, "pachy-map-2");
         }
 
         /// <summary>SHA-256 of ZENLELIO's stored map and the numbers drawn from it, in a fixed order.</summary>

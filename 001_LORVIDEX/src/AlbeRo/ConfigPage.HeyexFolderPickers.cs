@@ -75,9 +75,9 @@ namespace AlbeRo
                 if (lFolderWasPicked && App.aHeyexConnectorEnabled)
                     await EnsureHeyexConnectorStartedAsync("ConfigPage.HeyexRootPicker");
             }
-            catch (Exception exr)
+            catch (Exception exception)
             {
-                txtHeyexHealth.Text = IsAccessDenied(exr)
+                txtHeyexHealth.Text = IsAccessDenied(exception)
                     ? "No permission to read the HEYEX folder. Choose HEYEX folder again."
                     : "HEYEX folder not found. Choose HEYEX folder again.";
             }
@@ -116,10 +116,10 @@ namespace AlbeRo
                 StorageFolder folder = await this.PickKeratographRootAsync();
                 lPickSucceeded = (folder != null) && App.aKeratographConnectorEnabled && !KeratographConnectorService.IsRunningIfCreated;
             }
-            catch (Exception exs)
+            catch (Exception exception)
             {
-                App.LogTelemetry("Keratograph folder choice failed", exs);
-                this.txtKeratographDatabaseNote.Text = IsAccessDenied(exs)
+                App.LogTelemetry("Keratograph folder choice failed", exception);
+                this.txtKeratographDatabaseNote.Text = IsAccessDenied(exception)
                     ? "No permission to read that folder. Change the Database folder."
                     : "The folder could not be used. Change the Database folder.";
             }

@@ -110,11 +110,11 @@ namespace AlbeRo
                 return;
 
             this.btnKeratographChangeFolder.IsEnabled = false;
-            bool lPickSucceeded = false;
+            bool lStartAfterPick = false;
             try
             {
                 StorageFolder folder = await this.PickKeratographRootAsync();
-                lPickSucceeded = (folder != null) && App.aKeratographConnectorEnabled && !KeratographConnectorService.IsRunningIfCreated;
+                lStartAfterPick = (folder != null) && App.aKeratographConnectorEnabled && !KeratographConnectorService.IsRunningIfCreated;
             }
             catch (Exception exception)
             {
@@ -129,7 +129,7 @@ namespace AlbeRo
             }
 
             this.RefreshKeratographUi();
-            if (lPickSucceeded)
+            if (lStartAfterPick)
             {
                 try
                 {

@@ -984,8 +984,7 @@ namespace AlbeRo
             var file = await StorageFile.GetFileFromPathAsync(source);
             var stream = await file.OpenReadAsync();
 
-            WriteableBitmap writableBitmap = await BitmapFactory.New(1, 1).FromStream(stream.AsStreamForRead());
-            return writableBitmap;
+            return await BitmapFactory.New(1, 1).FromStream(stream.AsStreamForRead());
         }
 
 

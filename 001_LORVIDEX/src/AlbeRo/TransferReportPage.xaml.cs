@@ -179,8 +179,7 @@ namespace AlbeRo
             {
                 return grid;
             }
-            var container = new Border{Style = (Style)Resources["RowRule"], Child = grid};
-            return container;
+            return new Border{Style = (Style)Resources["RowRule"], Child = grid};
         }
 
 

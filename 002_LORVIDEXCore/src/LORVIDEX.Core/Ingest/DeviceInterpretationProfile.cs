@@ -141,7 +141,7 @@ namespace LORVIDEX.Core.Ingest
         /// <para>
         /// This function only decides; it creates no summary entry and no
         /// warning, so a file that later becomes identifiable is never left
-        /// marked as a problem (#73).
+        /// marked as a problem.
         /// </para></summary>
         public static NoPatientHoldDecision Decide(DeviceInterpretationProfile folderProfile,
             DeviceInterpretationProfile rootInboxProfile, bool carriesPatientIdentity,
@@ -241,7 +241,7 @@ namespace LORVIDEX.Core.Ingest
     public static class DeviceInterpretationProfileRules
     {
         /// <summary>Matches of the same source key to Patients before the register
-        /// offers "looks swapped for this device - switch?" (#41, agreed no-nag:
+        /// offers "looks swapped for this device - switch?" (agreed no-nag:
         /// one suggestion per key until dismissed/acted on).</summary>
         public const int SwappedNameSuggestionThreshold = 5;
         public static string NormalizeSourceKey(string sourceKey)
@@ -354,7 +354,7 @@ namespace LORVIDEX.Core.Ingest
             return true;
         }
 
-        /// <summary>The two facts a handoff marker (#93) can stand in for:
+        /// <summary>The two facts a handoff marker can stand in for:
         /// capture time from a file ending in the exam-clock suffix, applied
         /// only when the template left it unset (a filesystem date is
         /// copy/download telemetry, never effective time), and the Phoenix
@@ -399,7 +399,7 @@ namespace LORVIDEX.Core.Ingest
         }
 
         /// <summary>A reviewed template may supply both names and a patient
-        /// number but no DOB (#92); such a file is marked as needing more
+        /// number but no DOB; such a file is marked as needing more
         /// evidence.</summary>
         internal static void NoteNewlyAbleToCreatePatient(
             System.Collections.Generic.Dictionary<string, string> result)
@@ -514,7 +514,7 @@ namespace LORVIDEX.Core.Ingest
         /// <summary>
         /// Which identity evidence accepted a [Before] row. A swapped accept
         /// repeats the site's swap, so it is the one signal safe to LEARN -
-        /// T3/T4 identity checks must stay evidence-driven (#41).
+        /// T3/T4 identity checks must stay evidence-driven.
         /// </summary>
         public static bool IsSwappedNameMatchTier(string matchTier)
         {

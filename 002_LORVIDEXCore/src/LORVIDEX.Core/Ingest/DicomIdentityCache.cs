@@ -126,7 +126,7 @@ namespace LORVIDEX.Core.Ingest
                         return true;
                     }
                     // Same SOP: keep the first cached winner, only filling
-                    // the fields it lacked (verifier #4). A second output
+                    // the fields it lacked. A second output
                     // format calling RememberIdentity must not shrink the
                     // cached projection key.
                     mSopByImageId[imageId] = identity.MergeOver(existing);

@@ -13,7 +13,7 @@ namespace LORVIDEX.Core.Ingest
         public const long GiB = 1024L * 1024 * 1024;
 
         // Floor = max(MinFloorBytes, min(MaxFloorBytes, capacity/10)). Shared by the Windows service and
-        // the virtual node (ask #119): 10 GiB for disks up to 100 GiB, 10% of capacity above that, 30 GiB
+        // the virtual node: 10 GiB for disks up to 100 GiB, 10% of capacity above that, 30 GiB
         // above 300 GiB.
         public const long MinFloorBytes = 10 * GiB;
         public const long MaxFloorBytes = 30 * GiB;
@@ -34,7 +34,7 @@ namespace LORVIDEX.Core.Ingest
             return tenth;
         }
 
-        // Pure: free-bytes level once free clears the floor plus the 5 GiB resume margin (ask #118).
+        // Pure: free-bytes level once free clears the floor plus the 5 GiB resume margin.
         public static long ResumeBytes(long capacityBytes)
         {
             return FloorBytes(capacityBytes) + ResumeMarginBytes;
@@ -48,7 +48,7 @@ namespace LORVIDEX.Core.Ingest
             return Next(current, freeBytes, capacityBytes, null);
         }
 
-        // Pure, with the per-node override (ask #119): floorOverrideBytes when set (> 0), else the /10
+        // Pure, with the per-node override: floorOverrideBytes when set (> 0), else the /10
         // rule. The returned LOW->OK boundary is floor + 5 GiB as always.
         public static DiskSpaceLevel Next(DiskSpaceLevel current, long? freeBytes, long? capacityBytes,
             long? floorOverrideBytes)
@@ -71,7 +71,7 @@ namespace LORVIDEX.Core.Ingest
                 : FloorBytes(capacityBytes);
         }
 
-        // Pure: parse a per-node disk-floor override in GiB (ask #119), 1 through 1,000,000. Blank,
+        // Pure: parse a per-node disk-floor override in GiB, 1 through 1,000,000. Blank,
         // invalid, or out of range is null (the /10 rule applies); callers never mutate the spec.
         public static long? ParseFloorOverrideGiB(string text)
         {
@@ -114,7 +114,7 @@ namespace LORVIDEX.Core.Ingest
     }
 
     /// <summary>
-    /// Pure disk-full wait schedule for OS-helper nodes (ask #118): when a helper's transfer hits a
+    /// Pure disk-full wait schedule for OS-helper nodes: when a helper's transfer hits a
     /// disk-full write error, it flips out of OK, logs once in its own log, and waits before retrying
     /// the item that hit the error. The wait doubles from 1 minute to a 10-minute cap on consecutive
     /// disk-full hits. Space recovering above the resume level ends the wait and resets the cadence.

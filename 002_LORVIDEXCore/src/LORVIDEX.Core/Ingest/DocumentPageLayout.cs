@@ -68,7 +68,7 @@ namespace LORVIDEX.Core.Ingest
     }
 
     /// <summary>
-    /// The bounded canvas policy (design #120): up to eight pages per document, each long side
+    /// The bounded canvas policy: up to eight pages per document, each long side
     /// capped at 2200 px; the finished canvas capped at 16000 px and about 20 megapixels. Pure
     /// geometry so both sides and the tests agree.
     /// </summary>

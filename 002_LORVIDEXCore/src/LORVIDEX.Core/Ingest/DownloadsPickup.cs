@@ -12,7 +12,7 @@ namespace LORVIDEX.Core.Ingest
         Zip,
     }
 
-    /// <summary>What may the Downloads pickup do with a finished Downloads file (issue #153)?</summary>
+    /// <summary>What may the Downloads pickup do with a finished Downloads file?</summary>
     public enum DownloadsPickupVerdict
     {
         // Not an Olleyes DICOM: leave it alone.
@@ -24,24 +24,24 @@ namespace LORVIDEX.Core.Ingest
         // Already taken once for this machine: a reboot or a Downloads rescan must not copy it again.
         AlreadyTaken,
 
-        // A DICOM whose SOP class is not Encapsulated PDF Storage (ask #151).
+        // A DICOM whose SOP class is not Encapsulated PDF Storage.
         NotAReport,
 
         // Saved before the pickup's first run: left alone.
         SavedBeforePickup,
     }
 
-    /// <summary>The Downloads pickup rules (design #23; issue #153). Pure so the decisions are
+    /// <summary>The Downloads pickup rules. Pure so the decisions are
     /// testable without a filesystem.</summary>
     public static class DownloadsPickupRules
     {
-        // Encapsulated PDF Storage, the SOP class of the Olleyes report (ask #151).
+        // Encapsulated PDF Storage, the SOP class of the Olleyes report.
         public const string EncapsulatedPdfSopClass = "1.2.840.10008.5.1.4.1.1.104.1";
 
         // The acceptance keys on this DICOM attribute.
         public const string OlleyesManufacturer = "Olleyes";
 
-        // Bounded reads (design #23).
+        // Bounded reads.
         public const long MaxDicomBytes = 104857600;
 
         public const long MaxZipBytes = 104857600;
@@ -96,7 +96,7 @@ namespace LORVIDEX.Core.Ingest
             return slash < 0 ? entryFullName : entryFullName.Substring(slash + 1);
         }
 
-        // The acceptance (issue #153): the manufacturer attribute is Olleyes.
+        // The acceptance: the manufacturer attribute is Olleyes.
         public static bool IsOlleyes(string manufacturer)
         {
             return manufacturer != null && string.Equals(
@@ -138,7 +138,7 @@ namespace LORVIDEX.Core.Ingest
         }
 
         // The leaf name for the copy in the local inbox. A ZIP child carries its parent's name plus
-        // ".dcm" (design #23).
+        // ".dcm".
         public static string InboxName(string downloadName, bool fromZip)
         {
             string name = string.IsNullOrWhiteSpace(downloadName) ? "olleyes-report.dcm" : downloadName.Trim();
@@ -176,7 +176,7 @@ namespace LORVIDEX.Core.Ingest
     }
 
     /// <summary>
-    /// Per-pass settle tracking keyed by candidate path (design #23). A file seen for the first time
+    /// Per-pass settle tracking keyed by candidate path. A file seen for the first time
     /// is never ready, so a restarted tray that already sees a fully written file still waits one
     /// full window. Entries are dropped when they vanish from Downloads.
     /// </summary>
@@ -251,7 +251,7 @@ namespace LORVIDEX.Core.Ingest
     }
 
     /// <summary>
-    /// The persistent taken-set (design #23): test keys the Downloads pickup already copied into the
+    /// The persistent taken-set: test keys the Downloads pickup already copied into the
     /// local inbox, persisted as data so a tray restart after a reboot cannot copy old files again.
     /// Pure over injected lines; the tray adapter owns the file and the file lock.
     /// Line format: "<utc epoch ticks>\t<key>"; lines that do not parse are skipped on Load; bounded

@@ -4,7 +4,7 @@ using LORVIDEX.Core.EyeSuite.Imaging;
 
 namespace LORVIDEX.Core.EyeSuite.Connector
 {
-    // What the restart found out about one printout (34B/34E): when to try
+    // What the restart found out about one printout: when to try
     // again, the chart hold and why it was held back as our own.
     public sealed class EyeSuiteUnitNote
     {
@@ -28,7 +28,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public EyeSuiteUnitNoteKind Kind { get; }
         public DateTime RetryAtUtc { get; }
 
-        // The chart alert for this printout (33E); null when there is none.
+        // The chart alert for this printout; null when there is none.
         public EyeSuiteChartHold ChartHold { get; }
 
         // Why the run last proved this unit's printout was ours and not sent.
@@ -50,7 +50,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                               State == EyeSuiteManualSendState.Working;
     }
 
-    // Input to Browse (53A): the plan's input plus what the restart found out
+    // Input to Browse: the plan's input plus what the restart found out
     // about each printout in this folder.
     public sealed class EyeSuiteBrowseInput
     {
@@ -58,14 +58,14 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public IReadOnlyDictionary<string, EyeSuiteUnitNote> Notes { get; set; }
         public IReadOnlyDictionary<string, EyeSuiteManualSend> ManualSends { get; set; }
 
-        // The fast folder read's answer for one printout (53K3).
+        // The fast folder read's answer for one printout.
         public Func<EyeSuitePrintoutUnit, int> ExtraLinesPerUnit { get; set; }
 
-        // What is in the archive folder in this window (54A).
+        // What is in the archive folder in this window.
         public EyeSuiteImageBrowseInput Images { get; set; }
     }
 
-    // Which patients Browse (4N) asks for.
+    // Which patients Browse asks for.
     public sealed class EyeSuiteBrowseQuery
     {
         public const int DefaultMaxPatients = 25;
@@ -77,16 +77,16 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public int MaxPatients { get; set; } = DefaultMaxPatients;
         public int MaxLines { get; set; } = DefaultMaxLines;
 
-        // A footer Show (31B), or empty for the whole folder.
+        // A footer Show, or empty for the whole folder.
         public EyeSuiteBrowseFilter Filter { get; set; }
 
-        // Name or birth date (51B).
+        // Name or birth date.
         public string Search { get; set; }
 
         public int PageIndex { get; set; }
     }
 
-    // One exam of one of this site's units, in log-file spelling (30B/37B).
+    // One exam of one of this site's units, in log-file spelling.
     public sealed class EyeSuiteBrowseExam
     {
         internal EyeSuiteBrowseExam(EyeSuiteExamRecord record)
@@ -111,8 +111,8 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public EyeSuiteRecordState RecordState { get; }
     }
 
-    // One printout, with how it came out and what it is about, in plain words
-    // (28A–B). Built by PlanBrowser (53A5); nothing here touches a file.
+    // One printout, with how it came out and what it is about, in plain words.
+    // Built by PlanBrowser; nothing here touches a file.
     public sealed class EyeSuiteBrowseUnit
     {
         private readonly bool mHandedOver;
@@ -152,8 +152,8 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 new List<EyeSuiteBrowseExam>(
                     System.Linq.Enumerable.Select(evaluated.Unit.Exams, exam => new EyeSuiteBrowseExam(exam))));
 
-            // 28A: a sent exam says when it was sent; one waiting for the
-            // other eye says when its wait ends (28D).
+            // A sent exam says when it was sent; one waiting for the
+            // other eye says when its wait ends.
 
             if (mLedger != null && !mLedger.HandledWithoutSend)
             {
@@ -168,7 +168,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                 WaitsUntilLocal = Unit.CapturedAt.Value + fellowEyeWait;
             }
 
-            // 38I2: a manual send needs an item the transfer planner can make.
+            // A manual send needs an item the transfer planner can make.
             mManualItem = EyeSuiteTransferPlanner.ItemFor(Unit, nowLocal, seriesLayoutConfirmed) != null;
         }
 
@@ -185,8 +185,8 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public EyeSuiteUnitNote Note { get; }
         public EyeSuitePauseReason PauseReason { get; }
 
-        // The global state's chart alert (33E); the note's own alert wins
-        // over it (54F1).
+        // The global state's chart alert; the note's own alert wins
+        // over it.
         public EyeSuiteChartHold CloudChartHold { get; set; }
         public EyeSuiteChartHold ChartHold => Note == null || Note.ChartHold == null
             ? CloudChartHold
@@ -194,38 +194,38 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public DateTime? SentLocal { get; }
         public DateTime? WaitsUntilLocal { get; }
 
-        // The printout's own ledger row, for the details panel (37B2).
+        // The printout's own ledger row, for the details panel.
         public EyeSuiteManualSend ManualSend { get; set; }
 
-        // The cloud studies that are this printout's own (38D); filled by the
+        // The cloud studies that are this printout's own; filled by the
         // journal window only.
         public OptosAdvance.OptosAdvanceCloudPresence Cloud { get; set; }
 
-        // The upload this printout's cloud study was matched to (39G3).
+        // The upload this printout's cloud study was matched to.
         public Guid? CloudImageId { get; set; }
 
-        // What the planner used (54E2); null while unresolved.
+        // What the planner used; null while unresolved.
         public EyeSuitePrintoutSource? SentSource { get; set; }
 
-        // Why the run last proved this printout was ours and not sent (54F7);
+        // Why the run last proved this printout was ours and not sent;
         // EyeSuiteOwnHoldReason.None when not.
         public EyeSuiteOwnHoldReason RecreatedBecause { get; set; }
 
-        // A file left in this folder that EyeSuite produced (54F8).
+        // A file left in this folder that EyeSuite produced.
         public bool OwnPrintoutInFolder { get; set; }
 
-        // This office's PDF that a renewed send is holding a name for (54F9);
+        // This office's PDF that a renewed send is holding a name for;
         // Browse looks the live state up.
         public Guid? OtherRoutePdfId { get; set; }
 
-        // The printout's own log-file lines, for the log panel (46D6).
+        // The printout's own log-file lines, for the log panel.
         public string LogText => Unit.LogText;
 
         public EyeSuiteUnitStatus Status
         {
             get
             {
-                // 34A4: this office's upload is finishing; the exam is
+                // This office's upload is finishing; the exam is
                 // already handed over.
                 if (mHandedOver) return EyeSuiteUnitStatus.Saving;
 
@@ -235,7 +235,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                     return EyeSuiteUnitStatus.Moved;
                 }
 
-                // 30A: a printout this office has already handed over.
+                // A printout this office has already handed over.
                 if (mLedger != null && PlanDecision == EyeSuitePlanDecision.AlreadySent)
                 {
                     return mLedger.HandledWithoutSend
@@ -250,8 +250,8 @@ namespace LORVIDEX.Core.EyeSuite.Connector
                     return EyeSuiteUnitStatus.Paused;
 
                 // A note about a printout nothing sent wins over a wait; a
-                // chart hold must keep its button (40A2; 49A), a failure shows
-                // its reason (34B).
+                // chart hold must keep its button, a failure shows
+                // its reason.
                 if (Note != null)
                 {
                     return Note.Kind == EyeSuiteUnitNoteKind.ChartUncertain
@@ -271,8 +271,8 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             }
         }
 
-        // What a button on this row does (37B3): a new send, a replacement of
-        // the exam sent earlier (33C/33F), or nothing.
+        // What a button on this row does: a new send, a replacement of
+        // the exam sent earlier, or nothing.
         public EyeSuiteSendMode SendMode
         {
             get
@@ -370,18 +370,18 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         }
 
         // Whether the transfer planner can make a manual send of this one
-        // printout (38I2)
+        // printout
         internal bool CanSendManually => mManualItem;
 
-        // Whether the printout is within this site's own EyeSuite (47A)
+        // Whether the printout is within this site's own EyeSuite
         internal bool IsInScope { get; }
 
-        // When Status was resolved (51B1); every reading agrees on now
+        // When Status was resolved; every reading agrees on now
         internal DateTime NowLocal { get; }
     }
 
     // Every printout in this window of ours, for one identity given by the
-    // surname and birth date in the printout's own text (28A, 37B1).
+    // surname and birth date in the printout's own text.
     public sealed class EyeSuiteBrowsePatient
     {
         internal EyeSuiteBrowsePatient(
@@ -431,8 +431,8 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             Units = units;
             Photos = photos;
 
-            // The newest exam shown for this patient (30B) — printouts and
-            // photos alike (55C)
+            // The newest exam shown for this patient — printouts and
+            // photos alike
             if (photos == null)
             {
                 NewestExam = System.Linq.Enumerable.Max(System.Linq.Enumerable.Select(
@@ -448,7 +448,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             NewestExam = photos.Newest > printoutNewest ? photos.Newest : printoutNewest;
         }
 
-        // The patient's photos in the archive folder (54A); null when there
+        // The patient's photos in the archive folder; null when there
         // are none to show
         public LORVIDEX.Core.EyeSuite.Imaging.EyeSuiteImagePatientPhotos Photos { get; }
         public string Key { get; }
@@ -457,7 +457,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         public DateTime? DateOfBirth { get; }
         public string Sex { get; }
 
-        // Whether EyeSuite had a patient record for this identity (30A2)
+        // Whether EyeSuite had a patient record for this identity
         public bool HasPatientRecord { get; }
 
         public string DisplayName
@@ -472,7 +472,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
         }
 
         // Whether the surname, first name and a plausible birth date are all
-        // there (30A7a)
+        // there
         public bool HasUsableIdentity =>
             LastName != null && FirstName != null && EyeSuiteIdentity.IsPlausibleBirthDate(DateOfBirth, NewestExam);
         public IReadOnlyList<EyeSuiteBrowseUnit> Units { get; }
@@ -519,7 +519,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             get
             {
                 // A chart-held printout is waiting on the person deciding
-                // (40A2) as much as a held-back one is
+                // as much as a held-back one is
                 return System.Linq.Enumerable.Count(
                     Units,
                     unit => unit.Status == EyeSuiteUnitStatus.HeldBack ||
@@ -528,7 +528,7 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             }
         }
 
-        // 54E4: every printout of the identity for the sent-trend scan.
+        // Every printout of the identity for the sent-trend scan.
         internal IReadOnlyList<EyeSuitePrintoutUnit> PersonUnits { get; }
 
         public int FailedCount
@@ -536,14 +536,14 @@ namespace LORVIDEX.Core.EyeSuite.Connector
             get { return System.Linq.Enumerable.Count(Units, unit => unit.Status == EyeSuiteUnitStatus.Failed); }
         }
 
-        // What this patient's exams look like in DradeZa (38D); only
+        // What this patient's exams look like in DradeZa; only
         // the journal window fills it in
         public OptosAdvance.OptosAdvanceCloudPresence Cloud { get; set; }
 
-        // 37B3: the cloud patient this EyeSuite patient is filed under
+        // The cloud patient this EyeSuite patient is filed under
         public Guid? CloudPatientId { get; set; }
 
-        // The patient's open chart alert (33E), if any (39B4)
+        // The patient's open chart alert, if any
         public EyeSuiteChartHold ChartHold { get; set; }
     }
 

@@ -4,18 +4,18 @@ using System.Text;
 
 namespace LORVIDEX.Core.EyeSuite.Imaging
 {
-    // Reads the EyeSuite Imaging viewer's INI file (52E3): key=value or
+    // Reads the EyeSuite Imaging viewer's INI file: key=value or
     // key:value lines, '#'/'!' comments, backslash continuations and escapes.
     public static class EyeSuiteImagingIni
     {
         public const string PathImageToSaveKey = "pathImageToSave";
 
-        // The viewer's INI file, as a relative path (52E3c)
+        // The viewer's INI file, as a relative path
         public const string RelativePath =
             @"Haag-Streit\EyeSuite\HSEyeSuiteImagingViewer\HSEyeSuiteImagingViewer.ini";
 
         // The archive folder from the first pathImageToSave key; null when it
-        // is not a drive or UNC path (52F7a), or when it has '..' in it (53F).
+        // is not a drive or UNC path, or when it has '..' in it.
         public static string PathImageToSave(string text)
         {
             foreach (var pair in Parse(text))

@@ -27,13 +27,13 @@ namespace LORVIDEX.Core.EyeSuite.Analysis
                 EyeSuiteReferenceTables.ProbabilityWhiteWhite300P50;
             if (eye == 1) x = -x;
 
-            int temp = x + 320;
-            int xNorm = temp / 40;
-            int xRest = temp % 40;
+            int xFromLeft = x + 320;
+            int xNorm = xFromLeft / 40;
+            int xRest = xFromLeft % 40;
             int xNorm1 = xRest != 0 ? xNorm + 1 : xNorm;
-            int temp2 = -y + 320;
-            int yNorm = temp2 / 40;
-            int yRest = temp2 % 40;
+            int yFromTop = -y + 320;
+            int yNorm = yFromTop / 40;
+            int yRest = yFromTop % 40;
             int yNorm1 = yRest != 0 ? yNorm + 1 : yNorm;
 
             if (xNorm < 0 || xNorm1 >= 17 || yNorm < 0 || yNorm1 >= 17)

@@ -451,8 +451,8 @@ namespace LORVIDEX.Core.EyeSuite.Report
         /// <summary>The <c>redZone</c> band, in dB. <c>null</c> where EyeSuite has no method for the colour.</summary>
         private static float[] NormalBand(EyeSuiteTrendIndex index, int methodColor, int methodStimulus)
         {
-            bool rednfls = methodStimulus == 1;
-            if (methodColor == 0 && (methodStimulus == 0 || rednfls))
+            bool flicker = methodStimulus == 1;
+            if (methodColor == 0 && (methodStimulus == 0 || flicker))
             {
                 switch (index)
                 {
@@ -466,18 +466,18 @@ namespace LORVIDEX.Core.EyeSuite.Report
                 }
             }
 
-            if (methodColor == 1 && (methodStimulus == 0 || rednfls))
+            if (methodColor == 1 && (methodStimulus == 0 || flicker))
             {
                 switch (index)
                 {
                     case EyeSuiteTrendIndex.MeanDefect:
-                        return rednfls ? new[] { -2f, 2f } : new[] { -6f, 4f };
+                        return flicker ? new[] { -2f, 2f } : new[] { -6f, 4f };
                     case EyeSuiteTrendIndex.DiffuseDefect:
-                        return rednfls ? new[] { -4f, 0f } : new[] { -6f, 4f };
+                        return flicker ? new[] { -4f, 0f } : new[] { -6f, 4f };
                     case EyeSuiteTrendIndex.LossVariance:
-                        return rednfls ? new[] { 0f, 2.5f } : new[] { 0f, 4f };
+                        return flicker ? new[] { 0f, 2.5f } : new[] { 0f, 4f };
                     default:
-                        return rednfls ? new[] { 0f, 0f } : new[] { 0f, 1.5f };
+                        return flicker ? new[] { 0f, 0f } : new[] { 0f, 1.5f };
                 }
             }
 

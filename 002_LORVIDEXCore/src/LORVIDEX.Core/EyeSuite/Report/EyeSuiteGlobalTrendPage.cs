@@ -305,7 +305,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
             float xYear, int chartWidth, int chartHeight, int originey, JavaFont p8)
         {
             g.SetColor(Black);
-            int f8sj = p8.Height;
+            int labelHeight = p8.Height;
             float sum = (int)xYear;
             int yearLabel = firstYear;
             for (int i = 0; i < countYear; i++)
@@ -326,11 +326,11 @@ namespace LORVIDEX.Core.EyeSuite.Report
 
                 if (sd2 <= xYear)
                 {
-                    g.DrawString(sz2, 30 + xs + 2 - xYear / 2f - sd2 / 2, y + f8sj + 2);
+                    g.DrawString(sz2, 30 + xs + 2 - xYear / 2f - sd2 / 2, y + labelHeight + 2);
                 }
                 else if (i == countYear - 1)
                 {
-                    g.DrawString(sz2, 30 + xs + 2 - sd2, y + f8sj + 2);
+                    g.DrawString(sz2, 30 + xs + 2 - sd2, y + labelHeight + 2);
                 }
 
                 sum = JavaRound(sum + xYear);

@@ -377,7 +377,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
         private static void Information(EsPdfGraphics g, EyeSuiteTrendEye eye, EyeSuiteTrendIndex index)
         {
             JavaFont p9 = JavaFont.Plain(9);
-            int f9sj = p9.Height - p9.Descent;
+            int lineHeight = p9.Height - p9.Descent;
             g.Font = p9;
             g.SetColor(Black);
             string[] lines;
@@ -393,9 +393,9 @@ namespace LORVIDEX.Core.EyeSuite.Report
                     : EyeSuiteGlobalTrend.InformationLines(index, fit.Slope, fit.Z, fit.Fluctuation);
             }
 
-            g.DrawString(lines[0], 30f, f9sj + 2);
-            g.Translate(0, f9sj);
-            g.DrawString(lines[1], 30f, f9sj + 2);
+            g.DrawString(lines[0], 30f, lineHeight + 2);
+            g.Translate(0, lineHeight);
+            g.DrawString(lines[1], 30f, lineHeight + 2);
         }
 
         internal static string Title(EyeSuiteTrendIndex index, EyeSuiteRepresentationMode mode)

@@ -184,7 +184,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
 
             float q = scaling[0];
             float y2 = scaling[1];
-            float stp = scaling[2];
+            float gridStep = scaling[2];
             int ss = (p12b.Height - p12b.Descent) / 2;
             originey = y2 < 0f ? Math.Abs((int)((double)y2 * chartHeight / q)) + ss : ss;
 
@@ -211,7 +211,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
             originey = y2 < 0f ? Math.Abs((int)((double)y2 * chartHeight / q)) + ox : ox;
             int qn = (int)q;
             string yLabel = qn.ToString(CultureInfo.InvariantCulture);
-            for (float j = y2; j <= q; j += stp)
+            for (float j = y2; j <= q; j += gridStep)
             {
                 g.SetColor(Black);
                 int yNow = originey + (int)((double)j * chartHeight / q);

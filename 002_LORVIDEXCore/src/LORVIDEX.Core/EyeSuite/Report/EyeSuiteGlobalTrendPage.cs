@@ -310,8 +310,8 @@ namespace LORVIDEX.Core.EyeSuite.Report
             int yearLabel = firstYear;
             for (int i = 0; i < countYear; i++)
             {
-                string sz2 = (yearLabel++).ToString(CultureInfo.InvariantCulture);
-                int sd2 = p8.StringWidth(sz2);
+                string yearText = (yearLabel++).ToString(CultureInfo.InvariantCulture);
+                int yearTextWidth = p8.StringWidth(yearText);
                 g.SetColor(Black);
                 int xs = (int)sum;
                 if (i < countYear - 1)
@@ -324,13 +324,13 @@ namespace LORVIDEX.Core.EyeSuite.Report
                     g.SetColor(LightGray);
                 }
 
-                if (sd2 <= xYear)
+                if (yearTextWidth <= xYear)
                 {
-                    g.DrawString(sz2, 30 + xs + 2 - xYear / 2f - sd2 / 2, y + labelHeight + 2);
+                    g.DrawString(yearText, 30 + xs + 2 - xYear / 2f - yearTextWidth / 2, y + labelHeight + 2);
                 }
                 else if (i == countYear - 1)
                 {
-                    g.DrawString(sz2, 30 + xs + 2 - sd2, y + labelHeight + 2);
+                    g.DrawString(yearText, 30 + xs + 2 - yearTextWidth, y + labelHeight + 2);
                 }
 
                 sum = JavaRound(sum + xYear);

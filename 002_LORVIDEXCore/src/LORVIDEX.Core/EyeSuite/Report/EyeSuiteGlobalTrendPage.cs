@@ -184,7 +184,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
 
             float q = scaling[0];
             float y2 = scaling[1];
-            float stp = scaling[2];
+            float gridStep = scaling[2];
             int ss = (p12b.Height - p12b.Descent) / 2;
             originey = y2 < 0f ? Math.Abs((int)((double)y2 * chartHeight / q)) + ss : ss;
 
@@ -211,7 +211,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
             originey = y2 < 0f ? Math.Abs((int)((double)y2 * chartHeight / q)) + ox : ox;
             int qn = (int)q;
             string yLabel = qn.ToString(CultureInfo.InvariantCulture);
-            for (float j = y2; j <= q; j += stp)
+            for (float j = y2; j <= q; j += gridStep)
             {
                 g.SetColor(Black);
                 int yNow = originey + (int)((double)j * chartHeight / q);
@@ -305,13 +305,13 @@ namespace LORVIDEX.Core.EyeSuite.Report
             float xYear, int chartWidth, int chartHeight, int originey, JavaFont p8)
         {
             g.SetColor(Black);
-            int f8sj = p8.Height;
+            int labelHeight = p8.Height;
             float sum = (int)xYear;
             int yearLabel = firstYear;
             for (int i = 0; i < countYear; i++)
             {
-                string sz2 = (yearLabel++).ToString(CultureInfo.InvariantCulture);
-                int sd2 = p8.StringWidth(sz2);
+                string yearText = (yearLabel++).ToString(CultureInfo.InvariantCulture);
+                int yearTextWidth = p8.StringWidth(yearText);
                 g.SetColor(Black);
                 int xs = (int)sum;
                 if (i < countYear - 1)
@@ -324,13 +324,13 @@ namespace LORVIDEX.Core.EyeSuite.Report
                     g.SetColor(LightGray);
                 }
 
-                if (sd2 <= xYear)
+                if (yearTextWidth <= xYear)
                 {
-                    g.DrawString(sz2, 30 + xs + 2 - xYear / 2f - sd2 / 2, y + f8sj + 2);
+                    g.DrawString(yearText, 30 + xs + 2 - xYear / 2f - yearTextWidth / 2, y + labelHeight + 2);
                 }
                 else if (i == countYear - 1)
                 {
-                    g.DrawString(sz2, 30 + xs + 2 - sd2, y + f8sj + 2);
+                    g.DrawString(yearText, 30 + xs + 2 - yearTextWidth, y + labelHeight + 2);
                 }
 
                 sum = JavaRound(sum + xYear);
@@ -377,7 +377,7 @@ namespace LORVIDEX.Core.EyeSuite.Report
         private static void Information(EsPdfGraphics g, EyeSuiteTrendEye eye, EyeSuiteTrendIndex index)
         {
             JavaFont p9 = JavaFont.Plain(9);
-            int f9sj = p9.Height - p9.Descent;
+            int lineHeight = p9.Height - p9.Descent;
             g.Font = p9;
             g.SetColor(Black);
             string[] lines;
@@ -393,9 +393,9 @@ namespace LORVIDEX.Core.EyeSuite.Report
                     : EyeSuiteGlobalTrend.InformationLines(index, fit.Slope, fit.Z, fit.Fluctuation);
             }
 
-            g.DrawString(lines[0], 30f, f9sj + 2);
-            g.Translate(0, f9sj);
-            g.DrawString(lines[1], 30f, f9sj + 2);
+            g.DrawString(lines[0], 30f, lineHeight + 2);
+            g.Translate(0, lineHeight);
+            g.DrawString(lines[1], 30f, lineHeight + 2);
         }
 
         internal static string Title(EyeSuiteTrendIndex index, EyeSuiteRepresentationMode mode)
@@ -451,8 +451,8 @@ namespace LORVIDEX.Core.EyeSuite.Report
         /// <summary>The <c>redZone</c> band, in dB. <c>null</c> where EyeSuite has no method for the colour.</summary>
         private static float[] NormalBand(EyeSuiteTrendIndex index, int methodColor, int methodStimulus)
         {
-            bool rednfls = methodStimulus == 1;
-            if (methodColor == 0 && (methodStimulus == 0 || rednfls))
+            bool flicker = methodStimulus == 1;
+            if (methodColor == 0 && (methodStimulus == 0 || flicker))
             {
                 switch (index)
                 {
@@ -466,18 +466,18 @@ namespace LORVIDEX.Core.EyeSuite.Report
                 }
             }
 
-            if (methodColor == 1 && (methodStimulus == 0 || rednfls))
+            if (methodColor == 1 && (methodStimulus == 0 || flicker))
             {
                 switch (index)
                 {
                     case EyeSuiteTrendIndex.MeanDefect:
-                        return rednfls ? new[] { -2f, 2f } : new[] { -6f, 4f };
+                        return flicker ? new[] { -2f, 2f } : new[] { -6f, 4f };
                     case EyeSuiteTrendIndex.DiffuseDefect:
-                        return rednfls ? new[] { -4f, 0f } : new[] { -6f, 4f };
+                        return flicker ? new[] { -4f, 0f } : new[] { -6f, 4f };
                     case EyeSuiteTrendIndex.LossVariance:
-                        return rednfls ? new[] { 0f, 2.5f } : new[] { 0f, 4f };
+                        return flicker ? new[] { 0f, 2.5f } : new[] { 0f, 4f };
                     default:
-                        return rednfls ? new[] { 0f, 0f } : new[] { 0f, 1.5f };
+                        return flicker ? new[] { 0f, 0f } : new[] { 0f, 1.5f };
                 }
             }
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace LORVIDEX.Core.Edc
 {
     /// <summary>
-    /// Subjects whose enrollment check is due RIGHT NOW — design-0208 (not-enrolled case).
+    /// Subjects whose enrollment check is due RIGHT NOW (not-enrolled case).
     ///
     /// <para>A held "waiting for enrollment" intent whose subject was marked due may be re-run on the next
     /// cycle instead of waiting for its timed retry.</para>

@@ -4,7 +4,7 @@ using System.Text;
 namespace LORVIDEX.Core.Edc
 {
     /// <summary>
-    /// The Clinical Trials diagnostic brain (design-0203). Pure C#: takes the
+    /// The Clinical Trials diagnostic brain. Pure C#: takes the
     /// connector's call-shaped trial facts, human-readable setup settings, and
     /// returns ONE plain message plus the single owner who can fix it.
     /// </summary>
@@ -50,14 +50,14 @@ namespace LORVIDEX.Core.Edc
                 };
             }
 
-            // Enrollment gate (design-0208): the participant has not been found at this site. That is the
+            // Enrollment gate: the participant has not been found at this site. That is the
             // CRO's (or site coordinator's) action, not a fault in anything DradeZa or the vendor did,
             // so it is held as "Waiting for enrollment". Checked BEFORE the generic HTTP branches because a
             // not-enrolled subject can surface as any HTTP shape, and a plain "HTTP 404" would otherwise
             // bucket it as a vendor fault or a setup problem.
             if (facts.SubjectNotFound)
             {
-                // Name what WE looked for and where (design-0208).
+                // Name what WE looked for and where.
                 string triedIds = !string.IsNullOrEmpty(facts.TriedSubjectIds)
                     ? facts.TriedSubjectIds
                     : "'" + (facts.SubjectId ?? "?") + "'";
@@ -71,7 +71,7 @@ namespace LORVIDEX.Core.Edc
                     triedSites = facts.SiteId ?? config.SiteId ?? "?";
                     if (!string.IsNullOrEmpty(facts.SiteName)) triedSites += " (" + facts.SiteName + ")";
                 }
-                // Point the staff at the setting to corroborate against their own system (design-0209):
+                // Point the staff at the setting to corroborate against their own system:
                 // when the identifier was a translation, the likely mistake is in the translation setting;
                 // when no translation applied, the site number.
                 bool fromTranslation = !string.IsNullOrEmpty(facts.TranslatedSubjectId);
@@ -104,7 +104,7 @@ namespace LORVIDEX.Core.Edc
 
             if (status == 401 || status == 403)
             {
-                // Operation-specific authorization (design-0209): the CRO's access key can carry a narrower
+                // Operation-specific authorization: the CRO's access key can carry a narrower
                 // operation grant than the signed-in account's full set, so a denial of a specific study
                 // operation (a photo upload, a record write) with a fine sign-in means the key lacks that one
                 // grant. Ask CDS to widen the key — the same credentials read other study data fine.
@@ -242,7 +242,7 @@ namespace LORVIDEX.Core.Edc
         }
 
         /// <summary>
-        /// Connector-side refusals (design-0204). The setup statements name what TrialKit is actually
+        /// Connector-side refusals. The setup statements name what TrialKit is actually
         /// offering for this subject — those names came from TrialKit itself, so the Details are evidence,
         /// not guesses. Only created-record-invisible points at the vendor's service instead.
         /// </summary>
@@ -359,7 +359,7 @@ namespace LORVIDEX.Core.Edc
         }
 
         /// <summary>
-        /// Normalized issue key (design-0206): the held message minus the per-call "Call details" tail, so
+        /// Normalized issue key: the held message minus the per-call "Call details" tail, so
         /// one study problem counts once toward the cohort-issue threshold instead of once per image.
         /// </summary>
         public static string StableKey(string message)

@@ -284,7 +284,7 @@ namespace LORVIDEX.Core.Connections
                 allSameState &= string.Equals(member.State, first.State, StringComparison.Ordinal);
                 look |= member.Look;
             }
-            QueueLine line = new QueueLine
+            return new QueueLine
             {
                 LineKind = "fold", Kind = kind.Key,
                 Who = first.Who ?? string.Empty,
@@ -298,7 +298,6 @@ namespace LORVIDEX.Core.Connections
                 OpenKey = kind.Key + "|" + first.FoldKey,
                 Source = first
             };
-            return line;
         }
 
         /// <summary>Every word appears somewhere in the entry's text, case-insensitive.</summary>

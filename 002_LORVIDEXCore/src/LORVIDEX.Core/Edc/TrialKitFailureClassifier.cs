@@ -76,7 +76,7 @@ namespace LORVIDEX.Core.Edc
                 // when no translation applied, the site number.
                 bool fromTranslation = !string.IsNullOrEmpty(facts.TranslatedSubjectId);
                 string who = string.IsNullOrWhiteSpace(facts.SubjectId) ? "this participant" : facts.SubjectId.Trim();
-                TrialKitDiagnosis waiting = new TrialKitDiagnosis
+                return new TrialKitDiagnosis
                 {
                     Owner = TrialKitFixOwner.Enrollment,
                     OwnerLabel = "Waiting for enrollment in TrialKit",
@@ -88,7 +88,6 @@ namespace LORVIDEX.Core.Edc
                                     ? "If that ID looks wrong, fix the subject ID examples on Config > Clinical Trials."
                                     : "If the site looks wrong, correct the site number on Config > Clinical Trials."),
                 };
-                return waiting;
             }
 
             // Local refusals are emitted by the connector's own safety gates (window / visit resolution).

@@ -391,7 +391,7 @@ namespace LORVIDEX.Core.Net
         /// <summary>The fields a diagnostics summary may name.</summary>
         public Dictionary<string, string> TelemetryProperties(string trigger)
         {
-            Dictionary<string, string> properties = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 { "trigger", trigger ?? string.Empty },
                 { "source", Source ?? string.Empty },
@@ -416,7 +416,6 @@ namespace LORVIDEX.Core.Net
                 { "nameCheckName", NameCheck == null ? string.Empty : NameCheck.Name ?? string.Empty },
                 { "fixedByDradeZa", FixedByDradeZa.HasValue ? (FixedByDradeZa.Value ? "true" : "false") : "unknown" },
             };
-            return properties;
         }
 
         /// <summary>

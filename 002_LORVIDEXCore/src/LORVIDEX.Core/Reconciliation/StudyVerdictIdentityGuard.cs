@@ -44,11 +44,10 @@ namespace LORVIDEX.Core.Reconciliation
             // to the incoming name. Accept the reversed pair when the decided
             // family equals the incoming given name and the remaining components
             // are missing or equal.
-            bool incomingAbbreviatesDecided = incomingGiven != null
+            return incomingGiven != null
                 && string.Equals(decidedFamily, incomingGiven, StringComparison.Ordinal)
                 && (decidedGiven == null || incomingFamily == null
                     || string.Equals(decidedGiven, incomingFamily, StringComparison.Ordinal));
-            return incomingAbbreviatesDecided;
         }
 
         public static bool SameDevicePatient(

@@ -326,9 +326,8 @@ namespace LORVIDEX.Core.Zenlelio
         public CirrusLedgerAcquisition MarkParked(string key, string patientHash, string eye, string day,
             CirrusLane lane, string reason, long nowTicks)
         {
-            CirrusLedgerAcquisition row = MarkTerminal(key, patientHash, eye, day, lane,
+            return MarkTerminal(key, patientHash, eye, day, lane,
                 CirrusOutcome.Parked, reason, nowTicks);
-            return row;
         }
 
         // The one way out of a terminal outcome, and it is narrower than it sounds: a session the

@@ -42,7 +42,7 @@ namespace LORVIDEX.Core.Oculus
 				mLooks.Add(key, look);
 			}
 			var unchanged = known && look.Size == sizeBytes && look.LastWriteUtcTicks == lastWriteUtcTicks;
-			var aspart = known && (nowUtcTicks - look.SeenUtcTicks) >= MinPollGap.Ticks;
+			var farEnoughApart = known && (nowUtcTicks - look.SeenUtcTicks) >= MinPollGap.Ticks;
 			var quiet = lastWriteUtcTicks > 0 && (nowUtcTicks - lastWriteUtcTicks) >= QuietAge.Ticks;
 			// Changed bytes clear an earlier "not whole" mark.
 			if (!unchanged)
@@ -51,13 +51,13 @@ namespace LORVIDEX.Core.Oculus
 			look.LastWriteUtcTicks = lastWriteUtcTicks;
 			// Ready: the same bytes seen again after the poll gap, or a quiet file - first seen or unchanged.
 			if (sizeBytes > 0 && !look.NotWhole
-				&& ((unchanged && aspart) || (!known && quiet) || (unchanged && quiet)))
+				&& ((unchanged && farEnoughApart) || (!known && quiet) || (unchanged && quiet)))
 			{
 				look.SeenUtcTicks = nowUtcTicks;
 				return KeratographSettleVerdict.Ready;
 			}
 			// A changed file, a first look, or a look past the poll gap restarts the gap.
-			if (!unchanged || aspart || !known)
+			if (!unchanged || farEnoughApart || !known)
 				look.SeenUtcTicks = nowUtcTicks;
 			if (nowUtcTicks - look.FirstUtcTicks >= GiveUpAfter.Ticks)
 			{

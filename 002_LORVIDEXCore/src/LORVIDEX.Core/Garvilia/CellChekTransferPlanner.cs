@@ -8,7 +8,7 @@ using LORVIDEX.Core.OptosLocal;
 namespace LORVIDEX.Core.Garvilia
 {
     /// <summary>
-    /// The CellChek run's plan, in proximity-first order (IA-html "newest
+    /// The CellChek run's plan, in proximity-first order ("newest
     /// first"): <c>evaluated</c> is EVERY picture of every exam (deleted ones
     /// included), each carrying its decision, so the run can write the
     /// per-picture rows the host export needs; <c>pending</c> is the

@@ -78,7 +78,7 @@ namespace AlbeRo.Classes
 
         /// <summary>
         /// How long a database's records must have stopped changing, measured from the device's
-        /// own clock, before they are believed (issue #565).
+        /// own clock, before they are believed.
         /// </summary>
         private static readonly TimeSpan UnsettledExamAge = TimeSpan.FromMinutes(5);
 
@@ -127,8 +127,7 @@ namespace AlbeRo.Classes
 
         /// <summary>
         /// How often "the whole catalogue has been handed over" is recorded on its own, so a
-        /// pass that handed over the last exam and changed nothing does not lose the record
-        /// (issue #525).
+        /// pass that handed over the last exam and changed nothing does not lose the record.
         /// </summary>
         private static readonly TimeSpan KnownPersistEvery = TimeSpan.FromMinutes(5);
 
@@ -150,7 +149,7 @@ namespace AlbeRo.Classes
         private static readonly TimeSpan CatchUpMargin = TimeSpan.FromHours(2);
 
         /// <summary>
-        /// How often the listing is re-read to notice a new printout (issue #572).
+        /// How often the listing is re-read to notice a new printout.
         /// </summary>
         private static readonly TimeSpan PrintoutListEvery = TimeSpan.FromSeconds(15);
 
@@ -158,18 +157,18 @@ namespace AlbeRo.Classes
         private static readonly TimeSpan PrintoutFolderBackoffFirst = TimeSpan.FromMinutes(2);
 
         /// <summary>
-        /// Most the folder is left alone between tries (issue #387).
+        /// Most the folder is left alone between tries.
         /// </summary>
         private static readonly TimeSpan PrintoutFolderBackoffMost = TimeSpan.FromMinutes(10);
 
         /// <summary>
         /// How long reading the folder may take before the time itself is taken as the finding
-        /// that the folder is held (issue #387).
+        /// that the folder is held.
         /// </summary>
         private static readonly TimeSpan SlowPrintoutFolderFailure = TimeSpan.FromSeconds(5);
 
         /// <summary>
-        /// How soon the device's own write time of a printout is read again (issue #403).
+        /// How soon the device's own write time of a printout is read again.
         /// </summary>
         private static readonly TimeSpan PrintoutWriteTimeRecheck = TimeSpan.FromMinutes(10);
 
@@ -192,7 +191,7 @@ namespace AlbeRo.Classes
 
         /// <summary>
         /// State labels held weaker than the picture states: any of them yields to the state
-        /// of any printout that is actually handed over (issue #533).
+        /// of any printout that is actually handed over.
         /// </summary>
         private static readonly string[] FailureStates =
         {
@@ -219,7 +218,7 @@ namespace AlbeRo.Classes
         /// <summary>How soon an export is looked at again.</summary>
         private static readonly TimeSpan ExportRecheck = TimeSpan.FromMinutes(1);
 
-        /// <summary>How long a held map is left alone before it is looked at again (issue #386).</summary>
+        /// <summary>How long a held map is left alone before it is looked at again.</summary>
         private static readonly TimeSpan ExportHeldRecheck = TimeSpan.FromMinutes(30);
 
         /// <summary>How soon a flat export is tried again.</summary>
@@ -259,7 +258,7 @@ namespace AlbeRo.Classes
             internal string Detail;
         }
 
-        /// <summary>What reading the exam database gave. SkippedRows is what exam rows were stepped over for being incomplete (issue #534).</summary>
+        /// <summary>What reading the exam database gave. SkippedRows is what exam rows were stepped over for being incomplete.</summary>
         private sealed class DatabaseRead
         {
             internal IReadOnlyList<KeratographExam> Exams;
@@ -312,7 +311,7 @@ namespace AlbeRo.Classes
             internal string OriginFolderPath;
             internal string OriginFileName;
             internal DateTime ExamDate;
-            /// <summary>The device's own file suffix - kept (case and all) so the stage file is named with the same one (issue #505).</summary>
+            /// <summary>The device's own file suffix - kept (case and all) so the stage file is named with the same one.</summary>
             internal string StageSuffix = ".png";
             internal Action RecordLedger;
         }
@@ -323,7 +322,7 @@ namespace AlbeRo.Classes
             internal StorageFile File;
             internal KeratographPrintoutState State = KeratographPrintoutState.Waiting;
             internal bool InScope = true;
-            /// <summary>When this printout first appeared while looking at the folder (issue #387).</summary>
+            /// <summary>When this printout first appeared while looking at the folder.</summary>
             internal long FirstSeenUtcTicks;
             /// <summary>The printout's size and date. Minus one while not known.</summary>
             internal long Size = -1;
@@ -337,7 +336,7 @@ namespace AlbeRo.Classes
             /// <summary>When the next attempt may begin, UTC ticks.</summary>
             internal long NextTryUtcTicks;
             internal bool HeldTold;
-            /// <summary>Why the last look could not say, so the reason the office is offered is not thrown away (issue #387).</summary>
+            /// <summary>Why the last look could not say, so the reason the office is offered is not thrown away.</summary>
             internal string HeldReason;
             /// <summary>When the held reason was checked, so it is not asked again too soon.</summary>
             internal long HeldCheckedUtcTicks;
@@ -359,15 +358,15 @@ namespace AlbeRo.Classes
             internal long EmrSeenUtcTicks;
             internal bool Parked;
 
-            /// <summary>What the last verdict was, so a repeat of the same held verdict is not told twice (issue #390).</summary>
+            /// <summary>What the last verdict was, so a repeat of the same held verdict is not told twice.</summary>
             internal string Verdict;
 
-            /// <summary>When the folder was first read while this printout was in scope (issue #521).</summary>
+            /// <summary>When the folder was first read while this printout was in scope.</summary>
             internal DateTime? BaselineSinceLocal;
             internal bool Looked;
             internal int WatchTimeouts;
 
-            /// <summary>When the folder last counted this printout as watched, UTC ticks (issue #450).</summary>
+            /// <summary>When the folder last counted this printout as watched, UTC ticks.</summary>
             internal long WatchedUtcTicks;
             internal long UploadedBytes = -1;
             internal long HeldSize = -1;
@@ -377,7 +376,7 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>
-        /// What the listings of one folder reported about themselves, kept between looks (issue #387).
+        /// What the listings of one folder reported about themselves, kept between looks.
         /// </summary>
         private sealed class FolderListing
         {
@@ -403,7 +402,7 @@ namespace AlbeRo.Classes
             internal int ByNameListings;
 
             /// <summary>
-            /// Whether listing by name has been told (issue #570).
+            /// Whether listing by name has been told.
             /// </summary>
             internal bool ByNameTold;
 
@@ -420,7 +419,7 @@ namespace AlbeRo.Classes
 
         /// <summary>
         /// What one pass over the device's database reported about itself, so a page that feels
-        /// slow can be seen instead of guessed at (issue #412).
+        /// slow can be seen instead of guessed at.
         /// </summary>
         private sealed class PollTelemetrySample
         {
@@ -480,7 +479,7 @@ namespace AlbeRo.Classes
             internal string Key;
             internal KeratographExportPackage Package;
             internal byte[] Xml;
-            /// <summary>How many examinations the map was collected with; -1 while not known (issue #391).</summary>
+            /// <summary>How many examinations the map was collected with; -1 while not known.</summary>
             internal int ExamsVersion = -1;
             internal string MapSha;
             internal string SourceFile;

@@ -239,7 +239,7 @@ namespace AlbeRo.Classes
         // Handoff reservations
         // ------------------------------------------------------------------------------------
 
-        private Task EnsureHandoffReservationsLoadedAsync() => ImageNet5PaqErasmus.Instance.EnsureLoadedAsync(err => Log(err));
+        private Task EnsureHandoffReservationsLoadedAsync() => ImageNet5HandoffJournal.Instance.EnsureLoadedAsync(err => Log(err));
 
         private static string SerializeHandoffReservations(IDictionary<string, DurableHandoffReservation> reservations)
         {

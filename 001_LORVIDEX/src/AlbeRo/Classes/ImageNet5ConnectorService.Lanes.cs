@@ -724,9 +724,9 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>The IMAGEnet handoff journal: read once into the connector's reservations.</summary>
-        private sealed class ImageNet5PaqErasmus
+        private sealed class ImageNet5HandoffJournal
         {
-            internal static readonly ImageNet5PaqErasmus Instance = new ImageNet5PaqErasmus();
+            internal static readonly ImageNet5HandoffJournal Instance = new ImageNet5HandoffJournal();
 
             /// <summary>Loads the journal unless it was; a journal that does not read is reported and
             /// loading stops the pass rather than forgetting reserved handoffs.</summary>

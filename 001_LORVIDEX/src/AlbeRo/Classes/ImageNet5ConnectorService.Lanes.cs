@@ -772,7 +772,7 @@ namespace AlbeRo.Classes
     }
 
     /// <summary>The IMAGEnet history hold as a source guard: its state words, its metrics, and where it is kept.</summary>
-    internal static class ImageNet5O5State
+    internal static class ImageNet5HistoryGuardState
     {
         internal const string GuardName = "imagenet5-history";
         internal const string ActiveHold = "imagenet5-history-held-for-uploads";

@@ -282,7 +282,7 @@ namespace AlbeRo.Classes
                 HistoryBacklogCap,
                 mUploadQueue.Count);
             OctHistoryHoldWitness.Publish(mHistoryBacklogGate);
-            ImageNet5O5State.BuildMetrics(
+            ImageNet5HistoryGuardState.BuildMetrics(
                 mHistoryBacklogGate,
                 out string gateState,
                 out bool guardActive,
@@ -290,7 +290,7 @@ namespace AlbeRo.Classes
             if (mHistoryBacklogGate.LastDecision != null ||
                 string.Equals(
                     mHistoryBacklogGateState,
-                    ImageNet5O5State.ActiveHold,
+                    ImageNet5HistoryGuardState.ActiveHold,
                     StringComparison.Ordinal))
             {
                 long nowUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
@@ -305,14 +305,14 @@ namespace AlbeRo.Classes
                 {
                     mHistoryBacklogGateState = gateState;
                     mLastHistoryGateStatePersistUtcTicks = nowUtcTicks;
-                    ImageNet5O5State.Write(gateState);
+                    ImageNet5HistoryGuardState.Write(gateState);
                 }
                 App.ReportSourceGuardActivity(
-                    ImageNet5O5State.GuardName,
+                    ImageNet5HistoryGuardState.GuardName,
                     guardActive,
                     guardReason,
-                    ImageNet5O5State.BuildMetrics(gateState));
-                if (ImageNet5O5State.AdmissionObservable(
+                    ImageNet5HistoryGuardState.BuildMetrics(gateState));
+                if (ImageNet5HistoryGuardState.AdmissionObservable(
                         gateState, guardActive))
                 {
                     await RecordThrottledStageAsync(
@@ -342,7 +342,7 @@ namespace AlbeRo.Classes
             }
             if (mO5Guard.IsGated)
                 OnO5GatedTick?.Invoke();
-            return gateState == ImageNet5O5State.ActiveHold;
+            return gateState == ImageNet5HistoryGuardState.ActiveHold;
         }
 
         private void ClearHistoryHold()

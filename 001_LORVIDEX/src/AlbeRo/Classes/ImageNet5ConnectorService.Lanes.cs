@@ -833,7 +833,7 @@ namespace AlbeRo.Classes
     }
 
     /// <summary>The reason a source guard gives when the source cannot be reached by design.</summary>
-    internal static class O5StructurallyInaccessibleContract
+    internal static class StructurallyInaccessibleContract
     {
         internal const string Branch = "structurally-inaccessible";
     }

@@ -322,10 +322,10 @@ namespace AlbeRo.Classes
             LORVIDEX.Core.O5.SourceGuardState guardState =
                 ScanGate.IsBlocked(mScanGateKey)
                     ? LORVIDEX.Core.O5.SourceGuardState.Active(
-                        O5StructurallyInaccessibleContract.Branch)
+                        StructurallyInaccessibleContract.Branch)
                     : LORVIDEX.Core.O5.SourceGuardState.Inactive();
             if (mO5Guard.Apply(guardState) &&
-                mO5Guard.Guard.Reason != O5StructurallyInaccessibleContract.Branch)
+                mO5Guard.Guard.Reason != StructurallyInaccessibleContract.Branch)
             {
                 await RecordThrottledStageAsync(
                     "imagenet5-source-guard-" +

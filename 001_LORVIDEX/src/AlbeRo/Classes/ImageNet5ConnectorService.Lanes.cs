@@ -43,7 +43,7 @@ namespace AlbeRo.Classes
 
         // The source guard of IMAGEnet's scanning and the key it is gated under.
         private readonly string mScanGateKey = ConnectorTelemetry.SourceGuardImg;
-        private readonly LORVIDEX.Core.O5.SourceGuard mO5Guard = new LORVIDEX.Core.O5.SourceGuard();
+        private readonly LORVIDEX.Core.O5.SourceGuard mSourceGuard = new LORVIDEX.Core.O5.SourceGuard();
 
         /// <summary>Raised on every history check while IMAGEnet's scanning is gated.</summary>
         public event Action OnO5GatedTick;

@@ -324,23 +324,23 @@ namespace AlbeRo.Classes
                     ? LORVIDEX.Core.O5.SourceGuardState.Active(
                         StructurallyInaccessibleContract.Branch)
                     : LORVIDEX.Core.O5.SourceGuardState.Inactive();
-            if (mO5Guard.Apply(guardState) &&
-                mO5Guard.Guard.Reason != StructurallyInaccessibleContract.Branch)
+            if (mSourceGuard.Apply(guardState) &&
+                mSourceGuard.Guard.Reason != StructurallyInaccessibleContract.Branch)
             {
                 await RecordThrottledStageAsync(
                     "imagenet5-source-guard-" +
                     (guardState.IsActive
-                        ? mO5Guard.Guard.Reason
+                        ? mSourceGuard.Guard.Reason
                         : "clear"),
                     "source=" +
                     ConnectorTelemetry.SourceGuardImg +
                     " reason=" +
                     (guardState.IsActive
-                        ? mO5Guard.Guard.Reason
+                        ? mSourceGuard.Guard.Reason
                         : "(none)"))
                     .ConfigureAwait(false);
             }
-            if (mO5Guard.IsGated)
+            if (mSourceGuard.IsGated)
                 OnO5GatedTick?.Invoke();
             return gateState == ImageNet5HistoryGuardState.ActiveHold;
         }

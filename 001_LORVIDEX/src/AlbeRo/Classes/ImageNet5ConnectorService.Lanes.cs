@@ -46,7 +46,7 @@ namespace AlbeRo.Classes
         private readonly LORVIDEX.Core.O5.SourceGuard mSourceGuard = new LORVIDEX.Core.O5.SourceGuard();
 
         /// <summary>Raised on every history check while IMAGEnet's scanning is gated.</summary>
-        public event Action OnO5GatedTick;
+        public event Action OnScanGatedTick;
 
         /// <summary>This connector's handoffs still waiting in Working to be uploaded.</summary>
         private IReadOnlyCollection<string> mUploadQueue

@@ -341,7 +341,7 @@ namespace AlbeRo.Classes
                     .ConfigureAwait(false);
             }
             if (mSourceGuard.IsGated)
-                OnO5GatedTick?.Invoke();
+                OnScanGatedTick?.Invoke();
             return gateState == ImageNet5HistoryGuardState.ActiveHold;
         }
 

@@ -286,8 +286,8 @@ namespace AlbeRo.Classes
                     long headMs = clock.ElapsedMilliseconds - headWindowStartMs;
                     long bookStartMs = clock.ElapsedMilliseconds;
                     bool historyFinished = false;
-                    int optQl, optQr, optQh;
-                    int optD, optRcSub, optDone, optWp;
+                    int liveQueueCount, historyQueueCount, headQueueCount;
+                    int recentStudyCount, folderStampCount, walkDoneCount, walkPendingCount;
                     lock (mStateLock)
                     {
                         mPoolFoldersListed += listingsDone;
@@ -306,10 +306,10 @@ namespace AlbeRo.Classes
                             historyFinished = true;
                         }
                         outcome.SeriesRows = mIndex is null ? 0 : mIndex.Count;
-                        optQl = mPoolListQueueLive.Count; optQr = mPoolListQueueHistory.Count; optQh = mPoolHeadQueue.Count;
-                        optD = mPoolRecentStudies.Count; optRcSub = mPoolFolderStamps.Count;
+                        liveQueueCount = mPoolListQueueLive.Count; historyQueueCount = mPoolListQueueHistory.Count; headQueueCount = mPoolHeadQueue.Count;
+                        recentStudyCount = mPoolRecentStudies.Count; folderStampCount = mPoolFolderStamps.Count;
                         HeyexPoolWalkState walk = PoolWalkLocked();
-                        optDone = walk.DoneCount; optWp = walk.PendingCount;
+                        walkDoneCount = walk.DoneCount; walkPendingCount = walk.PendingCount;
                     }
                     long bookwork = clock.ElapsedMilliseconds - bookStartMs;
                     if (historyFinished)
@@ -341,16 +341,16 @@ namespace AlbeRo.Classes
                             {"restat",restatDue.ToString()}, {"restatMs",restatMs.ToString(CultureInfo.InvariantCulture)}, {"restatWhy",restatReason},
                             {"direct",directPoll.Source}, {"directMs",directPoll.Ms.ToString(CultureInfo.InvariantCulture)}, {"directFolders",directPoll.Folders.ToString(CultureInfo.InvariantCulture)}, {"directChanged",directPoll.Changed.ToString(CultureInfo.InvariantCulture)}, {"directPromoted",directPoll.Promoted.ToString(CultureInfo.InvariantCulture)},
                             {"listMs",listWindowMs.ToString(CultureInfo.InvariantCulture)}, {"headMs",headMs.ToString(CultureInfo.InvariantCulture)}, {"bookMs",bookwork.ToString(CultureInfo.InvariantCulture)}, {"listings",listingsInWindow.ToString(CultureInfo.InvariantCulture)},
-                            {"liveQueue",optQl.ToString(CultureInfo.InvariantCulture)}, {"historyQueue",optQr.ToString(CultureInfo.InvariantCulture)}, {"headQueue",optQh.ToString(CultureInfo.InvariantCulture)},
-                            {"recentStudies",optD.ToString(CultureInfo.InvariantCulture)}, {"folderStamps",optRcSub.ToString(CultureInfo.InvariantCulture)}, {"walkDone",optDone.ToString(CultureInfo.InvariantCulture)}, {"walkPending",optWp.ToString(CultureInfo.InvariantCulture)},
+                            {"liveQueue",liveQueueCount.ToString(CultureInfo.InvariantCulture)}, {"historyQueue",historyQueueCount.ToString(CultureInfo.InvariantCulture)}, {"headQueue",headQueueCount.ToString(CultureInfo.InvariantCulture)},
+                            {"recentStudies",recentStudyCount.ToString(CultureInfo.InvariantCulture)}, {"folderStamps",folderStampCount.ToString(CultureInfo.InvariantCulture)}, {"walkDone",walkDoneCount.ToString(CultureInfo.InvariantCulture)}, {"walkPending",walkPendingCount.ToString(CultureInfo.InvariantCulture)},
                         };
                         App.LogTelemetry("HeyexIndexRebuilt", null, raw, new Dictionary<string,double> { {"patients",labeledP},{"series",allP},{"rowsAdded",pairedNow},{"readMs",outcome.ReadMs},{"listMs",listWindowMs},{"headMs",headMs},{"bookMs",bookwork},{"directMs",directPoll.Ms} });
                         await RecordThrottledStageAsync("heyex-index-rebuilt", "source=imagepool patients=" + labeledP.ToString(CultureInfo.InvariantCulture) + " series=" + allP.ToString(CultureInfo.InvariantCulture) + " oct=" + oct.ToString(CultureInfo.InvariantCulture)
                             + " rowsAdded=" + pairedNow.ToString(CultureInfo.InvariantCulture) + " listed=" + listingsDone.ToString(CultureInfo.InvariantCulture) + " heads=" + headsDone.ToString(CultureInfo.InvariantCulture)
                             + " readMs=" + outcome.ReadMs.ToString(CultureInfo.InvariantCulture) + " restatMs=" + restatMs.ToString(CultureInfo.InvariantCulture) + " listMs=" + listWindowMs.ToString(CultureInfo.InvariantCulture) + " headMs=" + headMs.ToString(CultureInfo.InvariantCulture)
                             + " bookMs=" + bookwork.ToString(CultureInfo.InvariantCulture) + " direct=" + directPoll.Source + "/" + directPoll.Ms.ToString(CultureInfo.InvariantCulture) + "ms/" + directPoll.Changed.ToString(CultureInfo.InvariantCulture) + "changed restatWhy=" + restatReason
-                            + " queues=" + optQl.ToString(CultureInfo.InvariantCulture) + "/" + optQr.ToString(CultureInfo.InvariantCulture) + "/" + optQh.ToString(CultureInfo.InvariantCulture)
-                            + " walkDone=" + optDone.ToString(CultureInfo.InvariantCulture) + " historyListed=" + mPoolWalkDone.ToString());
+                            + " queues=" + liveQueueCount.ToString(CultureInfo.InvariantCulture) + "/" + historyQueueCount.ToString(CultureInfo.InvariantCulture) + "/" + headQueueCount.ToString(CultureInfo.InvariantCulture)
+                            + " walkDone=" + walkDoneCount.ToString(CultureInfo.InvariantCulture) + " historyListed=" + mPoolWalkDone.ToString());
                     }
                     if (restat is not null) await ReportPoolRestatAsync(layout, restatPool, restat, false, ct);
                     return outcome;

@@ -331,10 +331,10 @@ namespace AlbeRo.Classes
                     }
                     if (pairedAny)
                     {
-                        int labeledP, allP, oct;
-                        lock (mStateLock) { labeledP = mDbPatients; allP = mIndex!.Count; oct = mDbOctSeries; }
+                        int patientCount, seriesCount, oct;
+                        lock (mStateLock) { patientCount = mDbPatients; seriesCount = mIndex!.Count; oct = mDbOctSeries; }
                         Dictionary<string,string> raw = new Dictionary<string,string> {
-                            {"source","imagepool"}, {"jet","(none)"}, {"patients",labeledP.ToString(CultureInfo.InvariantCulture)}, {"series",allP.ToString(CultureInfo.InvariantCulture)}, {"oct",oct.ToString(CultureInfo.InvariantCulture)},
+                            {"source","imagepool"}, {"jet","(none)"}, {"patients",patientCount.ToString(CultureInfo.InvariantCulture)}, {"series",seriesCount.ToString(CultureInfo.InvariantCulture)}, {"oct",oct.ToString(CultureInfo.InvariantCulture)},
                             {"rowsAdded",pairedNow.ToString(CultureInfo.InvariantCulture)}, {"listed",listingsDone.ToString(CultureInfo.InvariantCulture)}, {"heads",headsDone.ToString(CultureInfo.InvariantCulture)},
                             {"readMs",outcome.ReadMs.ToString(CultureInfo.InvariantCulture)}, {"historyListed",mPoolWalkDone.ToString()},
                             {"forced",force.ToString()}, {"manual",(generation == ManualGeneration).ToString()},
@@ -344,8 +344,8 @@ namespace AlbeRo.Classes
                             {"liveQueue",liveQueueCount.ToString(CultureInfo.InvariantCulture)}, {"historyQueue",historyQueueCount.ToString(CultureInfo.InvariantCulture)}, {"headQueue",headQueueCount.ToString(CultureInfo.InvariantCulture)},
                             {"recentStudies",recentStudyCount.ToString(CultureInfo.InvariantCulture)}, {"folderStamps",folderStampCount.ToString(CultureInfo.InvariantCulture)}, {"walkDone",walkDoneCount.ToString(CultureInfo.InvariantCulture)}, {"walkPending",walkPendingCount.ToString(CultureInfo.InvariantCulture)},
                         };
-                        App.LogTelemetry("HeyexIndexRebuilt", null, raw, new Dictionary<string,double> { {"patients",labeledP},{"series",allP},{"rowsAdded",pairedNow},{"readMs",outcome.ReadMs},{"listMs",listWindowMs},{"headMs",headMs},{"bookMs",bookwork},{"directMs",directPoll.Ms} });
-                        await RecordThrottledStageAsync("heyex-index-rebuilt", "source=imagepool patients=" + labeledP.ToString(CultureInfo.InvariantCulture) + " series=" + allP.ToString(CultureInfo.InvariantCulture) + " oct=" + oct.ToString(CultureInfo.InvariantCulture)
+                        App.LogTelemetry("HeyexIndexRebuilt", null, raw, new Dictionary<string,double> { {"patients",patientCount},{"series",seriesCount},{"rowsAdded",pairedNow},{"readMs",outcome.ReadMs},{"listMs",listWindowMs},{"headMs",headMs},{"bookMs",bookwork},{"directMs",directPoll.Ms} });
+                        await RecordThrottledStageAsync("heyex-index-rebuilt", "source=imagepool patients=" + patientCount.ToString(CultureInfo.InvariantCulture) + " series=" + seriesCount.ToString(CultureInfo.InvariantCulture) + " oct=" + oct.ToString(CultureInfo.InvariantCulture)
                             + " rowsAdded=" + pairedNow.ToString(CultureInfo.InvariantCulture) + " listed=" + listingsDone.ToString(CultureInfo.InvariantCulture) + " heads=" + headsDone.ToString(CultureInfo.InvariantCulture)
                             + " readMs=" + outcome.ReadMs.ToString(CultureInfo.InvariantCulture) + " restatMs=" + restatMs.ToString(CultureInfo.InvariantCulture) + " listMs=" + listWindowMs.ToString(CultureInfo.InvariantCulture) + " headMs=" + headMs.ToString(CultureInfo.InvariantCulture)
                             + " bookMs=" + bookwork.ToString(CultureInfo.InvariantCulture) + " direct=" + directPoll.Source + "/" + directPoll.Ms.ToString(CultureInfo.InvariantCulture) + "ms/" + directPoll.Changed.ToString(CultureInfo.InvariantCulture) + "changed restatWhy=" + restatReason

@@ -311,7 +311,7 @@ namespace AlbeRo.Classes
                         HeyexPoolWalkState walk = PoolWalkLocked();
                         walkDoneCount = walk.DoneCount; walkPendingCount = walk.PendingCount;
                     }
-                    long bookwork = clock.ElapsedMilliseconds - bookStartMs;
+                    long bookkeepingMs = clock.ElapsedMilliseconds - bookStartMs;
                     if (historyFinished)
                     {
                         lock (mStateLock) mPoolWalkDoneUnsavedRoot = mAppliedRootPath ?? string.Empty;
@@ -340,15 +340,15 @@ namespace AlbeRo.Classes
                             {"forced",force.ToString()}, {"manual",(generation == ManualGeneration).ToString()},
                             {"restat",restatDue.ToString()}, {"restatMs",restatMs.ToString(CultureInfo.InvariantCulture)}, {"restatWhy",restatReason},
                             {"direct",directPoll.Source}, {"directMs",directPoll.Ms.ToString(CultureInfo.InvariantCulture)}, {"directFolders",directPoll.Folders.ToString(CultureInfo.InvariantCulture)}, {"directChanged",directPoll.Changed.ToString(CultureInfo.InvariantCulture)}, {"directPromoted",directPoll.Promoted.ToString(CultureInfo.InvariantCulture)},
-                            {"listMs",listWindowMs.ToString(CultureInfo.InvariantCulture)}, {"headMs",headMs.ToString(CultureInfo.InvariantCulture)}, {"bookMs",bookwork.ToString(CultureInfo.InvariantCulture)}, {"listings",listingsInWindow.ToString(CultureInfo.InvariantCulture)},
+                            {"listMs",listWindowMs.ToString(CultureInfo.InvariantCulture)}, {"headMs",headMs.ToString(CultureInfo.InvariantCulture)}, {"bookMs",bookkeepingMs.ToString(CultureInfo.InvariantCulture)}, {"listings",listingsInWindow.ToString(CultureInfo.InvariantCulture)},
                             {"liveQueue",liveQueueCount.ToString(CultureInfo.InvariantCulture)}, {"historyQueue",historyQueueCount.ToString(CultureInfo.InvariantCulture)}, {"headQueue",headQueueCount.ToString(CultureInfo.InvariantCulture)},
                             {"recentStudies",recentStudyCount.ToString(CultureInfo.InvariantCulture)}, {"folderStamps",folderStampCount.ToString(CultureInfo.InvariantCulture)}, {"walkDone",walkDoneCount.ToString(CultureInfo.InvariantCulture)}, {"walkPending",walkPendingCount.ToString(CultureInfo.InvariantCulture)},
                         };
-                        App.LogTelemetry("HeyexIndexRebuilt", null, raw, new Dictionary<string,double> { {"patients",patientCount},{"series",seriesCount},{"rowsAdded",pairedNow},{"readMs",outcome.ReadMs},{"listMs",listWindowMs},{"headMs",headMs},{"bookMs",bookwork},{"directMs",directPoll.Ms} });
+                        App.LogTelemetry("HeyexIndexRebuilt", null, raw, new Dictionary<string,double> { {"patients",patientCount},{"series",seriesCount},{"rowsAdded",pairedNow},{"readMs",outcome.ReadMs},{"listMs",listWindowMs},{"headMs",headMs},{"bookMs",bookkeepingMs},{"directMs",directPoll.Ms} });
                         await RecordThrottledStageAsync("heyex-index-rebuilt", "source=imagepool patients=" + patientCount.ToString(CultureInfo.InvariantCulture) + " series=" + seriesCount.ToString(CultureInfo.InvariantCulture) + " oct=" + oct.ToString(CultureInfo.InvariantCulture)
                             + " rowsAdded=" + pairedNow.ToString(CultureInfo.InvariantCulture) + " listed=" + listingsDone.ToString(CultureInfo.InvariantCulture) + " heads=" + headsDone.ToString(CultureInfo.InvariantCulture)
                             + " readMs=" + outcome.ReadMs.ToString(CultureInfo.InvariantCulture) + " restatMs=" + restatMs.ToString(CultureInfo.InvariantCulture) + " listMs=" + listWindowMs.ToString(CultureInfo.InvariantCulture) + " headMs=" + headMs.ToString(CultureInfo.InvariantCulture)
-                            + " bookMs=" + bookwork.ToString(CultureInfo.InvariantCulture) + " direct=" + directPoll.Source + "/" + directPoll.Ms.ToString(CultureInfo.InvariantCulture) + "ms/" + directPoll.Changed.ToString(CultureInfo.InvariantCulture) + "changed restatWhy=" + restatReason
+                            + " bookMs=" + bookkeepingMs.ToString(CultureInfo.InvariantCulture) + " direct=" + directPoll.Source + "/" + directPoll.Ms.ToString(CultureInfo.InvariantCulture) + "ms/" + directPoll.Changed.ToString(CultureInfo.InvariantCulture) + "changed restatWhy=" + restatReason
                             + " queues=" + liveQueueCount.ToString(CultureInfo.InvariantCulture) + "/" + historyQueueCount.ToString(CultureInfo.InvariantCulture) + "/" + headQueueCount.ToString(CultureInfo.InvariantCulture)
                             + " walkDone=" + walkDoneCount.ToString(CultureInfo.InvariantCulture) + " historyListed=" + mPoolWalkDone.ToString());
                     }

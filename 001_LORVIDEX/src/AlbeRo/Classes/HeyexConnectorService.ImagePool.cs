@@ -162,16 +162,16 @@ namespace AlbeRo.Classes
             try
             {
                 long listMs = timing != null ? timing.DirectListMs : 0L;
-                var sweept = new Dictionary<string, string>();
-                sweept.Add("win32", "0");
-                sweept.Add("at", relativeFolder != null ? relativeFolder : "pool-root");
-                sweept.Add("viaStamp", "list");
-                sweept.Add("scope", relativeFolder == null ? "pool-root" : (DirectFolderStamp.CutsScansBranches ? "scans-branch" : "whole"));
-                var sweepn = new Dictionary<string, double>();
-                sweepn.Add("children", stamps.Count);
-                sweepn.Add("listMs", listMs);
-                sweepn.Add("uptimeMin", Math.Round(sPoolServiceClock.Elapsed.TotalMinutes, 1));
-                App.LogTelemetry("HeyexPoolDirectSweepFinished", null, sweept, sweepn);
+                var sweepProperties = new Dictionary<string, string>();
+                sweepProperties.Add("win32", "0");
+                sweepProperties.Add("at", relativeFolder != null ? relativeFolder : "pool-root");
+                sweepProperties.Add("viaStamp", "list");
+                sweepProperties.Add("scope", relativeFolder == null ? "pool-root" : (DirectFolderStamp.CutsScansBranches ? "scans-branch" : "whole"));
+                var sweepMetrics = new Dictionary<string, double>();
+                sweepMetrics.Add("children", stamps.Count);
+                sweepMetrics.Add("listMs", listMs);
+                sweepMetrics.Add("uptimeMin", Math.Round(sPoolServiceClock.Elapsed.TotalMinutes, 1));
+                App.LogTelemetry("HeyexPoolDirectSweepFinished", null, sweepProperties, sweepMetrics);
             }
             catch { }
             return RankDirectChildren(stamps);

@@ -99,8 +99,8 @@ namespace AlbeRo.Classes
 
                 outcome.ParseMs = stopwatch.ElapsedMilliseconds;
                 outcome.Changed = true;
-                int count = context.db.Patients.Count;
-                int count2 = index.Count;
+                int patientCount = context.db.Patients.Count;
+                int seriesCount = index.Count;
                 int octSeriesCount = context.db.OctSeriesCount;
                 long ticks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
                 lock (mStateLock)
@@ -109,7 +109,7 @@ namespace AlbeRo.Classes
                     mIndexDirty = true;
                     mDbSizeBytes = sizeBytes;
                     mDbLastWriteUtcTicks = lastWriteTicks;
-                    mDbPatients = count;
+                    mDbPatients = patientCount;
                     mDbOctSeries = octSeriesCount;
                 }
                 Volatile.Write(ref mDbReadUtcTicks, ticks);
@@ -118,7 +118,7 @@ namespace AlbeRo.Classes
                 Interlocked.Exchange(ref mLastIndexMs, outcome.ReadMs + outcome.ParseMs);
                 App.mAppSettings.Values[DbSizeSetting] = sizeBytes.ToString(CultureInfo.InvariantCulture);
                 App.mAppSettings.Values[DbWriteSetting] = lastWriteTicks.ToString(CultureInfo.InvariantCulture);
-                App.mAppSettings.Values[DbPatientsSetting] = count.ToString(CultureInfo.InvariantCulture);
+                App.mAppSettings.Values[DbPatientsSetting] = patientCount.ToString(CultureInfo.InvariantCulture);
                 App.mAppSettings.Values[DbReadUtcSetting] = ticks.ToString(CultureInfo.InvariantCulture);
                 App.LogTelemetry("HeyexIndexRebuilt", null, new Dictionary<string, string>
                 {
@@ -132,11 +132,11 @@ namespace AlbeRo.Classes
                     },
                     {
                         "patients",
-                        count.ToString(CultureInfo.InvariantCulture)
+                        patientCount.ToString(CultureInfo.InvariantCulture)
                     },
                     {
                         "series",
-                        count2.ToString(CultureInfo.InvariantCulture)
+                        seriesCount.ToString(CultureInfo.InvariantCulture)
                     },
                     {
                         "oct",
@@ -166,11 +166,11 @@ namespace AlbeRo.Classes
                 {
                     {
                         "patients",
-                        count
+                        patientCount
                     },
                     {
                         "series",
-                        count2
+                        seriesCount
                     },
                     {
                         "readMs",
@@ -184,9 +184,9 @@ namespace AlbeRo.Classes
                 await RecordThrottledStageAsync("heyex-index-rebuilt", string.Concat(new string[]
                 {
                     "source=hr.mdb patients=",
-                    count.ToString(CultureInfo.InvariantCulture),
+                    patientCount.ToString(CultureInfo.InvariantCulture),
                     " series=",
-                    count2.ToString(CultureInfo.InvariantCulture),
+                    seriesCount.ToString(CultureInfo.InvariantCulture),
                     " oct=",
                     octSeriesCount.ToString(CultureInfo.InvariantCulture),
                     " bytes=",

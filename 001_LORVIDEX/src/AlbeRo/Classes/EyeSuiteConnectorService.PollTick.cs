@@ -14,12 +14,12 @@ namespace AlbeRo.Classes
             string key = unit.Key;
             foreach (EyeSuiteExamRecord record in unit.Exams)
             {
-                if (!result.RecordShas.TryGetValue(record.ExamKey, out var value) || !result.RecordLengths.TryGetValue(record.ExamKey, out var value2))
+                if (!result.RecordShas.TryGetValue(record.ExamKey, out var recordSha256) || !result.RecordLengths.TryGetValue(record.ExamKey, out var readLength))
                 {
                     continue;
                 }
                 bool undecodable = result.Outcome == EyeSuitePrintOutcome.Undecodable && result.ProblemExamKey == record.ExamKey;
-                mRecordCache.Remember(record.Exam, value2, undecodable ? EyeSuiteRecordState.Undecodable : EyeSuiteRecordState.Decoded, value);
+                mRecordCache.Remember(record.Exam, readLength, undecodable ? EyeSuiteRecordState.Undecodable : EyeSuiteRecordState.Decoded, recordSha256);
                 mRecordsDirty = true;
             }
             switch (result.Outcome)

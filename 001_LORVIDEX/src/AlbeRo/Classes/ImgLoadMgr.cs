@@ -1017,13 +1017,12 @@ namespace AlbeRo.Classes
                 if (!wroteOutput)
                 {
                     DisplayCopyWriter.CountPng();
-                    var amg = middleFrameImage;
                     using (var fs2 = await destPngFile.OpenStreamForWriteAsync())
                     {
                         fs2.SetLength(0);
                         await Task.Run(async () =>
                         {
-                            using (var ims = amg.AsSharpImage())
+                            using (var ims = middleFrameImage.AsSharpImage())
                             {
                                 await ims.SaveAsync(fs2,
                                     new SixLabors.ImageSharp.Formats.Png.PngEncoder

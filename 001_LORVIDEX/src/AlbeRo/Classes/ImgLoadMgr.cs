@@ -1017,20 +1017,20 @@ namespace AlbeRo.Classes
                 if (!wroteOutput)
                 {
                     DisplayCopyWriter.CountPng();
-                    using (var fs2 = await destPngFile.OpenStreamForWriteAsync())
+                    using (var pngStream = await destPngFile.OpenStreamForWriteAsync())
                     {
-                        fs2.SetLength(0);
+                        pngStream.SetLength(0);
                         await Task.Run(async () =>
                         {
                             using (var ims = middleFrameImage.AsSharpImage())
                             {
-                                await ims.SaveAsync(fs2,
+                                await ims.SaveAsync(pngStream,
                                     new SixLabors.ImageSharp.Formats.Png.PngEncoder
                                     {
                                         CompressionLevel = SixLabors.ImageSharp.Formats.Png.PngCompressionLevel.BestSpeed
                                     });
                             }
-                            await fs2.FlushAsync();
+                            await pngStream.FlushAsync();
                         });
                     }
 

@@ -128,10 +128,10 @@ namespace AlbeRo.Classes
                         // incomplete or unreadable sets go to the set-aside folder
                         try
                         {
-                            StorageFolder lMessy = await lRoot.CreateFolderAsync("set-aside", CreationCollisionOption.OpenIfExists);
+                            StorageFolder lSetAsideFolder = await lRoot.CreateFolderAsync("set-aside", CreationCollisionOption.OpenIfExists);
                             foreach (StorageFile lFile in lGroup)
                             {
-                                await lFile.MoveAsync(lMessy, lFile.Name, NameCollisionOption.ReplaceExisting);
+                                await lFile.MoveAsync(lSetAsideFolder, lFile.Name, NameCollisionOption.ReplaceExisting);
                             }
                             lSetAside++;
                         }

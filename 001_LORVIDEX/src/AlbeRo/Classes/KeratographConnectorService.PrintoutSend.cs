@@ -164,8 +164,8 @@ namespace AlbeRo.Classes
 			IBuffer buffer = await GuardAsync<IBuffer>(FileIO.ReadBufferAsync(file), ExamFileReadTimeout, ct, "printout read").ConfigureAwait(false);
 			byte[] bytes;
 			CryptographicBuffer.CopyToByteArray(buffer, out bytes);
-			BasicProperties props2 = await GuardAsync<BasicProperties>(file.GetBasicPropertiesAsync(), ExamFileReadTimeout, ct, "printout stat").ConfigureAwait(false);
-			if (bytes == null || bytes.Length != size || CheckedSize(props2.Size) != size || props2.DateModified != props.DateModified)
+			BasicProperties propsAfterRead = await GuardAsync<BasicProperties>(file.GetBasicPropertiesAsync(), ExamFileReadTimeout, ct, "printout stat").ConfigureAwait(false);
+			if (bytes == null || bytes.Length != size || CheckedSize(propsAfterRead.Size) != size || propsAfterRead.DateModified != props.DateModified)
 			{
 				look.State = KeratographPrintoutState.Waiting;
 				look.NextTryUtcTicks = nowTicks + KeratographExamFileSettle.MinPollGap.Ticks;

@@ -427,8 +427,7 @@ namespace AlbeRo.Classes {
                                 queueTriggerDetail)).ConfigureAwait(false);
                     }
 
-                    var response = new DicomCStoreResponse(request, DicomStatus.Success);
-                    return response;
+                    return new DicomCStoreResponse(request, DicomStatus.Success);
                 }
                 catch (IOException ex){
                     RecordCStoreSettlementEvent(new CStoreSettlementEvent

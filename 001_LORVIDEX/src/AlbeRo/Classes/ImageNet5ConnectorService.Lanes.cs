@@ -43,10 +43,10 @@ namespace AlbeRo.Classes
 
         // The source guard of IMAGEnet's scanning and the key it is gated under.
         private readonly string mScanGateKey = ConnectorTelemetry.SourceGuardImg;
-        private readonly LORVIDEX.Core.O5.SourceGuard mO5Guard = new LORVIDEX.Core.O5.SourceGuard();
+        private readonly LORVIDEX.Core.O5.SourceGuard mSourceGuard = new LORVIDEX.Core.O5.SourceGuard();
 
         /// <summary>Raised on every history check while IMAGEnet's scanning is gated.</summary>
-        public event Action OnO5GatedTick;
+        public event Action OnScanGatedTick;
 
         /// <summary>This connector's handoffs still waiting in Working to be uploaded.</summary>
         private IReadOnlyCollection<string> mUploadQueue
@@ -724,9 +724,9 @@ namespace AlbeRo.Classes
         }
 
         /// <summary>The IMAGEnet handoff journal: read once into the connector's reservations.</summary>
-        private sealed class ImageNet5PaqErasmus
+        private sealed class ImageNet5HandoffJournal
         {
-            internal static readonly ImageNet5PaqErasmus Instance = new ImageNet5PaqErasmus();
+            internal static readonly ImageNet5HandoffJournal Instance = new ImageNet5HandoffJournal();
 
             /// <summary>Loads the journal unless it was; a journal that does not read is reported and
             /// loading stops the pass rather than forgetting reserved handoffs.</summary>
@@ -772,7 +772,7 @@ namespace AlbeRo.Classes
     }
 
     /// <summary>The IMAGEnet history hold as a source guard: its state words, its metrics, and where it is kept.</summary>
-    internal static class ImageNet5O5State
+    internal static class ImageNet5HistoryGuardState
     {
         internal const string GuardName = "imagenet5-history";
         internal const string ActiveHold = "imagenet5-history-held-for-uploads";
@@ -833,7 +833,7 @@ namespace AlbeRo.Classes
     }
 
     /// <summary>The reason a source guard gives when the source cannot be reached by design.</summary>
-    internal static class O5StructurallyInaccessibleContract
+    internal static class StructurallyInaccessibleContract
     {
         internal const string Branch = "structurally-inaccessible";
     }

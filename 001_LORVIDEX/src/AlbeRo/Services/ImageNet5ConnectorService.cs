@@ -282,7 +282,7 @@ namespace AlbeRo.Classes
                 HistoryBacklogCap,
                 mUploadQueue.Count);
             OctHistoryHoldWitness.Publish(mHistoryBacklogGate);
-            ImageNet5O5State.BuildMetrics(
+            ImageNet5HistoryGuardState.BuildMetrics(
                 mHistoryBacklogGate,
                 out string gateState,
                 out bool guardActive,
@@ -290,7 +290,7 @@ namespace AlbeRo.Classes
             if (mHistoryBacklogGate.LastDecision != null ||
                 string.Equals(
                     mHistoryBacklogGateState,
-                    ImageNet5O5State.ActiveHold,
+                    ImageNet5HistoryGuardState.ActiveHold,
                     StringComparison.Ordinal))
             {
                 long nowUtcTicks = DateTimeOffset.UtcNow.UtcDateTime.Ticks;
@@ -305,14 +305,14 @@ namespace AlbeRo.Classes
                 {
                     mHistoryBacklogGateState = gateState;
                     mLastHistoryGateStatePersistUtcTicks = nowUtcTicks;
-                    ImageNet5O5State.Write(gateState);
+                    ImageNet5HistoryGuardState.Write(gateState);
                 }
                 App.ReportSourceGuardActivity(
-                    ImageNet5O5State.GuardName,
+                    ImageNet5HistoryGuardState.GuardName,
                     guardActive,
                     guardReason,
-                    ImageNet5O5State.BuildMetrics(gateState));
-                if (ImageNet5O5State.AdmissionObservable(
+                    ImageNet5HistoryGuardState.BuildMetrics(gateState));
+                if (ImageNet5HistoryGuardState.AdmissionObservable(
                         gateState, guardActive))
                 {
                     await RecordThrottledStageAsync(
@@ -322,27 +322,27 @@ namespace AlbeRo.Classes
             LORVIDEX.Core.O5.SourceGuardState guardState =
                 ScanGate.IsBlocked(mScanGateKey)
                     ? LORVIDEX.Core.O5.SourceGuardState.Active(
-                        O5StructurallyInaccessibleContract.Branch)
+                        StructurallyInaccessibleContract.Branch)
                     : LORVIDEX.Core.O5.SourceGuardState.Inactive();
-            if (mO5Guard.Apply(guardState) &&
-                mO5Guard.Guard.Reason != O5StructurallyInaccessibleContract.Branch)
+            if (mSourceGuard.Apply(guardState) &&
+                mSourceGuard.Guard.Reason != StructurallyInaccessibleContract.Branch)
             {
                 await RecordThrottledStageAsync(
                     "imagenet5-source-guard-" +
                     (guardState.IsActive
-                        ? mO5Guard.Guard.Reason
+                        ? mSourceGuard.Guard.Reason
                         : "clear"),
                     "source=" +
                     ConnectorTelemetry.SourceGuardImg +
                     " reason=" +
                     (guardState.IsActive
-                        ? mO5Guard.Guard.Reason
+                        ? mSourceGuard.Guard.Reason
                         : "(none)"))
                     .ConfigureAwait(false);
             }
-            if (mO5Guard.IsGated)
-                OnO5GatedTick?.Invoke();
-            return gateState == ImageNet5O5State.ActiveHold;
+            if (mSourceGuard.IsGated)
+                OnScanGatedTick?.Invoke();
+            return gateState == ImageNet5HistoryGuardState.ActiveHold;
         }
 
         private void ClearHistoryHold()

@@ -137,18 +137,24 @@ internal sealed class AgentIngestSource : IDisposable
             baseName += IngestFileCatalog.BuildDeviceTag(folderName);
         }
 
-        var destinationPath = Path.Combine(mWorkingFolderPath, baseName + extension);
+        var destinationPath = FreePath(mWorkingFolderPath, baseName, extension);
+        File.Move(sourcePath, destinationPath);
+        return destinationPath;
+    }
+
+    /// <summary>The name in <paramref name="folder"/> for baseName+extension, numbered " (n)" while that name is taken.</summary>
+    private static string FreePath(string folder, string baseName, string extension)
+    {
+        var path = Path.Combine(folder, baseName + extension);
         var duplicate = 1;
-        while (File.Exists(destinationPath))
+        while (File.Exists(path))
         {
-            destinationPath = Path.Combine(
-                mWorkingFolderPath,
+            path = Path.Combine(
+                folder,
                 baseName + " (" + duplicate.ToString() + ")" + extension);
             duplicate++;
         }
-
-        File.Move(sourcePath, destinationPath);
-        return destinationPath;
+        return path;
     }
 
     private async Task ClassifyAndParseAsync(string stagedPath)
@@ -161,17 +167,7 @@ internal sealed class AgentIngestSource : IDisposable
         {
             var dicomFolder = Path.Combine(mWorkingFolderPath, "dicom");
             Directory.CreateDirectory(dicomFolder);
-            var dicomPath = Path.Combine(dicomFolder, fileName);
-            var duplicate = 1;
-            while (File.Exists(dicomPath))
-            {
-                dicomPath = Path.Combine(
-                    dicomFolder,
-                    baseName + " (" + duplicate.ToString() + ")" + extension);
-                duplicate++;
-            }
-
-            File.Move(stagedPath, dicomPath, overwrite: false);
+            File.Move(stagedPath, FreePath(dicomFolder, baseName, extension), overwrite: false);
             DicomCount++;
             await mLog.AppendAsync("AgentIngest", "stage=classified kind=dicom note=listener-hosting-pending");
             return;

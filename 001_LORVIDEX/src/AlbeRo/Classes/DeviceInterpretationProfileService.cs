@@ -202,8 +202,7 @@ namespace AlbeRo.Classes
         {
             try
             {
-                return JsonConvert.DeserializeObject<List<DeviceInterpretationProfile>>(
-                    ConfigService.GetDeviceInterpretationProfilesJson()) ?? new List<DeviceInterpretationProfile>();
+                return ReadProfilesForUpdate();
             }
             catch
             {

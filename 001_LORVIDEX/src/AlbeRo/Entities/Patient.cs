@@ -175,7 +175,7 @@ namespace AlbeRo.Entities
             {
                 string genderShort = Gender.HasValue ? (Gender.Value ? "M" : "F") : string.Empty;
                 string age = string.Empty;
-                string dobShort = DOB != 0 ? GetShortDOBString() : string.Empty;
+                string dobShort = GetShortDOBString();
                 try
                 {
                     if (DOB != 0)
@@ -303,7 +303,7 @@ namespace AlbeRo.Entities
             get
             {
                 string emrIdDOB = string.Empty;
-                if (DOB != 0 && !string.IsNullOrWhiteSpace(GetShortDOBString()))
+                if (!string.IsNullOrWhiteSpace(GetShortDOBString()))
                     emrIdDOB = GetShortDOBString();
                 if (!string.IsNullOrWhiteSpace(EMRId))
                     emrIdDOB += "    " + EMRId;
@@ -365,7 +365,8 @@ namespace AlbeRo.Entities
 
             try
             {
-                msg = DateTimeUtils.ConvertMillisToDateTime(DOB).ToString("MM/dd/yyyy");
+                if (DOB != 0)
+                    msg = DateTimeUtils.ConvertMillisToDateTime(DOB).ToString("MM/dd/yyyy");
             }
             catch (Exception ex)
             {

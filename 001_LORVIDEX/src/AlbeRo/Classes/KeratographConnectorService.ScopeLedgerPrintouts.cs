@@ -42,7 +42,7 @@ namespace AlbeRo.Classes
             return false;
         }
 
-        private async Task<bool> TryWriteLedgerAsync(string key, string logText, Action write, bool persistNow)
+        private async Task<bool> TryWriteLedgerAsync(string key, string logText, Action write)
         {
             if (write == null) return false;
             try
@@ -66,7 +66,7 @@ namespace AlbeRo.Classes
         {
             if (!mLedgerDirty || mLedger == null) return;
             mLedgerDirty = false;
-            await TryWriteLedgerAsync(null, null, () => { }, persistNow: false);
+            await TryWriteLedgerAsync(null, null, () => { });
         }
 
         private static async Task<T> GuardAsync<T>(IAsyncOperation<T> operation, TimeSpan timeout, CancellationToken ct, string what)

@@ -65,11 +65,7 @@ namespace LORVIDEX.Core.Ingest
             script.AppendLine("pause");
             // Only a script with non-ASCII text switches cmd.exe to UTF-8; a plain one stays as it was.
             string text = script.ToString();
-            foreach (char c in text)
-            {
-                if (c > 127) return text.Insert(text.IndexOf('\n') + 1, "chcp 65001 >nul" + Environment.NewLine);
-            }
-            return text;
+            return Ascii.IsValid(text) ? text : text.Insert(text.IndexOf('\n') + 1, "chcp 65001 >nul" + Environment.NewLine);
         }
 
         /// <summary>The script's bytes as cmd.exe reads them: UTF-8 text without a byte order mark, with CRLF line ends.</summary>

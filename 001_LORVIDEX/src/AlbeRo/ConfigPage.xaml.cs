@@ -182,14 +182,12 @@ namespace AlbeRo
             }
         }
 
-        private async void CellChekSearch_KeyDown(object sender, Windows.UI.Xaml.Input.KeyRoutedEventArgs e)
+        private void CellChekSearch_KeyDown(object sender, Windows.UI.Xaml.Input.KeyRoutedEventArgs e)
         {
             if (e.Key == Windows.System.VirtualKey.Enter)
             {
                 e.Handled = true;
-                CancelCellChekCloudChecks();
-                mCellChekQuery = txtCellChekSearch.Text;
-                await RunCellChekListAsync(0);
+                CellChekSearch_Click(sender, null);
             }
         }
 

@@ -37,10 +37,10 @@ namespace AlbeRo.Classes
         public async static Task<StorageFolder> GetOptosLocalStoreFolder()
         {
             StorageFolder rootFolder = null;
-            // Retrieve the root folder.
-            if (StorageApplicationPermissions.FutureAccessList.ContainsItem("UnifiedRootToken"))
+            // Retrieve the Optos store folder.
+            if (StorageApplicationPermissions.FutureAccessList.ContainsItem(OptosLocalStoreToken))
             {
-                rootFolder = await StorageApplicationPermissions.FutureAccessList.GetFolderAsync("UnifiedRootToken");
+                rootFolder = await StorageApplicationPermissions.FutureAccessList.GetFolderAsync(OptosLocalStoreToken);
             }
 
             return rootFolder;

@@ -644,6 +644,7 @@ namespace AlbeRo.Classes
                         Failed = studies.Count,
                         FatalMessage = "The image store could not be opened.",
                     };
+                var storeOutcomes = new List<OptosAdvanceImportOutcome>();
                 var storeSummary = await store.ImportBySourceIdAsync(
                         studies,
                         (id, ct) => source.ReadStudyAsync(id, ct),
@@ -652,13 +653,13 @@ namespace AlbeRo.Classes
                             var storePath = store?.StoreDatabasePath ?? settings.StorePath;
                             return (taken, MatchesCopiedPhotoCount(taken, pushed, storePath, "Advance"));
                         },
-                        progress: progress,
+                        progress: new ImportWatch(storeOutcomes, progress),
                         ct: CancellationToken.None)
                     .ConfigureAwait(false);
-                if (storeSummary.Failed > 0 && MostRecentImportFailure != null && MonacoSameFolder())
+                if (storeSummary.Failed > 0 && MonacoSameFolder())
                 {
                     var retry = await ImportNeededFilesAsync(
-                            new[] { MostRecentImportFailure.StudyDbId },
+                            storeOutcomes.Where(o => o.Result == OptosAdvanceImportResult.Failed).Select(o => o.StudyDbId).ToList(),
                             settings.FolderRootPath,
                             fromBackfill: false,
                             progress: progress,
@@ -667,8 +668,11 @@ namespace AlbeRo.Classes
                         .ConfigureAwait(false);
                     return new OptosAdvanceImportSummary
                     {
+                        Ok = retry.Ok,
                         Requested = storeSummary.Requested,
                         Imported = storeSummary.Imported + retry.Imported,
+                        AlreadyImported = storeSummary.AlreadyImported + retry.AlreadyImported,
+                        NotOnThisPc = storeSummary.NotOnThisPc + retry.NotOnThisPc,
                         Reimported = storeSummary.Reimported + retry.Reimported,
                         Skipped = storeSummary.Skipped + retry.Skipped,
                         Cancelled = storeSummary.Cancelled,

@@ -18,7 +18,7 @@ namespace AlbeRo.Classes
                 int height = tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
 
                 SoftwareBitmap bitmap = new SoftwareBitmap(
-                    BitmapPixelFormat.Unknown,
+                    BitmapPixelFormat.Rgba8,
                     width,
                     height,
                     BitmapAlphaMode.Ignore);

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.InteropServices.WindowsRuntime;
 using BitMiracle.LibTiff.Classic;
 using Windows.Graphics.Imaging;
 
@@ -41,6 +42,9 @@ namespace AlbeRo.Classes
                     return null;
                 }
 
+                byte[] pixels = new byte[raster.Length * sizeof(int)];
+                System.Buffer.BlockCopy(raster, 0, pixels, 0, pixels.Length);
+                bitmap.CopyFromBuffer(pixels.AsBuffer());
                 return bitmap;
             }
         }

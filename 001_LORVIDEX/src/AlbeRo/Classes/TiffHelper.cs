@@ -31,21 +31,28 @@ namespace AlbeRo.Classes
                         raster,
                         System.Runtime.InteropServices.GCHandleType.Pinned);
 
-                bool readOk = tiff.ReadRGBAImageOriented(
-                    width,
-                    height,
-                    raster,
-                    Orientation.TOPLEFT);
-
-                if (!readOk)
+                try
                 {
-                    return null;
-                }
+                    bool readOk = tiff.ReadRGBAImageOriented(
+                        width,
+                        height,
+                        raster,
+                        Orientation.TOPLEFT);
 
-                byte[] pixels = new byte[raster.Length * sizeof(int)];
-                System.Buffer.BlockCopy(raster, 0, pixels, 0, pixels.Length);
-                bitmap.CopyFromBuffer(pixels.AsBuffer());
-                return bitmap;
+                    if (!readOk)
+                    {
+                        return null;
+                    }
+
+                    byte[] pixels = new byte[raster.Length * sizeof(int)];
+                    System.Buffer.BlockCopy(raster, 0, pixels, 0, pixels.Length);
+                    bitmap.CopyFromBuffer(pixels.AsBuffer());
+                    return bitmap;
+                }
+                finally
+                {
+                    pinnedRaster.Free();
+                }
             }
         }
     }

@@ -243,6 +243,7 @@ namespace AlbeRo
                         img.OctFrames = metadata.Frames;
                     }
                 }
+                img.IsOctDataLoaded = true;
             }
             catch (Exception ex)
             {
@@ -250,7 +251,6 @@ namespace AlbeRo
             }
             finally
             {
-                img.IsOctDataLoaded = true;
                 img.IsOctDataLoading = false;
                 CompleteLoadingSignal(mOctDataLoadingSignals, img.Id);
             }

@@ -885,6 +885,7 @@ namespace AlbeRo
             commands.AppendLine("Or download the same once-only script: /Set-Up.ps1 (the link below)");
             commands.AppendLine("The script's signal to put file(s) on the disc is /credentials/set up now.when");
             commands.AppendLine("Nothing is run here and nothing is said about the database: it is whatever the download does.");
+            DeviceSharingService.CopySecretText(commands.ToString().Trim() + Environment.NewLine + "Password for " + account + ": " + secret);
             await ShowMessage("Setup copy delivered", commands.ToString().Trim(), this);
         }
     }

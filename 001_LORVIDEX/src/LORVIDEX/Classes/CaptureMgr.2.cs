@@ -151,6 +151,7 @@ namespace AlbeRo.Classes
                 if (convertedFile == null)
                 {
                     var placeholderFile = await aAppFolder.GetFileAsync(@"Assets\PlaceholderImage.png");
+                    pngFile = await aImgInboxFolder.CreateFileAsync(img.Id.ToString() + ".PNG", CreationCollisionOption.ReplaceExisting);
                     await placeholderFile.CopyAndReplaceAsync(pngFile);
                     generateThumbnail = false;
                 }

@@ -225,6 +225,9 @@ internal sealed class AgentSelfUpdater
         string feed = mSettings.UpdateFeedUrl.Trim();
         if (IsHttp(feed))
         {
+            // The manifest names the package and its sha256, so it is read over https; plain http only from this PC.
+            if (!feed.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && !new Uri(feed).IsLoopback)
+                throw new InvalidOperationException("the update feed is not https (" + feed + ")");
             using var timeout = new CancellationTokenSource(ManifestTimeout);
             return await sHttpClient.GetStringAsync(feed, timeout.Token);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -172,6 +173,33 @@ namespace LORVIDEX.Tests.Agent
             var printed = await home.RunAgentAsync("--status-json");
             Assert.Equal(0, printed.Code);
             Assert.True(JToken.DeepEquals(snapshot, JObject.Parse(printed.Out)), printed.Out);
+        }
+
+        // The update feed names the package the agent runs: over plain http it is read only on this PC (the cloud
+        // stand-in, as the README sets it), not from another host, here one that an http proxy answers for.
+        [Fact]
+        public async Task PlainHttpUpdateFeedIsReadOnlyFromThisPc()
+        {
+            using var feed = new AgentHome();
+            File.WriteAllText(Path.Combine(feed.Root, "agent.json"),
+                "{\"version\":\"99.0.0\",\"zipUrl\":\"agent-99.0.0.zip\",\"sha256\":\"" + new string('a', 64) + "\"}");
+            int port = Wait.FreePort();
+            using var cloud = Child.Start(null, Path.Combine(AppContext.BaseDirectory, "CloudApi.dll"), "--urls", "http://127.0.0.1:" + port, "--feed", feed.Root);
+            await Wait.Until(() => cloud.Output.Contains("listening"), "the cloud stand-in to listen");
+
+            foreach (var (host, read) in new[] { ("127.0.0.1:" + port, true), ("updates.vendor.example", false) })
+            {
+                using var home = new AgentHome();
+                home.WriteSettings();
+                var path = Path.Combine(home.DataRoot, "agent-settings.json");
+                var settings = JsonNode.Parse(File.ReadAllText(path));
+                settings["UpdateFeedUrl"] = "http://" + host + "/update/agent.json";
+                File.WriteAllText(path, settings.ToJsonString());
+                var env = new Dictionary<string, string> { ["XDG_DATA_HOME"] = home.Xdg, ["http_proxy"] = "http://127.0.0.1:" + port };
+                using (Child.Start(env, Path.Combine(AppContext.BaseDirectory, "LORVIDEX.Agent.dll")))
+                    await Wait.Until(() => home.Log.Contains("stage=check outcome="), "the update check");
+                Assert.True(read == home.Log.Contains("target=99.0.0 action=Download"), home.Log);
+            }
         }
     }
 }

@@ -15,9 +15,6 @@ namespace AlbeRo.Classes
         // Visits an import found already in DradeZa, by StudyDbId.
         private readonly HashSet<int> mHeldStudyIds = new HashSet<int>();
 
-        /// <summary>The last visit an import could not bring in.</summary>
-        private OptosAdvanceImportOutcome MostRecentImportFailure { get; set; }
-
         /// <summary>The chosen visits an earlier import found already in DradeZa.</summary>
         private IEnumerable<int> CloudAlreadyHolds(IReadOnlyList<int> studyDbIds)
         {
@@ -42,7 +39,7 @@ namespace AlbeRo.Classes
         /// <summary>
         /// Copies the visits' files not yet in DradeZa from the store folder (all of them again when
         /// <paramref name="reimport"/>, the user's "Import again"). Visits found already imported are
-        /// remembered, a failed one becomes <see cref="MostRecentImportFailure"/>.
+        /// remembered.
         /// </summary>
         private async Task<OptosAdvanceImportSummary> ImportNeededFilesAsync(IReadOnlyList<int> studyDbIds, string rootPath, bool fromBackfill,
             IProgress<OptosAdvanceImportOutcome> progress, string storeFolderPath, HashSet<string> copiedKeys = null, bool reimport = false)
@@ -56,10 +53,6 @@ namespace AlbeRo.Classes
                 {
                     lock (mHeldStudyIds)
                         mHeldStudyIds.Add(outcome.StudyDbId);
-                }
-                else if (outcome.Result == OptosAdvanceImportResult.Failed)
-                {
-                    MostRecentImportFailure = outcome;
                 }
             }
             if (!summary.Ok)

@@ -680,8 +680,6 @@ namespace AlbeRo.Classes
                         FatalMessage = retry.FatalMessage,
                     };
                 }
-                if (storeSummary.Failed == 0)
-                    MostRecentImportFailure = null;
                 return storeSummary;
             }
         }
